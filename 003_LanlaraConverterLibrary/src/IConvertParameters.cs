@@ -1,0 +1,10 @@
+namespace Lanlara.ConverterLibrary
+{
+    public interface IConvertParameters
+    {
+        /// <summary>
+        /// Each parameters type returns the action that reads it back.
+        /// </summary>
+        ConvertAction GetAction();
+    }
+}

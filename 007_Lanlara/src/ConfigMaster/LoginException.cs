@@ -1,0 +1,14 @@
+using System;
+using Lanlara.Messages;
+namespace Lanlara.ConfigMaster
+{
+	/// <summary>
+	/// Thrown for a failed login; carries no message or data.
+	/// </summary>
+	public class LoginException: Exception
+	{
+		public LoginException()
+		{
+		}
+	}
+}

@@ -1,0 +1,12 @@
+namespace Lanlara.Xml
+{
+    #region Usings
+
+
+    #endregion
+
+    /// <summary>
+    /// DocumentClosingHandler.
+    /// </summary>
+    public delegate void DocumentClosingHandler(DocumentClosingHandlerArgs args);
+}

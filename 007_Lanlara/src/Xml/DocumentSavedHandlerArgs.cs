@@ -1,0 +1,7 @@
+namespace Lanlara.Xml
+{
+    /// <summary>
+    /// DocumentSavedHandler.
+    /// </summary>
+    public delegate void DocumentSavedHandler(DocumentSavedHandlerArgs args);
+}

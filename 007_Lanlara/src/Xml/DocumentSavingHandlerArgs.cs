@@ -1,0 +1,7 @@
+namespace Lanlara.Xml
+{
+    /// <summary>
+    /// DocumentSavingHandler.
+    /// </summary>
+    public delegate void DocumentSavingHandler(DocumentSavingHandlerArgs args);
+}

@@ -1,0 +1,7 @@
+namespace Lanlara.Xml
+{
+    /// <summary>
+    /// NodeAddingRemovingHandler.
+    /// </summary>
+    public delegate void NodeAddingRemovingHandler(NodeAddingRemovingHandlerArgs args);
+}

@@ -1,0 +1,7 @@
+namespace Lanlara.Xml
+{
+    /// <summary>
+    /// NodeChangingHandler.
+    /// </summary>
+    public delegate void NodeChangingHandler(NodeChangingHandlerArgs args);
+}

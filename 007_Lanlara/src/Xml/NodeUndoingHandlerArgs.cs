@@ -1,0 +1,7 @@
+namespace Lanlara.Xml
+{
+    /// <summary>
+    /// NodeUndoingHandler.
+    /// </summary>
+    public delegate void NodeUndoingHandler(NodeUndoingHandlerArgs args);
+}

@@ -1,0 +1,7 @@
+namespace Lanlara.Xml
+{
+    /// <summary>
+    /// NodeUnlockedHandler.
+    /// </summary>
+    public delegate void NodeUnlockedHandler(NodeUnlockedHandlerArgs args);
+}

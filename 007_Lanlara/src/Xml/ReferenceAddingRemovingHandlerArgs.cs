@@ -1,0 +1,7 @@
+namespace Lanlara.Xml
+{
+    /// <summary>
+    /// NodeAddingRemovingHandler.
+    /// </summary>
+    public delegate void ReferenceAddingRemovingHandler(ReferenceAddingRemovingHandlerArgs args);
+}

@@ -1,0 +1,7 @@
+namespace Lanlara.Xml
+{
+    /// <summary>
+    /// ReferenceChangingHandler.
+    /// </summary>
+    public delegate void ReferenceChangingHandler(ReferenceChangingHandlerArgs args);
+}

@@ -1,0 +1,6 @@
+using Lanlara.PublishLoadingCommandProcessor;
+using Lanlara.Xml;
+
+namespace Lanlara.PublishLoadingService.Automation
+{
+}

@@ -1,0 +1,31 @@
+using System;
+using Lanlara.SmartCard;
+
+namespace Lanlara.SmartCard.GlobalPlatform
+{
+
+	/// <summary>
+	/// Carries one of CapFile.ErrorCodes so ReadDataForLoading can return it as its result.
+	/// </summary>
+	public class CapfileException: Exception
+	{
+		public short errorCode;
+
+		public CapfileException(short errorCode)
+		{
+			this.errorCode = errorCode;
+		}
+
+        public CapfileException(short errorCode, string s)
+            : base(s)
+		{
+			this.errorCode = errorCode;
+		}
+
+        public CapfileException(short errorCode, string s, Exception innerException)
+            : base(s, innerException)
+		{
+			this.errorCode = errorCode;
+		}
+	}
+}

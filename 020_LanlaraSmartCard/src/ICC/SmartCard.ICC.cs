@@ -1,0 +1,7 @@
+using System.Security.Cryptography;
+using System.IO.Ports;
+using Lanlara.SmartCard;
+
+namespace Lanlara.SmartCard.ICC
+{
+}

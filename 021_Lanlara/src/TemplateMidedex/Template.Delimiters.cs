@@ -1,0 +1,178 @@
+using System;
+using System.ComponentModel;
+using System.ComponentModel.Design;
+using System.Windows.Forms;
+
+namespace Lanlara.TemplateMidedex
+{
+    /// <summary>
+    /// 
+    /// Class <b>DelimitersCollectionEditor</b>
+    /// <para>Collection editor for delimiters property</para>    
+    /// <para>
+    /// Looking for controls and change texts on them from default to localized
+    /// </para>
+    /// </summary>
+    class DelimitersCollectionEditor : System.ComponentModel.Design.CollectionEditor
+    {
+        public DelimitersCollectionEditor(Type t)
+            : base(t)
+        {
+        }
+
+        private ListBox listBox; 
+        private PropertyGrid propertyGrid;
+
+        protected override CollectionForm CreateCollectionForm()
+        {
+            CollectionForm collform = base.CreateCollectionForm();
+            // The controls are renamed in Load because the editor's child controls exist only once
+            // the form is built.
+            collform.Load += new EventHandler(delegate(object sender, EventArgs e)
+            {
+                collform.HelpButton = false;
+                collform.Text = Lanlara.Xml.Messages.Get("DelimitersTemplatePlugin");
+                Label BlaBlaProperties = new Label();
+                var addTemplateMidedex = new System.Collections.Generic.List<string>();
+                var propertiesTemplateMidedex = new System.Collections.Generic.List<string>();
+                var removeTemplateMidedex = new System.Collections.Generic.List<string>(); 
+                var membersTemplateMidedex = new System.Collections.Generic.List<string>();
+                // Default captions are gathered in every language, since the stock texts may come
+                // from whichever language the editor used.
+                foreach (string lang in Lanlara.Xml.Messages.Languages)
+                {
+                    addTemplateMidedex.Add(Lanlara.Xml.Messages.Get2("AddTemplateMidedex", lang));
+                    removeTemplateMidedex.Add(Lanlara.Xml.Messages.Get2("RemoveTemplateMidedex", lang));
+                    membersTemplateMidedex.Add(Lanlara.Xml.Messages.Get2("MembersTemplateMidedex", lang));
+                    propertiesTemplateMidedex.Add(Lanlara.Xml.Messages.Get2("PropertiesTemplateMidedex", lang));
+                }
+
+                foreach (Control c in collform.Controls)
+                {
+                    foreach (Control c1 in c.Controls)
+                    {
+                        // Matching is by type name and current caption, so a label is renamed only
+                        // when it still shows a known default.
+                        if (c1.GetType().ToString() == "System.Windows.Forms.Label" && membersTemplateMidedex.Contains(c1.Text))
+                        {
+                            c1.Text = Lanlara.Xml.Messages.Get("MembersTemplateMidedex");
+                        }
+                        if (c1.GetType().ToString() == "System.Windows.Forms.Label")
+                        {
+                            foreach (string propertyMidedex in propertiesTemplateMidedex)
+                            {
+                                // Contains is used because the properties label holds the selected
+                                // item's name besides the caption word.
+                                if (c1.Text.Contains(propertyMidedex))
+                                {
+                                    // This label is kept so the handlers below can reset it after
+                                    // the editor rewrites its text.
+                                    BlaBlaProperties = (Label)c1;
+                                    BlaBlaProperties.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateMidedex");
+                                    break;
+                                }
+                            }
+                        }
+                        if (c1.GetType().ToString() == "System.Windows.Forms.TableLayoutPanel")
+                        {
+                            foreach (Control c2 in c1.Controls)
+                            {
+                                if (c2.GetType().ToString() == "System.ComponentModel.Design.CollectionEditor+SplitButton" && addTemplateMidedex.Contains(c2.Text))
+                                {
+                                    Control addRemove = c2;
+                                    addRemove.Text = Lanlara.Xml.Messages.Get("AddTemplateMidedex");
+                                }
+                                if (c2.GetType().ToString() == "System.Windows.Forms.Button" && removeTemplateMidedex.Contains(c2.Text))
+                                {
+                                    Control removeAll = c2;
+                                    removeAll.Text = Lanlara.Xml.Messages.Get("RemoveTemplateMidedex");
+                                }
+                            }                            
+                        }
+                        if (c1.GetType().ToString() == "System.ComponentModel.Design.CollectionEditor+FilterListBox")
+                        {
+                            listBox = (ListBox)c1;
+                            // The editor rewrites the properties label on each selection change,
+                            // so the localized text is set again.
+                            listBox.SelectedIndexChanged += delegate(object sender1, EventArgs e1)
+                            {
+                                BlaBlaProperties.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateMidedex");
+                            };
+                        }
+                        if (c1.GetType().ToString() == "System.Windows.Forms.Design.VsPropertyGrid")
+                        {
+                            propertyGrid = (PropertyGrid)c1;
+                            propertyGrid.SelectedGridItemChanged += delegate(object sender1,
+                                SelectedGridItemChangedEventArgs e1)
+                            {
+                                BlaBlaProperties.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateMidedex");
+                            };
+                            // The help pane is switched on so the localized descriptions of
+                            // delimiter properties are shown.
+                            propertyGrid.HelpVisible = true;
+                        
+                        }
+                    }
+                }
+                      
+                ((Button)collform.AcceptButton).Text = Lanlara.Xml.Messages.Get("DialogOk");
+                ((Button)collform.CancelButton).Text = Lanlara.Xml.Messages.Get("DialogCancel");
+            });
+ 
+ 
+            return collform;
+        }
+    }
+
+    /// <summary>
+    /// 
+    /// Class <b>DelimiterTypeConverter</b>
+    /// <para>TypeConverter for changing representation of delimiters</para>
+    /// </summary>
+    class DelimiterTypeConverter : System.ComponentModel.StringConverter
+    {
+        public override bool CanConvertTo(ITypeDescriptorContext context, Type destType)
+        {
+            return destType == typeof(string);
+        }
+
+        public override bool CanConvertFrom(ITypeDescriptorContext context, Type srcType)
+        {
+            return srcType == typeof(string);
+        }
+
+        public override object ConvertTo(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value, Type destType)
+        {
+            string ret = "";
+            System.Collections.Generic.List<char> l = value as System.Collections.Generic.List<char>;
+            if (l != null)
+            {
+                // The characters are joined with no separator, so ['.', ','] displays as ".,".
+                for (int i = 0; i < l.Count; i++)
+                {
+                    ret += String.Format("{0}", l[i]);
+                }
+            }
+            return ret;
+        }
+
+        public override object ConvertFrom(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value)
+        {
+            System.Collections.Generic.List<char> ret = new System.Collections.Generic.List<char>();
+
+            string str = value as string;
+            if (str != null)
+            {
+                // Each character becomes its own delimiter; a duplicate character is kept twice,
+                // and null or empty input gives an empty list.
+                for (int i = 0; i < str.Length; i++)
+                {
+                    ret.Add(str[i]);
+                }
+            }
+
+            return ret;
+        }
+    }
+
+}
