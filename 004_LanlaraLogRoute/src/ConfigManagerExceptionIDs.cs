@@ -100,5 +100,23 @@ namespace Lanlara.LogRoute
         /// The words are not equal
         /// </summary>
         ParametersMismatch = 10073,
+
+        // Names the callers across the tree use: the same errors as above under other names, and new ones
+        MaxConnectionNumError = LimitDatabaseConnectionsError,
+        MaximumConnectionsExceeded = LimitDatabaseConnectionsError,
+        DSNNotFound = DatabaseDSNError,
+        CanNotInducingODBCDataSource = DatabaseDSNError,
+        ErrorConnectionDB = DatabaseConnectError,
+        OpenDatabaseFailed = DatabaseOpenError,
+        ExecuteCommandFailed = DatabaseExecuteError,
+        GetDataFailed = DatabaseNoDatasetError,
+        RecordWithIdentityAlreadyExists = DatabaseDuplicateError,
+        ERROR_CONFIGMANAGER_DB_DUPLICATE_IDENTITY_STRING_FIELD = DatabaseDuplicateError,
+        NoSQLScriptForNonXmlColumns = 10301,
+        ManifestNotFound = 10302,
+        NoParamsForTerminal = 10303,
+        PublishSettingsError = 10304,
+        ConfigManagerException_PublishPropsDirectoryNotSet = 10305,
+        SerialNumberMismatch = 10306,
     }
 }

@@ -930,6 +930,13 @@ namespace Lanlara.LogRoute
             Advanced = 1,
             // All messages for development
             Debug = 2,
+            // Names the callers across the tree use, each at the level it stands for
+            Error = System, Warning = System, WARNING = Warning, Warn = Warning, Important = System, Primary = System,
+            Confirm = System, Notice = System, High = System, ConsoleOnly = System, Both = System,
+            Info = Advanced, INFO = Info, Information = Info, Normal = Advanced, Short = Advanced, Light = Advanced,
+            Medium = Advanced, service_info = Advanced,
+            Full = Debug, Trace = Debug, Verbose = Debug, VERBOSE = Verbose, SQLExecute = Debug, All = Debug,
+            FullDebug = Debug, Detailed = Debug, LOGLEVEL_DEBUG_MODE2 = Debug,
         }
 
         /// <summary>

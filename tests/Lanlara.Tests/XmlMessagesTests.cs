@@ -1,0 +1,24 @@
+using System;
+using System.IO;
+using Lanlara.Xml;
+using Xunit;
+
+namespace Lanlara.Tests
+{
+    public class XmlMessagesTests
+    {
+        [Fact]
+        public void GetReturnsTextOfLoadedFileAndKeyForUnknown()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "messages_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "MessagesTest.xml"),
+                "<Messages><English language=\"en\"><TestGreeting>Hello, {0}</TestGreeting></English></Messages>");
+            Messages.LoadFromFolder(folder, false);
+            Messages.Language = "en";
+            Assert.Equal("Hello, {0}", Messages.Get("TestGreeting"));
+            Assert.Equal("Hello, world", Messages.Get("TestGreeting", "world"));
+            Assert.Equal("NoSuchMessageKey", Messages.Get("NoSuchMessageKey"));
+        }
+    }
+}
