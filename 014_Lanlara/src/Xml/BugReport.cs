@@ -149,7 +149,8 @@ namespace Lanlara.Xml
 
 			#region list of .NET framework
 			strVerInfo.Append(".NET Framework = ");
-			string[] dirFrameworks = Directory.GetDirectories(Environment.ExpandEnvironmentVariables(@"%WINDIR%\Microsoft.NET\Framework"), @"v??.*");
+			string frameworkFolder = Environment.ExpandEnvironmentVariables(@"%WINDIR%\Microsoft.NET\Framework");
+			string[] dirFrameworks = Directory.Exists(frameworkFolder) ? Directory.GetDirectories(frameworkFolder, @"v??.*") : new string[0];
 			foreach ( string dirFramework in dirFrameworks )
 			{
 				strVerInfo.Append(Path.GetFileName(dirFramework) + ", ");
@@ -186,7 +187,7 @@ namespace Lanlara.Xml
 					string[] filenames = Directory.GetFiles(folder);
 					using ( FileStream zipStream = new FileStream(param.TempZipFile, FileMode.Create) )
 					{
-						ZipConstants.DefaultCodePage = 1251;
+						ZipStrings.CodePage = 1251;
 						using ( ZipOutputStream s = new ZipOutputStream(zipStream) )
 						{
 							s.SetLevel(4);
@@ -219,7 +220,7 @@ namespace Lanlara.Xml
 						}
 					}
 
-					using ( ZipFile zipFile = new ZipFile(File.OpenRead(param.TempZipFile)) )
+					using ( ZipFile zipFile = new ZipFile(File.Open(param.TempZipFile, FileMode.Open, FileAccess.ReadWrite)) )
 					{
 						zipFile.BeginUpdate();
 						zipFile.SetComment(strVerInfo.ToString());

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Resources;
 using System.Windows.Forms;
-using Lanlara.Winforms;
 
 namespace Lanlara.Xml
 {

@@ -106,6 +106,11 @@ namespace Lanlara.XMl
 			return IsRefsArray(nodeSchema);
 		}
 		
+		public static string GetSchemaAttribute(this XmlSchemaElement schemaElement, string attrName)
+		{
+			return GetUserAttribute(schemaElement, attrName);
+		}
+
 		/// <summary>
 		/// Возвращает значение атрибута 'attrName' в схеме 'schemaElement'.
 		/// Если для схемы не задан атрибут, вернется 'defaultValue'.
