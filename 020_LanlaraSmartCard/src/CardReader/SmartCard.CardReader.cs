@@ -14,7 +14,9 @@ namespace Lanlara.SmartCard.CardReader
 		/// <summary>Только T=1</summary>
 		T1 = 1,
 		/// <summary>Только T=0 или T=1</summary>
-		T0_T1 = 4
+		T0_T1 = 4,
+		/// <summary>T=0 или T=1 (вариант P8/P12)</summary>
+		T0_T1_P8_P12 = 5
 	};
 
 	/// <summary>Уровень протокола карты памяти</summary>
@@ -65,5 +67,10 @@ namespace Lanlara.SmartCard.CardReader
 
     /// <summary>Получить/установить текущий уровень протокола: APDU-уровень или TPDU-уровень</summary>
     CardProtocolLevel ProtocolLevel { get; set; }
+	}
+
+	/// <summary>Карточный ридер, закрываемый через Dispose</summary>
+	public interface ICardReaderDisposable : ICardReader, System.IDisposable
+	{
 	}
 }

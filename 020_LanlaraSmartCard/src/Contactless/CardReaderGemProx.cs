@@ -87,7 +87,7 @@ namespace Lanlara.SmartCard.Contactless
             if (keyValue.Length != 12)
                 throw new ArgumentException("The value of Mifare key should be a hexadecimal string 12 characters long");
             string _key;
-            if (keyType == MifareKeyType.KEY_A)
+            if (keyType == MifareKeyType.KeyA)
             {
                 _key = "20";
             }
@@ -127,7 +127,7 @@ namespace Lanlara.SmartCard.Contactless
             if (blockNoFromZero < 0 || blockNoFromZero > 63)
                 throw new ArgumentException("Mifare block number should be in range from 0 to 63");
             string _key;
-            if (keyType == MifareKeyType.KEY_A)
+            if (keyType == MifareKeyType.KeyA)
             {
                 _key = "20";
             }

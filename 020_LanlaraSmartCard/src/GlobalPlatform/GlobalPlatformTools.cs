@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Specialized;
 using Lanlara.SmartCard.CardReader;
-using Lanlara.SmartCard.VendorUtils;
 using Lanlara.SmartCard.Security;
 
 namespace Lanlara.SmartCard.GlobalPlatform
