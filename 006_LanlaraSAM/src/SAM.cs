@@ -540,13 +540,13 @@ namespace Lanlara.SAM
                     if (((GlobalPlatformTools.AppletData)allApplets[i]).AppletAid.Equals(pair.Value))
                     {
                         var state = LicenseAppletState.LicAppState_NotInstalled;
-                        // Card states other than INSTALLED and ACTIVATED map to NotInstalled.
+                        // Card states other than INSTALLED and PERSONALIZED map to NotInstalled.
                         switch ((GlobalPlatformTools.ApplicationsStatus)((GlobalPlatformTools.AppletData)allApplets[i]).State)
                         {
-                            case GlobalPlatformTools.ApplicationsStatus.APP_STATUS_INSTALLED:
+                            case GlobalPlatformTools.ApplicationsStatus.INSTALLED:
                                 state = LicenseAppletState.LicAppState_Installed;
                                 break;
-                            case GlobalPlatformTools.ApplicationsStatus.APP_STATUS_ACTIVATED:
+                            case GlobalPlatformTools.ApplicationsStatus.PERSONALIZED:
                                 state = LicenseAppletState.LicAppState_Personilized;
                                 break;
                         }
