@@ -38,7 +38,11 @@ namespace COM_POS
 
         public static void Write(Exception e)
         {
-            OutputDebugString(e.Message + "\r\n" + e.StackTrace);
+            // kernel32 exists on Windows only; elsewhere the debugger output is left out.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                OutputDebugString(e.Message + "\r\n" + e.StackTrace);
+            }
             // The console colour is restored after the write, so only exception text appears in
             // red.
             ConsoleColor consoleColor = Console.ForegroundColor;
