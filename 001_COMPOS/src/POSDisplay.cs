@@ -54,7 +54,7 @@ namespace COM_POS
             {
                 if (Module.MainForm != null)
                 {
-                    Module.MainForm.Display_Clear();
+                    result = Module.MainForm.Display_Clear();
                 }
             }
             catch (Exception err)

@@ -169,7 +169,8 @@ namespace COM_POS
                     try
                     {
                         PictureBox pct = new PictureBox();
-                        Image image = Image.FromFile(baseDir + "img\\" + key.Image);
+                        // GDI+ gets the path as it is, so the separators are made the system's.
+                        Image image = Image.FromFile((baseDir + "img\\" + key.Image).Replace('\\', Path.DirectorySeparatorChar));
                         pct.Size = image.Size;
                         pct.BackgroundImage = image;
                         pct.Tag = key.Code;
@@ -216,7 +217,7 @@ namespace COM_POS
 
                 Bitmap bitmap = PrnWrap.Bitmap;
 
-                bitmap.Save(file);
+                bitmap.Save(file.Replace('\\', Path.DirectorySeparatorChar));
             }
             catch
             {
@@ -673,7 +674,7 @@ namespace COM_POS
 
         public int Display_DrawImage(int startX, int startY, string imageName)
         {
-            Bitmap bitmap = (Bitmap)Image.FromFile(baseDir +"\\"+ imageName);
+            Bitmap bitmap = (Bitmap)Image.FromFile((baseDir +"\\"+ imageName).Replace('\\', Path.DirectorySeparatorChar));
 
             if (bitmap != null)
             {
