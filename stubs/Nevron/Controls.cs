@@ -115,10 +115,15 @@ namespace Nevron.UI.WinForm.Controls
             base.OnMouseDown(e);
         }
 
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            base.OnMouseUp(e);
+            onArrow = false;
+        }
+
         protected override void OnClick(EventArgs e)
         {
             if (!onArrow) { base.OnClick(e); return; }
-            onArrow = false;
             if (ArrowClick != null) ArrowClick(this, e);
             if (Commands.Count == 0) return;
             ContextMenuStrip menu = new ContextMenuStrip();
