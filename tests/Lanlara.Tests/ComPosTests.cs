@@ -119,7 +119,8 @@ namespace Lanlara.Tests
             Marshal.FreeHGlobal(text);
 
             // What the X server shows in the display area of the window: "O" at the top left, and
-            // after the line feed the Cyrillic letter at the start of the second row (8x16 font, x2).
+            // after the line feed the Cyrillic letter at the start of the second row (8x16 font, x2), at
+            // the display point of the profile in com_pos.xml.
             CustomFont font = new CustomFont("p0", Path.Combine(dir, "font/rus8x16.fnt"), Color.White, Color.Black);
             Point origin = Point.Empty;
             OnUi(form, () => origin = form.PointToScreen(new Point(10, 34)));
