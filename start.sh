@@ -4,6 +4,9 @@ set -euo pipefail
 cd "$(dirname "$0")"
 ./setup.sh
 export MONO_IOMAP=all
+# Under the display when there is one, else under xvfb-run
+run() { if [ -n "${DISPLAY:-}" ]; then exec mono "$@"; else exec xvfb-run -a mono "$@"; fi; }
 case "${1:-}" in
-  *) echo "usage: $0 PROGRAM (no program is in the build yet)"; exit 2 ;;
+  COM_POS) run 001_COMPOS/example/bin/Debug/COM_POS.Example.exe ;;
+  *) echo "usage: $0 COM_POS"; exit 2 ;;
 esac
