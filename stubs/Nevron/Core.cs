@@ -50,7 +50,7 @@ namespace Nevron.UI
     /// <summary>A font as a theme carries it.</summary>
     public class NThemeFontInfo
     {
-        public Font Font { get; private set; }
+        internal Font Font { get; private set; }
         public static NThemeFontInfo FromFont(Font font) { return new NThemeFontInfo { Font = font }; }
     }
 

@@ -123,12 +123,10 @@ namespace Nevron.UI.WinForm.Controls
             public new NListBoxItem this[int index]
             {
                 get { return Wrap(base[index]); }
-                set { base[index] = Wrap(value); }
             }
 
             public new int Add(object item) { return base.Add(Wrap(item)); }
             public new void Insert(int index, object item) { base.Insert(index, Wrap(item)); }
-            public new void AddRange(object[] items) { base.AddRange(items.Select(Wrap).ToArray()); }
 
             /// <summary>Moves the item at oldIndex to newIndex.</summary>
             public void SetIndex(int oldIndex, int newIndex)
@@ -158,7 +156,6 @@ namespace Nevron.UI.WinForm.Controls
         public NListBoxItem this[int index]
         {
             get { object item = Inner[index]; return item as NListBoxItem ?? new NListBoxItem(item == null ? "" : item.ToString()); }
-            set { Inner[index] = value; }
         }
         /// <summary>The first item shown with the given text, or null.</summary>
         public object this[string text]
@@ -169,10 +166,8 @@ namespace Nevron.UI.WinForm.Controls
         public void AddRange(object[] items) { Inner.AddRange(items); }
         public void Insert(int index, object item) { Inner.Insert(index, item); }
         public void Remove(object item) { Inner.Remove(item); }
-        public void RemoveAt(int index) { Inner.RemoveAt(index); }
         public void Clear() { Inner.Clear(); }
         public bool Contains(object item) { return Inner.Contains(item); }
-        public int IndexOf(object item) { return Inner.IndexOf(item); }
         public IEnumerator GetEnumerator() { return Inner.GetEnumerator(); }
 
         public NListBoxItem[] CheckedItems
@@ -212,8 +207,7 @@ namespace Nevron.UI.WinForm.Controls
 
     public class NLightUIItemNotifyData
     {
-        public NLightUIItemNotifyData(NLightUIItem item, int notifyCode) { Item = item; NotifyCode = notifyCode; }
-        public NLightUIItem Item { get; private set; }
+        public NLightUIItemNotifyData(int notifyCode) { NotifyCode = notifyCode; }
         public int NotifyCode { get; private set; }
     }
 
@@ -236,19 +230,17 @@ namespace Nevron.UI.WinForm.Controls
         public NTreeListColumnHeader Header { get; private set; }
     }
 
-    public class NTreeListColumnCollection : IEnumerable<NTreeListColumn>
+    public class NTreeListColumnCollection
     {
         private readonly ListView owner;
         private readonly List<NTreeListColumn> columns = new List<NTreeListColumn>();
         internal NTreeListColumnCollection(ListView owner) { this.owner = owner; }
 
         public NTreeListColumn this[int index] { get { return columns[index]; } }
-        public int Count { get { return columns.Count; } }
+        internal int Count { get { return columns.Count; } }
         public void Add(NTreeListColumn column) { columns.Add(column); owner.Columns.Add(column.ColumnHeader); }
         public void Clear() { columns.Clear(); owner.Columns.Clear(); }
         internal int IndexOf(NTreeListColumn column) { return columns.IndexOf(column); }
-        public IEnumerator<NTreeListColumn> GetEnumerator() { return columns.GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public class NTreeListNodeSubItem
@@ -354,18 +346,18 @@ namespace Nevron.UI.WinForm.Controls
         {
             base.OnMouseClick(e);
             ListViewItem hit = GetItemAt(e.X, e.Y);
-            if (hit != null) Notify((NTreeListNode)hit.Tag, 11);
+            if (hit != null) Notify(11);
         }
 
         protected override void OnKeyUp(KeyEventArgs e)
         {
             base.OnKeyUp(e);
-            if (SelectedItems.Count > 0) Notify((NTreeListNode)SelectedItems[0].Tag, 14);
+            if (SelectedItems.Count > 0) Notify(14);
         }
 
-        private void Notify(NTreeListNode node, int code)
+        private void Notify(int code)
         {
-            if (ItemNotify != null) ItemNotify(this, new NLightUIItemNotifyData(node, code));
+            if (ItemNotify != null) ItemNotify(this, new NLightUIItemNotifyData(code));
         }
     }
 
