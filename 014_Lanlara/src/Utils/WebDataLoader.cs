@@ -97,6 +97,7 @@ namespace Lanlara.Utils
 			Timeout = DEFAULT_TIMEOUT;
 		}
 		public WebDataLoader(string serverAddress)
+			: this()
 		{
 			ServerAddress = serverAddress;
 		}

@@ -73,6 +73,11 @@ namespace Lanlara.Xml
 			return anchorAsTicks == 0;
 		}
 
+		public bool IsNotEmpty()
+		{
+			return anchorAsTicks != 0;
+		}
+
 		public static bool operator ==(CAnchor a1, CAnchor a2)
 		{
 			return a1.anchorAsTicks == a2.anchorAsTicks;
