@@ -6,7 +6,6 @@ using Lanlara.ConfigMaster.Attributes;
 using System.Xml.Schema;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using Lanlara.ConfigMaster;
 
 namespace Lanlara.Xml
 {/// <summary>
