@@ -129,6 +129,8 @@ namespace Lanlara.Xml
 
         private static void LoadFromAssembly(Assembly assembly, bool replaceMessages)
         {
+            // A dynamic assembly (e.g. one made for a serializer) has no manifest resources to list
+            if (assembly.IsDynamic) return;
             foreach (string resourceName in assembly.GetManifestResourceNames())
             {
                 // Only resources whose names start with "Lanlara.", end with ".xml" and contain
