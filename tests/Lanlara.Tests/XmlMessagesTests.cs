@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Reflection.Emit;
 using Lanlara.Xml;
 using Xunit;
 
@@ -19,6 +21,14 @@ namespace Lanlara.Tests
             Assert.Equal("Hello, {0}", Messages.Get("TestGreeting"));
             Assert.Equal("Hello, world", Messages.Get("TestGreeting", "world"));
             Assert.Equal("NoSuchMessageKey", Messages.Get("NoSuchMessageKey"));
+        }
+
+        [Fact]
+        public void DynamicAssemblyLoadedAfterMessagesDoesNotBreakThem()
+        {
+            Messages.Get("AnyKey");
+            AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("MessagesTestDynamic"), AssemblyBuilderAccess.Run);
+            Assert.Equal("AnyKey", Messages.Get("AnyKey"));
         }
     }
 }
