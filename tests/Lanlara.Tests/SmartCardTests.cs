@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
+using Lanlara.SAM;
 using Lanlara.SmartCard;
 using Lanlara.SmartCard.CardReader;
 using Lanlara.SmartCard.GlobalPlatform;
@@ -174,6 +175,26 @@ namespace Lanlara.Tests
                 Assert.Throws<GlobalPlatformToolsException>(() => gp.LoadPacket("x.cap", "", out packetAid, out applets)).Message);
 
             Assert.Equal("Cannot open reader", Assert.Throws<CardReaderException>(() => new PcscCardReader("Reader 0")).Message);
+        }
+
+        [Fact]
+        public void SamReportsThatNoReaderIsPresentAndGrantsNoLicence()
+        {
+            var sam = Sam.Instance;
+            sam.Silent = true;
+            string key = "404142434445464748494A4B4C4D4E4F";
+            Assert.Empty(sam.ReaderNames);
+            Assert.False(sam.Connect("SAM Reader 0", "A0000000030000", key, key, key,
+                GlobalPlatformTools.KeyDerivationSchema.None, GlobalPlatformTools.ExtAuthSecurityLevel.C_MAC));
+            Assert.False(sam.Connect("SAM Reader 0", Sam.LicenseAppletType.LicAppType_Storage));
+            Assert.False(sam.IsCardInserted("SAM Reader 0"));
+
+            // No licence comes back without the card.
+            var ex = Assert.Throws<Exception>(() => sam.GetEndEntityLicense());
+            Assert.Equal("Getting End-Entity License error!", ex.Message);
+            Exception inner = ex;
+            while (inner.InnerException != null) inner = inner.InnerException;
+            Assert.IsType<SupportDllCardReaderException>(inner);
         }
 
         static void AddEntry(ZipOutputStream zip, string name, byte[] data)
