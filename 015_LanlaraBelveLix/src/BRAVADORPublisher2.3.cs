@@ -9,8 +9,6 @@ using Lanlara.ResourceLibrary;
 using Lanlara.Xml;
 using System.Text;
 using System.IO;
-using Lanlara.ConfigMaster.Compiler.Plugins;
-using Lanlara.ConfigMaster.Core;
 using ICSharpCode.SharpZipLib.Zip;
 using Lanlara.ConfigMaster.Attributes;
 using Lanlara.DB;

@@ -11,7 +11,7 @@ using Lanlara.BelveLix.Helpers;
 using Lanlara.BelveLix.Models;
 using Lanlara.LogRoute;
 using Lanlara.PublishLibrary;
-using Lanlara.PublishLibrary.Logger;
+using UploadResults = Lanlara.PublishLibrary.Logger.UploadResults;
 using Lanlara.Xml;
 
 namespace Lanlara.BelveLix
@@ -62,7 +62,7 @@ namespace Lanlara.BelveLix
                                 {
                                     string fileName = null;
                                     string fileGroup = null;
-                                    DB.DatabaseUtil.SplitFileName(filesInfo[i].fileName, ref fileName, ref fileGroup);
+                                    DB.DatabaseUtil.SplitFileName(filesInfo[i].fileName, out fileName, out fileGroup);
                                     var curLicenseFile = Path.GetFileNameWithoutExtension(fileName);
                                     // Group names come with '%' around them and '|' between
                                     // levels, so "%licenses|P1|" splits into "licenses", "P1" and
@@ -253,7 +253,7 @@ namespace Lanlara.BelveLix
                             string fileGroup = null, fileName = null;
                             if (editorParams != null)
                             {
-                                DB.DatabaseUtil.SplitFileName(editorParams, ref fileName, ref fileGroup);
+                                DB.DatabaseUtil.SplitFileName(editorParams, out fileName, out fileGroup);
                             }
                             pathToSoftFile = DB.DatabaseUtil.MakeFileNameWithGroup(zipFileBRAVADORNode.InnerText, fileGroup);
                         }
@@ -617,7 +617,7 @@ namespace Lanlara.BelveLix
                         string fileGroup = null, fileNameForUpdate = null;
                         if (editorParams != null)
                         {
-                            DB.DatabaseUtil.SplitFileName(editorParams, ref fileNameForUpdate, ref fileGroup);
+                            DB.DatabaseUtil.SplitFileName(editorParams, out fileNameForUpdate, out fileGroup);
                         }
                         string fullSoftFileName = DB.DatabaseUtil.MakeFileNameWithGroup(installationNode.InnerText, fileGroup);
                         byte[] content = Document.DBConnection.LoadFile(fullSoftFileName);

@@ -5,16 +5,13 @@ using System.Collections.Generic;
 using System.Collections;
 using Lanlara.ConfigMaster;
 using Lanlara.ConfigMaster.Automation;
-using Lanlara.Database;
 using Lanlara.Xml;
-using Lanlara.Xml.Automation;
 using Lanlara.BelveLix.Properties;
 using Lanlara.LogRoute;
 using Lanlara.PublishLibrary;
 using Lanlara.BelveLix.Models;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Security.Cryptography;
-using Lanlara.PublishPlugIn.TerminalLoading;
 
 
 namespace Lanlara.BelveLix

@@ -11,7 +11,7 @@ using Lanlara.ConfigMaster.Automation;
 using Lanlara.BelveLix.Models;
 using Lanlara.LogRoute;
 using Lanlara.PublishLibrary;
-using Lanlara.PublishLibrary.Logger;
+using UploadResults = Lanlara.PublishLibrary.Logger.UploadResults;
 using Lanlara.PublishPlugIn;
 using Lanlara.Xml;
 

@@ -707,7 +707,7 @@ namespace Lanlara.BelveLix
 						string editorFileName = null;
 						if (editorParams != null)
 						{
-							DatabaseUtil.SplitFileName(editorParams, ref editorFileName, ref group);
+							DatabaseUtil.SplitFileName(editorParams, out editorFileName, out group);
 						}
 						string dbFileName = DatabaseUtil.MakeFileNameWithGroup(softFileName, group);
 						byte[] fileData = doc.DBConnection.LoadFile(dbFileName);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Lanlara.Xml;
+using Lanlara.XMl;
 using Lanlara.PublishLibrary;
 using System.Xml.Schema;
 using System.IO;
@@ -49,7 +50,7 @@ namespace Lanlara.BelveLix
                 var configNode = NodeNamesResolverStatic.GetTerminalNodeFromDocument(Document, TerminalName);
                 if (mainNodeName != null)
                 {
-                    configNode = configNode.GetChildByName(((XmlElementCM)node).Name);
+                    configNode = XmlWithSchemaDocument.GetChildByName(configNode, ((XmlElementCM)node).Name);
                 }
                 var configNodeSchema = Document.GetSchemaElement(configNode);
                 // Nothing is written unless the publishIf condition holds on the config node.
@@ -59,7 +60,7 @@ namespace Lanlara.BelveLix
                     List<string> items = new List<string>();
                     while (currentNode != null)
                     {
-                        var nodeSchema = configNodeSchema.GetImmediateSchemaChildByName(((XmlElementCM)currentNode).Name);
+                        var nodeSchema = XmlWithSchemaDocument.GetImmediateSchemaChildByName(configNodeSchema, ((XmlElementCM)currentNode).Name);
                         string str = GenerateJSONParam(currentNode, nodeSchema, 1);
                         if (!string.IsNullOrEmpty(str))
                         {
@@ -127,10 +128,10 @@ namespace Lanlara.BelveLix
         /// </summary>
         private string GenerateJSONParam(XmlNodeCM node, XmlSchemaElement nodeSchema, int level)
         {
-            string att = node.GetXmlAttribute(jsonNameAttribute, null);
+            string att = XmlWithSchemaDocument.GetXmlAttribute(node, jsonNameAttribute, null);
             if (att != null)
             {
-                string attIf = node.GetXmlAttribute(jsonNameIfAttribute, null);
+                string attIf = XmlWithSchemaDocument.GetXmlAttribute(node, jsonNameIfAttribute, null);
                 if (attIf != null)
                 {
                     // jsonNameIf is a '^'-separated list of condition/name pairs. The first
@@ -152,15 +153,15 @@ namespace Lanlara.BelveLix
                 // A name containing braces is resolved through the node's UI naming.
                 if (att.Contains("{") && att.Contains("}"))
                 {
-                    att = node.GetNodeUINameByAttributeName2(nodeSchema, false, att, false);
+                    att = XmlWithSchemaDocument.GetNodeUINameByAttributeName2(node, nodeSchema, false, att, false);
                 }
                 // An empty name on a simple-type node makes it fall through to the container
                 // branch.
                 if (nodeSchemaType != null && att != String.Empty)
                 {
-                    var isItInt = nodeSchemaType.Datatype.ValueType.IsIntType();
+                    var isItInt = XmlWithSchemaDocument.IsIntType(nodeSchemaType.Datatype.ValueType);
                     bool isEnum = nodeSchema.IsEnum();
-                    var jsonFullFilePath = node.GetXmlAttribute(jsonFullFilePathAttribute, null);
+                    var jsonFullFilePath = XmlWithSchemaDocument.GetXmlAttribute(node, jsonFullFilePathAttribute, null);
                     // Any jsonFullFilePath value other than "true" keeps only the file name. For
                     // example, "C:\a\b.bin" becomes "b.bin".
                     var value = (jsonFullFilePath != null && !jsonFullFilePath.Equals("true", StringComparison.OrdinalIgnoreCase)) ? Path.GetFileName(node.InnerText) : node.InnerText;
@@ -175,7 +176,7 @@ namespace Lanlara.BelveLix
                     var currentNode = node.FirstChild;
                     while (currentNode != null)
                     {
-                        var scheme = nodeSchema.GetImmediateSchemaChildByName(((XmlElementCM)currentNode).Name);
+                        var scheme = XmlWithSchemaDocument.GetImmediateSchemaChildByName(nodeSchema, ((XmlElementCM)currentNode).Name);
                         // An empty name flattens the children into the parent object at the same
                         // indent level.
                         var str = GenerateJSONParam(currentNode, scheme, (att != String.Empty) ? level + 1 : level);

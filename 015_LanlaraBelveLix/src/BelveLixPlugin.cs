@@ -7,10 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Schema;
-using Inp.Log;
-using Inp.Log.Interface;
 using Lanlara.ConfigMaster.Automation;
-using Lanlara.Database;
 using Lanlara.DB;
 using Lanlara.BelveLix.Models;
 using Lanlara.PublishLibrary;
@@ -20,7 +17,6 @@ using Lanlara.Xml.UI;
 using Lanlara.XmlDataGrid;
 using Lanlara.XmlTree;
 using ICSharpCode.SharpZipLib.Zip;
-using Lanlara.Util;
 
 namespace Lanlara.BelveLix
 {
@@ -419,12 +415,12 @@ namespace Lanlara.BelveLix
         {
             try
             {
-                LicenseFilesDialog dialog = new LicenseFilesDialog
+                CustomDialog dialog = new LicenseFilesDialog
                 {
-                    DocProxy = new DocumentProxy(appl.Document),
-                    Node = ((XmlTreeNode)multiTreeView.SelectedNode).XML,
-                    Params = string.Format("\x0025{0}\x0025", "licenses")
+                    DocProxy = new DocumentProxy(appl.Document)
                 };
+                dialog.Node = ((XmlTreeNode)multiTreeView.SelectedNode).XML;
+                dialog.Params = string.Format("\x0025{0}\x0025", "licenses");
 
                 dialog.DoModal();
 
@@ -515,7 +511,7 @@ namespace Lanlara.BelveLix
         {
             try
             {
-                TerminalTemplateCopyDialog dlg = new TerminalTemplateCopyDialog(appl.Document, ((XmlTreeNode)multiTreeView.SelectedNode).XML, multiTreeView);
+                TerminalTemplateCopyDialog dlg = new TerminalTemplateCopyDialog(appl.Document, ((XmlTreeNode)multiTreeView.SelectedNode).XML, (Lanlara.XmlTree.XmlTree)multiTreeView);
 
                 dlg.ShowDialog();
             }
@@ -677,7 +673,7 @@ namespace Lanlara.BelveLix
                         string groupName = null;
                         if (editorParams != null)
                         {
-                            DatabaseUtil.SplitFileName(editorParams, ref editorParams, ref groupName);
+                            DatabaseUtil.SplitFileName(editorParams, out editorParams, out groupName);
                         }
 
                         // операционная система нa терминал

@@ -1,6 +1,5 @@
 using System;
 using Lanlara.ConfigMaster.Automation;
-using Lanlara.Log;
 using System.Reflection;
 using System.Xml;
 

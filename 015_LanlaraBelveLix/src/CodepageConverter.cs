@@ -1,5 +1,4 @@
 using Lanlara.Xml;
-using Lanlara.Xml.Publishing;
 using Lanlara.Xml.UI;
 using System;
 using System.Collections.Generic;
@@ -9,7 +8,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using System.Windows.Forms;
 
-using Microsoft.Office.Interop.Word;
 
 namespace Lanlara.BelveLix
 {

@@ -237,7 +237,7 @@ namespace Lanlara.BelveLix {
 			// An empty terminal id is rejected before the schema type check. The copy must carry
 			// an id of its own.
 			if (string.IsNullOrEmpty(textboxTerminalId.Text) || document.IsBadValueOfSimpleType(node, textboxTerminalId.Text, ref errorReport)) {
-				string	msg = Messages.Get("InvalidFormat") + " " + document.GetNodeUIName(node) + ": " + errorReport;
+				string	msg = Messages.Get("InvalidFormat") + " " + XmlWithSchemaDocument.GetNodeUIName(node, document.GetSchemaElement(node), false, null) + ": " + errorReport;
 				MessagesGUI.DisplayError(msg);
 				return false;
 			}
@@ -245,7 +245,7 @@ namespace Lanlara.BelveLix {
 			// The first identity check covers only the sibling records already in the document
 			// under the collection node.
 			if (XmlWithSchemaDocument.LookForIdentity(collection, templateNodeSchema.Name, null, new string[]{ pathToTerminalId }, textboxTerminalId.Text)) {
-				MessagesGUI.DisplayError(string.Format(Messages.Get("IdentityViolationError"), document.GetNodeUIName(node)));
+				MessagesGUI.DisplayError(string.Format(Messages.Get("IdentityViolationError"), XmlWithSchemaDocument.GetNodeUIName(node, document.GetSchemaElement(node), false, null)));
 				return false;
 			}
 
@@ -253,7 +253,7 @@ namespace Lanlara.BelveLix {
 			// loaded into the document are caught as well.
 			if (((XmlElementCM)templateNode).ParentNode != null) {
 				if (document.DBConnection.GetRecordIdByIdentity(((XmlElementCM)((XmlElementCM)templateNode).ParentNode).Name, textboxTerminalId.Text) != CAnchor.Empty()) {
-					MessagesGUI.DisplayError(string.Format(Messages.Get("IdentityViolationError"), document.GetNodeUIName(node)));
+					MessagesGUI.DisplayError(string.Format(Messages.Get("IdentityViolationError"), XmlWithSchemaDocument.GetNodeUIName(node, document.GetSchemaElement(node), false, null)));
 					return false;
 				}
 			}
@@ -262,7 +262,7 @@ namespace Lanlara.BelveLix {
 			// The serial number has no empty check, so an empty value passes whenever the schema
 			// type accepts it.
 			if (document.IsBadValueOfSimpleType(serialNode, textboxSerialNumber.Text, ref errorReport)) {
-				var msg = Messages.Get("InvalidFormat") + " " + document.GetNodeUIName(serialNode) + ": " + errorReport;
+				var msg = Messages.Get("InvalidFormat") + " " + XmlWithSchemaDocument.GetNodeUIName(serialNode, document.GetSchemaElement(serialNode), false, null) + ": " + errorReport;
 				MessagesGUI.DisplayError(msg);
 				return false;
 			}
@@ -271,7 +271,7 @@ namespace Lanlara.BelveLix {
 			// The virtual POS id must be non-empty, must match its schema type, and must pass the
 			// uniqueness check below.
 			if (string.IsNullOrEmpty(textboxPOSId.Text) || document.IsBadValueOfSimpleType(posNode, textboxPOSId.Text, ref errorReport)) {
-				string msg = Messages.Get("InvalidFormat") + " " + document.GetNodeUIName(posNode) + ": " + errorReport;
+				string msg = Messages.Get("InvalidFormat") + " " + XmlWithSchemaDocument.GetNodeUIName(posNode, document.GetSchemaElement(posNode), false, null) + ": " + errorReport;
 				MessagesGUI.DisplayError(msg);
 				return false;
 			}
@@ -295,7 +295,7 @@ namespace Lanlara.BelveLix {
 
 			// The clone receives the new terminal id at the schema's identity path. Every edit
 			// below goes to the clone, so the template record keeps its own values.
-			XmlNodeCM newNode = document.AddNodeClone(((XmlElementCM)templateNode).ParentNode, templateNode, templateNodeIdentityPath, terminalId);			
+			XmlNodeCM newNode = document.AddNodeClone(((XmlElementCM)templateNode).ParentNode, templateNode, templateNodeIdentityPath, terminalId, true);			
 
 			var posXml = XmlWithSchemaDocument.GetNode(newNode, pathToPOSId);
 			if (posXml != null)
@@ -311,19 +311,19 @@ namespace Lanlara.BelveLix {
 				// LoadDictionaries, so a matching record is in the list. Matching ignores case, so
 				// when two identities differ only in case the first one in list order is used.
 				ConfigDBRecordBase rec = possessors.First(p => p.identity.Equals(possessor, StringComparison.OrdinalIgnoreCase));
-				var node = document.GetDictionaryRecord(rec.Id);
+				var recordNode = document.GetDictionaryRecord(rec.Id);
 				// The chosen dictionary record may not be loaded into the document yet. In that
 				// case it is loaded from the database into its dictionary node and looked up again
 				// before the reference is changed.
-				if (node == null) {
+				if (recordNode == null) {
 					var	dicNode = XmlWithSchemaDocument.GetDictionary(document.Xml, possessorPreset);
 					if (dicNode != null) {
 						var	addedNodes = new Dictionary<XmlNodeCM, UniqueList<CAnchor>>();
 						document.LoadRequiredOnlyReferencedNodes(dicNode, new List<CAnchor>{ rec.Id }, addedNodes, true, progress);
 					}
-					node = document.GetDictionaryRecord(rec.Id);
+					recordNode = document.GetDictionaryRecord(rec.Id);
 				}
-				document.ChangeReference(possessorXml, node);
+				document.ChangeReference(possessorXml, recordNode);
 			}
 
 			progress.Progress_Step(Messages.Get("ProgressChangeTerminalProfile_BRAVADOR"), 0);
@@ -332,18 +332,18 @@ namespace Lanlara.BelveLix {
 				// This uses the same lookup as the owner organization: the identity comes from the
 				// combo item, and the first match ignoring case wins.
 				var rec = terminalProfiles.First(p => p.identity.Equals(terminalProfile, StringComparison.OrdinalIgnoreCase));
-				var node = document.GetDictionaryRecord(rec.Id);
+				var recordNode = document.GetDictionaryRecord(rec.Id);
 				// If the profile is not in the document, it is loaded on demand from the terminal
 				// profile dictionary before the reference is switched.
-				if (node == null) {
+				if (recordNode == null) {
 					var dicNode = XmlWithSchemaDocument.GetDictionary(document.Xml, terminalProfilePreset);
 					if (dicNode != null) {
 						var	addedNodes = new Dictionary<XmlNodeCM, UniqueList<CAnchor>>();
 						document.LoadRequiredOnlyReferencedNodes(dicNode, new List<CAnchor>{ rec.Id }, addedNodes, true, progress);
 					}
-					node = document.GetDictionaryRecord(rec.Id);
+					recordNode = document.GetDictionaryRecord(rec.Id);
 				}
-				document.ChangeReference(terminalXml, node);
+				document.ChangeReference(terminalXml, recordNode);
 			}
 
 			progress.Progress_Step(Messages.Get("ProgressChangeAcquiringNet_BRAVADOR"), 0);
@@ -352,18 +352,18 @@ namespace Lanlara.BelveLix {
 				// This uses the same lookup as above, against the acquiring network records keyed
 				// by AcquiringName.
 				var rec = acquiringNets.First(p => p.identity.Equals(net, StringComparison.OrdinalIgnoreCase));
-				var node = document.GetDictionaryRecord(rec.Id);
+				var recordNode = document.GetDictionaryRecord(rec.Id);
 				// If the network is not in the document, it is loaded on demand from the acquiring
 				// dictionary before the reference is switched.
-				if (node == null) {
+				if (recordNode == null) {
 					var dicNode = XmlWithSchemaDocument.GetDictionary(document.Xml, acquiringPreset);
 					if (dicNode != null) {
 						var addedNodes = new Dictionary<XmlNodeCM, UniqueList<CAnchor>>();
 						document.LoadRequiredOnlyReferencedNodes(dicNode, new List<CAnchor> { rec.Id }, addedNodes, true, progress);
 					}
-					node = document.GetDictionaryRecord(rec.Id);
+					recordNode = document.GetDictionaryRecord(rec.Id);
 				}
-				document.ChangeReference(netXml, node);
+				document.ChangeReference(netXml, recordNode);
 			}
 			return true;
 		}

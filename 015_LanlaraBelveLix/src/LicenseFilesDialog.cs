@@ -13,11 +13,9 @@ using Nevron.UI.WinForm.Controls;
 using Lanlara.LogRoute;
 using Lanlara.ConfigMaster.Automation;
 using System.Collections.Generic;
-using Unipos.Management;
 using Lanlara.Xml;
 using Lanlara.Xml.UI;
 using Lanlara.DB;
-using Lanlara.Resources;
 using Lanlara.PublishLibrary;
 
 namespace Lanlara.BelveLix
@@ -443,7 +441,7 @@ namespace Lanlara.BelveLix
 			set
 			{
                 string setName = null;
-                DatabaseUtil.SplitFileName(value, ref setName, ref setGroupName);
+                DatabaseUtil.SplitFileName(value, out setName, out setGroupName);
 			}
 		}
 
@@ -539,7 +537,7 @@ namespace Lanlara.BelveLix
                     for(int i = 0; i < licensesFiles.Length; i++)
                     {
                         string setName = null, group = null, licenseName;
-                        DatabaseUtil.SplitFileName(licensesFiles[i].fileName, ref setName, ref group);
+                        DatabaseUtil.SplitFileName(licensesFiles[i].fileName, out setName, out group);
                         licenseName = System.IO.Path.GetFileNameWithoutExtension(setName);
                         // Names that cannot be split are skipped, so the grid and the import never
                         // see them.
@@ -580,7 +578,7 @@ namespace Lanlara.BelveLix
                     foreach (var licenseFile in licenseData.Value)
                     {
                         string setName = null, groupName = null;
-                        DatabaseUtil.SplitFileName(licenseFile.fileName, ref setName, ref groupName);
+                        DatabaseUtil.SplitFileName(licenseFile.fileName, out setName, out groupName);
                         groupName = groupName != null ? groupName.Trim('%') : null;
                         // After trimming '%', a valid group splits into at least two parts: the
                         // group and the product. Files with no product part are left out of the
@@ -1088,7 +1086,7 @@ namespace Lanlara.BelveLix
                             foreach (DataRow selectedDataRow in selectedDataRows)
                             {
                                 string setName = null, group = null;
-                                DatabaseUtil.SplitFileName((string)selectedDataRow.ItemArray[0], ref setName, ref group);
+                                DatabaseUtil.SplitFileName((string)selectedDataRow.ItemArray[0], out setName, out group);
                                 var licenseName = Path.GetFileNameWithoutExtension(setName);
                                 DocProxy.DBConnection.DeleteFile((string)selectedDataRow.ItemArray[0]);
                                 SetLicensedInLog(licenseName, false);
@@ -1156,7 +1154,7 @@ namespace Lanlara.BelveLix
                             DocProxy.Progress.Progress_Step(txt, 0);
                         }
                         string setName = null, group = null;
-                        DatabaseUtil.SplitFileName(licensesFiles[i].fileName, ref setName, ref group);
+                        DatabaseUtil.SplitFileName(licensesFiles[i].fileName, out setName, out group);
                         var licenseName = System.IO.Path.GetFileNameWithoutExtension(setName);
                         group = group != null ? group.Trim('%') : null;
                         string[] allInfo = group != null ? group.Split('|') : null;

@@ -46,13 +46,13 @@ namespace Lanlara.BelveLix
         private readonly Document document;                                 // ConfigMaster document
         private readonly XmlNodeCM templateNode;                            // Template node
         private readonly XmlSchemaElement templateNodeSchema;               // Template node schema
-        private readonly MultiSelectTreeview treeView;                      // Tree
+        private readonly XmlTree treeView;                      // Tree
         private readonly string templateNodeIdentityPath;                   // Path to Identity in Template node
 
         private readonly List<String> selectedFiles = new List<string>();
         private string selectedFolder = "";
 
-        public TerminalTemplateCopyDialog(Document doc, XmlNodeCM selectedNode, MultiSelectTreeview tree)
+        public TerminalTemplateCopyDialog(Document doc, XmlNodeCM selectedNode, XmlTree tree)
         {
             this.InitializeComponent();
             this.Localize();
@@ -340,7 +340,7 @@ namespace Lanlara.BelveLix
                                         parentNode, 
                                         this.templateNode,
                                         this.templateNodeIdentityPath,
-                                        info.TerminalId);
+                                        info.TerminalId, true);
 
                                     XmlNodeCM terminalNode = XmlWithSchemaDocument.GetNode(newNode, pathToAddress);
                                     if (null != terminalNode && !String.IsNullOrEmpty(info.Address))

@@ -6,11 +6,8 @@ using Lanlara.Xml;
 using System.Xml;
 using System.Windows.Forms;
 using System.IO;
-using Nevron.Presentation;
-using Nevron.Presentation.Printing;
 using System.Xml.Schema;
 using System.Drawing;
-using Lanlara.Xml.Dlg;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using Lanlara.BelveLix.Helpers;
@@ -804,7 +801,7 @@ namespace Lanlara.BelveLix
 
                     string report = GetReportHeader();
                     document.Add(new iTextSharp.text.Phrase(report, new iTextSharp.text.Font(questionFont, 10, iTextSharp.text.Font.BOLD)));
-                    document.Add(Chunk.NEWLINE);
+                    document.Add(Chunk.Newline);
 
                     int i = 0;
                     foreach (ParametersAutoReportInfo par in parametersList)
@@ -832,7 +829,7 @@ namespace Lanlara.BelveLix
                                     serialLen += pri.Text.Length;
                                     break;
                                 case ParametersAutoReportInfo.ParameterPrintInfo.ParameterPrintInfoType.Newline:
-                                    document.Add(Chunk.NEWLINE);
+                                    document.Add(Chunk.Newline);
                                     serialLen = 0;
                                     break;
                                 case ParametersAutoReportInfo.ParameterPrintInfo.ParameterPrintInfoType.Tab:
@@ -849,7 +846,7 @@ namespace Lanlara.BelveLix
                                     break;
                             }
                         }
-                        document.Add(Chunk.NEWLINE);
+                        document.Add(Chunk.Newline);
                         if (++i % 100 == 0) progress.Progress_Step(Messages.Get("Progress_Export"), i, jobId);
                     }
                     document.Close();

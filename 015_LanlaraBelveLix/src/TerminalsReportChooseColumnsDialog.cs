@@ -22,7 +22,7 @@ namespace Lanlara.BelveLix
             
             var defaultColumns = TerminalsReport.GetColumns();
             var addedColumns = TerminalsReport.GetAddedColumns(reportNodeSchemas);
-            addedColumns.AddRange(TerminalsReport.GetAddedColumns(customSchemaReportElements));
+            Util.AddRange(addedColumns, TerminalsReport.GetAddedColumns(customSchemaReportElements));
             // selectedColumns runs parallel to columns: the n-th flag belongs to the n-th name, so
             // every loop must add to both lists together.
             var selectedColumns = new List<bool>();

@@ -7,16 +7,10 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using Lanlara.ConfigMaster.Automation;
-using Lanlara.ConfigMaster.Types;
 using Lanlara.DB;
 using Lanlara.LogRoute;
 using Lanlara.Xml;
-using Lanlara.Xml.DB;
-using Lanlara.Xml.Meta;
 using Lanlara.Xml.UI;
-using Lanlara.Xml.UI.Forms;
-using Lanlara.Xml.UI.ModelObjectGridView;
-using Nevron.Diagnostics;
 using Nevron.UI;
 using Nevron.UI.WinForm.Controls;
 using NDataGridView = Nevron.UI.WinForm.Controls.NDataGridView;
@@ -358,7 +352,7 @@ namespace Lanlara.BelveLix
 
             // The total shown in the title counts records within the current date range. The
             // paging decision below counts all records.
-            this.totalRecordsSize = mainDoc.DBConnection.GetNumberOfRecords(terminalsDictionaryName, from, to);
+            this.totalRecordsSize = mainDoc.DBConnection.GetNumberOfRecords(terminalsDictionaryName, from, to, null, null, false, false);
             // Paging turns on only when the dictionary holds more records than one page. In the
             // constructor this does not check for MS Access, while applyFilterButton_Click does.
             nodePageActive = mainDoc.DBConnection.GetNumberOfRecords(terminalsDictionaryName) > numberOfRecordsForCache;
@@ -645,11 +639,11 @@ namespace Lanlara.BelveLix
                 // page number is not passed here.
                 if (filter != null)
                 {
-                    document.LoadDictionaryByFilterFromDB(terminalPresetNode, filter);
+                    document.LoadDictionaryByFilterFromDB(terminalPresetNode, filter, true, true, false);
                 }
                 else
                 {
-                    document.LoadDictionaryFromDB(terminalPresetNode, fromDate, toDate, currentPage: currentPage, numberOfRecordsPerPage: numberOfRecordsForCache);
+                    document.LoadDictionaryFromDB(terminalPresetNode, fromDate, toDate, null, currentPage, numberOfRecordsForCache, true, true, document.DictionarySort, false);
                 }
 
                 // Each reference list gathers the anchors used by the loaded terminals only. The
@@ -702,11 +696,11 @@ namespace Lanlara.BelveLix
                 // may be narrowed by a filter.
                 if (filter != null)
                 {
-                    document.LoadDictionaryByFilterFromDB(terminalPresetNode, filter);
+                    document.LoadDictionaryByFilterFromDB(terminalPresetNode, filter, true, true, false);
                 }
                 else
                 {
-                    document.LoadDictionaryFromDB(terminalPresetNode);
+                    document.LoadDictionaryFromDB(terminalPresetNode, null, null, null, 0, 0, true, true, document.DictionarySort, false);
                 }
 
                 LoadHelper(document, logPresetNode, null, loadedDictionaries, progress, jobId);
@@ -765,11 +759,11 @@ namespace Lanlara.BelveLix
                 progress.Progress_Step(jobId);
                 if (records != null)
                 {
-                    document.LoadDictionaryByFilterFromDB(dictionary, records);
+                    document.LoadDictionaryByFilterFromDB(dictionary, records, true, true, false);
                 }
                 else
                 {
-                    document.LoadDictionaryFromDB(dictionary);
+                    document.LoadDictionaryFromDB(dictionary, null, null, null, 0, 0, true, true, document.DictionarySort, false);
                 }
                 loadedDictionaries.Add(dictionary);
             }
@@ -1149,7 +1143,7 @@ namespace Lanlara.BelveLix
         {
             try
             {
-                progress.Progress_TaskStarted(Messages.Get("FillDataForReport_BRAVADOR"), 0);
+                progress.Progress_TaskStarted(Messages.Get("FillDataForReport_BRAVADOR"), 0, false);
                 this.terminalsReportDataTable.Rows.Clear();
                 List<TerminalsReport.TerminalInfo> reportList = FillHelper(document, from, to, progress, Guid.Empty);
                 foreach (TerminalsReport.TerminalInfo item in reportList)
@@ -1551,7 +1545,7 @@ namespace Lanlara.BelveLix
                         if (!silent)
                         {
                             mainDoc.Progress.Progress_JobStarted(Messages.Get("Progress_Export"));
-                            mainDoc.Progress.Progress_TaskStarted(Messages.Get("Progress_Export"), terminalsInfo.Terminals.Count);
+                            mainDoc.Progress.Progress_TaskStarted(Messages.Get("Progress_Export"), terminalsInfo.Terminals.Count, false);
                         }
 
                         try
@@ -1852,7 +1846,7 @@ namespace Lanlara.BelveLix
 
                     this.from = (this.startFilterDateTimePicker.Checked == false) ? null : new DateTime?(new DateTime(this.startFilterDateTimePicker.Value.Year, this.startFilterDateTimePicker.Value.Month, this.startFilterDateTimePicker.Value.Day));
                     this.to = (this.endFilterDateTimePicker.Checked == false) ? null : new DateTime?(new DateTime(this.endFilterDateTimePicker.Value.Year, this.endFilterDateTimePicker.Value.Month, this.endFilterDateTimePicker.Value.Day, 23, 59, 59));
-                    this.totalRecordsSize = mainDoc.DBConnection.GetNumberOfRecords("TerminalPreset", this.from, this.to);
+                    this.totalRecordsSize = mainDoc.DBConnection.GetNumberOfRecords("TerminalPreset", this.from, this.to, null, null, false, false);
                     // MS Access connections never use paging, so the whole dictionary is loaded at
                     // once.
                     nodePageActive = !mainDoc.DBConnection.IsMSAccess && (mainDoc.DBConnection.GetNumberOfRecords("TerminalPreset") > this.numberOfRecordsForCache);
@@ -2717,8 +2711,8 @@ namespace Lanlara.BelveLix
             // 
             // combineFunctionsColumnDataGridViewTextBoxColumn
             // 
-            this.combineFunctionsColumnDataGridViewTextBoxColumn.DataPropertyName = "СombineFunctionsColumn";
-            this.combineFunctionsColumnDataGridViewTextBoxColumn.HeaderText = "%СombineFunctions_BRAVADOR%";
+            this.combineFunctionsColumnDataGridViewTextBoxColumn.DataPropertyName = "CombineFunctionsColumn";
+            this.combineFunctionsColumnDataGridViewTextBoxColumn.HeaderText = "%CombineFunctions_BRAVADOR%";
             this.combineFunctionsColumnDataGridViewTextBoxColumn.Name = "combineFunctionsColumnDataGridViewTextBoxColumn";
             this.combineFunctionsColumnDataGridViewTextBoxColumn.ReadOnly = true;
             // 
@@ -2902,8 +2896,8 @@ namespace Lanlara.BelveLix
             // 
             // combineFunctionsDataColumn
             // 
-            this.combineFunctionsDataColumn.Caption = "%СombineFunctions_BRAVADOR%";
-            this.combineFunctionsDataColumn.ColumnName = "СombineFunctionsColumn";
+            this.combineFunctionsDataColumn.Caption = "%CombineFunctions_BRAVADOR%";
+            this.combineFunctionsDataColumn.ColumnName = "CombineFunctionsColumn";
             // 
             // imageGroupDataColumn
             // 

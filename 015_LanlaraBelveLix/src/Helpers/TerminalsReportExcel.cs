@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
-using Word = Microsoft.Office.Interop.Word;
 using System.Reflection;
 using Lanlara.LogRoute;
 using Lanlara.Xml;
@@ -270,12 +269,12 @@ namespace Lanlara.BelveLix.Helpers
                     range.ColumnWidth = 25;
                 }
                 //Столбец информации о том, что объединить транзакции
-                if (terminals.Columns.Contains(TerminalsReport.TerminalReportColumn.СombineFunctions))
+                if (terminals.Columns.Contains(TerminalsReport.TerminalReportColumn.CombineFunctions))
                 {
                     string address = String.Format("{0}3", GenerateExcelColumnName(rowHeadIndex));
                     rowHeadIndex++;
                     range = sheet.get_Range(address, address);
-                    range.Value2 = Messages.Get("СombineFunctions_BRAVADOR");
+                    range.Value2 = Messages.Get("CombineFunctions_BRAVADOR");
                     range.Font.Bold = true;
                     range.ColumnWidth = 25;
                 }
@@ -551,7 +550,7 @@ namespace Lanlara.BelveLix.Helpers
                     TextCell(sheet, address).Value2 = terminal.AcquiringName;
                 }
                 //Цтолбец включения объединения транзакций
-                if (terminals.Columns.Contains(TerminalsReport.TerminalReportColumn.СombineFunctions))
+                if (terminals.Columns.Contains(TerminalsReport.TerminalReportColumn.CombineFunctions))
                 {
                     string address = String.Format("{0}{1}", GenerateExcelColumnName(rowIndex), row);
                     rowIndex++;

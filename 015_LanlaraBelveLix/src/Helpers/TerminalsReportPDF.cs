@@ -32,7 +32,7 @@ namespace Lanlara.BelveLix.Helpers
                 font = BaseFont.CreateFont(fontFileName, BaseFont.IDENTITY_H, false);
                 string header = terminals.GetReportHeader();
                 document.Add(new Phrase(header, new iTextSharp.text.Font(font, 8)));
-                document.Add(Chunk.NEWLINE);
+                document.Add(Chunk.Newline);
                 ret = true;
             }
             catch (Exception e)
@@ -69,7 +69,7 @@ namespace Lanlara.BelveLix.Helpers
                 // Needs a successful DoOpen first. Otherwise document is null, and the resulting
                 // exception is logged and reported as false.
                 document.Add(new Phrase(terminals.GetRowText(terminal), new iTextSharp.text.Font(font, 8)));
-                document.Add(Chunk.NEWLINE);
+                document.Add(Chunk.Newline);
                 ret = true;
             }
             catch (Exception e)

@@ -2,8 +2,7 @@ using System;
 using Lanlara.ResourceLibrary;
 using System.Windows.Forms;
 using Word = Microsoft.Office.Interop.Word;
-using Lanlara.Database.Model.Dao;
-using TerminalsReport;
+using static Lanlara.BelveLix.TerminalsReport;
 
 namespace Lanlara.BelveLix.Helpers
 {

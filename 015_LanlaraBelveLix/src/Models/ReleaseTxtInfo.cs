@@ -69,7 +69,7 @@ namespace Lanlara.BelveLix.Models
                         string dbGrp = null;
                         string prefixDB = null;
                         if (schemaNode != null)
-                            DatabaseUtil.SplitFileName(schemaNode, ref prefixDB, ref dbGrp);
+                            DatabaseUtil.SplitFileName(schemaNode, out prefixDB, out dbGrp);
                         string fileName = DatabaseUtil.MakeFileNameWithGroup(fn, dbGrp);
 
                         var content = doc.DBConnection.LoadFile(fileName);
