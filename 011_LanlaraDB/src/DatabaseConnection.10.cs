@@ -61,7 +61,8 @@ namespace Lanlara.DB
         {
             OnFirstRunClient,
             OnFirstRunServer,
-            ManualRun
+            ManualRun,
+            Direct
         }
         #endregion
 

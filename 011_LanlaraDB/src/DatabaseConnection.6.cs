@@ -5,11 +5,9 @@ using System.Runtime.Remoting.Channels;
 using System.Text;
 using Lanlara.Xml;
 using Lanlara.LogRoute;
-using Lanlara.DB.Configuration;
 using System.Data;
 using System.Data.Common;
 using System.Data.Odbc;
-using Inp.Log;
 using Lanlara.DB;
 
 namespace Lanlara.DB

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Data.Odbc;
 using System.Diagnostics;
-using Lanlara.Data;
-using Lanlara.Reader;
 using Lanlara.Xml;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
@@ -385,7 +383,7 @@ namespace Lanlara.DB
                         // A dictionary table also needs the shared XML tables, its own "B_" backup
                         // table and the backup table; a references table needs the references
                         // backup table. Any one missing makes the result false.
-                        if (tableType == CreateTableType.ForDictionary &&
+                        if (tableType == CreateTableType.Dictionary &&
                             !testDictionaryFlags[connectionsOdbc[clientId].connectionStringHash].Contains("XmlDataTable"))
                         {
                             if (GetNumberOfRecords("XmlDataTable", parentTransaction, clientId) == -1)
@@ -408,7 +406,7 @@ namespace Lanlara.DB
                         // this time.
                         testDictionaryFlags[connectionsOdbc[clientId].connectionStringHash].Add(tableName);
 
-                        if (tableType == CreateTableType.ForDictionary)
+                        if (tableType == CreateTableType.Dictionary)
                         {
                             var tableNameBackup = DatabaseUtil.GetTableName("B_" + tableName);
                             if (!testDictionaryFlags[connectionsOdbc[clientId].connectionStringHash].Contains(tableNameBackup))

@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Timers;
 using Lanlara.ConfigManagerServer.Automation;
+using Lanlara.PublishLoadingService.Automation;
 using Lanlara.LogRoute;
 using Lanlara.Xml;
 using Timer = System.Timers.Timer;
@@ -710,16 +711,6 @@ namespace Lanlara.DB
 
         #endregion Service API
 
-        #region Internal Classes
-
-        public enum UpdateDatabaseMethodType
-        {
-            DontCheck,
-            AtStartup,
-            OnTMS_Connect
-        }
-
-        #endregion Internal Classes
 
         internal static DatabaseConnection Instance
         {

@@ -448,7 +448,7 @@ namespace Lanlara.DB
                         var dbNameArgs = new RecordChangedExHandlerArgs(rec.Id, rec.tableName, rec.dictionary, id,
                                                                         connectionsOdbc[id].dsnName, connectionsOdbc[id].selfGuid, rec.xml, rec.identity,
                                                                         rec.columns,
-                                                                        curIdentity == null ? DatabaseConnectionEvents.RecordCreated : DatabaseConnectionEvents.RecordModified);
+                                                                        curIdentity == null ? DatabaseConnectionEvents.RecordAddedEx : DatabaseConnectionEvents.RecordChangedEx);
 
                         // The change event is queued against the parent transaction, so listeners
                         // hear of it only when that transaction commits.

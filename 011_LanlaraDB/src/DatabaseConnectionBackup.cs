@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using Lanlara.LogRoute;
-using Lanlara.Util;
 using Lanlara.Xml;
 
 namespace Lanlara.DB
@@ -725,7 +724,7 @@ namespace Lanlara.DB
                     // dictionary. Newer ids come first.
                     query = String.Format("SELECT id, creationDate, userName, action, idSrc, identityNode FROM {0} WHERE action = ? ORDER BY id DESC",
                                           DatabaseUtil.GetTableName("B_" + dictionaryName));
-                    parameters.Add(((int) ActionRecordType.RecordDeleted).ToString());
+                    parameters.Add(((int) ActionRecordType.Delete).ToString());
                 }
                 else 
                 {

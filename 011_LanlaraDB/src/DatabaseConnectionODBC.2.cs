@@ -6,7 +6,6 @@ using System.Data.Common;
 using System.Data.Odbc;
 using System.Security.Permissions;
 using System.Text;
-using Inp.Log;
 using Lanlara.Xml;
 using Lanlara.LogRoute;
 using Microsoft.Win32;

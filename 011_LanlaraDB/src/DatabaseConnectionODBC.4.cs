@@ -6,7 +6,6 @@ using System.Data.Odbc;
 using System.Linq;
 using System.Text;
 using Lanlara.LogRoute;
-using Lanlara.Util;
 using Lanlara.Xml;
 using System.Xml.Linq;
 using System.Collections.Concurrent;
@@ -352,7 +351,7 @@ namespace Lanlara.DB
 				if (isDeleted)
 				{
 					sql = string.Format("SELECT id, creationDate, userName, action, idSrc, identityNode FROM {0} WHERE action = ? ORDER BY id DESC", DatabaseUtil.GetTableName("B_" + dictionaryName));
-					parameters.Add(((int)ActionRecordType.rDelete).ToString());
+					parameters.Add(((int)ActionRecordType.Delete).ToString());
 				}
 				else
 				{

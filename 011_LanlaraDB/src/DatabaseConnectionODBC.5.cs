@@ -583,7 +583,7 @@ namespace Lanlara.DB
                             this.CommitTransaction(tmpTransactionGuid);
                         }
                         // The change event is queued after the commit, outside the lock.
-                        var hArgs = new RecordChangedExHandlerArgs(rec.Id, rec.tableName, rec.dictionary, Guid.Empty, dsnName, Guid.Empty, rec.xml, rec.identity, rec.columns, identity == null ? DatabaseConnection.DatabaseConnectionEvents.record_insert : DatabaseConnection.DatabaseConnectionEvents.record_update);
+                        var hArgs = new RecordChangedExHandlerArgs(rec.Id, rec.tableName, rec.dictionary, Guid.Empty, dsnName, Guid.Empty, rec.xml, rec.identity, rec.columns, identity == null ? DatabaseConnection.DatabaseConnectionEvents.RecordAddedEx : DatabaseConnection.DatabaseConnectionEvents.RecordChangedEx);
                         AddChangeEvent(hArgs);
                     }
                 }

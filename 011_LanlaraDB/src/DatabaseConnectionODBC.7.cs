@@ -253,13 +253,13 @@ namespace Lanlara.DB
                 if (strongCompare)
                 {
                     reader = GetData(string.Format("SELECT {0} FROM {1} WHERE fileName = ?", columns, "FilesTable"),
-                        new List<string> { fileName });
+                        new List<string> { fileName }, Guid.Empty);
                 }
                 else
                 {
                     reader =
                         GetData(string.Format("SELECT {0} FROM {1} WHERE fileName LIKE ?", columns, "FilesTable"),
-                            new List<string> { string.Format("%{0}%", IsPostGre ? fileName.Replace("\\", @"\\") : fileName) });
+                            new List<string> { string.Format("%{0}%", IsPostGre ? fileName.Replace("\\", @"\\") : fileName) }, Guid.Empty);
                 }
             }
             catch
@@ -267,13 +267,13 @@ namespace Lanlara.DB
                 if (strongCompare)
                 {
                     reader = GetData(string.Format("SELECT fileName FROM {0} WHERE fileName = ?", "FilesTable"),
-                        new List<string> { fileName });
+                        new List<string> { fileName }, Guid.Empty);
                 }
                 else
                 {
                     reader =
                         GetData(string.Format("SELECT fileName FROM {0} WHERE fileName LIKE ?", "FilesTable"),
-                            new List<string> { string.Format("%{0}%", IsPostGre ? fileName.Replace("\\", @"\\") : fileName) });
+                            new List<string> { string.Format("%{0}%", IsPostGre ? fileName.Replace("\\", @"\\") : fileName) }, Guid.Empty);
                 }
             }
 
@@ -318,7 +318,7 @@ namespace Lanlara.DB
             try
             {
                 using (DbDataReader reader = GetData(string.Format("SELECT fileName, userName, creationDate, fileSize FROM {0} WHERE fileName LIKE ?", "FilesTable"),
-                    new List<string> { string.Format("{0}%", IsPostGre ? fileName.Replace("\\", @"\\") : fileName) }))
+                    new List<string> { string.Format("{0}%", IsPostGre ? fileName.Replace("\\", @"\\") : fileName) }, Guid.Empty))
                 {
                     while (reader.Read())
                     {
@@ -360,7 +360,7 @@ namespace Lanlara.DB
             try
             {
                 using (DbDataReader reader = GetData(string.Format("SELECT fileName, userName, creationDate, fileSize FROM {0} WHERE fileName LIKE ?", "FilesTable"),
-                    new List<string> { string.Format("%{0}", IsPostGre ? fileName.Replace("\\", @"\\") : fileName) }))
+                    new List<string> { string.Format("%{0}", IsPostGre ? fileName.Replace("\\", @"\\") : fileName) }, Guid.Empty))
                 {
                     while (reader.Read())
                     {
@@ -409,7 +409,7 @@ namespace Lanlara.DB
 								string.Format(@"{0}%{1}",
 									IsPostGre ? fileNameStart.Replace("\\", @"\\") : fileNameStart,
 									IsPostGre ? fileNameEnd.Replace("\\", @"\\") : fileNameEnd)
-							}))
+							}, Guid.Empty))
                 {
                     while (reader.Read())
                     {
@@ -459,7 +459,7 @@ namespace Lanlara.DB
 								string.Format(@"{0}%{1}",
 									IsPostGre ? fileNameStart.Replace("\\", @"\\") : fileNameStart,
 									IsPostGre ? fileNameEnd.Replace("\\", @"\\") : fileNameEnd)
-							}))
+							}, Guid.Empty))
                 {
                     while (reader.Read())
                     {
@@ -540,7 +540,7 @@ namespace Lanlara.DB
 		{
 			string sqlQuery = string.Format("SELECT idDest, destTableName FROM {0} WHERE idSrc = ? AND srcTableName = ?", "ReferencesTable");
 
-			using (DbDataReader reader = GetData(sqlQuery, new List<string>() { referencesInfo.Record.Id.ToString(), DatabaseUtil.GetTableName(referencesInfo.Record.Dictionary) }))
+			using (DbDataReader reader = GetData(sqlQuery, new List<string>() { referencesInfo.Record.Id.ToString(), DatabaseUtil.GetTableName(referencesInfo.Record.Dictionary) }, Guid.Empty))
 			{
 				try
 				{
@@ -586,7 +586,7 @@ namespace Lanlara.DB
 			var references = new UniqueList<ReferenceInfo>();
 
 			string sqlQuery = string.Format("SELECT idSrc, srcTableName FROM {0} WHERE idDest = ? AND destTableName = ?", "ReferencesTable");
-			using (DbDataReader reader = GetData(sqlQuery, new List<string> { node.Id.ToString(), DatabaseUtil.GetTableName(node.Dictionary) }))
+			using (DbDataReader reader = GetData(sqlQuery, new List<string> { node.Id.ToString(), DatabaseUtil.GetTableName(node.Dictionary) }, Guid.Empty))
 			{
 				try
 				{
@@ -682,7 +682,7 @@ namespace Lanlara.DB
                 }
 
                 using (DbDataReader reader =
-                    GetData(strongCompare ? sqlQuery : sb.ToString(), strongCompare ? parameters : values))
+                    GetData(strongCompare ? sqlQuery : sb.ToString(), strongCompare ? parameters : values, Guid.Empty))
                 {
                     if (reader.HasRows)
                     {
@@ -740,7 +740,7 @@ namespace Lanlara.DB
             try
             {
                 string sqlQuery = DatabaseUtil.GetShortQueryStringForLoadingDictionary(tableName, fromDate, toDate, user, pageNumber, numberOfRecordsForPage, dictionarySort, IsOracle, IsMSAccess, !IsUseSinglePageQuery || numberOfRecordsForPage > 0, !IsUseSinglePageQuery, filteredColumns, strongCompare, andClause, splitMultipleValues);
-                using (DbDataReader reader = GetData(sqlQuery))
+                using (DbDataReader reader = GetData(sqlQuery, Guid.Empty))
                 {
                     if (reader.HasRows)
                     {
@@ -798,7 +798,7 @@ namespace Lanlara.DB
                 var nodePos = new Dictionary<CAnchor, int>(512);
                 int pos = 0;
                 // Если есть страницы - то выполняем вначале получение идентификаторов записей, а уже потом загружаем записи
-                using (DbDataReader reader = GetData(sqlQuery))
+                using (DbDataReader reader = GetData(sqlQuery, Guid.Empty))
                 {
                     if (reader.HasRows)
                     {
@@ -821,11 +821,11 @@ namespace Lanlara.DB
                     ConfigDBRecordBase[] records;
                     if (loadIdentityOnly || IsStoreAsXml || columns == null)
                     {
-                        records = GetDictionaryRecordsFromDatabase(wcap, null, loadIdentityOnly, dictionaryName);
+                        records = GetDictionaryRecordsFromDatabase(wcap, null, loadIdentityOnly, dictionaryName, Guid.Empty);
                     }
                     else
                     {
-                        records = GetDictionaryRecordsFromDatabaseNonXml(wcap, sbCols.ToString(), null, columns, dictionaryName);
+                        records = GetDictionaryRecordsFromDatabaseNonXml(wcap, sbCols.ToString(), null, columns, dictionaryName, Guid.Empty);
                     }
                     if (records != null)
                         for (int i = 0; i < records.Length; i++)
@@ -841,11 +841,11 @@ namespace Lanlara.DB
                 ConfigDBRecordBase[] records;
                 if (loadIdentityOnly || IsStoreAsXml || columns == null)
                 {
-                    records = GetDictionaryRecordsFromDatabase(wcap, tableSortClause, loadIdentityOnly, dictionaryName);
+                    records = GetDictionaryRecordsFromDatabase(wcap, tableSortClause, loadIdentityOnly, dictionaryName, Guid.Empty);
                 }
                 else
                 {
-                    records = GetDictionaryRecordsFromDatabaseNonXml(wcap, sbCols.ToString(), tableSortClause, columns, dictionaryName);
+                    records = GetDictionaryRecordsFromDatabaseNonXml(wcap, sbCols.ToString(), tableSortClause, columns, dictionaryName, Guid.Empty);
                 }
                 if (records != null)
                     return records;

@@ -220,7 +220,7 @@ namespace Lanlara.DB
                 }
                 else
                 {
-                    throw new ConfigManagerException(ConfigManagerExceptionIDs.OpenDatabaseFailed, null);
+                    throw new ConfigManagerException(ConfigManagerExceptionIDs.OpenDatabaseFailed);
                 }
 
                 DatabaseID = CheckDatabaseID();
@@ -4012,7 +4012,7 @@ namespace Lanlara.DB
                                                             ? connectionProxy.DriverName
                                                             : connectionOdbc.DriverName));
                                 ConfigManagerException ex =
-                                    new ConfigManagerException(ConfigManagerExceptionIDs.NoSQLScriptForNonXmlColumns, null);
+                                    new ConfigManagerException(ConfigManagerExceptionIDs.NoSQLScriptForNonXmlColumns);
                                 Log.Write(ex);
                             }
                         }

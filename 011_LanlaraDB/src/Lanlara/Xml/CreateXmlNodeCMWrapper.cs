@@ -8,7 +8,6 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Threading.Tasks;
 
-using Lanlara.Data;
 using Lanlara.DB;
 using Lanlara.LogRoute;
 using Lanlara.XMl;

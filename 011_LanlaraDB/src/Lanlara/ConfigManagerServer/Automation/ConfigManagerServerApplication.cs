@@ -6,6 +6,7 @@ using Lanlara.Xml;
 using Lanlara.LogRoute;
 using System.Reflection;
 using System.CodeDom.Compiler;
+using Lanlara.PublishLoadingService.Automation;
 
 namespace Lanlara.ConfigManagerServer.Automation
 {
