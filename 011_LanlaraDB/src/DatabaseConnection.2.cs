@@ -216,7 +216,7 @@ public partial class DatabaseConnection : MarshalByRefObject, IDisposable {
                                 if (cachedRecord.linkedRecords != null)
                                     foreach (var pair in cachedRecord.linkedRecords)
                                         refRecordBase.linkedRecords.Add(pair.Key, new List<ConfigDBRecordBase>(pair.Value));
-                                refRecordBase.columns.AddRange(cachedRecord.columns);
+                                Util.AddRange(refRecordBase.columns, cachedRecord.columns);
                                 recordsInCache.Add(anchor);
                             }
                             resultIndex++;

@@ -92,7 +92,7 @@ namespace Lanlara.DB
                                     }
                                     else
                                     {
-                                        record.columns.AddRange(cachedRecord.columns);
+                                        Util.AddRange(record.columns, cachedRecord.columns);
                                     }
                                 }
                                 else

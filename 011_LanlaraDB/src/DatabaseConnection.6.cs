@@ -35,10 +35,10 @@ namespace Lanlara.DB
                 "?, ?, ?, ?, ?, ?, ?");
 
             var mergedCols = new Dictionary<string, string>();
-            mergedCols.AddRange(rec.additionalColumns);
+            Util.AddRange(mergedCols, rec.additionalColumns);
             if (!storeAsXml && rec.columns != null) //columns we are inserting to main table, so let's merge them
             {
-                mergedCols.AddRange(rec.columns);
+                Util.AddRange(mergedCols, rec.columns);
             }
 
             SaveNodeAsVarcharNonXmlFillParams(mergedCols, strParams, strValues, postGreSQL, oracle);
@@ -138,10 +138,10 @@ namespace Lanlara.DB
                 "?, ?, ?, ?, ?, ?, ?");
 
             var mergedCols = new Dictionary<string, string>();
-            mergedCols.AddRange(rec.additionalColumns);
+            Util.AddRange(mergedCols, rec.additionalColumns);
             if (!storeAsXml && rec.columns != null) //columns we are inserting to main table, so let's merge them
             {
-                mergedCols.AddRange(rec.columns);
+                Util.AddRange(mergedCols, rec.columns);
             }
 
             SaveNodeAsVarcharNonXmlFillParams(mergedCols, strParams, strValues, postGreSQL, oracle);

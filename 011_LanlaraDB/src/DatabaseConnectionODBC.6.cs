@@ -50,12 +50,12 @@ namespace Lanlara.DB
                         // dictionary without changing it in between, so names and values come out
                         // in the same order.
                         Dictionary<string, string> columns = new Dictionary<string, string>();
-                        columns.AddRange(rec.additionalColumns);
+                        Util.AddRange(columns, rec.additionalColumns);
                         // Record columns are stored as separate table columns only when XML-only
                         // storage is off. If they are present but XML storage is on, they are not
                         // written here.
                         if (!IsStoreAsXml && rec.columns != null)
-                                columns.AddRange(rec.columns);
+                                Util.AddRange(columns, rec.columns);
 
                         // Appends the extra column names and their "?" markers. This must run
                         // before the SQL text is built, because the text is fixed once the command
@@ -194,9 +194,9 @@ namespace Lanlara.DB
                         sbValues.Append(!IsStoreAsXml && rec.columns != null && !IsSaveBothXmlNonXml ? "?, ?, ?, ?, ?, ?, ?" : "?, ?, ?, ?, ?, ?, ?, ?");
 
                         Dictionary<string, string> columns = new Dictionary<string, string>();
-                        columns.AddRange(rec.additionalColumns);
+                        Util.AddRange(columns, rec.additionalColumns);
                         if (!IsStoreAsXml && rec.columns != null)
-                                columns.AddRange(rec.columns);
+                                Util.AddRange(columns, rec.columns);
 
                         SaveNodeAsVarcharNonXmlFillParams(columns, sb, sbValues);
 

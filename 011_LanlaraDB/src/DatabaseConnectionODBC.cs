@@ -425,7 +425,7 @@ namespace Lanlara.DB
 
               // Cached column values are copied into the record's own collection, so changes to
               // the returned record do not reach the cache entry.
-              record.columns.AddRange(record_info.columns);
+              Util.AddRange(record.columns, record_info.columns);
               notLoadedIds.Add(id);
             }
 
