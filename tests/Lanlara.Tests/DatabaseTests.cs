@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Odbc;
+using System.Linq;
+using System.Text;
+using Lanlara.DB;
+using Lanlara.Xml;
+using Xunit;
+
+namespace Lanlara.Tests
+{
+    /// <summary>
+    /// 011 against the PostgreSQL of test.sh (DSN "Lanlara"), through DatabaseWrapper as the program uses it.
+    /// Each test gets an empty database of its own on that server (the DSN with another Database=), dropped
+    /// afterwards, so the tables the program creates are its own.
+    /// </summary>
+    public class DatabaseTests : IDisposable
+    {
+        private readonly string database = "lanlara_t011_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        private readonly List<DatabaseWrapper> opened = new List<DatabaseWrapper>();
+
+        public DatabaseTests()
+        {
+            AdminExecute("CREATE DATABASE " + database);
+        }
+
+        public void Dispose()
+        {
+            foreach (var db in opened)
+                db.Close();
+            AdminExecute("DROP DATABASE IF EXISTS " + database + " WITH (FORCE)");
+        }
+
+        private static void AdminExecute(string sql)
+        {
+            using (var connection = new OdbcConnection("DSN=Lanlara;"))
+            {
+                connection.Open();
+                using (var command = new OdbcCommand(sql, connection))
+                    command.ExecuteNonQuery();
+            }
+        }
+
+        private DatabaseWrapper Open(string user)
+        {
+            var db = new DatabaseWrapper { UserName = user };
+            db.Open("DSN=Lanlara;Database=" + database + ";");
+            db.UserName = user;
+            opened.Add(db);
+            return db;
+        }
+
+        private static ConfigDBRecord Record(string dictionary, string identity, bool isMainDictionary = false)
+        {
+            return new ConfigDBRecord
+            {
+                Id = CAnchor.CreateNew(),
+                tableName = dictionary,
+                identity = identity,
+                xml = "<Terminal><Name>" + identity + "</Name></Terminal>",
+                isMainDictionary = isMainDictionary
+            };
+        }
+
+        [Fact]
+        public void OpeningTheDsnOnAnEmptyDatabaseCreatesTheTables()
+        {
+            var db = Open("tester");
+            Assert.True(db.IsOpened);
+            Assert.True(db.IsPostGre);
+            Assert.NotEqual(Guid.Empty, db.DatabaseID);
+
+            db.CreateDictionary("Terminals");
+            db.CreateFileTableIndex();
+            db.CreateLocksTableIndex();
+            db.CreateReferenceTableIndex();
+            Assert.Null(db.LoadSchemaAsString(false));
+
+            foreach (var table in new[] { "SchemaTable", "B_SchemaTable", "XmlDataTable", "B_XmlDataTable", "ConfigManagerBackupTable",
+                                          "Terminals", "B_Terminals", "LocksTable", "ReferencesTable", "B_ReferencesTable" })
+                Assert.True(db.GetNumberOfRecords(table) == 0, table);
+
+            // the identity of the database is the one file in FilesTable, so a second connection reads the same one
+            Assert.Equal(1, db.GetNumberOfRecords("FilesTable"));
+            Assert.Equal(db.DatabaseID, Open("tester").DatabaseID);
+        }
+
+        [Fact]
+        public void RecordsOfADictionaryAreSavedAndLoadedBackByPageAndSort()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            var saved = new[] { "T3", "T1", "T5", "T2", "T4" }.Select(i => Record("Terminals", i)).ToList();
+            foreach (var rec in saved)
+                db.SaveNode(rec);
+
+            var page = db.LoadDictionary("Terminals", null, null, null, 1, 2, DictionarySortType.SortByIdentityAsc, false, null);
+            Assert.Equal(new[] { "T3", "T4" }, page.Select(r => r.identity));
+            Assert.Equal("<Terminal><Name>T4</Name></Terminal>", page[1].xml);
+
+            page = db.LoadDictionary("Terminals", null, null, null, 0, 2, DictionarySortType.SortByIdentityDesc, false, null);
+            Assert.Equal(new[] { "T5", "T4" }, page.Select(r => r.identity));
+
+            var record = db.LoadNode("Terminals", saved[2].Id, null);
+            Assert.Equal("T5", record.identity);
+            Assert.Equal(saved[2].xml, record.xml);
+            Assert.Equal("tester", record.userName);
+            Assert.Equal(5, db.GetNumberOfRecords("Terminals"));
+        }
+
+        [Fact]
+        public void SavingAnExistingRecordReplacesItAndADuplicateIdentityIsRefused()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            var rec = Record("Terminals", "T1");
+            db.SaveNode(rec);
+            rec.xml = "<Terminal><Name>changed</Name></Terminal>";
+            db.SaveNode(rec);
+            Assert.Equal(rec.xml, db.LoadNode("Terminals", rec.Id, null).xml);
+            DateTime created;
+            int version;
+            Assert.Equal("T1", db.GetRecordIdentity("Terminals", rec.Id, out created, out version));
+            Assert.Equal(2, version);
+            Assert.Equal(1, db.GetNumberOfRecords("Terminals"));
+
+            Assert.ThrowsAny<Exception>(() => db.SaveNode(Record("Terminals", "T1")));
+            Assert.Equal(1, db.GetNumberOfRecords("Terminals"));
+            Assert.Equal(rec.Id, db.GetRecordIdByIdentity("Terminals", "T1"));
+        }
+
+        [Fact]
+        public void FileIsStoredAndReadBackFromFilesTable()
+        {
+            var db = Open("tester");
+            var data = Encoding.UTF8.GetBytes("terminal parameters \u00e9\u00e8 " + new string('x', 70000));
+            db.SaveFile(@"Templates\params.bin", data, false);
+
+            Assert.True(db.CheckFileExists(@"Templates\params.bin"));
+            Assert.Equal(data, db.LoadFile(@"Templates\params.bin"));
+            var info = db.GetFile(@"Templates\params.bin");
+            Assert.Equal(data.Length, info.fileSize);
+            Assert.Equal("tester", info.userName);
+            Assert.Contains(db.GetFilesStartedWith(@"Templates\"), f => f.fileName == @"Templates\params.bin");
+
+            db.DeleteFile(@"Templates\params.bin");
+            Assert.False(db.CheckFileExists(@"Templates\params.bin"));
+            Assert.Null(db.LoadFile(@"Templates\params.bin"));
+        }
+
+        [Fact]
+        public void LockedRecordIsSeenLockedFromASecondConnection()
+        {
+            var first = Open("alice");
+            var second = Open("bob");
+            first.CreateDictionary("Terminals");
+            var rec = Record("Terminals", "T1");
+            first.SaveNode(rec);
+
+            Assert.True(first.LockRecord(rec.Id, "Terminals"));
+            LockRecordInfo info;
+            Assert.False(second.LockRecord(rec.Id, "Terminals", out info));
+            Assert.True(info.locked);
+            Assert.Equal("alice", info.userName);
+            Assert.Equal("Terminals", info.dictionaryName);
+
+            Assert.True(first.UnlockRecord(rec.Id, "Terminals"));
+            Assert.False(second.GetLockInfo(rec.Id).locked);
+            Assert.True(second.LockRecord(rec.Id, "Terminals", out info));
+            Assert.Equal("bob", first.GetLockInfo(rec.Id).userName);
+        }
+
+        [Fact]
+        public void DictionaryBackupRestoresItsRecords()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            db.CreateDictionary(CreateTableType.ForReferences);
+            db.LoadSchemaAsString(false);
+            var kept = Record("Terminals", "T1");
+            var removed = Record("Terminals", "T2");
+            db.SaveNode(kept);
+            db.SaveNode(removed);
+
+            Assert.Equal(1, db.MakeFullBackup("before changes", new UniqueList<string> { "Terminals" }));
+            db.DeleteNodes(new List<CAnchor> { removed.Id }, "Terminals", new Dictionary<string, string>(), false);
+            kept.xml = "<Terminal><Name>changed</Name></Terminal>";
+            db.SaveNode(kept);
+
+            var backup = db.GetBackups().Single();
+            Assert.Equal("before changes", backup.Second);
+            Assert.Equal(1, db.RestoreFullBackup(backup.First));
+
+            var records = db.LoadDictionary("Terminals", null, null, null, 0, 0, DictionarySortType.SortByIdentityAsc, false, null);
+            Assert.Equal(new[] { "T1", "T2" }, records.Select(r => r.identity));
+            Assert.Equal("<Terminal><Name>T1</Name></Terminal>", records[0].xml);
+        }
+
+        [Fact]
+        public void ReferencesBetweenRecordsAreFoundFromBothEndsAndGoWithTheRecord()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            db.CreateDictionary("Shops");
+            db.CreateDictionary(CreateTableType.ForReferences);
+            var shop = Record("Shops", "S1");
+            var terminal = Record("Terminals", "T1");
+            db.SaveNode(shop);
+            var references = new ReferencesInfo(terminal.Id, "Terminals");
+            references.References.Add(new ReferenceInfo(shop.Id, "Shops"));
+            db.SaveNode(terminal, references);
+
+            var from = new ReferencesInfo(terminal.Id, "Terminals");
+            db.LoadReferencesFrom(from, false);
+            Assert.Equal(shop.Id, from.References.Single().Id);
+            Assert.Equal("Shops", from.References.Single().Dictionary);
+            var to = db.LoadReferencesTo(new ReferenceInfo(shop.Id, "Shops"), false);
+            Assert.Equal(terminal.Id, to.Single().Id);
+
+            db.DeleteNodes(new List<CAnchor> { terminal.Id }, "Terminals", new Dictionary<string, string>(), false);
+            Assert.Empty(db.LoadReferencesTo(new ReferenceInfo(shop.Id, "Shops"), false));
+        }
+
+        [Fact]
+        public void NewRecordInAMainDictionaryIsRefusedOnceItHoldsLicenseMaxNodes()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            var records = Enumerable.Range(1, (int)License.MaxNodes).Select(i => Record("Terminals", "T" + i, true)).ToList();
+            foreach (var rec in records)
+                db.SaveNode(rec);
+
+            var error = Assert.ThrowsAny<Exception>(() => db.SaveNode(Record("Terminals", "Tnew", true)));
+            Assert.Equal(Messages.Get("MaxElementsExceededInDBAllowedByLicense"), error.Message);
+            Assert.Equal((int)License.MaxNodes, db.GetNumberOfRecords("Terminals"));
+
+            // a record already stored may still be saved again, and other dictionaries are not counted
+            records[0].xml = "<Terminal><Name>changed</Name></Terminal>";
+            db.SaveNode(records[0]);
+            Assert.Equal(records[0].xml, db.LoadNode("Terminals", records[0].Id, null).xml);
+            db.CreateDictionary("Shops");
+            db.SaveNode(Record("Shops", "S1"));
+            Assert.Equal(1, db.GetNumberOfRecords("Shops"));
+        }
+    }
+}
