@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Lanlara.DB;
+using Lanlara.LogRoute;
 using Lanlara.Xml;
 using Xunit;
 
@@ -124,9 +126,39 @@ namespace Lanlara.Tests
             Assert.Equal(2, version);
             Assert.Equal(1, db.GetNumberOfRecords("Terminals"));
 
-            Assert.ThrowsAny<Exception>(() => db.SaveNode(Record("Terminals", "T1")));
+            Assert.Throws<ConfigManagerException>(() => db.SaveNode(Record("Terminals", "T1")));
             Assert.Equal(1, db.GetNumberOfRecords("Terminals"));
             Assert.Equal(rec.Id, db.GetRecordIdByIdentity("Terminals", "T1"));
+        }
+
+        [Fact]
+        public void ChangesMadeThroughTheConnectionReachItsSubscribers()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            db.CreateDictionary(CreateTableType.ForReferences);
+            var events = new List<RecordChangedExHandlerArgs>();
+            var allArrived = new ManualResetEvent(false);
+            db.SubscribeToChangeEvents(args =>
+            {
+                lock (events)
+                {
+                    events.AddRange(args);
+                    if (events.Count >= 3)
+                        allArrived.Set();
+                }
+            }, null);
+
+            var rec = Record("Terminals", "T1");
+            db.SaveNode(rec);
+            db.SaveNode(rec);
+            db.DeleteNodes(new List<CAnchor> { rec.Id }, "Terminals", new Dictionary<string, string>(), false);
+
+            Assert.True(allArrived.WaitOne(10000));
+            Assert.Equal(new[] { DatabaseConnection.DatabaseConnectionEvents.RecordAddedEx, DatabaseConnection.DatabaseConnectionEvents.RecordChangedEx,
+                                 DatabaseConnection.DatabaseConnectionEvents.RecordRemovedEx }, events.Select(e => e.eventId).ToArray());
+            Assert.All(events, e => Assert.Equal(rec.Id, e.id));
+            Assert.Equal(rec.xml, events[0].xmlData);
         }
 
         [Fact]
