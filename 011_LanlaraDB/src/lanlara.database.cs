@@ -39,7 +39,12 @@ namespace Lanlara.DB
         SortByIdentityAsc = 4,
         SortByIdentityDesc = 5,
         SortByModificationDateOldFirst = 6,
-        SortByModificationDateNewFirst = 7
+        SortByModificationDateNewFirst = 7,
+        None = 8,
+        Default = 9,
+        Tree = 10,
+        Date = 11,
+        DisabledRecordsFirst = 12
     }
 
     public enum ActionRecordType
