@@ -372,10 +372,10 @@ namespace Lanlara.BelveLix
                 // do not linger before the new set is uploaded.
                 ftpWrapper.RemoveDirectory(TerminalName);
                 ftpWrapper.CreateDirectory(TerminalName);
-                if (!ftpWrapper.UploadFile(newFolderName+manifestFile,TerminalName+"\\"+manifestFile,ref ftpStatus,true))
+                if (!ftpWrapper.UploadFile(newFolderName+manifestFile,TerminalName+"\\"+manifestFile,out ftpStatus,true))
                   MessagesGUI.ThrowMessage("FTPUploadFileError_PubPlugin",manifestFile,ftpStatus);
                 foreach (var fn in otherFiles)
-                  if (!ftpWrapper.UploadFile(fn,TerminalName+"\\"+Path.GetFileName(fn),ref ftpStatus,true))
+                  if (!ftpWrapper.UploadFile(fn,TerminalName+"\\"+Path.GetFileName(fn),out ftpStatus,true))
                     MessagesGUI.ThrowMessage("FTPUploadFileError_PubPlugin",fn,ftpStatus);
               }
             }

@@ -316,7 +316,7 @@ namespace Lanlara.BelveLix
                 PublishPluginSettingsApp.ConfigPublishFolderFTPLogin, PublishPluginSettingsApp.ConfigPublishFolderFTPPassword);
               Log.Write("%FTPUploadFile_PubPlugin%", new string[] { mainManifestName }, Log.LogLevel.Debug);
               System.Net.FtpStatusCode statusCode = new System.Net.FtpStatusCode();
-              if (!ftpWrapper.UploadFile(pkcs7Folder + mainManifestName, ref statusCode))
+              if (!ftpWrapper.UploadFile(pkcs7Folder + mainManifestName, out statusCode))
               {
                 MessagesGUI.ThrowMessage("FTPUploadFileError_PubPlugin", new object[] {mainManifestName, statusCode});
               }
