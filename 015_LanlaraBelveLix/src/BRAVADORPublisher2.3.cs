@@ -41,7 +41,7 @@ namespace Lanlara.BelveLix
                     if (String.IsNullOrEmpty(tempFolder)) storagePath = Util.GetTempFolder("Soft", false);
                     string resultingFile = null;
                     bool storeOnDisk = XmlWithSchemaDocument.CheckSchemaFlagsAttribute(doc.Schema, "StoreFilesOnDisk");
-                    if (Settings.Storage == Settings.StorageType.LocaStore && !storeOnDisk)
+                    if (Settings.Storage == Settings.StorageType.Database && !storeOnDisk)
                     {
                         string path = XmlWithSchemaDocument.GetSchemaAttribute(doc.GetSchemaElement(node),
                             AttributeNames.EditorParams);
@@ -70,7 +70,7 @@ namespace Lanlara.BelveLix
                         // is used as the path of the archive itself.
                         resultingFile = fileName;
                     }
-                    // If the LocaStore load returned null, resultingFile is still null here.
+                    // If the database load returned null, resultingFile is still null here.
                     // Path.GetExtension(null) returns null, so the check yields false and the
                     // result stays empty.
                     if (IsSoftFileContainsMultipleParts(resultingFile))
@@ -79,7 +79,7 @@ namespace Lanlara.BelveLix
                         // archive file itself. It is not a recursive call to this method.
                         result = GetPartNamesFromSoftArchive(resultingFile);
                     }
-                    if (Settings.Storage == Settings.StorageType.LocaStore && !storeOnDisk
+                    if (Settings.Storage == Settings.StorageType.Database && !storeOnDisk
                         && !String.IsNullOrEmpty(resultingFile) && !String.IsNullOrEmpty(storagePath))
                     {
                         File.Delete(resultingFile);
@@ -491,9 +491,9 @@ namespace Lanlara.BelveLix
         {            
             string result = null;
 
-            // Licenses are looked up only when storage is LocaStore; otherwise the result is
+            // Licenses are looked up only when storage is Database; otherwise the result is
             // always null.
-            if (Settings.Storage == Settings.StorageType.LocaStore)
+            if (Settings.Storage == Settings.StorageType.Database)
             {
                 // сначала проверяем каталог "licenses" в локасторе
                 bool storeOnDisk = XmlWithSchemaDocument.CheckSchemaFlagsAttribute(doc.Schema, "StoreFilesOnDisk");

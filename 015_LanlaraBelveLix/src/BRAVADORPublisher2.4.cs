@@ -45,7 +45,7 @@ namespace Lanlara.BelveLix
                     string licenseFile = serialNumberNode.InnerText;
                     // A licence is searched only for database storage; otherwise pathToLicenseFile
                     // stays null and the terminal is logged as unlicensed.
-                    if (Settings.Storage == Settings.StorageType.ServerDb)
+                    if (Settings.Storage == Settings.StorageType.Database)
                     {
                         var storeFilesOnDisk = XmlWithSchemaDocument.CheckSchemaFlagsAttribute(Document.Schema, "StoreFilesOnDisk");
                         if (!storeFilesOnDisk)
@@ -247,7 +247,7 @@ namespace Lanlara.BelveLix
                         string pathToSoftFile;
                         // Database storage adds the file group from the editor parameters so the
                         // name matches the PublishedFiles key.
-                        if (Settings.Storage == Settings.StorageType.ServerDb && !storeFilesOnDisk)
+                        if (Settings.Storage == Settings.StorageType.Database && !storeFilesOnDisk)
                         {
                             string editorParams = XmlWithSchemaDocument.GetSchemaAttribute(schemaSoftFileNode, "Lanlara:EditorParams", null);
                             string fileGroup = null, fileName = null;

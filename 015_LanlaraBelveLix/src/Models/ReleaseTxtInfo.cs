@@ -60,10 +60,10 @@ namespace Lanlara.BelveLix.Models
 
                     string fileFinal = null;
                     bool storeFilesOnDisk = XmlWithSchemaDocument.CheckSchemaFlagsAttribute(doc.Schema, "StoreFilesOnDisk");
-                    // In file storage mode without the StoreFilesOnDisk schema flag, the package
+                    // In database storage mode without the StoreFilesOnDisk schema flag, the package
                     // lives in the database and must be written out before SharpZipLib can open
                     // it. Otherwise fn is used as a path directly.
-                    if (Settings.Storage == Settings.StorageType.File && !storeFilesOnDisk)
+                    if (Settings.Storage == Settings.StorageType.Database && !storeFilesOnDisk)
                     {
                         var schemaNode = XmlWithSchemaDocument.GetSchemaAttribute(doc.GetSchemaElement(node), "Lanlara:EditorParams", null);
                         string dbGrp = null;
@@ -94,7 +94,7 @@ namespace Lanlara.BelveLix.Models
 
                     // The copy is deleted only when this call created its own temp folder. A file
                     // written into a caller-supplied tempFolder is left for the caller to remove.
-                    if (Settings.Storage == Settings.StorageType.File && !storeFilesOnDisk && !String.IsNullOrEmpty(fileFinal) && !String.IsNullOrEmpty(tmpFolder))
+                    if (Settings.Storage == Settings.StorageType.Database && !storeFilesOnDisk && !String.IsNullOrEmpty(fileFinal) && !String.IsNullOrEmpty(tmpFolder))
                     {
                         File.Delete(fileFinal);
                     }
