@@ -1,8 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using System.Xml.Schema;
 using ICSharpCode.SharpZipLib.Zip;
 using Lanlara.ConfigMaster.Automation;
@@ -58,6 +61,40 @@ namespace Lanlara.Tests
                 Plugin.Application = App;
             }
 
+            /// <summary>
+            /// The main window shown, with its tree filled from the document and the menu the
+            /// program has (the plug-ins insert theirs before the last item).
+            /// </summary>
+            public Lanlara.XmlTree.XmlTree ShowWindow()
+            {
+                var form = (Form)App.Window.MainWindowInstance;
+                App.Window.MainMenu.Items.Add(new ToolStripMenuItem("Help"));
+                var tree = new Lanlara.XmlTree.XmlTree { Name = Lanlara.XmlTree.XmlTree.TreeName, Dock = DockStyle.Fill };
+                form.Controls.Add(tree);
+                form.Show();
+                tree.FillIn(App.Document);
+                return tree;
+            }
+
+            /// <summary>
+            /// Selects the node in the tree and tells the plug-ins, as the main window does.
+            /// </summary>
+            public void Select(XmlNodeCM node)
+            {
+                App.Window.SelectNode(node);
+                var tree = (Lanlara.XmlTree.XmlTree)App.Window.GetControl(Lanlara.XmlTree.XmlTree.TreeName);
+                typeof(Lanlara.ConfigMaster.Automation.Window).GetMethod("FireTreeNodeSelected", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(App.Window, new object[] { tree.SelectedNode, node, App.Document.GetSchemaElement(node) });
+            }
+
+            /// <summary>
+            /// The plug-in's command in the main menu.
+            /// </summary>
+            public ToolStripMenuItem Command(string name)
+            {
+                return App.Window.MainMenu.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>()).Single(i => i.Name == name);
+            }
+
             public XmlNodeCM Record(string dictionary, string identity)
             {
                 return App.Document.FindNodeByIdentity(App.Document.GetNode(dictionary), identity);
@@ -66,6 +103,7 @@ namespace Lanlara.Tests
             public void Dispose()
             {
                 Plugin.Unload();
+                ((Form)App.Window.MainWindowInstance).Dispose();
                 Directory.Delete(Folder, true);
             }
         }
@@ -82,6 +120,78 @@ namespace Lanlara.Tests
                     zip.CloseEntry();
                 }
             }
+        }
+
+        /// <summary>
+        /// Runs start (a command) and answers the windows it opens, one answer after another: an
+        /// answer handles the window on top when it is its window, and returns true. What opens a
+        /// modal window is posted (Post), so that the next answers run inside it. A window no
+        /// answer takes within a minute fails the test.
+        /// </summary>
+        private static void Drive(Action start, params Func<Form, bool>[] answers)
+        {
+            int next = 0;
+            Exception failure = null;
+            var watch = Stopwatch.StartNew();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += delegate
+                {
+                    if (next >= answers.Length)
+                        return;
+                    Form top = System.Windows.Forms.Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
+                    try
+                    {
+                        if (top != null && answers[next](top))
+                        {
+                            next++;
+                            watch.Restart();
+                        }
+                        else if (watch.Elapsed > TimeSpan.FromMinutes(1))
+                            throw new TimeoutException("answer " + next + " not given; on top: " + (top != null ? top.GetType().Name + " " + top.Text : "nothing"));
+                    }
+                    catch (Exception e)
+                    {
+                        failure = e;
+                        next = answers.Length;
+                        foreach (Form form in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                            form.Close();
+                    }
+                };
+                timer.Start();
+                start();
+                // modeless windows: the loop runs here
+                while (next < answers.Length)
+                {
+                    System.Windows.Forms.Application.DoEvents();
+                    Thread.Sleep(20);
+                }
+            }
+            if (failure != null)
+                throw failure;
+        }
+
+        private static T Find<T>(Form form, string name) where T : Control
+        {
+            return (T)form.Controls.Find(name, true).Single();
+        }
+
+        private static void Click(Form form, string button)
+        {
+            Find<Button>(form, button).PerformClick();
+        }
+
+        /// <summary>
+        /// Clicks the button once the current answer is done (for a button that opens a modal window).
+        /// </summary>
+        private static void Post(Form form, string button)
+        {
+            form.BeginInvoke((MethodInvoker)(() => Click(form, button)));
+        }
+
+        private static bool Is(Form form, string typeName)
+        {
+            return form.GetType().Name == typeName;
         }
 
         private static string Child(XmlNodeCM node, string name)
@@ -142,6 +252,32 @@ namespace Lanlara.Tests
                 {
                     Assert.Equal(new[] { "release.txt", "app.bin" }, archive.Cast<ZipEntry>().Select(e => e.Name));
                 }
+            }
+        }
+
+        [Fact]
+        public void KeySearchShowsTheWorkAndMasterKeysOfTheTerminal()
+        {
+            using (var host = new Host())
+            {
+                host.ShowWindow();
+                host.Select(host.Record("TerminalPreset", "10000001"));
+                TreeView keys = null;
+                Drive(() => host.Command("BelveLixItemKeySearch").PerformClick(),
+                    dialog =>
+                    {
+                        if (!Is(dialog, "TerminalsKeysSearchDialog"))
+                            return false;
+                        // the terminal selected; then another one typed in
+                        Assert.Equal("10000001", Find<Control>(dialog, "terminalTextBox").Text);
+                        Find<Control>(dialog, "terminalTextBox").Text = "10000002";
+                        Click(dialog, "findButton");
+                        keys = Find<TreeView>(dialog, "keysTreeView");
+                        Assert.Equal(new[] { "TDK - 00112233445566778899AABBCCDDEEFF" }, keys.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                        Assert.Equal(new[] { "TMK - 3" }, keys.Nodes[1].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                        Click(dialog, "okButton");
+                        return true;
+                    });
             }
         }
     }
