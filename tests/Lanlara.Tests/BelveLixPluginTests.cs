@@ -133,6 +133,7 @@ namespace Lanlara.Tests
             int next = 0;
             Exception failure = null;
             var watch = Stopwatch.StartNew();
+            var before = System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList();
             using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
             {
                 timer.Tick += delegate
@@ -154,7 +155,7 @@ namespace Lanlara.Tests
                     {
                         failure = e;
                         next = answers.Length;
-                        foreach (Form form in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                        foreach (Form form in System.Windows.Forms.Application.OpenForms.Cast<Form>().Except(before).Reverse().ToList())
                             form.Close();
                     }
                 };
@@ -187,6 +188,47 @@ namespace Lanlara.Tests
         private static void Post(Form form, string button)
         {
             form.BeginInvoke((MethodInvoker)(() => Click(form, button)));
+        }
+
+        /// <summary>
+        /// What a user does in the folder browser: the folder is the one the field named holds, OK.
+        /// </summary>
+        private static void SetField(object owner, string field, object value)
+        {
+            owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(owner, value);
+        }
+
+        private static bool AcceptFolderBrowser(Form form)
+        {
+            if (form.Text != "Browse For Folder" || form.AcceptButton == null)
+                return false;
+            form.AcceptButton.PerformClick();
+            return true;
+        }
+
+        /// <summary>
+        /// Chooses the button of that text in a task dialog.
+        /// </summary>
+        private static Func<Form, bool> Choose(string buttonText)
+        {
+            return form =>
+            {
+                Button button = Descendants(form).OfType<Button>().FirstOrDefault(b => b.Text == buttonText);
+                if (button == null)
+                    return false;
+                button.PerformClick();
+                return true;
+            };
+        }
+
+        private static System.Collections.Generic.IEnumerable<Control> Descendants(Control control)
+        {
+            foreach (Control child in control.Controls)
+            {
+                yield return child;
+                foreach (Control grandChild in Descendants(child))
+                    yield return grandChild;
+            }
         }
 
         private static bool Is(Form form, string typeName)
@@ -278,6 +320,63 @@ namespace Lanlara.Tests
                         Click(dialog, "okButton");
                         return true;
                     });
+            }
+        }
+    
+        [Fact]
+        public void TemplateCopyClonesTheSelectedTerminalForEachTerminalOfTheFilesAndReplacesAnExistingOne()
+        {
+            using (var host = new Host())
+            {
+                host.ShowWindow();
+                host.Select(host.Record("TerminalPreset", "10000001"));
+                string templates = Path.Combine(host.Folder, "templates");
+                Directory.CreateDirectory(templates);
+                File.WriteAllText(Path.Combine(templates, "new.xml"),
+                    "<Terminals><Terminal><TerminalId>10000003</TerminalId><Address>Hill Rd 3</Address><SerialNo>SN-003</SerialNo>" +
+                    "<RegisteredTerminal><VirtualPOSID>POS003</VirtualPOSID><WKeyTPK>11112222333344445555666677778888</WKeyTPK><WKeyTDK>AAAABBBBCCCCDDDD</WKeyTDK></RegisteredTerminal></Terminal>" +
+                    "<Terminal><TerminalId>10000002</TerminalId><Address>Lake Rd 2</Address><SerialNo>SN-022</SerialNo></Terminal></Terminals>");
+                Form copyDialog = null;
+                Drive(() => host.Command("BelveLixItemTerminalsTemplateCopy").PerformClick(),
+                    dialog =>
+                    {
+                        if (!Is(dialog, "TerminalTemplateCopyDialog"))
+                            return false;
+                        copyDialog = dialog;
+                        SetField(dialog, "selectedFolder", templates);
+                        Post(dialog, "selectButton");
+                        return true;
+                    },
+                    AcceptFolderBrowser,
+                    dialog =>
+                    {
+                        if (dialog != copyDialog || !Find<Button>(dialog, "startButton").Enabled)
+                            return false;
+                        Click(dialog, "startButton");
+                        return true;
+                    },
+                    // 10000002 is there already
+                    Choose("ReplaceTerminal_BRAVADOR"),
+                    dialog =>
+                    {
+                        if (dialog != copyDialog || Find<Button>(dialog, "startButton").Text != "Start_BRAVADOR")
+                            return false;
+                        Click(dialog, "okButton");
+                        return true;
+                    });
+
+                XmlNodeCM template = host.Record("TerminalPreset", "10000001");
+                XmlNodeCM added = host.Record("TerminalPreset", "10000003");
+                XmlNodeCM replaced = host.Record("TerminalPreset", "10000002");
+                Assert.Equal(3, host.App.Document.GetNode("TerminalPreset").ChildNodes.Count);
+                Assert.Equal(new[] { "Hill Rd 3", "SN-003", "VX520" }, new[] { Child(added, "Address"), Child(added, "SerialNo"), Child(added, "Model") });
+                string registered = "PossessorLinks/PossessorLink/TerminalProfileLinks/TerminalProfileLink/RegisteredTerminals/RegisteredTerminal/";
+                Assert.Equal("POS003", XmlWithSchemaDocument.GetNode(added, registered + "VirtualPOSID").InnerText);
+                Assert.Equal(new[] { "TPK:11112222333344445555666677778888", "TDK:AAAABBBBCCCCDDDD" },
+                    XmlWithSchemaDocument.GetNode(added, registered + "SecurityKeys").ChildNodes.Cast<XmlNodeCM>().Select(k => Child(k, "KeyProfile") + ":" + Child(k, "KeyValue")));
+                Assert.NotEqual(XmlWithSchemaDocument.GetRecordAnchor(template), XmlWithSchemaDocument.GetRecordAnchor(added));
+                Assert.Equal(new[] { "Lake Rd 2", "SN-022", "POS001" }, new[] { Child(replaced, "Address"), Child(replaced, "SerialNo"), XmlWithSchemaDocument.GetNode(replaced, registered + "VirtualPOSID").InnerText });
+                Assert.Equal(new[] { "Main St 1", "SN-001" }, new[] { Child(template, "Address"), Child(template, "SerialNo") });
             }
         }
     }
