@@ -1,0 +1,57 @@
+using System.Collections.Generic;
+using System.Xml;
+using Lanlara.DB;
+using Lanlara.Xml;
+
+namespace Lanlara.ConfigMaster.Automation
+{
+    /// <summary>
+    /// The configuration open in the host: one instance for the program's life, refilled each
+    /// time a configuration is opened, so plug-ins keep their event subscriptions.
+    /// </summary>
+    public class Document : XmlWithSchemaDocument
+    {
+        public Document(ConfigManagerSecurity security, DatabaseWrapper db)
+            : base(false, false, security, db)
+        {
+        }
+
+        public XmlWithSchemaDocument BaseDocument
+        {
+            get { return this; }
+        }
+
+        /// <summary>
+        /// True when the value does not fit the node's simple type; reason then tells why.
+        /// </summary>
+        public bool IsBadValueOfSimpleType(XmlNodeCM node, string value, ref string reason)
+        {
+            return IsBadValueOfSimpleType(node, GetSchemaElement(node), value, ref reason);
+        }
+
+        public void ExportNodesToWriter(List<XmlNodeCM> nodes, XmlTextWriter writer)
+        {
+            foreach (XmlNodeCM node in nodes)
+            {
+                node.WriteTo(writer);
+            }
+            writer.Flush();
+        }
+
+        /// <summary>
+        /// Saves one dictionary to the database, or the whole document to its file when it is not
+        /// stored in a database.
+        /// </summary>
+        public void SaveDictionary(string name, bool dropDictionary, bool forceSave)
+        {
+            if (DBConnection != null && DBConnection.IsOpened)
+            {
+                SaveDictionaryToDB(name, dropDictionary, forceSave);
+            }
+            else if (!string.IsNullOrEmpty(XmlPath))
+            {
+                Save(XmlPath, forceSave);
+            }
+        }
+    }
+}
