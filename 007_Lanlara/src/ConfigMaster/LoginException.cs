@@ -1,5 +1,4 @@
 using System;
-using Lanlara.Messages;
 namespace Lanlara.ConfigMaster
 {
 	/// <summary>

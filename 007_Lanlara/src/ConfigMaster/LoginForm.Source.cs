@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Xml;
 using Nevron.UI.WinForm.Controls;
-using Lanlara.Resources;
 using Lanlara.Xml.UI;
 using Nevron.UI;
 using System.Linq;

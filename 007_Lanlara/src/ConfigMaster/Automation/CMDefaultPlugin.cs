@@ -46,18 +46,17 @@ namespace Lanlara.ConfigMaster.Automation
                 configuration = GetConfiguration(out resourceContainer);
                 if (configuration != null)
                 {
-                    Pair<Image, Image> icons = null;
+                    Pair<Image, Image> icons = new Pair<Image, Image>(null, null);
                     if (!string.IsNullOrEmpty(configuration.IconName) && resourceContainer != null)
                     {
                         Icon icon16 = ResourceLibrary.ResourceLibrary.GetIcon(configuration.IconName, new Size(16, 16), resourceContainer);
                         Icon icon32 = ResourceLibrary.ResourceLibrary.GetIcon(configuration.IconName, new Size(32, 32), resourceContainer);
-                        if (icon16 != null && icon32 != null)
-                            icons = new Pair<Image, Image>(icon16.ToBitmap(), icon32.ToBitmap());
+                        icons = new Pair<Image, Image>(icon16 != null ? icon16.ToBitmap() : null, icon32 != null ? icon32.ToBitmap() : null);
                     }
 
                     if (!string.IsNullOrEmpty(configuration.MenuItemName))
                     {
-                        menuItem = new ToolStripMenuItem(configuration.MenuItemCaption, icons != null ? icons.First : null, OnCall)
+                        menuItem = new ToolStripMenuItem(configuration.MenuItemCaption, icons.First, OnCall)
                         {
                             Name = configuration.MenuItemName
                         };

@@ -206,8 +206,7 @@ namespace Lanlara.ConfigMaster.Automation
                 DisplayStyle = ToolStripItemDisplayStyle.Image,
                 Enabled = enabled
             };
-            if (icons16and32 != null)
-                button.Image = Settings.UseBigIcons ? icons16and32.Second : icons16and32.First;
+            button.Image = Settings.UseBigIcons ? icons16and32.Second : icons16and32.First;
             if (onClick != null)
                 button.Click += onClick;
 
