@@ -423,7 +423,7 @@ namespace Lanlara.ConfigMaster
             if (database != null)
             {
                 Dictionary<string, string> loadConditions = new Dictionary<string, string> { { "GroupName", groupName } };
-                List<CAnchor> records = DBConnection.GetRecordsIdByFilteredColumns(rightsNode.Name, loadConditions, true, true, DictionarySortType.DefaultSort);
+                List<CAnchor> records = DBConnection.GetRecordsIdByFilteredColumns(rightsNode.Name, loadConditions, true, true, DictionarySortType.SortByIdAsc);
                 doc.ProcessNodeChangedEvents = false;
                 doc.ProcessNodeRemovedEvents = false;
                 doc.ProcessNodeInsertedEvents = false;
@@ -484,7 +484,7 @@ namespace Lanlara.ConfigMaster
 
             Dictionary<string, string> loadConditions = new Dictionary<string, string> { { "Path", rightPath } };
             List<CAnchor> records = DBConnection.GetRecordsIdByFilteredColumns(rightsNode.Name, loadConditions, true, true, 
-                                                                               DictionarySortType.DefaultSort);
+                                                                               DictionarySortType.SortByIdAsc);
             if (records.Count > 0)
             {
                 bool isXmlFormat = DBConnection.IsStoreAsXml;
@@ -561,12 +561,12 @@ namespace Lanlara.ConfigMaster
                     if (!string.IsNullOrEmpty(action))
                     {
                         Dictionary<string, string> valueConditions = new Dictionary<string, string> { { "Action", action } };
-                        List<CAnchor> records = doc.DBConnection.GetRecordsIdByFilteredColumns(logsNode.Name, startDate, endDate, user, valueConditions, false, true, true, pageNumber, numberOfRecords, DictionarySortType.DefaultSort);
+                        List<CAnchor> records = doc.DBConnection.GetRecordsIdByFilteredColumns(logsNode.Name, startDate, endDate, user, valueConditions, false, true, true, pageNumber, numberOfRecords, DictionarySortType.SortByIdAsc);
                         doc.LoadDictionaryByFilter(logsNode, records, true);
                     }
                     else
                     {
-                        doc.LoadDictionaryFromDB(logsNode, startDate, endDate, user, pageNumber, numberOfRecords, false, true, DictionarySortType.DefaultSort, false);
+                        doc.LoadDictionaryFromDB(logsNode, startDate, endDate, user, pageNumber, numberOfRecords, false, true, DictionarySortType.SortByIdAsc, false);
                     }
                 }
                 else
