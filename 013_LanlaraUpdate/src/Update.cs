@@ -171,7 +171,7 @@ namespace Lanlara.Update
                 verList.Sort();
                 if (verList.Count > 1)
                 {
-                    for (int i = verList.Count - 1; i > 0; i--)
+                    for (int i = verList.Count - 1; i >= 0; i--)
                     {
                         if (verList[i] < currentVer)
                         {

@@ -1,0 +1,69 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Lanlara.Xml;
+using Microsoft.CSharp;
+using Xunit;
+
+namespace Lanlara.Tests
+{
+    public class UpdateTests
+    {
+        // A program that updates itself from the folder given, or rolls back, through Lanlara.Update; restarted
+        // by the update helper with "/S", it only notes that it ran.
+        const string AppSource = @"
+[assembly: System.Reflection.AssemblyFileVersion(""{0}"")]
+static class App
+{{
+    static void Main(string[] args)
+    {{
+        if (args[0] == ""/S"") {{ System.IO.File.WriteAllText(System.AppDomain.CurrentDomain.BaseDirectory + ""restarted.txt"", ""{0}""); return; }}
+        var update = new Lanlara.Update.Update(args[0] == ""rollback"" ? null : args[0], null);
+        string version;
+        if (args[0] == ""rollback"") {{ if (update.CheckForRollback(""TestApp.exe"", ""{0}"", out version)) update.DoRollback(version); }}
+        else if (update.CheckForUpdates(""TestApp.exe"", ""{0}"", out version)) update.DoUpdate();
+    }}
+}}";
+
+        static void BuildApp(string folder, string version)
+        {
+            Directory.CreateDirectory(folder);
+            var options = new CompilerParameters(new[] { typeof(Lanlara.Update.Update).Assembly.Location },
+                Path.Combine(folder, "TestApp.exe"), false) { GenerateExecutable = true };
+            var result = new CSharpCodeProvider().CompileAssemblyFromSource(options, string.Format(AppSource, version));
+            Assert.False(result.Errors.HasErrors, string.Join("\n", result.Output.Cast<string>().ToArray()));
+        }
+
+        static void RunAndWaitForRestart(string programFolder, string argument, string expectedVersion)
+        {
+            string marker = Path.Combine(programFolder, "restarted.txt");
+            File.Delete(marker);
+            using (var process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\"", Path.Combine(programFolder, "TestApp.exe"), argument)) { UseShellExecute = false }))
+                process.WaitForExit();
+            for (int i = 0; i < 100 && !File.Exists(marker); i++) Thread.Sleep(200);
+            Assert.Equal(expectedVersion, File.ReadAllText(marker));
+            Assert.Equal(new Version(expectedVersion), Util.GetFileVersion(Path.Combine(programFolder, "TestApp.exe")));
+        }
+
+        [Fact]
+        public void UpdateFromFolderReplacesProgramFileAndRollbackRestoresIt()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "update_" + Guid.NewGuid().ToString("N"));
+            string program = Path.Combine(root, "program");
+            Util.GetTempFolder("Rollbacks", true);
+            BuildApp(program, "1.0.0.0");
+            foreach (var dll in Directory.GetFiles(Path.GetDirectoryName(typeof(Lanlara.Update.Update).Assembly.Location), "*.dll"))
+                File.Copy(dll, Path.Combine(program, Path.GetFileName(dll)));
+            BuildApp(Path.Combine(root, "v2"), "2.0.0.0");
+            BuildApp(Path.Combine(root, "v3"), "3.0.0.0");
+
+            RunAndWaitForRestart(program, Path.Combine(root, "v2"), "2.0.0.0");
+            RunAndWaitForRestart(program, Path.Combine(root, "v3"), "3.0.0.0");
+            // Both updates were kept for rollback; the one before the current version comes back
+            RunAndWaitForRestart(program, "rollback", "2.0.0.0");
+        }
+    }
+}
