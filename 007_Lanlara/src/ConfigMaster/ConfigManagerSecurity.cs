@@ -423,7 +423,7 @@ namespace Lanlara.ConfigMaster
             if (database != null)
             {
                 Dictionary<string, string> loadConditions = new Dictionary<string, string> { { "GroupName", groupName } };
-                List<CAnchor> records = DBConnection.GetRecordsIdByFilteredColumns(rightsNode.Name, loadConditions, true, true, DictionarySortType.SortByIdAsc);
+                List<CAnchor> records = DBConnection.GetRecordsIdByFilteredColumns(rightsNode.Name, loadConditions, true, true, DictionarySortType.Default);
                 doc.ProcessNodeChangedEvents = false;
                 doc.ProcessNodeRemovedEvents = false;
                 doc.ProcessNodeInsertedEvents = false;
@@ -444,10 +444,10 @@ namespace Lanlara.ConfigMaster
                     doc.ProcessNodeRemovedEvents = true;
                     doc.ProcessNodeInsertedEvents = true;
                 }
-
-                LoadRightsHelper();
-                groups[groupName].ClearNestedNotVisibleRights();
             }
+
+            LoadRightsHelper();
+            groups[groupName].ClearNestedNotVisibleRights();
         }
 
         private void ClearRightsHelper()
@@ -484,7 +484,7 @@ namespace Lanlara.ConfigMaster
 
             Dictionary<string, string> loadConditions = new Dictionary<string, string> { { "Path", rightPath } };
             List<CAnchor> records = DBConnection.GetRecordsIdByFilteredColumns(rightsNode.Name, loadConditions, true, true, 
-                                                                               DictionarySortType.SortByIdAsc);
+                                                                               DictionarySortType.Default);
             if (records.Count > 0)
             {
                 bool isXmlFormat = DBConnection.IsStoreAsXml;
@@ -561,12 +561,12 @@ namespace Lanlara.ConfigMaster
                     if (!string.IsNullOrEmpty(action))
                     {
                         Dictionary<string, string> valueConditions = new Dictionary<string, string> { { "Action", action } };
-                        List<CAnchor> records = doc.DBConnection.GetRecordsIdByFilteredColumns(logsNode.Name, startDate, endDate, user, valueConditions, false, true, true, pageNumber, numberOfRecords, DictionarySortType.SortByIdAsc);
+                        List<CAnchor> records = doc.DBConnection.GetRecordsIdByFilteredColumns(logsNode.Name, startDate, endDate, user, valueConditions, false, true, true, pageNumber, numberOfRecords, DictionarySortType.Default);
                         doc.LoadDictionaryByFilter(logsNode, records, true);
                     }
                     else
                     {
-                        doc.LoadDictionaryFromDB(logsNode, startDate, endDate, user, pageNumber, numberOfRecords, false, true, DictionarySortType.SortByIdAsc, false);
+                        doc.LoadDictionaryFromDB(logsNode, startDate, endDate, user, pageNumber, numberOfRecords, false, true, DictionarySortType.Default, false);
                     }
                 }
                 else

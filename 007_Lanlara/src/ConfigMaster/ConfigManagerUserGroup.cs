@@ -752,7 +752,7 @@ namespace Lanlara.ConfigMaster
             Dictionary<string, string> filter = new Dictionary<string, string> {{"GroupName", name}};
 
             List<CAnchor> anchors = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name,
-    			                                                           filter, true, true, DictionarySortType.SortByIdAsc);
+    			                                                           filter, true, true, DictionarySortType.Tree);
 
 			bool storeAsXml = configManagerSecurityInstance.DBConnection.IsStoreAsXml;
 
@@ -795,7 +795,7 @@ namespace Lanlara.ConfigMaster
 			filter.Add("Path", rightPath);
 
             List<CAnchor> anchors = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name,
-    			                                                           filter, true, true, DictionarySortType.SortByIdAsc);
+    			                                                           filter, true, true, DictionarySortType.Tree);
 
 			if (anchors.Count > 0)
 			{
@@ -828,7 +828,7 @@ namespace Lanlara.ConfigMaster
 			filter.Add("Path", rightPath);
 
             List<CAnchor> anches = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name,
-				                                                            filter, true, true, DictionarySortType.SortByIdAsc);
+				                                                            filter, true, true, DictionarySortType.Tree);
 			if (anches.Count > 0)
 			{
 				ConfigDBRecord rightNode=new ConfigDBRecord();
@@ -851,7 +851,7 @@ namespace Lanlara.ConfigMaster
             filter.Add("GroupName", name);
 
             List<CAnchor> anches = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name,
-	                                                            filter, true, true, DictionarySortType.SortByIdAsc);
+	                                                            filter, true, true, DictionarySortType.Tree);
 			if (anches.Count > 0)
 			{
 				ConfigDBRecord rightNode=new ConfigDBRecord();
