@@ -9,7 +9,7 @@ using Lanlara.Xml;
 namespace Lanlara.ConfigMaster.Automation
 {
     /// <summary>
-    /// The program's settings, kept in Settings.xml in the program folder: one element per setting
+    /// The program's settings, read from and written to Settings.xml in the program folder: one element per setting
     /// under the root "Settings", and the plug-ins' own settings under "Settings/PlugIn", one
     /// element per plug-in, named after it.
     /// </summary>
@@ -44,7 +44,6 @@ namespace Lanlara.ConfigMaster.Automation
         private const string PlugInNode = "PlugIn";
 
         private static readonly object lockObject = new object();
-        private static XmlDocument settings;
 
         public static string SettingsPath
         {
@@ -52,51 +51,40 @@ namespace Lanlara.ConfigMaster.Automation
         }
 
         /// <summary>
-        /// Loads the file on first use; a missing or unreadable file gives an empty "Settings"
-        /// document, so every setting has its default.
+        /// The file as it is now (others, like the download server's SetConfig, rewrite it); a
+        /// missing or unreadable file gives an empty "Settings" document, so every setting has its
+        /// default.
         /// </summary>
-        private static XmlDocument Document
+        private static XmlDocument Load()
         {
-            get
-            {
-                lock (lockObject)
-                {
-                    if (settings == null)
-                    {
-                        settings = new XmlDocument();
-                        try
-                        {
-                            if (File.Exists(SettingsPath))
-                                settings.Load(SettingsPath);
-                        }
-                        catch (Exception ex)
-                        {
-                            Log.Write(ex);
-                            settings = new XmlDocument();
-                        }
-                        if (settings.DocumentElement == null)
-                            settings.AppendChild(settings.CreateElement(RootNode));
-                    }
-                    return settings;
-                }
-            }
-        }
-
-        private static void Save()
-        {
-            lock (lockObject)
+            XmlDocument settings = new XmlDocument();
+            try
             {
                 if (File.Exists(SettingsPath))
-                    File.SetAttributes(SettingsPath, FileAttributes.Normal);
-                Document.Save(SettingsPath);
+                    settings.Load(SettingsPath);
             }
+            catch (Exception ex)
+            {
+                Log.Write(ex);
+                settings = new XmlDocument();
+            }
+            if (settings.DocumentElement == null)
+                settings.AppendChild(settings.CreateElement(RootNode));
+            return settings;
+        }
+
+        private static void Save(XmlDocument settings)
+        {
+            if (File.Exists(SettingsPath))
+                File.SetAttributes(SettingsPath, FileAttributes.Normal);
+            settings.Save(SettingsPath);
         }
 
         private static string GetValue(string name)
         {
             lock (lockObject)
             {
-                XmlNode node = Document.DocumentElement[name];
+                XmlNode node = Load().DocumentElement[name];
                 return node != null ? node.InnerText : null;
             }
         }
@@ -105,11 +93,10 @@ namespace Lanlara.ConfigMaster.Automation
         {
             lock (lockObject)
             {
-                XmlNode node = Document.DocumentElement[name];
-                if (node == null)
-                    node = Document.DocumentElement.AppendChild(Document.CreateElement(name));
+                XmlDocument settings = Load();
+                XmlNode node = settings.DocumentElement[name] ?? settings.DocumentElement.AppendChild(settings.CreateElement(name));
                 node.InnerText = value ?? "";
-                Save();
+                Save(settings);
             }
         }
 
@@ -140,7 +127,7 @@ namespace Lanlara.ConfigMaster.Automation
             {
                 lock (lockObject)
                 {
-                    XmlNode plugIns = Document.DocumentElement[PlugInNode];
+                    XmlNode plugIns = Load().DocumentElement[PlugInNode];
                     return new PlugInSetting(pluginName) { Node = plugIns != null ? plugIns[pluginName] : null };
                 }
             }
@@ -161,14 +148,15 @@ namespace Lanlara.ConfigMaster.Automation
             {
                 lock (lockObject)
                 {
-                    XmlNode plugIns = Document.DocumentElement[PlugInNode] ??
-                                      Document.DocumentElement.AppendChild(Document.CreateElement(PlugInNode));
+                    XmlDocument settings = Load();
+                    XmlNode plugIns = settings.DocumentElement[PlugInNode] ??
+                                      settings.DocumentElement.AppendChild(settings.CreateElement(PlugInNode));
                     XmlNode old = plugIns[setting.Name];
                     if (old != null)
                         plugIns.RemoveChild(old);
                     if (setting.Node != null)
-                        setting.Node = plugIns.AppendChild(Document.ImportNode(setting.Node, true));
-                    Save();
+                        plugIns.AppendChild(settings.ImportNode(setting.Node, true));
+                    Save(settings);
                 }
             }
             catch (Exception ex)
