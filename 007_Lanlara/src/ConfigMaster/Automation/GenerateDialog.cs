@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-namespace Lanlara.ConfigMaster
+namespace Lanlara.ConfigMaster.Automation
 {
     /// <summary>
     /// Asks where to write the files for loading terminals over a COM port: the port (0 for
