@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Xml.Schema;
 using Lanlara.DB;
 using Lanlara.Xml;
-using Lanlara.DateTimeToolkit;
 using Lanlara.ConfigMaster;
 using LogRoute = Lanlara.LogRoute;
 

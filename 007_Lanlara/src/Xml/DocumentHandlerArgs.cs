@@ -21,7 +21,7 @@ namespace Lanlara.Xml
     /// <summary>
     /// Raised before a document is written to FileName; the handler can cancel the save.
     /// </summary>
-    public class DocumentSavingHandlerArgs : CanсellableHandlerArgs
+    public class DocumentSavingHandlerArgs : CancellableHandlerArgs
     {
         public string FileName;
     }
@@ -36,14 +36,14 @@ namespace Lanlara.Xml
         public List<CAnchor> records;
     }
 
-    public class DocumentClosingHandlerArgs : CanсellableHandlerArgs
+    public class DocumentClosingHandlerArgs : CancellableHandlerArgs
     {
     }
 
     /// <summary>
     /// Raised before Node takes NewValue; a handler can cancel the change or set LockNode.
     /// </summary>
-    public class NodeChangingHandlerArgs : CanсellableHandlerArgs
+    public class NodeChangingHandlerArgs : CancellableHandlerArgs
     {
         public XmlNodeCM Node;
         public string NewValue;
@@ -51,7 +51,7 @@ namespace Lanlara.Xml
         public bool LockNode;
     }
 
-    public class NodeAddingRemovingHandlerArgs : CanсellableHandlerArgs
+    public class NodeAddingRemovingHandlerArgs : CancellableHandlerArgs
     {
         public XmlNodeCM ParentNode;
         public XmlNodeCM Node;
@@ -61,7 +61,7 @@ namespace Lanlara.Xml
     /// Raised before a reference is pointed from the current record to NewRecord; both anchors are
     /// passed so a handler can compare the two targets.
     /// </summary>
-    public class ReferenceChangingHandlerArgs : CanсellableHandlerArgs
+    public class ReferenceChangingHandlerArgs : CancellableHandlerArgs
     {
         public XmlNodeCM Reference;
         public XmlNodeCM NewRecord;
@@ -80,7 +80,7 @@ namespace Lanlara.Xml
     /// <summary>
     /// Raised before Record is added to or removed from ReferencesCollection.
     /// </summary>
-    public class ReferenceAddingRemovingHandlerArgs : CanсellableHandlerArgs
+    public class ReferenceAddingRemovingHandlerArgs : CancellableHandlerArgs
     {
         public XmlNodeCM ReferencesCollection;
         public XmlNodeCM Record;
@@ -95,7 +95,7 @@ namespace Lanlara.Xml
     }
 
 
-    public class NodeUndoingHandlerArgs : CanсellableHandlerArgs
+    public class NodeUndoingHandlerArgs : CancellableHandlerArgs
     {
         public XmlNodeCM Node;
         public UndoInformation Info;

@@ -108,7 +108,7 @@ namespace Lanlara.Xml
 		/// Аргументы события, вызывающегося при попытке установки значения
 		/// для текущей страницы. См. <see cref="NodePageNavigator.OnPageValueChanging" />
 		/// </summary>
-		public class PageValueChangingArgs : CanсellableHandlerArgs
+		public class PageValueChangingArgs : CancellableHandlerArgs
 		{
 			public PageValueChangingArgs()
 			{ }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using Lanlara.Util;
 using Lanlara.DB;
 using System.ComponentModel;
 using System.Data;

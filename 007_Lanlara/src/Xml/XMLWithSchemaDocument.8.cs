@@ -5,7 +5,6 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Schema;
 using Lanlara.DB;
-using Lanlara.Util;
 using System.Windows.Forms;
 
 namespace Lanlara.Xml

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.XPath;
-using Lanlara.Xml.Editing;
 using Lanlara;
 using Lanlara.XMl;
 using Lanlara.DB;

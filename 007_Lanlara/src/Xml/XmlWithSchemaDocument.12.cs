@@ -7,11 +7,6 @@ using System.Xml;
 using System.Xml.Schema;
 using Lanlara.DB;
 using Lanlara.LogRoute;
-using Lanlara.Messages.UI;
-using Lanlara.UI.Services.Model;
-using Lanlara.WinAPI;
-using Nevron.Presentation.Controls;
-using Lanlara.Xml.UI.AdvancedProperties;
 
 namespace Lanlara.Xml
 {
@@ -821,8 +816,8 @@ namespace Lanlara.Xml
                                                     if (!string.IsNullOrEmpty(newIdentity))
                                                         newIdentity = $"({newIdentity})";
                                                 }
-                                                string oldRefStr = $"{oldIdentity}<{(oldNodeRef.IsEmpty() ? Messages.Messages.Get("EmptyNode") : oldNodeRef.ToString())}>";
-                                                string newRefStr = $"{newIdentity}<{(newNodeRef.IsEmpty() ? Messages.Messages.Get("EmptyNode") : newNodeRef.ToString())}>";
+                                                string oldRefStr = $"{oldIdentity}<{(oldNodeRef.IsEmpty() ? Messages.Get("EmptyNode") : oldNodeRef.ToString())}>";
+                                                string newRefStr = $"{newIdentity}<{(newNodeRef.IsEmpty() ? Messages.Get("EmptyNode") : newNodeRef.ToString())}>";
                                                 string differenceDescription = $"{GetNodeUIName(oldRecord, recordSchema, false)}/{GetCaptionOrName(childSchema)}";
 
                                                 differences.Add(new DifferenceParameterInfo(differenceDescription, oldRefStr,
@@ -863,8 +858,8 @@ namespace Lanlara.Xml
                                                     newIdentity = $"({newIdentity})";
                                             }
 
-                                            string oldRefString = $"{oldIdentity}<{(oldRef.IsEmpty() ? Messages.Messages.Get("EmptyNode") : oldRef.ToString())}>";
-                                            string newRefString = $"{newIdentity}<{(newRef.IsEmpty() ? Messages.Messages.Get("EmptyNode") : newRef.ToString())}>";
+                                            string oldRefString = $"{oldIdentity}<{(oldRef.IsEmpty() ? Messages.Get("EmptyNode") : oldRef.ToString())}>";
+                                            string newRefString = $"{newIdentity}<{(newRef.IsEmpty() ? Messages.Get("EmptyNode") : newRef.ToString())}>";
                                             string procedureName = GetCaptionOrName(childSchema);
                                             differences.Add(new DifferenceParameterInfo(procedureName, oldRefString, newRefString));
                                         }
@@ -897,8 +892,8 @@ namespace Lanlara.Xml
                                             }
 
 
-                                            string oldRefString = $"{oldIdentity}<{(oldRef.IsEmpty() ? Messages.Messages.Get("EmptyNode") : oldRef.ToString())}>";
-                                            string newRefString = $"{newIdentity}<{(newRef.IsEmpty() ? Messages.Messages.Get("EmptyNode") : newRef.ToString())}>";
+                                            string oldRefString = $"{oldIdentity}<{(oldRef.IsEmpty() ? Messages.Get("EmptyNode") : oldRef.ToString())}>";
+                                            string newRefString = $"{newIdentity}<{(newRef.IsEmpty() ? Messages.Get("EmptyNode") : newRef.ToString())}>";
                                             string differenceDescription = $"{GetNodeUIName(oldRecord, recordSchema, false)}/{GetCaptionOrName(childSchema)}";
                                             differences.Add(new DifferenceParameterInfo(differenceDescription, oldRefString, newRefString));
                                         }
@@ -918,8 +913,8 @@ namespace Lanlara.Xml
                                     }
                                     string differenceName = GetNodeUIName(oldRecord, recordSchema, false) + "/"
                                                             + GetCaptionOrName(childSchema);
-                                    string oldRefString = $"{identityString}<{(oldRef.IsEmpty() ? Messages.Messages.Get("EmptyNode") : oldRef.ToString())}>";
-                                    string newRefString = $"<{Messages.Messages.Get("EmptyNode")}>";
+                                    string oldRefString = $"{identityString}<{(oldRef.IsEmpty() ? Messages.Get("EmptyNode") : oldRef.ToString())}>";
+                                    string newRefString = $"<{Messages.Get("EmptyNode")}>";
                                     differences.Add(new DifferenceParameterInfo(differenceName, oldRefString,
                                         newRefString));
                                 }

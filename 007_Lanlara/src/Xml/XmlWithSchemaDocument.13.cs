@@ -11,9 +11,6 @@ namespace Lanlara.Xml
 
 	using Lanlara.DB;
 	using Lanlara.LogRoute;
-	using Lanlara.Messages;
-	using Lanlara.Security;
-	using Lanlara.Util;
 	using Lanlara.Xml;
 	using Lanlara.XMl;
 

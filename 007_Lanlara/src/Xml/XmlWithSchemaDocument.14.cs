@@ -10,9 +10,6 @@ using System.Xml;
 using System.Xml.Schema;
 using Lanlara.DB;
 using Lanlara.LogRoute;
-using Lanlara.Messages;
-using Lanlara.Utility;
-using Lanlara.WinAPI;
 
 
 #endregion
@@ -25,56 +22,6 @@ namespace Lanlara.Xml
     public partial class XmlWithSchemaDocument
     {
         protected XmlDocumentCM document;
-
-        private bool enableEvents;
-        private ProgressIndication progress;
-
-        /// <summary>
-        /// TempAnchor - > nodes in options
-        /// </summary>
-        private readonly ConcurrentDictionary<CAnchor, HashSet<XmlNodeCM>> refsToAnchor;
-
-        /// <summary>
-        /// Nodes, that contains loaded subitems 
-        /// </summary>
-        private HashSet<XmlNodeCM> partialFullLoadedNodes;
-
-
-        #region Properties
-
-        /// <summary>
-        /// DB connection instance
-        /// </summary>
-        public DatabaseWrapper DBConnection { get; set; }
-
-        /// <summary>
-        /// Xml representation of this class
-        /// </summary>
-        public XmlDocumentCM Xml
-        {
-            get { return document; }
-        }
-
-        public XmlSchema Schema { get; set; }
-
-        /// <summary>
-        /// If true, node insertion events are handled.
-        /// </summary>
-        public bool ProcessNodeInsertedEvents { get; set; }
-
-        /// <summary>
-        /// If true, node removal events are handled
-        /// </summary>
-        public bool ProcessNodeRemovedEvents { get; set; }
-
-
-        /// <summary>
-        /// If true, local reference changes with be made (set numbers of dictionary values manually in xml document).
-        /// If false, the TreeModel of this document will create references after insert/remove/edit operations automatically.
-        /// </summary>
-        public bool CanUseLocalReferenceChanges { get; set; }
-
-        #endregion
 
         #region dictionary/schema helpers
 

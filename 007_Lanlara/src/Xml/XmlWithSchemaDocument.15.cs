@@ -10,8 +10,6 @@ using System.ComponentModel;
 
 using Lanlara.DB;
 using Lanlara.LogRoute;
-using Lanlara.Messages;
-using Lanlara.Util;
 using Lanlara.Xml.UI;
 namespace Lanlara.Xml
 {

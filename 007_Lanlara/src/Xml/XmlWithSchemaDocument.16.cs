@@ -4,16 +4,8 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using XPath = Lanlara.Xml.XPath20;
 using System.Xml.Schema;
-using Lanlara.Xml.Schema;
-using Lanlara.Xml.Helpers;
-using Lanlara.Helpers;
-using Lanlara.Globals;
-using Lanlara.RecordType;
 using Lanlara.DB;
-using Lanlara.Controls;
-using Lanlara.SearchEngine;
 
 namespace Lanlara.Xml
 {

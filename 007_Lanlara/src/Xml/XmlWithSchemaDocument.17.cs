@@ -4,10 +4,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Schema;
 using System.Windows.Forms;
-using Lanlara.Data;
 using System.Data.SqlClient;
-using Lanlara.Data.Config;
-using Lanlara.Messages;
 using Lanlara.DB;
 
 namespace Lanlara.Xml

@@ -5,19 +5,15 @@ using System;
 using System.Xml;
 using System.Collections;
 using System.Collections.Generic;
-using Lanlara.Util;
 using Lanlara.DB;
 using Lanlara.ResourceLibrary;
 using Lanlara.LogRoute;
 
-using Lanlara.Messages;
 using System.Xml.Schema;
 using System.Windows.Forms;
 using Lanlara.Xml.UI;
 using System.Collections.Concurrent;
-using Lanlara.WinAPI;
 using System.Threading.Tasks;
-using Valritro.ResourceLibrary;
 #endregion
 
 namespace Lanlara.Xml

@@ -8,16 +8,10 @@ using System.Windows.Forms;
 using System.Reflection;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using Lanlara.Reports;
-using Lanlara.Messages;
 using Lanlara.ConfigMaster;
 using Lanlara.DB;
 using Lanlara.LogRoute;
-using Lanlara.StorageProvider;
-using Valritro.ResourceLibrary;
 using Lanlara;
-using Lanlara.Graphics;
-using Lanlara.Import;
 using Lanlara.XMl;
 
 #endregion

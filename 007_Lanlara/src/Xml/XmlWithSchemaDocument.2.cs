@@ -12,7 +12,6 @@ using System.Threading;
 
 using ICSharpCode.SharpZipLib;
 using ICSharpCode.SharpZipLib.Zip;
-using Lanlara.UniqueList;
 
 namespace Lanlara.Xml
 {

@@ -11,16 +11,10 @@ using System.Xml;
 using System.Collections.Concurrent;
 using System.Windows.Forms;
 using System.Xml.Schema;
-using Valritro.ResourceLibrary.Messages;
-using Valritro.Log;
-using Valritro.Log.Trace;
 using Lanlara.DB;
 using Lanlara.ConfigMaster;
-using Lanlara.ConfigUtil;
 using Lanlara.ConfigMaster.Attributes;
 using Lanlara.LogRoute;
-using Lanlara.Util;
-using Lanlara.Util.Xsl;
 
 
 namespace Lanlara.Xml

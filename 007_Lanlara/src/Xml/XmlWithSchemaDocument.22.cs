@@ -324,6 +324,29 @@ namespace Lanlara.Xml
         }
         #region Events
 
+        private NodeAddingRemovingHandler bi;
+        private NodeAddRemoveHandler bj;
+        private NodeAddingRemovingHandler bk;
+        private NodeAddRemoveHandler bl;
+        private NodeChangingHandler bm;
+        private NodeChangedHandler bn;
+        private NodePartialLoadedHandler bo;
+        private NodeFreePartialLoadedHandler bp;
+        private ReferenceChangingHandler bq;
+        private ReferenceChangedHandler br;
+        private ReferenceAddingRemovingHandler bs;
+        private ReferenceAddingRemovingHandler bt;
+        private ReferenceAddRemoveHandler bu;
+        private ReferenceAddRemoveHandler bv;
+        private DocumentSavingHandler bw;
+        private DocumentSavedHandler bx;
+        private DocumentClosingHandler bz;
+        private NodeUndoingHandler ca;
+        private NodeUndoHandler cb;
+        private NodeLockedHandler cc;
+        private NodeUnlockedHandler cd;
+        private ModifiedChangedHandler ce;
+
         /// <summary>Перед вставкой нового узла</summary>
         public event NodeAddingRemovingHandler NodeInserting
         {

@@ -6,15 +6,10 @@ using System.Collections.Concurrent;
 using System.Collections;
 using Lanlara.DB;
 using Lanlara.LogRoute;
-using Lanlara.UI;
 using System.Windows.Forms;
 using System.Diagnostics;
-using Lanlara.Chip;
 using System.Xml.Schema;
-using Lanlara.Data;
 using Lanlara.Xml.UI;
-using Nevron.Chart.WinForm.Controls;
-using Nevron.Chart;
 
 namespace Lanlara.Xml
 {
@@ -547,7 +542,6 @@ namespace Lanlara.Xml
 			}
 		}
 		#endregion
-		private delegate void CustomizationProcessSchemaDelegate(XmlSchemaElement element, XmlNodeCM settingNode);
 		private delegate void PropagateRecordModificationDelegate(XmlNodeCM node);
 
         private static bool isDigit(char c)

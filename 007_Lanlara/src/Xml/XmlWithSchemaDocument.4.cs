@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using Lanlara.Data.SqlTypes;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
@@ -10,11 +9,7 @@ using System.Xml.Schema;
 using System.Xml.XPath;
 
 using Lanlara.DB;
-using Lanlara.Slct;
-using Lanlara.Messages;
 using Lanlara.Utils;
-using Lanlara.Data.Dialogs;
-using Lanlara.Time;
 using System.Linq;
 using System.Threading;
 using System.Collections.Concurrent;
@@ -527,7 +522,7 @@ namespace Lanlara.Xml
                 {
                     try
                     {
-                        Messages.Messages.Load(reader, false);
+                        Messages.Load(reader, false);
                     }
                     catch (Exception ex)
                     {
@@ -597,7 +592,7 @@ namespace Lanlara.Xml
 
                     if (!isChecksumValid)
                     {
-                        LogRoute.Log.Write(Lanlara.Messages.Messages.Get("FailToOpenSchemaCRC"));
+                        LogRoute.Log.Write(Messages.Get("FailToOpenSchemaCRC"));
                         return false;
                     }
 
@@ -663,6 +658,33 @@ namespace Lanlara.Xml
         #region Private fields of members
 
         private bool enableEvents = true;
+
+        private DatabaseWrapper database;
+        private XmlSchema documentSchema;
+        private XmlSchemaElement documentSchemaRoot;
+        private bool modified;
+        private bool useCaching;
+        private ConfigManagerSecurity configManagerSecurityInstance;
+        private bool rawDocumentEventsSubscribed;
+
+        private static Random rand;
+        private const string strInsert = "Insert";
+        private const string strChange = "Change";
+        private const string strRemove = "Remove";
+        private static int hashInsert;
+        private static int hashChange;
+        private static int hashRemove;
+        private static HashSet<string> cleanAttrs1;
+        private static HashSet<string> cleanAttrs2;
+
+        public const string StoreFilesOnDiskFlag = "StoreFilesOnDisk";
+        public const string DoNotCheckFilesInDatabase = "DoNotCheckFilesInDatabase";
+        private const string DescriptionFileExtension = ".desc";
+        private const string customizationFileExtension = ".Customization.xml";
+
+        // The maker's public schema key is not in the sources: left empty, so every signature check refuses.
+        private const string publicSchemaKeyExponent = "";
+        private const string publicSchemaKeyModulus = "";
 
         private readonly List<string> anchorRefsProcessOrder = new List<string>(32);
 
@@ -847,10 +869,10 @@ namespace Lanlara.Xml
             // process schema:  prepare standart
             try
             {
-                Progress.Progress_JobStarted(Messages.Messages.Get("DocumentProcessing"), false);
+                Progress.Progress_JobStarted(Messages.Get("DocumentProcessing"), false);
 
                 // normalize document
-                Progress.Progress_TaskStarted(Messages.Messages.Get("DocumentNormalizing"), 0, false);
+                Progress.Progress_TaskStarted(Messages.Get("DocumentNormalizing"), 0, false);
 
                 var curSchemaElement = GetSchemaElement(document.DocumentElement);
                 var curSchemaElementChildren = GetSchemaChildrenDictionaryInternal(curSchemaElement);
@@ -867,7 +889,7 @@ namespace Lanlara.Xml
                 Initialize();
 
                 // link nodes with identities
-                Progress.Progress_TaskStarted(Messages.Messages.Get("LinkNodesProcessing"), 0, false);
+                Progress.Progress_TaskStarted(Messages.Get("LinkNodesProcessing"), 0, false);
 
                 var elementsWithAnchorIdentity = new HashSet<string>();
                 if(elementsWithAnchorIdentityAndLink.ContainsKey("Lanlara:AnchorIdentity"))

@@ -12,14 +12,9 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.XPath;
 
-using Valritro.Log;
 
 using Lanlara.ConfigMaster.Attributes;
-using Lanlara.DatabaseUtil;
 using Lanlara.LogRoute;
-using Lanlara.Messages;
-using Lanlara.Untils;
-using Lanlara.WinAPI;
 
 namespace Lanlara.Xml
 {

@@ -7,12 +7,6 @@ namespace Lanlara.Xml
     using System.Xml.Schema;
     using System.Xml.XPath;
     using Lanlara.ConfigMaster.Attributes;
-    using Lanlara.Forms;
-    using Lanlara.Parsers.Scheme;
-    using Lanlara.Scripter;
-    using Lanlara.Scripter.ExtendedAttributes;
-    using Lanlara.Xml.ExtendedAttributes;
-    using Lanlara.Xml.ExtendedAttributes.SchemeAttributes;
 
     public partial class XmlWithSchemaDocument
     {

@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using System.Xml.Schema;
 using System.Xml;
 using System.Xml.XPath;
-using Lanlara.Messages;
 using Lanlara.Utils;
 using Lanlara.LogRoute;
 using System.Text;

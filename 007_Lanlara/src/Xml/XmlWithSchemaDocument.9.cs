@@ -7,15 +7,11 @@ using System.Data.Common;
 using System.Text;
 using System.Xml;
 using System.Xml.Schema;
-using Lanlara.Data;
-using Lanlara.Log;
 
 namespace Lanlara.Xml
 {
     using System.Diagnostics.CodeAnalysis;
     using Lanlara;
-    using Lanlara.Data;
-    using Lanlara.XPath;
 
     public partial class XmlWithSchemaDocument
     {

@@ -7,9 +7,7 @@ using System.Xml.Schema;
 using System.Windows.Forms;
 using System.ComponentModel;
 using System.Collections;
-using Lanlara.Redist;
 using Lanlara.DB;
-using Lanlara.Data;
 
 namespace Lanlara.Xml
 {
@@ -17,13 +15,6 @@ namespace Lanlara.Xml
 	{
 
 #region Import
-
-		protected enum ImportCollisionResolve
-		{
-			Overwrite,
-			LeaveExists,
-			Cancel
-		}
 
 		/// <summary>
 		/// Импорт данных из указанного файла

@@ -10,12 +10,8 @@ using System.Collections.Concurrent;
 using System.Windows.Forms;
 using Lanlara;
 using Lanlara.LogRoute;
-using Lanlara.SqlProvider;
 using Lanlara.DB;
 using Lanlara.ConfigMaster.Attributes;
-using Lanlara.DocCommons;
-using Lanlara.Events;
-using Lanlara.Xml.Events;
 using Lanlara.ResourceLibrary;
 
 namespace Lanlara.Xml

@@ -40,7 +40,7 @@ namespace Lanlara.Xml.UI
             }
             if (splitted.Length != 2)
             {
-                Lanlara.Messages.MessagesGUI.ThrowMessage("InvalidDialogTypeRef");
+                MessagesGUI.ThrowMessage("InvalidDialogTypeRef");
             }
 
             this.editorAssembly = splitted[0];
@@ -88,7 +88,7 @@ namespace Lanlara.Xml.UI
             }
             catch (Exception e)
             {
-                Lanlara.Messages.MessagesGUI.DisplayError(e);
+                MessagesGUI.DisplayError(e);
                 Log.Write(e);
             }
             return val;
@@ -164,7 +164,7 @@ namespace Lanlara.Xml.UI
                             custom = new MultiNodesDialog();
                             break;
                         default:
-                            Lanlara.Messages.MessagesGUI.ThrowMessage("InvalidDialogTypeRef");
+                            MessagesGUI.ThrowMessage("InvalidDialogTypeRef");
                             break;
                     }
                 }
@@ -238,7 +238,7 @@ namespace Lanlara.Xml.UI
                             custom = new TableRadioSelectDialog();
                             break;
                         default:
-                            Lanlara.Messages.MessagesGUI.ThrowMessage(
+                            MessagesGUI.ThrowMessage(
                                 "InvalidDialogTypeRef");
                             break;
                     }

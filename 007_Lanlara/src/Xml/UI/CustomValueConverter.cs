@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Xml;
 using System.Xml.Schema;
 
-using Lanlara.Resources;
 using Lanlara.DB;
 
 namespace Lanlara.Xml.UI

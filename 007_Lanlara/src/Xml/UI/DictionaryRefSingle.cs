@@ -9,12 +9,8 @@ using System.Xml.XPath;
 using Lanlara.ConfigMaster.Attributes;
 using Lanlara.DB;
 using Lanlara.LogRoute;
-using Lanlara.WinAPI;
 using Nevron.GraphicsCore;
-using Nevron.Layout;
 using Nevron.UI;
-using Nevron.UI.WinForm.Docking;
-using Nevron.UI.WinForm.Menu;
 using System.Globalization;
 
 namespace Lanlara.Xml.UI

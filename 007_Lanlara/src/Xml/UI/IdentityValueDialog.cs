@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Collections.Generic;
 using System.Xml.Schema;
 using Lanlara.LogRoute;
-using Lanlara.Messages;
 using Lanlara.ResourceLibrary;
 
 namespace Lanlara.Xml.UI
@@ -108,13 +107,13 @@ namespace Lanlara.Xml.UI
 
             this.Text = operation + ": " + XmlWithSchemaDocument.GetCaption(schemaOfCreatingChild);
             identityCaption = XmlWithSchemaDocument.GetCaption(identitySchema);
-            this.prompt.Text = string.IsNullOrEmpty(prompt) ? string.Format(Messages.Messages.Get("DialogEnterIdentityName"), identityCaption) : prompt;
+            this.prompt.Text = string.IsNullOrEmpty(prompt) ? string.Format(Messages.Get("DialogEnterIdentityName"), identityCaption) : prompt;
 
             // The caption label is shown only when the combo replaces the text box. Otherwise the
             // text box shows the prompt itself.
             this.prompt.Visible = false;
             this.identity.Text = "";
-            this.identity.Prompt = string.IsNullOrEmpty(prompt) ? string.Format(Messages.Messages.Get("DialogEnterIdentityName"), identityCaption) : prompt;
+            this.identity.Prompt = string.IsNullOrEmpty(prompt) ? string.Format(Messages.Get("DialogEnterIdentityName"), identityCaption) : prompt;
             identity.TextChanged += new EventHandler(identity_TextChanged);
 
             // Keys with a custom editor are entered only through the "..." button.
@@ -678,7 +677,7 @@ namespace Lanlara.Xml.UI
                                 // reported as exceeding the largest unsigned 64-bit value.
                                 if (!silent)
                                 {
-                                    MessagesGUI.DisplayError(string.Format(Messages.Messages.Get("ValueCannotBeBigger"), ulong.MaxValue ));
+                                    MessagesGUI.DisplayError(string.Format(Messages.Get("ValueCannotBeBigger"), ulong.MaxValue ));
                                 }
                                 identity.Select();
                                 return null;
@@ -704,7 +703,7 @@ namespace Lanlara.Xml.UI
                                 {
                                     if (!silent)
                                     {
-                                        MessagesGUI.DisplayError(string.Format(Messages.Messages.Get("InvalidValue"),
+                                        MessagesGUI.DisplayError(string.Format(Messages.Get("InvalidValue"),
                                             identityCaption, identityTemplate + (i + step).ToString("D" + commonLength)));
                                     }
                                     identity.Select();
@@ -743,7 +742,7 @@ namespace Lanlara.Xml.UI
                                     {
                                         if (!silent && sstr.Facets[sstr.Facets.Count - 1] is XmlSchemaEnumerationFacet)
                                         {
-                                            MessagesGUI.DisplayError(string.Format(Messages.Messages.Get("ValueCannotBeBigger"),
+                                            MessagesGUI.DisplayError(string.Format(Messages.Get("ValueCannotBeBigger"),
                                                 (sstr.Facets[sstr.Facets.Count - 1] as XmlSchemaEnumerationFacet).Value));
                                         }
                                         identity.Select();
@@ -773,7 +772,7 @@ namespace Lanlara.Xml.UI
                             {
                                 if (!silent)
                                 {
-                                    MessagesGUI.DisplayError(string.Format(Messages.Messages.Get("IdentityViolationError"),
+                                    MessagesGUI.DisplayError(string.Format(Messages.Get("IdentityViolationError"),
                                         identityCaption));
                                 }
                                 identity.Select();
@@ -823,7 +822,7 @@ namespace Lanlara.Xml.UI
                                     {
                                         if (!silent)
                                         {
-                                            MessagesGUI.DisplayError(string.Format(Messages.Messages.Get("IdentityViolationError"),
+                                            MessagesGUI.DisplayError(string.Format(Messages.Get("IdentityViolationError"),
                                                 identityCaption));
                                         }
                                         identity.Select();
@@ -990,28 +989,28 @@ namespace Lanlara.Xml.UI
                 {
                     case IdentityType.Int:
                         {
-                            maxLengthLabel.Text = string.Format(Messages.Messages.Get("ValueCannotBeBigger"), identityMaxLength);
+                            maxLengthLabel.Text = string.Format(Messages.Get("ValueCannotBeBigger"), identityMaxLength);
                             break;
                         }
                     case IdentityType.Hex:
                         {
-                            maxLengthLabel.Text = string.Format(Messages.Messages.Get("ValueCannotBeBigger"), identityMaxLength);
+                            maxLengthLabel.Text = string.Format(Messages.Get("ValueCannotBeBigger"), identityMaxLength);
                             break;
                         }
                     case IdentityType.String:
                         {
-                            maxLengthLabel.Text = string.Format(Messages.Messages.Get("MinMaxLengthAndCurrentLength"), identityMinLength, identityMaxLength, identity.TextLength);
+                            maxLengthLabel.Text = string.Format(Messages.Get("MinMaxLengthAndCurrentLength"), identityMinLength, identityMaxLength, identity.TextLength);
                             // The limit is applied to the text box only while real text is
                             // present. While the prompt is showing, the box allows 32767
                             // characters and the label reports length 0.
                             if (!identity.IsPromptShowing)
                             {
-                                maxLengthLabel.Text = string.Format(Messages.Messages.Get("MinMaxLengthAndCurrentLength"), identityMinLength, identityMaxLength, identity.TextLength);
+                                maxLengthLabel.Text = string.Format(Messages.Get("MinMaxLengthAndCurrentLength"), identityMinLength, identityMaxLength, identity.TextLength);
                                 identity.MaxLength = identityMaxLength;
                             }
                             else
                             {
-                                maxLengthLabel.Text = string.Format(Messages.Messages.Get("MinMaxLengthAndCurrentLength"), identityMinLength, identityMaxLength, 0);
+                                maxLengthLabel.Text = string.Format(Messages.Get("MinMaxLengthAndCurrentLength"), identityMinLength, identityMaxLength, 0);
                                 identity.MaxLength = 32767;
                             }
                             // Numbered copies need at least the template length plus the counter
@@ -1169,7 +1168,7 @@ namespace Lanlara.Xml.UI
             {
                 case IdentityType.String:
                     {
-                        maxLengthLabel.Text = string.Format(Messages.Messages.Get("MinMaxLengthAndCurrentLength"), identityMinLength, identityMaxLength, !identity.IsPromptShowing?identity.TextLength:0);
+                        maxLengthLabel.Text = string.Format(Messages.Get("MinMaxLengthAndCurrentLength"), identityMinLength, identityMaxLength, !identity.IsPromptShowing?identity.TextLength:0);
                         break;
                     }
             }
@@ -1249,8 +1248,8 @@ namespace Lanlara.Xml.UI
             if (numberOfCopiesNumericUpDown.Maximum == 0)
             {
                 MessagesGUI.DisplayError(Application.OpenForms[Application.OpenForms.Count - 1],License.IsDemoMode ?   
-                    string.Format(Messages.Messages.Get("MaxElementsInDemo"),5) :
-                    Messages.Messages.Get("MaxElementsInLicense"));
+                    string.Format(Messages.Get("MaxElementsInDemo"),5) :
+                    Messages.Get("MaxElementsInLicense"));
                 DialogResult = DialogResult.Cancel;
                 Close();
             }

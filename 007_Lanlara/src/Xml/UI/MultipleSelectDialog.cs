@@ -71,7 +71,7 @@ namespace Lanlara.Xml.UI
 			int i = param.IndexOf('|');
 			if (i < 0)
 			{
-				Lanlara.Messages.MessagesGUI.ThrowMessage("MultipleSelectInvalidParam");
+				MessagesGUI.ThrowMessage("MultipleSelectInvalidParam");
 			}
 			this.Text = LocalizableDialog.LocalizeString(param.Substring(0, i));
 			param = param.Substring(i + 1);
@@ -84,7 +84,7 @@ namespace Lanlara.Xml.UI
 			// text; the first of each pair is never read. "T|a|A|b|B" gives items A and B.
 			if (strings.Length % 2 != 0)
 			{
-				Lanlara.Messages.MessagesGUI.ThrowMessage("MultipleSelectInvalidParam");
+				MessagesGUI.ThrowMessage("MultipleSelectInvalidParam");
 			}
 			for (int j = 0; j < strings.Length; j += 2)
 			{

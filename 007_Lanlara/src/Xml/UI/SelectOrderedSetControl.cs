@@ -4,8 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-using Lanlara.Messages;
-using Lanlara.WinAPI.Core;
 
 #endregion
 
