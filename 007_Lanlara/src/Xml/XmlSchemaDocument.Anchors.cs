@@ -166,7 +166,7 @@ namespace Lanlara.Xml
 									if (schemaChildrenDictionary.Count > 0)
 									{
 										NormalizeNodeHelper(newNode, schemaChildrenDictionary, updNodesFilesInDatabase);
-										this.CheckNodesWithFilesInDatabase(updNodesFilesInDatabase, database);
+										CheckNodesWithFilesInDatabase(updNodesFilesInDatabase, database);
 									}
 								}
 

@@ -90,12 +90,12 @@ namespace Lanlara.Xml
         /// <returns>node with specified identity</returns>
         public XmlNodeCM FindNodeByIdentity(XmlNodeCM dictionary, string identity)
         {
-            XmlSchemaElement dictionarySchema = XmlWithSchemaDocument.GetSchemaElement(dictionary);
+            XmlSchemaElement dictionarySchema = GetSchemaElement(dictionary);
             XmlSchemaElement recordSchema = XmlWithSchemaDocument.GetDictionaryRecordSchema(dictionarySchema);
 
             for (XmlNodeCM node = dictionary.FirstChild; node != null; node = node.NextSibling)
             {
-                XmlNodeCM idElement = XmlWithSchemaDocument.GetIdentityNode(node, recordSchema, true);
+                XmlNodeCM idElement = GetIdentityNode(node, recordSchema, true);
                 if (idElement != null && idElement.InnerText == identity)
                     return node;
             }
@@ -260,7 +260,7 @@ namespace Lanlara.Xml
         public string TrimStringValue(XmlSchemaElement xmlSchemaElement, string sValue)
         {
             // trim space type
-            string trimSpace = XmlWithSchemaDocument.GetSchemaAttributeInternal(xmlSchemaElement, "Lanlara:TrimSpace");
+            string trimSpace = GetSchemaAttributeInternal(xmlSchemaElement, "Lanlara:TrimSpace");
             if (!string.IsNullOrEmpty(trimSpace))
             {
                 // Only spaces are trimmed, not tabs or newlines. Unknown modes leave the value as
@@ -303,7 +303,7 @@ namespace Lanlara.Xml
         public Pair<string, string>[] ExtractSetAttributes(XmlSchemaElement schema)
         {
             var listRetPair = new List<Pair<string, string>>();
-            string setattr = XmlWithSchemaDocument.GetSchemaAttributeInternal(schema, "Lanlara:SetAttributes");
+            string setattr = GetSchemaAttributeInternal(schema, "Lanlara:SetAttributes");
             if (setattr != null)
             {
                 string[] pairs = setattr.Split('|');
@@ -506,7 +506,7 @@ namespace Lanlara.Xml
 
         private void PropagateDictionaryItemRemove(XmlNodeCM currentNode, CAnchor tempAnchor)
         {
-            CAnchor anchor = XmlWithSchemaDocument.GetRecordTempAnchor(currentNode);
+            CAnchor anchor = GetRecordTempAnchor(currentNode);
 
             // Matching stops descending at the first node with the temp anchor. Nested matches
             // inside a removed node are not visited.
@@ -521,7 +521,7 @@ namespace Lanlara.Xml
                     parent.RemoveChild(currentNode);
                 else
                     currentNode.RemoveAll();
-                XmlWithSchemaDocument.LinkNodesWithLink(currentNode);
+                LinkNodesWithLink(currentNode);
 
                 if (CanUseLocalReferenceChanges)
                 {
@@ -556,14 +556,14 @@ namespace Lanlara.Xml
         private void PropagateDictionaryItemChange(XmlNodeCM currentNode, string newValue, string oldValue,
             CAnchor tempAnchor)
         {
-            CAnchor anchor = XmlWithSchemaDocument.GetRecordTempAnchor(currentNode);
+            CAnchor anchor = GetRecordTempAnchor(currentNode);
 
             // The value is replaced only when the current text still equals oldValue, so a node
             // already edited to something else keeps its text.
             if (!anchor.IsEmpty() && anchor == tempAnchor && currentNode.InnerText.Equals(oldValue))
             {
                 currentNode.InnerText = newValue;
-                XmlWithSchemaDocument.ChangeLinkedNodes(currentNode);
+                ChangeLinkedNodes(currentNode);
             }
             else
             {
@@ -581,7 +581,7 @@ namespace Lanlara.Xml
         private void PropagateDictionaryAnchorRefChange(XmlNodeCM currentNode, XmlNodeCM newRefNode,
             CAnchor tempAnchor, CAnchor oldAnchorRef, CAnchor newAnchorRef)
         {
-            CAnchor temp = XmlWithSchemaDocument.GetRecordTempAnchor(currentNode);
+            CAnchor temp = GetRecordTempAnchor(currentNode);
             CAnchor anchor = XmlWithSchemaDocument.GetRecordAnchorRef(currentNode, true);
 
             // Only nodes with the right temp anchor that either already refer to a record or are
@@ -607,7 +607,7 @@ namespace Lanlara.Xml
                 {
                     enableEvents = false;
                     //replace whole tree with new content
-                    XmlWithSchemaDocument.CopyContent(currentNode, newRefNode);
+                    CopyContent(currentNode, newRefNode);
                 }
                 finally
                 {
@@ -626,13 +626,13 @@ namespace Lanlara.Xml
                 // The new anchor ref is set only after the copy, and the numbering is redone, so
                 // the copied content does not overwrite them.
                 XmlWithSchemaDocument.SetRecordAnchorRef(currentNode, newAnchorRef);
-                XmlWithSchemaDocument.NumberNodes(currentNode);
+                NumberNodes(currentNode);
 
                 // In partial mode the enclosing record is dropped from the loaded set, so its
                 // changed subtree is treated as not fully loaded any more.
                 if (IsPartialMode)
                 {
-                    XmlNodeCM subtreeNode = XmlWithSchemaDocument.GetDictionaryRecordForNode(currentNode);
+                    XmlNodeCM subtreeNode = GetDictionaryRecordForNode(currentNode);
                     if (subtreeNode != null)
                         partialFullLoadedNodes.Remove(subtreeNode);
                 }
@@ -656,13 +656,13 @@ namespace Lanlara.Xml
         private void PropagateDictionaryItemInsert(XmlNodeCM currentNode, XmlNodeCM insertedNode,
             CAnchor parentTempAnchor, int newNumber)
         {
-            CAnchor anchor = XmlWithSchemaDocument.GetRecordTempAnchor(currentNode);
+            CAnchor anchor = GetRecordTempAnchor(currentNode);
 
             if (!anchor.IsEmpty() && anchor == parentTempAnchor)
             {
                 // Each match gets its own clone of the inserted node, because one XmlNode can have
                 // only one parent.
-                XmlNodeCM nodeCopy = XmlWithSchemaDocument.CloneNodeWithTempAttributes(insertedNode);
+                XmlNodeCM nodeCopy = CloneNodeWithTempAttributes(insertedNode);
 
                 if (FireNodeInserting(currentNode, nodeCopy))
                 {
@@ -693,7 +693,7 @@ namespace Lanlara.Xml
         private void PropagateDictionaryAnchorRefInsert(XmlNodeCM currentNode, XmlNodeCM insertedNode,
             CAnchor parentTempAnchor, CAnchor insertedAnchorRef, int newNumber)
         {
-            CAnchor anchor = XmlWithSchemaDocument.GetRecordTempAnchor(currentNode);
+            CAnchor anchor = GetRecordTempAnchor(currentNode);
 
             if (!anchor.IsEmpty() && anchor == parentTempAnchor)
             {
@@ -703,7 +703,7 @@ namespace Lanlara.Xml
                 // One attribute instance is made and attached to only one node: either the new
                 // copy or the node that is moved back.
                 if (CanUseLocalReferenceChanges)
-                    numAttribute = XmlWithSchemaDocument.CreateAttribute("Number", newNumber.ToString());
+                    numAttribute = CreateAttribute("Number", newNumber.ToString());
 
                 // check for same node in children. refference could be readded
                 foreach (XmlNodeCM child in currentNode.ChildNodes)
@@ -719,7 +719,7 @@ namespace Lanlara.Xml
 
                 if (nodeWithSameValue == null)
                 {
-                    XmlNodeCM nodeCopy = XmlWithSchemaDocument.CloneNodeWithTempAttributes(insertedNode);
+                    XmlNodeCM nodeCopy = CloneNodeWithTempAttributes(insertedNode);
 
                     if (FireNodeInserting(currentNode, nodeCopy))
                     {
@@ -727,13 +727,13 @@ namespace Lanlara.Xml
                         XmlNodeCM buff = currentNode.FirstChild;
                         if (buff != null && buff.NodeType == XmlNodeType.Element &&
                             XmlWithSchemaDocument.IsNoItemNode(buff))
-                            XmlWithSchemaDocument.RemoveChildNode(currentNode, buff, false);
+                            RemoveChildNode(currentNode, buff, false);
 
                         if (numAttribute != null)
                             nodeCopy.Attributes.Append(numAttribute);
 
                         if (XmlWithSchemaDocument.GetSchemaAttributeInternal(
-                                XmlWithSchemaDocument.GetSchemaElement(insertedNode), "Lanlara:ReadOnly", false))
+                                GetSchemaElement(insertedNode), "Lanlara:ReadOnly", false))
                             XmlWithSchemaDocument.SetNodeChildrenReadOnly(nodeCopy, true, false);
 
                         currentNode.AppendChild(nodeCopy);
@@ -810,9 +810,9 @@ namespace Lanlara.Xml
             {
                 // Old children are cleared before the copy so the referencing node ends up as an
                 // exact copy of the replaced record, then renumbered.
-                XmlWithSchemaDocument.RemoveAllChildren(currentNode);
-                XmlWithSchemaDocument.CopyContent(currentNode, replacedNode);
-                XmlWithSchemaDocument.NumberNodes(currentNode);
+                RemoveAllChildren(currentNode);
+                CopyContent(currentNode, replacedNode);
+                NumberNodes(currentNode);
             }
             else
             {
@@ -830,7 +830,7 @@ namespace Lanlara.Xml
         private void PropagateLocalDictionaryItemChange(XmlNodeCM currentNode, XmlNodeCM newValue, string oldValue,
             CAnchor tempAnchor, CAnchor anchorRef, CAnchor parentAnchor, bool checkTempAnchor)
         {
-            CAnchor temp = XmlWithSchemaDocument.GetRecordTempAnchor(currentNode);
+            CAnchor temp = GetRecordTempAnchor(currentNode);
 
             // The top-level call can skip the temp-anchor test through checkTempAnchor. Recursive
             // calls always pass true.
@@ -852,7 +852,7 @@ namespace Lanlara.Xml
                     {
                         foreach (XmlNodeCM inserted in newValue.ChildNodes)
                         {
-                            XmlNodeCM nodeCopy = XmlWithSchemaDocument.CloneNodeWithTempAttributes(inserted);
+                            XmlNodeCM nodeCopy = CloneNodeWithTempAttributes(inserted);
                             currentNode.AppendChild(nodeCopy);
                         }
                     }
@@ -863,7 +863,7 @@ namespace Lanlara.Xml
                         XmlWithSchemaDocument.SetNodeChildrenReadOnly(currentNode, true, false);
 
                     // check if it is mustfall node
-                    XmlSchemaElement schema = XmlWithSchemaDocument.GetSchemaElement(currentNode);
+                    XmlSchemaElement schema = GetSchemaElement(currentNode);
                     // An optional element that was a placeholder marked to be removed becomes a
                     // real item again once it has content.
                     if ((schema != null) && (schema.MinOccurs == 0) && XmlWithSchemaDocument.IsNoItemNode(currentNode)
@@ -878,7 +878,7 @@ namespace Lanlara.Xml
                     if (!anchorRef.IsEmpty())
                         XmlWithSchemaDocument.SetRecordAnchorRef(currentNode, anchorRef);
 
-                    XmlWithSchemaDocument.ChangeLinkedNodes(currentNode);
+                    ChangeLinkedNodes(currentNode);
                     return;
                 }
             }
@@ -935,10 +935,10 @@ namespace Lanlara.Xml
             bool markRequired, string parentEntryDelimiter = null)
         {
             bool useCaption = true; // to avoid inner text display for non-nameless nodes
-            string name = XmlWithSchemaDocument.GetSchemaAttributeInternal(schemaElement, "Lanlara:NameEx");
+            string name = GetSchemaAttributeInternal(schemaElement, "Lanlara:NameEx");
             if (string.IsNullOrEmpty(name))
             {
-                name = XmlWithSchemaDocument.GetSchemaAttributeInternal(schemaElement, "Lanlara:Name");
+                name = GetSchemaAttributeInternal(schemaElement, "Lanlara:Name");
                 useCaption = false;
             }
 
@@ -957,10 +957,10 @@ namespace Lanlara.Xml
             bool markRequired, bool useViewConverter, string parentEntryDelimiter = null)
         {
             bool useCaption = true; // to avoid inner text display for non-nameless nodes
-            string name = XmlWithSchemaDocument.GetSchemaAttributeInternal(schemaElement, "Lanlara:NameEx");
+            string name = GetSchemaAttributeInternal(schemaElement, "Lanlara:NameEx");
             if (string.IsNullOrEmpty(name))
             {
-                name = XmlWithSchemaDocument.GetSchemaAttributeInternal(schemaElement, "Lanlara:Name");
+                name = GetSchemaAttributeInternal(schemaElement, "Lanlara:Name");
                 useCaption = false;
             }
 
@@ -1045,13 +1045,13 @@ namespace Lanlara.Xml
             if (schemaElement == null)
                 return "";
 
-            string caption = XmlWithSchemaDocument.GetSchemaAttributeInternal(schemaElement, "Lanlara:Caption",
+            string caption = GetSchemaAttributeInternal(schemaElement, "Lanlara:Caption",
                 schemaElement.Name);
             caption = XmlWithSchemaDocument.GetNodeUINameWithReplacedResource(caption);
 
             if (markRequired)
             {
-                if (XmlWithSchemaDocument.GetSchemaAttributeInternal(schemaElement, "Lanlara:Required", false))
+                if (GetSchemaAttributeInternal(schemaElement, "Lanlara:Required", false))
                     return "* " + caption;
             }
 

@@ -162,7 +162,7 @@ namespace Lanlara.Xml
             Dictionary<XmlSchemaElement, List<string>> recordColumns;
 
             if(!database.IsStoreAsXml)
-                recordColumns = this.GetRecordColumns(GetSchemaElement(nodeDictionary));
+                recordColumns = GetRecordColumns(GetSchemaElement(nodeDictionary));
             else
                 recordColumns = new Dictionary<XmlSchemaElement, List<string>> { { GetSchemaElement(nodeDictionary), null } };
 

@@ -30,7 +30,7 @@ namespace Lanlara.Xml
             UniqueList<CAnchor> recordsToChange = new UniqueList<CAnchor>();
             for (XmlNodeCM node = newNode;  node != null; node = node.ParentNode)
             {
-                CAnchor anchor = this.GetRecordAnchor(node);
+                CAnchor anchor = GetRecordAnchor(node);
                 if (anchor.IsEmpty()) continue;
                 recordsToChange.Add(anchor);
             }
@@ -39,14 +39,14 @@ namespace Lanlara.Xml
             // same temp anchor, referenced anchor and parent anchor even if propagation changes
             // the tree.
             CAnchor tempAnchor = this.GetRecordTempAnchor(parent);
-            CAnchor anchorRef = this.GetRecordAnchorRef(newNode, true);
+            CAnchor anchorRef = GetRecordAnchorRef(newNode, true);
             // Only read when checkParentAnchor is set; otherwise the empty anchor is passed on to
             // the propagation.
             CAnchor parentAnchor = checkParentAnchor ? this.GetRecordAnchor(newNode.ParentNode, true) : CAnchor.Empty();
             var newNodeParentSchemaElement = this.GetSchemaElement(newNode.ParentNode);
             // The temp anchor is only checked when one exists and the schema of newNode's parent
             // is not marked Lanlara:Creatable.
-            bool checkTempAnchor = !tempAnchor.IsEmpty() && !this.GetSchemaAttribute(newNodeParentSchemaElement, "Lanlara:Creatable", false);
+            bool checkTempAnchor = !tempAnchor.IsEmpty() && !GetSchemaAttribute(newNodeParentSchemaElement, "Lanlara:Creatable", false);
             // PropagateRecordModificationDelegate can be shared among each node of the array
             PropagateRecordModificationDelegate action = null;
             foreach (CAnchor rc in recordsToChange)
@@ -79,7 +79,7 @@ namespace Lanlara.Xml
             UniqueList<CAnchor> recordsToChange = new UniqueList<CAnchor>();
             for (XmlNodeCM node = nodeToRemove;  node != null; node = node.ParentNode)
             {
-                CAnchor anchor = this.GetRecordAnchor(node);
+                CAnchor anchor = GetRecordAnchor(node);
                 if (anchor.IsEmpty()) continue;       
                 recordsToChange.Add(anchor);
             }
@@ -119,7 +119,7 @@ namespace Lanlara.Xml
 
             if (isOk)
             {
-                XmlNodeCM node = this.GetNode(newDefaultChildNode, identityPath);
+                XmlNodeCM node = GetNode(newDefaultChildNode, identityPath);
                 XmlSchemaElement identityNodeXSD = this.document.GetSchemaChildInternal(childSchema, identityPath);
 
                 // The identity field counts as a reference only when it has both AnchorRef and
@@ -139,7 +139,7 @@ namespace Lanlara.Xml
                     // The dictionary record is matched by its UI name, not by its stored value,
                     // because identityValue is what the user sees. The first match wins, and if
                     // nothing matches the identity node stays unset.
-                    List<XmlNodeCM> dictionarys = this.GetNodes(this.Xml.DocumentElement, anchorRef);
+                    List<XmlNodeCM> dictionarys = GetNodes(this.Xml.DocumentElement, anchorRef);
                     XmlSchemaElement identityNodeSchemaUI = this.document.GetSchemaChildInternal(this.SchemaRoot, anchorRef);
 
                     foreach (var rucom in dictionarys)
@@ -159,12 +159,12 @@ namespace Lanlara.Xml
                     string oldParentValue = parent.InnerText;
 
                     // Типа заменяем узел по умолчанию... Технология не очень.
-                    if (this.IsContainOnlyOneChild(parent))
+                    if (IsContainOnlyOneChild(parent))
                     {
                         // A lone placeholder item in an empty collection is removed before the
                         // real item is added, so the placeholder and the item never exist side by
                         // side.
-                        if (this.IsNoItemNode(parent.FirstChild))
+                        if (IsNoItemNode(parent.FirstChild))
                         {
                             this.RemoveChildNode(parent, parent.FirstChild, true);
                         }
@@ -202,7 +202,7 @@ namespace Lanlara.Xml
             XmlNodeCM result;
 
             // 1. simple type
-            XmlSchemaSimpleType ret = this.CheckSchemaSimpleType(schemaElement);
+            XmlSchemaSimpleType ret = CheckSchemaSimpleType(schemaElement);
 
             if (ret != null)
             {
@@ -243,7 +243,7 @@ namespace Lanlara.Xml
 
                         // Links are registered against the parent schema of the link target, so a
                         // change anywhere in that record can refresh this node.
-                        linkElement = this.GetSchemaParent(linkElement);
+                        linkElement = GetSchemaParent(linkElement);
                         
                         if (linkElement != null)
                         {
@@ -257,7 +257,7 @@ namespace Lanlara.Xml
             }
             else // 2. sequence
             {
-                XmlSchemaComplexType complex = this.CheckSchemaComplexType(schemaElement);
+                XmlSchemaComplexType complex = CheckSchemaComplexType(schemaElement);
                 if (complex != null)
                 {
                     // In partial mode only the top element gets children; deeper complex elements
@@ -285,7 +285,7 @@ namespace Lanlara.Xml
 
                                     if (this.GetSchemaAttributeInternal(current, "Lanlara:ReadOnly", false))
                                     {
-                                        this.SetNodeChildrenReadOnly(newChild, true, false);
+                                        SetNodeChildrenReadOnly(newChild, true, false);
                                     }
 
                                     result.AppendChild(newChild);
@@ -316,7 +316,7 @@ namespace Lanlara.Xml
 
                         if (!createAsPartial && this.GetSchemaAttributeInternal(schemaElement, "Lanlara:ReadOnly", false))
                         {
-                            this.SetNodeChildrenReadOnly(result, true, false);
+                            SetNodeChildrenReadOnly(result, true, false);
                         }
 
                         return result;
@@ -341,7 +341,7 @@ namespace Lanlara.Xml
             {
                 // Parts that are not loaded in partial mode are skipped, so linking does not force
                 // them to load.
-                if (this.IsPartialMode && this.IsPartialNode(node)) return;
+                if (this.IsPartialMode && IsPartialNode(node)) return;
 
                 // Progress is stepped every tenth recursion level, and only in non-silent mode.
                 if (!silentMode && levelOfRecursion % 10 == 0) 
@@ -386,7 +386,7 @@ namespace Lanlara.Xml
             {
                 string anchorIdentityValue = null;
 
-                XmlNodeCM identityNameNode = this.GetNode(childNode, anchorIdentity); // Ищем поле - идентификатор в узле (путь-то относительный)
+                XmlNodeCM identityNameNode = GetNode(childNode, anchorIdentity); // Ищем поле - идентификатор в узле (путь-то относительный)
                 // The identity path is relative to the reference node itself.
                 if (identityNameNode != null) anchorIdentityValue = identityNameNode.InnerText; // Значение узла подстановки
 
@@ -420,7 +420,7 @@ namespace Lanlara.Xml
                     // In the database case the stored anchor can be known even though the
                     // dictionary is not loaded. The record is loaded only if the database confirms
                     // its id.
-                    CAnchor recordAnchor = this.GetRecordAnchorRef(childNode, true);
+                    CAnchor recordAnchor = GetRecordAnchorRef(childNode, true);
                     /// записей может вообще не быть в childNode, но содрежатся в его атрибутах как y="RecordRef:{00000000-0000-0000-0000-000000000001}"
                     /// это не читается не в схеме asStoredInDB
 
@@ -429,7 +429,7 @@ namespace Lanlara.Xml
                     // "a/b/c" it is "b". Paths with fewer than three segments skip the database.
                     if (!string.IsNullOrEmpty(areferens) && !recordAnchor.IsEmpty() && this.database.CheckRecordId(areferens, recordAnchor))
                     {
-                        XmlNodeCM dictionary_i = this.GetDictionary(this.Xml, areferens);
+                        XmlNodeCM dictionary_i = GetDictionary(this.Xml, areferens);
                         this.CreateAndLoadNode(dictionary_i, recordAnchor, true);
                     }
                 }
@@ -468,7 +468,7 @@ namespace Lanlara.Xml
                     if (adress == null)
                         adress = anchorRef.Split(new char[] { '\\', '/' });
 
-                    CAnchor recordAnchor = this.GetRecordAnchorRef(childNode, true);
+                    CAnchor recordAnchor = GetRecordAnchorRef(childNode, true);
 
                     string dictionaryName = adress.Length > 2 ? adress[adress.Length - 2] : null;
                     // The database record is accepted only when the identity value resolves to the
@@ -482,7 +482,7 @@ namespace Lanlara.Xml
                         XmlNodeCM cached = this.GetDictionaryRecord(recordAnchor);
                         if (cached == null)
                         {
-                            XmlNodeCM dictionary_i = this.GetDictionary(this.Xml, dictionaryName);
+                            XmlNodeCM dictionary_i = GetDictionary(this.Xml, dictionaryName);
                             linkNode = this.CreateAndLoadNode(dictionary_i, recordAnchor, true);
                         }
                         else
@@ -530,7 +530,7 @@ namespace Lanlara.Xml
                     {
                         this.createdByAnchorIdentityAnchor.Add(ownerAnchor, new UniqueList<CAnchor>());
                     }
-                    CAnchor linkAnchor = this.GetRecordAnchor(linkNode);
+                    CAnchor linkAnchor = GetRecordAnchor(linkNode);
                     this.createdByAnchorIdentityAnchor[ownerAnchor].Add(linkAnchor);
                 }
 
@@ -564,7 +564,7 @@ namespace Lanlara.Xml
         public void LinkNodes(XmlNodeCM node, HashSet<string> linkElementsNames = null)
         {
             // Same rule as identity linking: unloaded partial nodes are never touched.
-            if (this.IsPartialMode && this.IsPartialNode(node)) return;
+            if (this.IsPartialMode && IsPartialNode(node)) return;
 
             for (XmlNodeCM childNode = node.FirstChild; childNode != null; childNode = childNode.NextSibling)
             {
@@ -618,7 +618,7 @@ namespace Lanlara.Xml
                             count++;
 
                             XmlSchemaElement linkElement = this.GetSchemaElement(foundNode);
-                            linkElement = this.GetSchemaParent(linkElement);
+                            linkElement = GetSchemaParent(linkElement);
                             if (linkElement != null)
                             {
                                 if (!this.linksToNode.ContainsKey(linkElement)) this.linksToNode.TryAdd(linkElement, new HashSet<XmlNodeCM>());
@@ -637,7 +637,7 @@ namespace Lanlara.Xml
                     // This changes the shared schema element, so it affects every node that uses
                     // this schema.
                     childSchemaUI.SchemaType = stringSimpleType;
-                    this.SetNodeReadOnly(childNode, true, false);
+                    SetNodeReadOnly(childNode, true, false);
                 }
                 else if (count == 1)
                 {
@@ -647,12 +647,12 @@ namespace Lanlara.Xml
                     stringBuilder.Remove(stringBuilder.Length - 1, 1);
                     childSchemaUI.SchemaType = existedElement.SchemaType;
 
-                    this.SetNodeReadOnly(childNode, this.GetSchemaAttributeInternal(existedElement, "Lanlara:ReadOnly", false), false);
+                    SetNodeReadOnly(childNode, this.GetSchemaAttributeInternal(existedElement, "Lanlara:ReadOnly", false), false);
 
                 }
                 else
                 {
-                    this.SetNodeReadOnly(childNode, true, false);
+                    SetNodeReadOnly(childNode, true, false);
                 }
 
                 childNode.InnerText = stringBuilder.ToString();
@@ -665,7 +665,7 @@ namespace Lanlara.Xml
 
             // Dependents are registered under the parent schema, so the lookup uses that key as
             // well.
-            nodeSchema = this.GetSchemaParent(nodeSchema);
+            nodeSchema = GetSchemaParent(nodeSchema);
 
             if (nodeSchema != null && this.linksToNode.ContainsKey(nodeSchema))
             {
@@ -682,7 +682,7 @@ namespace Lanlara.Xml
 
         private void ChangeLinkedNode(XmlNodeCM node)
         {
-            string linkAttribute = this.GetUserAttribute(this.GetSchemaElement(node), "Lanlara:Link");
+            string linkAttribute = GetUserAttribute(this.GetSchemaElement(node), "Lanlara:Link");
             if (!string.IsNullOrEmpty(linkAttribute))
             {
                 XPathNavigator xpathNavigator = node.CreateNavigator();
@@ -724,7 +724,7 @@ namespace Lanlara.Xml
             // опознавательные + link - автоматом
             // 2. m = null
             // j@clone, clone@j, i.childs@j, foreach (ch in r.childs) see [1.];
-            CAnchor currentAnchorRef = this.GetRecordAnchorRef(reference, true);
+            CAnchor currentAnchorRef = GetRecordAnchorRef(reference, true);
             CAnchor newAnchorRef = GetRecordAnchor(newRecord);
 
             // When the anchors are equal nothing is changed; the reference is only registered in
@@ -788,19 +788,19 @@ namespace Lanlara.Xml
                     }
 
                     // The anchor is set after the copy, so that copying cannot overwrite it.
-                    this.SetRecordAnchorRef(reference, newAnchorRef);
+                    SetRecordAnchorRef(reference, newAnchorRef);
                     this.NumberNodes(reference);
 
                     if (this.GetSchemaAttributeInternal(schemaElement, "Lanlara:ReadOnly", false))
                     {
-                        this.SetNodeChildrenReadOnly(reference, true, false);
+                        SetNodeChildrenReadOnly(reference, true, false);
                     }
 
                     // FIXED CONTROLS DISAPEARING
                     if(schemaElement!=null)
                     {
                         // A placeholder that gets a real target stops being a placeholder.
-                        if (this.IsNoItemNode(reference) || this.IsMustDieNode(reference))
+                        if (IsNoItemNode(reference) || IsMustDieNode(reference))
                         {
                             reference.MustDie = false;
                             reference.NoItemNode = false;
@@ -815,7 +815,7 @@ namespace Lanlara.Xml
                 else
                 {
                     XmlNodeCM refsCollection = reference.ParentNode;
-                    CAnchor colAnchor = this.GetRecordAnchor(refsCollection);
+                    CAnchor colAnchor = GetRecordAnchor(refsCollection);
                     HashSet<XmlNodeCM> lhash;
                     // The entries registered to the collection's own anchor are read before the
                     // removal changes the tree.
@@ -866,7 +866,7 @@ namespace Lanlara.Xml
                 this.ProcessLocalDictionaryChanges(reference, reference, entry, true);
                 
                 // STEP TWO: RECURSIVE CHANGING OF NODE INNERVALUE
-                CAnchor referenceAnchor = this.GetRecordAnchor(reference);
+                CAnchor referenceAnchor = GetRecordAnchor(reference);
                 CAnchor tempAnchor = this.GetRecordTempAnchor(reference);
 
                 if (!referenceAnchor.IsEmpty())
@@ -883,7 +883,7 @@ namespace Lanlara.Xml
                 else
                 {
                     // References without a record anchor are tracked by dictionary name instead.
-                    XmlNodeCM dictionary = this.GetDictionaryForNode(reference, this.GetSchemaElement(reference), false);
+                    XmlNodeCM dictionary = GetDictionaryForNode(reference, this.GetSchemaElement(reference), false);
                     if (dictionary != null)
                     {
                         this.changedWOAnchors.Add(dictionary.Name);
@@ -908,7 +908,7 @@ namespace Lanlara.Xml
             XmlSchemaElement refsCollectionSchema = this.GetSchemaElement(refCollection);
 
             // Assumes the collection schema has exactly one child schema, the item.
-            XmlSchemaElement inCollectionSchema = (XmlSchemaElement)this.GetSchemaChildren(refsCollectionSchema)[0];
+            XmlSchemaElement inCollectionSchema = (XmlSchemaElement)GetSchemaChildren(refsCollectionSchema)[0];
             int iMinOccurs = (int)inCollectionSchema.MinOccurs;
             // An unbounded MaxOccurs, which is decimal.MaxValue, becomes -1 and skips the upper
             // check.
@@ -932,15 +932,15 @@ namespace Lanlara.Xml
             {
                 // The wanted anchors are collected first; items whose anchors are not in this list
                 // are removed in the second pass.
-                anchors.Add(this.GetRecordAnchor(newReference,true));
+                anchors.Add(GetRecordAnchor(newReference,true));
             }
 
             // Если добавляются ссылки - убираем пустую ссылку-заглушку
             if (newReferences.Count > 0)
             {
-                if (this.IsContainOnlyOneChild(refCollection))
+                if (IsContainOnlyOneChild(refCollection))
                 {
-                    if (this.IsNoItemNode(refCollection.FirstChild))
+                    if (IsNoItemNode(refCollection.FirstChild))
                     {
                         this.RemoveAllChildren(refCollection);
                     }
@@ -960,10 +960,10 @@ namespace Lanlara.Xml
                 foreach (XmlNodeCM newReference in newReferences)
                 {
                     bool exist = false;
-                    CAnchor newReferenceAnchor = this.GetRecordAnchor(newReference);
+                    CAnchor newReferenceAnchor = GetRecordAnchor(newReference);
                     foreach (XmlNodeCM childNode in refCollection.ChildNodes)
                     {
-                        CAnchor nodeReference = this.GetRecordAnchorRef(childNode, true);
+                        CAnchor nodeReference = GetRecordAnchorRef(childNode, true);
                         // References already present are skipped, so duplicates in the input or in
                         // the collection are added once.
                         if (!nodeReference.IsEmpty() && nodeReference == newReferenceAnchor)
@@ -983,7 +983,7 @@ namespace Lanlara.Xml
                         else
                         {
                             refsCollectionChild = this.document.CreateElement(inCollectionSchema.Name);
-                            this.SetRecordAnchorRef(refsCollectionChild, newReferenceAnchor);
+                            SetRecordAnchorRef(refsCollectionChild, newReferenceAnchor);
 
                             // With AutoAnchor on the collection, each new item gets its own fresh
                             // record anchor.
@@ -991,7 +991,7 @@ namespace Lanlara.Xml
                             {
                                 CAnchor autoAnchor = CAnchor.CreateNew();
                                 this.document.anchorsToNodes[autoAnchor] = refsCollectionChild;
-                                this.SetRecordAnchor(refsCollectionChild, autoAnchor);
+                                SetRecordAnchor(refsCollectionChild, autoAnchor);
                             }
 
                             this.AddChildNode(refCollection, refsCollectionChild);
@@ -999,7 +999,7 @@ namespace Lanlara.Xml
 
                         if (this.GetSchemaAttributeInternal(inCollectionSchema, "Lanlara:ReadOnly", false))
                         {
-                            this.SetNodeChildrenReadOnly(refCollection, true, false);
+                            SetNodeChildrenReadOnly(refCollection, true, false);
                         }
 
                         HashSet<XmlNodeCM> anchorHash = new HashSet<XmlNodeCM> { refsCollectionChild };
@@ -1031,7 +1031,7 @@ namespace Lanlara.Xml
                 foreach (XmlNodeCM refsCollectionChild in refCollection.ChildNodes)
                 {
                     bool removeSubNode;
-                    CAnchor recordAnchorRef = this.GetRecordAnchorRef(refsCollectionChild, true);
+                    CAnchor recordAnchorRef = GetRecordAnchorRef(refsCollectionChild, true);
                     if (!recordAnchorRef.IsEmpty())
                     {
                         removeSubNode = !anchors.Contains(recordAnchorRef) && this.FireReferenceRemoving(refCollection, refsCollectionChild, recordAnchorRef);
@@ -1073,7 +1073,7 @@ namespace Lanlara.Xml
                         removeNext = true;
                         break;
                     }
-                    else if (this.IsMustDieNode(refsCollectionChild)) // some mustdie node
+                    else if (IsMustDieNode(refsCollectionChild)) // some mustdie node
                     {
                         // this is some control node, destroy it!
                         this.RemoveNode(refsCollectionChild);
@@ -1105,14 +1105,14 @@ namespace Lanlara.Xml
                     {
                         // AutoAnchor elements always get a registered anchor: a new one when
                         // empty, or registration of an existing anchor that is not yet known.
-                        CAnchor anchor = this.GetRecordAnchor(node, true);
+                        CAnchor anchor = GetRecordAnchor(node, true);
                         if (anchor.IsEmpty())
                         {
                             CAnchor id = CAnchor.CreateNew();
                             this.document.anchorsToNodes[id] = node;
                             this.refsToAnchor.TryAdd(id, new HashSet<XmlNodeCM>());
 
-                            this.SetRecordAnchor(node, id);
+                            SetRecordAnchor(node, id);
                             anchor = id;
                         }else if (!this.document.anchorsToNodes.ContainsKey(anchor))
                         {
@@ -1124,11 +1124,11 @@ namespace Lanlara.Xml
 
                         // Enclosing records are marked changed unless the node sits inside a
                         // reference and local reference changes are not allowed.
-                        if (this.CanUseLocalReferenceChanges || !this.CheckNodeContainsInReference(node))
+                        if (this.CanUseLocalReferenceChanges || !CheckNodeContainsInReference(node))
                         {
                             for(XmlNodeCM parent = node.ParentNode; parent != null; parent = parent.ParentNode)
                             {
-                                anchor = this.GetRecordAnchor(parent);
+                                anchor = GetRecordAnchor(parent);
                                 if(! anchor.IsEmpty())
                                 {
                                     this.changedAnchors.Add(anchor);
@@ -1153,7 +1153,7 @@ namespace Lanlara.Xml
                         if (!string.IsNullOrEmpty(path))
                         {
                             XmlSchemaElement linkElement = this.document.GetSchemaChildInternal(schemaElement, path);
-                            linkElement = this.GetSchemaParent(linkElement);
+                            linkElement = GetSchemaParent(linkElement);
                             if (linkElement != null)
                             {
                                 if (!this.linksToNode.ContainsKey(linkElement)) this.linksToNode.TryAdd(linkElement, new HashSet<XmlNodeCM>());

@@ -337,7 +337,7 @@ namespace Lanlara.Xml
 				bool forDictionary = false; // способ, выбранный для текущего словаря
 				XmlNodeCM dictionaryInDoc = Import_CheckNull(GetImmediateChildByName(document.DocumentElement, ((XmlElementCM)dictionaryInImportingXml).Name)) as XmlNodeCM; // словарь в текущем документе
 				XmlSchemaElement dictionarySchema = GetSchemaElement(dictionaryInDoc); // схема текущего словаря
-				List<XmlSchemaElement> subDictionaries = XmlWithSchemaDocument.GetSubDictionaries(dictionarySchema);
+				List<XmlSchemaElement> subDictionaries = GetSubDictionaries(dictionarySchema);
 				// Производим обработку записей и их вложенных словарей
 				foreach (XmlSchemaElement candidatesDict in subDictionaries)
 				{
@@ -493,7 +493,7 @@ namespace Lanlara.Xml
 							if (processSubdictionaries)
 							{
 								// Производится обработка всех вложенных словарей в порядке их задания в схеме
-								List<XmlSchemaElement> schemaSubSubDicts = XmlWithSchemaDocument.GetSubDictionaries(recordComplexSchemaElement);
+								List<XmlSchemaElement> schemaSubSubDicts = GetSubDictionaries(recordComplexSchemaElement);
 								foreach (XmlSchemaElement ssd in schemaSubSubDicts)
 								{
 									XmlNodeCM subSubDictDataFileRecord = XmlWithSchemaDocument.GetChildByName(foundEqual, ssd.Name);
