@@ -7,7 +7,7 @@ namespace Lanlara.Xml
     /// </summary>
     public class UndoInformation
     {
-        public UndoInformation(string oldValue, XmlNodeCM oldNode)
+        public UndoInformation(string oldValue, XmlNodeCM oldNode = null)
         {
             OldValue = oldValue;
             OldNode = oldNode;

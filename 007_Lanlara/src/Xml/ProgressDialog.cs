@@ -96,7 +96,7 @@ namespace Lanlara.Xml
         /// <summary>
         /// Инициализировать и отобразить диалоговое окно с ходом прогресса
         /// </summary>
-        public void Display(ProgressIndication progressI, string jobName, IWin32Window parent)
+        public void Display(ProgressIndication progressI, string jobName, IWin32Window parent = null)
         {
             // invokeForm is recomputed on each Display. It is set only when no parent is given and
             // the last open form reports that it needs Invoke. After that, all handlers marshal

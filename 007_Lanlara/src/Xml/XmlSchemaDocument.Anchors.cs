@@ -80,7 +80,7 @@ namespace Lanlara.Xml
 							{
 								newNode = child;
 
-								CleanNodeInternal(newNode);
+								CleanNodeInternal(newNode, nsc);
 								// The nodes that refer to any anchor inside the old record are
 								// saved before the old subtree is removed, so they can be pointed
 								// at the new nodes afterwards.
@@ -209,7 +209,7 @@ namespace Lanlara.Xml
 									// linked nodes, identity links.
 									NumberNodes(oldNode);
 									this.ProcessExternalEditingValues(oldNode, true);
-									ProcessAnchors(oldNode, new List<XmlNodeCM>(), loadLinkedNodes: false);
+									ProcessAnchors(oldNode, new List<XmlNodeCM>(), false);
 									this.ReorderChildNodesAndProcessEnumerations(oldNode, GetSchemaChildren(GetSchemaElement(oldNode)));
 									ProcessAnchorReferencesInXmlImpl(oldNode, true);
 									ChangeLinkedNodes(oldNode);

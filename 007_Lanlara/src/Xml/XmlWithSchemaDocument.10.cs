@@ -678,6 +678,32 @@ namespace Lanlara.Xml
 
 		#endregion
 
+		/// <summary>
+		/// Checks the value against the simple type of the element with its facets (length, range,
+		/// pattern, enumeration). Returns true and the reason when the value does not fit.
+		/// </summary>
+		public static bool IsBadValueOfSimpleType(XmlNodeCM node, XmlSchemaElement schemaElement, string value, ref string reasonMessage)
+		{
+			XmlSchemaSimpleType simpleType = CheckSchemaSimpleType(schemaElement);
+			if (simpleType == null || simpleType.Datatype == null)
+				return false;
+			try
+			{
+				simpleType.Datatype.ParseValue(value ?? "", null, null);
+				return false;
+			}
+			catch (Exception ex) when (ex is XmlSchemaException || ex is FormatException || ex is OverflowException)
+			{
+				reasonMessage = ex.Message;
+				return true;
+			}
+		}
+
+		public bool IsBadValueOfSimpleType(XmlNodeCM node, string value, ref string reasonMessage)
+		{
+			return IsBadValueOfSimpleType(node, GetSchemaElement(node), value, ref reasonMessage);
+		}
+
 		public static bool IsCreatableParent(XmlSchemaElement schemaElement)
 		{
 			bool result = false;

@@ -1052,7 +1052,7 @@ namespace Lanlara.Xml
         /// Caption takes priority, then the Name attribute, then the element's name. Resource
         /// substitution applies to whichever is used. A null schema gives "".
         /// </summary>
-        public static string GetCaptionOrName(XmlSchemaElement schemaElement, bool markRequired)
+        public static string GetCaptionOrName(XmlSchemaElement schemaElement, bool markRequired = false)
         {
             if (schemaElement == null)
                 return "";

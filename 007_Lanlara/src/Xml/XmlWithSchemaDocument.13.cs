@@ -93,7 +93,7 @@ namespace Lanlara.Xml
 		/// Fills the columns of an existing record. Any failure is logged and swallowed, leaving
 		/// the record partly filled.
 		/// </summary>
-		public static void FillRecordColumns(XmlNodeCM node, XmlSchemaElement nodeSchema, ConfigDBRecord dbRecord, bool checkEnumValues)
+		public static void FillRecordColumns(XmlNodeCM node, XmlSchemaElement nodeSchema, ConfigDBRecord dbRecord, bool checkEnumValues = false)
 		{
 			try
 			{
@@ -149,7 +149,7 @@ namespace Lanlara.Xml
 		/// Builds one record for every row child of every table found under the node. Non-table
 		/// entries and empty tables give no records.
 		/// </summary>
-		public static List<ConfigDBRecord> FillRecordColumns(XmlNodeCM node, XmlSchemaElement nodeSchema, bool needXml, bool checkEnumValues)
+		public static List<ConfigDBRecord> FillRecordColumns(XmlNodeCM node, XmlSchemaElement nodeSchema, bool needXml, bool checkEnumValues = false)
 		{
 			List<ConfigDBRecord> list = new List<ConfigDBRecord>();
 			Dictionary<XmlNodeCM, XmlSchemaElement> tables = GetAllTables(node, nodeSchema);

@@ -104,6 +104,55 @@ namespace Lanlara.Xml
         }
 
         /// <summary>
+        /// False when the node is the identity of its record and another record of the same
+        /// dictionary already has this identity.
+        /// </summary>
+        public bool CheckIdentityUniqueness(XmlNodeCM node, string value)
+        {
+            for (XmlNodeCM record = node.ParentNode; record != null && record.ParentNode != null; record = record.ParentNode)
+            {
+                XmlSchemaElement recordSchema = GetSchemaElement(record);
+                if (recordSchema == null || !HasSchemaAttributeInternal(recordSchema, "Lanlara:Identity"))
+                    continue;
+                if (GetIdentityNode(record, recordSchema, true) != node)
+                    return true;
+                for (XmlNodeCM other = record.ParentNode.FirstChild; other != null; other = other.NextSibling)
+                {
+                    if (other == record || other.Name != record.Name)
+                        continue;
+                    XmlNodeCM otherIdentity = GetIdentityNode(other, recordSchema, true);
+                    if (otherIdentity != null && otherIdentity.InnerText == value)
+                        return false;
+                }
+                return true;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// For a node marked Lanlara:Unique or Lanlara:UniqueSibling, returns the UI name of the
+        /// other record of the same kind that already holds this value, else null.
+        /// </summary>
+        public string CheckUniqueness(XmlNodeCM node, string value)
+        {
+            XmlSchemaElement schemaElement = GetSchemaElement(node);
+            XmlNodeCM record = node.ParentNode;
+            if (schemaElement == null || record == null || record.ParentNode == null)
+                return null;
+            if (!GetSchemaAttributeInternal(schemaElement, "Lanlara:Unique", false) && !GetSchemaAttributeInternal(schemaElement, "Lanlara:UniqueSibling", false))
+                return null;
+            for (XmlNodeCM other = record.ParentNode.FirstChild; other != null; other = other.NextSibling)
+            {
+                if (other == record || other.Name != record.Name)
+                    continue;
+                XmlNodeCM otherNode = GetChildByName(other, node.Name);
+                if (otherNode != null && otherNode.InnerText == value)
+                    return GetNodeUIName(other, GetSchemaElement(other), false, false);
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Merge two dictionaries by anchor reference in nodes. If dicts have subdicts and DictionaryType flag in schema is not Normal, merges its
         /// subdicts recurcively.
         /// </summary>
@@ -975,7 +1024,7 @@ namespace Lanlara.Xml
         /// <param name="schemaElement">node's schema element</param>
         /// <param name="markRequired">mark mandatory nodes</param>
         /// <returns>UI caption</returns>
-        public static string GetNodeUICaption(XmlNodeCM element, XmlSchemaElement schemaElement, bool markRequired,
+        public static string GetNodeUICaption(XmlNodeCM element, XmlSchemaElement schemaElement, bool markRequired = false,
             string parentEntryDelimiter = null)
         {
             bool useCaption = true; // to avoid inner text display for non-nameless nodes
@@ -1019,7 +1068,7 @@ namespace Lanlara.Xml
         /// <param name="schemaElement">schema element</param>
         /// <param name="markRequired">mark mandatory nodes</param>
         /// <returns>caption</returns>
-        public static string GetCaption(XmlSchemaElement schemaElement, bool markRequired)
+        public static string GetCaption(XmlSchemaElement schemaElement, bool markRequired = false)
         {
             if (schemaElement == null)
                 return "";

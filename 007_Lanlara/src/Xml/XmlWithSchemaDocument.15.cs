@@ -789,7 +789,7 @@ namespace Lanlara.Xml
             enableEvents = oldStateEventsEnabled;
         }
 
-        private void ProcessAnchorReferencesInXmlImpl(XmlNodeCM node, bool removeWrongRefs)
+        private void ProcessAnchorReferencesInXmlImpl(XmlNodeCM node, bool removeWrongRefs = false)
         {
             FillRefsToAnchorAndRemoveNonExistRefs(node, removeWrongRefs);
 

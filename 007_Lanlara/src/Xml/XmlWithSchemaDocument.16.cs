@@ -17,7 +17,7 @@ namespace Lanlara.Xml
         /// </summary>
         private static bool ProcessEnumerationsHelper(XmlSchemaElement e, XmlNodeCM node)
         {
-            XmlSchemaSimpleType simpleType = e.CheckSchemaSimpleType();
+            XmlSchemaSimpleType simpleType = CheckSchemaSimpleType(e);
             if (simpleType != null)
             {
                 XmlSchemaSimpleTypeRestriction simpleTypeRestriction = simpleType.Content as XmlSchemaSimpleTypeRestriction;
@@ -28,7 +28,7 @@ namespace Lanlara.Xml
                 }
                 if (simpleTypeRestriction != null)
                 {
-                    if (e.GetSchemaAttribute("Lanlara:SaveAsIndex", false) && !node.EnumAsNameOrIndex)
+                    if (GetSchemaAttribute(e, "Lanlara:SaveAsIndex", false) && !node.EnumAsNameOrIndex)
                     {
                         int i = 0;
                         string data = node.InnerText;
@@ -43,7 +43,7 @@ namespace Lanlara.Xml
                                 foreach (XmlSchemaFacet f in simpleTypeRestriction.Facets)
                                 {
                                     XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
-                                    if (enumFacet != null && data.Equals(enumFacet.GetEnumerationValue()))
+                                    if (enumFacet != null && data.Equals(GetEnumerationValue(enumFacet)))
                                     {
                                         // The text already equals a display value, so -1 skips the
                                         // conversion below and the text is left as it is.
@@ -78,7 +78,7 @@ namespace Lanlara.Xml
                                     // enumeration facet.
                                     if (i == 0)
                                     {
-                                        node.InnerText = enumFacet.GetEnumerationValue();
+                                        node.InnerText = GetEnumerationValue(enumFacet);
                                         break;
                                     }
                                     --i;
@@ -89,7 +89,7 @@ namespace Lanlara.Xml
                         // time, which would treat a display name as a stored index.
                         node.EnumAsNameOrIndex = true;
                     }
-                    else if (e.IsEnum() && !node.EnumAsNameOrIndex)
+                    else if (IsEnum(e) && !node.EnumAsNameOrIndex)
                     {
                         string data = node.InnerText;
                         foreach (XmlSchemaFacet f in simpleTypeRestriction.Facets)
@@ -97,14 +97,14 @@ namespace Lanlara.Xml
                             XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
                             if (enumFacet != null && data.Equals(enumFacet.Value))
                             {
-                                node.InnerText = enumFacet.GetEnumerationValue();
+                                node.InnerText = GetEnumerationValue(enumFacet);
                                 break;
                             }
                         }
                         node.EnumAsNameOrIndex = true;
                     }
 
-                    if (e.GetSchemaAttribute("Lanlara:ChoiceDropDown", false) || simpleTypeList != null)
+                    if (GetSchemaAttribute(e, "Lanlara:ChoiceDropDown", false) || simpleTypeList != null)
                     {
                         // Multi-value text is split on ';' and empty entries are dropped. The
                         // result is rebuilt below with a trailing ';' after each item, so "a;;b"
@@ -122,7 +122,7 @@ namespace Lanlara.Xml
                                 int index = dataNameList.IndexOf(enumFacet.Value);
                                 if (index >= 0)
                                 {
-                                    dataNameList[index] = enumFacet.GetEnumerationValue();
+                                    dataNameList[index] = GetEnumerationValue(enumFacet);
                                 }
                             }
                         }
@@ -150,7 +150,7 @@ namespace Lanlara.Xml
             // helper reports no simple type.
             if (!ProcessEnumerationsHelperInternal(e, node))
             {
-                XmlSchemaComplexType complexType = e.CheckSchemaComplexType();
+                XmlSchemaComplexType complexType = CheckSchemaComplexType(e);
                 if (complexType != null)
                 {
                     XmlSchemaSequence sequence = complexType.Particle as XmlSchemaSequence;
@@ -177,7 +177,7 @@ namespace Lanlara.Xml
         /// </summary>
         private bool ProcessEnumerationsHelperInternal(XmlSchemaElement e, XmlNodeCM node)
         {
-            XmlSchemaSimpleType simpleType = e.CheckSchemaSimpleType();
+            XmlSchemaSimpleType simpleType = CheckSchemaSimpleType(e);
             if (simpleType != null)
             {
                 XmlSchemaSimpleTypeRestriction simpleTypeRestriction = simpleType.Content as XmlSchemaSimpleTypeRestriction;
@@ -188,7 +188,7 @@ namespace Lanlara.Xml
                 }
                 if (simpleTypeRestriction != null)
                 {
-                    if (!node.EnumAsNameOrIndex && e.GetSchemaAttributeInternal("Lanlara:SaveAsIndex", false))
+                    if (!node.EnumAsNameOrIndex && GetSchemaAttributeInternal(e, "Lanlara:SaveAsIndex", false))
                     {
                         int i = 0;
                         string data = node.InnerText;
@@ -209,7 +209,7 @@ namespace Lanlara.Xml
                                 foreach (XmlSchemaFacet f in simpleTypeRestriction.Facets)
                                 {
                                     XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
-                                    if (enumFacet != null && data.Equals(enumFacet.GetEnumerationValueInternal()))
+                                    if (enumFacet != null && data.Equals(GetEnumerationValueInternal(enumFacet)))
                                     {
                                         i = -1;
                                         break;
@@ -234,7 +234,7 @@ namespace Lanlara.Xml
                                 {
                                     if (i == 0)
                                     {
-                                        node.InnerText = enumFacet.GetEnumerationValueInternal();
+                                        node.InnerText = GetEnumerationValueInternal(enumFacet);
                                         break;
                                     }
                                     --i;
@@ -243,7 +243,7 @@ namespace Lanlara.Xml
                         }
                         node.EnumAsNameOrIndex = true;
                     }
-                    else if (!node.EnumAsNameOrIndex && e.IsEnumInternal())
+                    else if (!node.EnumAsNameOrIndex && IsEnumInternal(e))
                     {
                         string data = node.InnerText;
                         foreach (XmlSchemaFacet f in simpleTypeRestriction.Facets)
@@ -251,14 +251,14 @@ namespace Lanlara.Xml
                             XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
                             if (enumFacet != null && data.Equals(enumFacet.Value))
                             {
-                                node.InnerText = enumFacet.GetEnumerationValueInternal();
+                                node.InnerText = GetEnumerationValueInternal(enumFacet);
                                 break;
                             }
                         }
                         node.EnumAsNameOrIndex = true;
                     }
 
-                    if (simpleTypeList != null || e.GetSchemaAttributeInternal("Lanlara:ChoiceDropDown", false))
+                    if (simpleTypeList != null || GetSchemaAttributeInternal(e, "Lanlara:ChoiceDropDown", false))
                     {
                         var dataNameList = new UniqueList<string>(node.InnerText.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
                         // Dictionary.Add throws ArgumentException if two enumeration facets share
@@ -269,7 +269,7 @@ namespace Lanlara.Xml
                             XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
                             if (enumFacet != null)
                             {
-                                dic.Add(enumFacet.Value, enumFacet.GetEnumerationValueInternal());
+                                dic.Add(enumFacet.Value, GetEnumerationValueInternal(enumFacet));
                             }
                         }
 
@@ -301,7 +301,7 @@ namespace Lanlara.Xml
         /// </summary>
         private bool ProcessEnumerationsHelperInternal2(XmlSchemaElement e, XmlNodeCM node, string externEnumList, bool saveAsIndex, bool choiceDropDown, bool isEnum)
         {
-            XmlSchemaSimpleType simpleType = e.CheckSchemaSimpleType();
+            XmlSchemaSimpleType simpleType = CheckSchemaSimpleType(e);
             if (simpleType != null)
             {
                 XmlSchemaSimpleTypeRestriction simpleTypeRestriction = simpleType.Content as XmlSchemaSimpleTypeRestriction;
@@ -316,7 +316,7 @@ namespace Lanlara.Xml
                     {
                         // External facets are added to the shared schema restriction object, so
                         // they stay in place for every later use of this type.
-                        simpleTypeRestriction.AddFacetsFromExternalSource(externEnumList);
+                        AddFacetsFromExternalSource(simpleTypeRestriction, externEnumList);
                     }
 
                     if (!node.EnumAsNameOrIndex && saveAsIndex != false)
@@ -340,7 +340,7 @@ namespace Lanlara.Xml
                                 foreach (XmlSchemaFacet f in simpleTypeRestriction.Facets)
                                 {
                                     XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
-                                    if (enumFacet != null && data.Equals(enumFacet.GetEnumerationValueInternal()))
+                                    if (enumFacet != null && data.Equals(GetEnumerationValueInternal(enumFacet)))
                                     {
                                         i = -1;
                                         break;
@@ -365,7 +365,7 @@ namespace Lanlara.Xml
                                 {
                                     if (i == 0)
                                     {
-                                        node.InnerText = enumFacet.GetEnumerationValueInternal();
+                                        node.InnerText = GetEnumerationValueInternal(enumFacet);
                                         break;
                                     }
                                     --i;
@@ -384,7 +384,7 @@ namespace Lanlara.Xml
                                 XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
                                 if (enumFacet != null && data.Equals(enumFacet.Value))
                                 {
-                                    node.InnerText = enumFacet.GetEnumerationValueInternal();
+                                    node.InnerText = GetEnumerationValueInternal(enumFacet);
                                     break;
                                 }
                             }
@@ -401,7 +401,7 @@ namespace Lanlara.Xml
                             XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
                             if (enumFacet != null)
                             {
-                                dic.Add(enumFacet.Value, enumFacet.GetEnumerationValueInternal());
+                                dic.Add(enumFacet.Value, GetEnumerationValueInternal(enumFacet));
                             }
                         }
 
@@ -483,7 +483,7 @@ namespace Lanlara.Xml
                     if(schemaSubElements.TryGetValue(subNode.Name, out subSchemaElement))
                     {
                         nodeRecognized = true;
-                        if(nodesWithFilesForCheck != null && subSchemaElement.GetSchemaAttributeInternal("Lanlara:PublishFile", false))
+                        if(nodesWithFilesForCheck != null && GetSchemaAttributeInternal(subSchemaElement, "Lanlara:PublishFile", false))
                         {
                             string newAttachmentName = subNode.InnerText;
                             if(!String.IsNullOrEmpty(newAttachmentName))
@@ -545,7 +545,7 @@ namespace Lanlara.Xml
                     XmlSchemaElement subSchemaElement;
                     if(schemaSubElements.TryGetValue(subNode.Name, out subSchemaElement))
                     {
-                        XmlSchemaComplexType subSchemaComplexType = subSchemaElement.CheckSchemaComplexType();
+                        XmlSchemaComplexType subSchemaComplexType = CheckSchemaComplexType(subSchemaElement);
                         // Обработка ссылки на запись
                         CAnchor anchor = subNode.GetRecordAnchorRef(true);
                         if(anchor.IsEmpty())
@@ -555,15 +555,15 @@ namespace Lanlara.Xml
                                 XmlSchemaSequence sequence = subSchemaComplexType.Particle as XmlSchemaSequence;
                                 if(sequence != null && !subNode.IsNoItemNode())
                                 {
-                                    XmlSchemaElement parentOfsubSchemaElement = subSchemaElement.GetSchemaParent();
+                                    XmlSchemaElement parentOfsubSchemaElement = GetSchemaParent(subSchemaElement);
                                     // Recursion happens when the node already holds element
                                     // children, or when the parent schema element is not a
                                     // database table; this avoids filling empty table records.
                                     if((subNode.HasChildNodes && ((XmlElementCM)subNode.FirstChild).NodeType == XmlNodeType.Element)
-                                        || (!parentOfsubSchemaElement.GetSchemaAttributeInternal("Lanlara:DatabaseTable", false)))
+                                        || (!GetSchemaAttributeInternal(parentOfsubSchemaElement, "Lanlara:DatabaseTable", false)))
                                     {
                                         NormalizeNodeHelper(subNode,
-                                                          subSchemaElement.GetSchemaChildrenDictionaryInternal(),
+                                                          GetSchemaChildrenDictionaryInternal(subSchemaElement),
                                                           nodesWithFilesForCheck);
                                     }
                                 }
@@ -571,14 +571,14 @@ namespace Lanlara.Xml
                             // Обработка ноды, которая указывает свое расположение в дереве
                             else
                             {
-                                string linkValue = subSchemaElement.GetSchemaAttributeInternal("Lanlara:Link", (string)null);
+                                string linkValue = GetSchemaAttributeInternal(subSchemaElement, "Lanlara:Link", (string)null);
                                 XmlSchemaElement linkedSchemaElement = null;
                                 if(!String.IsNullOrEmpty(linkValue))
                                 {
                                     linkedSchemaElement = document.GetSchemaChildInternal(subSchemaElement, linkValue);
                                     // The link target's schema parent is the key, so every node
                                     // linking under the same parent is collected together.
-                                    linkedSchemaElement = linkedSchemaElement.GetSchemaParent();
+                                    linkedSchemaElement = GetSchemaParent(linkedSchemaElement);
                                 }
                                 if(linkedSchemaElement != null)
                                 {
@@ -603,7 +603,7 @@ namespace Lanlara.Xml
                                 subNode.MustDie = false;
                                 subNode.NoItemNode = false;
                                 ((XmlElementCM)subNode).Value = null;
-                                NormalizeNodeHelper(subNode, subSchemaElement.GetSchemaChildrenDictionaryInternal(),
+                                NormalizeNodeHelper(subNode, GetSchemaChildrenDictionaryInternal(subSchemaElement),
                                                   nodesWithFilesForCheck);
                             }
                         }
@@ -620,7 +620,7 @@ namespace Lanlara.Xml
             {
                 XmlSchemaElement e = item.Value;
                 int minOccurs = (int)e.MinOccurs;
-                if(minOccurs > 0 || e.HasSchemaAttributeInternal("Lanlara:AnchorRef"))
+                if(minOccurs > 0 || HasSchemaAttributeInternal(e, "Lanlara:AnchorRef"))
                 {
                     int foundOccurs = 0;
                     XmlNodeCM lastFoundNode = null;
@@ -678,7 +678,7 @@ namespace Lanlara.Xml
                             newNode2.AssignNewAutoGeneratedIndexes(e);
                         }
                     }
-                    else if(minOccurs == 0 && e.HasSchemaAttributeInternal("Lanlara:AnchorRef"))
+                    else if(minOccurs == 0 && HasSchemaAttributeInternal(e, "Lanlara:AnchorRef"))
                     {
                         if(foundOccurs == 0)
                         {
@@ -755,11 +755,11 @@ namespace Lanlara.Xml
                 if (subNode != null)
                 {
                     XmlSchemaElement schEl = subNode.GetSchemaElement();
-                    XmlSchemaObjectCollection nodeColl2 = schEl.GetSchemaChildren();
+                    XmlSchemaObjectCollection nodeColl2 = GetSchemaChildren(schEl);
                     bool hasSubEls = (nodeColl2 != null);
-                    bool saveAsIndex = schEl.GetSchemaAttributeInternal("Lanlara:SaveAsIndex", false);
-                    bool choiceDropDown = schEl.GetSchemaAttributeInternal("Lanlara:ChoiceDropDown", false);
-                    bool isEnum = schEl.IsEnumInternal();
+                    bool saveAsIndex = GetSchemaAttributeInternal(schEl, "Lanlara:SaveAsIndex", false);
+                    bool choiceDropDown = GetSchemaAttributeInternal(schEl, "Lanlara:ChoiceDropDown", false);
+                    bool isEnum = IsEnumInternal(schEl);
 
                     for (; subNode != null; subNode = subNode.NextSibling)
                     {
@@ -824,7 +824,7 @@ namespace Lanlara.Xml
                         List<XmlNodeCM> nodesFound;
                         if (existingNodes.TryGetValue(schElem.Name, out nodesFound))
                         {
-                            XmlSchemaObjectCollection nodeColl2 = schElem.GetSchemaChildren();
+                            XmlSchemaObjectCollection nodeColl2 = GetSchemaChildren(schElem);
                             foreach (XmlNodeCM existNode in nodesFound)
                             {
                                 // Nodes go back in schema order, and nodes sharing a name keep

@@ -23,7 +23,7 @@ namespace Lanlara.Xml
         #region Load
 
         private void LoadNodeAndReferencedHelper(XmlNodeCM dictionary, List<XmlNodeCM> nodes, bool forceLoad,
-                                                Dictionary<CAnchor, XmlNodeCM> allLoadedNodes, HashSet<XmlNodeCM> partialNodes, bool silent)
+                                                Dictionary<CAnchor, XmlNodeCM> allLoadedNodes, HashSet<XmlNodeCM> partialNodes, bool silent = false)
         {
             // Events stay off for the whole load so that swapping nodes and rebuilding anchors
             // raise no change notifications; the finally block restores the previous flag even
@@ -578,8 +578,8 @@ namespace Lanlara.Xml
         /// <param name="loadSubdictionariesFromDatabaseTables">произвести прямую загрузку связанных справочники, 
         /// подотдчетных основному из таблиц БД</param>
         public virtual void LoadRequiredOnlyReferencedNodes(XmlNodeCM dictNode, List<CAnchor> listForLoad,
-            Dictionary<XmlNodeCM, UniqueList<CAnchor>> listDictionaries, bool loadSubdictionariesFromDatabaseTables,
-            ProgressIndication progressI)
+            Dictionary<XmlNodeCM, UniqueList<CAnchor>> listDictionaries, bool loadSubdictionariesFromDatabaseTables = true,
+            ProgressIndication progressI = null)
         {
             // This follows the same pattern as LoadNodeAndReferencedHelper: events are off,
             // tracking is saved, the load runs, and the saved state is written back, so loading

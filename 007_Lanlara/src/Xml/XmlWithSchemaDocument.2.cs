@@ -316,7 +316,7 @@ namespace Lanlara.Xml
                     outPathname = targetDir + comment;
                     for (int i = 0; i < zip.Count; ++i)
                     {
-                        ICSharpCode.SharpZipLib.Zip.ZipEntry entry = zip.get_EntryByIndex(i);
+                        ICSharpCode.SharpZipLib.Zip.ZipEntry entry = zip[i];
                         // Directory entries, entries that cannot be decompressed, and names that
                         // are rooted or contain ".." are all skipped.
                         if (entry.IsFile && entry.CanDecompress && IsEntryNameWithinTarget(entry.Name))
@@ -409,7 +409,7 @@ namespace Lanlara.Xml
 
                     for (int j = 0; j < zip.Count; ++j)
                     {
-                      ICSharpCode.SharpZipLib.Zip.ZipEntry entry = zip.get_EntryByIndex(j);
+                      ICSharpCode.SharpZipLib.Zip.ZipEntry entry = zip[j];
                       // Any directory entry, or any file entry whose name holds a slash or
                       // backslash, means the package carries a folder structure; then the whole
                       // archive is handed on as one file and nothing is extracted here.
@@ -432,7 +432,7 @@ namespace Lanlara.Xml
                       // is used when it is stored.
                       for (int j = 0; j < zip.Count; ++j)
                       {
-                        ICSharpCode.SharpZipLib.Zip.ZipEntry entry = zip.get_EntryByIndex(j);
+                        ICSharpCode.SharpZipLib.Zip.ZipEntry entry = zip[j];
                         // Entries that are rooted or climb out with ".." are skipped, so nothing
                         // is written outside the target folder.
                         if (entry.IsFile && entry.CanDecompress && IsEntryNameWithinTarget(entry.Name))

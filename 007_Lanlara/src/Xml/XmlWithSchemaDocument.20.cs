@@ -31,7 +31,7 @@ namespace Lanlara.Xml
 		{
 			if (forceSave || Modified || changedAnchors.Count > 0 || removedAnchors.Count > 0)
 			{
-				Log.Write(GetType().Name, "Save() Begin");
+				Log.Write(GetType().Name, "Save() Begin", Log.LogLevel.Debug);
 
 				// The document is first written beside the target as a ".new" file and only then
 				// moved over the target. This way a failure while writing leaves the existing file
@@ -168,7 +168,7 @@ namespace Lanlara.Xml
 
 					enableEvents = true;
 
-					Log.Write(GetType().Name, "Save() End");
+					Log.Write(GetType().Name, "Save() End", Log.LogLevel.Debug);
 				}
 			}
 			else
@@ -197,7 +197,7 @@ namespace Lanlara.Xml
 					if (!silent)
 					{
 						this.Progress.Progress_JobStarted(Messages.Get("SavingToDatabase"));
-						this.Progress.Progress_TaskStarted(Messages.Get("SavingToDatabase"), 0);
+						this.Progress.Progress_TaskStarted(Messages.Get("SavingToDatabase"), 0, false);
 					}
 
 					enableEvents = false;
@@ -259,7 +259,7 @@ namespace Lanlara.Xml
 
 								if (!silent)
 								{
-									this.Progress.Progress_TaskStarted(message, 0);
+									this.Progress.Progress_TaskStarted(message, 0, false);
 									this.Progress.Progress_Step();
 								}
 
@@ -399,7 +399,7 @@ namespace Lanlara.Xml
 					if (!silent)
 					{
 						this.Progress.Progress_JobStarted(Messages.Get("SavingToDatabase"));
-						this.Progress.Progress_TaskStarted(Messages.Get("SavingToDatabase"), 0);
+						this.Progress.Progress_TaskStarted(Messages.Get("SavingToDatabase"), 0, false);
 					}
 
 					enableEvents = false;
@@ -438,7 +438,7 @@ namespace Lanlara.Xml
 
 							if (!silent)
 							{
-								this.Progress.Progress_TaskStarted(message, 0);
+								this.Progress.Progress_TaskStarted(message, 0, false);
 								this.Progress.Progress_Step();
 							}
 
@@ -775,7 +775,7 @@ namespace Lanlara.Xml
 				{
 					if (!silent)
 					{
-						this.Progress.Progress_TaskStarted(string.Format(Messages.Get("ProcessingNode"), GetNodeUINameInternal(curSaveNode, GetSchemaElement(curSaveNode), false, null)), 0);
+						this.Progress.Progress_TaskStarted(string.Format(Messages.Get("ProcessingNode"), GetNodeUINameInternal(curSaveNode, GetSchemaElement(curSaveNode), false, null)), 0, false);
 						this.Progress.Progress_Step();
 					}
 

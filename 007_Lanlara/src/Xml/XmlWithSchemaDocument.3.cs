@@ -318,6 +318,11 @@ namespace Lanlara.Xml
             return XmlSchemaElementUtils.GetUserAttribute(schemaElement, attrName);
 		}
 
+		public static string GetSchemaAttribute(XmlSchemaElement schemaElement, string attrName)
+		{
+            return XmlSchemaElementUtils.GetUserAttribute(schemaElement, attrName);
+		}
+
 		public static string GetSchemaAttribute(XmlSchemaElement schemaElement, string attrName, string defaultValue)
 		{
             return XmlSchemaElementUtils.GetSchemaAttribute(schemaElement, attrName, defaultValue);

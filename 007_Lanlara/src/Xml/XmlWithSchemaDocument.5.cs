@@ -438,7 +438,7 @@ namespace Lanlara.Xml
         /// <param name="parent">пїЅпїЅпїЅп.</param>
         /// <param name="child">пїЅпїЅпїЅпїЅ.</param>
         /// <param name="setModified">пїЅ пїЅп.пїЅ., пїЅпїЅпїЅпїЅ пїЅпїЅпїЅпїЅпïїЅп пїЅпїЅпїЅпїЅпїЅпïїЅп п Modified=true.</param>
-        public void RemoveChildNode(XmlNodeCM parent, XmlNodeCM child, bool setModified)
+        public void RemoveChildNode(XmlNodeCM parent, XmlNodeCM child, bool setModified = true)
         {
             RemoveChildNodeHelper(parent, child, setModified, true);
         }
@@ -505,7 +505,7 @@ namespace Lanlara.Xml
         }
 
 
-        public void RemoveChildNodeRecursively(XmlNodeCM parent, XmlNodeCM child, bool setModified)
+        public void RemoveChildNodeRecursively(XmlNodeCM parent, XmlNodeCM child, bool setModified = false)
         {
             // Element children are removed depth-first, and the loop stops at the first
             // non-element child. That child and any later children stay attached to the removed

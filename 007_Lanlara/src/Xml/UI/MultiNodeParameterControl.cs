@@ -599,7 +599,7 @@ namespace Lanlara.Xml.UI
 		{
 			// Wraps the text at 64 characters with <br/> breaks for the Nevron tooltip. A null
 			// value is passed to WrapText as is.
-			set { parameterTooltip.Content.Text = value.WrapText(64, "<br/>"); }
+			set { parameterTooltip.Content.Text = Lanlara.Xml.Text.WrapText(value, 64, "<br/>"); }
 			get { return parameterTooltip.Content.Text; }
 		}
 
