@@ -595,7 +595,7 @@ namespace Lanlara.Xml.UI
 		    this.nodePageNavigator.AllowFind = true;
 		    this.nodePageNavigator.Anchor = ((AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right));
 		    this.nodePageNavigator.CurrentPage = 0;
-		    this.nodePageNavigator.FilterBy = default(FilterBy);
+		    this.nodePageNavigator.FilterBy = 0;
 		    this.nodePageNavigator.FilterValue = "";
 		    this.nodePageNavigator.IsUseHistory = false;
 		    this.nodePageNavigator.Location = new System.Drawing.Point(13, 300);
