@@ -70,7 +70,7 @@ namespace Lanlara.Xml
 					if (saltNode != null)
 					{
 						// Need to add salt
-						salt = !String.IsNullOrEmpty(saltNode.InnerText) ? saltNode.InnerText : BCrypt.GenerateSalt();
+						salt = !String.IsNullOrEmpty(saltNode.InnerText) ? saltNode.InnerText : BCrypt.Net.BCrypt.GenerateSalt();
 					}
 				}
 
@@ -99,7 +99,7 @@ namespace Lanlara.Xml
 
 
 					case PasswordHashType.BCRYPT:
-						retValue = HexCoder.FromByteToHex(System.Text.Encoding.ASCII.GetBytes(BCrypt.HashPassword(passwordString, salt)));
+						retValue = HexCoder.FromByteToHex(System.Text.Encoding.ASCII.GetBytes(BCrypt.Net.BCrypt.HashPassword(passwordString, salt)));
 						break;
 				}
 			}

@@ -161,7 +161,7 @@ namespace Lanlara.Xml
         /// <param name="overwriteExisting">if destination has the record with same identity as in source dict, overwrite existing or not</param>
         /// <param name="dictionarySchema">the schema of the dictionary</param>
         public void MergeDictionaries(XmlNodeCM destinationDictionary, XmlNodeCM sourceDictionary,
-            XmlSchemaElement dictionarySchema, bool overwriteExisting)
+            XmlSchemaElement dictionarySchema, bool overwriteExisting = false)
         {
             // A normal dictionary holds its records directly. Any other kind is treated as a
             // container of subdictionaries, and those are merged instead.
@@ -781,7 +781,7 @@ namespace Lanlara.Xml
                         if (numAttribute != null)
                             nodeCopy.Attributes.Append(numAttribute);
 
-                        if (XmlWithSchemaDocument.GetSchemaAttributeInternal(
+                        if (GetSchemaAttributeInternal(
                                 GetSchemaElement(insertedNode), "Lanlara:ReadOnly", false))
                             XmlWithSchemaDocument.SetNodeChildrenReadOnly(nodeCopy, true, false);
 

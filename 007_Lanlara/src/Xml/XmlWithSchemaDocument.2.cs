@@ -579,7 +579,7 @@ namespace Lanlara.Xml
                 // as it is. Otherwise the file bytes are read and stored under the bare file name.
                 if (!string.IsNullOrEmpty(realName))
                 {
-                  dbConnection.SaveFile(path, realName);
+                  dbConnection.SaveFile(path, realName, true);
                 }
                 else
                 {

@@ -217,7 +217,7 @@ namespace Lanlara.Xml
 						if (dropDictionary) // пересоздаем таблицы
 						{
 							// Создаем таблицы в бд
-							DatabaseUpdater.UpdateTables(Schema, db, db.IsStoreAsXml ? DatabaseUpdater.ConvertDatabaseOption.GenerateRootXml : DatabaseUpdater.ConvertDatabaseOption.GenerateTables, true, Progress, null);
+							DatabaseUpdater.UpdateTables(Schema, db, db.IsStoreAsXml ? DatabaseUpdater.ConvertDatabaseOption.None : DatabaseUpdater.ConvertDatabaseOption.FromXmlToNonXml, true, Progress, null);
 
 							// Копируем все таблицы в новую бд, если нужно
 							if (!SaveToDBCopyAllDatabaseHelper(newDatabase, silent))

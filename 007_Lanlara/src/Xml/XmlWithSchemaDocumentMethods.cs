@@ -394,7 +394,7 @@ namespace Lanlara.Xml
         {
             if (schema != null)
             {
-                foreach (var element in schema.Elements.Values)
+                foreach (XmlSchemaElement element in schema.Elements.Values)
                 {                    
                     var schemaVersion = GetSchemaAttribute(element, "Lanlara:SchemaVersion", (string)null);
                     if (schemaVersion != null)

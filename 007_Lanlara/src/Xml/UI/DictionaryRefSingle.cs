@@ -506,7 +506,7 @@ namespace Lanlara.Xml.UI
             this.filterTextBox = new Nevron.UI.WinForm.Controls.NTextBox();
             this.applyButton = new Nevron.UI.WinForm.Controls.NButton();
             this.filterGroupBox = new Nevron.UI.WinForm.Controls.NGroupBox();
-		    this.nodePageNavigator = new Lanlara.Xml.UI.NodePageNavigator();
+		    this.nodePageNavigator = new Lanlara.Xml.NodePageNavigator();
 		    this.NDecorator1 = new Nevron.UI.WinForm.Controls.NDecorator();
             this.filterGroupBox.SuspendLayout();
 		    ((System.ComponentModel.ISupportInitialize)(this.NDecorator1)).BeginInit();

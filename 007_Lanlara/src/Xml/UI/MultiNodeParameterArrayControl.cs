@@ -140,7 +140,7 @@ namespace Lanlara.Xml.UI
             {
                 string editorName = XmlWithSchemaDocument.GetSchemaAttribute(parameterSchema, "Lanlara:Editor");                
                 CustomDialog dlg = new SelectOrderedSetDialog();
-                dlg.Text = Messages.Get("SelectNode");                
+                (dlg as SelectOrderedSetDialog).Text = Messages.Get("SelectNode");                
                 if (editorName == "SelectOrderedSetDialog")
                 {
                     string editorParams = XmlWithSchemaDocument.GetSchemaAttribute(parameterSchema, "Lanlara:EditorParams");

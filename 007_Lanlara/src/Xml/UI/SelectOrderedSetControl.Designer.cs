@@ -31,11 +31,11 @@ namespace Lanlara.Xml.UI
 			this.panel1 = new System.Windows.Forms.Panel();
 			this.panel3 = new System.Windows.Forms.Panel();
 			this.selectedItemsListBox = new Nevron.UI.WinForm.Controls.NListBox();
-			this.quickFindVisibleTextBox = new Lanlara.Xml.UI.TextBoxWithPrompt();
+			this.quickFindVisibleTextBox = new Lanlara.Xml.TextBoxWithPrompt();
 			this.selectedItemsLabel = new System.Windows.Forms.Label();
 			this.panel2 = new System.Windows.Forms.Panel();
 			this.addAllAllButton = new Nevron.UI.WinForm.Controls.NButton();
-			this.quickFindAllTextBox = new Lanlara.Xml.UI.TextBoxWithPrompt();
+			this.quickFindAllTextBox = new Lanlara.Xml.TextBoxWithPrompt();
 			this.allItemsListBox = new Nevron.UI.WinForm.Controls.NListBox();
 			this.addItemButton = new Nevron.UI.WinForm.Controls.NButton();
 			this.moveDownButton = new Nevron.UI.WinForm.Controls.NButton();
