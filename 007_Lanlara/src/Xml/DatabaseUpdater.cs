@@ -130,9 +130,9 @@ namespace Lanlara.Xml
                 // tables.
                 if (dropTablesFirst)
                 {
-                    dbConnection.DropDictionary(CreateTableType.DictionaryReferences, null, transacion);
+                    dbConnection.DropDictionary(CreateTableType.ForReferences, null, transacion);
 
-                    dbConnection.CreateDictionary(CreateTableType.DictionaryReferences, null, null, transacion);
+                    dbConnection.CreateDictionary(CreateTableType.ForReferences, null, null, transacion);
                 }
 
                 // firstIndex is true only for the first CreateDictionaryIndex call in the whole
@@ -344,12 +344,12 @@ namespace Lanlara.Xml
             {
                 // References are rebuilt only when the table is empty or its count came back as
                 // -1; a populated table is left untouched.
-                int numberOfReferences = dbConnection.GetNumberOfRecords(CreateTableType.DictionaryReferences);
+                int numberOfReferences = dbConnection.GetNumberOfRecords(CreateTableType.ForReferences);
                 if (numberOfReferences == 0 || numberOfReferences == -1)
                 {
                     LogRoute.Log.Write(Messages.Get("DatabaseUpdatingReferences"), LogRoute.Log.LogLevel.Information);
-                    dbConnection.CreateDictionary(CreateTableType.DictionaryReferences);
-                    dbConnection.CreateDictionary(CreateTableType.DictionaryReferencesHidden);
+                    dbConnection.CreateDictionary(CreateTableType.ForReferences);
+                    dbConnection.CreateDictionary(CreateTableType.ForReferencesBackup);
                     UniqueList<XmlSchemaElement> dictionariesSchemaWithSecurity = XmlWithSchemaDocument.GetDictionaries(schema);
 
                     bool saveAsXml = dbConnection.IsStoreAsXml;
@@ -380,7 +380,7 @@ namespace Lanlara.Xml
                         {
                             allRecords.Clear();
 
-                            List<CAnchor> ids = dbConnection.GetDictionaryRecords(dictionaries.Name, page, pageOffset, DictionarySortType.DisabledRecordsFirst);
+                            List<CAnchor> ids = dbConnection.GetDictionaryRecords(dictionaries.Name, page, pageOffset, DictionarySortType.SortByIdAsc);
 
                             if (progress != null)
                                 progress.Progress_TaskStarted(String.Format(Messages.Get("ProcessingNode"), XmlWithSchemaDocument.GetCaptionOrName(dictionaries, false)) + String.Format(" {0}/{1}", record, numberOfRecords), 0, false);
@@ -606,7 +606,7 @@ namespace Lanlara.Xml
                                 if (convert == ConvertDatabaseOption.FromXmlToNonXml || convert == ConvertDatabaseOption.CheckFromXmlToNonXml)
                                     dbConnection.IsStoreAsXml = true;
 
-                                List<CAnchor> ids = dbConnection.GetDictionaryRecords(dictionaries.Name, page, pageOffset, DictionarySortType.DisabledRecordsFirst);
+                                List<CAnchor> ids = dbConnection.GetDictionaryRecords(dictionaries.Name, page, pageOffset, DictionarySortType.SortByIdAsc);
                                 if (progress != null)
                                     progress.Progress_TaskStarted(String.Format(Messages.Get("ProcessingNode"), XmlWithSchemaDocument.GetCaptionOrName(dictionaries, false)) + String.Format(" {0}/{1}", record, numberOfRecords), 0, false);
                                 if (progress != null)
@@ -895,7 +895,7 @@ namespace Lanlara.Xml
 
                     for (int page = 0; page <= maxPage; page++)
                     {
-                        List<CAnchor> ids = dbConnection.GetDictionaryRecords(dictionaries.Name, page, pageOffset, DictionarySortType.DisabledRecordsFirst);
+                        List<CAnchor> ids = dbConnection.GetDictionaryRecords(dictionaries.Name, page, pageOffset, DictionarySortType.SortByIdAsc);
                         if (progress != null)
                             progress.Progress_TaskStarted(String.Format(Messages.Get("ProcessingNode"), XmlWithSchemaDocument.GetCaptionOrName(dictionaries, false)) + String.Format(" {0}/{1}", record, numberOfRecords), 0, false);
 

@@ -721,7 +721,7 @@ namespace Lanlara.Xml
                             if (!lockedNodes.ContainsKey(tParentRAnchor_F))
                             {
 
-                                if (database.LockRecord(tParentRAnchor_F, dictNode.ParentNode.Name, ref lockInfo))
+                                if (database.LockRecord(tParentRAnchor_F, dictNode.ParentNode.Name, out lockInfo))
                                 {
                                     lockedNodes.Add(tParentRAnchor_F, dictNode.ParentNode.Name);
                                     tRet = true;
@@ -740,7 +740,7 @@ namespace Lanlara.Xml
                         if (!lockedNodes.ContainsKey(dictRAnchor))
                         {
 
-                            if (database.LockRecord(dictRAnchor, dictNode.ParentNode.Name, ref lockInfo))
+                            if (database.LockRecord(dictRAnchor, dictNode.ParentNode.Name, out lockInfo))
                             {
                                 lockedNodes.Add(dictRAnchor, dictNode.ParentNode.Name);
 

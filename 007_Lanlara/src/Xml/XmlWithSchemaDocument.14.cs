@@ -459,7 +459,7 @@ namespace Lanlara.Xml
             var anchors = DBConnection.GetRecordsIdByIdentity(dictionaryName, text, true);
             if (anchors.Count > 0)
             {
-                List<ConfigDBRecord> records = DBConnection.LoadNodes(dictionaryName, anchors);
+                List<ConfigDBRecord> records = DBConnection.LoadNodes(dictionaryName, anchors, null);
                 foreach (ConfigDBRecord record in records)
                 {
                     // Records are parsed into a throwaway document so the main document is never
@@ -906,8 +906,8 @@ namespace Lanlara.Xml
                         }
                     }
 
-                    if (XmlWithSchemaDocument.GetSchemaAttributeInternal(
-                            XmlWithSchemaDocument.GetSchemaElement((XmlNodeCM)currentNode.ParentNode), "Lanlara:ReadOnly",
+                    if (GetSchemaAttributeInternal(
+                            GetSchemaElement((XmlNodeCM)currentNode.ParentNode), "Lanlara:ReadOnly",
                             false))
                         XmlWithSchemaDocument.SetNodeChildrenReadOnly(currentNode, true, false);
 

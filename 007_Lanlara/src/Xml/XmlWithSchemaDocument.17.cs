@@ -155,7 +155,7 @@ namespace Lanlara.Xml
         /// </summary>
         public int LoadFirstLevelOfDictionaryFromDB(XmlNodeCM nodeDictionary, string user, DictionarySortType dictionarySort)
         {
-            RemoveAllChildrenRecursivelyFromRootDictionary((XmlElementCM)nodeDictionary);
+            RemoveAllChildrenRecursivelyFromRootDictionary(nodeDictionary);
             XmlSchemaElement nodeDictionarySchema = GetSchemaElement(nodeDictionary);
             List<XmlSchemaElement> subDictionaries = this.GetSubDictionaries(GetSchemaElement(nodeDictionary));
 

@@ -495,7 +495,7 @@ namespace Lanlara.Xml
 						database.SaveNodes(
 							records, savedDbRecords, deadRecords, savedDbDeadRecords, referencesInfoListByCAnchor,
 							referencesInfoListByCAnchorToUpdate, linksInfoListByCAnchor, linksInfoListByCAnchorToUpdate,
-							silent ? null : this.Progress);
+							silent ? null : this.Progress, null);
 
 						List<CAnchor> savedAnchors = new List<CAnchor>(savedDbRecords.Count + savedDbDeadRecords.Count);
 						foreach (ConfigDBRecord record in savedDbDeadRecords)

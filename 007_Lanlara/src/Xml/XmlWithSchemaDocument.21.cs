@@ -34,7 +34,7 @@ namespace Lanlara.Xml
             var recordsForSaving = new List<ConfigDBRecord>();
 
             XmlSchemaElement dictionarySchema = GetSchemaElement(dictionaryNode);
-            List<CAnchor> dictionaryRecords = database.GetDictionaryRecords(((XmlElementCM)dictionaryNode).Name, pageNumber, pageNodeSize, DictionarySortType.Id);
+            List<CAnchor> dictionaryRecords = database.GetDictionaryRecords(((XmlElementCM)dictionaryNode).Name, pageNumber, pageNodeSize, DictionarySortType.SortByIdAsc);
 
             // The record element is taken as the first child in the dictionary schema, so the
             // dictionary schema must declare at least one child element.
@@ -161,8 +161,8 @@ namespace Lanlara.Xml
                     // remain in the target.
                     if (dropDictionary)
                     {
-                        newDatabase.DropDictionary(CreateTableType.File, null, null);
-                        newDatabase.CreateDictionary(CreateTableType.File);
+                        newDatabase.DropDictionary(CreateTableType.ForFiles, null, null);
+                        newDatabase.CreateDictionary(CreateTableType.ForFiles);
                     }
 
                     // Files are loaded and written in batches of 100, so at most 100 file bodies

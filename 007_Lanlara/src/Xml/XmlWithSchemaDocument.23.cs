@@ -444,7 +444,7 @@ namespace Lanlara.Xml
 			{
 				switch (this.sortType)
 				{
-				case DictionarySortType.Ascending:
+				case DictionarySortType.SortByIdAsc:
 					if (x == null && y == null)
 					{
 						return 0;
@@ -458,7 +458,7 @@ namespace Lanlara.Xml
 						return 1;
 					}
 					return CAnchor.Compare(x.GetRecordAnchor(), y.GetRecordAnchor());
-				case DictionarySortType.Descending:
+				case DictionarySortType.SortByIdDesc:
 					if (x == null && y == null)
 					{
 						return 0;

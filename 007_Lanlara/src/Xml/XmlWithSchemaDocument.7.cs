@@ -42,7 +42,7 @@ namespace Lanlara.Xml
             CAnchor anchorRef = GetRecordAnchorRef(newNode, true);
             // Only read when checkParentAnchor is set; otherwise the empty anchor is passed on to
             // the propagation.
-            CAnchor parentAnchor = checkParentAnchor ? this.GetRecordAnchor(newNode.ParentNode, true) : CAnchor.Empty();
+            CAnchor parentAnchor = checkParentAnchor ? GetRecordAnchor(newNode.ParentNode, true) : CAnchor.Empty();
             var newNodeParentSchemaElement = this.GetSchemaElement(newNode.ParentNode);
             // The temp anchor is only checked when one exists and the schema of newNode's parent
             // is not marked Lanlara:Creatable.
@@ -452,7 +452,7 @@ namespace Lanlara.Xml
                     string dictionaryIdentityPath = this.GetSchemaAttributeInternal(dictionaryNodeSchema, "Lanlara:Identity", null);
                     if (dictionaryIdentityPath != null)
                     {
-                        linkNode = this.LookForIdentityNode(dictionary.ParentNode, dictionaryNodeSchema.Name,
+                        linkNode = LookForIdentityNode(dictionary.ParentNode, dictionaryNodeSchema.Name,
                                                                 null, dictionaryIdentityPath.Split(new char[] { '\\', '/' }), anchorIdentityValue);
                     }
                     else
@@ -525,7 +525,7 @@ namespace Lanlara.Xml
                 {
                     // Remembers which records were created or found through this owner's identity
                     // fields, keyed by the owner's record anchor.
-                    CAnchor ownerAnchor = this.GetRecordAnchor(childNode.ParentNode);
+                    CAnchor ownerAnchor = GetRecordAnchor(childNode.ParentNode);
                     if (!this.createdByAnchorIdentityAnchor.ContainsKey(ownerAnchor))
                     {
                         this.createdByAnchorIdentityAnchor.Add(ownerAnchor, new UniqueList<CAnchor>());
@@ -672,7 +672,7 @@ namespace Lanlara.Xml
                 foreach (XmlNodeCM linked in this.linksToNode[nodeSchema])
                 {
                     // Only linked nodes inside the changed node's subtree are refreshed.
-                    if (this.IsParentOf(node, linked.ParentNode))
+                    if (IsParentOf(node, linked.ParentNode))
                     {
                         this.LinkNodes(linked.ParentNode);
                     }

@@ -981,7 +981,7 @@ namespace Lanlara.Xml
         /// possible only when nodeSchema is given, and the schema is climbed in step with the
         /// nodes.
         /// </summary>
-        public static XmlNodeCM GetDictionaryForNode(XmlNodeCM node, XmlSchemaElement nodeSchema, bool stopAtSubdictionary)
+        public static XmlNodeCM GetDictionaryForNode(XmlNodeCM node, XmlSchemaElement nodeSchema, bool stopAtSubdictionary = false)
         {
             XmlNodeCM curNode = (node != null)? (XmlNodeCM) node.ParentNode : null;
             if (nodeSchema == null) {
