@@ -34,7 +34,7 @@ namespace Lanlara.Xml
 		/// <param name="nodeDictionary">Строится из НДА. Если пришел список для конкретного НДА, то первым идет id НДА Const.Empty</param>
 		/// <param name="loadSubdictionariesFromTables">Не достаются ли подсловари, перечисленные в схеме с map-атрибутом,</param>
    public void LoadDictionaryByFilterFromDB(XmlNodeCM nodeDictionary, List<CAnchor> filteredNodes, 
-				                                 bool loadSubdictionariesFromTables, bool clearRecords, bool loadIdentityOnly)
+				                                 bool loadSubdictionariesFromTables = true, bool clearRecords = false, bool loadIdentityOnly = false)
    {
       // Passing null starts a fresh cleared-flag map for sub-dictionaries.
       LoadDictionaryByFilterFromDB(nodeDictionary, filteredNodes, loadSubdictionariesFromTables, clearRecords, loadIdentityOnly, null);
@@ -158,9 +158,9 @@ namespace Lanlara.Xml
 		/// <param name="toDate">Дата, по которую</param>
 		/// <param name="user">Пользователь, чьи документы</param>
 		/// <param name="loadIdentityOnly">Загрузить только идентификатор нода в .xml.InnerText</param>
-		public void LoadDictionaryFromDB(XmlNodeCM nodeDictionary, DateTime? fromDate, DateTime? toDate, string user, 
-				int pageNumber, int numberOfRecordsForPage, bool deleteDuplicates, bool loadSubdictionariesFromTables, 
-				DictionarySortType dictionarySort, bool loadIdentityOnly)
+		public void LoadDictionaryFromDB(XmlNodeCM nodeDictionary, DateTime? fromDate = null, DateTime? toDate = null, string user = null, 
+				int pageNumber = 0, int numberOfRecordsForPage = 0, bool deleteDuplicates = true, bool loadSubdictionariesFromTables = true, 
+				DictionarySortType dictionarySort = DictionarySortType.SortByIdAsc, bool loadIdentityOnly = false)
 		{
 			// The dictionary is cleared first, so each call replaces its contents, for example a
 			// single page, and never adds to them.

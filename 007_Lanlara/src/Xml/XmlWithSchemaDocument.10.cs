@@ -704,6 +704,26 @@ namespace Lanlara.Xml
 			return IsBadValueOfSimpleType(node, GetSchemaElement(node), value, ref reasonMessage);
 		}
 
+		/// <summary>
+		/// The pattern facet of the element's simple type as a regular expression for the whole
+		/// value, or null when the type has none.
+		/// </summary>
+		public static string GetMask(Type propertyType, XmlNodeCM node, XmlSchemaElement schemaElement)
+		{
+			XmlSchemaSimpleType simpleType = CheckSchemaSimpleType(schemaElement);
+			XmlSchemaSimpleTypeRestriction restriction = simpleType != null ? simpleType.Content as XmlSchemaSimpleTypeRestriction : null;
+			if (restriction != null)
+			{
+				foreach (XmlSchemaObject facet in restriction.Facets)
+				{
+					XmlSchemaPatternFacet pattern = facet as XmlSchemaPatternFacet;
+					if (pattern != null)
+						return "^(" + pattern.Value + ")$";
+				}
+			}
+			return null;
+		}
+
 		public static bool IsCreatableParent(XmlSchemaElement schemaElement)
 		{
 			bool result = false;

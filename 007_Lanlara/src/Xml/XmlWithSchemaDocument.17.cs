@@ -153,7 +153,7 @@ namespace Lanlara.Xml
         /// first. In XML storage mode a single query for the list itself is made with no column
         /// list; otherwise one query per record schema with its column list. Always returns 0.
         /// </summary>
-        public int LoadFirstLevelOfDictionaryFromDB(XmlNodeCM nodeDictionary, string user, DictionarySortType dictionarySort)
+        public int LoadFirstLevelOfDictionaryFromDB(XmlNodeCM nodeDictionary, string user = null, DictionarySortType dictionarySort = DictionarySortType.SortByIdAsc)
         {
             RemoveAllChildrenRecursivelyFromRootDictionary(nodeDictionary);
             XmlSchemaElement nodeDictionarySchema = GetSchemaElement(nodeDictionary);
@@ -387,7 +387,7 @@ namespace Lanlara.Xml
         /// allLoadedNodes so the same anchor is served from there next time.
         /// </summary>
         public XmlNodeCM LoadXmlNode(string dictionaryName, CAnchor anchorRef, 
-            bool forceLoad, bool tryLoadAllDictionary, 
+            bool forceLoad, bool tryLoadAllDictionary = true, 
             Dictionary<CAnchor, XmlNodeCM> allLoadedNodes = null,
             HashSet<XmlNodeCM> partialNodes = null,
             bool useDocumentCaches = true)

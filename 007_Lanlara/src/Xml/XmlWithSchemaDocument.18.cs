@@ -733,8 +733,8 @@ namespace Lanlara.Xml
         /// <param name="excludeFromLoading">Не загружать из БД, если не найдена в текущем документе</param>
         public void LoadOnlyReferencedNodes(Dictionary<XmlNodeCM, UniqueList<CAnchor>> listDictionaries,
             Dictionary<XmlNodeCM, UniqueList<CAnchor>> alreadyLoadedDictionaries, bool needRemoveOld,
-            HashSet<XmlNodeCM> needRemoveOldSet, HashSet<XmlNodeCM> excludeFromLoading,
-            bool keepExisting, ProgressIndication progressI)
+            HashSet<XmlNodeCM> needRemoveOldSet, HashSet<XmlNodeCM> excludeFromLoading = null,
+            bool keepExisting = false, ProgressIndication progressI = null)
         {
             // Forwards with null for the loaded-subdictionaries map, so every referenced
             // sub-dictionary is treated as not yet loaded.

@@ -527,7 +527,8 @@ namespace Lanlara.Xml
 			OK,
 			DontSave,
 			NothingToSave,
-			PartialSaved
+			PartialSaved,
+			ValidationError
 		}
 		public class DifferenceParameterInfo
 		{
