@@ -380,7 +380,7 @@ namespace Lanlara.Xml
                         {
                             allRecords.Clear();
 
-                            List<CAnchor> ids = dbConnection.GetDictionaryRecords(dictionaries.Name, page, pageOffset, DictionarySortType.SortByIdAsc);
+                            List<CAnchor> ids = dbConnection.GetDictionaryRecords(dictionaries.Name, page, pageOffset, DictionarySortType.DisabledRecordsFirst);
 
                             if (progress != null)
                                 progress.Progress_TaskStarted(String.Format(Messages.Get("ProcessingNode"), XmlWithSchemaDocument.GetCaptionOrName(dictionaries, false)) + String.Format(" {0}/{1}", record, numberOfRecords), 0, false);
@@ -606,7 +606,7 @@ namespace Lanlara.Xml
                                 if (convert == ConvertDatabaseOption.FromXmlToNonXml || convert == ConvertDatabaseOption.CheckFromXmlToNonXml)
                                     dbConnection.IsStoreAsXml = true;
 
-                                List<CAnchor> ids = dbConnection.GetDictionaryRecords(dictionaries.Name, page, pageOffset, DictionarySortType.SortByIdAsc);
+                                List<CAnchor> ids = dbConnection.GetDictionaryRecords(dictionaries.Name, page, pageOffset, DictionarySortType.DisabledRecordsFirst);
                                 if (progress != null)
                                     progress.Progress_TaskStarted(String.Format(Messages.Get("ProcessingNode"), XmlWithSchemaDocument.GetCaptionOrName(dictionaries, false)) + String.Format(" {0}/{1}", record, numberOfRecords), 0, false);
                                 if (progress != null)
@@ -895,7 +895,7 @@ namespace Lanlara.Xml
 
                     for (int page = 0; page <= maxPage; page++)
                     {
-                        List<CAnchor> ids = dbConnection.GetDictionaryRecords(dictionaries.Name, page, pageOffset, DictionarySortType.SortByIdAsc);
+                        List<CAnchor> ids = dbConnection.GetDictionaryRecords(dictionaries.Name, page, pageOffset, DictionarySortType.DisabledRecordsFirst);
                         if (progress != null)
                             progress.Progress_TaskStarted(String.Format(Messages.Get("ProcessingNode"), XmlWithSchemaDocument.GetCaptionOrName(dictionaries, false)) + String.Format(" {0}/{1}", record, numberOfRecords), 0, false);
 

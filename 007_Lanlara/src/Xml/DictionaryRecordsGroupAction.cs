@@ -69,7 +69,7 @@ namespace Lanlara.Xml
                         result = false;
                         break;
                     }
-                    var recordPages = dbConnection.GetDictionaryRecords(nodeDictionarySchema.Name, page, pageNodeSize, DictionarySortType.SortByCreationDateOldFirst);
+                    var recordPages = dbConnection.GetDictionaryRecords(nodeDictionarySchema.Name, page, pageNodeSize, DictionarySortType.Date);
                     // &= keeps a failed page's false but still processes the pages after it.
                     result &= ProcessHelper(recordPages, ProcessFunc, counter, numberOfRecords);
                     // The counter is the number of records before the next page, shown as

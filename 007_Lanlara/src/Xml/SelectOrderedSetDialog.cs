@@ -409,7 +409,7 @@ namespace Lanlara.Xml
                 {
                     if (string.IsNullOrEmpty(anchorRefFilter) && string.IsNullOrEmpty(anchorXPath))
                     {
-                        List<ConfigDBRecordBase> infos = tmpDocument.DBConnection.GetDictionaryRecordsInfo(dictionaryName, 0, 0, DictionarySortType.SortByIdAsc);
+                        List<ConfigDBRecordBase> infos = tmpDocument.DBConnection.GetDictionaryRecordsInfo(dictionaryName, 0, 0, DictionarySortType.None);
                         bool isStoreAsXml = tmpDocument.DBConnection.IsStoreAsXml;
                         Dictionary<XmlSchemaElement, List<string>> dicColumns = XmlWithSchemaDocument.GetRecordColumns(savingDictionarySchema);
                         foreach (ConfigDBRecordBase info in infos)

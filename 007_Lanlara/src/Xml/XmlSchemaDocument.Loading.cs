@@ -160,7 +160,7 @@ namespace Lanlara.Xml
 		/// <param name="loadIdentityOnly">Загрузить только идентификатор нода в .xml.InnerText</param>
 		public void LoadDictionaryFromDB(XmlNodeCM nodeDictionary, DateTime? fromDate = null, DateTime? toDate = null, string user = null, 
 				int pageNumber = 0, int numberOfRecordsForPage = 0, bool deleteDuplicates = true, bool loadSubdictionariesFromTables = true, 
-				DictionarySortType dictionarySort = DictionarySortType.SortByIdAsc, bool loadIdentityOnly = false)
+				DictionarySortType dictionarySort = DictionarySortType.None, bool loadIdentityOnly = false)
 		{
 			// The dictionary is cleared first, so each call replaces its contents, for example a
 			// single page, and never adds to them.

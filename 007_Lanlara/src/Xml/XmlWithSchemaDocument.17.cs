@@ -153,7 +153,7 @@ namespace Lanlara.Xml
         /// first. In XML storage mode a single query for the list itself is made with no column
         /// list; otherwise one query per record schema with its column list. Always returns 0.
         /// </summary>
-        public int LoadFirstLevelOfDictionaryFromDB(XmlNodeCM nodeDictionary, string user = null, DictionarySortType dictionarySort = DictionarySortType.SortByIdAsc)
+        public int LoadFirstLevelOfDictionaryFromDB(XmlNodeCM nodeDictionary, string user = null, DictionarySortType dictionarySort = DictionarySortType.None)
         {
             RemoveAllChildrenRecursivelyFromRootDictionary(nodeDictionary);
             XmlSchemaElement nodeDictionarySchema = GetSchemaElement(nodeDictionary);

@@ -748,7 +748,7 @@ namespace Lanlara.Xml
             ProcessNodeRemovedEvents = true;
             ProcessNodeChangedEvents = true;
             DoLockRecords = true;
-            DictionarySort = DictionarySortType.SortByIdAsc;
+            DictionarySort = DictionarySortType.None;
             CanUseLocalReferenceChanges = false;
             ExpandAnchorRefs = true;
             configManagerSecurityInstance = security;

@@ -425,7 +425,7 @@ namespace Lanlara.Xml.UI
                     // When there is no name filter, a fixed page of up to 200 records is loaded
                     // for the current page. Otherwise the filtered id list decides which records
                     // are loaded.
-                    cachedRecords = document.DBConnection.GetDictionaryRecordsInfo(dictionaryName, nodePageNavigator.CurrentPage, numberOfRecordsForCache, DictionarySortType.SortByIdAsc);
+                    cachedRecords = document.DBConnection.GetDictionaryRecordsInfo(dictionaryName, nodePageNavigator.CurrentPage, numberOfRecordsForCache, DictionarySortType.None);
                 }
                 else
                 {
@@ -855,7 +855,7 @@ namespace Lanlara.Xml.UI
             // empty filter while no filter is active does nothing.
             if (filterNodePage != null || !string.IsNullOrEmpty(filterValue))
             {
-                filterNodePage = !string.IsNullOrEmpty(filterValue) ? document.DBConnection.GetRecordsIdByIdentity(dictionaryName, filterValue, false, DictionarySortType.SortByIdAsc) : null;
+                filterNodePage = !string.IsNullOrEmpty(filterValue) ? document.DBConnection.GetRecordsIdByIdentity(dictionaryName, filterValue, false, DictionarySortType.None) : null;
                 // The filtered result is capped at one page, because the navigator offers no
                 // paging over filter results. Matches after the first 200 are dropped.
                 if (filterNodePage != null && filterNodePage.Count > numberOfRecordsForCache)

@@ -109,7 +109,7 @@ namespace Lanlara.Xml.UI
                     if (filterNodePage == null)
                     {
                         dbConnection.GetDictionaryRecordsInfoAsync(dictionarySchemaName, nodePageNavigator.CurrentPage,
-                            numberOfRecordsForCache, DictionarySortType.SortByCreationDateOldFirst, terminalRecords, waiter);
+                            numberOfRecordsForCache, DictionarySortType.Date, terminalRecords, waiter);
                     }
                     else
                     {
@@ -173,7 +173,7 @@ namespace Lanlara.Xml.UI
                 }
                 else
                 {
-                    filterNodePage = dbConnection.GetRecordsIdByIdentity(dictionarySchemaName, filterValue, false, DictionarySortType.SortByCreationDateOldFirst);
+                    filterNodePage = dbConnection.GetRecordsIdByIdentity(dictionarySchemaName, filterValue, false, DictionarySortType.Date);
                     // At most one page of matches is kept, e.g. 1500 matches at 1000 per page
                     // keeps the first 1000. A null result leaves the dialog in paging mode.
                     if (filterNodePage != null && numberOfRecordsForCache > 0 && filterNodePage.Count > numberOfRecordsForCache)
