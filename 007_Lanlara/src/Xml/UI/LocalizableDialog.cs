@@ -35,7 +35,10 @@ namespace Lanlara.Xml.UI
         {
             foreach (Control control in controls)
             {
-                control.Text = LocalizeString(control.Text);
+                // Only texts holding a key are set, so controls whose text is their value keep it.
+                string text = LocalizeString(control.Text);
+                if (text != control.Text)
+                    control.Text = text;
 
                 if (control is DataGridView grid)
                 {
