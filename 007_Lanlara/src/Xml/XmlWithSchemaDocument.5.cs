@@ -12,14 +12,9 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.XPath;
 
-using Valritro.Log;
 
 using Lanlara.ConfigMaster.Attributes;
-using Lanlara.DatabaseUtil;
 using Lanlara.LogRoute;
-using Lanlara.Messages;
-using Lanlara.Untils;
-using Lanlara.WinAPI;
 
 namespace Lanlara.Xml
 {
@@ -443,7 +438,7 @@ namespace Lanlara.Xml
         /// <param name="parent">пїЅпїЅпїЅп.</param>
         /// <param name="child">пїЅпїЅпїЅпїЅ.</param>
         /// <param name="setModified">пїЅ пїЅп.пїЅ., пїЅпїЅпїЅпїЅ пїЅпїЅпїЅпїЅпïїЅп пїЅпїЅпїЅпїЅпїЅпïїЅп п Modified=true.</param>
-        public void RemoveChildNode(XmlNodeCM parent, XmlNodeCM child, bool setModified)
+        public void RemoveChildNode(XmlNodeCM parent, XmlNodeCM child, bool setModified = true)
         {
             RemoveChildNodeHelper(parent, child, setModified, true);
         }
@@ -510,7 +505,7 @@ namespace Lanlara.Xml
         }
 
 
-        public void RemoveChildNodeRecursively(XmlNodeCM parent, XmlNodeCM child, bool setModified)
+        public void RemoveChildNodeRecursively(XmlNodeCM parent, XmlNodeCM child, bool setModified = false)
         {
             // Element children are removed depth-first, and the loop stops at the first
             // non-element child. That child and any later children stay attached to the removed

@@ -9,12 +9,8 @@ using System.Xml.XPath;
 using Lanlara.ConfigMaster.Attributes;
 using Lanlara.DB;
 using Lanlara.LogRoute;
-using Lanlara.WinAPI;
 using Nevron.GraphicsCore;
-using Nevron.Layout;
 using Nevron.UI;
-using Nevron.UI.WinForm.Docking;
-using Nevron.UI.WinForm.Menu;
 using System.Globalization;
 
 namespace Lanlara.Xml.UI
@@ -429,7 +425,7 @@ namespace Lanlara.Xml.UI
                     // When there is no name filter, a fixed page of up to 200 records is loaded
                     // for the current page. Otherwise the filtered id list decides which records
                     // are loaded.
-                    cachedRecords = document.DBConnection.GetDictionaryRecordsInfo(dictionaryName, nodePageNavigator.CurrentPage, numberOfRecordsForCache);
+                    cachedRecords = document.DBConnection.GetDictionaryRecordsInfo(dictionaryName, nodePageNavigator.CurrentPage, numberOfRecordsForCache, DictionarySortType.None);
                 }
                 else
                 {
@@ -510,7 +506,7 @@ namespace Lanlara.Xml.UI
             this.filterTextBox = new Nevron.UI.WinForm.Controls.NTextBox();
             this.applyButton = new Nevron.UI.WinForm.Controls.NButton();
             this.filterGroupBox = new Nevron.UI.WinForm.Controls.NGroupBox();
-		    this.nodePageNavigator = new Lanlara.Xml.UI.NodePageNavigator();
+		    this.nodePageNavigator = new Lanlara.Xml.NodePageNavigator();
 		    this.NDecorator1 = new Nevron.UI.WinForm.Controls.NDecorator();
             this.filterGroupBox.SuspendLayout();
 		    ((System.ComponentModel.ISupportInitialize)(this.NDecorator1)).BeginInit();
@@ -599,7 +595,7 @@ namespace Lanlara.Xml.UI
 		    this.nodePageNavigator.AllowFind = true;
 		    this.nodePageNavigator.Anchor = ((AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right));
 		    this.nodePageNavigator.CurrentPage = 0;
-		    this.nodePageNavigator.FilterBy = default(FilterBy);
+		    this.nodePageNavigator.FilterBy = 0;
 		    this.nodePageNavigator.FilterValue = "";
 		    this.nodePageNavigator.IsUseHistory = false;
 		    this.nodePageNavigator.Location = new System.Drawing.Point(13, 300);
