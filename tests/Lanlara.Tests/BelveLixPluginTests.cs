@@ -1,4 +1,5 @@
 using System;
+using System.Data.Odbc;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -106,6 +107,77 @@ namespace Lanlara.Tests
                 ((Form)App.Window.MainWindowInstance).Dispose();
                 Directory.Delete(Folder, true);
             }
+        }
+
+        /// <summary>
+        /// An empty database of its own on the PostgreSQL of test.sh (the DSN "Lanlara" with
+        /// another Database=), opened as the program opens it, dropped afterwards.
+        /// </summary>
+        private sealed class TestDatabase : IDisposable
+        {
+            private readonly string name = "lanlara_t015_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            public readonly DatabaseWrapper Connection;
+
+            public TestDatabase()
+            {
+                AdminExecute("CREATE DATABASE " + name);
+                Connection = new DatabaseWrapper { UserName = "tester" };
+                Connection.Open("DSN=Lanlara;Database=" + name + ";");
+                Connection.UserName = "tester";
+            }
+
+            private static void AdminExecute(string sql)
+            {
+                using (var connection = new OdbcConnection("DSN=Lanlara;"))
+                {
+                    connection.Open();
+                    using (var command = new OdbcCommand(sql, connection))
+                        command.ExecuteNonQuery();
+                }
+            }
+
+            public string Text(string file)
+            {
+                return Encoding.UTF8.GetString(Connection.LoadFile(file));
+            }
+
+            public void Dispose()
+            {
+                Connection.Close();
+                AdminExecute("DROP DATABASE IF EXISTS " + name + " WITH (FORCE)");
+            }
+        }
+
+        /// <summary>
+        /// The program's security with "tester" signed in as an administrator. Its schema is one
+        /// the program loads through the signature check, which refuses it here; the security
+        /// begins behind it, as the 007 tests do: the schema read with
+        /// LoadSchemaWithoutValidateCRC is given to it where its Load puts it.
+        /// </summary>
+        private static ConfigMaster.ConfigManagerSecurity SignedInAdministrator()
+        {
+            string path = Path.GetTempFileName();
+            XmlSchema schema;
+            try
+            {
+                using (Stream resource = ResourceLibrary.ResourceLibrary.GetResource("Lanlara.ResourceLibrary.Schemas.ConfigManagerSecurity.xsd"))
+                using (FileStream file = File.Create(path))
+                    resource.CopyTo(file);
+                schema = XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(path);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+            var security = new ConfigMaster.ConfigManagerSecurity(null);
+            typeof(ConfigMaster.ConfigManagerSecurity).GetField("doc", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(security, new XmlWithSchemaDocument(schema, false, false, security, null) { ExpandAnchorRefs = false });
+            typeof(ConfigMaster.ConfigManagerSecurity).GetMethod("LoadHelper", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(security, null);
+            ConfigMaster.ConfigManagerUserGroup administrators = security.AddGroup("Administrators");
+            administrators.IsAdminGroup = true;
+            security.SetGroupForUser(security.AddUser("tester"), administrators);
+            Assert.True(security.LoginAs("tester", null, "Administrators"));
+            return security;
         }
 
         private static void WriteZip(string fileName, params Tuple<string, string>[] entries)
@@ -219,6 +291,14 @@ namespace Lanlara.Tests
                 button.PerformClick();
                 return true;
             };
+        }
+
+        /// <summary>
+        /// Answers the message box of that caption with the button of that text.
+        /// </summary>
+        private static Func<Form, bool> Message(string caption, string buttonText)
+        {
+            return form => form.Text == caption && Choose(buttonText)(form);
         }
 
         private static System.Collections.Generic.IEnumerable<Control> Descendants(Control control)
@@ -377,6 +457,44 @@ namespace Lanlara.Tests
                 Assert.NotEqual(XmlWithSchemaDocument.GetRecordAnchor(template), XmlWithSchemaDocument.GetRecordAnchor(added));
                 Assert.Equal(new[] { "Lake Rd 2", "SN-022", "POS001" }, new[] { Child(replaced, "Address"), Child(replaced, "SerialNo"), XmlWithSchemaDocument.GetNode(replaced, registered + "VirtualPOSID").InnerText });
                 Assert.Equal(new[] { "Main St 1", "SN-001" }, new[] { Child(template, "Address"), Child(template, "SerialNo") });
+            }
+        }
+    
+        [Fact]
+        public void SignKeyPairIsGeneratedIntoTheDatabaseOnceAndRefusedWhenThere()
+        {
+            using (var db = new TestDatabase())
+            using (var host = new Host(security: SignedInAdministrator(), db: db.Connection))
+            {
+                host.ShowWindow();
+                host.Select(host.Record("TerminalPreset", "10000001"));
+                Func<Form, bool> generate = dialog =>
+                {
+                    if (!Is(dialog, "GenerateSignKeyPairDialog"))
+                        return false;
+                    Post(dialog, "generateButton");
+                    return true;
+                };
+                Drive(() => host.Command("BelveLixItemSignKeyPairGenerate").PerformClick(),
+                    generate,
+                    Message("GenerateSignKeyPairDialogCaption_BRAVADOR", "OK"),
+                    dialog => { if (!Is(dialog, "GenerateSignKeyPairDialog")) return false; Click(dialog, "exitButton"); return true; });
+
+                var rsa = new System.Security.Cryptography.RSACryptoServiceProvider();
+                rsa.FromXmlString(db.Text("CMSignPrivateKey"));
+                System.Security.Cryptography.RSAParameters key = rsa.ExportParameters(true);
+                Assert.Equal(128, key.Modulus.Length);
+                string publicKey = "Modulus=" + HexCoder.FromByteToHex(key.Modulus) + "\r\nExponent=" + HexCoder.FromByteToHex(key.Exponent);
+                Assert.Equal(publicKey, db.Text("CMSignPublicKey"));
+                Assert.Equal(publicKey, db.Text("CMSignPublicKey.bak"));
+                Assert.Equal(db.Text("CMSignPrivateKey"), db.Text("CMSignPrivateKey.bak"));
+
+                // a second pair is refused: the first stays
+                Drive(() => host.Command("BelveLixItemSignKeyPairGenerate").PerformClick(),
+                    generate,
+                    Message("Error", "OK"),
+                    dialog => { if (!Is(dialog, "GenerateSignKeyPairDialog")) return false; Click(dialog, "exitButton"); return true; });
+                Assert.Equal(publicKey, db.Text("CMSignPublicKey"));
             }
         }
     }
