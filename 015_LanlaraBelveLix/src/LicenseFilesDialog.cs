@@ -187,8 +187,9 @@ namespace Lanlara.BelveLix
                 this.creationDateColumnDataGridViewTextBoxColumn,
                 this.loginColumnDataGridViewTextBoxColumn,
                 this.linkedColumnDataGridViewTextBoxColumn});
-            this.licensesDataGridView.DataMember = "LicensesDataTable";
-            this.licensesDataGridView.DataSource = this.licensesDataSet;
+            // Bound to the table itself, as the code binds it again after each reload (a DataMember
+            // of the data set would stay behind on a table on Mono).
+            this.licensesDataGridView.DataSource = this.licensesDataTable;
             this.licensesDataGridView.GridColor = Color.FromArgb(180, 180, 180);
             this.licensesDataGridView.Location = new Point(4, 4);
             this.licensesDataGridView.Name = "licensesDataGridView";

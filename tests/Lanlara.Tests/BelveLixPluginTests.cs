@@ -220,8 +220,8 @@ namespace Lanlara.Tests
                             next++;
                             watch.Restart();
                         }
-                        else if (watch.Elapsed > TimeSpan.FromMinutes(1))
-                            throw new TimeoutException("answer " + next + " not given; on top: " + (top != null ? top.GetType().Name + " " + top.Text : "nothing"));
+                        else if (watch.Elapsed > TimeSpan.FromSeconds(30))
+                            throw new TimeoutException("answer " + next + " not given; on top: " + (top != null ? top.GetType().Name + " " + top.Text + ": " + string.Join(" ", Descendants(top).OfType<Label>().Select(l => l.Text)) : "nothing"));
                     }
                     catch (Exception e)
                     {
@@ -495,6 +495,71 @@ namespace Lanlara.Tests
                     Message("Error", "OK"),
                     dialog => { if (!Is(dialog, "GenerateSignKeyPairDialog")) return false; Click(dialog, "exitButton"); return true; });
                 Assert.Equal(publicKey, db.Text("CMSignPublicKey"));
+            }
+        }
+    
+        private static string[][] Rows(Form dialog, string grid, params string[] columns)
+        {
+            var table = (System.Data.DataTable)Find<DataGridView>(dialog, grid).DataSource;
+            return table.Rows.Cast<System.Data.DataRow>().Select(r => columns.Select(c => Convert.ToString(r[c])).ToArray()).OrderBy(r => r[0]).ToArray();
+        }
+
+        [Fact]
+        public void LicenceFilesOfAFolderAreImportedListedAndLinkedToTheTerminalsOfTheirSerialNumbers()
+        {
+            using (var db = new TestDatabase())
+            using (var host = new Host(security: SignedInAdministrator(), db: db.Connection))
+            {
+                host.ShowWindow();
+                host.Select(host.App.Document.GetNode("InstallationPreset"));
+                string licences = Path.Combine(host.Folder, "licences");
+                Directory.CreateDirectory(Path.Combine(licences, "more"));
+                File.WriteAllText(Path.Combine(licences, "SN-001.tlv"), "licence of SN-001");
+                File.WriteAllText(Path.Combine(licences, "more", "SN-999.tlv"), "licence of SN-999");
+                File.WriteAllText(Path.Combine(licences, "readme.txt"), "not a licence");
+                Form licenceDialog = null;
+                Drive(() => host.Command("BelveLixItemLoadLicenses").PerformClick(),
+                    dialog =>
+                    {
+                        if (!Is(dialog, "LicenseFilesDialog"))
+                            return false;
+                        licenceDialog = dialog;
+                        Assert.Empty(Rows(dialog, "licensesDataGridView", "FileNameColumn"));
+                        SetField(dialog, "savedFolderName", licences);
+                        Post(dialog, "addFileButton");
+                        return true;
+                    },
+                    AcceptFolderBrowser,
+                    Choose("LoadAllLicenses_BRAVADOR"),
+                    dialog =>
+                    {
+                        if (dialog != licenceDialog)
+                            return false;
+                        Assert.Equal(new[] { "SN-001.tlv", "SN-999.tlv" }, Rows(dialog, "licensesDataGridView", "FileNameColumn").Select(r => r[0]));
+                        Click(dialog, "okButton");
+                        return true;
+                    });
+
+                // stored in the database among the licences of the first product, by the file they came from
+                string stored = db.Connection.GetFilesNamesStartedEndedWith("%licenses|UNIPOS%", "SN-001.tlv").Single().fileName;
+                Assert.Equal(DatabaseUtil.MakeFileNameWithGroup(Path.Combine(licences, "SN-001.tlv"), "licenses|UNIPOS"), stored);
+                Assert.Equal("licence of SN-001", db.Text(stored));
+                // the terminal of that serial number is licensed now, the other one not
+                XmlNodeCM log = host.App.Document.GetDictionaryRecord(XmlWithSchemaDocument.GetRecordAnchorRef(XmlWithSchemaDocument.GetChildByName(host.Record("TerminalPreset", "10000001"), "log"), true));
+                Assert.Equal("Yes", Child(log, "licensed"));
+                Assert.Equal("No", Child(host.Record("LogPreset", "10000002"), "licensed"));
+
+                // listed from the database when the dialog opens again
+                Drive(() => host.Command("BelveLixItemLoadLicenses").PerformClick(),
+                    dialog =>
+                    {
+                        if (!Is(dialog, "LicenseFilesDialog"))
+                            return false;
+                        Assert.Equal(new[] { new[] { "SN-001.tlv", "Yes" }, new[] { "SN-999.tlv", "No" } },
+                            Rows(dialog, "licensesDataGridView", "FileNameColumn", "LinkedColumn"));
+                        Click(dialog, "okButton");
+                        return true;
+                    });
             }
         }
     }
