@@ -96,6 +96,35 @@ namespace Lanlara.Tests
                 return App.Window.MainMenu.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>()).Single(i => i.Name == name);
             }
 
+            /// <summary>
+            /// Writes the open configuration into its (empty) database. The tables are made as
+            /// DatabaseUpdater makes them for each dictionary (its own run stops at the security
+            /// schema, which the signature check refuses here); every record is edited and put
+            /// back, so that the save writes it.
+            /// </summary>
+            public void StoreInDatabase()
+            {
+                DatabaseWrapper db = App.Document.DBConnection;
+                db.CreateDictionary(CreateTableType.ForReferences);
+                foreach (XmlSchemaElement dictionary in XmlWithSchemaDocument.GetDictionaries(App.Document.Schema))
+                {
+                    ConfigDBRecord columns = new ConfigDBRecord();
+                    XmlWithSchemaDocument.FillAdditionalColumns(dictionary, columns);
+                    db.CreateDictionary(dictionary.Name);
+                    db.UpdateDictionary(dictionary.Name, columns.additionalColumns, null, null);
+                    db.CreateDictionaryIndex(dictionary.Name, false, null);
+                }
+                foreach (XmlNodeCM dictionary in App.Document.Xml.DocumentElement.ChildNodes)
+                    foreach (XmlNodeCM record in dictionary.ChildNodes)
+                    {
+                        XmlNodeCM first = record.FirstChild;
+                        string value = first.InnerText;
+                        App.Document.SetInnerText(first, value + "~", true, false);
+                        App.Document.SetInnerText(first, value, true, false);
+                    }
+                Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, App.Document.SaveToDB(false, null, false, true).Error);
+            }
+
             public XmlNodeCM Record(string dictionary, string identity)
             {
                 return App.Document.FindNodeByIdentity(App.Document.GetNode(dictionary), identity);
@@ -498,6 +527,30 @@ namespace Lanlara.Tests
             }
         }
     
+        /// <summary>
+        /// The file name typed into the save dialog, then Save.
+        /// </summary>
+        private static Func<Form, bool> SaveAs(string fileName)
+        {
+            return form =>
+            {
+                if (!Is(form, "DialogForm") || !Descendants(form).OfType<ComboBox>().Any())
+                    return false;
+                // the second plain combo box is the file name's (the first, the file types)
+                Descendants(form).OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).ElementAt(1).Text = fileName;
+                form.AcceptButton.PerformClick();
+                return true;
+            };
+        }
+
+        /// <summary>
+        /// Waits on the window until the condition holds (work done by the window in the background).
+        /// </summary>
+        private static Func<Form, bool> WaitFor(string typeName, Func<bool> condition)
+        {
+            return form => Is(form, typeName) && condition();
+        }
+
         private static string[][] Rows(Form dialog, string grid, params string[] columns)
         {
             var table = (System.Data.DataTable)Find<DataGridView>(dialog, grid).DataSource;
@@ -560,6 +613,65 @@ namespace Lanlara.Tests
                         Click(dialog, "okButton");
                         return true;
                     });
+            }
+        }
+    
+        [Fact]
+        public void TerminalsReportIsExportedToPdfAndToTextWithTheChosenColumns()
+        {
+            string windir = Environment.GetEnvironmentVariable("WINDIR");
+            using (var db = new TestDatabase())
+            using (var host = new Host(security: SignedInAdministrator(), db: db.Connection))
+            {
+                // the PDF is written in %WINDIR%\Fonts\cour.ttf: a monospace font of the system stands for it
+                Directory.CreateDirectory(Path.Combine(host.Folder, "Fonts"));
+                File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSansMono.ttf", Path.Combine(host.Folder, "Fonts", "cour.ttf"));
+                Environment.SetEnvironmentVariable("WINDIR", host.Folder);
+                try
+                {
+                    host.StoreInDatabase();
+                    // the file types of the save dialog come from the localisation
+                    Messages.AddMessage("TXTFilter", "Text files (*.txt)|*.txt|All files (*.*)|*.*");
+                    host.ShowWindow();
+                    host.Select(host.Record("TerminalPreset", "10000001"));
+                    string pdf = Path.Combine(host.Folder, "report.pdf"), text = Path.Combine(host.Folder, "report.txt");
+                    Func<string, string, Func<Form, bool>> export = (format, fileName) => dialog =>
+                    {
+                        if (!Is(dialog, "TerminalsReportDialog"))
+                            return false;
+                        Find<RadioButton>(dialog, format).Checked = true;
+                        Post(dialog, "exportButton");
+                        return true;
+                    };
+                    Func<Form, bool> chooseColumns = dialog =>
+                    {
+                        if (!Is(dialog, "TerminalsReportChooseColumnsDialog"))
+                            return false;
+                        foreach (Nevron.UI.WinForm.Controls.NListBoxItem item in Find<Nevron.UI.WinForm.Controls.NListBox>(dialog, "enumCheckedListBox").Items)
+                            item.Checked = item.Text == "TerminalID_BRAVADOR" || item.Text == "SerialNumber_BRAVADOR" || item.Text == "Address";
+                        Click(dialog, "okButton");
+                        return true;
+                    };
+                    Drive(() => host.Command("BelveLixItemTerminalsReport").PerformClick(),
+                        export("pdfRadioButton", pdf), chooseColumns, SaveAs(pdf),
+                        WaitFor("TerminalsReportDialog", () => File.Exists(pdf + ".zip")),
+                        export("textRadioButton", text), chooseColumns, SaveAs(text),
+                        WaitFor("TerminalsReportDialog", () => File.Exists(text + ".zip")),
+                        dialog => { dialog.Close(); return true; });
+
+                    string[] lines = File.ReadAllLines(text);
+                    Assert.Equal(new[] { "TerminalID_BRAVADOR SerialNumber_BRAVADOR Address", "", "10000001            SN-001                Main St 1", "10000002            SN-002                Park Av 2" },
+                        lines.Skip(1).Select(l => l.TrimEnd()));
+                    Assert.Equal("%PDF", File.ReadAllText(pdf).Substring(0, 4));
+                    Assert.Equal(1, new iTextSharp.text.pdf.PdfReader(pdf).NumberOfPages);
+                    // each export also leaves the report zipped with its checksum
+                    using (var zip = new ZipFile(text + ".zip"))
+                        Assert.Equal(new[] { "report.txt", "report.txt.sha1" }, zip.Cast<ZipEntry>().Select(e => e.Name));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("WINDIR", windir);
+                }
             }
         }
     }
