@@ -674,5 +674,67 @@ namespace Lanlara.Tests
                 }
             }
         }
+    
+        [Fact]
+        public void DuplicateNodeCopiesTheTerminalWithNewIdsAndTheChosenReferences()
+        {
+            using (var db = new TestDatabase())
+            using (var host = new Host(security: SignedInAdministrator(), db: db.Connection))
+            {
+                host.StoreInDatabase();
+                host.ShowWindow();
+                XmlNodeCM template = host.Record("TerminalPreset", "10000001");
+                host.Select(template);
+                Form duplicateDialog = null;
+                Func<string, Func<Form, bool>> modifyWithId = terminalId => dialog =>
+                {
+                    if (!Is(dialog, "DublicateNodeModifiedDialog"))
+                        return false;
+                    duplicateDialog = dialog;
+                    Find<TextBox>(dialog, "textboxTerminalId").Text = terminalId;
+                    Post(dialog, "buttonModify");
+                    return true;
+                };
+                Drive(() => host.Command("BelveLixItemDublicateNodeModified").PerformClick(),
+                    dialog =>
+                    {
+                        // the template's values to start from, the dictionaries from the database
+                        if (!Is(dialog, "DublicateNodeModifiedDialog"))
+                            return false;
+                        Assert.Equal(new[] { "", "POS001", "SN-001" }, new[] { "textboxTerminalId", "textboxPOSId", "textboxSerialNumber" }.Select(n => Find<TextBox>(dialog, n).Text));
+                        Assert.Equal(new object[] { "Shop", "Cafe" }, Find<ComboBox>(dialog, "comboboxPossessors").Items.Cast<object>());
+                        Assert.Equal("Shop", Find<ComboBox>(dialog, "comboboxPossessors").SelectedItem);
+                        return true;
+                    },
+                    // an identity that another terminal has is refused
+                    modifyWithId("10000002"),
+                    dialog => dialog.Text == "Error" && Descendants(dialog).Any(c => c.Text.StartsWith("IdentityViolationError")) && Choose("OK")(dialog),
+                    dialog =>
+                    {
+                        if (dialog != duplicateDialog)
+                            return false;
+                        Find<TextBox>(dialog, "textboxPOSId").Text = "POS005";
+                        Find<TextBox>(dialog, "textboxSerialNumber").Text = "SN-005";
+                        Find<ComboBox>(dialog, "comboboxPossessors").SelectedItem = "Cafe";
+                        Find<ComboBox>(dialog, "comboboxTerminalProfile").SelectedItem = "Restaurant";
+                        Find<ComboBox>(dialog, "comboboxNet").SelectedItem = "Net2";
+                        return true;
+                    },
+                    modifyWithId("10000005"));
+
+                Assert.Equal(3, host.App.Document.GetNode("TerminalPreset").ChildNodes.Count);
+                XmlNodeCM copy = host.Record("TerminalPreset", "10000005");
+                string registered = "PossessorLinks/PossessorLink/TerminalProfileLinks/TerminalProfileLink/";
+                Func<XmlNodeCM, string, CAnchor> reference = (terminal, path) => XmlWithSchemaDocument.GetRecordAnchorRef(XmlWithSchemaDocument.GetNode(terminal, path), true);
+                Assert.NotEqual(XmlWithSchemaDocument.GetRecordAnchor(template), XmlWithSchemaDocument.GetRecordAnchor(copy));
+                Assert.Equal(new[] { "SN-005", "VX520", "POS005" }, new[] { Child(copy, "SerialNo"), Child(copy, "Model"), XmlWithSchemaDocument.GetNode(copy, registered + "RegisteredTerminals/RegisteredTerminal/VirtualPOSID").InnerText });
+                Assert.Equal(XmlWithSchemaDocument.GetRecordAnchor(host.Record("PossessorPreset", "Cafe")), reference(copy, "PossessorLinks/PossessorLink/PossessorRef"));
+                Assert.Equal(XmlWithSchemaDocument.GetRecordAnchor(host.Record("TerminalProfilePreset", "Restaurant")), reference(copy, registered + "TerminalProfileRef"));
+                Assert.Equal(XmlWithSchemaDocument.GetRecordAnchor(host.Record("AcquiringPreset", "Net2")), reference(copy, registered + "RegisteredTerminals/RegisteredTerminal/AcquiringRef"));
+                // the template keeps its own
+                Assert.Equal(XmlWithSchemaDocument.GetRecordAnchor(host.Record("PossessorPreset", "Shop")), reference(template, "PossessorLinks/PossessorLink/PossessorRef"));
+                Assert.Equal("SN-001", Child(template, "SerialNo"));
+            }
+        }
     }
 }
