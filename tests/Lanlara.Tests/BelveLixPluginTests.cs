@@ -9,8 +9,10 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Schema;
 using ICSharpCode.SharpZipLib.Zip;
+using System.Collections.Generic;
 using Lanlara.ConfigMaster.Automation;
 using Lanlara.DB;
+using Lanlara.PublishLibrary;
 using Lanlara.Xml;
 using Lanlara.Xml.UI;
 using Xunit;
@@ -551,6 +553,29 @@ namespace Lanlara.Tests
             return form => Is(form, typeName) && condition();
         }
 
+        /// <summary>
+        /// Publishes the node for the terminal as TerminalPublisher.Publish does for a node whose
+        /// publisher is "Lanlara.BelveLix.dll#type": the generator made from the plug-in's file, the
+        /// node's configuration file, then the files the generator adds; returns the blocks of the
+        /// manifest.
+        /// </summary>
+        private static List<BlockManifest> Publish(Host host, string type, string parameters, XmlNodeCM node, string folder)
+        {
+            Directory.CreateDirectory(folder);
+            var generator = (TLVFileGenerator)Activator.CreateInstanceFrom(Path.Combine(BinFolder, PluginDll), "Lanlara.BelveLix." + type).Unwrap();
+            generator.Document = new DocumentProxy(host.App.Document);
+            generator.Params = parameters;
+            generator.FolderName = folder + Path.DirectorySeparatorChar;
+            generator.TerminalName = "10000001";
+            generator.PublishedFiles = new PublishPaths();
+            generator.PublishedFolders = new PublishPaths();
+            generator.RecordSize = 1;
+            byte[] data = new xTag.PublishFileGenerator(node) { IsWorkWithFiles = false, Generator = generator }.Generate(new List<XmlNodeCM>(), !node.HasChildNodes);
+            var blocks = new List<BlockManifest> { generator.GenerateConfig(node.Name, node, data) };
+            blocks.AddRange(generator.GenerateFiles());
+            return blocks;
+        }
+
         private static string[][] Rows(Form dialog, string grid, params string[] columns)
         {
             var table = (System.Data.DataTable)Find<DataGridView>(dialog, grid).DataSource;
@@ -734,6 +759,51 @@ namespace Lanlara.Tests
                 // the template keeps its own
                 Assert.Equal(XmlWithSchemaDocument.GetRecordAnchor(host.Record("PossessorPreset", "Shop")), reference(template, "PossessorLinks/PossessorLink/PossessorRef"));
                 Assert.Equal("SN-001", Child(template, "SerialNo"));
+            }
+        }
+    
+        [Fact]
+        public void EachPublisherProducesItsPackageForTheTerminal()
+        {
+            using (var host = new Host("StoreFilesOnDisk"))
+            {
+                XmlNodeCM terminal = host.Record("TerminalPreset", "10000001");
+                Encoding cp1251 = Encoding.GetEncoding(1251);
+                Func<string, byte[]> published = folder => File.ReadAllBytes(Path.Combine(host.Folder, folder, "10000001_" + (folder == "commands" ? "Commands" : folder == "installation" ? "Installation" : "Terminal") + ".cfg"));
+
+                // commands: one line a command, its fields joined by the separator of the parameters
+                Publish(host, "BRAVADORCommandPublisher", ";", host.App.Document.GetNode("CommandPreset").FirstChild, Path.Combine(host.Folder, "commands"));
+                Assert.Equal(cp1251.GetBytes("1;Beep;3\n2;Show;Hello\n"), published("commands"));
+
+                // installation variables: one line of the template each
+                Publish(host, "BRAVADORPublisher3", "Installation|Variables|1;SET;{0}\n", host.Record("InstallationPreset", "Soft"), Path.Combine(host.Folder, "installation"));
+                Assert.Equal(cp1251.GetBytes("1;SET;KEYBOARD=QWERTY\n1;SET;BEEP=ON\n"), published("installation"));
+
+                // the values as BER-TLV, each complex child of the terminal a fixed-size record: length,
+                // number, its values, zeros up to the size; the checksum is the MD5 of the file
+                BlockManifest records = Publish(host, "BRAVADORPublisher", "256|md5", terminal, Path.Combine(host.Folder, "records"))[0];
+                byte[] data = published("records");
+                Func<int, string, byte[]> tlv = (tag, value) => new[] { (byte)tag, (byte)value.Length }.Concat(Encoding.ASCII.GetBytes(value)).ToArray();
+                byte[] values = tlv(1, "10000001").Concat(tlv(2, "SN-001")).Concat(tlv(3, "INV-1")).Concat(tlv(4, "Main St 1")).Concat(tlv(5, "VX520")).ToArray();
+                Assert.Equal(values.Length + 2 * 256, data.Length);
+                Assert.Equal(values, data.Take(values.Length));
+                // the log record (the terminal's log: its name and licence flag), then the owner links
+                Assert.Equal(new byte[] { 0, 14, 0, 1 }.Concat(tlv(1, "10000001")).Concat(tlv(2, "No")).Concat(new byte[256 - 18]), data.Skip(values.Length).Take(256));
+                Assert.Equal(new byte[] { 0, 2 }, data.Skip(values.Length + 256 + 2).Take(2));
+                Assert.Equal(System.Security.Cryptography.MD5.Create().ComputeHash(data), records.checksum);
+
+                // the terminal's parameters in the terminal's own TLV: 2-byte tags, 4-byte lengths, a
+                // value's type in the byte before it
+                Publish(host, "BRAVADORPublisher2", "", terminal, Path.Combine(host.Folder, "parameters"));
+                data = published("parameters");
+                Assert.Equal(new byte[] { 0, 1 }, data.Take(2));
+                Assert.Equal(data.Length - 6, (data[2] << 24) + (data[3] << 16) + (data[4] << 8) + data[5]);
+                Assert.Equal(new byte[] { 0, 1, 0, 0, 0, 9, (byte)Lanlara.BelveLix.xClassDescr.xHostBatch.STRING }.Concat(Encoding.ASCII.GetBytes("10000001")), data.Skip(6).Take(15));
+
+                // JSON of the values named for it, when the condition holds for the terminal
+                List<BlockManifest> json = Publish(host, "BRAVADORPublisherJSON", "PARAMS.JSON|Model='VX520'", terminal, Path.Combine(host.Folder, "json"));
+                Assert.Equal("{\n  \"terminalId\" : \"10000001\",\n  \"address\" : \"Main St 1\"\n}", File.ReadAllText(Path.Combine(host.Folder, "json", "PARAMS.JSON")));
+                Assert.Contains(json, b => b.path == "PARAMS.JSON");
             }
         }
     }
