@@ -8,7 +8,7 @@ namespace Lanlara.XmlTree
     {
         private System.ComponentModel.IContainer components;
         private Nevron.UI.WinForm.Controls.NDecorator nDecorator1;
-        private Lanlara.Xml.UI.XmlTree xmlTree;
+        private Lanlara.XmlTree.XmlTree xmlTree;
         private Nevron.UI.WinForm.Controls.NButton cancelButton;
         private Nevron.UI.WinForm.Controls.NButton okButton;
         
@@ -28,7 +28,7 @@ namespace Lanlara.XmlTree
             this.nDecorator1 = new Nevron.UI.WinForm.Controls.NDecorator();
             this.cancelButton = new Nevron.UI.WinForm.Controls.NButton();
             this.okButton = new Nevron.UI.WinForm.Controls.NButton();
-            this.xmlTree = new Lanlara.Xml.UI.XmlTree();
+            this.xmlTree = new Lanlara.XmlTree.XmlTree();
             ((System.ComponentModel.ISupportInitialize)(this.nDecorator1)).BeginInit();
             this.nDecorator1.SuspendLayout();
             this.SuspendLayout();

@@ -5,7 +5,6 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml.Schema;
 using Lanlara.Xml;
-using Lanlara.Log;
 using System.Xml;
 using System.Security.Cryptography;
 
