@@ -9,7 +9,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.ComponentModel.Design;
-using Lanlara.Util;
 using System.CodeDom;
 using System.Resources;
 using System.Xml;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Lanlara.Xml;
-using Lanlara.XmlGrid.Elements;
 
 namespace Lanlara.XmlGrid
 {

@@ -14,7 +14,8 @@ namespace Lanlara.XmlGrid
         CollectionEditor,
         ContextMenu,
         BothEditors,
-        NoneEditor
+        NoneEditor,
+        Grid
     }
 
     public interface IMinMaxLengthRestriction

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Text.RegularExpressions;
-using Lanlara.Messages;
 using System.Globalization;
 
 namespace Lanlara.XmlGrid

@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Drawing.Design;
 using System.Windows.Forms;
 using System.Xml.Schema;
-using Lanlara.Util;
 using Lanlara.Xml;
 using System.Windows.Forms.Design;
 using Lanlara.Xml.UI;

@@ -19,8 +19,6 @@ using Lanlara.Xml.UI;
 
 namespace Lanlara.XmlGrid
 {
-    public delegate void OnContextMenuOpeningHandler(XmlNodeCM node, XmlSchemaElement nodeSchema, ContextMenuStrip contextMenu);
-    public enum EditCollectionModes { None, BothEditors, StringCollection, FormattedEditorTable };
 
     [GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "2.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -347,7 +345,7 @@ namespace Lanlara.XmlGrid
             string impossibilityReason = null;
             try
             {
-                if (document.CanInsertItem(node, schemaOfCreatingChild, out impossibilityReason))
+                if (document.CanInsertItem(node, schemaOfCreatingChild, ref impossibilityReason))
                     return CreateChildNodeHelper(node, schemaOfCreatingChild);
             }
             catch (Exception exc)
@@ -405,17 +403,17 @@ namespace Lanlara.XmlGrid
                 {
                     impossibilityReasonRemove = null;
 
-                    if (!document.CanRemoveItem(nodeToCopy, out impossibilityReasonRemove, false))
+                    if (!document.CanRemoveItem(nodeToCopy, ref impossibilityReasonRemove, false))
                     {
                         MessagesGUI.DisplayImpossible(Messages.Get(impossibilityReasonRemove));
                         return;
                     }
                 }
 
-                if (!document.CanInsertItem(nodeTo, nodeToCopy, out impossibilityReason))
+                if (!document.CanInsertItem(nodeTo, nodeToCopy, ref impossibilityReason))
                 {                    
                     nodeTo = ((XmlElementCM)nodeTo).ParentNode;
-                    if (!document.CanInsertItem(nodeTo, nodeToCopy, out impossibilityReason)) 
+                    if (!document.CanInsertItem(nodeTo, nodeToCopy, ref impossibilityReason)) 
                     {
                         MessagesGUI.DisplayImpossible(Messages.Get(impossibilityReason));
                         return;
@@ -761,7 +759,7 @@ namespace Lanlara.XmlGrid
                         removeLinks = true;
                 }
 
-                if (document.CanRemoveItem(node, out impossibilityReason, removeLinks))
+                if (document.CanRemoveItem(node, ref impossibilityReason, removeLinks))
                 {
                     if (removeLinks)
                         document.RemoveAllChildrenRecursively(node);

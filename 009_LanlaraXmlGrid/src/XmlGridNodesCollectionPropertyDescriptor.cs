@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.Design;
 using System.ComponentModel;
 using Lanlara.Xml;
-using Lanlara.Xml.Data;
 
 using System.Collections.Generic;
 

@@ -6,7 +6,6 @@ using System.Xml.Schema;
 using System.Windows.Forms;
 using System.Drawing;
 using Lanlara.LogRoute;
-using Lanlara.Messages;
 
 namespace Lanlara.XmlDataGrid
 {

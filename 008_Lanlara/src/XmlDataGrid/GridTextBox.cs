@@ -3,7 +3,6 @@ using Lanlara.Xml;
 using NevronNet = Nevron.UI.WinForm.Controls;
 using Lanlara.LogRoute;
 using Nevron.UI.WinForm.Controls;
-using Lanlara.Messages;
 
 namespace Lanlara.XmlDataGrid
 {

@@ -5,7 +5,6 @@ using System.Xml.Schema;
 using System.Collections.Generic;
 using Lanlara.Xml;
 using Lanlara.LogRoute;
-using Lanlara.Messages;
 using System.Windows.Forms;
 
 namespace Lanlara.XmlDataGrid
