@@ -257,8 +257,8 @@ namespace Lanlara.XmlGrid
                     try
                     {
                         BitMaskDialog bitMaskDialog = new BitMaskDialog();
-                        bitMaskDialog.Document = simpleTypePropDescr.CustomDlg.xmlDocument;
-                        bitMaskDialog.Params = simpleTypePropDescr.CustomDlg.Params;
+                        ((CustomDialog)bitMaskDialog).Document = simpleTypePropDescr.CustomDlg.xmlDocument;
+                        ((CustomDialog)bitMaskDialog).Params = simpleTypePropDescr.CustomDlg.Params;
                         string infoString = bitMaskDialog.GetValueDescription(info.ToString());
                         StringBuilder sb = new StringBuilder(infoString);
                         sb.Replace("&", "");

@@ -199,8 +199,8 @@ namespace Lanlara.XmlDataGrid
                     {
                         string editorParams = xmlDoc.GetSchemaAttributeInternal(nodeSchema, "Lanlara:EditorParams", (string)null);
                         refDialog = new Lanlara.Xml.SelectOrderedSetDialog();
-                        refDialog.Document = xmlDoc;
-                        refDialog.Params = editorParams;
+                        ((Lanlara.Xml.UI.CustomDialog)refDialog).Document = xmlDoc;
+                        ((Lanlara.Xml.UI.CustomDialog)refDialog).Params = editorParams;
                     }
                 }
                 // get schema node for element of references array node
@@ -213,10 +213,10 @@ namespace Lanlara.XmlDataGrid
                 }
                 if (refDialog != null)
                 {
-                    refDialog.Node = dataTable.CurrentXmlNode;
-                    refDialog.Value = Edit.Text;
+                    ((Lanlara.Xml.UI.CustomDialog)refDialog).Node = dataTable.CurrentXmlNode;
+                    ((Lanlara.Xml.UI.CustomDialog)refDialog).Value = Edit.Text;
                     refDialog.NodeSchema = nodeSchema;
-                    if (refDialog.DoModal())
+                    if (((Lanlara.Xml.UI.CustomDialog)refDialog).DoModal())
                     {
                         // Each name is followed by ';', so two items give "A;B;" and no selection
                         // gives an empty string.
