@@ -215,7 +215,7 @@ namespace Lanlara.XmlGrid {
             // EditorParams is a '|'-separated list. The first option starting with "columns" is
             // split on '^', and the items after the first are field names of the record, as in
             // "columns^Code^Kind". Names that are not found in the record schema are dropped.
-            var prms = XmlWithSchemaDocument.GetSchemaAttribute(nodeSchema, "Lanlara:EditorParams");
+            var prms = XmlWithSchemaDocument.GetSchemaAttribute(nodeSchema, "Lanlara:EditorParams", (string)null);
             if (!string.IsNullOrEmpty(prms)) {
                 var opts = prms.Split('|');
                 string[] columnsArray = null;
@@ -236,7 +236,7 @@ namespace Lanlara.XmlGrid {
             }
 
             if (identitySchema != null)
-                this.nodePageNavigator.PromptAddition = XmlWithSchemaDocument.GetCaption(identitySchema);
+                this.nodePageNavigator.PromptAddition = XmlWithSchemaDocument.GetCaption(identitySchema, false);
 
             CreateColumns();
             //определяем куда лазить за данными
@@ -417,7 +417,7 @@ namespace Lanlara.XmlGrid {
             this.identityColumn = new NTreeListColumn { Name = "identityColumn" };
             this.identityColumn.Header.Name = null;
             var idenitySchema = XmlWithSchemaDocument.GetIdentitySchema(dictionaryRecordSchema);
-            this.identityColumn.Header.Text = XmlWithSchemaDocument.GetCaption(idenitySchema);
+            this.identityColumn.Header.Text = XmlWithSchemaDocument.GetCaption(idenitySchema, false);
             this.referencesListBox.Columns.Add(this.identityColumn);
             foreach (var column in additionalColumns) {
                 var realColumn = XmlWithSchemaDocument.GetSchemaChildByName(dictionaryRecordSchema, column.Name);
@@ -425,10 +425,10 @@ namespace Lanlara.XmlGrid {
                     // дополнительные колонки
                     var item = new NTreeListColumn { Name = column.Name };
                     item.Header.Name = null;
-                    item.Header.Text = XmlWithSchemaDocument.GetCaption(realColumn);
+                    item.Header.Text = XmlWithSchemaDocument.GetCaption(realColumn, false);
                     this.referencesListBox.Columns.Add(item);
                     if (this.nodePageNavigator.Visible) {
-                        this.nodePageNavigator.AddToFilterBy(XmlWithSchemaDocument.GetCaption(realColumn));
+                        this.nodePageNavigator.AddToFilterBy(XmlWithSchemaDocument.GetCaption(realColumn, false));
                     }
                 }
             }
@@ -504,7 +504,7 @@ namespace Lanlara.XmlGrid {
             List<ConfigDBRecordBase> idList;
             if (filterNodePage == null) {
                 // Фильтр не указан - грузим первые из словаря 
-                idList = xmlDoc.DBConnection.GetDictionaryRecordsInfo(dictionaryName, pageNumber, numberOfRecordsForCache);
+                idList = xmlDoc.DBConnection.GetDictionaryRecordsInfo(dictionaryName, pageNumber, numberOfRecordsForCache, xmlDoc.DictionarySort);
                 var idListSet = new HashSet<string>();
                 foreach (var x in idList) idListSet.Add(x.identity);
                 // Only page 0 adds records that were changed in the document but are not yet in
@@ -591,7 +591,7 @@ namespace Lanlara.XmlGrid {
                         // was removed.
                         if (removedAnchors.Contains(anchor) || removedAnchors.Contains(id.Id)) continue;
                         var r = new ReferenceInfo {
-                            Text = fastMode ? XmlWithSchemaDocument.GetNodeUINameWithParent(nodeId, tmSchema, " :: ") : XmlWithSchemaDocument.GetNodeUIName(nodeId, tmSchema), 
+                            Text = fastMode ? XmlWithSchemaDocument.GetNodeUINameWithParent(nodeId, tmSchema, " :: ") : XmlWithSchemaDocument.GetNodeUIName(nodeId, tmSchema, false), 
                             anchor = anchor,
                             anchorParent = id.Id, // добавляем его каждый раз, чтобы в Text получать тот пункт, который надо
                         };
@@ -792,7 +792,7 @@ namespace Lanlara.XmlGrid {
                                 //если ноды нет - загружаем ее целиком!
                                 if (node == null) {
                                     if (xmlDoc.CheckForSubdictionaries(savingDictionarySchema))
-                                        xmlDoc.LoadDictionaryFromDB(dictionary);
+                                        xmlDoc.LoadDictionaryFromDB(dictionary, null, null, null, 0, 0, true, true, xmlDoc.DictionarySort, false);
                                     else
                                         xmlDoc.LoadDictionaryByFilterFromDB(dictionary, anchors, true, false, xmlDoc.IsPartialMode);
                                 }
@@ -993,11 +993,11 @@ namespace Lanlara.XmlGrid {
                             // back before querying.
                             filterValue = XmlWithSchemaDocument.GetEnumerationValue(filterValue, column);
                         }
-                        filterNodePage = xmlDoc.DBConnection.GetRecordsIdByFilteredColumns(dictionaryName, new Dictionary<string, string>() { { column.Name, filterValue } });
+                        filterNodePage = xmlDoc.DBConnection.GetRecordsIdByFilteredColumns(dictionaryName, new Dictionary<string, string>() { { column.Name, filterValue } }, false, true, xmlDoc.DictionarySort);
                     }
                     else {
                         filterNodePage = !string.IsNullOrEmpty(filterValue)
-                                             ? xmlDoc.DBConnection.GetRecordsIdByIdentity(dictionaryName, filterValue)
+                                             ? xmlDoc.DBConnection.GetRecordsIdByIdentity(dictionaryName, filterValue, false, xmlDoc.DictionarySort)
                                              : null;
                     }
 
