@@ -45,7 +45,7 @@ namespace Lanlara.XmlGrid
 
                 // The schema check runs before the Int64 parse. An exception during the check is
                 // reported with err, which may still be empty.
-                if (XmlWithSchemaDocument.IsBadValueOfSimpleType(xmlNode, document.GetSchemaElement(xmlNode), value, ref err))
+                if (XmlWithSchemaDocument.IsBadValueOfSimpleType(xmlNode, document.GetSchemaElement(xmlNode), (string)value, ref err))
                 {
                     return new InvalidValue(string.Format(Messages.Get("InvalidValue"), name, err));
                 }

@@ -34,10 +34,10 @@ namespace Lanlara.XmlGrid
                 return new InvalidValue(Xml.Messages.Get("InvalidFormat"));
 
             string errorMessage = null;
-            if (document.IsBadValueOfSimpleType(xmlNode, value, ref errorMessage))
+            if (document.IsBadValueOfSimpleType(xmlNode, strValue, ref errorMessage))
             {
                 string caption = document.GetSchemaAttributeInternal(document.GetSchemaElement(xmlNode),
-                    @"Lanlara:Caption", xmlNode as Xml.XmlElementCM);
+                    @"Lanlara:Caption", xmlNode.Name);
                 return new InvalidValue(string.Format(Xml.Messages.Get("InvalidValue"),
                     caption, errorMessage));
             }

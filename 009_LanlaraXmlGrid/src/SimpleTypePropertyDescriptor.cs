@@ -327,8 +327,9 @@ namespace Lanlara.XmlGrid
 
             string err = "";
 		    // A value rejected by the schema leaves the node unchanged, and err holds the message
-		    // shown.
-		    if (XmlWithSchemaDocument.IsBadValueOfSimpleType(xmlXsdGridNode.XmlNode, xmlXsdGridNode.XmlSchemaElement, value, ref err))
+		    // shown. A DateTime comes from the date editor and is stored in the culture's format
+		    // below, so only text is checked.
+		    if (!(value is DateTime) && XmlWithSchemaDocument.IsBadValueOfSimpleType(xmlXsdGridNode.XmlNode, xmlXsdGridNode.XmlSchemaElement, value.ToString(), ref err))
 		    {
                 MessagesGUI.DisplayError(err);
 		        return;

@@ -39,7 +39,7 @@ namespace Lanlara.XmlGrid
                      return required ? new InvalidValue(string.Format(Lanlara.Xml.Messages.Get("RequiredParamNotFilled"), caption)) : "";
                  }
 
-                 if (XmlWithSchemaDocument.IsBadValueOfSimpleType(xmlNode, document.GetSchemaElement(xmlNode), value, out bad_value_Error))
+                 if (XmlWithSchemaDocument.IsBadValueOfSimpleType(xmlNode, document.GetSchemaElement(xmlNode), str, ref bad_value_Error))
                      return new InvalidValue(string.Format(Lanlara.Xml.Messages.Get("InvalidValue"), caption, bad_value_Error));
              }
              catch 

@@ -465,7 +465,7 @@ namespace Lanlara.XmlGrid {
                         // A subdictionary node already exists in the loaded dictionary. The copied
                         // one is inserted at its place and the old one removed, instead of adding
                         // a duplicate.
-                        xml.InsertChildNode(dict, importNode, dictNode);
+                        xml.InsertChildNode(dict, importNode, dictNode, false);
                         xml.RemoveNode(dictNode);
                     }
                     else {
