@@ -24,9 +24,9 @@ namespace Lanlara.XmlGrid
         public XmlSchemaElement XmlSchemaElement { get; private set; }
 
         /// <summary>
-        /// A reference (AnchorRef with ComboBoxSelection) is the text of the record it points to;
-        /// any other node is its text. Setting a reference looks the text up among the records of
-        /// the dictionary; an empty text clears it.
+        /// A reference (a complex node with AnchorRef) is the text of the record it points to; any
+        /// other node is its text. Setting a reference looks the text up among the records of the
+        /// dictionary; an empty text clears it.
         /// </summary>
         public virtual object Value
         {
@@ -34,16 +34,8 @@ namespace Lanlara.XmlGrid
             {
                 if (IsReference)
                 {
-                    if (XmlWithSchemaDocument.IsNoItemNode(XmlNode))
-                        return "";
-                    string selection = Document.GetSchemaAttributeInternal(XmlSchemaElement, "Lanlara:ComboBoxSelection", null);
-                    if (!string.IsNullOrEmpty(selection))
-                    {
-                        XmlNodeCM selected = XmlWithSchemaDocument.GetChildByName(XmlNode, selection);
-                        if (selected != null)
-                            return selected.InnerText;
-                    }
-                    return Document.GetNodeUINameInternal(XmlNode, XmlSchemaElement, false, null);
+                    XmlNodeCM record = Document.GetDictionaryRecord(XmlWithSchemaDocument.GetRecordAnchorRef(XmlNode, true));
+                    return record == null ? "" : References.GetNodeName(record, false);
                 }
                 return XmlNode.InnerText;
             }
@@ -52,7 +44,7 @@ namespace Lanlara.XmlGrid
                 string text = value == null ? "" : value.ToString();
                 if (IsReference)
                 {
-                    DictionaryReferences references = (DictionaryReferences)GetRestriction(XmlNodeSchemaBindedRestrictionsType.Enumeration);
+                    DictionaryReferences references = References;
                     string[] entities = references.Entities();
                     object[] records = references.Values();
                     for (int i = 0; i < entities.Length; i++)
@@ -73,10 +65,14 @@ namespace Lanlara.XmlGrid
         {
             get
             {
-                return XmlSchemaElement != null &&
-                       Document.HasSchemaAttributeInternal(XmlSchemaElement, "Lanlara:AnchorRef") &&
-                       Document.HasSchemaAttributeInternal(XmlSchemaElement, "Lanlara:ComboBoxSelection");
+                return XmlSchemaElement != null && XmlWithSchemaDocument.CheckSchemaSimpleType(XmlSchemaElement) == null &&
+                       Document.HasSchemaAttributeInternal(XmlSchemaElement, "Lanlara:AnchorRef");
             }
+        }
+
+        private DictionaryReferences References
+        {
+            get { return (DictionaryReferences)GetRestriction(XmlNodeSchemaBindedRestrictionsType.Enumeration); }
         }
 
         /// <summary>
@@ -89,7 +85,7 @@ namespace Lanlara.XmlGrid
                 return null;
 
             string anchorRef = Document.GetSchemaAttributeInternal(XmlSchemaElement, "Lanlara:AnchorRef", null);
-            if (anchorRef != null && Document.HasSchemaAttributeInternal(XmlSchemaElement, "Lanlara:ComboBoxSelection"))
+            if (anchorRef != null)
             {
                 return new DictionaryReferences(Document, XmlNode, Document.GetNode(anchorRef),
                     Document.GetSchemaAttributeInternal(XmlSchemaElement, "Lanlara:ComboBoxSelection", null),
