@@ -45,7 +45,7 @@ namespace Lanlara.Tests
         /// </summary>
         private static Form Host(Control control)
         {
-            Form form = new Form();
+            Form form = new Form { Size = new System.Drawing.Size(800, 600) };
             control.Dock = DockStyle.Fill;
             form.Controls.Add(control);
             form.Show();
@@ -166,6 +166,127 @@ namespace Lanlara.Tests
                 }
                 Assert.Equal("9090", XmlWithSchemaDocument.GetNode(t1, "Port").InnerText);
                 Assert.Equal("05", XmlWithSchemaDocument.GetNode(t1, "Flags").InnerText);
+            }
+        }
+
+        private static IEnumerable<T> Controls<T>(Control parent) where T : Control
+        {
+            foreach (Control c in parent.Controls)
+            {
+                if (c is T match)
+                    yield return match;
+                foreach (T inner in Controls<T>(c))
+                    yield return inner;
+            }
+        }
+
+        private static List<string> RecordNames(XmlDataGrid.XmlDataGrid grid)
+        {
+            List<string> names = new List<string>();
+            for (int i = 0; i < grid.View.Count; i++)
+            {
+                XmlDataRow row = (XmlDataRow)grid.View[i].Row;
+                if (row.XML != null)
+                    names.Add(XmlWithSchemaDocument.GetNode(row.XML, "Name").InnerText);
+            }
+            return names;
+        }
+
+        [Fact]
+        public void DataGridShowsDictionarySortsAndHidesColumn()
+        {
+            XmlWithSchemaDocument doc = Open();
+            XmlNodeCM terminals = doc.GetNode("Terminals");
+            XmlSchemaElement terminalSchema = doc.GetSchemaElement(terminals.FirstChild);
+            Page page = new Page();
+            TabControl tabs = new TabControl();
+            tabs.TabPages.Add(page);
+            using (Form form = Host(tabs))
+            {
+                page.Initialize("Terminals", doc, terminals, terminalSchema, null, 0);
+                page.Fill();
+                XmlDataGrid.XmlDataGrid grid = page.Grid;
+                Assert.Equal(new[] { "T1", "T2" }, RecordNames(grid));
+
+                // Moving to the second record's port cell.
+                int port = grid.Table.Columns.IndexOf("Port");
+                grid.CurrentCell = new DataGridCell(2, port);
+                Assert.Same(XmlWithSchemaDocument.GetNode(Record(doc, "Terminals", "T2"), "Port"), grid.Table.CurrentXmlNode);
+
+                // A click on the Flags header sorts the records by their flags ("00" before
+                // "05"); the filter row stays on top.
+                System.Drawing.Rectangle cell = grid.GetCellBounds(0, grid.Table.Columns.IndexOf("Flags"));
+                MouseEventArgs click = new MouseEventArgs(MouseButtons.Left, 1, cell.X + cell.Width / 2, cell.Y - 5, 0);
+                typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(grid, new object[] { click });
+                typeof(Control).GetMethod("OnMouseUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(grid, new object[] { click });
+                Assert.Equal(new[] { "T2", "T1" }, RecordNames(grid));
+                Assert.Null(((XmlDataRow)grid.View[0].Row).XML);
+
+                // The port column is unticked in the column dialog and the grid is filled with the rest.
+                List<string> shown = grid.Table.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName).ToList();
+                using (SelectColumnsDialog dialog = new SelectColumnsDialog(doc.GetSchemaElement(terminals), null, 0, shown))
+                {
+                    dialog.Shown += (s, e) =>
+                    {
+                        CheckedListBox list = Controls<CheckedListBox>(dialog).Single();
+                        Assert.Equal(new[] { "Name", "Port", "Flags" }, list.Items.Cast<object>().Select(o => o.ToString()));
+                        Assert.Equal(3, list.CheckedItems.Count);
+                        list.SetItemChecked(1, false);
+                        Controls<Button>(dialog).First(b => b.DialogResult == DialogResult.OK).PerformClick();
+                    };
+                    Assert.Equal(DialogResult.OK, dialog.ShowDialog(form));
+                    grid.HideGrid();
+                    grid.FillIn("Terminals", terminals, terminalSchema, dialog.SelectedColumns, doc, null, 0);
+                }
+                Assert.True(grid.Table.Columns.Contains("Name"));
+                Assert.False(grid.Table.Columns.Contains("Port"));
+                Assert.Equal(new[] { "T1", "T2" }, RecordNames(grid));
+            }
+        }
+
+        [Fact]
+        public void AnchorReferencesControlSetsReferenceToRecordPicked()
+        {
+            XmlWithSchemaDocument file = Open();
+            DB.DatabaseWrapper db = new DB.DatabaseWrapper();
+            db.Open("DSN=Lanlara");
+            XmlWithSchemaDocument.isDataBase = true;
+            try
+            {
+                file.DBConnection = db;
+                // Every record is marked changed, so that the whole sample is written.
+                foreach (string dictionary in new[] { "Groups", "Terminals" })
+                    foreach (XmlNodeCM record in file.GetNode(dictionary).ChildNodes)
+                    {
+                        XmlNodeCM name = XmlWithSchemaDocument.GetNode(record, "Name");
+                        string value = name.InnerText;
+                        file.SetValue(name, value + "~");
+                        file.SetValue(name, value);
+                    }
+                Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, file.SaveToDB(true, null, true, true).Error);
+                XmlWithSchemaDocument doc = new XmlWithSchemaDocument(file.Schema, false, false, null, db);
+                doc.LoadDictionary(doc.GetNode("Groups"));
+                doc.LoadDictionary(doc.GetNode("Terminals"));
+
+                XmlNodeCM group = XmlWithSchemaDocument.GetNode(Record(doc, "Terminals", "T1"), "Group");
+                XmlNodeSchemaBinded binded = new XmlNodeSchemaBinded(group, doc.GetSchemaElement(group), doc);
+                Assert.Equal("Shops", binded.Value);
+                AnchorReferencesControl control = new AnchorReferencesControl(binded);
+                using (Form form = Host(control))
+                {
+                    // The records of the dictionary are listed from the database; typing a name
+                    // picks its record.
+                    control.Controls.OfType<TextBox>().Single().Text = "Cafes";
+                    Assert.Equal("Cafes", control.Text);
+                    binded.Value = control.Text;
+                }
+                Assert.Equal(XmlWithSchemaDocument.GetRecordAnchor(Record(doc, "Groups", "Cafes")), XmlWithSchemaDocument.GetRecordAnchorRef(group, true));
+                Assert.Equal("Cafes", binded.Value);
+            }
+            finally
+            {
+                XmlWithSchemaDocument.isDataBase = false;
+                db.Close();
             }
         }
     }
