@@ -15,6 +15,7 @@ namespace Lanlara.XmlTree
     {
         private List<TreeNode> selectedNodes = new List<TreeNode>();
         private TreeNode lastNode;
+        private const int WM_DESTROY = 0x0002;
 
         protected Dictionary<TreeNode, Color> selectedNodesSavedColors = new Dictionary<TreeNode, Color>();
 
@@ -89,6 +90,24 @@ namespace Lanlara.XmlTree
         {
             foreach (TreeNode node in nodes.ToArray())
                 node.ExpandAll();
+        }
+
+        /// <summary>
+        /// Mono's TreeView answers, once its window is gone, with the node selected before the
+        /// window was made; the current node is handed back to it, so that a caller reading the
+        /// selection after its dialog closed gets the node picked.
+        /// </summary>
+        /// <summary>
+        /// Mono's TreeView answers, once its window is gone, with the node selected before the
+        /// window was made; the current node is handed back to it when the window goes, so that a
+        /// caller reading the selection after its dialog closed gets the node picked.
+        /// </summary>
+        protected override void WndProc(ref Message m)
+        {
+            TreeNode selected = m.Msg == WM_DESTROY ? SelectedNode : null;
+            base.WndProc(ref m);
+            if (selected != null && !IsHandleCreated && SelectedNode != selected)
+                SelectedNode = selected;
         }
 
         protected override void OnMouseDown(MouseEventArgs e)

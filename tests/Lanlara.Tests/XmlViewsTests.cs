@@ -289,5 +289,27 @@ namespace Lanlara.Tests
                 db.Close();
             }
         }
+
+        [Fact]
+        public void TreeFormGivesThePathOfTheNodePicked()
+        {
+            XmlWithSchemaDocument doc = Open();
+            using (XmlTreeForm dialog = new XmlTreeForm())
+            {
+                CustomDialog custom = dialog;
+                custom.Document = doc;
+                custom.Params = "Pick|ignored";
+                dialog.Shown += (s, e) =>
+                {
+                    XmlTree.XmlTree tree = Controls<XmlTree.XmlTree>(dialog).Single();
+                    tree.SelectedNode = Find(tree.Nodes, "T2");
+                    Controls<Button>(dialog).First(b => b.DialogResult == DialogResult.OK).PerformClick();
+                };
+                Assert.True(custom.DoModal());
+                Assert.Equal("Pick", dialog.Text);
+                XmlNodeCM t2 = Record(doc, "Terminals", "T2");
+                Assert.Equal(doc.GetFullNodePath(t2, doc.GetSchemaElement(t2), true), custom.Value);
+            }
+        }
     }
 }
