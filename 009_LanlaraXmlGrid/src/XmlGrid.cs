@@ -524,7 +524,8 @@ namespace Lanlara.XmlGrid
         {
             int scrollValue = 0;
 
-            MethodInfo mi = propertyGridView.GetType().GetMethod("GetScrollOffset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly, null, new Type[0], null);
+            // Mono's PropertyGrid has no GetPropertyGridView, so there the view is absent.
+            MethodInfo mi = propertyGridView == null ? null : propertyGridView.GetType().GetMethod("GetScrollOffset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly, null, new Type[0], null);
 
             if (mi != null)
             {
@@ -535,7 +536,7 @@ namespace Lanlara.XmlGrid
 
         private void SetScrollValue(int value)
         {
-            MethodInfo mi = propertyGridView.GetType().GetMethod("SetScrollOffset", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, new Type[] { typeof(int) }, null);
+            MethodInfo mi = propertyGridView == null ? null : propertyGridView.GetType().GetMethod("SetScrollOffset", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, new Type[] { typeof(int) }, null);
             if (mi != null)
                 mi.Invoke(propertyGridView, new object[] { value });
         }

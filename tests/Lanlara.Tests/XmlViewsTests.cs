@@ -130,6 +130,23 @@ namespace Lanlara.Tests
             return null;
         }
 
+        private static GridItem RootOf(PropertyGrid grid)
+        {
+            GridItem root = grid.SelectedGridItem;
+            while (root.Parent != null)
+                root = root.Parent;
+            return root;
+        }
+
+        /// <summary>
+        /// Commits text to a row of the grid the way Mono's PropertyGrid does when it is typed.
+        /// </summary>
+        private static void Type(GridItem item, string text)
+        {
+            object[] args = { text, null };
+            item.GetType().GetMethod("SetValue", new[] { typeof(object), typeof(string).MakeByRefType() }).Invoke(item, args);
+        }
+
         [Fact]
         public void GridShowsRecordFieldsAndWritesTypedValueToDocument()
         {
@@ -139,26 +156,22 @@ namespace Lanlara.Tests
             using (Form form = Host(grid))
             {
                 Assert.True(((InplaceXmlEditor)grid).FillIn(doc, t1, doc.GetSchemaElement(t1)));
-                GridItem root = grid.SelectedGridItem;
-                while (root.Parent != null)
-                    root = root.Parent;
+                GridItem root = RootOf(grid);
                 GridItem port = Item(root, "Port");
                 Assert.NotNull(Item(root, "Name"));
                 Assert.NotNull(Item(root, "Flags"));
                 Assert.Equal("8080", port.Value);
 
-                // What the grid does with the text typed into a cell.
-                PropertyDescriptor descriptor = port.PropertyDescriptor;
-                descriptor.SetValue(null, descriptor.Converter.ConvertFrom((ITypeDescriptorContext)port, null, "9090"));
+                // Text typed into a cell and committed, as the grid's row does it.
+                Type(port, "9090");
                 Assert.Equal("9090", XmlWithSchemaDocument.GetNode(t1, "Port").InnerText);
 
                 // A port above the facet's 65535 and flags that miss the pattern are refused.
                 MessagesGUI.HideWindow = true;
                 try
                 {
-                    descriptor.SetValue(null, descriptor.Converter.ConvertFrom((ITypeDescriptorContext)port, null, "70000"));
-                    GridItem flags = Item(root, "Flags");
-                    flags.PropertyDescriptor.SetValue(null, flags.PropertyDescriptor.Converter.ConvertFrom((ITypeDescriptorContext)flags, null, "XY"));
+                    Type(Item(RootOf(grid), "Port"), "70000");
+                    Type(Item(RootOf(grid), "Flags"), "XY");
                 }
                 finally
                 {
