@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.XPath;
-using Lanlara.Xml.Editing;
 using Lanlara;
 using Lanlara.XMl;
 using Lanlara.DB;
@@ -1053,7 +1052,7 @@ namespace Lanlara.Xml
         /// Caption takes priority, then the Name attribute, then the element's name. Resource
         /// substitution applies to whichever is used. A null schema gives "".
         /// </summary>
-        public static string GetCaptionOrName(XmlSchemaElement schemaElement, bool markRequired)
+        public static string GetCaptionOrName(XmlSchemaElement schemaElement, bool markRequired = false)
         {
             if (schemaElement == null)
                 return "";

@@ -10,9 +10,6 @@ using System.Xml;
 using System.Xml.Schema;
 using Lanlara.DB;
 using Lanlara.LogRoute;
-using Lanlara.Messages;
-using Lanlara.Utility;
-using Lanlara.WinAPI;
 
 
 #endregion
@@ -25,56 +22,6 @@ namespace Lanlara.Xml
     public partial class XmlWithSchemaDocument
     {
         protected XmlDocumentCM document;
-
-        private bool enableEvents;
-        private ProgressIndication progress;
-
-        /// <summary>
-        /// TempAnchor - > nodes in options
-        /// </summary>
-        private readonly ConcurrentDictionary<CAnchor, HashSet<XmlNodeCM>> refsToAnchor;
-
-        /// <summary>
-        /// Nodes, that contains loaded subitems 
-        /// </summary>
-        private HashSet<XmlNodeCM> partialFullLoadedNodes;
-
-
-        #region Properties
-
-        /// <summary>
-        /// DB connection instance
-        /// </summary>
-        public DatabaseWrapper DBConnection { get; set; }
-
-        /// <summary>
-        /// Xml representation of this class
-        /// </summary>
-        public XmlDocumentCM Xml
-        {
-            get { return document; }
-        }
-
-        public XmlSchema Schema { get; set; }
-
-        /// <summary>
-        /// If true, node insertion events are handled.
-        /// </summary>
-        public bool ProcessNodeInsertedEvents { get; set; }
-
-        /// <summary>
-        /// If true, node removal events are handled
-        /// </summary>
-        public bool ProcessNodeRemovedEvents { get; set; }
-
-
-        /// <summary>
-        /// If true, local reference changes with be made (set numbers of dictionary values manually in xml document).
-        /// If false, the TreeModel of this document will create references after insert/remove/edit operations automatically.
-        /// </summary>
-        public bool CanUseLocalReferenceChanges { get; set; }
-
-        #endregion
 
         #region dictionary/schema helpers
 
@@ -143,16 +90,65 @@ namespace Lanlara.Xml
         /// <returns>node with specified identity</returns>
         public XmlNodeCM FindNodeByIdentity(XmlNodeCM dictionary, string identity)
         {
-            XmlSchemaElement dictionarySchema = XmlWithSchemaDocument.GetSchemaElement(dictionary);
+            XmlSchemaElement dictionarySchema = GetSchemaElement(dictionary);
             XmlSchemaElement recordSchema = XmlWithSchemaDocument.GetDictionaryRecordSchema(dictionarySchema);
 
             for (XmlNodeCM node = dictionary.FirstChild; node != null; node = node.NextSibling)
             {
-                XmlNodeCM idElement = XmlWithSchemaDocument.GetIdentityNode(node, recordSchema, true);
+                XmlNodeCM idElement = GetIdentityNode(node, recordSchema, true);
                 if (idElement != null && idElement.InnerText == identity)
                     return node;
             }
 
+            return null;
+        }
+
+        /// <summary>
+        /// False when the node is the identity of its record and another record of the same
+        /// dictionary already has this identity.
+        /// </summary>
+        public bool CheckIdentityUniqueness(XmlNodeCM node, string value)
+        {
+            for (XmlNodeCM record = node.ParentNode; record != null && record.ParentNode != null; record = record.ParentNode)
+            {
+                XmlSchemaElement recordSchema = GetSchemaElement(record);
+                if (recordSchema == null || !HasSchemaAttributeInternal(recordSchema, "Lanlara:Identity"))
+                    continue;
+                if (GetIdentityNode(record, recordSchema, true) != node)
+                    return true;
+                for (XmlNodeCM other = record.ParentNode.FirstChild; other != null; other = other.NextSibling)
+                {
+                    if (other == record || other.Name != record.Name)
+                        continue;
+                    XmlNodeCM otherIdentity = GetIdentityNode(other, recordSchema, true);
+                    if (otherIdentity != null && otherIdentity.InnerText == value)
+                        return false;
+                }
+                return true;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// For a node marked Lanlara:Unique or Lanlara:UniqueSibling, returns the UI name of the
+        /// other record of the same kind that already holds this value, else null.
+        /// </summary>
+        public string CheckUniqueness(XmlNodeCM node, string value)
+        {
+            XmlSchemaElement schemaElement = GetSchemaElement(node);
+            XmlNodeCM record = node.ParentNode;
+            if (schemaElement == null || record == null || record.ParentNode == null)
+                return null;
+            if (!GetSchemaAttributeInternal(schemaElement, "Lanlara:Unique", false) && !GetSchemaAttributeInternal(schemaElement, "Lanlara:UniqueSibling", false))
+                return null;
+            for (XmlNodeCM other = record.ParentNode.FirstChild; other != null; other = other.NextSibling)
+            {
+                if (other == record || other.Name != record.Name)
+                    continue;
+                XmlNodeCM otherNode = GetChildByName(other, node.Name);
+                if (otherNode != null && otherNode.InnerText == value)
+                    return GetNodeUIName(other, GetSchemaElement(other), false, false);
+            }
             return null;
         }
 
@@ -165,7 +161,7 @@ namespace Lanlara.Xml
         /// <param name="overwriteExisting">if destination has the record with same identity as in source dict, overwrite existing or not</param>
         /// <param name="dictionarySchema">the schema of the dictionary</param>
         public void MergeDictionaries(XmlNodeCM destinationDictionary, XmlNodeCM sourceDictionary,
-            XmlSchemaElement dictionarySchema, bool overwriteExisting)
+            XmlSchemaElement dictionarySchema, bool overwriteExisting = false)
         {
             // A normal dictionary holds its records directly. Any other kind is treated as a
             // container of subdictionaries, and those are merged instead.
@@ -313,7 +309,7 @@ namespace Lanlara.Xml
         public string TrimStringValue(XmlSchemaElement xmlSchemaElement, string sValue)
         {
             // trim space type
-            string trimSpace = XmlWithSchemaDocument.GetSchemaAttributeInternal(xmlSchemaElement, "Lanlara:TrimSpace");
+            string trimSpace = GetSchemaAttributeInternal(xmlSchemaElement, "Lanlara:TrimSpace");
             if (!string.IsNullOrEmpty(trimSpace))
             {
                 // Only spaces are trimmed, not tabs or newlines. Unknown modes leave the value as
@@ -356,7 +352,7 @@ namespace Lanlara.Xml
         public Pair<string, string>[] ExtractSetAttributes(XmlSchemaElement schema)
         {
             var listRetPair = new List<Pair<string, string>>();
-            string setattr = XmlWithSchemaDocument.GetSchemaAttributeInternal(schema, "Lanlara:SetAttributes");
+            string setattr = GetSchemaAttributeInternal(schema, "Lanlara:SetAttributes");
             if (setattr != null)
             {
                 string[] pairs = setattr.Split('|');
@@ -463,7 +459,7 @@ namespace Lanlara.Xml
             var anchors = DBConnection.GetRecordsIdByIdentity(dictionaryName, text, true);
             if (anchors.Count > 0)
             {
-                List<ConfigDBRecord> records = DBConnection.LoadNodes(dictionaryName, anchors);
+                List<ConfigDBRecord> records = DBConnection.LoadNodes(dictionaryName, anchors, null);
                 foreach (ConfigDBRecord record in records)
                 {
                     // Records are parsed into a throwaway document so the main document is never
@@ -559,7 +555,7 @@ namespace Lanlara.Xml
 
         private void PropagateDictionaryItemRemove(XmlNodeCM currentNode, CAnchor tempAnchor)
         {
-            CAnchor anchor = XmlWithSchemaDocument.GetRecordTempAnchor(currentNode);
+            CAnchor anchor = GetRecordTempAnchor(currentNode);
 
             // Matching stops descending at the first node with the temp anchor. Nested matches
             // inside a removed node are not visited.
@@ -574,7 +570,7 @@ namespace Lanlara.Xml
                     parent.RemoveChild(currentNode);
                 else
                     currentNode.RemoveAll();
-                XmlWithSchemaDocument.LinkNodesWithLink(currentNode);
+                LinkNodesWithLink(currentNode);
 
                 if (CanUseLocalReferenceChanges)
                 {
@@ -609,14 +605,14 @@ namespace Lanlara.Xml
         private void PropagateDictionaryItemChange(XmlNodeCM currentNode, string newValue, string oldValue,
             CAnchor tempAnchor)
         {
-            CAnchor anchor = XmlWithSchemaDocument.GetRecordTempAnchor(currentNode);
+            CAnchor anchor = GetRecordTempAnchor(currentNode);
 
             // The value is replaced only when the current text still equals oldValue, so a node
             // already edited to something else keeps its text.
             if (!anchor.IsEmpty() && anchor == tempAnchor && currentNode.InnerText.Equals(oldValue))
             {
                 currentNode.InnerText = newValue;
-                XmlWithSchemaDocument.ChangeLinkedNodes(currentNode);
+                ChangeLinkedNodes(currentNode);
             }
             else
             {
@@ -634,7 +630,7 @@ namespace Lanlara.Xml
         private void PropagateDictionaryAnchorRefChange(XmlNodeCM currentNode, XmlNodeCM newRefNode,
             CAnchor tempAnchor, CAnchor oldAnchorRef, CAnchor newAnchorRef)
         {
-            CAnchor temp = XmlWithSchemaDocument.GetRecordTempAnchor(currentNode);
+            CAnchor temp = GetRecordTempAnchor(currentNode);
             CAnchor anchor = XmlWithSchemaDocument.GetRecordAnchorRef(currentNode, true);
 
             // Only nodes with the right temp anchor that either already refer to a record or are
@@ -660,7 +656,7 @@ namespace Lanlara.Xml
                 {
                     enableEvents = false;
                     //replace whole tree with new content
-                    XmlWithSchemaDocument.CopyContent(currentNode, newRefNode);
+                    CopyContent(currentNode, newRefNode);
                 }
                 finally
                 {
@@ -679,13 +675,13 @@ namespace Lanlara.Xml
                 // The new anchor ref is set only after the copy, and the numbering is redone, so
                 // the copied content does not overwrite them.
                 XmlWithSchemaDocument.SetRecordAnchorRef(currentNode, newAnchorRef);
-                XmlWithSchemaDocument.NumberNodes(currentNode);
+                NumberNodes(currentNode);
 
                 // In partial mode the enclosing record is dropped from the loaded set, so its
                 // changed subtree is treated as not fully loaded any more.
                 if (IsPartialMode)
                 {
-                    XmlNodeCM subtreeNode = XmlWithSchemaDocument.GetDictionaryRecordForNode(currentNode);
+                    XmlNodeCM subtreeNode = GetDictionaryRecordForNode(currentNode);
                     if (subtreeNode != null)
                         partialFullLoadedNodes.Remove(subtreeNode);
                 }
@@ -709,13 +705,13 @@ namespace Lanlara.Xml
         private void PropagateDictionaryItemInsert(XmlNodeCM currentNode, XmlNodeCM insertedNode,
             CAnchor parentTempAnchor, int newNumber)
         {
-            CAnchor anchor = XmlWithSchemaDocument.GetRecordTempAnchor(currentNode);
+            CAnchor anchor = GetRecordTempAnchor(currentNode);
 
             if (!anchor.IsEmpty() && anchor == parentTempAnchor)
             {
                 // Each match gets its own clone of the inserted node, because one XmlNode can have
                 // only one parent.
-                XmlNodeCM nodeCopy = XmlWithSchemaDocument.CloneNodeWithTempAttributes(insertedNode);
+                XmlNodeCM nodeCopy = CloneNodeWithTempAttributes(insertedNode);
 
                 if (FireNodeInserting(currentNode, nodeCopy))
                 {
@@ -746,7 +742,7 @@ namespace Lanlara.Xml
         private void PropagateDictionaryAnchorRefInsert(XmlNodeCM currentNode, XmlNodeCM insertedNode,
             CAnchor parentTempAnchor, CAnchor insertedAnchorRef, int newNumber)
         {
-            CAnchor anchor = XmlWithSchemaDocument.GetRecordTempAnchor(currentNode);
+            CAnchor anchor = GetRecordTempAnchor(currentNode);
 
             if (!anchor.IsEmpty() && anchor == parentTempAnchor)
             {
@@ -756,7 +752,7 @@ namespace Lanlara.Xml
                 // One attribute instance is made and attached to only one node: either the new
                 // copy or the node that is moved back.
                 if (CanUseLocalReferenceChanges)
-                    numAttribute = XmlWithSchemaDocument.CreateAttribute("Number", newNumber.ToString());
+                    numAttribute = CreateAttribute("Number", newNumber.ToString());
 
                 // check for same node in children. refference could be readded
                 foreach (XmlNodeCM child in currentNode.ChildNodes)
@@ -772,7 +768,7 @@ namespace Lanlara.Xml
 
                 if (nodeWithSameValue == null)
                 {
-                    XmlNodeCM nodeCopy = XmlWithSchemaDocument.CloneNodeWithTempAttributes(insertedNode);
+                    XmlNodeCM nodeCopy = CloneNodeWithTempAttributes(insertedNode);
 
                     if (FireNodeInserting(currentNode, nodeCopy))
                     {
@@ -780,13 +776,13 @@ namespace Lanlara.Xml
                         XmlNodeCM buff = currentNode.FirstChild;
                         if (buff != null && buff.NodeType == XmlNodeType.Element &&
                             XmlWithSchemaDocument.IsNoItemNode(buff))
-                            XmlWithSchemaDocument.RemoveChildNode(currentNode, buff, false);
+                            RemoveChildNode(currentNode, buff, false);
 
                         if (numAttribute != null)
                             nodeCopy.Attributes.Append(numAttribute);
 
-                        if (XmlWithSchemaDocument.GetSchemaAttributeInternal(
-                                XmlWithSchemaDocument.GetSchemaElement(insertedNode), "Lanlara:ReadOnly", false))
+                        if (GetSchemaAttributeInternal(
+                                GetSchemaElement(insertedNode), "Lanlara:ReadOnly", false))
                             XmlWithSchemaDocument.SetNodeChildrenReadOnly(nodeCopy, true, false);
 
                         currentNode.AppendChild(nodeCopy);
@@ -863,9 +859,9 @@ namespace Lanlara.Xml
             {
                 // Old children are cleared before the copy so the referencing node ends up as an
                 // exact copy of the replaced record, then renumbered.
-                XmlWithSchemaDocument.RemoveAllChildren(currentNode);
-                XmlWithSchemaDocument.CopyContent(currentNode, replacedNode);
-                XmlWithSchemaDocument.NumberNodes(currentNode);
+                RemoveAllChildren(currentNode);
+                CopyContent(currentNode, replacedNode);
+                NumberNodes(currentNode);
             }
             else
             {
@@ -883,7 +879,7 @@ namespace Lanlara.Xml
         private void PropagateLocalDictionaryItemChange(XmlNodeCM currentNode, XmlNodeCM newValue, string oldValue,
             CAnchor tempAnchor, CAnchor anchorRef, CAnchor parentAnchor, bool checkTempAnchor)
         {
-            CAnchor temp = XmlWithSchemaDocument.GetRecordTempAnchor(currentNode);
+            CAnchor temp = GetRecordTempAnchor(currentNode);
 
             // The top-level call can skip the temp-anchor test through checkTempAnchor. Recursive
             // calls always pass true.
@@ -905,18 +901,18 @@ namespace Lanlara.Xml
                     {
                         foreach (XmlNodeCM inserted in newValue.ChildNodes)
                         {
-                            XmlNodeCM nodeCopy = XmlWithSchemaDocument.CloneNodeWithTempAttributes(inserted);
+                            XmlNodeCM nodeCopy = CloneNodeWithTempAttributes(inserted);
                             currentNode.AppendChild(nodeCopy);
                         }
                     }
 
-                    if (XmlWithSchemaDocument.GetSchemaAttributeInternal(
-                            XmlWithSchemaDocument.GetSchemaElement((XmlNodeCM)currentNode.ParentNode), "Lanlara:ReadOnly",
+                    if (GetSchemaAttributeInternal(
+                            GetSchemaElement((XmlNodeCM)currentNode.ParentNode), "Lanlara:ReadOnly",
                             false))
                         XmlWithSchemaDocument.SetNodeChildrenReadOnly(currentNode, true, false);
 
                     // check if it is mustfall node
-                    XmlSchemaElement schema = XmlWithSchemaDocument.GetSchemaElement(currentNode);
+                    XmlSchemaElement schema = GetSchemaElement(currentNode);
                     // An optional element that was a placeholder marked to be removed becomes a
                     // real item again once it has content.
                     if ((schema != null) && (schema.MinOccurs == 0) && XmlWithSchemaDocument.IsNoItemNode(currentNode)
@@ -931,7 +927,7 @@ namespace Lanlara.Xml
                     if (!anchorRef.IsEmpty())
                         XmlWithSchemaDocument.SetRecordAnchorRef(currentNode, anchorRef);
 
-                    XmlWithSchemaDocument.ChangeLinkedNodes(currentNode);
+                    ChangeLinkedNodes(currentNode);
                     return;
                 }
             }
@@ -988,10 +984,10 @@ namespace Lanlara.Xml
             bool markRequired, string parentEntryDelimiter = null)
         {
             bool useCaption = true; // to avoid inner text display for non-nameless nodes
-            string name = XmlWithSchemaDocument.GetSchemaAttributeInternal(schemaElement, "Lanlara:NameEx");
+            string name = GetSchemaAttributeInternal(schemaElement, "Lanlara:NameEx");
             if (string.IsNullOrEmpty(name))
             {
-                name = XmlWithSchemaDocument.GetSchemaAttributeInternal(schemaElement, "Lanlara:Name");
+                name = GetSchemaAttributeInternal(schemaElement, "Lanlara:Name");
                 useCaption = false;
             }
 
@@ -1010,10 +1006,10 @@ namespace Lanlara.Xml
             bool markRequired, bool useViewConverter, string parentEntryDelimiter = null)
         {
             bool useCaption = true; // to avoid inner text display for non-nameless nodes
-            string name = XmlWithSchemaDocument.GetSchemaAttributeInternal(schemaElement, "Lanlara:NameEx");
+            string name = GetSchemaAttributeInternal(schemaElement, "Lanlara:NameEx");
             if (string.IsNullOrEmpty(name))
             {
-                name = XmlWithSchemaDocument.GetSchemaAttributeInternal(schemaElement, "Lanlara:Name");
+                name = GetSchemaAttributeInternal(schemaElement, "Lanlara:Name");
                 useCaption = false;
             }
 
@@ -1028,7 +1024,7 @@ namespace Lanlara.Xml
         /// <param name="schemaElement">node's schema element</param>
         /// <param name="markRequired">mark mandatory nodes</param>
         /// <returns>UI caption</returns>
-        public static string GetNodeUICaption(XmlNodeCM element, XmlSchemaElement schemaElement, bool markRequired,
+        public static string GetNodeUICaption(XmlNodeCM element, XmlSchemaElement schemaElement, bool markRequired = false,
             string parentEntryDelimiter = null)
         {
             bool useCaption = true; // to avoid inner text display for non-nameless nodes
@@ -1072,7 +1068,7 @@ namespace Lanlara.Xml
         /// <param name="schemaElement">schema element</param>
         /// <param name="markRequired">mark mandatory nodes</param>
         /// <returns>caption</returns>
-        public static string GetCaption(XmlSchemaElement schemaElement, bool markRequired)
+        public static string GetCaption(XmlSchemaElement schemaElement, bool markRequired = false)
         {
             if (schemaElement == null)
                 return "";
@@ -1098,13 +1094,13 @@ namespace Lanlara.Xml
             if (schemaElement == null)
                 return "";
 
-            string caption = XmlWithSchemaDocument.GetSchemaAttributeInternal(schemaElement, "Lanlara:Caption",
+            string caption = GetSchemaAttributeInternal(schemaElement, "Lanlara:Caption",
                 schemaElement.Name);
             caption = XmlWithSchemaDocument.GetNodeUINameWithReplacedResource(caption);
 
             if (markRequired)
             {
-                if (XmlWithSchemaDocument.GetSchemaAttributeInternal(schemaElement, "Lanlara:Required", false))
+                if (GetSchemaAttributeInternal(schemaElement, "Lanlara:Required", false))
                     return "* " + caption;
             }
 

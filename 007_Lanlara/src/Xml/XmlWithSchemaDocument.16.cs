@@ -4,16 +4,8 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using XPath = Lanlara.Xml.XPath20;
 using System.Xml.Schema;
-using Lanlara.Xml.Schema;
-using Lanlara.Xml.Helpers;
-using Lanlara.Helpers;
-using Lanlara.Globals;
-using Lanlara.RecordType;
 using Lanlara.DB;
-using Lanlara.Controls;
-using Lanlara.SearchEngine;
 
 namespace Lanlara.Xml
 {
@@ -25,7 +17,7 @@ namespace Lanlara.Xml
         /// </summary>
         private static bool ProcessEnumerationsHelper(XmlSchemaElement e, XmlNodeCM node)
         {
-            XmlSchemaSimpleType simpleType = e.CheckSchemaSimpleType();
+            XmlSchemaSimpleType simpleType = CheckSchemaSimpleType(e);
             if (simpleType != null)
             {
                 XmlSchemaSimpleTypeRestriction simpleTypeRestriction = simpleType.Content as XmlSchemaSimpleTypeRestriction;
@@ -36,7 +28,7 @@ namespace Lanlara.Xml
                 }
                 if (simpleTypeRestriction != null)
                 {
-                    if (e.GetSchemaAttribute("Lanlara:SaveAsIndex", false) && !node.EnumAsNameOrIndex)
+                    if (GetSchemaAttribute(e, "Lanlara:SaveAsIndex", false) && !node.EnumAsNameOrIndex)
                     {
                         int i = 0;
                         string data = node.InnerText;
@@ -51,7 +43,7 @@ namespace Lanlara.Xml
                                 foreach (XmlSchemaFacet f in simpleTypeRestriction.Facets)
                                 {
                                     XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
-                                    if (enumFacet != null && data.Equals(enumFacet.GetEnumerationValue()))
+                                    if (enumFacet != null && data.Equals(GetEnumerationValue(enumFacet)))
                                     {
                                         // The text already equals a display value, so -1 skips the
                                         // conversion below and the text is left as it is.
@@ -86,7 +78,7 @@ namespace Lanlara.Xml
                                     // enumeration facet.
                                     if (i == 0)
                                     {
-                                        node.InnerText = enumFacet.GetEnumerationValue();
+                                        node.InnerText = GetEnumerationValue(enumFacet);
                                         break;
                                     }
                                     --i;
@@ -97,7 +89,7 @@ namespace Lanlara.Xml
                         // time, which would treat a display name as a stored index.
                         node.EnumAsNameOrIndex = true;
                     }
-                    else if (e.IsEnum() && !node.EnumAsNameOrIndex)
+                    else if (IsEnum(e) && !node.EnumAsNameOrIndex)
                     {
                         string data = node.InnerText;
                         foreach (XmlSchemaFacet f in simpleTypeRestriction.Facets)
@@ -105,14 +97,14 @@ namespace Lanlara.Xml
                             XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
                             if (enumFacet != null && data.Equals(enumFacet.Value))
                             {
-                                node.InnerText = enumFacet.GetEnumerationValue();
+                                node.InnerText = GetEnumerationValue(enumFacet);
                                 break;
                             }
                         }
                         node.EnumAsNameOrIndex = true;
                     }
 
-                    if (e.GetSchemaAttribute("Lanlara:ChoiceDropDown", false) || simpleTypeList != null)
+                    if (GetSchemaAttribute(e, "Lanlara:ChoiceDropDown", false) || simpleTypeList != null)
                     {
                         // Multi-value text is split on ';' and empty entries are dropped. The
                         // result is rebuilt below with a trailing ';' after each item, so "a;;b"
@@ -130,7 +122,7 @@ namespace Lanlara.Xml
                                 int index = dataNameList.IndexOf(enumFacet.Value);
                                 if (index >= 0)
                                 {
-                                    dataNameList[index] = enumFacet.GetEnumerationValue();
+                                    dataNameList[index] = GetEnumerationValue(enumFacet);
                                 }
                             }
                         }
@@ -158,7 +150,7 @@ namespace Lanlara.Xml
             // helper reports no simple type.
             if (!ProcessEnumerationsHelperInternal(e, node))
             {
-                XmlSchemaComplexType complexType = e.CheckSchemaComplexType();
+                XmlSchemaComplexType complexType = CheckSchemaComplexType(e);
                 if (complexType != null)
                 {
                     XmlSchemaSequence sequence = complexType.Particle as XmlSchemaSequence;
@@ -185,7 +177,7 @@ namespace Lanlara.Xml
         /// </summary>
         private bool ProcessEnumerationsHelperInternal(XmlSchemaElement e, XmlNodeCM node)
         {
-            XmlSchemaSimpleType simpleType = e.CheckSchemaSimpleType();
+            XmlSchemaSimpleType simpleType = CheckSchemaSimpleType(e);
             if (simpleType != null)
             {
                 XmlSchemaSimpleTypeRestriction simpleTypeRestriction = simpleType.Content as XmlSchemaSimpleTypeRestriction;
@@ -196,7 +188,7 @@ namespace Lanlara.Xml
                 }
                 if (simpleTypeRestriction != null)
                 {
-                    if (!node.EnumAsNameOrIndex && e.GetSchemaAttributeInternal("Lanlara:SaveAsIndex", false))
+                    if (!node.EnumAsNameOrIndex && GetSchemaAttributeInternal(e, "Lanlara:SaveAsIndex", false))
                     {
                         int i = 0;
                         string data = node.InnerText;
@@ -217,7 +209,7 @@ namespace Lanlara.Xml
                                 foreach (XmlSchemaFacet f in simpleTypeRestriction.Facets)
                                 {
                                     XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
-                                    if (enumFacet != null && data.Equals(enumFacet.GetEnumerationValueInternal()))
+                                    if (enumFacet != null && data.Equals(GetEnumerationValueInternal(enumFacet)))
                                     {
                                         i = -1;
                                         break;
@@ -242,7 +234,7 @@ namespace Lanlara.Xml
                                 {
                                     if (i == 0)
                                     {
-                                        node.InnerText = enumFacet.GetEnumerationValueInternal();
+                                        node.InnerText = GetEnumerationValueInternal(enumFacet);
                                         break;
                                     }
                                     --i;
@@ -251,7 +243,7 @@ namespace Lanlara.Xml
                         }
                         node.EnumAsNameOrIndex = true;
                     }
-                    else if (!node.EnumAsNameOrIndex && e.IsEnumInternal())
+                    else if (!node.EnumAsNameOrIndex && IsEnumInternal(e))
                     {
                         string data = node.InnerText;
                         foreach (XmlSchemaFacet f in simpleTypeRestriction.Facets)
@@ -259,14 +251,14 @@ namespace Lanlara.Xml
                             XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
                             if (enumFacet != null && data.Equals(enumFacet.Value))
                             {
-                                node.InnerText = enumFacet.GetEnumerationValueInternal();
+                                node.InnerText = GetEnumerationValueInternal(enumFacet);
                                 break;
                             }
                         }
                         node.EnumAsNameOrIndex = true;
                     }
 
-                    if (simpleTypeList != null || e.GetSchemaAttributeInternal("Lanlara:ChoiceDropDown", false))
+                    if (simpleTypeList != null || GetSchemaAttributeInternal(e, "Lanlara:ChoiceDropDown", false))
                     {
                         var dataNameList = new UniqueList<string>(node.InnerText.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
                         // Dictionary.Add throws ArgumentException if two enumeration facets share
@@ -277,7 +269,7 @@ namespace Lanlara.Xml
                             XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
                             if (enumFacet != null)
                             {
-                                dic.Add(enumFacet.Value, enumFacet.GetEnumerationValueInternal());
+                                dic.Add(enumFacet.Value, GetEnumerationValueInternal(enumFacet));
                             }
                         }
 
@@ -309,7 +301,7 @@ namespace Lanlara.Xml
         /// </summary>
         private bool ProcessEnumerationsHelperInternal2(XmlSchemaElement e, XmlNodeCM node, string externEnumList, bool saveAsIndex, bool choiceDropDown, bool isEnum)
         {
-            XmlSchemaSimpleType simpleType = e.CheckSchemaSimpleType();
+            XmlSchemaSimpleType simpleType = CheckSchemaSimpleType(e);
             if (simpleType != null)
             {
                 XmlSchemaSimpleTypeRestriction simpleTypeRestriction = simpleType.Content as XmlSchemaSimpleTypeRestriction;
@@ -324,7 +316,7 @@ namespace Lanlara.Xml
                     {
                         // External facets are added to the shared schema restriction object, so
                         // they stay in place for every later use of this type.
-                        simpleTypeRestriction.AddFacetsFromExternalSource(externEnumList);
+                        AddFacetsFromExternalSource(simpleTypeRestriction, externEnumList);
                     }
 
                     if (!node.EnumAsNameOrIndex && saveAsIndex != false)
@@ -348,7 +340,7 @@ namespace Lanlara.Xml
                                 foreach (XmlSchemaFacet f in simpleTypeRestriction.Facets)
                                 {
                                     XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
-                                    if (enumFacet != null && data.Equals(enumFacet.GetEnumerationValueInternal()))
+                                    if (enumFacet != null && data.Equals(GetEnumerationValueInternal(enumFacet)))
                                     {
                                         i = -1;
                                         break;
@@ -373,7 +365,7 @@ namespace Lanlara.Xml
                                 {
                                     if (i == 0)
                                     {
-                                        node.InnerText = enumFacet.GetEnumerationValueInternal();
+                                        node.InnerText = GetEnumerationValueInternal(enumFacet);
                                         break;
                                     }
                                     --i;
@@ -392,7 +384,7 @@ namespace Lanlara.Xml
                                 XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
                                 if (enumFacet != null && data.Equals(enumFacet.Value))
                                 {
-                                    node.InnerText = enumFacet.GetEnumerationValueInternal();
+                                    node.InnerText = GetEnumerationValueInternal(enumFacet);
                                     break;
                                 }
                             }
@@ -409,7 +401,7 @@ namespace Lanlara.Xml
                             XmlSchemaEnumerationFacet enumFacet = f as XmlSchemaEnumerationFacet;
                             if (enumFacet != null)
                             {
-                                dic.Add(enumFacet.Value, enumFacet.GetEnumerationValueInternal());
+                                dic.Add(enumFacet.Value, GetEnumerationValueInternal(enumFacet));
                             }
                         }
 
@@ -491,7 +483,7 @@ namespace Lanlara.Xml
                     if(schemaSubElements.TryGetValue(subNode.Name, out subSchemaElement))
                     {
                         nodeRecognized = true;
-                        if(nodesWithFilesForCheck != null && subSchemaElement.GetSchemaAttributeInternal("Lanlara:PublishFile", false))
+                        if(nodesWithFilesForCheck != null && GetSchemaAttributeInternal(subSchemaElement, "Lanlara:PublishFile", false))
                         {
                             string newAttachmentName = subNode.InnerText;
                             if(!String.IsNullOrEmpty(newAttachmentName))
@@ -527,7 +519,7 @@ namespace Lanlara.Xml
                         subNode.RemoveAttribute("xml:space");
                         // The text is written back only when whitespace children were removed, so
                         // their content survives as plain text once the attribute is gone.
-                        if(subNode.RemoveChildren("#significant-whitespace"))
+                        if(RemoveChildren(subNode, "#significant-whitespace"))
                         {
                             subNode.InnerText = s;
                         }
@@ -553,25 +545,25 @@ namespace Lanlara.Xml
                     XmlSchemaElement subSchemaElement;
                     if(schemaSubElements.TryGetValue(subNode.Name, out subSchemaElement))
                     {
-                        XmlSchemaComplexType subSchemaComplexType = subSchemaElement.CheckSchemaComplexType();
+                        XmlSchemaComplexType subSchemaComplexType = CheckSchemaComplexType(subSchemaElement);
                         // Обработка ссылки на запись
-                        CAnchor anchor = subNode.GetRecordAnchorRef(true);
+                        CAnchor anchor = GetRecordAnchorRef(subNode, true);
                         if(anchor.IsEmpty())
                         {
                             if(subSchemaComplexType != null)
                             {
                                 XmlSchemaSequence sequence = subSchemaComplexType.Particle as XmlSchemaSequence;
-                                if(sequence != null && !subNode.IsNoItemNode())
+                                if(sequence != null && !IsNoItemNode(subNode))
                                 {
-                                    XmlSchemaElement parentOfsubSchemaElement = subSchemaElement.GetSchemaParent();
+                                    XmlSchemaElement parentOfsubSchemaElement = GetSchemaParent(subSchemaElement);
                                     // Recursion happens when the node already holds element
                                     // children, or when the parent schema element is not a
                                     // database table; this avoids filling empty table records.
                                     if((subNode.HasChildNodes && ((XmlElementCM)subNode.FirstChild).NodeType == XmlNodeType.Element)
-                                        || (!parentOfsubSchemaElement.GetSchemaAttributeInternal("Lanlara:DatabaseTable", false)))
+                                        || (!GetSchemaAttributeInternal(parentOfsubSchemaElement, "Lanlara:DatabaseTable", false)))
                                     {
                                         NormalizeNodeHelper(subNode,
-                                                          subSchemaElement.GetSchemaChildrenDictionaryInternal(),
+                                                          GetSchemaChildrenDictionaryInternal(subSchemaElement),
                                                           nodesWithFilesForCheck);
                                     }
                                 }
@@ -579,14 +571,14 @@ namespace Lanlara.Xml
                             // Обработка ноды, которая указывает свое расположение в дереве
                             else
                             {
-                                string linkValue = subSchemaElement.GetSchemaAttributeInternal("Lanlara:Link", (string)null);
+                                string linkValue = GetSchemaAttributeInternal(subSchemaElement, "Lanlara:Link", (string)null);
                                 XmlSchemaElement linkedSchemaElement = null;
                                 if(!String.IsNullOrEmpty(linkValue))
                                 {
                                     linkedSchemaElement = document.GetSchemaChildInternal(subSchemaElement, linkValue);
                                     // The link target's schema parent is the key, so every node
                                     // linking under the same parent is collected together.
-                                    linkedSchemaElement = linkedSchemaElement.GetSchemaParent();
+                                    linkedSchemaElement = GetSchemaParent(linkedSchemaElement);
                                 }
                                 if(linkedSchemaElement != null)
                                 {
@@ -611,7 +603,7 @@ namespace Lanlara.Xml
                                 subNode.MustDie = false;
                                 subNode.NoItemNode = false;
                                 ((XmlElementCM)subNode).Value = null;
-                                NormalizeNodeHelper(subNode, subSchemaElement.GetSchemaChildrenDictionaryInternal(),
+                                NormalizeNodeHelper(subNode, GetSchemaChildrenDictionaryInternal(subSchemaElement),
                                                   nodesWithFilesForCheck);
                             }
                         }
@@ -623,12 +615,12 @@ namespace Lanlara.Xml
         {
             // The name dictionary is built only for nodes with more than one child; with zero or
             // one child the linear scan below is used instead.
-            Dictionary<string, XmlNodeCM> immediateChildren = node.HasChildNodes && node.ChildNodes.Count > 1 ? node.GetImmediateChildren() : null;
+            Dictionary<string, XmlNodeCM> immediateChildren = node.HasChildNodes && node.ChildNodes.Count > 1 ? GetImmediateChildren(node) : null;
             foreach(KeyValuePair<string, XmlSchemaElement> item in schemaSubElements)
             {
                 XmlSchemaElement e = item.Value;
                 int minOccurs = (int)e.MinOccurs;
-                if(minOccurs > 0 || e.HasSchemaAttributeInternal("Lanlara:AnchorRef"))
+                if(minOccurs > 0 || HasSchemaAttributeInternal(e, "Lanlara:AnchorRef"))
                 {
                     int foundOccurs = 0;
                     XmlNodeCM lastFoundNode = null;
@@ -676,17 +668,17 @@ namespace Lanlara.Xml
                         int k = minOccurs - foundOccurs;
                         XmlNodeCM newNode = CreateDefaultXmlNode(e, false, 0);
                         node.AppendChild(newNode);
-                        newNode.AssignNewAutoGeneratedIndexes(e);
+                        AssignNewAutoGeneratedIndexes(newNode, e);
 
                         // копируем, если элементов более 1
                         while((--k) > 0)
                         {
                             XmlNodeCM newNode2 = CloneNodeWithTempAttributes(newNode);
                             node.AppendChild(newNode2);
-                            newNode2.AssignNewAutoGeneratedIndexes(e);
+                            AssignNewAutoGeneratedIndexes(newNode2, e);
                         }
                     }
-                    else if(minOccurs == 0 && e.HasSchemaAttributeInternal("Lanlara:AnchorRef"))
+                    else if(minOccurs == 0 && HasSchemaAttributeInternal(e, "Lanlara:AnchorRef"))
                     {
                         if(foundOccurs == 0)
                         {
@@ -701,7 +693,7 @@ namespace Lanlara.Xml
                                 // same flags.
                                 if(lastFoundNode.FirstChild == null)
                                 {
-                                    CAnchor anchor = lastFoundNode.GetRecordAnchorRef(true);
+                                    CAnchor anchor = GetRecordAnchorRef(lastFoundNode, true);
                                     if(anchor.IsEmpty())
                                     {
                                         lastFoundNode.MustDie = true;
@@ -715,7 +707,7 @@ namespace Lanlara.Xml
                             {
                                 // Handles a placeholder kept from an earlier run, where the text
                                 // is already the "no items" message.
-                                if(lastFoundNode.GetRecordAnchorRef(true).IsEmpty() && lastFoundNode.InnerText == Messages.Get("NoItems"))
+                                if(GetRecordAnchorRef(lastFoundNode, true).IsEmpty() && lastFoundNode.InnerText == Messages.Get("NoItems"))
                                 {
                                     lastFoundNode.MustDie = true;
                                     lastFoundNode.NoItemNode = true;
@@ -744,7 +736,7 @@ namespace Lanlara.Xml
                 return;
             }
 
-            XmlSchemaElement e = node.GetSchemaElement();
+            XmlSchemaElement e = GetSchemaElement(node);
             // The node's own value is converted before its children, and nodeColl is null for leaf
             // elements, which end here.
             ProcessEnumerationsHelperInternal(e, node);
@@ -762,12 +754,12 @@ namespace Lanlara.Xml
                 XmlNodeCM subNode = node.FirstChild;
                 if (subNode != null)
                 {
-                    XmlSchemaElement schEl = subNode.GetSchemaElement();
-                    XmlSchemaObjectCollection nodeColl2 = schEl.GetSchemaChildren();
+                    XmlSchemaElement schEl = GetSchemaElement(subNode);
+                    XmlSchemaObjectCollection nodeColl2 = GetSchemaChildren(schEl);
                     bool hasSubEls = (nodeColl2 != null);
-                    bool saveAsIndex = schEl.GetSchemaAttributeInternal("Lanlara:SaveAsIndex", false);
-                    bool choiceDropDown = schEl.GetSchemaAttributeInternal("Lanlara:ChoiceDropDown", false);
-                    bool isEnum = schEl.IsEnumInternal();
+                    bool saveAsIndex = GetSchemaAttributeInternal(schEl, "Lanlara:SaveAsIndex", false);
+                    bool choiceDropDown = GetSchemaAttributeInternal(schEl, "Lanlara:ChoiceDropDown", false);
+                    bool isEnum = IsEnumInternal(schEl);
 
                     for (; subNode != null; subNode = subNode.NextSibling)
                     {
@@ -832,7 +824,7 @@ namespace Lanlara.Xml
                         List<XmlNodeCM> nodesFound;
                         if (existingNodes.TryGetValue(schElem.Name, out nodesFound))
                         {
-                            XmlSchemaObjectCollection nodeColl2 = schElem.GetSchemaChildren();
+                            XmlSchemaObjectCollection nodeColl2 = GetSchemaChildren(schElem);
                             foreach (XmlNodeCM existNode in nodesFound)
                             {
                                 // Nodes go back in schema order, and nodes sharing a name keep

@@ -7,15 +7,11 @@ using System.Data.Common;
 using System.Text;
 using System.Xml;
 using System.Xml.Schema;
-using Lanlara.Data;
-using Lanlara.Log;
 
 namespace Lanlara.Xml
 {
     using System.Diagnostics.CodeAnalysis;
     using Lanlara;
-    using Lanlara.Data;
-    using Lanlara.XPath;
 
     public partial class XmlWithSchemaDocument
     {
@@ -985,7 +981,7 @@ namespace Lanlara.Xml
         /// possible only when nodeSchema is given, and the schema is climbed in step with the
         /// nodes.
         /// </summary>
-        public static XmlNodeCM GetDictionaryForNode(XmlNodeCM node, XmlSchemaElement nodeSchema, bool stopAtSubdictionary)
+        public static XmlNodeCM GetDictionaryForNode(XmlNodeCM node, XmlSchemaElement nodeSchema, bool stopAtSubdictionary = false)
         {
             XmlNodeCM curNode = (node != null)? (XmlNodeCM) node.ParentNode : null;
             if (nodeSchema == null) {
