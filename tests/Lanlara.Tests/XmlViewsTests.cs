@@ -324,5 +324,26 @@ namespace Lanlara.Tests
                 Assert.Equal(doc.GetFullNodePath(t2, doc.GetSchemaElement(t2), true), custom.Value);
             }
         }
+
+        [Fact]
+        public void ReferenceTakesOnlyTheNameOfARecordAndIsClearedByEmptyText()
+        {
+            XmlWithSchemaDocument doc = Open();
+            XmlNodeCM group = XmlWithSchemaDocument.GetNode(Record(doc, "Terminals", "T2"), "Group");
+            XmlNodeSchemaBinded binded = new XmlNodeSchemaBinded(group, doc.GetSchemaElement(group), doc);
+            XmlNodeSchemaBinded.DictionaryReferences references = (XmlNodeSchemaBinded.DictionaryReferences)binded.GetRestriction(XmlNodeSchemaBindedRestrictionsType.Enumeration);
+            Assert.Equal(new[] { "Shops", "Cafes" }, references.Entities());
+            Assert.Equal(new object[] { Record(doc, "Groups", "Shops"), Record(doc, "Groups", "Cafes") }, references.Values());
+            Assert.Equal("Cafes", binded.Value);
+
+            binded.Value = "Bars";
+            Assert.Equal(XmlWithSchemaDocument.GetRecordAnchor(Record(doc, "Groups", "Cafes")), XmlWithSchemaDocument.GetRecordAnchorRef(group, true));
+
+            // Emptied, the reference is put back as an empty placeholder.
+            binded.Value = "";
+            group = XmlWithSchemaDocument.GetNode(Record(doc, "Terminals", "T2"), "Group");
+            Assert.True(XmlWithSchemaDocument.GetRecordAnchorRef(group, true).IsEmpty());
+            Assert.Equal("", new XmlNodeSchemaBinded(group, doc.GetSchemaElement(group), doc).Value);
+        }
     }
 }
