@@ -75,7 +75,6 @@ namespace Lanlara.Tests
             using (Form form = Host(tree))
             {
                 tree.FillIn(doc);
-                List<string> texts = new List<string>();
                 XmlNodeCM selected = null;
                 tree.OnNodeSelected += (node, schema, refresh) => selected = node;
 
