@@ -142,7 +142,7 @@ namespace Lanlara.ConverterLibrary
                 {
                     records.Clear();
 
-                    List<CAnchor> dictionaryRecords = OldDatabase.GetDictionaryRecords(nodeDictionarySchema.Name, i, bufferSize, DictionarySortType.Id);
+                    List<CAnchor> dictionaryRecords = OldDatabase.GetDictionaryRecords(nodeDictionarySchema.Name, i, bufferSize, DictionarySortType.SortByIdAsc);
 
                     // The task total is the full record count, and count resumes progress where
                     // the previous page stopped.
@@ -198,7 +198,7 @@ namespace Lanlara.ConverterLibrary
                 Log.Write(Messages.Get("TransferFiles_CL"), Log.LogLevel.Info);
 
 
-                int filesNumber = OldDatabase.GetNumberOfRecords(CreateTableType.Files);
+                int filesNumber = OldDatabase.GetNumberOfRecords(CreateTableType.ForFiles);
 
                 process.Progress_JobStarted(Messages.Get("TransferFiles_CL"), false);
                 progressIndicationForm.Display(process, Messages.Get("TransferFiles_CL"), null);
@@ -524,7 +524,7 @@ namespace Lanlara.ConverterLibrary
                     {
                         listTerminals.Add(node);
                     }
-                    TerminalPublisherHelper helper = new TerminalPublisherHelper(new DocumentProxy(newDocument));
+                    TerminalPublisherHelper helper = new TerminalPublisherHelper(new DocumentProxy(newDocument), null);
                     helper.Publish(listTerminals);
 
                     // Publishing is given at most two minutes, checked about once a second. When
