@@ -29,6 +29,19 @@ namespace Lanlara.ConfigMaster.Automation
             return IsBadValueOfSimpleType(node, GetSchemaElement(node), value, ref reason);
         }
 
+        /// <summary>
+        /// The node's name as the user sees it, without the mark of a required node.
+        /// </summary>
+        public string GetNodeUIName(XmlNodeCM node)
+        {
+            return GetNodeUIName(node, GetSchemaElement(node), false);
+        }
+
+        public XmlNodeCM AddNodeClone(XmlNodeCM newParent, XmlNodeCM nodeToClone, string identityPath, string identityValue)
+        {
+            return AddNodeClone(newParent, nodeToClone, identityPath, identityValue, false);
+        }
+
         public void ExportNodesToWriter(List<XmlNodeCM> nodes, XmlTextWriter writer)
         {
             foreach (XmlNodeCM node in nodes)
