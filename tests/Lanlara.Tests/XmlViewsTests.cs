@@ -53,6 +53,24 @@ namespace Lanlara.Tests
             return form;
         }
 
+        /// <summary>
+        /// Opens the tree down to the node with the given text. Drawing is held meanwhile: Mono
+        /// scrolls the rows below an opened node on the X server and can wait there for an event
+        /// that a fresh window never gets.
+        /// </summary>
+        private static XmlTreeNode Find(TreeView tree, string text)
+        {
+            tree.BeginUpdate();
+            try
+            {
+                return Find(tree.Nodes, text);
+            }
+            finally
+            {
+                tree.EndUpdate();
+            }
+        }
+
         private static XmlTreeNode Find(TreeNodeCollection nodes, string text)
         {
             foreach (TreeNode node in nodes)
@@ -78,10 +96,10 @@ namespace Lanlara.Tests
                 XmlNodeCM selected = null;
                 tree.OnNodeSelected += (node, schema, refresh) => selected = node;
 
-                XmlTreeNode t1 = Find(tree.Nodes, "T1");
-                Assert.NotNull(Find(tree.Nodes, "Groups"));
-                Assert.NotNull(Find(tree.Nodes, "Terminals"));
-                Assert.NotNull(Find(tree.Nodes, "Cafes"));
+                XmlTreeNode t1 = Find(tree, "T1");
+                Assert.NotNull(Find(tree, "Groups"));
+                Assert.NotNull(Find(tree, "Terminals"));
+                Assert.NotNull(Find(tree, "Cafes"));
                 Assert.NotNull(t1);
                 Assert.Same(Record(doc, "Terminals", "T1"), t1.XML);
 
@@ -99,8 +117,8 @@ namespace Lanlara.Tests
             using (Form form = Host(tree))
             {
                 tree.FillIn(doc);
-                XmlTreeNode t1 = Find(tree.Nodes, "T1");
-                XmlTreeNode t2 = Find(tree.Nodes, "T2");
+                XmlTreeNode t1 = Find(tree, "T1");
+                XmlTreeNode t2 = Find(tree, "T2");
 
                 // A click selects one node; a Ctrl+click adds the next one.
                 tree.SelectedNode = t1;
@@ -110,7 +128,9 @@ namespace Lanlara.Tests
 
                 // Collapsing their dictionary takes them out of the selection, with their colours;
                 // the dictionary, now the tree's current node, is selected instead.
+                tree.BeginUpdate();
                 tree.CollapseNode(t1.Parent);
+                tree.EndUpdate();
                 Assert.Equal(new TreeNode[] { t1.Parent }, tree.SelectedNodes);
                 Assert.NotEqual(System.Drawing.SystemColors.Highlight, t2.BackColor);
             }
@@ -314,7 +334,7 @@ namespace Lanlara.Tests
                 dialog.Shown += (s, e) =>
                 {
                     XmlTree.XmlTree tree = Controls<XmlTree.XmlTree>(dialog).Single();
-                    tree.SelectedNode = Find(tree.Nodes, "T2");
+                    tree.SelectedNode = Find(tree, "T2");
                     Controls<Button>(dialog).First(b => b.DialogResult == DialogResult.OK).PerformClick();
                 };
                 Assert.True(custom.DoModal());
