@@ -237,7 +237,7 @@ namespace Lanlara.BelveLix {
 			// An empty terminal id is rejected before the schema type check. The copy must carry
 			// an id of its own.
 			if (string.IsNullOrEmpty(textboxTerminalId.Text) || document.IsBadValueOfSimpleType(node, textboxTerminalId.Text, ref errorReport)) {
-				string	msg = Messages.Get("InvalidFormat") + " " + XmlWithSchemaDocument.GetNodeUIName(node, document.GetSchemaElement(node), false, null) + ": " + errorReport;
+				string	msg = Messages.Get("InvalidFormat") + " " + document.GetNodeUIName(node) + ": " + errorReport;
 				MessagesGUI.DisplayError(msg);
 				return false;
 			}
@@ -245,7 +245,7 @@ namespace Lanlara.BelveLix {
 			// The first identity check covers only the sibling records already in the document
 			// under the collection node.
 			if (XmlWithSchemaDocument.LookForIdentity(collection, templateNodeSchema.Name, null, new string[]{ pathToTerminalId }, textboxTerminalId.Text)) {
-				MessagesGUI.DisplayError(string.Format(Messages.Get("IdentityViolationError"), XmlWithSchemaDocument.GetNodeUIName(node, document.GetSchemaElement(node), false, null)));
+				MessagesGUI.DisplayError(string.Format(Messages.Get("IdentityViolationError"), document.GetNodeUIName(node)));
 				return false;
 			}
 
@@ -253,7 +253,7 @@ namespace Lanlara.BelveLix {
 			// loaded into the document are caught as well.
 			if (((XmlElementCM)templateNode).ParentNode != null) {
 				if (document.DBConnection.GetRecordIdByIdentity(((XmlElementCM)((XmlElementCM)templateNode).ParentNode).Name, textboxTerminalId.Text) != CAnchor.Empty()) {
-					MessagesGUI.DisplayError(string.Format(Messages.Get("IdentityViolationError"), XmlWithSchemaDocument.GetNodeUIName(node, document.GetSchemaElement(node), false, null)));
+					MessagesGUI.DisplayError(string.Format(Messages.Get("IdentityViolationError"), document.GetNodeUIName(node)));
 					return false;
 				}
 			}
@@ -262,7 +262,7 @@ namespace Lanlara.BelveLix {
 			// The serial number has no empty check, so an empty value passes whenever the schema
 			// type accepts it.
 			if (document.IsBadValueOfSimpleType(serialNode, textboxSerialNumber.Text, ref errorReport)) {
-				var msg = Messages.Get("InvalidFormat") + " " + XmlWithSchemaDocument.GetNodeUIName(serialNode, document.GetSchemaElement(serialNode), false, null) + ": " + errorReport;
+				var msg = Messages.Get("InvalidFormat") + " " + document.GetNodeUIName(serialNode) + ": " + errorReport;
 				MessagesGUI.DisplayError(msg);
 				return false;
 			}
@@ -271,7 +271,7 @@ namespace Lanlara.BelveLix {
 			// The virtual POS id must be non-empty, must match its schema type, and must pass the
 			// uniqueness check below.
 			if (string.IsNullOrEmpty(textboxPOSId.Text) || document.IsBadValueOfSimpleType(posNode, textboxPOSId.Text, ref errorReport)) {
-				string msg = Messages.Get("InvalidFormat") + " " + XmlWithSchemaDocument.GetNodeUIName(posNode, document.GetSchemaElement(posNode), false, null) + ": " + errorReport;
+				string msg = Messages.Get("InvalidFormat") + " " + document.GetNodeUIName(posNode) + ": " + errorReport;
 				MessagesGUI.DisplayError(msg);
 				return false;
 			}
@@ -295,7 +295,7 @@ namespace Lanlara.BelveLix {
 
 			// The clone receives the new terminal id at the schema's identity path. Every edit
 			// below goes to the clone, so the template record keeps its own values.
-			XmlNodeCM newNode = document.AddNodeClone(((XmlElementCM)templateNode).ParentNode, templateNode, templateNodeIdentityPath, terminalId, true);			
+			XmlNodeCM newNode = document.AddNodeClone(((XmlElementCM)templateNode).ParentNode, templateNode, templateNodeIdentityPath, terminalId);			
 
 			var posXml = XmlWithSchemaDocument.GetNode(newNode, pathToPOSId);
 			if (posXml != null)

@@ -340,7 +340,7 @@ namespace Lanlara.BelveLix
                                         parentNode, 
                                         this.templateNode,
                                         this.templateNodeIdentityPath,
-                                        info.TerminalId, true);
+                                        info.TerminalId);
 
                                     XmlNodeCM terminalNode = XmlWithSchemaDocument.GetNode(newNode, pathToAddress);
                                     if (null != terminalNode && !String.IsNullOrEmpty(info.Address))
