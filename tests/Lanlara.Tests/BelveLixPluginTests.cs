@@ -68,7 +68,7 @@ namespace Lanlara.Tests
             /// The main window shown, with its tree filled from the document and the menu the
             /// program has (the plug-ins insert theirs before the last item).
             /// </summary>
-            public Lanlara.XmlTree.XmlTree ShowWindow()
+            public void ShowWindow()
             {
                 var form = (Form)App.Window.MainWindowInstance;
                 App.Window.MainMenu.Items.Add(new ToolStripMenuItem("Help"));
@@ -76,11 +76,11 @@ namespace Lanlara.Tests
                 form.Controls.Add(tree);
                 form.Show();
                 tree.FillIn(App.Document);
-                return tree;
             }
 
             /// <summary>
-            /// Selects the node in the tree and tells the plug-ins, as the main window does.
+            /// Selects the node in the tree and tells the plug-ins, as the main window does (the
+            /// program's window raises the host's TreeNodeSelected for its tree).
             /// </summary>
             public void Select(XmlNodeCM node)
             {
