@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 using System.Xml.Schema;
 using Lanlara.ConfigManagerServer.Automation;
 using Lanlara.DB;
@@ -20,6 +22,8 @@ namespace Lanlara.ConfigMaster.Automation
         public event OnPluginControlsNeededHandler OnPluginControlsNeeded;
         public event OnTabSelectingHandler OnTabSelecting;
         public event OnTabCreatingHandler OnTabCreating;
+
+        private readonly List<IPlugin> plugins = new List<IPlugin>();
 
         public Application(ConfigManagerSecurity security, DatabaseWrapper db)
         {
@@ -86,6 +90,170 @@ namespace Lanlara.ConfigMaster.Automation
         public static List<Pair<string, string>> GetPluginParameters(XmlSchemaElement schemaElement, string pluginName)
         {
             return GetPluginParameters(XmlWithSchemaDocument.GetSchemaAttribute(schemaElement, "Lanlara:PluginParameters", null), pluginName);
+        }
+
+        /// <summary>
+        /// Opens the configuration stored in the database of Settings.RecentDSN: its schema (signature
+        /// checked) and every dictionary.
+        /// </summary>
+        public bool OpenFromDatabase()
+        {
+            try
+            {
+                DatabaseWrapper db = Document.DBConnection;
+                if (db == null || !db.IsOpened)
+                {
+                    db = new DatabaseWrapper();
+                    db.Open(Settings.RecentDSN);
+                    Document.DBConnection = db;
+                }
+                XmlSchema schema = XmlWithSchemaDocument.LoadSchemaFromDB(db);
+                if (schema == null)
+                {
+                    MessagesGUI.DisplayError(Window.MainWindowInstance, Messages.Get("NoSchemaInDatabase"));
+                    return false;
+                }
+                if (!Open(new XmlWithSchemaDocument(schema, false, false, null, null).Xml, schema, null, null, true))
+                    return false;
+                foreach (XmlSchemaElement dictionary in XmlWithSchemaDocument.GetDictionaries(schema))
+                    Document.LoadDictionary(Document.GetNode(dictionary.Name));
+                Window.Refresh();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log.Write(ex);
+                MessagesGUI.DisplayError(Window.MainWindowInstance, ex.Message);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Opens the configuration file against its schema (signature checked); a file that does not
+        /// exist yet gives a new configuration.
+        /// </summary>
+        public bool OpenFromFiles(string schemaPath, string xmlPath)
+        {
+            try
+            {
+                XmlSchema schema = XmlWithSchemaDocument.LoadSchema(schemaPath);
+                XmlDocumentCM xml = new XmlDocumentCM();
+                if (File.Exists(xmlPath))
+                    xml.Load(xmlPath);
+                else
+                    xml = new XmlWithSchemaDocument(schema, false, false, null, null).Xml;
+                if (!Open(xml, schema, schemaPath, xmlPath, false))
+                    return false;
+                Window.Refresh();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log.Write(ex);
+                MessagesGUI.DisplayError(Window.MainWindowInstance, ex.Message);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Puts the configuration into the one Document, unless a plug-in refuses to let the open one go.
+        /// </summary>
+        private bool Open(XmlDocumentCM xml, XmlSchema schema, string schemaPath, string xmlPath, bool fromDatabase)
+        {
+            if (Document.Schema != null)
+            {
+                if (!FireDocumentReopening())
+                    return false;
+                FireDocumentClosed();
+            }
+            XmlWithSchemaDocument.isDataBase = fromDatabase;
+            Document.Create(xml, schema);
+            Document.SchemaPath = schemaPath;
+            Document.XmlPath = xmlPath;
+            FireDocumentOpened();
+            return true;
+        }
+
+        /// <summary>
+        /// Saves the changes: to the database the configuration came from, or to its file.
+        /// </summary>
+        public void Save()
+        {
+            if (Document.Schema == null)
+                return;
+            try
+            {
+                if (XmlWithSchemaDocument.isDataBase && Document.DBConnection != null && Document.DBConnection.IsOpened)
+                {
+                    XmlWithSchemaDocument.SaveErrorType result = Document.SaveToDB(false, null, false, Window.HideWindow);
+                    if (result.Error != XmlWithSchemaDocument.SaveErrorEnum.OK && !string.IsNullOrEmpty(result.Message))
+                        MessagesGUI.DisplayError(Window.MainWindowInstance, result.Message);
+                }
+                else if (!string.IsNullOrEmpty(Document.XmlPath))
+                {
+                    Document.Save(Document.XmlPath);
+                }
+                Window.RefreshCurrentNode();
+            }
+            catch (Exception ex)
+            {
+                Log.Write(ex);
+                MessagesGUI.DisplayError(Window.MainWindowInstance, ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Creates every plug-in of the DLLs in the folder (each type that is an IPlugin, a
+        /// CMDefaultPlugin among them, with a parameterless constructor) and gives it this
+        /// Application.
+        /// </summary>
+        public void LoadPlugins(string folder)
+        {
+            foreach (string file in Directory.GetFiles(folder, "*.dll"))
+            {
+                try
+                {
+                    Assembly assembly = Assembly.LoadFrom(file);
+                    foreach (Type type in assembly.GetTypes())
+                    {
+                        if (typeof(IPlugin).IsAssignableFrom(type) && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null)
+                        {
+                            IPlugin plugin = (IPlugin)Activator.CreateInstance(type);
+                            plugins.Add(plugin);
+                            plugin.Application = this;
+                            Log.Write("Plugin", string.Format(Messages.Get("ScriptLoaded"), file, plugin.Version), Log.LogLevel.Info);
+                        }
+                    }
+                }
+                catch (BadImageFormatException)
+                {
+                    // A native DLL beside the program, not a plug-in
+                }
+                catch (ReflectionTypeLoadException)
+                {
+                    // Assembly is not a Lanlara plugin, just ignore
+                }
+                catch (Exception ex)
+                {
+                    Log.Write(ex);
+                }
+            }
+        }
+
+        public void UnloadPlugins()
+        {
+            foreach (IPlugin plugin in plugins)
+            {
+                try
+                {
+                    plugin.Unload();
+                }
+                catch (Exception ex)
+                {
+                    Log.Write(ex);
+                }
+            }
+            plugins.Clear();
         }
 
         internal void FireDocumentOpened()

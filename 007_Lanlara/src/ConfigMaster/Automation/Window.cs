@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using System.Xml.Schema;
 using Lanlara.LogRoute;
 using Lanlara.Xml;
+using Lanlara.Xml.UI;
+using Lanlara.XmlDataGrid;
 using Lanlara.XmlTree;
 using Nevron.UI.WinForm.Controls;
 
@@ -34,7 +37,7 @@ namespace Lanlara.ConfigMaster.Automation
         {
             this.application = application;
 
-            form = new Form { Name = "MainWindow", Text = Messages.Get("FullProgramName") };
+            form = new Form { Name = "MainWindow", Text = Messages.Get("FullProgramName"), Size = new Size(1000, 700) };
             MainMenu = new MenuStrip { Name = "mainMenu" };
             ToolBar = new ToolStrip { Name = "toolBar" };
             StatusBar = new NStatusBar { Name = "statusBar", ShowPanels = true };
@@ -42,11 +45,206 @@ namespace Lanlara.ConfigMaster.Automation
             infoTimer = new Timer();
             infoTimer.Tick += (sender, e) => { infoTimer.Stop(); infoLine.Visible = false; };
 
+            // The menu: plug-ins put theirs before the last one, Help.
+            ToolStripMenuItem file = new ToolStripMenuItem(Messages.Get("File")) { Name = "menuFile" };
+            file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("OpenFromDatabase"), null, (s, e) => application.OpenFromDatabase()) { Name = "menuOpenDatabase" });
+            file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("OpenFromFiles"), null, OnOpenFiles) { Name = "menuOpenFiles" });
+            file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Save"), null, (s, e) => application.Save()) { Name = "menuSave" });
+            file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Settings"), null, OnEditSettings) { Name = "menuSettings" });
+            file.DropDownItems.Add(new ToolStripSeparator());
+            file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Exit"), null, (s, e) => form.Close()) { Name = "menuExit" });
+            ToolStripMenuItem view = new ToolStripMenuItem(Messages.Get("View")) { Name = "menuView" };
+            view.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Grid"), null, (s, e) => ViewType = Lanlara.XmlGrid.XmlGrid.PropertyGridName) { Name = "menuGrid" });
+            view.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("DataGrid"), null, (s, e) => ViewType = Lanlara.XmlDataGrid.XmlDataGrid.DataGridName) { Name = "menuDataGrid" });
+            ToolStripMenuItem help = new ToolStripMenuItem(Messages.Get("Help")) { Name = "menuHelp" };
+            help.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("About"), null, (s, e) => MessagesGUI.MessageBox(form, Messages.Get("FullProgramName") + " " + GetType().Assembly.GetName().Version, Messages.Get("About"), MessageBoxButtons.OK, MessageBoxIcon.Information)) { Name = "menuAbout" });
+            MainMenu.Items.AddRange(new ToolStripItem[] { file, view, help });
+
+            // The toolbar: plug-ins put their buttons before its last separator.
+            ToolBar.Items.Add(new ToolStripButton(Messages.Get("OpenFromDatabase"), null, (s, e) => application.OpenFromDatabase()) { Name = "buttonOpenDatabase", DisplayStyle = ToolStripItemDisplayStyle.Image });
+            ToolBar.Items.Add(new ToolStripButton(Messages.Get("OpenFromFiles"), null, OnOpenFiles) { Name = "buttonOpenFiles", DisplayStyle = ToolStripItemDisplayStyle.Image });
+            ToolBar.Items.Add(new ToolStripButton(Messages.Get("Save"), null, (s, e) => application.Save()) { Name = "buttonSave", DisplayStyle = ToolStripItemDisplayStyle.Image });
+            ToolBar.Items.Add(new ToolStripSeparator());
+            ToolBar.Items.Add(new ToolStripButton(Messages.Get("Grid"), null, (s, e) => ViewType = Lanlara.XmlGrid.XmlGrid.PropertyGridName) { Name = "buttonGrid", DisplayStyle = ToolStripItemDisplayStyle.Image });
+            ToolBar.Items.Add(new ToolStripButton(Messages.Get("DataGrid"), null, (s, e) => ViewType = Lanlara.XmlDataGrid.XmlDataGrid.DataGridName) { Name = "buttonDataGrid", DisplayStyle = ToolStripItemDisplayStyle.Image });
+            SetIcons();
+
+            // The status bar: the document, then the user, the storage and the view; plug-ins
+            // put their panels before the last three.
+            foreach (string panel in new[] { "panelDocument", "panelUser", "panelStorage", "panelView" })
+                StatusBar.Panels.Add(new NStatusBarPanel { Name = panel, AutoSize = StatusBarPanelAutoSize.Contents });
+            StatusBar.Panels[0].AutoSize = StatusBarPanelAutoSize.Spring;
+
+            // The tree on the left, the record's grid or the dictionaries' data grids on the right.
+            tree = new Lanlara.XmlTree.XmlTree { Name = Lanlara.XmlTree.XmlTree.TreeName, Dock = DockStyle.Fill, NoLinesAndPlusSignStyle = Settings.NoLinesAndPlusSignStyle };
+            tree.ContextMenuStrip = new ContextMenuStrip();
+            tree.ContextMenuStrip.Opening += OnTreePopupMenuOpening;
+            tree.OnNodeSelected += OnTreeNodeSelected;
+            grid = new Lanlara.XmlGrid.XmlGrid { Name = Lanlara.XmlGrid.XmlGrid.PropertyGridName, Dock = DockStyle.Fill };
+            tabs = new NTabControl { Name = "tabs", Dock = DockStyle.Fill, Visible = false };
+            tabs.Selecting += (s, e) => e.Cancel = !application.FireTabSelecting();
+            SplitContainer split = new SplitContainer { Name = "split", Dock = DockStyle.Fill, SplitterDistance = 300 };
+            split.Panel1.Controls.Add(tree);
+            split.Panel2.Controls.Add(grid);
+            split.Panel2.Controls.Add(tabs);
+
+            form.Controls.Add(split);
             form.Controls.Add(infoLine);
             form.Controls.Add(ToolBar);
             form.Controls.Add(MainMenu);
             form.Controls.Add(StatusBar);
             form.MainMenuStrip = MainMenu;
+            form.Shown += (s, e) => ShowStatus();
+            ShowStatus();
+        }
+
+        private readonly Lanlara.XmlTree.XmlTree tree;
+        private readonly Lanlara.XmlGrid.XmlGrid grid;
+        private readonly NTabControl tabs;
+
+        /// <summary>
+        /// Blank placeholder images of the toolbar's own buttons, 16x16 or 32x32 as
+        /// Settings.UseBigIcons says.
+        /// </summary>
+        private void SetIcons()
+        {
+            int size = Settings.UseBigIcons ? 32 : 16;
+            ToolBar.ImageScalingSize = new Size(size, size);
+            foreach (ToolStripItem item in ToolBar.Items)
+            {
+                if (item is ToolStripButton && item.Name.StartsWith("button"))
+                    item.Image = new Bitmap(size, size);
+            }
+        }
+
+        internal void ShowStatus()
+        {
+            Document doc = application.Document;
+            StatusBar.Panels[0].Text = doc.XmlPath ?? (doc.DBConnection != null && doc.DBConnection.IsOpened ? Settings.RecentDSN : "");
+            ConfigManagerSecurity security = application.ConfigManagerSecurityInstance;
+            StatusBar.Panels[StatusBar.Panels.Count - 3].Text = security != null && security.CurrentUser != null ? security.CurrentUser.Login : "";
+            StatusBar.Panels[StatusBar.Panels.Count - 2].Text = Settings.Storage.ToString();
+            StatusBar.Panels[StatusBar.Panels.Count - 1].Text = viewType;
+        }
+
+        private void OnOpenFiles(object sender, EventArgs e)
+        {
+            using (OpenFileDialog schemaDialog = new OpenFileDialog { Title = Messages.Get("OpenSchema"), Filter = "XSD (*.xsd)|*.xsd" })
+            using (OpenFileDialog xmlDialog = new OpenFileDialog { Title = Messages.Get("OpenFromFiles"), Filter = "XML (*.xml)|*.xml", CheckFileExists = false })
+            {
+                if (schemaDialog.ShowDialog(form) == DialogResult.OK && xmlDialog.ShowDialog(form) == DialogResult.OK)
+                    application.OpenFromFiles(schemaDialog.FileName, xmlDialog.FileName);
+            }
+        }
+
+        /// <summary>
+        /// The settings dialog: where configurations are stored, the DSN, and the icon size.
+        /// </summary>
+        private void OnEditSettings(object sender, EventArgs e)
+        {
+            using (Form dialog = new Form { Text = Messages.Get("Settings"), FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(360, 150), MinimizeBox = false, MaximizeBox = false })
+            {
+                ComboBox storage = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(120, 10), Width = 220 };
+                storage.Items.AddRange(new object[] { Settings.StorageType.Database, Settings.StorageType.File });
+                storage.SelectedItem = Settings.Storage == Settings.StorageType.Database ? Settings.StorageType.Database : Settings.StorageType.File;
+                TextBox dsn = new TextBox { Text = Settings.RecentDSN, Location = new Point(120, 40), Width = 220 };
+                CheckBox bigIcons = new CheckBox { Text = Messages.Get("UseBigIcons"), Checked = Settings.UseBigIcons, Location = new Point(10, 70), Width = 330 };
+                Button ok = new Button { Text = Messages.Get("OK"), DialogResult = DialogResult.OK, Location = new Point(180, 110) };
+                Button cancel = new Button { Text = Messages.Get("Cancel"), DialogResult = DialogResult.Cancel, Location = new Point(265, 110) };
+                dialog.Controls.AddRange(new Control[] { new Label { Text = Messages.Get("Storage"), Location = new Point(10, 13) }, storage, new Label { Text = "DSN", Location = new Point(10, 43) }, dsn, bigIcons, ok, cancel });
+                dialog.AcceptButton = ok;
+                dialog.CancelButton = cancel;
+                if (dialog.ShowDialog(form) != DialogResult.OK)
+                    return;
+
+                Settings.Storage = (Settings.StorageType)storage.SelectedItem;
+                Settings.RecentDSN = dsn.Text;
+                Settings.SetValue("UseBigIcons", bigIcons.Checked.ToString());
+            }
+            SetIcons();
+            ShowStatus();
+            FireSettingsEdited();
+        }
+
+        private void OnTreeNodeSelected(XmlNodeCM node, XmlSchemaElement schemaNode, bool refresh)
+        {
+            ShowNode(node, schemaNode);
+            FireTreeNodeSelected(tree.SelectedNode, node, schemaNode);
+        }
+
+        private void OnTreePopupMenuOpening(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            XmlTreeNode selected = tree.SelectedNode as XmlTreeNode;
+            XmlNodeCM node = selected != null ? selected.XML : null;
+            tree.FillInPopupMenu(tree.ContextMenuStrip);
+            FireTreePopupMenuCreating(tree, tree.ContextMenuStrip, node, node != null ? application.Document.GetSchemaElement(node) : null);
+            e.Cancel = tree.ContextMenuStrip.Items.Count == 0;
+        }
+
+        /// <summary>
+        /// Shows the node in the current view: in the grid its fields, in the data grid the records
+        /// of its dictionary on a tab of their own (one a plug-in may refuse).
+        /// </summary>
+        private void ShowNode(XmlNodeCM node, XmlSchemaElement schemaNode)
+        {
+            Document doc = application.Document;
+            if (node == null || doc.Xml == null)
+                return;
+            if (viewType == Lanlara.XmlGrid.XmlGrid.PropertyGridName)
+            {
+                ((InplaceXmlEditor)grid).FillIn(doc, node, schemaNode);
+                return;
+            }
+
+            XmlNodeCM dictionary = node;
+            while (dictionary != null && !XmlWithSchemaDocument.IsDictionary(dictionary))
+                dictionary = dictionary.ParentNode;
+            if (dictionary == null)
+                return;
+            foreach (TabPage shown in tabs.TabPages)
+            {
+                if (shown.Name == dictionary.Name)
+                {
+                    tabs.SelectedTab = shown;
+                    return;
+                }
+            }
+            if (!application.FireTabCreating())
+                return;
+
+            XmlSchemaElement rowSchema = XmlWithSchemaDocument.GetSchemaChildren(doc.GetSchemaElement(dictionary))[0] as XmlSchemaElement;
+            ConfigManagerSecurity security = application.ConfigManagerSecurityInstance;
+            Page page = new Page { Name = dictionary.Name };
+            page.Initialize(dictionary.Name, doc, dictionary, rowSchema, security != null && security.CurrentUser != null ? security.CurrentUser.Login : null, 0);
+            page.Grid.Name = Lanlara.XmlDataGrid.XmlDataGrid.DataGridName;
+            page.Grid.CurrentCellChanged += OnDataGridCellChanged;
+            tabs.TabPages.Add(page);
+            tabs.SelectedTab = page;
+            page.Fill();
+        }
+
+        private void OnDataGridCellChanged(object sender, EventArgs e)
+        {
+            Lanlara.XmlDataGrid.XmlDataGrid dataGrid = (Lanlara.XmlDataGrid.XmlDataGrid)sender;
+            if (dataGrid.CurrentRowIndex < 0 || dataGrid.CurrentRowIndex >= dataGrid.View.Count)
+                return;
+            XmlDataRow row = dataGrid.View[dataGrid.CurrentRowIndex].Row as XmlDataRow;
+            if (row != null && row.XML != null)
+                FireRowSelected(row, row.XML, dataGrid.Table.SchemaElement);
+        }
+
+        /// <summary>
+        /// Empties the views, for a document opened anew.
+        /// </summary>
+        internal void ClearViews()
+        {
+            while (tabs.TabPages.Count > 0)
+            {
+                Page page = (Page)tabs.TabPages[0];
+                tabs.TabPages.Remove(page);
+                page.HidePage();
+            }
+            grid.SelectedObject = null;
         }
 
         public MenuStrip MainMenu { get; private set; }
@@ -84,6 +282,12 @@ namespace Lanlara.ConfigMaster.Automation
                 if (viewType != value)
                 {
                     viewType = value;
+                    grid.Visible = value == Lanlara.XmlGrid.XmlGrid.PropertyGridName;
+                    tabs.Visible = !grid.Visible;
+                    XmlTreeNode selected = tree.SelectedNode as XmlTreeNode;
+                    if (selected != null)
+                        ShowNode(selected.XML, application.Document.GetSchemaElement(selected.XML));
+                    ShowStatus();
                     if (ViewTypeChanged != null)
                         ViewTypeChanged(value);
                 }
@@ -101,7 +305,7 @@ namespace Lanlara.ConfigMaster.Automation
 
         private Lanlara.XmlTree.XmlTree Tree
         {
-            get { return GetControl(Lanlara.XmlTree.XmlTree.TreeName) as Lanlara.XmlTree.XmlTree; }
+            get { return tree; }
         }
 
         /// <summary>
@@ -147,8 +351,10 @@ namespace Lanlara.ConfigMaster.Automation
                 DocumentRefreshing();
 
             Lanlara.XmlTree.XmlTree tree = Tree;
+            ClearViews();
             if (tree != null && application.Document.Xml != null)
                 tree.FillIn(application.Document);
+            ShowStatus();
 
             if (DocumentRefreshed != null)
                 DocumentRefreshed();
