@@ -61,12 +61,12 @@ namespace Lanlara.ConfigMaster.Automation
             MainMenu.Items.AddRange(new ToolStripItem[] { file, view, help });
 
             // The toolbar: plug-ins put their buttons before its last separator.
-            ToolBar.Items.Add(new ToolStripButton(Messages.Get("OpenFromDatabase"), null, (s, e) => application.OpenFromDatabase()) { Name = "buttonOpenDatabase", DisplayStyle = ToolStripItemDisplayStyle.Image });
-            ToolBar.Items.Add(new ToolStripButton(Messages.Get("OpenFromFiles"), null, OnOpenFiles) { Name = "buttonOpenFiles", DisplayStyle = ToolStripItemDisplayStyle.Image });
-            ToolBar.Items.Add(new ToolStripButton(Messages.Get("Save"), null, (s, e) => application.Save()) { Name = "buttonSave", DisplayStyle = ToolStripItemDisplayStyle.Image });
+            ToolBar.Items.Add(new ToolStripButton(Messages.Get("OpenFromDatabase"), null, (s, e) => application.OpenFromDatabase()) { Name = "buttonOpenDatabase", DisplayStyle = ToolStripItemDisplayStyle.ImageAndText });
+            ToolBar.Items.Add(new ToolStripButton(Messages.Get("OpenFromFiles"), null, OnOpenFiles) { Name = "buttonOpenFiles", DisplayStyle = ToolStripItemDisplayStyle.ImageAndText });
+            ToolBar.Items.Add(new ToolStripButton(Messages.Get("Save"), null, (s, e) => application.Save()) { Name = "buttonSave", DisplayStyle = ToolStripItemDisplayStyle.ImageAndText });
             ToolBar.Items.Add(new ToolStripSeparator());
-            ToolBar.Items.Add(new ToolStripButton(Messages.Get("Grid"), null, (s, e) => ViewType = Lanlara.XmlGrid.XmlGrid.PropertyGridName) { Name = "buttonGrid", DisplayStyle = ToolStripItemDisplayStyle.Image });
-            ToolBar.Items.Add(new ToolStripButton(Messages.Get("DataGrid"), null, (s, e) => ViewType = Lanlara.XmlDataGrid.XmlDataGrid.DataGridName) { Name = "buttonDataGrid", DisplayStyle = ToolStripItemDisplayStyle.Image });
+            ToolBar.Items.Add(new ToolStripButton(Messages.Get("Grid"), null, (s, e) => ViewType = Lanlara.XmlGrid.XmlGrid.PropertyGridName) { Name = "buttonGrid", DisplayStyle = ToolStripItemDisplayStyle.ImageAndText });
+            ToolBar.Items.Add(new ToolStripButton(Messages.Get("DataGrid"), null, (s, e) => ViewType = Lanlara.XmlDataGrid.XmlDataGrid.DataGridName) { Name = "buttonDataGrid", DisplayStyle = ToolStripItemDisplayStyle.ImageAndText });
             SetIcons();
 
             // The status bar: the document, then the user, the storage and the view; plug-ins
@@ -83,7 +83,8 @@ namespace Lanlara.ConfigMaster.Automation
             grid = new Lanlara.XmlGrid.XmlGrid { Name = Lanlara.XmlGrid.XmlGrid.PropertyGridName, Dock = DockStyle.Fill };
             tabs = new NTabControl { Name = "tabs", Dock = DockStyle.Fill, Visible = false };
             tabs.Selecting += (s, e) => e.Cancel = !application.FireTabSelecting();
-            SplitContainer split = new SplitContainer { Name = "split", Dock = DockStyle.Fill, SplitterDistance = 300 };
+            SplitContainer split = new SplitContainer { Name = "split", Size = form.ClientSize, Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1 };
+            split.SplitterDistance = 300;
             split.Panel1.Controls.Add(tree);
             split.Panel2.Controls.Add(grid);
             split.Panel2.Controls.Add(tabs);
