@@ -173,5 +173,46 @@ namespace Lanlara.Tests
             Assert.Null(application.Document.Schema);
             Assert.Empty(((XmlTree.XmlTree)application.Window.GetControl("tree")).Nodes);
         }
+
+        /// <summary>
+        /// The DLL of the plug-in 021 beside ConfigManager.exe (both copied from the tests' folder,
+        /// where the project references put them); the sample's terminals name it in Lanlara:Plugin.
+        /// </summary>
+        [Fact(Skip = "Until the plug-in 021 (021_Lanlara/Lanlara.TemplateUnipos.csproj) is in the solution and referenced by the tests")]
+        public void PluginBesideTheExeIsLoadedAddsItsMenuItemAndIsUnloadedOnExit()
+        {
+            string bin = Path.GetDirectoryName(typeof(ConfigManagerTests).Assembly.Location);
+            string folder = Path.Combine(Path.GetTempPath(), "lanlara_texe_" + Guid.NewGuid().ToString("N").Substring(0, 12));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                foreach (string file in new[] { "ConfigManager.exe", "Lanlara.TemplateUnipos.dll" })
+                    File.Copy(Path.Combine(bin, file), Path.Combine(folder, file));
+                Lanlara.ConfigMaster.Automation.Application application = Program.Start();
+                application.LoadPlugins(folder);
+
+                Document doc = application.Document;
+                XmlDocumentCM xml = new XmlDocumentCM();
+                xml.Load(Path.Combine(DataFolder, "Sample.xml"));
+                doc.Create(xml, XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(Path.Combine(DataFolder, "..", "ConfigManager", "Plugin.xsd")));
+                Window window = application.Window;
+                using (Form form = (Form)window.MainWindowInstance)
+                {
+                    form.Show();
+                    window.Refresh();
+                    XmlTree.XmlTree tree = (XmlTree.XmlTree)window.GetControl("tree");
+                    tree.SelectedNode = Find(tree.Nodes, "T1");
+                    Assert.Equal("MenuItemTemplatePlugin", window.MainMenu.Items[window.MainMenu.Items.Count - 2].Name);
+
+                    application.UnloadPlugins();
+                    Assert.Equal(new[] { "menuFile", "menuView", "menuHelp" }, new List<ToolStripItem>(new ToolStripItem[] { window.MainMenu.Items[0], window.MainMenu.Items[1], window.MainMenu.Items[2] }).ConvertAll(i => i.Name));
+                    Assert.Equal(3, window.MainMenu.Items.Count);
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }
