@@ -77,20 +77,19 @@ namespace Lanlara.Tests
         {
             Lanlara.ConfigMaster.Automation.Application application = new Lanlara.ConfigMaster.Automation.Application(null, null);
             Window window = application.Window;
-            window.MainMenu.Items.Add(new ToolStripMenuItem("Help"));
-            window.ToolBar.Items.AddRange(new ToolStripItem[] { new ToolStripButton("Open"), new ToolStripSeparator(), new ToolStripButton("Exit") });
+            // The window's own menu ends with Help; its toolbar has three buttons, a separator and two more.
 
             TestPlugin plugin = new TestPlugin();
             ((IPlugin)plugin).Application = application;
-            Assert.Equal("TestItem", window.MainMenu.Items[0].Name);
-            Assert.Equal("testButton", window.ToolBar.Items[1].Name);
-            window.ToolBar.Items[1].PerformClick();
-            ((ToolStripMenuItem)window.MainMenu.Items[0]).PerformClick();
+            Assert.Equal("TestItem", window.MainMenu.Items[2].Name);
+            Assert.Equal("testButton", window.ToolBar.Items[3].Name);
+            window.ToolBar.Items[3].PerformClick();
+            ((ToolStripMenuItem)window.MainMenu.Items[2]).PerformClick();
             Assert.Equal(2, plugin.Calls);
 
             ((IPlugin)plugin).Unload();
-            Assert.Equal(1, window.MainMenu.Items.Count);
-            Assert.Equal(3, window.ToolBar.Items.Count);
+            Assert.Equal(3, window.MainMenu.Items.Count);
+            Assert.Equal(6, window.ToolBar.Items.Count);
         }
     }
 }
