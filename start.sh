@@ -7,6 +7,7 @@ export MONO_IOMAP=all
 # Under the display when there is one, else under xvfb-run
 run() { if [ -n "${DISPLAY:-}" ]; then exec mono "$@"; else exec xvfb-run -a mono "$@"; fi; }
 case "${1:-}" in
+  ConfigManager) run 007_Lanlara/bin/Debug/ConfigManager.exe ;;
   COM_POS) run 001_COMPOS/example/bin/Debug/COM_POS.Example.exe ;;
-  *) echo "usage: $0 COM_POS"; exit 2 ;;
+  *) echo "usage: $0 ConfigManager|COM_POS"; exit 2 ;;
 esac
