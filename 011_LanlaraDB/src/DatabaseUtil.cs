@@ -378,6 +378,22 @@ namespace Lanlara.DB
                 Log.Write(e);
             }
         }
+
+        /// <summary>
+        /// A folder that a published node names is read from disk: true when it is there
+        /// </summary>
+        public static bool CheckMethodUseAndTestDirectoryExists(string folderName, XmlSchemaElement nodeSchema)
+        {
+            return Directory.Exists(folderName);
+        }
+
+        /// <summary>
+        /// The files of a published folder that match the pattern
+        /// </summary>
+        public static string[] GetFiles(string folderName, string searchPattern, XmlSchemaElement nodeSchema)
+        {
+            return Directory.GetFiles(folderName, searchPattern);
+        }
         #endregion
 
         public static DateTime TryParseDateTimeForRecord(string dateTime)
