@@ -31,63 +31,56 @@ namespace Lanlara.Tests
         private static readonly string DataFolder = Path.GetFullPath(Path.Combine(BinFolder, "..", "..", "Data", "BelveLix"));
 
         /// <summary>
-        /// The program with the sample configuration open (in a folder of its own, read past the
-        /// signature check) and the plug-ins found beside it, each given the Application.
+        /// The program with its plug-ins loaded from beside the exe (ConfigManager.exe and the
+        /// plug-in's DLL in a folder of their own, as the program loads them) and the sample
+        /// configuration open in a folder of its own, read past the signature check.
         /// </summary>
         private sealed class Host : IDisposable
         {
             public readonly string Folder = Path.Combine(Path.GetTempPath(), "belvelix_" + Guid.NewGuid().ToString("N"));
             public readonly Lanlara.ConfigMaster.Automation.Application App;
-            public readonly IPlugin Plugin;
+            // the program's settings, kept aside: the test's are the shipped ones (configurations
+            // in a database), and the plug-in writes its own into them when unloaded
+            private readonly string settings = File.Exists(Settings.SettingsPath) ? File.ReadAllText(Settings.SettingsPath) : null;
 
             public Host(string schemaFlags = null, ConfigMaster.ConfigManagerSecurity security = null, DatabaseWrapper db = null)
             {
-                Directory.CreateDirectory(Folder);
+                File.WriteAllText(Settings.SettingsPath, "<Settings><Storage>Database</Storage></Settings>");
+                string program = Path.Combine(Folder, "program");
+                Directory.CreateDirectory(program);
+                foreach (string file in new[] { "ConfigManager.exe", PluginDll })
+                    File.Copy(Path.Combine(BinFolder, file), Path.Combine(program, file));
+                App = new Lanlara.ConfigMaster.Automation.Application(security, db);
+                App.LoadPlugins(program);
+
                 string xsd = Path.Combine(Folder, "BelveLix.xsd"), xmlPath = Path.Combine(Folder, "BelveLix.xml");
                 string schemaText = File.ReadAllText(Path.Combine(DataFolder, "BelveLix.xsd"));
                 if (schemaFlags != null)
                     schemaText = schemaText.Replace("xmlns:Lanlara=\"urn:lanlara:sample\"", "xmlns:Lanlara=\"urn:lanlara:sample\" Lanlara:Flags=\"" + schemaFlags + "\"");
                 File.WriteAllText(xsd, schemaText);
                 File.Copy(Path.Combine(DataFolder, "BelveLix.xml"), xmlPath);
-
-                App = new Lanlara.ConfigMaster.Automation.Application(security, db);
-                XmlSchema schema = XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(xsd);
                 XmlDocumentCM xml = new XmlDocumentCM();
                 xml.Load(xmlPath);
+                App.Document.Create(xml, XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(xsd));
                 App.Document.SchemaPath = xsd;
                 App.Document.XmlPath = xmlPath;
-                App.Document.Create(xml, schema);
-
-                Plugin = Assembly.LoadFrom(Path.Combine(BinFolder, PluginDll)).GetTypes()
-                    .Where(t => typeof(IPlugin).IsAssignableFrom(t) && !t.IsAbstract)
-                    .Select(t => (IPlugin)Activator.CreateInstance(t)).Single();
-                Plugin.Application = App;
             }
 
             /// <summary>
-            /// The main window shown, with its tree filled from the document and the menu the
-            /// program has (the plug-ins insert theirs before the last item).
+            /// The main window shown, its tree filled from the document.
             /// </summary>
             public void ShowWindow()
             {
-                var form = (Form)App.Window.MainWindowInstance;
-                App.Window.MainMenu.Items.Add(new ToolStripMenuItem("Help"));
-                var tree = new Lanlara.XmlTree.XmlTree { Name = Lanlara.XmlTree.XmlTree.TreeName, Dock = DockStyle.Fill };
-                form.Controls.Add(tree);
-                form.Show();
-                tree.FillIn(App.Document);
+                ((Form)App.Window.MainWindowInstance).Show();
+                App.Window.Refresh();
             }
 
             /// <summary>
-            /// Selects the node in the tree and tells the plug-ins, as the main window does (the
-            /// program's window raises the host's TreeNodeSelected for its tree).
+            /// Selects the node in the main window's tree (the window tells the plug-ins).
             /// </summary>
             public void Select(XmlNodeCM node)
             {
                 App.Window.SelectNode(node);
-                var tree = (Lanlara.XmlTree.XmlTree)App.Window.GetControl(Lanlara.XmlTree.XmlTree.TreeName);
-                typeof(Lanlara.ConfigMaster.Automation.Window).GetMethod("FireTreeNodeSelected", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(App.Window, new object[] { tree.SelectedNode, node, App.Document.GetSchemaElement(node) });
             }
 
             /// <summary>
@@ -134,8 +127,12 @@ namespace Lanlara.Tests
 
             public void Dispose()
             {
-                Plugin.Unload();
+                App.UnloadPlugins();
                 ((Form)App.Window.MainWindowInstance).Dispose();
+                if (settings != null)
+                    File.WriteAllText(Settings.SettingsPath, settings);
+                else
+                    File.Delete(Settings.SettingsPath);
                 Directory.Delete(Folder, true);
             }
         }
