@@ -182,6 +182,8 @@ namespace Lanlara.Tests
         {
             var sam = Sam.Instance;
             sam.Silent = true;
+            // The singleton lives until the process ends, when its finalizer would write to a console Mono has closed
+            GC.SuppressFinalize(sam);
             string key = "404142434445464748494A4B4C4D4E4F";
             Assert.Empty(sam.ReaderNames);
             Assert.False(sam.Connect("SAM Reader 0", "A0000000030000", key, key, key,
