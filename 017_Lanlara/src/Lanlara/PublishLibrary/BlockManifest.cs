@@ -243,9 +243,10 @@ namespace Lanlara.PublishLibrary
                                 else
                                 {
                                     ushort tmpChsum = Convert.ToUInt16(tokens[1]);
-                                    // The high byte is stored first: "1234" = 0x04D2 becomes
-                                    // {0x04, 0xD2}.
-                                    checksum = new byte[] { (byte)(tmpChsum >> 8), (byte)tmpChsum };
+                                    // The low byte is stored first, as CalculateChecksum gives it
+                                    // and GetChecksumAsString reads it: "1234" = 0x04D2 becomes
+                                    // {0xD2, 0x04}.
+                                    checksum = new byte[] { (byte)tmpChsum, (byte)(tmpChsum >> 8) };
                                 }                                       
                             }
                             catch

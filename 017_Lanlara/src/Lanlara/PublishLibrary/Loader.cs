@@ -530,7 +530,7 @@ namespace Lanlara.PublishLibrary
             }
         }
 
-        public static void FTPWatcherExtractFile(FTPWrapper ftpWrapper, string fileName, FTPWatchHandler handler, DocumentProxy doc, bool eraseDownloadedAfterProcessing)
+        public static void FTPWatcherExtractFile(FTPWrapper ftpWrapper, string fileName, FTPWatchHandler handler, DocumentProxy doc, bool eraseDownloadedAfterProcessing = false)
         {
             DateTime stableUntil = DateTime.Now + TimeSpan.FromSeconds(3);
             long previousSize;

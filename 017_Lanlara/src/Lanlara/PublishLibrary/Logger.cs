@@ -467,7 +467,7 @@ namespace Lanlara.PublishLibrary {
     }
 
     public static XmlNodeCM FindFilesNode(XmlNodeCM logNode) {
-      return logNode.GetImmediateChildByName(filesNodeName);
+      return XmlWithSchemaDocument.GetImmediateChildByName(logNode, filesNodeName);
     }
 
     /// <summary>
@@ -533,7 +533,7 @@ namespace Lanlara.PublishLibrary {
           if (!logRef.IsEmpty()) {
             XmlNodeCM logNode = doc.GetDictionaryRecord(logRef);
             if (logNode != null && logNode.ParentNode != null) {
-              XmlNodeCM userN = logNode.GetChildByName(userNodeName);
+              XmlNodeCM userN = XmlWithSchemaDocument.GetChildByName(logNode, userNodeName);
               string user = ((doc.ConfigManagerSecurityInstance != null) &&
                 doc.ConfigManagerSecurityInstance.IsLogged) ?
                 doc.ConfigManagerSecurityInstance.CurrentUser.Login : null;
@@ -828,7 +828,7 @@ namespace Lanlara.PublishLibrary {
           // interleave their appends.
           lock (doc) {
             Dictionary<string, int> stats = new Dictionary<string, int>();
-            XmlNodeCM files = logs.GetChildByName(Logger.filesNodeName);
+            XmlNodeCM files = XmlWithSchemaDocument.GetChildByName(logs, Logger.filesNodeName);
             bool needInsert = false;
             // A new files node is filled first and attached after all entries are added. An
             // existing files node is appended to, so callers clear it beforehand.
@@ -850,7 +850,7 @@ namespace Lanlara.PublishLibrary {
             if (needInsert)
               logs.AppendChild(files);
             needInsert = false;
-            XmlNodeCM status = logs.GetChildByName(Logger.statusNodeName);
+            XmlNodeCM status = XmlWithSchemaDocument.GetChildByName(logs, Logger.statusNodeName);
             if (status == null) {
               status = doc.CreateElement(Logger.statusNodeName);
               needInsert = true;
@@ -955,7 +955,11 @@ namespace Lanlara.PublishLibrary {
     }
 
     public class TerminalInfo {
-      public enum ActionType { Publish, Change, Create, Uploads, Verify, Delete, Status};
+      public enum ActionType { Publish, Change, Create, Uploads, Verify, Delete, Status,
+        // the names the plug-in and the download server use for the same actions
+        Published = Publish, NormalPublish = Publish, TerminalPublished = Publish, Modified = Change, Created = Create,
+        Uploaded = Uploads, FileUploaded = Uploads, Verified = Verify, TerminalAlreadyVerified = Verify, Deleted = Delete,
+        LoadingDonw = Status, TerminalProcessed = Status };
 
       public string TerminalID;
       public DateTime Time;

@@ -18,6 +18,11 @@ namespace Lanlara.PublishLibrary
         public const string mnfExt ="." + "mnf" ;
 
         /// <summary>
+        /// Тип блока файла установки (любой файл на диске)
+        /// </summary>
+        public const int INSTALLATION_FILE = (int)BlockManifest.BlockType.AnyFile;
+
+        /// <summary>
         /// Блоки, входящие в состав манифест
         /// </summary>
         public List<BlockManifest> Blocks
@@ -132,7 +137,7 @@ namespace Lanlara.PublishLibrary
         /// <param name="folderName">папка, в которой создается манифест</param>
         /// <param name="terminalName">имя терминала (имя файла манифеста)</param>
         /// <param name="recordSize">размер записи для выравнивания</param>
-        public virtual bool Generate(string folderName, string terminalName, int recordSize)
+        public virtual bool Generate(string folderName, string terminalName, int recordSize = 1)
         {
             bool res = true;
             try

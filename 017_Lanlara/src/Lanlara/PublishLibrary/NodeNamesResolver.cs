@@ -4,8 +4,6 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Schema;
 using Lanlara.Xml;
-using Inp.Xml;
-using Inp.Log;
 using Lanlara.ConfigMaster.Automation;
 
 namespace Lanlara.PublishLibrary

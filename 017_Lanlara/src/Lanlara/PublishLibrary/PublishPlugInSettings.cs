@@ -970,7 +970,8 @@ namespace Lanlara.PublishLibrary
         public enum LoadingProtocol
         {
             SA,
-            Zontalk
+            Zontalk,
+            SystemAudit
         }
 
         /// <summary>
@@ -981,7 +982,13 @@ namespace Lanlara.PublishLibrary
         {
             Forced, //всегда публиковать по получении нового параметра (по умолчалнию)
             OnDemand, //публиковать только, если терминал в таблице TERMINALS запросил этот параметр
-            OnDemandAlways //публиковать, если этот терминал запрашивал его хоть раз
+            OnDemandAlways, //публиковать, если этот терминал запрашивал его хоть раз
+            // the names the plug-in and the download server use for the same modes
+            OnSelectedNodes = Forced,
+            OnFirstTerminalConnection = OnDemand,
+            ParamAndLoad = OnDemand,
+            OnTerminalLoading = OnDemandAlways,
+            ParamOnly = OnDemandAlways
         }
 
         /// <summary>

@@ -10,14 +10,11 @@ using System.Xml;
 using Lanlara.ConfigMaster.Automation;
 using Lanlara.DB;
 using Lanlara.Xml;
-using Lanlara.Xml.Crypto;
 using Lanlara.ConfigMaster.Attributes;
 
 using ICSharpCode.SharpZipLib.Zip;
-using Lanlara.Pattern;
 
 using StorageType = Lanlara.ConfigMaster.Automation.Settings.StorageType;
-using Lanlara.SimpleLogAdapter;
 
 namespace Lanlara.PublishLibrary
 {
@@ -967,7 +964,7 @@ namespace Lanlara.PublishLibrary
 				int manifestType = isCommand ? 130 : 129;
 
                 // Check for whether to force manifest type
-			    string forceManifestType = XmlWithSchemaDocument.GetXmlAttribute(node, "Lanlara:PublishFileForceManifestType");
+			    string forceManifestType = XmlWithSchemaDocument.GetXmlAttribute(node, "Lanlara:PublishFileForceManifestType", null);
 			    if (string.IsNullOrEmpty(forceManifestType) == false)
 			    {
                     manifestType = forceManifestType.StartsWith("0x") == true 
@@ -1021,7 +1018,7 @@ namespace Lanlara.PublishLibrary
                 {
                     // Entry names are written in code page 1251; this is a global SharpZipLib
                     // setting and affects every zip made or read later in the process.
-                    ZipConstants.DefaultCodePage = 1251;
+                    ZipStrings.CodePage = 1251;
                     using (ZipOutputStream zos = new ZipOutputStream(outputFileStream))
                     {
                         // Устанавливаем уровень сжатия из параметра ZIPCompressLevel
@@ -1070,7 +1067,7 @@ namespace Lanlara.PublishLibrary
                 if (File.Exists(outputFile)) File.Delete(outputFile);
                 using (FileStream outputFileStream = new FileStream(outputFile, FileMode.Create))
                 {
-                    ZipConstants.DefaultCodePage = 1251;
+                    ZipStrings.CodePage = 1251;
                     using (ZipOutputStream zos = new ZipOutputStream(outputFileStream))
                     {
                         // Устанавливаем уровень сжатия из параметра ZIPCompressLevel
@@ -1686,7 +1683,7 @@ namespace Lanlara.PublishLibrary
 		    // The default manifest type is 128. PublishFileForceManifestType overrides it, as hex
 		    // when it starts with "0x" (for example "0x85" gives 133), and as decimal otherwise.
 		    int type = 128;
-            string forceManifestType = info.Node != null ? XmlWithSchemaDocument.GetXmlAttribute(info.Node, "Lanlara:PublishFileForceManifestType") : null;
+            string forceManifestType = info.Node != null ? XmlWithSchemaDocument.GetXmlAttribute(info.Node, "Lanlara:PublishFileForceManifestType", null) : null;
             if (string.IsNullOrEmpty(forceManifestType) == false)
             {
                 type = forceManifestType.StartsWith("0x") == true 
@@ -1706,7 +1703,7 @@ namespace Lanlara.PublishLibrary
 
 		    block.configManagerVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
 
-		    AddAdditionalAttributesForPublishFile(XmlWithSchemaDocument.GetXmlAttribute(info.Node, "Lanlara:PublishFileAddAttributeToManifest"), block);
+		    AddAdditionalAttributesForPublishFile(XmlWithSchemaDocument.GetXmlAttribute(info.Node, "Lanlara:PublishFileAddAttributeToManifest", null), block);
 		    
             string ext = Path.GetExtension(writeFileName);
 		    // The archive comment is stored in the manifest as hex of its code page 1251 bytes. An
@@ -1715,7 +1712,7 @@ namespace Lanlara.PublishLibrary
             {
                 // Place zip comments into the variable
                 block.variables = "";
-                ZipConstants.DefaultCodePage = 1251; 
+                ZipStrings.CodePage = 1251; 
                     
                 using (ZipFile reader = new ZipFile(File.OpenRead(writeFileName)))
                 {
@@ -1833,7 +1830,7 @@ namespace Lanlara.PublishLibrary
 			block.configManagerVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
 
 			block.variables = "";
-			ZipConstants.DefaultCodePage = 1251;
+			ZipStrings.CodePage = 1251;
 
 			using (ZipFile reader = new ZipFile(File.OpenRead(filePath)))
 			{
@@ -1847,7 +1844,7 @@ namespace Lanlara.PublishLibrary
 
 			CompressFile(info.Node, filePath, info.Compress);
 
-			AddAdditionalAttributesForPublishFile(XmlWithSchemaDocument.GetXmlAttribute(info.Node, "Lanlara:PublishFileAddAttributeToManifest"), block);
+			AddAdditionalAttributesForPublishFile(XmlWithSchemaDocument.GetXmlAttribute(info.Node, "Lanlara:PublishFileAddAttributeToManifest", null), block);
 
 			PadFileToRecordSize(filePath, recordSz);
 
@@ -2086,6 +2083,17 @@ namespace Lanlara.PublishLibrary
 			return checksum;
 		}
 
+		/// <summary>
+		/// MD5 of the stream from its current position to the end.
+		/// </summary>
+		public static byte[] GetMd5FileChecksum(Stream stream)
+		{
+			using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+			{
+				return md5.ComputeHash(stream);
+			}
+		}
+
 		public virtual List<List<Pair<string, long>>> GetPartsForSplit(string fileName, int maxPartSize)
 		{
 			List<Pair<string, long>> files = new List<Pair<string, long>>();
@@ -2184,7 +2192,7 @@ namespace Lanlara.PublishLibrary
 					block.configManagerVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
 
 					block.variables = "";
-					ZipConstants.DefaultCodePage = 1251;
+					ZipStrings.CodePage = 1251;
 
 					using (ZipFile reader = new ZipFile(File.OpenRead(newPartPath)))
 					{

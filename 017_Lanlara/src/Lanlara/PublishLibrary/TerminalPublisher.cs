@@ -286,7 +286,7 @@ namespace Lanlara.PublishLibrary {
                     }
                 }
                 List<Pair<string, string>> additionalFlagsToManifest = new List<Pair<string, string>>();
-                string schemaValue = document.Schema.GetSchemaAttribute("Lanlara:AddFlagsToManifest");
+                string schemaValue = XmlWithSchemaDocument.GetSchemaAttribute(document.Schema, "Lanlara:AddFlagsToManifest");
                 if (!string.IsNullOrEmpty(schemaValue))
                 {
                     var flags = new List<string>(schemaValue.Split('|'));
@@ -557,9 +557,9 @@ namespace Lanlara.PublishLibrary {
         private static List<Pair<string, string>> FindAddToManifest(XmlNodeCM node)
         {
             List<Pair<string, string>> result = new List<Pair<string, string>>();
-            if (node.GetXmlAttribute("Lanlara:AddToManifest", false))
+            if (XmlWithSchemaDocument.GetXmlAttribute(node, "Lanlara:AddToManifest", false))
             {
-                string value = node.GetXmlAttribute("Lanlara:PublishEnumValue", null) ?? node.InnerText;
+                string value = XmlWithSchemaDocument.GetXmlAttribute(node, "Lanlara:PublishEnumValue", null) ?? node.InnerText;
                 result.Add(new Pair<string, string>(node.Name, value));
             }
             if (node.HasChildNodes)
@@ -579,7 +579,7 @@ namespace Lanlara.PublishLibrary {
         private static List<Pair<string, string>> FindReturnValueAfterLoading(XmlNodeCM node)
         {
             List<Pair<string, string>> result = new List<Pair<string, string>>();
-            if (node.GetXmlAttribute("Lanlara:ReturnValueAfterLoading", false))
+            if (XmlWithSchemaDocument.GetXmlAttribute(node, "Lanlara:ReturnValueAfterLoading", false))
             {
                 result.Add(new Pair<string, string>(node.Name, "true"));
             }
