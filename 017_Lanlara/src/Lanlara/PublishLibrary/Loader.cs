@@ -156,7 +156,7 @@ namespace Lanlara.PublishLibrary
 
                 if (PublishPluginSettings.LoadViaEthernetFTP || PublishPluginSettings.LoadViaEthernet)
                 {
-                    IPAddress localAddress = SocketHelpers.GetLocalAddress();
+                    IPAddress localAddress = Util.GetLocalAddress();
                     if (localAddress != null)
                     {
                         LogMessage(string.Format(Messages.Get("LocalIPAddress"), localAddress));
@@ -1347,7 +1347,11 @@ namespace Lanlara.PublishLibrary
             {
                 OnTerminalProcessed(terminalId, "", true, ProcessedResult.Success);
             }
-            Interlocked.Decrement(ref loadingsInProgressFTP);
+            // only a connection that was counted in ftpServer_OnFileDownloading frees its loading
+            if (terminalId != null)
+            {
+                Interlocked.Decrement(ref loadingsInProgressFTP);
+            }
             if (loadingsInProgressFTP < 0)
             {
                 loadingsInProgressFTP = 0;

@@ -839,7 +839,7 @@ namespace Lanlara.PublishLibrary
 								// Уникального имени пока нет, но так как в это месте используем код 
 								// и из GenerateCode класса TLVFileGenerator и из MakeExceptionFiles класса ProcessData
 								// надо использовать уникальное имя на всех этапах.
-                                ForcedFileName = PublishedFiles[folderName].ForcedFileName
+                                ForcedFileName = PublishedFolders[folderName].ForcedFileName
 							};
 							tempPublishedFiles[dirFile] = info;
 						}
@@ -920,13 +920,13 @@ namespace Lanlara.PublishLibrary
 
 								string remoteFilename = TerminalName + '\\' + Path.GetFileName(block.fileName);
 								FtpStatusCode statusCode = default(FtpStatusCode);
-								if (!ftpw.UploadFile(block.fileName, remoteFilename, ref statusCode, true))
+								if (!ftpw.UploadFile(block.fileName, remoteFilename, out statusCode, true))
 									MessagesGUI.ThrowMessage("FTPUploadFileError_PubPlugin", Path.GetFileName(block.fileName), statusCode);
 							}
 							else
 							{
 								FtpStatusCode statusCode = default(FtpStatusCode);
-								if (!ftpw.UploadFile(block.fileName, ref statusCode))
+								if (!ftpw.UploadFile(block.fileName, out statusCode))
 									MessagesGUI.ThrowMessage("FTPUploadFileError_PubPlugin", block.fileName, statusCode);
 							}
 						}
