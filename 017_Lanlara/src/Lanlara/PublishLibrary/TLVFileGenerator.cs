@@ -2021,7 +2021,7 @@ namespace Lanlara.PublishLibrary
 				if (publishKeepFileNameAttribute == null || publishKeepFileNameAttribute.ToLower() != "true")
 				{
 					// Обрезаем имя файла до разумных 12 символов, если это необходимо (если это не отменено атрибутом KeepFileName)
-					result = tempFileName.Substring(0, Math.Min(max_filename_size, tempFileName.Length)).PadRight(max_filename_size, '_');
+					result = result.Substring(0, Math.Min(max_filename_size, result.Length));
 				}
 
 				if (onNewFileNameForBlock != null)
