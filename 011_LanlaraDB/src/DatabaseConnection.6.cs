@@ -5,11 +5,9 @@ using System.Runtime.Remoting.Channels;
 using System.Text;
 using Lanlara.Xml;
 using Lanlara.LogRoute;
-using Lanlara.DB.Configuration;
 using System.Data;
 using System.Data.Common;
 using System.Data.Odbc;
-using Inp.Log;
 using Lanlara.DB;
 
 namespace Lanlara.DB
@@ -37,10 +35,10 @@ namespace Lanlara.DB
                 "?, ?, ?, ?, ?, ?, ?");
 
             var mergedCols = new Dictionary<string, string>();
-            mergedCols.AddRange(rec.additionalColumns);
+            Util.AddRange(mergedCols, rec.additionalColumns);
             if (!storeAsXml && rec.columns != null) //columns we are inserting to main table, so let's merge them
             {
-                mergedCols.AddRange(rec.columns);
+                Util.AddRange(mergedCols, rec.columns);
             }
 
             SaveNodeAsVarcharNonXmlFillParams(mergedCols, strParams, strValues, postGreSQL, oracle);
@@ -140,10 +138,10 @@ namespace Lanlara.DB
                 "?, ?, ?, ?, ?, ?, ?");
 
             var mergedCols = new Dictionary<string, string>();
-            mergedCols.AddRange(rec.additionalColumns);
+            Util.AddRange(mergedCols, rec.additionalColumns);
             if (!storeAsXml && rec.columns != null) //columns we are inserting to main table, so let's merge them
             {
-                mergedCols.AddRange(rec.columns);
+                Util.AddRange(mergedCols, rec.columns);
             }
 
             SaveNodeAsVarcharNonXmlFillParams(mergedCols, strParams, strValues, postGreSQL, oracle);
