@@ -19,8 +19,6 @@ using Lanlara.Xml.UI;
 
 namespace Lanlara.XmlGrid
 {
-    public delegate void OnContextMenuOpeningHandler(XmlNodeCM node, XmlSchemaElement nodeSchema, ContextMenuStrip contextMenu);
-    public enum EditCollectionModes { None, BothEditors, StringCollection, FormattedEditorTable };
 
     [GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "2.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
@@ -259,8 +257,8 @@ namespace Lanlara.XmlGrid
                     try
                     {
                         BitMaskDialog bitMaskDialog = new BitMaskDialog();
-                        bitMaskDialog.Document = simpleTypePropDescr.CustomDlg.xmlDocument;
-                        bitMaskDialog.Params = simpleTypePropDescr.CustomDlg.Params;
+                        ((CustomDialog)bitMaskDialog).Document = simpleTypePropDescr.CustomDlg.xmlDocument;
+                        ((CustomDialog)bitMaskDialog).Params = simpleTypePropDescr.CustomDlg.Params;
                         string infoString = bitMaskDialog.GetValueDescription(info.ToString());
                         StringBuilder sb = new StringBuilder(infoString);
                         sb.Replace("&", "");
@@ -347,7 +345,7 @@ namespace Lanlara.XmlGrid
             string impossibilityReason = null;
             try
             {
-                if (document.CanInsertItem(node, schemaOfCreatingChild, out impossibilityReason))
+                if (document.CanInsertItem(node, schemaOfCreatingChild, ref impossibilityReason))
                     return CreateChildNodeHelper(node, schemaOfCreatingChild);
             }
             catch (Exception exc)
@@ -405,17 +403,17 @@ namespace Lanlara.XmlGrid
                 {
                     impossibilityReasonRemove = null;
 
-                    if (!document.CanRemoveItem(nodeToCopy, out impossibilityReasonRemove, false))
+                    if (!document.CanRemoveItem(nodeToCopy, ref impossibilityReasonRemove, false))
                     {
                         MessagesGUI.DisplayImpossible(Messages.Get(impossibilityReasonRemove));
                         return;
                     }
                 }
 
-                if (!document.CanInsertItem(nodeTo, nodeToCopy, out impossibilityReason))
+                if (!document.CanInsertItem(nodeTo, nodeToCopy, ref impossibilityReason))
                 {                    
                     nodeTo = ((XmlElementCM)nodeTo).ParentNode;
-                    if (!document.CanInsertItem(nodeTo, nodeToCopy, out impossibilityReason)) 
+                    if (!document.CanInsertItem(nodeTo, nodeToCopy, ref impossibilityReason)) 
                     {
                         MessagesGUI.DisplayImpossible(Messages.Get(impossibilityReason));
                         return;
@@ -526,7 +524,8 @@ namespace Lanlara.XmlGrid
         {
             int scrollValue = 0;
 
-            MethodInfo mi = propertyGridView.GetType().GetMethod("GetScrollOffset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly, null, new Type[0], null);
+            // Mono's PropertyGrid has no GetPropertyGridView, so there the view is absent.
+            MethodInfo mi = propertyGridView == null ? null : propertyGridView.GetType().GetMethod("GetScrollOffset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly, null, new Type[0], null);
 
             if (mi != null)
             {
@@ -537,7 +536,7 @@ namespace Lanlara.XmlGrid
 
         private void SetScrollValue(int value)
         {
-            MethodInfo mi = propertyGridView.GetType().GetMethod("SetScrollOffset", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, new Type[] { typeof(int) }, null);
+            MethodInfo mi = propertyGridView == null ? null : propertyGridView.GetType().GetMethod("SetScrollOffset", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, new Type[] { typeof(int) }, null);
             if (mi != null)
                 mi.Invoke(propertyGridView, new object[] { value });
         }
@@ -761,7 +760,7 @@ namespace Lanlara.XmlGrid
                         removeLinks = true;
                 }
 
-                if (document.CanRemoveItem(node, out impossibilityReason, removeLinks))
+                if (document.CanRemoveItem(node, ref impossibilityReason, removeLinks))
                 {
                     if (removeLinks)
                         document.RemoveAllChildrenRecursively(node);
