@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using Lanlara.PublishLibrary.Loader;
+using static Lanlara.PublishLibrary.Loader;
 using Lanlara.Xml;
 
 
@@ -331,6 +331,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
 		[Flags]
 		public enum StatusFlagsInfo
 		{
+			None					= 0,
 			DemoMode				= 1,
 			DatabaseOpened			= 2,
 			MaxTerminalsExceeded	= 4

@@ -5,8 +5,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Lanlara.LogRoute;
 using Lanlara.PublishLoadingService.Automation;
-using Lanlara.PublishLoadingService.NodeInfo;
-using Lanlara.PublishLoadingService.Status;
 using Lanlara.Xml;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.Remoting.Channels;

@@ -1,9 +1,7 @@
 using System;
 using System.Runtime.Remoting;
-using Lanlara.Database;
 using Lanlara.PublishLibrary;
 using Lanlara.LogRoute;
-using Lanlara.Messages;
 
 namespace Lanlara.PublishLoadingCommandProcessor
 {

@@ -22,5 +22,11 @@ namespace Lanlara.PublishLoadingCommandProcessor
 
         [DescriptionAttributeLocalized("NodeVerifyPublishErrorCodeNodeNotFound_DS")]
         NodeNotFound = 2,
+
+        [DescriptionAttributeLocalized("NodeVerifyPublishErrorCodeVerified_DS")]
+        Verified = 3,
+
+        [DescriptionAttributeLocalized("NodeVerifyPublishErrorCodePublished_DS")]
+        Published = 4,
 }
 }

@@ -15,22 +15,6 @@ using System.Reflection;
 namespace Lanlara.PublishLoadingService.Automation
 {
     /// <summary>
-    /// Serializable so event parameters can cross a remoting boundary by value; ToString yields
-    /// "PluginName:EventName", e.g. "Sync:Done".
-    /// </summary>
-    [Serializable]
-    public class PluginEventParameters
-    {
-        public string PluginName;
-        public string EventName;
-        public object Parameters;
-        public override string ToString()
-        {
-            return string.Format("{0}:{1}", PluginName, EventName);
-        }
-    }
-
-    /// <summary>
     /// Hosts the extension plugins found in the Scripts folder and relays service events to them.
     /// Every Fire method catches and logs handler exceptions, so one faulty plugin cannot stop the
     /// caller.
@@ -188,7 +172,7 @@ namespace Lanlara.PublishLoadingService.Automation
                             if (r.Errors.Count > 0) {
                                 foreach (CompilerError err in r.Errors) {
 
-                                    Log.Write("%ErrorIn%", path, err.Line.ToString(), err.Column.ToString(), err.ErrorText);
+                                    Log.Write("%ErrorIn%", new string[] { path, err.Line.ToString(), err.Column.ToString(), err.ErrorText });
                                 }
                                 MessagesGUI.ThrowMessage("ScriptCompileErrors", path);
                             }
