@@ -2168,7 +2168,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                     var ftpWrapper = new FTPWrapper(PublishPluginSettings.ConfigPublishFolderFTPAddressPort, PublishPluginSettings.ConfigPublishFolderFTPLogin, PublishPluginSettings.ConfigPublishFolderFTPPassword);
                     Log.Write("%FTPDownloadFile_PubPlugin%", new string[] { fileName }, Log.LogLevel.Short );
                     var err = FtpStatusCode.Undefined;
-                    if (!ftpWrapper.DownloadFile(fileName, filePath + fileName, ref err))
+                    if (!ftpWrapper.DownloadFile(fileName, filePath + fileName, out err))
                         MessagesGUI.ThrowMessage("FTPDownloadFileError_PubPlugin", new object[] { fileName, err });
                 }
                 AddToUploadedFiles(docProxy, filePath + fileName);
