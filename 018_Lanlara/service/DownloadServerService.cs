@@ -45,6 +45,10 @@ namespace Lanlara.PublishLoadingService
             Log.Level = Settings.LogLevel;
             Log.OnApplicationStarted(ServiceName, Assembly.GetExecutingAssembly().GetName().Version.ToString(), Util.GetProgramFolder(), 7);
 
+            // the processor starts (databases, loader, plug-ins) before clients can reach it
+            proxy = new CommandProcessorProxy();
+            RemotingServices.Marshal(proxy, "CommandProcessorProxy");
+
             string[] hostPort = PublishPluginSettings.PublishServerAddressPort.Split(':');
             IDictionary properties = new Hashtable();
             properties["port"] = Convert.ToInt32(hostPort[1]);
@@ -54,9 +58,6 @@ namespace Lanlara.PublishLoadingService
             channel = new TcpChannel(properties, new BinaryClientFormatterSinkProvider(),
                 new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full });
             ChannelServices.RegisterChannel(channel, false);
-
-            proxy = new CommandProcessorProxy();
-            RemotingServices.Marshal(proxy, "CommandProcessorProxy");
         }
 
         protected override void OnStop()
