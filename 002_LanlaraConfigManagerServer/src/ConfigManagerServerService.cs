@@ -62,7 +62,6 @@ namespace Lanlara.ConfigManagerServer
             connection.IsUseMultiInsert = ConfigManagerServerPluginSettings.IsUseMultiInsert;
             connection.UpdateDatabaseMethod = ConfigManagerServerPluginSettings.UpdateDatabaseMethod;
             connection.Open();
-            RemotingServices.Marshal(proxy, "DatabaseConnectionProxy");
 
             string host = string.IsNullOrEmpty(ConfigManagerServerPluginSettings.MachineName) ? "localhost" : ConfigManagerServerPluginSettings.MachineName;
             IDictionary properties = new Hashtable();
@@ -73,6 +72,7 @@ namespace Lanlara.ConfigManagerServer
             channel = new TcpChannel(properties, new BinaryClientFormatterSinkProvider(),
                 new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full });
             ChannelServices.RegisterChannel(channel, false);
+            RemotingServices.Marshal(proxy, "DatabaseConnectionProxy");
         }
 
         protected override void OnStop()
