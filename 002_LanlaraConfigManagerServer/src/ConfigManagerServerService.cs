@@ -63,6 +63,8 @@ namespace Lanlara.ConfigManagerServer
             connection.UpdateDatabaseMethod = ConfigManagerServerPluginSettings.UpdateDatabaseMethod;
             connection.Open();
 
+            RemotingServices.Marshal(proxy, "DatabaseConnectionProxy");
+
             string host = string.IsNullOrEmpty(ConfigManagerServerPluginSettings.MachineName) ? "localhost" : ConfigManagerServerPluginSettings.MachineName;
             IDictionary properties = new Hashtable();
             properties["port"] = ConfigManagerServerPluginSettings.SinkPortForConfigManagerServer;
@@ -72,7 +74,6 @@ namespace Lanlara.ConfigManagerServer
             channel = new TcpChannel(properties, new BinaryClientFormatterSinkProvider(),
                 new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full });
             ChannelServices.RegisterChannel(channel, false);
-            RemotingServices.Marshal(proxy, "DatabaseConnectionProxy");
         }
 
         protected override void OnStop()

@@ -47,6 +47,7 @@ namespace Lanlara.PublishLoadingService
 
             // the processor starts (databases, loader, plug-ins) before clients can reach it
             proxy = new CommandProcessorProxy();
+            RemotingServices.Marshal(proxy, "CommandProcessorProxy");
 
             string[] hostPort = PublishPluginSettings.PublishServerAddressPort.Split(':');
             IDictionary properties = new Hashtable();
@@ -57,7 +58,6 @@ namespace Lanlara.PublishLoadingService
             channel = new TcpChannel(properties, new BinaryClientFormatterSinkProvider(),
                 new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full });
             ChannelServices.RegisterChannel(channel, false);
-            RemotingServices.Marshal(proxy, "CommandProcessorProxy");
         }
 
         protected override void OnStop()
