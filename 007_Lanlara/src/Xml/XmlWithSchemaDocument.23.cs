@@ -6,15 +6,10 @@ using System.Collections.Concurrent;
 using System.Collections;
 using Lanlara.DB;
 using Lanlara.LogRoute;
-using Lanlara.UI;
 using System.Windows.Forms;
 using System.Diagnostics;
-using Lanlara.Chip;
 using System.Xml.Schema;
-using Lanlara.Data;
 using Lanlara.Xml.UI;
-using Nevron.Chart.WinForm.Controls;
-using Nevron.Chart;
 
 namespace Lanlara.Xml
 {
@@ -449,7 +444,7 @@ namespace Lanlara.Xml
 			{
 				switch (this.sortType)
 				{
-				case DictionarySortType.Ascending:
+				case DictionarySortType.SortByIdAsc:
 					if (x == null && y == null)
 					{
 						return 0;
@@ -463,7 +458,7 @@ namespace Lanlara.Xml
 						return 1;
 					}
 					return CAnchor.Compare(x.GetRecordAnchor(), y.GetRecordAnchor());
-				case DictionarySortType.Descending:
+				case DictionarySortType.SortByIdDesc:
 					if (x == null && y == null)
 					{
 						return 0;
@@ -532,7 +527,8 @@ namespace Lanlara.Xml
 			OK,
 			DontSave,
 			NothingToSave,
-			PartialSaved
+			PartialSaved,
+			ValidationError
 		}
 		public class DifferenceParameterInfo
 		{
@@ -547,7 +543,6 @@ namespace Lanlara.Xml
 			}
 		}
 		#endregion
-		private delegate void CustomizationProcessSchemaDelegate(XmlSchemaElement element, XmlNodeCM settingNode);
 		private delegate void PropagateRecordModificationDelegate(XmlNodeCM node);
 
         private static bool isDigit(char c)
