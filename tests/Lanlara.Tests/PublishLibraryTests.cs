@@ -129,7 +129,7 @@ namespace Lanlara.Tests
             XmlWithSchemaDocument doc = Open();
             NodeVerifier verifier = new NodeVerifier(doc);
 
-            NodeVerifier.VerifyTerminalErrorInfo t1 = new NodeVerifier.VerifyTerminalErrorInfo(Terminal(doc, "T1"));
+            NodeVerifier.VerifyTerminalErrorInfo t1 = new NodeVerifier.VerifyTerminalErrorInfo(TerminalWithSoftware(doc, new byte[] { 1 }));
             verifier.VerifyNode(t1.terminalNode, 0, t1);
             Assert.Empty(t1.errors);
 
