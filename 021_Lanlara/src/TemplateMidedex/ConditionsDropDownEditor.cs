@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Drawing.Design;
 using System.Windows.Forms;
 using System.Windows.Forms.Design;
+using Lanlara.TemplateUnipos;
 
 namespace Lanlara.TemplateMidedex
 {

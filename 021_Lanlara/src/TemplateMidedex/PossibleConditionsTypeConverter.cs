@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Windows.Forms;
 using Lanlara.TemplateMidedex;
+using Lanlara.TemplateUnipos;
 
 namespace Lanlara.TemplateMidedex
 {

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Text;
 using Nevron.UI.WinForm.Controls;
 using System.Windows.Forms;
+using Lanlara.TemplateUnipos;
 
 namespace Lanlara.TemplateMidedex
 {

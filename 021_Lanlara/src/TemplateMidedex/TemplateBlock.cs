@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Text;
 using System.Windows.Forms;
 using Nevron.UI.WinForm.Controls;
+using Lanlara.TemplateUnipos;
 
 namespace Lanlara.TemplateMidedex
 {

@@ -6,6 +6,7 @@ namespace Lanlara.TemplateMidedex
     using System.ComponentModel;
     using System.Drawing.Design;
     using System.Text;
+    using Lanlara.TemplateUnipos;
 
     [TypeConverter(typeof(ExpandableObjectConverter)), CategoryAttributeLocalized("MiscTemplateMidedex")]
     public class TemplateItemProperty : TemplateBase
@@ -24,7 +25,7 @@ namespace Lanlara.TemplateMidedex
         private int formattingTemplateNumber = 0;
         private char replaceChar = '\0';
         private string simpleText = null;
-        private Lanlara.TemplateMidedex.Condition id = null;
+        private Lanlara.TemplateUnipos.Condition id = null;
         private InsertModeFlags insertMode = InsertModeFlags.None;
         private string defaultValue = null;
 
@@ -51,7 +52,7 @@ namespace Lanlara.TemplateMidedex
                 if ((startIndex != -1) && (format[0] == '['))
                 {
                     string id = format.Substring(0, startIndex).Trim(new char[] { '[', ']' });
-                    this.ID = new Lanlara.TemplateMidedex.Condition(id, Lanlara.TemplateMidedex.Condition.GetConditionDescription(id), "");
+                    this.ID = new Lanlara.TemplateUnipos.Condition(id, Lanlara.TemplateUnipos.Condition.GetConditionDescription(id), "");
                     startIndex++;
                     // Each option moves startIndex past its own characters. An unknown letter or a
                     // cut-off option stops the loop and returns false, so the constructor then
@@ -244,7 +245,7 @@ namespace Lanlara.TemplateMidedex
             }
             else if (this.IsPrint())
             {
-                Lanlara.TemplateMidedex.Condition condition = Lanlara.TemplateMidedex.Condition.GetConditionFromConditions(this.ID.ID);
+                Lanlara.TemplateUnipos.Condition condition = Lanlara.TemplateUnipos.Condition.GetConditionFromConditions(this.ID.ID);
                 string conditionValue = (condition != null) ? condition.Value : null;
                 string str = null;
                 // The value is split into an integer part, which goes through the mask, and a
@@ -489,7 +490,7 @@ namespace Lanlara.TemplateMidedex
         {
             if (this.ID != null)
             {
-                Lanlara.TemplateMidedex.Condition condition = Lanlara.TemplateMidedex.Condition.GetConditionFromConditions(this.ID.ID);
+                Lanlara.TemplateUnipos.Condition condition = Lanlara.TemplateUnipos.Condition.GetConditionFromConditions(this.ID.ID);
                 // A field prints when its condition has a value or when it has a default value.
                 // Plain text prints when it is non-empty.
                 return (((condition != null) && !string.IsNullOrEmpty(condition.Value)) || !string.IsNullOrEmpty(this.DefaultValue));
@@ -762,15 +763,15 @@ namespace Lanlara.TemplateMidedex
                     this.insertMode = InsertModeFlags.None;
                     this.id = null;
                 }
-                else if (Lanlara.TemplateMidedex.Condition.AllConditions.Count > 0)
+                else if (Lanlara.TemplateUnipos.Condition.AllConditions.Count > 0)
                 {
-                    this.ID = new Lanlara.TemplateMidedex.Condition(Lanlara.TemplateMidedex.Condition.AllConditions[0].ID, Lanlara.TemplateMidedex.Condition.GetConditionDescription(Lanlara.TemplateMidedex.Condition.AllConditions[0].ID), "");
+                    this.ID = new Lanlara.TemplateUnipos.Condition(Lanlara.TemplateUnipos.Condition.AllConditions[0].ID, Lanlara.TemplateUnipos.Condition.GetConditionDescription(Lanlara.TemplateUnipos.Condition.AllConditions[0].ID), "");
                 }
             }
         }
 
         [CategoryAttributeLocalized("PrintItemTemplatePlugin"), DisplayNameAttributeLocalized("ParameterTemplatePlugin"), TypeConverter(typeof(PossibleConditionsTypeConverter)), DescriptionAttributeLocalized("ParameterDescriptionTemplatePlugin")]
-        public Lanlara.TemplateMidedex.Condition ID
+        public Lanlara.TemplateUnipos.Condition ID
         {
             get
             {

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Xml;
 
-using Com.Lanlara.CFGTree;
 using Lanlara.Xml;
 using Lanlara.Xml.UI;
 using Nevron.GraphicsCore;

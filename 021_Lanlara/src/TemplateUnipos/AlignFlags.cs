@@ -3,10 +3,8 @@ using System.ComponentModel.Design;
 using System.Drawing.Drawing2D;
 using Nevron.UI;
 using Nevron.UI.WinForm.Controls;
-using Nevron.Graphics;
 using Lanlara.Xml;
 using Lanlara.ConfigMaster;
-using Lanlara.Pos;
 
 namespace Lanlara.TemplateUnipos
 {

@@ -9,6 +9,7 @@ using Lanlara.Xml.UI;
 using Nevron.UI.WinForm.Controls;
 using System.Drawing.Printing;
 using System.IO;
+using Lanlara.TemplateMidedex;
 
 
 namespace Lanlara.TemplateUnipos

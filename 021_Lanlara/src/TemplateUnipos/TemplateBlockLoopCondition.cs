@@ -1,6 +1,7 @@
 using System;
 using Lanlara.Xml;
 using System.ComponentModel;
+using Lanlara.TemplateMidedex;
 
 namespace Lanlara.TemplateUnipos
 {

@@ -6,6 +6,7 @@ using System.Xml.Serialization;
 using System.ComponentModel;
 using System.Drawing.Design;
 using Lanlara.Xml;
+using Lanlara.TemplateMidedex;
 
 namespace Lanlara.TemplateUnipos
 {

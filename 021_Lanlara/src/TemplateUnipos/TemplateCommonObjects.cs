@@ -4,9 +4,6 @@ using System.Drawing.Design;
 using System.Drawing.Text;
 using System.Windows.Forms;
 using Lanlara.Xml;
-using Nevron.Presentation;
-using Nevron.Graphics;
-using Nevron.Presentation.WinForm;
 using ResourceLibrary = Lanlara.ResourceLibrary.ResourceLibrary;
 using System.ComponentModel;
 

@@ -7,6 +7,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Design;
 using System.Windows.Forms;
+using Lanlara.TemplateMidedex;
 
 namespace Lanlara.TemplateUnipos
 {    
@@ -280,7 +281,7 @@ namespace Lanlara.TemplateUnipos
 
                         // Only the item directly after a Replace item is trimmed; the flag is
                         // reset by every non-null item.
-                        removeDuplication = (itemProperty.InsertMode == TemplateItemProperty.InsertModeFlags.Replace);
+                        removeDuplication = (itemProperty.InsertMode == TemplateItemProperty.InsertModeFlags.o);
                     }
                 }
 
@@ -329,13 +330,13 @@ namespace Lanlara.TemplateUnipos
                                     temp = temp.TrimEnd(new char[] { ' ' });
                                     switch (LineProperty.Align)
                                     {
-                                        case TemplateLineProperty.AlignFlags.Left:
+                                        case AlignFlags.l:
                                             temp = temp.PadRight(lineWidth, ' ');
                                             break;
-                                        case TemplateLineProperty.AlignFlags.Right:
+                                        case AlignFlags.r:
                                             temp = temp.PadLeft(lineWidth, ' ');
                                             break;
-                                        case TemplateLineProperty.AlignFlags.Center:
+                                        case AlignFlags.m:
 
                                             int spaceWidth = lineWidth > temp.Length ? lineWidth - temp.Length : 0;
 
@@ -364,13 +365,13 @@ namespace Lanlara.TemplateUnipos
 
                                 switch (LineProperty.Align)
                                 {
-                                    case TemplateLineProperty.AlignFlags.Left:
+                                    case AlignFlags.l:
                                         temp = temp.PadRight(lineWidth, ' ');
                                         break;
-                                    case TemplateLineProperty.AlignFlags.Right:
+                                    case AlignFlags.r:
                                         temp = temp.PadLeft(lineWidth, ' ');
                                         break;
-                                    case TemplateLineProperty.AlignFlags.Center:
+                                    case AlignFlags.m:
                                         int spaceWidth = lineWidth > temp.Length ? lineWidth - temp.Length : 0;
                                         temp = temp.PadLeft(temp.Length + spaceWidth / 2, ' ').PadRight(lineWidth, ' ');
                                         break;
@@ -529,7 +530,7 @@ namespace Lanlara.TemplateUnipos
                             }
                         }
 
-                        removeDuplication = (itemProperty.InsertMode == TemplateItemProperty.InsertModeFlags.Replace);
+                        removeDuplication = (itemProperty.InsertMode == TemplateItemProperty.InsertModeFlags.o);
                     }
                 }
 
@@ -558,13 +559,13 @@ namespace Lanlara.TemplateUnipos
                                     temp = temp.TrimEnd(new char[] { ' ' });
                                     switch (LineProperty.Align)
                                     {
-                                        case TemplateLineProperty.AlignFlags.Left:
+                                        case AlignFlags.l:
                                             temp = temp.PadRight(LineProperty.MaxLineWidth, ' ');
                                             break;
-                                        case TemplateLineProperty.AlignFlags.Right:
+                                        case AlignFlags.r:
                                             temp = temp.PadLeft(LineProperty.MaxLineWidth, ' ');
                                             break;
-                                        case TemplateLineProperty.AlignFlags.Center:
+                                        case AlignFlags.m:
 
                                             int spaceWidth = LineProperty.MaxLineWidth > temp.Length ? LineProperty.MaxLineWidth - temp.Length : 0;
 
@@ -588,13 +589,13 @@ namespace Lanlara.TemplateUnipos
 
                                 switch (LineProperty.Align)
                                 {
-                                    case TemplateLineProperty.AlignFlags.Left:
+                                    case AlignFlags.l:
                                         temp = temp.PadRight(LineProperty.MaxLineWidth, ' ');
                                         break;
-                                    case TemplateLineProperty.AlignFlags.Right:
+                                    case AlignFlags.r:
                                         temp = temp.PadLeft(LineProperty.MaxLineWidth, ' ');
                                         break;
-                                    case TemplateLineProperty.AlignFlags.Center:
+                                    case AlignFlags.m:
                                         int spaceWidth = LineProperty.MaxLineWidth > temp.Length ? LineProperty.MaxLineWidth - temp.Length : 0;
                                         temp = temp.PadLeft(temp.Length + spaceWidth / 2, ' ').PadRight(LineProperty.MaxLineWidth, ' ');
                                         break;

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Lanlara.Xml;
-using Lanlara.Components.Dialogs;
 using System.ComponentModel;
+using Lanlara.TemplateMidedex;
 
 namespace Lanlara.TemplateUnipos
 {

@@ -5,8 +5,8 @@ using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
-using Lanlara.Pos;
 using Lanlara.Xml;
+using Lanlara.TemplateMidedex;
 
 namespace Lanlara.TemplateUnipos
 {
