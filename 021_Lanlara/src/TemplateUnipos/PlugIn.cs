@@ -85,9 +85,13 @@ namespace Lanlara.TemplateUnipos
 
         void IPlugin.Unload()
         {
-            // Settings are saved before the toolbar and menu are torn down, while appl.Document is
-            // still reachable.
-            TemplatePluginSettings.Save(Lanlara.Xml.Util.GetFolder(appl.Document.SchemaPath), appl.Document.DBConnection);
+            // Settings are written back only where Load read them from: before any edit nothing was
+            // loaded, and saving would replace the stored settings and condition groups with empty
+            // ones.
+            if (TemplatePluginSettings.LoadedPath != null)
+            {
+                TemplatePluginSettings.Save(TemplatePluginSettings.LoadedPath, TemplatePluginSettings.LoadedDatabase);
+            }
             
             RemovePlugInToolBar();
             schema = null;
@@ -544,8 +548,7 @@ namespace Lanlara.TemplateUnipos
                         }
                         // Only the first matching template is opened even when several are
                         // selected.
-                        FormTemplateCheck formTemplate = new FormTemplateCheck(xmlTreeNodes[0].XML);
-                        formTemplate.ShowDialog();
+                        EditTemplate(xmlTreeNodes[0].XML);
                     }
                 }
             }
@@ -568,9 +571,22 @@ namespace Lanlara.TemplateUnipos
                         MessagesGUI.MessageBox(GetMessage("PleaseSelectTemplatePlugin"), GetMessage("Attention"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                         return;
                     }
-                    FormTemplateCheck formTemplate = new FormTemplateCheck(rows[0].XML);
-                    formTemplate.ShowDialog();
+                    EditTemplate(rows[0].XML);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Opens the template in the editor as a schema editor is opened (DoModal loads the
+        /// settings and conditions), and writes the edited text back to its TemplateBody when the
+        /// editor is closed with OK.
+        /// </summary>
+        private void EditTemplate(XmlNodeCM node)
+        {
+            FormTemplateCheck formTemplate = new FormTemplateCheck(node) { Document = appl.Document, Node = node };
+            if (formTemplate.DoModal())
+            {
+                appl.Document.SetInnerText(XmlWithSchemaDocument.GetChildByName(node, "TemplateBody"), formTemplate.Value);
             }
         }
         #endregion

@@ -53,6 +53,8 @@ namespace Lanlara.TemplateUnipos
 		/// <param name="path">Путь к файлу параметров</param>
 		public static void Load(string path, Lanlara.DB.DatabaseWrapper database)
 		{
+			LoadedPath = path ?? "";
+			LoadedDatabase = database;
 			ConfigMaster.Automation.Settings.PlugInSetting Settings = ConfigMaster.Automation.Settings.GetPlugInSettings(Assembly.GetExecutingAssembly().GetName().Name);
 			if (Settings != null)
 			{
@@ -319,6 +321,11 @@ namespace Lanlara.TemplateUnipos
 		public static string CurrentConditionsGroup { get; private set; }
 		public static string TerminalPresetNodePath { get; private set; }
 		public static string UsedFontString {get; set; }
+		/// <summary>
+		/// Where Load read the settings from; null until Load has run.
+		/// </summary>
+		public static string LoadedPath { get; private set; }
+		public static Lanlara.DB.DatabaseWrapper LoadedDatabase { get; private set; }
 		#endregion Parameters
 	}
 }
