@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Xml.Schema;
 using Lanlara.DB;
 using Lanlara.Xml;
-using Lanlara.DateTimeToolkit;
 using Lanlara.ConfigMaster;
 using LogRoute = Lanlara.LogRoute;
 
@@ -131,9 +130,9 @@ namespace Lanlara.Xml
                 // tables.
                 if (dropTablesFirst)
                 {
-                    dbConnection.DropDictionary(CreateTableType.DictionaryReferences, null, transacion);
+                    dbConnection.DropDictionary(CreateTableType.ForReferences, null, transacion);
 
-                    dbConnection.CreateDictionary(CreateTableType.DictionaryReferences, null, null, transacion);
+                    dbConnection.CreateDictionary(CreateTableType.ForReferences, null, null, transacion);
                 }
 
                 // firstIndex is true only for the first CreateDictionaryIndex call in the whole
@@ -345,12 +344,12 @@ namespace Lanlara.Xml
             {
                 // References are rebuilt only when the table is empty or its count came back as
                 // -1; a populated table is left untouched.
-                int numberOfReferences = dbConnection.GetNumberOfRecords(CreateTableType.DictionaryReferences);
+                int numberOfReferences = dbConnection.GetNumberOfRecords(CreateTableType.ForReferences);
                 if (numberOfReferences == 0 || numberOfReferences == -1)
                 {
                     LogRoute.Log.Write(Messages.Get("DatabaseUpdatingReferences"), LogRoute.Log.LogLevel.Information);
-                    dbConnection.CreateDictionary(CreateTableType.DictionaryReferences);
-                    dbConnection.CreateDictionary(CreateTableType.DictionaryReferencesHidden);
+                    dbConnection.CreateDictionary(CreateTableType.ForReferences);
+                    dbConnection.CreateDictionary(CreateTableType.ForReferencesBackup);
                     UniqueList<XmlSchemaElement> dictionariesSchemaWithSecurity = XmlWithSchemaDocument.GetDictionaries(schema);
 
                     bool saveAsXml = dbConnection.IsStoreAsXml;

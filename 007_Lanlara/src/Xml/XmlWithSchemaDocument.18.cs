@@ -5,19 +5,15 @@ using System;
 using System.Xml;
 using System.Collections;
 using System.Collections.Generic;
-using Lanlara.Util;
 using Lanlara.DB;
 using Lanlara.ResourceLibrary;
 using Lanlara.LogRoute;
 
-using Lanlara.Messages;
 using System.Xml.Schema;
 using System.Windows.Forms;
 using Lanlara.Xml.UI;
 using System.Collections.Concurrent;
-using Lanlara.WinAPI;
 using System.Threading.Tasks;
-using Valritro.ResourceLibrary;
 #endregion
 
 namespace Lanlara.Xml
@@ -27,7 +23,7 @@ namespace Lanlara.Xml
         #region Load
 
         private void LoadNodeAndReferencedHelper(XmlNodeCM dictionary, List<XmlNodeCM> nodes, bool forceLoad,
-                                                Dictionary<CAnchor, XmlNodeCM> allLoadedNodes, HashSet<XmlNodeCM> partialNodes, bool silent)
+                                                Dictionary<CAnchor, XmlNodeCM> allLoadedNodes, HashSet<XmlNodeCM> partialNodes, bool silent = false)
         {
             // Events stay off for the whole load so that swapping nodes and rebuilding anchors
             // raise no change notifications; the finally block restores the previous flag even
@@ -582,8 +578,8 @@ namespace Lanlara.Xml
         /// <param name="loadSubdictionariesFromDatabaseTables">произвести прямую загрузку связанных справочники, 
         /// подотдчетных основному из таблиц БД</param>
         public virtual void LoadRequiredOnlyReferencedNodes(XmlNodeCM dictNode, List<CAnchor> listForLoad,
-            Dictionary<XmlNodeCM, UniqueList<CAnchor>> listDictionaries, bool loadSubdictionariesFromDatabaseTables,
-            ProgressIndication progressI)
+            Dictionary<XmlNodeCM, UniqueList<CAnchor>> listDictionaries, bool loadSubdictionariesFromDatabaseTables = true,
+            ProgressIndication progressI = null)
         {
             // This follows the same pattern as LoadNodeAndReferencedHelper: events are off,
             // tracking is saved, the load runs, and the saved state is written back, so loading
@@ -737,8 +733,8 @@ namespace Lanlara.Xml
         /// <param name="excludeFromLoading">Не загружать из БД, если не найдена в текущем документе</param>
         public void LoadOnlyReferencedNodes(Dictionary<XmlNodeCM, UniqueList<CAnchor>> listDictionaries,
             Dictionary<XmlNodeCM, UniqueList<CAnchor>> alreadyLoadedDictionaries, bool needRemoveOld,
-            HashSet<XmlNodeCM> needRemoveOldSet, HashSet<XmlNodeCM> excludeFromLoading,
-            bool keepExisting, ProgressIndication progressI)
+            HashSet<XmlNodeCM> needRemoveOldSet, HashSet<XmlNodeCM> excludeFromLoading = null,
+            bool keepExisting = false, ProgressIndication progressI = null)
         {
             // Forwards with null for the loaded-subdictionaries map, so every referenced
             // sub-dictionary is treated as not yet loaded.
