@@ -481,9 +481,9 @@ namespace Lanlara.TemplateUnipos
 						}
 				}
 			}
-			// Box lines end in a bare LF, so they are converted to CRLF before checking; the same
-			// conversion is done when saving.
-			if (needValidation && advancedModeCheckBox.Checked && (!Template.CheckSyntax(templateRichTextBox.Text.Replace("\n", "\r\n"))))
+			// The box's lines are joined with CRLF before checking (its Text ends lines in a bare LF
+			// on Windows and in CRLF under Mono); the same is done when saving.
+			if (needValidation && advancedModeCheckBox.Checked && (!Template.CheckSyntax(string.Join("\r\n", templateRichTextBox.Lines))))
 			{
 				DialogResult answer = MessagesGUI.MessageBox(Messages.Get("SyntaxErrorTemplateUnipos"), Messages.Get("Attention"),
 					MessageBoxButtons.YesNo, MessageBoxIcon.Question);
@@ -1069,10 +1069,10 @@ namespace Lanlara.TemplateUnipos
 			bool save = (ShowDialog() == DialogResult.OK);
 			if (save)
 			{
-				// The saved text comes from the raw box in advanced mode, with LF converted to
+				// The saved text comes from the raw box in advanced mode, its lines joined with
 				// CRLF, and otherwise is generated from the model.
 				templateString = advancedModeCheckBox.Checked ?
-					templateRichTextBox.Text.Replace("\n", "\r\n") :
+					string.Join("\r\n", templateRichTextBox.Lines) :
 					CreateTemplateHelper();
 				TemplatePluginSettings.Save(Util.GetFolder(document.SchemaPath), document.DBConnection);
 			}
