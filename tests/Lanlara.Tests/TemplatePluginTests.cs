@@ -1,16 +1,294 @@
 using System;
+using System.ComponentModel;
 using System.Drawing;
+using System.Drawing.Design;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using System.Windows.Forms.Design;
+using System.Xml;
+using Lanlara.ConfigMaster.Automation;
+using Lanlara.TemplateUnipos;
+using Lanlara.Xml;
+using Lanlara.XmlTree;
 using PosVisualTools;
 using Xunit;
 
 namespace Lanlara.Tests
 {
     /// <summary>
-    /// The receipt template plug-in (021) and the printer preview of 016 it draws with.
+    /// The receipt template plug-in (021) as ConfigManager loads it, on the sample template record
+    /// read past the signature check, and the printer preview of 016 it draws with.
     /// </summary>
     public class TemplatePluginTests
     {
+        static readonly string DataFolder = Path.Combine(Path.GetDirectoryName(typeof(TemplatePluginTests).Assembly.Location), "..", "..", "Data", "Template");
+
+        static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+        }
+
+        /// <summary>
+        /// The host with the template configuration open (a copy, in a folder of its own, with
+        /// the plug-in's condition groups beside the schema) and its tree in a window; the
+        /// program's settings keep their files in that folder.
+        /// </summary>
+        class Host : IDisposable
+        {
+            public readonly string Folder = Path.Combine(Path.GetTempPath(), "TemplatePluginTests", Guid.NewGuid().ToString("N"));
+            public readonly Lanlara.ConfigMaster.Automation.Application App;
+            public readonly XmlTree.XmlTree Tree = new XmlTree.XmlTree();
+            public readonly XmlNodeCM Receipt;
+            readonly Form treeForm = new Form();
+            readonly string savedSettings = Settings.SettingsPath + ".saved";
+
+            public Host(string conditions = null)
+            {
+                Directory.CreateDirectory(Folder);
+                foreach (string file in Directory.GetFiles(DataFolder))
+                    File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+                if (conditions != null)
+                    File.WriteAllText(Path.Combine(Folder, "TemplateUnipos.xml"), conditions);
+                if (File.Exists(Settings.SettingsPath))
+                    File.Move(Settings.SettingsPath, savedSettings);
+                File.WriteAllText(Settings.SettingsPath, "<Settings><Storage>File</Storage></Settings>");
+                MessagesGUI.HideWindow = true;
+
+                App = new Lanlara.ConfigMaster.Automation.Application(null, null);
+                XmlDocumentCM xml = new XmlDocumentCM();
+                xml.Load(Path.Combine(Folder, "Template.xml"));
+                App.Document.SchemaPath = Path.Combine(Folder, "Template.xsd");
+                App.Document.XmlPath = Path.Combine(Folder, "Template.xml");
+                App.Document.Create(xml, XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(App.Document.SchemaPath));
+                Receipt = App.Document.FindNodeByIdentity(App.Document.GetNode("Templates"), "Receipt");
+                // The main window has its menus; plug-ins insert theirs before the last one.
+                App.Window.MainMenu.Items.Add(new ToolStripMenuItem("Help"));
+
+                Tree.Dock = DockStyle.Fill;
+                treeForm.Controls.Add(Tree);
+                treeForm.Show();
+                Tree.FillIn(App.Document);
+            }
+
+            /// <summary>
+            /// Loads the plug-in as the program does: the IPlugin class of the DLL beside it, made
+            /// with its parameterless constructor and given the application.
+            /// </summary>
+            public IPlugin LoadPlugIn()
+            {
+                string file = Path.Combine(Path.GetDirectoryName(typeof(TemplatePluginTests).Assembly.Location), "Lanlara.TemplateUnipos.dll");
+                Type type = Assembly.LoadFrom(file).GetTypes().Single(t => typeof(IPlugin).IsAssignableFrom(t));
+                IPlugin plugIn = (IPlugin)Activator.CreateInstance(type);
+                plugIn.Application = App;
+                return plugIn;
+            }
+
+            /// <summary>
+            /// Selects the template record in the tree, as the main window tells the plug-ins, and
+            /// clicks the plug-in's toolbar button; user acts in the editor it opens.
+            /// </summary>
+            public void EditReceipt(Action<FormTemplateCheck> user)
+            {
+                TreeNode node = Find(Tree.Nodes);
+                Tree.SelectedNode = node;
+                typeof(Window).GetMethod("FireTreeNodeSelected", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(App.Window, new object[] { node, Receipt, App.Document.GetSchemaElement(Receipt) });
+                Exception failure = null;
+                WhenShown<FormTemplateCheck>(form =>
+                {
+                    try { user(form); }
+                    catch (Exception e) { failure = e; form.DialogResult = DialogResult.Cancel; }
+                });
+                App.Window.ToolBar.Items["buttonTemplateEdit"].PerformClick();
+                if (failure != null)
+                    throw new Exception("In the editor", failure);
+            }
+
+            TreeNode Find(TreeNodeCollection nodes)
+            {
+                foreach (TreeNode node in nodes)
+                {
+                    if (node is XmlTreeNode && ((XmlTreeNode)node).XML == Receipt)
+                        return node;
+                    node.Expand();
+                    TreeNode found = Find(node.Nodes);
+                    if (found != null)
+                        return found;
+                }
+                return null;
+            }
+
+            public string Body
+            {
+                get { return XmlWithSchemaDocument.GetChildByName(Receipt, "TemplateBody").InnerText; }
+            }
+
+            public void Dispose()
+            {
+                treeForm.Dispose();
+                MessagesGUI.HideWindow = false;
+                File.Delete(Settings.SettingsPath);
+                if (File.Exists(savedSettings))
+                    File.Move(savedSettings, Settings.SettingsPath);
+            }
+        }
+
+        /// <summary>
+        /// Runs user on the dialog once it is up, from the dialog's own message loop.
+        /// </summary>
+        static void WhenShown<T>(Action<T> user) where T : Form
+        {
+            EventHandler idle = null;
+            idle = (s, e) =>
+            {
+                T form = System.Windows.Forms.Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (form != null)
+                {
+                    System.Windows.Forms.Application.Idle -= idle;
+                    user(form);
+                }
+            };
+            System.Windows.Forms.Application.Idle += idle;
+        }
+
+        static void Click(Form form, string button)
+        {
+            Field<Button>(form, button).PerformClick();
+        }
+
+        static void SetRawMode(FormTemplateCheck form, bool raw)
+        {
+            Field<CheckBox>(form, "advancedModeCheckBox").Checked = raw;
+        }
+
+        /// <summary>
+        /// The property grid's drop-down editor service: the user's choice is made in the control
+        /// it drops down.
+        /// </summary>
+        class DropDown : IWindowsFormsEditorService, IServiceProvider
+        {
+            readonly Action<Control> user;
+            public DropDown(Action<Control> user) { this.user = user; }
+            public object GetService(Type serviceType) { return serviceType == typeof(IWindowsFormsEditorService) ? this : null; }
+            public void DropDownControl(Control control) { user(control); }
+            public void CloseDropDown() { }
+            public DialogResult ShowDialog(Form dialog) { return DialogResult.Cancel; }
+        }
+
+        static GridItem Item(GridItem parent, string name)
+        {
+            foreach (GridItem item in parent.GridItems)
+            {
+                if (item.PropertyDescriptor != null && item.PropertyDescriptor.Name == name)
+                    return item;
+                GridItem found = Item(item, name);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        [Fact]
+        public void LineWithConditionAddedInTheEditorIsSavedToTheTemplateNode()
+        {
+            using (Host host = new Host())
+            {
+                IPlugin plugIn = host.LoadPlugIn();
+                host.EditReceipt(form =>
+                {
+                    SetRawMode(form, false);
+                    // A new line goes in before the current, first line; the caret is put on it.
+                    Click(form, "addLineButton");
+                    RichTextBox text = Field<RichTextBox>(form, "templateRichTextBox");
+                    text.SelectionStart = text.TextLength;
+                    text.SelectionStart = 0;
+
+                    // Its conditions are edited in the property grid: condition 11 is ticked.
+                    PropertyGrid grid = Field<PropertyGrid>(form, "propertyGrid");
+                    GridItem root = grid.SelectedGridItem;
+                    while (root.Parent != null)
+                        root = root.Parent;
+                    GridItem conditions = Item(root, "Conditions");
+                    UITypeEditor editor = (UITypeEditor)conditions.PropertyDescriptor.GetEditor(typeof(UITypeEditor));
+                    object value = editor.EditValue((ITypeDescriptorContext)conditions, new DropDown(control =>
+                    {
+                        CheckedListBox list = control.Controls.OfType<CheckedListBox>().Single();
+                        list.SetItemChecked(list.Items.Cast<Condition>().ToList().FindIndex(c => c.ID == "11"), true);
+                    }), conditions.Value);
+                    object old = conditions.Value;
+                    conditions.PropertyDescriptor.SetValue(((TemplateLine)grid.SelectedObject).LineProperty, value);
+                    typeof(PropertyGrid).GetMethod("OnPropertyValueChanged", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(grid, new object[] { new PropertyValueChangedEventArgs(conditions, old) });
+
+                    Click(form, "okButton");
+                });
+                plugIn.Unload();
+
+                Assert.Equal("{C+[11]}...\r\n^DW^RECEIPT\r\n{C[25]}{[25]}", host.Body);
+                Assert.True(host.App.Document.Modified);
+            }
+        }
+
+        [Fact]
+        public void RawModeShowsTheSameTemplateAndSavesItsText()
+        {
+            using (Host host = new Host())
+            {
+                string body = host.Body;
+                IPlugin plugIn = host.LoadPlugIn();
+                string raw = null;
+                host.EditReceipt(form =>
+                {
+                    SetRawMode(form, false);
+                    SetRawMode(form, true);
+                    RichTextBox text = Field<RichTextBox>(form, "templateRichTextBox");
+                    raw = string.Join("\r\n", text.Lines);
+                    text.AppendText("\nTHANK YOU");
+                    Click(form, "okButton");
+                });
+                plugIn.Unload();
+
+                Assert.Equal(body, raw);
+                Assert.Equal(body + "\r\nTHANK YOU", host.Body);
+            }
+        }
+
+        [Fact]
+        public void PreviewOfTheEditorIsThePrinterDrawingOfTheTemplateText()
+        {
+            using (Host host = new Host())
+            {
+                IPlugin plugIn = host.LoadPlugIn();
+                Bitmap shown = null;
+                host.EditReceipt(form =>
+                {
+                    SetRawMode(form, false);
+                    WhenShown<Lanlara.TemplateMidedex.ViewTemplateDialog>(dialog =>
+                    {
+                        shown = (Bitmap)Field<Nevron.UI.WinForm.Controls.NGalleryItem>(dialog, "templateGalleryItem").Label.Image;
+                        dialog.Close();
+                    });
+                    Click(form, "viewTemplateButton");
+                    Click(form, "cancelButton");
+                });
+                plugIn.Unload();
+
+                // The double width line gets its marker; the field prints condition 25, which the
+                // editor took from the terminal preset.
+                COM_POS.PrnWrap.Open("");
+                COM_POS.PrnWrap.Print("^DW^RECEIPT\r\nMain street 1\r\n");
+                using (Bitmap expected = COM_POS.PrnWrap.Bitmap)
+                {
+                    Assert.Equal(expected.Size, shown.Size);
+                    for (int y = 0; y < expected.Height; y++)
+                        for (int x = 0; x < expected.Width; x++)
+                            Assert.Equal(expected.GetPixel(x, y), shown.GetPixel(x, y));
+                }
+            }
+        }
+
         // An 8x14 printer font whose glyph n shows n in its first dot row and the font's mark in the
         // second, so a drawn cell tells which glyph of which font it is.
         static string WriteFont(string folder, string name, byte mark)
@@ -63,6 +341,46 @@ namespace Lanlara.Tests
                 Assert.Equal('A', DotRow(paper, 0, 14, 16));
                 Assert.Equal('A', DotRow(paper, 0, 14 + 1, 16));
                 Assert.Equal(0, DotRow(paper, 0, 14 + 2, 16));
+            }
+        }
+
+        const string ThreeGroups = "<Conditions><Conditions Name=\"Shop\">11|T-0001|25|Main street 1|</Conditions>" +
+            "<Conditions Name=\"Kiosk\">11|T-0002|25||</Conditions><Conditions Name=\"Night\">11|T-0003|</Conditions></Conditions>";
+
+        static string[] Groups(Host host)
+        {
+            XmlDocument file = new XmlDocument();
+            file.Load(Path.Combine(host.Folder, "TemplateUnipos.xml"));
+            return file.DocumentElement.ChildNodes.Cast<XmlNode>().Select(n => n.Attributes["Name"].Value + "=" + n.InnerText).ToArray();
+        }
+
+        [Fact]
+        public void SettingsSurviveUnloadAndReload()
+        {
+            using (Host host = new Host(ThreeGroups))
+            {
+                string[] stored = Groups(host);
+                // Unloaded before any edit, the plug-in leaves the stored groups as they are.
+                host.LoadPlugIn().Unload();
+                Assert.Equal(stored, Groups(host));
+
+                // Loaded again, it shows them; the raw mode and the Night profile chosen in the
+                // editor are written back on OK and again when it is unloaded.
+                IPlugin plugIn = host.LoadPlugIn();
+                string[] shown = null;
+                host.EditReceipt(form =>
+                {
+                    ComboBox profiles = Field<ComboBox>(form, "conditionsProfilesComboBox");
+                    shown = profiles.Items.Cast<object>().Select(o => o.ToString()).ToArray();
+                    profiles.SelectedItem = "Night";
+                    SetRawMode(form, true);
+                    Click(form, "okButton");
+                });
+                plugIn.Unload();
+
+                Assert.Equal(new[] { "Shop", "Kiosk", "Night" }, shown);
+                Assert.Equal(stored, Groups(host));
+                Assert.Equal("0", Settings.GetPlugInSettings("Lanlara.TemplateUnipos").Node.SelectSingleNode("Parameters/LastEditMode").InnerText);
             }
         }
     }
