@@ -11,7 +11,6 @@ using Lanlara.XmlTree;
 using Lanlara.Xml;
 using Lanlara.XmlDataGrid;
 using System.Xml.Schema;
-using Lanlara.TemplateMidedex;
 
 namespace Lanlara.TemplateUnipos
 {

@@ -261,7 +261,7 @@ namespace Lanlara.TemplateUnipos
                     {
                         itemProperty.GetText(ref result);
 
-                        // An item that follows a Replace-mode item overwrites as many characters
+                        // An item that follows an overwrite-mode item overwrites as many characters
                         // as the earlier item inserted, instead of pushing them right. Example:
                         // previous length 5, current length 8 removes 5 chars at Position and
                         // leaves length 3.
@@ -279,7 +279,7 @@ namespace Lanlara.TemplateUnipos
                             }
                         }
 
-                        // Only the item directly after a Replace item is trimmed; the flag is
+                        // Only the item directly after an overwrite item is trimmed; the flag is
                         // reset by every non-null item.
                         removeDuplication = (itemProperty.InsertMode == TemplateItemProperty.InsertModeFlags.o);
                     }

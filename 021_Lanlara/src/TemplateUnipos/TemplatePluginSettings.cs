@@ -6,7 +6,6 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 using Lanlara.Xml;
-using Lanlara.TemplateMidedex;
 
 namespace Lanlara.TemplateUnipos
 {
