@@ -33,7 +33,7 @@ namespace Lanlara.Tests
         /// <summary>
         /// The host with the template configuration open (a copy, in a folder of its own, with
         /// the plug-in's condition groups beside the schema) and its tree in a window; the
-        /// program's settings keep their files in that folder.
+        /// program's settings file, put back afterwards, says the storage is files.
         /// </summary>
         class Host : IDisposable
         {
@@ -320,7 +320,7 @@ namespace Lanlara.Tests
         [Fact]
         public void PreviewDrawsArabicTextThroughArabicEncoderWithThePrinterFonts()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "TemplatePluginTests");
+            string folder = Path.Combine(Path.GetTempPath(), "TemplatePluginTests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             string ar = WriteFont(folder, "ar8x14.pft", 0xFF);
             string eng = WriteFont(folder, "eng8x14.pft", 0x00);
@@ -342,6 +342,7 @@ namespace Lanlara.Tests
                 Assert.Equal('A', DotRow(paper, 0, 14 + 1, 16));
                 Assert.Equal(0, DotRow(paper, 0, 14 + 2, 16));
             }
+            Directory.Delete(folder, true);
         }
 
         const string ThreeGroups = "<Conditions><Conditions Name=\"Shop\">11|T-0001|25|Main street 1|</Conditions>" +
@@ -364,15 +365,13 @@ namespace Lanlara.Tests
                 host.LoadPlugIn().Unload();
                 Assert.Equal(stored, Groups(host));
 
-                // Loaded again, it shows them; the raw mode and the Night profile chosen in the
-                // editor are written back on OK and again when it is unloaded.
+                // Loaded again, it shows them in the editor; the raw mode chosen there is written to
+                // the program's settings on OK, and the groups go back unchanged.
                 IPlugin plugIn = host.LoadPlugIn();
                 string[] shown = null;
                 host.EditReceipt(form =>
                 {
-                    ComboBox profiles = Field<ComboBox>(form, "conditionsProfilesComboBox");
-                    shown = profiles.Items.Cast<object>().Select(o => o.ToString()).ToArray();
-                    profiles.SelectedItem = "Night";
+                    shown = Field<ComboBox>(form, "conditionsProfilesComboBox").Items.Cast<object>().Select(o => o.ToString()).ToArray();
                     SetRawMode(form, true);
                     Click(form, "okButton");
                 });
