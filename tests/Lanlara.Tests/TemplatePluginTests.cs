@@ -31,17 +31,15 @@ namespace Lanlara.Tests
         }
 
         /// <summary>
-        /// The host with the template configuration open (a copy, in a folder of its own, with
-        /// the plug-in's condition groups beside the schema) and its tree in a window; the
+        /// ConfigManager with the template configuration open (a copy, in a folder of its own,
+        /// with the plug-in's condition groups beside the schema) in its main window; the
         /// program's settings file, put back afterwards, says the storage is files.
         /// </summary>
         class Host : IDisposable
         {
             public readonly string Folder = Path.Combine(Path.GetTempPath(), "TemplatePluginTests", Guid.NewGuid().ToString("N"));
             public readonly Lanlara.ConfigMaster.Automation.Application App;
-            public readonly XmlTree.XmlTree Tree = new XmlTree.XmlTree();
             public readonly XmlNodeCM Receipt;
-            readonly Form treeForm = new Form();
             readonly string savedSettings = Settings.SettingsPath + ".saved";
 
             public Host(string conditions = null)
@@ -56,45 +54,36 @@ namespace Lanlara.Tests
                 File.WriteAllText(Settings.SettingsPath, "<Settings><Storage>File</Storage></Settings>");
                 MessagesGUI.HideWindow = true;
 
-                App = new Lanlara.ConfigMaster.Automation.Application(null, null);
+                App = Lanlara.ConfigMaster.Program.Start();
                 XmlDocumentCM xml = new XmlDocumentCM();
                 xml.Load(Path.Combine(Folder, "Template.xml"));
                 App.Document.SchemaPath = Path.Combine(Folder, "Template.xsd");
                 App.Document.XmlPath = Path.Combine(Folder, "Template.xml");
                 App.Document.Create(xml, XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(App.Document.SchemaPath));
                 Receipt = App.Document.FindNodeByIdentity(App.Document.GetNode("Templates"), "Receipt");
-                // The main window has its menus; plug-ins insert theirs before the last one.
-                App.Window.MainMenu.Items.Add(new ToolStripMenuItem("Help"));
-
-                Tree.Dock = DockStyle.Fill;
-                treeForm.Controls.Add(Tree);
-                treeForm.Show();
-                Tree.FillIn(App.Document);
+                ((Form)App.Window.MainWindowInstance).Show();
+                App.Window.Refresh();
             }
 
             /// <summary>
-            /// Loads the plug-in as the program does: the IPlugin class of the DLL beside it, made
-            /// with its parameterless constructor and given the application.
+            /// Loads the plug-in as the program does with the DLLs beside it; here the plug-in's
+            /// DLL is put beside the configuration.
             /// </summary>
-            public IPlugin LoadPlugIn()
+            public void LoadPlugIn()
             {
                 string file = Path.Combine(Path.GetDirectoryName(typeof(TemplatePluginTests).Assembly.Location), "Lanlara.TemplateUnipos.dll");
-                Type type = Assembly.LoadFrom(file).GetTypes().Single(t => typeof(IPlugin).IsAssignableFrom(t));
-                IPlugin plugIn = (IPlugin)Activator.CreateInstance(type);
-                plugIn.Application = App;
-                return plugIn;
+                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)), true);
+                App.LoadPlugins(Folder);
             }
 
             /// <summary>
-            /// Selects the template record in the tree, as the main window tells the plug-ins, and
-            /// clicks the plug-in's toolbar button; user acts in the editor it opens.
+            /// Selects the template record in the tree and clicks the plug-in's toolbar button;
+            /// user acts in the editor it opens.
             /// </summary>
             public void EditReceipt(Action<FormTemplateCheck> user)
             {
-                TreeNode node = Find(Tree.Nodes);
-                Tree.SelectedNode = node;
-                typeof(Window).GetMethod("FireTreeNodeSelected", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(App.Window, new object[] { node, Receipt, App.Document.GetSchemaElement(Receipt) });
+                XmlTree.XmlTree tree = (XmlTree.XmlTree)App.Window.GetControl(XmlTree.XmlTree.TreeName);
+                tree.SelectedNode = Find(tree.Nodes);
                 Exception failure = null;
                 WhenShown<FormTemplateCheck>(form =>
                 {
@@ -127,7 +116,7 @@ namespace Lanlara.Tests
 
             public void Dispose()
             {
-                treeForm.Dispose();
+                ((Form)App.Window.MainWindowInstance).Dispose();
                 MessagesGUI.HideWindow = false;
                 File.Delete(Settings.SettingsPath);
                 if (File.Exists(savedSettings))
@@ -195,7 +184,7 @@ namespace Lanlara.Tests
         {
             using (Host host = new Host())
             {
-                IPlugin plugIn = host.LoadPlugIn();
+                host.LoadPlugIn();
                 host.EditReceipt(form =>
                 {
                     SetRawMode(form, false);
@@ -224,7 +213,7 @@ namespace Lanlara.Tests
 
                     Click(form, "okButton");
                 });
-                plugIn.Unload();
+                host.App.UnloadPlugins();
 
                 Assert.Equal("{C+[11]}...\r\n^DW^RECEIPT\r\n{C[25]}{[25]}", host.Body);
                 Assert.True(host.App.Document.Modified);
@@ -237,7 +226,7 @@ namespace Lanlara.Tests
             using (Host host = new Host())
             {
                 string body = host.Body;
-                IPlugin plugIn = host.LoadPlugIn();
+                host.LoadPlugIn();
                 string raw = null;
                 host.EditReceipt(form =>
                 {
@@ -248,7 +237,7 @@ namespace Lanlara.Tests
                     text.AppendText("\nTHANK YOU");
                     Click(form, "okButton");
                 });
-                plugIn.Unload();
+                host.App.UnloadPlugins();
 
                 Assert.Equal(body, raw);
                 Assert.Equal(body + "\r\nTHANK YOU", host.Body);
@@ -260,7 +249,7 @@ namespace Lanlara.Tests
         {
             using (Host host = new Host())
             {
-                IPlugin plugIn = host.LoadPlugIn();
+                host.LoadPlugIn();
                 Bitmap shown = null;
                 host.EditReceipt(form =>
                 {
@@ -273,7 +262,7 @@ namespace Lanlara.Tests
                     Click(form, "viewTemplateButton");
                     Click(form, "cancelButton");
                 });
-                plugIn.Unload();
+                host.App.UnloadPlugins();
 
                 // The double width line gets its marker; the field prints condition 25, which the
                 // editor took from the terminal preset.
@@ -362,12 +351,13 @@ namespace Lanlara.Tests
             {
                 string[] stored = Groups(host);
                 // Unloaded before any edit, the plug-in leaves the stored groups as they are.
-                host.LoadPlugIn().Unload();
+                host.LoadPlugIn();
+                host.App.UnloadPlugins();
                 Assert.Equal(stored, Groups(host));
 
                 // Loaded again, it shows them in the editor; the raw mode chosen there is written to
                 // the program's settings on OK, and the groups go back unchanged.
-                IPlugin plugIn = host.LoadPlugIn();
+                host.LoadPlugIn();
                 string[] shown = null;
                 host.EditReceipt(form =>
                 {
@@ -375,7 +365,7 @@ namespace Lanlara.Tests
                     SetRawMode(form, true);
                     Click(form, "okButton");
                 });
-                plugIn.Unload();
+                host.App.UnloadPlugins();
 
                 Assert.Equal(new[] { "Shop", "Kiosk", "Night" }, shown);
                 Assert.Equal(stored, Groups(host));
