@@ -178,7 +178,7 @@ namespace Lanlara.Tests
         /// The DLL of the plug-in 021 beside ConfigManager.exe (both copied from the tests' folder,
         /// where the project references put them); the sample's terminals name it in Lanlara:Plugin.
         /// </summary>
-        [Fact(Skip = "Until the plug-in 021 (021_Lanlara/Lanlara.TemplateUnipos.csproj) is in the solution and referenced by the tests")]
+        [Fact]
         public void PluginBesideTheExeIsLoadedAddsItsMenuItemAndIsUnloadedOnExit()
         {
             string bin = Path.GetDirectoryName(typeof(ConfigManagerTests).Assembly.Location);
