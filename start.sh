@@ -8,6 +8,8 @@ export MONO_IOMAP=all
 run() { if [ -n "${DISPLAY:-}" ]; then exec mono "$@"; else exec xvfb-run -a mono "$@"; fi; }
 case "${1:-}" in
   ConfigManager) run 007_Lanlara/bin/Debug/ConfigManager.exe ;;
+  ConfigManagerServer) exec mono-service --no-daemon -l:/tmp/ConfigManagerServer.lock -d:"$PWD/002_LanlaraConfigManagerServer/bin/Debug" "$PWD/002_LanlaraConfigManagerServer/bin/Debug/ConfigManagerServer.exe" ;;
+  DownloadServer) exec mono-service --no-daemon -l:/tmp/DownloadServer.lock -d:"$PWD/018_Lanlara/bin/Debug" "$PWD/018_Lanlara/bin/Debug/DownloadServer.exe" ;;
   COM_POS) run 001_COMPOS/example/bin/Debug/COM_POS.Example.exe ;;
-  *) echo "usage: $0 ConfigManager|COM_POS"; exit 2 ;;
+  *) echo "usage: $0 ConfigManager|ConfigManagerServer|DownloadServer|COM_POS"; exit 2 ;;
 esac
