@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Odbc;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using Lanlara.DB;
+using Lanlara.LogRoute;
+using Lanlara.Xml;
+using Xunit;
+
+namespace Lanlara.Tests
+{
+    /// <summary>
+    /// A service program run as its users run it: under mono-service, from a copy of the test's folder holding
+    /// its own Settings.xml, on a free loopback port; stopped as mono-service stops a service (SIGTERM).
+    /// </summary>
+    internal sealed class ServiceRun : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "lanlara_service_" + Guid.NewGuid().ToString("N"));
+        private readonly Process process;
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Starts the program and waits until it answers at tcp://127.0.0.1:port/uri.
+        /// </summary>
+        public ServiceRun(string exe, int port, string uri, string settings)
+        {
+            Directory.CreateDirectory(folder);
+            foreach (var file in Directory.GetFiles(Path.GetDirectoryName(typeof(ServiceRun).Assembly.Location)))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            File.WriteAllText(Path.Combine(folder, "Settings.xml"), settings);
+            Exe = Path.Combine(folder, exe);
+            process = Process.Start(new ProcessStartInfo("mono-service",
+                string.Format("--no-daemon -l:{0}/service.lock -d:{0} {1}", folder, Exe)) { UseShellExecute = false });
+            for (var until = DateTime.Now.AddSeconds(60); ; Thread.Sleep(200))
+            {
+                try
+                {
+                    ((MarshalByRefObject)Activator.GetObject(typeof(MarshalByRefObject), "tcp://127.0.0.1:" + port + "/" + uri)).InitializeLifetimeService();
+                    return;
+                }
+                catch (Exception)
+                {
+                }
+                if (process.HasExited || DateTime.Now > until)
+                    throw new Exception(exe + " does not serve on port " + port + ":\n" + Log);
+            }
+        }
+
+        public string Exe { get; private set; }
+
+        /// <summary>The service's own log (beside the program).</summary>
+        public string Log
+        {
+            get { return string.Concat(Directory.GetFiles(folder, "*.log").Select(File.ReadAllText)); }
+        }
+
+        /// <summary>True when the service stops by itself on SIGTERM.</summary>
+        public bool Stop()
+        {
+            if (!process.HasExited)
+                Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+            return process.WaitForExit(30000);
+        }
+
+        public void Dispose()
+        {
+            if (!Stop())
+                process.Kill();
+            Directory.Delete(folder, true);
+        }
+    }
+
+    /// <summary>
+    /// ConfigManagerServer.exe under mono-service on a free loopback port, serving a database of its own on the
+    /// PostgreSQL of test.sh (the "Lanlara" DSN with another Database=) that holds the sample schema; clients are
+    /// DatabaseWrappers in proxy mode, as the program's are.
+    /// </summary>
+    public class ConfigManagerServerTests : IDisposable
+    {
+        private readonly string database = "lanlara_t002_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        private readonly int port = ServiceRun.FreePort();
+        private readonly ServiceRun server;
+        private readonly List<DatabaseWrapper> clients = new List<DatabaseWrapper>();
+
+        public ConfigManagerServerTests()
+        {
+            AdminExecute("CREATE DATABASE " + database);
+            string dsn = "DSN=Lanlara;Database=" + database + ";";
+            var db = new DatabaseWrapper();
+            db.Open(dsn);
+            db.CreateDictionary("Terminals");
+            string sample = Path.Combine(Path.GetDirectoryName(typeof(ConfigManagerServerTests).Assembly.Location), "..", "..", "Data", "Sample", "Sample.xsd");
+            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.Empty(), xml = File.ReadAllText(sample) });
+            db.Close();
+
+            server = new ServiceRun("ConfigManagerServer.exe", port, "DatabaseConnectionProxy", string.Format(
+                "<Settings><Storage>Database</Storage><RecentDSN>{0}</RecentDSN><LogLevel>Debug</LogLevel><PlugIn><ConfigManagerServerPlugIn><Parameters>" +
+                "<SinkPortForConfigManagerServer>{1}</SinkPortForConfigManagerServer><MachineName>127.0.0.1</MachineName>" +
+                "</Parameters></ConfigManagerServerPlugIn></PlugIn></Settings>", dsn, port));
+        }
+
+        public void Dispose()
+        {
+            foreach (var client in clients)
+                client.Close();
+            server.Dispose();
+            AdminExecute("DROP DATABASE IF EXISTS " + database + " WITH (FORCE)");
+        }
+
+        private static void AdminExecute(string sql)
+        {
+            using (var connection = new OdbcConnection("DSN=Lanlara;"))
+            {
+                connection.Open();
+                using (var command = new OdbcCommand(sql, connection))
+                    command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// A client of the server; with a main client it is one more connection of that client's program.
+        /// </summary>
+        private DatabaseWrapper Connect(string user, DatabaseWrapper main = null)
+        {
+            int sink = ServiceRun.FreePort();
+            var db = new DatabaseWrapper
+            {
+                IsUseConfigManagerServer = true,
+                ConfigManagerServerAddressPort = "127.0.0.1:" + port,
+                SinkPortForConfigManagerServer = sink + "-" + (sink + 100)
+            };
+            if (main == null)
+                db.Open("Lanlara");
+            else
+                db.Open("Lanlara", main.ConnectionId);
+            db.UserName = user;
+            clients.Add(db);
+            return db;
+        }
+
+        private static ConfigDBRecord Record(string identity)
+        {
+            return new ConfigDBRecord
+            {
+                Id = CAnchor.CreateNew(),
+                tableName = "Terminals",
+                identity = identity,
+                xml = "<Terminal><Name>" + identity + "</Name><Port>8080</Port><Flags>05</Flags></Terminal>"
+            };
+        }
+
+        [Fact]
+        public void RecordSavedByOneClientIsReadBackByASecond()
+        {
+            var first = Connect("alice");
+            var second = Connect("alice", first);
+            var rec = Record("T1");
+            first.SaveNode(rec);
+
+            var read = second.LoadNode("Terminals", rec.Id, null);
+            Assert.Equal("T1", read.identity);
+            Assert.Equal(rec.xml, read.xml);
+            Assert.Equal("alice", read.userName);
+            Assert.Equal(first.DatabaseID, second.DatabaseID);
+        }
+
+        [Fact]
+        public void ChangeByOneClientReachesTheOtherAsRecordChangeEvent()
+        {
+            var first = Connect("alice");
+            var second = Connect("alice", first);
+            var changes = new List<RecordChangedExHandlerArgs>();
+            var received = new ManualResetEvent(false);
+            second.SubscribeToChangeEvents(null, args =>
+            {
+                lock (changes)
+                    changes.AddRange(args);
+                received.Set();
+            });
+            var rec = Record("T1");
+            first.SaveNode(rec);
+
+            Assert.True(received.WaitOne(30000), server.Log);
+            lock (changes)
+            {
+                var change = changes.First(c => c.id == rec.Id);
+                Assert.Equal("Terminals", change.tableName);
+                Assert.Equal("T1", change.identity);
+            }
+        }
+
+        [Fact]
+        public void LockTakenByOneClientIsSeenByTheOther()
+        {
+            var first = Connect("alice");
+            var second = Connect("bob", first);
+            var rec = Record("T1");
+            first.SaveNode(rec);
+
+            Assert.True(first.LockRecord(rec.Id, "Terminals"));
+            LockRecordInfo info;
+            Assert.False(second.LockRecord(rec.Id, "Terminals", out info));
+            Assert.True(info.locked);
+            Assert.Equal("alice", info.userName);
+            Assert.True(first.UnlockRecord(rec.Id, "Terminals"));
+            Assert.False(second.GetLockInfo(rec.Id).locked);
+        }
+
+        [Fact]
+        public void ClientBeyondLicenseMaxConnectionsIsRefused()
+        {
+            Assert.Equal(1, License.MaxConnections);
+            Connect("alice");
+
+            var error = Assert.Throws<ConfigManagerException>(() => Connect("bob"));
+            Assert.Equal((int)ConfigManagerExceptionIDs.MaxConnectionNumError, error.Id);
+        }
+
+        [Fact]
+        public void StatusVersionAndClientsAreReadAndTheServerStopsCleanly()
+        {
+            var first = Connect("alice");
+            Connect("bob", first);
+
+            var status = first.CheckServerStatus();
+            Assert.True((status.StatusFlags & ConfigManagerServerStatusInfo.StatusFlagsInfo.DatabaseOpened) != 0, server.Log);
+            Assert.Equal<uint>(License.MaxNodes, status.MaxNodes);
+
+            var proxy = (DatabaseConnectionProxy)Activator.GetObject(typeof(DatabaseConnectionProxy), "tcp://127.0.0.1:" + port + "/DatabaseConnectionProxy");
+            Assert.Equal(ControlHelper.ToCustomString(AssemblyName.GetAssemblyName(server.Exe).Version), proxy.Instance.GetVersion());
+            Assert.Equal(new[] { "alice", "bob" }, proxy.Instance.GetUsers().Select(u => u.Second).OrderBy(u => u));
+
+            foreach (var client in clients)
+                client.Close();
+            clients.Clear();
+            Assert.True(server.Stop());
+            Assert.Contains("ConfigManagerServer stopped", server.Log);
+        }
+    }
+}
