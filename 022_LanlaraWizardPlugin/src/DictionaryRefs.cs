@@ -6,7 +6,6 @@ using System.Xml.Schema;
 using System.Xml.XPath;
 using Lanlara.ConfigMaster;
 using Lanlara.ConfigMaster.Attributes;
-using Lanlara.ConfigMaster.Automation;
 using Lanlara.Xml;
 using Lanlara.Xml.UI;
 using Nevron.UI.WinForm.Controls;
@@ -34,7 +33,7 @@ namespace Lanlara.WizardPlugin {
     }
     #endregion
 
-    public DictionaryRefs(Document doc, string anchorRef, XmlNodeCM currentRefs, XmlSchemaElement currentRefsSchema) {
+    public DictionaryRefs(XmlWithSchemaDocument doc, string anchorRef, XmlNodeCM currentRefs, XmlSchemaElement currentRefsSchema) {
       InitializeComponent();
       buttonOK.Click += Get_ButtonOK_Click_EventHandler();
       applyButton.Click += Get_ButtonApply_Click_EventHandler();
@@ -682,7 +681,7 @@ namespace Lanlara.WizardPlugin {
     protected readonly List<XmlNodeCM> dictionaryNodes = new List<XmlNodeCM>();
     private Nevron.UI.WinForm.Controls.NDecorator NDecorator1;
 
-    private readonly Document document;
+    private readonly XmlWithSchemaDocument document;
     protected XmlNodeCM collection;
     private XmlNodeCM filterFieldNode;
     private XmlSchemaElement filterFieldNodeSchema;

@@ -642,7 +642,7 @@ namespace Lanlara.WizardPlugin
                             // name.
                             if (node == null)
                             {
-                                identity = appl.Document.DBConnection.GetRecordIdentity(dictionaryNode.Name, anc, ref colDate, ref colNum);
+                                identity = appl.Document.DBConnection.GetRecordIdentity(dictionaryNode.Name, anc, out colDate, out colNum);
                             }
                             else
                             {

@@ -8,7 +8,6 @@ using System.Xml;
 using System.Xml.Schema;
 using Lanlara.ConfigMaster.Automation;
 using Lanlara.ResourceLibrary;
-using Lanlara.Util;
 using Lanlara.Xml;
 using Lanlara.Xml.UI;
 using Nevron.UI;
@@ -465,7 +464,7 @@ namespace Lanlara.WizardPlugin
 
 		/// <summary>
 		///   Проверяет заполнение всех обзяательных полей</summary>
-		private static bool CheckFillForAllRequired(ControlCollection controls)
+		private static bool CheckFillForAllRequired(Control.ControlCollection controls)
 		{
 			// It uses &= rather than returning early, so every control is visited. Parameters
 			// without Lanlara:Required count as not required.
@@ -492,7 +491,7 @@ namespace Lanlara.WizardPlugin
 
 		/// <summary>
 		///   Проверяет заполнение всех обзяательных полей</summary>
-		private static string CheckFillForAllRequiredString(ControlCollection controls)
+		private static string CheckFillForAllRequiredString(Control.ControlCollection controls)
 		{
 			string result = "";
 			foreach (Control c in controls)
@@ -577,7 +576,7 @@ namespace Lanlara.WizardPlugin
 				string ident_val = XmlWithSchemaDocument.GetSchemaAttribute(appl.Document.GetSchemaElement(parameterNode.ParentNode), "Lanlara:Identity", null);
 				if (ident_val != null)
 				{
-					Dictionary<string, XmlNodeCM> dict = XmlWithSchemaDocument.GetDictionaryForNode(parameterNode);
+					XmlNodeCM dict = XmlWithSchemaDocument.GetDictionaryForNode(parameterNode);
 					if (XmlWithSchemaDocument.LookForIdentity(dict,
 																										parameterNode.ParentNode.Name,
 																										parameterNode.ParentNode,
@@ -620,7 +619,7 @@ namespace Lanlara.WizardPlugin
 		/// <summary>
 		///   Проверка введенных значений параметров текущего шага</summary>
 		/// <returns>Для всех ли параметров задано значение</returns>
-		private bool ValidateStep(ControlCollection controls)
+		private bool ValidateStep(Control.ControlCollection controls)
 		{
 			bool result = true;
 
@@ -658,7 +657,7 @@ namespace Lanlara.WizardPlugin
 
 		/// <summary>
 		///   Устанавливает видимые по условию VisibleIf (если есть) элементы в текущем положении</summary>
-		private static void CheckAndSetVisibleIfs(ControlCollection controls)
+		private static void CheckAndSetVisibleIfs(Control.ControlCollection controls)
 		{
 			foreach (Control c in controls)
 			{

@@ -4,8 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Xml.Schema;
-using Inp.XmlTree;
-using Lanlara.Util;
 using Lanlara.Xml;
 using Lanlara.Xml.UI;
 using System.Xml;

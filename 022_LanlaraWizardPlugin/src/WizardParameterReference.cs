@@ -8,8 +8,8 @@ namespace Lanlara.WizardPlugin
     using System.Xml.Schema;
     using System.Xml.XPath;
     using Lanlara.ConfigMaster.Automation;
-    using Lanlara.Util;
     using Lanlara.Xml;
+    using Lanlara.Xml.UI;
     using Nevron.UI.WinForm.Controls;
     using Application = Lanlara.ConfigMaster.Automation.Application;
 
@@ -52,7 +52,7 @@ namespace Lanlara.WizardPlugin
             // The reference kind sets the layout. Kind 1 shows a single-choice combo box. Kind 2
             // shows a list of references with a button to change them. Any other value leaves the
             // designer layout: the list and button are visible and the combo is hidden.
-            this.isChangeableRef = XmlWithSchemaDocument.IsChangeableReference(parameterSchema, out anchorRef);
+            this.isChangeableRef = XmlWithSchemaDocument.IsChangeableReference(parameterSchema, ref anchorRef);
 
             if (this.isChangeableRef == 1)
             {
@@ -66,7 +66,7 @@ namespace Lanlara.WizardPlugin
 
                 if (XmlWithSchemaDocument.GetRecordAnchorRef(parameterNode).IsNotEmpty())
                 {
-                    string name = XmlWithSchemaDocument.GetNodeUIName(parameterNode, parameterSchema);
+                    string name = XmlWithSchemaDocument.GetNodeUIName(parameterNode, parameterSchema, false);
 
                     foreach (NListBoxItem item in this.referencesComboBox.Items)
                     {
@@ -94,7 +94,7 @@ namespace Lanlara.WizardPlugin
                     foreach (XmlNodeCM node in parameterNode.ChildNodes)
                     {
                         this.referencesListBox.Items.Add(
-                            XmlWithSchemaDocument.GetNodeUIName(node, appl.Document.GetSchemaElement(node)));
+                            XmlWithSchemaDocument.GetNodeUIName(node, appl.Document.GetSchemaElement(node), false));
                     }
 
                     if (this.referencesListBox.Items.Count > 0)
@@ -163,13 +163,13 @@ namespace Lanlara.WizardPlugin
             // cancelled.
             if (this.isChangeableRef == 1)
             {
-                var changeableReferenceForm = new DictionaryRefSingle(appl.Document, anchorRef, parameterNode, parameterSchema);
+                var changeableReferenceForm = new DictionaryRefSingle(appl.Document, anchorRef, parameterNode);
                 if (changeableReferenceForm.ShowDialog() == DialogResult.OK &&
                     changeableReferenceForm.SelectedDictionaryNode != null)
                 {
                     referencesListBox.Items.Clear();
                     referencesListBox.Items.Add(XmlWithSchemaDocument.GetNodeUIName(changeableReferenceForm.SelectedDictionaryNode, 
-                        appl.Document.GetSchemaElement(changeableReferenceForm.SelectedDictionaryNode)));
+                        appl.Document.GetSchemaElement(changeableReferenceForm.SelectedDictionaryNode), false));
                     referencesListBox.SelectedIndex = 0;
                 }
                 if (valueChangedHandler != null)
@@ -186,7 +186,7 @@ namespace Lanlara.WizardPlugin
                     referencesListBox.Items.Clear();
                     foreach (XmlNodeCM node in checkedNodes)
                     {
-                        referencesListBox.Items.Add(XmlWithSchemaDocument.GetNodeUIName(node, appl.Document.GetSchemaElement(node)));
+                        referencesListBox.Items.Add(XmlWithSchemaDocument.GetNodeUIName(node, appl.Document.GetSchemaElement(node), false));
                     }
                     if (referencesListBox.Items.Count > 0)
                     {
@@ -249,7 +249,7 @@ namespace Lanlara.WizardPlugin
 
                             if (childNode != null && !XmlWithSchemaDocument.GetXmlAttribute(childNode, "Lanlara:Omit", false))
                             {
-                                nameList.Add(XmlWithSchemaDocument.GetNodeUIName(childNode, appl.Document.GetSchemaElement(childNode)));
+                                nameList.Add(XmlWithSchemaDocument.GetNodeUIName(childNode, appl.Document.GetSchemaElement(childNode), false));
                                 nodesList.Add(childNode);
                             }
                         }
@@ -323,7 +323,7 @@ namespace Lanlara.WizardPlugin
                         // если элемент не помечен как недоступный, добавляем
                         if (!XmlWithSchemaDocument.GetXmlAttribute(nextReferenceNode, "Lanlara:Omit", false))
                         {
-                            nameList.Add(XmlWithSchemaDocument.GetNodeUIName(nextReferenceNode, appl.Document.GetSchemaElement(nextReferenceNode)));
+                            nameList.Add(XmlWithSchemaDocument.GetNodeUIName(nextReferenceNode, appl.Document.GetSchemaElement(nextReferenceNode), false));
                             nodesList.Add(nextReferenceNode);
                         }
 

@@ -8,7 +8,6 @@ namespace Lanlara.WizardPlugin
     using System.Xml.Schema;
     using Lanlara.ConfigMaster.Automation;
     using Lanlara.ResourceLibrary;
-    using Lanlara.Util;
     using Lanlara.Xml;
     using Lanlara.XmlTree;
     using Messages = Lanlara.Xml.Messages;
