@@ -389,7 +389,7 @@ namespace Lanlara.ConverterLibrary
         /// <summary>
         /// Copies the old document into a document on the new schema and applies the actions after
         /// the transfer. It marks which nodes to save, saves them, and can publish the terminals.
-        /// Result stays Failed unless the save reports ValidationError. The caller closes
+        /// Result stays Failed unless the save reports OK. The caller closes
         /// newDocument whatever the result.
         /// </summary>
         private TransferResult CreateAndSaveNewDocument(XmlWithSchemaDocument oldDocument, bool isSaveTerminalsAndPosessorsOnly, List<IConvertParameters> actions, out XmlWithSchemaDocument newDocument)
@@ -551,9 +551,9 @@ namespace Lanlara.ConverterLibrary
                     }
                 }
 
-                // Only a ValidationError save result gives Ok. Every other outcome falls through
+                // Only an OK save result gives Ok. Every other outcome falls through
                 // with result still Failed.
-                if (error.Error == XmlWithSchemaDocument.SaveErrorEnum.ValidationError)
+                if (error.Error == XmlWithSchemaDocument.SaveErrorEnum.OK)
                 {
                     result = TransferResult.Ok;
                     return result;
