@@ -142,7 +142,7 @@ namespace Lanlara.ConverterLibrary
                 {
                     records.Clear();
 
-                    List<CAnchor> dictionaryRecords = OldDatabase.GetDictionaryRecords(nodeDictionarySchema.Name, i, bufferSize, DictionarySortType.Id);
+                    List<CAnchor> dictionaryRecords = OldDatabase.GetDictionaryRecords(nodeDictionarySchema.Name, i, bufferSize, DictionarySortType.SortByIdAsc);
 
                     // The task total is the full record count, and count resumes progress where
                     // the previous page stopped.
@@ -198,7 +198,7 @@ namespace Lanlara.ConverterLibrary
                 Log.Write(Messages.Get("TransferFiles_CL"), Log.LogLevel.Info);
 
 
-                int filesNumber = OldDatabase.GetNumberOfRecords(CreateTableType.Files);
+                int filesNumber = OldDatabase.GetNumberOfRecords(CreateTableType.ForFiles);
 
                 process.Progress_JobStarted(Messages.Get("TransferFiles_CL"), false);
                 progressIndicationForm.Display(process, Messages.Get("TransferFiles_CL"), null);
@@ -389,7 +389,7 @@ namespace Lanlara.ConverterLibrary
         /// <summary>
         /// Copies the old document into a document on the new schema and applies the actions after
         /// the transfer. It marks which nodes to save, saves them, and can publish the terminals.
-        /// Result stays Failed unless the save reports ValidationError. The caller closes
+        /// Result stays Failed unless the save reports OK. The caller closes
         /// newDocument whatever the result.
         /// </summary>
         private TransferResult CreateAndSaveNewDocument(XmlWithSchemaDocument oldDocument, bool isSaveTerminalsAndPosessorsOnly, List<IConvertParameters> actions, out XmlWithSchemaDocument newDocument)
@@ -524,7 +524,7 @@ namespace Lanlara.ConverterLibrary
                     {
                         listTerminals.Add(node);
                     }
-                    TerminalPublisherHelper helper = new TerminalPublisherHelper(new DocumentProxy(newDocument));
+                    TerminalPublisherHelper helper = new TerminalPublisherHelper(new DocumentProxy(newDocument), null);
                     helper.Publish(listTerminals);
 
                     // Publishing is given at most two minutes, checked about once a second. When
@@ -551,9 +551,9 @@ namespace Lanlara.ConverterLibrary
                     }
                 }
 
-                // Only a ValidationError save result gives Ok. Every other outcome falls through
+                // Only an OK save result gives Ok. Every other outcome falls through
                 // with result still Failed.
-                if (error.Error == XmlWithSchemaDocument.SaveErrorEnum.ValidationError)
+                if (error.Error == XmlWithSchemaDocument.SaveErrorEnum.OK)
                 {
                     result = TransferResult.Ok;
                     return result;
