@@ -614,7 +614,7 @@ namespace Lanlara.WizardPlugin
             this.Name = "MultipleEditDialog";
             this.ShowInTaskbar = false;
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
-            this.SystemMenu = false;
+            this.ControlBox = false;
             this.Text = "%MultipleEditCaption%";
             this.tabControl.ResumeLayout(false);
             this.selectParamsTabPage.ResumeLayout(false);

@@ -921,7 +921,6 @@ namespace Lanlara.WizardPlugin
 			ShowInTaskbar = false;
 			Sizable = false;
 			StartPosition = FormStartPosition.CenterScreen;
-			SystemMenu = false;
 			Text = "WizardForm";
 			((System.ComponentModel.ISupportInitialize)nDecorator1).EndInit();
 			nDecorator1.ResumeLayout(false);
