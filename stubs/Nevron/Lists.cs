@@ -115,7 +115,7 @@ namespace Nevron.UI.WinForm.Controls
 
             private NListBoxItem Wrap(object item)
             {
-                NListBoxItem listItem = item as NListBoxItem ?? new NListBoxItem(item == null ? "" : item.ToString());
+                NListBoxItem listItem = item as NListBoxItem ?? new NListBoxItem(item == null ? "" : item.ToString()) { Tag = item };
                 listItem.Owner = owner;
                 return listItem;
             }

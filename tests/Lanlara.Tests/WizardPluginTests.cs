@@ -36,12 +36,6 @@ namespace Lanlara.Tests
         private Application application;
         private XmlTree.XmlTree tree;
 
-        /// <summary>
-        /// The multiple edit reads the field picked in its list from the item's Tag, which Nevron's list box
-        /// sets to the object an item is added for; the stand-in (stubs/Nevron) leaves it empty.
-        /// </summary>
-        private const string NevronListItemTag = "needs the Nevron stand-in's NListBox to keep the added object as the item's Tag";
-
         public WizardPluginTests()
         {
             File.Delete(savedSettings);
@@ -399,7 +393,7 @@ namespace Lanlara.Tests
             Assert.Equal(5, application.Document.GetNode("Terminals").ChildNodes.Count);
         }
 
-        [Fact(Skip = NevronListItemTag)]
+        [Fact]
         public void MultipleEditSetsPortOnThreeChosenTerminals()
         {
             SaveSampleToDatabase("T3", "T4");
@@ -442,7 +436,7 @@ namespace Lanlara.Tests
         /// A terminal saved to the database after the configuration was opened is picked from the database's
         /// page of records; the multiple edit loads it into a document of its own and writes it back.
         /// </summary>
-        [Fact(Skip = NevronListItemTag)]
+        [Fact]
         public void MultipleEditWritesTerminalPickedFromTheDatabaseBackToTheDatabase()
         {
             SaveSampleToDatabase();
