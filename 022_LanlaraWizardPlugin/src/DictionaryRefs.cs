@@ -10,7 +10,7 @@ using Lanlara.Xml;
 using Lanlara.Xml.UI;
 using Nevron.UI.WinForm.Controls;
 
-namespace Lanlara.WizardPlugin {
+namespace Lanlara.Xml.UI {
   public class DictionaryRefs : LocalizableDialog {
 
     #region Вложенные типы, поля и константные поля
