@@ -265,8 +265,8 @@ namespace Lanlara.PublishPlugIn
             // Tells the server itself to stop these two events, not only the local delegates.
             if (forcedUnsubscribeChangedInsertedEvent)
             {
-                cmdProcessor.UnsubscribeEvent(CommandProcessor.CommandProcessorEvents.NodeChangedEvent);
-                cmdProcessor.UnsubscribeEvent(CommandProcessor.CommandProcessorEvents.NodeInsertedEvent);
+                cmdProcessor.UnsubscribeEvent(CommandProcessor.CommandProcessorEvents.NodeChanged);
+                cmdProcessor.UnsubscribeEvent(CommandProcessor.CommandProcessorEvents.NodeInserted);
             }
 
 
@@ -293,11 +293,11 @@ namespace Lanlara.PublishPlugIn
             {
                 InfoMessage msg = null;
 
-                if ((status.StatusFlags & StatusFlagsEnum.DownloadServerInDemoMode) == StatusFlagsEnum.DownloadServerInDemoMode)
+                if ((status.StatusFlags & StatusInfo.StatusFlagsInfo.DemoMode) == StatusInfo.StatusFlagsInfo.DemoMode)
                 {
                     msg = new InfoMessage(Messages.Get("DownloadServerInDemoMode_PubPlugin"), "buttonTerminalParams", Color.Yellow, 60);
                 }
-                if ((status.StatusFlags & StatusFlagsEnum.DatabaseOpened) != StatusFlagsEnum.DatabaseOpened)
+                if ((status.StatusFlags & StatusInfo.StatusFlagsInfo.DatabaseOpened) != StatusInfo.StatusFlagsInfo.DatabaseOpened)
                 {
                     msg = new InfoMessage(Messages.Get("DownloadServerDatabaseOpenError_PubPlugin"), "buttonTerminalParams", Color.Red, 60);
                 }
@@ -325,7 +325,7 @@ namespace Lanlara.PublishPlugIn
                     msg = new InfoMessage(Messages.Get("DatabaseIdDifferentInDSAAndCMS_PubPlugin"), "buttonTerminalParams", Color.Red, 60);
                 }
 
-                if ((status.StatusFlags & StatusFlagsEnum.ProcessedTerminalsExceded) == StatusFlagsEnum.ProcessedTerminalsExceded)
+                if ((status.StatusFlags & StatusInfo.StatusFlagsInfo.MaxTerminalsExceeded) == StatusInfo.StatusFlagsInfo.MaxTerminalsExceeded)
                 {
                     msg = new InfoMessage(Messages.Get("MaxTerminalsExceededServer"), null, Color.Yellow, 60);
                 }
@@ -356,7 +356,7 @@ namespace Lanlara.PublishPlugIn
                         // document.
                         if (arg.Anchor.IsEmpty() || (appl.Document.GetDictionaryRecord(arg.Anchor) != null))
                         {                            
-                            Log.Write(String.Format(Messages.Get("ReceivedEvent"), CommandProcessor.CommandProcessorEvents.NodeChangedEvent, arg),
+                            Log.Write(String.Format(Messages.Get("ReceivedEvent"), CommandProcessor.CommandProcessorEvents.NodeChanged, arg),
                                 Log.LogLevel.Light);
                             Boolean canTry = false;
                             try
@@ -366,7 +366,7 @@ namespace Lanlara.PublishPlugIn
                                 Monitor.Enter(serverEventsLock, ref canTry);
                                 // A copy of arg is queued, so the queued item stays the same
                                 // whatever later happens to args.
-                                serverEvents.Add(new Pair<CommandProcessor.CommandProcessorEvents, object>(CommandProcessor.CommandProcessorEvents.NodeChangedEvent, new NodeChangedHandlerArgs(arg)));
+                                serverEvents.Add(new Pair<CommandProcessor.CommandProcessorEvents, object>(CommandProcessor.CommandProcessorEvents.NodeChanged, new NodeChangedHandlerArgs(arg)));
                             }
                             finally
                             {
@@ -398,14 +398,14 @@ namespace Lanlara.PublishPlugIn
                     {                        
                         if (arg.AnchorParent.IsEmpty() || (appl.Document.GetDictionaryRecord(arg.AnchorParent) != null))
                         {                            
-                            Log.Write(String.Format(Messages.Get("ReceivedEvent"), CommandProcessor.CommandProcessorEvents.NodeInsertedEvent, arg),
+                            Log.Write(String.Format(Messages.Get("ReceivedEvent"), CommandProcessor.CommandProcessorEvents.NodeInserted, arg),
                                 Log.LogLevel.Light);
                             Boolean canTry = false;
                             try
                             {
                                 Monitor.Enter(serverEventsLock, ref canTry);
                                 serverEvents.Add(new Pair<CommandProcessor.CommandProcessorEvents, object>(
-                                    CommandProcessor.CommandProcessorEvents.NodeInsertedEvent, new NodeInsertedHandlerArgs(arg)));
+                                    CommandProcessor.CommandProcessorEvents.NodeInserted, new NodeInsertedHandlerArgs(arg)));
                             }
                             finally
                             {
@@ -645,10 +645,10 @@ namespace Lanlara.PublishPlugIn
                         {
                             switch (events1.First)
                             {
-                                case CommandProcessor.CommandProcessorEvents.NodeChangedEvent:
+                                case CommandProcessor.CommandProcessorEvents.NodeChanged:
                                     OnNodeChangedByServerHelper(events1.Second as NodeChangedHandlerArgs);                                    
                                     break;
-                                case CommandProcessor.CommandProcessorEvents.NodeInsertedEvent:                                    
+                                case CommandProcessor.CommandProcessorEvents.NodeInserted:                                    
                                     OnNodeInsertedByServerHelper(events1.Second as NodeInsertedHandlerArgs);                                    
                                     break;
                             }
@@ -703,7 +703,7 @@ namespace Lanlara.PublishPlugIn
         {
             try
             {
-                Log.Write(String.Format(Messages.Get("ReceivedEvent"), CommandProcessor.CommandProcessorEvents.NodePublishedEvent, arg), Log.LogLevel.Light);
+                Log.Write(String.Format(Messages.Get("ReceivedEvent"), CommandProcessor.CommandProcessorEvents.NodePublished, arg), Log.LogLevel.Light);
 
                 Boolean eventProcessed = false;
                 lock (publishByServerTerminal)
@@ -1056,7 +1056,7 @@ namespace Lanlara.PublishPlugIn
         {
             try
             {
-                Log.Write(String.Format(Messages.Get("ReceivedEvent"), CommandProcessor.CommandProcessorEvents.NodeVerifiedEvent, arg), Log.LogLevel.Light);
+                Log.Write(String.Format(Messages.Get("ReceivedEvent"), CommandProcessor.CommandProcessorEvents.NodeVerified, arg), Log.LogLevel.Light);
 
                 Boolean eventProcessed;
                 int countVerifyByServer;
@@ -1291,7 +1291,7 @@ namespace Lanlara.PublishPlugIn
             {
                 try
                 {
-                    if ((arg.Destination & MessageDestination.PublishLog) == MessageDestination.PublishLog)
+                    if ((arg.Destination & PrintMessageHandlerArgs.MessageDestination.Window) == PrintMessageHandlerArgs.MessageDestination.Window)
                     {
                         //important to use TerminalLoading.Instance == null as TerminalLoading started from PublishFlow
                         //used when download in downloading                                
@@ -1300,7 +1300,7 @@ namespace Lanlara.PublishPlugIn
                             TerminalLoading.LogMessage(arg.Message);
                         }
                     }
-                    if ((arg.Destination & MessageDestination.ToolBar) == MessageDestination.ToolBar)
+                    if ((arg.Destination & PrintMessageHandlerArgs.MessageDestination.StatusBar) == PrintMessageHandlerArgs.MessageDestination.StatusBar)
                     {
                         appl.Window.PrintInfoMessage(arg.Message, Color.Red, 60);
                     }

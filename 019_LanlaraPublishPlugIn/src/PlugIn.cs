@@ -12,6 +12,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Schema;
+using Lanlara.ConfigMaster;
 using Lanlara.ConfigMaster.Automation;
 using Lanlara.DB;
 using Lanlara.LogRoute;
@@ -2814,7 +2815,7 @@ namespace Lanlara.PublishPlugIn
                         if (string.IsNullOrEmpty(PublishPluginSettings.ConfigPublishFolder))
                         {
                             MessagesGUI.DisplayImpossible(Messages.Get("ConfigPublishFolderIsEmpty"));
-                            ConfigManagerException ex = new ConfigManagerException(ConfigManagerExceptionIDs.ConfigManagerException_PublishPropsDirectoryNotSet, null);
+                            ConfigManagerException ex = new ConfigManagerException(ConfigManagerExceptionIDs.ConfigManagerException_PublishPropsDirectoryNotSet);
                             appl.WriteLog(ex);
                             return false;
                         }
@@ -2892,7 +2893,7 @@ namespace Lanlara.PublishPlugIn
                         if (string.IsNullOrEmpty(PublishPluginSettings.ConfigPublishFolder))
                         {
                             MessagesGUI.DisplayImpossible(Messages.Get("ConfigPublishFolderIsEmpty"));
-                            ConfigManagerException ex = new ConfigManagerException(ConfigManagerExceptionIDs.ConfigManagerException_PublishPropsDirectoryNotSet, null);
+                            ConfigManagerException ex = new ConfigManagerException(ConfigManagerExceptionIDs.ConfigManagerException_PublishPropsDirectoryNotSet);
                             appl.WriteLog(ex);
                             return false;
                         }

@@ -6,12 +6,9 @@ using System.Windows.Forms;
 using Nevron.UI.WinForm.Controls;
 using Nevron;
 using Lanlara.Xml;
-using Lanlara.Util;
-using Lanlara.Automation;
 using Lanlara.ConfigMaster;
 using Lanlara.PublishLibrary;
 using Lanlara.Xml.UI;
-using Lanlara.PublisherUtils;
 using Lanlara.ResourceLibrary;
 using Lanlara.LogRoute;
 using Lanlara.ConfigMaster.Plugin;
@@ -153,8 +150,8 @@ namespace Lanlara.PublishPlugIn
 			externalFTPLoginTextBox.Text = PublishPluginSettings.ConfigPublishFolderFTPLogin;
 			externalFTPPasswordTextBox.Text = PublishPluginSettings.ConfigPublishFolderFTPPassword;
 
-			isSSLEthernet = PublishPluginSettings.IsSSLFTP;
-			isSSLFTP = PublishPluginSettings.IsSSLEthernet;
+			isSSLEthernet = PublishPluginSettings.IsSSLEthernet;
+			isSSLFTP = PublishPluginSettings.IsSSLFTP;
 			sslCertificateCNEthernet = PublishPluginSettings.SSLCertificateCNEthernet;
 			sslCertificateCNFTP = PublishPluginSettings.SSLCertificateCNFTP;
 			isSSLClientAuthEthernet = PublishPluginSettings.IsSSLClientAuthEthernet;
@@ -1335,8 +1332,8 @@ namespace Lanlara.PublishPlugIn
 				PublishPluginSettings.ConfigPublishFolderFTPAddressPort = externalFTPAddressTextBox.Text;
 				PublishPluginSettings.ConfigPublishFolderFTPLogin = externalFTPLoginTextBox.Text;
 				PublishPluginSettings.ConfigPublishFolderFTPPassword = externalFTPPasswordTextBox.Text;
-				PublishPluginSettings.IsSSLFTP = isSSLEthernet;
-				PublishPluginSettings.IsSSLEthernet = isSSLFTP;
+				PublishPluginSettings.IsSSLEthernet = isSSLEthernet;
+				PublishPluginSettings.IsSSLFTP = isSSLFTP;
 				PublishPluginSettings.SSLCertificateCNEthernet = sslCertificateCNEthernet;
 				PublishPluginSettings.SSLCertificateCNFTP = sslCertificateCNFTP;
 				PublishPluginSettings.IsSSLClientAuthEthernet = isSSLClientAuthEthernet;

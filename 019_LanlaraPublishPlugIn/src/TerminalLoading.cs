@@ -11,7 +11,7 @@ using Lanlara.ConfigMaster;
 using Lanlara.ConfigMaster.Automation;
 using Lanlara.LogRoute;
 using Lanlara.PublishLibrary;
-using Lanlara.PublishLibrary.Logger;
+using static Lanlara.PublishLibrary.Logger;
 using Lanlara.PublishLoadingCommandProcessor;
 using Lanlara.Xml;
 using Lanlara.Xml.UI;

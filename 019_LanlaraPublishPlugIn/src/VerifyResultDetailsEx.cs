@@ -4,10 +4,9 @@ using System.Windows.Forms;
 using Lanlara.Xml.UI;
 using Lanlara.ResourceLibrary;
 using Lanlara.Xml;
-using Lanlara.Xml.Resolver;
 using Nevron.UI.WinForm.Controls;
 using Lanlara.ConfigMaster.Automation;
-using Lanlara.PublishLibrary.NodeVerifier;
+using static Lanlara.PublishLibrary.NodeVerifier;
 using Lanlara.PublishLibrary;
 using Application = Lanlara.ConfigMaster.Automation.Application;
 

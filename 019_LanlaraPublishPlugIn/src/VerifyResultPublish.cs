@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using Lanlara.ResourceLibrary;
 using Lanlara.Xml.UI;
 using Lanlara.Xml;
-using Lanlara.PublishLibrary.NodeVerifier;
+using static Lanlara.PublishLibrary.NodeVerifier;
 using Lanlara.ConfigMaster.Automation;
 using Nevron.UI.WinForm.Controls;
 using Application = Lanlara.ConfigMaster.Automation.Application;
