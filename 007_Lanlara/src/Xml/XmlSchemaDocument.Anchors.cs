@@ -8,14 +8,11 @@ using Lanlara;
 using Lanlara.LogRoute;
 using Lanlara.ConfigMaster;
 using Lanlara.ConfigMaster.Attributes;
-using Lanlara.Windows;
 using Lanlara.ResourceLibrary;
-using Lanlara.WinAPI;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.BZip2;
 using System.Data.SqlTypes;
 using System.Data.SqlClient;
-using AxWMPLib;
 using System.Data.OleDb;
 using System.Security.Cryptography;
 using System.Collections.Concurrent;
@@ -83,7 +80,7 @@ namespace Lanlara.Xml
 							{
 								newNode = child;
 
-								CleanNodeInternal(newNode);
+								CleanNodeInternal(newNode, nsc);
 								// The nodes that refer to any anchor inside the old record are
 								// saved before the old subtree is removed, so they can be pointed
 								// at the new nodes afterwards.
@@ -169,7 +166,7 @@ namespace Lanlara.Xml
 									if (schemaChildrenDictionary.Count > 0)
 									{
 										NormalizeNodeHelper(newNode, schemaChildrenDictionary, updNodesFilesInDatabase);
-										this.CheckNodesWithFilesInDatabase(updNodesFilesInDatabase, database);
+										CheckNodesWithFilesInDatabase(updNodesFilesInDatabase, database);
 									}
 								}
 
@@ -212,7 +209,7 @@ namespace Lanlara.Xml
 									// linked nodes, identity links.
 									NumberNodes(oldNode);
 									this.ProcessExternalEditingValues(oldNode, true);
-									ProcessAnchors(oldNode, new List<XmlNodeCM>(), loadLinkedNodes: false);
+									ProcessAnchors(oldNode, new List<XmlNodeCM>(), false);
 									this.ReorderChildNodesAndProcessEnumerations(oldNode, GetSchemaChildren(GetSchemaElement(oldNode)));
 									ProcessAnchorReferencesInXmlImpl(oldNode, true);
 									ChangeLinkedNodes(oldNode);

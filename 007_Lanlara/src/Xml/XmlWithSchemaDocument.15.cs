@@ -10,8 +10,6 @@ using System.ComponentModel;
 
 using Lanlara.DB;
 using Lanlara.LogRoute;
-using Lanlara.Messages;
-using Lanlara.Util;
 using Lanlara.Xml.UI;
 namespace Lanlara.Xml
 {
@@ -791,7 +789,7 @@ namespace Lanlara.Xml
             enableEvents = oldStateEventsEnabled;
         }
 
-        private void ProcessAnchorReferencesInXmlImpl(XmlNodeCM node, bool removeWrongRefs)
+        private void ProcessAnchorReferencesInXmlImpl(XmlNodeCM node, bool removeWrongRefs = false)
         {
             FillRefsToAnchorAndRemoveNonExistRefs(node, removeWrongRefs);
 

@@ -4,10 +4,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Schema;
 using System.Windows.Forms;
-using Lanlara.Data;
 using System.Data.SqlClient;
-using Lanlara.Data.Config;
-using Lanlara.Messages;
 using Lanlara.DB;
 
 namespace Lanlara.Xml
@@ -156,16 +153,16 @@ namespace Lanlara.Xml
         /// first. In XML storage mode a single query for the list itself is made with no column
         /// list; otherwise one query per record schema with its column list. Always returns 0.
         /// </summary>
-        public int LoadFirstLevelOfDictionaryFromDB(XmlNodeCM nodeDictionary, string user, DictionarySortType dictionarySort)
+        public int LoadFirstLevelOfDictionaryFromDB(XmlNodeCM nodeDictionary, string user = null, DictionarySortType dictionarySort = DictionarySortType.None)
         {
-            RemoveAllChildrenRecursivelyFromRootDictionary((XmlElementCM)nodeDictionary);
+            RemoveAllChildrenRecursivelyFromRootDictionary(nodeDictionary);
             XmlSchemaElement nodeDictionarySchema = GetSchemaElement(nodeDictionary);
             List<XmlSchemaElement> subDictionaries = this.GetSubDictionaries(GetSchemaElement(nodeDictionary));
 
             Dictionary<XmlSchemaElement, List<string>> recordColumns;
 
             if(!database.IsStoreAsXml)
-                recordColumns = this.GetRecordColumns(GetSchemaElement(nodeDictionary));
+                recordColumns = GetRecordColumns(GetSchemaElement(nodeDictionary));
             else
                 recordColumns = new Dictionary<XmlSchemaElement, List<string>> { { GetSchemaElement(nodeDictionary), null } };
 
@@ -390,7 +387,7 @@ namespace Lanlara.Xml
         /// allLoadedNodes so the same anchor is served from there next time.
         /// </summary>
         public XmlNodeCM LoadXmlNode(string dictionaryName, CAnchor anchorRef, 
-            bool forceLoad, bool tryLoadAllDictionary, 
+            bool forceLoad, bool tryLoadAllDictionary = true, 
             Dictionary<CAnchor, XmlNodeCM> allLoadedNodes = null,
             HashSet<XmlNodeCM> partialNodes = null,
             bool useDocumentCaches = true)
