@@ -12,7 +12,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Schema;
-using Lanlara.ConfigMaster;
 using Lanlara.ConfigMaster.Automation;
 using Lanlara.DB;
 using Lanlara.LogRoute;
