@@ -1050,7 +1050,7 @@ namespace Lanlara.PublishPlugIn
             this.ShowCaptionImage = false;
             this.ShowIcon = false;
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-            this.SystemMenu = false;
+            this.ControlBox = false;
             this.Text = "%DialogTerminalLoading%";
             this.Closed += new System.EventHandler(this.TerminalLoading_Closed);
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.TerminalLoading_FormClosing);
