@@ -634,7 +634,10 @@ namespace Lanlara.PublishPlugIn
                     }
                 }
                 isCancelled = true;
-                Close();
+                // Called from FormClosing the window is closing already; closing it again from
+                // there crashes Mono.
+                if (!(e is FormClosingEventArgs))
+                    Close();
             }
         }
 

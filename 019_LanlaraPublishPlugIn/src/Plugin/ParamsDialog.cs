@@ -30,7 +30,7 @@ namespace Lanlara.ConfigMaster.Plugin
 
         protected CheckBox AddCheck(string labelKey)
         {
-            CheckBox check = new CheckBox { Text = "%" + labelKey + "%", Location = new Point(12, rowTop), Size = new Size(306, 20) };
+            CheckBox check = new CheckBox { Name = labelKey, Text = "%" + labelKey + "%", Location = new Point(12, rowTop), Size = new Size(306, 20) };
             Controls.Add(check);
             rowTop += 27;
             return check;
@@ -44,6 +44,7 @@ namespace Lanlara.ConfigMaster.Plugin
         private T AddRow<T>(string labelKey, T field) where T : Control
         {
             Controls.Add(new Label { Text = "%" + labelKey + "%", Location = new Point(12, rowTop + 3), Size = new Size(306 - field.Width - 6, 20) });
+            field.Name = labelKey;
             field.Location = new Point(318 - field.Width, rowTop);
             Controls.Add(field);
             rowTop += 27;
@@ -55,8 +56,8 @@ namespace Lanlara.ConfigMaster.Plugin
         /// </summary>
         protected void EndRows()
         {
-            Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(162, rowTop + 8), Size = new Size(75, 23) };
-            Button cancel = new Button { Text = "%Cancel%", DialogResult = DialogResult.Cancel, Location = new Point(243, rowTop + 8), Size = new Size(75, 23) };
+            Button ok = new Button { Name = "ok", Text = "OK", DialogResult = DialogResult.OK, Location = new Point(162, rowTop + 8), Size = new Size(75, 23) };
+            Button cancel = new Button { Name = "cancel", Text = "%Cancel%", DialogResult = DialogResult.Cancel, Location = new Point(243, rowTop + 8), Size = new Size(75, 23) };
             Controls.Add(ok);
             Controls.Add(cancel);
             AcceptButton = ok;
