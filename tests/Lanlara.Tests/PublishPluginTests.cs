@@ -251,6 +251,23 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void AServerThatDoesNotAnswerIsReportedInTheWindow()
+        {
+            // the configuration opened again, the plug-in's server now an address where nothing listens
+            PublishPluginSettings.PublishServerAddressPort = "127.0.0.1:" + ServiceRun.FreePort();
+            Messages.AddMessage("ConnectionWithPublishServerFailedGUI", "no server at {0}");
+            try
+            {
+                Assert.True(application.OpenFromDatabase());
+                Assert.Contains("no server at " + PublishPluginSettings.PublishServerAddressPort, infoMessages);
+            }
+            finally
+            {
+                Messages.Clear("ConnectionWithPublishServerFailedGUI");
+            }
+        }
+
+        [Fact]
         public void PublishesTheSelectedTerminalOnTheServerAndGetsTheResult()
         {
             Messages.AddMessage("PublishedTerminalOnServer", "published {0}");
