@@ -2814,7 +2814,7 @@ namespace Lanlara.PublishPlugIn
                         if (string.IsNullOrEmpty(PublishPluginSettings.ConfigPublishFolder))
                         {
                             MessagesGUI.DisplayImpossible(Messages.Get("ConfigPublishFolderIsEmpty"));
-                            ConfigManagerException ex = new ConfigManagerException(ConfigManagerExceptionIDs.ConfigManagerException_PublishPropsDirectoryNotSet, null);
+                            ConfigManagerException ex = new ConfigManagerException(ConfigManagerExceptionIDs.ConfigManagerException_PublishPropsDirectoryNotSet);
                             appl.WriteLog(ex);
                             return false;
                         }
@@ -2892,7 +2892,7 @@ namespace Lanlara.PublishPlugIn
                         if (string.IsNullOrEmpty(PublishPluginSettings.ConfigPublishFolder))
                         {
                             MessagesGUI.DisplayImpossible(Messages.Get("ConfigPublishFolderIsEmpty"));
-                            ConfigManagerException ex = new ConfigManagerException(ConfigManagerExceptionIDs.ConfigManagerException_PublishPropsDirectoryNotSet, null);
+                            ConfigManagerException ex = new ConfigManagerException(ConfigManagerExceptionIDs.ConfigManagerException_PublishPropsDirectoryNotSet);
                             appl.WriteLog(ex);
                             return false;
                         }
