@@ -11,7 +11,7 @@ using Lanlara.ConfigMaster;
 using Lanlara.ConfigMaster.Automation;
 using Lanlara.LogRoute;
 using Lanlara.PublishLibrary;
-using Lanlara.PublishLibrary.Logger;
+using static Lanlara.PublishLibrary.Logger;
 using Lanlara.PublishLoadingCommandProcessor;
 using Lanlara.Xml;
 using Lanlara.Xml.UI;
@@ -634,7 +634,10 @@ namespace Lanlara.PublishPlugIn
                     }
                 }
                 isCancelled = true;
-                Close();
+                // Called from FormClosing the window is closing already; closing it again from
+                // there crashes Mono.
+                if (!(e is FormClosingEventArgs))
+                    Close();
             }
         }
 
@@ -1050,7 +1053,7 @@ namespace Lanlara.PublishPlugIn
             this.ShowCaptionImage = false;
             this.ShowIcon = false;
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-            this.SystemMenu = false;
+            this.ControlBox = false;
             this.Text = "%DialogTerminalLoading%";
             this.Closed += new System.EventHandler(this.TerminalLoading_Closed);
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.TerminalLoading_FormClosing);
