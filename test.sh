@@ -9,8 +9,13 @@ RUNNER=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.conso
 RESULTS=$(mktemp -d)
 status=0
 run() {
-  xvfb-run -a mono "$RUNNER" tests/Lanlara.Tests/bin/Debug/Lanlara.Tests.dll -noappdomain -parallel none \
-    -xml "$RESULTS/$(ls "$RESULTS" | wc -l).xml" "$@" || status=$?
+  local rc=0 out
+  out="$RESULTS/$(ls "$RESULTS" | wc -l).xml"
+  timeout 1200 xvfb-run -a mono "$RUNNER" tests/Lanlara.Tests/bin/Debug/Lanlara.Tests.dll -noappdomain -parallel none \
+    -xml "$out" "$@" || rc=$?
+  # Mono's X11 driver can hang now and then in a window's message loop: a run that hangs is run once more
+  if [ $rc = 124 ] && [ -z "${RETRIED:-}" ]; then rm -f "$out"; RETRIED=1 run "$@"; return; fi
+  [ $rc = 0 ] || status=$rc
 }
 if [ $# -gt 0 ]; then
   run "$@"

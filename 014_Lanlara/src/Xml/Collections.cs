@@ -103,6 +103,10 @@ namespace Lanlara.Xml
   /// </summary>
   public class ArrayCompare
   {
+    public static bool Compare(byte[] a, byte[] b)
+    {
+      return a != null && b != null && System.Linq.Enumerable.SequenceEqual(a, b);
+    }
   }
 
   /// <summary>
