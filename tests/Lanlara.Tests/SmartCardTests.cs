@@ -37,6 +37,8 @@ namespace Lanlara.Tests
             APDU.VerifyStatusWord(new byte[] { 0x6A, 0x88 }, "Delete", "6200 6A88");
             var ex = Assert.Throws<APDUStatusWordException>(() => APDU.VerifyStatusWord(new byte[] { 0x6A, 0x82 }));
             Assert.Equal("Unexpected card answer. Status word = 6A82.", ex.Message);
+            ex = Assert.Throws<APDUStatusWordException>(() => APDU.VerifyStatusWord(new byte[] { 0x6A, 0x82 }, "Install"));
+            Assert.Equal("Unexpeected card answer. This is not response APDU. Command = Install, card answer = 6A82.", ex.Message);
         }
 
         [Fact]
