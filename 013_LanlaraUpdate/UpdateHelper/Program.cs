@@ -9,7 +9,7 @@ namespace Lanlara.UpdateHelper
     /// <summary>
     /// Started by Lanlara.Update.Update with /parentexecname:"program" /updatecmdargs:"args" and one /path:"file" for
     /// each update (or rollback) file: puts each file into the program's folder, in place of the program's own file
-    /// of that name, then starts the program again with the given arguments.
+    /// of that name (matched ignoring case), then starts the program again with the given arguments.
     /// </summary>
     static class Program
     {
@@ -29,12 +29,16 @@ namespace Lanlara.UpdateHelper
             var folder = Path.GetDirectoryName(parentExec);
             foreach (var path in paths)
             {
+                // The program's own file of that name, whatever its case (the database store upper-cases names)
+                var name = Path.GetFileName(path);
+                var target = Array.Find(Directory.GetFiles(folder), f => string.Equals(Path.GetFileName(f), name, StringComparison.OrdinalIgnoreCase))
+                    ?? Path.Combine(folder, name);
                 // The program may still hold its files while it closes
                 for (int attempt = 0; ; attempt++)
                 {
                     try
                     {
-                        File.Copy(path, Path.Combine(folder, Path.GetFileName(path)), true);
+                        File.Copy(path, target, true);
                         break;
                     }
                     catch (IOException)
