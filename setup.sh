@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export DEBIAN_FRONTEND=noninteractive
-PKGS="mono-complete xvfb xauth postgresql unixodbc odbc-postgresql gcc"
+PKGS="mono-complete xvfb xauth postgresql unixodbc odbc-postgresql gcc libssl-dev"
 missing=""
 for p in $PKGS; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then
@@ -39,7 +39,7 @@ INI
 # Native stand-ins, then the solution
 if ls stubs/native/*.c >/dev/null 2>&1; then
   for c in stubs/native/*.c; do
-    gcc -shared -fPIC -O2 -o "stubs/native/lib$(basename "$c" .c).so" "$c"
+    gcc -shared -fPIC -O2 -o "stubs/native/lib$(basename "$c" .c).so" "$c" -lcrypto
   done
 fi
 dotnet build Lanlara.sln -nologo -v q -clp:ErrorsOnly

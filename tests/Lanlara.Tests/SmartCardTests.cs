@@ -1,11 +1,13 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using ICSharpCode.SharpZipLib.Zip;
 using Lanlara.SAM;
 using Lanlara.SmartCard;
 using Lanlara.SmartCard.CardReader;
 using Lanlara.SmartCard.GlobalPlatform;
 using Lanlara.SmartCard.GlobalPlatform.Exceptions;
+using Lanlara.SmartCard.Security;
 using Lanlara.SmartCard.TLV;
 using Xunit;
 
@@ -177,6 +179,67 @@ namespace Lanlara.Tests
                 Assert.Throws<GlobalPlatformToolsException>(() => gp.LoadPacket("x.cap", "", out packetAid, out applets)).Message);
 
             Assert.Equal("Cannot open reader", Assert.Throws<CardReaderException>(() => new PcscCardReader("Reader 0")).Message);
+        }
+
+        // A card that answers GlobalPlatformTools in SCP02; its cryptogram is computed with .NET's own TripleDES.
+        class Scp02Card : GlobalPlatformTools
+        {
+            public const string CardChallenge = "0001A1A2A3A4A5A6";
+            public static readonly byte[] SessionEnc = Crypt(TripleDES.Create(), Hex(EncKey), CipherMode.CBC, Hex("01820001" + new string('0', 24)));
+            public string HostChallenge, ExternalAuthenticate;
+
+            public override string Apdu(string command, out string SW)
+            {
+                SW = "9000";
+                if (command.StartsWith("8482")) ExternalAuthenticate = command;
+                if (!command.StartsWith("8050")) return "";
+                HostChallenge = command.Substring(10);
+                byte[] cipher = Crypt(TripleDES.Create(), SessionEnc, CipherMode.CBC, Hex(HostChallenge + CardChallenge + "8000000000000000"));
+                return new string('0', 20) + "0102" + CardChallenge + StringConvert.ByteArrayToHexString(cipher, 16, 8);
+            }
+        }
+
+        const string EncKey = "404142434445464748494A4B4C4D4E4F", MacKey = "505152535455565758595A5B5C5D5E5F", KekKey = "606162636465666768696A6B6C6D6E6F";
+
+        [Fact]
+        public void GlobalPlatformToolsOpensAnScp02ChannelWithTheSessionKeysAndRetailMacOfDes()
+        {
+            var gp = new Scp02Card();
+            gp.Authenticate("A000000003000000", EncKey, MacKey, KekKey);
+
+            // SCP02 session keys: 3DES-CBC of constant and sequence counter under each master key.
+            byte[] sessionMac = Crypt(TripleDES.Create(), Hex(MacKey), CipherMode.CBC, Hex("01010001" + new string('0', 24)));
+            byte[] sessionKek = Crypt(TripleDES.Create(), Hex(KekKey), CipherMode.CBC, Hex("01810001" + new string('0', 24)));
+            Assert.Equal(StringConvert.ByteArrayToHexString(Scp02Card.SessionEnc), gp.EncSessionKey);
+            Assert.Equal(StringConvert.ByteArrayToHexString(sessionMac), gp.MacSessionKey);
+            Assert.Equal(StringConvert.ByteArrayToHexString(sessionKek), gp.KekSessionKey);
+
+            // EXTERNAL AUTHENTICATE carries the host cryptogram and the ISO 9797-1 retail MAC (DES-CBC, then K2, K1).
+            string hostCryptogram = StringConvert.ByteArrayToHexString(Crypt(TripleDES.Create(), Scp02Card.SessionEnc, CipherMode.CBC,
+                Hex(Scp02Card.CardChallenge + gp.HostChallenge + "8000000000000000")), 16, 8);
+            byte[] chain = Crypt(DES.Create(), Sub(sessionMac, 0, 8), CipherMode.CBC, Hex("8482000010" + hostCryptogram + "800000"));
+            byte[] mac = Crypt(DES.Create(), Sub(sessionMac, 0, 8), CipherMode.ECB,
+                Crypt(DES.Create(), Sub(sessionMac, 8, 8), CipherMode.ECB, Sub(chain, 8, 8), true));
+            Assert.Equal("8482000010" + hostCryptogram + StringConvert.ByteArrayToHexString(mac), gp.ExternalAuthenticate);
+
+            Assert.Equal(StringConvert.ByteArrayToHexString(Crypt(TripleDES.Create(), sessionKek, CipherMode.ECB, Hex(EncKey + MacKey))),
+                gp.EncryptKekECB(EncKey + MacKey));
+            Assert.Equal("A9993E364706816ABA3E25717850C26C9CD0D89D", SupportDllCrypto.CalculateHashSHA1("616263"));
+        }
+
+        static byte[] Crypt(SymmetricAlgorithm algorithm, byte[] key, CipherMode mode, byte[] data, bool decrypt = false)
+        {
+            algorithm.Mode = mode;
+            algorithm.Padding = PaddingMode.None;
+            algorithm.Key = key;
+            algorithm.IV = new byte[8];
+            using (var transform = decrypt ? algorithm.CreateDecryptor() : algorithm.CreateEncryptor())
+                return transform.TransformFinalBlock(data, 0, data.Length);
+        }
+
+        static byte[] Hex(string hex)
+        {
+            return StringConvert.HexStringToByteArray(hex);
         }
 
         [Fact]
