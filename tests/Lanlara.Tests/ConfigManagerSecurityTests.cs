@@ -1,8 +1,10 @@
 using System;
 using System.Data.Odbc;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml;
 using System.Xml.Schema;
 using Lanlara.ConfigMaster;
 using Lanlara.DB;
@@ -271,6 +273,19 @@ namespace Lanlara.Tests
                 Assert.Throws<LoginException>(() => security.Login());
             Assert.True(security.GetUser("ivan").Blocked);
             Assert.False(security.IsLogged);
+        }
+
+        [Fact]
+        public void FileModeAuditLogKeepsEveryRow()
+        {
+            ConfigManagerSecurity security = CreateOperator("Secret12");
+            security.LoggingNeeded = true;
+            Assert.True(security.LoginAs("ivan", "Secret12", null));
+            security.AddToLog("Terminal T1 published", "Publish");
+
+            XmlDocument file = new XmlDocument();
+            file.Load(securityFile);
+            Assert.Equal(new[] { Messages.Get("WorkStarted"), "Terminal T1 published" }, file.GetElementsByTagName("LogText").Cast<XmlNode>().Select(n => n.InnerText));
         }
 
         [Fact]

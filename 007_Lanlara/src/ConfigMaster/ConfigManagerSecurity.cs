@@ -1469,7 +1469,10 @@ namespace Lanlara.ConfigMaster
                     doc.Unlock();
                 }
 
-                ClearLog();
+                if (database != null && database.IsOpened)
+                {
+                    ClearLog();
+                }
             }
         }
 
