@@ -275,6 +275,47 @@ namespace Lanlara.Tests
             Assert.False(security.IsLogged);
         }
 
+        /// <summary>
+        /// The log-in as Program.LogIn runs it once the users are read (its Load stops at the signature
+        /// check here): the dialog, where the user changes the password with its own button, then Save.
+        /// </summary>
+        [Fact]
+        public void PasswordChangedAtLogInOpensTheNextLogInInDatabaseMode()
+        {
+            CreateDatabase();
+            ConfigManagerSecurity security = CreateOperator("Secret12");
+            security.GetUser("ivan").AllowChangePassword = true;
+            using (Timer timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (sender, e) =>
+                {
+                    foreach (Form form in System.Windows.Forms.Application.OpenForms)
+                    {
+                        if (form is ChangePassword && form.Visible)
+                        {
+                            ((TextBoxWithPrompt)form.Controls.Find("oldPassword", true)[0]).SetText("Secret12");
+                            ((TextBoxWithPrompt)form.Controls.Find("newPassword", true)[0]).SetText("Moscow2024");
+                            ((TextBoxWithPrompt)form.Controls.Find("newPasswordAgain", true)[0]).SetText("Moscow2024");
+                            ((Button)form.Controls.Find("ok", true)[0]).PerformClick();
+                            return;
+                        }
+                    }
+                    foreach (Form form in System.Windows.Forms.Application.OpenForms)
+                    {
+                        if (form is LoginDialogEx && form.Visible)
+                            form.BeginInvoke((Action)((Button)form.Controls.Find("changePasswordButton", true)[0]).PerformClick);
+                    }
+                };
+                timer.Start();
+                Assert.True(security.Login());
+            }
+            security.Save();
+
+            security = LoadSecurity();
+            Assert.False(security.LoginAs("ivan", "Secret12", null));
+            Assert.True(security.LoginAs("ivan", "Moscow2024", null));
+        }
+
         [Fact]
         public void FileModeAuditLogKeepsEveryRow()
         {

@@ -76,7 +76,10 @@ namespace Lanlara.ConfigMaster
                     MessagesGUI.DisplayError(result);
                     return false;
                 }
-                return security.Login();
+                if (!security.Login())
+                    return false;
+                security.Save();
+                return true;
             }
             catch (LoginException)
             {
