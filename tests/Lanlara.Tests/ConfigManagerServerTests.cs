@@ -230,6 +230,34 @@ namespace Lanlara.Tests
             Assert.Equal((int)ConfigManagerExceptionIDs.MaxConnectionNumError, error.Id);
         }
 
+        /// <summary>
+        /// The program's own start with the setting on (Settings.xml beside it): its database through
+        /// the service, and a second program refused at the licence's connection limit.
+        /// </summary>
+        [Fact]
+        public void ProgramStartOpensItsDatabaseThroughTheServerAndASecondIsRefused()
+        {
+            string settings = Lanlara.ConfigMaster.Automation.Settings.SettingsPath;
+            string saved = File.Exists(settings) ? File.ReadAllText(settings) : null;
+            File.WriteAllText(settings, "<Settings><Storage>Database</Storage><IsUseConfigManagerServer>true</IsUseConfigManagerServer>" +
+                "<ConfigManagerServerAddressPort>127.0.0.1:" + port + "</ConfigManagerServerAddressPort></Settings>");
+            MessagesGUI.HideWindow = true;
+            try
+            {
+                DatabaseWrapper first = Lanlara.ConfigMaster.Program.Start().Document.DBConnection;
+                Assert.True((first.CheckServerStatus().StatusFlags & ConfigManagerServerStatusInfo.StatusFlagsInfo.DatabaseOpened) != 0, server.Log);
+                clients.Add(first);
+                Assert.Null(Lanlara.ConfigMaster.Program.Start().Document.DBConnection);
+            }
+            finally
+            {
+                MessagesGUI.HideWindow = false;
+                File.Delete(settings);
+                if (saved != null)
+                    File.WriteAllText(settings, saved);
+            }
+        }
+
         [Fact]
         public void StatusVersionAndClientsAreReadAndTheServerStopsCleanly()
         {

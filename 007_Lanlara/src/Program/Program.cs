@@ -49,6 +49,9 @@ namespace Lanlara.ConfigMaster
                 try
                 {
                     db = new DatabaseWrapper();
+                    db.IsUseConfigManagerServer = Settings.IsUseConfigManagerServer;
+                    db.ConfigManagerServerAddressPort = Settings.ConfigManagerServerAddressPort;
+                    db.SinkPortForConfigManagerServer = Settings.SinkPortForConfigManagerServer;
                     db.Open(Settings.RecentDSN);
                     db.LoadMessagesFromDB();
                 }

@@ -104,6 +104,9 @@ namespace Lanlara.ConfigMaster.Automation
                 if (db == null || !db.IsOpened)
                 {
                     db = new DatabaseWrapper();
+                    db.IsUseConfigManagerServer = Settings.IsUseConfigManagerServer;
+                    db.ConfigManagerServerAddressPort = Settings.ConfigManagerServerAddressPort;
+                    db.SinkPortForConfigManagerServer = Settings.SinkPortForConfigManagerServer;
                     db.Open(Settings.RecentDSN);
                     Document.DBConnection = db;
                 }

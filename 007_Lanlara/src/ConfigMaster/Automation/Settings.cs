@@ -184,6 +184,25 @@ namespace Lanlara.ConfigMaster.Automation
             internal set { SetValue("RecentDSN", value); }
         }
 
+        /// <summary>
+        /// Whether the database is reached through ConfigManagerServer at ConfigManagerServerAddressPort,
+        /// which calls back on a port of SinkPortForConfigManagerServer (one port or a range).
+        /// </summary>
+        public static bool IsUseConfigManagerServer
+        {
+            get { return GetBool("IsUseConfigManagerServer", false); }
+        }
+
+        public static string ConfigManagerServerAddressPort
+        {
+            get { return GetValue("ConfigManagerServerAddressPort") ?? "localhost:8688"; }
+        }
+
+        public static string SinkPortForConfigManagerServer
+        {
+            get { return GetValue("SinkPortForConfigManagerServer") ?? "8689-8699"; }
+        }
+
         public static bool UseBigIcons
         {
             get { return GetBool("UseBigIcons", false); }
