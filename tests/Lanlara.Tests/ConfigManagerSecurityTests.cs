@@ -1,8 +1,10 @@
 using System;
 using System.Data.Odbc;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml;
 using System.Xml.Schema;
 using Lanlara.ConfigMaster;
 using Lanlara.DB;
@@ -271,6 +273,60 @@ namespace Lanlara.Tests
                 Assert.Throws<LoginException>(() => security.Login());
             Assert.True(security.GetUser("ivan").Blocked);
             Assert.False(security.IsLogged);
+        }
+
+        /// <summary>
+        /// The log-in as Program.LogIn runs it once the users are read (its Load stops at the signature
+        /// check here): the dialog, where the user changes the password with its own button, then Save.
+        /// </summary>
+        [Fact]
+        public void PasswordChangedAtLogInOpensTheNextLogInInDatabaseMode()
+        {
+            CreateDatabase();
+            ConfigManagerSecurity security = CreateOperator("Secret12");
+            security.GetUser("ivan").AllowChangePassword = true;
+            using (Timer timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (sender, e) =>
+                {
+                    foreach (Form form in System.Windows.Forms.Application.OpenForms)
+                    {
+                        if (form is ChangePassword && form.Visible)
+                        {
+                            ((TextBoxWithPrompt)form.Controls.Find("oldPassword", true)[0]).SetText("Secret12");
+                            ((TextBoxWithPrompt)form.Controls.Find("newPassword", true)[0]).SetText("Moscow2024");
+                            ((TextBoxWithPrompt)form.Controls.Find("newPasswordAgain", true)[0]).SetText("Moscow2024");
+                            ((Button)form.Controls.Find("ok", true)[0]).PerformClick();
+                            return;
+                        }
+                    }
+                    foreach (Form form in System.Windows.Forms.Application.OpenForms)
+                    {
+                        if (form is LoginDialogEx && form.Visible)
+                            form.BeginInvoke((Action)((Button)form.Controls.Find("changePasswordButton", true)[0]).PerformClick);
+                    }
+                };
+                timer.Start();
+                Assert.True(security.Login());
+            }
+            security.Save();
+
+            security = LoadSecurity();
+            Assert.False(security.LoginAs("ivan", "Secret12", null));
+            Assert.True(security.LoginAs("ivan", "Moscow2024", null));
+        }
+
+        [Fact]
+        public void FileModeAuditLogKeepsEveryRow()
+        {
+            ConfigManagerSecurity security = CreateOperator("Secret12");
+            security.LoggingNeeded = true;
+            Assert.True(security.LoginAs("ivan", "Secret12", null));
+            security.AddToLog("Terminal T1 published", "Publish");
+
+            XmlDocument file = new XmlDocument();
+            file.Load(securityFile);
+            Assert.Equal(new[] { Messages.Get("WorkStarted"), "Terminal T1 published" }, file.GetElementsByTagName("LogText").Cast<XmlNode>().Select(n => n.InnerText));
         }
 
         [Fact]

@@ -49,6 +49,9 @@ namespace Lanlara.ConfigMaster
                 try
                 {
                     db = new DatabaseWrapper();
+                    db.IsUseConfigManagerServer = Settings.IsUseConfigManagerServer;
+                    db.ConfigManagerServerAddressPort = Settings.ConfigManagerServerAddressPort;
+                    db.SinkPortForConfigManagerServer = Settings.SinkPortForConfigManagerServer;
                     db.Open(Settings.RecentDSN);
                     db.LoadMessagesFromDB();
                 }
@@ -76,7 +79,10 @@ namespace Lanlara.ConfigMaster
                     MessagesGUI.DisplayError(result);
                     return false;
                 }
-                return security.Login();
+                if (!security.Login())
+                    return false;
+                security.Save();
+                return true;
             }
             catch (LoginException)
             {
