@@ -81,14 +81,14 @@ namespace Lanlara.Tests
 
             TestPlugin plugin = new TestPlugin();
             ((IPlugin)plugin).Application = application;
-            Assert.Equal("TestItem", window.MainMenu.Items[2].Name);
+            Assert.Equal("TestItem", window.MainMenu.Items[window.MainMenu.Items.Count - 2].Name);
             Assert.Equal("testButton", window.ToolBar.Items[3].Name);
             window.ToolBar.Items[3].PerformClick();
-            ((ToolStripMenuItem)window.MainMenu.Items[2]).PerformClick();
+            ((ToolStripMenuItem)window.MainMenu.Items[window.MainMenu.Items.Count - 2]).PerformClick();
             Assert.Equal(2, plugin.Calls);
 
             ((IPlugin)plugin).Unload();
-            Assert.Equal(3, window.MainMenu.Items.Count);
+            Assert.Equal(4, window.MainMenu.Items.Count);
             Assert.Equal(6, window.ToolBar.Items.Count);
         }
     }

@@ -205,8 +205,8 @@ namespace Lanlara.Tests
                     Assert.Equal("MenuItemTemplatePlugin", window.MainMenu.Items[window.MainMenu.Items.Count - 2].Name);
 
                     application.UnloadPlugins();
-                    Assert.Equal(new[] { "menuFile", "menuView", "menuHelp" }, new List<ToolStripItem>(new ToolStripItem[] { window.MainMenu.Items[0], window.MainMenu.Items[1], window.MainMenu.Items[2] }).ConvertAll(i => i.Name));
-                    Assert.Equal(3, window.MainMenu.Items.Count);
+                    Assert.Equal(new[] { "menuFile", "menuEdit", "menuView", "menuHelp" }, new List<ToolStripItem>(new ToolStripItem[] { window.MainMenu.Items[0], window.MainMenu.Items[1], window.MainMenu.Items[2], window.MainMenu.Items[3] }).ConvertAll(i => i.Name));
+                    Assert.Equal(4, window.MainMenu.Items.Count);
                 }
             }
             finally
@@ -214,5 +214,95 @@ namespace Lanlara.Tests
                 Directory.Delete(folder, true);
             }
         }
+
+        /// <summary>
+        /// A new Application on the connection, its window shown.
+        /// </summary>
+        private static Lanlara.ConfigMaster.Automation.Application Shown(DatabaseWrapper connection)
+        {
+            Lanlara.ConfigMaster.Automation.Application application = new Lanlara.ConfigMaster.Automation.Application(null, connection);
+            ((Form)application.Window.MainWindowInstance).Show();
+            return application;
+        }
+
+        /// <summary>
+        /// The sample opened in the window of a new Application (file storage), its tree filled.
+        /// </summary>
+        private static Lanlara.ConfigMaster.Automation.Application SampleInWindow()
+        {
+            Lanlara.ConfigMaster.Automation.Application application = Shown(null);
+            XmlDocumentCM xml = new XmlDocumentCM();
+            xml.Load(Path.Combine(DataFolder, "Sample.xml"));
+            application.Document.Create(xml, XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(Path.Combine(DataFolder, "Sample.xsd")));
+            application.Window.Refresh();
+            return application;
+        }
+
+        /// <summary>
+        /// While it lives, hands each modal dialog the program shows, once, to the next answer.
+        /// </summary>
+        private static Timer AnswerDialogs(params Action<Form>[] answers)
+        {
+            HashSet<Form> answered = new HashSet<Form>();
+            int next = 0;
+            Timer timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                List<Form> forms = new List<Form>();
+                foreach (Form form in System.Windows.Forms.Application.OpenForms)
+                    forms.Add(form);
+                foreach (Form form in forms)
+                    if (next < answers.Length && form.Modal && form.Visible && answered.Add(form))
+                        answers[next++](form);
+            };
+            timer.Start();
+            return timer;
+        }
+
+        /// <summary>
+        /// Types the text into the dialog's text box (a file dialog's file name) and accepts it.
+        /// </summary>
+        private static Action<Form> Type(string text)
+        {
+            return form =>
+            {
+                foreach (Control control in form.Controls)
+                    if (control is TextBox || control is ComboBox && ((ComboBox)control).DropDownStyle == ComboBoxStyle.DropDown)
+                    {
+                        control.Text = text;
+                        break;
+                    }
+                ((Button)form.AcceptButton).PerformClick();
+            };
+        }
+
+        [Fact]
+        public void UndoOfTheEditMenuPutsTheValueBack()
+        {
+            Lanlara.ConfigMaster.Automation.Application application = SampleInWindow();
+            Window window = application.Window;
+            XmlNodeCM port = XmlWithSchemaDocument.GetNode(application.Document.FindNodeByIdentity(application.Document.GetNode("Terminals"), "T1"), "Port");
+            application.Document.SetValue(port, "9090");
+
+            Click(window, "menuUndo");
+            Assert.Equal("8080", port.InnerText);
+            Assert.Same(port.ParentNode, ((XmlTreeNode)((XmlTree.XmlTree)window.GetControl("tree")).SelectedNode).XML);
+            ((Form)window.MainWindowInstance).Dispose();
+        }
+
+        [Fact]
+        public void FindOfTheEditMenuSelectsTheRecordHoldingTheText()
+        {
+            Lanlara.ConfigMaster.Automation.Application application = SampleInWindow();
+            Window window = application.Window;
+            XmlTree.XmlTree tree = (XmlTree.XmlTree)window.GetControl("tree");
+            tree.SelectedNode = Find(tree.Nodes, "T1");
+
+            using (AnswerDialogs(Type("t2")))
+                Click(window, "menuFind");
+            Assert.Same(application.Document.FindNodeByIdentity(application.Document.GetNode("Terminals"), "T2"), ((XmlTreeNode)tree.SelectedNode).XML);
+            ((Form)window.MainWindowInstance).Dispose();
+        }
+
     }
 }

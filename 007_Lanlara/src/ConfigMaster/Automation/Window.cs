@@ -53,12 +53,15 @@ namespace Lanlara.ConfigMaster.Automation
             file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Settings"), null, OnEditSettings) { Name = "menuSettings" });
             file.DropDownItems.Add(new ToolStripSeparator());
             file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Exit"), null, (s, e) => form.Close()) { Name = "menuExit" });
+            ToolStripMenuItem edit = new ToolStripMenuItem(Messages.Get("Edit")) { Name = "menuEdit" };
+            edit.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Undo"), null, (s, e) => application.Document.Undo()) { Name = "menuUndo" });
+            edit.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Find"), null, OnFind) { Name = "menuFind" });
             ToolStripMenuItem view = new ToolStripMenuItem(Messages.Get("View")) { Name = "menuView" };
             view.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Grid"), null, (s, e) => ViewType = Lanlara.XmlGrid.XmlGrid.PropertyGridName) { Name = "menuGrid" });
             view.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("DataGrid"), null, (s, e) => ViewType = Lanlara.XmlDataGrid.XmlDataGrid.DataGridName) { Name = "menuDataGrid" });
             ToolStripMenuItem help = new ToolStripMenuItem(Messages.Get("Help")) { Name = "menuHelp" };
             help.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("About"), null, (s, e) => MessagesGUI.MessageBox(form, Messages.Get("FullProgramName") + " " + GetType().Assembly.GetName().Version, Messages.Get("About"), MessageBoxButtons.OK, MessageBoxIcon.Information)) { Name = "menuAbout" });
-            MainMenu.Items.AddRange(new ToolStripItem[] { file, view, help });
+            MainMenu.Items.AddRange(new ToolStripItem[] { file, edit, view, help });
 
             // The toolbar: plug-ins put their buttons before its last separator.
             ToolBar.Items.Add(new ToolStripButton(Messages.Get("OpenFromDatabase"), null, (s, e) => application.OpenFromDatabase()) { Name = "buttonOpenDatabase", DisplayStyle = ToolStripItemDisplayStyle.ImageAndText });
@@ -80,6 +83,7 @@ namespace Lanlara.ConfigMaster.Automation
             tree.ContextMenuStrip = new ContextMenuStrip();
             tree.ContextMenuStrip.Opening += OnTreePopupMenuOpening;
             tree.OnNodeSelected += OnTreeNodeSelected;
+            application.Document.NodeUndo += OnNodeUndo;
             grid = new Lanlara.XmlGrid.XmlGrid { Name = Lanlara.XmlGrid.XmlGrid.PropertyGridName, Dock = DockStyle.Fill };
             tabs = new NTabControl { Name = "tabs", Dock = DockStyle.Fill, Visible = false };
             tabs.Selecting += (s, e) => e.Cancel = !application.FireTabSelecting();
@@ -135,6 +139,61 @@ namespace Lanlara.ConfigMaster.Automation
             {
                 if (schemaDialog.ShowDialog(form) == DialogResult.OK && xmlDialog.ShowDialog(form) == DialogResult.OK)
                     application.OpenFromFiles(schemaDialog.FileName, xmlDialog.FileName);
+            }
+        }
+
+        /// <summary>
+        /// Finds the text asked for in the values, from the selected node on, and selects what holds it.
+        /// </summary>
+        private void OnFind(object sender, EventArgs e)
+        {
+            Document doc = application.Document;
+            if (doc.Xml == null)
+                return;
+            using (InputBox input = new InputBox(Messages.Get("Find"), Messages.Get("InputSearchString"), ""))
+            {
+                if (input.ShowDialog(form) != DialogResult.OK)
+                    return;
+                XmlTreeNode selected = tree.SelectedNode as XmlTreeNode;
+                XmlWithSchemaDocument.SearchContext context = new XmlWithSchemaDocument.SearchContext
+                {
+                    findingText = input.textString,
+                    findMode = XmlWithSchemaDocument.FindMode.FindInNodes | XmlWithSchemaDocument.FindMode.FindPart | XmlWithSchemaDocument.FindMode.FindNoCase
+                };
+                XmlNodeCM found = null;
+                for (XmlNodeCM node = selected != null ? selected.XML : doc.Xml.DocumentElement; node != null && found == null; node = context.GetNextSiblingOrParent(node))
+                    found = doc.FindNodeByText(context, node);
+                if (found == null)
+                    MessagesGUI.MessageBox(form, Messages.Get("FindNotFound"), Messages.Get("Find"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                else
+                    SelectNearest(found);
+            }
+        }
+
+        /// <summary>
+        /// The views follow an undone value: its record selected, the grids shown again.
+        /// </summary>
+        private void OnNodeUndo(XmlNodeCM node)
+        {
+            SelectNearest(node);
+            XmlTreeNode selected = tree.SelectedNode as XmlTreeNode;
+            if (selected != null)
+                ShowNode(selected.XML, application.Document.GetSchemaElement(selected.XML));
+            foreach (Page page in tabs.TabPages)
+                page.Grid.RefreshCurrentDictionary();
+        }
+
+        /// <summary>
+        /// Selects the node's own tree node, or else that of the nearest parent the tree shows.
+        /// </summary>
+        private void SelectNearest(XmlNodeCM node)
+        {
+            for (; node != null; node = node.ParentNode)
+            {
+                SelectNode(node);
+                XmlTreeNode selected = tree.SelectedNode as XmlTreeNode;
+                if (selected != null && selected.XML == node)
+                    return;
             }
         }
 
