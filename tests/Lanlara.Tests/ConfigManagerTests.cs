@@ -304,5 +304,23 @@ namespace Lanlara.Tests
             ((Form)window.MainWindowInstance).Dispose();
         }
 
+        [Fact]
+        public void ImportOfTheFileMenuAddsTheFilesRecordsToTheSelectedDictionary()
+        {
+            string file = Path.GetTempFileName() + ".xml";
+            File.WriteAllText(file, "<Configuration schemaName=\"Sample\"><Terminals><Terminal><Name>T3</Name><Port>8082</Port><Flags>00</Flags><Group AnchorRef=\"1001\" /></Terminal></Terminals></Configuration>");
+            Lanlara.ConfigMaster.Automation.Application application = SampleInWindow();
+            Window window = application.Window;
+            XmlTree.XmlTree tree = (XmlTree.XmlTree)window.GetControl("tree");
+            tree.SelectedNode = Find(tree.Nodes, "Terminals");
+
+            using (AnswerDialogs(Type(file)))
+                Click(window, "menuImport");
+            File.Delete(file);
+            Assert.Equal(3, application.Document.GetNode("Terminals").ChildNodes.Count);
+            Assert.NotNull(Find(tree.Nodes, "T3"));
+            ((Form)window.MainWindowInstance).Dispose();
+        }
+
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Xml;
 using Lanlara.DB;
 using Lanlara.Xml;
@@ -40,6 +41,24 @@ namespace Lanlara.ConfigMaster.Automation
         public XmlNodeCM AddNodeClone(XmlNodeCM newParent, XmlNodeCM nodeToClone, string identityPath, string identityValue)
         {
             return AddNodeClone(newParent, nodeToClone, identityPath, identityValue, false);
+        }
+
+        /// <summary>
+        /// Imports the records of an XML file, or of the data file an archive names in its comment,
+        /// into the dictionary; in database storage the archive's other files (a schema among them)
+        /// go into the database too.
+        /// </summary>
+        public ImportExportResult Import(string path, XmlNodeCM dictionary, out string message)
+        {
+            string xmlPath;
+            UncompressImportData(path, out xmlPath);
+            List<string> otherFiles = null;
+            if (isDataBase && xmlPath != path)
+            {
+                otherFiles = new List<string>(Directory.GetFiles(Path.GetDirectoryName(xmlPath)));
+                otherFiles.Remove(xmlPath);
+            }
+            return Import(File.ReadAllText(xmlPath), dictionary, true, true, otherFiles, out message);
         }
 
         public void ExportNodesToWriter(List<XmlNodeCM> nodes, XmlTextWriter writer)

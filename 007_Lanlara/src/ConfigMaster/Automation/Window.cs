@@ -50,6 +50,7 @@ namespace Lanlara.ConfigMaster.Automation
             file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("OpenFromDatabase"), null, (s, e) => application.OpenFromDatabase()) { Name = "menuOpenDatabase" });
             file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("OpenFromFiles"), null, OnOpenFiles) { Name = "menuOpenFiles" });
             file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Save"), null, (s, e) => application.Save()) { Name = "menuSave" });
+            file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Import"), null, OnImport) { Name = "menuImport" });
             file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Settings"), null, OnEditSettings) { Name = "menuSettings" });
             file.DropDownItems.Add(new ToolStripSeparator());
             file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Exit"), null, (s, e) => form.Close()) { Name = "menuExit" });
@@ -139,6 +140,38 @@ namespace Lanlara.ConfigMaster.Automation
             {
                 if (schemaDialog.ShowDialog(form) == DialogResult.OK && xmlDialog.ShowDialog(form) == DialogResult.OK)
                     application.OpenFromFiles(schemaDialog.FileName, xmlDialog.FileName);
+            }
+        }
+
+        /// <summary>
+        /// Imports an XML file or an archive into the dictionary of the selected node (the whole
+        /// file when nothing is selected).
+        /// </summary>
+        private void OnImport(object sender, EventArgs e)
+        {
+            Document doc = application.Document;
+            if (doc.Xml == null)
+                return;
+            using (OpenFileDialog dialog = new OpenFileDialog { Title = Messages.Get("Import"), Filter = "XML, ZIP (*.xml;*.zip)|*.xml;*.zip" })
+            {
+                if (dialog.ShowDialog(form) != DialogResult.OK)
+                    return;
+                XmlTreeNode selected = tree.SelectedNode as XmlTreeNode;
+                XmlNodeCM dictionary = selected != null ? selected.XML : null;
+                while (dictionary != null && !XmlWithSchemaDocument.IsDictionary(dictionary))
+                    dictionary = dictionary.ParentNode;
+                try
+                {
+                    string message;
+                    if (doc.Import(dialog.FileName, dictionary, out message) == XmlWithSchemaDocument.ImportExportResult.Error && !string.IsNullOrEmpty(message))
+                        MessagesGUI.DisplayError(form, message);
+                }
+                catch (Exception ex)
+                {
+                    Log.Write(ex);
+                    MessagesGUI.DisplayError(form, ex.Message);
+                }
+                Refresh();
             }
         }
 
