@@ -88,7 +88,7 @@ namespace Lanlara.Tests
             Assert.Equal(2, plugin.Calls);
 
             ((IPlugin)plugin).Unload();
-            Assert.Equal(4, window.MainMenu.Items.Count);
+            Assert.Equal(5, window.MainMenu.Items.Count);
             Assert.Equal(6, window.ToolBar.Items.Count);
         }
     }

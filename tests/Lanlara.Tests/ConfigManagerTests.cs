@@ -205,8 +205,8 @@ namespace Lanlara.Tests
                     Assert.Equal("MenuItemTemplatePlugin", window.MainMenu.Items[window.MainMenu.Items.Count - 2].Name);
 
                     application.UnloadPlugins();
-                    Assert.Equal(new[] { "menuFile", "menuEdit", "menuView", "menuHelp" }, new List<ToolStripItem>(new ToolStripItem[] { window.MainMenu.Items[0], window.MainMenu.Items[1], window.MainMenu.Items[2], window.MainMenu.Items[3] }).ConvertAll(i => i.Name));
-                    Assert.Equal(4, window.MainMenu.Items.Count);
+                    Assert.Equal(new[] { "menuFile", "menuEdit", "menuView", "menuDatabase", "menuHelp" }, new List<ToolStripItem>(new ToolStripItem[] { window.MainMenu.Items[0], window.MainMenu.Items[1], window.MainMenu.Items[2], window.MainMenu.Items[3], window.MainMenu.Items[4] }).ConvertAll(i => i.Name));
+                    Assert.Equal(5, window.MainMenu.Items.Count);
                 }
             }
             finally
@@ -236,6 +236,32 @@ namespace Lanlara.Tests
             application.Document.Create(xml, XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(Path.Combine(DataFolder, "Sample.xsd")));
             application.Window.Refresh();
             return application;
+        }
+
+        /// <summary>
+        /// The test's database with the sample in it: its schema stored as the import stores a signed one
+        /// (the text and its prepared form), and its records.
+        /// </summary>
+        private DatabaseWrapper SampleDatabase(bool identities)
+        {
+            AdminExecute("CREATE DATABASE " + database);
+            db = new DatabaseWrapper();
+            db.Open("DSN=Lanlara;Database=" + database + ";");
+            string schemaText = File.ReadAllText(Path.Combine(DataFolder, "Sample.xsd"));
+            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.Empty(), xml = schemaText });
+            System.Xml.XmlDocument prepared = new System.Xml.XmlDocument();
+            prepared.LoadXml(schemaText);
+            XmlWithSchemaDocument.PrepareSchemaAsXmlDocument(prepared);
+            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.CreateNew("1"), xml = prepared.OuterXml });
+            XmlDocumentCM xml = new XmlDocumentCM();
+            xml.Load(Path.Combine(DataFolder, "Sample.xml"));
+            foreach (XmlNodeCM dictionary in xml.DocumentElement.ChildNodes)
+            {
+                db.CreateDictionary(dictionary.Name);
+                foreach (XmlNodeCM record in dictionary.ChildNodes)
+                    db.SaveNode(new ConfigDBRecord { Id = XmlWithSchemaDocument.GetRecordAnchor(record), tableName = dictionary.Name, identity = identities ? record.FirstChild.InnerText : null, xml = record.OuterXml });
+            }
+            return db;
         }
 
         /// <summary>
@@ -319,6 +345,25 @@ namespace Lanlara.Tests
             File.Delete(file);
             Assert.Equal(3, application.Document.GetNode("Terminals").ChildNodes.Count);
             Assert.NotNull(Find(tree.Nodes, "T3"));
+            ((Form)window.MainWindowInstance).Dispose();
+        }
+
+        [Fact]
+        public void BackupOfTheDatabaseMenuIsRestoredAfterAChange()
+        {
+            Lanlara.ConfigMaster.Automation.Application application = Shown(SampleDatabase(true));
+            Window window = application.Window;
+            Assert.True(application.OpenFromDatabase());
+            Assert.True(MenuItem(window, "menuBackup").OwnerItem.Enabled);
+            using (AnswerDialogs(Type("before the change")))
+                Click(window, "menuBackup");
+            Document doc = application.Document;
+            doc.SetValue(XmlWithSchemaDocument.GetNode(doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T1"), "Port"), "9090");
+            Click(window, "menuSave");
+
+            using (AnswerDialogs(form => form.DialogResult = DialogResult.OK))
+                Click(window, "menuRestore");
+            Assert.Equal("8080", XmlWithSchemaDocument.GetNode(doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T1"), "Port").InnerText);
             ((Form)window.MainWindowInstance).Dispose();
         }
 

@@ -60,9 +60,12 @@ namespace Lanlara.ConfigMaster.Automation
             ToolStripMenuItem view = new ToolStripMenuItem(Messages.Get("View")) { Name = "menuView" };
             view.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Grid"), null, (s, e) => ViewType = Lanlara.XmlGrid.XmlGrid.PropertyGridName) { Name = "menuGrid" });
             view.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("DataGrid"), null, (s, e) => ViewType = Lanlara.XmlDataGrid.XmlDataGrid.DataGridName) { Name = "menuDataGrid" });
+            databaseMenu = new ToolStripMenuItem(Messages.Get("Database")) { Name = "menuDatabase" };
+            databaseMenu.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Backup"), null, OnBackup) { Name = "menuBackup" });
+            databaseMenu.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Restore"), null, OnRestore) { Name = "menuRestore" });
             ToolStripMenuItem help = new ToolStripMenuItem(Messages.Get("Help")) { Name = "menuHelp" };
             help.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("About"), null, (s, e) => MessagesGUI.MessageBox(form, Messages.Get("FullProgramName") + " " + GetType().Assembly.GetName().Version, Messages.Get("About"), MessageBoxButtons.OK, MessageBoxIcon.Information)) { Name = "menuAbout" });
-            MainMenu.Items.AddRange(new ToolStripItem[] { file, edit, view, help });
+            MainMenu.Items.AddRange(new ToolStripItem[] { file, edit, view, databaseMenu, help });
 
             // The toolbar: plug-ins put their buttons before its last separator.
             ToolBar.Items.Add(new ToolStripButton(Messages.Get("OpenFromDatabase"), null, (s, e) => application.OpenFromDatabase()) { Name = "buttonOpenDatabase", DisplayStyle = ToolStripItemDisplayStyle.ImageAndText });
@@ -107,6 +110,7 @@ namespace Lanlara.ConfigMaster.Automation
         private readonly Lanlara.XmlTree.XmlTree tree;
         private readonly Lanlara.XmlGrid.XmlGrid grid;
         private readonly NTabControl tabs;
+        private readonly ToolStripMenuItem databaseMenu;
 
         /// <summary>
         /// Blank placeholder images of the toolbar's own buttons, 16x16 or 32x32 as
@@ -131,6 +135,7 @@ namespace Lanlara.ConfigMaster.Automation
             StatusBar.Panels[StatusBar.Panels.Count - 3].Text = security != null && security.CurrentUser != null ? security.CurrentUser.Login : "";
             StatusBar.Panels[StatusBar.Panels.Count - 2].Text = Settings.Storage.ToString();
             StatusBar.Panels[StatusBar.Panels.Count - 1].Text = viewType;
+            databaseMenu.Enabled = XmlWithSchemaDocument.isDataBase && doc.DBConnection != null && doc.DBConnection.IsOpened;
         }
 
         private void OnOpenFiles(object sender, EventArgs e)
@@ -228,6 +233,44 @@ namespace Lanlara.ConfigMaster.Automation
                 if (selected != null && selected.XML == node)
                     return;
             }
+        }
+
+        /// <summary>
+        /// A full backup of every dictionary of the configuration, with the comment asked for.
+        /// </summary>
+        private void OnBackup(object sender, EventArgs e)
+        {
+            using (InputBox input = new InputBox(Messages.Get("Backup"), Messages.Get("Comment"), ""))
+            {
+                if (input.ShowDialog(form) != DialogResult.OK)
+                    return;
+                UniqueList<string> dictionaries = new UniqueList<string>();
+                foreach (XmlSchemaElement dictionary in XmlWithSchemaDocument.GetDictionaries(application.Document.Schema))
+                    dictionaries.Add(dictionary.Name);
+                if (application.Document.DBConnection.MakeFullBackup(input.textString, dictionaries) != 1)
+                    MessagesGUI.DisplayError(form, Messages.Get("ErrorDuringMakingBackup"));
+            }
+        }
+
+        /// <summary>
+        /// Restores the backup chosen among the database's, then opens the configuration again.
+        /// </summary>
+        private void OnRestore(object sender, EventArgs e)
+        {
+            List<Pair<DateTime, string>> backups = application.Document.DBConnection.GetBackups();
+            string param = Messages.Get("Restore");
+            foreach (Pair<DateTime, string> backup in backups)
+                param += "|" + backup.First.Ticks + "|" + backup.First + " " + backup.Second;
+            CustomDialog dialog = new SingleSelectDialog();
+            dialog.Params = param;
+            dialog.Value = "";
+            if (!dialog.DoModal())
+                return;
+            Pair<DateTime, string> chosen = backups.Find(b => b.First + " " + b.Second == dialog.Value);
+            if (application.Document.DBConnection.RestoreFullBackup(chosen.First) != 1)
+                MessagesGUI.DisplayError(form, Messages.Get("ErrorDuringMakingRestore"));
+            else
+                application.OpenFromDatabase();
         }
 
         /// <summary>
