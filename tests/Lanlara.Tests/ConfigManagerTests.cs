@@ -302,6 +302,35 @@ namespace Lanlara.Tests
             };
         }
 
+        /// <summary>
+        /// Presses the message box's button of that text, its message kept.
+        /// </summary>
+        private static Action<Form> Press(string button, List<string> messages)
+        {
+            return form =>
+            {
+                foreach (Control control in All(form))
+                    if (control is Label)
+                        messages.Add(control.Text);
+                foreach (Control control in All(form))
+                    if (control is Button && control.Text == button)
+                    {
+                        ((Button)control).PerformClick();
+                        return;
+                    }
+            };
+        }
+
+        private static IEnumerable<Control> All(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                yield return child;
+                foreach (Control grandChild in All(child))
+                    yield return grandChild;
+            }
+        }
+
         [Fact]
         public void UndoOfTheEditMenuPutsTheValueBack()
         {
@@ -364,6 +393,25 @@ namespace Lanlara.Tests
             using (AnswerDialogs(form => form.DialogResult = DialogResult.OK))
                 Click(window, "menuRestore");
             Assert.Equal("8080", XmlWithSchemaDocument.GetNode(doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T1"), "Port").InnerText);
+            ((Form)window.MainWindowInstance).Dispose();
+        }
+
+        /// <summary>
+        /// The update stops where it reads the security schema (the signature check refuses it), so the
+        /// tables' columns stay; its filling of the records' identities runs.
+        /// </summary>
+        [Fact]
+        public void OpeningFromTheDatabaseUpdatesItsTablesWhenTheUserAgrees()
+        {
+            Lanlara.ConfigMaster.Automation.Application application = Shown(SampleDatabase(false));
+            Window window = application.Window;
+            Assert.Empty(db.GetRecordsIdByIdentity("Terminals", "T1", true));
+            MessagesGUI.HideWindow = false;
+            List<string> messages = new List<string>();
+            using (AnswerDialogs(Press("Yes", messages)))
+                Click(window, "menuOpenDatabase");
+            Assert.Equal(new[] { "NeedUpdateDatabase" }, messages);
+            Assert.Single(db.GetRecordsIdByIdentity("Terminals", "T1", true));
             ((Form)window.MainWindowInstance).Dispose();
         }
 

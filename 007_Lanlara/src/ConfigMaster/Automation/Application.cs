@@ -107,6 +107,8 @@ namespace Lanlara.ConfigMaster.Automation
                     db.Open(Settings.RecentDSN);
                     Document.DBConnection = db;
                 }
+                if (DatabaseUpdater.NeedUpdateDatabase(db) && MessagesGUI.MessageBox(Window.MainWindowInstance, Messages.Get("NeedUpdateDatabase"), Messages.Get("DatabaseUpdating"), System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes)
+                    DatabaseUpdater.DoUpdateDatabase(db, Window.HideWindow);
                 XmlSchema schema = XmlWithSchemaDocument.LoadSchemaFromDB(db);
                 if (schema == null)
                 {
