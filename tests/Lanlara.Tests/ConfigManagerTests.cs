@@ -331,6 +331,15 @@ namespace Lanlara.Tests
             }
         }
 
+        private static void ClickTreeMenu(Window window, string name)
+        {
+            XmlTree.XmlTree tree = (XmlTree.XmlTree)window.GetControl("tree");
+            tree.ContextMenuStrip.Show(tree, System.Drawing.Point.Empty);
+            tree.ContextMenuStrip.Items[name].PerformClick();
+            tree.ContextMenuStrip.Close();
+            System.Windows.Forms.Application.DoEvents();
+        }
+
         [Fact]
         public void UndoOfTheEditMenuPutsTheValueBack()
         {
@@ -415,5 +424,32 @@ namespace Lanlara.Tests
             ((Form)window.MainWindowInstance).Dispose();
         }
 
+        [Fact]
+        public void RecordLockedThroughOneConnectionIsRefusedToAnother()
+        {
+            SampleDatabase(true).UserName = "ivan";
+            DatabaseWrapper other = new DatabaseWrapper();
+            other.Open("DSN=Lanlara;Database=" + database + ";");
+            other.UserName = "petr";
+            List<Window> windows = new List<Window>();
+            foreach (DatabaseWrapper connection in new[] { db, other })
+            {
+                Lanlara.ConfigMaster.Automation.Application application = Shown(connection);
+                Assert.True(application.OpenFromDatabase());
+                XmlTree.XmlTree tree = (XmlTree.XmlTree)application.Window.GetControl("tree");
+                tree.SelectedNode = Find(tree.Nodes, "T1");
+                windows.Add(application.Window);
+            }
+            ClickTreeMenu(windows[0], "menuLockRecord");
+
+            MessagesGUI.HideWindow = false;
+            List<string> messages = new List<string>();
+            using (AnswerDialogs(Press("OK", messages)))
+                ClickTreeMenu(windows[1], "menuLockRecord");
+            Assert.Contains(messages, m => m.StartsWith("RecordLocked: ivan"));
+            foreach (Window window in windows)
+                ((Form)window.MainWindowInstance).Dispose();
+            other.Close();
+        }
     }
 }

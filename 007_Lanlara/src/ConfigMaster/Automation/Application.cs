@@ -169,6 +169,7 @@ namespace Lanlara.ConfigMaster.Automation
                 FireDocumentClosed();
             }
             XmlWithSchemaDocument.isDataBase = fromDatabase;
+            Document.DoLockRecords = fromDatabase;
             Document.Create(xml, schema);
             Document.SchemaPath = schemaPath;
             Document.XmlPath = xmlPath;

@@ -274,6 +274,16 @@ namespace Lanlara.ConfigMaster.Automation
         }
 
         /// <summary>
+        /// Locks the record in the database, or shows who holds it locked.
+        /// </summary>
+        private void LockRecord(XmlNodeCM record)
+        {
+            Lanlara.DB.LockRecordInfo lockInfo;
+            if (!application.Document.LockRecordInDatabase(record, out lockInfo) && lockInfo != null)
+                MessagesGUI.MessageBox(form, Messages.Get("RecordLocked") + ": " + lockInfo.userName + ", " + lockInfo.creationDate, Messages.Get("LockRecord"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+
+        /// <summary>
         /// The settings dialog: where configurations are stored, the DSN, and the icon size.
         /// </summary>
         private void OnEditSettings(object sender, EventArgs e)
@@ -313,6 +323,11 @@ namespace Lanlara.ConfigMaster.Automation
             XmlTreeNode selected = tree.SelectedNode as XmlTreeNode;
             XmlNodeCM node = selected != null ? selected.XML : null;
             tree.FillInPopupMenu(tree.ContextMenuStrip);
+            if (XmlWithSchemaDocument.isDataBase && node != null && XmlWithSchemaDocument.IsDictionaryNode(node))
+            {
+                tree.ContextMenuStrip.Items.Add(new ToolStripMenuItem(Messages.Get("LockRecord"), null, (s, a) => LockRecord(node)) { Name = "menuLockRecord" });
+                tree.ContextMenuStrip.Items.Add(new ToolStripMenuItem(Messages.Get("UnlockRecord"), null, (s, a) => application.Document.UnlockRecordInDatabase(node, false)) { Name = "menuUnlockRecord" });
+            }
             FireTreePopupMenuCreating(tree, tree.ContextMenuStrip, node, node != null ? application.Document.GetSchemaElement(node) : null);
             e.Cancel = tree.ContextMenuStrip.Items.Count == 0;
         }
