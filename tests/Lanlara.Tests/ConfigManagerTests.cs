@@ -205,14 +205,251 @@ namespace Lanlara.Tests
                     Assert.Equal("MenuItemTemplatePlugin", window.MainMenu.Items[window.MainMenu.Items.Count - 2].Name);
 
                     application.UnloadPlugins();
-                    Assert.Equal(new[] { "menuFile", "menuView", "menuHelp" }, new List<ToolStripItem>(new ToolStripItem[] { window.MainMenu.Items[0], window.MainMenu.Items[1], window.MainMenu.Items[2] }).ConvertAll(i => i.Name));
-                    Assert.Equal(3, window.MainMenu.Items.Count);
+                    Assert.Equal(new[] { "menuFile", "menuEdit", "menuView", "menuDatabase", "menuHelp" }, new List<ToolStripItem>(new ToolStripItem[] { window.MainMenu.Items[0], window.MainMenu.Items[1], window.MainMenu.Items[2], window.MainMenu.Items[3], window.MainMenu.Items[4] }).ConvertAll(i => i.Name));
+                    Assert.Equal(5, window.MainMenu.Items.Count);
                 }
             }
             finally
             {
                 Directory.Delete(folder, true);
             }
+        }
+
+        /// <summary>
+        /// A new Application on the connection, its window shown.
+        /// </summary>
+        private static Lanlara.ConfigMaster.Automation.Application Shown(DatabaseWrapper connection)
+        {
+            Lanlara.ConfigMaster.Automation.Application application = new Lanlara.ConfigMaster.Automation.Application(null, connection);
+            ((Form)application.Window.MainWindowInstance).Show();
+            return application;
+        }
+
+        /// <summary>
+        /// The sample opened in the window of a new Application (file storage), its tree filled.
+        /// </summary>
+        private static Lanlara.ConfigMaster.Automation.Application SampleInWindow()
+        {
+            Lanlara.ConfigMaster.Automation.Application application = Shown(null);
+            XmlDocumentCM xml = new XmlDocumentCM();
+            xml.Load(Path.Combine(DataFolder, "Sample.xml"));
+            application.Document.Create(xml, XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(Path.Combine(DataFolder, "Sample.xsd")));
+            application.Window.Refresh();
+            return application;
+        }
+
+        /// <summary>
+        /// The test's database with the sample in it: its schema stored as the import stores a signed one
+        /// (the text and its prepared form), and its records.
+        /// </summary>
+        private DatabaseWrapper SampleDatabase(bool identities)
+        {
+            AdminExecute("CREATE DATABASE " + database);
+            db = new DatabaseWrapper();
+            db.Open("DSN=Lanlara;Database=" + database + ";");
+            string schemaText = File.ReadAllText(Path.Combine(DataFolder, "Sample.xsd"));
+            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.Empty(), xml = schemaText });
+            System.Xml.XmlDocument prepared = new System.Xml.XmlDocument();
+            prepared.LoadXml(schemaText);
+            XmlWithSchemaDocument.PrepareSchemaAsXmlDocument(prepared);
+            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.CreateNew("1"), xml = prepared.OuterXml });
+            XmlDocumentCM xml = new XmlDocumentCM();
+            xml.Load(Path.Combine(DataFolder, "Sample.xml"));
+            foreach (XmlNodeCM dictionary in xml.DocumentElement.ChildNodes)
+            {
+                db.CreateDictionary(dictionary.Name);
+                foreach (XmlNodeCM record in dictionary.ChildNodes)
+                    db.SaveNode(new ConfigDBRecord { Id = XmlWithSchemaDocument.GetRecordAnchor(record), tableName = dictionary.Name, identity = identities ? record.FirstChild.InnerText : null, xml = record.OuterXml });
+            }
+            return db;
+        }
+
+        /// <summary>
+        /// While it lives, hands each modal dialog the program shows, once, to the next answer.
+        /// </summary>
+        private static Timer AnswerDialogs(params Action<Form>[] answers)
+        {
+            HashSet<Form> answered = new HashSet<Form>();
+            int next = 0;
+            Timer timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                List<Form> forms = new List<Form>();
+                foreach (Form form in System.Windows.Forms.Application.OpenForms)
+                    forms.Add(form);
+                foreach (Form form in forms)
+                    if (next < answers.Length && form.Modal && form.Visible && answered.Add(form))
+                        answers[next++](form);
+            };
+            timer.Start();
+            return timer;
+        }
+
+        /// <summary>
+        /// Types the text into the dialog's text box (a file dialog's file name) and accepts it.
+        /// </summary>
+        private static Action<Form> Type(string text)
+        {
+            return form =>
+            {
+                foreach (Control control in form.Controls)
+                    if (control is TextBox || control is ComboBox && ((ComboBox)control).DropDownStyle == ComboBoxStyle.DropDown)
+                    {
+                        control.Text = text;
+                        break;
+                    }
+                ((Button)form.AcceptButton).PerformClick();
+            };
+        }
+
+        /// <summary>
+        /// Presses the message box's button of that text, its message kept.
+        /// </summary>
+        private static Action<Form> Press(string button, List<string> messages)
+        {
+            return form =>
+            {
+                foreach (Control control in All(form))
+                    if (control is Label)
+                        messages.Add(control.Text);
+                foreach (Control control in All(form))
+                    if (control is Button && control.Text == button)
+                    {
+                        ((Button)control).PerformClick();
+                        return;
+                    }
+            };
+        }
+
+        private static IEnumerable<Control> All(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                yield return child;
+                foreach (Control grandChild in All(child))
+                    yield return grandChild;
+            }
+        }
+
+        private static void ClickTreeMenu(Window window, string name)
+        {
+            XmlTree.XmlTree tree = (XmlTree.XmlTree)window.GetControl("tree");
+            tree.ContextMenuStrip.Show(tree, System.Drawing.Point.Empty);
+            tree.ContextMenuStrip.Items[name].PerformClick();
+            tree.ContextMenuStrip.Close();
+            System.Windows.Forms.Application.DoEvents();
+        }
+
+        [Fact]
+        public void UndoOfTheEditMenuPutsTheValueBack()
+        {
+            Lanlara.ConfigMaster.Automation.Application application = SampleInWindow();
+            Window window = application.Window;
+            XmlNodeCM port = XmlWithSchemaDocument.GetNode(application.Document.FindNodeByIdentity(application.Document.GetNode("Terminals"), "T1"), "Port");
+            application.Document.SetValue(port, "9090");
+
+            Click(window, "menuUndo");
+            Assert.Equal("8080", port.InnerText);
+            Assert.Same(port.ParentNode, ((XmlTreeNode)((XmlTree.XmlTree)window.GetControl("tree")).SelectedNode).XML);
+            ((Form)window.MainWindowInstance).Dispose();
+        }
+
+        [Fact]
+        public void FindOfTheEditMenuSelectsTheRecordHoldingTheText()
+        {
+            Lanlara.ConfigMaster.Automation.Application application = SampleInWindow();
+            Window window = application.Window;
+            XmlTree.XmlTree tree = (XmlTree.XmlTree)window.GetControl("tree");
+            tree.SelectedNode = Find(tree.Nodes, "T1");
+
+            using (AnswerDialogs(Type("t2")))
+                Click(window, "menuFind");
+            Assert.Same(application.Document.FindNodeByIdentity(application.Document.GetNode("Terminals"), "T2"), ((XmlTreeNode)tree.SelectedNode).XML);
+            ((Form)window.MainWindowInstance).Dispose();
+        }
+
+        [Fact]
+        public void ImportOfTheFileMenuAddsTheFilesRecordsToTheSelectedDictionary()
+        {
+            string file = Path.GetTempFileName() + ".xml";
+            File.WriteAllText(file, "<Configuration schemaName=\"Sample\"><Terminals><Terminal><Name>T3</Name><Port>8082</Port><Flags>00</Flags><Group AnchorRef=\"1001\" /></Terminal></Terminals></Configuration>");
+            Lanlara.ConfigMaster.Automation.Application application = SampleInWindow();
+            Window window = application.Window;
+            XmlTree.XmlTree tree = (XmlTree.XmlTree)window.GetControl("tree");
+            tree.SelectedNode = Find(tree.Nodes, "Terminals");
+
+            using (AnswerDialogs(Type(file)))
+                Click(window, "menuImport");
+            File.Delete(file);
+            Assert.Equal(3, application.Document.GetNode("Terminals").ChildNodes.Count);
+            Assert.NotNull(Find(tree.Nodes, "T3"));
+            ((Form)window.MainWindowInstance).Dispose();
+        }
+
+        [Fact]
+        public void BackupOfTheDatabaseMenuIsRestoredAfterAChange()
+        {
+            Lanlara.ConfigMaster.Automation.Application application = Shown(SampleDatabase(true));
+            Window window = application.Window;
+            Assert.True(application.OpenFromDatabase());
+            Assert.True(MenuItem(window, "menuBackup").OwnerItem.Enabled);
+            using (AnswerDialogs(Type("before the change")))
+                Click(window, "menuBackup");
+            Document doc = application.Document;
+            doc.SetValue(XmlWithSchemaDocument.GetNode(doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T1"), "Port"), "9090");
+            Click(window, "menuSave");
+
+            using (AnswerDialogs(form => form.DialogResult = DialogResult.OK))
+                Click(window, "menuRestore");
+            Assert.Equal("8080", XmlWithSchemaDocument.GetNode(doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T1"), "Port").InnerText);
+            ((Form)window.MainWindowInstance).Dispose();
+        }
+
+        /// <summary>
+        /// The update stops where it reads the security schema (the signature check refuses it), so the
+        /// tables' columns stay; its filling of the records' identities runs.
+        /// </summary>
+        [Fact]
+        public void OpeningFromTheDatabaseUpdatesItsTablesWhenTheUserAgrees()
+        {
+            Lanlara.ConfigMaster.Automation.Application application = Shown(SampleDatabase(false));
+            Window window = application.Window;
+            Assert.Empty(db.GetRecordsIdByIdentity("Terminals", "T1", true));
+            MessagesGUI.HideWindow = false;
+            List<string> messages = new List<string>();
+            using (AnswerDialogs(Press("Yes", messages)))
+                Click(window, "menuOpenDatabase");
+            Assert.Equal(new[] { "NeedUpdateDatabase" }, messages);
+            Assert.Single(db.GetRecordsIdByIdentity("Terminals", "T1", true));
+            ((Form)window.MainWindowInstance).Dispose();
+        }
+
+        [Fact]
+        public void RecordLockedThroughOneConnectionIsRefusedToAnother()
+        {
+            SampleDatabase(true).UserName = "ivan";
+            DatabaseWrapper other = new DatabaseWrapper();
+            other.Open("DSN=Lanlara;Database=" + database + ";");
+            other.UserName = "petr";
+            List<Window> windows = new List<Window>();
+            foreach (DatabaseWrapper connection in new[] { db, other })
+            {
+                Lanlara.ConfigMaster.Automation.Application application = Shown(connection);
+                Assert.True(application.OpenFromDatabase());
+                XmlTree.XmlTree tree = (XmlTree.XmlTree)application.Window.GetControl("tree");
+                tree.SelectedNode = Find(tree.Nodes, "T1");
+                windows.Add(application.Window);
+            }
+            ClickTreeMenu(windows[0], "menuLockRecord");
+
+            MessagesGUI.HideWindow = false;
+            List<string> messages = new List<string>();
+            using (AnswerDialogs(Press("OK", messages)))
+                ClickTreeMenu(windows[1], "menuLockRecord");
+            Assert.Contains(messages, m => m.StartsWith("RecordLocked: ivan"));
+            foreach (Window window in windows)
+                ((Form)window.MainWindowInstance).Dispose();
+            other.Close();
         }
     }
 }

@@ -110,6 +110,8 @@ namespace Lanlara.ConfigMaster.Automation
                     db.Open(Settings.RecentDSN);
                     Document.DBConnection = db;
                 }
+                if (DatabaseUpdater.NeedUpdateDatabase(db) && MessagesGUI.MessageBox(Window.MainWindowInstance, Messages.Get("NeedUpdateDatabase"), Messages.Get("DatabaseUpdating"), System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes)
+                    DatabaseUpdater.DoUpdateDatabase(db, Window.HideWindow);
                 XmlSchema schema = XmlWithSchemaDocument.LoadSchemaFromDB(db);
                 if (schema == null)
                 {
@@ -170,6 +172,7 @@ namespace Lanlara.ConfigMaster.Automation
                 FireDocumentClosed();
             }
             XmlWithSchemaDocument.isDataBase = fromDatabase;
+            Document.DoLockRecords = fromDatabase;
             Document.Create(xml, schema);
             Document.SchemaPath = schemaPath;
             Document.XmlPath = xmlPath;

@@ -50,15 +50,22 @@ namespace Lanlara.ConfigMaster.Automation
             file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("OpenFromDatabase"), null, (s, e) => application.OpenFromDatabase()) { Name = "menuOpenDatabase" });
             file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("OpenFromFiles"), null, OnOpenFiles) { Name = "menuOpenFiles" });
             file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Save"), null, (s, e) => application.Save()) { Name = "menuSave" });
+            file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Import"), null, OnImport) { Name = "menuImport" });
             file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Settings"), null, OnEditSettings) { Name = "menuSettings" });
             file.DropDownItems.Add(new ToolStripSeparator());
             file.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Exit"), null, (s, e) => form.Close()) { Name = "menuExit" });
+            ToolStripMenuItem edit = new ToolStripMenuItem(Messages.Get("Edit")) { Name = "menuEdit" };
+            edit.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Undo"), null, (s, e) => application.Document.Undo()) { Name = "menuUndo" });
+            edit.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Find"), null, OnFind) { Name = "menuFind" });
             ToolStripMenuItem view = new ToolStripMenuItem(Messages.Get("View")) { Name = "menuView" };
             view.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Grid"), null, (s, e) => ViewType = Lanlara.XmlGrid.XmlGrid.PropertyGridName) { Name = "menuGrid" });
             view.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("DataGrid"), null, (s, e) => ViewType = Lanlara.XmlDataGrid.XmlDataGrid.DataGridName) { Name = "menuDataGrid" });
+            databaseMenu = new ToolStripMenuItem(Messages.Get("Database")) { Name = "menuDatabase" };
+            databaseMenu.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Backup"), null, OnBackup) { Name = "menuBackup" });
+            databaseMenu.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("Restore"), null, OnRestore) { Name = "menuRestore" });
             ToolStripMenuItem help = new ToolStripMenuItem(Messages.Get("Help")) { Name = "menuHelp" };
             help.DropDownItems.Add(new ToolStripMenuItem(Messages.Get("About"), null, (s, e) => MessagesGUI.MessageBox(form, Messages.Get("FullProgramName") + " " + GetType().Assembly.GetName().Version, Messages.Get("About"), MessageBoxButtons.OK, MessageBoxIcon.Information)) { Name = "menuAbout" });
-            MainMenu.Items.AddRange(new ToolStripItem[] { file, view, help });
+            MainMenu.Items.AddRange(new ToolStripItem[] { file, edit, view, databaseMenu, help });
 
             // The toolbar: plug-ins put their buttons before its last separator.
             ToolBar.Items.Add(new ToolStripButton(Messages.Get("OpenFromDatabase"), null, (s, e) => application.OpenFromDatabase()) { Name = "buttonOpenDatabase", DisplayStyle = ToolStripItemDisplayStyle.ImageAndText });
@@ -80,6 +87,7 @@ namespace Lanlara.ConfigMaster.Automation
             tree.ContextMenuStrip = new ContextMenuStrip();
             tree.ContextMenuStrip.Opening += OnTreePopupMenuOpening;
             tree.OnNodeSelected += OnTreeNodeSelected;
+            application.Document.NodeUndo += OnNodeUndo;
             grid = new Lanlara.XmlGrid.XmlGrid { Name = Lanlara.XmlGrid.XmlGrid.PropertyGridName, Dock = DockStyle.Fill };
             tabs = new NTabControl { Name = "tabs", Dock = DockStyle.Fill, Visible = false };
             tabs.Selecting += (s, e) => e.Cancel = !application.FireTabSelecting();
@@ -102,6 +110,7 @@ namespace Lanlara.ConfigMaster.Automation
         private readonly Lanlara.XmlTree.XmlTree tree;
         private readonly Lanlara.XmlGrid.XmlGrid grid;
         private readonly NTabControl tabs;
+        private readonly ToolStripMenuItem databaseMenu;
 
         /// <summary>
         /// Blank placeholder images of the toolbar's own buttons, 16x16 or 32x32 as
@@ -126,6 +135,7 @@ namespace Lanlara.ConfigMaster.Automation
             StatusBar.Panels[StatusBar.Panels.Count - 3].Text = security != null && security.CurrentUser != null ? security.CurrentUser.Login : "";
             StatusBar.Panels[StatusBar.Panels.Count - 2].Text = Settings.Storage.ToString();
             StatusBar.Panels[StatusBar.Panels.Count - 1].Text = viewType;
+            databaseMenu.Enabled = XmlWithSchemaDocument.isDataBase && doc.DBConnection != null && doc.DBConnection.IsOpened;
         }
 
         private void OnOpenFiles(object sender, EventArgs e)
@@ -136,6 +146,141 @@ namespace Lanlara.ConfigMaster.Automation
                 if (schemaDialog.ShowDialog(form) == DialogResult.OK && xmlDialog.ShowDialog(form) == DialogResult.OK)
                     application.OpenFromFiles(schemaDialog.FileName, xmlDialog.FileName);
             }
+        }
+
+        /// <summary>
+        /// Imports an XML file or an archive into the dictionary of the selected node (the whole
+        /// file when nothing is selected).
+        /// </summary>
+        private void OnImport(object sender, EventArgs e)
+        {
+            Document doc = application.Document;
+            if (doc.Xml == null)
+                return;
+            using (OpenFileDialog dialog = new OpenFileDialog { Title = Messages.Get("Import"), Filter = "XML, ZIP (*.xml;*.zip)|*.xml;*.zip" })
+            {
+                if (dialog.ShowDialog(form) != DialogResult.OK)
+                    return;
+                XmlTreeNode selected = tree.SelectedNode as XmlTreeNode;
+                XmlNodeCM dictionary = selected != null ? selected.XML : null;
+                while (dictionary != null && !XmlWithSchemaDocument.IsDictionary(dictionary))
+                    dictionary = dictionary.ParentNode;
+                try
+                {
+                    string message;
+                    if (doc.Import(dialog.FileName, dictionary, out message) == XmlWithSchemaDocument.ImportExportResult.Error && !string.IsNullOrEmpty(message))
+                        MessagesGUI.DisplayError(form, message);
+                }
+                catch (Exception ex)
+                {
+                    Log.Write(ex);
+                    MessagesGUI.DisplayError(form, ex.Message);
+                }
+                Refresh();
+            }
+        }
+
+        /// <summary>
+        /// Finds the text asked for in the values, from the selected node on, and selects what holds it.
+        /// </summary>
+        private void OnFind(object sender, EventArgs e)
+        {
+            Document doc = application.Document;
+            if (doc.Xml == null)
+                return;
+            using (InputBox input = new InputBox(Messages.Get("Find"), Messages.Get("InputSearchString"), ""))
+            {
+                if (input.ShowDialog(form) != DialogResult.OK)
+                    return;
+                XmlTreeNode selected = tree.SelectedNode as XmlTreeNode;
+                XmlWithSchemaDocument.SearchContext context = new XmlWithSchemaDocument.SearchContext
+                {
+                    findingText = input.textString,
+                    findMode = XmlWithSchemaDocument.FindMode.FindInNodes | XmlWithSchemaDocument.FindMode.FindPart | XmlWithSchemaDocument.FindMode.FindNoCase
+                };
+                XmlNodeCM found = null;
+                for (XmlNodeCM node = selected != null ? selected.XML : doc.Xml.DocumentElement; node != null && found == null; node = context.GetNextSiblingOrParent(node))
+                    found = doc.FindNodeByText(context, node);
+                if (found == null)
+                    MessagesGUI.MessageBox(form, Messages.Get("FindNotFound"), Messages.Get("Find"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                else
+                    SelectNearest(found);
+            }
+        }
+
+        /// <summary>
+        /// The views follow an undone value: its record selected, the grids shown again.
+        /// </summary>
+        private void OnNodeUndo(XmlNodeCM node)
+        {
+            SelectNearest(node);
+            XmlTreeNode selected = tree.SelectedNode as XmlTreeNode;
+            if (selected != null)
+                ShowNode(selected.XML, application.Document.GetSchemaElement(selected.XML));
+            foreach (Page page in tabs.TabPages)
+                page.Grid.RefreshCurrentDictionary();
+        }
+
+        /// <summary>
+        /// Selects the node's own tree node, or else that of the nearest parent the tree shows.
+        /// </summary>
+        private void SelectNearest(XmlNodeCM node)
+        {
+            for (; node != null; node = node.ParentNode)
+            {
+                SelectNode(node);
+                XmlTreeNode selected = tree.SelectedNode as XmlTreeNode;
+                if (selected != null && selected.XML == node)
+                    return;
+            }
+        }
+
+        /// <summary>
+        /// A full backup of every dictionary of the configuration, with the comment asked for.
+        /// </summary>
+        private void OnBackup(object sender, EventArgs e)
+        {
+            using (InputBox input = new InputBox(Messages.Get("Backup"), Messages.Get("Comment"), ""))
+            {
+                if (input.ShowDialog(form) != DialogResult.OK)
+                    return;
+                UniqueList<string> dictionaries = new UniqueList<string>();
+                foreach (XmlSchemaElement dictionary in XmlWithSchemaDocument.GetDictionaries(application.Document.Schema))
+                    dictionaries.Add(dictionary.Name);
+                if (application.Document.DBConnection.MakeFullBackup(input.textString, dictionaries) != 1)
+                    MessagesGUI.DisplayError(form, Messages.Get("ErrorDuringMakingBackup"));
+            }
+        }
+
+        /// <summary>
+        /// Restores the backup chosen among the database's, then opens the configuration again.
+        /// </summary>
+        private void OnRestore(object sender, EventArgs e)
+        {
+            List<Pair<DateTime, string>> backups = application.Document.DBConnection.GetBackups();
+            string param = Messages.Get("Restore");
+            foreach (Pair<DateTime, string> backup in backups)
+                param += "|" + backup.First.Ticks + "|" + backup.First + " " + backup.Second;
+            CustomDialog dialog = new SingleSelectDialog();
+            dialog.Params = param;
+            dialog.Value = "";
+            if (!dialog.DoModal())
+                return;
+            Pair<DateTime, string> chosen = backups.Find(b => b.First + " " + b.Second == dialog.Value);
+            if (application.Document.DBConnection.RestoreFullBackup(chosen.First) != 1)
+                MessagesGUI.DisplayError(form, Messages.Get("ErrorDuringMakingRestore"));
+            else
+                application.OpenFromDatabase();
+        }
+
+        /// <summary>
+        /// Locks the record in the database, or shows who holds it locked.
+        /// </summary>
+        private void LockRecord(XmlNodeCM record)
+        {
+            Lanlara.DB.LockRecordInfo lockInfo;
+            if (!application.Document.LockRecordInDatabase(record, out lockInfo) && lockInfo != null)
+                MessagesGUI.MessageBox(form, Messages.Get("RecordLocked") + ": " + lockInfo.userName + ", " + lockInfo.creationDate, Messages.Get("LockRecord"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
         /// <summary>
@@ -178,6 +323,11 @@ namespace Lanlara.ConfigMaster.Automation
             XmlTreeNode selected = tree.SelectedNode as XmlTreeNode;
             XmlNodeCM node = selected != null ? selected.XML : null;
             tree.FillInPopupMenu(tree.ContextMenuStrip);
+            if (XmlWithSchemaDocument.isDataBase && node != null && XmlWithSchemaDocument.IsDictionaryNode(node))
+            {
+                tree.ContextMenuStrip.Items.Add(new ToolStripMenuItem(Messages.Get("LockRecord"), null, (s, a) => LockRecord(node)) { Name = "menuLockRecord" });
+                tree.ContextMenuStrip.Items.Add(new ToolStripMenuItem(Messages.Get("UnlockRecord"), null, (s, a) => application.Document.UnlockRecordInDatabase(node, false)) { Name = "menuUnlockRecord" });
+            }
             FireTreePopupMenuCreating(tree, tree.ContextMenuStrip, node, node != null ? application.Document.GetSchemaElement(node) : null);
             e.Cancel = tree.ContextMenuStrip.Items.Count == 0;
         }
