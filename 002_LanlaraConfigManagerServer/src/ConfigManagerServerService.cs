@@ -43,6 +43,7 @@ namespace Lanlara.ConfigManagerServer
         {
             Log.Level = Settings.LogLevel;
             Log.OnApplicationStarted(ServiceName, Assembly.GetExecutingAssembly().GetName().Version.ToString(), Util.GetProgramFolder(), 7);
+            Messages.Language = Settings.Language;
 
             // the server's connection (it loads the plug-ins of the Scripts folder) takes the
             // settings; its remote GetConfig/SetConfig work on the file they are read from

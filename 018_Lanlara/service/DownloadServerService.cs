@@ -44,6 +44,7 @@ namespace Lanlara.PublishLoadingService
         {
             Log.Level = Settings.LogLevel;
             Log.OnApplicationStarted(ServiceName, Assembly.GetExecutingAssembly().GetName().Version.ToString(), Util.GetProgramFolder(), 7);
+            Messages.Language = Settings.Language;
 
             // the processor starts (databases, loader, plug-ins) before clients can reach it
             proxy = new CommandProcessorProxy();

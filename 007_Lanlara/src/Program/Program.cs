@@ -42,6 +42,7 @@ namespace Lanlara.ConfigMaster
         /// </summary>
         public static Application Start()
         {
+            Messages.Language = Settings.Language;
             Log.Write(Messages.Get("FullProgramName"));
             DatabaseWrapper db = null;
             if (Settings.Storage == Settings.StorageType.Database)

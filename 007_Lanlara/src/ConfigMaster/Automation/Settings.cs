@@ -184,6 +184,14 @@ namespace Lanlara.ConfigMaster.Automation
             internal set { SetValue("RecentDSN", value); }
         }
 
+        /// <summary>
+        /// The messages' language code; "en", that of the shipped messages, unless the settings say otherwise.
+        /// </summary>
+        public static string Language
+        {
+            get { return GetValue("Language") ?? "en"; }
+        }
+
         public static bool UseBigIcons
         {
             get { return GetBool("UseBigIcons", false); }
