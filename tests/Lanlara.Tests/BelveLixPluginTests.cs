@@ -652,8 +652,9 @@ namespace Lanlara.Tests
                 try
                 {
                     host.StoreInDatabase();
-                    // the file types of the save dialog come from the localisation
-                    Messages.AddMessage("TXTFilter", "Text files (*.txt)|*.txt|All files (*.*)|*.*");
+                    // the file types of the save dialog come from the program's messages, in the language
+                    // that Program.Start selects from the settings
+                    Messages.Language = Settings.Language;
                     host.ShowWindow();
                     host.Select(host.Record("TerminalPreset", "10000001"));
                     string pdf = Path.Combine(host.Folder, "report.pdf"), text = Path.Combine(host.Folder, "report.txt");
