@@ -203,6 +203,14 @@ namespace Lanlara.ConfigMaster.Automation
             get { return GetValue("SinkPortForConfigManagerServer") ?? "8689-8699"; }
         }
 
+        /// <summary>
+        /// The messages' language code; "en", that of the shipped messages, unless the settings say otherwise.
+        /// </summary>
+        public static string Language
+        {
+            get { return GetValue("Language") ?? "en"; }
+        }
+
         public static bool UseBigIcons
         {
             get { return GetBool("UseBigIcons", false); }
