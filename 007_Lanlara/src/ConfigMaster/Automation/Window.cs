@@ -157,7 +157,7 @@ namespace Lanlara.ConfigMaster.Automation
             Document doc = application.Document;
             if (doc.Xml == null)
                 return;
-            using (OpenFileDialog dialog = new OpenFileDialog { Title = Messages.Get("Import"), Filter = "XML, ZIP (*.xml;*.zip)|*.xml;*.zip" })
+            using (OpenFileDialog dialog = new OpenFileDialog { Title = Messages.Get("Import"), Filter = Messages.Get("XmlFilter") + "|" + Messages.Get("ZIPFilter") })
             {
                 if (dialog.ShowDialog(form) != DialogResult.OK)
                     return;
