@@ -286,11 +286,13 @@ namespace Lanlara.Tests
             }
         }
 
-        [Fact]
-        public void VerifyOfABrokenTerminalShowsItsRecordInTheResult()
+        /// <summary>
+        /// Verifies T2, whose required Port is empty, from the Terminal menu: the summary's Report button opens the
+        /// details, whose one error is T2's Port.
+        /// </summary>
+        private void VerifyTheBrokenTerminal()
         {
             SelectTerminal("T2");
-            // the summary's Report button opens the details
             using (Answer("VerifyResultDlg", dialog => Find<Button>(dialog, "report").PerformClick()))
             {
                 ClickTerminalMenu("TerminalVerifyItem");
@@ -303,6 +305,34 @@ namespace Lanlara.Tests
             Assert.StartsWith("RequiredParamNotFilled", error.Text);
             XmlNodeCM t2 = application.Document.FindNodeByIdentity(application.Document.GetNode("Terminals"), "T2");
             Assert.Same(XmlWithSchemaDocument.GetNode(t2, "Port"), error.Tag);
+        }
+
+        [Fact]
+        public void VerifyOfABrokenTerminalShowsItsRecordInTheResult()
+        {
+            VerifyTheBrokenTerminal();
+        }
+
+        [Fact]
+        public void ThePlugInAlonePublishesATerminalAndVerifiesABrokenOne()
+        {
+            string publishFolder = PublishPluginSettings.ConfigPublishFolder, local = Path.Combine(folder, "local");
+            Directory.CreateDirectory(local);
+            PublishPluginSettings.IsUsePublishServer = false;
+            PublishPluginSettings.ConfigPublishFolder = local + "/";
+            try
+            {
+                SelectTerminal("T1");
+                ClickTerminalMenu("TerminalPublishItem");
+                Assert.True(Pump(() => File.Exists(Path.Combine(local, "T1.mnf"))), string.Join("\n", infoMessages));
+                Assert.True(File.Exists(Path.Combine(local, "T1_Terminal.cfg")));
+
+                VerifyTheBrokenTerminal();
+            }
+            finally
+            {
+                PublishPluginSettings.ConfigPublishFolder = publishFolder;
+            }
         }
 
         [Fact]

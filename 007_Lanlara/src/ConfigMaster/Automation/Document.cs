@@ -42,12 +42,25 @@ namespace Lanlara.ConfigMaster.Automation
             return AddNodeClone(newParent, nodeToClone, identityPath, identityValue, false);
         }
 
+        /// <summary>
+        /// Writes the records as a document of their own: the root element, and in it each record
+        /// inside its ancestors (its dictionary).
+        /// </summary>
         public void ExportNodesToWriter(List<XmlNodeCM> nodes, XmlTextWriter writer)
         {
+            writer.WriteStartElement(Xml.DocumentElement.Name);
             foreach (XmlNodeCM node in nodes)
             {
+                Stack<XmlNodeCM> ancestors = new Stack<XmlNodeCM>();
+                for (XmlNodeCM parent = node.ParentNode; parent != Xml.DocumentElement; parent = parent.ParentNode)
+                    ancestors.Push(parent);
+                foreach (XmlNodeCM ancestor in ancestors)
+                    writer.WriteStartElement(ancestor.Name);
                 node.WriteTo(writer);
+                foreach (XmlNodeCM ancestor in ancestors)
+                    writer.WriteEndElement();
             }
+            writer.WriteEndElement();
             writer.Flush();
         }
 
