@@ -384,20 +384,14 @@ namespace Lanlara.Tests
                 PublishPluginSettings.PublishAfterSave = afterSave;
             }
         }
-        [Fact]
-        public void ServiceControlOfTheConnectionsServerFindsNoServiceManagerUnderMono()
+        /// <summary>
+        /// The Download Server's own dialog, opened from its connection in the publishing properties, handed to the
+        /// action; returns the connection shown.
+        /// </summary>
+        private string WithServerProperties(Action<Form> action)
         {
-            // The Download Server's own dialog, opened from its connection in the properties, reaches the server;
-            // its service control looks the server up with ServiceController, which Mono does not implement, so
-            // no service is found and the control form is not shown.
-            var opened = new List<string>();
             string connection = null;
-            using (Answer("DownloadServerProperties", dialog =>
-            {
-                Find<Button>(dialog, "dsControlButton").PerformClick();
-                opened.AddRange(System.Windows.Forms.Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name));
-                Find<Button>(dialog, "cancelButton").PerformClick();
-            }))
+            using (Answer("DownloadServerProperties", action))
             using (Answer("PublishPropertiesDialog", dialog =>
             {
                 connection = Find<TextBox>(dialog, "connectionWithPublishServerTextBox").Text;
@@ -408,9 +402,49 @@ namespace Lanlara.Tests
                 SelectTerminal("T1");
                 ClickTerminalMenu("TerminalPublishParamsItem");
             }
+            return connection;
+        }
+
+        [Fact]
+        public void ServiceControlOfTheConnectionsServerFindsNoServiceManagerUnderMono()
+        {
+            // The Download Server's own dialog reaches the server; its service control looks the server up with
+            // ServiceController, which Mono does not implement, so no service is found and the control form is
+            // not shown.
+            var opened = new List<string>();
+            string connection = WithServerProperties(dialog =>
+            {
+                Find<Button>(dialog, "dsControlButton").PerformClick();
+                opened.AddRange(System.Windows.Forms.Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name));
+                Find<Button>(dialog, "cancelButton").PerformClick();
+            });
             Assert.Equal("127.0.0.1:" + port, connection);
             Assert.Contains("DownloadServerProperties", opened);
             Assert.DoesNotContain("ServiceControlForm", opened);
+        }
+
+        [Fact]
+        public void TheDownloadServersPropertiesShowItsSettingsAndKeepAChange()
+        {
+            // the server's settings in its dialog: its publish folder changed and saved on the server
+            string changed = Path.Combine(folder, "other") + "/";
+            var shown = new List<string>();
+            Func<Form, XmlNodeCM> parameters = dialog => XmlWithSchemaDocument.GetNode(
+                Find<XmlEditor>(dialog, "xmlEditor").Document.Xml.DocumentElement, "PlugIn/PublishPlugIn/Parameters");
+            WithServerProperties(dialog =>
+            {
+                shown.Add(XmlWithSchemaDocument.GetNode(parameters(dialog), "PublishServerAddressPort").InnerText);
+                Find<XmlEditor>(dialog, "xmlEditor").Document.SetValue(XmlWithSchemaDocument.GetNode(parameters(dialog), "ConfigPublishFolder"), changed);
+                Find<Button>(dialog, "okButton").PerformClick();
+            });
+            // opened again, the dialog shows what the server reads back, the rest of its settings kept
+            WithServerProperties(dialog =>
+            {
+                shown.Add(XmlWithSchemaDocument.GetNode(parameters(dialog), "ConfigPublishFolder").InnerText);
+                shown.Add(XmlWithSchemaDocument.GetNode(parameters(dialog), "PublishServerAddressPort").InnerText);
+                Find<Button>(dialog, "cancelButton").PerformClick();
+            });
+            Assert.Equal(new[] { "127.0.0.1:" + port, changed, "127.0.0.1:" + port }, shown);
         }
     }
 }
