@@ -43,22 +43,27 @@ namespace Lanlara.ConfigMaster.Automation
         }
 
         /// <summary>
-        /// Writes the records as a document of their own: the root element, and in it each record
-        /// inside its ancestors (its dictionary).
+        /// Writes the records as a document of their own: the root element with each dictionary as
+        /// it is in memory, the records' own dictionaries holding only these records (so the
+        /// dictionaries they publish with and refer to come along).
         /// </summary>
         public void ExportNodesToWriter(List<XmlNodeCM> nodes, XmlTextWriter writer)
         {
             writer.WriteStartElement(Xml.DocumentElement.Name);
-            foreach (XmlNodeCM node in nodes)
+            for (XmlNodeCM dictionary = Xml.DocumentElement.FirstChild; dictionary != null; dictionary = dictionary.NextSibling)
             {
-                Stack<XmlNodeCM> ancestors = new Stack<XmlNodeCM>();
-                for (XmlNodeCM parent = node.ParentNode; parent != Xml.DocumentElement; parent = parent.ParentNode)
-                    ancestors.Push(parent);
-                foreach (XmlNodeCM ancestor in ancestors)
-                    writer.WriteStartElement(ancestor.Name);
-                node.WriteTo(writer);
-                foreach (XmlNodeCM ancestor in ancestors)
-                    writer.WriteEndElement();
+                List<XmlNodeCM> records = nodes.FindAll(node => node.ParentNode == dictionary);
+                if (records.Count == 0)
+                {
+                    dictionary.WriteTo(writer);
+                    continue;
+                }
+                writer.WriteStartElement(dictionary.Name);
+                foreach (XmlNodeCM node in records)
+                {
+                    node.WriteTo(writer);
+                }
+                writer.WriteEndElement();
             }
             writer.WriteEndElement();
             writer.Flush();
