@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Xml;
 using System.Xml.Schema;
@@ -164,6 +165,8 @@ namespace Lanlara.Tests
             Assert.True(File.Exists(Path.Combine(publishFolder, "T1.mnf")));
             Assert.True(File.Exists(Path.Combine(publishFolder, "T1_Terminal.cfg")));
             Assert.Contains("T1_Terminal.cfg", result.PublishedFiles.Select(Path.GetFileName));
+            // the commands by the publisher that their schema names, beside the server (015's): one line each
+            Assert.Contains("SET;Beep;1\n", Encoding.GetEncoding(1251).GetString(File.ReadAllBytes(Path.Combine(publishFolder, "T1_Commands.cfg"))));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -326,6 +327,8 @@ namespace Lanlara.Tests
                 ClickTerminalMenu("TerminalPublishItem");
                 Assert.True(Pump(() => File.Exists(Path.Combine(local, "T1.mnf"))), string.Join("\n", infoMessages));
                 Assert.True(File.Exists(Path.Combine(local, "T1_Terminal.cfg")));
+                // the commands by the publisher that their schema names (015's): one line each
+                Assert.Contains("SET;Beep;1\n", Encoding.GetEncoding(1251).GetString(File.ReadAllBytes(Path.Combine(local, "T1_Commands.cfg"))));
 
                 VerifyTheBrokenTerminal();
             }

@@ -300,14 +300,11 @@ namespace Lanlara.PublishLibrary {
                 List<BlockManifest> blockManifests = new List<BlockManifest>();
                 foreach (string nodeName in nodes.Keys)
                 {
-                    XmlAttributeCM publisher = nodes[nodeName].First.GetAttributeNode("Lanlara:Publisher");
-                    // Each node may name its own publisher, so the generator is rebuilt per node
-                    // and a new generator does not keep files from earlier nodes unless the
-                    // generator implementation does.
-                    PublisherName = publisher != null ? publisher.Value : null;
-
-                    var publisherParams = nodes[nodeName].First.GetAttributeNode("Lanlara:PublisherParams");
-                    PublisherParams = publisherParams != null ? publisherParams.Value : null;
+                    // Each node's schema element may name its own publisher, so the generator is
+                    // rebuilt per node and a new generator does not keep files from earlier nodes
+                    // unless the generator implementation does.
+                    PublisherName = document.GetSchemaAttributeInternal(nodes[nodeName].Second, "Lanlara:Publisher", null);
+                    PublisherParams = document.GetSchemaAttributeInternal(nodes[nodeName].Second, "Lanlara:PublisherParams", null);
 
                     var fileGenerator = new xTag.PublishFileGenerator(nodes[nodeName].First);
                     try
