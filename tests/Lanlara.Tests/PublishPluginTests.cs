@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -286,11 +287,13 @@ namespace Lanlara.Tests
             }
         }
 
-        [Fact]
-        public void VerifyOfABrokenTerminalShowsItsRecordInTheResult()
+        /// <summary>
+        /// Verifies T2, whose required Port is empty, from the Terminal menu: the summary's Report button opens the
+        /// details, whose one error is T2's Port.
+        /// </summary>
+        private void VerifyTheBrokenTerminal()
         {
             SelectTerminal("T2");
-            // the summary's Report button opens the details
             using (Answer("VerifyResultDlg", dialog => Find<Button>(dialog, "report").PerformClick()))
             {
                 ClickTerminalMenu("TerminalVerifyItem");
@@ -303,6 +306,36 @@ namespace Lanlara.Tests
             Assert.StartsWith("RequiredParamNotFilled", error.Text);
             XmlNodeCM t2 = application.Document.FindNodeByIdentity(application.Document.GetNode("Terminals"), "T2");
             Assert.Same(XmlWithSchemaDocument.GetNode(t2, "Port"), error.Tag);
+        }
+
+        [Fact]
+        public void VerifyOfABrokenTerminalShowsItsRecordInTheResult()
+        {
+            VerifyTheBrokenTerminal();
+        }
+
+        [Fact]
+        public void ThePlugInAlonePublishesATerminalAndVerifiesABrokenOne()
+        {
+            string publishFolder = PublishPluginSettings.ConfigPublishFolder, local = Path.Combine(folder, "local");
+            Directory.CreateDirectory(local);
+            PublishPluginSettings.IsUsePublishServer = false;
+            PublishPluginSettings.ConfigPublishFolder = local + "/";
+            try
+            {
+                SelectTerminal("T1");
+                ClickTerminalMenu("TerminalPublishItem");
+                Assert.True(Pump(() => File.Exists(Path.Combine(local, "T1.mnf"))), string.Join("\n", infoMessages));
+                Assert.True(File.Exists(Path.Combine(local, "T1_Terminal.cfg")));
+                // the commands by the publisher that their schema names (015's): one line each
+                Assert.Contains("SET;Beep;1\n", Encoding.GetEncoding(1251).GetString(File.ReadAllBytes(Path.Combine(local, "T1_Commands.cfg"))));
+
+                VerifyTheBrokenTerminal();
+            }
+            finally
+            {
+                PublishPluginSettings.ConfigPublishFolder = publishFolder;
+            }
         }
 
         [Fact]
@@ -354,20 +387,14 @@ namespace Lanlara.Tests
                 PublishPluginSettings.PublishAfterSave = afterSave;
             }
         }
-        [Fact]
-        public void ServiceControlOfTheConnectionsServerFindsNoServiceManagerUnderMono()
+        /// <summary>
+        /// The Download Server's own dialog, opened from its connection in the publishing properties, handed to the
+        /// action; returns the connection shown.
+        /// </summary>
+        private string WithServerProperties(Action<Form> action)
         {
-            // The Download Server's own dialog, opened from its connection in the properties, reaches the server;
-            // its service control looks the server up with ServiceController, which Mono does not implement, so
-            // no service is found and the control form is not shown.
-            var opened = new List<string>();
             string connection = null;
-            using (Answer("DownloadServerProperties", dialog =>
-            {
-                Find<Button>(dialog, "dsControlButton").PerformClick();
-                opened.AddRange(System.Windows.Forms.Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name));
-                Find<Button>(dialog, "cancelButton").PerformClick();
-            }))
+            using (Answer("DownloadServerProperties", action))
             using (Answer("PublishPropertiesDialog", dialog =>
             {
                 connection = Find<TextBox>(dialog, "connectionWithPublishServerTextBox").Text;
@@ -378,9 +405,49 @@ namespace Lanlara.Tests
                 SelectTerminal("T1");
                 ClickTerminalMenu("TerminalPublishParamsItem");
             }
+            return connection;
+        }
+
+        [Fact]
+        public void ServiceControlOfTheConnectionsServerFindsNoServiceManagerUnderMono()
+        {
+            // The Download Server's own dialog reaches the server; its service control looks the server up with
+            // ServiceController, which Mono does not implement, so no service is found and the control form is
+            // not shown.
+            var opened = new List<string>();
+            string connection = WithServerProperties(dialog =>
+            {
+                Find<Button>(dialog, "dsControlButton").PerformClick();
+                opened.AddRange(System.Windows.Forms.Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name));
+                Find<Button>(dialog, "cancelButton").PerformClick();
+            });
             Assert.Equal("127.0.0.1:" + port, connection);
             Assert.Contains("DownloadServerProperties", opened);
             Assert.DoesNotContain("ServiceControlForm", opened);
+        }
+
+        [Fact]
+        public void TheDownloadServersPropertiesShowItsSettingsAndKeepAChange()
+        {
+            // the server's settings in its dialog: its publish folder changed and saved on the server
+            string changed = Path.Combine(folder, "other") + "/";
+            var shown = new List<string>();
+            Func<Form, XmlNodeCM> parameters = dialog => XmlWithSchemaDocument.GetNode(
+                Find<XmlEditor>(dialog, "xmlEditor").Document.Xml.DocumentElement, "PlugIn/PublishPlugIn/Parameters");
+            WithServerProperties(dialog =>
+            {
+                shown.Add(XmlWithSchemaDocument.GetNode(parameters(dialog), "PublishServerAddressPort").InnerText);
+                Find<XmlEditor>(dialog, "xmlEditor").Document.SetValue(XmlWithSchemaDocument.GetNode(parameters(dialog), "ConfigPublishFolder"), changed);
+                Find<Button>(dialog, "okButton").PerformClick();
+            });
+            // opened again, the dialog shows what the server reads back, the rest of its settings kept
+            WithServerProperties(dialog =>
+            {
+                shown.Add(XmlWithSchemaDocument.GetNode(parameters(dialog), "ConfigPublishFolder").InnerText);
+                shown.Add(XmlWithSchemaDocument.GetNode(parameters(dialog), "PublishServerAddressPort").InnerText);
+                Find<Button>(dialog, "cancelButton").PerformClick();
+            });
+            Assert.Equal(new[] { "127.0.0.1:" + port, changed, "127.0.0.1:" + port }, shown);
         }
     }
 }

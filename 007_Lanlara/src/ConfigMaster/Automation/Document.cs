@@ -61,12 +61,30 @@ namespace Lanlara.ConfigMaster.Automation
             return Import(File.ReadAllText(xmlPath), dictionary, true, true, otherFiles, out message);
         }
 
+        /// <summary>
+        /// Writes the records as a document of their own: the root element with each dictionary as
+        /// it is in memory, the records' own dictionaries holding only these records (so the
+        /// dictionaries they publish with and refer to come along).
+        /// </summary>
         public void ExportNodesToWriter(List<XmlNodeCM> nodes, XmlTextWriter writer)
         {
-            foreach (XmlNodeCM node in nodes)
+            writer.WriteStartElement(Xml.DocumentElement.Name);
+            for (XmlNodeCM dictionary = Xml.DocumentElement.FirstChild; dictionary != null; dictionary = dictionary.NextSibling)
             {
-                node.WriteTo(writer);
+                List<XmlNodeCM> records = nodes.FindAll(node => node.ParentNode == dictionary);
+                if (records.Count == 0)
+                {
+                    dictionary.WriteTo(writer);
+                    continue;
+                }
+                writer.WriteStartElement(dictionary.Name);
+                foreach (XmlNodeCM node in records)
+                {
+                    node.WriteTo(writer);
+                }
+                writer.WriteEndElement();
             }
+            writer.WriteEndElement();
             writer.Flush();
         }
 
