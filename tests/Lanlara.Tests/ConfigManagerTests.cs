@@ -154,12 +154,14 @@ namespace Lanlara.Tests
 
                 doc.SetValue(XmlWithSchemaDocument.GetNode(t1.XML, "Port"), "9090");
                 Click(window, "menuSave");
+                doc.RemoveNode(doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T2"));
+                Click(window, "menuSave");
             }
 
             XmlWithSchemaDocument read = new XmlWithSchemaDocument(doc.Schema, false, false, null, db);
             read.LoadDictionary(read.GetNode("Terminals"));
             Assert.Equal("9090", XmlWithSchemaDocument.GetNode(read.FindNodeByIdentity(read.GetNode("Terminals"), "T1"), "Port").InnerText);
-            Assert.Equal("8081", XmlWithSchemaDocument.GetNode(read.FindNodeByIdentity(read.GetNode("Terminals"), "T2"), "Port").InnerText);
+            Assert.Null(read.FindNodeByIdentity(read.GetNode("Terminals"), "T2"));
         }
 
         [Fact]

@@ -113,7 +113,9 @@ namespace Lanlara.ConfigMaster.Automation
                     MessagesGUI.DisplayError(Window.MainWindowInstance, Messages.Get("NoSchemaInDatabase"));
                     return false;
                 }
-                if (!Open(new XmlWithSchemaDocument(schema, false, false, null, null).Xml, schema, null, null, true))
+                XmlDocumentCM xml = new XmlDocumentCM();
+                xml.LoadXml(new XmlWithSchemaDocument(schema, false, false, null, null).Xml.OuterXml);
+                if (!Open(xml, schema, null, null, true))
                     return false;
                 foreach (XmlSchemaElement dictionary in XmlWithSchemaDocument.GetDictionaries(schema))
                     Document.LoadDictionary(Document.GetNode(dictionary.Name));
@@ -141,7 +143,7 @@ namespace Lanlara.ConfigMaster.Automation
                 if (File.Exists(xmlPath))
                     xml.Load(xmlPath);
                 else
-                    xml = new XmlWithSchemaDocument(schema, false, false, null, null).Xml;
+                    xml.LoadXml(new XmlWithSchemaDocument(schema, false, false, null, null).Xml.OuterXml);
                 if (!Open(xml, schema, schemaPath, xmlPath, false))
                     return false;
                 Window.Refresh();
