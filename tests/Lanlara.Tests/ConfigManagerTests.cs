@@ -149,6 +149,8 @@ namespace Lanlara.Tests
                 XmlDataGrid.XmlDataGrid dataGrid = (XmlDataGrid.XmlDataGrid)window.GetControl("datagrid");
                 Assert.True(dataGrid.Visible);
                 Assert.Equal(3, dataGrid.View.Count);
+                window.Refresh();
+                Assert.Null(window.GetControl("datagrid"));
                 Click(window, "menuGrid");
                 Assert.Equal(new[] { "datagrid", "grid" }, views);
 

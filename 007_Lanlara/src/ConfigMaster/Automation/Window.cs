@@ -243,6 +243,7 @@ namespace Lanlara.ConfigMaster.Automation
             {
                 Page page = (Page)tabs.TabPages[0];
                 tabs.TabPages.Remove(page);
+                page.Hide();
                 page.HidePage();
             }
             grid.SelectedObject = null;
