@@ -218,5 +218,15 @@ namespace Lanlara.Tests
                 Directory.Delete(folder, true);
             }
         }
+
+        [Fact]
+        public void UnsignedSchemaIsNotSavedToTheDatabase()
+        {
+            AdminExecute("CREATE DATABASE " + database);
+            db = new DatabaseWrapper();
+            db.Open("DSN=Lanlara;Database=" + database + ";");
+            Assert.False(XmlWithSchemaDocument.SaveSchemaToDB(Path.Combine(DataFolder, "Sample.xsd"), db));
+            Assert.Null(XmlWithSchemaDocument.LoadSchemaFromDB(db));
+        }
     }
 }

@@ -545,8 +545,7 @@ namespace Lanlara.Xml
                 {
                     schema = schemaReader.ReadToEnd();
                 }
-                SaveSchemaFromStringToDB(schema, dbConnection);
-                res = true;
+                res = SaveSchemaFromStringToDB(schema, dbConnection);
             }
             catch (Exception ex)
             {
