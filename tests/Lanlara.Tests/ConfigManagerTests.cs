@@ -179,8 +179,8 @@ namespace Lanlara.Tests
         }
 
         /// <summary>
-        /// The DLL of the plug-in 021 beside ConfigManager.exe (both copied from the tests' folder,
-        /// where the project references put them); the sample's terminals name it in Lanlara:Plugin.
+        /// The DLLs of the plug-ins 021 and 022 beside ConfigManager.exe (copied from the tests' folder,
+        /// where the project references put them); the sample's terminals name 021 in Lanlara:Plugin.
         /// </summary>
         [Fact]
         public void PluginBesideTheExeIsLoadedAddsItsMenuItemAndIsUnloadedOnExit()
@@ -190,10 +190,12 @@ namespace Lanlara.Tests
             Directory.CreateDirectory(folder);
             try
             {
-                foreach (string file in new[] { "ConfigManager.exe", "Lanlara.TemplateUnipos.dll" })
+                foreach (string file in new[] { "ConfigManager.exe", "Lanlara.TemplateUnipos.dll", "Lanlara.WizardPlugin.dll" })
                     File.Copy(Path.Combine(bin, file), Path.Combine(folder, file));
                 Lanlara.ConfigMaster.Automation.Application application = Program.Start();
                 application.LoadPlugins(folder);
+                bool closed = false;
+                application.DocumentClosed += d => closed = true;
 
                 Document doc = application.Document;
                 XmlDocumentCM xml = new XmlDocumentCM();
@@ -208,9 +210,12 @@ namespace Lanlara.Tests
                     tree.SelectedNode = Find(tree.Nodes, "T1");
                     Assert.Equal("MenuItemTemplatePlugin", window.MainMenu.Items[window.MainMenu.Items.Count - 2].Name);
 
-                    application.UnloadPlugins();
-                    Assert.Equal(new[] { "menuFile", "menuView", "menuHelp" }, new List<ToolStripItem>(new ToolStripItem[] { window.MainMenu.Items[0], window.MainMenu.Items[1], window.MainMenu.Items[2] }).ConvertAll(i => i.Name));
-                    Assert.Equal(3, window.MainMenu.Items.Count);
+                    // The window's own Exit closes the document for the plug-ins and unloads them: the
+                    // wizard plug-in writes its settings.
+                    Click(window, "menuExit");
+                    Assert.True(form.IsDisposed);
+                    Assert.True(closed);
+                    Assert.NotNull(Settings.GetPlugInSettings("Lanlara.WizardPlugin").Node);
                 }
             }
             finally

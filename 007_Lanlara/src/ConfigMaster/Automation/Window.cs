@@ -96,6 +96,14 @@ namespace Lanlara.ConfigMaster.Automation
             form.Controls.Add(StatusBar);
             form.MainMenuStrip = MainMenu;
             form.Shown += (s, e) => ShowStatus();
+            // Closing the window closes the document for the plug-ins (the publish plug-in then
+            // stops its loader and closes its loading window) and unloads them.
+            form.FormClosed += (s, e) =>
+            {
+                if (application.Document.Schema != null)
+                    application.FireDocumentClosed();
+                application.UnloadPlugins();
+            };
             ShowStatus();
         }
 
