@@ -149,17 +149,21 @@ namespace Lanlara.Tests
                 XmlDataGrid.XmlDataGrid dataGrid = (XmlDataGrid.XmlDataGrid)window.GetControl("datagrid");
                 Assert.True(dataGrid.Visible);
                 Assert.Equal(3, dataGrid.View.Count);
+                window.Refresh();
+                Assert.Null(window.GetControl("datagrid"));
                 Click(window, "menuGrid");
                 Assert.Equal(new[] { "datagrid", "grid" }, views);
 
                 doc.SetValue(XmlWithSchemaDocument.GetNode(t1.XML, "Port"), "9090");
+                Click(window, "menuSave");
+                doc.RemoveNode(doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T2"));
                 Click(window, "menuSave");
             }
 
             XmlWithSchemaDocument read = new XmlWithSchemaDocument(doc.Schema, false, false, null, db);
             read.LoadDictionary(read.GetNode("Terminals"));
             Assert.Equal("9090", XmlWithSchemaDocument.GetNode(read.FindNodeByIdentity(read.GetNode("Terminals"), "T1"), "Port").InnerText);
-            Assert.Equal("8081", XmlWithSchemaDocument.GetNode(read.FindNodeByIdentity(read.GetNode("Terminals"), "T2"), "Port").InnerText);
+            Assert.Null(read.FindNodeByIdentity(read.GetNode("Terminals"), "T2"));
         }
 
         [Fact]
@@ -175,8 +179,8 @@ namespace Lanlara.Tests
         }
 
         /// <summary>
-        /// The DLL of the plug-in 021 beside ConfigManager.exe (both copied from the tests' folder,
-        /// where the project references put them); the sample's terminals name it in Lanlara:Plugin.
+        /// The DLLs of the plug-ins 021 and 022 beside ConfigManager.exe (copied from the tests' folder,
+        /// where the project references put them); the sample's terminals name 021 in Lanlara:Plugin.
         /// </summary>
         [Fact]
         public void PluginBesideTheExeIsLoadedAddsItsMenuItemAndIsUnloadedOnExit()
@@ -186,10 +190,12 @@ namespace Lanlara.Tests
             Directory.CreateDirectory(folder);
             try
             {
-                foreach (string file in new[] { "ConfigManager.exe", "Lanlara.TemplateUnipos.dll" })
+                foreach (string file in new[] { "ConfigManager.exe", "Lanlara.TemplateUnipos.dll", "Lanlara.WizardPlugin.dll" })
                     File.Copy(Path.Combine(bin, file), Path.Combine(folder, file));
                 Lanlara.ConfigMaster.Automation.Application application = Program.Start();
                 application.LoadPlugins(folder);
+                bool closed = false;
+                application.DocumentClosed += d => closed = true;
 
                 Document doc = application.Document;
                 XmlDocumentCM xml = new XmlDocumentCM();
@@ -204,9 +210,12 @@ namespace Lanlara.Tests
                     tree.SelectedNode = Find(tree.Nodes, "T1");
                     Assert.Equal("MenuItemTemplatePlugin", window.MainMenu.Items[window.MainMenu.Items.Count - 2].Name);
 
-                    application.UnloadPlugins();
-                    Assert.Equal(new[] { "menuFile", "menuEdit", "menuView", "menuDatabase", "menuHelp" }, new List<ToolStripItem>(new ToolStripItem[] { window.MainMenu.Items[0], window.MainMenu.Items[1], window.MainMenu.Items[2], window.MainMenu.Items[3], window.MainMenu.Items[4] }).ConvertAll(i => i.Name));
-                    Assert.Equal(5, window.MainMenu.Items.Count);
+                    // The window's own Exit closes the document for the plug-ins and unloads them: the
+                    // wizard plug-in writes its settings.
+                    Click(window, "menuExit");
+                    Assert.True(form.IsDisposed);
+                    Assert.True(closed);
+                    Assert.NotNull(Settings.GetPlugInSettings("Lanlara.WizardPlugin").Node);
                 }
             }
             finally
@@ -450,6 +459,16 @@ namespace Lanlara.Tests
             foreach (Window window in windows)
                 ((Form)window.MainWindowInstance).Dispose();
             other.Close();
+        }
+
+        [Fact]
+        public void UnsignedSchemaIsNotSavedToTheDatabase()
+        {
+            AdminExecute("CREATE DATABASE " + database);
+            db = new DatabaseWrapper();
+            db.Open("DSN=Lanlara;Database=" + database + ";");
+            Assert.False(XmlWithSchemaDocument.SaveSchemaToDB(Path.Combine(DataFolder, "Sample.xsd"), db));
+            Assert.Null(XmlWithSchemaDocument.LoadSchemaFromDB(db));
         }
     }
 }

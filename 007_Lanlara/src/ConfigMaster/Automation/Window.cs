@@ -104,6 +104,14 @@ namespace Lanlara.ConfigMaster.Automation
             form.Controls.Add(StatusBar);
             form.MainMenuStrip = MainMenu;
             form.Shown += (s, e) => ShowStatus();
+            // Closing the window closes the document for the plug-ins (the publish plug-in then
+            // stops its loader and closes its loading window) and unloads them.
+            form.FormClosed += (s, e) =>
+            {
+                if (application.Document.Schema != null)
+                    application.FireDocumentClosed();
+                application.UnloadPlugins();
+            };
             ShowStatus();
         }
 
@@ -393,6 +401,7 @@ namespace Lanlara.ConfigMaster.Automation
             {
                 Page page = (Page)tabs.TabPages[0];
                 tabs.TabPages.Remove(page);
+                page.Hide();
                 page.HidePage();
             }
             grid.SelectedObject = null;
