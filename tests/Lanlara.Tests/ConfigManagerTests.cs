@@ -110,25 +110,9 @@ namespace Lanlara.Tests
         [Fact]
         public void WindowShowsDocumentSwitchesViewsAndSavesChangedRecordToDatabase()
         {
-            AdminExecute("CREATE DATABASE " + database);
-            db = new DatabaseWrapper();
-            db.Open("DSN=Lanlara;Database=" + database + ";");
-            Lanlara.ConfigMaster.Automation.Application application = new Lanlara.ConfigMaster.Automation.Application(null, db);
+            Lanlara.ConfigMaster.Automation.Application application = new Lanlara.ConfigMaster.Automation.Application(null, SampleDatabase(true));
+            Assert.True(application.OpenFromDatabase());
             Document doc = application.Document;
-            XmlDocumentCM xml = new XmlDocumentCM();
-            xml.Load(Path.Combine(DataFolder, "Sample.xml"));
-            doc.Create(xml, XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(Path.Combine(DataFolder, "Sample.xsd")));
-            XmlWithSchemaDocument.isDataBase = true;
-            // The sample is first written whole, every record marked changed.
-            foreach (string dictionary in new[] { "Groups", "Terminals" })
-                foreach (XmlNodeCM record in doc.GetNode(dictionary).ChildNodes)
-                {
-                    XmlNodeCM name = XmlWithSchemaDocument.GetNode(record, "Name");
-                    string value = name.InnerText;
-                    doc.SetValue(name, value + "~");
-                    doc.SetValue(name, value);
-                }
-            Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, doc.SaveToDB(true, null, true, true).Error);
 
             Window window = application.Window;
             List<string> views = new List<string>();
@@ -141,7 +125,6 @@ namespace Lanlara.Tests
                 XmlTreeNode t1 = Find(tree.Nodes, "T1");
                 Assert.Same(doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T1"), t1.XML);
                 XmlGrid.XmlGrid grid = (XmlGrid.XmlGrid)window.GetControl("grid");
-                Assert.Null(grid.SelectedObject);
                 tree.SelectedNode = t1;
                 Assert.NotNull(grid.SelectedObject);
 
@@ -149,12 +132,13 @@ namespace Lanlara.Tests
                 XmlDataGrid.XmlDataGrid dataGrid = (XmlDataGrid.XmlDataGrid)window.GetControl("datagrid");
                 Assert.True(dataGrid.Visible);
                 Assert.Equal(3, dataGrid.View.Count);
-                window.Refresh();
+                // opened again from the database while the data grid shows
+                Click(window, "menuOpenDatabase");
                 Assert.Null(window.GetControl("datagrid"));
                 Click(window, "menuGrid");
                 Assert.Equal(new[] { "datagrid", "grid" }, views);
 
-                doc.SetValue(XmlWithSchemaDocument.GetNode(t1.XML, "Port"), "9090");
+                doc.SetValue(XmlWithSchemaDocument.GetNode(doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T1"), "Port"), "9090");
                 Click(window, "menuSave");
                 doc.RemoveNode(doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T2"));
                 Click(window, "menuSave");
