@@ -19,7 +19,7 @@ namespace Lanlara.BelveLix
 	{
 		/// <summary>
 		/// These paths are resolved relative to the terminal node; master keys are reached through
-		/// each KeyTemplateRef and then pathToMKeys.
+		/// the key template record each KeyTemplateRef refers to and then pathToMKeys.
 		/// </summary>
 		private const string pathToWKeys = "./PossessorLinks/PossessorLink/TerminalProfileLinks/TerminalProfileLink/RegisteredTerminals/RegisteredTerminal/SecurityKeys/WKey";
 		private const string pathToMKeysRef = "./PossessorLinks/PossessorLink/TerminalProfileLinks/TerminalProfileLink/RegisteredTerminals/RegisteredTerminal/KeyTemplateRef";
@@ -130,7 +130,9 @@ namespace Lanlara.BelveLix
 				var mks = new List<XmlNodeCM>();
 				foreach (var mkTempRef in mkTemps)
 				{
-					mks.AddRange(XmlWithSchemaDocument.GetNodesBySchemaPath(mkTempRef, pathToMKeys));
+					var mkTemp = Application.Document.GetDictionaryRecord(XmlWithSchemaDocument.GetRecordAnchorRef(mkTempRef, true));
+					if (mkTemp != null)
+						mks.AddRange(XmlWithSchemaDocument.GetNodesBySchemaPath(mkTemp, pathToMKeys));
 				}
 
 				var rootM = new TreeNode(Messages.Get("MasterKeys_BRAVADOR"));

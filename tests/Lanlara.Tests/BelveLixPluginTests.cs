@@ -120,6 +120,20 @@ namespace Lanlara.Tests
                 Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, App.Document.SaveToDB(false, null, false, true).Error);
             }
 
+            /// <summary>
+            /// Opens the configuration of the database again, as OpenFromDatabase does (its schema
+            /// the one read behind the check).
+            /// </summary>
+            public void OpenFromDatabase()
+            {
+                XmlSchema schema = App.Document.Schema;
+                XmlWithSchemaDocument.isDataBase = true;
+                App.Document.Create(new XmlWithSchemaDocument(schema, false, false, null, null).Xml, schema);
+                foreach (XmlSchemaElement dictionary in XmlWithSchemaDocument.GetDictionaries(schema))
+                    App.Document.LoadDictionary(App.Document.GetNode(dictionary.Name));
+                App.Window.Refresh();
+            }
+
             public XmlNodeCM Record(string dictionary, string identity)
             {
                 return App.Document.FindNodeByIdentity(App.Document.GetNode(dictionary), identity);
@@ -129,6 +143,7 @@ namespace Lanlara.Tests
             {
                 App.UnloadPlugins();
                 ((Form)App.Window.MainWindowInstance).Dispose();
+                XmlWithSchemaDocument.isDataBase = false;
                 if (settings != null)
                     File.WriteAllText(Settings.SettingsPath, settings);
                 else
@@ -431,6 +446,30 @@ namespace Lanlara.Tests
             }
         }
     
+        [Fact]
+        public void KeySearchShowsTheMasterKeysOfTheKeyTemplateOfATerminalReadFromTheDatabase()
+        {
+            using (var db = new TestDatabase())
+            using (var host = new Host(db: db.Connection))
+            {
+                host.StoreInDatabase();
+                host.OpenFromDatabase();
+                host.ShowWindow();
+                host.Select(host.Record("TerminalPreset", "10000002"));
+                Drive(() => host.Command("BelveLixItemKeySearch").PerformClick(),
+                    dialog =>
+                    {
+                        if (!Is(dialog, "TerminalsKeysSearchDialog"))
+                            return false;
+                        // the key template is referred to only (AnchorRef): its master keys are the record's
+                        Click(dialog, "findButton");
+                        Assert.Equal(new[] { "TMK - 3" }, Find<TreeView>(dialog, "keysTreeView").Nodes[1].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                        Click(dialog, "okButton");
+                        return true;
+                    });
+            }
+        }
+
         [Fact]
         public void TemplateCopyClonesTheSelectedTerminalForEachTerminalOfTheFilesAndReplacesAnExistingOne()
         {
