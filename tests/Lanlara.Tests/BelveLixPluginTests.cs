@@ -128,7 +128,9 @@ namespace Lanlara.Tests
             {
                 XmlSchema schema = App.Document.Schema;
                 XmlWithSchemaDocument.isDataBase = true;
-                App.Document.Create(new XmlWithSchemaDocument(schema, false, false, null, null).Xml, schema);
+                XmlDocumentCM xml = new XmlDocumentCM();
+                xml.LoadXml(new XmlWithSchemaDocument(schema, false, false, null, null).Xml.OuterXml);
+                App.Document.Create(xml, schema);
                 foreach (XmlSchemaElement dictionary in XmlWithSchemaDocument.GetDictionaries(schema))
                     App.Document.LoadDictionary(App.Document.GetNode(dictionary.Name));
                 App.Window.Refresh();
@@ -527,6 +529,58 @@ namespace Lanlara.Tests
             }
         }
     
+        [Fact]
+        public void TerminalReplacedByTemplateCopyIsSavedAndReadBackFromTheDatabase()
+        {
+            using (var db = new TestDatabase())
+            using (var host = new Host(db: db.Connection))
+            {
+                host.StoreInDatabase();
+                host.OpenFromDatabase();
+                host.ShowWindow();
+                host.Select(host.Record("TerminalPreset", "10000001"));
+                string templates = Path.Combine(host.Folder, "templates");
+                Directory.CreateDirectory(templates);
+                File.WriteAllText(Path.Combine(templates, "replace.xml"), "<Terminals><Terminal><TerminalId>10000002</TerminalId><Address>Lake Rd 2</Address><SerialNo>SN-022</SerialNo></Terminal></Terminals>");
+                Form copyDialog = null;
+                Drive(() => host.Command("BelveLixItemTerminalsTemplateCopy").PerformClick(),
+                    dialog =>
+                    {
+                        if (!Is(dialog, "TerminalTemplateCopyDialog"))
+                            return false;
+                        copyDialog = dialog;
+                        SetField(dialog, "selectedFolder", templates);
+                        Post(dialog, "selectButton");
+                        return true;
+                    },
+                    AcceptFolderBrowser,
+                    dialog =>
+                    {
+                        if (dialog != copyDialog || !Find<Button>(dialog, "startButton").Enabled)
+                            return false;
+                        Click(dialog, "startButton");
+                        return true;
+                    },
+                    Choose("ReplaceTerminal_BRAVADOR"),
+                    dialog =>
+                    {
+                        if (dialog != copyDialog || Find<Button>(dialog, "startButton").Text != "Start_BRAVADOR")
+                            return false;
+                        Click(dialog, "okButton");
+                        return true;
+                    });
+
+                // saved by the main window's Save (an error shown would stay on top), then read back
+                Form window = (Form)host.App.Window.MainWindowInstance;
+                Drive(() => host.App.Window.MainMenu.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>()).Single(i => i.Name == "menuSave").PerformClick(),
+                    form => form == window);
+                host.OpenFromDatabase();
+                Assert.Equal(2, host.App.Document.GetNode("TerminalPreset").ChildNodes.Count);
+                XmlNodeCM replaced = host.Record("TerminalPreset", "10000002");
+                Assert.Equal(new[] { "Lake Rd 2", "SN-022", "VX520" }, new[] { Child(replaced, "Address"), Child(replaced, "SerialNo"), Child(replaced, "Model") });
+            }
+        }
+
         [Fact]
         public void SignKeyPairIsGeneratedIntoTheDatabaseOnceAndRefusedWhenThere()
         {
