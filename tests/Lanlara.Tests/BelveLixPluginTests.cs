@@ -472,6 +472,44 @@ namespace Lanlara.Tests
             }
         }
 
+        /// <summary>
+        /// Template copy of the selected terminal for the terminals of the file (in a folder chosen
+        /// in the dialog); a terminal that is there already is replaced.
+        /// </summary>
+        private static void CopyTemplate(Host host, string terminals)
+        {
+            string templates = Path.Combine(host.Folder, "templates");
+            Directory.CreateDirectory(templates);
+            File.WriteAllText(Path.Combine(templates, "terminals.xml"), terminals);
+            Form copyDialog = null;
+            Drive(() => host.Command("BelveLixItemTerminalsTemplateCopy").PerformClick(),
+                dialog =>
+                {
+                    if (!Is(dialog, "TerminalTemplateCopyDialog"))
+                        return false;
+                    copyDialog = dialog;
+                    SetField(dialog, "selectedFolder", templates);
+                    Post(dialog, "selectButton");
+                    return true;
+                },
+                AcceptFolderBrowser,
+                dialog =>
+                {
+                    if (dialog != copyDialog || !Find<Button>(dialog, "startButton").Enabled)
+                        return false;
+                    Click(dialog, "startButton");
+                    return true;
+                },
+                Choose("ReplaceTerminal_BRAVADOR"),
+                dialog =>
+                {
+                    if (dialog != copyDialog || Find<Button>(dialog, "startButton").Text != "Start_BRAVADOR")
+                        return false;
+                    Click(dialog, "okButton");
+                    return true;
+                });
+        }
+
         [Fact]
         public void TemplateCopyClonesTheSelectedTerminalForEachTerminalOfTheFilesAndReplacesAnExistingOne()
         {
@@ -479,40 +517,10 @@ namespace Lanlara.Tests
             {
                 host.ShowWindow();
                 host.Select(host.Record("TerminalPreset", "10000001"));
-                string templates = Path.Combine(host.Folder, "templates");
-                Directory.CreateDirectory(templates);
-                File.WriteAllText(Path.Combine(templates, "new.xml"),
+                CopyTemplate(host,
                     "<Terminals><Terminal><TerminalId>10000003</TerminalId><Address>Hill Rd 3</Address><SerialNo>SN-003</SerialNo>" +
                     "<RegisteredTerminal><VirtualPOSID>POS003</VirtualPOSID><WKeyTPK>11112222333344445555666677778888</WKeyTPK><WKeyTDK>AAAABBBBCCCCDDDD</WKeyTDK></RegisteredTerminal></Terminal>" +
                     "<Terminal><TerminalId>10000002</TerminalId><Address>Lake Rd 2</Address><SerialNo>SN-022</SerialNo></Terminal></Terminals>");
-                Form copyDialog = null;
-                Drive(() => host.Command("BelveLixItemTerminalsTemplateCopy").PerformClick(),
-                    dialog =>
-                    {
-                        if (!Is(dialog, "TerminalTemplateCopyDialog"))
-                            return false;
-                        copyDialog = dialog;
-                        SetField(dialog, "selectedFolder", templates);
-                        Post(dialog, "selectButton");
-                        return true;
-                    },
-                    AcceptFolderBrowser,
-                    dialog =>
-                    {
-                        if (dialog != copyDialog || !Find<Button>(dialog, "startButton").Enabled)
-                            return false;
-                        Click(dialog, "startButton");
-                        return true;
-                    },
-                    // 10000002 is there already
-                    Choose("ReplaceTerminal_BRAVADOR"),
-                    dialog =>
-                    {
-                        if (dialog != copyDialog || Find<Button>(dialog, "startButton").Text != "Start_BRAVADOR")
-                            return false;
-                        Click(dialog, "okButton");
-                        return true;
-                    });
 
                 XmlNodeCM template = host.Record("TerminalPreset", "10000001");
                 XmlNodeCM added = host.Record("TerminalPreset", "10000003");
@@ -539,41 +547,11 @@ namespace Lanlara.Tests
                 host.OpenFromDatabase();
                 host.ShowWindow();
                 host.Select(host.Record("TerminalPreset", "10000001"));
-                string templates = Path.Combine(host.Folder, "templates");
-                Directory.CreateDirectory(templates);
-                File.WriteAllText(Path.Combine(templates, "replace.xml"), "<Terminals><Terminal><TerminalId>10000002</TerminalId><Address>Lake Rd 2</Address><SerialNo>SN-022</SerialNo></Terminal></Terminals>");
-                Form copyDialog = null;
-                Drive(() => host.Command("BelveLixItemTerminalsTemplateCopy").PerformClick(),
-                    dialog =>
-                    {
-                        if (!Is(dialog, "TerminalTemplateCopyDialog"))
-                            return false;
-                        copyDialog = dialog;
-                        SetField(dialog, "selectedFolder", templates);
-                        Post(dialog, "selectButton");
-                        return true;
-                    },
-                    AcceptFolderBrowser,
-                    dialog =>
-                    {
-                        if (dialog != copyDialog || !Find<Button>(dialog, "startButton").Enabled)
-                            return false;
-                        Click(dialog, "startButton");
-                        return true;
-                    },
-                    Choose("ReplaceTerminal_BRAVADOR"),
-                    dialog =>
-                    {
-                        if (dialog != copyDialog || Find<Button>(dialog, "startButton").Text != "Start_BRAVADOR")
-                            return false;
-                        Click(dialog, "okButton");
-                        return true;
-                    });
+                CopyTemplate(host, "<Terminals><Terminal><TerminalId>10000002</TerminalId><Address>Lake Rd 2</Address><SerialNo>SN-022</SerialNo></Terminal></Terminals>");
 
                 // saved by the main window's Save (an error shown would stay on top), then read back
                 Form window = (Form)host.App.Window.MainWindowInstance;
-                Drive(() => host.App.Window.MainMenu.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>()).Single(i => i.Name == "menuSave").PerformClick(),
-                    form => form == window);
+                Drive(() => host.Command("menuSave").PerformClick(), form => form == window);
                 host.OpenFromDatabase();
                 Assert.Equal(2, host.App.Document.GetNode("TerminalPreset").ChildNodes.Count);
                 XmlNodeCM replaced = host.Record("TerminalPreset", "10000002");
