@@ -120,6 +120,22 @@ namespace Lanlara.Tests
                 Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, App.Document.SaveToDB(false, null, false, true).Error);
             }
 
+            /// <summary>
+            /// Opens the configuration of the database again, as OpenFromDatabase does (its schema
+            /// the one read behind the check).
+            /// </summary>
+            public void OpenFromDatabase()
+            {
+                XmlSchema schema = App.Document.Schema;
+                XmlWithSchemaDocument.isDataBase = true;
+                XmlDocumentCM xml = new XmlDocumentCM();
+                xml.LoadXml(new XmlWithSchemaDocument(schema, false, false, null, null).Xml.OuterXml);
+                App.Document.Create(xml, schema);
+                foreach (XmlSchemaElement dictionary in XmlWithSchemaDocument.GetDictionaries(schema))
+                    App.Document.LoadDictionary(App.Document.GetNode(dictionary.Name));
+                App.Window.Refresh();
+            }
+
             public XmlNodeCM Record(string dictionary, string identity)
             {
                 return App.Document.FindNodeByIdentity(App.Document.GetNode(dictionary), identity);
@@ -129,6 +145,7 @@ namespace Lanlara.Tests
             {
                 App.UnloadPlugins();
                 ((Form)App.Window.MainWindowInstance).Dispose();
+                XmlWithSchemaDocument.isDataBase = false;
                 if (settings != null)
                     File.WriteAllText(Settings.SettingsPath, settings);
                 else
@@ -432,46 +449,78 @@ namespace Lanlara.Tests
         }
     
         [Fact]
+        public void KeySearchShowsTheMasterKeysOfTheKeyTemplateOfATerminalReadFromTheDatabase()
+        {
+            using (var db = new TestDatabase())
+            using (var host = new Host(db: db.Connection))
+            {
+                host.StoreInDatabase();
+                host.OpenFromDatabase();
+                host.ShowWindow();
+                host.Select(host.Record("TerminalPreset", "10000002"));
+                Drive(() => host.Command("BelveLixItemKeySearch").PerformClick(),
+                    dialog =>
+                    {
+                        if (!Is(dialog, "TerminalsKeysSearchDialog"))
+                            return false;
+                        // the key template is referred to only (AnchorRef): its master keys are the record's
+                        Click(dialog, "findButton");
+                        Assert.Equal(new[] { "TMK - 3" }, Find<TreeView>(dialog, "keysTreeView").Nodes[1].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                        Click(dialog, "okButton");
+                        return true;
+                    });
+            }
+        }
+
+        /// <summary>
+        /// Template copy of the selected terminal for the terminals of the file (in a folder chosen
+        /// in the dialog); a terminal that is there already is replaced.
+        /// </summary>
+        private static void CopyTemplate(Host host, string terminals)
+        {
+            string templates = Path.Combine(host.Folder, "templates");
+            Directory.CreateDirectory(templates);
+            File.WriteAllText(Path.Combine(templates, "terminals.xml"), terminals);
+            Form copyDialog = null;
+            Drive(() => host.Command("BelveLixItemTerminalsTemplateCopy").PerformClick(),
+                dialog =>
+                {
+                    if (!Is(dialog, "TerminalTemplateCopyDialog"))
+                        return false;
+                    copyDialog = dialog;
+                    SetField(dialog, "selectedFolder", templates);
+                    Post(dialog, "selectButton");
+                    return true;
+                },
+                AcceptFolderBrowser,
+                dialog =>
+                {
+                    if (dialog != copyDialog || !Find<Button>(dialog, "startButton").Enabled)
+                        return false;
+                    Click(dialog, "startButton");
+                    return true;
+                },
+                Choose("ReplaceTerminal_BRAVADOR"),
+                dialog =>
+                {
+                    if (dialog != copyDialog || Find<Button>(dialog, "startButton").Text != "Start_BRAVADOR")
+                        return false;
+                    Click(dialog, "okButton");
+                    return true;
+                });
+        }
+
+        [Fact]
         public void TemplateCopyClonesTheSelectedTerminalForEachTerminalOfTheFilesAndReplacesAnExistingOne()
         {
             using (var host = new Host())
             {
                 host.ShowWindow();
                 host.Select(host.Record("TerminalPreset", "10000001"));
-                string templates = Path.Combine(host.Folder, "templates");
-                Directory.CreateDirectory(templates);
-                File.WriteAllText(Path.Combine(templates, "new.xml"),
+                CopyTemplate(host,
                     "<Terminals><Terminal><TerminalId>10000003</TerminalId><Address>Hill Rd 3</Address><SerialNo>SN-003</SerialNo>" +
                     "<RegisteredTerminal><VirtualPOSID>POS003</VirtualPOSID><WKeyTPK>11112222333344445555666677778888</WKeyTPK><WKeyTDK>AAAABBBBCCCCDDDD</WKeyTDK></RegisteredTerminal></Terminal>" +
                     "<Terminal><TerminalId>10000002</TerminalId><Address>Lake Rd 2</Address><SerialNo>SN-022</SerialNo></Terminal></Terminals>");
-                Form copyDialog = null;
-                Drive(() => host.Command("BelveLixItemTerminalsTemplateCopy").PerformClick(),
-                    dialog =>
-                    {
-                        if (!Is(dialog, "TerminalTemplateCopyDialog"))
-                            return false;
-                        copyDialog = dialog;
-                        SetField(dialog, "selectedFolder", templates);
-                        Post(dialog, "selectButton");
-                        return true;
-                    },
-                    AcceptFolderBrowser,
-                    dialog =>
-                    {
-                        if (dialog != copyDialog || !Find<Button>(dialog, "startButton").Enabled)
-                            return false;
-                        Click(dialog, "startButton");
-                        return true;
-                    },
-                    // 10000002 is there already
-                    Choose("ReplaceTerminal_BRAVADOR"),
-                    dialog =>
-                    {
-                        if (dialog != copyDialog || Find<Button>(dialog, "startButton").Text != "Start_BRAVADOR")
-                            return false;
-                        Click(dialog, "okButton");
-                        return true;
-                    });
 
                 XmlNodeCM template = host.Record("TerminalPreset", "10000001");
                 XmlNodeCM added = host.Record("TerminalPreset", "10000003");
@@ -488,6 +537,28 @@ namespace Lanlara.Tests
             }
         }
     
+        [Fact]
+        public void TerminalReplacedByTemplateCopyIsSavedAndReadBackFromTheDatabase()
+        {
+            using (var db = new TestDatabase())
+            using (var host = new Host(db: db.Connection))
+            {
+                host.StoreInDatabase();
+                host.OpenFromDatabase();
+                host.ShowWindow();
+                host.Select(host.Record("TerminalPreset", "10000001"));
+                CopyTemplate(host, "<Terminals><Terminal><TerminalId>10000002</TerminalId><Address>Lake Rd 2</Address><SerialNo>SN-022</SerialNo></Terminal></Terminals>");
+
+                // saved by the main window's Save (an error shown would stay on top), then read back
+                Form window = (Form)host.App.Window.MainWindowInstance;
+                Drive(() => host.Command("menuSave").PerformClick(), form => form == window);
+                host.OpenFromDatabase();
+                Assert.Equal(2, host.App.Document.GetNode("TerminalPreset").ChildNodes.Count);
+                XmlNodeCM replaced = host.Record("TerminalPreset", "10000002");
+                Assert.Equal(new[] { "Lake Rd 2", "SN-022", "VX520" }, new[] { Child(replaced, "Address"), Child(replaced, "SerialNo"), Child(replaced, "Model") });
+            }
+        }
+
         [Fact]
         public void SignKeyPairIsGeneratedIntoTheDatabaseOnceAndRefusedWhenThere()
         {
