@@ -121,19 +121,25 @@ namespace Lanlara.Tests
             }
 
             /// <summary>
-            /// Opens the configuration of the database again, as OpenFromDatabase does (its schema
-            /// the one read behind the check).
+            /// Opens the configuration of the database again through the program's own
+            /// OpenFromDatabase: the schema stored as an import stores a signed one (its text and its
+            /// prepared form), the database's version that of the program.
             /// </summary>
             public void OpenFromDatabase()
             {
-                XmlSchema schema = App.Document.Schema;
-                XmlWithSchemaDocument.isDataBase = true;
-                XmlDocumentCM xml = new XmlDocumentCM();
-                xml.LoadXml(new XmlWithSchemaDocument(schema, false, false, null, null).Xml.OuterXml);
-                App.Document.Create(xml, schema);
-                foreach (XmlSchemaElement dictionary in XmlWithSchemaDocument.GetDictionaries(schema))
-                    App.Document.LoadDictionary(App.Document.GetNode(dictionary.Name));
-                App.Window.Refresh();
+                DatabaseWrapper db = App.Document.DBConnection;
+                if (XmlWithSchemaDocument.LoadSchemaFromDB(db) == null)
+                {
+                    string schemaText = File.ReadAllText(App.Document.SchemaPath);
+                    db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.Empty(), xml = schemaText });
+                    System.Xml.XmlDocument prepared = new System.Xml.XmlDocument();
+                    prepared.LoadXml(schemaText);
+                    XmlWithSchemaDocument.PrepareSchemaAsXmlDocument(prepared);
+                    db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.CreateNew("1"), xml = prepared.OuterXml });
+                    db.DatabaseVersion = typeof(XmlWithSchemaDocument).Assembly.GetName().Version;
+                    db.SaveDatabaseVersion();
+                }
+                Assert.True(App.OpenFromDatabase());
             }
 
             public XmlNodeCM Record(string dictionary, string identity)
