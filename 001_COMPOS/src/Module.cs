@@ -30,7 +30,8 @@ namespace COM_POS
         static PosForm mainForm = null;
 
         /// <summary>
-        /// Created once on first access. The form's dialog loop runs on a separate thread.
+        /// Created once on first access, on a separate thread that runs the form's dialog loop (the
+        /// loop owns only the windows of its own thread, the menus' drop-downs among them).
         /// </summary>
         public static PosForm MainForm
         {
@@ -40,12 +41,11 @@ namespace COM_POS
                 {
                     if (mainForm == null)
                     {
-                        mainForm = new PosForm();
                         thread = new Thread(ThreadProc);
                         thread.Start();
-                        // Waits about 3 seconds (30 × 100 ms) before returning the form, giving
-                        // the thread time to show it.
-                        for (int i = 0; i < 30; Thread.Sleep(100), i++);
+                        // Waits about 3 seconds (30 × 100 ms), and on until the thread has created
+                        // the form, before returning the form, giving the thread time to show it.
+                        for (int i = 0; (i < 30 || mainForm == null) && thread.IsAlive; Thread.Sleep(100), i++);
                     }
                 }
                 catch (Exception e)
@@ -61,6 +61,7 @@ namespace COM_POS
         {
             try
             {
+                mainForm = new PosForm();
                 mainForm.ShowDialog();
             }
             catch (Exception e)

@@ -178,6 +178,30 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void TracksMenuDropsDownUnderItsItemAndTheCardChosenThereIsRead()
+        {
+            BRAVADORManagedMagReader reader = new POSMagReader();
+            PosForm form = Form();
+            ToolStripMenuItem tracks = Field<ToolStripMenuItem>(form, "trackMenuItem");
+            Point under = Point.Empty;
+            Rectangle shown = Rectangle.Empty;
+            OnUi(form, () =>
+            {
+                tracks.ShowDropDown();
+                under = tracks.Owner.PointToScreen(new Point(tracks.Bounds.Left, tracks.Bounds.Bottom));
+                shown = tracks.DropDown.Bounds;
+            });
+            // The drop-down opens right under the menu item.
+            Assert.True(shown.Contains(under));
+
+            ClickMenu(form, "trackMenuItem", "Test card");
+            IntPtr[] buffers = { Buffer(128), Buffer(128), Buffer(128) };
+            Assert.Equal(3, reader.GetTrack(buffers[0], buffers[1], buffers[2]));
+            Assert.Equal("4000001234567899=25121010000000000000", Marshal.PtrToStringAnsi(buffers[1]));
+            foreach (IntPtr p in buffers) Marshal.FreeHGlobal(p);
+        }
+
+        [Fact]
         public void PinEnteredOnKeypadGivesIso0PinBlockUnderKeyFromComPosXml()
         {
             BRAVADORManagedPinpad pinpad = new POSPinpad();
