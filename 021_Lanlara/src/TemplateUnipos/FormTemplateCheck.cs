@@ -1051,7 +1051,8 @@ namespace Lanlara.TemplateUnipos
 					index = i;
 				}
 			}
-			conditionsProfilesComboBox.SelectedIndex = index;
+			// With no condition groups stored nothing is selected.
+			conditionsProfilesComboBox.SelectedIndex = (groups.Length > 0) ? index : -1;
 
 			Font font = Settings.CreateFontFromString(Settings.FontString);
 			if (font != null)

@@ -70,9 +70,10 @@ namespace Lanlara.TemplateUnipos
 					}
 				}
 			}
-			// Conditions are cleared before loading, so with no groups stored the list stays empty
-			// and CurrentConditionsGroup stays null.
+			// Conditions and the current group are cleared before loading, so with no groups stored
+			// the list stays empty and CurrentConditionsGroup stays null.
 			Condition.AllConditions.Clear();
+			CurrentConditionsGroup = null;
 			LoadConditionsFromAnotherDocument(path, database);
 			if (groupConditions.Keys.Count > 0)
 			{
@@ -275,11 +276,19 @@ namespace Lanlara.TemplateUnipos
 			if (!groupConditions.ContainsKey(name))
 			{
 				List<Condition> newconds = new List<Condition>();
-				// A new group starts as a copy of the current group's conditions; this throws if
-				// CurrentConditionsGroup is null.
-				foreach(Condition cond in groupConditions[CurrentConditionsGroup])
+				// A new group starts as a copy of the current group's conditions; the first group
+				// starts empty and becomes current.
+				if (CurrentConditionsGroup == null)
 				{
-					newconds.Add(new Condition(cond.ID, cond.Value));
+					Condition.AllConditions = newconds;
+					CurrentConditionsGroup = name;
+				}
+				else
+				{
+					foreach(Condition cond in groupConditions[CurrentConditionsGroup])
+					{
+						newconds.Add(new Condition(cond.ID, cond.Value));
+					}
 				}
 				groupConditions.Add(name, newconds);
 				result = true;
