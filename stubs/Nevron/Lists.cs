@@ -144,18 +144,26 @@ namespace Nevron.UI.WinForm.Controls
         public bool CheckBoxes { get; set; }
     }
 
-    /// <summary>The items of an NComboBox: those of the combo box, read as NListBoxItems.</summary>
+    /// <summary>The items of an NComboBox: those of the combo box, read as NListBoxItems (an item of another type
+    /// as one of its text, with the object added as the Tag).</summary>
     public class NComboBoxItemCollection : IEnumerable
     {
         private readonly ComboBox owner;
         internal NComboBoxItemCollection(ComboBox owner) { this.owner = owner; }
         private ComboBox.ObjectCollection Inner { get { return ((ComboBox)owner).Items; } }
 
+        /// <summary>An object of another type read as an NListBoxItem; selecting it selects the object.</summary>
+        internal class Added : NListBoxItem
+        {
+            public Added(object item) : base(item == null ? "" : item.ToString()) { Tag = item; }
+        }
+
+        private static NListBoxItem Read(object item) { return item as NListBoxItem ?? new Added(item); }
+
         public int Count { get { return Inner.Count; } }
-        /// <summary>The item at index, as an NListBoxItem (an item of another type is shown by its text).</summary>
         public NListBoxItem this[int index]
         {
-            get { object item = Inner[index]; return item as NListBoxItem ?? new NListBoxItem(item == null ? "" : item.ToString()); }
+            get { return Read(Inner[index]); }
         }
         /// <summary>The first item shown with the given text, or null.</summary>
         public object this[string text]
@@ -168,7 +176,7 @@ namespace Nevron.UI.WinForm.Controls
         public void Remove(object item) { Inner.Remove(item); }
         public void Clear() { Inner.Clear(); }
         public bool Contains(object item) { return Inner.Contains(item); }
-        public IEnumerator GetEnumerator() { return Inner.GetEnumerator(); }
+        public IEnumerator GetEnumerator() { return Inner.Cast<object>().Select(Read).GetEnumerator(); }
 
         public NListBoxItem[] CheckedItems
         {
@@ -182,6 +190,13 @@ namespace Nevron.UI.WinForm.Controls
 
         public NComboBoxListProperties ListProperties { get; } = new NComboBoxListProperties();
         public new NComboBoxItemCollection Items { get; private set; }
+
+        /// <summary>The item selected, as added; an item read from Items selects what was added.</summary>
+        public new object SelectedItem
+        {
+            get { return base.SelectedItem; }
+            set { NComboBoxItemCollection.Added item = value as NComboBoxItemCollection.Added; base.SelectedItem = item != null ? item.Tag : value; }
+        }
 
         /// <summary>Raised before the list drops down, so that it can be filled.</summary>
         public event EventHandler BeforeDrop;

@@ -424,8 +424,8 @@ namespace Lanlara.TemplateUnipos
 					conditionsProfilesComboBox.Items.Add(inputBox.textString);
 				}
 				// The entry is selected even when AddConditionGroup refused it (for example a
-				// duplicate name), so an existing profile of that name becomes current. This
-				// matches NListBoxItem.Text, although plain strings are added.
+				// duplicate name), so an existing profile of that name becomes current. The combo box
+				// gives each added string as an NListBoxItem of that Text.
 				foreach (NListBoxItem o in conditionsProfilesComboBox.Items)
 				{
 					if (o.Text == inputBox.textString)
