@@ -125,14 +125,15 @@ namespace Lanlara.Tests
         }
 
         /// <summary>
-        /// Runs user on the dialog once it is up, from the dialog's own message loop.
+        /// Runs user on the dialog (the one that is, if told) once it is up, from the dialog's own
+        /// message loop.
         /// </summary>
-        static void WhenShown<T>(Action<T> user) where T : Form
+        static void WhenShown<T>(Action<T> user, Func<T, bool> which = null) where T : Form
         {
             EventHandler idle = null;
             idle = (s, e) =>
             {
-                T form = System.Windows.Forms.Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                T form = System.Windows.Forms.Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (which == null || which(f)));
                 if (form != null)
                 {
                     System.Windows.Forms.Application.Idle -= idle;
@@ -342,6 +343,77 @@ namespace Lanlara.Tests
             XmlDocument file = new XmlDocument();
             file.Load(Path.Combine(host.Folder, "TemplateUnipos.xml"));
             return file.DocumentElement.ChildNodes.Cast<XmlNode>().Select(n => n.Attributes["Name"].Value + "=" + n.InnerText).ToArray();
+        }
+
+        static void AddProfile(FormTemplateCheck form, string name)
+        {
+            WhenShown<Lanlara.ConfigMaster.InputBox>(box =>
+            {
+                box.Controls.OfType<TextBox>().Single().Text = name;
+                box.DialogResult = DialogResult.OK;
+            });
+            Click(form, "addGroupConditionButton");
+        }
+
+        static void RemoveProfile(FormTemplateCheck form)
+        {
+            // The confirmation is shown and answered yes; later messages are hidden again.
+            MessagesGUI.HideWindow = false;
+            WhenShown<Form>(box =>
+            {
+                MessagesGUI.HideWindow = true;
+                box.AcceptButton.PerformClick();
+            }, box => box.Modal && box.GetType() == typeof(Form));
+            Click(form, "removeGroupConditionButton");
+        }
+
+        [Fact]
+        public void ProfilesAreAddedAndRemovedWhereNoConditionGroupsAreStored()
+        {
+            using (Host host = new Host())
+            {
+                File.Delete(Path.Combine(host.Folder, "TemplateUnipos.xml"));
+                host.LoadPlugIn();
+                string[] shown = null;
+                host.EditReceipt(form =>
+                {
+                    SetRawMode(form, false);
+                    ComboBox profiles = Field<ComboBox>(form, "conditionsProfilesComboBox");
+                    RichTextBox text = Field<RichTextBox>(form, "templateRichTextBox");
+                    string rendered = text.Text;
+                    Assert.Empty(profiles.Items);
+
+                    // Each profile added becomes current, and the text is rendered with it.
+                    AddProfile(form, "First");
+                    Assert.Equal("First", profiles.SelectedItem);
+                    Assert.Equal(rendered, text.Text);
+                    AddProfile(form, "Second");
+                    Assert.Equal("Second", profiles.SelectedItem);
+                    Assert.Equal(rendered, text.Text);
+                    // A name taken selects that profile.
+                    AddProfile(form, "First");
+                    Assert.Equal("First", profiles.SelectedItem);
+
+                    // The current profile is removed once the user says yes.
+                    RemoveProfile(form);
+                    shown = profiles.Items.Cast<object>().Select(o => o.ToString()).ToArray();
+                    Assert.Equal(rendered, text.Text);
+                    Click(form, "okButton");
+                });
+                Assert.Equal(new[] { "Second" }, shown);
+                Assert.Equal(new[] { "Second=" }, Groups(host));
+
+                // A profile removed in an editor closed without OK stays stored.
+                host.EditReceipt(form =>
+                {
+                    AddProfile(form, "Third");
+                    Field<ComboBox>(form, "conditionsProfilesComboBox").SelectedItem = "Second";
+                    RemoveProfile(form);
+                    Click(form, "cancelButton");
+                });
+                host.App.UnloadPlugins();
+                Assert.Equal(new[] { "Second=" }, Groups(host));
+            }
         }
 
         [Fact]

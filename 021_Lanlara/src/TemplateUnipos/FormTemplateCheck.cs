@@ -409,9 +409,12 @@ namespace Lanlara.TemplateUnipos
 		private void conditionsProfilesComboBox_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			// Switching the profile changes the condition values used to render the text, so the
-			// text is redrawn.
-			TemplatePluginSettings.ChangeConditionsGroup((string)conditionsProfilesComboBox.SelectedItem);
-			propertyGrid_PropertyValueChanged(null, null);
+			// text is redrawn; a change to no selection (a profile removed) is ignored.
+			if (conditionsProfilesComboBox.SelectedItem != null)
+			{
+				TemplatePluginSettings.ChangeConditionsGroup((string)conditionsProfilesComboBox.SelectedItem);
+				propertyGrid_PropertyValueChanged(null, null);
+			}
 		}
 
 		private void addGroupConditionButton_Click(object sender, EventArgs e)
@@ -1076,6 +1079,12 @@ namespace Lanlara.TemplateUnipos
 					string.Join("\r\n", templateRichTextBox.Lines) :
 					CreateTemplateHelper();
 				TemplatePluginSettings.Save(Util.GetFolder(document.SchemaPath), document.DBConnection);
+			}
+			else
+			{
+				// The stored settings and profiles are read back, so that unloading the plug-in
+				// does not write the changes of an editor closed without OK.
+				TemplatePluginSettings.Load(Util.GetFolder(document.SchemaPath), document.DBConnection);
 			}
 			return save;
 		}
