@@ -409,9 +409,12 @@ namespace Lanlara.TemplateUnipos
 		private void conditionsProfilesComboBox_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			// Switching the profile changes the condition values used to render the text, so the
-			// text is redrawn.
-			TemplatePluginSettings.ChangeConditionsGroup((string)conditionsProfilesComboBox.SelectedItem);
-			propertyGrid_PropertyValueChanged(null, null);
+			// text is redrawn; a change to no selection (a profile removed) is ignored.
+			if (conditionsProfilesComboBox.SelectedItem != null)
+			{
+				TemplatePluginSettings.ChangeConditionsGroup((string)conditionsProfilesComboBox.SelectedItem);
+				propertyGrid_PropertyValueChanged(null, null);
+			}
 		}
 
 		private void addGroupConditionButton_Click(object sender, EventArgs e)
@@ -424,8 +427,8 @@ namespace Lanlara.TemplateUnipos
 					conditionsProfilesComboBox.Items.Add(inputBox.textString);
 				}
 				// The entry is selected even when AddConditionGroup refused it (for example a
-				// duplicate name), so an existing profile of that name becomes current. This
-				// matches NListBoxItem.Text, although plain strings are added.
+				// duplicate name), so an existing profile of that name becomes current. The combo box
+				// gives each added string as an NListBoxItem of that Text.
 				foreach (NListBoxItem o in conditionsProfilesComboBox.Items)
 				{
 					if (o.Text == inputBox.textString)
@@ -1051,7 +1054,8 @@ namespace Lanlara.TemplateUnipos
 					index = i;
 				}
 			}
-			conditionsProfilesComboBox.SelectedIndex = index;
+			// With no condition groups stored nothing is selected.
+			conditionsProfilesComboBox.SelectedIndex = (groups.Length > 0) ? index : -1;
 
 			Font font = Settings.CreateFontFromString(Settings.FontString);
 			if (font != null)
@@ -1075,6 +1079,12 @@ namespace Lanlara.TemplateUnipos
 					string.Join("\r\n", templateRichTextBox.Lines) :
 					CreateTemplateHelper();
 				TemplatePluginSettings.Save(Util.GetFolder(document.SchemaPath), document.DBConnection);
+			}
+			else
+			{
+				// The stored settings and profiles are read back, so that unloading the plug-in
+				// does not write the changes of an editor closed without OK.
+				TemplatePluginSettings.Load(Util.GetFolder(document.SchemaPath), document.DBConnection);
 			}
 			return save;
 		}
