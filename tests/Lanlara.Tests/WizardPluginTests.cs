@@ -401,6 +401,9 @@ namespace Lanlara.Tests
             tree.SelectedNode = NodeOf("T1");
             tree.ToggleNode(NodeOf("T2"), true);
             tree.ToggleNode(NodeOf("T4"), true);
+            // the save dialog's file types come from the program's messages, in the language Program.Start selects
+            Messages.Language = Settings.Language;
+            string report = Path.Combine(folder, "report.txt"), log = null;
 
             bool finished = false;
             using (new Answering(form =>
@@ -414,8 +417,19 @@ namespace Lanlara.Tests
                     Click(form, "forwardButton");
                     Controls<NTextBox>(Controls<Control>(form).First(c => c.Name == "parametersControl")).First().Text = "9000";
                     Click(form, "forwardButton");
+                    Click(form, "saveReportButton");
+                    log = Controls<RichTextBox>(form).First(c => c.Name == "loggingTextBox").Text;
                     Click(form, "forwardButton");
                     finished = form.DialogResult == DialogResult.OK;
+                    return true;
+                }
+                if (form.GetType().Name == "DialogForm")
+                {
+                    // the save dialog, turned to the home folder from Mono's Desktop where it may open (~/Desktop
+                    // need not exist); the second plain combo box is the file name's (the first, the file types)
+                    typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Controls<Control>(form).First(c => c.Text == "Personal"), new object[] { EventArgs.Empty });
+                    Controls<ComboBox>(form).Where(c => c.GetType() == typeof(ComboBox)).ElementAt(1).Text = report;
+                    form.AcceptButton.PerformClick();
                     return true;
                 }
                 AnswerMessage(form, "Yes");
@@ -430,6 +444,7 @@ namespace Lanlara.Tests
             foreach (string terminal in new[] { "T1", "T2", "T4" })
                 Assert.Equal("9000", XmlWithSchemaDocument.GetNode(Record(doc, terminal), "Port").InnerText);
             Assert.Equal("8080", XmlWithSchemaDocument.GetNode(Record(doc, "T3"), "Port").InnerText);
+            Assert.Equal(log, File.ReadAllText(report));
         }
 
         /// <summary>
