@@ -480,9 +480,10 @@ namespace Lanlara.Tests
 
         /// <summary>
         /// Template copy of the selected terminal for the terminals of the file (in a folder chosen
-        /// in the dialog); a terminal that is there already is replaced.
+        /// in the dialog, or the file itself chosen in its open dialog); a terminal that is there
+        /// already is replaced.
         /// </summary>
-        private static void CopyTemplate(Host host, string terminals)
+        private static void CopyTemplate(Host host, string terminals, bool chooseFile = false)
         {
             string templates = Path.Combine(host.Folder, "templates");
             Directory.CreateDirectory(templates);
@@ -494,11 +495,15 @@ namespace Lanlara.Tests
                     if (!Is(dialog, "TerminalTemplateCopyDialog"))
                         return false;
                     copyDialog = dialog;
-                    SetField(dialog, "selectedFolder", templates);
+                    if (chooseFile)
+                        Find<RadioButton>(dialog, "selectFilesRadioButton").Checked = true;
+                    else
+                        SetField(dialog, "selectedFolder", templates);
                     Post(dialog, "selectButton");
                     return true;
                 },
-                AcceptFolderBrowser,
+                // the open dialog starts where a file dialog was last used, which may be gone: the folder first
+                chooseFile ? (Func<Form, bool>)(form => SaveAs(templates)(form) && SaveAs(Path.Combine(templates, "terminals.xml"))(form)) : AcceptFolderBrowser,
                 dialog =>
                 {
                     if (dialog != copyDialog || !Find<Button>(dialog, "startButton").Enabled)
@@ -521,12 +526,15 @@ namespace Lanlara.Tests
         {
             using (var host = new Host())
             {
+                // the file types of the open dialog come from the program's messages, in the language
+                // that Program.Start selects from the settings
+                Messages.Language = Settings.Language;
                 host.ShowWindow();
                 host.Select(host.Record("TerminalPreset", "10000001"));
                 CopyTemplate(host,
                     "<Terminals><Terminal><TerminalId>10000003</TerminalId><Address>Hill Rd 3</Address><SerialNo>SN-003</SerialNo>" +
                     "<RegisteredTerminal><VirtualPOSID>POS003</VirtualPOSID><WKeyTPK>11112222333344445555666677778888</WKeyTPK><WKeyTDK>AAAABBBBCCCCDDDD</WKeyTDK></RegisteredTerminal></Terminal>" +
-                    "<Terminal><TerminalId>10000002</TerminalId><Address>Lake Rd 2</Address><SerialNo>SN-022</SerialNo></Terminal></Terminals>");
+                    "<Terminal><TerminalId>10000002</TerminalId><Address>Lake Rd 2</Address><SerialNo>SN-022</SerialNo></Terminal></Terminals>", true);
 
                 XmlNodeCM template = host.Record("TerminalPreset", "10000001");
                 XmlNodeCM added = host.Record("TerminalPreset", "10000003");
@@ -604,7 +612,7 @@ namespace Lanlara.Tests
         }
     
         /// <summary>
-        /// The file name typed into the save dialog, then Save.
+        /// The file name typed into the save (or open) dialog, then Save (Open: a folder typed is opened).
         /// </summary>
         private static Func<Form, bool> SaveAs(string fileName)
         {
