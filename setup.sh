@@ -36,6 +36,9 @@ Username=lanlara
 Password=lanlara
 INI
 
+# Mono's file dialogs open in the folder last used, and in the desktop folder when that one is gone
+mkdir -p "$HOME/Desktop"
+
 # Native stand-ins, then the solution
 if ls stubs/native/*.c >/dev/null 2>&1; then
   for c in stubs/native/*.c; do

@@ -502,8 +502,7 @@ namespace Lanlara.Tests
                     Post(dialog, "selectButton");
                     return true;
                 },
-                // the open dialog starts where a file dialog was last used, which may be gone: the folder first
-                chooseFile ? (Func<Form, bool>)(form => SaveAs(templates)(form) && SaveAs(Path.Combine(templates, "terminals.xml"))(form)) : AcceptFolderBrowser,
+                chooseFile ? SaveAs(Path.Combine(templates, "terminals.xml")) : AcceptFolderBrowser,
                 dialog =>
                 {
                     if (dialog != copyDialog || !Find<Button>(dialog, "startButton").Enabled)
@@ -612,7 +611,7 @@ namespace Lanlara.Tests
         }
     
         /// <summary>
-        /// The file name typed into the save (or open) dialog, then Save (Open: a folder typed is opened).
+        /// The file name typed into the save (or open) dialog, then Save (or Open).
         /// </summary>
         private static Func<Form, bool> SaveAs(string fileName)
         {

@@ -425,9 +425,7 @@ namespace Lanlara.Tests
                 }
                 if (form.GetType().Name == "DialogForm")
                 {
-                    // the save dialog, turned to the home folder from Mono's Desktop where it may open (~/Desktop
-                    // need not exist); the second plain combo box is the file name's (the first, the file types)
-                    typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Controls<Control>(form).First(c => c.Text == "Personal"), new object[] { EventArgs.Empty });
+                    // the save dialog: the second plain combo box is the file name's (the first, the file types)
                     Controls<ComboBox>(form).Where(c => c.GetType() == typeof(ComboBox)).ElementAt(1).Text = report;
                     form.AcceptButton.PerformClick();
                     return true;
