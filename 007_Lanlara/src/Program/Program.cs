@@ -27,7 +27,6 @@ namespace Lanlara.ConfigMaster
                 {
                     application.LoadPlugins(Util.GetProgramFolder());
                     System.Windows.Forms.Application.Run((Form)application.Window.MainWindowInstance);
-                    application.UnloadPlugins();
                 }
             }
             finally
