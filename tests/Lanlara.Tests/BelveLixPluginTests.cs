@@ -131,11 +131,7 @@ namespace Lanlara.Tests
                 if (XmlWithSchemaDocument.LoadSchemaFromDB(db) == null)
                 {
                     string schemaText = File.ReadAllText(App.Document.SchemaPath);
-                    db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.Empty(), xml = schemaText });
-                    System.Xml.XmlDocument prepared = new System.Xml.XmlDocument();
-                    prepared.LoadXml(schemaText);
-                    XmlWithSchemaDocument.PrepareSchemaAsXmlDocument(prepared);
-                    db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.CreateNew("1"), xml = prepared.OuterXml });
+                    ConfigManagerTests.StoreSchemaAsImported(db, schemaText);
                     db.DatabaseVersion = typeof(XmlWithSchemaDocument).Assembly.GetName().Version;
                     db.SaveDatabaseVersion();
                 }

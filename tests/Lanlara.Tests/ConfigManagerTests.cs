@@ -241,11 +241,7 @@ namespace Lanlara.Tests
             db = new DatabaseWrapper();
             db.Open("DSN=Lanlara;Database=" + database + ";");
             string schemaText = File.ReadAllText(Path.Combine(DataFolder, "Sample.xsd"));
-            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.Empty(), xml = schemaText });
-            System.Xml.XmlDocument prepared = new System.Xml.XmlDocument();
-            prepared.LoadXml(schemaText);
-            XmlWithSchemaDocument.PrepareSchemaAsXmlDocument(prepared);
-            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.CreateNew("1"), xml = prepared.OuterXml });
+            StoreSchemaAsImported(db, schemaText);
             XmlDocumentCM xml = new XmlDocumentCM();
             xml.Load(Path.Combine(DataFolder, "Sample.xml"));
             foreach (XmlNodeCM dictionary in xml.DocumentElement.ChildNodes)
@@ -255,6 +251,19 @@ namespace Lanlara.Tests
                     db.SaveNode(new ConfigDBRecord { Id = XmlWithSchemaDocument.GetRecordAnchor(record), tableName = dictionary.Name, identity = identities ? record.FirstChild.InnerText : null, xml = record.OuterXml });
             }
             return db;
+        }
+
+        /// <summary>
+        /// The schema stored in the database as an import stores a signed one: its text and its prepared
+        /// form, which OpenFromDatabase reads.
+        /// </summary>
+        internal static void StoreSchemaAsImported(DatabaseWrapper db, string schemaText)
+        {
+            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.Empty(), xml = schemaText });
+            System.Xml.XmlDocument prepared = new System.Xml.XmlDocument();
+            prepared.LoadXml(schemaText);
+            XmlWithSchemaDocument.PrepareSchemaAsXmlDocument(prepared);
+            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.CreateNew("1"), xml = prepared.OuterXml });
         }
 
         /// <summary>

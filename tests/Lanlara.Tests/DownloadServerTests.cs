@@ -69,11 +69,7 @@ namespace Lanlara.Tests
             var db = new DatabaseWrapper();
             db.Open(dsn);
             string schemaText = File.ReadAllText(schemaPath);
-            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.Empty(), xml = schemaText });
-            var prepared = new XmlDocument();
-            prepared.LoadXml(schemaText);
-            XmlWithSchemaDocument.PrepareSchemaAsXmlDocument(prepared);
-            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.CreateNew("1"), xml = prepared.OuterXml });
+            ConfigManagerTests.StoreSchemaAsImported(db, schemaText);
 
             XmlSchema schema = XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(schemaPath);
             var doc = new XmlWithSchemaDocument(false, false, null, null);

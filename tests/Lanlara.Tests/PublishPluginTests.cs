@@ -118,11 +118,7 @@ namespace Lanlara.Tests
         private void FillDatabase()
         {
             string schemaText = File.ReadAllText(Path.Combine(DataFolder, "Publish.xsd"));
-            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.Empty(), xml = schemaText });
-            var prepared = new XmlDocument();
-            prepared.LoadXml(schemaText);
-            XmlWithSchemaDocument.PrepareSchemaAsXmlDocument(prepared);
-            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.CreateNew("1"), xml = prepared.OuterXml });
+            ConfigManagerTests.StoreSchemaAsImported(db, schemaText);
 
             var xml = new XmlDocumentCM();
             xml.Load(Path.Combine(DataFolder, "Publish.xml"));
