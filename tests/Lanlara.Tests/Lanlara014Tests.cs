@@ -248,6 +248,8 @@ namespace Lanlara.Tests
             string messages = NewFolder("messages014");
             File.WriteAllText(Path.Combine(messages, "Messages014.xml"),
                 "<Messages><English language=\"en\"><RequestToServer_Util>#{1} {2} {3}</RequestToServer_Util></English></Messages>");
+            // the shipped messages loaded first, as in the programs (a file loaded before them stops their loading)
+            Messages.Get("TXTFilter");
             Messages.LoadFromFolder(messages, false);
             Messages.Language = "en";
             int port = FreePort();

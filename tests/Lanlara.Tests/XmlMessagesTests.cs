@@ -16,6 +16,8 @@ namespace Lanlara.Tests
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "MessagesTest.xml"),
                 "<Messages><English language=\"en\"><TestGreeting>Hello, {0}</TestGreeting></English></Messages>");
+            // the shipped messages loaded first, as in the programs (a file loaded before them stops their loading)
+            Messages.Get("TXTFilter");
             Messages.LoadFromFolder(folder, false);
             Messages.Language = "en";
             Assert.Equal("Hello, {0}", Messages.Get("TestGreeting"));
