@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Xml;
+using Lanlara.ConfigMaster;
+using Lanlara.ConfigMaster.Automation;
 using Lanlara.Xml;
 using Xunit;
 
@@ -31,6 +34,38 @@ namespace Lanlara.Tests
             Messages.Get("AnyKey");
             AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("MessagesTestDynamic"), AssemblyBuilderAccess.Run);
             Assert.Equal("AnyKey", Messages.Get("AnyKey"));
+        }
+
+        /// <summary>
+        /// The security as its Load makes it in file mode, with its schema read behind the signature check,
+        /// and the language Program.Start selects; the row AddUser writes is read back from the users' file.
+        /// </summary>
+        [Fact]
+        public void AuditRowOfAddedUserNamesTheUser()
+        {
+            string path = Path.GetTempFileName(), securityFile = Util.GetProgramFolder() + "ConfigManagerSecurity.xml";
+            File.Delete(securityFile);
+            try
+            {
+                using (Stream resource = ResourceLibrary.ResourceLibrary.GetResource("Lanlara.ResourceLibrary.Schemas.ConfigManagerSecurity.xsd"))
+                using (FileStream file = File.Create(path))
+                    resource.CopyTo(file);
+                var security = new ConfigManagerSecurity(null) { LoggingNeeded = true };
+                var doc = new XmlWithSchemaDocument(XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(path), false, false, security, null) { ExpandAnchorRefs = false };
+                typeof(ConfigManagerSecurity).GetField("doc", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(security, doc);
+                typeof(ConfigManagerSecurity).GetMethod("LoadHelper", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(security, null);
+                Messages.Language = Settings.Language;
+
+                security.AddUser("olga");
+                XmlDocument users = new XmlDocument();
+                users.Load(securityFile);
+                Assert.Contains("olga", users.GetElementsByTagName("LogText")[0].InnerText);
+            }
+            finally
+            {
+                File.Delete(path);
+                File.Delete(securityFile);
+            }
         }
     }
 }
