@@ -179,8 +179,11 @@ namespace Lanlara.Update
                             break;
                         }
                     }
-                    result = rollbackVersion != null && File.Exists(Util.GetTempFolder("Rollbacks", false) + rollbackVersion + @"\" + updateName);
-                    if (result) pathToRollback.Add(Util.GetTempFolder("Rollbacks", false) + rollbackVersion + @"\" + updateName);
+                    // The rollback file of that name, whatever its case (the database store upper-cases names)
+                    var rollbackPath = rollbackVersion == null ? null : Array.Find(Directory.GetFiles(Util.GetTempFolder("Rollbacks", false) + rollbackVersion),
+                        f => string.Equals(Path.GetFileName(f), updateName, StringComparison.OrdinalIgnoreCase));
+                    result = rollbackPath != null;
+                    if (result) pathToRollback.Add(rollbackPath);
                 }
             }
             catch (Exception ex)

@@ -80,20 +80,21 @@ static class App
             try
             {
                 Util.GetTempFolder("Rollbacks", true);
-                // Files in the database store go by upper-case names; Lanlara.Update looks them up so
-                BuildApp(program, "1.0.0.0", "TESTAPP.EXE");
+                // Files in the database store go by upper-case names; the program asks for its update and rollback by its own name
+                BuildApp(program, "1.0.0.0");
                 foreach (var dll in Directory.GetFiles(Path.GetDirectoryName(typeof(Lanlara.Update.Update).Assembly.Location), "*.dll"))
                     File.Copy(dll, Path.Combine(program, Path.GetFileName(dll)));
                 var db = new DatabaseWrapper();
                 db.Open("DSN=Lanlara;Database=" + database + ";");
                 foreach (var version in new[] { "2.0.0.0", "3.0.0.0" })
                 {
-                    BuildApp(Path.Combine(root, version), version, "TESTAPP.EXE");
+                    BuildApp(Path.Combine(root, version), version);
                     db.SaveFile("TESTAPP.EXE", File.ReadAllBytes(Path.Combine(root, version, "TestApp.exe")), false);
                     RunAndWaitForRestart(program, "DSN=Lanlara;Database=" + database + ";", version);
                 }
                 db.Close();
                 RunAndWaitForRestart(program, "rollback", "2.0.0.0");
+                Assert.Equal(File.ReadAllBytes(Path.Combine(root, "2.0.0.0", "TestApp.exe")), File.ReadAllBytes(Path.Combine(program, "TestApp.exe")));
             }
             finally
             {
