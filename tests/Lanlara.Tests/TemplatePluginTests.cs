@@ -180,6 +180,32 @@ namespace Lanlara.Tests
             return null;
         }
 
+        // The item of the current line's property in the editor's property grid.
+        static GridItem LineItem(FormTemplateCheck form, string name)
+        {
+            GridItem root = Field<PropertyGrid>(form, "propertyGrid").SelectedGridItem;
+            while (root.Parent != null)
+                root = root.Parent;
+            return Item(root, name);
+        }
+
+        /// <summary>
+        /// The current line's conditions are edited in the property grid: user acts on the list
+        /// the drop-down offers.
+        /// </summary>
+        static void EditLineConditions(FormTemplateCheck form, Action<CheckedListBox> user)
+        {
+            PropertyGrid grid = Field<PropertyGrid>(form, "propertyGrid");
+            GridItem conditions = LineItem(form, "Conditions");
+            UITypeEditor editor = (UITypeEditor)conditions.PropertyDescriptor.GetEditor(typeof(UITypeEditor));
+            object value = editor.EditValue((ITypeDescriptorContext)conditions, new DropDown(control =>
+                user(control.Controls.OfType<CheckedListBox>().Single())), conditions.Value);
+            object old = conditions.Value;
+            conditions.PropertyDescriptor.SetValue(((TemplateLine)grid.SelectedObject).LineProperty, value);
+            typeof(PropertyGrid).GetMethod("OnPropertyValueChanged", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(grid, new object[] { new PropertyValueChangedEventArgs(conditions, old) });
+        }
+
         [Fact]
         public void LineWithConditionAddedInTheEditorIsSavedToTheTemplateNode()
         {
@@ -196,21 +222,8 @@ namespace Lanlara.Tests
                     text.SelectionStart = 0;
 
                     // Its conditions are edited in the property grid: condition 11 is ticked.
-                    PropertyGrid grid = Field<PropertyGrid>(form, "propertyGrid");
-                    GridItem root = grid.SelectedGridItem;
-                    while (root.Parent != null)
-                        root = root.Parent;
-                    GridItem conditions = Item(root, "Conditions");
-                    UITypeEditor editor = (UITypeEditor)conditions.PropertyDescriptor.GetEditor(typeof(UITypeEditor));
-                    object value = editor.EditValue((ITypeDescriptorContext)conditions, new DropDown(control =>
-                    {
-                        CheckedListBox list = control.Controls.OfType<CheckedListBox>().Single();
-                        list.SetItemChecked(list.Items.Cast<Condition>().ToList().FindIndex(c => c.ID == "11"), true);
-                    }), conditions.Value);
-                    object old = conditions.Value;
-                    conditions.PropertyDescriptor.SetValue(((TemplateLine)grid.SelectedObject).LineProperty, value);
-                    typeof(PropertyGrid).GetMethod("OnPropertyValueChanged", BindingFlags.Instance | BindingFlags.NonPublic)
-                        .Invoke(grid, new object[] { new PropertyValueChangedEventArgs(conditions, old) });
+                    EditLineConditions(form, list =>
+                        list.SetItemChecked(list.Items.Cast<Condition>().ToList().FindIndex(c => c.ID == "11"), true));
 
                     Click(form, "okButton");
                 });
@@ -373,8 +386,12 @@ namespace Lanlara.Tests
             using (Host host = new Host())
             {
                 File.Delete(Path.Combine(host.Folder, "TemplateUnipos.xml"));
+                // The sample's terminal is given its registered terminal's ID, where the editor reads it.
+                XmlNodeCM terminal = host.App.Document.GetNode("TerminalPreset").FirstChild;
+                terminal.AppendChild(terminal.LoadXml("<PossessorLinks><PossessorLink><TerminalProfileLinks><TerminalProfileLink><RegisteredTerminals>" +
+                    "<RegisteredTerminal><VirtualPOSID>T-0009</VirtualPOSID></RegisteredTerminal></RegisteredTerminals></TerminalProfileLink></TerminalProfileLinks></PossessorLink></PossessorLinks>"));
                 host.LoadPlugIn();
-                string[] shown = null;
+                string[] shown = null, offered = null;
                 host.EditReceipt(form =>
                 {
                     SetRawMode(form, false);
@@ -387,6 +404,17 @@ namespace Lanlara.Tests
                     AddProfile(form, "First");
                     Assert.Equal("First", profiles.SelectedItem);
                     Assert.Equal(rendered, text.Text);
+                    // The first profile offers a line the conditions that the editor fills from the
+                    // terminal chosen, and the next one starts as its copy.
+                    EditLineConditions(form, list => offered = list.Items.Cast<Condition>().Select(c => c.ID).ToArray());
+                    WhenShown<SelectTerminalForm>(select =>
+                    {
+                        Field<ListBox>(select, "terminalsListBox").SelectedIndex = 0;
+                        Click(select, "okButton");
+                    });
+                    Click(form, "loadConditionsFromDocumentButton");
+                    Assert.Equal(rendered + "Main street 1", text.Text);
+                    rendered = text.Text;
                     AddProfile(form, "Second");
                     Assert.Equal("Second", profiles.SelectedItem);
                     Assert.Equal(rendered, text.Text);
@@ -400,19 +428,26 @@ namespace Lanlara.Tests
                     Assert.Equal(rendered, text.Text);
                     Click(form, "okButton");
                 });
+                Assert.Equal(new[] { "11", "25", "24", "29", "13", "10", "23" }, offered);
                 Assert.Equal(new[] { "Second" }, shown);
-                Assert.Equal(new[] { "Second=" }, Groups(host));
+                string[] stored = Groups(host);
+                Assert.Matches(@"^Second=11\|T-0009\|25\|Main street 1\|24\|\|29\|\|13\|\|10\|\d\d:\d\d\|23\|\d\d\.\d\d\.\d\d\|$", stored.Single());
 
-                // A profile removed in an editor closed without OK stays stored.
+                // Reopened, the editor reads the values back; a profile removed in an editor closed
+                // without OK stays stored.
+                string[] values = null;
                 host.EditReceipt(form =>
                 {
+                    values = ((System.Collections.Generic.List<Condition>)LineItem(form, "AllConditions").Value)
+                        .Where(c => c.ID == "11" || c.ID == "25").Select(c => c.Value).ToArray();
                     AddProfile(form, "Third");
                     Field<ComboBox>(form, "conditionsProfilesComboBox").SelectedItem = "Second";
                     RemoveProfile(form);
                     Click(form, "cancelButton");
                 });
                 host.App.UnloadPlugins();
-                Assert.Equal(new[] { "Second=" }, Groups(host));
+                Assert.Equal(new[] { "T-0009", "Main street 1" }, values);
+                Assert.Equal(stored, Groups(host));
             }
         }
 

@@ -277,9 +277,10 @@ namespace Lanlara.TemplateUnipos
 			{
 				List<Condition> newconds = new List<Condition>();
 				// A new group starts as a copy of the current group's conditions; the first group
-				// starts empty and becomes current.
+				// starts with the conditions the editor fills from a terminal, and becomes current.
 				if (CurrentConditionsGroup == null)
 				{
+					newconds.AddRange(Array.ConvertAll(new string[] { "11", "25", "24", "29", "13", "10", "23" }, id => new Condition(id)));
 					Condition.AllConditions = newconds;
 					CurrentConditionsGroup = name;
 				}
