@@ -259,7 +259,7 @@ namespace Lanlara.Tests
         }
 
         [Fact]
-        public void LoginDialogLogsInAfterCountedWrongPasswordsAndBlocksAtTheLimit()
+        public void LoginDialogLogsInAfterCountedWrongPasswordsAndBlocksAtTheLimitForTheNextStartToo()
         {
             ConfigManagerSecurity security = CreateOperator("Secret12");
             security.GetUser("ivan").PasswordMaxRetryCount = 2;
@@ -273,6 +273,7 @@ namespace Lanlara.Tests
                 Assert.Throws<LoginException>(() => security.Login());
             Assert.True(security.GetUser("ivan").Blocked);
             Assert.False(security.IsLogged);
+            Assert.True(LoadSecurity().GetUser("ivan").Blocked);
         }
 
         /// <summary>

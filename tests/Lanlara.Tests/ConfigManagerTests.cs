@@ -162,6 +162,27 @@ namespace Lanlara.Tests
             Assert.Empty(((XmlTree.XmlTree)application.Window.GetControl("tree")).Nodes);
         }
 
+        [Fact]
+        public void StartTakesTheLanguageOfTheDatabasesMessagesAndGoesOnPastAnUnknownOne()
+        {
+            AdminExecute("CREATE DATABASE " + database);
+            db = new DatabaseWrapper();
+            db.Open("DSN=Lanlara;Database=" + database + ";");
+            db.SaveFile("MessagesEo.xml", System.Text.Encoding.UTF8.GetBytes("<Messages><Esperanto language=\"eo\"><Save>Konservi</Save></Esperanto></Messages>"), false);
+            File.WriteAllText(Settings.SettingsPath, "<Settings><Storage>Database</Storage><RecentDSN>DSN=Lanlara;Database=" + database + ";</RecentDSN><Language>eo</Language></Settings>");
+            try
+            {
+                Program.Start();
+                Assert.Equal("eo", Messages.Language);
+                File.WriteAllText(Settings.SettingsPath, "<Settings><Storage>File</Storage><Language>de</Language></Settings>");
+                Assert.NotNull(Program.Start());
+            }
+            finally
+            {
+                Messages.Language = "en";
+            }
+        }
+
         /// <summary>
         /// The DLLs of the plug-ins 021 and 022 beside ConfigManager.exe (copied from the tests' folder,
         /// where the project references put them); the sample's terminals name 021 in Lanlara:Plugin.
@@ -370,22 +391,49 @@ namespace Lanlara.Tests
             ((Form)window.MainWindowInstance).Dispose();
         }
 
+        /// <summary>
+        /// The file menu's Import of a file holding the text.
+        /// </summary>
+        private static void Import(Window window, string text)
+        {
+            string file = Path.GetTempFileName() + ".xml";
+            File.WriteAllText(file, text);
+            using (AnswerDialogs(Type(file)))
+                Click(window, "menuImport");
+            File.Delete(file);
+        }
+
         [Fact]
         public void ImportOfTheFileMenuAddsTheFilesRecordsToTheSelectedDictionary()
         {
-            string file = Path.GetTempFileName() + ".xml";
-            File.WriteAllText(file, "<Configuration schemaName=\"Sample\"><Terminals><Terminal><Name>T3</Name><Port>8082</Port><Flags>00</Flags><Group AnchorRef=\"1001\" /></Terminal></Terminals></Configuration>");
             Lanlara.ConfigMaster.Automation.Application application = SampleInWindow();
             Window window = application.Window;
             XmlTree.XmlTree tree = (XmlTree.XmlTree)window.GetControl("tree");
             tree.SelectedNode = Find(tree.Nodes, "Terminals");
 
-            using (AnswerDialogs(Type(file)))
-                Click(window, "menuImport");
-            File.Delete(file);
+            Import(window, "<Configuration schemaName=\"Sample\"><Terminals><Terminal><Name>T3</Name><Port>8082</Port><Flags>00</Flags><Group AnchorRef=\"1001\" /></Terminal></Terminals></Configuration>");
             Assert.Equal(3, application.Document.GetNode("Terminals").ChildNodes.Count);
             Assert.NotNull(Find(tree.Nodes, "T3"));
             ((Form)window.MainWindowInstance).Dispose();
+        }
+
+        [Fact]
+        public void ImportOfAFileThatIsNotXmlThenSaveKeepsTheRecordsReferences()
+        {
+            Lanlara.ConfigMaster.Automation.Application application = SampleInWindow();
+            Document doc = application.Document;
+            doc.XmlPath = Path.GetTempFileName();
+            doc.SetValue(XmlWithSchemaDocument.GetNode(doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T2"), "Port"), "9090");
+            Import(application.Window, "not XML");
+            Click(application.Window, "menuSave");
+            ((Form)application.Window.MainWindowInstance).Dispose();
+
+            XmlDocumentCM xml = new XmlDocumentCM();
+            xml.Load(doc.XmlPath);
+            File.Delete(doc.XmlPath);
+            doc.Create(xml, XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(Path.Combine(DataFolder, "Sample.xsd")));
+            XmlNodeCM group = XmlWithSchemaDocument.GetNode(doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T1"), "Group");
+            Assert.Same(doc.FindNodeByIdentity(doc.GetNode("Groups"), "Shops"), XmlWithSchemaDocument.FindAnchor(doc.Xml.DocumentElement, XmlWithSchemaDocument.GetRecordAnchorRef(group)));
         }
 
         [Fact]
@@ -452,6 +500,23 @@ namespace Lanlara.Tests
             foreach (Window window in windows)
                 ((Form)window.MainWindowInstance).Dispose();
             other.Close();
+        }
+
+        [Fact]
+        public void SaveOfASixthTerminalRefusedByTheLicenceShowsSaveError()
+        {
+            Lanlara.ConfigMaster.Automation.Application application = Shown(SampleDatabase(true));
+            Assert.True(application.OpenFromDatabase());
+            Document doc = application.Document;
+            for (int i = 3; i <= 6; i++)
+                doc.AddNodeClone(doc.GetNode("Terminals"), doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T1"), "Name", "T" + i);
+
+            MessagesGUI.HideWindow = false;
+            List<string> messages = new List<string>();
+            using (AnswerDialogs(Press("OK", messages)))
+                Click(application.Window, "menuSave");
+            Assert.Equal(new[] { Messages.Get("SaveError") }, messages);
+            ((Form)application.Window.MainWindowInstance).Dispose();
         }
 
         [Fact]

@@ -1243,6 +1243,7 @@ namespace Lanlara.ConfigMaster
                             }
                         }
 
+                        Save();
                         Lanlara.Xml.MessagesGUI.MessageBox(null, Lanlara.Xml.Messages.Get("ErrorUserBlocked"),
                                                               Lanlara.Xml.Messages.Get("Error"), MessageBoxButtons.OK,
                                                               MessageBoxIcon.Error);

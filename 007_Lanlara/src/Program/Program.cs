@@ -37,11 +37,10 @@ namespace Lanlara.ConfigMaster
 
         /// <summary>
         /// The database of the settings' DSN when configurations are kept there, its messages over
-        /// the program's own, and the Application with its main window.
+        /// the program's own, the settings' language among them, and the Application with its main window.
         /// </summary>
         public static Application Start()
         {
-            Messages.Language = Settings.Language;
             Log.Write(Messages.Get("FullProgramName"));
             DatabaseWrapper db = null;
             if (Settings.Storage == Settings.StorageType.Database)
@@ -61,6 +60,15 @@ namespace Lanlara.ConfigMaster
                     MessagesGUI.DisplayError(ex.Message);
                     db = null;
                 }
+            }
+            try
+            {
+                Messages.Language = Settings.Language;
+            }
+            catch (Exception ex)
+            {
+                Log.Write(ex);
+                MessagesGUI.DisplayError(ex.Message);
             }
             return new Application(new ConfigManagerSecurity(db), db);
         }

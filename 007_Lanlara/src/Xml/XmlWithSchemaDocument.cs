@@ -28,9 +28,9 @@ namespace Lanlara.Xml
 			List<XmlNodeCM> addingNodes = new List<XmlNodeCM>();
 			Dictionary<XmlNodeCM, XmlNodeCM> replacingNodes = new Dictionary<XmlNodeCM, XmlNodeCM>();
 			XmlDocumentCM importingDoc = new XmlDocumentCM();
-			// Full copy of the current root, taken before anything is touched; every cancel and
-			// failure path swaps this copy back in as the document.
-			XmlDocumentCM oldDoc = new XmlDocumentCM(); // для возможного восстановления при отмене
+			// Full copy of the current root, with the document's schema, taken before anything is
+			// touched; every cancel and failure path swaps this copy back in as the document.
+			XmlDocumentCM oldDoc = new XmlDocumentCM { Schema = document.Schema }; // для возможного восстановления при отмене
 			bool oldModified = Modified;
 			// Copies, not references, because the import adds to changedAnchors; restoring from
 			// the live lists would keep those additions.

@@ -196,6 +196,8 @@ namespace Lanlara.ConfigMaster.Automation
                     XmlWithSchemaDocument.SaveErrorType result = Document.SaveToDB(false, null, false, Window.HideWindow);
                     if (result.Error != XmlWithSchemaDocument.SaveErrorEnum.OK && !string.IsNullOrEmpty(result.Message))
                         MessagesGUI.DisplayError(Window.MainWindowInstance, result.Message);
+                    else if (result.Error == XmlWithSchemaDocument.SaveErrorEnum.Error)
+                        MessagesGUI.DisplayError(Window.MainWindowInstance, Messages.Get("SaveError"));
                 }
                 else if (!string.IsNullOrEmpty(Document.XmlPath))
                 {
