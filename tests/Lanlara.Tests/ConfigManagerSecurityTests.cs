@@ -27,7 +27,7 @@ namespace Lanlara.Tests
     {
         private readonly string database = "lanlara_t007cm_" + Guid.NewGuid().ToString("N").Substring(0, 12);
         private DatabaseWrapper db;
-        private readonly string securityFile = Util.GetProgramFolder() + "ConfigManagerSecurity.xml";
+        private static readonly string securityFile = Util.GetProgramFolder() + "ConfigManagerSecurity.xml";
 
         public ConfigManagerSecurityTests()
         {
@@ -92,10 +92,12 @@ namespace Lanlara.Tests
             }
         }
 
+        private ConfigManagerSecurity LoadSecurity() => LoadSecurity(db);
+
         /// <summary>
         /// What ConfigManagerSecurity.Load does after GetSchema, with the schema read behind the check.
         /// </summary>
-        private ConfigManagerSecurity LoadSecurity()
+        internal static ConfigManagerSecurity LoadSecurity(DatabaseWrapper db)
         {
             XmlSchema schema = SchemaWithoutSignatureCheck();
             ConfigManagerSecurity security = new ConfigManagerSecurity(db);

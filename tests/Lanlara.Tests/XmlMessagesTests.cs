@@ -37,23 +37,18 @@ namespace Lanlara.Tests
         }
 
         /// <summary>
-        /// The security as its Load makes it in file mode, with its schema read behind the signature check,
-        /// and the language Program.Start selects; the row AddUser writes is read back from the users' file.
+        /// The security in file mode, as ConfigManagerSecurityTests loads it behind the signature check, and the
+        /// language Program.Start selects; the row AddUser writes is read back from the users' file.
         /// </summary>
         [Fact]
         public void AuditRowOfAddedUserNamesTheUser()
         {
-            string path = Path.GetTempFileName(), securityFile = Util.GetProgramFolder() + "ConfigManagerSecurity.xml";
+            string securityFile = Util.GetProgramFolder() + "ConfigManagerSecurity.xml";
             File.Delete(securityFile);
             try
             {
-                using (Stream resource = ResourceLibrary.ResourceLibrary.GetResource("Lanlara.ResourceLibrary.Schemas.ConfigManagerSecurity.xsd"))
-                using (FileStream file = File.Create(path))
-                    resource.CopyTo(file);
-                var security = new ConfigManagerSecurity(null) { LoggingNeeded = true };
-                var doc = new XmlWithSchemaDocument(XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(path), false, false, security, null) { ExpandAnchorRefs = false };
-                typeof(ConfigManagerSecurity).GetField("doc", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(security, doc);
-                typeof(ConfigManagerSecurity).GetMethod("LoadHelper", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(security, null);
+                ConfigManagerSecurity security = ConfigManagerSecurityTests.LoadSecurity(null);
+                security.LoggingNeeded = true;
                 Messages.Language = Settings.Language;
 
                 security.AddUser("olga");
@@ -63,7 +58,6 @@ namespace Lanlara.Tests
             }
             finally
             {
-                File.Delete(path);
                 File.Delete(securityFile);
             }
         }
