@@ -333,6 +333,26 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void FileModeGroupRemovedTakesItsUserAndRightsAndIsLogged()
+        {
+            ConfigManagerSecurity security = CreateOperator("Secret12");
+            security.LoggingNeeded = true;
+            Assert.True(security.LoginAs("ivan", "Secret12", null));
+            security.RemoveGroup("Operators");
+            security.Save();
+
+            security = LoadSecurity();
+            Assert.Null(security.GetGroup("Operators"));
+            Assert.Null(security.GetUser("ivan"));
+            XmlDocument file = new XmlDocument();
+            file.Load(securityFile);
+            Assert.Contains(Messages.Get("LoggingGroupRemoved", "Operators"), file.GetElementsByTagName("LogText").Cast<XmlNode>().Select(n => n.InnerText));
+            security.AddGroup("Operators");
+            security.LoadRightsForGroup("Operators");
+            Assert.Empty(security.GetGroup("Operators").Rights);
+        }
+
+        [Fact]
         public void UnsignedSecuritySchemaIsRefused()
         {
             string message;

@@ -176,6 +176,7 @@ namespace Lanlara.Tests
                 Assert.Equal("eo", Messages.Language);
                 File.WriteAllText(Settings.SettingsPath, "<Settings><Storage>File</Storage><Language>de</Language></Settings>");
                 Assert.NotNull(Program.Start());
+                Assert.Equal("XML files (*.xml)|*.xml", Messages.Get("XmlFilter"));
             }
             finally
             {

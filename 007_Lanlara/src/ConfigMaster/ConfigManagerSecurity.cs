@@ -990,7 +990,11 @@ namespace Lanlara.ConfigMaster
                     {
                         RemoveUserHelper(user.Login);
                     }
-                    group.RemoveAllRightsInDB();
+                    if (database != null)
+                        group.RemoveAllRightsInDB();
+                    else
+                        foreach (ConfigManagerSchemeRights right in group.Rights)
+                            group.RemoveRight(right.Path);
                     groups.Remove(name);
                     doc.RemoveNode(group.Node);
                 }

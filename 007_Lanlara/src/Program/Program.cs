@@ -69,6 +69,7 @@ namespace Lanlara.ConfigMaster
             {
                 Log.Write(ex);
                 MessagesGUI.DisplayError(ex.Message);
+                Messages.Language = "en";
             }
             return new Application(new ConfigManagerSecurity(db), db);
         }
