@@ -155,9 +155,9 @@ namespace Lanlara.PublishPlugIn
                 publishedFiles.Clear();
             }
             PublishResultData.ClearCounters();
-            // TotalCount includes records without a terminal ID, although those records are never
-            // published or tallied.
-            PublishResultData.TotalCount = publishList.Count;
+            // TotalCount covers only records with a terminal ID, since only those are published and
+            // tallied.
+            PublishResultData.TotalCount = publishList.Count(n => !string.IsNullOrEmpty(nodeNamesResolver.GetTerminalID(n)));
 
             // Resetting here makes GetPublishedParametersFiles wait for this run, not the previous
             // one.
@@ -249,7 +249,7 @@ namespace Lanlara.PublishPlugIn
                         {
                             lock (publishedFiles)
                             {
-                                publishedFiles.Clear();
+                                publishedFilesLocal.Clear();
                             }
 
                             LogWrite(string.Format(Messages.Get("PublishLocal_PubPlugin"), terminalId, count, PublishResultData.TotalCount));
@@ -429,6 +429,7 @@ namespace Lanlara.PublishPlugIn
         /// </summary>
         private void ConnectToServer()
         {
+            DisconnectFromServer();
             _commandProxy = new CommandProcessorProxyWrapper
                                 {
                                     PublishServerAddressPort = PublishPluginSettings.PublishServerAddressPort,
@@ -455,6 +456,7 @@ namespace Lanlara.PublishPlugIn
                 // Events are unsubscribed before the proxy is deleted, so no callback reaches this
                 // helper during teardown.
                 _commandProxy.DeleteCommandProxy(false);
+                _commandProxy.Close();
             }
         }
 

@@ -283,6 +283,27 @@ namespace Lanlara.Tests
             }
         }
 
+        [Fact]
+        public void PublishingTerminalsOnTheServerEndsWhenARecordHasNoTerminalId()
+        {
+            // as TransferHelper publishes a terminals dictionary: T1, and a record whose id is not filled in
+            XmlNodeCM terminals = application.Document.GetNode("Terminals");
+            XmlNodeCM t1 = application.Document.FindNodeByIdentity(terminals, "T1");
+            XmlNodeCM noId = (XmlNodeCM)application.Document.FindNodeByIdentity(terminals, "T2").CloneNode(true);
+            XmlWithSchemaDocument.GetNode(noId, "Name").InnerText = "";
+            var helper = new Lanlara.PublishPlugIn.TerminalPublisherHelper(new DocumentProxy(application.Document), null);
+            try
+            {
+                helper.Publish(new List<XmlNodeCM> { t1, noId });
+                Assert.True(helper.AllPublishedEvent.WaitOne(60000), server.Log);
+                Assert.Equal(1, Lanlara.PublishPlugIn.TerminalPublisherHelper.PublishResultData.SuccessCount);
+            }
+            finally
+            {
+                helper.Close();
+            }
+        }
+
         /// <summary>
         /// Verifies T2, whose required Port is empty, from the Terminal menu: the summary's Report button opens the
         /// details, whose one error is T2's Port.
