@@ -417,6 +417,7 @@ namespace Lanlara.SmartCard.CardReader
                 SS_ReaderClose(this.readerHandle);
             // The flags are reset even when nothing was open, so the call can be repeated.
             this.isReaderOpen = false;
+            this.isPowerOn = false;
             this.readerHandle = 0;
         }
         #endregion
