@@ -37,7 +37,15 @@ namespace Lanlara.SmartCard.Contactless
 
 
             string _response;
-            ExecCommand("E6", out _response);
+            try
+            {
+                ExecCommand("E6", out _response);
+            }
+            catch
+            {
+                Close();
+                throw;
+            }
 
             _chipSerialNumber = "";
             _selectAcknowledgeCode = "";
