@@ -93,6 +93,8 @@ namespace Lanlara.SmartCard.Contactless
 			// The port must be open before any of the setup commands below, since each one writes
 			// to it and waits for a reply.
 			Open();
+			try
+			{
 
 			lastError = 0;
 			// ExecCommand reads this value when it waits for reply bytes, so it has to be set
@@ -200,6 +202,12 @@ namespace Lanlara.SmartCard.Contactless
 			}
 			// Any later command waits up to this timeout for each part of the reply.
 			timeoutForReading = defaultReadingTimeout;
+			}
+			catch
+			{
+				Close();
+				throw;
+			}
 
 			// Empty strings, not null, until GetFirstCard finds a card.
 			uidCurrent = "";
@@ -373,6 +381,7 @@ namespace Lanlara.SmartCard.Contactless
 			}
 			else
 			{
+				cardResponse = response;
 				return 0;
 			}
 		}
@@ -404,6 +413,7 @@ namespace Lanlara.SmartCard.Contactless
 			}
 			else
 			{
+				cardResponse = response;
 				return 0;
 			}
 		}
@@ -435,6 +445,7 @@ namespace Lanlara.SmartCard.Contactless
 			}
 			else
 			{
+				cardResponse = response;
 				return 0;
 			}
 		}
@@ -829,11 +840,11 @@ namespace Lanlara.SmartCard.Contactless
 			DiscardInBuffer();
 
 			int lengthBytes;
-			if (bufferLen < 128)
+			if (bufferLen + 1 < 128)
 			{
 				lengthBytes = 1;
 			}
-			else if (bufferLen < 256)
+			else if (bufferLen + 2 < 256)
 			{
 				lengthBytes = 2;
 			}
