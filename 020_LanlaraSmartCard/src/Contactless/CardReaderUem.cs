@@ -147,12 +147,23 @@ namespace Lanlara.SmartCard.Contactless
             ret = CLSCRF_OpenRS(readerHandle, port, baudRate, 1);
             if (ret != 0)
             {
+                fixed (UInt32* readerRef = reader)
+                {
+                    CLSCRF_Destroy(readerRef);
+                }
+                readerHandle = 0;
                 throw new ApplicationException("Cannot open card reader");
             }
 
             ret = CLSCRF_Mfrc_On(readerHandle);
             if (ret != 0)
             {
+                CLSCRF_Close(readerHandle);
+                fixed (UInt32* readerRef = reader)
+                {
+                    CLSCRF_Destroy(readerRef);
+                }
+                readerHandle = 0;
                 throw new ApplicationException("Card reader error");
             }
             
