@@ -529,6 +529,11 @@ namespace Lanlara.SmartCard.GlobalPlatform
                                                 currentBufferOffset += (int)(*pCurrentFileInfo).uncompressed_size;
                                                 bufferDataLength += (int)(*pCurrentFileInfo).uncompressed_size;
                                             }
+                                            else
+                                            {
+                                                CapfileException exception = new CapfileException((short)ErrorCodes.BufferOverflow);
+                                                throw exception;
+                                            }
 
                                             // close opened file
                                             unzCloseCurrentFile(zipFileHandle);
