@@ -94,7 +94,7 @@ namespace Lanlara.Tests
             byte[] descriptor = { 0x0B, 0x00, 0x01, 0xB1 };
 
             string cap = Path.Combine(Path.GetTempPath(), "lanlara-test-" + Guid.NewGuid().ToString("N") + ".cap");
-            string capNoHeader = cap + ".noheader.cap";
+            string capNoHeader = cap + ".noheader.cap", capBadApplet = cap + ".badapplet.cap";
             try
             {
                 using (var zip = new ZipOutputStream(File.Create(cap)))
@@ -131,11 +131,23 @@ namespace Lanlara.Tests
                 var noHeader = new CapFile2();
                 noHeader.Open(capNoHeader);
                 Assert.Equal((short)CapFile2.ErrorCodes.UnknownError, noHeader.ReadDataForLoading(new byte[] { 0, 3 }));
+
+                // An applet component that fails its checks is reported, not loaded as a package without applets.
+                using (var zip = new ZipOutputStream(File.Create(capBadApplet)))
+                {
+                    AddEntry(zip, "com/lanlara/test/javacard/Header.cap", header);
+                    AddEntry(zip, "com/lanlara/test/javacard/Applet.cap", Sub(applet, 0, applet.Length - 1));
+                }
+                var badApplet = new CapFile2();
+                badApplet.Open(capBadApplet);
+                Assert.Equal((short)CapFile2.ErrorCodes.WrongAppletComponent, badApplet.ReadDataForLoading(new byte[] { 0, 3 }));
+                badApplet.Close();
             }
             finally
             {
                 File.Delete(cap);
                 File.Delete(capNoHeader);
+                File.Delete(capBadApplet);
             }
         }
 

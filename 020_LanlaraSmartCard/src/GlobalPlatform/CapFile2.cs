@@ -125,6 +125,9 @@ namespace Lanlara.SmartCard.GlobalPlatform
                 _capFile = null;
             }
 
+            headerParsed = false;
+            appletParsed = false;
+
 			if (capMemoData != null)
 			{
 				capMemoData = null;
@@ -162,8 +165,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 
 					byte[] buffer = null;
 
-                    // Opens the archive again for each component, and does not close the previous
-                    // ZipFile.
+                    // Opens the archive again for each component, closing the previous ZipFile.
                     ResetCapStream();
 
                     foreach (ZipEntry entry in _capFile)
@@ -195,12 +197,20 @@ namespace Lanlara.SmartCard.GlobalPlatform
 					if (componentsList[i] == (byte)ComponentNumbers.NumberComponentHeader)
 					{
 						// parse it
-						ParseHeaderComponent(ref buffer, 0, buffer.Length);
+						if (!ParseHeaderComponent(ref buffer, 0, buffer.Length))
+						{
+							throw new CapfileException((short)ErrorCodes.WrongHeaderComponent,
+								string.Format("Cannot parse entry '{0}'", drvFileName));
+						}
 					}
 					else // Check applet component for loading components
 					if (componentsList[i] == (short) ComponentNumbers.NumberComponentApplet && buffer != null)
 					{
-						ParseAppletComponent(ref buffer, 0, buffer.Length);
+						if (!ParseAppletComponent(ref buffer, 0, buffer.Length))
+						{
+							throw new CapfileException((short)ErrorCodes.WrongAppletComponent,
+								string.Format("Cannot parse entry '{0}'", drvFileName));
+						}
 					}
 				}
                 //catch exception because reading components can deal with ZIP exceptions (cascade exceptions)
@@ -213,6 +223,13 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			catch (Exception)
 			{
 				Result = (short) ErrorCodes.UnknownError;
+			}
+
+			// The data is in memoStream, so the archive is closed here (LoadPacket never calls Close).
+			if (_capFile != null)
+			{
+				_capFile.Close();
+				_capFile = null;
 			}
 
 			return (Result);
@@ -457,6 +474,11 @@ namespace Lanlara.SmartCard.GlobalPlatform
 		/// </summary>
 		private void ResetCapStream()
 		{
+            if (_capFile != null)
+            {
+                _capFile.Close();
+            }
+
             _capFile = new ZipFile(_capFileName);
 		}
 	}
