@@ -31,7 +31,7 @@ namespace Lanlara.Tests
             Assert.Equal(new byte[] { 0x6A, 0x82 }, sw.Binary);
             Assert.Equal(StatusWordClass.CheckingError, sw.Class);
             Assert.Equal("FileOrApplicationNotFound (Diagnosis = 82) (6A82)", sw.ToString());
-            var counter = new StatusWordInfo("64C3");
+            var counter = new StatusWordInfo("63C3");
             Assert.Equal(StatusWord.AttemptCounter, counter.Value);
             Assert.Equal(3, counter.Counter);
 

@@ -60,10 +60,10 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			// The type is SW1 with SW2 dropped. For 6A 82 the type is 0x6A00.
 			Type = (StatusWordType)(ushort)(sw_b[0] * 0x100);
 			// SW2 в диапазоне счетчика попыток
-			if (Type == StatusWordType.ErrorStateOfNonVolatileMemoryIsUnchanged &&
+			if (Type == StatusWordType.WarningStateOfNonVolatileMemoryHasChanged &&
 				Binary[1] >= StartCounterRange && Binary[1] <= EndCounterRange)
 			{
-				// SW1 of 0x64 with SW2 from C0 to CF is treated as the attempt counter.
+				// SW1 of 0x63 with SW2 from C0 to CF is treated as the attempt counter.
 				Value = StatusWord.AttemptCounter;
 				// Значение младшего ниббла байта передает счетчик
 				SW2Meaning = SW2Meaning.Counter;
