@@ -109,8 +109,8 @@ namespace Lanlara.SmartCard
                 GetPrivateProfileSection(Group, fData, (uint)data.Length, strFullPath);
             }
 			// The section comes back as zero-separated strings ending in a double zero, and the
-			// bytes are parsed as UTF-8, unlike GetStringFullPath.
-			res = StringConvert.ParseCMultStringUtf8(data);
+			// bytes are read as code page 1251, as in GetStringFullPath.
+			res = StringConvert.ParseCMultStringUtf8(Encoding.Convert(Encoding.GetEncoding(1251), unicode, data));
 			return res;
 		}
 	}

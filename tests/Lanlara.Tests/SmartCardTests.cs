@@ -167,6 +167,10 @@ namespace Lanlara.Tests
                 Assert.Equal("A0000000030000", IniFile.GetStringFullPath("SAM", "Aid", "none", path));
                 Assert.Equal("none", IniFile.GetString("SAM", "Port", "none", name));
                 Assert.Equal(new[] { "NAME=Second", "Port=2" }, ToArray(IniFile.GetSection("Reader", name)));
+                // A section written in the ANSI code page (1251) reads as GetString reads it.
+                File.AppendAllText(path, "[Shop]\r\nName=Лавка\r\n", System.Text.Encoding.GetEncoding(1251));
+                Assert.Equal("Лавка", IniFile.GetString("Shop", "Name", "none", name));
+                Assert.Equal(new[] { "Name=Лавка" }, ToArray(IniFile.GetSection("Shop", name)));
             }
             finally
             {
