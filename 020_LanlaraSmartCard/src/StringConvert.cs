@@ -136,8 +136,8 @@ namespace Lanlara.SmartCard
 
 				temp=new byte[i-first];
 				Util.memcpy(temp, 0, arr, first, i-first);
-				// Bytes are taken as CP1251 and turned into text through UTF-8.
-				temp1 = Encoding.Convert(C1251, UTF8, temp);
+				// Bytes are taken as UTF-8 and turned into text.
+				temp1 = temp;
 				tempChar = new char[UTF8.GetCharCount(temp1, 0, temp1.Length)];
 				UTF8.GetChars(temp1,0,temp1.Length,tempChar,0);
 				s = new string(tempChar);
