@@ -63,6 +63,12 @@ namespace Lanlara.Tests
             Assert.Equal(TLVTags.INTEGER, parsed.Sequence[0].Tag);
             Assert.Equal(new byte[] { 0x01 }, parsed.Sequence[0].Value);
             Assert.Equal(data, parsed.Sequence[1].Value);
+            // A NULL or empty child is written as its tag and a zero length, and read back; a context tag keeps its class.
+            der = new DER_TLV(new DER_TLV(TLVTags.OBJECT_IDENTIFIER, Hex("2A864886F70D010101")), DER_TLV.NULL,
+                new DER_TLV(TLVTags.SEQUENCE, null), new DER_TLV(TLVTags.INTEGER, new byte[] { 0x01 })).Write();
+            Assert.Equal("301206092A864886F70D01010105003000020101", StringConvert.ByteArrayToHexString(der));
+            Assert.Equal(4, new DER_TLV(der).Sequence.Length);
+            Assert.Equal(Hex("8401FF"), new DER_TLV(Hex("8401FF")).Write());
 
             // BER-TLV lookup descends into templates (6F, A5) and reads two-byte tags and long lengths.
             string fci = "6F1A" + "8407A0000000031010" + "A50F" + "500456495341" + "9F3803" + "9F1A02" + "BF0C00"

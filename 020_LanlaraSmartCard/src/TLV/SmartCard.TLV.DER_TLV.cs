@@ -117,7 +117,7 @@ namespace Lanlara.SmartCard.TLV
 					else if (Length != value.Length) throw new ArgumentOutOfRangeException("tag.Length != value.Length");
 					// Если тэг составной, то читать значение с учетом типа
 					if (Type == TLVTagType.Constructed)
-						_seq = ReadSequence(value);
+						_seq = value.Length > 0 ? ReadSequence(value) : null;
 				}
 				else _length = 0;
 				// Setting null resets the length to 0, so GetHeader then returns null for non-NULL
@@ -152,6 +152,7 @@ namespace Lanlara.SmartCard.TLV
 					_seq.Add(item);
 					// Упаковываем подчиненные тэги
 					byte[] item_b = item.Write();
+					if (item_b == null) item_b = new byte[] { (byte)((byte)item.Tag | (byte)item.Class), 0x00 };
 					// Each child's encoding is appended to the end of _value. The array grows once
 					// per child.
 					Array.Resize(ref _value, _value.Length + item_b.Length);
@@ -180,8 +181,9 @@ namespace Lanlara.SmartCard.TLV
 		public void Read(byte[] data)
 		{
 			// Only the first item in data is read, and any bytes after it are ignored. Note that
-			// _class is not copied over from the parsed item.
+			// _class is copied over from the parsed item as well.
 			DER_TLV res = ReadItem(data);
+			_class = res._class;
 			_tag = res._tag;
 			_length = res._length;
 			_value = res._value;
@@ -275,7 +277,7 @@ namespace Lanlara.SmartCard.TLV
 				// filled in. When that happens _value stays null and nothing is thrown.
 				Array.Copy(data, valueStart, item._value, 0, item.Length);
 				// Если тэг составной, то читать значение с учетом типа
-				if (item.Type == TLVTagType.Constructed)
+				if (item.Type == TLVTagType.Constructed && item.Length > 0)
 					item._seq = ReadSequence(item.Value);
 			}
 			// Возвращаем считанное TLV
@@ -294,7 +296,7 @@ namespace Lanlara.SmartCard.TLV
 		public static List<DER_TLV> ReadSequence(byte[] data)
 		{
 			// An empty buffer is rejected. A constructed value of length zero is never parsed,
-			// because the Value setter skips that case.
+			// because ReadItem and the Value setter skip that case.
 			if (data == null || data.Length == 0) throw new ArgumentNullException("data");
 
 			List<DER_TLV> seq = new List<DER_TLV>();
@@ -307,7 +309,11 @@ namespace Lanlara.SmartCard.TLV
 				// Сохраняем итем в списке результатов
 				seq.Add(item);
 				// Пересчитываем позицию начала для следующего чтения
-				pos += item.GetSize();
+				// GetSize gives 0 for an empty item (its tag and zero length take 2 bytes) and for a
+				// cut-off one (no value was read), which ends the data.
+				uint size = item.GetSize();
+				if (size == 0 && item.Value == null) break;
+				pos += size == 0 ? 2 : size;
 			} while (pos < data.Length && data[pos] != 0x00);
 			// Возвращаем список распарсенных итемов
 			return seq;
