@@ -112,6 +112,7 @@ namespace Lanlara.Tests
             public string Body
             {
                 get { return XmlWithSchemaDocument.GetChildByName(Receipt, "TemplateBody").InnerText; }
+                set { XmlWithSchemaDocument.GetChildByName(Receipt, "TemplateBody").InnerText = value; }
             }
 
             public void Dispose()
@@ -232,6 +233,35 @@ namespace Lanlara.Tests
                 Assert.Equal("{C+[11]}...\r\n^DW^RECEIPT\r\n{C[25]}{[25]}", host.Body);
                 Assert.True(host.App.Document.Modified);
             }
+        }
+
+        // The template is opened in the visual mode and closed with OK after user acts.
+        static string EditInVisualMode(string body, Action<FormTemplateCheck> user)
+        {
+            using (Host host = new Host())
+            {
+                host.Body = body;
+                host.LoadPlugIn();
+                host.EditReceipt(form =>
+                {
+                    SetRawMode(form, false);
+                    user(form);
+                    Click(form, "okButton");
+                });
+                host.App.UnloadPlugins();
+                return host.Body;
+            }
+        }
+
+        [Fact]
+        public void RemovingABlockRemovesTheLinesOfItsInnerBlocks()
+        {
+            // With the caret on the first line, its block is removed, and then the line now first.
+            Assert.Equal("D", EditInVisualMode("/**\r\nA\r\n/**\r\nB\r\n**/\r\n**/\r\nC\r\nD", form =>
+            {
+                Click(form, "removeBlockButton");
+                Click(form, "removeLineButton");
+            }));
         }
 
         [Fact]

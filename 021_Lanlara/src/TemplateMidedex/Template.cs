@@ -331,17 +331,29 @@ namespace Lanlara.TemplateMidedex
         {
             if (block != null)
             {
-                // The loop runs backwards because RemoveLine shrinks Lines. Only direct lines are
-                // removed; lines of nested blocks stay in Lines.
+                // The loop runs backwards because RemoveLine shrinks Lines. Lines of nested
+                // blocks are removed as well.
                 for (int i = Lines.Count - 1; i >= 0; i--)
                 {
-                    if (Lines[i].Block == block) RemoveLine(Lines[i]);
+                    if (IsInBlock(Lines[i].Block, block)) RemoveLine(Lines[i]);
                 }
                 if (block.Parent != null)
                     block.Parent.LinesOrBlocks.Remove(block);
                 else
                     Blocks.Remove(block);
             }
+        }
+
+        /// <summary>
+        /// Check if a block is the given block or nested inside it
+        /// </summary>
+        private static bool IsInBlock(TemplateBlock inner, TemplateBlock block)
+        {
+            for (TemplateBlock b = inner; b != null; b = b.Parent)
+            {
+                if (b == block) return true;
+            }
+            return false;
         }
 
         /// <summary>
