@@ -151,7 +151,7 @@ namespace Lanlara.TemplateMidedex
                                         // string, so a default cannot be followed by another
                                         // option that contains ']'.
                                         closeIndex = format.LastIndexOf(']');
-                                        if (closeIndex != -1)
+                                        if (closeIndex > openIndex)
                                         {
                                             this.DefaultValue = format.Substring(openIndex + 1, (closeIndex - openIndex) - 1);
                                         }
