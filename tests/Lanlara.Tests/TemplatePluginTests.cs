@@ -165,7 +165,11 @@ namespace Lanlara.Tests
             public object GetService(Type serviceType) { return serviceType == typeof(IWindowsFormsEditorService) ? this : null; }
             public void DropDownControl(Control control) { user(control); }
             public void CloseDropDown() { }
-            public DialogResult ShowDialog(Form dialog) { return DialogResult.Cancel; }
+            public DialogResult ShowDialog(Form dialog)
+            {
+                WhenShown<Form>(form => form.Close(), form => form == dialog);
+                return dialog.ShowDialog();
+            }
         }
 
         static GridItem Item(GridItem parent, string name)
@@ -251,6 +255,18 @@ namespace Lanlara.Tests
                 host.App.UnloadPlugins();
                 return host.Body;
             }
+        }
+
+        [Fact]
+        public void ConditionValuesEditorOpensFromTheLine()
+        {
+            // The editor of all condition values is shown from the grid and closed.
+            Assert.Equal("^DW^RECEIPT\r\n{C[25]}{[25]}", EditInVisualMode("^DW^RECEIPT\r\n{C[25]}{[25]}", form =>
+            {
+                GridItem values = LineItem(form, "AllConditions");
+                UITypeEditor editor = (UITypeEditor)values.PropertyDescriptor.GetEditor(typeof(UITypeEditor));
+                editor.EditValue((ITypeDescriptorContext)values, new DropDown(null), values.Value);
+            }));
         }
 
         [Fact]

@@ -228,14 +228,14 @@ namespace Lanlara.TemplateUnipos
 		
 		private void SetCommentForConditionDescription()
 		{
-			Condition cond = this.propertyGrid.SelectedObject as Condition;
+			Condition cond = this.propertyGrid != null ? this.propertyGrid.SelectedObject as Condition : null;
 			// Only applies when a Condition is selected and the chosen grid row's label equals the
 			// localized description label.
 			if (cond != null && this.propertyGrid.SelectedGridItem.Label == Lanlara.Xml.Messages.Get("ConditionDescriptionDescriptionTemplatePlugin"))
 			{
 				// If SetComment is not found, the help panel keeps the grid's own text, but the
 				// tooltip is still set.
-				MethodInfo m = this.docComment.GetType().GetMethod("SetComment");
+				MethodInfo m = this.docComment != null ? this.docComment.GetType().GetMethod("SetComment") : null;
 				string str = Condition.GetConditionFullDescription(cond.ID);
 				if (m != null)
 				{
