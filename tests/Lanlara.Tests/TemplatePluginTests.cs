@@ -258,6 +258,14 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void ConditionStoredAsFalseIsKeptWhenTheLineConditionsAreEdited()
+        {
+            Assert.Equal("{C-[11]}{C+[25]}RECEIPT", EditInVisualMode("{C-[11]}RECEIPT", form =>
+                EditLineConditions(form, list =>
+                    list.SetItemChecked(list.Items.Cast<Condition>().ToList().FindIndex(c => c.ID == "25"), true))));
+        }
+
+        [Fact]
         public void ConditionValuesEditorOpensFromTheLine()
         {
             // The editor of all condition values is shown from the grid and closed.

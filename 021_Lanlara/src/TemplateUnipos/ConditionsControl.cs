@@ -41,9 +41,9 @@ namespace Lanlara.TemplateUnipos
 			{
 				if (cond.First.ID == c.ID)
 				{
-					// A null flag and true both show as Checked; only false shows as Unchecked,
+					// A null flag and true both show as Checked; only false shows as Indeterminate,
 					// which the getter reads back as false.
-					checkedListBox1.SetItemCheckState(p, (cond.Second == null || (bool)cond.Second)? CheckState.Checked: CheckState.Unchecked);
+					checkedListBox1.SetItemCheckState(p, (cond.Second == null || (bool)cond.Second)? CheckState.Checked: CheckState.Indeterminate);
 					checkedListBox1.ItemCheck += checkedListBox1_ItemCheck;
 					return;
 				}
