@@ -289,6 +289,29 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void EmptyTemplateOpensInTheVisualMode()
+        {
+            using (Host host = new Host())
+            {
+                // The user last left the editor in the visual mode, then starts the template anew.
+                host.LoadPlugIn();
+                host.EditReceipt(form =>
+                {
+                    SetRawMode(form, false);
+                    Click(form, "okButton");
+                });
+                host.Body = "";
+                host.EditReceipt(form =>
+                {
+                    Click(form, "addLineButton");
+                    Click(form, "okButton");
+                });
+                host.App.UnloadPlugins();
+                Assert.Equal("...", host.Body);
+            }
+        }
+
+        [Fact]
         public void RawModeShowsTheSameTemplateAndSavesItsText()
         {
             using (Host host = new Host())

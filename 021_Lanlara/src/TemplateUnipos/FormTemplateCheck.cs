@@ -102,7 +102,7 @@ namespace Lanlara.TemplateUnipos
 					// The item index must be read after the line index is mapped, and both must be
 					// set before the highlight, which uses them.
 					currentTemplateLineIndex = template.RichBoxTextLineIndexToTemplateLineIndex(currentRichBoxLineIndex);
-					currentTemplateItemIndex = template.Lines[currentTemplateLineIndex].CurrentItemIndex;
+					currentTemplateItemIndex = (currentTemplateLineIndex < template.Lines.Count) ? template.Lines[currentTemplateLineIndex].CurrentItemIndex : 0;
 					HighlightLine(false);
 					HighlightItem(false);
 				}
