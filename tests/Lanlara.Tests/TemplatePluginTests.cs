@@ -258,6 +258,12 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void LineWidthWithoutAlignIsKeptBySaving()
+        {
+            Assert.Equal("^M12^RECEIPT", EditInVisualMode("^M12^RECEIPT", form => { }));
+        }
+
+        [Fact]
         public void ConditionStoredAsFalseIsKeptWhenTheLineConditionsAreEdited()
         {
             Assert.Equal("{C-[11]}{C+[25]}RECEIPT", EditInVisualMode("{C-[11]}RECEIPT", form =>

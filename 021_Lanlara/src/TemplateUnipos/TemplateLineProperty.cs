@@ -302,9 +302,9 @@ namespace Lanlara.TemplateUnipos
                     switch (rule[0])
                     {
                         case 'M':
-                            // The code needs at least four characters: 'M', two width digits and
-                            // an align character at index 3. For example, "M12" is rejected.
-                            if (rule.Length > 3)
+                            // The code is 'M', two width digits and an optional align character
+                            // at index 3. For example, "M12" keeps the align as None.
+                            if (rule.Length > 3 || (rule.Length == 3 && char.IsDigit(rule[2])))
                             {
                                 int width;
                                 // A one-digit width is also accepted. In "M5L", "5L" fails
@@ -320,7 +320,7 @@ namespace Lanlara.TemplateUnipos
                                 // it must match what PrintMaxLineWidth writes from
                                 // Align.ToString(). An unknown name throws, and the catch below
                                 // turns that into false.
-                                Align = (AlignFlags)Enum.Parse(typeof(AlignFlags), rule[3].ToString());
+                                Align = rule.Length > 3 ? (AlignFlags)Enum.Parse(typeof(AlignFlags), rule[3].ToString()) : AlignFlags.None;
                                 printOrder.Add(PrintMaxLineWidth);
                             }
                             else
