@@ -90,16 +90,18 @@ namespace Lanlara.WizardPlugin
 			{
 				while (dictionary != null)
 				{
-					dictionaryNodes.Add(dictionary);
+					bool omit = XmlWithSchemaDocument.GetXmlAttribute(dictionary, "Lanlara:Omit", false);
+					if (!omit)
+						dictionaryNodes.Add(dictionary);
 					CAnchor anchor = XmlWithSchemaDocument.GetRecordAnchor(dictionary, true);
 					// The count is read before the add, so it equals the position the matching
 					// item is about to take.
-					if (anchor == currentRecord)
+					if (!omit && anchor == currentRecord)
 					{
 						currentIndex = listBox.Items.Count;
 					}
 
-					if (!XmlWithSchemaDocument.GetXmlAttribute(dictionary, "Lanlara:Omit", false))
+					if (!omit)
 						listBox.Items.Add(XmlWithSchemaDocument.GetNodeUIName(dictionary,
 							document.GetSchemaElement(dictionary), false, null));
 					dictionary = dictionary.NextSibling;
@@ -584,9 +586,11 @@ namespace Lanlara.WizardPlugin
 		private void filterComboBox_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			// Both lists are cleared and refilled together so the indices used by buttonOK_Click
-			// stay aligned. The empty entry is not re-added after filtering.
+			// stay aligned. The empty entry is re-added first when the reference is optional.
 			dictionaryNodes.Clear();
 			listBox.Items.Clear();
+			if (referenceSchema.MinOccurs == 0 && referenceSchema.MaxOccurs == 1)
+				listBox.Items.Add(Messages.Get("EmptyNode"));
 			int currentIndex = -1;
 			CAnchor currentRecord = XmlWithSchemaDocument.GetRecordAnchorRef(reference, true);
 
@@ -668,6 +672,8 @@ namespace Lanlara.WizardPlugin
 		{
 			dictionaryNodes.Clear();
 			listBox.Items.Clear();
+			if (referenceSchema.MinOccurs == 0 && referenceSchema.MaxOccurs == 1)
+				listBox.Items.Add(Messages.Get("EmptyNode"));
 
 			string anchorFilter = XmlWithSchemaDocument.GetSchemaAttribute(referenceSchema, "Lanlara:AnchorFilter", null).Trim('{', '}');
 			XmlNodeCM filterParentNode = anchorRef.Contains("..") ? XmlWithSchemaDocument.GetNode(reference, anchorRef) : document.GetNode(anchorRef);
