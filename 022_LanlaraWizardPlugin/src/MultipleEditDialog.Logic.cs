@@ -196,56 +196,77 @@ namespace Lanlara.WizardPlugin
             // list on the first step holds.
             if (additionalColumns.Count > 0)
             {
-                DatabaseWrapper db = appl.Document.DBConnection;
-                int maxInt = db.GetNumberOfRecords(rootDictionaryNode.Name, null, null, null, additionalColumns, true, true);
-                // Ceiling of count / page size, minus one, giving the last page index. Example:
-                // 450 records with a page size of 200 give 2 + 1 - 1 = 2, so pages 0, 1 and 2.
-                // With 0 records the result is -1 and the loop does not run.
-                int maxPages = maxInt/pageNodeSize + (maxInt%pageNodeSize > 0 ? 1 : 0) - 1;
-                int pageSize = pageNodeSize;
-                // For MS Access there is one pass with page size 0, which means all matching
-                // records are read in a single query.
-                if (db.IsMSAccess)
+                try
                 {
-                    maxPages = 0;
-                    pageSize = 0; 
+                    DatabaseWrapper db = appl.Document.DBConnection;
+                    int maxInt = db.GetNumberOfRecords(rootDictionaryNode.Name, null, null, null, additionalColumns, true, true);
+                    // Ceiling of count / page size, minus one, giving the last page index. Example:
+                    // 450 records with a page size of 200 give 2 + 1 - 1 = 2, so pages 0, 1 and 2.
+                    // With 0 records the result is -1 and the loop does not run.
+                    int maxPages = maxInt/pageNodeSize + (maxInt%pageNodeSize > 0 ? 1 : 0) - 1;
+                    int pageSize = pageNodeSize;
+                    // For MS Access there is one pass with page size 0, which means all matching
+                    // records are read in a single query.
+                    if (db.IsMSAccess)
+                    {
+                        maxPages = 0;
+                        pageSize = 0; 
+                    }
+                    progressBar.Properties.Maximum = maxInt;
+                    progressBar.Properties.Value = 0;
+                    // All matching ids are read before any record is saved, because saved records
+                    // may no longer match the filter and would move the later pages.
+                    var filteredPages = new List<List<CAnchor>>();
+                    for (int page = 0; page <= maxPages; page++)
+                    {
+                        progressLabel.Text = Messages.Get("LoadingFromDatabase");
+                        OutputToLogWindow(Messages.Get("LoadingFromDatabase"));
+
+                        List<CAnchor> pageAnchors = appl.Document.DBConnection.GetRecordsIdByFilteredColumns(rootDictionaryNode.Name, null,
+                                                                                  null, null, additionalColumns, true, true,
+                                                                                  true, page, pageSize,
+                                                                                  DictionarySortType.Default);
+                        filteredPages.Add(pageAnchors);
+                    }
+                    foreach (List<CAnchor> pageAnchors in filteredPages)
+                    {
+                        // Records covered by the filter are dropped from the manual list so the block
+                        // below does not change them a second time.
+                        foreach (CAnchor anc in pageAnchors)
+                        {
+                            selectedNodes.Remove(anc);
+                        }
+
+                        var selectedNodesHash = new HashSet<CAnchor>();
+                        // This pass removes from pageAnchors every record already in the open document
+                        // and notes it in the hash. Only the rest are loaded into the temporary
+                        // document.
+                        invalidNodes += SaveChangesInCurrentDocumentHelper(pageAnchors, selectedChildren, nodeAndValues, selectedNodesHash);
+                        if (pageAnchors.Count > 0)
+                        {
+                            var newDocument = new XmlWithSchemaDocument(appl.Document.Schema, false, false,
+                                                                        appl.ConfigManagerSecurityInstance, appl.Document.DBConnection);
+                            newDocument.Create(newDocument.Xml, appl.Document.Schema);
+                            try
+                            {
+                                invalidNodes += SaveChangesHelper(newDocument, pageAnchors, selectedChildren, nodeAndValues, selectedNodesHash);
+
+                                progressLabel.Text = Messages.Get("SavingToDatabase");
+                                OutputToLogWindow(Messages.Get("SavingToDatabase"));
+                                newDocument.SaveToDB(false, null, false, true);
+                            }
+                            finally
+                            {
+                                newDocument.Close(false);
+                            }
+                        }
+                    }
                 }
-                progressBar.Properties.Maximum = maxInt;
-                progressBar.Properties.Value = 0;
-                for (int page = 0; page <= maxPages; page++)
+                catch (Exception ex)
                 {
-                    progressLabel.Text = Messages.Get("LoadingFromDatabase");
-                    OutputToLogWindow(Messages.Get("LoadingFromDatabase"));
-
-                    List<CAnchor> pageAnchors = appl.Document.DBConnection.GetRecordsIdByFilteredColumns(rootDictionaryNode.Name, null,
-                                                                              null, null, additionalColumns, true, true,
-                                                                              true, page, pageSize,
-                                                                              DictionarySortType.Default);
-                    // Records covered by the filter are dropped from the manual list so the block
-                    // below does not change them a second time.
-                    foreach (CAnchor anc in pageAnchors)
-                    {
-                        selectedNodes.Remove(anc);
-                    }
-
-                    var selectedNodesHash = new HashSet<CAnchor>();
-                    // This pass removes from pageAnchors every record already in the open document
-                    // and notes it in the hash. Only the rest are loaded into the temporary
-                    // document.
-                    invalidNodes += SaveChangesInCurrentDocumentHelper(pageAnchors, selectedChildren, nodeAndValues, selectedNodesHash);
-                    if (pageAnchors.Count > 0)
-                    {
-                        var newDocument = new XmlWithSchemaDocument(appl.Document.Schema, false, false,
-                                                                    appl.ConfigManagerSecurityInstance, appl.Document.DBConnection);
-                        newDocument.Create(newDocument.Xml, appl.Document.Schema);
-
-                        invalidNodes += SaveChangesHelper(newDocument, pageAnchors, selectedChildren, nodeAndValues, selectedNodesHash);
-
-                        progressLabel.Text = Messages.Get("SavingToDatabase");
-                        OutputToLogWindow(Messages.Get("SavingToDatabase"));
-                        newDocument.SaveToDB(false, null, false, true);
-                        newDocument.Close(false);
-                    }
+                    OutputToLogWindow(ex.ToString());
+                    appl.WriteLog(ex);
+                    invalidNodes++;
                 }
 
             }
@@ -278,13 +299,18 @@ namespace Lanlara.WizardPlugin
                             var newDocument = new XmlWithSchemaDocument(appl.Document.Schema, false, false,
                                                                         appl.ConfigManagerSecurityInstance, appl.Document.DBConnection);
                             newDocument.Create(newDocument.Xml, appl.Document.Schema);
+                            try
+                            {
+                                invalidNodes += SaveChangesHelper(newDocument, pageAnchors, selectedChildren, nodeAndValues, selectedNodesHash);
 
-                            invalidNodes += SaveChangesHelper(newDocument, pageAnchors, selectedChildren, nodeAndValues, selectedNodesHash);
-
-                            progressLabel.Text = Messages.Get("SavingToDatabase");
-                            OutputToLogWindow(Messages.Get("SavingToDatabase"));
-                            newDocument.SaveToDB(false, null, false, true);
-                            newDocument.Close(false);
+                                progressLabel.Text = Messages.Get("SavingToDatabase");
+                                OutputToLogWindow(Messages.Get("SavingToDatabase"));
+                                newDocument.SaveToDB(false, null, false, true);
+                            }
+                            finally
+                            {
+                                newDocument.Close(false);
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -297,37 +323,51 @@ namespace Lanlara.WizardPlugin
             }
             else if (selectedNodes.Count > 0 && selectedNodes[0] == CAnchor.Empty() && additionalColumns.Count == 0)
             {
-                DatabaseWrapper db = appl.Document.DBConnection;
-                int maxInt = db.GetNumberOfRecords(rootDictionaryNode.Name);
-                int maxPages = maxInt/pageNodeSize + (maxInt%pageNodeSize > 0 ? 1 : 0) - 1;
-                int pageSize = pageNodeSize;
-                if (db.IsMSAccess)
+                try
                 {
-                    maxPages = 0;
-                    pageSize = 0; 
-                }
-                progressBar.Properties.Maximum = maxInt;
-                progressBar.Properties.Value = 0;
-                for (int page = 0; page <= maxPages; page ++)
-                {
-                    progressLabel.Text = Messages.Get("LoadingFromDatabase");
-                    OutputToLogWindow(Messages.Get("LoadingFromDatabase"));
-                    List<CAnchor> nodes = db.GetDictionaryRecords(rootDictionaryNode.Name, page, pageSize, DictionarySortType.Default);
-                    var selectedNodesHash = new HashSet<CAnchor>();
-                    invalidNodes += SaveChangesInCurrentDocumentHelper(nodes, selectedChildren, nodeAndValues, selectedNodesHash);
-                    if (nodes.Count > 0)
+                    DatabaseWrapper db = appl.Document.DBConnection;
+                    int maxInt = db.GetNumberOfRecords(rootDictionaryNode.Name);
+                    int maxPages = maxInt/pageNodeSize + (maxInt%pageNodeSize > 0 ? 1 : 0) - 1;
+                    int pageSize = pageNodeSize;
+                    if (db.IsMSAccess)
                     {
-                        var newDocument = new XmlWithSchemaDocument(appl.Document.Schema, false, false,
-                                                                    appl.ConfigManagerSecurityInstance, appl.Document.DBConnection);
-                        newDocument.Create(newDocument.Xml, appl.Document.Schema);
-
-                        invalidNodes += SaveChangesHelper(newDocument, nodes, selectedChildren, nodeAndValues, selectedNodesHash);
-
-                        progressLabel.Text = Messages.Get("SavingToDatabase");
-                        OutputToLogWindow(Messages.Get("SavingToDatabase"));
-                        newDocument.SaveToDB(false, null, false, true);
-                        newDocument.Close(false);
+                        maxPages = 0;
+                        pageSize = 0; 
                     }
+                    progressBar.Properties.Maximum = maxInt;
+                    progressBar.Properties.Value = 0;
+                    for (int page = 0; page <= maxPages; page ++)
+                    {
+                        progressLabel.Text = Messages.Get("LoadingFromDatabase");
+                        OutputToLogWindow(Messages.Get("LoadingFromDatabase"));
+                        List<CAnchor> nodes = db.GetDictionaryRecords(rootDictionaryNode.Name, page, pageSize, DictionarySortType.Default);
+                        var selectedNodesHash = new HashSet<CAnchor>();
+                        invalidNodes += SaveChangesInCurrentDocumentHelper(nodes, selectedChildren, nodeAndValues, selectedNodesHash);
+                        if (nodes.Count > 0)
+                        {
+                            var newDocument = new XmlWithSchemaDocument(appl.Document.Schema, false, false,
+                                                                        appl.ConfigManagerSecurityInstance, appl.Document.DBConnection);
+                            newDocument.Create(newDocument.Xml, appl.Document.Schema);
+                            try
+                            {
+                                invalidNodes += SaveChangesHelper(newDocument, nodes, selectedChildren, nodeAndValues, selectedNodesHash);
+
+                                progressLabel.Text = Messages.Get("SavingToDatabase");
+                                OutputToLogWindow(Messages.Get("SavingToDatabase"));
+                                newDocument.SaveToDB(false, null, false, true);
+                            }
+                            finally
+                            {
+                                newDocument.Close(false);
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    OutputToLogWindow(ex.ToString());
+                    appl.WriteLog(ex);
+                    invalidNodes++;
                 }
             }
 
