@@ -318,10 +318,10 @@ namespace Lanlara.WizardPlugin
 
         private void addAllParamsButton_Click(object sender, EventArgs e)
         {
-            foreach (NListBoxItem item in allItemsListBox.Items)
+            foreach (CheckedSchemaItem item in allItems)
             {
                 selectedItemsListBox.Items.Add(item);
-                selectedItems.Add((CheckedSchemaItem) item.Tag);
+                selectedItems.Add(item);
             }
             allItemsListBox.Items.Clear();
             allItems.Clear();
@@ -359,10 +359,10 @@ namespace Lanlara.WizardPlugin
 
         private void removeAllParamsButton_Click(object sender, EventArgs e)
         {
-            foreach (NListBoxItem item in selectedItemsListBox.Items)
+            foreach (CheckedSchemaItem item in selectedItems)
             {
                 allItemsListBox.Items.Add(item);
-                allItems.Add((CheckedSchemaItem)item.Tag);
+                allItems.Add(item);
             }
             selectedItemsListBox.Items.Clear();
             selectedItems.Clear();
@@ -712,6 +712,7 @@ namespace Lanlara.WizardPlugin
         private void addAllAllNodesButton_Click(object sender, EventArgs e)
         {
             selectedNodesListBox.Items.Clear();
+            selectedList.Clear();
             CAnchor anc = CAnchor.Empty();
             var item = new NListBoxItem
             {

@@ -501,6 +501,40 @@ namespace Lanlara.Tests
             Assert.Equal("8080", XmlWithSchemaDocument.GetNode(Record(read, "T1"), "Port").InnerText);
         }
 
+        /// <summary>
+        /// The all-records entry put in place of the listed terminal and taken out again: the terminal can be
+        /// listed once more.
+        /// </summary>
+        [Fact]
+        public void MultipleEditListsARecordAgainAfterTheAllRecordsEntryIsRemoved()
+        {
+            SaveSampleToDatabase();
+            StartConfigManager(LoggedInUser(true));
+            tree.SelectedNode = NodeOf("T1");
+
+            string[] listed = null;
+            using (new Answering(form =>
+            {
+                if (form.GetType().Name != "MultipleEditDialog")
+                    return false;
+                NListBox selected = Controls<NListBox>(form).First(c => c.Name == "selectedNodesListBox");
+                Click(form, "addAllAllNodesButton");
+                selected.SelectedIndex = 0;
+                Click(form, "removeNodeButton");
+                NListBox records = Controls<NListBox>(form).First(c => c.Name == "recordsListBox");
+                records.Items[Enumerable.Range(0, records.Items.Count).First(i => records.Items[i].Text == "T1")].Checked = true;
+                Click(form, "addNodeButton");
+                listed = selected.Items.Cast<object>().Select(i => i.ToString()).ToArray();
+                Click(form, "cancelButton");
+                return true;
+            }))
+            {
+                application.Window.ToolBar.Items["buttonMultipleEditCall"].PerformClick();
+            }
+
+            Assert.Equal(new[] { "T1" }, listed);
+        }
+
         [Fact]
         public void MultipleEditIsRefusedToUserWhoseGroupMayNotCallPlugins()
         {
