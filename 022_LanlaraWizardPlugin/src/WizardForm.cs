@@ -154,7 +154,7 @@ namespace Lanlara.WizardPlugin
 			}
 			else
 			{
-				string path = appl.Document.SchemaPath ?? Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+				string path = appl.Document.SchemaPath ?? Assembly.GetExecutingAssembly().Location;
 				// The file is resolved in the directory that holds the schema path, or beside the
 				// executing assembly when SchemaPath is null.
 				string filePath = Path.GetDirectoryName(path) + '\\' + configFile;
@@ -303,7 +303,7 @@ namespace Lanlara.WizardPlugin
 										}
 										else
 										{
-											string path = appl.Document.SchemaPath ?? Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+											string path = appl.Document.SchemaPath ?? Assembly.GetExecutingAssembly().Location;
 											string filePath = Path.GetDirectoryName(path) + '\\' + propertyNode.InnerText;
 											// In file mode the image must exist, because
 											// File.OpenRead throws. In database mode a missing
