@@ -20,13 +20,14 @@ namespace Lanlara.WizardPlugin
         public event ValueChangedHandler ValueChanged;
 
         readonly Application appl;
+        bool descriptionVisible = true;
         public XmlNodeCM mainElementNode;
         public XmlSchemaElement mainElementSchema;
 
         /// <summary>
         /// The node and schema are stored before the controls are built because CreateParameter
-        /// reads both. CheckAndSetVisibleIf runs last, so its result replaces any Visible value
-        /// that CreateParameter set.
+        /// reads both. CheckAndSetVisibleIf runs last and keeps a control that the description
+        /// hides hidden.
         /// </summary>
         public WizardParameterControl(Application appl, XmlNodeCM parameterDescription, XmlNodeCM parameterNode, XmlSchemaElement parameterSchema)
         {
@@ -144,12 +145,9 @@ namespace Lanlara.WizardPlugin
                                         if (appl.Document.CheckVisibleIf(ParameterNode, visibleIfAttribute))
                                         {
                                             comboBox.Items.Add(XmlWithSchemaDocument.GetEnumerationValue(enumFacet));
-                                            // Both conditions are checked for every facet, so the
-                                            // last matching facet wins. A schema default that
-                                            // appears after the node's matching value takes the
-                                            // selection even when the node already holds a
-                                            // different value.
-                                            if (!string.IsNullOrEmpty(ParameterSchema.DefaultValue) && ParameterSchema.DefaultValue == enumFacet.Value)
+                                            // The schema default is selected only while the node
+                                            // holds no text, so the node's own value is kept.
+                                            if (string.IsNullOrEmpty(ParameterNode.InnerText) && !string.IsNullOrEmpty(ParameterSchema.DefaultValue) && ParameterSchema.DefaultValue == enumFacet.Value)
                                             {
                                                 comboBox.SelectedIndex = index;
                                             }
@@ -245,9 +243,8 @@ namespace Lanlara.WizardPlugin
                                 catch { /* все равно будет фейл в одной из функций, вызывываемой в одном из триев наверху */ }
                                 timePicker.Format = DateTimePickerFormat.Time;
                                 timePicker.ShowUpDown = true;
-                                // The picker is wired to the text handler, which only writes
-                                // NTextBox values. Time and date edits notify listeners but do not
-                                // change the node here.
+                                // The picker is wired to the text handler, which writes the
+                                // picked value to the node and notifies listeners.
                                 timePicker.ValueChanged += new EventHandler(ParameterControl_TextChanged);
                                 this.ParameterControl = timePicker;
                                 this.ParameterName = XmlWithSchemaDocument.GetNodeUICaption(ParameterNode, ParameterSchema, true, null);
@@ -360,8 +357,9 @@ namespace Lanlara.WizardPlugin
                     if (attr != null)
                     {
                         // Comparison ignores case, and any value other than "true" hides the
-                        // control. CheckAndSetVisibleIf in the constructor overwrites this result.
-                        this.Visible = attr.Value.ToLower() == "true";
+                        // control. CheckAndSetVisibleIf keeps a hidden control hidden.
+                        descriptionVisible = attr.Value.ToLower() == "true";
+                        this.Visible = descriptionVisible;
                     }
                     attr = parameterDescription.Attributes["caption"];
                     if (attr != null)
@@ -371,11 +369,10 @@ namespace Lanlara.WizardPlugin
                         // schema.
                         this.ParameterName = attr.Value;
                     }
-                    if (!String.IsNullOrEmpty(defaultValue))
+                    if (!String.IsNullOrEmpty(defaultValue) && String.IsNullOrEmpty(ParameterNode.InnerText))
                     {
-                        // This runs after the editor was filled. If the node already had text, the
-                        // node now holds the wizard default while the editor still shows the older
-                        // text.
+                        // This runs after the editor was filled. Only a node without text receives
+                        // the wizard default.
                         appl.Document.SetInnerText(ParameterNode, defaultValue, true, true);
                     }
                 }
@@ -459,13 +456,24 @@ namespace Lanlara.WizardPlugin
             //поэтому тут обновим name содержащий последнего ребеночка будет обновлен до обновление ребаиндинга
             ParameterName = XmlWithSchemaDocument.GetNodeUICaption(ParameterNode, ParameterSchema, true, null);
 
-            // Only text boxes write back to the node. For other senders this handler just
-            // refreshes the caption and notifies.
+            // Text boxes and date pickers write back to the node. For other senders this handler
+            // just refreshes the caption and notifies.
             NTextBox textBox = sender as NTextBox;
             if (textBox != null)
             {
                 ParameterNode.InnerText = textBox.Text;
                 
+            }
+            NDateTimePicker picker = sender as NDateTimePicker;
+            if (picker != null)
+            {
+                XmlTypeCode typeCode = ParameterSchema.SchemaType == null ? ParameterSchema.ElementSchemaType.TypeCode : ParameterSchema.SchemaType.TypeCode;
+                if (typeCode == XmlTypeCode.Time)
+                    ParameterNode.InnerText = XmlConvert.ToString(picker.Value, "HH:mm:ss");
+                else if (typeCode == XmlTypeCode.Date)
+                    ParameterNode.InnerText = XmlConvert.ToString(picker.Value, "yyyy-MM-dd");
+                else
+                    ParameterNode.InnerText = XmlConvert.ToString(picker.Value, XmlDateTimeSerializationMode.Unspecified);
             }
             if (ValueChanged != null)
                 ValueChanged(this);
@@ -603,7 +611,7 @@ namespace Lanlara.WizardPlugin
                 node = node.ParentNode;
                 schemaElement = XmlWithSchemaDocument.GetSchemaParent(schemaElement);
             }
-            this.Visible = visible;
+            this.Visible = visible && descriptionVisible;
         }
     }
 }
