@@ -66,11 +66,12 @@ namespace Lanlara.WizardPlugin
 
                 if (XmlWithSchemaDocument.GetRecordAnchorRef(parameterNode).IsNotEmpty())
                 {
-                    string name = XmlWithSchemaDocument.GetNodeUIName(parameterNode, parameterSchema, false);
+                    CAnchor anchor = XmlWithSchemaDocument.GetRecordAnchorRef(parameterNode);
 
                     foreach (NListBoxItem item in this.referencesComboBox.Items)
                     {
-                        if (item.Text == name)
+                        var tagNode = item.Tag as XmlNodeCM;
+                        if (tagNode != null && XmlWithSchemaDocument.GetRecordAnchor(tagNode, true) == anchor)
                         {
                             this.referencesComboBox.SelectedItem = item;
                             break;

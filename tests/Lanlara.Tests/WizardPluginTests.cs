@@ -361,6 +361,35 @@ namespace Lanlara.Tests
             Assert.False(doc.Modified);
         }
 
+        /// <summary>
+        /// A wizard that shows the terminal's group on two steps: the second step shows the group that the
+        /// first one set.
+        /// </summary>
+        [Fact]
+        public void WizardShowsTheGroupSetOnAnEarlierStep()
+        {
+            SaveSampleToDatabase();
+            string step = "<step><mainElement>Terminals/Terminal</mainElement><parameter left=\"10\" top=\"10\">Group</parameter></step>";
+            db.SaveFile("TerminalWizard.xml", System.Text.Encoding.UTF8.GetBytes("<wizard>" + step + step + "</wizard>"), false);
+            StartConfigManager(LoggedInUser(false));
+            tree.SelectedNode = NodeOf("Terminals");
+
+            string[] shown = null;
+            using (new Answering(form =>
+            {
+                if (form.GetType().Name != "WizardForm")
+                    return false;
+                shown = Controls<NComboBox>(form).Where(c => c.Name == "referencesComboBox").Select(c => c.Text).ToArray();
+                Click(form, "cancelButton");
+                return true;
+            }))
+            {
+                ((ToolStripMenuItem)application.Window.MainMenu.Items["WizardItem"]).PerformClick();
+            }
+
+            Assert.Equal(new[] { "Shops", "Shops" }, shown);
+        }
+
         [Fact]
         public void WizardDoesNotOpenAtTheLicenceLimit()
         {
