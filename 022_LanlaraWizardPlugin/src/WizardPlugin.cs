@@ -182,6 +182,8 @@ namespace Lanlara.WizardPlugin
 
                 XmlSchemaElement selectedSchema = application.Document.GetSchemaElement(selectedXmlNode);
 
+                this.configFile = "";
+
                 string plugin = selectedSchema != null ? Document.GetSchemaAttribute(selectedSchema, "Lanlara:PluginParameters") : null;
 
                 if (plugin != null)
@@ -197,8 +199,7 @@ namespace Lanlara.WizardPlugin
                         if (plugins[i].Equals(Assembly.GetExecutingAssembly().GetName().Name))
                         {
                             // The field is set only when a matching pair is found. Otherwise the
-                            // value from an earlier call stays in place and is passed to the
-                            // wizard.
+                            // empty value is passed to the wizard.
                             this.configFile = plugins[i + 1];
                             break;
                         }

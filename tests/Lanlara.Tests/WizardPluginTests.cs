@@ -362,6 +362,39 @@ namespace Lanlara.Tests
         }
 
         /// <summary>
+        /// The wizard called on the terminals, then on the groups, whose schema names no wizard file: the
+        /// second call is not given the terminals' file, and tells that no file is found.
+        /// </summary>
+        [Fact]
+        public void WizardCalledOnGroupsAfterTerminalsDoesNotOpenTheTerminalWizard()
+        {
+            SaveSampleToDatabase();
+            StartConfigManager(LoggedInUser(false));
+
+            List<string> shown = new List<string>();
+            using (new Answering(form =>
+            {
+                if (form.GetType().Name != "WizardForm")
+                {
+                    shown.Add(AnswerMessage(form, "OK"));
+                    return true;
+                }
+                shown.Add(form.Text);
+                Click(form, "cancelButton");
+                return true;
+            }))
+            {
+                foreach (string node in new[] { "Terminals", "Groups" })
+                {
+                    tree.SelectedNode = NodeOf(node);
+                    ((ToolStripMenuItem)application.Window.MainMenu.Items["WizardItem"]).PerformClick();
+                }
+            }
+
+            Assert.Equal(new[] { "New terminal", string.Format(Messages.Get("FileNotFoundEx"), "") }, shown);
+        }
+
+        /// <summary>
         /// A wizard that shows the terminal's group on two steps: the second step shows the group that the
         /// first one set.
         /// </summary>
