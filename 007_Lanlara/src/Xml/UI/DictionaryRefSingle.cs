@@ -391,14 +391,12 @@ namespace Lanlara.Xml.UI
                             var dictionaryItem = new DictionaryItem { Anchor = XmlWithSchemaDocument.GetRecordAnchor(iter, true), AsString = tmpDocument.GetNodeUINameInternal(iter, tmpDocument.GetSchemaElement(iter), false) }; ;
                             var item = new NListBoxItem { Text = tmpDocument.GetNodeUINameInternal(iter, tmpDocument.GetSchemaElement(iter), false), Tag = dictionaryItem };
                             var anchor = XmlWithSchemaDocument.GetRecordAnchor(iter, true);
-                            // selectedIndex is taken before the Omit check. If an omitted record
-                            // comes before the current one, the preselected row can shift.
-                            if (anchor == currentAnchorRef)
-                            {
-                                selectedIndex = listBox.Items.Count;
-                            }
                             if (!XmlWithSchemaDocument.GetXmlAttribute(iter, "Lanlara:Omit", false))
                             {
+                                if (anchor == currentAnchorRef)
+                                {
+                                    selectedIndex = listBox.Items.Count;
+                                }
                                 this.listBox.Items.Add(item);
                             }
                         }
@@ -759,6 +757,8 @@ namespace Lanlara.Xml.UI
         private void filterComboBox_SelectedIndexChanged(object sender, EventArgs e)
         {
             listBox.Items.Clear();
+            if (referenceSchema.MinOccurs == 0 && referenceSchema.MaxOccurs == 1)
+                listBox.Items.Add(Messages.Get("EmptyNode"));
             int selectedIndex = -1;
             currentAnchorRef = XmlWithSchemaDocument.GetRecordAnchorRef(tmpReference, true);
             string filterStr = tmpDocument.GetSchemaAttributeInternal(referenceSchema, "Lanlara:AnchorFilter", null).Trim('{', '}');
@@ -824,6 +824,8 @@ namespace Lanlara.Xml.UI
         private void applyButton_Click(object sender, EventArgs e)
         {
             listBox.Items.Clear();
+            if (referenceSchema.MinOccurs == 0 && referenceSchema.MaxOccurs == 1)
+                listBox.Items.Add(Messages.Get("EmptyNode"));
             string filterStr = tmpDocument.GetSchemaAttributeInternal(referenceSchema, "Lanlara:AnchorFilter").Trim('{', '}');
             XmlNodeCM xcurrItem = anchorRef.Contains("..") ? XmlWithSchemaDocument.GetNode(tmpReference, anchorRef) : tmpDocument.GetNode(anchorRef);
             XPathNavigator xpn = xcurrItem.CreateNavigator();
