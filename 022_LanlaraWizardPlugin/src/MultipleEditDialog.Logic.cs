@@ -244,21 +244,7 @@ namespace Lanlara.WizardPlugin
                         invalidNodes += SaveChangesInCurrentDocumentHelper(pageAnchors, selectedChildren, nodeAndValues, selectedNodesHash);
                         if (pageAnchors.Count > 0)
                         {
-                            var newDocument = new XmlWithSchemaDocument(appl.Document.Schema, false, false,
-                                                                        appl.ConfigManagerSecurityInstance, appl.Document.DBConnection);
-                            newDocument.Create(newDocument.Xml, appl.Document.Schema);
-                            try
-                            {
-                                invalidNodes += SaveChangesHelper(newDocument, pageAnchors, selectedChildren, nodeAndValues, selectedNodesHash);
-
-                                progressLabel.Text = Messages.Get("SavingToDatabase");
-                                OutputToLogWindow(Messages.Get("SavingToDatabase"));
-                                newDocument.SaveToDB(false, null, false, true);
-                            }
-                            finally
-                            {
-                                newDocument.Close(false);
-                            }
+                            SaveChangesInNewDocument(pageAnchors, selectedChildren, nodeAndValues, selectedNodesHash, ref invalidNodes);
                         }
                     }
                 }
@@ -296,21 +282,7 @@ namespace Lanlara.WizardPlugin
                             pageAnchors.AddRange(selectedNodes.GetRange(page, nodesCount));
 
                             progressLabel.Text = Messages.Get("DocumentProcessing");
-                            var newDocument = new XmlWithSchemaDocument(appl.Document.Schema, false, false,
-                                                                        appl.ConfigManagerSecurityInstance, appl.Document.DBConnection);
-                            newDocument.Create(newDocument.Xml, appl.Document.Schema);
-                            try
-                            {
-                                invalidNodes += SaveChangesHelper(newDocument, pageAnchors, selectedChildren, nodeAndValues, selectedNodesHash);
-
-                                progressLabel.Text = Messages.Get("SavingToDatabase");
-                                OutputToLogWindow(Messages.Get("SavingToDatabase"));
-                                newDocument.SaveToDB(false, null, false, true);
-                            }
-                            finally
-                            {
-                                newDocument.Close(false);
-                            }
+                            SaveChangesInNewDocument(pageAnchors, selectedChildren, nodeAndValues, selectedNodesHash, ref invalidNodes);
                         }
                         catch (Exception ex)
                         {
@@ -345,21 +317,7 @@ namespace Lanlara.WizardPlugin
                         invalidNodes += SaveChangesInCurrentDocumentHelper(nodes, selectedChildren, nodeAndValues, selectedNodesHash);
                         if (nodes.Count > 0)
                         {
-                            var newDocument = new XmlWithSchemaDocument(appl.Document.Schema, false, false,
-                                                                        appl.ConfigManagerSecurityInstance, appl.Document.DBConnection);
-                            newDocument.Create(newDocument.Xml, appl.Document.Schema);
-                            try
-                            {
-                                invalidNodes += SaveChangesHelper(newDocument, nodes, selectedChildren, nodeAndValues, selectedNodesHash);
-
-                                progressLabel.Text = Messages.Get("SavingToDatabase");
-                                OutputToLogWindow(Messages.Get("SavingToDatabase"));
-                                newDocument.SaveToDB(false, null, false, true);
-                            }
-                            finally
-                            {
-                                newDocument.Close(false);
-                            }
+                            SaveChangesInNewDocument(nodes, selectedChildren, nodeAndValues, selectedNodesHash, ref invalidNodes);
                         }
                     }
                 }
@@ -375,6 +333,30 @@ namespace Lanlara.WizardPlugin
             forwardButton.Enabled = true;
             saveReportButton.Enabled = true;
             forwardButton.Text = Messages.Get("Exit");
+        }
+
+        /// <summary>
+        /// Loads the given records into a new temporary document, applies the changes there and
+        /// saves them to the database. The document is closed even when saving fails. The records
+        /// that failed are added to invalidNodes.
+        /// </summary>
+        private void SaveChangesInNewDocument(List<CAnchor> nodes, Dictionary<XmlSchemaElement, string> changes, Dictionary<XmlNodeCM, Pair<XmlSchemaElement, string>> changesNodes, HashSet<CAnchor> processedNodes, ref int invalidNodes)
+        {
+            var newDocument = new XmlWithSchemaDocument(appl.Document.Schema, false, false,
+                                                        appl.ConfigManagerSecurityInstance, appl.Document.DBConnection);
+            newDocument.Create(newDocument.Xml, appl.Document.Schema);
+            try
+            {
+                invalidNodes += SaveChangesHelper(newDocument, nodes, changes, changesNodes, processedNodes);
+
+                progressLabel.Text = Messages.Get("SavingToDatabase");
+                OutputToLogWindow(Messages.Get("SavingToDatabase"));
+                newDocument.SaveToDB(false, null, false, true);
+            }
+            finally
+            {
+                newDocument.Close(false);
+            }
         }
 
         /// <summary>
