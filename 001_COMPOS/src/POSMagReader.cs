@@ -18,16 +18,19 @@ namespace COM_POS {
                     if (Track1Value.Length > 0) {
                         buf = System.Text.Encoding.Default.GetBytes(Track1Value);
                         Marshal.Copy(buf, 0, track1, buf.Length);
+                        Marshal.WriteByte(track1, buf.Length, 0);
                         track++;
                     }
                     if (Track2Value.Length > 0) {
                         buf = System.Text.Encoding.Default.GetBytes(Track2Value);
                         Marshal.Copy(buf, 0, track2, buf.Length);
+                        Marshal.WriteByte(track2, buf.Length, 0);
                         track += 2;
                     }
                     if (Track3Value.Length > 0) {
                         buf = System.Text.Encoding.Default.GetBytes(Track3Value);
                         Marshal.Copy(buf, 0, track3, buf.Length);
+                        Marshal.WriteByte(track3, buf.Length, 0);
                         track += 4;
                     }
                 }

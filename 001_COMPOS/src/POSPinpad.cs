@@ -94,7 +94,7 @@ namespace COM_POS
         // [ 1] - Key length flag (0-single length, 1-double length)
         // [ 2] - Mode of use of the key
         // [ 3] - Key Version Number
-        // [ 4] - Key length (1 - 8 bytes, 2 - 16 bytes, 3 - 32 bytes)
+        // [ 4] - Key length (1 - 8 bytes, 2 - 16 bytes, 3 - 24 bytes)
         //
         // @return
         //
@@ -153,7 +153,7 @@ namespace COM_POS
                         {
                             case 8:  buffer[4] = 1; break;
                             case 16: buffer[4] = 2; break;
-                            case 32: buffer[4] = 3; break;
+                            case 24: buffer[4] = 3; break;
                         }
 
                         Marshal.Copy(buffer, 0, result, 5);
@@ -186,6 +186,7 @@ namespace COM_POS
 
                 Module.MainForm.Param.SecKeys = new Parameters.SecKey[0];
                 Module.MainForm.Param.Save();
+                rs = 0;
             }
             catch (Exception err)
             {
@@ -544,7 +545,11 @@ namespace COM_POS
                     source != IntPtr.Zero &&
                     result != IntPtr.Zero)
                 {
-                    string masterKeyNameString = Marshal.PtrToStringAnsi(masterKeyName);
+                    string masterKeyNameString = Marshal.PtrToStringAnsi(masterKeyName).ToUpper();
+                    if (masterKeyNameString.Length < 1)
+                    { 
+                        masterKeyNameString = "KLK";
+                    }
                     
                     rs = -2503;
 

@@ -137,7 +137,7 @@ namespace COM_POS
                 }
             }
 
-            this.Text = deviceName;
+            this.Text = profile.Name;
 
             dspXPos = 0;
             dspYPos = 0;
@@ -191,9 +191,9 @@ namespace COM_POS
                     catch (Exception ex)
                     {
                         Log.Write(ex);
-                        // A key whose image cannot be loaded stops the rest of its key set, while
-                        // the other sets are still processed.
-                        break;
+                        // A key whose image cannot be loaded is skipped; the rest of its key set
+                        // and the other sets are still processed.
+                        continue;
                     }
                 }
             }
@@ -543,7 +543,7 @@ namespace COM_POS
 
             // Only horizontal or vertical lines are drawn. Width is only checked for being
             // positive and for the horizontal bound below; every line is two bitmap pixels thick,
-            // one logical pixel. The result is always -1.
+            // one logical pixel. The result is 0 when a line is drawn, else -1.
             if (width > 0 && (startX == endX || startY == endY))
             {
                 Color cr = Color.Transparent;
@@ -579,12 +579,11 @@ namespace COM_POS
                         int startYp = startY * 2;
                         int endYp = endY * 2 + 1;
 
-                        // When the ends are reversed the span is swapped, but the start becomes
-                        // end*2+1, so the bitmap row end*2 is left out.
+                        // When the ends are reversed the span is swapped.
                         if (startY > endY)
                         {
-                            endYp = startY * 2;
-                            startYp = endY * 2 + 1;
+                            endYp = startY * 2 + 1;
+                            startYp = endY * 2;
                         }
 
                         for (int y = startYp; y < dspBitmap.Height && !(y > endYp); y++)
@@ -596,6 +595,7 @@ namespace COM_POS
                         }
 
                         this.Invalidate(new Rectangle(dspLocation, dspBitmap.Size));
+                        rv = 0;
                     }
                     else if (startY == endY && startY + width <= dspBitmap.Height / 2)
                     {
@@ -607,8 +607,8 @@ namespace COM_POS
 
                         if (startX > endX)
                         {
-                            endXp = startX * 2;
-                            startXp = endX * 2 + 1;
+                            endXp = startX * 2 + 1;
+                            startXp = endX * 2;
                         }
 
                         for (int x = startXp; x < dspBitmap.Width && !(x > endXp); x++)
@@ -620,6 +620,7 @@ namespace COM_POS
                         }
 
                         this.Invalidate(new Rectangle(dspLocation, dspBitmap.Size));
+                        rv = 0;
                     }
                 }
             }
@@ -693,7 +694,7 @@ namespace COM_POS
 
                                 // Colors are inverted on purpose: black source pixels get the
                                 // display background and white ones the foreground. Any other
-                                // color ends the current row of the source image.
+                                // color is transparent: that one pixel is not drawn.
                                 if (cr.ToArgb() == Color.Black.ToArgb())
                                 {
                                     cr = this.dspBgColor;
@@ -704,7 +705,7 @@ namespace COM_POS
                                 }
                                 else
                                 {
-                                    break;
+                                    continue;
                                 }
 
                                 int xp = (startX + x) * 2;
@@ -885,16 +886,16 @@ namespace COM_POS
 
         private void DspDrawChar(int code, CustomFont font)
         {
-            // Line feed (0x0A): moves to the start of the next text row only if that whole row
-            // still fits; on the last row the cursor stays where it is, so the position is
-            // unchanged and nothing scrolls.
+            // Line feed (0x0A): moves to the start of the next text row if that whole row still
+            // fits; on the last row the cursor goes back to column 0 of that row and nothing
+            // scrolls.
             if (code == 0xa)
             {
                 int newDspYPos = dspYPos + font[0].Height * 2;
 
+                dspXPos = 0;
                 if (newDspYPos + font[0].Height * 2 <= dspBitmap.Height)
                 {
-                    dspXPos = 0;
                     dspYPos = newDspYPos;
                 }
             }
@@ -943,11 +944,9 @@ namespace COM_POS
 
                 int newDspXPos = dspXPos + font[0].Width * 2;
 
-                // Wraps one cell early: the cursor only advances if a further full glyph would
-                // still fit after the next one. Example: a 252-pixel-wide bitmap with 12-pixel
-                // cells gives positions 0..228, and a glyph drawn at 228 sends the cursor to
+                // The cursor advances if the next full glyph still fits; otherwise it wraps to
                 // column 0 of the next row.
-                if (newDspXPos + font[0].Width * 2 < dspBitmap.Width)
+                if (newDspXPos + font[0].Width * 2 <= dspBitmap.Width)
                 {
                     dspXPos = newDspXPos;
                 }
@@ -957,11 +956,9 @@ namespace COM_POS
 
                     int newDspYPos = dspYPos + font[0].Height * 2;
 
-                    // Uses a strict less-than, unlike the line-feed branch, so automatic wrapping
-                    // never moves onto the last row that a line feed could still reach; when no
-                    // row is left the cursor returns to column 0 of the current row and overwrites
-                    // it.
-                    if (newDspYPos + font[0].Height * 2 < dspBitmap.Height)
+                    // As in the line-feed branch; when no row is left the cursor returns to
+                    // column 0 of the current row and overwrites it.
+                    if (newDspYPos + font[0].Height * 2 <= dspBitmap.Height)
                     {
                         dspYPos = newDspYPos;
                     }

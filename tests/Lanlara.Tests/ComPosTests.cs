@@ -143,6 +143,51 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void DisplayFillsEveryCellAndRowAndDrawsWholeLinesAndImages()
+        {
+            BRAVADORManagedDisplay display = new POSDisplay();
+            PosForm form = Form();
+            Bitmap bitmap = Field<Bitmap>(form, "dspBitmap");
+            CustomFont font = new CustomFont("p0", Path.Combine(dir, "font/rus8x16.fnt"), Color.White, Color.Black);
+            Func<int, int, bool> drawn = (x, y) => { lock (form) return bitmap.GetPixel(x, y).ToArgb() == Color.Black.ToArgb(); };
+
+            // 16 cells by 4 rows (8x16 font, x2): the 16th glyph takes the last cell of the row, text
+            // wraps onto the last row, and a line feed there goes back to its first cell.
+            Assert.Equal(0, display.Display_Clear());
+            IntPtr text = Ansi("0123456789ABCDEF" + new string(' ', 32) + "GH\nI");
+            Assert.Equal(0, display.Display_WriteText(text, false));
+            Marshal.FreeHGlobal(text);
+            lock (form)
+            {
+                Assert.True(ShowsGlyph(bitmap, 240, 0, font, 'F', 2, Color.Black));
+                Assert.True(ShowsGlyph(bitmap, 0, 96, font, 'I', 2, Color.Black));
+                Assert.True(ShowsGlyph(bitmap, 16, 96, font, 'H', 2, Color.Black));
+            }
+
+            // Lines drawn from either end cover both end pixels whole and report success.
+            Assert.Equal(0, display.Display_Clear());
+            Assert.Equal(0, display.Display_DrawLine(5, 10, 5, 2, 1, 1));
+            Assert.Equal(0, display.Display_DrawLine(20, 40, 12, 40, 1, 1));
+            Assert.True(new[] { drawn(10, 4), drawn(11, 21), drawn(24, 80), drawn(41, 81) }.All(d => d));
+            Assert.False(drawn(10, 22) || drawn(42, 80));
+
+            // A pixel neither black nor white is left out alone, not the rest of its row.
+            string image = Path.Combine(dir, "grey.bmp");
+            using (Bitmap grey = new Bitmap(3, 1))
+            {
+                grey.SetPixel(0, 0, Color.Black);
+                grey.SetPixel(1, 0, Color.Gray);
+                grey.SetPixel(2, 0, Color.White);
+                grey.Save(image, System.Drawing.Imaging.ImageFormat.Bmp);
+            }
+            IntPtr name = Ansi("grey.bmp");
+            Assert.Equal(0, display.Display_DrawImage(0, 0, name));
+            Marshal.FreeHGlobal(name);
+            File.Delete(image);
+            Assert.True(drawn(4, 0) && !drawn(2, 0));
+        }
+
+        [Fact]
         public void KeypadClicksReachPosKeyboardInOrderOnceOpened()
         {
             BRAVADORManagedKeyboard keyboard = new POSKeyboard();
@@ -167,6 +212,8 @@ namespace Lanlara.Tests
             PosForm form = Form();
             ClickMenu(form, "trackMenuItem", "Test card");
             IntPtr[] tracks = { Buffer(128), Buffer(128), Buffer(128) };
+            // The host reuses its buffers: what an earlier card left there is not read as track data.
+            foreach (IntPtr p in tracks.Take(2)) Marshal.Copy(Enumerable.Repeat((byte)'9', 128).ToArray(), 0, p, 128);
             // Tracks 1 and 2 of the card (bits 1 and 2); the card has no track 3.
             Assert.Equal(3, reader.GetTrack(tracks[0], tracks[1], tracks[2]));
             Assert.Equal("B4000001234567899^TEST/CARD^2512101000000000000", Marshal.PtrToStringAnsi(tracks[0]));
@@ -206,7 +253,8 @@ namespace Lanlara.Tests
         {
             BRAVADORManagedPinpad pinpad = new POSPinpad();
             PosForm form = Form();
-            IntPtr name = Ansi("PIN"), work = Ansi(""), pan = Ansi("4000001234567899"), result = Buffer(17);
+            // Key names are taken in any case, as the keys are stored upper-cased.
+            IntPtr name = Ansi("pin"), work = Ansi(""), pan = Ansi("4000001234567899"), result = Buffer(17);
 
             Task<int> input = Task.Run(() => pinpad.Pinpad_DoPinInput(4, 6, false, 10000));
             Thread.Sleep(500);
@@ -232,6 +280,35 @@ namespace Lanlara.Tests
             Assert.Equal(-2509, input.Result);
             Assert.Equal(-2502, pinpad.Pinpad_GetPinBlock(name, work, pan, result));
             foreach (IntPtr p in new[] { name, work, pan, result }) Marshal.FreeHGlobal(p);
+        }
+
+        [Fact]
+        public void TripleLengthKeyLoadedIsReportedAsSuchAndDeletingAllKeysSucceeds()
+        {
+            BRAVADORManagedPinpad pinpad = new POSPinpad();
+            PosForm form = Form();
+            Parameters.SecKey[] keys = form.Param.SecKeys;
+            // A plain GISKE block of a 24-byte PIN key, version 01.
+            IntPtr name = Ansi("tk"), check = Buffer(20), value = Ansi("A0120P0T" + BitConverter.ToString(System.Text.Encoding.ASCII.GetBytes(
+                "N" + new string('0', 16) + "01N0048")).Replace("-", "") + new string('1', 48) + new string('0', 16));
+            try
+            {
+                Assert.Equal(0, pinpad.Pinpad_LoadKey(name, value));
+                Assert.Equal(0, pinpad.Pinpad_CheckKey(name, check));
+                int[] info = new int[5];
+                Marshal.Copy(check, info, 0, 5);
+                // PIN usage, triple DES, no special restrictions, version 1, length code 3 (24 bytes).
+                Assert.Equal(new[] { 4, 1, 1, 1, 3 }, info);
+
+                Assert.Equal(0, pinpad.Pinpad_DeleteAllKeys());
+                Assert.Equal(-2507, pinpad.Pinpad_CheckKey(name, check));
+            }
+            finally
+            {
+                form.Param.SecKeys = keys;
+                form.Param.Save();
+                foreach (IntPtr p in new[] { name, check, value }) Marshal.FreeHGlobal(p);
+            }
         }
 
         [Fact]
