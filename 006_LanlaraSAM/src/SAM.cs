@@ -1225,9 +1225,7 @@ namespace Lanlara.SAM
                             Lanlara.LogRoute.Log.Write(string.Format(Messages.Get("ErrorOfGettingDateMark"), ex.Message));
                         }
 
-                        // Only the first non-zero date mark is kept, even when several products
-                        // are read.
-                        if (date != 0 && result.DateMarks.Count == 0) result.DateMarks.Add(date);
+                        if (date != 0) result.DateMarks.Add(date);
                     }
 
                     // get Client
@@ -2209,10 +2207,10 @@ namespace Lanlara.SAM
                     }
 
                     var sessionValue = GetSessionValueForKeyUpdate();
-                    // Plaintext: chars 1–6 of the session value (3 bytes), key ID 1, session
+                    // Plaintext: the first 3 bytes of the session value, key ID 1, session
                     // value. For a 4-byte session value that is 8 bytes, one DES block, which
                     // matches Lc 9 + key count.
-                    var work = sessionValue.Substring(1, 6) + keyID.ToString("X2") + sessionValue;
+                    var work = sessionValue.Substring(0, 6) + keyID.ToString("X2") + sessionValue;
 
                     des.Key = salt;
                     var encryptor = des.CreateEncryptor();
@@ -2635,11 +2633,9 @@ namespace Lanlara.SAM
                                     apdu = "80401100" + block.ToString("X2") + apdu;
                                     _instance.Apdu(apdu, out _sw);
 
-                                    // Unlike the Storage branch, a failed block keeps its data in
-                                    // apdu. It is not cleared before the loop exits.
-                                    if (_sw != "9000") break;
                                     apdu = "";
                                     blockCounter = 0;
+                                    if (_sw != "9000") break;
                                 }
                             }
 
@@ -3166,9 +3162,8 @@ namespace Lanlara.SAM
                             result.Add(featureID);
                         }
                     }
-                    else
+                    else if (_sw != "6A83")
                     {
-                        // Any non-9000 status, 6A83 included, is an error here.
                         MessagesGUI.ThrowMessage("SAM_GettingFeatureIDError", _sw);
                     }
 
