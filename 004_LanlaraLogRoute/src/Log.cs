@@ -325,20 +325,19 @@ namespace Lanlara.LogRoute
         {
             if (level <= currentLevel)
             {
-                // Copies at most maxLoggingBinaryDataSize bytes starting at offset; dataSize here
-                // is treated as an end index, so dataSize - offset is the byte count.
-                Byte[] dataToSave = new Byte[Math.Min(dataSize - offset, maxLoggingBinaryDataSize)];
+                // Copies at most maxLoggingBinaryDataSize bytes starting at offset.
+                Byte[] dataToSave = new Byte[Math.Min(dataSize, maxLoggingBinaryDataSize)];
                 Array.Copy(data, offset, dataToSave, 0, dataToSave.Length);
                 // The full length is passed on, not the copied length, so Prepare can report how
                 // long the original data was before it was cut.
-                JustWriteToLog(Tuple.Create(dataToSave, 0, dataSize - offset));
+                JustWriteToLog(Tuple.Create(dataToSave, 0, dataSize));
             }
         }
         #endregion
 
         /// <summary>
         /// Replaces only the first %id% pair with the text from Messages; a single % with no
-        /// closing one yields just the text before it.
+        /// closing one leaves the text whole.
         /// </summary>
         private static String Prepare(String message, Boolean noLocalize)
         {
@@ -362,6 +361,7 @@ namespace Lanlara.LogRoute
                     beforeMessage = message.Substring(0, pos);
                     localizedString = Messages.Get(stringId);
                 }
+                else afterMessage = message;
             }
             else
             {

@@ -22,5 +22,31 @@ namespace Lanlara.Tests
             Assert.Contains("line after start", text);
             Assert.DoesNotContain("too detailed", text);
         }
+
+        private static string LogOf(Action write)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "logroute_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Log.OnApplicationStarted("LogRouteTest", "1.0", folder, 7);
+            write();
+            Log.OnApplicationStopped();
+            return File.ReadAllText(Log.LogFileName);
+        }
+
+        [Fact]
+        public void TextWithASinglePercentIsLoggedWhole()
+        {
+            Assert.Contains("Loaded 50% of records", LogOf(() => Log.Write("Loaded 50% of records")));
+        }
+
+        [Fact]
+        public void BinaryDumpTakesDataSizeBytesFromTheOffset()
+        {
+            byte[] data = new byte[40];
+            for (int i = 0; i < data.Length; i++) data[i] = (byte)('A' + i);
+            string text = LogOf(() => Log.Write(data, 10, 20, Log.LogLevel.System));
+            // bytes 10..29: K..^, the 17th to 20th on the second row of the dump
+            Assert.Contains("5B 5C 5D 5E", text);
+        }
     }
 }
