@@ -74,10 +74,12 @@ namespace Lanlara.ConverterLibrary
                             return TransferResult.Break;
 
                         // Only a Break from a dictionary stops the loop. A Failed result is kept
-                        // in result, but a later dictionary that returns Ok overwrites it.
-                        result = TransferDictionaryAsIs(nodeDictionarySchema, process);
-                        if (result == TransferResult.Break)
+                        // in result.
+                        var r = TransferDictionaryAsIs(nodeDictionarySchema, process);
+                        if (r == TransferResult.Break)
                             return TransferResult.Break;
+                        if (r == TransferResult.Failed)
+                            result = TransferResult.Failed;
                     }
                 }
             }
@@ -233,10 +235,7 @@ namespace Lanlara.ConverterLibrary
                                 if (!process.Progress_Step())
                                     return TransferResult.Break;
 
-                                // Files with no user name are skipped. Because of this check, the
-                                // third argument of SaveFile always receives false here.
-                                if (!string.IsNullOrEmpty(item.Item3))
-                                    NewDatabase.SaveFile(item.Item1, item.Item2, string.IsNullOrEmpty(item.Item3), DateTime.Now, item.Item3); //запись файлов в базу
+                                NewDatabase.SaveFile(item.Item1, item.Item2, string.IsNullOrEmpty(item.Item3), DateTime.Now, item.Item3); //запись файлов в базу
 
                             }
                         }
@@ -901,15 +900,15 @@ namespace Lanlara.ConverterLibrary
         #region Private Methods
 
         /// <summary>
-        /// When a node's full path is in the set, its children are removed and the node itself is
-        /// kept. Otherwise its children are searched.
+        /// When a node's full path is in the set, the node is removed. Otherwise its children are
+        /// searched.
         /// </summary>
         protected override void ActionFunction(XmlNodeCM node, XmlWithSchemaDocument document)
         {
             string path = XmlWithSchemaDocument.GetFullNodePath(node);
             if (!string.IsNullOrEmpty(path) && ((ConvertRemoveNodesParameters)parameters).NamesForRemove.Contains(path))
             {
-                document.RemoveAllChildren(node);
+                document.RemoveNode(node);
             }
             else
             {

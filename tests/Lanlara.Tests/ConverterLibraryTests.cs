@@ -116,6 +116,18 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void RemoveNodesTakesTheNodesOnThePathOutOfTheDocument()
+        {
+            var doc = Open();
+            var p = new ConvertRemoveNodesParameters();
+            p.NamesForRemove.Add(@"Configuration\Terminals\Terminal\Port");
+            Convert(doc, p);
+
+            foreach (XmlNodeCM terminal in doc.GetNode("Terminals").ChildNodes)
+                Assert.Equal(new[] { "Name", "Group" }, terminal.ChildNodes.Cast<XmlNodeCM>().Select(n => n.Name));
+        }
+
+        [Fact]
         public void ReplaceNodeNamesRenamesTheNodesOnThePathInPlace()
         {
             var doc = Open();
@@ -158,6 +170,18 @@ namespace Lanlara.Tests
             Assert.Equal(2, doc.GetNode("Terminals").ChildNodes.Count);
             Assert.Equal("8080", Port(doc, "T1"));
             Assert.Equal("8081", Port(doc, "T2"));
+        }
+
+        [Fact]
+        public void TransferFilesCopiesTheSystemFilesToo()
+        {
+            var oldDb = NewDatabase();
+            var newDb = NewDatabase();
+            oldDb.SaveFile("Converter.xsd", new byte[] { 1, 2, 3 }, true);
+            var helper = new TransferHelper { OldDatabase = oldDb, NewDatabase = newDb };
+            Assert.Equal(TransferHelper.TransferResult.Ok, helper.TransferFiles());
+
+            Assert.Equal(new byte[] { 1, 2, 3 }, newDb.LoadFile("Converter.xsd"));
         }
 
         [Fact]
