@@ -176,11 +176,10 @@ namespace Lanlara.Xml
                         }
                     }
 
-                    // A child without a "language" attribute ends loading of the whole document;
-                    // the children after it are skipped.
+                    // A child without a "language" attribute is skipped.
                     if (languageAttribute == null)
                     {
-                        return;
+                        continue;
                     }
 
                     string language_code = languageAttribute.Value;

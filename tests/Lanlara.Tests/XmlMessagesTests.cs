@@ -29,6 +29,15 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void LanguageAfterACommentIsLoaded()
+        {
+            Messages.Get("TXTFilter");
+            Messages.Load(new StringReader("<Messages><!-- first --><English language=\"en\"><TestAfterComment>After</TestAfterComment></English></Messages>"), false);
+            Messages.Language = "en";
+            Assert.Equal("After", Messages.Get("TestAfterComment"));
+        }
+
+        [Fact]
         public void DynamicAssemblyLoadedAfterMessagesDoesNotBreakThem()
         {
             Messages.Get("AnyKey");
