@@ -102,6 +102,58 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void GetNodesOfAReferenceSearchesTheChildrenOfTheReferencedRecord()
+        {
+            string folder = Path.Combine(Path.GetDirectoryName(typeof(Lanlara014Tests).Assembly.Location), "..", "..", "Data", "Sample");
+            var xml = new XmlDocumentCM();
+            xml.Load(Path.Combine(folder, "Sample.xml"));
+            var doc = new XmlWithSchemaDocument(false, false, null, null);
+            doc.Create(xml, XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(Path.GetFullPath(Path.Combine(folder, "Sample.xsd"))));
+            XmlNodeCM t1 = doc.FindNodeByIdentity(doc.GetNode("Terminals"), "T1");
+            Assert.Equal(new[] { "Shops" }, XmlWithSchemaDocument.GetNodes(t1, "Group/Name").Select(n => n.InnerText));
+        }
+
+        [Fact]
+        public void WriteToEscapesTheValuesOfTheChildrenToo()
+        {
+            var doc = new XmlDocumentCM();
+            doc.LoadXml(ConfigXml);
+            var sw = new StringWriter();
+            using (XmlWriter w = XmlWriter.Create(sw, new XmlWriterSettings { OmitXmlDeclaration = true }))
+                doc.DocumentElement.WriteTo(w, true);
+            Assert.Contains("<Name>First &amp;amp; one</Name>", sw.ToString());
+        }
+
+        [Fact]
+        public void BackgroundJobStepsBeforeItsTaskIsStarted()
+        {
+            var progress = new ProgressIndication();
+            progress.OnBackgroundProgressStep += (args, id) => { };
+            Guid job = progress.Progress_JobStarted("x", true);
+            Assert.True(progress.Progress_Step(job));
+            Assert.True(progress.Progress_Step("text", 0, job));
+        }
+
+        [Fact]
+        public void ForegroundTaskStartedWithAJobIdKeepsTheCurrentProgress()
+        {
+            var progress = new ProgressIndication();
+            int reported = 0;
+            progress.OnProgressStep += args => reported = args.Progress;
+            progress.Progress_TaskStarted("t", 150, false, 100, Guid.Empty);
+            progress.Progress_Step();
+            Assert.Equal(101, reported);
+        }
+
+        [Fact]
+        public void WrapTextCountsTheJoiningSpaceAndStartsWithNoEmptyLine()
+        {
+            Assert.Equal("abc<br/>de", Lanlara.Xml.Text.WrapText("abc de", 5, "<br/>"));
+            string word = new string('x', 70);
+            Assert.Equal(word + "<br/>y", Lanlara.Xml.Text.WrapText(word + " y", 64, "<br/>"));
+        }
+
+        [Fact]
         public void XPathNavigatorSeesValuesAttributesAndAnchors()
         {
             var doc = new XmlDocumentCM();

@@ -151,11 +151,10 @@ namespace Lanlara.Xml
             int currentProgress, Guid jobId)
         {
             // Guid.Empty marks the foreground job, so these calls fall through to the foreground
-            // overload. currentProgress is not passed on and the foreground progress restarts at
-            // 0.
+            // overload.
             if (jobId == Guid.Empty)
             {
-                Progress_TaskStarted(taskDescription, piecesOfWork, cancelEnabled);
+                Progress_TaskStarted(taskDescription, piecesOfWork, cancelEnabled, currentProgress);
 
                 return;
             }
@@ -230,9 +229,8 @@ namespace Lanlara.Xml
                     OnBackgroundProgressStep != null)
                 {
                     // The raise step is set to 0 when the job starts and only becomes nonzero once
-                    // a task has started for it. Stepping a background job before
-                    // Progress_TaskStarted therefore divides by zero.
-                    if (onBackgroundProgressStepHandlerArgs[jobId].Progress%progressBackgroundEventRaiseStep[jobId] == 0
+                    // a task has started for it; the zero check covers a step before that.
+                    if (progressBackgroundEventRaiseStep[jobId] != 0 && onBackgroundProgressStepHandlerArgs[jobId].Progress%progressBackgroundEventRaiseStep[jobId] == 0
                         ||
                         onBackgroundProgressStepHandlerArgs[jobId].Progress ==
                         onBackgroundProgressStepHandlerArgs[jobId].Total)
@@ -297,7 +295,7 @@ namespace Lanlara.Xml
 
                     if (OnBackgroundProgressStep != null)
                     {
-                        if (onBackgroundProgressStepHandlerArgs[jobId].Progress%progressBackgroundEventRaiseStep[jobId] == 0
+                        if (progressBackgroundEventRaiseStep[jobId] != 0 && onBackgroundProgressStepHandlerArgs[jobId].Progress%progressBackgroundEventRaiseStep[jobId] == 0
                             ||
                             onBackgroundProgressStepHandlerArgs[jobId].Progress ==
                             onBackgroundProgressStepHandlerArgs[jobId].Total)

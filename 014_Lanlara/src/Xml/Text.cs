@@ -427,7 +427,7 @@ namespace Lanlara.Xml
       {
         // A single word longer than maxLength is never split and forms its own over-long line.
         // Consecutive spaces produce empty words, which add extra spaces.
-        if (line.Length > maxLength || (line.Length + word.Length > maxLength))
+        if (line.Length > 0 && line.Length + 1 + word.Length > maxLength)
         {
           lines.Add(line.ToString());
           line.Clear();

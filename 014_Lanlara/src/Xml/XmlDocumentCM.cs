@@ -620,9 +620,8 @@ namespace Lanlara.Xml
                         else if (nodeName.Length > 0)
                         {
                             CAnchor refAnchor = tempNode.AnchorRef;
-                            // For a reference, the scan starts at the referenced node itself and
-                            // walks its siblings. It does not start at that node's first child.
-                            XmlNodeCM node = refAnchor.IsEmpty() ? tempNode.FirstChild : GetDictionaryRecord(refAnchor);
+                            // For a reference, the scan walks the children of the referenced node.
+                            XmlNodeCM node = refAnchor.IsEmpty() ? tempNode.FirstChild : GetDictionaryRecord(refAnchor)?.FirstChild;
                             tempNode = null;
                             while (node != null)
                             {

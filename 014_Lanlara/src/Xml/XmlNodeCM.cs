@@ -822,8 +822,7 @@ namespace Lanlara.Xml
 
 		/// <summary>
 		/// The comment precedes the element, and an unnamed node writes only its children. The
-		/// value is written before the children. needEscapeValue applies only to this node, because
-		/// children are written with the default.
+		/// value is written before the children. needEscapeValue applies to the children too.
 		/// </summary>
 		public virtual void WriteTo(XmlWriter w, bool needEscapeValue=false)
 		{
@@ -852,7 +851,7 @@ namespace Lanlara.Xml
 			{
 				foreach (XmlNodeCM node in children)
 				{
-					node.WriteTo(w);
+					node.WriteTo(w, needEscapeValue);
 				}
 			}
 			if (!string.IsNullOrEmpty(name))
