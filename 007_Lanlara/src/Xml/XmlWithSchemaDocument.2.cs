@@ -77,11 +77,8 @@ namespace Lanlara.Xml
                                 uniqueParamsPaths.Add(tableKeyPath);
                         }
 
-                        if (uniqueParamsPaths.Count > 0)
+                        foreach (string path in uniqueParamsPaths)
                         {
-                            // Only the first unique path is scanned here.
-                            string path = uniqueParamsPaths[0];
-
                             XPathNodeIterator it = nav.Select(path);
                             List<string> testMap = new List<string>();
                             while (it.MoveNext())
@@ -386,7 +383,7 @@ namespace Lanlara.Xml
               // ".dll.zip" archives and archives named in the description file are not treated as
               // packages; they fall through to the branches below and are imported as ordinary
               // files.
-              if (extension?.Equals(".zip", StringComparison.OrdinalIgnoreCase) == true && !paths[i].EndsWith(".dll.zip", StringComparison.OrdinalIgnoreCase) && !names.ContainsKey(paths[i]))
+              if (extension?.Equals(".zip", StringComparison.OrdinalIgnoreCase) == true && !paths[i].EndsWith(".dll.zip", StringComparison.OrdinalIgnoreCase) && !names.ContainsKey(file))
               {
                 //Пакет
                 string localFileName, localFolderName;
