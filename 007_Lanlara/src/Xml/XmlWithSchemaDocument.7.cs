@@ -893,8 +893,7 @@ namespace Lanlara.Xml
             else
             {
                 // Типичный случай: создали словарь, добавили в другой документ, узел не грузить , перезагрузили другое дерево дерева
-                HashSet<XmlNodeCM> anchorHash = new HashSet<XmlNodeCM> { reference };
-                this.refsToAnchor.TryAdd(currentAnchorRef, anchorHash);
+                this.refsToAnchor.GetOrAdd(currentAnchorRef, _ => new HashSet<XmlNodeCM>()).Add(reference);
             }
 
             return true;
@@ -1002,9 +1001,8 @@ namespace Lanlara.Xml
                             SetNodeChildrenReadOnly(refCollection, true, false);
                         }
 
-                        HashSet<XmlNodeCM> anchorHash = new HashSet<XmlNodeCM> { refsCollectionChild };
-                        // TryAdd does not add this node if the anchor already has a set.
-                        this.refsToAnchor.TryAdd(newReferenceAnchor, anchorHash);
+                        this.refsToAnchor.TryAdd(newReferenceAnchor, new HashSet<XmlNodeCM>());
+                        this.refsToAnchor[newReferenceAnchor].Add(refsCollectionChild);
 
                         this.FireReferenceInserted(newReference, newReferenceAnchor);
                     }
