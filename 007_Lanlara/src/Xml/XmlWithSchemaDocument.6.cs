@@ -890,9 +890,8 @@ namespace Lanlara.Xml
         }
 
         /// <summary>
-        /// Records references to anchors that exist in the document. TryAdd keeps the first set for
-        /// an anchor, so a later reference to the same anchor is not added here. Reference nodes
-        /// are not descended into.
+        /// Records references to anchors that exist in the document. Each reference is added to
+        /// its anchor's set. Reference nodes are not descended into.
         /// </summary>
         private void  FillRefsToAnchorHelper(XmlNodeCM node)
         {
@@ -901,8 +900,7 @@ namespace Lanlara.Xml
             {
                 if (document.anchorsToNodes.ContainsKey(nodeAnchorRef))
                 {
-                    var refNodes = new HashSet<XmlNodeCM> { node };
-                    refsToAnchor.TryAdd(nodeAnchorRef, refNodes);
+                    refsToAnchor.GetOrAdd(nodeAnchorRef, _ => new HashSet<XmlNodeCM>()).Add(node);
                 }
             }
             else if (node.HasChildNodes)
