@@ -101,7 +101,7 @@ namespace Lanlara.Xml
 										}
 										else
 										{
-											replace += childNode.InnerText.Trim();
+											string shown = childNode.InnerText.Trim();
 
 											if(useViewConverter)
 											{
@@ -117,11 +117,12 @@ namespace Lanlara.Xml
 														string converted = typeConverter.ConvertTo(null, null, childNode.InnerText, typeof(String)) as string;
 														if(converted != null)
 														{
-															replace += converted;
+															shown = converted;
 														}
 													}
 												}
                                             }
+											replace += shown;
 
                                         }
                                         if(N != nodes.Count - 1)
@@ -373,10 +374,9 @@ namespace Lanlara.Xml
 					{
 						if(i > 0 && uiName[i - 1] == '\\')
 						{
-							// Removing the backslash shifts the following characters left, so the
-							// next character lands at index i. The loop then skips that character
-							// when it increments i.
-							uiName = uiName.Remove(i, 1);
+							// Removing the backslash shifts the percent sign left to index i - 1, so
+							// i moves back with it and the next character is not skipped.
+							uiName = uiName.Remove(i - 1, 1); i--;
 						}
 						else
 						{
@@ -1090,7 +1090,7 @@ namespace Lanlara.Xml
                                     // If the target holds only its "no item" placeholder, the
                                     // placeholder is dropped first, so the inserted item does not
                                     // sit beside it.
-                                    if (IsContainOnlyOneChild(refCopyNode) && IsNoItemNode(refCopyNode))
+                                    if (IsContainOnlyOneChild(refCopyNode) && IsNoItemNode(refCopyNode.FirstChild))
                                     {
                                         RemoveChildNode(refCopyNode, refCopyNode.FirstChild, true);
                                     }
