@@ -164,9 +164,10 @@ namespace Lanlara.Xml
                         {
                             bool allLoaded = false;
 
-                            // needReload keeps only the result of the last absent anchor checked,
-                            // because each call overwrites it.
-                            needReload = GetRecordsListForLoadSubdictsHelper(anchor, node, listReload, out allLoaded);
+                            // The helper clears the list it is given, so each call gets its own.
+                            var part = new List<CAnchor>();
+                            needReload |= GetRecordsListForLoadSubdictsHelper(anchor, node, part, out allLoaded);
+                            listReload.AddRange(part);
 
                             if (allLoaded)
                             {
@@ -286,9 +287,9 @@ namespace Lanlara.Xml
                         var needAppend = false;
                         foreach (CAnchor anchorForLoad in newListDictionaries2[keyNode])
                         {
-                            // listDictionaries[keyNode] throws if keyNode was loaded in an earlier
-                            // call but is not a key in this call's list.
-                            if (!listDictionaries[keyNode].Contains(anchorForLoad))
+                            // Compared with everything already loaded for keyNode, which also
+                            // covers a dictionary loaded in an earlier call.
+                            if (!alreadyLoadedDictionaries[keyNode].Contains(anchorForLoad))
                             {
                                 needAppend = true;
                                 break;
@@ -300,7 +301,7 @@ namespace Lanlara.Xml
                             // If even one anchor is new, the whole known set is appended, so the
                             // next load of this dictionary covers both the old records and the new
                             // ones.
-                            newListDictionaries2[keyNode].AddRange(listDictionaries[keyNode]);
+                            newListDictionaries2[keyNode].AddRange(alreadyLoadedDictionaries[keyNode]);
                         }
                         else
                         {
@@ -488,8 +489,8 @@ namespace Lanlara.Xml
 		/// <returns></returns>
 		private bool GetRecordsListForLoadSubdictsHelper(CAnchor a, XmlNodeCM dict, List<CAnchor> anchorsForLoad, out bool allLoaded)
 		{
-			// The output list is cleared on every call, so the caller sees only the anchors from
-			// the last call.
+			// The output list is cleared on every call, so the caller passes a fresh list for each
+			// anchor and collects the results.
 			allLoaded = false;
 			anchorsForLoad.Clear();
 			bool needReload = false;
@@ -694,7 +695,7 @@ namespace Lanlara.Xml
 
 			if (!String.IsNullOrEmpty(fileName) && currentRoot != null)
 			{
-				((XmlElementCM)currentRoot.Attributes["schemaLocation"]).Value = Util.CreateRelativePath(fileName, SchemaPath);
+				SetXmlAttribute(currentRoot, "schemaLocation", Util.CreateRelativePath(fileName, SchemaPath));
 			}
 
 			SetXmlAttribute(currentRoot, "schemaVersion", version ?? "");
