@@ -369,16 +369,14 @@ namespace Lanlara.Xml
                                                 if (record.NodeType == XmlNodeType.Element
                                                     && (fudlFields.ContainsKey(record.Name)))
                                                 {
-                                                    // ReadInnerXml already moves past the element. The
-                                                    // Skip that follows then skips the next sibling, so
-                                                    // two wanted fields placed next to each other can
-                                                    // lose the second one.
+                                                    // ReadInnerXml already moves past the element, so
+                                                    // Skip runs only for an element that was not read.
                                                     fudlFields[record.Name] = record.ReadInnerXml();
                                                     //проверяем все ли искомые узлы прочитаны и выходим из цикла
                                                     if (!fudlFields.ContainsValue(null))
                                                         break;
                                                 }
-                                                record.Skip();
+                                                else record.Skip();
                                             }
                                         }
                                         //добавляем в xml то что нашли
