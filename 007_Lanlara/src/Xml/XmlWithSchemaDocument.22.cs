@@ -39,18 +39,13 @@ namespace Lanlara.Xml
             // The last argument true is passed to GetNodesWithSchemaAttribute for every element
             // carrying Lanlara:AllowSpaces in the schema.
             List<XmlNodeCM> lanlaraAllowSpaceElementsList = GetNodesWithSchemaAttribute(node, "Lanlara:AllowSpaces", true);
-            XmlAttributeCM attribute;
 
             foreach (XmlNodeCM childNode in lanlaraAllowSpaceElementsList)
             {
                 // An element with no owner document gets no attribute.
                 if (((XmlElementCM)childNode).OwnerDocument != null)
                 {
-                    attribute = ((XmlElementCM)childNode).OwnerDocument.CreateAttribute("xml:space");
-                    ((XmlElementCM)attribute).Value = "preserve";
-                    // The attribute is appended to node, the record being prepared, not to
-                    // childNode, so every match adds an xml:space attribute to that same record.
-                    node.Attributes.Append(attribute);
+                    AddXmlAttribute(childNode, "xml:space", "preserve");
                 }
             }
 
@@ -156,10 +151,9 @@ namespace Lanlara.Xml
                     xmlWriter.Indentation = 1;
                     xmlWriter.IndentChar = '\t';
 
-                    // The first Read must land on the root element, so the source file is expected
-                    // to start directly with it; a leading XML declaration or comment would make
-                    // this write the wrong name.
-                    xmlReader.Read(); // ConveyorsArrangement
+                    // MoveToContent passes a leading XML declaration or comment, such as the one
+                    // Save writes, so the reader stands on the root element.
+                    xmlReader.Read(); xmlReader.MoveToContent(); // ConveyorsArrangement
                     xmlWriter.WriteStartElement(xmlReader.LocalName);
                     // WriteAttributes with defattr false copies only the attributes present in the
                     // source text, not schema defaults, so the merged root keeps the file's own
