@@ -628,9 +628,9 @@ namespace Lanlara.Xml
         {
             XmlSchema loadedSchema;
             var loadedData = database.LoadFile(fileName);
-            // The file bytes are decoded as UTF-8 here without stripping a byte order mark, unlike
-            // the localization and customization loaders.
-            var schemaString = System.Text.Encoding.UTF8.GetString(loadedData);
+            // The file bytes are decoded as UTF-8 and a byte order mark is stripped, as the
+            // localization and customization loaders do.
+            var schemaString = System.Text.Encoding.UTF8.GetString(loadedData).TrimStart('\uFEFF');
             using (System.IO.TextReader reader = new System.IO.StringReader(schemaString))
             {
                 loadedSchema = LoadSchema(reader, true);
