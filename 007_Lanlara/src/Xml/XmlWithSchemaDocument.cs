@@ -603,7 +603,7 @@ namespace Lanlara.Xml
 									XmlSchemaElement referenceIdentity =
 										GetSchemaChild(SchemaRoot, GetSchemaAttribute(identitySchema, "Lanlara:AnchorRef", null));
 									string currentNewValue = GetExpandedInnerText(referenced, referenceIdentity, true).ToString();
-									XmlNodeCM referencedNode = GetDictionaryRecord(GetRecordAnchorRef(node, false));
+									XmlNodeCM referencedNode = GetDictionaryRecord(GetRecordAnchorRef(GetNode(node, identityNodes), true));
 									string currentValue = GetExpandedInnerText(referencedNode, referenceIdentity, false).ToString();
 
 									if (currentNewValue == currentValue)
