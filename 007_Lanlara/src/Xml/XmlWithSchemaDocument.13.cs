@@ -161,9 +161,7 @@ namespace Lanlara.Xml
 					foreach (XmlNodeCM child in pair.Key.ChildNodes)
 					{
 						XmlSchemaElement schema = GetImmediateSchemaChildByName(pair.Value, child.Name);
-						// When needXml is set, the XML is captured before a new anchor is set, so
-						// it does not contain that anchor.
-						ConfigDBRecord rec = new ConfigDBRecord { Id = GetRecordAnchor(child, true), tableName = pair.Key.Name, xml = needXml ? child.OuterXml : null };
+						ConfigDBRecord rec = new ConfigDBRecord { Id = GetRecordAnchor(child, true), tableName = pair.Key.Name };
 						// Rows without an anchor get a new one, which is written back into the
 						// node so later saves reuse the same Id.
 						if (rec.Id.IsEmpty())
@@ -171,6 +169,9 @@ namespace Lanlara.Xml
 							rec.Id = CAnchor.CreateNew();
 							SetRecordAnchor(child, rec.Id);
 						}
+						// When needXml is set, the XML is captured after a new anchor is set, so
+						// it contains that anchor.
+						rec.xml = needXml ? child.OuterXml : null;
 						FillRecordColumns(child, schema, rec, checkEnumValues);
 						list.Add(rec);
 					}
