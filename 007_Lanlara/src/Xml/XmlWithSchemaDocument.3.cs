@@ -294,11 +294,7 @@ namespace Lanlara.Xml
 					{
 						if (elem.Name.Equals(childPath[i]))
 						{
-							if (i > 0)
-							{
-								schemaChildren = GetSchemaChildren(elem);
-								break;
-							}
+							schemaChildren = GetSchemaChildren(elem);
 							schemaElement = elem;
 							break;
 						}
