@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Schema;
+using ICSharpCode.SharpZipLib.Zip;
 using Lanlara.Xml;
 using Lanlara.Xml.UI;
 using Xunit;
@@ -21,17 +22,67 @@ namespace Lanlara.Tests
         /// <summary>
         /// Opens the sample data with the sample schema, read past the signature check.
         /// </summary>
-        private static T Open<T>(string dataFile = "Sample.xml") where T : XmlWithSchemaDocument
+        private static T Open<T>(string dataFile = "Sample.xml", string schemaFile = "Sample.xsd") where T : XmlWithSchemaDocument
         {
-            XmlSchema schema = XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(DataFile("Sample.xsd"));
+            XmlSchema schema = XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(DataFile(schemaFile));
             T doc = (T)Activator.CreateInstance(typeof(T), false, false, null, null);
             XmlDocumentCM xml = new XmlDocumentCM();
             xml.Load(DataFile(dataFile));
-            doc.SchemaPath = DataFile("Sample.xsd");
+            doc.SchemaPath = DataFile(schemaFile);
             doc.XmlPath = DataFile(dataFile);
             doc.Create(xml, schema);
             return doc;
         }
+
+        /// <summary>
+        /// Writes a copy of a sample file with each pair of texts replaced (old, new, old, new, ...)
+        /// into a temporary folder, and returns its full path.
+        /// </summary>
+        private static string Changed(string name, params string[] replacements)
+        {
+            string text = File.ReadAllText(DataFile(name));
+            for (int i = 0; i < replacements.Length; i += 2)
+            {
+                Assert.Contains(replacements[i], text);
+                text = text.Replace(replacements[i], replacements[i + 1]);
+            }
+            string path = Path.Combine(Path.GetTempPath(), "lanlara_t007_" + Guid.NewGuid().ToString("N").Substring(0, 12), name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>
+        /// The sample schema with a dictionary of units (no Identity) before the groups, and the given
+        /// elements added to each group after its name.
+        /// </summary>
+        private static string WithUnits(string groupElements)
+        {
+            return Changed("Sample.xsd", "<xs:element name=\"Groups\"",
+                "<xs:element name=\"Units\"><xs:complexType><xs:sequence><xs:element name=\"Unit\" minOccurs=\"0\" maxOccurs=\"unbounded\" Lanlara:Creatable=\"true\" Lanlara:AutoAnchor=\"true\" Lanlara:Name=\"{Code}\">"
+                + "<xs:complexType><xs:sequence><xs:element name=\"Code\" type=\"xs:string\" /></xs:sequence></xs:complexType></xs:element></xs:sequence></xs:complexType></xs:element><xs:element name=\"Groups\"",
+                GroupNameElement, GroupNameElement + groupElements);
+        }
+
+        /// <summary>A sub-dictionary of members whose Identity is a bare reference to a unit.</summary>
+        private const string MembersElement = "<xs:element name=\"Members\"><xs:complexType><xs:sequence><xs:element name=\"Member\" minOccurs=\"0\" maxOccurs=\"unbounded\" Lanlara:Creatable=\"true\" Lanlara:Identity=\"Unit\" Lanlara:Name=\"{Unit}\">"
+            + "<xs:complexType><xs:sequence><xs:element name=\"Unit\" Lanlara:AnchorRef=\"Units/Unit\" /></xs:sequence></xs:complexType></xs:element></xs:sequence></xs:complexType></xs:element>";
+
+        /// <summary>A copy of a data file with unit U1 under the given anchor, and the other replacements made.</summary>
+        private static string WithUnit(string dataFile, string unitAnchor, params string[] replacements)
+        {
+            return Changed(dataFile, new[] { "<Groups>", "<Units><Unit Anchor=\"" + unitAnchor + "\"><Code>U1</Code></Unit></Units><Groups>" }.Concat(replacements).ToArray());
+        }
+
+        /// <summary>A copy of a data file with unit U1 under the given anchor as a member of the group named, which is renamed Shops.</summary>
+        private static string WithMember(string dataFile, string group, string unitAnchor)
+        {
+            return WithUnit(dataFile, unitAnchor, "<Name>" + group + "</Name></Group>", "<Name>Shops</Name><Members><Member><Unit AnchorRef=\"" + unitAnchor + "\" /></Member></Members></Group>");
+        }
+
+        private const string PortElement = "<xs:element name=\"Port\" type=\"PortType\" />";
+        private const string GroupNameElement = "<xs:element name=\"Name\" type=\"xs:string\" />";
+        private const string GroupRefElement = "<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" />";
 
         private static XmlNodeCM Record(XmlWithSchemaDocument doc, string dictionary, string identity)
         {
@@ -45,14 +96,24 @@ namespace Lanlara.Tests
             {
             }
 
-            public ImportExportResult ImportFile(string path, out string message)
+            public ImportExportResult ImportFile(string path, out string message, bool processSubdictionaries = false)
             {
-                return Import(File.ReadAllText(path), null, false, false, null, out message);
+                return Import(File.ReadAllText(path), null, false, processSubdictionaries, null, out message);
             }
 
             protected override ImportCollisionResolve OnImportCollision(XmlNodeCM documentRecord, XmlNodeCM importingRecord, XmlSchemaElement recordSchema, XmlSchemaElement dictionarySchema, ref bool forDictionary, ref bool forAll)
             {
                 return ImportCollisionResolve.LeaveExists;
+            }
+
+            protected override ImportCollisionResolve OnImportSubdictionaryCollision(XmlNodeCM documentRecord, XmlNodeCM importingRecord, XmlSchemaElement recordSchema, XmlSchemaElement dictionarySchema, ref bool forDictionary, ref bool forAll)
+            {
+                return ImportCollisionResolve.LeaveExists;
+            }
+
+            protected override DialogResult OnImportNoIdentityResolve(XmlNodeCM dictionary, XmlSchemaElement dictionarySchema)
+            {
+                return DialogResult.Yes;
             }
         }
 
@@ -87,17 +148,33 @@ namespace Lanlara.Tests
             }
         }
 
-        [Fact]
-        public void SavesChangedRecordToDatabaseAndReadsItBack()
+        /// <summary>
+        /// Runs body against an empty database of its own on the server of the DSN, dropped afterwards.
+        /// </summary>
+        private static void InNewDatabase(Action<DB.DatabaseWrapper> body)
         {
-            // An empty database of its own on the server of the DSN, dropped afterwards.
             string database = "lanlara_t007_" + Guid.NewGuid().ToString("N").Substring(0, 12);
             AdminExecute("CREATE DATABASE " + database);
-            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>();
             DB.DatabaseWrapper db = new DB.DatabaseWrapper();
             db.Open("DSN=Lanlara;Database=" + database + ";");
             XmlWithSchemaDocument.isDataBase = true;
             try
+            {
+                body(db);
+            }
+            finally
+            {
+                XmlWithSchemaDocument.isDataBase = false;
+                db.Close();
+                AdminExecute("DROP DATABASE IF EXISTS " + database + " WITH (FORCE)");
+            }
+        }
+
+        [Fact]
+        public void SavesChangedRecordToDatabaseAndReadsItBack()
+        {
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>();
+            InNewDatabase(db =>
             {
                 // The tables are made anew from the schema; only the changed records are written.
                 doc.DBConnection = db;
@@ -115,13 +192,45 @@ namespace Lanlara.Tests
 
                 XmlWithSchemaDocument reread = LoadFromDatabase(doc.Schema, db);
                 Assert.Equal("8100", XmlWithSchemaDocument.GetNode(Record(reread, "Terminals", "T2"), "Port").InnerText);
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void FieldThatAllowsSpacesKeepsThemThroughTheDatabase()
+        {
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>("Sample.xml", Changed("Sample.xsd", GroupNameElement, GroupNameElement.Replace(" />", " Lanlara:AllowSpaces=\"true\" />")));
+            InNewDatabase(db =>
             {
-                XmlWithSchemaDocument.isDataBase = false;
-                db.Close();
-                AdminExecute("DROP DATABASE IF EXISTS " + database + " WITH (FORCE)");
+                doc.DBConnection = db;
+                XmlNodeCM cafes = Record(doc, "Groups", "Cafes");
+                doc.SetValue(XmlWithSchemaDocument.GetNode(cafes, "Name"), "  Coffee  ");
+                Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, doc.SaveToDB(true, null, true, true).Error);
+
+                XmlWithSchemaDocument read = LoadFromDatabase(doc.Schema, db);
+                Assert.Equal("  Coffee  ", XmlWithSchemaDocument.GetNode(read.GetDictionaryRecord(XmlWithSchemaDocument.GetRecordAnchor(cafes)), "Name").InnerText);
+            });
+        }
+
+        [Fact]
+        public void ArchiveNamedInTheDescriptionIsStoredWholeUnderThatName()
+        {
+            string folder = Path.GetDirectoryName(Changed("Import.xml"));
+            string zip = Path.Combine(folder, "x.zip");
+            using (var stream = new ZipOutputStream(File.Create(zip)))
+            {
+                stream.PutNextEntry(new ZipEntry("inner.txt"));
+                stream.Write(new byte[] { 1, 2, 3 }, 0, 3);
             }
+            string description = Path.Combine(folder, "a.desc");
+            File.WriteAllText(description, "x.zip=Report");
+            InNewDatabase(db =>
+            {
+                string message;
+                Assert.True(XmlWithSchemaDocument.ImportSchemaAndOtherToDB(new[] { description, zip }, false, null, out message, db));
+
+                Assert.Equal(File.ReadAllBytes(zip), db.LoadFile("Report"));
+                Assert.Null(db.LoadFile("inner.txt"));
+            });
         }
 
         [Fact]
@@ -243,6 +352,184 @@ namespace Lanlara.Tests
 
             Assert.True(dialog.DoModal());
             Assert.Equal("06", dialog.Value);
+        }
+
+        [Fact]
+        public void ImportRefusesTwoRecordsWithTheSameIdentity()
+        {
+            // Port is unique as well, so the identity is the second path the check scans.
+            ImportingDocument doc = Open<ImportingDocument>("Sample.xml", Changed("Sample.xsd", PortElement, PortElement.Replace(" />", " Lanlara:Unique=\"true\" />")));
+            string twice = Changed("Import.xml", "</Terminals>", "<Terminal Anchor=\"5003\"><Name>T3</Name><Port>9001</Port><Flags>01</Flags><Group AnchorRef=\"5001\" /></Terminal></Terminals>");
+            string message;
+
+            Assert.ThrowsAny<Exception>(() => doc.ImportFile(twice, out message));
+            Assert.Equal(2, doc.GetNode("Terminals").ChildNodes.Count);
+        }
+
+        [Fact]
+        public void PartialLoadReadsTwoWantedFieldsSideBySide()
+        {
+            // Name (for the UI name) and the unique Port stand next to each other in every terminal.
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>("Sample.xml", Changed("Sample.xsd", PortElement, PortElement.Replace(" />", " Lanlara:Unique=\"true\" />")));
+
+            doc.PartialLoadFirstLevel();
+
+            XmlNodeCM t2 = doc.GetNode("Terminals").ChildNodes[1];
+            Assert.Equal("T2", XmlWithSchemaDocument.GetNode(t2, "Name").InnerText);
+            Assert.Equal("8081", XmlWithSchemaDocument.GetNode(t2, "Port").InnerText);
+        }
+
+        [Fact]
+        public void CaptionKeepsAnEscapedPercentSign()
+        {
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>("Sample.xml", Changed("Sample.xsd", "Lanlara:Caption=\"Terminals\"", "Lanlara:Caption=\"Terminals 50\\%\""));
+
+            Assert.Equal("Terminals 50%", XmlWithSchemaDocument.GetCaption(doc.GetSchemaElement(doc.GetNode("Terminals"))));
+        }
+
+        [Fact]
+        public void NodeNameShowsTheConvertedValueInsteadOfTheRawOne()
+        {
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>(Changed("Sample.xml", "<Name>Shops</Name>", "<Name>dir/Shops</Name>"),
+                Changed("Sample.xsd", GroupNameElement, GroupNameElement.Replace(" />", " Lanlara:ValueViewConverter=\"FileNameOnlyViewConverter\" />")));
+            XmlNodeCM shops = doc.GetNode("Groups").FirstChild;
+
+            Assert.Equal("Shops", XmlWithSchemaDocument.GetNodeUIName(shops, doc.GetSchemaElement(shops), false, true));
+        }
+
+        [Fact]
+        public void EveryReferenceToARecordIsRegistered()
+        {
+            // Each terminal also holds a collection of references to groups.
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>("Sample.xml", Changed("Sample.xsd", GroupRefElement, GroupRefElement
+                + "<xs:element name=\"Links\"><xs:complexType><xs:sequence><xs:element name=\"Link\" minOccurs=\"0\" maxOccurs=\"unbounded\" Lanlara:AnchorRef=\"Groups/Group\" /></xs:sequence></xs:complexType></xs:element>"));
+            XmlNodeCM shops = Record(doc, "Groups", "Shops");
+            XmlNodeCM t1 = Record(doc, "Terminals", "T1");
+            XmlNodeCM links = XmlWithSchemaDocument.GetNode(t1, "Links");
+
+            // Shops is already referenced by T1's group, so it has a set of references.
+            doc.ChangeReferencesCollection(links, new System.Collections.Generic.List<XmlNodeCM> { shops });
+            XmlNodeCM link = links.ChildNodes.Cast<XmlNodeCM>().Single(n => XmlWithSchemaDocument.GetRecordAnchorRef(n, true) == XmlWithSchemaDocument.GetRecordAnchor(shops));
+            // A new terminal linked to Shops by its anchor before the reference is changed to the same record.
+            XmlNodeCM t9 = doc.CreateSubNodeByDefault(doc.GetNode("Terminals"), doc.GetSchemaElement(t1), "Name", "T9");
+            XmlNodeCM t9Group = XmlWithSchemaDocument.GetNode(t9, "Group");
+            XmlWithSchemaDocument.SetRecordAnchorRef(t9Group, XmlWithSchemaDocument.GetRecordAnchor(shops));
+            doc.ChangeReference(t9Group, shops);
+
+            var references = new UniqueList<XmlNodeCM>();
+            doc.GetAnchorsReferencedTo(shops, references, false);
+            Assert.Contains(link, references);
+            Assert.Contains(t9Group, references);
+        }
+
+        [Fact]
+        public void FillRefsToAnchorRegistersEveryReferenceToARecord()
+        {
+            // Both terminals refer to Shops. The data is handed over by ChangeXmlDocument, which registers no references.
+            XmlSchema schema = XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(DataFile("Sample.xsd"));
+            XmlWithSchemaDocument doc = new XmlWithSchemaDocument(schema, false, false, null, null);
+            XmlDocumentCM xml = new XmlDocumentCM { Schema = schema };
+            xml.Load(Changed("Sample.xml", "<Group AnchorRef=\"1002\" />", "<Group AnchorRef=\"1001\" />"));
+            doc.ChangeXmlDocument(xml);
+            doc.ProcessAnchors();
+
+            doc.FillRefsToAnchor();
+
+            var references = new UniqueList<XmlNodeCM>();
+            doc.GetAnchorsReferencedTo(Record(doc, "Groups", "Shops"), references, false);
+            Assert.Equal(2, references.Count);
+        }
+
+        [Fact]
+        public void SaveMergedCopiesAFileThatStartsWithADeclaration()
+        {
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>();
+            doc.SetValue(XmlWithSchemaDocument.GetNode(Record(doc, "Terminals", "T2"), "Port"), "8099");
+            string merged = Path.GetTempFileName();
+
+            doc.SaveMerged(doc, merged);
+
+            XmlDocumentCM xml = new XmlDocumentCM();
+            xml.Load(merged);
+            Assert.Equal("Configuration", xml.DocumentElement.Name);
+            Assert.Contains("<Port>8099</Port>", xml.DocumentElement.OuterXml);
+            Assert.Contains("<Port>8080</Port>", xml.DocumentElement.OuterXml);
+        }
+
+        [Fact]
+        public void SchemaChildFollowsEveryPartOfThePath()
+        {
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>();
+
+            Assert.Equal("Port", XmlWithSchemaDocument.GetSchemaChild(doc.SchemaRoot, new[] { "Terminals", "Terminal", "Port" }).Name);
+        }
+
+        [Fact]
+        public void DocumentPreparedForSavingGetsASchemaLocation()
+        {
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>();
+
+            XmlWithSchemaDocument prepared = doc.SavePreparationAsDocument(DataFile("Saved.xml"));
+
+            Assert.EndsWith("Sample.xsd", XmlWithSchemaDocument.GetXmlAttribute(prepared.Xml.DocumentElement, "schemaLocation", null));
+        }
+
+        [Fact]
+        public void ImportMatchesMembersByTheUnitTheyReferTo()
+        {
+            // The file's Cafes becomes a second Shops, with the same unit U1 as its member under other anchors.
+            ImportingDocument doc = Open<ImportingDocument>(WithMember("Sample.xml", "Shops", "3001"), WithUnits(MembersElement));
+            string message;
+
+            Assert.Equal(XmlWithSchemaDocument.ImportExportResult.OK, doc.ImportFile(WithMember("Import.xml", "Cafes", "6001"), out message, true));
+
+            Assert.Equal(1, XmlWithSchemaDocument.GetNode(Record(doc, "Groups", "Shops"), "Members").ChildNodes.Count);
+            Assert.Equal(1, doc.GetNode("Units").ChildNodes.Count);
+        }
+
+        [Fact]
+        public void RowsGivenANewAnchorCarryItInTheirXml()
+        {
+            // Members have no AutoAnchor, so their rows have no anchor until they are filled for the database.
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>(WithMember("Sample.xml", "Shops", "3001"), WithUnits(MembersElement));
+            XmlNodeCM shops = Record(doc, "Groups", "Shops");
+
+            DB.ConfigDBRecord row = XmlWithSchemaDocument.FillRecordColumns(shops, doc.GetSchemaElement(shops), true).Single();
+
+            Assert.False(row.Id.IsEmpty());
+            Assert.Contains("Anchor=\"" + row.Id + "\"", row.xml);
+        }
+
+        [Fact]
+        public void LocalInsertIntoAReferencedEmptyCollectionDropsItsPlaceholder()
+        {
+            // Each group has a collection of units, empty in Shops; T1's reference to Shops keeps a local insert of U1 into it.
+            XmlSchema schema = XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(WithUnits("<xs:element name=\"Tags\"><xs:complexType><xs:sequence>"
+                + "<xs:element name=\"Tag\" minOccurs=\"0\" maxOccurs=\"unbounded\" Lanlara:AnchorRef=\"Units/Unit\" /></xs:sequence></xs:complexType></xs:element>"));
+            XmlDocumentCM xml = new XmlDocumentCM();
+            xml.Load(WithUnit("Sample.xml", "3001", "<Group AnchorRef=\"1001\" />", "<Group AnchorRef=\"1001\"><Insert Path=\"1\" Index=\"0\"><Tag AnchorRef=\"3001\" /></Insert></Group>"));
+            XmlWithSchemaDocument doc = new XmlWithSchemaDocument(false, false, null, null) { CanUseLocalReferenceChanges = true };
+
+            doc.Create(xml, schema);
+
+            XmlNodeCM tags = XmlWithSchemaDocument.GetChildByName(XmlWithSchemaDocument.GetChildByName(Record(doc, "Terminals", "T1"), "Group"), "Tags");
+            Assert.Equal(1, tags.ChildNodes.Count);
+            Assert.Equal(XmlWithSchemaDocument.GetRecordAnchor(doc.GetNode("Units").FirstChild), XmlWithSchemaDocument.GetRecordAnchorRef(tags.FirstChild, true));
+        }
+
+        [Fact]
+        public void SchemaStoredWithAByteOrderMarkReachesTheSignatureCheck()
+        {
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>();
+            InNewDatabase(db =>
+            {
+                db.SaveFile("Stored.xsd", new byte[] { 0xEF, 0xBB, 0xBF }.Concat(File.ReadAllBytes(DataFile("Sample.xsd"))).ToArray(), true);
+                doc.DBConnection = db;
+
+                // The sample schema is unsigned, so the check refuses it, rather than the parser refusing the mark.
+                Exception refused = Assert.ThrowsAny<Exception>(() => doc.LoadFileAsSchemaFromDB("Stored.xsd"));
+                Assert.Equal(Messages.Get("FailToOpenSchemaCRC"), refused.Message);
+            });
         }
 
         private static System.Collections.Generic.IEnumerable<T> Controls<T>(Control parent) where T : Control
