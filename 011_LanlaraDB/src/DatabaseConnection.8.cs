@@ -77,6 +77,7 @@ namespace Lanlara.DB
                     // all-separator identity no LIKE is appended and the SQL ends in a bare WHERE.
                     var identitysArray = identity != null ? identity.Split(new[] { ',', ';' },
                             StringSplitOptions.RemoveEmptyEntries) : new string[0];
+                    strQueryNonStrongCompare.Append(" (");
                     for (var j = 0; j < identitysArray.Length; j++)
                     {
                         var identityNode = identitysArray[j].Trim(new[] { ' ' });
@@ -90,9 +91,9 @@ namespace Lanlara.DB
                             strQueryNonStrongCompare.Append(" OR");
                         }
                     }
+                    strQueryNonStrongCompare.Append(")");
 
-                    // The date conditions are ANDed after the OR chain without parentheses; SQL
-                    // gives AND the higher precedence, so they bind only to the last LIKE term.
+                    // The OR chain is bracketed, so the date conditions apply to every LIKE term.
                     if (fromDate != null)
                     {
                         strQueryNonStrongCompare.Append(" AND creationDate >= ?");

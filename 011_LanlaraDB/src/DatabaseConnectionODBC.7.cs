@@ -657,6 +657,7 @@ namespace Lanlara.DB
                 if (!strongCompare)
                 {
                     var idElems = identity != null ? identity.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
+                    sb.Append(" (");
                     for (int i = 0; i < idElems.Length; i++)
                     {
                         string val = idElems[i].Trim(' ');
@@ -667,6 +668,7 @@ namespace Lanlara.DB
                         if (i < idElems.Length - 1)
                             sb.Append(" OR");
                     }
+                    sb.Append(")");
                     if (fromDate != null)
                     {
                         sb.Append(" AND creationDate >= ?");
