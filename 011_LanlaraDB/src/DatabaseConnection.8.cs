@@ -256,12 +256,12 @@ namespace Lanlara.DB
                     }
                 }
 
-				// In single-page mode the paging query built above is not run; the records are
-				// fetched directly with an ORDER BY taken from the sort type.
+				// In single-page mode the paging query built above selects the ids in one query;
+				// the records are fetched with an ORDER BY taken from the sort type.
 				if (IsUseSinglePageQuery)
 				{
 					string orderBySqlClause = DatabaseUtil.GetSortDictionaryString(dictionarySort, false);
-					var whereConditionsAndParameters = new WhereConditionsAndParameters(tableName);
+					var whereConditionsAndParameters = new WhereConditionsAndParameters(queryString);
 
                     ConfigDBRecordBase[] recordsArray;
                     if (loadIdentityOnly || GetIsStoreAsXml(clientId) || columns == null)
