@@ -126,7 +126,7 @@ namespace Lanlara.DB
                         }
                         else
                         {
-                            sb.AppendFormat("{0} = {1}'' OR {0} IS NULL", column.Key, isMsAccess ? "" : "N");
+                            sb.AppendFormat("({0} = {1}'' OR {0} IS NULL)", column.Key, isMsAccess ? "" : "N");
                         }
 
                         if (i < filteredColumns.Count - 1)
@@ -157,7 +157,7 @@ namespace Lanlara.DB
                             }
                             else
                             {
-                                sb.AppendFormat("{0} = {1}'' OR {0} IS NULL", column.Key, isMsAccess ? "" : "N");
+                                sb.AppendFormat("({0} = {1}'' OR {0} IS NULL)", column.Key, isMsAccess ? "" : "N");
                             }
 
                             if (i < filteredNotColumns.Count - 1)
