@@ -780,14 +780,14 @@ namespace Lanlara.DB
             {
                 tableName = DatabaseUtil.GetTableName(dictionarieName);
 
-                // The subquery reads ids from tableName itself, not from the B_ table. Rows in the
-                // dependent tables are matched by that id.
-                Execute(String.Format("DELETE FROM {0} WHERE id IN (SELECT id FROM {1} WHERE creationDate < ?)", "B_ReferencesTable", tableName),
+                // The subquery reads the backup ids from the B_ table; rows in the dependent tables
+                // carry those ids.
+                Execute(String.Format("DELETE FROM {0} WHERE id IN (SELECT id FROM {1} WHERE creationDate < ?)", "B_ReferencesTable", DatabaseUtil.GetTableName("B_" + tableName)),
                         new List<string> { DatabaseUtil.DateTimeToStringForRecord(maxTime, false) }, clientId, transaction, 30);
 
                 if (!GetIsWorkWithBlobs(clientId))
                 {
-                    Execute(String.Format("DELETE FROM {0} WHERE id IN (SELECT id FROM {1} WHERE creationDate < ?)", "B_XmlDataTable", tableName),
+                    Execute(String.Format("DELETE FROM {0} WHERE id IN (SELECT id FROM {1} WHERE creationDate < ?)", "B_XmlDataTable", DatabaseUtil.GetTableName("B_" + tableName)),
                             new List<string> { DatabaseUtil.DateTimeToStringForRecord(maxTime, false) }, clientId, transaction, 30);
                 }
                 // The main backup rows are deleted last, after the dependent rows that were

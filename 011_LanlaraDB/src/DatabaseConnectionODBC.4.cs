@@ -407,10 +407,10 @@ namespace Lanlara.DB
 			foreach (string dict in dictionariesNames)
 			{
 				string tableName = DatabaseUtil.GetTableName(dict);
-				Execute(string.Format("DELETE FROM {0} WHERE id IN (SELECT id FROM {1} WHERE creationDate < ?)", "B_ReferencesTable", tableName), new List<string>() { DatabaseUtil.DateTimeToStringForRecord(dateTime, false) }, transaction, 30);
+				Execute(string.Format("DELETE FROM {0} WHERE id IN (SELECT id FROM {1} WHERE creationDate < ?)", "B_ReferencesTable", DatabaseUtil.GetTableName("B_" + tableName)), new List<string>() { DatabaseUtil.DateTimeToStringForRecord(dateTime, false) }, transaction, 30);
 				if (!IsWorkWithBlobs)
 				{
-					Execute(string.Format("DELETE FROM {0} WHERE id IN (SELECT id FROM {1} WHERE creationDate < ?)", "B_XmlDataTable", tableName), new List<string>() { DatabaseUtil.DateTimeToStringForRecord(dateTime, false) }, transaction, 30);
+					Execute(string.Format("DELETE FROM {0} WHERE id IN (SELECT id FROM {1} WHERE creationDate < ?)", "B_XmlDataTable", DatabaseUtil.GetTableName("B_" + tableName)), new List<string>() { DatabaseUtil.DateTimeToStringForRecord(dateTime, false) }, transaction, 30);
 				}
 				Execute(string.Format("DELETE FROM {0} WHERE creationDate < ?", DatabaseUtil.GetTableName("B_" + tableName)), new List<string>() { DatabaseUtil.DateTimeToStringForRecord(dateTime, false) }, transaction, 30);
 			}
