@@ -314,15 +314,16 @@ namespace Lanlara.DB
                         {
                             transactionId = BeginTransaction(clientId);
                         }
+                        Guid tx = parentTransaction != Guid.Empty ? parentTransaction : transactionId;
 
                         DateTime creationDate;
                         int version;
-                        string identity = GetRecordIdentity(rec.tableName, rec.Id, out creationDate, out version, parentTransaction, clientId);
+                        string identity = GetRecordIdentity(rec.tableName, rec.Id, out creationDate, out version, tx, clientId);
                         rec.creationDate = creationDate;
                         rec.version = version;
                         if (identity != null)
                         {
-                            MakeRecordBackup(rec, ActionRecordType.Modify, parentTransaction, clientId);
+                            MakeRecordBackup(rec, ActionRecordType.Modify, tx, clientId);
                             SaveNodeHelperAdditionalColumns(rec.tableName, rec.Id, rec.additionalColumns, false,
                                 rec.modificationDate == DateTime.MinValue ? DateTime.Now : rec.modificationDate, useShortDateFormat, (rec.version + 1),
                                 parentTransaction != Guid.Empty ? parentTransaction : transactionId, clientId);

@@ -401,13 +401,14 @@ namespace Lanlara.DB
                                         // Начинаем транзакцию
                                         if (parentTransaction == Guid.Empty)
                                                 localTransactionId = BeginTransaction();
+                                        Guid tx = parentTransaction != Guid.Empty ? parentTransaction : localTransactionId;
 
                                         DateTime creationDate;
                                         int recordVersion;
                                         // Reloads the stored creation date and version so that the
                                         // update and the cache entry build on the database values,
                                         // not on the caller's copies.
-                                        string recordIdentity = GetRecordIdentity(rec.tableName, rec.Id, out creationDate, out recordVersion, parentTransaction);
+                                        string recordIdentity = GetRecordIdentity(rec.tableName, rec.Id, out creationDate, out recordVersion, tx);
                                         rec.creationDate = creationDate;
                                         rec.version = recordVersion;
 
@@ -418,7 +419,7 @@ namespace Lanlara.DB
                                         {
                                                 // The backup is taken before the update so that it
                                                 // captures the previous state.
-                                                MakeRecordBackup(rec, ActionRecordType.Modify, parentTransaction);
+                                                MakeRecordBackup(rec, ActionRecordType.Modify, tx);
 
                                                 // Обновляем информацию о записи и проверяем её наличие
                                                 SaveNodeHelperAdditionalColumns(rec.tableName, rec.Id, rec.additionalColumns,
