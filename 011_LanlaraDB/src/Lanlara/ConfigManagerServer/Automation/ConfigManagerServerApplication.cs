@@ -62,9 +62,9 @@ namespace Lanlara.ConfigManagerServer.Automation
                     //%Load plugins
                     foreach (string file in Directory.GetFiles(scriptsPath))
                     {
-                        // The match is case-sensitive here although LoadPlugin lowercases the
-                        // extension, so "X.CS" is never loaded.
-                        if (file.EndsWith(".cs") || file.EndsWith(".js") || file.EndsWith(".vb") || file.EndsWith(".dll"))
+                        // The match ignores case, as LoadPlugin lowercases the extension.
+                        string ext = Path.GetExtension(file).ToLower();
+                        if (ext == ".cs" || ext == ".js" || ext == ".vb" || ext == ".dll")
                         {
                             plugins.AddRange(LoadPlugin(file));
                         }
