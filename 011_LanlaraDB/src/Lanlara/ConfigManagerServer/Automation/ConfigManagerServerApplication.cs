@@ -187,9 +187,9 @@ namespace Lanlara.ConfigManagerServer.Automation
                         {
                             //compile the assembly
                             CompilerResults results = codeProvider.CompileAssemblyFromFile(pars, new string[] { path });
-                            // Errors also counts warnings, so a warning alone makes the load of
-                            // this file fail.
-                            if (results.Errors.Count > 0)
+                            // Errors also holds warnings; only real errors fail the load of this
+                            // file.
+                            if (results.Errors.HasErrors)
                             {
                                 foreach (CompilerError ce in results.Errors)
                                 {
