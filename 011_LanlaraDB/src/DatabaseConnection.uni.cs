@@ -323,9 +323,9 @@ namespace Lanlara.DB
             {
                 var result = SaveNode(rec, null, null, clientId, Guid.Empty, false);
 
-                // The schema cached on the connection is reloaded only when SaveNode returned 0,
+                // The schema cached on the connection is reloaded only when SaveNode wrote rows,
                 // so a failed or refused save leaves the old schema in place.
-                if (result == 0)
+                if (result > 0)
                 {
                     lock (connectionsOdbc[clientId])
                     {

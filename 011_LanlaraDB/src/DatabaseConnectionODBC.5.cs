@@ -497,8 +497,8 @@ namespace Lanlara.DB
             {
                 var result = SaveNode(rec, null, null, Guid.Empty, false);
 
-                // The schema is reloaded only after a result of 0.
-                if (result == 0)
+                // The schema is reloaded only after a successful save.
+                if (result > 0)
                 {
                     schema = DatabaseUtil.LoadSchema(rec.xml);    
                 }
