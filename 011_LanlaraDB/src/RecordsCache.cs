@@ -73,9 +73,9 @@ namespace Lanlara.DB
                     if (entireRecordsCache.TryGetValue(anc, out cacheData))
                     {
                         recordData = cacheData.First;
-                        // A cached entry older than the requested version is dropped and reported
-                        // as a miss. A newer or equal version is returned.
-                        if (recordData.recordVersion < recordVersion)
+                        // A cached entry of another version than the requested one is dropped and
+                        // reported as a miss. Only an equal version is returned.
+                        if (recordData.recordVersion != recordVersion)
                         {
                             entireRecordsCache.Remove(anc);
                             entireRecordsCacheQueue.Remove(cacheData.Second);
