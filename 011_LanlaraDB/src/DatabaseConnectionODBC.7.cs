@@ -49,7 +49,7 @@ namespace Lanlara.DB
 
                     cache.Remove(tableName, item, connectionStringHash);
 
-                    if (deleted > 0)
+                    if (ret > 0)
                     {
                         var args = new RecordChangedExHandlerArgs(item, tableName, dictionaryName, Guid.Empty, dsnName, Guid.Empty, null, null, null, DatabaseConnection.DatabaseConnectionEvents.RecordRemovedEx);
                         changes.Add(args);
