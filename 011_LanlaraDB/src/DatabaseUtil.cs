@@ -840,7 +840,7 @@ namespace Lanlara.DB
                 }
                 else
                 {
-                    result.AppendFormat("{0} = {1}'' OR {0} IS NULL",
+                    result.AppendFormat("({0} = {1}'' OR {0} IS NULL)",
                                         kvp.Key,
                                         isMSAccess ? "" : "N");
                 }
