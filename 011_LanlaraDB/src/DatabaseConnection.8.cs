@@ -599,7 +599,7 @@ namespace Lanlara.DB
 
                 using (
                     var reader = GetData(strQuery,
-                                         new List<string> {strongCompare ? fileName : string.Format("%{0}%", fileName)},
+                                         new List<string> {strongCompare ? fileName : string.Format("%{0}%", IsPostGre(clientId) ? fileName.Replace("\\", "\\\\") : fileName)},
                                          Guid.Empty, clientId))
                 {
                     try
