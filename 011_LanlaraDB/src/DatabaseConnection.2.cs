@@ -254,7 +254,7 @@ public partial class DatabaseConnection : MarshalByRefObject, IDisposable {
                             Dictionary<string, StringBuilder> tempColumnsWithLongValues = new Dictionary<string, StringBuilder>();
                             foreach (KeyValuePair<string, string> columnWithValue in refRecordBase.columns)
                                 if (columnWithValue.Value != null && columnWithValue.Value.Length == 2000) {
-                                    tempColumnsWithLongValues.Add(columnWithValue.Key, LoadNodeVarchar(columnWithValue.Key, refRecordBase.Id, id));
+                                    tempColumnsWithLongValues.Add(columnWithValue.Key, LoadNodeVarchar(DatabaseUtil.GetTableName(columnWithValue.Key), refRecordBase.Id, id));
                                 }
                             foreach (KeyValuePair<string, StringBuilder> tempPair in tempColumnsWithLongValues)
                                 refRecordBase.columns[tempPair.Key] += tempPair.Value;

@@ -415,7 +415,7 @@ namespace Lanlara.DB
                                 // column name rather than the table name.
                                 if (pair.Value != null && pair.Value.Length == 2000)
                                 {
-                                    xmlColumns.Add(pair.Key, LoadNodeVarchar(pair.Key, record.Id, clientId));
+                                    xmlColumns.Add(pair.Key, LoadNodeVarchar(DatabaseUtil.GetTableName(pair.Key), record.Id, clientId));
                                 }
                             }
 
@@ -808,7 +808,7 @@ namespace Lanlara.DB
                         // skip this because they were completed before being cached.
                         if (pair.Value != null && pair.Value.Length == 2000)
                         {
-                            xmlColumns.Add(pair.Key, LoadNodeVarchar(pair.Key, configRecord.Id, clientId));
+                            xmlColumns.Add(pair.Key, LoadNodeVarchar(DatabaseUtil.GetTableName(pair.Key), configRecord.Id, clientId));
                         }
                     }
 

@@ -257,7 +257,7 @@ namespace Lanlara.DB
           {
             if (varchars == null)
               varchars = new Dictionary<string, StringBuilder>();
-            varchars.Add(column.Key, LoadNodeVarchar(column.Key, record.Id));
+            varchars.Add(column.Key, LoadNodeVarchar(DatabaseUtil.GetTableName(column.Key), record.Id));
           }
         }
 
@@ -642,7 +642,7 @@ namespace Lanlara.DB
                 {
                   if (varchars == null)
                     varchars = new Dictionary<string, StringBuilder>();
-                  varchars.Add(column.Key, LoadNodeVarchar(column.Key, record.Id));
+                  varchars.Add(column.Key, LoadNodeVarchar(DatabaseUtil.GetTableName(column.Key), record.Id));
                 }
               }
 

@@ -488,7 +488,7 @@ namespace Lanlara.DB
               var tmp = new Dictionary<string, StringBuilder>();
               foreach (var column in record.columns)
                 if (column.Value != null && column.Value.Length == 2000) // varchar
-                  tmp.Add(column.Key, LoadNodeVarchar(column.Key, record.Id));
+                  tmp.Add(column.Key, LoadNodeVarchar(DatabaseUtil.GetTableName(column.Key), record.Id));
 
               foreach (var kvp in tmp)
                 record.columns[kvp.Key] += kvp.Value;
