@@ -185,8 +185,7 @@ namespace Lanlara.DB
         }
 
         /// <summary>
-        /// base.Copy and then the derived Copy; the base part must run first because tableName
-        /// overwrites dictionary.
+        /// base.Copy and then the derived Copy, which copies the table name and keeps dictionary.
         /// </summary>
         public ConfigDBRecord(ConfigDBRecord copy)
         {
@@ -207,7 +206,7 @@ namespace Lanlara.DB
 
         protected void Copy(ConfigDBRecord copy)
         {
-            tableName = copy.tableName;
+            _tableName = copy._tableName;
             isMainDictionary = copy.isMainDictionary;
             checkIdentity = copy.checkIdentity;
             userName = copy.userName;
