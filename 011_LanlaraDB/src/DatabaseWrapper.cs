@@ -38,6 +38,8 @@ namespace Lanlara.DB
         private int maxSQLQueryLength;
         private bool isUseSinglePageQuery;
         private bool isUseMultiInsert;
+        private string userName;
+        private bool isBackupRecords;
 
         //структура для контролирования портов
         private static readonly HashSet<int> usedSinkPorts = new HashSet<int>();
@@ -91,7 +93,7 @@ namespace Lanlara.DB
                         case -2:
                             throw new ConfigManagerException(ConfigManagerExceptionIDs.ErrorConnectionDB, Messages.Get("NoDSNFound"));
                         case 1:
-                            connectionProxy.UserName = UserName;
+                            connectionProxy.UserName = userName;
                             CheckServerLicense();
                             break;
                         default:
@@ -111,8 +113,8 @@ namespace Lanlara.DB
 
                     // Settings set before Open are kept in fields and copied to the new connection
                     // here, since the property setters skip a connection that does not exist yet.
-                    connectionOdbc.IsBackupRecords = IsBackupRecords;
-                    connectionOdbc.UserName = UserName;
+                    connectionOdbc.IsBackupRecords = isBackupRecords;
+                    connectionOdbc.UserName = userName;
                     connectionOdbc.IsZipXmlData = IsZipXmlData;
                     connectionOdbc.IsUseRecordsCache = IsUseRecordsCache;
                     connectionOdbc.RecordsCacheSize = RecordsCacheSize;
@@ -159,7 +161,7 @@ namespace Lanlara.DB
                         case -2:
                             throw new ConfigManagerException(ConfigManagerExceptionIDs.ErrorConnectionDB, Messages.Get("NoDSNFound"));
                         case 1:
-                            connectionProxy.UserName = UserName;
+                            connectionProxy.UserName = userName;
                             CheckServerLicense();
                             break;
                         default:
@@ -175,8 +177,8 @@ namespace Lanlara.DB
                         throw new Exception(Messages.Get("ConnectionWithDatabaseFailed"));
                     }
 
-                    connectionOdbc.IsBackupRecords = IsBackupRecords;
-                    connectionOdbc.UserName = UserName;
+                    connectionOdbc.IsBackupRecords = isBackupRecords;
+                    connectionOdbc.UserName = userName;
                     connectionOdbc.IsZipXmlData = IsZipXmlData;
                     connectionOdbc.IsUseRecordsCache = IsUseRecordsCache;
                     connectionOdbc.RecordsCacheSize = RecordsCacheSize;
@@ -3128,20 +3130,21 @@ namespace Lanlara.DB
                 if (IsUseConfigManagerServer)
                 {
                     if (connectionProxy == null)
-                        return null;
+                        return userName;
 
                     return connectionProxy.UserName;
                 }
                 else
                 {
                     if (connectionOdbc == null)
-                        return null;
+                        return userName;
 
                     return connectionOdbc.UserName;
                 }
             }
             set
             {
+                userName = value;
                 if (IsUseConfigManagerServer)
                 {
                     if (connectionProxy != null)
@@ -3261,7 +3264,7 @@ namespace Lanlara.DB
             get
             {
                 bool result = IsUseConfigManagerServer ? connectionProxy != null && connectionProxy.IsBackupRecords :
-                                                      connectionOdbc != null && connectionOdbc.IsBackupRecords;
+                                                      connectionOdbc != null ? connectionOdbc.IsBackupRecords : isBackupRecords;
 
                 return result;
             }
@@ -3269,6 +3272,7 @@ namespace Lanlara.DB
             // on.
             set
             {
+                isBackupRecords = value;
                 if (connectionOdbc != null)
                 {
                     connectionOdbc.IsBackupRecords = value;
