@@ -120,6 +120,11 @@ namespace Lanlara.DB
                     connectionOdbc.RecordsCacheSize = RecordsCacheSize;
                     connectionOdbc.MaxSQLQueryLength = MaxSQLQueryLength;
                     connectionOdbc.IsUseSinglePageQuery = IsUseSinglePageQuery;
+                    if (RecordsChangedExByODBC != null)
+                    {
+                        connectionOdbc.SubscribeToChangeEvents(OnRecordsChangedExODBC);
+                        notSubscribedChangeODBC = false;
+                    }
                 }
 
                 // The ID is read first. On a new database, this also creates the files table and
@@ -184,6 +189,11 @@ namespace Lanlara.DB
                     connectionOdbc.RecordsCacheSize = RecordsCacheSize;
                     connectionOdbc.MaxSQLQueryLength = MaxSQLQueryLength;
                     connectionOdbc.IsUseSinglePageQuery = IsUseSinglePageQuery;
+                    if (RecordsChangedExByODBC != null)
+                    {
+                        connectionOdbc.SubscribeToChangeEvents(OnRecordsChangedExODBC);
+                        notSubscribedChangeODBC = false;
+                    }
                 }
 
                 DatabaseID = CheckDatabaseID();
@@ -256,8 +266,8 @@ namespace Lanlara.DB
             {
                 if (connectionOdbc != null)
                 {
-                    // Only unsubscribes if SubscribeToChangeEvents attached the ODBC handler. The
-                    // flag is reset so the next connection subscribes again.
+                    // Only unsubscribes if SubscribeToChangeEvents or Open attached the ODBC
+                    // handler. The flag is reset so the next connection subscribes again.
                     if (!notSubscribedChangeODBC)
                     {
                         connectionOdbc.UnsubscribeChangeEvents(OnRecordsChangedExODBC);
@@ -303,8 +313,7 @@ namespace Lanlara.DB
                 RecordsChangedExByODBC += recordsChangedExByODBC;
 
                 // The ODBC connection gets a single forwarding handler however many handlers are
-                // added. A handler added before Open is attached only on a later call that has a
-                // connection.
+                // added. A handler added before Open is attached by Open.
                 if (notSubscribedChangeODBC && connectionOdbc != null)
                 {
                     connectionOdbc.SubscribeToChangeEvents(OnRecordsChangedExODBC);
