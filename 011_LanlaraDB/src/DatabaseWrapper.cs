@@ -1561,10 +1561,10 @@ namespace Lanlara.DB
 
                 // checksum файла
                 checksum = LoadFileChecksum(fileName, parentTransaction);
+                DatabaseUtil.SplitFileName(fileName, out fileShortName, out _);
                 if (checksum != null)
                 {
                     // поиск файлов по маске
-                    DatabaseUtil.SplitFileName(fileName, out fileShortName, out _);
                     // The mask matches every cached version of this file. The exact one is picked
                     // by checksum below.
                     string mask = String.Format(@"{0}.*", Path.GetFileName(fileShortName));
