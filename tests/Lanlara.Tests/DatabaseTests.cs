@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -43,10 +44,15 @@ namespace Lanlara.Tests
             }
         }
 
+        private string Dsn
+        {
+            get { return "DSN=Lanlara;Database=" + database + ";"; }
+        }
+
         private DatabaseWrapper Open(string user)
         {
             var db = new DatabaseWrapper { UserName = user };
-            db.Open("DSN=Lanlara;Database=" + database + ";");
+            db.Open(Dsn);
             db.UserName = user;
             opened.Add(db);
             return db;
@@ -273,6 +279,181 @@ namespace Lanlara.Tests
             db.CreateDictionary("Shops");
             db.SaveNode(Record("Shops", "S1"));
             Assert.Equal(1, db.GetNumberOfRecords("Shops"));
+        }
+
+        [Fact]
+        public void LooseIdentitySearchAppliesTheDateToEveryPattern()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            db.SaveNode(Record("Terminals", "T1a"));
+            db.SaveNode(Record("Terminals", "T2a"));
+
+            Assert.Equal(2, db.GetRecordsIdByIdentity("Terminals", "T1*,T2*", false).Count);
+            Assert.Empty(db.GetRecordsIdByIdentity("Terminals", "T1*,T2*", false, DateTime.Now.AddDays(1), null));
+        }
+
+        [Fact]
+        public void EmptyValueFilterIsOneConditionInSearchAndDelete()
+        {
+            var db = Open("");
+            db.CreateDictionary("Terminals");
+            var t1 = Record("Terminals", "T1");
+            db.SaveNode(t1);
+            db.SaveNode(Record("Terminals", "T2"));
+            var filters = new Dictionary<string, string> { { "userName", "" }, { "identityNode", "T1" } };
+
+            Assert.Equal(new[] { t1.Id }, db.GetRecordsIdByFilteredColumns("Terminals", filters, true, true, DictionarySortType.SortByIdAsc));
+            Assert.Equal(1, db.DeleteNodes("Terminals", filters, new Dictionary<string, string>()));
+            Assert.Equal(1, db.GetNumberOfRecords("Terminals"));
+        }
+
+        [Fact]
+        public void ClearingRecordBackupsRemovesTheirReferences()
+        {
+            var db = Open("tester");
+            db.IsBackupRecords = true;
+            db.CreateDictionary("Terminals");
+            db.CreateDictionary("Shops");
+            db.CreateDictionary(CreateTableType.ForReferences);
+            db.CreateDictionary(CreateTableType.ForReferencesBackup);
+            var shop = Record("Shops", "S1");
+            var terminal = Record("Terminals", "T1");
+            db.SaveNode(shop);
+            var references = new ReferencesInfo(terminal.Id, "Terminals");
+            references.References.Add(new ReferenceInfo(shop.Id, "Shops"));
+            db.SaveNode(terminal, references);
+            db.SaveNode(terminal, references);
+            Assert.Equal(1, db.GetNumberOfRecords("B_ReferencesTable"));
+
+            Assert.True(db.ClearRecordBackups(0, new[] { "Terminals" }));
+            Assert.Equal(0, db.GetNumberOfRecords("B_Terminals"));
+            Assert.Equal(0, db.GetNumberOfRecords("B_ReferencesTable"));
+        }
+
+        [Fact]
+        public void AdditionalColumnsAreUpdatedOutsideATransaction()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            var rec = Record("Terminals", "T1");
+            rec.additionalColumns["Shop"] = "S1";
+            db.SaveNode(rec);
+
+            rec.additionalColumns["Shop"] = "S2";
+            db.UpdateNodeAdditionalColumns(rec, Guid.Empty);
+            Assert.Equal(new[] { rec.Id }, db.GetRecordsIdByFilteredColumns("Terminals", new Dictionary<string, string> { { "Shop", "S2" } },
+                                                                           true, true, DictionarySortType.SortByIdAsc));
+        }
+
+        [Fact]
+        public void DictionaryOfANewlySavedSchemaIsLoadedByItsPath()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            db.SaveNode(Record("Terminals", "T1"));
+            string sample = Path.Combine(Path.GetDirectoryName(typeof(DatabaseTests).Assembly.Location), "..", "..", "Data", "Sample", "Sample.xsd");
+            db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.Empty(), xml = File.ReadAllText(sample) });
+
+            var records = db.LoadDictionary("Terminals", null, null, null, 0, 0, DictionarySortType.SortByIdentityAsc);
+            Assert.Equal(new[] { "T1" }, records.Select(r => r.identity));
+        }
+
+        [Fact]
+        public void RecordIsReadAsStoredAfterAFailedSaveOfSeveral()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            var rec = Record("Terminals", "T1");
+            db.SaveNode(rec);
+            db.SaveNode(Record("Terminals", "T2"));
+            string stored = rec.xml;
+
+            rec.xml = "<Terminal><Name>rolled back</Name></Terminal>";
+            Assert.Throws<ConfigManagerException>(() => db.SaveNodes(new List<ConfigDBRecord> { rec, Record("Terminals", "T2") }, null, null, null));
+            Assert.Equal(stored, db.LoadNode("Terminals", rec.Id, null).xml);
+        }
+
+        [Fact]
+        public void DeletingARecordAlreadyGoneRaisesNoRemovalEvent()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            db.CreateDictionary(CreateTableType.ForReferences);
+            var removed = Record("Terminals", "T1");
+            db.SaveNode(removed);
+            var events = new List<RecordChangedExHandlerArgs>();
+            var added = new ManualResetEvent(false);
+            db.SubscribeToChangeEvents(args =>
+            {
+                lock (events)
+                    events.AddRange(args);
+                if (args.Any(e => e.eventId == DatabaseConnection.DatabaseConnectionEvents.RecordAddedEx))
+                    added.Set();
+            }, null);
+
+            db.DeleteNodes(new List<CAnchor> { removed.Id, CAnchor.CreateNew() }, "Terminals", new Dictionary<string, string>(), false);
+            db.SaveNode(Record("Terminals", "T2"));
+            Assert.True(added.WaitOne(10000));
+            lock (events)
+                Assert.Equal(new[] { removed.Id }, events.Where(e => e.eventId == DatabaseConnection.DatabaseConnectionEvents.RecordRemovedEx).Select(e => e.id));
+        }
+
+        [Fact]
+        public void LongValueOfAColumnWithALongNameIsReadWhole()
+        {
+            const string column = "SettingsParametersDescriptionText";
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            db.UpdateDictionary("Terminals", null, new UniqueList<Tuple<string, int, string>> { Tuple.Create(column, int.MaxValue, "") }, null);
+            db.IsStoreAsXml = false;
+            var rec = Record("Terminals", "T1");
+            rec.columns = new Dictionary<string, string> { { column, new string('d', 3000) } };
+            db.SaveNode(rec);
+
+            var reader = Open("tester");
+            reader.IsStoreAsXml = false;
+            Assert.Equal(rec.columns[column], reader.LoadNode("Terminals", rec.Id, new List<string> { column }).columns[column]);
+        }
+
+        [Fact]
+        public void UserBackupsAndChangeHandlerGivenBeforeOpenHoldAfterReopen()
+        {
+            var arrived = new ManualResetEvent(false);
+            var db = new DatabaseWrapper { UserName = "alice", IsBackupRecords = true };
+            db.SubscribeToChangeEvents(args => arrived.Set(), null);
+            db.Open(Dsn);
+            opened.Add(db);
+            db.Reopen();
+            db.CreateDictionary("Terminals");
+            var rec = Record("Terminals", "T1");
+            db.SaveNode(rec);
+            db.SaveNode(rec);
+
+            Assert.Equal("alice", db.LoadNode("Terminals", rec.Id, null).userName);
+            Assert.Equal(1, db.GetNumberOfRecords("B_Terminals"));
+            Assert.True(arrived.WaitOne(10000));
+        }
+
+        [Fact]
+        public void FileWithoutAStoredChecksumIsCachedUnderItsName()
+        {
+            var db = Open("tester");
+            string name = "params_" + Guid.NewGuid().ToString("N") + ".bin";
+            var data = Encoding.UTF8.GetBytes("terminal parameters");
+            db.SaveFile(name, data, false);
+            using (var connection = new OdbcConnection(Dsn))
+            using (var command = new OdbcCommand("DELETE FROM FileChecksumTable WHERE fileName = ?", connection))
+            {
+                connection.Open();
+                command.Parameters.AddWithValue("fileName", name);
+                command.ExecuteNonQuery();
+            }
+
+            Assert.Equal(data, db.LoadFile(name));
+            string cached = Util.GetTempFolder("FilesCache", false) + name + "." + db.LoadFileChecksum(name, Guid.Empty);
+            Assert.True(File.Exists(cached));
+            File.Delete(cached);
         }
     }
 }
