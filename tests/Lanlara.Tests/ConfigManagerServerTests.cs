@@ -34,14 +34,17 @@ namespace Lanlara.Tests
         }
 
         /// <summary>
-        /// Starts the program and waits until it answers at tcp://127.0.0.1:port/uri.
+        /// Starts the program and waits until it answers at tcp://127.0.0.1:port/uri; prepare, when
+        /// given, gets the program's folder before the start.
         /// </summary>
-        public ServiceRun(string exe, int port, string uri, string settings)
+        public ServiceRun(string exe, int port, string uri, string settings, Action<string> prepare = null)
         {
             Directory.CreateDirectory(folder);
             foreach (var file in Directory.GetFiles(Path.GetDirectoryName(typeof(ServiceRun).Assembly.Location)))
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             File.WriteAllText(Path.Combine(folder, "Settings.xml"), settings);
+            if (prepare != null)
+                prepare(folder);
             Exe = Path.Combine(folder, exe);
             process = Process.Start(new ProcessStartInfo("mono-service",
                 string.Format("--no-daemon -l:{0}/service.lock -d:{0} {1}", folder, Exe)) { UseShellExecute = false });
@@ -92,8 +95,8 @@ namespace Lanlara.Tests
     public class ConfigManagerServerTests : IDisposable
     {
         private readonly string database = "lanlara_t002_" + Guid.NewGuid().ToString("N").Substring(0, 12);
-        private readonly int port = ServiceRun.FreePort();
-        private readonly ServiceRun server;
+        private int port = ServiceRun.FreePort();
+        private ServiceRun server;
         private readonly List<DatabaseWrapper> clients = new List<DatabaseWrapper>();
 
         public ConfigManagerServerTests()
@@ -107,17 +110,37 @@ namespace Lanlara.Tests
             db.SaveNodeAsSchema(new ConfigDBRecord { Id = CAnchor.Empty(), xml = File.ReadAllText(sample) });
             db.Close();
 
-            server = new ServiceRun("ConfigManagerServer.exe", port, "DatabaseConnectionProxy", string.Format(
+            server = Serve("");
+        }
+
+        /// <summary>
+        /// Starts the service on port with these further parameters of its plug-in settings.
+        /// </summary>
+        private ServiceRun Serve(string parameters, Action<string> prepare = null)
+        {
+            return new ServiceRun("ConfigManagerServer.exe", port, "DatabaseConnectionProxy", string.Format(
                 "<Settings><Storage>Database</Storage><RecentDSN>{0}</RecentDSN><LogLevel>Debug</LogLevel><PlugIn><ConfigManagerServerPlugIn><Parameters>" +
-                "<SinkPortForConfigManagerServer>{1}</SinkPortForConfigManagerServer><MachineName>127.0.0.1</MachineName>" +
-                "</Parameters></ConfigManagerServerPlugIn></PlugIn></Settings>", dsn, port));
+                "<SinkPortForConfigManagerServer>{1}</SinkPortForConfigManagerServer><MachineName>127.0.0.1</MachineName>{2}" +
+                "</Parameters></ConfigManagerServerPlugIn></PlugIn></Settings>", "DSN=Lanlara;Database=" + database + ";", port, parameters), prepare);
+        }
+
+        /// <summary>
+        /// Stops the service and starts it again on a new port, as Serve does.
+        /// </summary>
+        private void Restart(string parameters, Action<string> prepare = null)
+        {
+            server.Dispose();
+            server = null;
+            port = ServiceRun.FreePort();
+            server = Serve(parameters, prepare);
         }
 
         public void Dispose()
         {
             foreach (var client in clients)
                 client.Close();
-            server.Dispose();
+            if (server != null)
+                server.Dispose();
             AdminExecute("DROP DATABASE IF EXISTS " + database + " WITH (FORCE)");
         }
 
@@ -277,6 +300,80 @@ namespace Lanlara.Tests
             clients.Clear();
             Assert.True(server.Stop());
             Assert.Contains("ConfigManagerServer stopped", server.Log);
+        }
+
+        [Fact]
+        public void SinglePageQueryModeLoadsTheDictionary()
+        {
+            Restart("<IsUseSinglePageQuery>true</IsUseSinglePageQuery>");
+            var db = Connect("alice");
+            db.SaveNode(Record("T1"));
+            db.SaveNode(Record("T2"));
+
+            var records = db.LoadDictionary("Terminals", null, null, null, 0, 0, DictionarySortType.SortByIdentityDesc, false, null);
+            Assert.Equal(new[] { "T2", "T1" }, records.Select(r => r.identity));
+        }
+
+        /// <summary>
+        /// A script of the service's Scripts folder with an upper-case extension and a warning
+        /// (an unused local) is compiled and loaded at start. The loader references "System.XML.dll"
+        /// as a Windows file system finds it; here that name is given to System.Xml.dll in the
+        /// service's folder, where the compiler looks first.
+        /// </summary>
+        [Fact]
+        public void ScriptPluginWithAnUpperCaseExtensionAndAWarningIsLoaded()
+        {
+            Restart("", folder =>
+            {
+                File.Copy(typeof(System.Xml.XmlDocument).Assembly.Location, Path.Combine(folder, "System.XML.dll"));
+                Directory.CreateDirectory(Path.Combine(folder, "Scripts"));
+                File.WriteAllText(Path.Combine(folder, "Scripts", "Echo.CS"),
+                    "using Lanlara.ConfigManagerServer.Automation;\n" +
+                    "public class Echo : IConfigManagerServerPlugin\n{\n" +
+                    "    public ConfigManagerServerApplication Application { set { } }\n" +
+                    "    public string Name { get { return \"Echo\"; } }\n" +
+                    "    public string Version { get { return \"1.0\"; } }\n" +
+                    "    public object SendMessage(string messageName, object parameter) { int unused; return messageName + \" answered\"; }\n" +
+                    "    public string GetConfigSchema() { return null; }\n" +
+                    "    public string GetConfigSchemaLocalization() { return null; }\n" +
+                    "    public void Unload() { }\n}\n");
+            });
+
+            var proxy = (DatabaseConnectionProxy)Activator.GetObject(typeof(DatabaseConnectionProxy), "tcp://127.0.0.1:" + port + "/DatabaseConnectionProxy");
+            Assert.Equal("ping answered", proxy.Instance.SendMessageToPlugins("Echo", "ping", null));
+        }
+
+        [Fact]
+        public void FileWithABackslashInItsNameIsFoundByALooseCheck()
+        {
+            var db = Connect("alice");
+            db.SaveFile(@"InstantScanService\a.jpg", new byte[] { 1, 2, 3 }, false);
+
+            Assert.True(db.CheckFileExists(@"InstantScanService\a.jpg", false));
+        }
+
+        [Fact]
+        public void ChangeEventOfADictionaryWithALongNameCarriesTheWholeName()
+        {
+            const string dictionary = "TerminalsOfTheNorthernRegionalShops";
+            var first = Connect("alice");
+            var second = Connect("alice", first);
+            first.CreateDictionary(dictionary);
+            var changes = new List<RecordChangedExHandlerArgs>();
+            var received = new ManualResetEvent(false);
+            second.SubscribeToChangeEvents(null, args =>
+            {
+                lock (changes)
+                    changes.AddRange(args);
+                received.Set();
+            });
+            var rec = Record("T1");
+            rec.tableName = dictionary;
+            first.SaveNode(rec);
+
+            Assert.True(received.WaitOne(30000), server.Log);
+            lock (changes)
+                Assert.Equal(dictionary, changes.First(c => c.id == rec.Id).dictionaryName);
         }
     }
 }
