@@ -175,6 +175,28 @@ namespace Lanlara.Tests
             return db;
         }
 
+        /// <summary>
+        /// Saves rec through the client first and returns its change as a second connection of
+        /// that client's program receives it.
+        /// </summary>
+        private RecordChangedExHandlerArgs ChangeSeenByASecondConnection(DatabaseWrapper first, ConfigDBRecord rec)
+        {
+            var second = Connect("alice", first);
+            var changes = new List<RecordChangedExHandlerArgs>();
+            var received = new ManualResetEvent(false);
+            second.SubscribeToChangeEvents(null, args =>
+            {
+                lock (changes)
+                    changes.AddRange(args);
+                received.Set();
+            });
+            first.SaveNode(rec);
+
+            Assert.True(received.WaitOne(30000), server.Log);
+            lock (changes)
+                return changes.First(c => c.id == rec.Id);
+        }
+
         private static ConfigDBRecord Record(string identity)
         {
             return new ConfigDBRecord
@@ -204,26 +226,9 @@ namespace Lanlara.Tests
         [Fact]
         public void ChangeByOneClientReachesTheOtherAsRecordChangeEvent()
         {
-            var first = Connect("alice");
-            var second = Connect("alice", first);
-            var changes = new List<RecordChangedExHandlerArgs>();
-            var received = new ManualResetEvent(false);
-            second.SubscribeToChangeEvents(null, args =>
-            {
-                lock (changes)
-                    changes.AddRange(args);
-                received.Set();
-            });
-            var rec = Record("T1");
-            first.SaveNode(rec);
-
-            Assert.True(received.WaitOne(30000), server.Log);
-            lock (changes)
-            {
-                var change = changes.First(c => c.id == rec.Id);
-                Assert.Equal("Terminals", change.tableName);
-                Assert.Equal("T1", change.identity);
-            }
+            var change = ChangeSeenByASecondConnection(Connect("alice"), Record("T1"));
+            Assert.Equal("Terminals", change.tableName);
+            Assert.Equal("T1", change.identity);
         }
 
         [Fact]
@@ -357,23 +362,10 @@ namespace Lanlara.Tests
         {
             const string dictionary = "TerminalsOfTheNorthernRegionalShops";
             var first = Connect("alice");
-            var second = Connect("alice", first);
             first.CreateDictionary(dictionary);
-            var changes = new List<RecordChangedExHandlerArgs>();
-            var received = new ManualResetEvent(false);
-            second.SubscribeToChangeEvents(null, args =>
-            {
-                lock (changes)
-                    changes.AddRange(args);
-                received.Set();
-            });
             var rec = Record("T1");
             rec.tableName = dictionary;
-            first.SaveNode(rec);
-
-            Assert.True(received.WaitOne(30000), server.Log);
-            lock (changes)
-                Assert.Equal(dictionary, changes.First(c => c.id == rec.Id).dictionaryName);
+            Assert.Equal(dictionary, ChangeSeenByASecondConnection(first, rec).dictionaryName);
         }
     }
 }

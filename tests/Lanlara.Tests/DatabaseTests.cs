@@ -70,6 +70,22 @@ namespace Lanlara.Tests
             };
         }
 
+        /// <summary>
+        /// Saves the shop and the terminal with a reference to the shop; returns the terminal's
+        /// references.
+        /// </summary>
+        private static ReferencesInfo SaveTerminalReferringToShop(DatabaseWrapper db, ConfigDBRecord terminal, ConfigDBRecord shop)
+        {
+            db.CreateDictionary("Terminals");
+            db.CreateDictionary("Shops");
+            db.CreateDictionary(CreateTableType.ForReferences);
+            db.SaveNode(shop);
+            var references = new ReferencesInfo(terminal.Id, "Terminals");
+            references.References.Add(new ReferenceInfo(shop.Id, "Shops"));
+            db.SaveNode(terminal, references);
+            return references;
+        }
+
         [Fact]
         public void OpeningTheDsnOnAnEmptyDatabaseCreatesTheTables()
         {
@@ -238,15 +254,9 @@ namespace Lanlara.Tests
         public void ReferencesBetweenRecordsAreFoundFromBothEndsAndGoWithTheRecord()
         {
             var db = Open("tester");
-            db.CreateDictionary("Terminals");
-            db.CreateDictionary("Shops");
-            db.CreateDictionary(CreateTableType.ForReferences);
             var shop = Record("Shops", "S1");
             var terminal = Record("Terminals", "T1");
-            db.SaveNode(shop);
-            var references = new ReferencesInfo(terminal.Id, "Terminals");
-            references.References.Add(new ReferenceInfo(shop.Id, "Shops"));
-            db.SaveNode(terminal, references);
+            SaveTerminalReferringToShop(db, terminal, shop);
 
             var from = new ReferencesInfo(terminal.Id, "Terminals");
             db.LoadReferencesFrom(from, false);
@@ -313,17 +323,9 @@ namespace Lanlara.Tests
         {
             var db = Open("tester");
             db.IsBackupRecords = true;
-            db.CreateDictionary("Terminals");
-            db.CreateDictionary("Shops");
-            db.CreateDictionary(CreateTableType.ForReferences);
             db.CreateDictionary(CreateTableType.ForReferencesBackup);
-            var shop = Record("Shops", "S1");
             var terminal = Record("Terminals", "T1");
-            db.SaveNode(shop);
-            var references = new ReferencesInfo(terminal.Id, "Terminals");
-            references.References.Add(new ReferenceInfo(shop.Id, "Shops"));
-            db.SaveNode(terminal, references);
-            db.SaveNode(terminal, references);
+            db.SaveNode(terminal, SaveTerminalReferringToShop(db, terminal, Record("Shops", "S1")));
             Assert.Equal(1, db.GetNumberOfRecords("B_ReferencesTable"));
 
             Assert.True(db.ClearRecordBackups(0, new[] { "Terminals" }));
