@@ -77,6 +77,7 @@ namespace Lanlara.DB
                     // all-separator identity no LIKE is appended and the SQL ends in a bare WHERE.
                     var identitysArray = identity != null ? identity.Split(new[] { ',', ';' },
                             StringSplitOptions.RemoveEmptyEntries) : new string[0];
+                    strQueryNonStrongCompare.Append(" (");
                     for (var j = 0; j < identitysArray.Length; j++)
                     {
                         var identityNode = identitysArray[j].Trim(new[] { ' ' });
@@ -90,9 +91,9 @@ namespace Lanlara.DB
                             strQueryNonStrongCompare.Append(" OR");
                         }
                     }
+                    strQueryNonStrongCompare.Append(")");
 
-                    // The date conditions are ANDed after the OR chain without parentheses; SQL
-                    // gives AND the higher precedence, so they bind only to the last LIKE term.
+                    // The OR chain is bracketed, so the date conditions apply to every LIKE term.
                     if (fromDate != null)
                     {
                         strQueryNonStrongCompare.Append(" AND creationDate >= ?");
@@ -255,12 +256,12 @@ namespace Lanlara.DB
                     }
                 }
 
-				// In single-page mode the paging query built above is not run; the records are
-				// fetched directly with an ORDER BY taken from the sort type.
+				// In single-page mode the paging query built above selects the ids in one query;
+				// the records are fetched with an ORDER BY taken from the sort type.
 				if (IsUseSinglePageQuery)
 				{
 					string orderBySqlClause = DatabaseUtil.GetSortDictionaryString(dictionarySort, false);
-					var whereConditionsAndParameters = new WhereConditionsAndParameters(tableName);
+					var whereConditionsAndParameters = new WhereConditionsAndParameters(queryString);
 
                     ConfigDBRecordBase[] recordsArray;
                     if (loadIdentityOnly || GetIsStoreAsXml(clientId) || columns == null)
@@ -598,7 +599,7 @@ namespace Lanlara.DB
 
                 using (
                     var reader = GetData(strQuery,
-                                         new List<string> {strongCompare ? fileName : string.Format("%{0}%", fileName)},
+                                         new List<string> {strongCompare ? fileName : string.Format("%{0}%", IsPostGre(clientId) ? fileName.Replace("\\", "\\\\") : fileName)},
                                          Guid.Empty, clientId))
                 {
                     try

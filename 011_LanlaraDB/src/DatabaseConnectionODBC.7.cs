@@ -49,7 +49,7 @@ namespace Lanlara.DB
 
                     cache.Remove(tableName, item, connectionStringHash);
 
-                    if (deleted > 0)
+                    if (ret > 0)
                     {
                         var args = new RecordChangedExHandlerArgs(item, tableName, dictionaryName, Guid.Empty, dsnName, Guid.Empty, null, null, null, DatabaseConnection.DatabaseConnectionEvents.RecordRemovedEx);
                         changes.Add(args);
@@ -126,7 +126,7 @@ namespace Lanlara.DB
                         }
                         else
                         {
-                            sb.AppendFormat("{0} = {1}'' OR {0} IS NULL", column.Key, isMsAccess ? "" : "N");
+                            sb.AppendFormat("({0} = {1}'' OR {0} IS NULL)", column.Key, isMsAccess ? "" : "N");
                         }
 
                         if (i < filteredColumns.Count - 1)
@@ -157,7 +157,7 @@ namespace Lanlara.DB
                             }
                             else
                             {
-                                sb.AppendFormat("{0} = {1}'' OR {0} IS NULL", column.Key, isMsAccess ? "" : "N");
+                                sb.AppendFormat("({0} = {1}'' OR {0} IS NULL)", column.Key, isMsAccess ? "" : "N");
                             }
 
                             if (i < filteredNotColumns.Count - 1)
@@ -657,6 +657,7 @@ namespace Lanlara.DB
                 if (!strongCompare)
                 {
                     var idElems = identity != null ? identity.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
+                    sb.Append(" (");
                     for (int i = 0; i < idElems.Length; i++)
                     {
                         string val = idElems[i].Trim(' ');
@@ -667,6 +668,7 @@ namespace Lanlara.DB
                         if (i < idElems.Length - 1)
                             sb.Append(" OR");
                     }
+                    sb.Append(")");
                     if (fromDate != null)
                     {
                         sb.Append(" AND creationDate >= ?");

@@ -38,6 +38,8 @@ namespace Lanlara.DB
         private int maxSQLQueryLength;
         private bool isUseSinglePageQuery;
         private bool isUseMultiInsert;
+        private string userName;
+        private bool isBackupRecords;
 
         //структура для контролирования портов
         private static readonly HashSet<int> usedSinkPorts = new HashSet<int>();
@@ -91,7 +93,7 @@ namespace Lanlara.DB
                         case -2:
                             throw new ConfigManagerException(ConfigManagerExceptionIDs.ErrorConnectionDB, Messages.Get("NoDSNFound"));
                         case 1:
-                            connectionProxy.UserName = UserName;
+                            connectionProxy.UserName = userName;
                             CheckServerLicense();
                             break;
                         default:
@@ -111,13 +113,18 @@ namespace Lanlara.DB
 
                     // Settings set before Open are kept in fields and copied to the new connection
                     // here, since the property setters skip a connection that does not exist yet.
-                    connectionOdbc.IsBackupRecords = IsBackupRecords;
-                    connectionOdbc.UserName = UserName;
+                    connectionOdbc.IsBackupRecords = isBackupRecords;
+                    connectionOdbc.UserName = userName;
                     connectionOdbc.IsZipXmlData = IsZipXmlData;
                     connectionOdbc.IsUseRecordsCache = IsUseRecordsCache;
                     connectionOdbc.RecordsCacheSize = RecordsCacheSize;
                     connectionOdbc.MaxSQLQueryLength = MaxSQLQueryLength;
                     connectionOdbc.IsUseSinglePageQuery = IsUseSinglePageQuery;
+                    if (RecordsChangedExByODBC != null)
+                    {
+                        connectionOdbc.SubscribeToChangeEvents(OnRecordsChangedExODBC);
+                        notSubscribedChangeODBC = false;
+                    }
                 }
 
                 // The ID is read first. On a new database, this also creates the files table and
@@ -159,7 +166,7 @@ namespace Lanlara.DB
                         case -2:
                             throw new ConfigManagerException(ConfigManagerExceptionIDs.ErrorConnectionDB, Messages.Get("NoDSNFound"));
                         case 1:
-                            connectionProxy.UserName = UserName;
+                            connectionProxy.UserName = userName;
                             CheckServerLicense();
                             break;
                         default:
@@ -175,13 +182,18 @@ namespace Lanlara.DB
                         throw new Exception(Messages.Get("ConnectionWithDatabaseFailed"));
                     }
 
-                    connectionOdbc.IsBackupRecords = IsBackupRecords;
-                    connectionOdbc.UserName = UserName;
+                    connectionOdbc.IsBackupRecords = isBackupRecords;
+                    connectionOdbc.UserName = userName;
                     connectionOdbc.IsZipXmlData = IsZipXmlData;
                     connectionOdbc.IsUseRecordsCache = IsUseRecordsCache;
                     connectionOdbc.RecordsCacheSize = RecordsCacheSize;
                     connectionOdbc.MaxSQLQueryLength = MaxSQLQueryLength;
                     connectionOdbc.IsUseSinglePageQuery = IsUseSinglePageQuery;
+                    if (RecordsChangedExByODBC != null)
+                    {
+                        connectionOdbc.SubscribeToChangeEvents(OnRecordsChangedExODBC);
+                        notSubscribedChangeODBC = false;
+                    }
                 }
 
                 DatabaseID = CheckDatabaseID();
@@ -254,8 +266,8 @@ namespace Lanlara.DB
             {
                 if (connectionOdbc != null)
                 {
-                    // Only unsubscribes if SubscribeToChangeEvents attached the ODBC handler. The
-                    // flag is reset so the next connection subscribes again.
+                    // Only unsubscribes if SubscribeToChangeEvents or Open attached the ODBC
+                    // handler. The flag is reset so the next connection subscribes again.
                     if (!notSubscribedChangeODBC)
                     {
                         connectionOdbc.UnsubscribeChangeEvents(OnRecordsChangedExODBC);
@@ -301,8 +313,7 @@ namespace Lanlara.DB
                 RecordsChangedExByODBC += recordsChangedExByODBC;
 
                 // The ODBC connection gets a single forwarding handler however many handlers are
-                // added. A handler added before Open is attached only on a later call that has a
-                // connection.
+                // added. A handler added before Open is attached by Open.
                 if (notSubscribedChangeODBC && connectionOdbc != null)
                 {
                     connectionOdbc.SubscribeToChangeEvents(OnRecordsChangedExODBC);
@@ -1550,10 +1561,10 @@ namespace Lanlara.DB
 
                 // checksum файла
                 checksum = LoadFileChecksum(fileName, parentTransaction);
+                DatabaseUtil.SplitFileName(fileName, out fileShortName, out _);
                 if (checksum != null)
                 {
                     // поиск файлов по маске
-                    DatabaseUtil.SplitFileName(fileName, out fileShortName, out _);
                     // The mask matches every cached version of this file. The exact one is picked
                     // by checksum below.
                     string mask = String.Format(@"{0}.*", Path.GetFileName(fileShortName));
@@ -3128,20 +3139,21 @@ namespace Lanlara.DB
                 if (IsUseConfigManagerServer)
                 {
                     if (connectionProxy == null)
-                        return null;
+                        return userName;
 
                     return connectionProxy.UserName;
                 }
                 else
                 {
                     if (connectionOdbc == null)
-                        return null;
+                        return userName;
 
                     return connectionOdbc.UserName;
                 }
             }
             set
             {
+                userName = value;
                 if (IsUseConfigManagerServer)
                 {
                     if (connectionProxy != null)
@@ -3261,7 +3273,7 @@ namespace Lanlara.DB
             get
             {
                 bool result = IsUseConfigManagerServer ? connectionProxy != null && connectionProxy.IsBackupRecords :
-                                                      connectionOdbc != null && connectionOdbc.IsBackupRecords;
+                                                      connectionOdbc != null ? connectionOdbc.IsBackupRecords : isBackupRecords;
 
                 return result;
             }
@@ -3269,6 +3281,7 @@ namespace Lanlara.DB
             // on.
             set
             {
+                isBackupRecords = value;
                 if (connectionOdbc != null)
                 {
                     connectionOdbc.IsBackupRecords = value;
