@@ -310,8 +310,7 @@ namespace xTag
                     }
                     else if (type == XConstants.ULong)
                     {
-                        // ULong values go through the same 32-bit signed path as Long.
-                        list.AddRange(GenerateLong(id, node));
+                        list.AddRange(GenerateULong(id, node));
                     }
                     else if (type == XConstants.Int64)
                     {
