@@ -985,16 +985,10 @@ namespace Lanlara.PublishLibrary
 				block.recordSize = RecordSize;
 				block.path = Path.GetFileName(fileName);
 				block.type = manifestType;
-				// The checksum covers the raw data, while size is read after compression, so both
-				// describe different bytes when zip is on.
 				block.checksum = CalculateChecksum(data, fileName);
 				block.configManagerVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
 
-				FileInfo fileInfo = new FileInfo(fileName);
-				if (fileInfo.Exists)
-				{
-					block.size = (int) fileInfo.Length;
-				}
+				block.size = data.Length;
 			}
 			return block;
 		}
@@ -1936,7 +1930,7 @@ namespace Lanlara.PublishLibrary
 							addPrefixDefCharacter = "_";
 						}
 
-						XmlNodeCM prefixParamNode = XmlWithSchemaDocument.GetNode(node, publishFileAddPrefixAttribute);
+						XmlNodeCM prefixParamNode = XmlWithSchemaDocument.GetNode(node, prefixParams[0]);
 						if (prefixParamNode != null)
 						{
 							publishFileAddPrefixAttribute = prefixParamNode.InnerText;
@@ -1969,7 +1963,7 @@ namespace Lanlara.PublishLibrary
                             addPostfixDefCharacter = "_";
                         }
 
-                        XmlNodeCM postfixParamNode = XmlWithSchemaDocument.GetNode(node, publishFileAddPostfixAttribute);
+                        XmlNodeCM postfixParamNode = XmlWithSchemaDocument.GetNode(node, postfixParams[0]);
                         if (postfixParamNode != null)
                         {
                             publishFileAddPostfixAttribute = postfixParamNode.InnerText;
