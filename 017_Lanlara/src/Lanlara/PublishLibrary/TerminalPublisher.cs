@@ -290,9 +290,7 @@ namespace Lanlara.PublishLibrary {
                 if (!string.IsNullOrEmpty(schemaValue))
                 {
                     var flags = new List<string>(schemaValue.Split('|'));
-                    // The schema attribute is read as consecutive pairs with overlapping steps:
-                    // "a|b|c" gives (a,b) and (b,c).
-                    for (int i = 0; i < flags.Count - 1; i++)
+                    for (int i = 0; i < flags.Count - 1; i += 2)
                     {
                         additionalFlagsToManifest.Add(new Pair<string, string>(flags[i], flags[i + 1]));
                     }
@@ -455,7 +453,7 @@ namespace Lanlara.PublishLibrary {
                     string fileMnfName = Util.EscapeFileName(terminalName) + ".mnf";
                     // The manifest is copied last, after the block files it lists.
                     File.Copy(FolderName + fileMnfName, oldFolder + fileMnfName, true);
-                    Util.ClearDirectory(oldFolder + TerminalName, false);
+                    Util.ClearDirectory(oldFolder + Util.EscapeFileName(TerminalName), false);
                 }
                 else
                 {
@@ -620,8 +618,7 @@ namespace Lanlara.PublishLibrary {
                         MessagesGUI.ThrowMessage("FTPUploadFileError_PubPlugin", Path.GetFileName(record.fileName), code);
                 }
             }
-            // The manifest name here is not escaped, unlike the local copy path.
-            string fileMnfName = terminalName + ".mnf";
+            string fileMnfName = Util.EscapeFileName(terminalName) + ".mnf";
             if (SeparatePublishFolderForTerminal)
             {
                 ftpWrapper.RemoveDirectory(TerminalName);
