@@ -225,6 +225,9 @@ namespace Lanlara.PublishLibrary
                                 VerifyBeforePublish = Settings.IsTRUEstring(node.InnerText);
                                 VerifyBeforePublish = true; // по умолчанию всегда проверяем перед публикацией
                                 break;                             
+                            case AUTO_LOADING_ON_STARTUP:
+                                AutoLoadingOnStartup = Settings.IsTRUEstring(node.InnerText);
+                                break;
                             case CONFIG_PUBLISH_FOLDER:
                                 ConfigPublishFolder = node.InnerText;
                                 break;
@@ -588,8 +591,6 @@ namespace Lanlara.PublishLibrary
             temp.InnerText = VerifyBeforePublish ? true.ToString() : false.ToString();
             publishPluginSettings.Node.FirstChild.AppendChild(temp);  
 
-            // This element is written but has no case in LoadParameters, so a stored value is not
-            // read back.
             temp = xd.CreateElement(AUTO_LOADING_ON_STARTUP);
             temp.InnerText = AutoLoadingOnStartup ? true.ToString() : false.ToString();
             publishPluginSettings.Node.FirstChild.AppendChild(temp);
