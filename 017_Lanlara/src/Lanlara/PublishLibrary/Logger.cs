@@ -859,7 +859,7 @@ namespace Lanlara.PublishLibrary {
             foreach (string k in stats.Keys) {
               res += String.Format("{0}: {1}, ", k, stats[k]);
             }
-            res = res.TrimEnd(',');
+            res = res.TrimEnd(',', ' ');
             // Always overwrites the status text, even when a status node already existed.
             document.SetInnerText(status, String.Format("{0}: {1}",
               Messages.Get("Loaded"), res), true, false);
