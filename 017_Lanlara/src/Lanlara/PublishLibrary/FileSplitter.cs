@@ -24,9 +24,8 @@ namespace Lanlara.PublishLibrary
             
             while (files.Count > 0)
             {
-                // Files over 1 KB go through the subset-sum table. Smaller ones later fill
-                // leftover room, and empty files are dropped from both the batch and the
-                // remainder.
+                // Files over 1 KB go through the subset-sum table. Smaller ones, empty files
+                // included, later fill leftover room.
                 if (files[0].Second > 1024)
                 {
                     min.Add(files[0]);
@@ -35,7 +34,7 @@ namespace Lanlara.PublishLibrary
                     long l = files[0].Second / 1024 + (files[0].Second % 1024 > 0 ? 1 : 0);
                     kb.Add(new Pair<string, long>(files[0].First, l));
                 }
-                else if (files[0].Second > 0)
+                else if (files[0].Second >= 0)
                 {
                     other.Add(files[0]);
                 }
