@@ -112,9 +112,7 @@ namespace Lanlara.PublishLibrary
                 foreach (XmlNodeCM node in termNode.ChildNodes)
                 {
                     XmlNodeCM xmlTerminalId = XmlWithSchemaDocument.GetChildByName(node, terminalIdNodeName);
-                    // Untrimmed comparison, unlike the static GetTerminalNodeFromDocument, which
-                    // trims the id text.
-                    if (xmlTerminalId != null && xmlTerminalId.InnerText == terminalNumber)
+                    if (xmlTerminalId != null && xmlTerminalId.InnerText.Trim() == terminalNumber)
                     {
                         terminalNode = node;
                         break;
