@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using System.Xml.Schema;
 using ICSharpCode.SharpZipLib.Zip;
 using Lanlara.ConfigMaster.Automation;
@@ -35,11 +36,11 @@ namespace Lanlara.Tests
         }
 
         /// <summary>
-        /// The terminal configuration, read past the signature check.
+        /// The terminal configuration, read past the signature check (with the given schema of Data).
         /// </summary>
-        private static XmlWithSchemaDocument Open()
+        private static XmlWithSchemaDocument Open(string schemaFile = "Publish.xsd")
         {
-            string schemaPath = Path.GetFullPath(Path.Combine(DataFolder, "Publish.xsd"));
+            string schemaPath = Path.GetFullPath(Path.Combine(DataFolder, schemaFile));
             XmlSchema schema = XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(schemaPath);
             XmlWithSchemaDocument doc = new XmlWithSchemaDocument(false, false, null, null);
             XmlDocumentCM xml = new XmlDocumentCM();
@@ -64,7 +65,7 @@ namespace Lanlara.Tests
             {
                 for (int i = 0; i < entries.Length; i++)
                 {
-                    zip.PutNextEntry(new ZipEntry("part" + i + ".out"));
+                    zip.PutNextEntry(new ZipEntry("part" + i + ".out") { Size = entries[i].Length });
                     zip.Write(entries[i], 0, entries[i].Length);
                 }
             }
@@ -92,6 +93,31 @@ namespace Lanlara.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>
+        /// An FTP server on a free loopback port whose one user, "loader" with password "secret", has root as
+        /// its home; the address to reach it.
+        /// </summary>
+        private static FtpServer StartFtp(string root, out string address)
+        {
+            Directory.CreateDirectory(root);
+            UserData.Get().RemoveAllUsers();
+            UserData.Get().AddUser("loader");
+            UserData.Get().SetUserPassword("loader", "secret");
+            UserData.Get().SetUserStartingDirectory("loader", root);
+            int port = FreePort();
+            FtpServer server = new FtpServer(new StandardFileSystemClassFactory()) { ListenAddress = IPAddress.Loopback };
+            server.Start(port, port + 20, false, null, false);
+            address = "127.0.0.1:" + port;
+            return server;
+        }
+
+        private static XmlAttribute[] WithAttribute(XmlAttribute[] attributes, string name, string value)
+        {
+            XmlAttribute attribute = new XmlDocument().CreateAttribute("Lanlara", name, "urn:lanlara:sample");
+            attribute.Value = value;
+            return attributes.Concat(new[] { attribute }).ToArray();
         }
 
         [Fact]
@@ -124,6 +150,138 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void PublishingOverFtpFollowsTheTypesNamingFlagsAndCompressionTheSchemaGives()
+        {
+            string ftpRoot = Path.Combine(folder, "ftp");
+            string address;
+            FtpServer server = StartFtp(ftpRoot, out address);
+            try
+            {
+                XmlWithSchemaDocument doc = Open();
+                XmlNodeCM t1 = TerminalWithSoftware(doc, new byte[] { 1, 2, 3 });
+                // a ulong beyond the signed 32-bit range, the record zipped, the software named after the
+                // terminal before and after ("path|separator"), name|value pairs for the manifest
+                XmlNodeCM port = XmlWithSchemaDocument.GetNode(t1, "Port");
+                doc.SetValue(port, "3000000000");
+                XmlWithSchemaDocument.SetXmlAttribute(port, "Type", "ulong");
+                XmlWithSchemaDocument.SetXmlAttribute(t1, "xmlns:Lanlara", "urn:lanlara:sample");
+                XmlWithSchemaDocument.SetXmlAttribute(t1, "Lanlara:Compress", "zip");
+                XmlSchemaElement software = doc.GetSchemaElement(XmlWithSchemaDocument.GetNode(t1, "Software"));
+                software.UnhandledAttributes = WithAttribute(software.UnhandledAttributes, "PublishFileAddPrefix", "../Name|-");
+                software.UnhandledAttributes = WithAttribute(software.UnhandledAttributes, "PublishFileAddPostfix", "../Name|");
+                doc.Schema.UnhandledAttributes = WithAttribute(doc.Schema.UnhandledAttributes, "AddFlagsToManifest", "Model|VX520|Region|EU");
+                NodePublisher publisher = new NodePublisher(doc, false)
+                {
+                    ConfigPublishFolder = Path.Combine(folder, "pub"),
+                    ConfigPublishFolderFTPFlag = true,
+                    ConfigPublishFolderFTPAddressPort = address,
+                    ConfigPublishFolderFTPLogin = "loader",
+                    ConfigPublishFolderFTPPassword = "secret"
+                };
+
+                // a terminal id that is no file name as it stands
+                Assert.True(publisher.Publish(t1, "T:1"));
+
+                Manifest manifest = new Manifest(Path.Combine(ftpRoot, "T_1.mnf"));
+                Assert.Equal(new[] { "T:1_Terminal.cfg", "T:1_Currencies.cfg", "T1-APPT1.ZIP" }, manifest.Blocks.Select(b => b.path));
+                // size and checksum both of the record before it was zipped
+                byte[] terminal = Tlv(1, Tlv(1, Text("T1")), Tlv(0x9F02, new byte[] { 0xB2, 0xD0, 0x5E, 0x00 }), Tlv(3, Text("Кафе")),
+                    Tlv(4, Text(XmlWithSchemaDocument.GetNode(t1, "Software").InnerText)));
+                Assert.Equal(terminal.Length, manifest.Blocks[0].size);
+                Assert.Equal(new TLVFileGenerator().CalculateChecksum(terminal, manifest.Blocks[0].path), manifest.Blocks[0].checksum);
+                Assert.NotEqual(terminal.Length, new FileInfo(Path.Combine(ftpRoot, "T:1_Terminal.cfg")).Length);
+                foreach (BlockManifest config in manifest.Blocks.Take(2))
+                {
+                    Assert.Equal("VX520", config.FindAdditionalFlag("Model"));
+                    Assert.Equal("EU", config.FindAdditionalFlag("Region"));
+                    Assert.Null(config.FindAdditionalFlag("VX520"));
+                }
+            }
+            finally
+            {
+                server.Stop();
+                UserData.Get().RemoveAllUsers();
+            }
+        }
+
+        [Fact]
+        public void UploadReportGivesTheLogItsStatusLine()
+        {
+            XmlWithSchemaDocument doc = Open();
+            string report = Path.Combine(folder, "T1.rpt");
+            File.WriteAllText(report, "12345\r\nT1_TERMINAL.CFG 12:00 0\r\nAPP.ZIP 12:01 0\r\n");
+            // a terminal's log record in its dictionary, with the status it got when created
+            XmlNodeCM log = doc.Xml.CreateElement("Log");
+            doc.Xml.CreateElement("Logs").AppendChild(log);
+            XmlNodeCM status = log.AppendChild(doc.Xml.CreateElement("status"));
+
+            new Logger.UploadResults(new DocumentProxy(doc), report).Generate(log);
+
+            Assert.Equal(Messages.Get("Loaded") + ": " + Messages.Get("Successful") + ": 2", status.InnerText);
+        }
+
+        [Fact]
+        public void AutoLoadingOnStartupIsReadBackAtTheNextStart()
+        {
+            // two runs of the program in the test's folder: the first stores the setting turned on, the next
+            // reads the stored settings
+            string bin = Path.GetDirectoryName(typeof(PublishLibraryTests).Assembly.Location);
+            string settings = Path.Combine(bin, "Settings.xml");
+            string saved = File.ReadAllText(settings);
+            try
+            {
+                Run(bin, TurnAutoLoadingOnStartupOn);
+                Assert.Equal(true, Run(bin, ReadAutoLoadingOnStartup));
+            }
+            finally
+            {
+                File.WriteAllText(settings, saved);
+            }
+        }
+
+        /// <summary>
+        /// Runs the step in a domain of its own based in folder, as a start of the program there; what it left as
+        /// "result".
+        /// </summary>
+        private static object Run(string folder, CrossAppDomainDelegate step)
+        {
+            AppDomain domain = AppDomain.CreateDomain("run", null, new AppDomainSetup { ApplicationBase = folder });
+            try
+            {
+                domain.DoCallBack(step);
+                return domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void TurnAutoLoadingOnStartupOn()
+        {
+            PublishPluginSettings.AutoLoadingOnStartup = true;
+            PublishPluginSettings.Save();
+        }
+
+        private static void ReadAutoLoadingOnStartup()
+        {
+            AppDomain.CurrentDomain.SetData("result", PublishPluginSettings.AutoLoadingOnStartup);
+        }
+
+        [Fact]
+        public void TerminalIsFoundByAnIdStoredWithPadding()
+        {
+            // the schema that names the terminals' id (Name) to the resolver
+            XmlWithSchemaDocument doc = Open(Path.Combine("..", "DownloadServer", "Publish.xsd"));
+            XmlNodeCM t1 = Terminal(doc, "T1");
+            // as a CHAR column gives it back
+            doc.SetValue(XmlWithSchemaDocument.GetNode(t1, "Name"), "T1  ");
+            DocumentProxy proxy = new DocumentProxy(doc);
+
+            Assert.Same(t1, new NodeNamesResolver(proxy).GetTerminalNodeFromDocument(proxy, "T1"));
+        }
+
+        [Fact]
         public void VerifierReportsAnEmptyRequiredValue()
         {
             XmlWithSchemaDocument doc = Open();
@@ -146,8 +304,10 @@ namespace Lanlara.Tests
         {
             XmlWithSchemaDocument doc = Open();
             Random random = new Random(1);
-            byte[][] entries = new byte[3][];
-            for (int i = 0; i < entries.Length; i++)
+            // three entries of 30000 bytes and an empty one
+            byte[][] entries = new byte[4][];
+            entries[3] = new byte[0];
+            for (int i = 0; i < 3; i++)
             {
                 entries[i] = new byte[30000];
                 random.NextBytes(entries[i]);
@@ -174,22 +334,15 @@ namespace Lanlara.Tests
                 using (ZipFile zip = new ZipFile(Path.Combine(publishFolder, part.path)))
                     names.AddRange(zip.Cast<ZipEntry>().Select(e => e.Name));
             }
-            Assert.Equal(new[] { "part0.out", "part1.out", "part2.out" }, names.OrderBy(n => n));
+            Assert.Equal(new[] { "part0.out", "part1.out", "part2.out", "part3.out" }, names.OrderBy(n => n));
         }
 
         [Fact]
         public void LoadingOverFtpFolderDeliversFilesAndReadsTheTerminalResponse()
         {
             string ftpRoot = Path.Combine(folder, "ftp");
-            Directory.CreateDirectory(ftpRoot);
-            UserData.Get().RemoveAllUsers();
-            UserData.Get().AddUser("loader");
-            UserData.Get().SetUserPassword("loader", "secret");
-            UserData.Get().SetUserStartingDirectory("loader", ftpRoot);
-            int port = FreePort();
-            FtpServer server = new FtpServer(new StandardFileSystemClassFactory()) { ListenAddress = IPAddress.Loopback };
-            server.Start(port, port + 20, false, null, false);
-            string address = "127.0.0.1:" + port;
+            string address;
+            FtpServer server = StartFtp(ftpRoot, out address);
             Loader loader = null;
             try
             {
