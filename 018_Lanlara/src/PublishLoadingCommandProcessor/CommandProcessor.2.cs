@@ -1788,6 +1788,8 @@ namespace Lanlara.PublishLoadingCommandProcessor
                                 // проверяем загруженные терминалы
                                 foreach (var terminal in terminalsPerDatabase[terminalDBId])
                                 {
+                                    result = false;
+                                    errorCode = NodeVerifyPublishErrorCode.Unknown;
                                     var errorNodes = new List<NodeVerifiedHandlerArgs.NodeVerifiedHandlerErrorInfo>();
                                     var warningNodes = new List<NodeVerifiedHandlerArgs.NodeVerifiedHandlerErrorInfo>();
                                     var tid = terminal.Key.ToString();
@@ -2026,6 +2028,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
 
                                 foreach (var terminal in terminalsPerDatabase[terminalDBId])
                                 {
+                                    publishedFiles.Clear();
                                     PublishNodeHelper(document, terminal.Key, nodePublisher, terminal.Value,
                                         terminalDBId, dbId, publishedFiles, ref terminalNodeChanged);
                                 }
@@ -2790,7 +2793,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                         var excluded = false;
                         foreach (var pattern in excludeFilesFromCleanPublish)
                         {
-                            if (PatternMatcher.StrictMatchPattern(pattern, file))
+                            if (PatternMatcher.StrictMatchPattern(pattern.Trim(), Path.GetFileName(file)))
                             {
                                 excluded = true;
                                 break;
