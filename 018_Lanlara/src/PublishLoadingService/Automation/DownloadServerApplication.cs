@@ -58,9 +58,7 @@ namespace Lanlara.PublishLoadingService.Automation
                     }
 
                     foreach (string fileName in Directory.GetFiles(pluginScriptsFolder)) {
-                        // EndsWith is case-sensitive here, so "A.CS" is skipped even though
-                        // LoadPlugin lowercases the extension.
-                        if (fileName.EndsWith(".cs") || fileName.EndsWith(".js") || fileName.EndsWith(".vb") || fileName.EndsWith(".dll")) {
+                        if (fileName.EndsWith(".cs", StringComparison.OrdinalIgnoreCase) || fileName.EndsWith(".js", StringComparison.OrdinalIgnoreCase) || fileName.EndsWith(".vb", StringComparison.OrdinalIgnoreCase) || fileName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) {
                             plugins.AddRange(LoadPlugin(fileName));
                         }
                     }
