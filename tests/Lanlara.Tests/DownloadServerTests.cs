@@ -1,6 +1,8 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Data.Odbc;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -101,12 +103,15 @@ namespace Lanlara.Tests
             return terminals.ChildNodes.Cast<XmlNodeCM>().ToDictionary(t => XmlWithSchemaDocument.GetNode(t, "Name").InnerText, t => XmlWithSchemaDocument.GetRecordAnchor(t));
         }
 
-        private void Start()
+        /// <summary>
+        /// Starts the service, with the given further PublishPlugIn parameters, and connects the client.
+        /// </summary>
+        private void Start(string parameters = "")
         {
             server = new ServiceRun("DownloadServer.exe", port, "CommandProcessorProxy", string.Format(
                 "<Settings><Storage>Database</Storage><RecentDSN>{0}</RecentDSN><LogLevel>Debug</LogLevel><PlugIn><PublishPlugIn><Parameters>" +
                 "<PublishServerAddressPort>127.0.0.1:{1}</PublishServerAddressPort><ConfigPublishFolder>{2}</ConfigPublishFolder>" +
-                "<HeartbeatTimeout>1</HeartbeatTimeout></Parameters></PublishPlugIn></PlugIn></Settings>", dsn, port, Path.Combine(folder, "pub")));
+                "<HeartbeatTimeout>1</HeartbeatTimeout>{3}</Parameters></PublishPlugIn></PlugIn></Settings>", dsn, port, Path.Combine(folder, "pub"), parameters));
             int sink = ServiceRun.FreePort();
             client = new CommandProcessorProxyWrapper { PublishServerAddressPort = "127.0.0.1:" + port, SinkPortForPublishServer = sink + "-" + (sink + 100) };
             Assert.True(client.CreateCommandProxy(true), server.Log);
@@ -151,7 +156,7 @@ namespace Lanlara.Tests
             var status = client.GetStatus();
             Assert.Equal(StatusInfo.StatusFlagsInfo.DatabaseOpened, status.StatusFlags);
 
-            client.Publish(new List<CAnchor> { terminals["T1"] }, status.DatabaseID.Single());
+            client.Publish(new List<CAnchor> { terminals["T1"], terminals["T2"] }, status.DatabaseID.Single());
 
             var result = Wait(published, p => p.Anchor == terminals["T1"], server);
             Assert.True(result.Success, result.Report + "\n" + server.Log);
@@ -163,6 +168,10 @@ namespace Lanlara.Tests
             Assert.Contains("T1_Terminal.cfg", result.PublishedFiles.Select(Path.GetFileName));
             // the commands by the publisher that their schema names, beside the server (015's): one line each
             Assert.Contains("SET;Beep;1\n", Encoding.GetEncoding(1251).GetString(File.ReadAllBytes(Path.Combine(publishFolder, "T1_Commands.cfg"))));
+            // T2, published after T1 in the same block, reports its own files only
+            var t2 = Wait(published, p => p.Anchor == terminals["T2"], server);
+            Assert.Contains("T2_Terminal.cfg", t2.PublishedFiles.Select(Path.GetFileName));
+            Assert.DoesNotContain("T1_Terminal.cfg", t2.PublishedFiles.Select(Path.GetFileName));
         }
 
         [Fact]
@@ -173,7 +182,9 @@ namespace Lanlara.Tests
             var verified = new List<NodeVerifiedHandlerArgs>();
             client.NodeVerifiedByServer += args => { lock (verified) verified.Add(args); };
 
-            client.Verify(new List<CAnchor> { terminals["T1"], terminals["T2"] }, client.GetStatus().DatabaseID.Single());
+            // after T1, a record that is no longer in the database
+            var gone = CAnchor.CreateNew();
+            client.Verify(new List<CAnchor> { terminals["T1"], gone, terminals["T2"] }, client.GetStatus().DatabaseID.Single());
 
             var t1 = Wait(verified, v => v.Anchor == terminals["T1"], server);
             var t2 = Wait(verified, v => v.Anchor == terminals["T2"], server);
@@ -183,6 +194,75 @@ namespace Lanlara.Tests
             var error = Assert.Single(t2.Errors);
             Assert.StartsWith("RequiredParamNotFilled", error.Report);
             Assert.Contains("Port", error.Path);
+            var missing = Wait(verified, v => v.Anchor == gone, server);
+            Assert.False(missing.Success);
+            Assert.Equal(NodeVerifyPublishErrorCode.NodeNotFound, missing.ErrorCode);
+        }
+
+        [Fact]
+        public void CleaningThePublishFolderKeepsTheFilesItsMasksExclude()
+        {
+            FillDatabase();
+            string publishFolder = Path.Combine(folder, "pub");
+            Directory.CreateDirectory(publishFolder);
+            foreach (var name in new[] { "keep.txt", "loader.log", "stale.cfg" })
+                File.WriteAllText(Path.Combine(publishFolder, name), name);
+            Start("<ExcludeFilesFromCleanPublishFolder>*.log; keep.txt</ExcludeFilesFromCleanPublishFolder>");
+
+            client.CleanPublishFolder();
+
+            Assert.Equal(new[] { "keep.txt", "loader.log" }, Directory.GetFiles(publishFolder).Select(Path.GetFileName).OrderBy(n => n));
+        }
+
+        private const string EchoPlugin = @"
+public class Echo : Lanlara.PublishLoadingService.Automation.IDownloadServerPlugin
+{
+    public Lanlara.PublishLoadingService.Automation.DownloadServerApplication Application { set { } }
+    public string Name { get { return ""Echo""; } }
+    public string Version { get { return ""1""; } }
+    public object SendMessage(string messageName, object parameter) { return messageName + "" answered""; }
+    public string GetConfigSchema() { return """"; }
+    public string GetConfigSchemaLocalization() { return """"; }
+    public void Unload() { }
+}";
+
+        [Fact]
+        public void PluginInstalledUnderAnUpperCaseExtensionIsLoadedAtTheNextStart()
+        {
+            string dll = Path.Combine(folder, "Echo.dll");
+            var compiled = CodeDomProvider.CreateProvider("CSharp").CompileAssemblyFromSource(
+                new CompilerParameters(new[] { "System.dll", typeof(CommandProcessor).Assembly.Location }, dll), EchoPlugin);
+            Assert.Empty(compiled.Errors);
+            Start();
+            var url = "tcp://127.0.0.1:" + port + "/CommandProcessorProxy";
+            Assert.True(((CommandProcessorProxy)Activator.GetObject(typeof(CommandProcessorProxy), url)).Instance.InstallPlugin("Echo.DLL", File.ReadAllBytes(dll)));
+            string serviceFolder = Path.GetDirectoryName(server.Exe);
+
+            // the service started again in its folder
+            Assert.True(server.Stop());
+            var again = Process.Start(new ProcessStartInfo("mono-service",
+                string.Format("--no-daemon -l:{0}/service.lock -d:{0} {1}", serviceFolder, server.Exe)) { UseShellExecute = false });
+            try
+            {
+                object answer = null;
+                for (var until = DateTime.Now.AddSeconds(60); answer == null && DateTime.Now < until; Thread.Sleep(200))
+                {
+                    try
+                    {
+                        answer = ((CommandProcessorProxy)Activator.GetObject(typeof(CommandProcessorProxy), url)).Instance.SendPluginMessage("Echo", "ping", null);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+                Assert.Equal("ping answered", answer);
+            }
+            finally
+            {
+                Process.Start("kill", "-TERM " + again.Id).WaitForExit();
+                again.WaitForExit(30000);
+                Directory.Delete(serviceFolder + "\\Scripts", true);
+            }
         }
 
         [Fact]
