@@ -113,6 +113,21 @@ namespace Lanlara.Tests
             return server;
         }
 
+        /// <summary>
+        /// A publisher of doc's terminals onto the FTP server at address, as StartFtp's user.
+        /// </summary>
+        private NodePublisher FtpPublisher(XmlWithSchemaDocument doc, string address)
+        {
+            return new NodePublisher(doc, false)
+            {
+                ConfigPublishFolder = Path.Combine(folder, "pub"),
+                ConfigPublishFolderFTPFlag = true,
+                ConfigPublishFolderFTPAddressPort = address,
+                ConfigPublishFolderFTPLogin = "loader",
+                ConfigPublishFolderFTPPassword = "secret"
+            };
+        }
+
         private static XmlAttribute[] WithAttribute(XmlAttribute[] attributes, string name, string value)
         {
             XmlAttribute attribute = new XmlDocument().CreateAttribute("Lanlara", name, "urn:lanlara:sample");
@@ -170,17 +185,9 @@ namespace Lanlara.Tests
                 software.UnhandledAttributes = WithAttribute(software.UnhandledAttributes, "PublishFileAddPrefix", "../Name|-");
                 software.UnhandledAttributes = WithAttribute(software.UnhandledAttributes, "PublishFileAddPostfix", "../Name|");
                 doc.Schema.UnhandledAttributes = WithAttribute(doc.Schema.UnhandledAttributes, "AddFlagsToManifest", "Model|VX520|Region|EU");
-                NodePublisher publisher = new NodePublisher(doc, false)
-                {
-                    ConfigPublishFolder = Path.Combine(folder, "pub"),
-                    ConfigPublishFolderFTPFlag = true,
-                    ConfigPublishFolderFTPAddressPort = address,
-                    ConfigPublishFolderFTPLogin = "loader",
-                    ConfigPublishFolderFTPPassword = "secret"
-                };
 
                 // a terminal id that is no file name as it stands
-                Assert.True(publisher.Publish(t1, "T:1"));
+                Assert.True(FtpPublisher(doc, address).Publish(t1, "T:1"));
 
                 Manifest manifest = new Manifest(Path.Combine(ftpRoot, "T_1.mnf"));
                 Assert.Equal(new[] { "T:1_Terminal.cfg", "T:1_Currencies.cfg", "T1-APPT1.ZIP" }, manifest.Blocks.Select(b => b.path));
@@ -240,12 +247,12 @@ namespace Lanlara.Tests
         }
 
         /// <summary>
-        /// Runs the step in a domain of its own based in folder, as a start of the program there; what it left as
-        /// "result".
+        /// Runs the step in a domain of its own based in programFolder, as a start of the program there; what it
+        /// left as "result".
         /// </summary>
-        private static object Run(string folder, CrossAppDomainDelegate step)
+        private static object Run(string programFolder, CrossAppDomainDelegate step)
         {
-            AppDomain domain = AppDomain.CreateDomain("run", null, new AppDomainSetup { ApplicationBase = folder });
+            AppDomain domain = AppDomain.CreateDomain("run", null, new AppDomainSetup { ApplicationBase = programFolder });
             try
             {
                 domain.DoCallBack(step);
@@ -348,15 +355,7 @@ namespace Lanlara.Tests
             {
                 XmlWithSchemaDocument doc = Open();
                 XmlNodeCM t1 = TerminalWithSoftware(doc, new byte[] { 1, 2, 3 });
-                NodePublisher publisher = new NodePublisher(doc, false)
-                {
-                    ConfigPublishFolder = Path.Combine(folder, "pub"),
-                    ConfigPublishFolderFTPFlag = true,
-                    ConfigPublishFolderFTPAddressPort = address,
-                    ConfigPublishFolderFTPLogin = "loader",
-                    ConfigPublishFolderFTPPassword = "secret"
-                };
-                Assert.True(publisher.Publish(t1, "T1"));
+                Assert.True(FtpPublisher(doc, address).Publish(t1, "T1"));
                 Manifest manifest = new Manifest(Path.Combine(ftpRoot, "T1.mnf"));
                 foreach (BlockManifest block in manifest.Blocks)
                     Assert.Equal(block.size, new FileInfo(Path.Combine(ftpRoot, block.path)).Length);
