@@ -251,13 +251,12 @@ namespace Lanlara.XmlDataGrid
 
 		public static bool Verify(XmlDataRow row,XmlNodeCM node,object[] itemArray)
 		{
-			// Index i runs over the data columns, but VerifyItem receives i rather than i+1, so
-			// error captions use the tag one column to the left.
+			// Index i runs over the data columns; VerifyItem receives the table column i+1.
 			for(int i=0;i<itemArray.Length-2;i++)
 			{
 				object itemValue = itemArray[i+1];
 				List<XmlNodeCM> itemNodes = row.GetNodesByTagNamesFullPath(node, i+1);
-				VerifyItem(row, itemNodes, itemValue, i);
+				VerifyItem(row, itemNodes, itemValue, i + 1);
 			}
 			return true;
 		}
@@ -287,7 +286,7 @@ namespace Lanlara.XmlDataGrid
 					string TextUncoded = null;
 					if(row.document.IsBadValueOfSimpleType(itemNode, values[valCounter], ref TextUncoded))
 					{
-						string caption = row.document.GetSchemaAttributeInternal(row.document.GetSchemaElement(itemNode),"Lanlara:Caption", row.TagNames[colNumber]);
+						string caption = row.document.GetSchemaAttributeInternal(row.document.GetSchemaElement(itemNode),"Lanlara:Caption", row.TagNames[colNumber - 1]);
 						string message = string.Format(Lanlara.Xml.Messages.Get("InvalidValue"), caption, TextUncoded);
 						MessagesGUI.DisplayError(message);
 						return false;
