@@ -153,7 +153,7 @@ namespace Lanlara.XmlDataGrid
                 Init(title);
 
                 ICollection enums = XmlWithSchemaDocument.GetSchemaChildren(schema);
-                int currentIdx = 0;
+                int currentIdx = 1;
 				XmlNodeCM tableNode = XmlWithSchemaDocument.GetImmediateChildByName(data, schema.Name);
 
 				foreach (XmlSchemaElement el in enums)
@@ -162,16 +162,17 @@ namespace Lanlara.XmlDataGrid
 						document.CheckColumnVisibleIf(tableNode, el, "Lanlara:VisibleColumnIf"))
 					{
 						XmlSchemaSimpleType type = XmlWithSchemaDocument.CheckSchemaSimpleType(el);
-						// Elements with neither a simple type nor a type name get no column and
-						// are not counted.
-						if (type != null || !el.SchemaTypeName.IsEmpty)
+						// Only the elements that XmlDataTable.Initialize turns into columns are
+						// counted.
+						if (type != null || !el.SchemaTypeName.IsEmpty || (XmlWithSchemaDocument.CheckSchemaComplexType(el) != null && document.HasSchemaAttributeInternal(el, "Lanlara:AnchorRef") && document.HasSchemaAttributeInternal(el, "Lanlara:ComboBoxSelection")) || XmlWithSchemaDocument.IsRefsArray(el))
 						{
 							int width = document.GetSchemaAttributeInternal(el, "Lanlara:ColumnWidth", 0);
 							if (width > 0)
 							{
-								// currentIdx counts only the columns that get a style, so it has
-								// to advance in the same order and under the same visibility and
-								// type checks that the table uses to build its columns.
+								// currentIdx starts after the index column and counts only the
+								// columns that get a style, so it has to advance in the same
+								// order and under the same visibility and type checks that the
+								// table uses to build its columns.
 								TableStyles[0].GridColumnStyles[currentIdx].Width = width;
 							}
 
@@ -208,7 +209,7 @@ namespace Lanlara.XmlDataGrid
 
                 Init(title);
 
-                int currentIdx = 0;
+                int currentIdx = 1;
 				XmlNodeCM tableNode = XmlWithSchemaDocument.GetImmediateChildByName(data, rowSchemaElement.Name);
 
 				foreach (XmlSchemaElement el in schemaElements)
