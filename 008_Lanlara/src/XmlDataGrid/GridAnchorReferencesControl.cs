@@ -69,12 +69,13 @@ namespace Lanlara.XmlDataGrid
 						dictRestriction = new XmlNodeSchemaBinded.DictionaryReferences(xmlDoc,xNode, refPath!=null? xmlDoc.GetNode(refPath):null,selectionPath,nodeSchema.MinOccurs == 0);
 						enumRestriction = dictRestriction;
 					}
-					// A DBNull value keeps the previous old value and anchor.
+					// A DBNull value clears the old value and anchor left by the previous cell.
 					if(value.GetType() != typeof(DBNull))
 					{
 						oldValueAsString = value.ToString();
 						oldValueAnchor = XmlWithSchemaDocument.GetRecordAnchorRef(dataTable.CurrentXmlNode,true);
 					}
+					else { oldValueAsString = ""; oldValueAnchor = CAnchor.Empty(); }
 					Initialize(dataTable.CurrentXmlNode == null);
 					// An existing anchor on the row takes precedence; the passed value only picks
 					// the selection when the row holds no anchor.
