@@ -333,8 +333,7 @@ namespace Lanlara.XmlGrid {
                             foreach (var column in additionalColumns) {
                                 var xn = this.dictRestriction.Values()[i] != null ? (XmlNodeCM)this.dictRestriction.Values()[i] : null;
                                 var xnAdd = xn != null ? XmlWithSchemaDocument.GetChildByName(xn, column.Name) : null;
-                                if (xnAdd != null)
-                                    ref_info.additionalValues.Add(xnAdd.InnerText);
+                                ref_info.additionalValues.Add(xnAdd != null ? xnAdd.InnerText : "");
                             }
                             entities.Add(ref_info);
                             added.Add(ref_info.anchor);
@@ -362,8 +361,7 @@ namespace Lanlara.XmlGrid {
                                     foreach (var column in additionalColumns) {
                                         var xn = loadedReferences.Values()[i] != null ? (XmlNodeCM)loadedReferences.Values()[i] : null;
                                         var xnAdd = xn != null ? XmlWithSchemaDocument.GetChildByName(xn, column.Name) : null;
-                                        if (xnAdd != null)
-                                            ref_info.additionalValues.Add(xnAdd.InnerText);
+                                        ref_info.additionalValues.Add(xnAdd != null ? xnAdd.InnerText : "");
                                     }
                                     entities.Add(ref_info);
                                 }
@@ -398,9 +396,7 @@ namespace Lanlara.XmlGrid {
             item.SubItems.Add(subitem);
             int column_index = 1;
             foreach (var text in info.additionalValues) {
-                // Columns are matched by position. Because missing fields are skipped instead of
-                // padded, a record without an earlier extra field shifts its later values one
-                // column to the left.
+                // Columns are matched by position; a missing field is padded with an empty value.
                 subitem = new NTreeListNodeStringSubItem() { Text = text, Column = this.referencesListBox.Columns[column_index++] };
                 item.SubItems.Add(subitem);
             }
@@ -598,8 +594,7 @@ namespace Lanlara.XmlGrid {
 
                         foreach (var column in additionalColumns) {
                             var colNode = XmlWithSchemaDocument.GetChildByName(nodeId, column.Name);
-                            if (colNode != null)
-                                r.additionalValues.Add(colNode.InnerText);
+                            r.additionalValues.Add(colNode != null ? colNode.InnerText : "");
                         }
                         res.Add(r);
                     }
@@ -612,10 +607,9 @@ namespace Lanlara.XmlGrid {
                             if (XmlWithSchemaDocument.IsEnum(column)) {
                                 addText = XmlWithSchemaDocument.GetEnumerationName(addText, column);
                             }
-                            // An extra value is added only when the database returned that column,
-                            // so the columns can shift here as well.
-                            r.additionalValues.Add(addText??"");
                         }
+                        // A column the database did not return is padded with an empty value.
+                        r.additionalValues.Add(addText??"");
                     }
                     res.Add(r);
                 }
@@ -697,10 +691,9 @@ namespace Lanlara.XmlGrid {
                     var newFilterValue = filterValue.ToLower();
                     foreach (var info in entities) {
                         string test;
-                        // Filtering by an extra column indexes additionalValues directly, so it
-                        // assumes every entity carries that column.
+                        // Entities without extra values, such as the empty entries, match as "".
                         if (this.Controls.Contains(nodePageNavigator) && nodePageNavigator.FilterBy > 0) {
-                            test = info.additionalValues[nodePageNavigator.FilterBy - 1].ToLower();
+                            test = nodePageNavigator.FilterBy <= info.additionalValues.Count ? info.additionalValues[nodePageNavigator.FilterBy - 1].ToLower() : "";
                         }
                         else {
                             test = info.Text != null ? info.Text.ToLower() : "";
