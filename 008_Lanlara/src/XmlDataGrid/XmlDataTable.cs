@@ -652,11 +652,10 @@ namespace Lanlara.XmlDataGrid
                 XmlSchemaSimpleType simpleType = XmlWithSchemaDocument.CheckSchemaSimpleType(child);
                 if ((simpleType != null) || child.SchemaTypeName != XmlQualifiedName.Empty)
                 {
-                    // index advances only for simple or named types. A complex column placed
-                    // before a simple one shifts this mapping off its own column.
                     nArray[index] = Convert.ChangeType(child.DefaultValue, this.Columns[index].DataType);
-                    ++index;
                 }
+                // index advances for every item, as item k maps to column k + 1.
+                ++index;
             }
 
             var dataRow = (XmlDataRow)this.NewRow();
