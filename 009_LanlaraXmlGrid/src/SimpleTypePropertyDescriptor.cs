@@ -36,6 +36,10 @@ namespace Lanlara.XmlGrid
         public SimpleTypePropertyDescriptor(XmlGridNodeSchemaBinded node, bool isParentIsCategory) : this(node)
         {
             var attributes = new List<Attribute>();
+            if (xmlXsdGridNode.isPasswordField)
+            {
+                attributes.Add(new PasswordPropertyTextAttribute(true));
+            }
             //если данное свойство "}реальное значение" для другого свойства
             //находящегося в категории, то нужно изменить категорию так, чтобы она совпала
             if (xmlXsdGridNode.Document.GetSchemaAttributeInternal(xmlXsdGridNode.ParentNode.XmlSchemaElement, "Lanlara:BindAsCategory", false))
@@ -51,12 +55,6 @@ namespace Lanlara.XmlGrid
             }
             else
             {
-                // The password attribute is added only in this branch, when the parent is not
-                // bound as a category.
-                if (xmlXsdGridNode.isPasswordField)
-                {
-                    attributes.Add(new PasswordPropertyTextAttribute(true));
-                }
                 if (CustomDlg != null && !string.IsNullOrEmpty(CustomDlg.TypeName) && CustomDlg.TypeName != "OpenFileDialog" && CustomDlg.TypeName != "FolderDialog")
                 {
                     attributes.Add(new PropertyViewFormatAttribute(PropertyViewAttributeEnum.PropertyViewAttributes.EditIndirect));
