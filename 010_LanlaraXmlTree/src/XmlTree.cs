@@ -861,8 +861,7 @@ namespace Lanlara.XmlTree
                     }
                     else
                     {
-                        // An unknown prefix is only logged; that entry adds no image, so all later
-                        // image indices move down by one.
+                        // An unknown prefix is only logged; that entry gets a blank image below.
                         string str = String.Format(Xml.Messages.Get("InvalidImagePath"), imageSrc, splitted.Length > 1 ? splitted[1] : "");
                         Log.Write(str);
                     }
@@ -882,6 +881,8 @@ namespace Lanlara.XmlTree
                         {
                             string str = String.Format(Xml.Messages.Get("InvalidImagePath"), imageSrc, splitted.Length > 1 ? splitted[1] : "");
                             Log.Write(str);
+                            ImgList.Images.Add(new Bitmap(16, 16));
+                            ImageList32.Images.Add(new Bitmap(32, 32));
                         }
                     }
                     catch (System.Exception ex)
@@ -953,11 +954,9 @@ namespace Lanlara.XmlTree
                         break;
                     }
                 }
-                // The loop stops early only when the current level has no children and no match
-                // was found; otherwise result is the last match, or null.
-                if (nds.Count == 0)
-                    if (result == null)
-                        break;
+                // A token with no match ends the walk with null.
+                if (result == null)
+                    break;
             }
 
             return result;
@@ -1642,13 +1641,11 @@ namespace Lanlara.XmlTree
                 {
                     XmlSchemaElement xmlNodeSchemaElement = document.GetSchemaElement(xmlNode);
 
-                    // This returns from the whole method, so nodes after a must-die node in the
-                    // list are not added and SetTooltip and selection are skipped; the finally
-                    // block still calls EndUpdate.
+                    // A must-die node is skipped, as in RefreshChildren.
                     if (XmlWithSchemaDocument.IsMustDieNode(xmlNode) &&
                         (parent.ChildNodes.Count <= 1 || !document.HasSchemaAttributeInternal(xmlNodeSchemaElement, "Lanlara:AnchorRef")))
                     {
-                        return;
+                        continue;
                     }
 
                     if (XmlWithSchemaDocument.CheckSchemaComplexType(xmlNodeSchemaElement) != null &&
@@ -1992,8 +1989,8 @@ namespace Lanlara.XmlTree
                 {
                     return;
                 }
-                // The removed tree node's own descendants stay in xmlNodesToTreeNodes; only the
-                // node itself is detached from the view.
+                // The removed tree node and its descendants leave xmlNodesToTreeNodes too.
+                ClearTreeNodeHelper(treeNode);
                 treeNode.Remove();
 
                 // Selection moves to the removed node's parent only when the removed node was the
@@ -2463,8 +2460,8 @@ namespace Lanlara.XmlTree
                             return CAnchor.Compare(a.anchor, b.anchor);
                         }
 
-                        // ModifiedNewFirst and ModifiedOldFirst both use the same ascending index
-                        // order, so they sort identically.
+                        // ModifiedNewFirst is the reverse of the index order used by
+                        // ModifiedOldFirst.
                         case TreeSortType.ModifiedNewFirst:
                         {
                             var a = (XmlTreeNode.XmlTreeNodeInfo)tx.Tag;
@@ -2474,9 +2471,9 @@ namespace Lanlara.XmlTree
                             if (!a.isFavorite && b.isFavorite)
                                 return 1;
                             if (a.index < b.index)
-                                return -1;
-                            if (a.index > b.index)
                                 return 1;
+                            if (a.index > b.index)
+                                return -1;
                             return 0;
                         }
 
