@@ -265,8 +265,8 @@ namespace Lanlara.XmlTree
                 }
                 else
                 {
-                    // The result is -1 only for an empty image name; an unknown name returns Count
-                    // - 1, the last icon, so 1 is used only in the empty case.
+                    // The result is -1 for an empty image name or one not in the list; both get
+                    // icon 1.
                     int index = GetFromImageList(img, ImagesList);
                     ImageIndex = index == -1 ? 1 : index;
                     SelectedImageIndex = index == -1 ? 1 : index;
@@ -375,24 +375,12 @@ namespace Lanlara.XmlTree
         }
 
         /// <summary>
-        /// Returns the position of img in imageList by ordinal match; if there is no match it
-        /// returns Count - 1, and -1 for an empty name or empty list.
+        /// Returns the position of img in imageList by ordinal match, and -1 for no match or an
+        /// empty name.
         /// </summary>
         public static int GetFromImageList(string img, List<string> imageList)
         {
-            int toReturn = -1;
-            if (!string.IsNullOrEmpty(img))
-            {
-                foreach (string s in imageList)
-                {
-                    toReturn++;
-                    if (String.Compare(s, img, StringComparison.Ordinal) == 0)
-                    {
-                        break;
-                    }
-                }
-            }
-            return toReturn;
+            return string.IsNullOrEmpty(img) ? -1 : imageList.IndexOf(img);
         }
 
         /// <summary>
