@@ -36,9 +36,6 @@ namespace Lanlara.XmlTree
                 InitTree();
             }
         }
-        /// <summary>
-        /// This constructor does not set ShowEnumMembers, so it keeps its default of false.
-        /// </summary>
         public XSDSchemaTree(string schemaPath)
         {
             InitializeComponent();
@@ -51,6 +48,7 @@ namespace Lanlara.XmlTree
             GetCaptionFromSchema = false;
             ShowRoot = true;
             ShowOmit = false;
+            ShowEnumMembers = true;
             InitTree();
             LoadSchema(schemaPath);
         }
