@@ -149,13 +149,14 @@ namespace Lanlara.XmlTree
                 EditorParams = GetUserAttributeValueAsString(element, "Lanlara:EditorParams", null);
                 ColorInTree = GetUserAttributeValueAsString(element, "Lanlara:ColorInTree", null);
                 ColorInDataGrid = GetUserAttributeValueAsString(element, "Lanlara:ColorInDatagrid", null);
+                Attributes.Clear();
                 ParseSetAttributesAttribute(GetUserAttributeValueAsString(element, "Lanlara:SetAttributes", null), Attributes);
                 Default = element.DefaultValue;
                 IdentityPrompt = GetUserAttributeValueAsString(element, "Lanlara:IdentityPrompt", null);
 
                 // A value split by '|' is applied in order, so the last known token wins, e.g.
-                // "user|all" leaves both flags true. "nobody" and unknown tokens change nothing
-                // and keep the field defaults.
+                // "user|all" leaves both flags true. "nobody" clears both flags; unknown tokens
+                // change nothing and keep the field defaults.
                 string[] vfus = GetUserAttributeValueAsString(element, "Lanlara:User", "all").ToLower().Split('|');
                 foreach (string v in vfus)
                 {
@@ -171,6 +172,9 @@ namespace Lanlara.XmlTree
                         case "admin":
                             visibleForAdmin = true;
                             visibleForUser = false;
+                            break;
+                        case "nobody":
+                            visibleForUser = visibleForAdmin = false;
                             break;
                     }
                 }

@@ -211,10 +211,8 @@ namespace Lanlara.XmlTree
                 stream.Write('"');
             }
             string schemaType = "xs:" + this.type;
-            // minLength is not checked here, so a type with only minLength set is written as a
-            // plain type and the minLength is lost.
             if (this.enums.Length > 0 || this.minValue != System.Int32.MaxValue ||
-                this.maxValue != System.Int32.MaxValue || this.maxLength != System.Int32.MaxValue)
+                this.maxValue != System.Int32.MaxValue || this.maxLength != System.Int32.MaxValue || this.minLength != System.Int32.MaxValue)
             {
                 stream.WriteLine(">");
                 stream.WriteLine(Indention(indentLevel + 1) + "<xs:simpleType>");
