@@ -24,8 +24,27 @@ namespace Lanlara.Tests
 
         private static XmlWithSchemaDocument Open()
         {
-            string schemaFile = Path.GetFullPath(Path.Combine(DataFolder, "Sample.xsd"));
-            string dataFile = Path.GetFullPath(Path.Combine(DataFolder, "Sample.xml"));
+            return Open(DataFolder);
+        }
+
+        /// <summary>
+        /// The sample with its schema and data changed by the given edits, from a folder of its own.
+        /// </summary>
+        private static XmlWithSchemaDocument Open(Func<string, string> schema, Func<string, string> data)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(DataFolder))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            File.WriteAllText(Path.Combine(folder, "Sample.xsd"), schema(File.ReadAllText(Path.Combine(folder, "Sample.xsd"))));
+            File.WriteAllText(Path.Combine(folder, "Sample.xml"), data(File.ReadAllText(Path.Combine(folder, "Sample.xml"))));
+            return Open(folder);
+        }
+
+        private static XmlWithSchemaDocument Open(string folder)
+        {
+            string schemaFile = Path.GetFullPath(Path.Combine(folder, "Sample.xsd"));
+            string dataFile = Path.GetFullPath(Path.Combine(folder, "Sample.xml"));
             XmlWithSchemaDocument doc = new XmlWithSchemaDocument(false, false, null, null);
             XmlDocumentCM xml = new XmlDocumentCM();
             xml.Load(dataFile);
@@ -276,6 +295,107 @@ namespace Lanlara.Tests
             }
         }
 
+        /// <summary>
+        /// The sample whose terminals have column widths, a group column picked by name from the
+        /// document, and a last column Note (at most 3 characters, "x" by default; T1 has "ab").
+        /// </summary>
+        private static XmlWithSchemaDocument OpenWithNote()
+        {
+            return Open(s => s.Replace("<xs:element name=\"Name\">", "<xs:element name=\"Name\" Lanlara:ColumnWidth=\"200\">")
+                    .Replace("type=\"PortType\" />", "type=\"PortType\" Lanlara:ColumnWidth=\"50\" />")
+                    .Replace("<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" />",
+                        "<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" Lanlara:ComboBoxSelection=\"Name\" Lanlara:AnchorXPath=\"Groups/Group\" />" +
+                        "<xs:element name=\"Note\" default=\"x\" Lanlara:ColumnWidth=\"60\"><xs:simpleType><xs:restriction base=\"xs:string\"><xs:maxLength value=\"3\" /></xs:restriction></xs:simpleType></xs:element>"),
+                d => d.Replace("<Group AnchorRef=\"1001\" /></Terminal>", "<Group AnchorRef=\"1001\" /><Note>ab</Note></Terminal>"));
+        }
+
+        /// <summary>
+        /// Opens the terminals in the data grid, as the main window does.
+        /// </summary>
+        private static Form HostTerminals(XmlWithSchemaDocument doc, out XmlDataGrid.XmlDataGrid grid)
+        {
+            XmlNodeCM terminals = doc.GetNode("Terminals");
+            Page page = new Page();
+            TabControl tabs = new TabControl();
+            tabs.TabPages.Add(page);
+            Form form = Host(tabs);
+            page.Initialize("Terminals", doc, terminals, doc.GetSchemaElement(terminals.FirstChild), null, 0);
+            page.Fill();
+            grid = page.Grid;
+            return form;
+        }
+
+        [Fact]
+        public void DataGridGivesEachColumnItsSchemaWidth()
+        {
+            XmlWithSchemaDocument doc = OpenWithNote();
+            using (Form form = HostTerminals(doc, out XmlDataGrid.XmlDataGrid grid))
+            {
+                GridColumnStylesCollection styles = grid.TableStyles[0].GridColumnStyles;
+                Assert.Equal(new[] { 200, 50, 60 }, new[] { styles["Name"].Width, styles["Port"].Width, styles["Note"].Width });
+
+                // Filled again with the columns picked in the column dialog.
+                XmlNodeCM terminals = doc.GetNode("Terminals");
+                XmlSchemaElement terminal = doc.GetSchemaElement(terminals.FirstChild);
+                grid.HideGrid();
+                grid.FillIn("Terminals", terminals, terminal, new List<XmlSchemaElement> { XmlWithSchemaDocument.GetSchemaChild(terminal, "Port"), XmlWithSchemaDocument.GetSchemaChild(terminal, "Note") }, doc, null, 0);
+                styles = grid.TableStyles[0].GridColumnStyles;
+                Assert.Equal(new[] { 50, 60 }, new[] { styles["Port"].Width, styles["Note"].Width });
+            }
+        }
+
+        [Fact]
+        public void DataGridRefusesATooLongValueInItsLastColumn()
+        {
+            XmlWithSchemaDocument doc = OpenWithNote();
+            using (Form form = HostTerminals(doc, out XmlDataGrid.XmlDataGrid grid))
+            {
+                int note = grid.Table.Columns.IndexOf("Note");
+                grid.CurrentCell = new DataGridCell(1, note);
+                Controls<GridTextBox>(grid).Single(c => c.Visible).Text = "ABCDE";
+                MessagesGUI.HideWindow = true;
+                try
+                {
+                    ((XmlDataGridCustomEditor)grid.TableStyles[0].GridColumnStyles["Note"]).StopEdit();
+                }
+                finally
+                {
+                    MessagesGUI.HideWindow = false;
+                }
+                Assert.Equal("ab", grid.View[1].Row[note]);
+                Assert.Equal("ab", XmlWithSchemaDocument.GetNode(Record(doc, "Terminals", "T1"), "Note").InnerText);
+            }
+        }
+
+        [Fact]
+        public void DataGridFilterRowReferenceStartsEmptyAfterAnotherRowsReference()
+        {
+            XmlWithSchemaDocument doc = OpenWithNote();
+            using (Form form = HostTerminals(doc, out XmlDataGrid.XmlDataGrid grid))
+            {
+                int group = grid.Table.Columns.IndexOf("Group");
+                XmlDataGridCustomEditor style = (XmlDataGridCustomEditor)grid.TableStyles[0].GridColumnStyles["Group"];
+                // T2's reference (Cafes) is opened and left as it is, then the filter row's.
+                grid.CurrentCell = new DataGridCell(2, group);
+                style.StopEdit();
+                grid.CurrentCell = new DataGridCell(0, group);
+                Assert.Equal("", Controls<GridAnchorReferencesControl>(grid).Single().Controls.OfType<TextBox>().Single().Text);
+                style.StopEdit();
+                Assert.Equal(new[] { "T1", "T2" }, RecordNames(grid));
+            }
+        }
+
+        [Fact]
+        public void DataGridNewRowTakesTheDefaultOfItsOwnColumn()
+        {
+            XmlWithSchemaDocument doc = OpenWithNote();
+            using (Form form = HostTerminals(doc, out XmlDataGrid.XmlDataGrid grid))
+            {
+                XmlDataRow row = grid.Table.AddEmptyRow();
+                Assert.Equal("x", row["Note"]);
+            }
+        }
+
         [Fact]
         public void AnchorReferencesControlSetsReferenceToRecordPicked()
         {
@@ -363,6 +483,172 @@ namespace Lanlara.Tests
             group = XmlWithSchemaDocument.GetNode(Record(doc, "Terminals", "T2"), "Group");
             Assert.True(XmlWithSchemaDocument.GetRecordAnchorRef(group, true).IsEmpty());
             Assert.Equal("", new XmlNodeSchemaBinded(group, doc.GetSchemaElement(group), doc).Value);
+        }
+
+        [Fact]
+        public void ReferenceListShowsEachExtraFieldUnderItsOwnColumn()
+        {
+            // Groups get a Code and a City, listed beside the name; Cafes has a City but no Code.
+            XmlWithSchemaDocument doc = Open(s => s.Replace("<xs:element name=\"Name\" type=\"xs:string\" />",
+                        "<xs:element name=\"Name\" type=\"xs:string\" /><xs:element name=\"Code\" type=\"xs:string\" minOccurs=\"0\" /><xs:element name=\"City\" type=\"xs:string\" minOccurs=\"0\" />")
+                    .Replace("Lanlara:AnchorRef=\"Groups/Group\" />", "Lanlara:AnchorRef=\"Groups/Group\" Lanlara:AnchorXPath=\"Groups/Group\" Lanlara:EditorParams=\"columns^Code^City\" />"),
+                d => d.Replace("<Name>Shops</Name>", "<Name>Shops</Name><Code>S1</Code><City>Bergen</City>").Replace("<Name>Cafes</Name>", "<Name>Cafes</Name><City>Oslo</City>"));
+            XmlNodeCM group = XmlWithSchemaDocument.GetNode(Record(doc, "Terminals", "T1"), "Group");
+            AnchorReferencesControl control = new AnchorReferencesControl(new XmlNodeSchemaBinded(group, doc.GetSchemaElement(group), doc));
+            using (Form form = Host(control))
+            {
+                ListView list = Controls<ListView>(control).Single();
+                Assert.Equal(new[] { "Shops", "S1", "Bergen" }, list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(c => c.Text));
+                Assert.Equal(new[] { "Cafes", "", "Oslo" }, list.Items[1].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(c => c.Text));
+            }
+        }
+
+        [Fact]
+        public void GridMasksAPasswordInsideACategoryGroup()
+        {
+            XmlWithSchemaDocument doc = Open(s => s.Replace("<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" />",
+                    "<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" /><xs:element name=\"Conn\" minOccurs=\"0\" Lanlara:BindAsCategory=\"true\"><xs:complexType><xs:sequence>" +
+                    "<xs:element name=\"Pwd\" type=\"xs:string\" Lanlara:Password=\"true\" /></xs:sequence></xs:complexType></xs:element>"),
+                d => d.Replace("<Group AnchorRef=\"1001\" /></Terminal>", "<Group AnchorRef=\"1001\" /><Conn><Pwd>secret</Pwd></Conn></Terminal>"));
+            XmlNodeCM t1 = Record(doc, "Terminals", "T1");
+            XmlGrid.XmlGrid grid = new XmlGrid.XmlGrid();
+            using (Form form = Host(grid))
+            {
+                Assert.True(((InplaceXmlEditor)grid).FillIn(doc, t1, doc.GetSchemaElement(t1)));
+                GridItem pwd = Item(RootOf(grid), "Pwd");
+                Assert.True(((PasswordPropertyTextAttribute)pwd.PropertyDescriptor.Attributes[typeof(PasswordPropertyTextAttribute)]).Password);
+            }
+        }
+
+        private static IEnumerable<string> Texts(TreeNode node)
+        {
+            return node.Nodes.Cast<TreeNode>().Select(n => n.Text);
+        }
+
+        [Fact]
+        public void TreeSortsModifiedRecordsNewOrOldFirst()
+        {
+            XmlWithSchemaDocument doc = Open();
+            XmlTree.XmlTree tree = new XmlTree.XmlTree();
+            using (Form form = Host(tree))
+            {
+                tree.FillIn(doc);
+                XmlTreeNode terminals = Find(tree, "Terminals");
+                tree.SetSort(XmlTree.XmlTree.TreeSortType.ModifiedOldFirst);
+                Assert.Equal(new[] { "T1", "T2" }, Texts(terminals));
+                tree.SetSort(XmlTree.XmlTree.TreeSortType.ModifiedNewFirst);
+                Assert.Equal(new[] { "T2", "T1" }, Texts(terminals));
+            }
+        }
+
+        [Fact]
+        public void TreeFindsPathsAndFollowsAddedAndRemovedRecords()
+        {
+            XmlWithSchemaDocument doc = Open();
+            XmlTree.XmlTree tree = new XmlTree.XmlTree();
+            using (Form form = Host(tree))
+            {
+                tree.FillIn(doc);
+                XmlTreeNode t1 = Find(tree, "T1");
+
+                // A path is found only when each of its steps is.
+                Assert.Same(t1, tree.FindTreeNode("Terminals\\T1"));
+                Assert.Null(tree.FindTreeNode("Terminals\\X\\T1"));
+                Assert.Null(tree.FindTreeNode("X\\Terminals"));
+
+                // A deleted record is no longer found.
+                XmlNodeCM t2 = Record(doc, "Terminals", "T2");
+                doc.RemoveNode(t2);
+                Assert.Null(tree.FindTreeNode(t2));
+
+                // Of two records added together, one that must die is left out, not the other.
+                XmlNodeCM terminals = doc.GetNode("Terminals");
+                XmlNodeCM dying = (XmlNodeCM)t1.XML.CloneNode(true);
+                XmlNodeCM t3 = (XmlNodeCM)t1.XML.CloneNode(true);
+                XmlWithSchemaDocument.GetNode(dying, "Name").InnerText = "Dying";
+                XmlWithSchemaDocument.GetNode(t3, "Name").InnerText = "T3";
+                dying.MustDie = true;
+                terminals.AppendChild(dying);
+                terminals.AppendChild(t3);
+                tree.Add(new List<XmlNodeCM> { dying, t3 });
+                Assert.Null(tree.FindTreeNode(dying));
+                Assert.Equal("T3", tree.FindTreeNode(t3).Text);
+            }
+        }
+
+        [Fact]
+        public void TreeGivesEachSchemaImageItsOwnIcon()
+        {
+            XmlWithSchemaDocument doc = Open(s => s.Replace("<xs:element name=\"Terminal\" ", "<xs:element name=\"Terminal\" Lanlara:Image=\"bad#terminal.ico\" "), d => d);
+            // An image that cannot be loaded still takes its place in both image lists.
+            XmlTree.XmlTree tree = new XmlTree.XmlTree();
+            using (Form form = Host(tree))
+            {
+                tree.FillIn(doc);
+                Assert.Equal(new[] { tree.ListOfImages.Count, tree.ListOfImages.Count }, new[] { tree.ImgList.Images.Count, tree.ImageList32.Images.Count });
+            }
+            // A tree that keeps its own images has none for the terminals: they get icon 1.
+            tree = new XmlTree.XmlTree { AllowReloadImages = false };
+            using (Form form = Host(tree))
+            {
+                tree.FillIn(doc);
+                Assert.Equal(1, Find(tree, "T1").ImageIndex);
+            }
+        }
+
+        private const string SettingsSchema = @"<?xml version=""1.0"" encoding=""utf-8""?>
+<xs:schema xmlns:xs=""http://www.w3.org/2001/XMLSchema"" xmlns:Lanlara=""urn:lanlara:sample"">
+  <xs:element name=""Settings"">
+    <xs:complexType>
+      <xs:sequence>
+        <xs:element name=""Hidden"" type=""xs:string"" Lanlara:User=""nobody"" />
+        <xs:element name=""Code"" Lanlara:SetAttributes=""a=1"">
+          <xs:simpleType><xs:restriction base=""xs:string""><xs:minLength value=""2"" /></xs:restriction></xs:simpleType>
+        </xs:element>
+        <xs:element name=""Mode"">
+          <xs:simpleType><xs:restriction base=""xs:string""><xs:enumeration value=""Fast"" /><xs:enumeration value=""Slow"" /></xs:restriction></xs:simpleType>
+        </xs:element>
+      </xs:sequence>
+    </xs:complexType>
+  </xs:element>
+</xs:schema>";
+
+        private static string WriteSettingsSchema()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xsd");
+            File.WriteAllText(path, SettingsSchema);
+            return path;
+        }
+
+        private static IEnumerable<TreeNode> Descendants(TreeNodeCollection nodes)
+        {
+            foreach (TreeNode node in nodes)
+            {
+                yield return node;
+                foreach (TreeNode inner in Descendants(node.Nodes))
+                    yield return inner;
+            }
+        }
+
+        [Fact]
+        public void SchemaTreeOpenedOnAFileShowsEnumMembers()
+        {
+            XSDSchemaTree tree = new XSDSchemaTree(WriteSettingsSchema());
+            using (Form form = Host(tree))
+            {
+                Assert.Contains("Fast", Descendants(tree.Nodes).Select(n => n.Text));
+            }
+        }
+
+        [Fact]
+        public void SchemaSavedKeepsHiddenElementsMinLengthAndSetAttributes()
+        {
+            string path = WriteSettingsSchema();
+            Assert.True(XmlTree.Schema.Open(path).Save());
+            string saved = File.ReadAllText(path);
+            Assert.Contains("name=\"Hidden\" Lanlara:User=\"nobody\"", saved);
+            Assert.Contains("<xs:minLength value=\"2\"/>", saved);
+            Assert.Contains("Lanlara:SetAttributes=\"a=1\"", saved);
         }
     }
 }
