@@ -73,6 +73,16 @@ namespace Lanlara.Tests
         }
 
         /// <summary>
+        /// Shows the document in the tree, on a form of its own.
+        /// </summary>
+        private static Form Host(XmlTree.XmlTree tree, XmlWithSchemaDocument doc)
+        {
+            Form form = Host(tree);
+            tree.FillIn(doc);
+            return form;
+        }
+
+        /// <summary>
         /// Opens the tree down to the node with the given text. Drawing is held meanwhile: Mono
         /// scrolls the rows below an opened node on the X server and can wait there for an event
         /// that a fresh window never gets.
@@ -109,9 +119,8 @@ namespace Lanlara.Tests
         {
             XmlWithSchemaDocument doc = Open();
             XmlTree.XmlTree tree = new XmlTree.XmlTree();
-            using (Form form = Host(tree))
+            using (Form form = Host(tree, doc))
             {
-                tree.FillIn(doc);
                 XmlNodeCM selected = null;
                 tree.OnNodeSelected += (node, schema, refresh) => selected = node;
 
@@ -133,9 +142,8 @@ namespace Lanlara.Tests
         {
             XmlWithSchemaDocument doc = Open();
             XmlTree.XmlTree tree = new XmlTree.XmlTree();
-            using (Form form = Host(tree))
+            using (Form form = Host(tree, doc))
             {
-                tree.FillIn(doc);
                 XmlTreeNode t1 = Find(tree, "T1");
                 XmlTreeNode t2 = Find(tree, "T2");
 
@@ -537,9 +545,8 @@ namespace Lanlara.Tests
         {
             XmlWithSchemaDocument doc = Open();
             XmlTree.XmlTree tree = new XmlTree.XmlTree();
-            using (Form form = Host(tree))
+            using (Form form = Host(tree, doc))
             {
-                tree.FillIn(doc);
                 XmlTreeNode terminals = Find(tree, "Terminals");
                 tree.SetSort(XmlTree.XmlTree.TreeSortType.ModifiedOldFirst);
                 Assert.Equal(new[] { "T1", "T2" }, Texts(terminals));
@@ -553,9 +560,8 @@ namespace Lanlara.Tests
         {
             XmlWithSchemaDocument doc = Open();
             XmlTree.XmlTree tree = new XmlTree.XmlTree();
-            using (Form form = Host(tree))
+            using (Form form = Host(tree, doc))
             {
-                tree.FillIn(doc);
                 XmlTreeNode t1 = Find(tree, "T1");
 
                 // A path is found only when each of its steps is.
@@ -589,16 +595,14 @@ namespace Lanlara.Tests
             XmlWithSchemaDocument doc = Open(s => s.Replace("<xs:element name=\"Terminal\" ", "<xs:element name=\"Terminal\" Lanlara:Image=\"bad#terminal.ico\" "), d => d);
             // An image that cannot be loaded still takes its place in both image lists.
             XmlTree.XmlTree tree = new XmlTree.XmlTree();
-            using (Form form = Host(tree))
+            using (Form form = Host(tree, doc))
             {
-                tree.FillIn(doc);
                 Assert.Equal(new[] { tree.ListOfImages.Count, tree.ListOfImages.Count }, new[] { tree.ImgList.Images.Count, tree.ImageList32.Images.Count });
             }
             // A tree that keeps its own images has none for the terminals: they get icon 1.
             tree = new XmlTree.XmlTree { AllowReloadImages = false };
-            using (Form form = Host(tree))
+            using (Form form = Host(tree, doc))
             {
-                tree.FillIn(doc);
                 Assert.Equal(1, Find(tree, "T1").ImageIndex);
             }
         }
