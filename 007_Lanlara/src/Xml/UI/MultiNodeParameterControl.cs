@@ -243,7 +243,7 @@ namespace Lanlara.Xml.UI
 							XmlSchemaSimpleTypeRestriction restriction = stype != null ? stype.Content as XmlSchemaSimpleTypeRestriction : null;
 							if (restriction != null)
 							{
-								int nIndex = 0;
+								int nIndex = ParameterNode == null ? 1 : 0;
 								bool bActiveSign = false;
 
 								//Если НЕ задано значение по умолчанию, то в качестве 1-го значения, 
@@ -255,8 +255,7 @@ namespace Lanlara.Xml.UI
 								// nIndex counts only the items actually added. Facets hidden by
 								// VisibleIf are skipped, so nIndex stays equal to the position in
 								// the list. The empty item added for a null node occupies index 0,
-								// which shifts all later indices by one, but nIndex does not count
-								// it.
+								// so nIndex then starts at 1.
 								foreach (XmlSchemaObject o in restriction.Facets)
 								{
 									XmlSchemaFacet sf = o as XmlSchemaFacet;
