@@ -227,12 +227,9 @@ namespace Lanlara.Xml.UI
                             if (!String.IsNullOrEmpty(titleAttributeName))
                             {
                                 // With a title attribute configured, a record lacking that child
-                                // still gets its tag added but no text. This leaves displayTexts
-                                // and tags misaligned, so the population loop later pairs texts
-                                // with the wrong records.
+                                // is shown by its UI name, so displayTexts and tags stay aligned.
                                 XmlNodeCM attributeNode = XmlWithSchemaDocument.GetChildByName(anchorRefNodeDescendant, titleAttributeName);
-                                if (attributeNode != null)
-                                    displayTexts.Add(attributeNode.InnerText);
+                                displayTexts.Add(attributeNode != null ? attributeNode.InnerText : XmlWithSchemaDocument.GetNodeUIName(anchorRefNodeDescendant, parameterSchema, false, null));
                             }
                             else
                                 displayTexts.Add(XmlWithSchemaDocument.GetNodeUIName(anchorRefNodeDescendant, parameterSchema, false, null));
@@ -295,7 +292,8 @@ namespace Lanlara.Xml.UI
             {
                 if (isChangeableRef == 1)
                 {
-                    XmlNodeCM node = referencesComboBox.SelectedItem as XmlNodeCM;
+                    var item = referencesComboBox.SelectedItem as NListBoxItem;
+                    XmlNodeCM node = item != null ? item.Tag as XmlNodeCM : null;
                     return node;
                 }
 
