@@ -78,9 +78,7 @@ namespace Lanlara.Xml
                 {
                     if (schemaPath == null)
                     {
-                        // GetDirectoryName is applied again below, so the resulting folder is the
-                        // assembly folder's parent.
-                        schemaPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                        schemaPath = Assembly.GetExecutingAssembly().Location;
                     }
                     String path = Path.GetDirectoryName(schemaPath) + '\\' + value;
                     // создали xml по пути
