@@ -192,15 +192,10 @@ namespace Lanlara.Xml
             AllItems.AddRange(items);
         }
 
-        /// <summary>
-        /// Both clears leave AllItems empty and SelectedItems keeps its earlier contents with the
-        /// given items appended.
-        /// </summary>
         public void SetSelectedItems(List<SelectableItem> items)
         {
-            AllItems.Clear();
+            SelectedItems.Clear();
             SelectedItems.AddRange(items);
-            AllItems.Clear();
         }
 
         /// <summary>
@@ -479,24 +474,8 @@ namespace Lanlara.Xml
                         FillFilteredAnchorRef();
                     }
                 }
-                // Reorder SelectedItems to match the order of references in the node. Each pass
-                // swaps item i into the position its anchor holds in chosen; for example with
-                // chosen [A,B,C] and loaded [C,A,B], i=0 swaps C to index 2 giving [B,A,C], then
-                // i=1 swaps A with itself... so a single pass does not fully sort every
-                // permutation.
-                for (int i = 0; i < SelectedItems.Count; i++)
-                {
-                    CAnchor anchor = XmlWithSchemaDocument.GetRecordAnchor((XmlNodeCM)SelectedItems[i].Item, true);
-                    // modelIndex indexes chosen but is used as an index into SelectedItems; both
-                    // lists line up only when every chosen anchor was found in the dictionary.
-                    int modelIndex = chosen.IndexOf(anchor);
-                    if (modelIndex != -1)
-                    {
-                        var tmp = SelectedItems[i];
-                        SelectedItems[i] = SelectedItems[modelIndex];
-                        SelectedItems[modelIndex] = tmp;
-                    }
-                }
+                // Reorder SelectedItems to match the order of references in the node.
+                SelectedItems.Sort((a, b) => chosen.IndexOf(XmlWithSchemaDocument.GetRecordAnchor((XmlNodeCM)a.Item, true)).CompareTo(chosen.IndexOf(XmlWithSchemaDocument.GetRecordAnchor((XmlNodeCM)b.Item, true))));
             }
             catch (Exception e)
             {
