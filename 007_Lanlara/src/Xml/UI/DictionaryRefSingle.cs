@@ -148,17 +148,18 @@ namespace Lanlara.Xml.UI
 
                 this.listBox.BeginUpdate();
                 this.listBox.Items.Clear();
+                if (referenceSchema.MinOccurs == 0 && referenceSchema.MaxOccurs == 1)
+                    this.listBox.Items.Add(Messages.Get("EmptyNode"));
 
                 // Если надо выбрать элемент из списка, запомним его здесь
-                int selectedIndex = 0;
+                int selectedIndex = this.listBox.Items.Count;
 
                 foreach (var i in entities)
                 {
                     var listBoxItem = new NListBoxItem(i.AsString) { Tag = i };
                     this.listBox.Items.Add(listBoxItem);
                     // Anchors are compared with ==, which is resolved by CAnchor's own operator.
-                    // selectedIndex counts every entity, and so it matches the listbox index only
-                    // because nothing was added before the loop.
+                    // selectedIndex starts after the empty entry, so it matches the listbox index.
                     if (i.Anchor == currentAnchorRef)
                     {
                         listBox.SelectedIndex = selectedIndex;
@@ -264,7 +265,7 @@ namespace Lanlara.Xml.UI
 										{
 											if (!XmlWithSchemaDocument.GetXmlAttribute(node, "Lanlara:Omit", false))
 											{
-												DictionaryItem dict = new DictionaryItem { AsString = tmpDocument.GetNodeUINameInternal(node, tmpDocument.GetSchemaElement(node), false)};
+												DictionaryItem dict = new DictionaryItem { Anchor = XmlWithSchemaDocument.GetRecordAnchor(node, true), AsString = tmpDocument.GetNodeUINameInternal(node, tmpDocument.GetSchemaElement(node), false)};
 												filterComboBox.Items.Add(dict);
 											}
 											node = node.NextSibling;
@@ -790,9 +791,8 @@ namespace Lanlara.Xml.UI
             }
             else
             {
-                // The Tag must hold a DictionaryItem with an Anchor. The items added in
-                // FillWithFilter carry neither, so this branch depends on Tag being set somewhere
-                // else.
+                // The Tag holds the DictionaryItem added in FillWithFilter, with the anchor of the
+                // record chosen.
                 var val = ((DictionaryItem)( this.filterComboBox.Items[this.filterComboBox.SelectedIndex].Tag)).Anchor;
                 // A dictionary-reference filter matches the filter field by the anchor-ref
                 // attribute of the chosen entry. The list shows the parent record of each match.
@@ -806,7 +806,7 @@ namespace Lanlara.Xml.UI
                     {
                         var dict = new DictionaryItem { Anchor = XmlWithSchemaDocument.GetRecordAnchor(xcurrItem.ParentNode, true), AsString = tmpDocument.GetNodeUINameInternal(xcurrItem.ParentNode, tmpDocument.GetSchemaElement(xcurrItem.ParentNode), false) };
                         var item = new NListBoxItem { Text = tmpDocument.GetNodeUINameInternal(xcurrItem.ParentNode, tmpDocument.GetSchemaElement(xcurrItem.ParentNode), false), Tag = dict };
-                        var anchor = XmlWithSchemaDocument.GetRecordAnchor(xcurrItem, true);
+                        var anchor = XmlWithSchemaDocument.GetRecordAnchor(xcurrItem.ParentNode, true);
                         if (anchor == currentAnchorRef)
                         {
                             selectedIndex = listBox.Items.Count;
