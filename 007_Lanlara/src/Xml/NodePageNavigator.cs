@@ -190,13 +190,15 @@ namespace Lanlara.Xml
 		/// </summary>
 		public void ClearFilterBy()
 		{
-			// Keeps entry 0. The index is reset only when something was removed. Commands already
-			// added to filterByOptionButton are not removed here.
+			// Keeps entry 0. The index is reset only when something was removed. The commands
+			// of filterByOptionButton after the first are removed with them.
 			if (filterBy.Count > 1)
 			{
 				filterBy.RemoveRange(1, filterBy.Count - 1);
 				filterByIndex = 0;
 			}
+			while (filterByOptionButton.Commands.Count > 1)
+				filterByOptionButton.Commands.RemoveAt(filterByOptionButton.Commands.Count - 1);
 		}
 
 		/// <summary>
