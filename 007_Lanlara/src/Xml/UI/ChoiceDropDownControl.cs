@@ -155,9 +155,9 @@ namespace Lanlara.Xml.UI
 							{
 								string enumerationValue = XmlWithSchemaDocument.GetEnumerationValue(xmlSchemaEnumerationFacet);
 								this.enumCheckedListBox.Items.Add(enumerationValue);
-								// A value is ticked when the node text contains it followed by
-								// ';', matching the format produced by Text.
-								if (node != null && node.InnerText.Contains(enumerationValue + ';'))
+								// A value is ticked when the node text holds it as a whole item
+								// followed by ';', matching the format produced by Text.
+								if (node != null && (";" + node.InnerText).Contains(";" + enumerationValue + ";"))
 								{
 									this.enumCheckedListBox.Items[num].Checked = true;
 								}
