@@ -819,25 +819,28 @@ namespace Lanlara.Xml
                                 // The table update converts to column form only when the store is
                                 // not XML; otherwise it runs with None. Tables are never dropped
                                 // here.
-                                DatabaseUpdater.UpdateTables(databaseSchema, dbConnection, dbConnection.IsStoreAsXml ? ConvertDatabaseOption.None : ConvertDatabaseOption.FromXmlToNonXml, false, progress);
-                                DatabaseUpdater.CreateIndexes(dbConnection, progress);
                                 // Steps run in this order: tables, indexes, identities, then
-                                // references. Their return values are ignored, so the version is
-                                // saved even when a step reports false.
-                                DatabaseUpdater.FillIdentities(databaseSchema, dbConnection, progress);
-                                DatabaseUpdater.FillReferencesTable(databaseSchema, dbConnection, progress);
+                                // references. Each step runs even when an earlier one reports
+                                // false, and the version is saved only when all succeed.
+                                bool ok = DatabaseUpdater.UpdateTables(databaseSchema, dbConnection, dbConnection.IsStoreAsXml ? ConvertDatabaseOption.None : ConvertDatabaseOption.FromXmlToNonXml, false, progress)
+                                    & DatabaseUpdater.CreateIndexes(dbConnection, progress)
+                                    & DatabaseUpdater.FillIdentities(databaseSchema, dbConnection, progress)
+                                    & DatabaseUpdater.FillReferencesTable(databaseSchema, dbConnection, progress);
 
                                 XmlSchema securitySchema = ConfigManagerSecurity.GetSchema();
                                 if (securitySchema != null)
                                 {
-                                    DatabaseUpdater.FillIdentities(securitySchema, dbConnection, progress);
+                                    ok &= DatabaseUpdater.FillIdentities(securitySchema, dbConnection, progress);
                                 }
 
-                                // The version saved here comes from the calling assembly, while
-                                // NeedUpdateDatabase compares against the executing assembly.
-                                dbConnection.DatabaseVersion = System.Reflection.Assembly.GetCallingAssembly().GetName().Version;
+                                if (ok)
+                                {
+                                    // The version saved here comes from the calling assembly, while
+                                    // NeedUpdateDatabase compares against the executing assembly.
+                                    dbConnection.DatabaseVersion = System.Reflection.Assembly.GetCallingAssembly().GetName().Version;
 
-                                dbConnection.SaveDatabaseVersion();
+                                    dbConnection.SaveDatabaseVersion();
+                                }
                             }
                         }
                         catch (System.Exception ex)
