@@ -149,8 +149,8 @@ namespace Lanlara.Xml
                             var schemas = dbRecord.Id.IsEmpty()
                                 ? new Pair<XmlSchemaElement, XmlSchemaElement>(nodeDictionarySchema, nodeDictionarySchema)
                                 : XmlWithSchemaDocument.GetSchemaChildAndParentByName(nodeDictionarySchema, node.Name); // формируем схемы узла
-                            // If ProcessFunc throws, flag stays true. The record is then still
-                            // prepared and saved, and result is not cleared.
+                            // If ProcessFunc throws, the record is kept out of the save and
+                            // result is cleared.
                             bool flag = true;
                             try
                             {
@@ -159,6 +159,8 @@ namespace Lanlara.Xml
                             catch (Exception ex)
                             {
                                 logErrorFunc(ex);
+                                flag = false;
+                                result = false;
                             }
                             // A false return from ProcessFunc keeps the record out of the save.
                             if (flag)
