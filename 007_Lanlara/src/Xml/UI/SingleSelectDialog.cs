@@ -65,8 +65,9 @@ namespace Lanlara.Xml.UI
             set { }
         }
         /// <summary>
-        /// Params reads "caption|key1|text1|key2|text2…". Value is a comma-separated list of texts
-        /// to pre-check. Returns true only on OK with a selection.
+        /// Params reads "caption|key1|text1|key2|text2…". Value is a comma-separated list of texts;
+        /// the first item of the list found in it is pre-selected. Returns true only on OK with a
+        /// selection.
         /// </summary>
         bool CustomDialog.DoModal()
         {
@@ -87,9 +88,10 @@ namespace Lanlara.Xml.UI
                 listBox.Items.Add(s);
                 // i / 2 is the index of the item just added. Matching uses the localized text, so
                 // Value must hold shown texts, not keys.
-                listBox.Items[i / 2].Checked = Array.IndexOf(arVals, s) >= 0;
+                if (Array.IndexOf(arVals, s) >= 0 && listBox.SelectedIndex < 0)
+                    listBox.SelectedIndex = i / 2;
             }
-            if (listBox.Items.Count > 0)
+            if (listBox.SelectedIndex < 0 && listBox.Items.Count > 0)
                 listBox.SelectedIndex = 0;
             if (ShowDialog() == DialogResult.OK && listBox.SelectedItem != null)
             {
