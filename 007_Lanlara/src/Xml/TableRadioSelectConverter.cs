@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Schema;
@@ -172,8 +173,7 @@ namespace Lanlara.Xml
 
         /// <summary>
         /// Example with two columns and row code 1: "0002" + "0001" + per column code "00XX" + "00"
-        /// or "01". The column count is Facets.Count, which includes facets that are not
-        /// enumerations.
+        /// or "01". The column count is the number of enumeration facets.
         /// </summary>
         public string ConvertValueToPublishing(string value)
         {
@@ -183,7 +183,7 @@ namespace Lanlara.Xml
             {
                 string[] valueRows = value.Split(new char[] { '|' }, System.StringSplitOptions.RemoveEmptyEntries);
                 //Устанавливаем количество столбцов
-                publishText = restrictionsColumns.Facets.Count.ToString("X4");
+                publishText = restrictionsColumns.Facets.OfType<XmlSchemaEnumerationFacet>().Count().ToString("X4");
                 bool useEnumValue = IsUseEnumValue(valueRows, restrictionsRows.Facets);
                 foreach (XmlSchemaFacet facet in restrictionsRows.Facets)
                 {
