@@ -120,7 +120,7 @@ namespace Lanlara.Xml.UI
                     {
                         // IndexOf replaces only the first occurrence, so a value listed twice is
                         // published once with the new text and once as stored.
-                        int i = values.IndexOf(XmlWithSchemaDocument.GetEnumerationValue(attr));
+                        int i = values.IndexOf(attr.Value);
                         if (i != -1)
                         {
                             values[i] = xmlAttr.Value;
