@@ -381,6 +381,9 @@ namespace Lanlara.ConfigMaster
                             break;
 
                         case CAN_VIEW_LOGS_NODE:
+                            if (string.IsNullOrEmpty(node.InnerText))
+								continue;
+
                             canViewLogs = (node.InnerText.ToLower() != "false");
                             break;
 
