@@ -353,6 +353,15 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void FileModeNewGroupCannotViewLogsAfterSaveAndReloadEither()
+        {
+            ConfigManagerSecurity security = LoadSecurity();
+            Assert.False(security.AddGroup("Operators").CanViewLogs);
+            security.Save();
+            Assert.False(LoadSecurity().GetGroup("Operators").CanViewLogs);
+        }
+
+        [Fact]
         public void UnsignedSecuritySchemaIsRefused()
         {
             string message;

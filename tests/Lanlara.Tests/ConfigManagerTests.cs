@@ -2,11 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
+using System.Xml.Schema;
 using Lanlara.ConfigMaster;
 using Lanlara.ConfigMaster.Automation;
 using Lanlara.DB;
 using Lanlara.Xml;
+using Lanlara.Xml.UI;
 using Lanlara.XmlTree;
 using Xunit;
 
@@ -259,13 +262,20 @@ namespace Lanlara.Tests
         /// </summary>
         private DatabaseWrapper SampleDatabase(bool identities)
         {
+            return SampleDatabase(identities, SampleText("Sample.xsd"), SampleText("Sample.xml"));
+        }
+
+        /// <summary>
+        /// The test's database with the given schema and records in it, as SampleDatabase stores the sample.
+        /// </summary>
+        private DatabaseWrapper SampleDatabase(bool identities, string schemaText, string xmlText)
+        {
             AdminExecute("CREATE DATABASE " + database);
             db = new DatabaseWrapper();
             db.Open("DSN=Lanlara;Database=" + database + ";");
-            string schemaText = File.ReadAllText(Path.Combine(DataFolder, "Sample.xsd"));
             StoreSchemaAsImported(db, schemaText);
             XmlDocumentCM xml = new XmlDocumentCM();
-            xml.Load(Path.Combine(DataFolder, "Sample.xml"));
+            xml.LoadXml(xmlText);
             foreach (XmlNodeCM dictionary in xml.DocumentElement.ChildNodes)
             {
                 db.CreateDictionary(dictionary.Name);
@@ -273,6 +283,54 @@ namespace Lanlara.Tests
                     db.SaveNode(new ConfigDBRecord { Id = XmlWithSchemaDocument.GetRecordAnchor(record), tableName = dictionary.Name, identity = identities ? record.FirstChild.InnerText : null, xml = record.OuterXml });
             }
             return db;
+        }
+
+        /// <summary>
+        /// The text of a sample file with each pair of strings given (the old, the new) replaced.
+        /// </summary>
+        private static string SampleText(string file, params string[] replacements)
+        {
+            string text = File.ReadAllText(Path.Combine(DataFolder, file));
+            for (int i = 0; i < replacements.Length; i += 2)
+            {
+                Assert.Contains(replacements[i], text);
+                text = text.Replace(replacements[i], replacements[i + 1]);
+            }
+            return text;
+        }
+
+        /// <summary>
+        /// The records opened with the schema (read past the signature check) in a document of files.
+        /// </summary>
+        private static XmlWithSchemaDocument FileDocument(string schemaText, string xmlText)
+        {
+            string schemaFile = Path.GetTempFileName();
+            File.WriteAllText(schemaFile, schemaText);
+            XmlDocumentCM xml = new XmlDocumentCM();
+            xml.LoadXml(xmlText);
+            XmlWithSchemaDocument doc = new XmlWithSchemaDocument(false, false, null, null);
+            doc.Create(xml, XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(schemaFile));
+            File.Delete(schemaFile);
+            return doc;
+        }
+
+        /// <summary>
+        /// The schema and records stored in the test's database, and a document of it with the given
+        /// dictionaries loaded.
+        /// </summary>
+        private XmlWithSchemaDocument DatabaseDocument(string schemaText, string xmlText, params string[] dictionaries)
+        {
+            SampleDatabase(true, schemaText, xmlText);
+            XmlWithSchemaDocument.isDataBase = true;
+            XmlWithSchemaDocument doc = new XmlWithSchemaDocument(XmlWithSchemaDocument.LoadSchemaFromDB(db), false, false, null, db);
+            foreach (string dictionary in dictionaries)
+                doc.LoadDictionary(doc.GetNode(dictionary));
+            return doc;
+        }
+
+        private static XmlNodeCM Terminal(XmlWithSchemaDocument doc, string name)
+        {
+            return doc.FindNodeByIdentity(doc.GetNode("Terminals"), name);
         }
 
         /// <summary>
@@ -528,6 +586,211 @@ namespace Lanlara.Tests
             db.Open("DSN=Lanlara;Database=" + database + ";");
             Assert.False(XmlWithSchemaDocument.SaveSchemaToDB(Path.Combine(DataFolder, "Sample.xsd"), db));
             Assert.Null(XmlWithSchemaDocument.LoadSchemaFromDB(db));
+        }
+
+        private const string GroupField = "<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" />";
+
+        /// <summary>
+        /// The wizard's multiple edit: a new record's enum field (no node) takes the schema default, and
+        /// a choice field ticks only the whole items its text holds.
+        /// </summary>
+        [Fact]
+        public void MultipleEditReportsTheDefaultOfANewEnumFieldAndOnlyTheWholeItemsOfAChoice()
+        {
+            XmlWithSchemaDocument doc = FileDocument(
+                SampleText("Sample.xsd", GroupField, GroupField
+                    + "<xs:element name=\"Mode\" default=\"B\"><xs:simpleType><xs:restriction base=\"xs:string\"><xs:enumeration value=\"A\" /><xs:enumeration value=\"B\" /><xs:enumeration value=\"C\" /></xs:restriction></xs:simpleType></xs:element>"
+                    + "<xs:element name=\"Cards\" Lanlara:ChoiceDropDown=\"true\"><xs:simpleType><xs:restriction base=\"xs:string\"><xs:enumeration value=\"Card\" /><xs:enumeration value=\"GiftCard\" /></xs:restriction></xs:simpleType></xs:element>"),
+                SampleText("Sample.xml", "<Group AnchorRef=\"1001\" />", "<Group AnchorRef=\"1001\" /><Cards>GiftCard;</Cards>"));
+            XmlSchemaElement mode = XmlWithSchemaDocument.GetSchemaChildByName(doc.GetSchemaElement(Terminal(doc, "T1")), "Mode");
+            XmlNodeCM cards = XmlWithSchemaDocument.GetNode(Terminal(doc, "T1"), "Cards");
+            using (MultiNodesParametersSetControl panel = new MultiNodesParametersSetControl())
+            {
+                panel.Add(doc, mode, null);
+                panel.Add(doc, doc.GetSchemaElement(cards), cards);
+                Assert.Equal("B", panel.NodeSchemasAndValues[mode]);
+                Assert.Equal("GiftCard;", panel.NodesAndValues[cards].Second);
+            }
+        }
+
+        /// <summary>
+        /// The multiple edit of a reference shown by the records' optional titles: records without a
+        /// title come first, and the record referenced is the one reported and shown.
+        /// </summary>
+        [Fact]
+        public void MultipleEditReportsTheReferencedRecordUnderItsOwnTitle()
+        {
+            XmlWithSchemaDocument doc = FileDocument(
+                SampleText("Sample.xsd", "<xs:element name=\"Name\" type=\"xs:string\" />", "<xs:element name=\"Name\" type=\"xs:string\" /><xs:element name=\"Title\" type=\"xs:string\" minOccurs=\"0\" />",
+                    GroupField, "<xs:element name=\"Group\" Lanlara:AnchorRef=\"Configuration/Groups/Group\" Lanlara:ComboBoxSelection=\"Title\" />"),
+                SampleText("Sample.xml", "</Groups>", "<Group Anchor=\"1003\"><Name>Bars</Name><Title>Bar</Title></Group></Groups>", "<Group AnchorRef=\"1001\" />", "<Group AnchorRef=\"1003\" />"));
+            XmlNodeCM group = XmlWithSchemaDocument.GetNode(Terminal(doc, "T1"), "Group");
+            using (MultiNodesParametersSetControl panel = new MultiNodesParametersSetControl())
+            {
+                panel.Add(doc, doc.GetSchemaElement(group), group);
+                Assert.Equal("1003", panel.NodesAndValues[group].Second);
+                Assert.Equal("Bar", All(panel).OfType<MultiNodeParameterControl>().Single().ParameterText);
+            }
+        }
+
+        /// <summary>
+        /// The bit mask editor of a document with no schema path and no open database reads its
+        /// definition file beside the program's assembly.
+        /// </summary>
+        [Fact]
+        public void BitMaskEditorReadsItsDefinitionBesideTheAssemblyWhenNoSchemaPathIsKnown()
+        {
+            string name = "Flags" + Guid.NewGuid().ToString("N") + ".xml";
+            string definition = Path.Combine(Path.GetDirectoryName(typeof(BitMaskDialog).Assembly.Location), name);
+            File.Copy(Path.Combine(DataFolder, "Flags.xml"), definition);
+            try
+            {
+                XmlWithSchemaDocument doc = FileDocument(SampleText("Sample.xsd"), SampleText("Sample.xml"));
+                doc.DBConnection = new DatabaseWrapper();
+                XmlNodeCM flags = XmlWithSchemaDocument.GetNode(Terminal(doc, "T1"), "Flags");
+                CustomDialogFactory factory = new CustomDialogFactory("BitMaskDialog", name, doc);
+                using (Form dialog = (Form)factory.CreateDialog(flags, flags.InnerText))
+                {
+                    factory.InitDialog((CustomDialog)dialog, flags.InnerText, flags);
+                    Assert.Equal("Terminal devices", dialog.Text);
+                }
+            }
+            finally
+            {
+                File.Delete(definition);
+            }
+        }
+
+        /// <summary>
+        /// The ordered set editor of a collection whose references come in the reverse order of the
+        /// dictionary's records, the first to a record that is not there: OK writes the references of
+        /// the records in their own order.
+        /// </summary>
+        [Fact]
+        public void OrderedSetEditorKeepsTheOrderOfTheReferencesPastAMissingRecord()
+        {
+            XmlWithSchemaDocument doc = DatabaseDocument(
+                SampleText("Sample.xsd", GroupField, GroupField
+                    + "<xs:element name=\"Shops\" minOccurs=\"0\" Lanlara:Editor=\"SelectOrderedSetDialog\" Lanlara:EditorParams=\"anchorref|false|true\"><xs:complexType><xs:sequence>"
+                    + "<xs:element name=\"Shop\" minOccurs=\"0\" maxOccurs=\"unbounded\" Lanlara:AnchorRef=\"Groups/Group\" /></xs:sequence></xs:complexType></xs:element>"),
+                SampleText("Sample.xml", "</Groups>", "<Group Anchor=\"1003\"><Name>Bars</Name></Group><Group Anchor=\"1004\"><Name>Pubs</Name></Group></Groups>",
+                    "<Group AnchorRef=\"1001\" />", "<Group AnchorRef=\"1001\" /><Shops><Shop AnchorRef=\"1009\" /><Shop AnchorRef=\"1004\" /><Shop AnchorRef=\"1003\" /><Shop AnchorRef=\"1002\" /><Shop AnchorRef=\"1001\" /></Shops>"),
+                "Groups", "Terminals");
+            XmlNodeCM shops = XmlWithSchemaDocument.GetNode(Terminal(doc, "T1"), "Shops");
+            CustomDialogFactory factory = new CustomDialogFactory("SelectOrderedSetDialog", "anchorref|false|true", doc);
+            using (AnswerDialogs(form => ((Button)form.Controls.Find("buttonOk", true)[0]).PerformClick()))
+                factory.Edit(shops, shops.InnerText);
+            Assert.Equal(new[] { "1004", "1003", "1002", "1001" }, shops.ChildNodes.Cast<XmlNodeCM>().Select(shop => XmlWithSchemaDocument.GetRecordAnchorRef(shop, true).ToString()));
+        }
+
+        [Fact]
+        public void OrderedSetDialogsSelectedItemsAreTheOnesLastSetAmongAllItems()
+        {
+            using (SelectOrderedSetDialog dialog = new SelectOrderedSetDialog())
+            {
+                SelectOrderedSetDialog.SelectableItem a = new SelectOrderedSetDialog.SelectableItem { Text = "A" };
+                SelectOrderedSetDialog.SelectableItem b = new SelectOrderedSetDialog.SelectableItem { Text = "B" };
+                dialog.SetItems(new List<SelectOrderedSetDialog.SelectableItem> { a, b });
+                dialog.SetSelectedItems(new List<SelectOrderedSetDialog.SelectableItem> { a });
+                dialog.SetSelectedItems(new List<SelectOrderedSetDialog.SelectableItem> { b });
+                Assert.Equal(new[] { a, b }, dialog.AllItems);
+                Assert.Equal(new[] { b }, dialog.SelectedItems);
+            }
+        }
+
+        /// <summary>
+        /// An optional reference to a dictionary that holds more records in the database than in the
+        /// document (over a page of 200, added after the document was opened): its current record is
+        /// the first of the page, and OK keeps it.
+        /// </summary>
+        [Fact]
+        public void ReferencePagedFromTheDatabaseKeepsItsRecordFirstOnThePage()
+        {
+            XmlWithSchemaDocument doc = DatabaseDocument(SampleText("Sample.xsd", GroupField, GroupField.Replace(" Lanlara:", " minOccurs=\"0\" Lanlara:")), SampleText("Sample.xml"), "Groups", "Terminals");
+            for (int anchor = 1003; anchor <= 1201; anchor++)
+                db.SaveNode(new ConfigDBRecord { Id = CAnchor.CreateNew(anchor.ToString()), tableName = "Groups", identity = "G" + anchor, xml = "<Group Anchor=\"" + anchor + "\"><Name>G" + anchor + "</Name></Group>" });
+            XmlNodeCM group = XmlWithSchemaDocument.GetNode(Terminal(doc, "T1"), "Group");
+            using (DictionaryRefSingle dialog = new DictionaryRefSingle(doc, "Groups/Group", group))
+            {
+                dialog.Show();
+                ((Button)dialog.Controls.Find("buttonOK", true)[0]).PerformClick();
+            }
+            Assert.Equal("1001", XmlWithSchemaDocument.GetRecordAnchorRef(XmlWithSchemaDocument.GetNode(Terminal(doc, "T1"), "Group"), true).ToString());
+        }
+
+        [Fact]
+        public void FilterChoicesOfThePageNavigatorAreTheLastOnesAdded()
+        {
+            using (NodePageNavigator navigator = new NodePageNavigator { PromptAddition = "Name" })
+            {
+                for (int round = 0; round < 2; round++)
+                {
+                    navigator.ClearFilterBy();
+                    navigator.AddToFilterBy("Port");
+                    navigator.AddToFilterBy("Group");
+                }
+                Nevron.UI.WinForm.Controls.NOptionButton button = (Nevron.UI.WinForm.Controls.NOptionButton)navigator.Controls.Find("filterByOptionButton", true)[0];
+                Assert.Equal(new[] { "Name", "Port", "Group" }.Select(field => string.Format("{0} '{1}'", Messages.Get("FilterBy"), field)), button.Commands.Select(command => command.Properties.Text));
+            }
+        }
+
+        /// <summary>
+        /// A group action over the terminals whose processing fails on one record: that record is not
+        /// saved and the action reports the failure.
+        /// </summary>
+        [Fact]
+        public void RecordsGroupActionSavesNoRecordWhoseProcessingFailed()
+        {
+            XmlWithSchemaDocument doc = DatabaseDocument(SampleText("Sample.xsd"), SampleText("Sample.xml"), "Terminals");
+            XmlSchemaElement terminals = XmlWithSchemaDocument.GetDictionaries(doc.Schema).Single(dictionary => dictionary.Name == "Terminals");
+            DictionaryRecordsGroupAction action = new DictionaryRecordsGroupAction(db, terminals) { NeedSave = true, LogErrorFunc = ex => { } };
+            List<CAnchor> records = new List<CAnchor> { XmlWithSchemaDocument.GetRecordAnchor(Terminal(doc, "T1")), XmlWithSchemaDocument.GetRecordAnchor(Terminal(doc, "T2")) };
+            Assert.False(action.Process(records, (node, schema, record) =>
+            {
+                XmlWithSchemaDocument.GetNode(node, "Port").InnerText = "9090";
+                if (XmlWithSchemaDocument.GetNode(node, "Name").InnerText == "T1")
+                    throw new InvalidOperationException();
+                return true;
+            }));
+
+            XmlWithSchemaDocument read = new XmlWithSchemaDocument(doc.Schema, false, false, null, db);
+            read.LoadDictionary(read.GetNode("Terminals"));
+            Assert.Equal("8080", XmlWithSchemaDocument.GetNode(Terminal(read, "T1"), "Port").InnerText);
+            Assert.Equal("9090", XmlWithSchemaDocument.GetNode(Terminal(read, "T2"), "Port").InnerText);
+        }
+
+        [Fact]
+        public void SingleSelectEditorOpensOnTheStoredValue()
+        {
+            CustomDialogFactory factory = new CustomDialogFactory("SingleSelectDialog", "Mode|a|A|b|B", null);
+            using (AnswerDialogs(form => form.DialogResult = DialogResult.OK))
+                Assert.Equal("B", factory.Edit(null, "B"));
+        }
+
+        /// <summary>
+        /// The publishing form of a table whose column type has a pattern beside its enumerations, and of
+        /// a multiple enumeration whose value has a name and a published code.
+        /// </summary>
+        [Fact]
+        public void ConvertersPublishTheColumnsOfTheEnumerationsAndTheCodeOfAStoredValue()
+        {
+            XmlWithSchemaDocument doc = FileDocument(
+                SampleText("Sample.xsd", "<xs:simpleType name=\"PortType\">",
+                    "<xs:simpleType name=\"RowType\" Lanlara:SaveAsHex=\"false\"><xs:restriction base=\"xs:string\"><xs:enumeration value=\"1\" /></xs:restriction></xs:simpleType>"
+                    + "<xs:simpleType name=\"ColumnType\" Lanlara:SaveAsHex=\"false\"><xs:restriction base=\"xs:string\"><xs:pattern value=\"[0-9]\" /><xs:enumeration value=\"1\" /><xs:enumeration value=\"2\" /></xs:restriction></xs:simpleType>"
+                    + "<xs:simpleType name=\"KindType\"><xs:restriction base=\"xs:string\"><xs:enumeration value=\"A\" Lanlara:Name=\"Alpha\" Lanlara:PublishEnumValue=\"10\" /><xs:enumeration value=\"B\" /></xs:restriction></xs:simpleType>"
+                    + "<xs:simpleType name=\"PortType\">"),
+                SampleText("Sample.xml"));
+            XmlSchemaElement port = doc.GetSchemaElement(XmlWithSchemaDocument.GetNode(Terminal(doc, "T1"), "Port"));
+            Func<string, string, CustomValueConverter> converter = (type, parameters) =>
+            {
+                CustomValueConverterFactory factory = new CustomValueConverterFactory(type, parameters, doc, null);
+                CustomValueConverter created = factory.CreateConverter(null);
+                factory.InitConverter(created, null, port);
+                return created;
+            };
+            Assert.Equal("0002" + "0001" + "000101" + "000200", converter("TableRadioSelectConverter", "RowType|ColumnType").ConvertValueToPublishing("1#1^True#2^False#|"));
+            Assert.Equal("10;B;", converter("MultipleEnumValueConverter", "enum|KindType").ConvertValueToPublishing("A;B;"));
         }
     }
 }
