@@ -559,8 +559,8 @@ namespace Lanlara.PublishPlugIn
 
         /// <summary>
         /// Server callback after verification. Only a failed verification is tallied; a passed one
-        /// waits for its publish callback. The run ends here only when every record has failed
-        /// verification.
+        /// waits for its publish callback. The run ends here when this failure brings the success
+        /// and error tallies to TotalCount, as in the publish callback.
         /// </summary>
         public void OnNodeVerifiedByServer(NodeVerifiedHandlerArgs arg)
         {
@@ -592,7 +592,7 @@ namespace Lanlara.PublishPlugIn
 
                     PublishResultData.Processed++;
 
-                    if (PublishResultData.TotalCount == PublishResultData.ErrorCount)
+                    if (PublishResultData.TotalCount != 0 && PublishResultData.TotalCount == PublishResultData.ErrorCount + PublishResultData.SuccessCount)
                     {
                         message = string.Format(Messages.Get("PublishFinished_PubPlugin"), PublishResultData.TotalCount, PublishResultData.SuccessCount, PublishResultData.ErrorCount);
                         LogWrite(Environment.NewLine + message + Environment.NewLine);
