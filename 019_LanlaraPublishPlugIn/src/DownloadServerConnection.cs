@@ -96,7 +96,7 @@ namespace Lanlara.PublishPlugIn
         private int publishedAfterVerifyOnServer;
         /// <summary>
         /// Terminals still expected to publish in a verify-and-publish run. It starts at the
-        /// selected count and drops on a successful publish or a failed verification. Example: 3
+        /// selected count and drops on each publish result or a failed verification. Example: 3
         /// selected, 1 fails verification, 2 publish; 3 - 1 - 2 = 0, so the run counts as finished.
         /// </summary>
         private int countPublishedAndVerifyOnServer;
@@ -798,14 +798,9 @@ namespace Lanlara.PublishPlugIn
 
                     if (publishAfterVerify)
                     {
-                        if (success)
-                        {
-                            // Only successful publishes reduce the remaining count; a failed
-                            // publish does not. In a verify-and-publish run, allPublished below
-                            // therefore stays false until every terminal that verified cleanly has
-                            // published successfully.
-                            Interlocked.Decrement(ref countPublishedAndVerifyOnServer);
-                        }
+                        // Every publish result, failed or not, reduces the remaining count, so
+                        // a verify-and-publish run ends once each clean terminal has reported.
+                        Interlocked.Decrement(ref countPublishedAndVerifyOnServer);
                     }
 
                     Boolean allPublished;
@@ -1011,10 +1006,11 @@ namespace Lanlara.PublishPlugIn
                 }
 
                 Boolean serverConnected = commandProxy.CheckServerConnected();
-                // When not connected, the anchors stay in verifyByServerTerminal and no result
-                // will arrive to remove them.
+                // When not connected, no result will arrive, so the anchors are taken out of
+                // verifyByServerTerminal again.
                 if (!serverConnected)
                 {
+                    lock (verifyByServerTerminal) foreach (CAnchor a in selected) verifyByServerTerminal.Remove(a);
                     String msg = String.Format(Messages.Get("ConnectionWithPublishServerFailed"), PublishServerAddressPort);
                     appl.WriteLog(msg);
                     appl.Window.PrintInfoMessage(msg, Color.Red, 5);
