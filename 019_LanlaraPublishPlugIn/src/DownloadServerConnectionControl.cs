@@ -92,9 +92,7 @@ namespace Lanlara.PublishPlugIn
                     if (port >= 65536)
                     {
                         connectionWithPublishServerTextBox.Text = defaultPublishServerAddressPort;
-                        // This branch reports the sink-port message even though the rejected value
-                        // is the server port.
-                        MessagesGUI.DisplayError(Messages.Get("InvalidSinkPort_PubPlugin"));
+                        MessagesGUI.DisplayError(Messages.Get("InvalidServerAddressPort_PubPlugin"));
                     }
                 }
                 catch
