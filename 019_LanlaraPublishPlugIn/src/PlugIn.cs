@@ -2275,8 +2275,7 @@ namespace Lanlara.PublishPlugIn
                                 {
                                     if (name.Equals(Assembly.GetExecutingAssembly().GetName().Name))
                                     {
-                                        // A selected row at view index 0 is never included.
-                                        if (grid.SelectedRows[i] == 0 || !nodeNamesResolver.IsTerminalNode(xmlRow.XML))
+                                        if (!nodeNamesResolver.IsTerminalNode(xmlRow.XML))
                                             break;
                                         selected.Add(XmlWithSchemaDocument.GetRecordAnchor(xmlRow.XML, true));
                                         break;
@@ -2407,10 +2406,8 @@ namespace Lanlara.PublishPlugIn
                 {
                     case CommandArgument.CommandArgumentType.PubPlugin_VerifyFirst:
                         int val;
-                        // A parameter that is not a number parses as 0, which turns verification
-                        // off instead of falling back to the settings.
-                        int.TryParse(item.CommandParameter, out val);
-                        cmdLineVerifyBeforePublish = val;
+                        // A parameter that is not a number is ignored, so the settings decide.
+                        if (int.TryParse(item.CommandParameter, out val)) cmdLineVerifyBeforePublish = val;
                         break;
                 }
             }
@@ -2866,8 +2863,8 @@ namespace Lanlara.PublishPlugIn
             {
                 inPublish = false;
             }
-            // Reached only after an exception, which is logged but still reported as true.
-            return true;
+            // Reached only after an exception, which is logged and reported as false.
+            return false;
         }
 
         /// <summary>
@@ -3504,6 +3501,7 @@ namespace Lanlara.PublishPlugIn
                                 string ext = fileName != null ? Path.GetExtension(fileName) : null;
                                 if (ext != null && ext.Equals(@".zip", StringComparison.OrdinalIgnoreCase))
                                 {
+                                    bool zipHasPkgInst = false;
                                     string fn = null;
                                     // Finds the zip's subfolder under the temporary root. For
                                     // example, "<tmp>\T01\a.zip" gives "T01\".
@@ -3524,16 +3522,14 @@ namespace Lanlara.PublishPlugIn
                                             ICSharpCode.SharpZipLib.Zip.ZipEntry ze = zipFile[i];
                                             if (ze.IsFile && ze.Name.Equals("PkgInst.out", StringComparison.OrdinalIgnoreCase))
                                             {
-                                                pkgInstFileExists = true;
+                                                zipHasPkgInst = pkgInstFileExists = true;
                                                 break;
                                             }
                                         }
                                     }
                                     sbIncludeSteam.AppendFormat(@"-i{0} ", fileName);
-                                    // Once a zip containing PkgInst.out is found, later zips for
-                                    // the same terminal also get the "F:" prefix, because the flag
-                                    // is not reset per file.
-                                    sbUnZipFiles.AppendFormat("{0}{1},", pkgInstFileExists ? @"F:" : "", fileName);
+                                    // Only a zip that itself holds PkgInst.out gets the "F:" prefix.
+                                    sbUnZipFiles.AppendFormat("{0}{1},", zipHasPkgInst ? @"F:" : "", fileName);
                                 }
                             }
                             if (sbIncludeSteam.Length > 0)
