@@ -717,12 +717,13 @@ namespace Lanlara.PublishPlugIn
                         LoadingProgressInfo info = FindLoadingTerminalForDelete(terminalid);
                         bool foundInForDelete = info != null;
                         // When a terminal that is already lingering in the delete list reports
-                        // progress again, its deadline is pushed back. It stays in that list and
-                        // is not put back into loadingTerminals.
+                        // progress again, its deadline is pushed back and it is moved from that
+                        // list back into loadingTerminals.
                         if (foundInForDelete)
                         {
                             // если повторно началась загрузка терминала, то его нужно переместить со скрытия в показ
                             info.dateTimeForDelete = DateTime.Now.AddSeconds(secondsShowLoadedTerminals);
+                            loadingTerminalsForDelete.Remove(info); loadingTerminals[terminalid] = info;
                         }
                         else if (loadingTerminals.ContainsKey(terminalid))
                         {
