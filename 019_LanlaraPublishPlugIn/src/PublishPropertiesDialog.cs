@@ -212,9 +212,9 @@ namespace Lanlara.PublishPlugIn
 		{
 			var result = true;
 			// Outside a forced removal, a connection is removed only while the bar holds more than
-			// two controls. Otherwise the control stays and false is returned so the caller can
+			// one control, so the last one stays. Otherwise false is returned so the caller can
 			// report it.
-			if (forceRemove || downloadServerConnectionsExplorerBar.Controls.Count > 2)
+			if (forceRemove || downloadServerConnectionsExplorerBar.Controls.Count > 1)
 			{
 				control.AddConnectionClick -= AddConnectionClick;
 				control.RemoveConnectionClick -= RemoveConnectionClick;
