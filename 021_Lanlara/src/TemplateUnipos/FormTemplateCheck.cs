@@ -363,8 +363,7 @@ namespace Lanlara.TemplateUnipos
 		{
 			if (currentTemplateLineIndex < template.Lines.Count)
 			{
-				// The line is kept by reference, not copied; pasting twice adds the same object
-				// twice.
+				// The line is kept by reference; each paste adds a copy of it.
 				copyLine = template.Lines[currentTemplateLineIndex];
 				pasteLineButton.Enabled = true;
 			}
@@ -386,7 +385,7 @@ namespace Lanlara.TemplateUnipos
 		{
 			if (copyLine != null)
 			{
-				template.AddLine((currentTemplateLineIndex < template.Lines.Count) ? template.Lines[currentTemplateLineIndex] : null, copyLine);
+				template.AddLine((currentTemplateLineIndex < template.Lines.Count) ? template.Lines[currentTemplateLineIndex] : null, new TemplateLine(copyLine.GetTemplateText().TrimEnd('\r', '\n')));
 				RefreshText();
 			}
 		}
@@ -1010,17 +1009,17 @@ namespace Lanlara.TemplateUnipos
 		/// </returns>
 		public bool DoModal()
 		{
-			// Order matters: messages and preset conditions come before the settings load, and the
-			// settings must be loaded before LastEditMode is read.
+			// Order matters: messages come first, and the settings load before the preset conditions
+			// are filled into the loaded conditions and before LastEditMode is read.
 			LoadMessages();
 
+			TemplatePluginSettings.Load(Util.GetFolder(document.SchemaPath), document.DBConnection);
 			XmlNodeCM d = XmlWithSchemaDocument.GetDictionary(document.Xml, TemplatePluginSettings.TerminalPresetNodePath);
 			if ((d != null) && d.HasChildNodes)
 			{
 				FillConditionsValueFromDocument(d.FirstChild);
 			}
 
-			TemplatePluginSettings.Load(Util.GetFolder(document.SchemaPath), document.DBConnection);
             string textBeforeOpening = templateString;
             if (TemplatePluginSettings.LastEditMode != 0)
 			{
