@@ -90,9 +90,9 @@ namespace Lanlara.TemplateMidedex
                 }
                 if (currentBlock != null) //If something left
                 {
-                    // Only one unclosed level is folded into its parent; with two or more blocks
-                    // left open, only the inner two reach Blocks and the outer ones are lost.
-                    if ((currentBlock.Parent != null) && (level > 0)) //If there is template block without end
+                    // Every unclosed level is folded into its parent, so the outermost block
+                    // reaches Blocks with all the blocks left open inside it.
+                    while ((currentBlock.Parent != null) && (level > 0)) //If there is template block without end
                     {
                         currentBlock.Parent.LinesOrBlocks.Add(currentBlock);
                         currentBlock = currentBlock.Parent;
