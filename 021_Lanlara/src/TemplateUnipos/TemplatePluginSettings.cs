@@ -168,9 +168,9 @@ namespace Lanlara.TemplateUnipos
 			XmlDocument doc = new XmlDocument();
 			// A null resolver stops the loaded XML from fetching external resources.
 			doc.XmlResolver = null;
-			// The file is used unless storage is the database or an open database was passed; in
-			// the database case nothing is read when the database is not open.
-			if ((ConfigMaster.Automation.Settings.Storage != ConfigMaster.Automation.Settings.StorageType.Database) && (database == null || !database.IsOpened))
+			// As in Save, the database is used only when storage is the database and the database
+			// is open; otherwise the file is read.
+			if ((ConfigMaster.Automation.Settings.Storage != ConfigMaster.Automation.Settings.StorageType.Database) || (database == null || !database.IsOpened))
 			{
 				path = (path ?? "") + paramFileName;
 				if (File.Exists(path))
