@@ -85,11 +85,9 @@ namespace Lanlara.Xml.UI {
         if (String.IsNullOrEmpty(filterOverRecord) && String.IsNullOrEmpty(filterOverChildOrSibling)) {
           int a = 0;
           while (records != null) {
-            // The node is stored before the empty-anchor and Omit checks, so skipped records still
-            // take a slot and later rows pair with the wrong node.
-            dictionaryNodes.Add(records);
             CAnchor recordAnchor = XmlWithSchemaDocument.GetRecordAnchor(records, true);
             if (!recordAnchor.IsEmpty() && !XmlWithSchemaDocument.GetXmlAttribute(records, "Lanlara:Omit", false)) {
+              dictionaryNodes.Add(records);
               this.listView.Items.Add(XmlWithSchemaDocument.GetNodeUIName(records, recordsSchema, false, null));
               // The counter a only advances for rows actually added, so it is the index of the row
               // just added even when records are skipped.
@@ -475,10 +473,8 @@ namespace Lanlara.Xml.UI {
                     if (!recordAnchor.IsEmpty())
                       listView.Items[i].Checked = checkedAnchors.Contains(recordAnchor);
                     ++i;
+                    dictionaryNodes.Add(records);
                   }
-                  // This Add sits outside the Omit check, so an omitted record is stored here with
-                  // no row in the list; later rows then pair with the wrong node.
-                  dictionaryNodes.Add(records);
                 }
               }
             }
@@ -526,10 +522,8 @@ namespace Lanlara.Xml.UI {
                   if ( !recordAnchor.IsEmpty() )
                     this.listView.Items[i].Checked = checkedAnchors2.Contains( recordAnchor );
                   ++i;
+                  dictionaryNodes.Add( refDict );
                 }
-                // Same as the record filter: an omitted node is added here without a row, so rows
-                // after it no longer line up with dictionaryNodes.
-                dictionaryNodes.Add( refDict );
               }
             }
           }
@@ -541,12 +535,18 @@ namespace Lanlara.Xml.UI {
     }
     /// <summary>
     /// Rebuilds the list with records whose filter field contains the typed text; the text is
-    /// quoted for XPath so quotes in it do not break the expression. Rows added here are never
-    /// pre-ticked.
+    /// quoted for XPath so quotes in it do not break the expression. Rows of records the
+    /// collection already references are pre-ticked.
     /// </summary>
     protected virtual void applyButton_Click(object sender, EventArgs e) {
       dictionaryNodes.Clear();
       listView.Items.Clear();
+      List<CAnchor> checkedAnchors = new List<CAnchor>();
+      foreach (XmlNodeCM child in collection.ChildNodes) {
+        CAnchor anchorRef2 = XmlWithSchemaDocument.GetRecordAnchorRef(child, true);
+        if (!anchorRef2.IsEmpty())
+          checkedAnchors.Add(anchorRef2);
+      }
         string filterOverRecord = XmlWithSchemaDocument.GetSchemaAttribute(referenceSchema, "Lanlara:AnchorFilter", null).Trim(new char[]{'{', '}'});
         XmlNodeCM records = anchorRef.Contains("..") ? XmlWithSchemaDocument.GetNode(collection, anchorRef) : document.GetNode(anchorRef);
         XPathNavigator nav = records.CreateNavigator();
@@ -561,6 +561,7 @@ namespace Lanlara.Xml.UI {
               if (records != null && !XmlWithSchemaDocument.GetXmlAttribute(records, "Lanlara:Omit", false)) {
                 dictionaryNodes.Add(records);
                 listView.Items.Add(XmlWithSchemaDocument.GetNodeUIName(records, document.GetSchemaElement(records), false, null));
+                listView.Items[listView.Items.Count - 1].Checked = checkedAnchors.Contains(XmlWithSchemaDocument.GetRecordAnchor(records, true));
               }
             }
           }
@@ -621,10 +622,9 @@ namespace Lanlara.Xml.UI {
               // The XPath selects the field node inside each record, so the record itself (its
               // parent) is what is stored and shown.
               dictionaryNodes.Add(records.ParentNode);
-              CAnchor recordAnchor = XmlWithSchemaDocument.GetRecordAnchor(records, true);
+              CAnchor recordAnchor = XmlWithSchemaDocument.GetRecordAnchor(records.ParentNode, true);
               listView.Items.Add(XmlWithSchemaDocument.GetNodeUIName(records.ParentNode, document.GetSchemaElement(records.ParentNode), false, null));
-              // The checked state is looked up by the anchor of the field node, not of the parent
-              // record whose row this is.
+              // The checked state is looked up by the anchor of the parent record whose row this is.
               if (!recordAnchor.IsEmpty())
                 listView.Items[i].Checked = checkedAnchors.Contains(recordAnchor);
               ++i;
