@@ -651,7 +651,7 @@ namespace Lanlara.WizardPlugin
 							// The child matched the filter, but its parent is the dictionary entry
 							// that is stored and shown.
 							dictionaryNodes.Add(filterParentNode.ParentNode);
-							CAnchor recordAnchor = XmlWithSchemaDocument.GetRecordAnchor(filterParentNode, true);
+							CAnchor recordAnchor = XmlWithSchemaDocument.GetRecordAnchor(filterParentNode.ParentNode, true);
 							if (recordAnchor == currentRecord)
 							{
 								currentIndex = listBox.Items.Count;
