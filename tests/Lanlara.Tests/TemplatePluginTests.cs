@@ -295,6 +295,26 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void BlocksLeftOpenAreSavedWithTheLinesBeforeThem()
+        {
+            Assert.Equal("Head\r\n/**\r\nA\r\n/**\r\nB", EditInVisualMode("Head\r\n/**\r\nA\r\n/**\r\nB", form => { }));
+        }
+
+        [Fact]
+        public void PastedLineIsACopyWhoseConditionsAreItsOwn()
+        {
+            // The first line is copied and pasted before itself; a condition ticked on the current
+            // line marks that line only.
+            Assert.Equal("{C+[11]}A\r\nA\r\nB", EditInVisualMode("A\r\nB", form =>
+            {
+                Click(form, "copyLineButton");
+                Click(form, "pasteLineButton");
+                EditLineConditions(form, list =>
+                    list.SetItemChecked(list.Items.Cast<Condition>().ToList().FindIndex(c => c.ID == "11"), true));
+            }));
+        }
+
+        [Fact]
         public void EmptyTemplateOpensInTheVisualMode()
         {
             using (Host host = new Host())
@@ -531,6 +551,46 @@ namespace Lanlara.Tests
                 host.App.UnloadPlugins();
                 Assert.Equal(new[] { "T-0009", "Main street 1" }, values);
                 Assert.Equal(stored, Groups(host));
+            }
+        }
+
+        [Fact]
+        public void TerminalPresetFillsTheConditionsOfTheStoredProfile()
+        {
+            using (Host host = new Host())
+            {
+                // The stored profile has its own address; the editor shows the preset terminal's.
+                XmlWithSchemaDocument.GetNode(host.App.Document.GetNode("TerminalPreset").FirstChild, "Address").InnerText = "Harbour road 7";
+                host.LoadPlugIn();
+                string shown = null;
+                host.EditReceipt(form =>
+                {
+                    SetRawMode(form, false);
+                    shown = Field<RichTextBox>(form, "templateRichTextBox").Text;
+                    Click(form, "cancelButton");
+                });
+                host.App.UnloadPlugins();
+                Assert.EndsWith("Harbour road 7", shown);
+            }
+        }
+
+        [Fact]
+        public void ProfilesAreReadFromTheFileWhereTheDatabaseIsNotOpen()
+        {
+            using (Host host = new Host())
+            {
+                // The program's storage is the database, but no database is open: Save writes the
+                // file beside the schema, and the editor reads the profiles from there.
+                File.WriteAllText(Settings.SettingsPath, "<Settings><Storage>Database</Storage></Settings>");
+                host.LoadPlugIn();
+                string[] shown = null;
+                host.EditReceipt(form =>
+                {
+                    shown = Field<ComboBox>(form, "conditionsProfilesComboBox").Items.Cast<object>().Select(o => o.ToString()).ToArray();
+                    Click(form, "cancelButton");
+                });
+                host.App.UnloadPlugins();
+                Assert.Equal(new[] { "Shop", "Kiosk" }, shown);
             }
         }
 
