@@ -35,6 +35,10 @@ namespace Lanlara.Tests
         private XmlSchema schema;
         private Application application;
         private XmlTree.XmlTree tree;
+        /// <summary>
+        /// Changes to the sample's schema and records, made to their text before SaveSampleToDatabase reads them.
+        /// </summary>
+        private Func<string, string> changeSchema = text => text, changeData = text => text;
 
         public WizardPluginTests()
         {
@@ -81,7 +85,7 @@ namespace Lanlara.Tests
         private void SaveSampleToDatabase(params string[] extraTerminals)
         {
             XmlDocument xsd = new XmlDocument();
-            xsd.Load(Path.Combine(DataFolder, "Sample", "Sample.xsd"));
+            xsd.LoadXml(changeSchema(File.ReadAllText(Path.Combine(DataFolder, "Sample", "Sample.xsd"))));
             XmlNamespaceManager ns = new XmlNamespaceManager(xsd.NameTable);
             ns.AddNamespace("xs", "http://www.w3.org/2001/XMLSchema");
             XmlElement terminals = (XmlElement)xsd.SelectSingleNode("//xs:element[@name='Terminals']", ns);
@@ -92,7 +96,7 @@ namespace Lanlara.Tests
             schema = XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(schemaFile);
 
             XmlDocument data = new XmlDocument();
-            data.Load(Path.Combine(DataFolder, "Sample", "Sample.xml"));
+            data.LoadXml(changeData(File.ReadAllText(Path.Combine(DataFolder, "Sample", "Sample.xml"))));
             XmlNode terminal = data.SelectSingleNode("//Terminal[Name='T2']");
             for (int i = 0; i < extraTerminals.Length; i++)
             {
@@ -108,7 +112,7 @@ namespace Lanlara.Tests
             sample.SchemaPath = schemaFile;
             sample.Create(xml, schema);
             // Every record is written, as changed ones are.
-            foreach (string dictionary in new[] { "Groups", "Terminals" })
+            foreach (string dictionary in XmlWithSchemaDocument.GetDictionaries(schema).Select(d => d.Name))
                 foreach (XmlNodeCM record in sample.GetNode(dictionary).ChildNodes)
                     sample.AddToChangedNodes(XmlWithSchemaDocument.GetRecordAnchor(record));
             Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, sample.SaveToDB(true, null, true, true).Error);
@@ -595,6 +599,97 @@ namespace Lanlara.Tests
             }
 
             Assert.Equal(new[] { "T1" }, listed);
+        }
+
+        /// <summary>
+        /// The sample whose groups lie in regions, and whose T1 has a collection of group references for each
+        /// way the references dialog lists the groups: all of them, by a record filter, by an XPath, by the
+        /// region chosen, and by the name typed. The first three reference Cafes, the last two Shops.
+        /// </summary>
+        private void SaveSampleWithGroupCollections()
+        {
+            const string collection = "<xs:element name=\"{0}\" minOccurs=\"0\"><xs:complexType><xs:sequence><xs:element name=\"Link\" " +
+                "minOccurs=\"0\" maxOccurs=\"unbounded\" Lanlara:AnchorRef=\"Groups/Group\" {1} /></xs:sequence></xs:complexType></xs:element>";
+            changeSchema = text => text
+                .Replace("<xs:element name=\"Name\" type=\"xs:string\" />", "<xs:element name=\"Name\" type=\"xs:string\" />" +
+                    "<xs:element name=\"Region\" minOccurs=\"0\" Lanlara:AnchorRef=\"Regions/Region\" />")
+                .Replace("<xs:element name=\"Groups\"", "<xs:element name=\"Regions\"><xs:complexType><xs:sequence><xs:element name=\"Region\" " +
+                    "minOccurs=\"0\" maxOccurs=\"unbounded\" Lanlara:Creatable=\"true\" Lanlara:AutoAnchor=\"true\" Lanlara:Identity=\"Name\" Lanlara:Name=\"{Name}\">" +
+                    "<xs:complexType><xs:sequence>" +
+                    "<xs:element name=\"Name\" type=\"xs:string\" /></xs:sequence></xs:complexType></xs:element></xs:sequence></xs:complexType></xs:element>" +
+                    "<xs:element name=\"Groups\"")
+                .Replace("<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" />", "<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" />" +
+                    string.Format(collection, "Links", "") + string.Format(collection, "FilteredLinks", "Lanlara:AnchorFilter=\"Name != ''\"") +
+                    string.Format(collection, "XPathLinks", "Lanlara:AnchorXPath=\"../../../../Groups/Group\"") +
+                    string.Format(collection, "RegionLinks", "Lanlara:AnchorFilter=\"{Region}\"") + string.Format(collection, "NameLinks", "Lanlara:AnchorFilter=\"{Name}\""));
+            changeData = text => text
+                .Replace("<Groups>", "<Regions><Region Anchor=\"3001\"><Name>North</Name></Region><Region Anchor=\"3002\"><Name>South</Name></Region></Regions><Groups>")
+                .Replace("<Name>Shops</Name>", "<Name>Shops</Name><Region AnchorRef=\"3001\" />")
+                .Replace("<Name>Cafes</Name>", "<Name>Cafes</Name><Region AnchorRef=\"3002\" />")
+                .Replace("<Group AnchorRef=\"1001\" /></Terminal>", "<Group AnchorRef=\"1001\" /><Links><Link AnchorRef=\"1002\" /></Links>" +
+                    "<FilteredLinks><Link AnchorRef=\"1002\" /></FilteredLinks><XPathLinks><Link AnchorRef=\"1002\" /></XPathLinks>" +
+                    "<RegionLinks><Link AnchorRef=\"1001\" /></RegionLinks><NameLinks><Link AnchorRef=\"1001\" /></NameLinks></Terminal>");
+            SaveSampleToDatabase();
+        }
+
+        /// <summary>
+        /// The references dialog opened from the main window's tree on T1's collection, answered by the user.
+        /// </summary>
+        private void EditReferences(string collection, Action<Form> user)
+        {
+            tree.SelectedNode = NodeOf(collection);
+            using (new Answering(form =>
+            {
+                user(form);
+                Click(form, "buttonOK");
+                return true;
+            }))
+            {
+                tree.DoDictionaryRefChange(false, "Groups/Group");
+            }
+        }
+
+        private CAnchor[] References(string collection)
+        {
+            return XmlWithSchemaDocument.GetNode(Record(application.Document, "T1"), collection).ChildNodes.Cast<XmlNodeCM>()
+                .Select(link => XmlWithSchemaDocument.GetRecordAnchorRef(link, true)).ToArray();
+        }
+
+        [Fact]
+        public void OmittedGroupTakesNoRowOfTheReferencesDialog()
+        {
+            SaveSampleWithGroupCollections();
+            StartConfigManager(LoggedInUser(true));
+            Document doc = application.Document;
+            XmlWithSchemaDocument.AddXmlAttribute(doc.FindNodeByIdentity(doc.GetNode("Groups"), "Shops"), "Lanlara:Omit", "true");
+
+            // Shops is not listed; the row of Cafes shows ticked, and OK keeps Cafes, listed plainly, by the record
+            // filter and by the XPath.
+            string[] collections = { "Links", "FilteredLinks", "XPathLinks" };
+            foreach (string collection in collections)
+                EditReferences(collection, form => { });
+
+            CAnchor cafes = XmlWithSchemaDocument.GetRecordAnchor(doc.FindNodeByIdentity(doc.GetNode("Groups"), "Cafes"));
+            Assert.Equal(collections.Select(c => new[] { cafes }), collections.Select(References));
+        }
+
+        [Fact]
+        public void FilteredReferencesDialogKeepsTheGroupReferenced()
+        {
+            SaveSampleWithGroupCollections();
+            StartConfigManager(LoggedInUser(true));
+
+            // Shops is listed as the group of the first region, North, and as the group whose name holds the
+            // text applied; it shows ticked, and OK keeps it.
+            EditReferences("RegionLinks", form => { });
+            EditReferences("NameLinks", form =>
+            {
+                Controls<NTextBox>(form).First(c => c.Name == "filterTextBox").Text = "Shop";
+                Click(form, "applyButton");
+            });
+
+            CAnchor shops = XmlWithSchemaDocument.GetRecordAnchor(application.Document.FindNodeByIdentity(application.Document.GetNode("Groups"), "Shops"));
+            Assert.Equal(new[] { new[] { shops }, new[] { shops } }, new[] { References("RegionLinks"), References("NameLinks") });
         }
 
         [Fact]
