@@ -2275,7 +2275,8 @@ namespace Lanlara.PublishPlugIn
                                 {
                                     if (name.Equals(Assembly.GetExecutingAssembly().GetName().Name))
                                     {
-                                        if (!nodeNamesResolver.IsTerminalNode(xmlRow.XML))
+                                        // A selected row at view index 0 is never included.
+                                        if (grid.SelectedRows[i] == 0 || !nodeNamesResolver.IsTerminalNode(xmlRow.XML))
                                             break;
                                         selected.Add(XmlWithSchemaDocument.GetRecordAnchor(xmlRow.XML, true));
                                         break;
