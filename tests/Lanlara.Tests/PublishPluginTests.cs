@@ -53,10 +53,7 @@ namespace Lanlara.Tests
             File.WriteAllText(Settings.SettingsPath, "<Settings><Storage>Database</Storage><RecentDSN>" + dsn + "</RecentDSN></Settings>");
             db.Open(dsn);
             FillDatabase();
-            server = new ServiceRun("DownloadServer.exe", port, "CommandProcessorProxy", string.Format(
-                "<Settings><Storage>Database</Storage><RecentDSN>{0}</RecentDSN><PlugIn><PublishPlugIn><Parameters>" +
-                "<PublishServerAddressPort>127.0.0.1:{1}</PublishServerAddressPort><ConfigPublishFolder>{2}/</ConfigPublishFolder>" +
-                "</Parameters></PublishPlugIn></PlugIn></Settings>", dsn, port, Path.Combine(folder, "pub")));
+            server = StartServer(port);
 
             // the plug-in's settings: its Download Server is the test's
             PublishPluginSettings.IsUsePublishServer = true;
@@ -100,6 +97,17 @@ namespace Lanlara.Tests
             if (File.Exists(saved))
                 File.Move(saved, Settings.SettingsPath);
             Directory.Delete(folder, true);
+        }
+
+        /// <summary>
+        /// The Download Server on the port given, serving the test's database and publishing into its folder "pub".
+        /// </summary>
+        private ServiceRun StartServer(int serverPort)
+        {
+            return new ServiceRun("DownloadServer.exe", serverPort, "CommandProcessorProxy", string.Format(
+                "<Settings><Storage>Database</Storage><RecentDSN>DSN=Lanlara;Database={0};</RecentDSN><PlugIn><PublishPlugIn><Parameters>" +
+                "<PublishServerAddressPort>127.0.0.1:{1}</PublishServerAddressPort><ConfigPublishFolder>{2}/</ConfigPublishFolder>" +
+                "</Parameters></PublishPlugIn></PlugIn></Settings>", database, serverPort, Path.Combine(folder, "pub")));
         }
 
         private static void AdminExecute(string sql)
@@ -304,6 +312,132 @@ namespace Lanlara.Tests
             }
         }
 
+        [Fact]
+        public void PublishingTerminalsOnTheServerEndsWhenTheLastResultIsAFailedVerification()
+        {
+            // as TransferHelper publishes a terminals dictionary: T1, which publishes, and T2, whose required Port
+            // is empty, so it fails verification
+            XmlNodeCM terminals = application.Document.GetNode("Terminals");
+            var helper = new Lanlara.PublishPlugIn.TerminalPublisherHelper(new DocumentProxy(application.Document), null);
+            try
+            {
+                helper.Publish(new List<XmlNodeCM> { application.Document.FindNodeByIdentity(terminals, "T1"), application.Document.FindNodeByIdentity(terminals, "T2") });
+                Assert.True(helper.AllPublishedEvent.WaitOne(60000), server.Log);
+                Assert.Equal(1, Lanlara.PublishPlugIn.TerminalPublisherHelper.PublishResultData.SuccessCount);
+                Assert.Equal(1, Lanlara.PublishPlugIn.TerminalPublisherHelper.PublishResultData.ErrorCount);
+            }
+            finally
+            {
+                helper.Close();
+            }
+        }
+
+        [Fact]
+        public void PublishOnTheServerThatFailsStillEndsTheRun()
+        {
+            // the server cannot write its publish folder: a file stands at its path
+            string pub = Path.Combine(folder, "pub");
+            if (Directory.Exists(pub))
+                Directory.Delete(pub, true);
+            File.WriteAllText(pub, "");
+            Messages.AddMessage("PublishedTerminalOnServer", "published {0}");
+            try
+            {
+                SelectTerminal("T1");
+                using (Answer("VerifyResultDlg", dialog => dialog.Close()))
+                {
+                    ClickTerminalMenu("TerminalPublishItem");
+                    Assert.True(Pump(() => infoMessages.Contains("TotalTerminalsPublished_PlugIn 1")), string.Join("\n", infoMessages) + "\n" + server.Log);
+                }
+                Assert.Contains(infoMessages, m => m.StartsWith("published T1 : Failed"));
+            }
+            finally
+            {
+                Messages.Clear("PublishedTerminalOnServer");
+            }
+        }
+
+        [Fact]
+        public void VerifyOnceTheServerIsBackGetsItsTotalAfterOneTriedWhileItWasDown()
+        {
+            // the Download Server stops; T1 is verified meanwhile
+            int retry = PublishPluginSettings.RetryHeartbeatTimeout;
+            PublishPluginSettings.RetryHeartbeatTimeout = 1;
+            Messages.AddMessage("VerifiedTerminalOnServer", "verified {0}");
+            try
+            {
+                Assert.True(server.Stop());
+                SelectTerminal("T1");
+                ClickTerminalMenu("TerminalVerifyItem");
+                Assert.Contains("ConnectionWithPublishServerFailed", infoMessages);
+
+                // the server is started again; T2 is verified once the plug-in reaches it
+                using (ServiceRun again = StartServer(port))
+                using (Answer("VerifyResultDlg", dialog => dialog.Close()))
+                {
+                    SelectTerminal("T2");
+                    for (DateTime until = DateTime.Now.AddSeconds(60); DateTime.Now < until && !infoMessages.Contains("verified T2 : Failed"); )
+                    {
+                        ClickTerminalMenu("TerminalVerifyItem");
+                        Pump(() => infoMessages.Contains("verified T2 : Failed"), 2);
+                    }
+                    Assert.True(Pump(() => infoMessages.Contains("TotalTerminalsVerified_PlugIn 1"), 10), string.Join("\n", infoMessages) + "\n" + again.Log);
+                }
+            }
+            finally
+            {
+                PublishPluginSettings.RetryHeartbeatTimeout = retry;
+                Messages.Clear("VerifiedTerminalOnServer");
+            }
+        }
+
+        [Fact]
+        public void UploadOpensNoLoadingWindowWhenThePublishBeforeItFails()
+        {
+            // publishing by the plug-in itself before each upload, into a folder that is missing and cannot be
+            // made, as a file stands in its way
+            string publishFolder = PublishPluginSettings.ConfigPublishFolder, blocked = Path.Combine(folder, "blocked");
+            PublishPluginSettings.PublishModes mode = PublishPluginSettings.PublishMode;
+            File.WriteAllText(blocked, "");
+            PublishPluginSettings.IsUsePublishServer = false;
+            PublishPluginSettings.PublishMode = PublishPluginSettings.PublishModes.OnSelectedNodes;
+            PublishPluginSettings.ConfigPublishFolder = Path.Combine(blocked, "pub") + "/";
+            MessagesGUI.HideWindow = false;
+            try
+            {
+                // the user agrees to create the folder
+                using (Answer("Form", box => box.BeginInvoke((MethodInvoker)(() => box.AcceptButton.PerformClick()))))
+                {
+                    SelectTerminal("T1");
+                    ClickTerminalMenu("TerminalUploadItem");
+                    Pump(() => false, 2);
+                }
+                Assert.Null(OpenForm("TerminalLoading"));
+            }
+            finally
+            {
+                MessagesGUI.HideWindow = true;
+                PublishPluginSettings.ConfigPublishFolder = publishFolder;
+                PublishPluginSettings.PublishMode = mode;
+            }
+        }
+
+        [Fact]
+        public void ATerminalLoadingAgainWhileItsBarLingersShowsItsNewResult()
+        {
+            SelectTerminal("T1");
+            ClickTerminalMenu("TerminalUploadItem");
+            Lanlara.PublishPlugIn.TerminalLoading loading = Lanlara.PublishPlugIn.TerminalLoading.Instance;
+            // the server reports T9 loading and loaded; while its bar still shows, T9 loads again and fails
+            loading.Progress("T9", "T9.cfg", 50, 100, 100);
+            Assert.True(Pump(() => loading.Controls.Find("T9", true).Length > 0));
+            loading.TerminalProcessed("T9", "", true, Loader.ProcessedResult.Success);
+            loading.Progress("T9", "T9.cfg", 50, 100, 100);
+            loading.TerminalProcessed("T9", "", false, Loader.ProcessedResult.Fail);
+            var bar = (Lanlara.PublishPlugIn.TerminalLoadingProgressControl)loading.Controls.Find("T9", true).Single();
+            Assert.Equal(System.Drawing.Color.LightSalmon, bar.TerminalColor);
+        }
+
         /// <summary>
         /// Verifies T2, whose required Port is empty, from the Terminal menu: the summary's Report button opens the
         /// details, whose one error is T2's Port.
@@ -423,6 +557,27 @@ namespace Lanlara.Tests
                 ClickTerminalMenu("TerminalPublishParamsItem");
             }
             return connection;
+        }
+
+        [Fact]
+        public void OneOfTwoConnectionsIsRemovedInTheProperties()
+        {
+            // a second Download Server connection, removed from the properties through its context menu
+            PublishPluginSettings.AdditionalDownloadServers.Add(new PublishPluginSettings.DownloadServerInfo
+                { PublishServerAddressPort = "127.0.0.1:" + ServiceRun.FreePort(), SinkPortForPublishServer = sinkPort });
+            using (Answer("PublishPropertiesDialog", dialog =>
+            {
+                Control[] connections = dialog.Controls.Find("downloadServerConnectionExpander", true);
+                Assert.Equal(2, connections.Length);
+                connections[1].ContextMenuStrip.Items["removeToolStripMenuItem"].PerformClick();
+                Find<Button>(dialog, "ok").PerformClick();
+            }))
+            {
+                SelectTerminal("T1");
+                ClickTerminalMenu("TerminalPublishParamsItem");
+            }
+            Assert.Empty(PublishPluginSettings.AdditionalDownloadServers);
+            Assert.Equal("127.0.0.1:" + port, PublishPluginSettings.PublishServerAddressPort);
         }
 
         [Fact]
