@@ -762,10 +762,6 @@ namespace Lanlara.BelveLix
             return new string(chars);
         }
 
-        /// <summary>
-        /// Two source letters, 'ұ' and 'Ү', share one target slot, so they cannot be told apart
-        /// after conversion.
-        /// </summary>
         private string ConvertToKazakhstan(string value)
         {
             char[] chars = value.ToCharArray();
@@ -795,7 +791,7 @@ namespace Lanlara.BelveLix
                         chars[i] = '¤';
                         break;
                     case 'ұ':
-                        chars[i] = 'Ґ';
+                        chars[i] = 'ґ';
                         break;
                     case 'І':
                         chars[i] = '§';
@@ -1296,9 +1292,7 @@ namespace Lanlara.BelveLix
         /// Classifies a letter as start, middle, end or standalone from its two neighbours only.
         /// '\0' means a line boundary and ' ' a word break; any other character, including
         /// punctuation or digits, counts as a joining neighbour. The checks run in order and the
-        /// first match wins, so reordering them changes results. For example, a letter with '\0' on
-        /// both sides returns EndPosition, not SinglePosition, because the second check fires
-        /// before the final fallback.
+        /// first match wins, so reordering them changes results.
         /// </summary>
         private ArabicSymbolPosition CheckSymbolPosition(char currentPosition, char prevPosition, char nextPosition)
         {
@@ -1306,10 +1300,9 @@ namespace Lanlara.BelveLix
             // neighbour passed as prevPosition, the current letter starts a new joined run: it
             // becomes Single where it would otherwise be End, and Start where it would otherwise
             // be Middle.
-            char[] prevSymbolArr = new char[] { 'ﻮ', 'و', 'ز', 'ة', 'ر', 'ؤ', 'ء', 'د', 'ذ', 'ى', 'إ' };
-            // Space on both sides is tested first. A '\0' on both sides is not caught here and
-            // falls through to the end-of-word branch.
-            if (nextPosition == ' ' && prevPosition == ' ')
+            char[] prevSymbolArr = new char[] { 'ﻮ', 'و', 'ز', 'ة', 'ر', 'ؤ', 'ء', 'د', 'ذ', 'ى', 'إ', 'ا', 'أ', 'آ' };
+            // A word break or line boundary on both sides is tested first.
+            if ((nextPosition == ' ' || nextPosition == '\0') && (prevPosition == ' ' || prevPosition == '\0'))
                 return ArabicSymbolPosition.SinglePosition;
             // '\0' here means the letter is the last element of the line.
             if (nextPosition == ' ' || nextPosition == '\0')
@@ -1340,9 +1333,8 @@ namespace Lanlara.BelveLix
         private string EncodingArabic(string stringMessage)
         {
             List<char> arrayChars = new List<char>();
-            // Only "\r\n" separates lines. A lone '\n' stays inside a line and acts as an ordinary
-            // joining neighbour for position checks.
-            string[] lines = stringMessage.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+            // "\r\n" and a lone '\n' both separate lines.
+            string[] lines = stringMessage.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
             for (int j = 0; j < lines.Length; j++)
             {
                 string line = lines[j];
