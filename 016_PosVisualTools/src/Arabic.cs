@@ -66,13 +66,13 @@ public class ArabicEncoder: Encoding {
 			}
 			else if (Pos > 0) { // line endings found
 				lineArr = GetBytesForLine(s.Substring(0, Pos));
-				// A '\r' is taken as the start of a CR LF pair. Two characters are consumed and
+				// A '\r' ends the line together with a '\n' right after it, if there is one, and
 				// the output is always 13, 10. A lone '\n' gives 10 only.
 				if (s[Pos]=='\r') {
 					tmp = new byte[lineArr.Length+2];
 					tmp[lineArr.Length] = 13;
 					tmp[lineArr.Length+1] = 10;
-					s = s.Substring(Math.Min(Pos+2, s.Length));
+					s = s.Substring((Pos + 1 < s.Length && s[Pos + 1] == '\n') ? Pos + 2 : Pos + 1);
 				}
 				else {
 					tmp = new byte[lineArr.Length+1];
@@ -89,7 +89,7 @@ public class ArabicEncoder: Encoding {
 					lineArr = new byte[2];
 					lineArr[0] = 13;
 					lineArr[1] = 10;
-					s = s.Substring(Math.Min(Pos+2, s.Length));
+					s = s.Substring((Pos + 1 < s.Length && s[Pos + 1] == '\n') ? Pos + 2 : Pos + 1);
 				}
 				else {
 					lineArr = new byte[1];
