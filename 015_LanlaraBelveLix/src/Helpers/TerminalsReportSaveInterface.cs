@@ -30,7 +30,7 @@ namespace Lanlara.BelveLix.Helpers
 
 				SaveFileDialog sfd = null;
 				bool dr = false;
-				if (GetSaveDialogFilter() != null)
+				if (!silent && GetSaveDialogFilter() != null)
 				{
 					sfd = new SaveFileDialog
 						  {
@@ -45,7 +45,7 @@ namespace Lanlara.BelveLix.Helpers
 					}
 				}
 
-				// Silent mode skips the dialog result and writes to the passed name; a cancelled
+				// Silent mode shows no dialog and writes to the passed name; a cancelled
 				// dialog returns false without touching any file.
 				if (silent || sfd == null || dr)
 				{
