@@ -85,7 +85,7 @@ namespace Lanlara.BelveLix
                         {
                             // The last item loses its trailing comma so the object stays valid
                             // JSON. Each item is produced with a trailing comma.
-                            sb.AppendLine((items.Count > 1 && i == (items.Count - 1)) ? items[i].TrimEnd(new char[] { ',' }) : items[i]);
+                            sb.AppendLine((i == (items.Count - 1)) ? items[i].TrimEnd(new char[] { ',' }) : items[i]);
                         }
                         sb.Append("}");
                         using (TextWriter writer = new StreamWriter(FolderName + configFileName, false, new UTF8Encoding(false)))
@@ -101,7 +101,7 @@ namespace Lanlara.BelveLix
                         StringBuilder sb = new StringBuilder();
                         for (int i = 0; i < items.Count; i++)
                         {
-                            sb.AppendLine((items.Count > 1 && i == (items.Count - 1)) ? items[i].TrimEnd(new char[] { ',' }) : items[i]);
+                            sb.AppendLine((i == (items.Count - 1)) ? items[i].TrimEnd(new char[] { ',' }) : items[i]);
                         }
                         sb.Append("}");
                         // Appending assumes the file ends with the "\n}" written here plus one
