@@ -410,9 +410,8 @@ namespace Lanlara.BelveLix
                             // current value.
                             if (Util.TryParseDateTime(arg.CommandParameter, out fromDate))
                             {
-                                // Setting Value does not turn on the picker's checkbox. The date
-                                // only takes part in the filter if the picker is already checked.
                                 startFilterDateTimePicker.Value = fromDate;
+                                startFilterDateTimePicker.Checked = true;
                             }
                             break;
                         }
@@ -422,6 +421,7 @@ namespace Lanlara.BelveLix
                             if (Util.TryParseDateTime(arg.CommandParameter, out toDate))
                             {
                                 endFilterDateTimePicker.Value = toDate;
+                                endFilterDateTimePicker.Checked = true;
                             }
                             break;
                         }
@@ -893,7 +893,7 @@ namespace Lanlara.BelveLix
                 //Get the AcquiringAuthHostPorts
                 string acquiringAuthHostPorts = "";
                 // Ports from every acquiring reference are gathered into one string. The trim runs
-                // after each acquiring, so separators are kept only between values.
+                // once, after the last acquiring, so separators are kept only between values.
                 var terminalAcquiringNodes = XmlWithSchemaDocument.GetNodesBySchemaPath(terminalNode, terminalAcquiringRefName);
                 foreach (XmlNodeCM terminalAcquiringNodeInfo in terminalAcquiringNodes)
                 {
@@ -905,9 +905,9 @@ namespace Lanlara.BelveLix
                         {
                             acquiringAuthHostPorts += nodeInfo.InnerText + BelveLixPluginSettings.TerminalReportMultinodeDelimiter;
                         }
-                        acquiringAuthHostPorts = acquiringAuthHostPorts.TrimEnd(BelveLixPluginSettings.TerminalReportMultinodeDelimiter.ToCharArray());
                     }
                 }
+                acquiringAuthHostPorts = acquiringAuthHostPorts.TrimEnd(BelveLixPluginSettings.TerminalReportMultinodeDelimiter.ToCharArray());
 
                 //Get date
                 CAnchor terminalAnchor = XmlWithSchemaDocument.GetRecordAnchor(terminalNode);
@@ -1244,12 +1244,7 @@ namespace Lanlara.BelveLix
 
                 int index = 0;
 
-                // The loop counts up while unselecting, and SelectedRows may shrink as it goes, so
-                // some rows can stay selected.
-                for (; index < terminalsReportDataGridView.SelectedRows.Count; index++)
-                {
-                    terminalsReportDataGridView.SelectedRows[index].Selected = false;
-                }
+                terminalsReportDataGridView.ClearSelection();
 
                 bool foundValue = false;
                 while (!foundValue)
@@ -1321,10 +1316,7 @@ namespace Lanlara.BelveLix
                 // Remembered so the previous match can be selected again when the search runs out.
                 int searchNextIndexPrevious = this.searchNextIndex;
 
-                for (index = 0; index < this.terminalsReportDataGridView.SelectedRows.Count; index++)
-                {
-                    this.terminalsReportDataGridView.SelectedRows[index].Selected = false;
-                }
+                this.terminalsReportDataGridView.ClearSelection();
 
                 bool foundValue = false;
 
@@ -1724,9 +1716,7 @@ namespace Lanlara.BelveLix
                     XmlWithSchemaDocument tempDocument = LoadDocumentHelper(schema, fromDate, toDate, currentPage, nodePageActive, filter, progress, jobId);
 
                     progress.Progress_TaskStarted(Messages.Get("FillDataForReport_BRAVADOR"), 0, false, jobId);
-                    // The dialog's from and to fields are used here, not the fromDate and toDate
-                    // copies taken before the thread started.
-                    List<TerminalsReport.TerminalInfo> reportList = FillHelper(tempDocument, from, to, progress, jobId);
+                    List<TerminalsReport.TerminalInfo> reportList = FillHelper(tempDocument, fromDate, toDate, progress, jobId);
 
                     terminals.Terminals.Clear();
                     terminals.Terminals.AddRange(reportList);
