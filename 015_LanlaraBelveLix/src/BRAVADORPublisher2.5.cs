@@ -137,7 +137,7 @@ namespace Lanlara.BelveLix
                         {
                             foreach (string product in listProductsFromTerminalInfo)
                             {
-                                if (softwareUpdatesBlocks.ContainsKey(product) && softwareUpdatesBlocks[product] != null)
+                                if (product != null && softwareUpdatesBlocks.ContainsKey(product) && softwareUpdatesBlocks[product] != null)
                                 {
                                     parametersArraysPart.AppendFormat("F:1/{0}\r\n", softwareUpdatesBlocks[product].path);
                                 }
@@ -616,16 +616,12 @@ namespace Lanlara.BelveLix
                             Lanlara.PublishLibrary.BlockManifest parBlock = manifest.FindBlockByPath(Path.GetFileName(parametersFileName));
                             if (parBlock != null)
                             {
-                                // The size is always refreshed. The checksum is recalculated only
-                                // when parameter signing is enabled, and otherwise keeps its old
-                                // value.
+                                // The size and the checksum are both refreshed: the signature when
+                                // parameter signing is enabled, the plain checksum otherwise.
                                 parBlock.size = (int)(new FileInfo(parametersFileName)).Length;
                                 using (BinaryReader br = new BinaryReader(File.Open(parametersFileName, FileMode.Open, FileAccess.Read, FileShare.Read)))
                                 {
-                                    if (Lanlara.PublishLibrary.PublishPluginSettings.UseParametersSigning)
-                                    {
-                                        parBlock.checksum = CalculateChecksumHelper(br.ReadBytes((int)br.BaseStream.Length), doc, null, true);
-                                    }
+                                    parBlock.checksum = new BRAVADORPublisher2 { Document = doc }.CalculateChecksum(br.ReadBytes((int)br.BaseStream.Length), parametersFileName);
                                 }
                                 // Regenerating rewrites the manifest file, so the new size and
                                 // checksum reach the terminal.
