@@ -93,16 +93,15 @@ namespace Lanlara.BelveLix
         internal static Dictionary<string, int> GetEmptyOrderItem()
         {
             var available = GetAvailableProducts();
-            return available.ToDictionary(product => product, product => 0);
+            return available.ToDictionary(product => product, product => 0, StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>
-        /// Makes one empty order item per system component, ten with the current list. The count
-        /// leaves out the OS even though each item has an OS key.
+        /// Makes one empty order item per product, the OS included, eleven with the current lists.
         /// </summary>
         internal static List<Dictionary<string, int>> GetNewOrders()
         {
-            var available = GetAvailableSystemComponents().Count;
+            var available = GetAvailableProducts().Count;
             var result = new List<Dictionary<string, int>>(available);
             for (int i = 0; i < available; i++)
             {
