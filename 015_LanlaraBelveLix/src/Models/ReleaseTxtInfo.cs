@@ -201,10 +201,8 @@ namespace Lanlara.BelveLix.Models
                         case "excludingcomponent": { releaseTxtInfo.excludingComponent = parametr.Second; break; }
                         case "excludingcomponentversion": { releaseTxtInfo.excludingComponentVersion = parametr.Second; break; }
                         case "excludingcomponentversionname": { releaseTxtInfo.excludingComponentVersionName = parametr.Second; break; }
-                        // Dictionary.Add throws on a repeated unknown key. The exception escapes
-                        // this static method, and the ParseReleaseTxt callers catch and log it, so
-                        // the fields after that line are never read.
-                        default: { releaseTxtInfo.additionalParameters.Add(parametr.First, parametr.Second); break; }
+                        // A repeated unknown key keeps its last value.
+                        default: { releaseTxtInfo.additionalParameters[parametr.First] = parametr.Second; break; }
                     }
                 }
             }
@@ -213,9 +211,9 @@ namespace Lanlara.BelveLix.Models
         static Pair<string, string> ParseReleaseTxtHelper(string line)
         {
             var result = new Pair<string, string>();
-            var arr = line.Split(new char[] { ':' });
-            // Only the text between the first and second colon becomes the value, so "buildDate:
-            // 12:30" yields "12". A line with no colon gives a null key and the caller skips it.
+            var arr = line.Split(new char[] { ':' }, 2);
+            // Everything after the first colon becomes the value, so "buildDate: 12:30" yields
+            // "12:30". A line with no colon gives a null key and the caller skips it.
             if (arr.Length >= 2)
             {
                 result.First = arr[0].Trim();
