@@ -179,7 +179,7 @@ namespace Lanlara.BelveLix
             else
             {
                 // проверка на разрезанные архивы
-                string[] parts = GetPartFiles(folderName + TerminalName, installationFileName);
+                string[] parts = GetPartFiles(FolderName + Util.EscapeFileName(TerminalName), installationFileName);
                 foreach (var part in parts)
                 {
                     blockToRemove = oldManifest.FindBlockByPathFileNameOnly(part);
@@ -210,8 +210,7 @@ namespace Lanlara.BelveLix
                     }
                 }
             }
-            // The manifest is always regenerated, even when nothing was removed. Note that this
-            // uses the FolderName property, not the folderName argument used for the part search.
+            // The manifest is always regenerated, even when nothing was removed.
             oldManifest.Generate(FolderName, TerminalName, 1);
         }
 
