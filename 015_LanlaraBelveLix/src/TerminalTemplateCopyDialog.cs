@@ -118,10 +118,10 @@ namespace Lanlara.BelveLix
             {
                 this.stopEvent.Set();
                 
-                // Blocks the UI thread until the worker ends. The worker marshals its work and its
-                // log lines to the UI thread with Invoke, so it can only reach the stop check
-                // after the current file's tree update has run.
-                this.terminalCopyThread.Join();                
+                // Waits for the worker to end while still handling messages: the worker marshals
+                // its work and its log lines to the UI thread with Invoke, so it can only reach
+                // the stop check after the current file's tree update has run.
+                while (!this.terminalCopyThread.Join(50)) System.Windows.Forms.Application.DoEvents();
                 this.startButton.Text = Messages.Get("Start_BRAVADOR");
                 this.isStarted = false;
                 this.terminalCopyThread = null;
@@ -302,10 +302,11 @@ namespace Lanlara.BelveLix
 
 
 
-                                        // Leaving the terminal loop stops work on this file only.
-                                        // The outer loop then goes on to the next file.
+                                        // Leaving the terminal loop stops work on this file, and the
+                                        // stop event ends the file loop at its next check.
                                         if (mode == LoadTerminalsFromTemplateType.CancelProcessing || ret == (int)DialogResult.Cancel)
                                         {
+                                            this.stopEvent.Set();
                                             break;
                                         }
                                     }
