@@ -421,6 +421,7 @@ namespace Lanlara.BelveLix
                 };
                 dialog.Node = ((XmlTreeNode)multiTreeView.SelectedNode).XML;
                 dialog.Params = string.Format("\x0025{0}\x0025", "licenses");
+                dialog.Value = BelveLixPluginSettings.LicenseFolder;
 
                 dialog.DoModal();
 
@@ -1098,7 +1099,7 @@ namespace Lanlara.BelveLix
                         }
                         appl.Document.SetInnerText(minVersionOSNode, releaseTxtInfo.minVersionOS ?? "", true, true);
                     }
-                    if (minVersionEOSNode != null && !string.IsNullOrEmpty(releaseTxtInfo.minVersionEOS))
+                    if (minVersionEOSNode != null)
                     {
                         if (!string.IsNullOrEmpty(releaseTxtInfo.minVersionEOS))
                         {
@@ -1106,7 +1107,7 @@ namespace Lanlara.BelveLix
                         }
                         appl.Document.SetInnerText(minVersionEOSNode, releaseTxtInfo.minVersionEOS ?? "", true, true);
                     }
-                    if (minVersionCTLSNode != null && !string.IsNullOrEmpty(releaseTxtInfo.minVersionCTLS))
+                    if (minVersionCTLSNode != null)
                     {
                         if (!string.IsNullOrEmpty(releaseTxtInfo.minVersionCTLS))
                         {
