@@ -1090,6 +1090,7 @@ namespace Lanlara.BelveLix
                                 DatabaseUtil.SplitFileName((string)selectedDataRow.ItemArray[0], out setName, out group);
                                 var licenseName = Path.GetFileNameWithoutExtension(setName);
                                 DocProxy.DBConnection.DeleteFile((string)selectedDataRow.ItemArray[0]);
+                                if (licensesInfo.TryGetValue(licenseName, out var l)) l.RemoveAll(f => f.fileName == (string)selectedDataRow.ItemArray[0]);
                                 SetLicensedInLog(licenseName, false);
                                 licensesDataTable.Rows.Remove(selectedDataRow);
                                 DocProxy.Progress.Progress_Step();
