@@ -27,6 +27,7 @@ namespace Lanlara.BelveLix.Helpers
                 // In silent mode fileName is used as the printer name and no dialog is shown.
                 if (silent || printDialog1.ShowDialog() == DialogResult.OK)
                     printDocument1.PrinterSettings.PrinterName = silent ? fileName : printDialog1.PrinterSettings.PrinterName;
+                else return false;
 
                 var headerText = terminals.GetReportHeader();
 
