@@ -146,7 +146,7 @@ namespace Lanlara.BelveLix
                         // Free-form values are merged with the earlier result through a
                         // UniqueList, so each distinct ';'-separated token appears once, e.g.
                         // "A;B;" then "B;C" gives "A;B;C;". Drop-down and list-typed values skip
-                        // de-duplication and overwrite Value with this document's matches only.
+                        // de-duplication and append this document's matches to Value.
                         if (!XmlWithSchemaDocument.GetSchemaAttribute(xse, "Lanlara:ChoiceDropDown", false) && sstl == null)
                         {
                             UniqueList<string> list=new UniqueList<string>();
@@ -169,6 +169,7 @@ namespace Lanlara.BelveLix
                             // One entry per matched node, in document order; GetText pairs these
                             // by index with a linked GetValue parameter, so order and count must
                             // stay aligned.
+                            if (Value != null) sb.Append(Value);
                             foreach (XmlNodeCM node in res)
                             {
                                 sb.Append(node.InnerText + ";");
@@ -271,9 +272,9 @@ namespace Lanlara.BelveLix
                             // into this folder, and the folder is deleted with its contents once
                             // all nodes are handled.
                             string xcs = Util.GetTempFolder("CustomScheme", false);
-                            XmlSchema xs = null;
                             foreach (XmlNodeCM node in res)
                             {
+                                XmlSchema xs = null;
 
                                 string xmlScheme = null;
                                 string schemeName = null;
@@ -281,9 +282,8 @@ namespace Lanlara.BelveLix
                                 string publishParams = XmlWithSchemaDocument.GetSchemaAttribute(xe, "Lanlara:PublisherParams", null);
                                 if (publishParams != null)
                                 {
-                                    // The schema archive is unpacked and loaded only for the first
-                                    // node that has publisher parameters; later nodes reuse that
-                                    // schema even if their own parameters name a different one.
+                                    // Each node's schema archive is unpacked and loaded from its
+                                    // own publisher parameters.
                                     if (xs == null)
                                     {
                                         // Publisher parameters hold "archive name|schema file
