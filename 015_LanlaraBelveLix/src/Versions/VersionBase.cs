@@ -65,6 +65,23 @@ namespace Lanlara.BelveLix.Versions
             return 0;
         }
 
+        /// <summary>
+        /// Equal when both are null or Equals of the kind holds. A version without text (a
+        /// terminal that reports none) equals only another such one: the Equals of the kinds
+        /// read the text.
+        /// </summary>
+        public static bool operator ==(VersionBase left, VersionBase right)
+        {
+            string leftVersion = ReferenceEquals(left, null) ? null : left._version;
+            string rightVersion = ReferenceEquals(right, null) ? null : right._version;
+            return leftVersion == null || rightVersion == null ? leftVersion == rightVersion : left.Equals(right);
+        }
+
+        public static bool operator !=(VersionBase left, VersionBase right)
+        {
+            return !(left == right);
+        }
+
         public static bool operator <(VersionBase left, VersionBase right)
         {
             return left.CompareTo(right) < 0;
