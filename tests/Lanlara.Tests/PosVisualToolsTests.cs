@@ -16,6 +16,8 @@ namespace Lanlara.Tests
             Assert.Equal(new byte[] { 0x31, 0x32, (byte)' ', 0xAA, 0xC8 }, encoding.GetBytes("\u0628\u062A 12"));
             // LAM + ALEF is one ligature glyph; line breaks are kept.
             Assert.Equal(new byte[] { 0xFA, 13, 10, (byte)'x' }, encoding.GetBytes("\u0644\u0627\r\nx"));
+            // a lone CR ends a line too, and the character after it stays
+            Assert.Equal(new byte[] { 13, 10, (byte)'x', 13, 10, (byte)'y' }, encoding.GetBytes("\rx\ry"));
         }
     }
 }
