@@ -43,7 +43,8 @@ namespace Lanlara.Tests
             // in a database), and the plug-in writes its own into them when unloaded
             private readonly string settings = File.Exists(Settings.SettingsPath) ? File.ReadAllText(Settings.SettingsPath) : null;
 
-            public Host(string schemaFlags = null, ConfigMaster.ConfigManagerSecurity security = null, DatabaseWrapper db = null)
+            /// <param name="sample">changes the sample's schema and configuration (the texts) before they are opened</param>
+            public Host(string schemaFlags = null, ConfigMaster.ConfigManagerSecurity security = null, DatabaseWrapper db = null, Func<string, string> sample = null)
             {
                 File.WriteAllText(Settings.SettingsPath, "<Settings><Storage>Database</Storage></Settings>");
                 string program = Path.Combine(Folder, "program");
@@ -57,8 +58,14 @@ namespace Lanlara.Tests
                 string schemaText = File.ReadAllText(Path.Combine(DataFolder, "BelveLix.xsd"));
                 if (schemaFlags != null)
                     schemaText = schemaText.Replace("xmlns:Lanlara=\"urn:lanlara:sample\"", "xmlns:Lanlara=\"urn:lanlara:sample\" Lanlara:Flags=\"" + schemaFlags + "\"");
+                string xmlText = File.ReadAllText(Path.Combine(DataFolder, "BelveLix.xml"));
+                if (sample != null)
+                {
+                    schemaText = sample(schemaText);
+                    xmlText = sample(xmlText);
+                }
                 File.WriteAllText(xsd, schemaText);
-                File.Copy(Path.Combine(DataFolder, "BelveLix.xml"), xmlPath);
+                File.WriteAllText(xmlPath, xmlText);
                 XmlDocumentCM xml = new XmlDocumentCM();
                 xml.Load(xmlPath);
                 App.Document.Create(xml, XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(xsd));
@@ -388,6 +395,23 @@ namespace Lanlara.Tests
             Assert.Equal(HexCoder.FromByteToHex(Encoding.GetEncoding(1251).GetBytes("ѕргїї")), mongolian.ConvertValueToPublishing("Өргөө"));
             // another language maps other letters; an unknown one only encodes
             Assert.Equal(HexCoder.FromByteToHex(Encoding.GetEncoding(1251).GetBytes("Ab")), Converter("xx").ConvertValueToPublishing("Ab"));
+            // Kazakh pairs: the capital in a slot A0+k, its small letter in B0+k (Ұ ¤ A4 and ұ ґ B4, Ү Ґ A5 and ү µ B5)
+            Assert.Equal(HexCoder.FromByteToHex(Encoding.GetEncoding(1251).GetBytes("¤ґҐµ")), Converter("kz").ConvertValueToPublishing("ҰұҮү"));
+        }
+
+        [Fact]
+        public void CodepageConverterShapesArabicLettersByTheirPlaceInTheWordAndLine()
+        {
+            CustomValueConverter arabic = Converter("ar");
+            Func<string, string> slots = text => HexCoder.FromByteToHex(Encoding.GetEncoding(1251).GetBytes(text));
+            // a letter alone on its line takes its isolated form (AIN: Я, not the final Е)
+            Assert.Equal(slots("\u042F"), arabic.ConvertValueToPublishing("\u0639"));
+            // alef joins no following letter, so the AIN after it is isolated too; the alef itself
+            // starts the word (visual order: AIN, then ALEF З)
+            Assert.Equal(slots("\u042F\u0417"), arabic.ConvertValueToPublishing("\u0627\u0639"));
+            // a lone LF ends a line as CR LF does; each line is shaped and reversed on its own
+            // (BEH TEH: TEH final Є, BEH initial И; BEH THEH: THEH final «, BEH initial И)
+            Assert.Equal(slots("\u0404\u0418\r\n\u00AB\u0418"), arabic.ConvertValueToPublishing("\u0628\u062A\n\u0628\u062B"));
         }
 
         [Fact]
@@ -421,6 +445,32 @@ namespace Lanlara.Tests
                 {
                     Assert.Equal(new[] { "release.txt", "app.bin" }, archive.Cast<ZipEntry>().Select(e => e.Name));
                 }
+
+                // another archive: a value keeps the colons in it, and a key the parse does not know,
+                // given twice, leaves the lines after it read
+                string other = Path.Combine(host.Folder, "soft2.zip");
+                WriteZip(other, Tuple.Create("release.txt", "Product: UNIPOS\r\nNote: built\r\nNote: signed\r\nVersion: 2.2.0\r\nSignType: RSA:SHA1\r\n"));
+                host.App.Document.SetInnerText(XmlWithSchemaDocument.GetChildByName(installation, "FileName"), other);
+                Assert.Equal(new[] { "2.2.0", "RSA:SHA1" }, new[] { Child(installation, "Version"), Child(installation, "SignType") });
+            }
+        }
+
+        [Fact]
+        public void NewOSArchiveOfAnInstallationClearsTheMinimumVersionsItsReleaseNoLongerStates()
+        {
+            // the sample's installations as OS installations, with minimum versions of the OS, the EOS and the CTLS
+            using (var host = new Host("StoreFilesOnDisk", sample: text => text.Replace("InstallationPreset", "InstallationOSPreset")
+                .Replace("<xs:element name=\"MinVersionOS\" type=\"xs:string\" />", "<xs:element name=\"MinVersionOS\" type=\"xs:string\" /><xs:element name=\"MinVersionEOS\" type=\"xs:string\" /><xs:element name=\"MinVersionCTLS\" type=\"xs:string\" />")
+                .Replace("<MinVersionOS />", "<MinVersionOS>QT000400</MinVersionOS><MinVersionEOS>EOS0100</MinVersionEOS><MinVersionCTLS>CTLS0100</MinVersionCTLS>")))
+            {
+                string zip = Path.Combine(host.Folder, "os.zip");
+                WriteZip(zip, Tuple.Create("release.txt", "Product: UNIPOS\r\nVersion: QT000500\r\nModel: VX520\r\n"));
+                XmlNodeCM installation = host.Record("InstallationOSPreset", "Soft");
+
+                host.App.Document.SetInnerText(XmlWithSchemaDocument.GetChildByName(installation, "FileName"), zip);
+
+                Assert.Equal(new[] { "QT000500", "VX520;" }, new[] { Child(installation, "Version"), Child(installation, "DeviceModels") });
+                Assert.Equal(new[] { "", "", "" }, new[] { "MinVersionOS", "MinVersionEOS", "MinVersionCTLS" }.Select(n => Child(installation, n)));
             }
         }
 
@@ -882,6 +932,10 @@ namespace Lanlara.Tests
                 List<BlockManifest> json = Publish(host, "BRAVADORPublisherJSON", "PARAMS.JSON|Model='VX520'", terminal, Path.Combine(host.Folder, "json"));
                 Assert.Equal("{\n  \"terminalId\" : \"10000001\",\n  \"address\" : \"Main St 1\"\n}", File.ReadAllText(Path.Combine(host.Folder, "json", "PARAMS.JSON")));
                 Assert.Contains(json, b => b.path == "PARAMS.JSON");
+                // a single value named for JSON ends the object without a comma as well
+                XmlWithSchemaDocument.GetChildByName(terminal, "Address").RemoveAttribute("jsonName");
+                Publish(host, "BRAVADORPublisherJSON", "ONE.JSON|Model='VX520'", terminal, Path.Combine(host.Folder, "json"));
+                Assert.Equal("{\n  \"terminalId\" : \"10000001\"\n}", File.ReadAllText(Path.Combine(host.Folder, "json", "ONE.JSON")));
             }
         }
     }
