@@ -829,6 +829,36 @@ namespace Lanlara.Tests
         }
     
         [Fact]
+        public void ParametersAutoReportListsTheDropDownValuesOfEveryPageOfTerminals()
+        {
+            // the terminal's model chosen from a drop-down list
+            using (var db = new TestDatabase())
+            using (var host = new Host(db: db.Connection, sample: text => text.Replace("<xs:element name=\"Model\" type=\"xs:string\" />", "<xs:element name=\"Model\" type=\"xs:string\" Lanlara:ChoiceDropDown=\"true\" />")))
+            {
+                // the report takes the terminals a page at a time, here one terminal a page
+                object report = Activator.CreateInstanceFrom(Path.Combine(BinFolder, PluginDll), "Lanlara.BelveLix.TerminalsReportAuto").Unwrap();
+                string sample = File.ReadAllText(host.App.Document.XmlPath);
+                foreach (string other in new[] { "2002", "2001" })
+                {
+                    string page = Path.Combine(host.Folder, "page" + other + ".xml");
+                    File.WriteAllText(page, System.Text.RegularExpressions.Regex.Replace(sample, "<Terminal Anchor=\"" + other + "\">.*?</Terminal>", "", System.Text.RegularExpressions.RegexOptions.Singleline));
+                    XmlDocumentCM xml = new XmlDocumentCM();
+                    xml.Load(page);
+                    var document = new XmlWithSchemaDocument(host.App.Document.Schema, false, false, null, host.App.Document.DBConnection);
+                    document.Create(xml, host.App.Document.Schema);
+                    report.GetType().GetMethod("Process").Invoke(report, new object[] { document });
+                }
+                // the save dialog's file types come from the program's messages, in the language of the settings
+                Messages.Language = Settings.Language;
+                string text = Path.Combine(host.Folder, "auto.txt");
+                Assert.True((bool)report.GetType().GetMethod("SaveToTextFile").Invoke(report, new object[] { true, text, host.App.Document.Progress, Guid.Empty }));
+
+                // the models of both pages, each on a line of its own under the parameter's name
+                Assert.Equal(new[] { "\tVX520", "\tVX680" }, File.ReadAllLines(text).SkipWhile(l => l != "ParametersAutoReportName01_BRAVADOR:").Skip(1).Take(2));
+            }
+        }
+
+        [Fact]
         public void DuplicateNodeCopiesTheTerminalWithNewIdsAndTheChosenReferences()
         {
             using (var db = new TestDatabase())
