@@ -829,6 +829,43 @@ namespace Lanlara.Tests
         }
     
         [Fact]
+        public void TerminalsReportJoinsThePortsOfEveryAcquiringOfATerminal()
+        {
+            // the acquirings with the ports of their authorisation hosts; the first terminal
+            // registered with both of them
+            const string ports = "<xs:element name=\"AuthorisationHost\" minOccurs=\"0\"><xs:complexType><xs:sequence><xs:element name=\"PortSets\"><xs:complexType><xs:sequence>"
+                + "<xs:element name=\"PortSet\"><xs:complexType><xs:sequence><xs:element name=\"NetPorts\"><xs:complexType><xs:sequence><xs:element name=\"NetPort\" maxOccurs=\"unbounded\">"
+                + "<xs:complexType><xs:sequence><xs:element name=\"Address\" type=\"xs:string\" /></xs:sequence></xs:complexType></xs:element></xs:sequence></xs:complexType></xs:element>"
+                + "</xs:sequence></xs:complexType></xs:element></xs:sequence></xs:complexType></xs:element></xs:sequence></xs:complexType></xs:element>";
+            Func<string, string> authorisationHost = addresses => "<AuthorisationHost><PortSets><PortSet><NetPorts>" + string.Concat(addresses.Split(',').Select(a => "<NetPort><Address>" + a + "</Address></NetPort>")) + "</NetPorts></PortSet></PortSets></AuthorisationHost>";
+            using (var db = new TestDatabase())
+            using (var host = new Host(security: SignedInAdministrator(), db: db.Connection, sample: text => text
+                .Replace("<xs:element name=\"AcquiringName\" type=\"xs:string\" />", "<xs:element name=\"AcquiringName\" type=\"xs:string\" />" + ports)
+                .Replace("<xs:element name=\"RegisteredTerminal\">", "<xs:element name=\"RegisteredTerminal\" maxOccurs=\"unbounded\">")
+                .Replace("Net1</AcquiringName>", "Net1</AcquiringName>" + authorisationHost("80,443")).Replace("Net2</AcquiringName>", "Net2</AcquiringName>" + authorisationHost("8080"))
+                .Replace("<KeyValue>FEDCBA9876543210</KeyValue></WKey></SecurityKeys>", "<KeyValue>FEDCBA9876543210</KeyValue></WKey></SecurityKeys></RegisteredTerminal>"
+                    + "<RegisteredTerminal><VirtualPOSID>POS011</VirtualPOSID><AcquiringRef AnchorRef=\"1202\" /><KeyTemplateRef AnchorRef=\"1301\" /><SecurityKeys />")))
+            {
+                host.StoreInDatabase();
+                host.ShowWindow();
+                host.Select(host.Record("TerminalPreset", "10000001"));
+                Drive(() => host.Command("BelveLixItemTerminalsReport").PerformClick(),
+                    dialog =>
+                    {
+                        if (!Is(dialog, "TerminalsReportDialog"))
+                            return false;
+                        // the filter's Apply (the page navigator has a button of that name too)
+                        ((Button)dialog.GetType().GetField("applyFilterButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).PerformClick();
+                        var table = ((System.Data.DataSet)Find<DataGridView>(dialog, "terminalsReportDataGridView").DataSource).Tables["TerminalsReportTable"];
+                        Assert.Equal(new[] { new[] { "10000001", "POS001,POS011", "80,443,8080" }, new[] { "10000002", "POS002", "8080" } },
+                            table.Rows.Cast<System.Data.DataRow>().Select(r => new[] { "terminalIdColumn", "TIDColumn", "AcquiringAuthHostPorts" }.Select(c => Convert.ToString(r[c])).ToArray()).OrderBy(r => r[0]));
+                        dialog.Close();
+                        return true;
+                    });
+            }
+        }
+
+        [Fact]
         public void ParametersAutoReportListsTheDropDownValuesOfEveryPageOfTerminals()
         {
             // the terminal's model chosen from a drop-down list
