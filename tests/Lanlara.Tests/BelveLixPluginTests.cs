@@ -474,6 +474,90 @@ namespace Lanlara.Tests
             }
         }
 
+        /// <summary>
+        /// The terminal 10000001 answers a publishing that asks it to install an OS (SmartOSLoading,
+        /// files on disk), as the publish plug-in hands the answer to the publisher: the sample's
+        /// software installations are installations of the OS here, an OS and an ApiSo of the
+        /// load order given; the terminal runs VX520 with OS QT000500, ApiSo 1.0 and soft 1.0.0.
+        /// Returns the install list (pkg_inst.man) put into the terminal's new parameters archive,
+        /// null when there is none, and the files of its new folder.
+        /// </summary>
+        private static Tuple<string, string[]> LoadOSOnTerminal(string loadOrder, string setAttributes = "")
+        {
+            string archives = Path.Combine(Path.GetTempPath(), "belvelix_os_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(archives);
+            try
+            {
+                Func<string, string, string> installation = (product, version) =>
+                {
+                    string zip = Path.Combine(archives, product + ".zip");
+                    WriteZip(zip, Tuple.Create("release.txt", "Product: " + product + "\r\nVersion: " + version + "\r\nModel: VX520\r\n"));
+                    return "<Installation><InstallName>" + product + "</InstallName><FileName>" + zip + "</FileName><DateStamp /><Product>" + product + "</Product><Version>" + version
+                        + "</Version><DeviceModels>VX520;</DeviceModels><MinVersionOS /><SubProduct /><InstallType /><SignType /><ExcludingComponent /><ExcludingComponentFlag /><LoadOrder>" + loadOrder + "</LoadOrder><Variables /></Installation>";
+                };
+                string installations = installation("OS", "QT000600") + installation("ApiSo", "2.0");
+                using (var host = new Host("StoreFilesOnDisk|SmartOSLoading", sample: text => System.Text.RegularExpressions.Regex.Replace(text.Replace("InstallationPreset", "InstallationOSPreset")
+                    .Replace("Lanlara:EditorParams=\"%soft%\"", "Lanlara:EditorParams=\"%soft%\" Lanlara:SetAttributes=\"" + setAttributes + "\"")
+                    .Replace("<xs:element name=\"ExcludingComponentFlag\" type=\"xs:string\" />", "<xs:element name=\"ExcludingComponentFlag\" type=\"xs:string\" /><xs:element name=\"LoadOrder\" type=\"xs:string\" />")
+                    .Replace("Lanlara:Plugin=\"PublishPlugIn,Lanlara.BelveLix\"", "Lanlara:Plugin=\"PublishPlugIn,Lanlara.BelveLix\" Lanlara:Compress=\"zip,PARAMS.ZIP\""),
+                    "<Installation Anchor=\"1501\">.*?</Installation>", installations, System.Text.RegularExpressions.RegexOptions.Singleline)))
+                {
+                    // published before: the parameters archive, its block in the manifest with the OS install flag
+                    string folder = Path.Combine(host.Folder, "publish"), parameters = Path.Combine(folder, "10000001_PARAMS.ZIP");
+                    Directory.CreateDirectory(folder);
+                    WriteZip(parameters, Tuple.Create("params.tlv", "parameters"));
+                    var block = new BlockManifest { type = 128, path = Path.GetFileName(parameters), fileName = parameters };
+                    block.additionalFlags.Add(new Pair<string, string>("installosflag", "1"));
+                    new Manifest(new[] { block }).Generate(folder, "10000001", 1);
+                    // the terminal's answer: a manifest of what it runs
+                    string answer = Path.Combine(host.Folder, "answer");
+                    Directory.CreateDirectory(answer);
+                    var terminal = new BlockManifest { type = 128, path = "info" };
+                    foreach (string flag in new[] { "Model=VX520", "VersionOS=QT000500", "VersionApiSo=1.0", "VersionSoft=1.0.0" })
+                        terminal.additionalFlags.Add(new Pair<string, string>(flag.Split('=')[0], flag.Split('=')[1]));
+                    new Manifest(new[] { terminal }).Generate(answer, "10000001", 1);
+
+                    var generator = (TLVFileGenerator)Activator.CreateInstanceFrom(Path.Combine(BinFolder, PluginDll), "Lanlara.BelveLix.BRAVADORPublisher2").Unwrap();
+                    generator.Document = new DocumentProxy(host.App.Document);
+                    generator.FolderName = folder + Path.DirectorySeparatorChar;
+                    generator.TerminalName = "10000001";
+                    generator.PublishedFiles = new PublishPaths { { parameters, new PublishInfo() } };
+                    generator.PublishedFolders = new PublishPaths();
+                    Assert.True(generator.ProcessTerminalResponse(host.Record("TerminalPreset", "10000001"), Path.Combine(answer, "10000001.mnf")));
+
+                    string terminalFolder = Path.Combine(folder, "10000001");
+                    using (var zip = new ZipFile(Path.Combine(terminalFolder, Path.GetFileName(parameters))))
+                    {
+                        ZipEntry list = zip.GetEntry("pkg_inst.man");
+                        return Tuple.Create(list != null ? new StreamReader(zip.GetInputStream(list)).ReadToEnd() : null,
+                            Directory.GetFiles(terminalFolder).Select(Path.GetFileName).OrderBy(f => f).ToArray());
+                    }
+                }
+            }
+            finally
+            {
+                Directory.Delete(archives, true);
+            }
+        }
+
+        [Fact]
+        public void TerminalAskingForAnOSGetsTheOSAndItsComponentsInTheLoadOrderOfTheirReleases()
+        {
+            // a product name in mixed case (ApiSo); eleven names in the order, the last two the
+            // halves of EXTPP_FW, and no product for those two places
+            Tuple<string, string[]> loaded = LoadOSOnTerminal("ApiSo_OS_EOS_CTLS_BaseSo_WiFi01Mpatch_WiFi03Mpatch_LibBT_SBI_EXTPP_FW");
+            Assert.Equal("F:1/APISO.ZIP\r\nF:1/OS.ZIP\r\n", loaded.Item1);
+            Assert.Equal(new[] { "10000001.mnf", "10000001_PARAMS.ZIP", "APISO.ZIP", "OS.ZIP" }, loaded.Item2);
+        }
+
+        [Fact]
+        public void ForbiddenSoftVersionOnTheTerminalHoldsBackTheOS()
+        {
+            Tuple<string, string[]> loaded = LoadOSOnTerminal("OS_ApiSo", "ForbiddenSoftVersionsForUpdateOS=0.9.0;1.0.0");
+            Assert.Null(loaded.Item1);
+            Assert.Equal(new[] { "10000001.mnf", "10000001_PARAMS.ZIP" }, loaded.Item2);
+        }
+
         [Fact]
         public void KeySearchShowsTheWorkAndMasterKeysOfTheTerminal()
         {
