@@ -43,7 +43,8 @@ namespace Lanlara.Tests
             // in a database), and the plug-in writes its own into them when unloaded
             private readonly string settings = File.Exists(Settings.SettingsPath) ? File.ReadAllText(Settings.SettingsPath) : null;
 
-            public Host(string schemaFlags = null, ConfigMaster.ConfigManagerSecurity security = null, DatabaseWrapper db = null)
+            /// <param name="sample">changes the sample's schema and configuration (the texts) before they are opened</param>
+            public Host(string schemaFlags = null, ConfigMaster.ConfigManagerSecurity security = null, DatabaseWrapper db = null, Func<string, string> sample = null)
             {
                 File.WriteAllText(Settings.SettingsPath, "<Settings><Storage>Database</Storage></Settings>");
                 string program = Path.Combine(Folder, "program");
@@ -57,8 +58,14 @@ namespace Lanlara.Tests
                 string schemaText = File.ReadAllText(Path.Combine(DataFolder, "BelveLix.xsd"));
                 if (schemaFlags != null)
                     schemaText = schemaText.Replace("xmlns:Lanlara=\"urn:lanlara:sample\"", "xmlns:Lanlara=\"urn:lanlara:sample\" Lanlara:Flags=\"" + schemaFlags + "\"");
+                string xmlText = File.ReadAllText(Path.Combine(DataFolder, "BelveLix.xml"));
+                if (sample != null)
+                {
+                    schemaText = sample(schemaText);
+                    xmlText = sample(xmlText);
+                }
                 File.WriteAllText(xsd, schemaText);
-                File.Copy(Path.Combine(DataFolder, "BelveLix.xml"), xmlPath);
+                File.WriteAllText(xmlPath, xmlText);
                 XmlDocumentCM xml = new XmlDocumentCM();
                 xml.Load(xmlPath);
                 App.Document.Create(xml, XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(xsd));
@@ -388,6 +395,23 @@ namespace Lanlara.Tests
             Assert.Equal(HexCoder.FromByteToHex(Encoding.GetEncoding(1251).GetBytes("ѕргїї")), mongolian.ConvertValueToPublishing("Өргөө"));
             // another language maps other letters; an unknown one only encodes
             Assert.Equal(HexCoder.FromByteToHex(Encoding.GetEncoding(1251).GetBytes("Ab")), Converter("xx").ConvertValueToPublishing("Ab"));
+            // Kazakh pairs: the capital in a slot A0+k, its small letter in B0+k (Ұ ¤ A4 and ұ ґ B4, Ү Ґ A5 and ү µ B5)
+            Assert.Equal(HexCoder.FromByteToHex(Encoding.GetEncoding(1251).GetBytes("¤ґҐµ")), Converter("kz").ConvertValueToPublishing("ҰұҮү"));
+        }
+
+        [Fact]
+        public void CodepageConverterShapesArabicLettersByTheirPlaceInTheWordAndLine()
+        {
+            CustomValueConverter arabic = Converter("ar");
+            Func<string, string> slots = text => HexCoder.FromByteToHex(Encoding.GetEncoding(1251).GetBytes(text));
+            // a letter alone on its line takes its isolated form (AIN: Я, not the final Е)
+            Assert.Equal(slots("\u042F"), arabic.ConvertValueToPublishing("\u0639"));
+            // alef joins no following letter, so the AIN after it is isolated too; the alef itself
+            // starts the word (visual order: AIN, then ALEF З)
+            Assert.Equal(slots("\u042F\u0417"), arabic.ConvertValueToPublishing("\u0627\u0639"));
+            // a lone LF ends a line as CR LF does; each line is shaped and reversed on its own
+            // (BEH TEH: TEH final Є, BEH initial И; BEH THEH: THEH final «, BEH initial И)
+            Assert.Equal(slots("\u0404\u0418\r\n\u00AB\u0418"), arabic.ConvertValueToPublishing("\u0628\u062A\n\u0628\u062B"));
         }
 
         [Fact]
@@ -421,7 +445,117 @@ namespace Lanlara.Tests
                 {
                     Assert.Equal(new[] { "release.txt", "app.bin" }, archive.Cast<ZipEntry>().Select(e => e.Name));
                 }
+
+                // another archive: a value keeps the colons in it, and a key the parse does not know,
+                // given twice, leaves the lines after it read
+                string other = Path.Combine(host.Folder, "soft2.zip");
+                WriteZip(other, Tuple.Create("release.txt", "Product: UNIPOS\r\nNote: built\r\nNote: signed\r\nVersion: 2.2.0\r\nSignType: RSA:SHA1\r\n"));
+                host.App.Document.SetInnerText(XmlWithSchemaDocument.GetChildByName(installation, "FileName"), other);
+                Assert.Equal(new[] { "2.2.0", "RSA:SHA1" }, new[] { Child(installation, "Version"), Child(installation, "SignType") });
             }
+        }
+
+        [Fact]
+        public void NewOSArchiveOfAnInstallationClearsTheMinimumVersionsItsReleaseNoLongerStates()
+        {
+            // the sample's installations as OS installations, with minimum versions of the OS, the EOS and the CTLS
+            using (var host = new Host("StoreFilesOnDisk", sample: text => text.Replace("InstallationPreset", "InstallationOSPreset")
+                .Replace("<xs:element name=\"MinVersionOS\" type=\"xs:string\" />", "<xs:element name=\"MinVersionOS\" type=\"xs:string\" /><xs:element name=\"MinVersionEOS\" type=\"xs:string\" /><xs:element name=\"MinVersionCTLS\" type=\"xs:string\" />")
+                .Replace("<MinVersionOS />", "<MinVersionOS>QT000400</MinVersionOS><MinVersionEOS>EOS0100</MinVersionEOS><MinVersionCTLS>CTLS0100</MinVersionCTLS>")))
+            {
+                string zip = Path.Combine(host.Folder, "os.zip");
+                WriteZip(zip, Tuple.Create("release.txt", "Product: UNIPOS\r\nVersion: QT000500\r\nModel: VX520\r\n"));
+                XmlNodeCM installation = host.Record("InstallationOSPreset", "Soft");
+
+                host.App.Document.SetInnerText(XmlWithSchemaDocument.GetChildByName(installation, "FileName"), zip);
+
+                Assert.Equal(new[] { "QT000500", "VX520;" }, new[] { Child(installation, "Version"), Child(installation, "DeviceModels") });
+                Assert.Equal(new[] { "", "", "" }, new[] { "MinVersionOS", "MinVersionEOS", "MinVersionCTLS" }.Select(n => Child(installation, n)));
+            }
+        }
+
+        /// <summary>
+        /// The terminal 10000001 answers a publishing that asks it to install an OS (SmartOSLoading,
+        /// files on disk), as the publish plug-in hands the answer to the publisher: the sample's
+        /// software installations are installations of the OS here, an OS and an ApiSo of the
+        /// load order given; the terminal runs VX520 with OS QT000500, ApiSo 1.0 and soft 1.0.0.
+        /// Returns the install list (pkg_inst.man) put into the terminal's new parameters archive,
+        /// null when there is none, and the files of its new folder.
+        /// </summary>
+        private static Tuple<string, string[]> LoadOSOnTerminal(string loadOrder, string setAttributes = "")
+        {
+            string archives = Path.Combine(Path.GetTempPath(), "belvelix_os_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(archives);
+            try
+            {
+                Func<string, string, string> installation = (product, version) =>
+                {
+                    string zip = Path.Combine(archives, product + ".zip");
+                    WriteZip(zip, Tuple.Create("release.txt", "Product: " + product + "\r\nVersion: " + version + "\r\nModel: VX520\r\n"));
+                    return "<Installation><InstallName>" + product + "</InstallName><FileName>" + zip + "</FileName><DateStamp /><Product>" + product + "</Product><Version>" + version
+                        + "</Version><DeviceModels>VX520;</DeviceModels><MinVersionOS /><SubProduct /><InstallType /><SignType /><ExcludingComponent /><ExcludingComponentFlag /><LoadOrder>" + loadOrder + "</LoadOrder><Variables /></Installation>";
+                };
+                string installations = installation("OS", "QT000600") + installation("ApiSo", "2.0");
+                using (var host = new Host("StoreFilesOnDisk|SmartOSLoading", sample: text => System.Text.RegularExpressions.Regex.Replace(text.Replace("InstallationPreset", "InstallationOSPreset")
+                    .Replace("Lanlara:EditorParams=\"%soft%\"", "Lanlara:EditorParams=\"%soft%\" Lanlara:SetAttributes=\"" + setAttributes + "\"")
+                    .Replace("<xs:element name=\"ExcludingComponentFlag\" type=\"xs:string\" />", "<xs:element name=\"ExcludingComponentFlag\" type=\"xs:string\" /><xs:element name=\"LoadOrder\" type=\"xs:string\" />")
+                    .Replace("Lanlara:Plugin=\"PublishPlugIn,Lanlara.BelveLix\"", "Lanlara:Plugin=\"PublishPlugIn,Lanlara.BelveLix\" Lanlara:Compress=\"zip,PARAMS.ZIP\""),
+                    "<Installation Anchor=\"1501\">.*?</Installation>", installations, System.Text.RegularExpressions.RegexOptions.Singleline)))
+                {
+                    // published before: the parameters archive, its block in the manifest with the OS install flag
+                    string folder = Path.Combine(host.Folder, "publish"), parameters = Path.Combine(folder, "10000001_PARAMS.ZIP");
+                    Directory.CreateDirectory(folder);
+                    WriteZip(parameters, Tuple.Create("params.tlv", "parameters"));
+                    var block = new BlockManifest { type = 128, path = Path.GetFileName(parameters), fileName = parameters };
+                    block.additionalFlags.Add(new Pair<string, string>("installosflag", "1"));
+                    new Manifest(new[] { block }).Generate(folder, "10000001", 1);
+                    // the terminal's answer: a manifest of what it runs
+                    string answer = Path.Combine(host.Folder, "answer");
+                    Directory.CreateDirectory(answer);
+                    var terminal = new BlockManifest { type = 128, path = "info" };
+                    foreach (string flag in new[] { "Model=VX520", "VersionOS=QT000500", "VersionApiSo=1.0", "VersionSoft=1.0.0" })
+                        terminal.additionalFlags.Add(new Pair<string, string>(flag.Split('=')[0], flag.Split('=')[1]));
+                    new Manifest(new[] { terminal }).Generate(answer, "10000001", 1);
+
+                    var generator = (TLVFileGenerator)Activator.CreateInstanceFrom(Path.Combine(BinFolder, PluginDll), "Lanlara.BelveLix.BRAVADORPublisher2").Unwrap();
+                    generator.Document = new DocumentProxy(host.App.Document);
+                    generator.FolderName = folder + Path.DirectorySeparatorChar;
+                    generator.TerminalName = "10000001";
+                    generator.PublishedFiles = new PublishPaths { { parameters, new PublishInfo() } };
+                    generator.PublishedFolders = new PublishPaths();
+                    Assert.True(generator.ProcessTerminalResponse(host.Record("TerminalPreset", "10000001"), Path.Combine(answer, "10000001.mnf")));
+
+                    string terminalFolder = Path.Combine(folder, "10000001");
+                    using (var zip = new ZipFile(Path.Combine(terminalFolder, Path.GetFileName(parameters))))
+                    {
+                        ZipEntry list = zip.GetEntry("pkg_inst.man");
+                        return Tuple.Create(list != null ? new StreamReader(zip.GetInputStream(list)).ReadToEnd() : null,
+                            Directory.GetFiles(terminalFolder).Select(Path.GetFileName).OrderBy(f => f).ToArray());
+                    }
+                }
+            }
+            finally
+            {
+                Directory.Delete(archives, true);
+            }
+        }
+
+        [Fact]
+        public void TerminalAskingForAnOSGetsTheOSAndItsComponentsInTheLoadOrderOfTheirReleases()
+        {
+            // a product name in mixed case (ApiSo); eleven names in the order, the last two the
+            // halves of EXTPP_FW, and no product for those two places
+            Tuple<string, string[]> loaded = LoadOSOnTerminal("ApiSo_OS_EOS_CTLS_BaseSo_WiFi01Mpatch_WiFi03Mpatch_LibBT_SBI_EXTPP_FW");
+            Assert.Equal("F:1/APISO.ZIP\r\nF:1/OS.ZIP\r\n", loaded.Item1);
+            Assert.Equal(new[] { "10000001.mnf", "10000001_PARAMS.ZIP", "APISO.ZIP", "OS.ZIP" }, loaded.Item2);
+        }
+
+        [Fact]
+        public void ForbiddenSoftVersionOnTheTerminalHoldsBackTheOS()
+        {
+            Tuple<string, string[]> loaded = LoadOSOnTerminal("OS_ApiSo", "ForbiddenSoftVersionsForUpdateOS=0.9.0;1.0.0");
+            Assert.Null(loaded.Item1);
+            Assert.Equal(new[] { "10000001.mnf", "10000001_PARAMS.ZIP" }, loaded.Item2);
         }
 
         [Fact]
@@ -779,6 +913,73 @@ namespace Lanlara.Tests
         }
     
         [Fact]
+        public void TerminalsReportJoinsThePortsOfEveryAcquiringOfATerminal()
+        {
+            // the acquirings with the ports of their authorisation hosts; the first terminal
+            // registered with both of them
+            const string ports = "<xs:element name=\"AuthorisationHost\" minOccurs=\"0\"><xs:complexType><xs:sequence><xs:element name=\"PortSets\"><xs:complexType><xs:sequence>"
+                + "<xs:element name=\"PortSet\"><xs:complexType><xs:sequence><xs:element name=\"NetPorts\"><xs:complexType><xs:sequence><xs:element name=\"NetPort\" maxOccurs=\"unbounded\">"
+                + "<xs:complexType><xs:sequence><xs:element name=\"Address\" type=\"xs:string\" /></xs:sequence></xs:complexType></xs:element></xs:sequence></xs:complexType></xs:element>"
+                + "</xs:sequence></xs:complexType></xs:element></xs:sequence></xs:complexType></xs:element></xs:sequence></xs:complexType></xs:element>";
+            Func<string, string> authorisationHost = addresses => "<AuthorisationHost><PortSets><PortSet><NetPorts>" + string.Concat(addresses.Split(',').Select(a => "<NetPort><Address>" + a + "</Address></NetPort>")) + "</NetPorts></PortSet></PortSets></AuthorisationHost>";
+            using (var db = new TestDatabase())
+            using (var host = new Host(security: SignedInAdministrator(), db: db.Connection, sample: text => text
+                .Replace("<xs:element name=\"AcquiringName\" type=\"xs:string\" />", "<xs:element name=\"AcquiringName\" type=\"xs:string\" />" + ports)
+                .Replace("<xs:element name=\"RegisteredTerminal\">", "<xs:element name=\"RegisteredTerminal\" maxOccurs=\"unbounded\">")
+                .Replace("Net1</AcquiringName>", "Net1</AcquiringName>" + authorisationHost("80,443")).Replace("Net2</AcquiringName>", "Net2</AcquiringName>" + authorisationHost("8080"))
+                .Replace("<KeyValue>FEDCBA9876543210</KeyValue></WKey></SecurityKeys>", "<KeyValue>FEDCBA9876543210</KeyValue></WKey></SecurityKeys></RegisteredTerminal>"
+                    + "<RegisteredTerminal><VirtualPOSID>POS011</VirtualPOSID><AcquiringRef AnchorRef=\"1202\" /><KeyTemplateRef AnchorRef=\"1301\" /><SecurityKeys />")))
+            {
+                host.StoreInDatabase();
+                host.ShowWindow();
+                host.Select(host.Record("TerminalPreset", "10000001"));
+                Drive(() => host.Command("BelveLixItemTerminalsReport").PerformClick(),
+                    dialog =>
+                    {
+                        if (!Is(dialog, "TerminalsReportDialog"))
+                            return false;
+                        // the filter's Apply (the page navigator has a button of that name too)
+                        ((Button)dialog.GetType().GetField("applyFilterButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).PerformClick();
+                        var table = ((System.Data.DataSet)Find<DataGridView>(dialog, "terminalsReportDataGridView").DataSource).Tables["TerminalsReportTable"];
+                        Assert.Equal(new[] { new[] { "10000001", "POS001,POS011", "80,443,8080" }, new[] { "10000002", "POS002", "8080" } },
+                            table.Rows.Cast<System.Data.DataRow>().Select(r => new[] { "terminalIdColumn", "TIDColumn", "AcquiringAuthHostPorts" }.Select(c => Convert.ToString(r[c])).ToArray()).OrderBy(r => r[0]));
+                        dialog.Close();
+                        return true;
+                    });
+            }
+        }
+
+        [Fact]
+        public void ParametersAutoReportListsTheDropDownValuesOfEveryPageOfTerminals()
+        {
+            // the terminal's model chosen from a drop-down list
+            using (var db = new TestDatabase())
+            using (var host = new Host(db: db.Connection, sample: text => text.Replace("<xs:element name=\"Model\" type=\"xs:string\" />", "<xs:element name=\"Model\" type=\"xs:string\" Lanlara:ChoiceDropDown=\"true\" />")))
+            {
+                // the report takes the terminals a page at a time, here one terminal a page
+                object report = Activator.CreateInstanceFrom(Path.Combine(BinFolder, PluginDll), "Lanlara.BelveLix.TerminalsReportAuto").Unwrap();
+                string sample = File.ReadAllText(host.App.Document.XmlPath);
+                foreach (string other in new[] { "2002", "2001" })
+                {
+                    string page = Path.Combine(host.Folder, "page" + other + ".xml");
+                    File.WriteAllText(page, System.Text.RegularExpressions.Regex.Replace(sample, "<Terminal Anchor=\"" + other + "\">.*?</Terminal>", "", System.Text.RegularExpressions.RegexOptions.Singleline));
+                    XmlDocumentCM xml = new XmlDocumentCM();
+                    xml.Load(page);
+                    var document = new XmlWithSchemaDocument(host.App.Document.Schema, false, false, null, host.App.Document.DBConnection);
+                    document.Create(xml, host.App.Document.Schema);
+                    report.GetType().GetMethod("Process").Invoke(report, new object[] { document });
+                }
+                // the save dialog's file types come from the program's messages, in the language of the settings
+                Messages.Language = Settings.Language;
+                string text = Path.Combine(host.Folder, "auto.txt");
+                Assert.True((bool)report.GetType().GetMethod("SaveToTextFile").Invoke(report, new object[] { true, text, host.App.Document.Progress, Guid.Empty }));
+
+                // the models of both pages, each on a line of its own under the parameter's name
+                Assert.Equal(new[] { "\tVX520", "\tVX680" }, File.ReadAllLines(text).SkipWhile(l => l != "ParametersAutoReportName01_BRAVADOR:").Skip(1).Take(2));
+            }
+        }
+
+        [Fact]
         public void DuplicateNodeCopiesTheTerminalWithNewIdsAndTheChosenReferences()
         {
             using (var db = new TestDatabase())
@@ -882,6 +1083,10 @@ namespace Lanlara.Tests
                 List<BlockManifest> json = Publish(host, "BRAVADORPublisherJSON", "PARAMS.JSON|Model='VX520'", terminal, Path.Combine(host.Folder, "json"));
                 Assert.Equal("{\n  \"terminalId\" : \"10000001\",\n  \"address\" : \"Main St 1\"\n}", File.ReadAllText(Path.Combine(host.Folder, "json", "PARAMS.JSON")));
                 Assert.Contains(json, b => b.path == "PARAMS.JSON");
+                // a single value named for JSON ends the object without a comma as well
+                XmlWithSchemaDocument.GetChildByName(terminal, "Address").RemoveAttribute("jsonName");
+                Publish(host, "BRAVADORPublisherJSON", "ONE.JSON|Model='VX520'", terminal, Path.Combine(host.Folder, "json"));
+                Assert.Equal("{\n  \"terminalId\" : \"10000001\"\n}", File.ReadAllText(Path.Combine(host.Folder, "json", "ONE.JSON")));
             }
         }
     }
