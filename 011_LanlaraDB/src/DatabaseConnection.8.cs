@@ -74,7 +74,8 @@ namespace Lanlara.DB
                 if (!strongCompare)
                 {
                     // "a*, b?" becomes the patterns "a%" and "b_" joined by OR. With a null or
-                    // all-separator identity no LIKE is appended and the SQL ends in a bare WHERE.
+                    // all-separator identity no LIKE is appended and the SQL holds an empty "( )"
+                    // after WHERE, so the query still fails.
                     var identitysArray = identity != null ? identity.Split(new[] { ',', ';' },
                             StringSplitOptions.RemoveEmptyEntries) : new string[0];
                     strQueryNonStrongCompare.Append(" (");
