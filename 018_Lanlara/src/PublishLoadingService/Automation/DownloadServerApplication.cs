@@ -58,7 +58,10 @@ namespace Lanlara.PublishLoadingService.Automation
                     }
 
                     foreach (string fileName in Directory.GetFiles(pluginScriptsFolder)) {
-                        if (fileName.EndsWith(".cs", StringComparison.OrdinalIgnoreCase) || fileName.EndsWith(".js", StringComparison.OrdinalIgnoreCase) || fileName.EndsWith(".vb", StringComparison.OrdinalIgnoreCase) || fileName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) {
+                        if (fileName.EndsWith(".cs", StringComparison.OrdinalIgnoreCase) ||
+                            fileName.EndsWith(".js", StringComparison.OrdinalIgnoreCase) ||
+                            fileName.EndsWith(".vb", StringComparison.OrdinalIgnoreCase) ||
+                            fileName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) {
                             plugins.AddRange(LoadPlugin(fileName));
                         }
                     }
@@ -149,7 +152,7 @@ namespace Lanlara.PublishLoadingService.Automation
                                 break;
                         }
                         referencedAssemlies.Add("System.dll");
-                        referencedAssemlies.Add("System.XML.dll");
+                        referencedAssemlies.Add("System.Xml.dll");
                         referencedAssemlies.Add("System.Windows.Forms.dll");
                         // Referencing the host assembly lets scripts see IDownloadServerPlugin and
                         // this class.
