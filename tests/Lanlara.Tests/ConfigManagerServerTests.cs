@@ -321,16 +321,13 @@ namespace Lanlara.Tests
 
         /// <summary>
         /// A script of the service's Scripts folder with an upper-case extension and a warning
-        /// (an unused local) is compiled and loaded at start. The loader references "System.XML.dll"
-        /// as a Windows file system finds it; here that name is given to System.Xml.dll in the
-        /// service's folder, where the compiler looks first.
+        /// (an unused local) is compiled and loaded at start.
         /// </summary>
         [Fact]
         public void ScriptPluginWithAnUpperCaseExtensionAndAWarningIsLoaded()
         {
             Restart("", folder =>
             {
-                File.Copy(typeof(System.Xml.XmlDocument).Assembly.Location, Path.Combine(folder, "System.XML.dll"));
                 Directory.CreateDirectory(Path.Combine(folder, "Scripts"));
                 File.WriteAllText(Path.Combine(folder, "Scripts", "Echo.CS"),
                     "using Lanlara.ConfigManagerServer.Automation;\n" +

@@ -177,7 +177,7 @@ namespace Lanlara.ConfigManagerServer.Automation
                                 break;
                         }
                         paramsList.Add("System.dll");
-                        paramsList.Add("System.XML.dll");
+                        paramsList.Add("System.Xml.dll");
                         paramsList.Add("System.Windows.Forms.dll");
                         // The host assembly is referenced so scripts can implement
                         // IConfigManagerServerPlugin and call back into this class.
