@@ -532,8 +532,7 @@ namespace Lanlara.WizardPlugin
 		{
 			string absPath = null;
 			bool isChangeableReference =
-				XmlWithSchemaDocument.IsChangeableReference(parameterSchema, ref absPath) ==
-					TypeOfReference.Changeable;
+				XmlWithSchemaDocument.IsChangeableReference(parameterSchema, ref absPath) != 0;
 			bool isCreatableParent = XmlWithSchemaDocument.IsCreatableParent(parameterSchema);
 			// Changeable references and creatable parents pass without checks, and no value is
 			// written for them.

@@ -543,7 +543,7 @@ namespace Lanlara.WizardPlugin
                     "Lanlara:Editor", null);
                 string editorParams = XmlWithSchemaDocument.GetSchemaAttribute(ParameterSchema, 
                     "Lanlara:EditorParams", null);
-                CustomDialogFactory factory = new CustomDialogFactory(editorName, editorParams, null);
+                CustomDialogFactory factory = new CustomDialogFactory(editorName, editorParams, appl.Document);
                 CustomDialog dialog = factory.CreateDialog(ParameterNode, ParameterText);
                 // хак для окна с битовыми масками
                 BitMaskDialog bitMaskDialog = dialog as BitMaskDialog;

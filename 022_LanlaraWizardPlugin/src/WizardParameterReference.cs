@@ -180,7 +180,17 @@ namespace Lanlara.WizardPlugin
             }
             else if (this.isChangeableRef == 2)
             {
-                var changeableReferenceRefForm = new DictionaryRefs(appl.Document, anchorRef, parameterNode, parameterSchema);
+                DictionaryRefs changeableReferenceRefForm;
+                try
+                {
+                    changeableReferenceRefForm = new DictionaryRefs(appl.Document, anchorRef, parameterNode, parameterSchema);
+                }
+                catch (Exception exc)
+                {
+                    // CannotSelectFromEmptyDict on an empty dictionary, shown as the tree shows it
+                    MessagesGUI.DisplayError(exc);
+                    return;
+                }
                 if (changeableReferenceRefForm.ShowDialog() == DialogResult.OK)
                 {
                     List<XmlNodeCM> checkedNodes = changeableReferenceRefForm.CheckedNodes;
