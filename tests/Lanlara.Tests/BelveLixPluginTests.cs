@@ -559,6 +559,56 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void SplitSoftwareWhosePartsTheTerminalHoldsClearsTheSoftInstallFlag()
+        {
+            // the terminal's software (SoftFileName) is SOFT.ZIP, published split: its first part
+            // SOFT_001.ZIP, an archive of two parts, lies in the terminal's folder (SmartSoftLoading)
+            using (var host = new Host("StoreFilesOnDisk|SmartSoftLoading", sample: text => text.Replace("Lanlara.BelveLix,KeySearch", "Lanlara.BelveLix,SoftFileName|Soft|KeySearch")
+                .Replace("<xs:element name=\"Model\" type=\"xs:string\" />", "<xs:element name=\"Model\" type=\"xs:string\" /><xs:element name=\"Soft\" type=\"xs:string\" />")
+                .Replace("<Model>VX520</Model>", "<Model>VX520</Model><Soft>SOFT.ZIP</Soft>")))
+            {
+                string folder = Path.Combine(host.Folder, "publish"), terminalFolder = Path.Combine(folder, "10000001"), parts = Path.Combine(host.Folder, "parts");
+                Directory.CreateDirectory(terminalFolder);
+                Directory.CreateDirectory(parts);
+                File.WriteAllText(Path.Combine(parts, "release.txt"), "Product: UNIPOS\r\nVersion: 2.0.0\r\nModel: VX520\r\n");
+                WriteZip(Path.Combine(parts, "1.SOFT.ZIP"), Tuple.Create("app1.bin", "one"));
+                WriteZip(Path.Combine(parts, "2.SOFT.ZIP"), Tuple.Create("app2.bin", "two"));
+                using (ZipFile zip = ZipFile.Create(Path.Combine(terminalFolder, "SOFT_001.ZIP")))
+                {
+                    zip.BeginUpdate();
+                    foreach (string part in new[] { "release.txt", "1.SOFT.ZIP", "2.SOFT.ZIP" })
+                        zip.Add(Path.Combine(parts, part), part);
+                    zip.CommitUpdate();
+                }
+                // published before: the parameters with the soft install flag set
+                string parameters = Path.Combine(folder, "10000001_PARAMS.ZIP");
+                WriteZip(parameters, Tuple.Create("params.tlv", "parameters"));
+                var block = new BlockManifest { type = 128, path = Path.GetFileName(parameters), fileName = parameters };
+                block.additionalFlags.Add(new Pair<string, string>("installflag", "1"));
+                new Manifest(new[] { block }).Generate(folder, "10000001", 1);
+                // the terminal's answer lists the files of both parts
+                string answer = Path.Combine(host.Folder, "answer");
+                Directory.CreateDirectory(answer);
+                var terminal = new BlockManifest { type = 128, path = "info" };
+                terminal.additionalFlags.Add(new Pair<string, string>("Model", "VX520"));
+                terminal.additionalFlags.Add(new Pair<string, string>("VersionSoft", "1.0.0"));
+                var loaded = new[] { "one", "two" }.Select((text, i) => new BlockManifest { type = 128, path = "app" + (i + 1) + ".bin", checksum = System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(text)) });
+                new Manifest(new[] { terminal }.Concat(loaded).ToArray()).Generate(answer, "10000001", 1);
+
+                var generator = (TLVFileGenerator)Activator.CreateInstanceFrom(Path.Combine(BinFolder, PluginDll), "Lanlara.BelveLix.BRAVADORPublisher2").Unwrap();
+                generator.Document = new DocumentProxy(host.App.Document);
+                generator.FolderName = folder + Path.DirectorySeparatorChar;
+                generator.TerminalName = "10000001";
+                generator.PublishedFiles = new PublishPaths();
+                generator.PublishedFolders = new PublishPaths();
+                Assert.True(generator.ProcessTerminalResponse(host.Record("TerminalPreset", "10000001"), Path.Combine(answer, "10000001.mnf")));
+
+                // nothing to load: the manifest is written again with the flag cleared
+                Assert.Equal("0", new Manifest(Path.Combine(folder, "10000001.mnf"), null).FindBlockByPath(Path.GetFileName(parameters)).FindAdditionalFlag("installflag"));
+            }
+        }
+
+        [Fact]
         public void KeySearchShowsTheWorkAndMasterKeysOfTheTerminal()
         {
             using (var host = new Host())
