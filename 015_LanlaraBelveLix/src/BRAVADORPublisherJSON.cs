@@ -104,12 +104,12 @@ namespace Lanlara.BelveLix
                             sb.AppendLine((i == (items.Count - 1)) ? items[i].TrimEnd(new char[] { ',' }) : items[i]);
                         }
                         sb.Append("}");
-                        // Appending assumes the file ends with the "\n}" written here plus one
-                        // more byte. Seeking back 3 bytes overwrites that tail, adds ",\n" and the
-                        // new items, and then closes the object again.
+                        // Appending assumes the file ends with the line end of AppendLine and the
+                        // "}" written here. Seeking back over both overwrites that tail, adds ",\n"
+                        // and the new items, and then closes the object again.
                         using (var stream = File.Open(FolderName + configFileName, FileMode.Open))
                         {
-                            stream.Seek(-3, SeekOrigin.End);
+                            stream.Seek(-(Environment.NewLine.Length + 1), SeekOrigin.End);
                             var bytes = Encoding.UTF8.GetBytes(",\n");
                             stream.Write(bytes, 0, bytes.Length);
                             bytes = Encoding.UTF8.GetBytes(sb.ToString());

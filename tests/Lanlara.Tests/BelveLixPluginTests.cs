@@ -1139,5 +1139,21 @@ namespace Lanlara.Tests
                 Assert.Equal("{\n  \"terminalId\" : \"10000001\"\n}", File.ReadAllText(Path.Combine(host.Folder, "json", "ONE.JSON")));
             }
         }
+
+        [Fact]
+        public void JSONOfAMainNodeTheTerminalHoldsTwiceHoldsTheValuesOfBoth()
+        {
+            // the terminal's two printers, each the main node: the second is appended to the file of the first
+            using (var host = new Host("StoreFilesOnDisk", sample: text => text
+                .Replace("<xs:element name=\"Model\" type=\"xs:string\" />", "<xs:element name=\"Model\" type=\"xs:string\" /><xs:element name=\"Printer\" minOccurs=\"0\" maxOccurs=\"unbounded\"><xs:complexType><xs:sequence><xs:element name=\"Device\" type=\"xs:string\" /></xs:sequence></xs:complexType></xs:element>")
+                .Replace("<Model>VX520</Model>", "<Model>VX520</Model><Printer><Device jsonName=\"printer1\">EPSON</Device></Printer><Printer><Device jsonName=\"printer2\">STAR</Device></Printer>")))
+            {
+                Publish(host, "BRAVADORPublisherJSON", "PRINTERS.JSON|Device='EPSON'|Printer", host.Record("TerminalPreset", "10000001"), Path.Combine(host.Folder, "json"));
+                string json = File.ReadAllText(Path.Combine(host.Folder, "json", "PRINTERS.JSON"));
+                var parsed = System.Xml.Linq.XElement.Load(System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(json), System.Xml.XmlDictionaryReaderQuotas.Max));
+                Assert.Equal(new[] { "printer1=EPSON", "printer2=STAR" }, parsed.Elements().Select(e => e.Name.LocalName + "=" + e.Value));
+                Assert.EndsWith("\"STAR\"\n}", json);
+            }
+        }
     }
 }
