@@ -130,7 +130,7 @@ namespace Lanlara.BelveLix
                     bool hasKeys = false;
                     // Keys count as present only when both halves exist; the private half is only
                     // checked, never published.
-                    if (Document.DBConnection.IsOpened && !storeFilesOnDisk)
+                    if (Document.DBConnection != null && Document.DBConnection.IsOpened && !storeFilesOnDisk)
                     {
                         if (Document.DBConnection.CheckFileExists("CMSignPublicKey") &&
                             Document.DBConnection.CheckFileExists("CMSignPrivateKey"))
@@ -181,7 +181,7 @@ namespace Lanlara.BelveLix
                         // The signature is the key path with ".sig" added, for example
                         // "CMSignPublicKey.sig".
                         string signFilePath = publicKeyFile + ".sig";
-                        if (Document.DBConnection.IsOpened && !storeFilesOnDisk)
+                        if (Document.DBConnection != null && Document.DBConnection.IsOpened && !storeFilesOnDisk)
                         {
                             if (Document.DBConnection.CheckFileExists(signFilePath))
                             {

@@ -82,7 +82,7 @@ namespace Lanlara.BelveLix
                 if (loadKey)
                 {
                     var storeFilesOnDisk = XmlWithSchemaDocument.CheckSchemaFlagsAttribute(doc.Schema, "StoreFilesOnDisk");
-                    if (doc.DBConnection.IsOpened && !storeFilesOnDisk && doc.DBConnection.CheckFileExists("CMSignPublicKey") && doc.DBConnection.CheckFileExists("CMSignPrivateKey"))
+                    if (doc.DBConnection != null && doc.DBConnection.IsOpened && !storeFilesOnDisk && doc.DBConnection.CheckFileExists("CMSignPublicKey") && doc.DBConnection.CheckFileExists("CMSignPrivateKey"))
                     {
                         bothKeys = doc.DBConnection.LoadFile("CMSignPrivateKey");
                     }
@@ -122,7 +122,7 @@ namespace Lanlara.BelveLix
         {
             byte[] bothKeys = null;
             var storeFilesOnDisk = XmlWithSchemaDocument.CheckSchemaFlagsAttribute(Document.Schema, "StoreFilesOnDisk");
-            if (Document.DBConnection.IsOpened && !storeFilesOnDisk && Document.DBConnection.CheckFileExists("CMSignPublicKey") && Document.DBConnection.CheckFileExists("CMSignPrivateKey"))
+            if (Document.DBConnection != null && Document.DBConnection.IsOpened && !storeFilesOnDisk && Document.DBConnection.CheckFileExists("CMSignPublicKey") && Document.DBConnection.CheckFileExists("CMSignPrivateKey"))
             {
                 bothKeys = Document.DBConnection.LoadFile("CMSignPrivateKey");
             }

@@ -1155,5 +1155,43 @@ namespace Lanlara.Tests
                 Assert.EndsWith("\"STAR\"\n}", json);
             }
         }
+
+        [Fact]
+        public void TerminalWithASignKeyIsPublishedSignedInFileStorage()
+        {
+            // the terminal's publisher is BRAVADORPublisher2, its sign key goes into its parameters archive
+            using (var host = new Host("StoreFilesOnDisk", sample: text => text
+                .Replace("Lanlara:Plugin=\"PublishPlugIn,Lanlara.BelveLix\"", "Lanlara:Plugin=\"PublishPlugIn,Lanlara.BelveLix\" Lanlara:Publisher=\"Lanlara.BelveLix.dll#Lanlara.BelveLix.BRAVADORPublisher2\" Lanlara:Compress=\"zip,PARAMS.ZIP\"")
+                .Replace("<xs:element name=\"Model\" type=\"xs:string\" />", "<xs:element name=\"Model\" type=\"xs:string\" /><xs:element name=\"installation\" minOccurs=\"0\"><xs:complexType><xs:sequence><xs:element name=\"parameterssignkey\" type=\"xs:string\" Lanlara:Compress=\"zip,PARAMS.ZIP\" /></xs:sequence></xs:complexType></xs:element>")
+                .Replace("<Model>VX520</Model>", "<Model>VX520</Model><installation><parameterssignkey>CMSignPublicKey</parameterssignkey></installation>")))
+            {
+                // files, no database connection; parameters signing on, the key pair in the sign keys folder
+                File.WriteAllText(Settings.SettingsPath, "<Settings><Storage>File</Storage></Settings>");
+                Assert.Null(host.App.Document.DBConnection);
+                string keys = Path.Combine(host.Folder, "keys"), folder = Path.Combine(host.Folder, "publish");
+                Directory.CreateDirectory(keys);
+                using (var rsa = new System.Security.Cryptography.RSACryptoServiceProvider(1024))
+                    File.WriteAllText(Path.Combine(keys, "CMSignPrivateKey"), rsa.ToXmlString(true));
+                File.WriteAllText(Path.Combine(keys, "CMSignPublicKey"), "public key");
+                PropertyInfo signKeys = Assembly.LoadFrom(Path.Combine(BinFolder, PluginDll)).GetType("Lanlara.BelveLix.BelveLixPluginSettings").GetProperty("SignKeysFolder");
+                string oldKeys = (string)signKeys.GetValue(null);
+                bool signing = PublishPluginSettings.UseParametersSigning;
+                signKeys.SetValue(null, keys);
+                PublishPluginSettings.UseParametersSigning = true;
+                try
+                {
+                    Assert.True(new NodePublisher(host.App.Document, false) { ConfigPublishFolder = folder + Path.DirectorySeparatorChar }.Publish(host.Record("TerminalPreset", "10000001"), "10000001"));
+                    // the archive holds the key and its signature; its checksum in the manifest is its signature
+                    using (var zip = new ZipFile(Path.Combine(folder, "10000001_PARAMS.ZIP")))
+                        Assert.Equal(new[] { "CMSIGNPUBLIC", "CMSIGNPUBLIC.sig", "DIRPARAM.mnf" }, zip.Cast<ZipEntry>().Select(e => e.Name));
+                    Assert.Equal(128, new Manifest(Path.Combine(folder, "10000001.mnf"), null).FindBlockByPath("10000001_PARAMS.ZIP").checksum.Length);
+                }
+                finally
+                {
+                    signKeys.SetValue(null, oldKeys);
+                    PublishPluginSettings.UseParametersSigning = signing;
+                }
+            }
+        }
     }
 }

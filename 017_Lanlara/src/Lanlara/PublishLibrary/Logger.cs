@@ -527,7 +527,7 @@ namespace Lanlara.PublishLibrary {
     /// </summary>
     private static void SaveLogNodeHelper(TerminalInfo termInfo, DocumentProxy doc) {
       try {
-        if (doc.DBConnection.IsOpened) {
+        if (doc.DBConnection != null && doc.DBConnection.IsOpened) {
           XmlNodeCM node = NodeNamesResolverStatic.FindLogNode(termInfo.node, doc);
           CAnchor logRef = XmlWithSchemaDocument.GetRecordAnchorRef(node, true);
           if (!logRef.IsEmpty()) {
