@@ -559,6 +559,56 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void SplitSoftwareWhosePartsTheTerminalHoldsClearsTheSoftInstallFlag()
+        {
+            // the terminal's software (SoftFileName) is SOFT.ZIP, published split: its first part
+            // SOFT_001.ZIP, an archive of two parts, lies in the terminal's folder (SmartSoftLoading)
+            using (var host = new Host("StoreFilesOnDisk|SmartSoftLoading", sample: text => text.Replace("Lanlara.BelveLix,KeySearch", "Lanlara.BelveLix,SoftFileName|Soft|KeySearch")
+                .Replace("<xs:element name=\"Model\" type=\"xs:string\" />", "<xs:element name=\"Model\" type=\"xs:string\" /><xs:element name=\"Soft\" type=\"xs:string\" />")
+                .Replace("<Model>VX520</Model>", "<Model>VX520</Model><Soft>SOFT.ZIP</Soft>")))
+            {
+                string folder = Path.Combine(host.Folder, "publish"), terminalFolder = Path.Combine(folder, "10000001"), parts = Path.Combine(host.Folder, "parts");
+                Directory.CreateDirectory(terminalFolder);
+                Directory.CreateDirectory(parts);
+                File.WriteAllText(Path.Combine(parts, "release.txt"), "Product: UNIPOS\r\nVersion: 2.0.0\r\nModel: VX520\r\n");
+                WriteZip(Path.Combine(parts, "1.SOFT.ZIP"), Tuple.Create("app1.bin", "one"));
+                WriteZip(Path.Combine(parts, "2.SOFT.ZIP"), Tuple.Create("app2.bin", "two"));
+                using (ZipFile zip = ZipFile.Create(Path.Combine(terminalFolder, "SOFT_001.ZIP")))
+                {
+                    zip.BeginUpdate();
+                    foreach (string part in new[] { "release.txt", "1.SOFT.ZIP", "2.SOFT.ZIP" })
+                        zip.Add(Path.Combine(parts, part), part);
+                    zip.CommitUpdate();
+                }
+                // published before: the parameters with the soft install flag set
+                string parameters = Path.Combine(folder, "10000001_PARAMS.ZIP");
+                WriteZip(parameters, Tuple.Create("params.tlv", "parameters"));
+                var block = new BlockManifest { type = 128, path = Path.GetFileName(parameters), fileName = parameters };
+                block.additionalFlags.Add(new Pair<string, string>("installflag", "1"));
+                new Manifest(new[] { block }).Generate(folder, "10000001", 1);
+                // the terminal's answer lists the files of both parts
+                string answer = Path.Combine(host.Folder, "answer");
+                Directory.CreateDirectory(answer);
+                var terminal = new BlockManifest { type = 128, path = "info" };
+                terminal.additionalFlags.Add(new Pair<string, string>("Model", "VX520"));
+                terminal.additionalFlags.Add(new Pair<string, string>("VersionSoft", "1.0.0"));
+                var loaded = new[] { "one", "two" }.Select((text, i) => new BlockManifest { type = 128, path = "app" + (i + 1) + ".bin", checksum = System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(text)) });
+                new Manifest(new[] { terminal }.Concat(loaded).ToArray()).Generate(answer, "10000001", 1);
+
+                var generator = (TLVFileGenerator)Activator.CreateInstanceFrom(Path.Combine(BinFolder, PluginDll), "Lanlara.BelveLix.BRAVADORPublisher2").Unwrap();
+                generator.Document = new DocumentProxy(host.App.Document);
+                generator.FolderName = folder + Path.DirectorySeparatorChar;
+                generator.TerminalName = "10000001";
+                generator.PublishedFiles = new PublishPaths();
+                generator.PublishedFolders = new PublishPaths();
+                Assert.True(generator.ProcessTerminalResponse(host.Record("TerminalPreset", "10000001"), Path.Combine(answer, "10000001.mnf")));
+
+                // nothing to load: the manifest is written again with the flag cleared
+                Assert.Equal("0", new Manifest(Path.Combine(folder, "10000001.mnf"), null).FindBlockByPath(Path.GetFileName(parameters)).FindAdditionalFlag("installflag"));
+            }
+        }
+
+        [Fact]
         public void KeySearchShowsTheWorkAndMasterKeysOfTheTerminal()
         {
             using (var host = new Host())
@@ -1087,6 +1137,60 @@ namespace Lanlara.Tests
                 XmlWithSchemaDocument.GetChildByName(terminal, "Address").RemoveAttribute("jsonName");
                 Publish(host, "BRAVADORPublisherJSON", "ONE.JSON|Model='VX520'", terminal, Path.Combine(host.Folder, "json"));
                 Assert.Equal("{\n  \"terminalId\" : \"10000001\"\n}", File.ReadAllText(Path.Combine(host.Folder, "json", "ONE.JSON")));
+            }
+        }
+
+        [Fact]
+        public void JSONOfAMainNodeTheTerminalHoldsTwiceHoldsTheValuesOfBoth()
+        {
+            // the terminal's two printers, each the main node: the second is appended to the file of the first
+            using (var host = new Host("StoreFilesOnDisk", sample: text => text
+                .Replace("<xs:element name=\"Model\" type=\"xs:string\" />", "<xs:element name=\"Model\" type=\"xs:string\" /><xs:element name=\"Printer\" minOccurs=\"0\" maxOccurs=\"unbounded\"><xs:complexType><xs:sequence><xs:element name=\"Device\" type=\"xs:string\" /></xs:sequence></xs:complexType></xs:element>")
+                .Replace("<Model>VX520</Model>", "<Model>VX520</Model><Printer><Device jsonName=\"printer1\">EPSON</Device></Printer><Printer><Device jsonName=\"printer2\">STAR</Device></Printer>")))
+            {
+                Publish(host, "BRAVADORPublisherJSON", "PRINTERS.JSON|Device='EPSON'|Printer", host.Record("TerminalPreset", "10000001"), Path.Combine(host.Folder, "json"));
+                string json = File.ReadAllText(Path.Combine(host.Folder, "json", "PRINTERS.JSON"));
+                var parsed = System.Xml.Linq.XElement.Load(System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(json), System.Xml.XmlDictionaryReaderQuotas.Max));
+                Assert.Equal(new[] { "printer1=EPSON", "printer2=STAR" }, parsed.Elements().Select(e => e.Name.LocalName + "=" + e.Value));
+                Assert.EndsWith("\"STAR\"\n}", json);
+            }
+        }
+
+        [Fact]
+        public void TerminalWithASignKeyIsPublishedSignedInFileStorage()
+        {
+            // the terminal's publisher is BRAVADORPublisher2, its sign key goes into its parameters archive
+            using (var host = new Host("StoreFilesOnDisk", sample: text => text
+                .Replace("Lanlara:Plugin=\"PublishPlugIn,Lanlara.BelveLix\"", "Lanlara:Plugin=\"PublishPlugIn,Lanlara.BelveLix\" Lanlara:Publisher=\"Lanlara.BelveLix.dll#Lanlara.BelveLix.BRAVADORPublisher2\" Lanlara:Compress=\"zip,PARAMS.ZIP\"")
+                .Replace("<xs:element name=\"Model\" type=\"xs:string\" />", "<xs:element name=\"Model\" type=\"xs:string\" /><xs:element name=\"installation\" minOccurs=\"0\"><xs:complexType><xs:sequence><xs:element name=\"parameterssignkey\" type=\"xs:string\" Lanlara:Compress=\"zip,PARAMS.ZIP\" /></xs:sequence></xs:complexType></xs:element>")
+                .Replace("<Model>VX520</Model>", "<Model>VX520</Model><installation><parameterssignkey>CMSignPublicKey</parameterssignkey></installation>")))
+            {
+                // files, no database connection; parameters signing on, the key pair in the sign keys folder
+                File.WriteAllText(Settings.SettingsPath, "<Settings><Storage>File</Storage></Settings>");
+                Assert.Null(host.App.Document.DBConnection);
+                string keys = Path.Combine(host.Folder, "keys"), folder = Path.Combine(host.Folder, "publish");
+                Directory.CreateDirectory(keys);
+                using (var rsa = new System.Security.Cryptography.RSACryptoServiceProvider(1024))
+                    File.WriteAllText(Path.Combine(keys, "CMSignPrivateKey"), rsa.ToXmlString(true));
+                File.WriteAllText(Path.Combine(keys, "CMSignPublicKey"), "public key");
+                PropertyInfo signKeys = Assembly.LoadFrom(Path.Combine(BinFolder, PluginDll)).GetType("Lanlara.BelveLix.BelveLixPluginSettings").GetProperty("SignKeysFolder");
+                string oldKeys = (string)signKeys.GetValue(null);
+                bool signing = PublishPluginSettings.UseParametersSigning;
+                signKeys.SetValue(null, keys);
+                PublishPluginSettings.UseParametersSigning = true;
+                try
+                {
+                    Assert.True(new NodePublisher(host.App.Document, false) { ConfigPublishFolder = folder + Path.DirectorySeparatorChar }.Publish(host.Record("TerminalPreset", "10000001"), "10000001"));
+                    // the archive holds the key and its signature; its checksum in the manifest is its signature
+                    using (var zip = new ZipFile(Path.Combine(folder, "10000001_PARAMS.ZIP")))
+                        Assert.Equal(new[] { "CMSIGNPUBLIC", "CMSIGNPUBLIC.sig", "DIRPARAM.mnf" }, zip.Cast<ZipEntry>().Select(e => e.Name));
+                    Assert.Equal(128, new Manifest(Path.Combine(folder, "10000001.mnf"), null).FindBlockByPath("10000001_PARAMS.ZIP").checksum.Length);
+                }
+                finally
+                {
+                    signKeys.SetValue(null, oldKeys);
+                    PublishPluginSettings.UseParametersSigning = signing;
+                }
             }
         }
     }
