@@ -94,7 +94,7 @@ namespace COM_POS
 					}
 
 					// The saved last device is applied; if no profile has that name the first
-					// profile is used, but the form title still shows the requested name.
+					// profile is used, and the form title names that profile.
 					this.InitDevices(Param.LastDevice);
 
 					this.KeyPreview = true;

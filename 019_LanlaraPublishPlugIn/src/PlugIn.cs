@@ -2275,7 +2275,7 @@ namespace Lanlara.PublishPlugIn
                                 {
                                     if (name.Equals(Assembly.GetExecutingAssembly().GetName().Name))
                                     {
-                                        // A selected row at view index 0 is never included.
+                                        // View row 0 is the data grid's filter row (its XML is null), never a terminal.
                                         if (grid.SelectedRows[i] == 0 || !nodeNamesResolver.IsTerminalNode(xmlRow.XML))
                                             break;
                                         selected.Add(XmlWithSchemaDocument.GetRecordAnchor(xmlRow.XML, true));
