@@ -72,7 +72,7 @@ public class ArabicEncoder: Encoding {
 					tmp = new byte[lineArr.Length+2];
 					tmp[lineArr.Length] = 13;
 					tmp[lineArr.Length+1] = 10;
-					s = s.Substring((Pos + 1 < s.Length && s[Pos + 1] == '\n') ? Pos + 2 : Pos + 1);
+					s = s.Substring((Pos+1<s.Length && s[Pos+1]=='\n') ? Pos+2 : Pos+1);
 				}
 				else {
 					tmp = new byte[lineArr.Length+1];
@@ -89,7 +89,7 @@ public class ArabicEncoder: Encoding {
 					lineArr = new byte[2];
 					lineArr[0] = 13;
 					lineArr[1] = 10;
-					s = s.Substring((Pos + 1 < s.Length && s[Pos + 1] == '\n') ? Pos + 2 : Pos + 1);
+					s = s.Substring((Pos+1<s.Length && s[Pos+1]=='\n') ? Pos+2 : Pos+1);
 				}
 				else {
 					lineArr = new byte[1];

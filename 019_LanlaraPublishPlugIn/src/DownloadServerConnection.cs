@@ -1010,7 +1010,11 @@ namespace Lanlara.PublishPlugIn
                 // verifyByServerTerminal again.
                 if (!serverConnected)
                 {
-                    lock (verifyByServerTerminal) foreach (CAnchor a in selected) verifyByServerTerminal.Remove(a);
+                    lock (verifyByServerTerminal)
+                    {
+                        foreach (CAnchor a in selected)
+                            verifyByServerTerminal.Remove(a);
+                    }
                     String msg = String.Format(Messages.Get("ConnectionWithPublishServerFailed"), PublishServerAddressPort);
                     appl.WriteLog(msg);
                     appl.Window.PrintInfoMessage(msg, Color.Red, 5);

@@ -723,7 +723,8 @@ namespace Lanlara.PublishPlugIn
                         {
                             // если повторно началась загрузка терминала, то его нужно переместить со скрытия в показ
                             info.dateTimeForDelete = DateTime.Now.AddSeconds(secondsShowLoadedTerminals);
-                            loadingTerminalsForDelete.Remove(info); loadingTerminals[terminalid] = info;
+                            loadingTerminalsForDelete.Remove(info);
+                            loadingTerminals[terminalid] = info;
                         }
                         else if (loadingTerminals.ContainsKey(terminalid))
                         {
