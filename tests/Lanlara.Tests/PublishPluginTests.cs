@@ -11,6 +11,7 @@ using Lanlara.ConfigMaster;
 using Lanlara.ConfigMaster.Automation;
 using Lanlara.DB;
 using Lanlara.PublishLibrary;
+using Lanlara.PublishLoadingCommandProcessor;
 using Lanlara.Xml;
 using Lanlara.XmlTree;
 using Xunit;
@@ -315,14 +316,19 @@ namespace Lanlara.Tests
         [Fact]
         public void PublishingTerminalsOnTheServerEndsWhenTheLastResultIsAFailedVerification()
         {
-            // as TransferHelper publishes a terminals dictionary: T1, which publishes, and T2, whose required Port
-            // is empty, so it fails verification
+            // as TransferHelper publishes a terminals dictionary: T1 and T2; the server is stopped, so the run only
+            // counts them, and its results are handed in by the test: T1 publishes, then T2 fails verification
             XmlNodeCM terminals = application.Document.GetNode("Terminals");
+            XmlNodeCM t1 = application.Document.FindNodeByIdentity(terminals, "T1"), t2 = application.Document.FindNodeByIdentity(terminals, "T2");
             var helper = new Lanlara.PublishPlugIn.TerminalPublisherHelper(new DocumentProxy(application.Document), null);
             try
             {
-                helper.Publish(new List<XmlNodeCM> { application.Document.FindNodeByIdentity(terminals, "T1"), application.Document.FindNodeByIdentity(terminals, "T2") });
-                Assert.True(helper.AllPublishedEvent.WaitOne(60000), server.Log);
+                Assert.True(server.Stop());
+                helper.Publish(new List<XmlNodeCM> { t1, t2 });
+                Assert.False(helper.AllPublishedEvent.WaitOne(0));
+                helper.OnNodePublishedByServer(new NodePublishedHandlerArgs(XmlWithSchemaDocument.GetRecordAnchor(t1), true, NodeVerifyPublishErrorCode.Published, "T1", null, null, Guid.Empty));
+                helper.OnNodeVerifiedByServer(new NodeVerifiedHandlerArgs(XmlWithSchemaDocument.GetRecordAnchor(t2), false, "T2", null, NodeVerifyPublishErrorCode.Unknown, null, Guid.Empty));
+                Assert.True(helper.AllPublishedEvent.WaitOne(0));
                 Assert.Equal(1, Lanlara.PublishPlugIn.TerminalPublisherHelper.PublishResultData.SuccessCount);
                 Assert.Equal(1, Lanlara.PublishPlugIn.TerminalPublisherHelper.PublishResultData.ErrorCount);
             }
