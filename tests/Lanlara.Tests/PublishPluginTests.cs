@@ -381,9 +381,11 @@ namespace Lanlara.Tests
                 using (ServiceRun again = StartServer(port))
                 using (Answer("VerifyResultDlg", dialog => dialog.Close()))
                 {
-                    SelectTerminal("T2");
                     for (DateTime until = DateTime.Now.AddSeconds(60); DateTime.Now < until && !infoMessages.Contains("verified T2 : Failed"); )
                     {
+                        // each verify refills the tree, after which its selection (and so the plug-in's menu) can
+                        // leave T2 under Mono
+                        SelectTerminal("T2");
                         ClickTerminalMenu("TerminalVerifyItem");
                         Pump(() => infoMessages.Contains("verified T2 : Failed"), 2);
                     }
