@@ -205,9 +205,38 @@ namespace Lanlara.Tests
                 XmlNodeCM cafes = Record(doc, "Groups", "Cafes");
                 doc.SetValue(XmlWithSchemaDocument.GetNode(cafes, "Name"), "  Coffee  ");
                 Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, doc.SaveToDB(true, null, true, true).Error);
+                Assert.Contains("<Name xml:space=\"preserve\">", db.LoadNode("Groups", XmlWithSchemaDocument.GetRecordAnchor(cafes), null).xml);
 
                 XmlWithSchemaDocument read = LoadFromDatabase(doc.Schema, db);
                 Assert.Equal("  Coffee  ", XmlWithSchemaDocument.GetNode(read.GetDictionaryRecord(XmlWithSchemaDocument.GetRecordAnchor(cafes)), "Name").InnerText);
+            });
+        }
+
+        [Fact]
+        public void ReferencedLoadComparesWithAUnitLoadedInAnEarlierCall()
+        {
+            // Units is not a normal dictionary (its units are not creatable); Shops refers to unit U1.
+            string schemaFile = WithUnits("<xs:element name=\"Unit\" Lanlara:AnchorRef=\"Units/Unit\" />");
+            File.WriteAllText(schemaFile, File.ReadAllText(schemaFile).Replace("Lanlara:Creatable=\"true\" Lanlara:AutoAnchor=\"true\" Lanlara:Name=\"{Code}\"", "Lanlara:AutoAnchor=\"true\" Lanlara:Name=\"{Code}\""));
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>(WithUnit("Sample.xml", "3001", "<Name>Shops</Name>", "<Name>Shops</Name><Unit AnchorRef=\"3001\" />"), schemaFile);
+            InNewDatabase(db =>
+            {
+                doc.DBConnection = db;
+                foreach (XmlNodeCM dictionary in doc.Xml.DocumentElement.ChildNodes)
+                    foreach (XmlNodeCM record in dictionary.ChildNodes)
+                        doc.AddToChangedNodes(XmlWithSchemaDocument.GetRecordAnchor(record));
+                Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, doc.SaveToDB(true, null, true, true).Error);
+                XmlWithSchemaDocument read = new XmlWithSchemaDocument(doc.Schema, false, false, null, db);
+                read.LoadDictionary(read.GetNode("Units"));
+                XmlNodeCM unit = read.GetNode("Units/Unit");
+                CAnchor shops = XmlWithSchemaDocument.GetRecordAnchor(Record(doc, "Groups", "Shops"));
+
+                // The unit counts as loaded by an earlier call; the references read from Shops are keyed by Units/Unit as well.
+                read.LoadOnlyReferencedNodes(new System.Collections.Generic.Dictionary<XmlNodeCM, UniqueList<CAnchor>> { { read.GetNode("Groups"), new UniqueList<CAnchor> { shops } } },
+                    new System.Collections.Generic.Dictionary<XmlNodeCM, UniqueList<CAnchor>> { { unit, new UniqueList<CAnchor> { XmlWithSchemaDocument.GetRecordAnchor(unit) } } },
+                    false, new System.Collections.Generic.HashSet<XmlNodeCM>(), new System.Collections.Generic.HashSet<XmlNodeCM>());
+
+                Assert.NotNull(read.GetDictionaryRecord(shops));
             });
         }
 
@@ -362,7 +391,8 @@ namespace Lanlara.Tests
             string twice = Changed("Import.xml", "</Terminals>", "<Terminal Anchor=\"5003\"><Name>T3</Name><Port>9001</Port><Flags>01</Flags><Group AnchorRef=\"5001\" /></Terminal></Terminals>");
             string message;
 
-            Assert.ThrowsAny<Exception>(() => doc.ImportFile(twice, out message));
+            Exception refused = Assert.ThrowsAny<Exception>(() => doc.ImportFile(twice, out message));
+            Assert.Equal(Messages.Get("Import_InvalidData"), refused.Message);
             Assert.Equal(2, doc.GetNode("Terminals").ChildNodes.Count);
         }
 
