@@ -55,11 +55,13 @@ namespace Lanlara.Xml.UI {
       this.maxMin.Text = String.Format("Min={0}  Max={1}", min, max == -1 ? Messages.Get("Unbounded") : max.ToString());
       List<CAnchor> checkedAnchors = new List<CAnchor>();
       // Anchors already referenced by the collection; a record is pre-ticked when its anchor is
-      // among them.
-      foreach (XmlNodeCM child in currentRefs.ChildNodes) {
-        CAnchor anchorRef2 = XmlWithSchemaDocument.GetRecordAnchorRef(child, true);
-        if (!anchorRef2.IsEmpty())
-          checkedAnchors.Add(anchorRef2);
+      // among them. A list loaded from the database without items has no child list at all.
+      if (currentRefs.HasChildNodes) {
+        foreach (XmlNodeCM child in currentRefs.ChildNodes) {
+          CAnchor anchorRef2 = XmlWithSchemaDocument.GetRecordAnchorRef(child, true);
+          if (!anchorRef2.IsEmpty())
+            checkedAnchors.Add(anchorRef2);
+        }
       }
       XmlNodeCM firstChild = null;
       // A path with ".." is resolved relative to the collection node; any other path is taken as a

@@ -170,6 +170,16 @@ namespace Lanlara.Tests
             }
         }
 
+        /// <summary>Writes every record of the document into the database, as changed ones are.</summary>
+        private static void SaveWhole(XmlWithSchemaDocument doc, DB.DatabaseWrapper db)
+        {
+            doc.DBConnection = db;
+            foreach (XmlNodeCM dictionary in doc.Xml.DocumentElement.ChildNodes)
+                foreach (XmlNodeCM record in dictionary.ChildNodes)
+                    doc.AddToChangedNodes(XmlWithSchemaDocument.GetRecordAnchor(record));
+            Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, doc.SaveToDB(true, null, true, true).Error);
+        }
+
         [Fact]
         public void SavesChangedRecordToDatabaseAndReadsItBack()
         {
@@ -221,11 +231,7 @@ namespace Lanlara.Tests
             XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>(WithUnit("Sample.xml", "3001", "<Name>Shops</Name>", "<Name>Shops</Name><Unit AnchorRef=\"3001\" />"), schemaFile);
             InNewDatabase(db =>
             {
-                doc.DBConnection = db;
-                foreach (XmlNodeCM dictionary in doc.Xml.DocumentElement.ChildNodes)
-                    foreach (XmlNodeCM record in dictionary.ChildNodes)
-                        doc.AddToChangedNodes(XmlWithSchemaDocument.GetRecordAnchor(record));
-                Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, doc.SaveToDB(true, null, true, true).Error);
+                SaveWhole(doc, db);
                 XmlWithSchemaDocument read = new XmlWithSchemaDocument(doc.Schema, false, false, null, db);
                 read.LoadDictionary(read.GetNode("Units"));
                 XmlNodeCM unit = read.GetNode("Units/Unit");
@@ -545,6 +551,45 @@ namespace Lanlara.Tests
             XmlNodeCM tags = XmlWithSchemaDocument.GetChildByName(XmlWithSchemaDocument.GetChildByName(Record(doc, "Terminals", "T1"), "Group"), "Tags");
             Assert.Equal(1, tags.ChildNodes.Count);
             Assert.Equal(XmlWithSchemaDocument.GetRecordAnchor(doc.GetNode("Units").FirstChild), XmlWithSchemaDocument.GetRecordAnchorRef(tags.FirstChild, true));
+        }
+
+        [Fact]
+        public void ReferenceAddedToAListIsAnItemOfTheListKeptInBothStorages()
+        {
+            // Each terminal also holds a list of references to groups, empty in T2.
+            string schemaFile = Changed("Sample.xsd", GroupRefElement, GroupRefElement + "<xs:element name=\"GroupRefs\"><xs:complexType><xs:sequence>"
+                + "<xs:element name=\"GroupRef\" minOccurs=\"0\" maxOccurs=\"unbounded\" Lanlara:AnchorRef=\"Groups/Group\" /></xs:sequence></xs:complexType></xs:element>");
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>(Changed("Sample.xml", "<Group AnchorRef=\"1002\" />", "<Group AnchorRef=\"1002\" /><GroupRefs />"), schemaFile);
+            CAnchor shops = XmlWithSchemaDocument.GetRecordAnchor(Record(doc, "Groups", "Shops"));
+            Func<XmlWithSchemaDocument, XmlNodeCM> t2Refs = d => XmlWithSchemaDocument.GetNode(Record(d, "Terminals", "T2"), "GroupRefs");
+            Action<XmlWithSchemaDocument> addShops = d => d.ChangeReferencesCollection(t2Refs(d), new System.Collections.Generic.List<XmlNodeCM> { Record(d, "Groups", "Shops") });
+            Action<XmlWithSchemaDocument> assertShops = d =>
+            {
+                XmlNodeCM item = t2Refs(d).ChildNodes.Single();
+                Assert.Equal("GroupRef", item.Name);
+                Assert.Equal(shops, XmlWithSchemaDocument.GetRecordAnchorRef(item, true));
+            };
+            InNewDatabase(db =>
+            {
+                SaveWhole(doc, db);
+
+                // Loaded from the database, the empty list has no placeholder item: the picker opens on it,
+                // and it takes no reference or one.
+                XmlWithSchemaDocument read = LoadFromDatabase(doc.Schema, db);
+                new DictionaryRefs(read, "Groups/Group", t2Refs(read), read.GetSchemaElement(t2Refs(read))).Dispose();
+                XmlWithSchemaDocument other = LoadFromDatabase(doc.Schema, db);
+                other.ChangeReferencesCollection(t2Refs(other), new System.Collections.Generic.List<XmlNodeCM>());
+                addShops(read);
+                Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, read.SaveToDB(false, true).Error);
+                assertShops(LoadFromDatabase(doc.Schema, db));
+            });
+
+            addShops(doc);
+            assertShops(doc);
+            Assert.Equal("Shops", XmlWithSchemaDocument.GetNode(t2Refs(doc).FirstChild, "Name").InnerText);
+            string saved = Path.Combine(Path.GetDirectoryName(schemaFile), "Saved.xml");
+            doc.Save(saved);
+            assertShops(Open<XmlWithSchemaDocument>(saved, schemaFile));
         }
 
         [Fact]

@@ -960,7 +960,9 @@ namespace Lanlara.Xml
                 {
                     bool exist = false;
                     CAnchor newReferenceAnchor = GetRecordAnchor(newReference);
-                    foreach (XmlNodeCM childNode in refCollection.ChildNodes)
+                    // A list loaded from the database without items has no child list yet, so
+                    // its children are walked from FirstChild.
+                    for (XmlNodeCM childNode = refCollection.FirstChild; childNode != null; childNode = childNode.NextSibling)
                     {
                         CAnchor nodeReference = GetRecordAnchorRef(childNode, true);
                         // References already present are skipped, so duplicates in the input or in
@@ -977,7 +979,14 @@ namespace Lanlara.Xml
                     {
                         if (this.ExpandAnchorRefs)
                         {
-                            refsCollectionChild = this.AddNodeClone(refCollection, newReference, newReferenceAnchor);
+                            // The item is named as the collection's item and holds copies of the
+                            // record's children, the form a reference gets when a file is loaded.
+                            XmlNodeCM expandedReference = this.document.CreateElement(inCollectionSchema.Name);
+                            for (XmlNodeCM child = newReference.FirstChild; child != null; child = child.NextSibling)
+                            {
+                                expandedReference.AppendChild(CloneNodeWithTempAttributes(child));
+                            }
+                            refsCollectionChild = this.AddNodeClone(refCollection, expandedReference, newReferenceAnchor);
                         }
                         else
                         {
@@ -1022,8 +1031,8 @@ namespace Lanlara.Xml
             // Here we should remove all items what hasn't new anchor. We don't know where is the source so we need to start from the collection root each time children being removed.
             bool removeNext = true;
             // Restarts the scan after each removal, because removing a child while enumerating
-            // ChildNodes breaks the enumeration.
-            while(removeNext)
+            // ChildNodes breaks the enumeration. An empty list may have no child list at all.
+            while(removeNext && refCollection.HasChildNodes)
             {
                 removeNext = false;
                 foreach (XmlNodeCM refsCollectionChild in refCollection.ChildNodes)
