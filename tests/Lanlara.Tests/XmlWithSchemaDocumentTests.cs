@@ -170,6 +170,16 @@ namespace Lanlara.Tests
             }
         }
 
+        /// <summary>Writes every record of the document into the database, as changed ones are.</summary>
+        private static void SaveWhole(XmlWithSchemaDocument doc, DB.DatabaseWrapper db)
+        {
+            doc.DBConnection = db;
+            foreach (XmlNodeCM dictionary in doc.Xml.DocumentElement.ChildNodes)
+                foreach (XmlNodeCM record in dictionary.ChildNodes)
+                    doc.AddToChangedNodes(XmlWithSchemaDocument.GetRecordAnchor(record));
+            Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, doc.SaveToDB(true, null, true, true).Error);
+        }
+
         [Fact]
         public void SavesChangedRecordToDatabaseAndReadsItBack()
         {
@@ -205,9 +215,34 @@ namespace Lanlara.Tests
                 XmlNodeCM cafes = Record(doc, "Groups", "Cafes");
                 doc.SetValue(XmlWithSchemaDocument.GetNode(cafes, "Name"), "  Coffee  ");
                 Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, doc.SaveToDB(true, null, true, true).Error);
+                Assert.Contains("<Name xml:space=\"preserve\">", db.LoadNode("Groups", XmlWithSchemaDocument.GetRecordAnchor(cafes), null).xml);
 
                 XmlWithSchemaDocument read = LoadFromDatabase(doc.Schema, db);
                 Assert.Equal("  Coffee  ", XmlWithSchemaDocument.GetNode(read.GetDictionaryRecord(XmlWithSchemaDocument.GetRecordAnchor(cafes)), "Name").InnerText);
+            });
+        }
+
+        [Fact]
+        public void ReferencedLoadComparesWithAUnitLoadedInAnEarlierCall()
+        {
+            // Units is not a normal dictionary (its units are not creatable); Shops refers to unit U1.
+            string schemaFile = WithUnits("<xs:element name=\"Unit\" Lanlara:AnchorRef=\"Units/Unit\" />");
+            File.WriteAllText(schemaFile, File.ReadAllText(schemaFile).Replace("Lanlara:Creatable=\"true\" Lanlara:AutoAnchor=\"true\" Lanlara:Name=\"{Code}\"", "Lanlara:AutoAnchor=\"true\" Lanlara:Name=\"{Code}\""));
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>(WithUnit("Sample.xml", "3001", "<Name>Shops</Name>", "<Name>Shops</Name><Unit AnchorRef=\"3001\" />"), schemaFile);
+            InNewDatabase(db =>
+            {
+                SaveWhole(doc, db);
+                XmlWithSchemaDocument read = new XmlWithSchemaDocument(doc.Schema, false, false, null, db);
+                read.LoadDictionary(read.GetNode("Units"));
+                XmlNodeCM unit = read.GetNode("Units/Unit");
+                CAnchor shops = XmlWithSchemaDocument.GetRecordAnchor(Record(doc, "Groups", "Shops"));
+
+                // The unit counts as loaded by an earlier call; the references read from Shops are keyed by Units/Unit as well.
+                read.LoadOnlyReferencedNodes(new System.Collections.Generic.Dictionary<XmlNodeCM, UniqueList<CAnchor>> { { read.GetNode("Groups"), new UniqueList<CAnchor> { shops } } },
+                    new System.Collections.Generic.Dictionary<XmlNodeCM, UniqueList<CAnchor>> { { unit, new UniqueList<CAnchor> { XmlWithSchemaDocument.GetRecordAnchor(unit) } } },
+                    false, new System.Collections.Generic.HashSet<XmlNodeCM>(), new System.Collections.Generic.HashSet<XmlNodeCM>());
+
+                Assert.NotNull(read.GetDictionaryRecord(shops));
             });
         }
 
@@ -362,7 +397,8 @@ namespace Lanlara.Tests
             string twice = Changed("Import.xml", "</Terminals>", "<Terminal Anchor=\"5003\"><Name>T3</Name><Port>9001</Port><Flags>01</Flags><Group AnchorRef=\"5001\" /></Terminal></Terminals>");
             string message;
 
-            Assert.ThrowsAny<Exception>(() => doc.ImportFile(twice, out message));
+            Exception refused = Assert.ThrowsAny<Exception>(() => doc.ImportFile(twice, out message));
+            Assert.Equal(Messages.Get("Import_InvalidData"), refused.Message);
             Assert.Equal(2, doc.GetNode("Terminals").ChildNodes.Count);
         }
 
@@ -515,6 +551,45 @@ namespace Lanlara.Tests
             XmlNodeCM tags = XmlWithSchemaDocument.GetChildByName(XmlWithSchemaDocument.GetChildByName(Record(doc, "Terminals", "T1"), "Group"), "Tags");
             Assert.Equal(1, tags.ChildNodes.Count);
             Assert.Equal(XmlWithSchemaDocument.GetRecordAnchor(doc.GetNode("Units").FirstChild), XmlWithSchemaDocument.GetRecordAnchorRef(tags.FirstChild, true));
+        }
+
+        [Fact]
+        public void ReferenceAddedToAListIsAnItemOfTheListKeptInBothStorages()
+        {
+            // Each terminal also holds a list of references to groups, empty in T2.
+            string schemaFile = Changed("Sample.xsd", GroupRefElement, GroupRefElement + "<xs:element name=\"GroupRefs\"><xs:complexType><xs:sequence>"
+                + "<xs:element name=\"GroupRef\" minOccurs=\"0\" maxOccurs=\"unbounded\" Lanlara:AnchorRef=\"Groups/Group\" /></xs:sequence></xs:complexType></xs:element>");
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>(Changed("Sample.xml", "<Group AnchorRef=\"1002\" />", "<Group AnchorRef=\"1002\" /><GroupRefs />"), schemaFile);
+            CAnchor shops = XmlWithSchemaDocument.GetRecordAnchor(Record(doc, "Groups", "Shops"));
+            Func<XmlWithSchemaDocument, XmlNodeCM> t2Refs = d => XmlWithSchemaDocument.GetNode(Record(d, "Terminals", "T2"), "GroupRefs");
+            Action<XmlWithSchemaDocument> addShops = d => d.ChangeReferencesCollection(t2Refs(d), new System.Collections.Generic.List<XmlNodeCM> { Record(d, "Groups", "Shops") });
+            Action<XmlWithSchemaDocument> assertShops = d =>
+            {
+                XmlNodeCM item = t2Refs(d).ChildNodes.Single();
+                Assert.Equal("GroupRef", item.Name);
+                Assert.Equal(shops, XmlWithSchemaDocument.GetRecordAnchorRef(item, true));
+            };
+            InNewDatabase(db =>
+            {
+                SaveWhole(doc, db);
+
+                // Loaded from the database, the empty list has no placeholder item: the picker opens on it,
+                // and it takes no reference or one.
+                XmlWithSchemaDocument read = LoadFromDatabase(doc.Schema, db);
+                new DictionaryRefs(read, "Groups/Group", t2Refs(read), read.GetSchemaElement(t2Refs(read))).Dispose();
+                XmlWithSchemaDocument other = LoadFromDatabase(doc.Schema, db);
+                other.ChangeReferencesCollection(t2Refs(other), new System.Collections.Generic.List<XmlNodeCM>());
+                addShops(read);
+                Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, read.SaveToDB(false, true).Error);
+                assertShops(LoadFromDatabase(doc.Schema, db));
+            });
+
+            addShops(doc);
+            assertShops(doc);
+            Assert.Equal("Shops", XmlWithSchemaDocument.GetNode(t2Refs(doc).FirstChild, "Name").InnerText);
+            string saved = Path.Combine(Path.GetDirectoryName(schemaFile), "Saved.xml");
+            doc.Save(saved);
+            assertShops(Open<XmlWithSchemaDocument>(saved, schemaFile));
         }
 
         [Fact]
