@@ -458,6 +458,45 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void ReferenceAndBitMaskEditorsWorkWithNoDatabaseConnection()
+        {
+            // A document opened in file storage has no database connection.
+            XmlWithSchemaDocument doc = Open();
+            XmlNodeCM t1 = Record(doc, "Terminals", "T1");
+            XmlNodeCM group = XmlWithSchemaDocument.GetNode(t1, "Group");
+            using (DictionaryRefSingle dialog = new DictionaryRefSingle(doc, "Groups/Group", group))
+            {
+                dialog.Show();
+                ListBox list = Controls<ListBox>(dialog).Single();
+                Assert.Equal(new[] { "Shops", "Cafes" }, list.Items.Cast<object>().Select(o => o.ToString()));
+                list.SelectedIndex = 1;
+                Controls<Button>(dialog).Single(b => b.Name == "buttonOK").PerformClick();
+            }
+            Assert.Equal(XmlWithSchemaDocument.GetRecordAnchor(Record(doc, "Groups", "Cafes")), XmlWithSchemaDocument.GetRecordAnchorRef(XmlWithSchemaDocument.GetNode(t1, "Group"), true));
+
+            // The bit mask editor reads its definition beside the schema.
+            XmlNodeCM flags = XmlWithSchemaDocument.GetNode(t1, "Flags");
+            CustomDialogFactory factory = new CustomDialogFactory("BitMaskDialog", "Flags.xml", doc);
+            using (Form dialog = (Form)factory.CreateDialog(flags, flags.InnerText))
+            {
+                factory.InitDialog((CustomDialog)dialog, flags.InnerText, flags);
+                Assert.Equal("Terminal devices", dialog.Text);
+            }
+
+            // The drop-down of the reference lists the groups of the document.
+            group = XmlWithSchemaDocument.GetNode(t1, "Group");
+            XmlNodeSchemaBinded binded = new XmlNodeSchemaBinded(group, doc.GetSchemaElement(group), doc);
+            AnchorReferencesControl control = new AnchorReferencesControl(binded);
+            using (Form form = Host(control))
+            {
+                Assert.Equal(new[] { "Shops", "Cafes" }, Controls<ListView>(control).Single().Items.Cast<ListViewItem>().Select(i => i.Text));
+                control.Controls.OfType<TextBox>().Single().Text = "Shops";
+                binded.Value = control.Text;
+            }
+            Assert.Equal("Shops", binded.Value);
+        }
+
+        [Fact]
         public void TreeFormGivesThePathOfTheNodePicked()
         {
             XmlWithSchemaDocument doc = Open();

@@ -74,7 +74,7 @@ namespace Lanlara.Xml
                 definition.XmlResolver = null;
                 // With no open database connection the definition file is read from disk, next to
                 // the schema file, or next to this assembly when no schema path is known.
-                if (!document.DBConnection.IsOpened)
+                if (document.DBConnection == null || !document.DBConnection.IsOpened)
                 {
                     if (schemaPath == null)
                     {

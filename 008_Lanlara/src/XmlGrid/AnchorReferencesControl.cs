@@ -247,13 +247,13 @@ namespace Lanlara.XmlGrid {
             isSubdictionary = dictionarySchema != null && dictionaryName != dictionarySchema.Name && XmlWithSchemaDocument.IsSubDictionaryNode(null, dictionaryRecordSchema);
 
             // The list comes from the document itself when an XPath or filter restricts it, when
-            // the record has no parent dictionary, when the database is MS Access, or for a
-            // subdictionary that is not a normal dictionary. Otherwise the list is paged from the
-            // database.
+            // the record has no parent dictionary, when there is no database or it is MS Access,
+            // or for a subdictionary that is not a normal dictionary. Otherwise the list is paged
+            // from the database.
             bool loadFromXml = !string.IsNullOrEmpty(xmlDoc.GetSchemaAttributeInternal(nodeSchema, "Lanlara:AnchorXPath"))
                                || !string.IsNullOrEmpty(xmlDoc.GetSchemaAttributeInternal(nodeSchema, "Lanlara:AnchorFilter"))
                                || dictionarySchema == null
-                               || xmlDoc.DBConnection.IsMSAccess
+                               || xmlDoc.DBConnection == null || xmlDoc.DBConnection.IsMSAccess
                                || (isSubdictionary && !isNormalDictionary);
 
             if (loadFromXml) {

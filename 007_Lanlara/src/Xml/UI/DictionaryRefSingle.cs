@@ -108,7 +108,7 @@ namespace Lanlara.Xml.UI
             // other than MS Access.
             usePaging = string.IsNullOrEmpty(document.GetSchemaAttributeInternal(referenceSchema, "Lanlara:AnchorXPath", null)) &&
 				string.IsNullOrEmpty(document.GetSchemaAttributeInternal(referenceSchema, "Lanlara:AnchorFilter", null)) &&
-				!document.DBConnection.IsMSAccess || document.IsPartialMode;
+				document.DBConnection != null && !document.DBConnection.IsMSAccess || document.IsPartialMode;
             if (usePaging)
             {
                 this.nodePageNavigator.Visible = true;
