@@ -138,6 +138,7 @@ namespace Lanlara.XmlGrid
 
         bool needRefresh = false;
         bool canDirectEdit = true;
+        bool reselecting = false;
         private TextBox m_TextBox;
 
         NTooltip toolTipGrid = new NTooltip();
@@ -503,6 +504,20 @@ namespace Lanlara.XmlGrid
             return null;
         }
 
+        // The row under root whose labels, up from it, are those of item: the same row after the
+        // rows were rebuilt.
+        private static GridItem FindGridItem(GridItem root, GridItem item)
+        {
+            if (item.Parent == null)
+                return root;
+            GridItem parent = FindGridItem(root, item.Parent);
+            if (parent != null)
+                foreach (GridItem childItem in parent.GridItems)
+                    if (childItem.Label == item.Label)
+                        return childItem;
+            return null;
+        }
+
         private Control propertyGridView;
 
         private Control GetPropertyGridView()
@@ -607,8 +622,20 @@ namespace Lanlara.XmlGrid
         protected override void OnSelectedGridItemChanged(SelectedGridItemChangedEventArgs e)
         {
             SetAdditionalInfo(e.NewSelection.PropertyDescriptor, e.NewSelection.Value);
-			if(!e.NewSelection.Expandable)
+			if(!e.NewSelection.Expandable && !reselecting)
+            {
                 Refresh();
+                // Mono's Refresh rebuilds the rows and selects the first one: the row chosen is
+                // selected again among the new rows, and that selection does the rest.
+                GridItem item = FindGridItem(GetRootItem(SelectedGridItem), e.NewSelection);
+                if (item != null && item != SelectedGridItem)
+                {
+                    reselecting = true;
+                    item.Select();
+                    reselecting = false;
+                    return;
+                }
+            }
 			canDirectEdit = true;
 			Control currentControl = ActiveControl;
 			GridItem currentItem = SelectedGridItem;
@@ -816,7 +843,7 @@ namespace Lanlara.XmlGrid
                         break;
                     case Keys.Return:
                         {
-                            if (SelectedGridItem != null)
+                            if (SelectedGridItem != null && SelectedGridItem.Expandable)
                             {
                                 SelectedGridItem.Expanded = true;
                                 if (SelectedGridItem.GridItems != null && SelectedGridItem.GridItems.Count > 0)

@@ -228,6 +228,26 @@ namespace Lanlara.Tests
             }
         }
 
+        [Fact]
+        public void GridKeepsAPlainRowSelectedAndStoresTheValueTypedInIt()
+        {
+            XmlWithSchemaDocument doc = Open();
+            XmlNodeCM t1 = Record(doc, "Terminals", "T1");
+            XmlGrid.XmlGrid grid = new XmlGrid.XmlGrid();
+            using (Form form = Host(grid))
+            {
+                Assert.True(((InplaceXmlEditor)grid).FillIn(doc, t1, doc.GetSchemaElement(t1)));
+                Assert.True(Item(RootOf(grid), "Port").Select());
+                Assert.Equal("Port", grid.SelectedGridItem.Label);
+                // 9101 typed into the row's box and Enter pressed, as the key comes to the box.
+                TextBox box = Controls<TextBox>(grid).First(b => b.Visible);
+                box.Text = "9101";
+                Message enter = Message.Create(box.Handle, 0x100, (IntPtr)Keys.Return, IntPtr.Zero);
+                Assert.True(box.PreProcessMessage(ref enter));
+                Assert.Equal("9101", XmlWithSchemaDocument.GetNode(t1, "Port").InnerText);
+            }
+        }
+
         private static IEnumerable<T> Controls<T>(Control parent) where T : Control
         {
             foreach (Control c in parent.Controls)
