@@ -75,7 +75,11 @@ namespace Lanlara.XmlDataGrid
 						oldValueAsString = value.ToString();
 						oldValueAnchor = XmlWithSchemaDocument.GetRecordAnchorRef(dataTable.CurrentXmlNode,true);
 					}
-					else { oldValueAsString = ""; oldValueAnchor = CAnchor.Empty(); }
+					else
+					{
+						oldValueAsString = "";
+						oldValueAnchor = CAnchor.Empty();
+					}
 					Initialize(dataTable.CurrentXmlNode == null);
 					// An existing anchor on the row takes precedence; the passed value only picks
 					// the selection when the row holds no anchor.

@@ -164,7 +164,11 @@ namespace Lanlara.XmlDataGrid
 						XmlSchemaSimpleType type = XmlWithSchemaDocument.CheckSchemaSimpleType(el);
 						// Only the elements that XmlDataTable.Initialize turns into columns are
 						// counted.
-						if (type != null || !el.SchemaTypeName.IsEmpty || (XmlWithSchemaDocument.CheckSchemaComplexType(el) != null && document.HasSchemaAttributeInternal(el, "Lanlara:AnchorRef") && document.HasSchemaAttributeInternal(el, "Lanlara:ComboBoxSelection")) || XmlWithSchemaDocument.IsRefsArray(el))
+						if (type != null || !el.SchemaTypeName.IsEmpty || (
+							XmlWithSchemaDocument.CheckSchemaComplexType(el) != null &&
+							document.HasSchemaAttributeInternal(el, "Lanlara:AnchorRef") &&
+							document.HasSchemaAttributeInternal(el, "Lanlara:ComboBoxSelection"))
+							|| XmlWithSchemaDocument.IsRefsArray(el))
 						{
 							int width = document.GetSchemaAttributeInternal(el, "Lanlara:ColumnWidth", 0);
 							if (width > 0)
