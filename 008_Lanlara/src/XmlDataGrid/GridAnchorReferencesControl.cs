@@ -22,6 +22,9 @@ namespace Lanlara.XmlDataGrid
 			xmlDoc=doc;
 			dataTable=table;
 			nodeSchema=element;
+			// Mono refuses a window whose text is null, and Text is oldValueAsString until the
+			// first value.
+			oldValueAsString="";
 		}
 
 		#region CustomEditControl Members

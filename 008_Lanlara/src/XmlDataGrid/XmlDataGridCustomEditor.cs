@@ -25,6 +25,7 @@ namespace Lanlara.XmlDataGrid
         private int RowNum;
         private CurrencyManager currencyManager;
         private XmlWithSchemaDocument document;
+        private bool inEdit;
 
         public XmlDataGridCustomEditor(XmlDataTable Table, Control Editor, XmlWithSchemaDocument doc)
         {
@@ -42,6 +43,10 @@ namespace Lanlara.XmlDataGrid
 
         protected override void Edit(CurrencyManager source, int rowNum, Rectangle bounds, bool readOnly, string instantText, bool cellIsVisible)
         {
+            // Setting the editor's value can select a control of the editor; Mono then raises the
+            // grid's Enter, whose handler calls Edit again.
+            if (inEdit) return;
+            inEdit = true;
             try
             {
                 List<XmlNodeCM> tableNodes = table.CurrentXmlNodes;
@@ -106,6 +111,10 @@ namespace Lanlara.XmlDataGrid
             catch (Exception ex)
             {
                 Log.Write(ex);
+            }
+            finally
+            {
+                inEdit = false;
             }
         }
 
