@@ -22,6 +22,9 @@ namespace Lanlara.XmlDataGrid
 			xmlDoc=doc;
 			dataTable=table;
 			nodeSchema=element;
+			// Mono refuses a window whose text is null, and Text is oldValueAsString until the
+			// first value.
+			oldValueAsString="";
 		}
 
 		#region CustomEditControl Members
@@ -75,7 +78,11 @@ namespace Lanlara.XmlDataGrid
 						oldValueAsString = value.ToString();
 						oldValueAnchor = XmlWithSchemaDocument.GetRecordAnchorRef(dataTable.CurrentXmlNode,true);
 					}
-					else { oldValueAsString = ""; oldValueAnchor = CAnchor.Empty(); }
+					else
+					{
+						oldValueAsString = "";
+						oldValueAnchor = CAnchor.Empty();
+					}
 					Initialize(dataTable.CurrentXmlNode == null);
 					// An existing anchor on the row takes precedence; the passed value only picks
 					// the selection when the row holds no anchor.
