@@ -401,22 +401,34 @@ namespace Lanlara.Tests
             XmlWithSchemaDocument doc = OpenWithNote();
             using (Form form = HostTerminals(doc, out XmlDataGrid.XmlDataGrid grid))
             {
-                // A group column editor, made as the table makes it (one serves every cell of the
-                // column), takes the value of each cell the grid opens, as the column hands it
-                // over: T2's (Cafes), then the filter row's, which is empty. The grid's own editor
-                // is kept hidden: Mono cannot show it (its text is null at the first opening, and
-                // later openings recurse through the grid's Enter).
+                // The group column's editor (one serves every cell of the column) takes the value
+                // of each cell the grid opens, as the column hands it over: T2's (Cafes), then the
+                // filter row's, which is empty.
                 int group = grid.Table.Columns.IndexOf("Group");
-                CustomEditControl editor = new GridAnchorReferencesControl(doc, grid.Table, XmlWithSchemaDocument.GetSchemaChild(grid.Table.SchemaElement, "Group"));
                 grid.CurrentCell = new DataGridCell(2, group);
-                Control own = Controls<GridAnchorReferencesControl>(grid).Single();
-                own.Visible = false;
-                editor.Value = grid.View[2].Row[group];
+                CustomEditControl editor = Controls<GridAnchorReferencesControl>(grid).Single();
                 Assert.Equal("Cafes", editor.Value.ToString());
                 grid.CurrentCell = new DataGridCell(0, group);
-                own.Visible = false;
-                editor.Value = grid.View[0].Row[group];
                 Assert.Null(editor.Value);
+            }
+        }
+
+        [Fact]
+        public void DataGridReferenceCellOpensItsListAndTakesTheNameTyped()
+        {
+            XmlWithSchemaDocument doc = OpenWithNote();
+            using (Form form = HostTerminals(doc, out XmlDataGrid.XmlDataGrid grid))
+            {
+                // T1's group cell opens the column's editor on its value, though Mono raises the
+                // grid's Enter while the editor fills and refuses a window whose text is null.
+                int group = grid.Table.Columns.IndexOf("Group");
+                grid.CurrentCell = new DataGridCell(1, group);
+                GridAnchorReferencesControl editor = Controls<GridAnchorReferencesControl>(grid).Single();
+                Assert.True(editor.Visible);
+                Assert.Equal("Shops", editor.Text);
+                editor.Controls.OfType<TextBox>().Single().Text = "Cafes";
+                ((XmlDataGridCustomEditor)grid.TableStyles[0].GridColumnStyles["Group"]).StopEdit();
+                Assert.Equal(XmlWithSchemaDocument.GetRecordAnchor(Record(doc, "Groups", "Cafes")), XmlWithSchemaDocument.GetRecordAnchorRef(XmlWithSchemaDocument.GetNode(Record(doc, "Terminals", "T1"), "Group"), true));
             }
         }
 
