@@ -396,25 +396,7 @@ namespace Lanlara.Tests
         }
 
         [Fact]
-        public void DataGridFilterRowReferenceStartsEmptyAfterAnotherRowsReference()
-        {
-            XmlWithSchemaDocument doc = OpenWithNote();
-            using (Form form = HostTerminals(doc, out XmlDataGrid.XmlDataGrid grid))
-            {
-                // The group column's editor (one serves every cell of the column) takes the value
-                // of each cell the grid opens, as the column hands it over: T2's (Cafes), then the
-                // filter row's, which is empty.
-                int group = grid.Table.Columns.IndexOf("Group");
-                grid.CurrentCell = new DataGridCell(2, group);
-                CustomEditControl editor = Controls<GridAnchorReferencesControl>(grid).Single();
-                Assert.Equal("Cafes", editor.Value.ToString());
-                grid.CurrentCell = new DataGridCell(0, group);
-                Assert.Null(editor.Value);
-            }
-        }
-
-        [Fact]
-        public void DataGridReferenceCellOpensItsListAndTakesTheNameTyped()
+        public void DataGridReferenceCellTakesTheNameTypedAndTheFilterRowStartsEmptyAfterIt()
         {
             XmlWithSchemaDocument doc = OpenWithNote();
             using (Form form = HostTerminals(doc, out XmlDataGrid.XmlDataGrid grid))
@@ -429,6 +411,10 @@ namespace Lanlara.Tests
                 editor.Controls.OfType<TextBox>().Single().Text = "Cafes";
                 ((XmlDataGridCustomEditor)grid.TableStyles[0].GridColumnStyles["Group"]).StopEdit();
                 Assert.Equal(XmlWithSchemaDocument.GetRecordAnchor(Record(doc, "Groups", "Cafes")), XmlWithSchemaDocument.GetRecordAnchorRef(XmlWithSchemaDocument.GetNode(Record(doc, "Terminals", "T1"), "Group"), true));
+                // One editor serves every cell of the column: the filter row's, which is empty, does
+                // not start on the reference of the cell before it.
+                grid.CurrentCell = new DataGridCell(0, group);
+                Assert.Null(((CustomEditControl)editor).Value);
             }
         }
 
