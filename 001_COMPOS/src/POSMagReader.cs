@@ -6,6 +6,9 @@ namespace COM_POS {
     [Guid("785C68A6-2DBF-466f-8E06-43C28675F865")]
     public class POSMagReader : ModuleInitializer, BRAVADORManagedMagReader {
 
+        // Size of each track buffer the native caller allocates (its Settings.General.MaxTrackSize).
+        const int maxTrackSize = 128;
+
         public int GetTrack(IntPtr track1, IntPtr track2, IntPtr track3) {
             int track = 0;
             try {
@@ -17,20 +20,23 @@ namespace COM_POS {
                     COM_POS.Module.MainForm.GetTrack(ref Track1Value, ref Track2Value, ref Track3Value);
                     if (Track1Value.Length > 0) {
                         buf = System.Text.Encoding.Default.GetBytes(Track1Value);
-                        Marshal.Copy(buf, 0, track1, buf.Length);
-                        Marshal.WriteByte(track1, buf.Length, 0);
+                        int len = Math.Min(buf.Length, maxTrackSize - 1);
+                        Marshal.Copy(buf, 0, track1, len);
+                        Marshal.WriteByte(track1, len, 0);
                         track++;
                     }
                     if (Track2Value.Length > 0) {
                         buf = System.Text.Encoding.Default.GetBytes(Track2Value);
-                        Marshal.Copy(buf, 0, track2, buf.Length);
-                        Marshal.WriteByte(track2, buf.Length, 0);
+                        int len = Math.Min(buf.Length, maxTrackSize - 1);
+                        Marshal.Copy(buf, 0, track2, len);
+                        Marshal.WriteByte(track2, len, 0);
                         track += 2;
                     }
                     if (Track3Value.Length > 0) {
                         buf = System.Text.Encoding.Default.GetBytes(Track3Value);
-                        Marshal.Copy(buf, 0, track3, buf.Length);
-                        Marshal.WriteByte(track3, buf.Length, 0);
+                        int len = Math.Min(buf.Length, maxTrackSize - 1);
+                        Marshal.Copy(buf, 0, track3, len);
+                        Marshal.WriteByte(track3, len, 0);
                         track += 4;
                     }
                 }
