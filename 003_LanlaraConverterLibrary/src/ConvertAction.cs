@@ -436,10 +436,8 @@ namespace Lanlara.ConverterLibrary
                         XmlNodeCM foundNode = XmlWithSchemaDocument.GetNode(node, pair.Second);
                         if (foundNode != null)
                         {
-                            // This overwrites the stored rule value with the found text, so the
-                            // rule holds the value from its first match for every later node at
-                            // this path. Another backslash check on it then fails and it is
-                            // treated as a literal.
+                            // Pair is a struct, so this changes only the local copy; the stored
+                            // rule keeps its path for every later node at this path.
                             pair.Second = foundNode.InnerText;
                         }
                     }
