@@ -136,7 +136,10 @@ namespace Lanlara.ConfigMaster
                         {
                             string message = String.Format(Messages.Get("AddSecurityOfficierNumber"), i);
                             NewUserDialog newOfficierDialog = new NewUserDialog(message, i < predefinedSecurityOfficiersNames.Length ? predefinedSecurityOfficiersNames[i] : "", null);
-                            newOfficierDialog.ShowDialog();
+                            while (newOfficierDialog.ShowDialog() != DialogResult.OK || String.IsNullOrEmpty(newOfficierDialog.Login))
+                            {
+                                MessagesGUI.DisplayError(Messages.Get("AtLeastOneAdminRequired"));
+                            }
 
                             ConfigManagerUser us = AddUser(newOfficierDialog.Login);
                             if (us != null)
@@ -543,9 +546,10 @@ namespace Lanlara.ConfigMaster
 
         public void LoadLog(DateTime? startDate, DateTime? endDate, string user, string action, int pageNumber, int numberOfRecords)
         {
+            XmlWithSchemaDocument lockedDoc = doc;
             try
             {
-                doc.Lock();
+                lockedDoc.Lock();
 
                 logs.Clear();
 
@@ -582,7 +586,7 @@ namespace Lanlara.ConfigMaster
             }
             finally
             {
-                doc.Unlock();
+                lockedDoc.Unlock();
             }
         }
 
@@ -1366,6 +1370,14 @@ namespace Lanlara.ConfigMaster
                 ConfigManagerUserGroup group = GetGroupForUser(user, groupName);
                 if (group != null)
                 {
+                    if (user.Blocked)
+                    {
+                        Lanlara.Xml.MessagesGUI.MessageBox(null, Lanlara.Xml.Messages.Get("ErrorUserBlocked"),
+                                                               Lanlara.Xml.Messages.Get("Error"), MessageBoxButtons.OK,
+                                                               MessageBoxIcon.Error);
+                        return false;
+                    }
+
                     if (passwordHash != null)
                     {
                         if (user.PasswordHash == passwordHash)
