@@ -267,6 +267,7 @@ namespace Lanlara.ConfigMaster
             bool res = false;
             if (lastPasswordsCount > 0)
             {
+                res = VerifyPassword(psw);
                 string passwordHash = GetHashForPassword(psw);
                 foreach (string item in lastPasswords)
                 {
