@@ -145,8 +145,8 @@ namespace Lanlara.Xml
                         {
                             // Text to publish may be in either the display or the saving format,
                             // so both are tried before the culture pattern.
-                            if ((!string.IsNullOrEmpty(this.formatterStringForRepresentation) && DateTime.TryParseExact(val, this.formatterStringForRepresentation, null, DateTimeStyles.None, out dateTime)) ||
-                                (!string.IsNullOrEmpty(this.formatterStringForSaving) && DateTime.TryParseExact(val, this.formatterStringForSaving, null, DateTimeStyles.None, out dateTime)) ||
+                            if ((!string.IsNullOrEmpty(this.formatterStringForSaving) && DateTime.TryParseExact(val, this.formatterStringForSaving, null, DateTimeStyles.None, out dateTime)) ||
+                                (!string.IsNullOrEmpty(this.formatterStringForRepresentation) && DateTime.TryParseExact(val, this.formatterStringForRepresentation, null, DateTimeStyles.None, out dateTime)) ||
                                 DateTime.TryParseExact(val, string.Format("{0} {1}", CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern, CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern), null, DateTimeStyles.None, out dateTime) ||
                                 Util.TryParseDateTime(val, out dateTime))
                             {
