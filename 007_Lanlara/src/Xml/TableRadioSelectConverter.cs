@@ -192,7 +192,7 @@ namespace Lanlara.Xml
                     {
                         // SaveAsHex on the rows type selects base 16 for parsing row codes; a
                         // missing or unparsable value means base 10. It is re-read on every row.
-                        XmlAttribute saveAsHex = Array.Find(simpleRows.UnhandledAttributes, attr => attr.Name.ToLower() == "Lanlara:SaveAsHex".ToLower());
+                        XmlAttribute saveAsHex = simpleRows.UnhandledAttributes == null ? null : Array.Find(simpleRows.UnhandledAttributes, attr => attr.Name.ToLower() == "Lanlara:SaveAsHex".ToLower());
                         bool booleanorAsHex = false;
                         if (saveAsHex != null)
                         {
@@ -218,7 +218,7 @@ namespace Lanlara.Xml
                         string[] valueColumns = row == null || string.IsNullOrEmpty(row) ? null : row.Split(new char[] { '#' });
                         // Column codes use the SaveAsHex flag of the columns type, which is
                         // independent of the rows flag.
-                        saveAsHex = Array.Find(simpleColumns.UnhandledAttributes, attr => attr.Name.ToLower() == "Lanlara:SaveAsHex".ToLower());
+                        saveAsHex = simpleColumns.UnhandledAttributes == null ? null : Array.Find(simpleColumns.UnhandledAttributes, attr => attr.Name.ToLower() == "Lanlara:SaveAsHex".ToLower());
                         booleanorAsHex = false;
                         if (saveAsHex != null)
                         {
