@@ -39,6 +39,7 @@ namespace Lanlara.Xml
             savedForeColor = this.ForeColor;
             this.ForeColor = Color.FromKnownColor(KnownColor.GrayText);
             CustomCopyPasteKeyHandle = false;
+            this.TextChanged -= identity_TextChanged;
             this.TextChanged += identity_TextChanged;
             TrimWhenPaste = false;
             DelayedChangedEventTimeout = 500;
@@ -149,12 +150,13 @@ namespace Lanlara.Xml
             if (m.Msg == WM_PASTE)
                 wasPaste = true;
             base.WndProc(ref m);
+            if (m.Msg == WM_PASTE)
+                wasPaste = false;
         }
 
         public void SetText(string s)
         {
-            // Assigning Text while the prompt shows reaches the restore branch, unless a printable
-            // key is still remembered. The flag makes the handler keep s.
+            // The flag makes the handler keep s while the prompt shows.
             wasSetText = true;
             this.Text = s;
         }
@@ -167,9 +169,11 @@ namespace Lanlara.Xml
             set
             {
                 prompt = value;
-                if (IsPromptShowing)
+                if (IsPromptShowing || (base.Text.Length == 0 && !String.IsNullOrEmpty(value)))
                 {
                     // The caret is put at 0 so typing lands before the prompt text.
+                    IsPromptShowing = true;
+                    lastCharPressed = (char)0;
                     this.TextChanged -= identity_TextChanged;
                     this.ForeColor = Color.FromKnownColor(KnownColor.GrayText);
                     base.UseSystemPasswordChar = false;
@@ -199,6 +203,8 @@ namespace Lanlara.Xml
                 }
                 else
                 {
+                    // As in SetText, the flag makes the handler keep the value while the prompt shows.
+                    wasSetText = IsPromptShowing;
                     base.Text = value;
                 }
             }
