@@ -143,7 +143,7 @@ namespace Lanlara.Xml.UI
                         {
                             if (!string.IsNullOrEmpty(identitySchema.DefaultValue) && identitySchema.DefaultValue.Equals((sstr.Facets[i] as XmlSchemaEnumerationFacet).Value))
                             {
-                                selectedIndex = i;
+                                selectedIndex = identityCombo.Items.Count;
                             }
                             identityCombo.Items.Add(XmlWithSchemaDocument.GetEnumerationValue(sstr.Facets[i] as XmlSchemaEnumerationFacet));
                         }
@@ -729,14 +729,18 @@ namespace Lanlara.Xml.UI
                                     // Enumeration copies walk the facet list from the selected
                                     // index in steps of step. Running past the end stops the whole
                                     // generation, and the error names the last enumeration value.
-                                    if (identityCombo.SelectedIndex + i*step < sstr.Facets.Count)
+                                    List<XmlSchemaEnumerationFacet> enumFacets = new List<XmlSchemaEnumerationFacet>();
+                                    foreach (XmlSchemaFacet f in sstr.Facets)
                                     {
-                                        if (sstr.Facets[identityCombo.SelectedIndex + i*step] is XmlSchemaEnumerationFacet)
+                                        if (f is XmlSchemaEnumerationFacet)
                                         {
-                                            toAdd = XmlWithSchemaDocument.GetEnumerationValue(
-                                                sstr.Facets[identityCombo.SelectedIndex + i * step] as
-                                                XmlSchemaEnumerationFacet);
+                                            enumFacets.Add((XmlSchemaEnumerationFacet)f);
                                         }
+                                    }
+                                    if (identityCombo.SelectedIndex + i*step < enumFacets.Count)
+                                    {
+                                        toAdd = XmlWithSchemaDocument.GetEnumerationValue(
+                                            enumFacets[identityCombo.SelectedIndex + i * step]);
                                     }
                                     else
                                     {
@@ -1147,7 +1151,7 @@ namespace Lanlara.Xml.UI
         /// </summary>
         private void CheckMaxCopiesForStep()
         {
-            if (!stringAsIntCheckBox.Checked)
+            if (identityType == IdentityType.String && !stringAsIntCheckBox.Checked)
             {
                 int maxCopies = (int)((int)Math.Pow(10, (int)incrementLengthNumericUpDown.Value) / stepNumericUpDown.Value);
                 if (maxCopies > 0 && numberOfCopiesNumericUpDown.Value > maxCopies)
