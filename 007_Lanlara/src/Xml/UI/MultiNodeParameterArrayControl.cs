@@ -203,7 +203,7 @@ namespace Lanlara.Xml.UI
             {
                 if (itemsListBox.SelectedIndex >= 0)
                 {
-                    if (null != parameterNode)
+                    if (!isRefsArray && null != parameterNode)
                     {
                         // In refs mode, the list item's tag is a referenced record, not a child.
                         // Only child mode removes from parameterNode.
