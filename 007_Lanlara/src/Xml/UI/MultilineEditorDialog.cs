@@ -420,12 +420,15 @@ namespace Lanlara.Xml.UI
                 g.DrawLine(pen, center, 0, center, parentTextBox.Height);
 
                 // draw delimiter line with NRS limit
+                pen.Dispose();
                 pen = new Pen(Color.Pink, 1);
                 string s = "0";
                 var size = g.MeasureString(s, parentTextBox.Font);
                 // The second guide sits at twice center plus half a character, just past the limit
                 // column.
                 g.DrawLine(pen, center * 2 + (size.Width / 2), 0, center * 2 + (size.Width / 2), parentTextBox.Height);
+                pen.Dispose();
+                g.Dispose();
             }
         }
 
