@@ -377,12 +377,12 @@ namespace Lanlara.Xml.UI
 			{
 				if (!IsAllAllSelectedAdded)
 				{
-					foreach (Nevron.UI.WinForm.Controls.NListBoxItem item in allItemsListBox.Items)
+					foreach (SelectableItem item in allItems.Values)
 					{
 						if(!selectedItems.ContainsKey(item.Text))
 						{
 							selectedItemsListBox.Items.Add(item);
-							selectedItems.Add(item.Text, ((SelectableItem)item.Tag));
+							selectedItems.Add(item.Text, item);
 						}
 					}
 
@@ -474,12 +474,12 @@ namespace Lanlara.Xml.UI
 			{
 				bool allAallSelected = IsAllAllSelectedAdded;
 
-				foreach (Nevron.UI.WinForm.Controls.NListBoxItem item in selectedItemsListBox.Items)
+				foreach (SelectableItem item in selectedItems.Values)
 				{
 					if (!allAallSelected && !allItems.ContainsKey(item.Text))
 					{
 						allItemsListBox.Items.Add(item);
-						allItems.Add(item.Text, (SelectableItem)item.Tag);
+						allItems.Add(item.Text, item);
 					}
 				}
 
