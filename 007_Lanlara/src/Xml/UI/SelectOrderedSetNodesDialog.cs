@@ -131,6 +131,7 @@ namespace Lanlara.Xml.UI
             catch (Exception ex)
             {
                 Log.Write(ex);
+                cachedTerminalRecords = new List<ConfigDBRecordBase>();
             }
             finally
             {
