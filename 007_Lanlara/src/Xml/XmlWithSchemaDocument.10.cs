@@ -111,8 +111,8 @@ namespace Lanlara.Xml
 						if (schemaComplex != null)
 						{
 							// The wrapper pattern assumes a sequence particle; any other particle
-							// type makes this cast throw.
-							var schemaSequence = (XmlSchemaSequence)schemaComplex.Particle;
+							// type is not treated as a wrapper.
+							var schemaSequence = schemaComplex.Particle as XmlSchemaSequence;
 							// Only a wrapper with exactly one child item counts; its child's
 							// AnchorRef gives kind 2.
 							if (schemaSequence != null && schemaSequence.Items != null && schemaSequence.Items.Count == 1)
@@ -410,7 +410,7 @@ namespace Lanlara.Xml
 		{
 			bool result = false;
 			XmlSchemaComplexType complexType = CheckSchemaComplexType(schemaNode);
-			if (complexType != null && complexType.Particle != null)
+			if (complexType != null && complexType.Particle is XmlSchemaSequence)
 			{
 				var items = ((XmlSchemaSequence)complexType.Particle).Items;
 				if (items.Count == 1)
