@@ -563,15 +563,20 @@ namespace Lanlara.Xml
 		/// <summary>
 		/// Adds the anchors of records that point at this node's record. With allowIndirect, the
 		/// anchors of all their ancestors are added too. The recursion then follows references to
-		/// each referrer, and because that call uses default arguments, indirect collection stays
-		/// on at deeper levels.
+		/// each referrer, and because that call passes allowIndirect as true, indirect collection
+		/// stays on at deeper levels.
 		/// </summary>
 		public void GetAnchorsReferencedToInDocument(XmlNodeCM node, UniqueList<CAnchor> list, bool allowIndirect = true)
+		{
+			GetAnchorsReferencedToInDocument(node, list, allowIndirect, new HashSet<CAnchor>());
+		}
+
+		private void GetAnchorsReferencedToInDocument(XmlNodeCM node, UniqueList<CAnchor> list, bool allowIndirect, HashSet<CAnchor> visited)
 		{
 			if (node != null)
 			{
 				CAnchor anchor = GetRecordAnchor(node);
-				if (!anchor.IsEmpty())
+				if (!anchor.IsEmpty() && visited.Add(anchor))
 				{
 					HashSet<XmlNodeCM> refsToThis;
 					if (refsToAnchor.TryGetValue(anchor, out refsToThis))
@@ -595,7 +600,7 @@ namespace Lanlara.Xml
 										}
 									}
 								}
-								GetAnchorsReferencedTo(nod, list);
+								GetAnchorsReferencedToInDocument(nod, list, true, visited);
 							}
 						}
 					}
@@ -609,10 +614,15 @@ namespace Lanlara.Xml
         /// </summary>
         public void GetAnchorsReferencedTo(XmlNodeCM node, UniqueList<XmlNodeCM> list, bool allowIndirect = true)
         {
+            GetAnchorsReferencedTo(node, list, allowIndirect, new HashSet<CAnchor>());
+        }
+
+        private void GetAnchorsReferencedTo(XmlNodeCM node, UniqueList<XmlNodeCM> list, bool allowIndirect, HashSet<CAnchor> visited)
+        {
             if (node != null)
             {
                 CAnchor anchor = GetRecordAnchor(node);
-                if (!anchor.IsEmpty())
+                if (!anchor.IsEmpty() && visited.Add(anchor))
                 {
                     HashSet<XmlNodeCM> refsToThis;
                     if (refsToAnchor.TryGetValue(anchor, out refsToThis))
@@ -629,7 +639,7 @@ namespace Lanlara.Xml
                                     list.Add(aNode);
                                 }
                             }
-                            GetAnchorsReferencedTo(nod, list);
+                            GetAnchorsReferencedTo(nod, list, true, visited);
                         }
                     }
                 }
@@ -690,7 +700,7 @@ namespace Lanlara.Xml
                                 }
                             }
                         }
-                        if (child.HasChildNodes && ((XmlElementCM)child.FirstChild).NodeType == XmlNodeType.Element)
+                        if (child.HasChildNodes && child.FirstChild.NodeType == XmlNodeType.Element)
                         {
                             GetAnchorsReferencedFrom(child, list);
                         }
