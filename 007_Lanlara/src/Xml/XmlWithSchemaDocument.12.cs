@@ -122,9 +122,10 @@ namespace Lanlara.Xml
 
         private static void GetNodesVisibleInTopDataGridHelper(XmlSchemaElement nodeSchema, List<XmlSchemaElement> result)
         {
-            // No null check here, unlike the public overload. It is reached only for complex
-            // types, which are expected to have children.
+            // It is reached only for complex types, which may still have no child particles.
             ICollection childSchemas = GetSchemaChildren(nodeSchema);
+            if (childSchemas == null)
+                return;
             foreach (XmlSchemaElement childSchema in childSchemas)
             {
                 if (CheckSchemaSimpleType(childSchema) != null)
@@ -310,14 +311,19 @@ namespace Lanlara.Xml
                 UnsubscribeToRawDocumentEvents();
             }
 
-            // Unlike the multiple-record loader, there is no try/finally here. If reading throws,
-            // events stay unsubscribed.
-            XmlNodeCM result = CreateXmlNodeCMWrapper.ReadNodeFromXml(document, xml, CAnchor.Empty());
-
-            // включаем события обратно
-            if (wasEventsSubscribed)
+            // If reading throws, events are subscribed again and the exception is passed on.
+            XmlNodeCM result;
+            try
             {
-                SubscribeToRawDocumentEvents();
+                result = CreateXmlNodeCMWrapper.ReadNodeFromXml(document, xml, CAnchor.Empty());
+            }
+            finally
+            {
+                // включаем события обратно
+                if (wasEventsSubscribed)
+                {
+                    SubscribeToRawDocumentEvents();
+                }
             }
 
             return result;
@@ -750,9 +756,7 @@ namespace Lanlara.Xml
                             {
                                 XmlNodeCM[] newChildren = GetImmediateChildrenByName(newRecord, childSchema.Name);
                                 XmlSchemaObjectCollection childSchemaCollection = GetSchemaChildren(recordSchema);
-                                string anchorRef = childSchemaCollection != null
-                                    ? GetSchemaAttribute((XmlSchemaElement)childSchemaCollection[0], "Lanlara:AnchorRef")
-                                    : null;
+                                string anchorRef = GetSchemaAttribute(childSchema, "Lanlara:AnchorRef");
                                 // The parent is treated as an array of references only when its
                                 // schema has exactly one child element and that child carries an
                                 // AnchorRef.
