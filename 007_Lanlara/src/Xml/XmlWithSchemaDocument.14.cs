@@ -37,8 +37,8 @@ namespace Lanlara.Xml
             var retList = new List<Pair<XmlSchemaElement, int>>();
 
             // The node text and the text of every descendant are checked against the schema limit
-            // for their own element. A child's schema is found by its element name, so every child
-            // must be an element that the schema knows.
+            // for their own element. A child's schema is found by its element name, so only element
+            // children are checked, and each must be an element that the schema knows.
             int maxLength = XmlWithSchemaDocument.GetSchemaElementMaxLength(nodeSchema);
             // InnerText contains all descendant text, so a parent can exceed its limit even when
             // each child is within its own.
@@ -49,6 +49,8 @@ namespace Lanlara.Xml
             {
                 foreach (XmlNodeCM child in node.ChildNodes)
                 {
+                    if (child.NodeType != XmlNodeType.Element)
+                        continue;
                     XmlSchemaElement childSchema = XmlWithSchemaDocument.GetImmediateSchemaChildByName(nodeSchema,
                         ((XmlElementCM)child).Name);
                     retList.AddRange(XmlWithSchemaDocument.CheckNodeMinMaxValues(child, childSchema));
@@ -593,10 +595,13 @@ namespace Lanlara.Xml
             {
                 if (currentNode.HasChildNodes)
                 {
-                    foreach (XmlNodeCM node in currentNode.ChildNodes)
+                    XmlNodeCM node = currentNode.FirstChild;
+                    while (node != null)
                     {
+                        XmlNodeCM next = node.NextSibling;
                         if (node.NodeType == XmlNodeType.Element)
                             PropagateDictionaryItemRemove(node, tempAnchor);
+                        node = next;
                     }
                 }
             }
