@@ -339,7 +339,7 @@ namespace Lanlara.Xml
                             // The ref path is split on either slash and its second token is the
                             // list name, so "/Group/List/Record" yields "List". Fewer than three
                             // tokens is rejected.
-                            string[] tokens = anchorRef.Split(new char[] { '\\', '/' });
+                            string[] tokens = anchorRef.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
                             if (tokens.Length < 3)
                                 throw new Exception("Invalid value of Lanlara:AnchorRef attribute in schema: " + anchorRef);
 
