@@ -806,6 +806,7 @@ namespace Lanlara.Xml
 						catch (Exception ex)
 						{
 							Log.Write(ex);
+							res = false;
 						}
 					}
 					else
@@ -846,6 +847,7 @@ namespace Lanlara.Xml
 							catch (Exception ex)
 							{
 								Log.Write(ex);
+								res = false;
 							}
 						}
 					}
