@@ -688,9 +688,10 @@ namespace Lanlara.Xml
 
             if (!isReference)
             {
-                node.InnerText = identityValue;
+                if (node != null)
+                    node.InnerText = identityValue;
             }
-            else
+            else if (node != null)
             {
                 string refAnchorRef = GetSchemaAttributeInternal(nodeSchema, "Lanlara:AnchorRef", null);
 
@@ -1160,8 +1161,8 @@ namespace Lanlara.Xml
 
         private void RemoveAllChildrenHelper(XmlNodeCM node, bool removeChildrenFromTempCache)
         {
-            // If a listener vetoes removal of the first child, the loop repeats forever on the
-            // same child; removal assumes listeners do not veto here.
+            // If a listener vetoes removal of the first child, the loop stops and the remaining
+            // children stay attached.
             while (node.HasChildNodes)
             {
                 if (FireNodeRemoving(node, node.FirstChild))
@@ -1171,6 +1172,10 @@ namespace Lanlara.Xml
                     RemoveChildNodeHelper(node, childRemoved, true, removeChildrenFromTempCache);
 
                     FireNodeRemoved(node, childRemoved);
+                }
+                else
+                {
+                    break;
                 }
             }
         }
@@ -1186,6 +1191,10 @@ namespace Lanlara.Xml
                     RemoveChildNodeRecursively(node, childRemoved, true);
 
                     FireNodeRemoved(node, childRemoved);
+                }
+                else
+                {
+                    break;
                 }
             }
         }
