@@ -824,7 +824,7 @@ namespace Lanlara.Xml
                     if (j==uiName.Length) {
                         ErrorInSchema(schemaElement, Messages.Get("InvalidFormatOfName"));
                     }
-                    string child = noSpec ? (uiName.Substring(1,uiName.Length-2)) : uiName.Substring(i+1, j-i-1);
+                    string child = uiName.Substring(i+1, j-i-1);
                     result.Add(child);
                     i = j;
                 }
