@@ -48,6 +48,9 @@ namespace Lanlara.Xml
                     if (!CheckNodeForDocumentParent(node))
                         nodesToCheck.Add(node);
                 }
+
+                foreach (var node in nodesToCheck)
+                    partialFullLoadedNodes.Remove(node);
             }
 
             // Clean 'Document.linksToNode'
@@ -565,11 +568,12 @@ namespace Lanlara.Xml
 								}
 								// Complex children are fully handled above, so the leaf-reference
 								// check below is skipped for them.
-								continue;
+								if (child.HasChildNodes)
+									continue;
 							}
 						}
 
-						// This check is reached only when a simple field is not marked Required.
+						// This check is reached when a simple field is not marked Required, or for a visible non-simple leaf.
 						// The schema element for such a field has no AnchorRef in the usual case,
 						// so it rarely matches.
 						if (!child.HasChildNodes && GetRecordAnchorRef(child, true).IsEmpty())
