@@ -338,7 +338,7 @@ namespace Lanlara.Xml
 					if (IsText(child))
 						destChild.InnerText = child.InnerText;
 					else
-						CopyNode(child, destChild, nodeIndex);
+						CopyNode(child, destChild, 0);
 				}
 				else
 					nodeIndex = 0;
@@ -814,9 +814,16 @@ namespace Lanlara.Xml
 
         /// <summary>
         /// Depth-first search for the first descendant schema element that has the attribute.
-        /// Returns its value, or null when none has it. There is no guard against recursive types.
+        /// Returns its value, or null when none has it. Each schema element is searched only once.
         /// </summary>
         public static string CheckSchemaContainAttribute(XmlSchemaElement nodeSchema, string attribute)
+        {
+            HashSet<XmlSchemaElement> visited = new HashSet<XmlSchemaElement>();
+            visited.Add(nodeSchema);
+            return CheckSchemaContainAttributeHelper(nodeSchema, attribute, visited);
+        }
+
+        private static string CheckSchemaContainAttributeHelper(XmlSchemaElement nodeSchema, string attribute, HashSet<XmlSchemaElement> visited)
         {
             ICollection schemaChildren = GetSchemaChildren(nodeSchema);
             if (schemaChildren != null)
@@ -827,7 +834,9 @@ namespace Lanlara.Xml
                     type = GetSchemaAttribute(child, attribute, (string)null);
                     if (type != null)
                         return type;
-                    type = CheckSchemaContainAttribute(child, attribute);
+                    if (!visited.Add(child))
+                        continue;
+                    type = CheckSchemaContainAttributeHelper(child, attribute, visited);
                     if (type != null)
                         return type;
                 }
