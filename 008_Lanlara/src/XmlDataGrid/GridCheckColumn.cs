@@ -65,7 +65,7 @@ namespace Lanlara.XmlDataGrid {
                 beingEdited=true;
                 saveRow=rowNum;
                 object val=base.GetColumnValueAtRow(source, rowNum);
-                saveValue=(val==null)? false: (bool)val;
+                saveValue=(val==null || val is System.DBNull)? false: (bool)val;
                 base.Edit(source, rowNum, bounds, false, instantText, cellIsVisible);
                 RowNum=rowNum;
                 currencyManager=source;
@@ -130,7 +130,7 @@ namespace Lanlara.XmlDataGrid {
                     if(dataGrid.SelectedRows.Count>1 && dataGrid.SelectedRows.Contains(RowNum)) {
                         foreach(int index in dataGrid.SelectedRows) {
                             object newValTmp=GetColumnValueAtRow(currencyManager, index);
-                            bool newValBoolTmp=(newValTmp==null)? false: (bool)newValTmp;
+                            bool newValBoolTmp=(newValTmp==null || newValTmp is System.DBNull)? false: (bool)newValTmp;
                             // Rows already holding newVal are skipped, and null counts as false.
                             if(newValBoolTmp!=newVal) {
                                 // If the manager refuses to move, the loop stops and the remaining
@@ -147,14 +147,24 @@ namespace Lanlara.XmlDataGrid {
                         SetColumnValueAtRow(currencyManager, RowNum, newVal);
                     }
 
-                    // These indices are used directly on table.Rows.
+                    // These view positions are mapped to rows through the view when there is one.
                     if(dataGrid.SelectedRows.Count>1 && dataGrid.SelectedRows.Contains(RowNum)) {
                         foreach(int index in dataGrid.SelectedRows) {
-                            table.Rows[index].EndEdit();
+                            if(dataView!=null) {
+                                dataView[index].Row.EndEdit();
+                            }
+                            else {
+                                table.Rows[index].EndEdit();
+                            }
                         }
                     }
                     else {
-                        table.Rows[RowNum].EndEdit();
+                        if(dataView!=null) {
+                            dataView[RowNum].Row.EndEdit();
+                        }
+                        else {
+                            table.Rows[RowNum].EndEdit();
+                        }
                     }
 
                     if (dataGrid.SelectedRows.Count > 1 && dataView != null) {
