@@ -53,9 +53,13 @@ namespace Lanlara.XmlDataGrid
                 {
 					if (value is string)
                     {
-						// A string is not parsed; it is replaced by the current time and shown as
-						// set.
-						Value = DateTime.Now;
+						// A string is parsed in the current culture; if it cannot be parsed it is
+						// replaced by the current time and shown as set.
+						DateTime parsed;
+						if (DateTime.TryParse((string)value, out parsed))
+							Value = parsed;
+						else
+							Value = DateTime.Now;
 					}
                     else
                     {
