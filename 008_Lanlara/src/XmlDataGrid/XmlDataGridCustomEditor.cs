@@ -185,8 +185,7 @@ namespace Lanlara.XmlDataGrid
 
                 // check whether the new value is mismatching the previous value
                 bool wasChanged =
-                    newValue == null ||
-                    newValue == DBNull.Value ||
+                    ((newValue == null || newValue == DBNull.Value) && prevValue.Length != 0) ||
                     strValue != prevValue ||
                     (oldRefAnchor.HasValue && oldRefAnchor != XmlWithSchemaDocument.GetRecordAnchor(refItem.node));
 
@@ -314,10 +313,10 @@ namespace Lanlara.XmlDataGrid
                         this.document.Progress.Progress_Step();
                         Pair<Pair<XmlNodeCM, XmlDataRow>, object[]> pair = rawValues[i];
                         // The first row that fails verification stops the loop, and rows before it
-                        // stay saved. gridColNum indexes the copied array, which assumes grid and
-                        // table column order match.
-                        if (!XmlDataRow.VerifyItem(pair.First.Second, pair.First.First, pair.Second[gridColNum], gridColNum)) { break; }
-                        XmlDataRow.SaveItemChangesToXml(pair.First.Second, pair.First.First, pair.Second[gridColNum], gridColNum, true, false);
+                        // stay saved. tableColNum indexes the copied array, which follows table
+                        // column order.
+                        if (!XmlDataRow.VerifyItem(pair.First.Second, pair.First.First, pair.Second[tableColNum], gridColNum)) { break; }
+                        XmlDataRow.SaveItemChangesToXml(pair.First.Second, pair.First.First, pair.Second[tableColNum], gridColNum, true, false);
                         // check whether we are able to handle Windows events in the meantime
                         if (i % 10 == 0) { System.Windows.Forms.Application.DoEvents(); }
                     }
