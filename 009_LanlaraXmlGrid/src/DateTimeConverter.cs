@@ -31,6 +31,9 @@ namespace Lanlara.XmlGrid
             // For the three date/time kinds, the formats match those SetValue writes, and null
             // shows as an empty string.
             var converter = context.PropertyDescriptor.Converter;
+            // Stored text that is not a date is shown as it is.
+            if (value is string)
+                return value;
 
             if (DateTimeType == XmlGridNodeSchemaBinded.DateTimeTypes.DateTime)
             {

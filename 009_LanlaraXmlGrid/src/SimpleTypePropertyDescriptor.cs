@@ -291,8 +291,9 @@ namespace Lanlara.XmlGrid
 					case Lanlara.XmlGrid.XmlGridNodeSchemaBinded.DateTimeTypes.Time:
 					case Lanlara.XmlGrid.XmlGridNodeSchemaBinded.DateTimeTypes.DateTime:
                         DateTime value;
-                        Xml.Util.TryParseDateTime(text, out value);
-				        return value;
+                        if (Xml.Util.TryParseDateTime(text, out value))
+				            return value;
+                        break;
 				}
 			}
 
