@@ -38,7 +38,7 @@ namespace Lanlara.XmlGrid
             _xmlGridNodeTop = null;
             document = doc;
 
-            string DelimeterAttrib = XmlWithSchemaDocument.GetSchemaFlagsAttributeValue(doc.Schema, "ParentEntryDelimiter");
+            string DelimeterAttrib = doc != null ? XmlWithSchemaDocument.GetSchemaFlagsAttributeValue(doc.Schema, "ParentEntryDelimiter") : null;
 
             if (DelimeterAttrib != null)
                 ParentEntryDelimiter = DelimeterAttrib;
@@ -693,9 +693,9 @@ namespace Lanlara.XmlGrid
         {
             ContextMenuStrip.Items.Clear();
 
-            XmlNodeCM node = SelectedNode;
-            XmlSchemaElement nodeSchema = SelectedNodeSchema;
-            XmlSchemaElement nodeSchemaParent = XmlWithSchemaDocument.GetSchemaParent(nodeSchema);
+            XmlNodeCM node = SelectedGridItem != null ? SelectedNode : null;
+            XmlSchemaElement nodeSchema = SelectedGridItem != null ? SelectedNodeSchema : null;
+            XmlSchemaElement nodeSchemaParent = nodeSchema != null ? XmlWithSchemaDocument.GetSchemaParent(nodeSchema) : null;
 
             Size sz = new Size(16, 16);
 
