@@ -59,8 +59,8 @@ namespace Lanlara.XmlGrid
    {
        xmlGridNodesUnViewCollection = new XmlGridNodesCollection(PropCol1);
        // When hidden nodes exist, the editor lists them read-only and takes the schema binding of
-       // the first visible node, so at least one node must be visible.
-       collectionEditor = new CollectionEditor(PropCol1, ((IPropertyDescriptorCommon)PropCol[0]).XmlGridNodeSchemaBinded); 
+       // the first visible node, or of the first hidden node when none is visible.
+       collectionEditor = new CollectionEditor(PropCol1, ((IPropertyDescriptorCommon)(PropCol.Count > 0 ? PropCol[0] : PropCol1[0])).XmlGridNodeSchemaBinded); 
        collectionEditor.IsReadOnly = true;
        
    }
