@@ -201,8 +201,8 @@ namespace Lanlara.XmlTree
                 // Only attributes with a fixed value are kept, as "name=value" pairs.
                 foreach (XmlSchemaObject attr in complexType.Attributes)
                 {
-                    XmlSchemaAttribute attrt = (XmlSchemaAttribute)attr;
-                    if (attrt.FixedValue != null)
+                    XmlSchemaAttribute attrt = attr as XmlSchemaAttribute;
+                    if (attrt != null && attrt.FixedValue != null)
                         Attributes.Add(attrt.Name + '=' + attrt.FixedValue);
                 }
             }
