@@ -183,7 +183,7 @@ namespace Lanlara.XmlTree
             {
                 if (SelectFileToSave())
                 {
-                    WriteToFileAsXml();
+                    WriteToFile();
                 }
                 else
                 {
