@@ -107,10 +107,13 @@ namespace Lanlara.XmlTree
             }
             else
             {
-                // When the root is hidden its child nodes are moved to the top level, but the
-                // selection below still points at the root.
-                foreach (TreeNode a in root.Nodes)
+                // When the root is hidden its child nodes are moved to the top level, and the
+                // selection below goes to the first of them.
+                TreeNode[] children = new TreeNode[root.Nodes.Count];
+                root.Nodes.CopyTo(children, 0);
+                foreach (TreeNode a in children)
                 {
+                    a.Remove();
                     Nodes.Add(a);
                 }
             }
@@ -120,7 +123,7 @@ namespace Lanlara.XmlTree
 
             EndUpdate();
 
-            SelectedNode = root;
+            SelectedNode = ShowRoot ? root : (Nodes.Count > 0 ? Nodes[0] : null);
         }
 
         public void RefreshTree()
