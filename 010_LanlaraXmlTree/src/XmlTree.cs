@@ -1076,6 +1076,8 @@ namespace Lanlara.XmlTree
             // IndexOfCreatingElement becomes the position of the first creatable schema child and
             // is read by CreateChildNodeImpl. With no creatable child the method returns null.
             IndexOfCreatingElement = 0;
+            if (children == null)
+                return null;
             foreach (XmlSchemaElement e in children)
             {
                 if (document.GetSchemaAttributeInternal(e, "Lanlara:Creatable", false))
