@@ -151,16 +151,18 @@ namespace Lanlara.DB
                         if (values.Length > 0)
                         {
                             int valueIndex = 0;
+                            query.Append("(");
                             foreach (string value in values)
                             {
                                 query.AppendFormat("{0} = ?", column.Key);
                                 parameters.Add(value);
                                 if (valueIndex < values.Length - 1)
                                 {
-                                    query.Append(" AND ");
+                                    query.Append(" OR ");
                                 }
                                 valueIndex++;
                             }
+                            query.Append(")");
                         }
                         else
                         {
@@ -195,7 +197,7 @@ namespace Lanlara.DB
                             }
                             else
                             {
-                                query.AppendFormat("({0} = {1}'' OR {0} IS NULL)", column.Key, isAccess ? "" : "N");
+                                query.AppendFormat("({0} <> {1}'' AND {0} IS NOT NULL)", column.Key, isAccess ? "" : "N");
                             }
                             if (index < filteredNotColumns.Count - 1)
                             {
@@ -426,8 +428,8 @@ namespace Lanlara.DB
                     {
                         fileNameStart = fileNameStart.Replace("%", IsMSAccess(idClient) ? "[%]" : "^%");
                         string pattern = string.Format("{0}%{1}",
-                            IsPostGre(idClient) ? fileNameStart.Replace("\\", "\\\\") : fileNameStart,
-                            IsPostGre(idClient) ? fileNameEnd.Replace("\\", "\\\\") : fileNameEnd);
+                            fileNameStart,
+                            fileNameEnd);
                         using (DbDataReader reader = GetData(string.Format("SELECT fileName, userName, creationDate, fileSize FROM {0} WHERE fileName LIKE ? {1}", "FilesTable", IsMSAccess(idClient) ? "" : "ESCAPE '^'"), new List<string> { pattern }, Guid.Empty, idClient))
                         {
                             while (reader.Read())
@@ -472,8 +474,8 @@ namespace Lanlara.DB
                     {
                         fileNameStart = fileNameStart.Replace("%", IsMSAccess(idClient) ? "[%]" : "^%");
                         string pattern = string.Format("{0}%{1}",
-                            IsPostGre(idClient) ? fileNameStart.Replace("\\", "\\\\") : fileNameStart,
-                            IsPostGre(idClient) ? fileNameEnd.Replace("\\", "\\\\") : fileNameEnd);
+                            fileNameStart,
+                            fileNameEnd);
                         using (DbDataReader reader = GetData(string.Format("SELECT fileName FROM {0} WHERE fileName LIKE ? {1}", "FilesTable", IsMSAccess(idClient) ? "" : "ESCAPE '^'"), new List<string> { pattern }, Guid.Empty, idClient))
                         {
                             while (reader.Read())
@@ -556,11 +558,26 @@ namespace Lanlara.DB
             if (allowIndirect)
             {
                 UniqueList<ReferenceInfo> indirectReferences = new UniqueList<ReferenceInfo>();
+                HashSet<string> visited = new HashSet<string> { referencesInfo.Record.Id + "|" + DatabaseUtil.GetTableName(referencesInfo.Record.Dictionary) };
+                Queue<ReferenceInfo> pending = new Queue<ReferenceInfo>();
                 foreach (ReferenceInfo reference in referencesInfo.References)
                 {
+                    pending.Enqueue(reference);
+                }
+                while (pending.Count > 0)
+                {
+                    ReferenceInfo reference = pending.Dequeue();
+                    if (!visited.Add(reference.Id + "|" + DatabaseUtil.GetTableName(reference.Dictionary)))
+                    {
+                        continue;
+                    }
                     ReferencesInfo nested = new ReferencesInfo(reference.Id, reference.Dictionary);
-                    LoadReferencesFrom(nested, true, idClient);
+                    LoadReferencesFrom(nested, false, idClient);
                     indirectReferences.AddRange(nested.References);
+                    foreach (ReferenceInfo next in nested.References)
+                    {
+                        pending.Enqueue(next);
+                    }
                 }
                 referencesInfo.References.AddRange(indirectReferences);
             }
@@ -592,9 +609,25 @@ namespace Lanlara.DB
             if (allowIndirect)
             {
                 UniqueList<ReferenceInfo> indirectReferences = new UniqueList<ReferenceInfo>();
+                HashSet<string> visited = new HashSet<string> { node.Id + "|" + DatabaseUtil.GetTableName(node.Dictionary) };
+                Queue<ReferenceInfo> pending = new Queue<ReferenceInfo>();
                 foreach (ReferenceInfo reference in references)
                 {
-                    indirectReferences.AddRange(LoadReferencesTo(reference, true, idClient));
+                    pending.Enqueue(reference);
+                }
+                while (pending.Count > 0)
+                {
+                    ReferenceInfo reference = pending.Dequeue();
+                    if (!visited.Add(reference.Id + "|" + DatabaseUtil.GetTableName(reference.Dictionary)))
+                    {
+                        continue;
+                    }
+                    UniqueList<ReferenceInfo> nested = LoadReferencesTo(reference, false, idClient);
+                    indirectReferences.AddRange(nested);
+                    foreach (ReferenceInfo next in nested)
+                    {
+                        pending.Enqueue(next);
+                    }
                 }
                 references.AddRange(indirectReferences);
             }
