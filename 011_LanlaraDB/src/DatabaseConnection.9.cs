@@ -220,6 +220,10 @@ namespace Lanlara.DB
                                         int j = (int)value;
                                         s = j.ToString();
                                     }
+                                    else if (s == null && value != null)
+                                    {
+                                        s = Convert.ToString(value);
+                                    }
                                     item.Add(s);
                                 }
                                 result.Add(item);
