@@ -557,6 +557,11 @@ namespace Lanlara.DB
 
         private int SaveNodeVarcharPartsHelper(CAnchor id, string tableName, List<string> parts, Guid parentTransactionId, OdbcConnection connectionOdbc, Guid clientId)
         {
+            return SaveNodeVarcharPartsHelper(id, tableName, parts, parentTransactionId, connectionOdbc, clientId, "XmlDataTable");
+        }
+
+        private int SaveNodeVarcharPartsHelper(CAnchor id, string tableName, List<string> parts, Guid parentTransactionId, OdbcConnection connectionOdbc, Guid clientId, string partsTable)
+        {
             int result = 0;
 
             // Rows are inserted one by one for a single part, for MS Access, or when multi-row
@@ -566,7 +571,7 @@ namespace Lanlara.DB
                 int sequenceNumber = 0;
                 foreach (string part in parts)
                 {
-                    using (var command = new OdbcCommand(string.Format("INSERT INTO {0} ( id, xmlData, tableName, sequenceNumber ) VALUES ( ?, ?, ?, ? ) ", "XmlDataTable"), connectionOdbc))
+                    using (var command = new OdbcCommand(string.Format("INSERT INTO {0} ( id, xmlData, tableName, sequenceNumber ) VALUES ( ?, ?, ?, ? ) ", partsTable), connectionOdbc))
                     {
                         command.CommandType = CommandType.Text;
                         command.Parameters.Add("@IDENT", OdbcType.VarChar).Value = id.ToString();
@@ -614,7 +619,7 @@ namespace Lanlara.DB
                 while (part2 < sqlParts.Count)
                 {
                     int bas = part2;
-                    string sql = DatabaseUtil.MergeConditionsForInsert(sqlParts, ref part2, MaxSQLQueryLength, "XmlDataTable", isOracle, true);
+                    string sql = DatabaseUtil.MergeConditionsForInsert(sqlParts, ref part2, MaxSQLQueryLength, partsTable, isOracle, true);
                     using (var command = new OdbcCommand(sql, connectionOdbc))
                     {
                         command.CommandType = CommandType.Text;
@@ -648,6 +653,11 @@ namespace Lanlara.DB
 
         private int SaveNodeVarcharParts(CAnchor id, string tableName, string data, Guid parentTransaction, OdbcConnection connectionOdbc, Guid clientId)
         {
+            return SaveNodeVarcharParts(id, tableName, data, parentTransaction, connectionOdbc, clientId, "XmlDataTable");
+        }
+
+        private int SaveNodeVarcharParts(CAnchor id, string tableName, string data, Guid parentTransaction, OdbcConnection connectionOdbc, Guid clientId, string partsTable)
+        {
             int result;
 
             List<string> parts = new List<string>();
@@ -662,7 +672,7 @@ namespace Lanlara.DB
 
             try
             {
-                result = SaveNodeVarcharPartsHelper(id, tableName, parts, parentTransaction, connectionOdbc, clientId);
+                result = SaveNodeVarcharPartsHelper(id, tableName, parts, parentTransaction, connectionOdbc, clientId, partsTable);
             }
             catch (InvalidOperationException)
             {
@@ -670,7 +680,7 @@ namespace Lanlara.DB
                 Log.Write(Messages.Get("TryToReconnectToDB"));
 
                 connectionOdbc.Open();
-                result = SaveNodeVarcharPartsHelper(id, tableName, parts, parentTransaction, connectionOdbc, clientId);
+                result = SaveNodeVarcharPartsHelper(id, tableName, parts, parentTransaction, connectionOdbc, clientId, partsTable);
             }
 
             return result;
@@ -787,10 +797,9 @@ namespace Lanlara.DB
                             foreach (var customColumn in linksRecord)
                             {
                                 // Old parts are deleted first, in the backup table when isBackup
-                                // is set. For this insert, though, SaveNodeVarcharParts always
-                                // writes to XmlDataTable.
+                                // is set, and the new parts are written to the same table.
                                 Execute(string.Format("DELETE FROM {0} WHERE id = ? AND tableName = ?", isBackup ? "B_XmlDataTable" : "XmlDataTable"), new List<string> { recId.ToString(), DatabaseUtil.GetTableName(customColumn.First) }, id, parentTransactionId);
-                                SaveNodeVarcharParts(recId, DatabaseUtil.GetTableName(customColumn.First), customColumn.Second, parentTransactionId, connectionOdbc, id);
+                                SaveNodeVarcharParts(recId, DatabaseUtil.GetTableName(customColumn.First), customColumn.Second, parentTransactionId, connectionOdbc, id, isBackup ? "B_XmlDataTable" : "XmlDataTable");
                             }
                         }
                     }
