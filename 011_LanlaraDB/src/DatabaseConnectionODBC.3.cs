@@ -658,7 +658,7 @@ namespace Lanlara.DB
         }
 
         /// <summary>
-        /// Runs without taking the connection lock. Errors are logged and give an empty or partial
+        /// Runs under the connection lock. Errors are logged and give an empty or partial
         /// list.
         /// </summary>
         public List<CAnchor> GetFavoriteRecordsId(string dictionaryName)
@@ -667,6 +667,7 @@ namespace Lanlara.DB
 
             string tableName = DatabaseUtil.GetTableName(dictionaryName);
 
+            lock (connectionOdbc)
             try
             {
                 string cmdText = string.Format("SELECT id FROM {0} WHERE favorite=1", tableName);
