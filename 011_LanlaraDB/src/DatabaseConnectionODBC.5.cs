@@ -486,6 +486,9 @@ namespace Lanlara.DB
 
         #region Save record methods
 
+        // Table that receives the text chunks written by SaveNodeVarcharPartsHelper.
+        private string varcharPartsTable = "XmlDataTable";
+
         public int SaveSchema(ConfigDBRecord rec)
         {
             // XML storage is forced for the schema record and restored in finally, even if saving
@@ -685,7 +688,7 @@ namespace Lanlara.DB
                             new OdbcCommand(
                                 string.Format(
                                     "INSERT INTO {0} ( id, xmlData, tableName, sequenceNumber ) VALUES ( ?, ?, ?, ? ) ",
-                                    "XmlDataTable"), connectionOdbc))
+                                    varcharPartsTable), connectionOdbc))
                     {
                         cmd.CommandType = CommandType.Text;
                         var identParameter = id;
@@ -728,7 +731,7 @@ namespace Lanlara.DB
                 {
                     int copyik = ik;
                     string tmpStr = DatabaseUtil.MergeConditionsForInsert(xmlParts, ref ik, MaxSQLQueryLength,
-                        "XmlDataTable", hasAlias, true);
+                        varcharPartsTable, hasAlias, true);
                     using (var cmd = new OdbcCommand(tmpStr, connectionOdbc))
                     {
                         //create parameters
@@ -872,8 +875,20 @@ namespace Lanlara.DB
                             isBackup ? "B_XmlDataTable" : "XmlDataTable"),
                             new List<string> { recId.ToString(), DatabaseUtil.GetTableName(longItem.First) },
                             parentTransactionId);
-                        SaveNodeVarcharParts(recId, DatabaseUtil.GetTableName(longItem.First), longItem.Second,
-                            parentTransactionId);
+                        lock (connectionOdbc)
+                        {
+                            var prevPartsTable = varcharPartsTable;
+                            varcharPartsTable = isBackup ? "B_XmlDataTable" : "XmlDataTable";
+                            try
+                            {
+                                SaveNodeVarcharParts(recId, DatabaseUtil.GetTableName(longItem.First), longItem.Second,
+                                    parentTransactionId);
+                            }
+                            finally
+                            {
+                                varcharPartsTable = prevPartsTable;
+                            }
+                        }
                     }
                 }
             }
