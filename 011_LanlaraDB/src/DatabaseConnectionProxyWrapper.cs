@@ -218,6 +218,7 @@ namespace Lanlara.DB
                     else if (ex.Id == (int)LogRoute.ConfigManagerExceptionIDs.DSNNotFound)
                         res = -2;
 
+                    DeleteConnectionProxy(true);
                     return res;
                 }
                 catch (Exception ex)
