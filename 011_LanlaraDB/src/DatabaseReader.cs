@@ -131,9 +131,8 @@ namespace Lanlara.DB
                     }
                     catch
                     {
-                        // A failing read ends the loop and returns whatever was read so far, so
-                        // the result can be partial or empty.
-                        break;
+                        // A failing read is passed on to the caller.
+                        throw;
                     }
                     pos += len;
                 }
@@ -172,7 +171,7 @@ namespace Lanlara.DB
                     }
                     catch
                     {
-                        break;
+                        throw;
                     }
                     pos += len;
                 }
