@@ -223,6 +223,8 @@ namespace Lanlara.DB
                 case DictionarySortType.SortByCreationDateNewFirst: orderType = "<"; break;
                 case DictionarySortType.SortByIdentityAsc: orderType = ">"; break;
                 case DictionarySortType.SortByIdentityDesc: orderType = "<"; break;
+                case DictionarySortType.SortByModificationDateOldFirst: orderType = ">"; break;
+                case DictionarySortType.SortByModificationDateNewFirst: orderType = "<"; break;
             }
             return orderType;
         }
@@ -522,12 +524,13 @@ namespace Lanlara.DB
                     WinAPI.WinAPI.SQLFreeHandle(WinAPI.WinAPI.SQL_HANDLE_ENV, pHenv);
                     throw new Exception("SQLDriverConnect: " + code);
                 }
+                if (code != WinAPI.WinAPI.SQL_NO_DATA)
+                    WinAPI.WinAPI.SQLDisconnect(pHdbc);
                 WinAPI.WinAPI.SQLFreeHandle(WinAPI.WinAPI.SQL_HANDLE_DBC, pHdbc);
                 WinAPI.WinAPI.SQLFreeHandle(WinAPI.WinAPI.SQL_HANDLE_ENV, pHenv);
                 if (code == WinAPI.WinAPI.SQL_NO_DATA)
                     return "";
                 out1 = Marshal.PtrToStringAnsi(pOut1, pOut1real);
-                WinAPI.WinAPI.SQLDisconnect(pHdbc);
                 return out1;
             }
             catch (Exception e)
