@@ -93,8 +93,8 @@ namespace Lanlara.Xml
 			// Shallow copies: the outer dictionary is new, but the inner dictionaries and lists
 			// are shared with the parent wrapper. Child wrappers read the results the parent
 			// already loaded in batches.
-			this.resultLoadNodesLinkedBy = new Dictionary<CAnchor, Dictionary<XmlSchemaElement, Dictionary<XmlSchemaElement, List<ConfigDBRecordBase>>>>(resultLoadNodesLinkedBy);
-			this.resultLoadNodesAnchorsLinkedBy = new Dictionary<CAnchor, Dictionary<XmlSchemaElement, Dictionary<XmlSchemaElement, List<CAnchor>>>>(resultLoadNodesAnchorsLinkedBy);
+			this.resultLoadNodesLinkedBy = resultLoadNodesLinkedBy != null ? new Dictionary<CAnchor, Dictionary<XmlSchemaElement, Dictionary<XmlSchemaElement, List<ConfigDBRecordBase>>>>(resultLoadNodesLinkedBy) : null;
+			this.resultLoadNodesAnchorsLinkedBy = resultLoadNodesAnchorsLinkedBy != null ? new Dictionary<CAnchor, Dictionary<XmlSchemaElement, Dictionary<XmlSchemaElement, List<CAnchor>>>>(resultLoadNodesAnchorsLinkedBy) : null;
 		}
 
 		public List<XmlNodeCM> LoadNodes(bool isParallel = true)
@@ -167,7 +167,7 @@ namespace Lanlara.Xml
 		{
 			needReturnNodes = false;
 			needFillLinkedRecords = true;
-			needCreateNodes = true;
+			needCreateNodes = false;
 			needFillXml = false;
 			if (isParallel)
 				Parallel.ForEach(records, LoadInternal);
@@ -242,7 +242,7 @@ namespace Lanlara.Xml
 					}
 					if (cache != null)
 					{
-						var xml = node.GetOuterXml(true).ToString();
+						var xml = needCreateNodes ? node.GetOuterXml(true).ToString() : null;
 						cache.Add(dictionaryName, rec.Id, rec.identity, !string.IsNullOrEmpty(xml) ? xml : null,
 							rec.favorite, rec.version, rec.columns, rec.linkedRecords, rec.creationDate, connectionStringHash);
 					}
@@ -255,6 +255,8 @@ namespace Lanlara.Xml
 			catch (Exception ex)
 			{
 				Log.Write(ex);
+				if (needReturnNodes)
+					parallelLoadXml[index] = null;
 			}
 		}
 
