@@ -179,7 +179,7 @@ namespace Lanlara.DB
                 var query = MergeConditionsForInsert(columnNames, values, ref index, maxSQLQueryLength, tableName, isOracle);
                 // Stops when no row fits: the result list is then empty but not null, and the
                 // query string is still set.
-                if(!string.IsNullOrEmpty(query.First) && query.Second != null)
+                if(!string.IsNullOrEmpty(query.First) && query.Second != null && query.Second.Count > 0)
                 {
                     currentQueryString = query.First;
                     CurrentBlock = query.Second;
