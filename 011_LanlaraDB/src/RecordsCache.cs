@@ -110,9 +110,9 @@ namespace Lanlara.DB
                     Monitor.Enter(entireRecordsCacheLock, ref lockTaken);
                     if (!entireRecordsCache.ContainsKey(anc))
                     {
-                        // At the limit, the oldest entry is evicted before adding. With a size of
-                        // 0 and an empty queue, First is null and Remove(null) throws.
-                        if (entireRecordsCache.Count >= RecordsCacheSize)
+                        // At the limit, the oldest entry is evicted before adding. With an
+                        // empty queue nothing is evicted.
+                        if (entireRecordsCache.Count >= RecordsCacheSize && entireRecordsCacheQueue.Count > 0)
                         {
                             LinkedListNode<CAnchor> node = entireRecordsCacheQueue.First;
                             entireRecordsCacheQueue.Remove(node);
