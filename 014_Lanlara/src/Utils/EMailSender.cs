@@ -150,9 +150,10 @@ namespace Lanlara.Utils
     /// <returns>Истина, если сообщение успешно отправлено.</returns>
     private bool SendHelper(string subject, IList<string> sendingText, List<string> attachments)
     {
+      MailMessage message = null;
       try
       {
-        var message = new MailMessage()
+        message = new MailMessage()
         {
           From = fromEmail,
           Subject = subject
@@ -200,10 +201,15 @@ namespace Lanlara.Utils
         if (AsyncSend)
           client.SendAsync(message, message);
         else
+        {
           client.Send(message);
+          message.Dispose();
+        }
       }
       catch (Exception ex)
       {
+        if (message != null)
+          message.Dispose();
         if (logWrite != null)
           logWrite(ex);
         // Error keeps the last failure, with the inner message appended after ". ". It is not
@@ -248,6 +254,12 @@ namespace Lanlara.Utils
       {
         if (logWrite != null)
           logWrite(ex);
+      }
+      finally
+      {
+        var sent = e.UserState as MailMessage;
+        if (sent != null)
+          sent.Dispose();
       }
     }
 
