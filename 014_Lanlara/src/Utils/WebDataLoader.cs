@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Threading;
 using Lanlara.Xml;
 
 namespace Lanlara.Utils
@@ -148,7 +149,8 @@ namespace Lanlara.Utils
      									request = webRequest,
      									config = requestInfo.Config
      								};
-					requestState.request.BeginGetResponse(RespCallback, requestState);
+					IAsyncResult asyncResult = requestState.request.BeginGetResponse(RespCallback, requestState);
+					ThreadPool.RegisterWaitForSingleObject(asyncResult.AsyncWaitHandle, TimeoutCallback, requestState.request, Timeout, true);
 					if (OnRequest != null)
 					{
 						try
@@ -163,7 +165,17 @@ namespace Lanlara.Utils
 				}
 				else
 				{
-					var httpResp = (HttpWebResponse)webRequest.GetResponse();
+					HttpWebResponse httpResp;
+					try
+					{
+						httpResp = (HttpWebResponse)webRequest.GetResponse();
+					}
+					catch (WebException ex)
+					{
+						LogException(ex);
+						RaiseResponseError(requestInfo.Config, webRequest, ex);
+						return;
+					}
 					if (OnRequest != null)
 					{
 						try
@@ -225,6 +237,10 @@ namespace Lanlara.Utils
 				                         urlStr));
 				if (IsAsync)
 				{
+					if (requestData == null)
+					{
+						requestData = new byte[0];
+					}
 					if (requestData != null)
 					{
 						webRequest.ContentLength = requestData.Length;
@@ -257,7 +273,17 @@ namespace Lanlara.Utils
 							LogException(ex);
 						}
 					}
-					var httpResp = (HttpWebResponse)webRequest.GetResponse();
+					HttpWebResponse httpResp;
+					try
+					{
+						httpResp = (HttpWebResponse)webRequest.GetResponse();
+					}
+					catch (WebException ex)
+					{
+						LogException(ex);
+						RaiseResponseError(requestInfo.Config, webRequest, ex);
+						return;
+					}
 					RespCallbackHelper(requestInfo.Config, webRequest, httpResp);
 				}
 			}
@@ -282,7 +308,8 @@ namespace Lanlara.Utils
 											request = requestState.request,
 											config = requestState.config
 										};
-				requestState.request.BeginGetResponse(RespCallback, requestState);
+				IAsyncResult asyncResult = requestState.request.BeginGetResponse(RespCallback, requestState);
+				ThreadPool.RegisterWaitForSingleObject(asyncResult.AsyncWaitHandle, TimeoutCallback, requestState.request, Timeout, true);
 			}
 			catch (Exception ex)
 			{
@@ -304,9 +331,10 @@ namespace Lanlara.Utils
 
 		private void RespCallback(IAsyncResult asynchronousResult)
 		{
+			RequestState requestState = null;
 			try
 			{
-				var requestState = (RequestState)asynchronousResult.AsyncState;
+				requestState = (RequestState)asynchronousResult.AsyncState;
 				WebRequest webRequest = requestState.request;
 				var httpResp = (HttpWebResponse)webRequest.EndGetResponse(asynchronousResult);
 				RespCallbackHelper(requestState.config, webRequest, httpResp);
@@ -314,6 +342,40 @@ namespace Lanlara.Utils
 			catch (Exception ex)
 			{
 				LogException(ex);
+				if (requestState != null)
+				{
+					RaiseResponseError(requestState.config, requestState.request, ex);
+				}
+			}
+		}
+
+		private static void TimeoutCallback(object state, bool timedOut)
+		{
+			if (timedOut)
+			{
+				((WebRequest)state).Abort();
+			}
+		}
+
+		private void RaiseResponseError(object config, WebRequest webRequest, Exception ex)
+		{
+			var webEx = ex as WebException;
+			var httpResp = webEx != null ? webEx.Response as HttpWebResponse : null;
+			HttpStatusCode responseCode = httpResp != null ? httpResp.StatusCode : HttpStatusCode.Unused;
+			if (httpResp != null)
+			{
+				httpResp.Close();
+			}
+			if (OnResponse != null)
+			{
+				try
+				{
+					OnResponse(config, responseCode, null, ex.Message);
+				}
+				catch (Exception e)
+				{
+					LogException(e);
+				}
 			}
 		}
 
