@@ -342,8 +342,8 @@ namespace Lanlara.Xml
 				OwnerDocument.BeforeEvent(args);
 
 			int indexNewChild = children.IndexOf(newChild);
-			if (indexNewChild != -1)
-				children.RemoveAt(indexNewChild);
+			if (indexNewChild != -1 && indexNewChild < indexRefChild)
+				indexRefChild--;
 			if (newChild.ParentNode != null)
 				newChild.ParentNode.RemoveChild(newChild);
 
@@ -752,6 +752,8 @@ namespace Lanlara.Xml
 
 					default:
 						//No action to be taken
+						if (curNode == null)
+							goto case XmlNodeType.Comment;
 						if (parentNode != null)
 						{
 							parentNode.AppendChild(curNode);
