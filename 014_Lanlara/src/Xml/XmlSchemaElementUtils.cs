@@ -3,6 +3,7 @@ namespace Lanlara.XMl
 	using System;
 	using System.Collections;
 	using System.Collections.Generic;
+	using System.Linq;
 	using System.Xml;
 	using System.Xml.Schema;
 	using Lanlara.Xml;
@@ -394,7 +395,7 @@ namespace Lanlara.XMl
 			if (!string.IsNullOrEmpty(anchorRef))
 			{
 				XmlSchema schemaRoot = GetSchemaRoot(nodeSchema);
-				XmlSchemaElement root = schemaRoot != null ? (XmlSchemaElement)schemaRoot.Items[0] : null;
+				XmlSchemaElement root = schemaRoot != null ? schemaRoot.Items.OfType<XmlSchemaElement>().FirstOrDefault() : null;
 				XmlSchemaElement xseAnchor = GetSchemaChild(root, anchorRef);
 				
 				return GetSchemaParent(xseAnchor);
@@ -908,7 +909,8 @@ namespace Lanlara.XMl
 				{
 					if (columns[i] == "..")
 					{
-						parent = GetSchemaParent(parent);
+						parent = GetSchemaParent(child ?? parent);
+						child = parent;
 						children = GetSchemaChildren(parent);
 						continue;
 					}
