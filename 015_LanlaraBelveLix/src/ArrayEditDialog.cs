@@ -227,7 +227,7 @@ namespace Lanlara.BelveLix
                     }
                     break;
                 case ArrayEditDialogType.BCD:
-                    string label = e.Label;
+                    string label = e.Label.Length > this.maxElemLength ? e.Label.Substring(0, this.maxElemLength) : e.Label;
                     // Short BCD input is left-padded with zeros to the full width, e.g. "12" with
                     // a limit of 6 becomes "000012". A label one shorter than the limit is not
                     // padded here.
