@@ -283,11 +283,11 @@ namespace Lanlara.BelveLix {
 
                         XmlNodeCM fileNameNode = XmlWithSchemaDocument.GetChildByName(bestNode, "FileName");
                         newInstallationBlock = GetBlockForInstallation(fileNameNode, installationFileRootFolderPath, true, response);
+                        res = CheckSoftOSResult.Failed;
                         if (newInstallationBlock != null) {
                             string destSoftFilename = destFolderBase + Path.GetFileName(newInstallationBlock.fileName);
                             // Success is set only after the copy. If the source file is missing,
-                            // res keeps the value left by the last node checked, while
-                            // newInstallationBlock still points at the temp path.
+                            // res stays Failed and newInstallationBlock is cleared.
                             if (File.Exists(newInstallationBlock.fileName)) {
                                 File.Copy(newInstallationBlock.fileName, destSoftFilename, true);
                                 res = CheckSoftOSResult.Success;
@@ -300,15 +300,19 @@ namespace Lanlara.BelveLix {
                                     bestInfo.installType ?? "", bestInfo.signType ?? "");
                                 LogRoute.Log.Write(foundMessage, LogRoute.Log.LogLevel.Information);
                                 FirePrintMessage(foundMessage);
+                            } else {
+                                newInstallationBlock = null;
                             }
                         }
                     }
                 }
             }
             catch (Exception ex) {
-                // Any exception is logged and swallowed. The result then stays at whatever value
-                // it had reached, and the out values may already be partly set.
+                // Any exception is logged and swallowed. The result then becomes Failed with no
+                // installation block, though reqOSVersions may already be partly set.
                 LogRoute.Log.Write(ex);
+                res = CheckSoftOSResult.Failed;
+                newInstallationBlock = null;
             }
             finally {
                 // Runs even after an exception, so the temp package files never outlive the call.
