@@ -405,7 +405,8 @@ namespace Lanlara.BelveLix
       );
       // Any stale copy of the response in the terminal folder is removed before reading, so a
       // previous run's file is never mistaken for this one.
-      File.Delete(Path.Combine(manifestPath,Path.GetFileName(fileName)));
+      if (Directory.Exists(manifestPath))
+        File.Delete(Path.Combine(manifestPath,Path.GetFileName(fileName)));
       try
       {
         // A missing or unreadable response yields null; callers must accept a null manifest, and
