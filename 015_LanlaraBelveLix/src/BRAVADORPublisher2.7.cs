@@ -143,9 +143,11 @@ namespace Lanlara.BelveLix
         string configPublishFolder = PublishPluginSettingsApp.ConfigPublishFolder + '\\' +
                                      (separateFolder ? terminalId + '\\' : "");
 
-        // Slashes are normalised and leading backslashes removed, so a rooted path like
-        // "\\server\share\x" loses its leading backslashes and is then treated as relative.
-        fileName = fileName.Replace('/', '\\').TrimStart(new []{'\\'});
+        // Slashes are normalised and leading backslashes removed, except for a network path like
+        // "\\server\share\x", which keeps them and stays rooted.
+        fileName = fileName.Replace('/', '\\');
+        if (!fileName.StartsWith("\\\\", StringComparison.Ordinal))
+          fileName = fileName.TrimStart(new []{'\\'});
         bool generatePKCS7Flag = false;
 
         // Rooted names with a directory keep their own folder; anything else is resolved against
@@ -183,13 +185,13 @@ namespace Lanlara.BelveLix
           BRAVADORHelpers.ParsePluginParameters(doc.GetSchemaElement(terminalNode), pluginParameters);
           // Проверяем в основном манифесте флаг необходимости перезагрузки после установки
           string mainManifestName = terminalId + ".mnf";
-          // The main manifest is read from a subfolder named after the terminal, while the FTP
-          // download and later regeneration use pkcs7Folder directly.
-          string mainManifestPath = pkcs7Folder + '\\' + terminalId + "\\" + mainManifestName;
+          // The main manifest is read from pkcs7Folder, the same folder the FTP download and later
+          // regeneration use.
+          string mainManifestPath = pkcs7Folder + '\\' + mainManifestName;
           bool reconnectAfterRestart = false;
           if (File.Exists(mainManifestPath))
           {
-            Manifest mainManifest = new Manifest(pkcs7Folder + '\\' + terminalId + "\\" + mainManifestName);
+            Manifest mainManifest = new Manifest(mainManifestPath);
             foreach (BlockManifest blockManifest in mainManifest.Blocks)
             {
               string reconnectAfterRestartFlag = blockManifest.FindAdditionalFlag("ReconnectAfterRestart");
