@@ -101,7 +101,7 @@ namespace Lanlara.BelveLix
 						if (isEmptyZipParts[partFile]) blockManifest.version = isEmptyZipParts[partFile].ToString();
 
 						newManifest.Blocks.Add(blockManifest);
-						otherFiles.Add(newFileName);
+						otherFiles.Add(partFile);
 					}
 				}
 			}
