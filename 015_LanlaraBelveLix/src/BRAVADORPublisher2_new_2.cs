@@ -667,6 +667,7 @@ namespace Lanlara.BelveLix
 			catch (Exception ex)
 			{
 				Log.Write(ex);
+				partFileName = null;
 			}
 			return partFileName;
 		}
@@ -728,9 +729,9 @@ namespace Lanlara.BelveLix
 					{
 						archiveFileName = softFileName;
 					}
-					// The part is extracted into tempFolder as given, even when it is null and the
-					// default folder held the archive.
-					partFileName = ExtractPartFromSoftArchive(archiveFileName, response, out isLastPart, tempFolder);
+					// The part is extracted into tempFolder, or into the default folder when none
+					// was given.
+					partFileName = ExtractPartFromSoftArchive(archiveFileName, response, out isLastPart, string.IsNullOrEmpty(tempFolder) ? defaultTempFolder : tempFolder);
 					if (Settings.Storage == Settings.StorageType.Database && !storeFilesOnDisk && !string.IsNullOrEmpty(archiveFileName) && !string.IsNullOrEmpty(defaultTempFolder))
 					{
 						File.Delete(archiveFileName);
