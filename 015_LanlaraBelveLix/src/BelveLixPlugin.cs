@@ -385,7 +385,7 @@ namespace Lanlara.BelveLix
                         }
                         // The duplicate command is offered only for a single selected node, since
                         // the dialog works on one node.
-                        if (dublicateNodeModifiedDialog && multiTreeView.SelectedNodes.Count == 1)
+                        if (dublicateNodeModifiedDialog && multiTreeView != null && multiTreeView.SelectedNodes.Count == 1)
                         {
                             popupMenu.Items.Add(new ToolStripSeparator());
 
