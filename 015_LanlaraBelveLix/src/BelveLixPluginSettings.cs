@@ -49,8 +49,8 @@ namespace Lanlara.BelveLix
             TerminalReportCSVDelimiter = ";";
             TerminalReportMultinodeDelimiter = ",";
             TerminalReportPageNodeSize = 400;
-            // Load runs the first time any member of the class is touched. If it throws here, such
-            // as on a bad page size, the runtime wraps it in a TypeInitializationException and the
+            // Load runs the first time any member of the class is touched. If it throws here, the
+            // runtime wraps it in a TypeInitializationException and the
             // class stays unusable for the rest of the process.
             Load();
         }
@@ -118,9 +118,11 @@ namespace Lanlara.BelveLix
                             TerminalReportMultinodeDelimiter = childNode.InnerText;
                             break;
                         case TERMINAL_REPORT_PAGE_NODE_SIZE:
-                            // Text that is not an integer, such as an empty element, throws
-                            // FormatException and stops the remaining elements from being read.
-                            TerminalReportPageNodeSize = Convert.ToInt32(childNode.InnerText);
+                            // Text that is not an integer, such as an empty element, leaves the
+                            // current value in place and the remaining elements are still read.
+                            int pageNodeSize;
+                            if (int.TryParse(childNode.InnerText, out pageNodeSize))
+                                TerminalReportPageNodeSize = pageNodeSize;
                             break;
                     }
                 }
@@ -171,7 +173,7 @@ namespace Lanlara.BelveLix
             setting.Node.FirstChild.AppendChild(node);
 
             node = doc.CreateElement(TERMINAL_REPORT_PAGE_NODE_SIZE);
-            // Written with ToString so that Load's Convert.ToInt32 can parse it back.
+            // Written with ToString so that Load's int.TryParse can parse it back.
             node.InnerText = TerminalReportPageNodeSize.ToString();
             setting.Node.FirstChild.AppendChild(node);
 
