@@ -28,6 +28,7 @@ namespace Lanlara.BelveLix
         private XmlWithSchemaDocument document;
         private XmlNodeCM node;
         private bool processEvents = true;
+        private bool missingFieldWarned;
 
         private IContainer components;
         private NDecorator nDecorator1;
@@ -140,10 +141,11 @@ namespace Lanlara.BelveLix
 
                 // Warns which field is missing but still computes a hash from the partial data,
                 // which then will not match the expected check value.
-                if (node != null && !string.IsNullOrEmpty(key))
+                if (node != null && !string.IsNullOrEmpty(key) && !missingFieldWarned)
                 {
                     if (string.IsNullOrEmpty(rid) || string.IsNullOrEmpty(index) || string.IsNullOrEmpty(exponent))
                     {
+                        missingFieldWarned = true;
                         string name = "";
                         if (string.IsNullOrEmpty(rid))
                             name = XmlWithSchemaDocument.GetCaptionOrName(document.GetSchemaElement(ridNode), false);
