@@ -353,8 +353,7 @@ namespace Lanlara.BelveLix.Helpers
 
         /// <summary>
         /// Saves to fileName, which is provided by the base type, then closes the workbook and
-        /// quits Excel. If SaveAs throws, Close and Quit are skipped and the Excel process stays
-        /// running.
+        /// quits Excel. Close and Quit run even if SaveAs throws.
         /// </summary>
         protected override bool DoClose()
         {
@@ -363,16 +362,21 @@ namespace Lanlara.BelveLix.Helpers
             {
                 // Missing.Value leaves every optional SaveAs argument at Excel's default, so the
                 // file format follows Excel's default handling of the file name.
-                sheet.SaveAs(fileName,
-                     Missing.Value, Missing.Value, Missing.Value,
-                     Missing.Value, Missing.Value, Missing.Value,
-                     Missing.Value, Missing.Value, Missing.Value);
-
-                // The workbook is closed before Quit. Once it has been saved, Excel does not need
-                // to prompt about unsaved changes.
-                wb.Close(Missing.Value, Missing.Value, Missing.Value);
-                // Quit ends the Excel instance started in DoOpen.
-                excel.Quit();
+                try
+                {
+                    sheet.SaveAs(fileName,
+                         Missing.Value, Missing.Value, Missing.Value,
+                         Missing.Value, Missing.Value, Missing.Value,
+                         Missing.Value, Missing.Value, Missing.Value);
+                }
+                finally
+                {
+                    // The workbook is closed before Quit without saving again, so Excel does not
+                    // prompt about unsaved changes.
+                    wb.Close(false, Missing.Value, Missing.Value);
+                    // Quit ends the Excel instance started in DoOpen.
+                    excel.Quit();
+                }
 
                 result = true;
             }
