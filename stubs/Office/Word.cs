@@ -28,6 +28,11 @@ namespace Microsoft.Office.Interop.Word
         wdBlue = 2
     }
 
+    public enum WdSaveOptions
+    {
+        wdDoNotSaveChanges = 0
+    }
+
     /// <summary>
     /// A Word instance: its documents and the selection, which types into the last document made.
     /// </summary>

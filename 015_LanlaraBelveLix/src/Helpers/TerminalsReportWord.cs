@@ -78,16 +78,35 @@ namespace Lanlara.BelveLix.Helpers
 					ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing,
 					ref missing, ref missing);
 
-				//Cleanup
-				object missingobj = System.Reflection.Missing.Value;
-				document.Close(ref missingobj, ref missingobj, ref missingobj);
-				word.Quit(ref missingobj, ref missingobj, ref missingobj);
-
 				result = true;
 			}
 			catch (Exception e)
 			{
 				Lanlara.LogRoute.Log.Write(e);
+			}
+			finally
+			{
+				//Cleanup
+				object missingobj = System.Reflection.Missing.Value;
+				object doNotSave = Word.WdSaveOptions.wdDoNotSaveChanges;
+				try
+				{
+					document.Close(ref doNotSave, ref missingobj, ref missingobj);
+				}
+				catch (Exception e)
+				{
+					result = false;
+					Lanlara.LogRoute.Log.Write(e);
+				}
+				try
+				{
+					word.Quit(ref doNotSave, ref missingobj, ref missingobj);
+				}
+				catch (Exception e)
+				{
+					result = false;
+					Lanlara.LogRoute.Log.Write(e);
+				}
 			}
 
 			return result;
