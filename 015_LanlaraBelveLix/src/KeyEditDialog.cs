@@ -199,11 +199,9 @@ namespace Lanlara.BelveLix
 			string text = textBox.Text;
 			int errIndex = CheckInputString(text);
 			int ind = textBox.SelectionStart;
-			// A space two places before the caret keeps the caret where it is; otherwise it moves
-			// one place to the right.
-			bool space = ind > 1 ? textBox.Text[ind - 2] == (char)' ' : false;
+			// The caret is put back where it was after the text is written back.
 			textBox.Text = text;
-			textBox.SelectionStart = ind + (space ? 0 : 1);
+			textBox.SelectionStart = ind;
 			// OK stays disabled while any box holds an invalid character or no check value can be
 			// computed.
 			if (errIndex != -1)
