@@ -197,7 +197,7 @@ namespace Lanlara.BelveLix.Models
                 {
                     // For a root-level ini this is empty, and the file names are then used as they
                     // are.
-                    var iniPath = Path.GetDirectoryName(needBlock.Key);
+                    var iniPath = (Path.GetDirectoryName(needBlock.Key) ?? string.Empty).Replace(Path.DirectorySeparatorChar, '/');
                     foreach (var blockLine in needBlock.Value.BlockLines)
                     {
                         if (blockLine.Key != modelForProcess)
