@@ -527,8 +527,8 @@ namespace Lanlara.BelveLix
 
             #region public getters
             /// <summary>
-            /// XML counterpart of GetText. Names and values are written without escaping, so the
-            /// output is well-formed only when they contain no XML special characters.
+            /// XML counterpart of GetText. Names and values are escaped, so XML special characters
+            /// in them keep the output well-formed.
             /// </summary>
             public string GetRowXML()
             {
@@ -536,7 +536,7 @@ namespace Lanlara.BelveLix
 
                 if (Result != null)
                 {
-                    sb.AppendFormat("<param name=\"{0}\">\n", ParameterName);
+                    sb.AppendFormat("<param name=\"{0}\">\n", System.Security.SecurityElement.Escape(ParameterName));
                     sb.AppendFormat("\t<value>{0}</value>\n", (Result == true) ? Messages.Get("Yes") : Messages.Get("No"));
                     sb.Append("</param>\n");
                     return sb.ToString();
@@ -545,14 +545,14 @@ namespace Lanlara.BelveLix
                 // param element would follow.
                 if (Count != null)
                 {
-                    sb.AppendFormat("<param name=\"{0}\">\n", ParameterName);
+                    sb.AppendFormat("<param name=\"{0}\">\n", System.Security.SecurityElement.Escape(ParameterName));
                     sb.AppendFormat("\t<value>{0}</value>\n", Count.Value.ToString());
                     sb.Append("</param>\n");
                 }
                 if (Value != null)
                 {
                     string[] tmp = Value.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-                    sb.AppendFormat("<param name=\"{0}\">\n", ParameterName);
+                    sb.AppendFormat("<param name=\"{0}\">\n", System.Security.SecurityElement.Escape(ParameterName));
                     if (LinkedParameter != null)
                     {
                         if (LinkedParameter.ParameterType == ParameterAutoReportType.GetValue)
@@ -561,11 +561,11 @@ namespace Lanlara.BelveLix
                             for (int i = 0; i < tmp.Length; i++)
                             {
                                 sb.Append("\t");
-                                sb.AppendFormat("<value>{0}</value>\n", tmp[i]);
+                                sb.AppendFormat("<value>{0}</value>\n", System.Security.SecurityElement.Escape(tmp[i]));
                                 sb.Append("\t");
-                                sb.AppendFormat("<linked name=\"{0}\">\n", LinkedParameter.ParameterName);
+                                sb.AppendFormat("<linked name=\"{0}\">\n", System.Security.SecurityElement.Escape(LinkedParameter.ParameterName));
                                 sb.Append("\t");
-                                sb.AppendFormat("\t<value>{0}</value>\n", (i < listVal.Length) ? listVal[i] : Messages.Get("Missed_BRAVADOR"));
+                                sb.AppendFormat("\t<value>{0}</value>\n", System.Security.SecurityElement.Escape((i < listVal.Length) ? listVal[i] : Messages.Get("Missed_BRAVADOR")));
                                 sb.Append("\t");
                                 sb.AppendLine("</linked>");
                             }
@@ -574,7 +574,7 @@ namespace Lanlara.BelveLix
                         {
                             foreach (string s in tmp)
                             {
-                                sb.AppendFormat("\t<value>{0}</value>\n", s);
+                                sb.AppendFormat("\t<value>{0}</value>\n", System.Security.SecurityElement.Escape(s));
                             }
                             sb.AppendLine("<linked>");
                             sb.Append(LinkedParameter.GetRowXML());
@@ -587,7 +587,7 @@ namespace Lanlara.BelveLix
                         {
                             foreach (string s in tmp)
                             {
-                                sb.AppendFormat("\t<value>{0}</value>\n", s);
+                                sb.AppendFormat("\t<value>{0}</value>\n", System.Security.SecurityElement.Escape(s));
                             }
                         }
                         else
@@ -595,7 +595,7 @@ namespace Lanlara.BelveLix
                             // With no values, the opening tag already written is discarded and
                             // replaced by one param holding the "missing" text.
                             sb.Clear();
-                            sb.AppendFormat("<param name=\"{0}\">\n", ParameterName);
+                            sb.AppendFormat("<param name=\"{0}\">\n", System.Security.SecurityElement.Escape(ParameterName));
                             sb.AppendFormat("\t<value>{0}</value>\n", Messages.Get("Missed_BRAVADOR"));
                             sb.AppendFormat("</param>\n");
                             return sb.ToString();
@@ -936,11 +936,11 @@ namespace Lanlara.BelveLix
                         ++rowIndexString;
                         if (++rowIndexString % 100 == 0) progress.Progress_Step(Messages.Get("Progress_Export"), rowIndexString, jobId);
                     }
-                    success = true;
                     // With every optional argument missing, the format follows the Excel defaults,
                     // not necessarily the extension of fileName.
                     workSheet.SaveAs(fileName, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                     workBook.Close(System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
+                    success = true;
                     Lanlara.LogRoute.Log.Write(string.Format(Messages.Get("LogReportsExportedToFile"), fileName));
                 }
             }
