@@ -10,7 +10,8 @@ namespace Lanlara.BelveLix.Versions
 		public SBIVersion(string version) : base(version)
         {
             // Underscores are taken as dots, e.g. "1_2_3" is parsed as 1.2.3.
-            Version = new Version(version.Replace('_', '.'));
+            Version parsed;
+            Version = Version.TryParse(version.Replace('_', '.'), out parsed) ? parsed : null;
         }
 
 		public override int CompareTo(VersionBase other)
