@@ -68,9 +68,9 @@ namespace Lanlara.BelveLix.Versions
                 if (otherVersion != null)
                 {
                     // An all-in-one version ranks above any version that is not.
-                    if (IsAllInOneVersion() && !otherVersion.IsAllInOneVersion())
+                    if (IsAllInOneVersion() != otherVersion.IsAllInOneVersion())
                     {
-                        return 1;
+                        return IsAllInOneVersion() ? 1 : -1;
                     }
                     // When the other version is all-in-one, the versions are compared only if
                     // their two prefixes match; otherwise they count as equal. Hardware definition
