@@ -889,7 +889,8 @@ namespace Lanlara.PublishLibrary {
           return true;
         else if (!ReferenceEquals(r1, null) && !ReferenceEquals(r2, null) && r1.Count == r2.Count) {
           foreach (string k in r1.Keys) {
-            if (r1[k] != r2[k])
+            UploadFileInfo v2;
+            if (!r2.TryGetValue(k, out v2) || r1[k] != v2)
               return false;
           }
           return true;
