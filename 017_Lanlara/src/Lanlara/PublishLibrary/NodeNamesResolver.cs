@@ -78,7 +78,7 @@ namespace Lanlara.PublishLibrary
         public XmlNodeCM FindTerminalNode(string terminalId, XmlNodeCM terminalsNode, DocumentProxy doc)
         {
             if (doc.GetSchemaElement(terminalsNode) == null)
-                terminalsNode = doc.Xml == null ? null : XmlWithSchemaDocument.GetDictionary(doc.Xml, terminalsNode.Name);
+                terminalsNode = doc.Xml == null ? null : XmlWithSchemaDocument.GetDictionary(doc.Xml, terminalsNodeName);
 
             if (terminalsNode != null && terminalsNode.HasChildNodes)
             {
