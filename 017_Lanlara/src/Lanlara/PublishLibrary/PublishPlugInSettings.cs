@@ -843,6 +843,14 @@ namespace Lanlara.PublishLibrary
             temp.InnerText = IsBackupRecords.ToString();
             publishPluginSettings.Node.FirstChild.AppendChild(temp);
 
+            temp = xd.CreateElement(IS_USE_RECORDS_CACHE);
+            temp.InnerText = IsUseRecordsCache.ToString();
+            publishPluginSettings.Node.FirstChild.AppendChild(temp);
+
+            temp = xd.CreateElement(RECORDS_CACHE_SIZE);
+            temp.InnerText = RecordsCacheSize.ToString();
+            publishPluginSettings.Node.FirstChild.AppendChild(temp);
+
             // The DSN block goes in at this position among the elements. LoadParameters matches by
             // name, so the order of elements does not affect reading.
             SaveAdditionalDSNs(xd, publishPluginSettings.Node.FirstChild);
