@@ -153,8 +153,8 @@ namespace xTag
         }
 
         /// <summary>
-        /// Replaces data with the file contents and adds the listed names to the maps. id is not
-        /// restored, so numbering restarts from its current value.
+        /// Replaces data with the file contents and adds the listed names to the maps. id is
+        /// advanced to the latest loaded code, so numbering continues after it.
         /// </summary>
         internal static void Load()
         {
@@ -199,6 +199,7 @@ namespace xTag
                                     {
                                         mapS2N[line] = id;
                                         mapN2S[id] = line;
+                                        if ((ushort)id > (ushort)XManifest.id) XManifest.id = id;
                                     }
                                 }
                             }
