@@ -2779,6 +2779,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                     }
                     neededFiles.AddRange(CleanFolderHelper(folder, getTerminalIDs, addedFiles));
                 }
+                neededFiles.RemoveAll(addedFiles.Contains);
 
                 var excludeFilesFromCleanPublish = !string.IsNullOrEmpty(PublishPluginSettings.ExcludeFilesFromCleanPublishFolder) ? PublishPluginSettings.ExcludeFilesFromCleanPublishFolder.Split(',', ';') : null;
                 if (stopEvent.WaitOne(0, false))
