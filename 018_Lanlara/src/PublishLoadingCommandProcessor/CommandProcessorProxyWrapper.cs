@@ -131,6 +131,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
             catch (Exception ex)
             {
                 Log.Write(ex);
+                throw;
             }
         }
 
