@@ -528,6 +528,8 @@ namespace Lanlara.PublishPlugIn
 				catch (Exception ex)
 				{
 					Lanlara.LogRoute.Log.Write(ex);
+					MessagesGUI.DisplayError(ex);
+					this.DialogResult = DialogResult.Cancel;
 				}
 			}
 			// Runs whether or not anything was saved, because OK closes the dialog.
