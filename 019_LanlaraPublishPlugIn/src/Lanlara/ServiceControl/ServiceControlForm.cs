@@ -1050,11 +1050,10 @@ namespace Lanlara.ServiceControl
 						pair.Value.SavedIsAutostart != autoStartCheckBox.Checked ||
 						pair.Value.SavedIsLocalSystem != localSystemCheckBox.Checked)
 					{
-						// Reverts with an empty password: isPasswordChanged selects the password
-						// argument, so a non-local-system revert passes null when the flag is
-						// false (keeps the stored password) and an empty string when it is true.
+						// Reverts without a password: a non-local-system revert passes null
+						// whatever the state of isPasswordChanged, so the stored password is kept.
 						ChangeServiceAccout(pair.Value,
-							pair.Value.SavedLogin, "",
+							pair.Value.SavedLogin, null,
 							pair.Value.SavedIsAutostart, pair.Value.SavedIsLocalSystem);
 					}
 				}
