@@ -904,7 +904,7 @@ namespace Lanlara.PublishPlugIn
                         XmlWithSchemaDocument doc = Plugin.LoadNodeAndCreateDocument(XmlWithSchemaDocument.GetRecordAnchor(node));
                         return new DocumentProxy(doc);
                     }
-                    if (selectedTerminals.Count > 0)
+                    if (selectedTerminals != null && selectedTerminals.Count > 0)
                     {
                         XmlWithSchemaDocument toLoadDoc = Plugin.LoadNodeAndCreateDocument(
                             XmlWithSchemaDocument.GetRecordAnchor(selectedTerminals[0]));
