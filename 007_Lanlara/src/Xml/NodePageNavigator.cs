@@ -390,17 +390,16 @@ namespace Lanlara.Xml
 		}
 
 		/// <summary>
-		/// Enter only records the typed number when it lies within the spinner's range. A
-		/// non-number parses to 0, which is accepted when Minimum is 0. The page itself changes
-		/// later, in ValueChanged.
+		/// Enter only records the typed number when it lies within the spinner's range. Text that
+		/// is not an integer is ignored. The page itself changes later, in ValueChanged.
 		/// </summary>
 		private void currentPageNumericUpDown_KeyDown(object sender, KeyEventArgs e)
 		{
 			if (e.KeyCode == Keys.Return)
 			{
 				int temp;
-				Int32.TryParse(textBox.Text, out temp);
-				if (temp >= currentPageNumericUpDown.Minimum && temp <= currentPageNumericUpDown.Maximum)
+				if (Int32.TryParse(textBox.Text, out temp) &&
+					temp >= currentPageNumericUpDown.Minimum && temp <= currentPageNumericUpDown.Maximum)
 					textValue = textBox.Text;
 			}
 		}
