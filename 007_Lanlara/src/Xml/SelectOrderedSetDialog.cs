@@ -773,6 +773,7 @@ namespace Lanlara.Xml
             catch(Exception e)
             {
                 Log.Write(e);
+                throw;
             }
         }
 
