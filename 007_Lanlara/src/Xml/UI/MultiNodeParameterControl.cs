@@ -639,21 +639,21 @@ namespace Lanlara.Xml.UI
 			if (sender is NDateTimePicker)
 			{
 				var control = sender as NDateTimePicker;
-				// The text sent for dates uses the current culture's short formats ("T", "d",
-				// "g"), not the XML schema lexical form.
+				// The text sent for dates uses the XML schema lexical form, independent of the
+				// current culture.
 				XmlTypeCode typeCode = this.ParameterSchema.SchemaType == null ? this.ParameterSchema.ElementSchemaType.TypeCode : this.ParameterSchema.SchemaType.TypeCode;
 				switch (typeCode)
 				{
 					case XmlTypeCode.Time:
 						DateTime time = control.Value;
-						text = time.ToString("T");
+						text = XmlConvert.ToString(time, "HH:mm:ss");
 						break;
 					case XmlTypeCode.Date:
 						DateTime date = control.Value;
-						text = date.ToString("d");
+						text = XmlConvert.ToString(date, "yyyy-MM-dd");
 						break;
 					case XmlTypeCode.DateTime:
-						text = control.Value.ToString("g");
+						text = XmlConvert.ToString(control.Value, "yyyy-MM-ddTHH:mm:ss");
 						break;
 					default:
 						break;
