@@ -77,7 +77,11 @@ namespace Lanlara.Xml.UI
                 if (!XmlWithSchemaDocument.IsContainOnlyFakeRefCollectionElement(parameterNode))
                 {
                     foreach (XmlNodeCM node in parameterNode.ChildNodes)
-                        referencesListBox.Items.Add(document.GetNodeUINameInternal(node, document.GetSchemaElement(node), false, null));
+                    {
+                        NListBoxItem item = new NListBoxItem(document.GetNodeUINameInternal(node, document.GetSchemaElement(node), false, null));
+                        item.Tag = node;
+                        referencesListBox.Items.Add(item);
+                    }
                     if (referencesListBox.Items.Count > 0)
                         referencesListBox.SelectedIndex = 0;
                 }
@@ -297,7 +301,8 @@ namespace Lanlara.Xml.UI
                     return node;
                 }
 
-                XmlNodeCM selectedNode = (XmlNodeCM)referencesListBox.SelectedItem;
+                NListBoxItem listItem = referencesListBox.SelectedItem as NListBoxItem;
+                XmlNodeCM selectedNode = listItem != null ? listItem.Tag as XmlNodeCM : null;
                 return selectedNode;
             }
         }
