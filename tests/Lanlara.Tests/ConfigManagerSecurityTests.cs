@@ -319,6 +319,27 @@ namespace Lanlara.Tests
             Assert.True(security.LoginAs("ivan", "Moscow2024", null));
         }
 
+        /// <summary>
+        /// The change-password dialog the log-in opens, for a user who keeps a password history:
+        /// the password in use is refused as the new one, like those before it.
+        /// </summary>
+        [Fact]
+        public void ChangePasswordDialogRefusesThePasswordInUseWhenAHistoryIsKept()
+        {
+            ConfigManagerSecurity security = CreateOperator("Secret12");
+            ConfigManagerUser user = security.GetUser("ivan");
+            user.AllowChangePassword = true;
+            user.LastPasswordsCount = 3;
+            using (ChangePassword dialog = new ChangePassword(user, true, 30, false))
+            {
+                dialog.Show();
+                foreach (string box in new[] { "oldPassword", "newPassword", "newPasswordAgain" })
+                    ((TextBoxWithPrompt)dialog.Controls.Find(box, true)[0]).SetText("Secret12");
+                ((Button)dialog.Controls.Find("ok", true)[0]).PerformClick();
+                Assert.NotEqual(DialogResult.OK, dialog.DialogResult);
+            }
+        }
+
         [Fact]
         public void FileModeAuditLogKeepsEveryRow()
         {
