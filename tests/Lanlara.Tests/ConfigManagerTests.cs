@@ -634,6 +634,23 @@ namespace Lanlara.Tests
         }
 
         /// <summary>
+        /// The multiple edit of a date field reports the stored date in the schema's form.
+        /// </summary>
+        [Fact]
+        public void MultipleEditReportsADateInTheSchemasForm()
+        {
+            XmlWithSchemaDocument doc = FileDocument(
+                SampleText("Sample.xsd", GroupField, GroupField + "<xs:element name=\"Installed\" type=\"xs:date\" />"),
+                SampleText("Sample.xml", "<Group AnchorRef=\"1001\" />", "<Group AnchorRef=\"1001\" /><Installed>2024-03-04</Installed>"));
+            XmlNodeCM installed = XmlWithSchemaDocument.GetNode(Terminal(doc, "T1"), "Installed");
+            using (MultiNodesParametersSetControl panel = new MultiNodesParametersSetControl())
+            {
+                panel.Add(doc, doc.GetSchemaElement(installed), installed);
+                Assert.Equal("2024-03-04", panel.NodesAndValues[installed].Second);
+            }
+        }
+
+        /// <summary>
         /// The bit mask editor of a document with no schema path and no open database reads its
         /// definition file beside the program's assembly.
         /// </summary>
@@ -769,7 +786,9 @@ namespace Lanlara.Tests
 
         /// <summary>
         /// The publishing form of a table whose column type has a pattern beside its enumerations, and of
-        /// a multiple enumeration whose value has a name and a published code.
+        /// a multiple enumeration whose value has a name and a published code; of a date stored in the
+        /// saving format, which the display format, its day and month the other way round, also reads;
+        /// and of a table whose types carry no flags.
         /// </summary>
         [Fact]
         public void ConvertersPublishTheColumnsOfTheEnumerationsAndTheCodeOfAStoredValue()
@@ -778,6 +797,7 @@ namespace Lanlara.Tests
                 SampleText("Sample.xsd", "<xs:simpleType name=\"PortType\">",
                     "<xs:simpleType name=\"RowType\" Lanlara:SaveAsHex=\"false\"><xs:restriction base=\"xs:string\"><xs:enumeration value=\"1\" /></xs:restriction></xs:simpleType>"
                     + "<xs:simpleType name=\"ColumnType\" Lanlara:SaveAsHex=\"false\"><xs:restriction base=\"xs:string\"><xs:pattern value=\"[0-9]\" /><xs:enumeration value=\"1\" /><xs:enumeration value=\"2\" /></xs:restriction></xs:simpleType>"
+                    + "<xs:simpleType name=\"CodeType\"><xs:restriction base=\"xs:string\"><xs:enumeration value=\"1\" /></xs:restriction></xs:simpleType>"
                     + "<xs:simpleType name=\"KindType\"><xs:restriction base=\"xs:string\"><xs:enumeration value=\"A\" Lanlara:Name=\"Alpha\" Lanlara:PublishEnumValue=\"10\" /><xs:enumeration value=\"B\" /></xs:restriction></xs:simpleType>"
                     + "<xs:simpleType name=\"PortType\">"),
                 SampleText("Sample.xml"));
@@ -791,6 +811,8 @@ namespace Lanlara.Tests
             };
             Assert.Equal("0002" + "0001" + "000101" + "000200", converter("TableRadioSelectConverter", "RowType|ColumnType").ConvertValueToPublishing("1#1^True#2^False#|"));
             Assert.Equal("10;B;", converter("MultipleEnumValueConverter", "enum|KindType").ConvertValueToPublishing("A;B;"));
+            Assert.Equal("20240403", converter("DateTimeConverter", "MM.dd.yyyy|dd.MM.yyyy|yyyyMMdd").ConvertValueToPublishing("03.04.2024"));
+            Assert.Equal("0001" + "0001" + "000101", converter("TableRadioSelectConverter", "CodeType|CodeType").ConvertValueToPublishing("1#1^True#|"));
         }
     }
 }
