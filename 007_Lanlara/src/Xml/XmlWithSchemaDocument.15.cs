@@ -748,10 +748,10 @@ namespace Lanlara.Xml
 
                             if (counter == 300)
                             {
-                                // The batch runs in parallel while the rest of the sibling chain
-                                // is still unread. The next batch is gathered only after ForEach
+                                // The batch runs on the calling thread while the rest of the sibling
+                                // chain is still unread. The next batch is gathered only after ForEach
                                 // returns, because NextSibling is read here on the calling thread.
-                                System.Threading.Tasks.Parallel.ForEach(nodeSet, ProcessAnchorReferencesInXmlImpl2);
+                                nodeSet.ForEach(ProcessAnchorReferencesInXmlImpl2);
                                 if (indicateProgress)
                                 {
                                     shownCount += nodeSet.Count;
@@ -768,7 +768,7 @@ namespace Lanlara.Xml
                         if (nodeSet.Count > 0)
                         {
                             {
-                                System.Threading.Tasks.Parallel.ForEach(nodeSet, ProcessAnchorReferencesInXmlImpl2);
+                                nodeSet.ForEach(ProcessAnchorReferencesInXmlImpl2);
                                 if (indicateProgress)
                                 {
                                     shownCount += nodeSet.Count;
