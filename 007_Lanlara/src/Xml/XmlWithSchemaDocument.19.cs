@@ -537,7 +537,7 @@ namespace Lanlara.Xml
 					// In table mode, link tables are walked backwards from the sub-table toward
 					// the dictionary root, one level at a time, and the final anchor is what gets
 					// queued.
-					if (database.CheckRecordId(dictOrDictDatabaseNonexistent.Name, a))
+					if (dictOrDictDatabaseNonexistent != null && database.CheckRecordId(dictOrDictDatabaseNonexistent.Name, a))
 					{
 						// Это обратный маршрут, не прямой. а проверить надо что существуют следующие дочерние элементы.
 						XmlSchemaElement schemaBase = GetSchemaElement(dict);
@@ -558,8 +558,7 @@ namespace Lanlara.Xml
 							}
 
 							// If no sub-table matches the current schema, theTable stays null and
-							// the loop condition is unchanged, so this relies on every level
-							// having a matching sub-table.
+							// the walk stops at this level.
 							if (theTable != null && theSchema != null)
 							{
 								string linkTableName = DatabaseUtil.GetTablesLinksTableName(theTable.Name, theSchema.Name);
@@ -577,6 +576,10 @@ namespace Lanlara.Xml
 								// На следующий шаг.
 								theSchema = XmlSchemaElementUtils.GetSchemaParent(theTable);
 								theTable = null;
+							}
+							else
+							{
+								break;
 							}
 						} while (theSchema != null && theSchema != schemaBase);
 
