@@ -154,7 +154,7 @@ namespace Lanlara.Xml
                                     string error = null;
 
                                     int idx = 0;
-                                    if (saveAsIndexiser)
+                                    if (saveAsIndexiser && val.Length > 0)
                                     {
                                         // An index has to be made of digits only, so signs and
                                         // spaces are rejected before conversion. Valid indexes run
@@ -287,7 +287,7 @@ namespace Lanlara.Xml
                 string targetDir = Util.GetTempFolder("Import", false);
                 if (targetDir == null)
                 {
-                    targetDir = Path.GetDirectoryName(archivePathname);
+                    targetDir = Util.GetFolder(archivePathname);
                 }
                 else if (!Directory.Exists(targetDir))
                 {
@@ -321,6 +321,8 @@ namespace Lanlara.Xml
                             using (var reader = new BinaryReader(zip.GetInputStream(entry)))
                             {
                                 var pathname = string.Format("{0}{1}", targetDir, entry.Name);
+                                if (entry.Name.IndexOfAny(new[] { '/', '\\' }) >= 0)
+                                    Directory.CreateDirectory(Path.GetDirectoryName(pathname));
 
                                 using (var writer = new BinaryWriter(System.IO.File.Open(pathname, FileMode.Create, FileAccess.Write)))
                                 {
@@ -399,7 +401,7 @@ namespace Lanlara.Xml
                 else
                 {
                   //Декомпресим источник
-                  string targetDir = Util.GetTempFolder("Import", false);
+                  string targetDir = Util.GetTempFolder("Import", false) ?? Util.GetFolder(paths[i]);
                   using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(paths[i]))
                   {
                     bool needRestoreFolderStructure = false;
