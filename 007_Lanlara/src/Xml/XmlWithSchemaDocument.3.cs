@@ -85,7 +85,7 @@ namespace Lanlara.Xml
 			{
 				// Builds a snippet around the reported position so the message shows the text that
 				// failed.
-				string[] lines = schemaAsString.Split('\n');
+				string[] lines = (schemaDoc != null ? schemaDoc.OuterXml : schemaAsString).Split('\n');
 				
 				string curr = "";
 
