@@ -567,7 +567,7 @@ namespace Lanlara.Xml
                 var children = GetSchemaChildrenDictionaryInternal(nodeSchema);
                 if (children.Count > 0)
                 {
-                    foreach (XmlNodeCM child in node.ChildNodes)
+                    foreach (XmlNodeCM child in new List<XmlNodeCM>(node.ChildNodes))
                     {
                         XmlSchemaElement childSchema;
                         if (child.NodeType == XmlNodeType.Element && children.TryGetValue(child.Name, out childSchema))
