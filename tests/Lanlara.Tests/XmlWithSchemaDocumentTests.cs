@@ -607,6 +607,45 @@ namespace Lanlara.Tests
             });
         }
 
+        [Fact]
+        public void CopiedRecordClearsEveryFieldMarkedToBeClearedAfterTheReference()
+        {
+            // The reference is cleared (and so moved to the end), and the note after it is cleared too.
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>(
+                Changed("Sample.xml", "<Group AnchorRef=\"1001\" />", "<Group AnchorRef=\"1001\" /><Note>N1</Note>"),
+                Changed("Sample.xsd", GroupRefElement, GroupRefElement.Replace(" />", " Lanlara:CleanAfterClone=\"Clear\" />")
+                    + "<xs:element name=\"Note\" type=\"xs:string\" minOccurs=\"0\" Lanlara:CleanAfterClone=\"Clear\" />"));
+
+            XmlNodeCM copy = doc.AddNodeClone(doc.GetNode("Terminals"), Record(doc, "Terminals", "T1"), "Name", "T3", true);
+
+            Assert.Equal("T3", XmlWithSchemaDocument.GetNode(copy, "Name").InnerText);
+            Assert.Equal("", XmlWithSchemaDocument.GetNode(copy, "Note").InnerText);
+            Assert.True(XmlWithSchemaDocument.GetRecordAnchorRef(XmlWithSchemaDocument.GetNode(copy, "Group"), true).IsEmpty());
+            Assert.Equal("N1", XmlWithSchemaDocument.GetNode(Record(doc, "Terminals", "T1"), "Note").InnerText);
+        }
+
+        [Fact]
+        public void ImportAcceptsAnEmptyValueStoredAsAnIndex()
+        {
+            ImportingDocument doc = Open<ImportingDocument>("Sample.xml", Changed("Sample.xsd", PortElement, PortElement
+                + "<xs:element name=\"Mode\" minOccurs=\"0\" Lanlara:SaveAsIndex=\"true\"><xs:simpleType><xs:restriction base=\"xs:string\"><xs:enumeration value=\"Off\" /><xs:enumeration value=\"On\" /></xs:restriction></xs:simpleType></xs:element>"));
+            string empty = Changed("Import.xml", "<Port>9000</Port>", "<Port>9000</Port><Mode></Mode>");
+            string message;
+
+            Assert.Equal(XmlWithSchemaDocument.ImportExportResult.OK, doc.ImportFile(empty, out message));
+            Assert.NotNull(Record(doc, "Terminals", "T3"));
+        }
+
+        [Fact]
+        public void SchemaErrorIsReportedWithItsPlaceInThePreparedSchema()
+        {
+            // A type that no schema defines, named after the first line of the file.
+            string schemaFile = Changed("Sample.xsd", PortElement, "<xs:element name=\"Port\" type=\"NoSuchType\" />");
+
+            XmlSchemaException refused = Assert.Throws<XmlSchemaException>(() => XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC(schemaFile));
+            Assert.Contains("NoSuchType", refused.Message);
+        }
+
         private static System.Collections.Generic.IEnumerable<T> Controls<T>(Control parent) where T : Control
         {
             foreach (Control c in parent.Controls)
