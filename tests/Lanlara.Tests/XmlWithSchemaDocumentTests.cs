@@ -646,6 +646,25 @@ namespace Lanlara.Tests
             Assert.Contains("NoSuchType", refused.Message);
         }
 
+        [Fact]
+        public void RemovedNoteOfAGroupLeavesTheCopyInTheTerminalWithTheOtherNotes()
+        {
+            // Shops holds two notes; T1's reference to Shops carries a copy of both.
+            string schemaFile = Changed("Sample.xsd", GroupNameElement, GroupNameElement + "<xs:element name=\"Notes\" minOccurs=\"0\"><xs:complexType><xs:sequence>"
+                + "<xs:element name=\"Note\" minOccurs=\"0\" maxOccurs=\"unbounded\" Lanlara:AutoAnchor=\"true\"><xs:complexType><xs:sequence>" + GroupNameElement.Replace("Name", "Text")
+                + "</xs:sequence></xs:complexType></xs:element></xs:sequence></xs:complexType></xs:element>");
+            string dataFile = Changed("Sample.xml", "<Name>Shops</Name>", "<Name>Shops</Name><Notes><Note Anchor=\"4001\"><Text>a</Text></Note><Note Anchor=\"4002\"><Text>b</Text></Note></Notes>");
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>(dataFile, schemaFile);
+            XmlNodeCM copy = XmlWithSchemaDocument.GetChildByName(XmlWithSchemaDocument.GetChildByName(Record(doc, "Terminals", "T1"), "Group"), "Notes");
+            Assert.Equal(2, copy.ChildNodes.Count);
+
+            doc.RemoveNode(XmlWithSchemaDocument.GetChildByName(Record(doc, "Groups", "Shops"), "Notes").FirstChild);
+
+            Assert.Equal("b", XmlWithSchemaDocument.GetChildByName(Record(doc, "Groups", "Shops"), "Notes").InnerText);
+            copy = XmlWithSchemaDocument.GetChildByName(XmlWithSchemaDocument.GetChildByName(Record(doc, "Terminals", "T1"), "Group"), "Notes");
+            Assert.Equal("b", copy.InnerText);
+        }
+
         private static System.Collections.Generic.IEnumerable<T> Controls<T>(Control parent) where T : Control
         {
             foreach (Control c in parent.Controls)
