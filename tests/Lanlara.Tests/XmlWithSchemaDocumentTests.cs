@@ -269,6 +269,26 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void ArchiveUnpacksItsDataFileFromAFolderInside()
+        {
+            // The comment names the data file, which lies in a folder of the archive.
+            string zip = Path.Combine(Path.GetDirectoryName(Changed("Import.xml")), "x.zip");
+            string inside = "data" + Guid.NewGuid().ToString("N").Substring(0, 8) + "/Import.xml";
+            using (var stream = new ZipOutputStream(File.Create(zip)))
+            {
+                stream.SetComment(inside);
+                stream.PutNextEntry(new ZipEntry(inside));
+                byte[] data = File.ReadAllBytes(DataFile("Import.xml"));
+                stream.Write(data, 0, data.Length);
+            }
+            string xmlPath;
+
+            Open<XmlWithSchemaDocument>().UncompressImportData(zip, out xmlPath);
+
+            Assert.Equal(File.ReadAllText(DataFile("Import.xml")), File.ReadAllText(xmlPath));
+        }
+
+        [Fact]
         public void UnsignedSchemaIsRefusedByLoadSchema()
         {
             Assert.ThrowsAny<Exception>(() => XmlWithSchemaDocument.LoadSchema(DataFile("Sample.xsd")));
