@@ -80,11 +80,10 @@ namespace Lanlara.XmlDataGrid
 		{
 			AcceptChanges();
 			int colNumber = ((XmlDataTable)Table).Grid.CurrentCell.ColumnNumber;
-			List<XmlNodeCM> itemNodes = GetNodesByTagNamesFullPath(xmlNode, colNumber);
-			// Nodes are looked up before this range check, so a column out of range fails in the
-			// lookup rather than being skipped.
-			if(colNumber>=0 && colNumber<ItemArray.Length)
+			// Only data columns have a node path, so the first and last columns are skipped.
+			if(colNumber>=1 && colNumber<ItemArray.Length-1)
 			{
+				List<XmlNodeCM> itemNodes = GetNodesByTagNamesFullPath(xmlNode, colNumber);
 				SaveItemChangesToXml(this,itemNodes,ItemArray[colNumber],colNumber,false,true);
 			}
 		}
@@ -245,8 +244,10 @@ namespace Lanlara.XmlDataGrid
 		public virtual bool VerifyItem()
 		{
 			int colNumber = ((XmlDataTable)Table).Grid.CurrentCell.ColumnNumber;
+			if(colNumber<1 || colNumber>=ItemArray.Length-1)
+				return false;
 			List<XmlNodeCM> itemNodes = GetNodesByTagNamesFullPath(xmlNode, colNumber);
-			return ((colNumber>=0 && colNumber<ItemArray.Length) && VerifyItem(this,itemNodes,ItemArray[colNumber],colNumber));
+			return VerifyItem(this,itemNodes,ItemArray[colNumber],colNumber);
 		}
 
 		public static bool Verify(XmlDataRow row,XmlNodeCM node,object[] itemArray)
@@ -256,7 +257,8 @@ namespace Lanlara.XmlDataGrid
 			{
 				object itemValue = itemArray[i+1];
 				List<XmlNodeCM> itemNodes = row.GetNodesByTagNamesFullPath(node, i+1);
-				VerifyItem(row, itemNodes, itemValue, i + 1);
+				if(!VerifyItem(row, itemNodes, itemValue, i + 1))
+					return false;
 			}
 			return true;
 		}
