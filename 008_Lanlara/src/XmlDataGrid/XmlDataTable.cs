@@ -156,6 +156,11 @@ namespace Lanlara.XmlDataGrid
             int count = 0;
             foreach (XmlSchemaElement element in schemaElements)
             {
+                if (!XmlWithSchemaDocument.VisibleForUser(element, usrName, usrLevel, "datagrid") ||
+                    !doc.CheckColumnVisibleIf(parent, element, "Lanlara:VisibleColumnIf"))
+                {
+                    continue;
+                }
                 nodesAndSchemas[element] = parent;
                 this.items.Add(element);
                 itemsCanContainsMultipleNodes.Add(XmlWithSchemaDocument.IsCanContainMultipleNodes(element, this.SchemaElement));
@@ -652,7 +657,8 @@ namespace Lanlara.XmlDataGrid
                 XmlSchemaSimpleType simpleType = XmlWithSchemaDocument.CheckSchemaSimpleType(child);
                 if ((simpleType != null) || child.SchemaTypeName != XmlQualifiedName.Empty)
                 {
-                    nArray[index] = Convert.ChangeType(child.DefaultValue, this.Columns[index].DataType);
+                    // A missing default leaves the slot null, so the column keeps its own default.
+                    nArray[index] = child.DefaultValue != null ? Convert.ChangeType(child.DefaultValue, this.Columns[index].DataType) : null;
                 }
                 // index advances for every item, as item k maps to column k + 1.
                 ++index;
@@ -752,6 +758,8 @@ namespace Lanlara.XmlDataGrid
                 return;
             bool wasEditing = editing;
             editing = false;
+            try
+            {
             // rowIndex refers to the grid's view order, not the Rows collection order. The early
             // return compares it against Rows.Count.
             var dataRow = this.Grid.View[rowIndex].Row as XmlDataRow;
@@ -782,7 +790,11 @@ namespace Lanlara.XmlDataGrid
                     }
                 }
             }
-            editing = wasEditing;
+            }
+            finally
+            {
+                editing = wasEditing;
+            }
         }
 
         private object[] CreateRowHelper(XmlNodeCM rowNode, int index)
@@ -934,16 +946,18 @@ namespace Lanlara.XmlDataGrid
                                 var needTime = false;
                                 if (schemaSimpleType != null)
                                 {
-                                    needTime = schemaSimpleType.BaseXmlSchemaType.TypeCode == XmlTypeCode.DateTime;
+                                    needTime = schemaSimpleType.BaseXmlSchemaType.TypeCode == XmlTypeCode.DateTime ||
+                                        schemaSimpleType.TypeCode == XmlTypeCode.DateTime;
                                 }
                                 DateTime x;
-                                // Dates are shown with the current culture: "g" gives short date
-                                // and short time, "d" gives short date only. Text that cannot be
+                                // Dates are shown with the current culture: "G" gives short date
+                                // and long time, "d" gives short date only. Text that cannot be
                                 // parsed is kept as it is.
-                                values[i] = Util.TryParseDateTime(result, out x) ? (needTime ? x.ToString("g"): x.ToString("d")) : result;
+                                values[i] = Util.TryParseDateTime(result, out x) ? (needTime ? x.ToString("G"): x.ToString("d")) : result;
                             }
                             else
-                                values[i] = Convert.ChangeType(result, Columns[i].DataType);
+                                values[i] = (Columns[i].DataType == typeof(bool) && (result == "1" || result == "0"))
+                                    ? (object)(result == "1") : Convert.ChangeType(result, Columns[i].DataType);
                 }
                 else
                 {
