@@ -900,7 +900,7 @@ namespace Lanlara.XmlGrid {
                     return oldValueAsString;
                 }
                 if (this.addEmptyElement)
-                    return text;
+                    return textASAnchor;
                 if (!string.IsNullOrEmpty(textASAnchor))
                     return textASAnchor;
                 return oldValueAnchor.ToString();
