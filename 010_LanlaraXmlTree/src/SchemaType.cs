@@ -189,9 +189,8 @@ namespace Lanlara.XmlTree
 
         protected void SaveAttr(string attrName, object attrValue, StreamWriter stream)
         {
-            // The value is written as is with no XML escaping, so a quote or '<' in it produces
-            // invalid XML.
-            stream.Write(" {0}=\"{1}\"", attrName, attrValue);
+            // The value is XML-escaped before it is written.
+            stream.Write(" {0}=\"{1}\"", attrName, System.Security.SecurityElement.Escape(Convert.ToString(attrValue)));
         }
 
         protected string Indention(int level)
