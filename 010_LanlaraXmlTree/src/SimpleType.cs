@@ -219,8 +219,8 @@ namespace Lanlara.XmlTree
                 stream.Write(Indention(indentLevel + 2) + "<xs:restriction");
                 base.SaveAttr("base", schemaType, stream);
                 stream.WriteLine(">");
-                // Only string and int types get facets; other types with restrictions write an
-                // empty restriction block.
+                // Only string, int, long and short types get facets; other types with restrictions
+                // write an empty restriction block.
                 switch (this.type)
                 {
                     case "String":
@@ -240,6 +240,8 @@ namespace Lanlara.XmlTree
                         break;
                     case "Int":
                     case "int":
+                    case "long":
+                    case "short":
                         if (this.minValue != System.Int32.MaxValue)
                             WriteRestriction(stream, "minInclusive", this.minValue.ToString(), indentLevel);
                         if (this.maxValue != System.Int32.MaxValue)
@@ -334,9 +336,9 @@ namespace Lanlara.XmlTree
             else if (t == typeof(DateTime))
                 this.type = "dateTime";
 
-            // This cast throws if the content is neither a restriction nor a list; for a list the
+            // Content that is neither a restriction nor a list gives no facets; for a list the
             // facets are read from its item type instead.
-            XmlSchemaSimpleTypeRestriction restriction = (XmlSchemaSimpleTypeRestriction)((XmlSchemaSimpleType)schemaType).Content;
+            XmlSchemaSimpleTypeRestriction restriction = ((XmlSchemaSimpleType)schemaType).Content as XmlSchemaSimpleTypeRestriction;
             var list = ((XmlSchemaSimpleType)schemaType).Content as XmlSchemaSimpleTypeList;
             if(list != null)
                 restriction = list.BaseItemType.Content as XmlSchemaSimpleTypeRestriction;
