@@ -430,6 +430,26 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void DataGridShowsABooleanOneAndTheSecondsOfADateAndAddsARowWithoutTheirDefaults()
+        {
+            // T1 is active, stored as "1", the schema's other form of true, since a time with seconds.
+            XmlWithSchemaDocument doc = Open(s => s.Replace("<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" />",
+                    "<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" /><xs:element name=\"Active\" type=\"xs:boolean\" minOccurs=\"0\" /><xs:element name=\"Since\" type=\"xs:dateTime\" minOccurs=\"0\" />"),
+                d => d.Replace("<Group AnchorRef=\"1001\" /></Terminal>", "<Group AnchorRef=\"1001\" /><Active>1</Active><Since>2020-01-02T10:20:30</Since></Terminal>"));
+            using (Form form = HostTerminals(doc, out XmlDataGrid.XmlDataGrid grid))
+            {
+                Assert.Equal(new[] { "T1", "T2" }, RecordNames(grid));
+                Assert.Equal(true, grid.View[1].Row["Active"]);
+                Assert.Equal(new DateTime(2020, 1, 2, 10, 20, 30), grid.View[1].Row["Since"]);
+
+                // Neither column has a default, so a new row leaves them empty.
+                XmlDataRow row = grid.Table.AddEmptyRow();
+                Assert.Equal(DBNull.Value, row["Active"]);
+                Assert.Equal(DBNull.Value, row["Since"]);
+            }
+        }
+
+        [Fact]
         public void AnchorReferencesControlSetsReferenceToRecordPicked()
         {
             XmlWithSchemaDocument file = Open();
