@@ -612,6 +612,22 @@ namespace Lanlara.Tests
             }
         }
 
+        [Fact]
+        public void GridShowsADateStoredInAnotherFormatAsItIs()
+        {
+            XmlWithSchemaDocument doc = Open(s => s.Replace("<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" />",
+                    "<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" /><xs:element name=\"Since\" type=\"xs:dateTime\" minOccurs=\"0\" />"),
+                d => d.Replace("<Group AnchorRef=\"1001\" /></Terminal>", "<Group AnchorRef=\"1001\" /><Since>31.12.2020 10:00</Since></Terminal>"));
+            XmlNodeCM t1 = Record(doc, "Terminals", "T1");
+            XmlGrid.XmlGrid grid = new XmlGrid.XmlGrid();
+            using (Form form = Host(grid))
+            {
+                Assert.True(((InplaceXmlEditor)grid).FillIn(doc, t1, doc.GetSchemaElement(t1)));
+                GridItem since = Item(RootOf(grid), "Since");
+                Assert.Equal("31.12.2020 10:00", since.PropertyDescriptor.Converter.ConvertToString((ITypeDescriptorContext)since, since.Value));
+            }
+        }
+
         private static IEnumerable<string> Texts(TreeNode node)
         {
             return node.Nodes.Cast<TreeNode>().Select(n => n.Text);
