@@ -744,5 +744,21 @@ namespace Lanlara.Tests
             Assert.Contains("<xs:minLength value=\"2\"/>", saved);
             Assert.Contains("Lanlara:SetAttributes=\"a=1\"", saved);
         }
+
+        [Fact]
+        public void SchemaWithAListSavesTheBoundsOfALongAndACaptionWithAnAmpersand()
+        {
+            string path = WriteSettingsSchema();
+            File.WriteAllText(path, SettingsSchema.Replace("<xs:element name=\"Mode\">",
+                "<xs:element name=\"Tags\"><xs:simpleType><xs:list itemType=\"xs:string\" /></xs:simpleType></xs:element>" +
+                "<xs:element name=\"Count\" Lanlara:Caption=\"Tills &amp; cards\"><xs:simpleType><xs:restriction base=\"xs:long\"><xs:minInclusive value=\"1\" /><xs:maxInclusive value=\"99\" /></xs:restriction></xs:simpleType></xs:element>" +
+                "<xs:element name=\"Mode\">"));
+            Assert.True(XmlTree.Schema.Open(path).Save());
+            string saved = File.ReadAllText(path);
+            Assert.Contains("Lanlara:Caption=\"Tills &amp; cards\"", saved);
+            Assert.Contains("<xs:minInclusive value=\"1\"/>", saved);
+            Assert.Contains("<xs:maxInclusive value=\"99\"/>", saved);
+            Assert.True(XmlTree.Schema.Open(path).Save());
+        }
     }
 }
