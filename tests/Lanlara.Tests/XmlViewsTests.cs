@@ -450,6 +450,26 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void DataGridKeepsTheDatesOfSelectedRowsWhenAnEmptyDateIsLeftAsItIs()
+        {
+            XmlWithSchemaDocument doc = Open(s => s.Replace("<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" />",
+                    "<xs:element name=\"Group\" Lanlara:AnchorRef=\"Groups/Group\" /><xs:element name=\"Since\" type=\"xs:dateTime\" minOccurs=\"0\" />"),
+                d => d.Replace("<Group AnchorRef=\"1001\" /></Terminal>", "<Group AnchorRef=\"1001\" /><Since>2020-01-02T10:20:30</Since></Terminal>"));
+            using (Form form = HostTerminals(doc, out XmlDataGrid.XmlDataGrid grid))
+            {
+                // Both records are selected, and T2's empty date is opened and left unchanged.
+                grid.Select(1);
+                grid.Select(2);
+                MouseEventArgs click = new MouseEventArgs(MouseButtons.Left, 1, grid.RowHeaderWidth + 5, 5, 0);
+                typeof(Control).GetMethod("OnMouseUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(grid, new object[] { click });
+                Assert.Equal(new[] { 1, 2 }, grid.SelectedRows);
+                grid.CurrentCell = new DataGridCell(2, grid.Table.Columns.IndexOf("Since"));
+                ((XmlDataGridCustomEditor)grid.TableStyles[0].GridColumnStyles["Since"]).StopEdit();
+                Assert.Equal("2020-01-02T10:20:30", XmlWithSchemaDocument.GetNode(Record(doc, "Terminals", "T1"), "Since").InnerText);
+            }
+        }
+
+        [Fact]
         public void AnchorReferencesControlSetsReferenceToRecordPicked()
         {
             XmlWithSchemaDocument file = Open();
