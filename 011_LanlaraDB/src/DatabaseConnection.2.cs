@@ -470,6 +470,7 @@ public partial class DatabaseConnection : MarshalByRefObject, IDisposable {
         try {
             string tableName = DatabaseUtil.GetTableName(dictionaryName);
             WhereConditionsAndParameters conditionsAndParameters = new WhereConditionsAndParameters(filteredNodes, MaxSQLQueryLength);
+            lock (connectionsOdbc[clientId]) {
             while (conditionsAndParameters.MoveNext()) {
                 string query = string.Format("SELECT id, identityNode FROM {0} WHERE id IN ({1})", tableName, conditionsAndParameters.CurrentParameters);
                 using (var reader = GetData(query, conditionsAndParameters.CurrentBlock, Guid.Empty, clientId)) {
@@ -488,6 +489,7 @@ public partial class DatabaseConnection : MarshalByRefObject, IDisposable {
                         CloseReader(clientId);
                     }
                 }
+            }
             }
         } catch (Exception ex) {
             Log.Write(ex);
