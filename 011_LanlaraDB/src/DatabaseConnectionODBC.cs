@@ -881,6 +881,7 @@ namespace Lanlara.DB
 
         WhereConditionsAndParameters conditions = new WhereConditionsAndParameters(filteredNodes, MaxSQLQueryLength);
 
+        lock (connectionOdbc)
         while (conditions.MoveNext())
         {
           // запрос для загрузки записей по фильтрам без учета страниц
