@@ -159,7 +159,7 @@ namespace Lanlara.DB
                     //поле XML имеет тип image. В SQL72 поле такого типа
                     //может записываться только с указанием параметра WRITE
 
-                    var t = Encoding.Unicode.GetBytes(rec.xml);
+                    var t = Encoding.Unicode.GetBytes(rec.xml ?? string.Empty);
                     if (IsZipXmlData)
                     {
                         byte[] xmlCompressed;
