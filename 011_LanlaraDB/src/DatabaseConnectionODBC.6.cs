@@ -222,7 +222,7 @@ namespace Lanlara.DB
                                         // The XML is stored as UTF-16 bytes, two bytes per
                                         // character, so 1000 characters become 2000 bytes before
                                         // any compression.
-                                        byte[] data = Encoding.Unicode.GetBytes(rec.xml);
+                                        byte[] data = Encoding.Unicode.GetBytes(rec.xml ?? "");
 
                                         if (IsZipXmlData)
                                         {
