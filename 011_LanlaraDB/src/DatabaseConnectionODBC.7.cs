@@ -114,15 +114,17 @@ namespace Lanlara.DB
                         if (_values.Length > 0)
                         {
                             int j = 0;
+                            sb.Append("(");
                             foreach (var item in _values)
                             {
                                 sb.AppendFormat("{0} = ?", column.Key);
                                 values.Add(item);
 
                                 if (j < _values.Length - 1)
-                                    sb.Append(" AND ");
+                                    sb.Append(" OR ");
                                 j++;
                             }
+                            sb.Append(")");
                         }
                         else
                         {
@@ -157,7 +159,7 @@ namespace Lanlara.DB
                             }
                             else
                             {
-                                sb.AppendFormat("({0} = {1}'' OR {0} IS NULL)", column.Key, isMsAccess ? "" : "N");
+                                sb.AppendFormat("({0} <> {1}'' AND {0} IS NOT NULL)", column.Key, isMsAccess ? "" : "N");
                             }
 
                             if (i < filteredNotColumns.Count - 1)
@@ -407,8 +409,8 @@ namespace Lanlara.DB
                     new List<string>
 							{
 								string.Format(@"{0}%{1}",
-									IsPostGre ? fileNameStart.Replace("\\", @"\\") : fileNameStart,
-									IsPostGre ? fileNameEnd.Replace("\\", @"\\") : fileNameEnd)
+									fileNameStart,
+									fileNameEnd)
 							}, Guid.Empty))
                 {
                     while (reader.Read())
@@ -457,8 +459,8 @@ namespace Lanlara.DB
                     new List<string>
 							{
 								string.Format(@"{0}%{1}",
-									IsPostGre ? fileNameStart.Replace("\\", @"\\") : fileNameStart,
-									IsPostGre ? fileNameEnd.Replace("\\", @"\\") : fileNameEnd)
+									fileNameStart,
+									fileNameEnd)
 							}, Guid.Empty))
                 {
                     while (reader.Read())
@@ -561,18 +563,33 @@ namespace Lanlara.DB
 
 			if (allowIndirect)
 			{
+				var visited = new HashSet<string> { referencesInfo.Record.Id.ToString() + "|" + DatabaseUtil.GetTableName(referencesInfo.Record.Dictionary) };
 				var referencesToReferences = new UniqueList<ReferenceInfo>();
 				foreach (ReferenceInfo reference in referencesInfo.References)
 				{
-					var referencesInfoReference = new ReferencesInfo(reference.Id, reference.Dictionary);
-					LoadReferencesFrom(referencesInfoReference, true);
-					referencesToReferences.AddRange(referencesInfoReference.References);
+					CollectReferencesFrom(reference, visited, referencesToReferences);
 				}
 
 				referencesInfo.References.AddRange(referencesToReferences);
 			}
 
 			return 1;
+		}
+
+		/// <summary>
+		/// Рекурсивно собрать ссылки из документа node, пропуская уже обработанные документы
+		/// </summary>
+		private void CollectReferencesFrom(ReferenceInfo node, HashSet<string> visited, UniqueList<ReferenceInfo> result)
+		{
+			if (!visited.Add(node.Id.ToString() + "|" + DatabaseUtil.GetTableName(node.Dictionary)))
+				return;
+			var referencesInfoReference = new ReferencesInfo(node.Id, node.Dictionary);
+			LoadReferencesFrom(referencesInfoReference, false);
+			foreach (ReferenceInfo reference in referencesInfoReference.References)
+			{
+				result.Add(reference);
+				CollectReferencesFrom(reference, visited, result);
+			}
 		}
 
 		/// <summary>
@@ -608,15 +625,30 @@ namespace Lanlara.DB
 			if (allowIndirect)
 			{
 				var referencesToReferences = new UniqueList<ReferenceInfo>();
+				var visited = new HashSet<string> { node.Id.ToString() + "|" + DatabaseUtil.GetTableName(node.Dictionary) };
 				foreach (ReferenceInfo reference in references)
 				{
-					referencesToReferences.AddRange(LoadReferencesTo(reference, true));
+					CollectReferencesTo(reference, visited, referencesToReferences);
 				}
 
 				references.AddRange(referencesToReferences);
 			}
 
 			return references;
+		}
+
+		/// <summary>
+		/// Рекурсивно собрать ссылки на документ node, пропуская уже обработанные документы
+		/// </summary>
+		private void CollectReferencesTo(ReferenceInfo node, HashSet<string> visited, UniqueList<ReferenceInfo> result)
+		{
+			if (!visited.Add(node.Id.ToString() + "|" + DatabaseUtil.GetTableName(node.Dictionary)))
+				return;
+			foreach (ReferenceInfo reference in LoadReferencesTo(node, false))
+			{
+				result.Add(reference);
+				CollectReferencesTo(reference, visited, result);
+			}
 		}
 		#endregion
 
