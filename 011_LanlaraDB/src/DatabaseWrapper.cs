@@ -2650,6 +2650,8 @@ namespace Lanlara.DB
                 // Server change events are forwarded only after this subscription.
                 // DeleteConnectionProxy removes it, together with the reserved port.
                 connectionProxy.RecordsChangedExByServer += OnRecordsChangedExByServer;
+                if (result != 1)
+                    DeleteConnectionProxy(false);
             }
 
             return result;
