@@ -384,6 +384,8 @@ namespace Lanlara.DB
 								string s = value as string;
 								if (s == null && value is int)
 									s = ((int)value).ToString();
+								else if (s == null && value != null)
+									s = Convert.ToString(value);
 								item.Add(s);
 							}
 							result.Add(item);
