@@ -457,5 +457,59 @@ namespace Lanlara.Tests
             Assert.True(File.Exists(cached));
             File.Delete(cached);
         }
+
+        [Fact]
+        public void SeveralValuesOfAFilterColumnAreDeletedAndAnEmptyExclusionKeepsRecordsWithoutAUser()
+        {
+            var db = Open("");
+            db.CreateDictionary("Terminals");
+            db.SaveNode(Record("Terminals", "T1"));
+            db.UserName = "tester";
+            db.SaveNode(Record("Terminals", "T2"));
+            db.SaveNode(Record("Terminals", "T3"));
+
+            Assert.Equal(1, db.DeleteNodes("Terminals", new Dictionary<string, string> { { "identityNode", "T1;T2" } },
+                                           new Dictionary<string, string> { { "userName", "" } }));
+            var records = db.LoadDictionary("Terminals", null, null, null, 0, 0, DictionarySortType.SortByIdentityAsc, false, null);
+            Assert.Equal(new[] { "T1", "T3" }, records.Select(r => r.identity));
+        }
+
+        [Fact]
+        public void ReferencesThatFormACycleAreLoadedIndirectlyFromBothEnds()
+        {
+            var db = Open("tester");
+            var shop = Record("Shops", "S1");
+            var terminal = Record("Terminals", "T1");
+            SaveTerminalReferringToShop(db, terminal, shop);
+            var back = new ReferencesInfo(shop.Id, "Shops");
+            back.References.Add(new ReferenceInfo(terminal.Id, "Terminals"));
+            db.SaveNode(shop, back);
+
+            var from = new ReferencesInfo(terminal.Id, "Terminals");
+            db.LoadReferencesFrom(from, true);
+            Assert.Contains(shop.Id, from.References.Select(r => r.Id));
+            Assert.Contains(shop.Id, db.LoadReferencesTo(new ReferenceInfo(terminal.Id, "Terminals"), true).Select(r => r.Id));
+        }
+
+        [Fact]
+        public void FileWithABackslashInItsNameIsFoundByItsStartAndEnd()
+        {
+            var db = Open("tester");
+            db.SaveFile(@"InstantScanService\a.jpg", new byte[] { 1, 2, 3 }, false);
+
+            Assert.Equal(new[] { @"InstantScanService\a.jpg" }, db.GetFilesStartedEndedWith(@"InstantScanService\", ".jpg").Select(f => f.fileName));
+            Assert.Equal(new[] { @"InstantScanService\a.jpg" }, db.GetFilesNamesStartedEndedWith(@"InstantScanService\", ".jpg").Select(f => f.fileName));
+        }
+
+        [Fact]
+        public void CustomSelectReturnsACountAsText()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            db.SaveNode(Record("Terminals", "T1"));
+            db.SaveNode(Record("Terminals", "T2"));
+
+            Assert.Equal("2", db.GetCustomSelect(new List<string> { "COUNT(*)" }, "Terminals", null).Single().Single());
+        }
     }
 }
