@@ -355,6 +355,58 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void ClientRefusedAtTheLimitConnectsOnceTheFirstHasClosed()
+        {
+            var first = Connect("alice");
+            int sink = ServiceRun.FreePort();
+            var second = new DatabaseWrapper
+            {
+                IsUseConfigManagerServer = true,
+                ConfigManagerServerAddressPort = "127.0.0.1:" + port,
+                SinkPortForConfigManagerServer = sink + "-" + (sink + 100)
+            };
+            clients.Add(second);
+            for (int attempt = 0; attempt < 2; attempt++)
+            {
+                var error = Assert.Throws<ConfigManagerException>(() => second.Open("Lanlara"));
+                Assert.Equal((int)ConfigManagerExceptionIDs.MaxConnectionNumError, error.Id);
+            }
+            first.Close();
+            clients.Remove(first);
+
+            second.Open("Lanlara");
+            var rec = Record("T1");
+            second.SaveNode(rec);
+            Assert.Equal("T1", second.LoadNode("Terminals", rec.Id, null).identity);
+        }
+
+        [Fact]
+        public void FilterDeleteFileLookupAndCyclicReferencesWorkThroughTheServer()
+        {
+            var db = Connect("alice");
+            db.CreateDictionary("Shops");
+            db.CreateDictionary(CreateTableType.ForReferences);
+            var terminal = Record("T1");
+            var shop = Record("S1");
+            shop.tableName = "Shops";
+            db.SaveNode(shop);
+            var references = new ReferencesInfo(terminal.Id, "Terminals");
+            references.References.Add(new ReferenceInfo(shop.Id, "Shops"));
+            db.SaveNode(terminal, references);
+            var back = new ReferencesInfo(shop.Id, "Shops");
+            back.References.Add(new ReferenceInfo(terminal.Id, "Terminals"));
+            db.SaveNode(shop, back);
+            Assert.Contains(shop.Id, db.LoadReferencesTo(new ReferenceInfo(terminal.Id, "Terminals"), true).Select(r => r.Id));
+
+            db.SaveFile(@"InstantScanService\b.jpg", new byte[] { 1, 2, 3 }, false);
+            Assert.Equal(new[] { @"InstantScanService\b.jpg" }, db.GetFilesStartedEndedWith(@"InstantScanService\", ".jpg").Select(f => f.fileName));
+
+            db.SaveNode(Record("T2"));
+            db.SaveNode(Record("T3"));
+            Assert.Equal(2, db.DeleteNodes("Terminals", new Dictionary<string, string> { { "identityNode", "T2;T3" } }, new Dictionary<string, string>()));
+        }
+
+        [Fact]
         public void ChangeEventOfADictionaryWithALongNameCarriesTheWholeName()
         {
             const string dictionary = "TerminalsOfTheNorthernRegionalShops";
