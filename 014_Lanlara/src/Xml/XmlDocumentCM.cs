@@ -1004,6 +1004,11 @@ namespace Lanlara.Xml
         /// </summary>
         public void GetAnchorsReferencedFrom(XmlNodeCM node, UniqueList<CAnchor> list)
         {
+            GetAnchorsReferencedFrom(node, list, new HashSet<CAnchor>());
+        }
+
+        private void GetAnchorsReferencedFrom(XmlNodeCM node, UniqueList<CAnchor> list, HashSet<CAnchor> visited)
+        {
             if (node != null)
             {
                 XmlNodeCM child = node.FirstChild;
@@ -1020,15 +1025,15 @@ namespace Lanlara.Xml
                         if (!refAnchor.IsEmpty())
                         {
                             XmlNodeCM dictChild = GetDictionaryRecord(refAnchor);
-                            if (dictChild != null)
+                            if ((dictChild != null) && visited.Add(refAnchor))
                             {
                                 // References that are not in the index are not descended into.
-                                GetAnchorsReferencedFrom(dictChild, list);
+                                GetAnchorsReferencedFrom(dictChild, list, visited);
                             }
                         }
                         else
                         {
-                            GetAnchorsReferencedFrom(child, list);
+                            GetAnchorsReferencedFrom(child, list, visited);
                         }
                     }
                     child = child.NextSibling;
@@ -1043,7 +1048,10 @@ namespace Lanlara.Xml
         private void FillAnchorsToNodes()
         {
             anchorsToNodes.Clear();
-            FillAnchorsToNodesHelper(DocumentElement);
+            if (DocumentElement != null)
+            {
+                FillAnchorsToNodesHelper(DocumentElement);
+            }
         }
 
         private void FillAnchorsToNodesHelper(XmlNodeCM node)
@@ -1391,6 +1399,7 @@ namespace Lanlara.Xml
                 {
                     if (cachedSchemaInfo != null)
                     {
+                        clone.cachedSchemaInfo = new ConcurrentDictionary<XmlSchemaElement, CachedSchemaElementInfo>();
                         CachedSchemaElementInfo element;
                         foreach (var pair in cachedSchemaInfo)
                         {
