@@ -416,8 +416,8 @@ namespace Lanlara.PublishLibrary {
                         if (!string.IsNullOrEmpty(record.fileName))
                         {
                             // Each file is retried for up to 60 seconds while it cannot be opened
-                            // for reading, since the generator or another process may still hold
-                            // it; after that the file is skipped without error.
+                            // for reading or copied, since the generator or another process may
+                            // still hold it; after that the file is skipped without error.
                             DateTime until = DateTime.Now + TimeSpan.FromSeconds(60.0);
                             for (bool copy = false; (!copy) && (DateTime.Now < until); )
                             {
@@ -425,7 +425,6 @@ namespace Lanlara.PublishLibrary {
                                 {
                                     using (new FileStream(record.fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
                                     {
-                                        copy = true;
                                         string path = Path.GetDirectoryName(record.path);
                                         string destFile;
                                         if (!string.IsNullOrEmpty(path))
@@ -440,6 +439,7 @@ namespace Lanlara.PublishLibrary {
                                             destFile = oldFolder + Path.GetFileName(record.fileName);
                                         }
                                         File.Copy(record.fileName, destFile, true);
+                                        copy = true;
                                     }
                                 }
                                 catch
