@@ -104,7 +104,8 @@ namespace xTag
 		public PublishFileGenerator(XmlNodeCM node)
 		{
 			// The node's markup is copied into a separate document, so generation never touches
-			// the source tree. No file name is set on this path.
+			// the source tree. No file name is set on this path, so file output starts off.
+			isWorkWithFiles = false;
 			doc = new XmlDocumentCM();
 			// Whitespace nodes are kept, and CheckNode treats them as text content.
 			doc.PreserveWhitespace = true;
@@ -486,8 +487,7 @@ namespace xTag
 				return data;
 			// The hex or byte text is converted before the event fires, so subscribers see the
 			// byte array rather than the text.
-			data = Text.Str2Bytes(value);
-			object oValue = data;
+			object oValue = Text.Str2Bytes(value);
 
 			if (FireBerTlvTagPublishing(nodeData, id, ref oValue) == true)
 			{
