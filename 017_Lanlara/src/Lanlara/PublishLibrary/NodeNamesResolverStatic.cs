@@ -49,11 +49,10 @@ namespace Lanlara.PublishLibrary
         /// <returns>Дерево терминала (Null - если неудачно!)</returns>
         static public XmlNodeCM FindTerminalNode(string terminalId, XmlNodeCM terminalsNode, DocumentProxy doc)
         {
-            // When the given node has no schema element, it is replaced by the dictionary found
-            // under the same name in the document. terminalsNode must not be null here, since its
-            // Name is read.
+            // When the given node (or null) has no schema element, it is replaced by the
+            // dictionary found under the terminals tag name in the document.
             if (doc.GetSchemaElement(terminalsNode) == null)
-                terminalsNode = doc.Xml == null? null: XmlWithSchemaDocument.GetDictionary(doc.Xml, terminalsNode.Name);
+                terminalsNode = doc.Xml == null? null: XmlWithSchemaDocument.GetDictionary(doc.Xml, GetTerminalsNodeName(doc));
 
             if (terminalsNode != null && terminalsNode.HasChildNodes)
             {
