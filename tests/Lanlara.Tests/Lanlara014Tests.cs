@@ -340,6 +340,37 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void WebDataLoaderReportsAnErrorStatusToTheCaller()
+        {
+            int port = FreePort();
+            var server = new HttpServerCM { HostForListening = "127.0.0.1", Port = port, ListenMaxConnections = 2 };
+            server.OnRequestFrom += request => new HttpServerCM.ResponseInfo { StatusCode = HttpStatusCode.NotFound, Body = "no such terminal" };
+            server.Start();
+            try
+            {
+                var answered = new ManualResetEvent(false);
+                HttpStatusCode code = 0;
+                string error = null;
+                var loader = new WebDataLoader("127.0.0.1:" + port);
+                loader.OnResponse += (config, responseCode, responseBody, errorMessage) =>
+                {
+                    code = responseCode;
+                    error = errorMessage;
+                    answered.Set();
+                };
+                WaitForPort(port);
+                loader.Get(new WebDataLoader.RequestInfo { Url = "terminals/7" });
+                Assert.True(answered.WaitOne(10000));
+                Assert.Equal(HttpStatusCode.NotFound, code);
+                Assert.NotNull(error);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
         public void HexCoderRoundTripsAndRejectsBadText()
         {
             byte[] bytes = { 0x00, 0x1F, 0xA0, 0xFF };
