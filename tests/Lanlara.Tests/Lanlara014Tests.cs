@@ -371,6 +371,22 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void ChildMovedBeforeASiblingAndCDataInAnElementLoad()
+        {
+            var doc = new XmlDocumentCM();
+            doc.LoadXml("<Config><A /><B /><C /><Note><![CDATA[a < b]]></Note></Config>");
+            XmlNodeCM root = doc.DocumentElement;
+            XmlNodeCM a = doc.GetNode(root, "A");
+            XmlNodeCM b = doc.GetNode(root, "B");
+
+            root.InsertBefore(a, doc.GetNode(root, "C"));
+
+            Assert.Equal(new[] { "B", "A", "C", "Note" }, root.ChildNodes.Select(n => n.Name));
+            Assert.Null(b.PreviousSibling);
+            Assert.Same(a, b.NextSibling);
+        }
+
+        [Fact]
         public void HexCoderRoundTripsAndRejectsBadText()
         {
             byte[] bytes = { 0x00, 0x1F, 0xA0, 0xFF };
