@@ -387,6 +387,21 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void AnchorsOfRecordsThatReferenceEachOtherAreListedOnce()
+        {
+            var doc = new XmlDocumentCM();
+            doc.LoadXml("<Config><Groups><Group Anchor=\"1\"><Name>Shops</Name><Owner AnchorRef=\"2\" /></Group></Groups>" +
+                        "<Terminals><Terminal Anchor=\"2\"><Id>T1</Id><Group AnchorRef=\"1\" /></Terminal></Terminals></Config>");
+            // the copy indexes its records by anchor
+            var copy = (XmlDocumentCM)doc.CloneNode(true);
+            var anchors = new UniqueList<CAnchor>();
+
+            copy.GetAnchorsReferencedFrom(copy.GetNode(copy.DocumentElement, "Terminals/Terminal"), anchors);
+
+            Assert.Equal(new[] { CAnchor.CreateNew("1"), CAnchor.CreateNew("2") }, anchors);
+        }
+
+        [Fact]
         public void HexCoderRoundTripsAndRejectsBadText()
         {
             byte[] bytes = { 0x00, 0x1F, 0xA0, 0xFF };
