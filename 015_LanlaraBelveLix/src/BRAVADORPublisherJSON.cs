@@ -165,10 +165,10 @@ namespace Lanlara.BelveLix
                     // Any jsonFullFilePath value other than "true" keeps only the file name. For
                     // example, "C:\a\b.bin" becomes "b.bin".
                     var value = (jsonFullFilePath != null && !jsonFullFilePath.Equals("true", StringComparison.OrdinalIgnoreCase)) ? Path.GetFileName(node.InnerText) : node.InnerText;
-                    // Integer and enum values are written without quotes. CRLF is turned into \n
-                    // and quotes are escaped. For example, 5 is written as "x" : 5, and the text
-                    // ab as "x" : "ab",.
-                    return string.Format("{0}\"{1}\" : {2}{3}{2},", line, att, (isItInt || isEnum) ? "" : "\"", value.Replace("\r\n", "\\n").Replace("\"", "\\\""));
+                    // Integer and enum values are written without quotes. CRLF is turned into \n,
+                    // and backslashes and quotes are escaped. For example, 5 is written as "x" : 5,
+                    // and the text ab as "x" : "ab",.
+                    return string.Format("{0}\"{1}\" : {2}{3}{2},", line, att, (isItInt || isEnum) ? "" : "\"", value.Replace("\\", "\\\\").Replace("\r\n", "\\n").Replace("\"", "\\\""));
                 }
                 else
                 {
