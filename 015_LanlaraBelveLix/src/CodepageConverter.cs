@@ -755,7 +755,7 @@ namespace Lanlara.BelveLix
                         chars[i] = 'э';
                         break;
                     case 'ş':
-                        chars[i] = 'ю';
+                        chars[i] = 'щ';
                         break;
                 }
             }
