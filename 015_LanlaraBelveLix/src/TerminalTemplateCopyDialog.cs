@@ -103,6 +103,7 @@ namespace Lanlara.BelveLix
                 if (dlg.ShowDialog(this) == DialogResult.OK)
                 {
                     this.selectedFiles.AddRange(dlg.FileNames);
+                    this.selectedFolder = "";
 
                     this.startButton.Enabled = true;
                     this.startButton.Select();
