@@ -1729,7 +1729,8 @@ namespace Lanlara.BelveLix
                     result = saver.Save(terminals);
 
                     //Если сохранение не удачно или мы обработали все страницы, то выходим из цикла
-                    if (!result || currentPage == maxPage)
+                    // Without paging or a filter, the first load already held the whole dictionary.
+                    if (!result || currentPage == maxPage || (!nodePageActive && filter == null))
                     {
                         break;
                     }
@@ -1775,7 +1776,8 @@ namespace Lanlara.BelveLix
                     terminalReportAuto.Process(tempDocument);
 
                     //Если мы обработали все страницы, то выходим из цикла
-                    if (currentPage == maxPage)
+                    // Without paging, the first load already held the whole dictionary.
+                    if (currentPage == maxPage || !nodePageActive)
                     {
                         break;
                     }
