@@ -1030,6 +1030,25 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void ParametersAutoReportInXMLKeepsAValueWithAnAmpersandWellFormed()
+        {
+            // the terminal's model, chosen from a drop-down list, holds an ampersand
+            using (var db = new TestDatabase())
+            using (var host = new Host(db: db.Connection, sample: text => text.Replace("<xs:element name=\"Model\" type=\"xs:string\" />", "<xs:element name=\"Model\" type=\"xs:string\" Lanlara:ChoiceDropDown=\"true\" />")
+                .Replace("<Model>VX520</Model>", "<Model>VX520 &amp; PP</Model>")))
+            {
+                object report = Activator.CreateInstanceFrom(Path.Combine(BinFolder, PluginDll), "Lanlara.BelveLix.TerminalsReportAuto").Unwrap();
+                report.GetType().GetMethod("Process").Invoke(report, new object[] { host.App.Document });
+                // the save dialog's file types come from the program's messages, in the language of the settings
+                Messages.Language = Settings.Language;
+                string xml = Path.Combine(host.Folder, "auto.xml");
+                Assert.True((bool)report.GetType().GetMethod("SaveToXML").Invoke(report, new object[] { true, xml, host.App.Document.Progress, Guid.Empty }));
+
+                Assert.Contains("VX520 & PP", System.Xml.Linq.XDocument.Load(xml).Descendants("value").Select(v => v.Value));
+            }
+        }
+
+        [Fact]
         public void DuplicateNodeCopiesTheTerminalWithNewIdsAndTheChosenReferences()
         {
             using (var db = new TestDatabase())
