@@ -1176,6 +1176,21 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void JSONKeepsTheBackslashesOfAValue()
+        {
+            // a value holding a Windows path: the file is valid JSON and gives the path back
+            using (var host = new Host("StoreFilesOnDisk"))
+            {
+                XmlNodeCM terminal = host.Record("TerminalPreset", "10000001");
+                XmlWithSchemaDocument.GetChildByName(terminal, "Address").InnerText = @"C:\Shops\Main St 1";
+                Publish(host, "BRAVADORPublisherJSON", "PARAMS.JSON|Model='VX520'", terminal, Path.Combine(host.Folder, "json"));
+                string json = File.ReadAllText(Path.Combine(host.Folder, "json", "PARAMS.JSON"));
+                var parsed = System.Xml.Linq.XElement.Load(System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(json), System.Xml.XmlDictionaryReaderQuotas.Max));
+                Assert.Equal(@"C:\Shops\Main St 1", parsed.Element("address").Value);
+            }
+        }
+
+        [Fact]
         public void TerminalWithASignKeyIsPublishedSignedInFileStorage()
         {
             // the terminal's publisher is BRAVADORPublisher2, its sign key goes into its parameters archive
