@@ -66,11 +66,15 @@ namespace COM_POS
                     keys[keys.Length - 1] = new Parameters.SecKey(name, value.ToString());
                     Module.MainForm.Param.SecKeys = keys;
                 }
-                Module.MainForm.Param.Save();
+                if (!Module.MainForm.Param.Save())
+                {
+                    throw new Exception("Key " + name + " not saved.");
+                }
             }
             catch (Exception err)
             {
                 Log.Write(err);
+                throw;
             }
         }
 
@@ -185,8 +189,10 @@ namespace COM_POS
                 pinText = string.Empty;
 
                 Module.MainForm.Param.SecKeys = new Parameters.SecKey[0];
-                Module.MainForm.Param.Save();
-                rs = 0;
+                if (Module.MainForm.Param.Save())
+                {
+                    rs = 0;
+                }
             }
             catch (Exception err)
             {

@@ -235,9 +235,9 @@ namespace COM_POS
 
         /// <summary>
         /// Overwrites com_pos.xml beside the assembly. If an exception occurs, the writer is not
-        /// closed and the file may be left partly written.
+        /// closed and the file may be left partly written. Returns false when the file was not written.
         /// </summary>
-        public void Save()
+        public bool Save()
         {
             try
             {
@@ -250,10 +250,12 @@ namespace COM_POS
                 writer.WriteEndDocument();
                 writer.Flush();
                 writer.Close();
+                return true;
             }
             catch (Exception e)
             {
                 Log.Write(e);
+                return false;
             }
         }
 
