@@ -107,6 +107,7 @@ namespace COM_POS
 					// The timer stays off until PrintUpdate turns it on; prnUpdate disables it
 					// again, so each request refreshes the strip once.
 					prnTimer.Enabled = false;
+					prnTimer.SynchronizingObject = this;
 					prnTimer.Elapsed += new ElapsedEventHandler(prnUpdate);
 				}
             }
@@ -225,8 +226,8 @@ namespace COM_POS
         }
 
         /// <summary>
-        /// Runs on a timer thread, not the UI thread, and changes controls directly; any exception
-        /// is only logged.
+        /// Runs on the UI thread through the timer's SynchronizingObject; any exception is only
+        /// logged.
         /// </summary>
         public void prnUpdate(Object source, ElapsedEventArgs e)
         {
@@ -325,8 +326,11 @@ namespace COM_POS
                 try
                 {
                     int keyCode = (int)((PictureBox)sender).Tag;
-                    Array.Resize(ref KeyBuffer, KeyBuffer.Length + 1);
-                    KeyBuffer[KeyBuffer.Length - 1] = keyCode;
+                    lock (this)
+                    {
+                        Array.Resize(ref KeyBuffer, KeyBuffer.Length + 1);
+                        KeyBuffer[KeyBuffer.Length - 1] = keyCode;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -681,8 +685,8 @@ namespace COM_POS
             {
                 lock (this)
                 {
-                    // Only the start point is bounds-checked; the image itself is not clipped to
-                    // the display.
+                    // The start point is bounds-checked; pixels past the display edge are
+                    // skipped.
                     if (startX >= 0 && startX < dspBitmap.Width / 2 &&
                         startY >= 0 && startY < dspBitmap.Height / 2)
                     {
@@ -710,6 +714,11 @@ namespace COM_POS
 
                                 int xp = (startX + x) * 2;
                                 int yp = (startY + y) * 2;
+
+                                if (xp + 1 >= dspBitmap.Width || yp + 1 >= dspBitmap.Height)
+                                {
+                                    continue;
+                                }
 
                                 dspBitmap.SetPixel(xp, yp, cr);
                                 dspBitmap.SetPixel(xp + 1, yp, cr);
@@ -837,19 +846,22 @@ namespace COM_POS
 
             try
             {
-                if (KeyBuffer.Length > 0)
+                lock (this)
                 {
-                    code = KeyBuffer[0];
+                    if (KeyBuffer.Length > 0)
+                    {
+                        code = KeyBuffer[0];
 
-                    if (KeyBuffer.Length == 1)
-                    {
-                        KeyBuffer = new int[] { };
-                    }
-                    else
-                    {
-                        int[] buf = new int[KeyBuffer.Length - 1];
-                        Array.Copy(KeyBuffer, 1, buf, 0, buf.Length);
-                        KeyBuffer = buf;
+                        if (KeyBuffer.Length == 1)
+                        {
+                            KeyBuffer = new int[] { };
+                        }
+                        else
+                        {
+                            int[] buf = new int[KeyBuffer.Length - 1];
+                            Array.Copy(KeyBuffer, 1, buf, 0, buf.Length);
+                            KeyBuffer = buf;
+                        }
                     }
                 }
             }
