@@ -185,6 +185,22 @@ namespace Lanlara.Tests
             Marshal.FreeHGlobal(name);
             File.Delete(image);
             Assert.True(drawn(4, 0) && !drawn(2, 0));
+
+            // An image from the last cell on runs past the display's edge: its part on the display is drawn.
+            string corner = Path.Combine(dir, "corner.bmp");
+            using (Bitmap white = new Bitmap(2, 2))
+            {
+                using (Graphics g = Graphics.FromImage(white))
+                {
+                    g.Clear(Color.White);
+                }
+                white.Save(corner, System.Drawing.Imaging.ImageFormat.Bmp);
+            }
+            name = Ansi("corner.bmp");
+            Assert.Equal(0, display.Display_DrawImage(bitmap.Width / 2 - 1, bitmap.Height / 2 - 1, name));
+            Marshal.FreeHGlobal(name);
+            File.Delete(corner);
+            Assert.True(drawn(bitmap.Width - 1, bitmap.Height - 1));
         }
 
         [Fact]
