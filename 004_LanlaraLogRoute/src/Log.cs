@@ -387,13 +387,21 @@ namespace Lanlara.LogRoute
             var builder = new StringBuilder();
             // With no parameters the text is used as is and a line break is added; with parameters
             // it is used as a format string.
-            if (strFormatParams.Length == 0)
+            if (strFormatParams == null || strFormatParams.Length == 0)
             {
                 builder.AppendLine(localizedString);
             }
             else
             {
-                builder.AppendFormat(localizedString, strFormatParams);
+                try
+                {
+                    builder.AppendFormat(localizedString, strFormatParams);
+                }
+                catch (FormatException)
+                {
+                    builder.Clear();
+                    builder.AppendLine(localizedString);
+                }
             }
             return builder.ToString();
         }
