@@ -40,6 +40,18 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void MessageWithMorePlaceholdersThanParametersIsLoggedAsItsText()
+        {
+            string text = LogOf(() =>
+            {
+                Log.Write("Copied {0} of {1} files", new[] { "3" });
+                Log.Write("line after it", Log.LogLevel.System);
+            });
+            Assert.Contains("Copied {0} of {1} files", text);
+            Assert.Contains("line after it", text);
+        }
+
+        [Fact]
         public void BinaryDumpTakesDataSizeBytesFromTheOffset()
         {
             byte[] data = new byte[40];
