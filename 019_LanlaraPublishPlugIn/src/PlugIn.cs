@@ -469,7 +469,7 @@ namespace Lanlara.PublishPlugIn
                 var verifyInBackgroungInfo = (PublishVerifyInBackgroungInfo)arg;
                 XmlWithSchemaDocument doc = null;
                 // Stays empty if the document could not be built or has no record. The finally
-                // block then removes the empty anchor from currentVerifyingTerminals.
+                // block removes the queued anchor from currentVerifyingTerminals either way.
                 CAnchor ta = CAnchor.Empty();
                 string terminalId = "";
                 bool ok = false;
@@ -560,7 +560,7 @@ namespace Lanlara.PublishPlugIn
                     // document and switching tabs would stay blocked.
                     lock (currentVerifyingTerminals)
                     {
-                        currentVerifyingTerminals.Remove(ta);
+                        currentVerifyingTerminals.Remove(verifyInBackgroungInfo.NodeAnchor);
                         currentVerifyingTerminalsCount = currentVerifyingTerminals.Count;
                     }
                     // Only successful terminals go on to publishing. countInPublishList is read
@@ -1263,6 +1263,8 @@ namespace Lanlara.PublishPlugIn
                 {
                     if (!lockTaken)
                         appl.Document.LockDocumentProcessing(10);
+                    else
+                        appl.Document.UnlockDocumentProcessing();
                 }
             }
             stopProcessServerEvents.Reset();
@@ -3032,6 +3034,8 @@ namespace Lanlara.PublishPlugIn
                 downloadServer.GenerateTerminalsOnServer(publishingTerminals);
                 generateAfterPublish = false;
             }
+            else if (!publishAfterVerify)
+                downloadServer.PublishTerminalsOnServer(publishingTerminals);
             return true;
         }
 
@@ -3276,7 +3280,7 @@ namespace Lanlara.PublishPlugIn
                     int currentPublishingTerminalsCount;
                     lock (currentPublishingTerminals)
                     {
-                        currentPublishingTerminals.Remove(ta);
+                        currentPublishingTerminals.Remove(publishInBackgroungInfo.NodeAnchor);
                         currentPublishingTerminalsCount = currentPublishingTerminals.Count;
                     }
                     lock (publishingJobs)
