@@ -293,6 +293,27 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void PublishesOnTheServerWithVerifyBeforePublishTurnedOff()
+        {
+            // the publishing properties' "verify before publish" unticked for this session
+            bool verify = PublishPluginSettings.VerifyBeforePublish;
+            PublishPluginSettings.VerifyBeforePublish = false;
+            Messages.AddMessage("PublishedTerminalOnServer", "published {0}");
+            try
+            {
+                SelectTerminal("T1");
+                ClickTerminalMenu("TerminalPublishItem");
+                Assert.True(Pump(() => infoMessages.Contains("TotalTerminalsPublished_PlugIn 1")), string.Join("\n", infoMessages) + "\n" + server.Log);
+                Assert.True(File.Exists(Path.Combine(folder, "pub", "T1.mnf")));
+            }
+            finally
+            {
+                PublishPluginSettings.VerifyBeforePublish = verify;
+                Messages.Clear("PublishedTerminalOnServer");
+            }
+        }
+
+        [Fact]
         public void PublishingTerminalsOnTheServerEndsWhenARecordHasNoTerminalId()
         {
             // as TransferHelper publishes a terminals dictionary: T1, and a record whose id is not filled in
