@@ -314,6 +314,27 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void SavingWithPublishAfterSavePublishesAndLeavesTheDocumentFree()
+        {
+            bool afterSave = PublishPluginSettings.PublishAfterSave;
+            PublishPluginSettings.PublishAfterSave = true;
+            try
+            {
+                XmlNodeCM t1 = application.Document.FindNodeByIdentity(application.Document.GetNode("Terminals"), "T1");
+                application.Document.SetInnerText(XmlWithSchemaDocument.GetNode(t1, "Header"), "Bar", true, false);
+                Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.OK, application.Document.SaveToDB(false, null, false, true).Error);
+                Assert.True(Pump(() => infoMessages.Contains("TotalTerminalsPublished_PlugIn 1")), string.Join("\n", infoMessages) + "\n" + server.Log);
+                // the plug-in's next wait for the document (a reference changed, a log node reloaded) gets it
+                Assert.True(application.Document.LockDocumentProcessing(1000));
+                application.Document.UnlockDocumentProcessing();
+            }
+            finally
+            {
+                PublishPluginSettings.PublishAfterSave = afterSave;
+            }
+        }
+
+        [Fact]
         public void PublishingTerminalsOnTheServerEndsWhenARecordHasNoTerminalId()
         {
             // as TransferHelper publishes a terminals dictionary: T1, and a record whose id is not filled in
