@@ -156,8 +156,6 @@ namespace Lanlara.Xml
 
         public void SetText(string s)
         {
-            // The flag makes the handler keep s while the prompt shows.
-            wasSetText = true;
             this.Text = s;
         }
 
@@ -203,7 +201,7 @@ namespace Lanlara.Xml
                 }
                 else
                 {
-                    // As in SetText, the flag makes the handler keep the value while the prompt shows.
+                    // The flag makes the handler keep the value while the prompt shows.
                     wasSetText = IsPromptShowing;
                     base.Text = value;
                 }
