@@ -149,8 +149,7 @@ namespace Lanlara.Utils
      									request = webRequest,
      									config = requestInfo.Config
      								};
-					IAsyncResult asyncResult = requestState.request.BeginGetResponse(RespCallback, requestState);
-					ThreadPool.RegisterWaitForSingleObject(asyncResult.AsyncWaitHandle, TimeoutCallback, requestState.request, Timeout, true);
+					BeginGetResponse(requestState);
 					if (OnRequest != null)
 					{
 						try
@@ -165,15 +164,9 @@ namespace Lanlara.Utils
 				}
 				else
 				{
-					HttpWebResponse httpResp;
-					try
+					HttpWebResponse httpResp = GetResponse(requestInfo.Config, webRequest);
+					if (httpResp == null)
 					{
-						httpResp = (HttpWebResponse)webRequest.GetResponse();
-					}
-					catch (WebException ex)
-					{
-						LogException(ex);
-						RaiseResponseError(requestInfo.Config, webRequest, ex);
 						return;
 					}
 					if (OnRequest != null)
@@ -273,15 +266,9 @@ namespace Lanlara.Utils
 							LogException(ex);
 						}
 					}
-					HttpWebResponse httpResp;
-					try
+					HttpWebResponse httpResp = GetResponse(requestInfo.Config, webRequest);
+					if (httpResp == null)
 					{
-						httpResp = (HttpWebResponse)webRequest.GetResponse();
-					}
-					catch (WebException ex)
-					{
-						LogException(ex);
-						RaiseResponseError(requestInfo.Config, webRequest, ex);
 						return;
 					}
 					RespCallbackHelper(requestInfo.Config, webRequest, httpResp);
@@ -308,8 +295,7 @@ namespace Lanlara.Utils
 											request = requestState.request,
 											config = requestState.config
 										};
-				IAsyncResult asyncResult = requestState.request.BeginGetResponse(RespCallback, requestState);
-				ThreadPool.RegisterWaitForSingleObject(asyncResult.AsyncWaitHandle, TimeoutCallback, requestState.request, Timeout, true);
+				BeginGetResponse(requestState);
 			}
 			catch (Exception ex)
 			{
@@ -347,6 +333,26 @@ namespace Lanlara.Utils
 					RaiseResponseError(requestState.config, requestState.request, ex);
 				}
 			}
+		}
+
+		private HttpWebResponse GetResponse(object config, WebRequest webRequest)
+		{
+			try
+			{
+				return (HttpWebResponse)webRequest.GetResponse();
+			}
+			catch (WebException ex)
+			{
+				LogException(ex);
+				RaiseResponseError(config, webRequest, ex);
+				return null;
+			}
+		}
+
+		private void BeginGetResponse(RequestState requestState)
+		{
+			IAsyncResult asyncResult = requestState.request.BeginGetResponse(RespCallback, requestState);
+			ThreadPool.RegisterWaitForSingleObject(asyncResult.AsyncWaitHandle, TimeoutCallback, requestState.request, Timeout, true);
 		}
 
 		private static void TimeoutCallback(object state, bool timedOut)
