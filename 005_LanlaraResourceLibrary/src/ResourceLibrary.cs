@@ -267,8 +267,8 @@ namespace Lanlara.ResourceLibrary
                 // type fields; this reads that count as a little-endian 16-bit value.
                 icoIcon.Seek(4, SeekOrigin.Begin);
                 icoIcon.Read(array, 0, 2);
-                int num = (int)BitConverter.ToInt16(array, 0);
-                for (int i = 0; i < num; i++)
+                int imageCount = (int)BitConverter.ToInt16(array, 0);
+                for (int i = 0; i < imageCount; i++)
                 {
                     // Directory entries are 16 bytes each and start right after the 6-byte header,
                     // so with three images the third entry starts at 6 + 16 * 2 = 38.
@@ -279,25 +279,25 @@ namespace Lanlara.ResourceLibrary
                     // matches on both are taken.
                     int width = array[0];
                     int height = array[1];
-                    int format = BitConverter.ToInt16(array, 6);
+                    int bitCount = BitConverter.ToInt16(array, 6);
 
                     if (width == size.Width && height == size.Height)
                     {
                         // Only 24- or 32-bit entries are copied out, so a lower-depth match is
                         // skipped and the loop keeps looking; if nothing qualifies the result
                         // stays null and callers fall back to the Icon constructor.
-                        if (format == 32 || format == 24)
+                        if (bitCount == 32 || bitCount == 24)
                         {
                             // Bytes 8 and 12 of the entry are the image data length and its
                             // absolute offset in the file.
-                            int num2 = BitConverter.ToInt32(array, 8);
-                            int num3 = BitConverter.ToInt32(array, 12);
+                            int imageSize = BitConverter.ToInt32(array, 8);
+                            int imageOffset = BitConverter.ToInt32(array, 12);
 
-                            // The buffer has 22 bytes more than needed, but only the first num2
+                            // The buffer has 22 bytes more than needed, but only the first imageSize
                             // bytes are filled and written.
-                            array = new byte[22 + num2];
-                            icoIcon.Seek((long)num3, SeekOrigin.Begin);
-                            icoIcon.Read(array, 0, num2);
+                            array = new byte[22 + imageSize];
+                            icoIcon.Seek((long)imageOffset, SeekOrigin.Begin);
+                            icoIcon.Read(array, 0, imageSize);
 
                             // This builds a one-image ICO in memory: a 6-byte header plus one
                             // 16-byte entry makes 22 bytes, so the image data offset written below
@@ -312,10 +312,10 @@ namespace Lanlara.ResourceLibrary
                             writer.Write((byte)0);
                             writer.Write((byte)0);
                             writer.Write((short)256);
-                            writer.Write((short)format);
-                            writer.Write(num2);
+                            writer.Write((short)bitCount);
+                            writer.Write(imageSize);
                             writer.Write(22);
-                            writer.Write(array, 0, num2);
+                            writer.Write(array, 0, imageSize);
                             newIconMs.Seek(0, SeekOrigin.Begin);
                             // The memory stream is not disposed here because the Icon is built
                             // from it.
