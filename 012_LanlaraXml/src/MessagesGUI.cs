@@ -272,7 +272,7 @@ namespace Lanlara.Xml
             dlg.Notify += dlg_Notify;
 
             //Show dialog
-            int ar = 0;
+            int buttonId = 0;
             if (!HideWindow)
             {
                 if (owner != null)
@@ -281,16 +281,16 @@ namespace Lanlara.Xml
                     {
                         // If showing with the owner throws, the dialog is shown again without a
                         // parent so the message is never lost.
-                        ar = dlg.Show(owner);
+                        buttonId = dlg.Show(owner);
                     }
                     catch
                     {
-                        ar = dlg.Show();
+                        buttonId = dlg.Show();
                     }
                 }
                 else
                 {
-                    ar = dlg.Show();
+                    buttonId = dlg.Show();
                 }
             }
 
@@ -298,7 +298,7 @@ namespace Lanlara.Xml
             DialogResult result = DialogResult.None;
             // The task dialog returns numeric button ids: 1 OK, 2 Cancel, 6 Yes, 7 No. Any other
             // value, including 0 when HideWindow skipped the dialog, becomes DialogResult.None.
-            switch (ar)
+            switch (buttonId)
             {
                 case 1: result = DialogResult.OK; break;
                 case 2: result = DialogResult.Cancel; break;
