@@ -135,15 +135,15 @@ namespace Lanlara.Update
             return fullUpdateExePath;
         }
 
-        private void StartUpdatingProcess(string fullUpdateExePath, UniqueList<string> updatePath)
+        private void StartUpdatingProcess(string fullUpdateExePath, UniqueList<string> updatePaths)
         {
             var process = new Process();
             process.StartInfo.FileName = fullUpdateExePath;
             process.StartInfo.Arguments = string.Format(CultureInfo.InvariantCulture, "/pid:{0:X8} /updatecmdargs:\"{1}\" /parentexecname:\"{2}\" /language:{3}",
                 Process.GetCurrentProcess().Handle.ToInt32(), "/S", Assembly.GetEntryAssembly().Location, Messages.Language);
-            foreach (var str in updatePath)
+            foreach (var path in updatePaths)
             {
-                process.StartInfo.Arguments += string.Format(CultureInfo.InvariantCulture, " /path:\"{0}\"", str);
+                process.StartInfo.Arguments += string.Format(CultureInfo.InvariantCulture, " /path:\"{0}\"", path);
             }
             process.Start();
         }
