@@ -164,8 +164,7 @@ namespace Lanlara.Update
                     var dirname = Path.GetFileName(path);
                     if (!string.IsNullOrEmpty(dirname))
                     {
-                        var verItem = new Version(dirname);
-                        verList.Add(verItem);
+                        verList.Add(new Version(dirname));
                     }
                 }
                 verList.Sort();
@@ -197,8 +196,7 @@ namespace Lanlara.Update
         {
             try
             {
-                var fullUpdateExePath = ExtractUpdatingApp();
-                StartUpdatingProcess(fullUpdateExePath, pathToRollback);
+                StartUpdatingProcess(ExtractUpdatingApp(), pathToRollback);
             }
             catch (Exception ex)
             {
