@@ -27,8 +27,8 @@ namespace Lanlara.Xml.UI
 
 		public event ValueChangedHandler ValueChanged
 		{
-			add { this.dm += value; }
-			remove { this.dm -= value; }
+			add { this.valueChanged += value; }
+			remove { this.valueChanged -= value; }
 		}
 
 		private IContainer components;
@@ -39,7 +39,7 @@ namespace Lanlara.Xml.UI
 
 		private NTooltip parameterTooltip;
 
-		private ValueChangedHandler dm;
+		private ValueChangedHandler valueChanged;
 
 		private XmlWithSchemaDocument document;
 
@@ -244,7 +244,7 @@ namespace Lanlara.Xml.UI
 							if (restriction != null)
 							{
 								int nIndex = ParameterNode == null ? 1 : 0;
-								bool bActiveSign = false;
+								bool nodeValueSelected = false;
 
 								//Если НЕ задано значение по умолчанию, то в качестве 1-го значения, 
 								//которое должно быть в списке, будет пустое. Отсечка происходит при проверке === NULL.
@@ -280,16 +280,16 @@ namespace Lanlara.Xml.UI
 										{
 											control.Items.Add(XmlWithSchemaDocument.GetEnumerationValue(ef));
 											// The schema default selects its item only until the
-											// node value has matched. Once bActiveSign is set, a
+											// node value has matched. Once nodeValueSelected is set, a
 											// later default facet cannot override the stored
 											// value. A default facet that comes before the
 											// matching one is still overridden by the match.
-											if (string.IsNullOrEmpty(this.ParameterSchema.DefaultValue) == false && this.ParameterSchema.DefaultValue == ef.Value && !bActiveSign)
+											if (string.IsNullOrEmpty(this.ParameterSchema.DefaultValue) == false && this.ParameterSchema.DefaultValue == ef.Value && !nodeValueSelected)
 												control.SelectedIndex = nIndex;
 											else if ((this.ParameterNode != null) && (this.ParameterNode.InnerText == XmlWithSchemaDocument.GetEnumerationValue(ef)))
 											{
 												control.SelectedIndex = nIndex;
-												bActiveSign = true;
+												nodeValueSelected = true;
 											}
 											nIndex++;
 										}
@@ -659,8 +659,8 @@ namespace Lanlara.Xml.UI
 						break;
 				}
 			}
-			if (this.dm != null)
-				this.dm(this, this.ParameterNode, this.ParameterSchema, text);
+			if (this.valueChanged != null)
+				this.valueChanged(this, this.ParameterNode, this.ParameterSchema, text);
 		}
 
 		/*Обработчик событий для SelectedIndexChanged*/
@@ -675,8 +675,8 @@ namespace Lanlara.Xml.UI
 				// put into the list.
 				text = cb.Items[cb.SelectedIndex].Text;
 			}
-			if (this.dm != null)
-				this.dm(this, this.ParameterNode, this.ParameterSchema, text);
+			if (this.valueChanged != null)
+				this.valueChanged(this, this.ParameterNode, this.ParameterSchema, text);
 		}
 
 		private void parameterControl_MouseHover(object sender, EventArgs e)
@@ -707,8 +707,8 @@ namespace Lanlara.Xml.UI
 					(this.ParameterControl as MultiNodeParameterControlWithButton).TextBoxControl.Text = dlg.Value;
 					this.ParameterControl.Text = dlg.Value;
 					this.ParameterName = this.GetParameterName();
-					if (this.dm != null)
-						this.dm(this, this.ParameterNode, this.ParameterSchema, dlg.Value);
+					if (this.valueChanged != null)
+						this.valueChanged(this, this.ParameterNode, this.ParameterSchema, dlg.Value);
 				}
 			}
 			catch (Exception ex)
@@ -720,12 +720,12 @@ namespace Lanlara.Xml.UI
 		private void control_ValueChanged(object sender)
 		{
 			this.ParameterName = this.GetParameterName();
-			if (this.dm != null)
+			if (this.valueChanged != null)
 			{
-				MultiNodeParameterReference par = sender as MultiNodeParameterReference;
+				MultiNodeParameterReference reference = sender as MultiNodeParameterReference;
 				// A reference reports its record anchor of the selected node, not its display
 				// text. Every other sender reports its Text.
-				this.dm(this, this.ParameterNode, this.ParameterSchema, par != null ? XmlWithSchemaDocument.GetRecordAnchor(par.Node, true).ToString() : ((Control)sender).Text);
+				this.valueChanged(this, this.ParameterNode, this.ParameterSchema, reference != null ? XmlWithSchemaDocument.GetRecordAnchor(reference.Node, true).ToString() : ((Control)sender).Text);
 			}
 		}
 
