@@ -128,9 +128,9 @@ namespace Lanlara.Xml.UI
 				}
 				if (xmlSchemaSimpleTypeRestriction != null)
 				{
-					// num counts only the items actually added, since hidden values are skipped
+					// itemIndex counts only the items actually added, since hidden values are skipped
 					// and would otherwise shift the index of the item to tick.
-					int num = 0;
+					int itemIndex = 0;
 					foreach (XmlSchemaObject facetObject in xmlSchemaSimpleTypeRestriction.Facets)
 					{
 						XmlSchemaFacet xmlSchemaFacet = (XmlSchemaFacet)facetObject;
@@ -150,8 +150,8 @@ namespace Lanlara.Xml.UI
 							string visibleIf = (xmlAttribute != null) ? xmlAttribute.Value : null;
 							// A value with no VisibleIf condition, or an empty one, is always
 							// shown.
-							bool flag = string.IsNullOrEmpty(visibleIf) || XmlWithSchemaDocument.CheckVisibleIf(node, this.nodeSchema, visibleIf);
-							if (flag)
+							bool visible = string.IsNullOrEmpty(visibleIf) || XmlWithSchemaDocument.CheckVisibleIf(node, this.nodeSchema, visibleIf);
+							if (visible)
 							{
 								string enumerationValue = XmlWithSchemaDocument.GetEnumerationValue(xmlSchemaEnumerationFacet);
 								this.enumCheckedListBox.Items.Add(enumerationValue);
@@ -159,9 +159,9 @@ namespace Lanlara.Xml.UI
 								// followed by ';', matching the format produced by Text.
 								if (node != null && (";" + node.InnerText).Contains(";" + enumerationValue + ";"))
 								{
-									this.enumCheckedListBox.Items[num].Checked = true;
+									this.enumCheckedListBox.Items[itemIndex].Checked = true;
 								}
-								num++;
+								itemIndex++;
 							}
 						}
 					}
@@ -188,7 +188,7 @@ namespace Lanlara.Xml.UI
 				}
 				if (xmlSchemaSimpleTypeRestriction != null)
 				{
-					int num = 0;
+					int itemIndex = 0;
 					foreach (XmlSchemaObject facetObject in xmlSchemaSimpleTypeRestriction.Facets)
 					{
 						XmlSchemaFacet xmlSchemaFacet = (XmlSchemaFacet)facetObject;
@@ -204,16 +204,16 @@ namespace Lanlara.Xml.UI
 								});
 							}
 							string visibleIf = (xmlAttribute != null) ? xmlAttribute.Value : null;
-							bool flag = string.IsNullOrEmpty(visibleIf) || XmlWithSchemaDocument.CheckVisibleIf(node, this.nodeSchema, visibleIf);
-							if (flag)
+							bool visible = string.IsNullOrEmpty(visibleIf) || XmlWithSchemaDocument.CheckVisibleIf(node, this.nodeSchema, visibleIf);
+							if (visible)
 							{
 								string enumerationValue = XmlWithSchemaDocument.GetEnumerationValue(xmlSchemaEnumerationFacet);
 								this.enumCheckedListBox.Items.Add(enumerationValue);
 								if (checkedItems.Contains(enumerationValue))
 								{
-									this.enumCheckedListBox.Items[num].Checked = true;
+									this.enumCheckedListBox.Items[itemIndex].Checked = true;
 								}
-								num++;
+								itemIndex++;
 							}
 						}
 					}
@@ -239,16 +239,16 @@ namespace Lanlara.Xml.UI
 			// The height is only adjusted when the OK button is visible.
 			if (this.ShowOKButton)
 			{
-				int num = this.enumCheckedListBox.ItemHeight * this.enumCheckedListBox.Items.Count;
+				int itemsHeight = this.enumCheckedListBox.ItemHeight * this.enumCheckedListBox.Items.Count;
 				// The list frame (outer height minus client height) is added to the item rows, and
 				// the total is capped at 400: 30 rows of 16 plus a 4-pixel frame give 484, which
 				// is cut to 400.
-				int num2 = num + this.enumCheckedListBox.Height - this.enumCheckedListBox.ClientSize.Height;
-				if (num2 > 400)
+				int listHeight = itemsHeight + this.enumCheckedListBox.Height - this.enumCheckedListBox.ClientSize.Height;
+				if (listHeight > 400)
 				{
-					num2 = 400;
+					listHeight = 400;
 				}
-				this.enumCheckedListBox.Height = num2;
+				this.enumCheckedListBox.Height = listHeight;
 				// 5 pixels of extra height leave room below the button, which sits 2 pixels under
 				// the list.
 				base.Height = this.enumCheckedListBox.Height + this.btnOK.Height + 5;
