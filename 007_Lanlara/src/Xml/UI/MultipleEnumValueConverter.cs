@@ -112,15 +112,15 @@ namespace Lanlara.Xml.UI
             foreach (XmlSchemaObject o in restrictions.Facets)
             {
                 XmlSchemaFacet facet = (XmlSchemaFacet)o;
-                XmlSchemaEnumerationFacet attr = facet as XmlSchemaEnumerationFacet;
-                if ((attr != null) && (attr.UnhandledAttributes != null))
+                XmlSchemaEnumerationFacet enumerationFacet = facet as XmlSchemaEnumerationFacet;
+                if ((enumerationFacet != null) && (enumerationFacet.UnhandledAttributes != null))
                 {
-                    XmlAttribute xmlAttr = Array.Find(attr.UnhandledAttributes, FindPublishEnumValuePredicate);
+                    XmlAttribute xmlAttr = Array.Find(enumerationFacet.UnhandledAttributes, FindPublishEnumValuePredicate);
                     if (xmlAttr != null)
                     {
                         // IndexOf replaces only the first occurrence, so a value listed twice is
                         // published once with the new text and once as stored.
-                        int i = values.IndexOf(attr.Value);
+                        int i = values.IndexOf(enumerationFacet.Value);
                         if (i != -1)
                         {
                             values[i] = xmlAttr.Value;
