@@ -261,39 +261,39 @@ namespace Lanlara.Xml.UI
                 };
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
-                    foreach (Pair<XmlNodeCM, XmlSchemaElement> childN_S in dlg.Nodes)
+                    foreach (Pair<XmlNodeCM, XmlSchemaElement> childWithSchema in dlg.Nodes)
                     {
                         // Each field is applied on its own. If one fails, it is logged and the
                         // rest of the dialog's values are still written.
                         try
                         {
                             Pair<XmlSchemaElement, string> schemaAndValue;
-                            if (dlg.NodesAndValues.TryGetValue(childN_S.First, out schemaAndValue))
+                            if (dlg.NodesAndValues.TryGetValue(childWithSchema.First, out schemaAndValue))
                             {
                                 // A field whose schema has both AnchorRef and ComboBoxSelection
                                 // holds a record reference, so the chosen value is parsed as an
                                 // anchor. Every other field takes the value as its text.
-                                if (document.HasSchemaAttributeInternal(childN_S.Second, "Lanlara:AnchorRef") &&
-                                document.HasSchemaAttributeInternal(childN_S.Second, "Lanlara:ComboBoxSelection"))
+                                if (document.HasSchemaAttributeInternal(childWithSchema.Second, "Lanlara:AnchorRef") &&
+                                document.HasSchemaAttributeInternal(childWithSchema.Second, "Lanlara:ComboBoxSelection"))
                                 {
                                     CAnchor anchor = CAnchor.CreateNew(schemaAndValue.Second);
                                     if (!anchor.IsEmpty())
                                     {
-                                        XmlWithSchemaDocument.SetRecordAnchorRef(childN_S.First, anchor);
+                                        XmlWithSchemaDocument.SetRecordAnchorRef(childWithSchema.First, anchor);
                                         // A placeholder "no item" node becomes a real entry once
                                         // it gets a non-empty anchor, so its flags and stale value
                                         // are cleared. An empty anchor leaves the node untouched.
-                                        if (XmlWithSchemaDocument.IsNoItemNode(childN_S.First))
+                                        if (XmlWithSchemaDocument.IsNoItemNode(childWithSchema.First))
                                         {
-                                            childN_S.First.NoItemNode = false;
-                                            ((XmlElementCM)childN_S.First).Value = null;
-                                            childN_S.First.MustDie = false;
+                                            childWithSchema.First.NoItemNode = false;
+                                            ((XmlElementCM)childWithSchema.First).Value = null;
+                                            childWithSchema.First.MustDie = false;
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    childN_S.First.InnerText = schemaAndValue.Second;
+                                    childWithSchema.First.InnerText = schemaAndValue.Second;
                                 }
                             }
                         }
