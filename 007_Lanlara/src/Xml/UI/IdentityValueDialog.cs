@@ -61,8 +61,8 @@ namespace Lanlara.Xml.UI
         {
             // The parent's dictionary node's parent is used as the root for resolving reference
             // keys. If there is no dictionary, the root is null.
-            var xCM = XmlWithSchemaDocument.GetDictionaryForNode(parent);
-            InitHelper(operation, parent, schemaOfCreatingChild, xCM != null ? xCM.ParentNode : null, showCount, checkMaxCount);
+            var dictionary = XmlWithSchemaDocument.GetDictionaryForNode(parent);
+            InitHelper(operation, parent, schemaOfCreatingChild, dictionary != null ? dictionary.ParentNode : null, showCount, checkMaxCount);
         }
 
         /// <summary>
@@ -70,9 +70,9 @@ namespace Lanlara.Xml.UI
         /// </summary>
         public IdentityValueDialog(string operation, XmlNodeCM parent, XmlSchemaElement schemaOfCreatingChild, XmlWithSchemaDocument doc, bool showCount, bool checkMaxCount = false)
         {
-            var xCM = XmlWithSchemaDocument.GetDictionaryForNode(parent);
+            var dictionary = XmlWithSchemaDocument.GetDictionaryForNode(parent);
             this.document = doc;
-            InitHelper(operation, parent, schemaOfCreatingChild, xCM != null ? xCM.ParentNode : null, showCount, checkMaxCount);
+            InitHelper(operation, parent, schemaOfCreatingChild, dictionary != null ? dictionary.ParentNode : null, showCount, checkMaxCount);
         }
 
         /// <summary>
@@ -225,13 +225,13 @@ namespace Lanlara.Xml.UI
             if (identityType == IdentityType.Reference)
             {
                 int diff = previewTextBox.Top - stepNumericUpDown.Top - 16;
-                int h = previewTextBox.Height;
+                int previewHeight = previewTextBox.Height;
                 duplicateGroupBox.Height -= diff;
                 duplicateGroupBox.Top += diff;
 
                 previewLabel.Top = stepNumericUpDown.Top;
                 previewTextBox.Top = stepNumericUpDown.Top + previewLabel.Height;
-                previewTextBox.Height = h;
+                previewTextBox.Height = previewHeight;
 
                 anchorReferences.Height += diff;
 
@@ -1099,12 +1099,12 @@ namespace Lanlara.Xml.UI
             identityText.Clear();
             // Line breaks and tabs are removed from typed text, since pasted text can carry them.
             // Combo and reference text is used as is.
-            string barcode = this.identity.Visible ? identity.Text.Replace("\r", "")
+            string identityTemplate = this.identity.Visible ? identity.Text.Replace("\r", "")
                                                               .Replace("\n", "")
                                                               .Replace("\t", "") : anchorReferences.Visible ? anchorReferences.Text : this.identityCombo.Text;
             // The dialog closes only when every copy was generated. On failure it stays open with
             // focus back on the input.
-            List<string> tempIdentityText = GenerateIdentitys(barcode, Convert.ToInt32(numberOfCopiesNumericUpDown.Value));
+            List<string> tempIdentityText = GenerateIdentitys(identityTemplate, Convert.ToInt32(numberOfCopiesNumericUpDown.Value));
             if (tempIdentityText != null)
             {
                 identityText.AddRange(tempIdentityText);
@@ -1185,17 +1185,17 @@ namespace Lanlara.Xml.UI
             {
                 string editorName = XmlWithSchemaDocument.GetSchemaAttribute(identitySchema, "Lanlara:Editor");
                 string paramString = XmlWithSchemaDocument.GetSchemaAttribute(identitySchema, "Lanlara:EditorParams");
-                CustomDialog CD;
+                CustomDialog dialog;
                 XmlNodeCM dialogSupportingNode;
                 if (this.collection.OwnerDocument != null)
                 {
                     dialogSupportingNode = this.collection.OwnerDocument.CreateElement(identitySchema.Name);
-                    CustomDialogFactory CDF = new CustomDialogFactory(editorName, paramString, null);
-                    CD = CDF.CreateDialog(dialogSupportingNode, identity.Text);
-                    CDF.InitDialog(CD, identity.Text, dialogSupportingNode);
-                    if (CD.DoModal())
+                    CustomDialogFactory dialogFactory = new CustomDialogFactory(editorName, paramString, null);
+                    dialog = dialogFactory.CreateDialog(dialogSupportingNode, identity.Text);
+                    dialogFactory.InitDialog(dialog, identity.Text, dialogSupportingNode);
+                    if (dialog.DoModal())
                     {
-                        identity.SetText(CD.Value);
+                        identity.SetText(dialog.Value);
                     }
                 }
                 FillPreview();
