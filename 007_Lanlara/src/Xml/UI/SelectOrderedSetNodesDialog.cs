@@ -98,7 +98,7 @@ namespace Lanlara.Xml.UI
 
             // The navigator is disabled during the load so paging can't start another one. Its
             // prior state is restored, so a single-page dialog stays disabled.
-            bool oldVisible = nodePageNavigator.Enabled;
+            bool wasEnabled = nodePageNavigator.Enabled;
             try
             {
                 nodePageNavigator.Enabled = false;
@@ -135,7 +135,7 @@ namespace Lanlara.Xml.UI
             }
             finally
             {
-                nodePageNavigator.Enabled = oldVisible;
+                nodePageNavigator.Enabled = wasEnabled;
                 if (progress != null)
                     progress.Progress_Pause(true);
             }
