@@ -418,12 +418,12 @@ namespace Lanlara.Xml.UI
 				{
 					// Read once before the loop, so all entries in one removal are treated the
 					// same way even if the wildcard is among them.
-					bool allAallSelected = IsAllAllSelectedAdded;
+					bool allAllSelected = IsAllAllSelectedAdded;
 					foreach (Nevron.UI.WinForm.Controls.NListBoxItem item in selectedItemsListBox.SelectedItems)
 					{
 						// While the wildcard is chosen, removed entries are dropped rather than
 						// returned, since the available list already kept them.
-						if (!allAallSelected && !allItems.ContainsKey(item.Text))
+						if (!allAllSelected && !allItems.ContainsKey(item.Text))
 						{
 							allItems.Add(item.Text, (SelectableItem)item.Tag);
 							allItemsListBox.Items.Add(item);
@@ -472,11 +472,11 @@ namespace Lanlara.Xml.UI
 
 			try
 			{
-				bool allAallSelected = IsAllAllSelectedAdded;
+				bool allAllSelected = IsAllAllSelectedAdded;
 
 				foreach (SelectableItem item in selectedItems.Values)
 				{
-					if (!allAallSelected && !allItems.ContainsKey(item.Text))
+					if (!allAllSelected && !allItems.ContainsKey(item.Text))
 					{
 						allItemsListBox.Items.Add(item);
 						allItems.Add(item.Text, item);
