@@ -99,9 +99,9 @@ namespace Lanlara.Xml.UI
                 // above the record element. For example, "Root/Colors/Color" gives "Colors". A
                 // path with a single segment leaves the name null, and FillPartial then does
                 // nothing.
-                var tmp = anchorRef.Split(new[] { '\\', '/' });
-                if (tmp.Length >= 2)
-                    this.dictionaryName = tmp[tmp.Length - 2];
+                var pathSegments = anchorRef.Split(new[] { '\\', '/' });
+                if (pathSegments.Length >= 2)
+                    this.dictionaryName = pathSegments[pathSegments.Length - 2];
             }
             // The && operators bind tighter than ||, so partial mode turns paging on whatever the
             // schema says. Otherwise paging needs no AnchorXPath, no AnchorFilter and a database
@@ -238,10 +238,10 @@ namespace Lanlara.Xml.UI
 
 								if (filterComboBox.Visible)
 								{
-									XmlSchemaSimpleType ht = XmlWithSchemaDocument.CheckSchemaSimpleType(filterFieldNodeSchema);
-									if (ht != null)
+									XmlSchemaSimpleType simpleType = XmlWithSchemaDocument.CheckSchemaSimpleType(filterFieldNodeSchema);
+									if (simpleType != null)
 									{
-										var restriction = ht.Content as XmlSchemaSimpleTypeRestriction;
+										var restriction = simpleType.Content as XmlSchemaSimpleTypeRestriction;
 
 										if (restriction != null)
 										{
@@ -643,11 +643,11 @@ namespace Lanlara.Xml.UI
         private void buttonOK_Click(object sender, EventArgs e)
         {
             DictionaryItem dict = listBox.SelectedItem == null ? null : (((NListBoxItem) (listBox.SelectedItem)).Tag as DictionaryItem);
-            var myNode = dict == null ? null : document.GetDictionaryRecord( dict.Anchor);
+            var recordNode = dict == null ? null : document.GetDictionaryRecord( dict.Anchor);
             // A record missing from the document, or loaded only partly, is loaded in full before
             // the reference is changed. Without this, GetDictionaryRecord below would return null
             // or a partial node.
-            if (dict != null && (myNode == null || XmlWithSchemaDocument.IsPartialNode(myNode)) )
+            if (dict != null && (recordNode == null || XmlWithSchemaDocument.IsPartialNode(recordNode)) )
             {
                 XmlSchemaElement dictSchemaElement = XmlWithSchemaDocument.GetDictionaryForNode(this.dictionarySchema);
                 XmlNodeCM xDictionary = XmlWithSchemaDocument.GetDictionary(document.Xml, dictSchemaElement.Name);
@@ -665,8 +665,8 @@ namespace Lanlara.Xml.UI
                     var dictListForMerging = new List<CAnchor>() { !rootDictAnchor.IsEmpty() ? rootDictAnchor : dict.Anchor }; // Загружаем корневую запись словаря, если она есть
                     // The partial copy is removed first so that the full load does not sit next to
                     // it as a duplicate.
-                    if (XmlWithSchemaDocument.IsPartialNode(myNode)) // Удаляем частично загруженный узел перед повторной загрузкой
-                        document.RemoveNode(myNode, false, false);
+                    if (XmlWithSchemaDocument.IsPartialNode(recordNode)) // Удаляем частично загруженный узел перед повторной загрузкой
+                        document.RemoveNode(recordNode, false, false);
                     document.LoadRequiredOnlyReferencedNodes(xDictionary, dictListForMerging, dictCopyToMerge, true, null);
                 }
             }
@@ -720,10 +720,10 @@ namespace Lanlara.Xml.UI
                     this.FillWithFilter();
                 }
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                MessagesGUI.DisplayError(ex1);
-                Log.Write(ex1);
+                MessagesGUI.DisplayError(ex);
+                Log.Write(ex);
             }
         }
 
@@ -793,10 +793,10 @@ namespace Lanlara.Xml.UI
             {
                 // The Tag holds the DictionaryItem added in FillWithFilter, with the anchor of the
                 // record chosen.
-                var val = ((DictionaryItem)( this.filterComboBox.Items[this.filterComboBox.SelectedIndex].Tag)).Anchor;
+                var filterAnchor = ((DictionaryItem)( this.filterComboBox.Items[this.filterComboBox.SelectedIndex].Tag)).Anchor;
                 // A dictionary-reference filter matches the filter field by the anchor-ref
                 // attribute of the chosen entry. The list shows the parent record of each match.
-                referenceXpression = string.Format("../{0}/{1}[@{2}='{3}']", xcurrItem.Name, filterStr, SchemeAttributes.GetShortName("Lanlara:AnchorRef"),val );
+                referenceXpression = string.Format("../{0}/{1}[@{2}='{3}']", xcurrItem.Name, filterStr, SchemeAttributes.GetShortName("Lanlara:AnchorRef"),filterAnchor );
                 XPathExpression formulaExpr = xpn.Compile(referenceXpression);
                 XPathNodeIterator nodes = xpn.Select(formulaExpr);
                 while (nodes.MoveNext())
