@@ -207,30 +207,30 @@ namespace Lanlara.ConfigMaster
 
         private static int CheckPasswordStrengthHelper(string psw)
         {
-            int res1 = 0;
-            int res2 = 0;
-            int res3 = 0;
-            int res4 = 0;
+            int hasUpper = 0;
+            int hasLower = 0;
+            int hasDigit = 0;
+            int hasSymbol = 0;
             for (int i = 0; i < psw.Length; ++i)
             {
-                if (char.IsUpper(psw[i]) && (res1 == 0))
+                if (char.IsUpper(psw[i]) && (hasUpper == 0))
                 {
-                    res1 = 1;
+                    hasUpper = 1;
                 }
-                if (char.IsLower(psw[i]) && (res2 == 0))
+                if (char.IsLower(psw[i]) && (hasLower == 0))
                 {
-                    res2 = 1;
+                    hasLower = 1;
                 }
-                if (char.IsDigit(psw[i]) && (res3 == 0))
+                if (char.IsDigit(psw[i]) && (hasDigit == 0))
                 {
-                    res3 = 1;
+                    hasDigit = 1;
                 }
-                if (char.IsSymbol(psw[i]) && (res4 == 0))
+                if (char.IsSymbol(psw[i]) && (hasSymbol == 0))
                 {
-                    res4 = 1;
+                    hasSymbol = 1;
                 }
             }
-            return (res1 + res2 + res3 + res4);
+            return (hasUpper + hasLower + hasDigit + hasSymbol);
         }
 
         private void AddToLastPasswords()
@@ -306,13 +306,13 @@ namespace Lanlara.ConfigMaster
 
         private void ApproveByHelper()
         {
-            string st = "";
+            string approvedByText = "";
             foreach (string item in approvedBy)
             {
-                st += item + "|";
+                approvedByText += item + "|";
             }
-            st = st.TrimEnd('|');
-            doc.SetInnerText(XmlWithSchemaDocument.GetChildByName(Node, APPROVED_BY_NODE), st, true, true);
+            approvedByText = approvedByText.TrimEnd('|');
+            doc.SetInnerText(XmlWithSchemaDocument.GetChildByName(Node, APPROVED_BY_NODE), approvedByText, true, true);
         }
 
         public void ClearApproveBy()
