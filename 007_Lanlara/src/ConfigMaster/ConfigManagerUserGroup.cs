@@ -355,19 +355,19 @@ namespace Lanlara.ConfigMaster
 							{
 								if (((XmlElementCM)node.FirstChild).Name == RIGHT_NODE)
 								{
-									XmlNodeCM rightsNode = node.FirstChild;
+									XmlNodeCM rightNode = node.FirstChild;
 
-									doc.RemoveChildNode(node, rightsNode, false, false);
+									doc.RemoveChildNode(node, rightNode, false, false);
 
 									// The moved record is stamped with this group's name. The name
 									// only matches if the Name element came before the rights
 									// element in the XML.
-									XmlNodeCM title = XmlWithSchemaDocument.GetChildByName(rightsNode, "GroupName");
+									XmlNodeCM groupNameNode = XmlWithSchemaDocument.GetChildByName(rightNode, "GroupName");
 
-									if (title != null)
-										title.InnerText = this.name;
+									if (groupNameNode != null)
+										groupNameNode.InnerText = this.name;
 
-									doc.AddChildNode(configManagerSecurityInstance.rightsNode, rightsNode);
+									doc.AddChildNode(configManagerSecurityInstance.rightsNode, rightNode);
 
 									// Marks the group's record as changed, since its content lost
 									// the moved right elements.
@@ -634,9 +634,9 @@ namespace Lanlara.ConfigMaster
         /// </summary>
         public ConfigManagerSchemeRights GetRight(string path)
 		{
-            ConfigManagerSchemeRights cmsrRight;
-            rights.TryGetValue(path, out cmsrRight);
-			return cmsrRight;
+            ConfigManagerSchemeRights right;
+            rights.TryGetValue(path, out right);
+			return right;
 		}
 
         #region ChangeRight
@@ -830,17 +830,17 @@ namespace Lanlara.ConfigMaster
             filter.Add("GroupName", name);
 			filter.Add("Path", rightPath);
 
-            List<CAnchor> anches = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name,
+            List<CAnchor> anchors = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name,
 				                                                            filter, true, true, DictionarySortType.Tree);
-			if (anches.Count > 0)
+			if (anchors.Count > 0)
 			{
-				ConfigDBRecord rightNode=new ConfigDBRecord();
+				ConfigDBRecord rightRecord=new ConfigDBRecord();
 
                 // The record gets the additional columns from the schema, and the delete call uses
                 // them.
-                XmlWithSchemaDocument.FillAdditionalColumns(doc.GetSchemaElement(configManagerSecurityInstance.rightsNode), rightNode);
+                XmlWithSchemaDocument.FillAdditionalColumns(doc.GetSchemaElement(configManagerSecurityInstance.rightsNode), rightRecord);
 
-                configManagerSecurityInstance.DBConnection.DeleteNodes(anches, ((XmlElementCM)configManagerSecurityInstance.rightsNode).Name, rightNode.additionalColumns, true);
+                configManagerSecurityInstance.DBConnection.DeleteNodes(anchors, ((XmlElementCM)configManagerSecurityInstance.rightsNode).Name, rightRecord.additionalColumns, true);
 			}
 		}
 
@@ -853,15 +853,15 @@ namespace Lanlara.ConfigMaster
 			Dictionary<string, string> filter = new Dictionary<string, string>();
             filter.Add("GroupName", name);
 
-            List<CAnchor> anches = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name,
+            List<CAnchor> anchors = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name,
 	                                                            filter, true, true, DictionarySortType.Tree);
-			if (anches.Count > 0)
+			if (anchors.Count > 0)
 			{
-				ConfigDBRecord rightNode=new ConfigDBRecord();
+				ConfigDBRecord rightRecord=new ConfigDBRecord();
 
-                XmlWithSchemaDocument.FillAdditionalColumns(doc.GetSchemaElement(configManagerSecurityInstance.rightsNode), rightNode);
+                XmlWithSchemaDocument.FillAdditionalColumns(doc.GetSchemaElement(configManagerSecurityInstance.rightsNode), rightRecord);
 
-                configManagerSecurityInstance.DBConnection.DeleteNodes(anches, ((XmlElementCM)configManagerSecurityInstance.rightsNode).Name, rightNode.additionalColumns, true);
+                configManagerSecurityInstance.DBConnection.DeleteNodes(anchors, ((XmlElementCM)configManagerSecurityInstance.rightsNode).Name, rightRecord.additionalColumns, true);
 			}
 		}
 
