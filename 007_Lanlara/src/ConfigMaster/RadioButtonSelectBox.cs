@@ -57,7 +57,7 @@ namespace Lanlara.ConfigMaster
             this.buttonOK.TabIndex = 1;
             this.buttonOK.Text = "%DialogOk%";
             this.buttonOK.UseVisualStyleBackColor = false;
-            this.buttonOK.Click += new System.EventHandler(this.button1_Click);
+            this.buttonOK.Click += new System.EventHandler(this.buttonOK_Click);
             // 
             // NDecorator1
             // 
@@ -146,7 +146,7 @@ namespace Lanlara.ConfigMaster
             buttonOK.State = Nevron.UI.WinForm.Controls.InteractiveState.MouseOver;
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void buttonOK_Click(object sender, EventArgs e)
         {
             isFirstSelected = rButtonFirst.Checked;
         }
