@@ -42,42 +42,42 @@ namespace Lanlara.ConfigMaster
             passwordTextBox.Text = "";
 
             int increment = 0;
-            ConfigManagerUser[] usrs = configManagerSecurityInstance.Users;
-            List<Control> ctrls = new List<Control>(usrs.Length);
-            for (int cnt = 0; cnt < usrs.Length; cnt++)
+            ConfigManagerUser[] users = configManagerSecurityInstance.Users;
+            List<Control> accountButtons = new List<Control>(users.Length);
+            for (int cnt = 0; cnt < users.Length; cnt++)
             {
                 ConfigManagerUserGroup group =
-                    configManagerSecurityInstance.GetGroupForUser(usrs[cnt]);
+                    configManagerSecurityInstance.GetGroupForUser(users[cnt]);
                 // Users with no group get no tile, so tab indexes and positions stay contiguous
                 // for the tiles that are shown.
                 if (group != null)
                 {
-                    AccountButton tmp = new AccountButton(group.IsAdminGroup)
+                    AccountButton accountButton = new AccountButton(group.IsAdminGroup)
                     {
-                        Account = usrs[cnt].Login,
+                        Account = users[cnt].Login,
                         Group = group.Name,
-                        Tag = usrs[cnt],
+                        Tag = users[cnt],
                         TabIndex = increment
                     };
 
-                    tmp.ButtonControl.Tag = usrs[cnt].Login;
-                    tmp.ButtonControl.Click += ButtonControl_Click;
-                    tmp.ButtonControl.GotFocus += ButtonControl_GotFocus;
+                    accountButton.ButtonControl.Tag = users[cnt].Login;
+                    accountButton.ButtonControl.Click += ButtonControl_Click;
+                    accountButton.ButtonControl.GotFocus += ButtonControl_GotFocus;
                     // A tile click both closes the dialog and reports OK, so the entered password
                     // is read in the click handler before closing.
-                    tmp.ButtonControl.DialogResult = DialogResult.OK;
+                    accountButton.ButtonControl.DialogResult = DialogResult.OK;
 
                     // Tiles sit in one row, 7 pixels apart after the 3-pixel start offset; with
                     // 80-pixel tiles the third lands at 3 + 160 + 14 = 177.
-                    tmp.Location = new Point(startPositionButtonOffset + tmp.Width * increment + 7 * increment, 5);
+                    accountButton.Location = new Point(startPositionButtonOffset + accountButton.Width * increment + 7 * increment, 5);
 
-                    ctrls.Add(tmp);
+                    accountButtons.Add(accountButton);
                     increment++;
                 }
             }
 
             flowLayoutPanelAccounts.SuspendLayout();
-            flowLayoutPanelAccounts.Controls.AddRange(ctrls.ToArray());
+            flowLayoutPanelAccounts.Controls.AddRange(accountButtons.ToArray());
             flowLayoutPanelAccounts.ResumeLayout();
         }
 
