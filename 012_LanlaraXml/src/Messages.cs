@@ -60,10 +60,9 @@ namespace Lanlara.Xml
 
         public static string Get(string Name, params object[] list)
         {
-            string s = Get(Name);
             // The text, or the key when there is no translation, is used as the format string, so
             // its placeholders must match list.
-            return string.Format(s, list);
+            return string.Format(Get(Name), list);
         }
 
         public static void Set(string Name, string newValue)

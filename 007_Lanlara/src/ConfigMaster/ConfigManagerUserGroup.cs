@@ -762,7 +762,6 @@ namespace Lanlara.ConfigMaster
             var columns = XmlWithSchemaDocument.GetRecordColumns(configManagerSecurityInstance.rightsNodeSchema);
 			ConfigDBRecord record;
 			XmlNodeCM recordNode;
-			ConfigManagerSchemeRights right;
 			foreach (CAnchor anchor in anchors)
 			{
                 record = configManagerSecurityInstance.DBConnection.LoadNode(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name, anchor, storeAsXml ? null : columns[configManagerSecurityInstance.rightsNodeSchema]);
@@ -774,9 +773,7 @@ namespace Lanlara.ConfigMaster
                                                                configManagerSecurityInstance.DBConnection, doc.Xml);
 					if (recordNode != null)
 					{
-						right = new ConfigManagerSchemeRights(recordNode);
-
-						Retvalue.Add(right);
+						Retvalue.Add(new ConfigManagerSchemeRights(recordNode));
 					}
 				}
 

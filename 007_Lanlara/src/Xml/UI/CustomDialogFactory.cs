@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Reflection;
 using System.IO;
-using System.Runtime.Remoting;
 
 using Lanlara.LogRoute;
 
@@ -172,9 +171,8 @@ namespace Lanlara.Xml.UI
                 {
                     // The external type is loaded by file path and must implement CustomDialog, or
                     // the cast throws and the result is null.
-                    ObjectHandle objHandle = Activator.CreateInstanceFrom(
-                        this.editorAssembly, this.TypeName);
-                    custom = (CustomDialog)objHandle.Unwrap();
+                    custom = (CustomDialog)Activator.CreateInstanceFrom(
+                        this.editorAssembly, this.TypeName).Unwrap();
                 }
             }
             catch (Exception e)
@@ -245,9 +243,8 @@ namespace Lanlara.Xml.UI
                 }
                 else
                 {
-                    ObjectHandle objHandle = Activator.CreateInstanceFrom(
-                        this.editorAssembly, this.TypeName);
-                    custom = (CustomDialog)objHandle.Unwrap();
+                    custom = (CustomDialog)Activator.CreateInstanceFrom(
+                        this.editorAssembly, this.TypeName).Unwrap();
                 }
             }
             catch (Exception e)

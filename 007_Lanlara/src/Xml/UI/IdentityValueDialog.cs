@@ -97,8 +97,7 @@ namespace Lanlara.Xml.UI
 
             this.Localize();
 
-            Icon iconView = ResourceLibrary.ResourceLibrary.GetIcon("Lanlara.ResourceLibrary.Icons.добавить элемент.ico", new Size(16, 16));
-            this.Icon = iconView;
+            this.Icon = ResourceLibrary.ResourceLibrary.GetIcon("Lanlara.ResourceLibrary.Icons.добавить элемент.ico", new Size(16, 16));
 
             string prompt = XmlWithSchemaDocument.GetSchemaAttribute(schemaOfCreatingChild, "Lanlara:IdentityPrompt");
 

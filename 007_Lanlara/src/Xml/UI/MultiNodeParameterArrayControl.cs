@@ -336,8 +336,7 @@ namespace Lanlara.Xml.UI
                     sb.Append(actionComboBox.SelectedItem + ";");
                     foreach (NListBoxItem item in itemsListBox.Items)
                     {
-                        XmlNodeCM node = item.Tag as XmlNodeCM;
-                        sb.AppendFormat("{0};", XmlWithSchemaDocument.GetRecordAnchor(node, true));
+                        sb.AppendFormat("{0};", XmlWithSchemaDocument.GetRecordAnchor(item.Tag as XmlNodeCM, true));
                     }
                     return sb.ToString();
                 }

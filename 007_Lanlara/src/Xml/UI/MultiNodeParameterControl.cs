@@ -258,8 +258,7 @@ namespace Lanlara.Xml.UI
 								// so nIndex then starts at 1.
 								foreach (XmlSchemaObject o in restriction.Facets)
 								{
-									XmlSchemaFacet sf = o as XmlSchemaFacet;
-									XmlSchemaEnumerationFacet ef = sf as XmlSchemaEnumerationFacet;
+									XmlSchemaEnumerationFacet ef = o as XmlSchemaEnumerationFacet;
 									if (ef != null)
 									{
 										string visibleIf = null;
@@ -645,12 +644,10 @@ namespace Lanlara.Xml.UI
 				switch (typeCode)
 				{
 					case XmlTypeCode.Time:
-						DateTime time = control.Value;
-						text = XmlConvert.ToString(time, "HH:mm:ss");
+						text = XmlConvert.ToString(control.Value, "HH:mm:ss");
 						break;
 					case XmlTypeCode.Date:
-						DateTime date = control.Value;
-						text = XmlConvert.ToString(date, "yyyy-MM-dd");
+						text = XmlConvert.ToString(control.Value, "yyyy-MM-dd");
 						break;
 					case XmlTypeCode.DateTime:
 						text = XmlConvert.ToString(control.Value, "yyyy-MM-ddTHH:mm:ss");

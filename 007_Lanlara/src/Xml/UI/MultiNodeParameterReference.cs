@@ -297,13 +297,11 @@ namespace Lanlara.Xml.UI
                 if (isChangeableRef == 1)
                 {
                     var item = referencesComboBox.SelectedItem as NListBoxItem;
-                    XmlNodeCM node = item != null ? item.Tag as XmlNodeCM : null;
-                    return node;
+                    return item != null ? item.Tag as XmlNodeCM : null;
                 }
 
                 NListBoxItem listItem = referencesListBox.SelectedItem as NListBoxItem;
-                XmlNodeCM selectedNode = listItem != null ? listItem.Tag as XmlNodeCM : null;
-                return selectedNode;
+                return listItem != null ? listItem.Tag as XmlNodeCM : null;
             }
         }
         #endregion
