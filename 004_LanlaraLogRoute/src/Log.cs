@@ -38,7 +38,7 @@ namespace Lanlara.LogRoute
 
         private static int currentLogNumber;
         private static StreamWriter stream;
-        private static Boolean isData;
+        private static Boolean hasUnflushedData;
         /// <summary>
         /// Starts at -1 so the first write after startup always opens a file.
         /// </summary>
@@ -50,7 +50,7 @@ namespace Lanlara.LogRoute
 
 
         private const String dateFormat = "dd.MM.yyyy HH:mm:ss.fff  ";
-        private static Timer oTimer;
+        private static Timer flushTimer;
 
         private static int keepLogFilesDays;
         private static Boolean useArchiveLogs;
@@ -113,7 +113,7 @@ namespace Lanlara.LogRoute
             }
             finally
             {
-                if (!stopEvent.WaitOne(0, false)) oTimer.Start();
+                if (!stopEvent.WaitOne(0, false)) flushTimer.Start();
             }
         }
 
@@ -133,7 +133,7 @@ namespace Lanlara.LogRoute
                     return;
                 }
 
-                if (oTimer == null)
+                if (flushTimer == null)
                 {
                     var oNewTimer = new Timer
                     {
@@ -142,14 +142,14 @@ namespace Lanlara.LogRoute
                         AutoReset = false
                     };
 
-                    oTimer = oNewTimer;
+                    flushTimer = oNewTimer;
 
-                    oTimer.Elapsed += OnTimedEvent;
+                    flushTimer.Elapsed += OnTimedEvent;
                 }
                 // A change of calendar day rolls over to a new dated file and prunes old logs
                 // under the lock.
-                int xDay = DateTime.Now.Day;
-                if (xDay != currentDay)
+                int today = DateTime.Now.Day;
+                if (today != currentDay)
                 {
                     var lockTaken = default(Boolean);
                     try
@@ -157,7 +157,7 @@ namespace Lanlara.LogRoute
                         Monitor.Enter(synch, ref lockTaken);
                         OpenFile(currentLogNumber);
                         DeleteLogs();
-                        currentDay = xDay;
+                        currentDay = today;
                     }
                     finally
                     {
@@ -197,7 +197,7 @@ namespace Lanlara.LogRoute
                 stream.Write(builder.ToString());
                 // Marks unflushed output so the periodic Flush only touches the stream when
                 // something was written.
-                isData = true;
+                hasUnflushedData = true;
             }
             finally
             {
@@ -625,10 +625,10 @@ namespace Lanlara.LogRoute
                     // failure does not retry every second.
                     nextArchiveLogsTime = DateTime.Now.AddDays(1);
                     String today = DateTime.Now.DayOfWeek.ToString();
-                    String wd = archiveLogsWeekdays.ToString();
+                    String weekdays = archiveLogsWeekdays.ToString();
                     // Weekdays are matched by name against the flags' text, e.g. "Monday, Friday"
                     // contains "Friday".
-                    if ((archiveLogsWeekdays != WeekDays.None) && (wd.Contains(today)))
+                    if ((archiveLogsWeekdays != WeekDays.None) && (weekdays.Contains(today)))
                     {
                         DeleteLogs();
                         String[] logs = Directory.GetFiles(logsFolder, String.Format(logsFileWildcard, applicationName));
@@ -747,9 +747,9 @@ namespace Lanlara.LogRoute
                     WriteToLog(DateTime.Now, string.Format("------------ {0} stopped ------------", applicationName));
                     stream.Flush();
                 }
-                if (oTimer != null)
+                if (flushTimer != null)
                 {
-                    oTimer.Elapsed -= OnTimedEvent;
+                    flushTimer.Elapsed -= OnTimedEvent;
                 }
             }
             catch
@@ -764,14 +764,14 @@ namespace Lanlara.LogRoute
         {
             try
             {
-                if (stream != null && isData == true)
+                if (stream != null && hasUnflushedData == true)
                 {
                     var lockTaken = default(Boolean);
                     try
                     {
                         Monitor.Enter(synch, ref lockTaken);
                         stream.Flush();
-                        isData = false;
+                        hasUnflushedData = false;
                     }
                     finally
                     {
