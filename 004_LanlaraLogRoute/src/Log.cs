@@ -135,14 +135,12 @@ namespace Lanlara.LogRoute
 
                 if (flushTimer == null)
                 {
-                    var oNewTimer = new Timer
+                    flushTimer = new Timer
                     {
                         Interval = 2000,
                         Enabled = true,
                         AutoReset = false
                     };
-
-                    flushTimer = oNewTimer;
 
                     flushTimer.Elapsed += OnTimedEvent;
                 }
@@ -571,24 +569,21 @@ namespace Lanlara.LogRoute
                                 }
                                 // A one-second single-shot timer that OnArchiveTimer restarts
                                 // itself; the weekday and time checks are made on each tick.
-                                var oNewTimer = new Timer
+                                archiveLogsTimer = new Timer
                                 {
                                     Interval = 1000,
                                     AutoReset = false
                                 };
-
-                                archiveLogsTimer = oNewTimer;
 
                                 archiveLogsTimer.Elapsed += OnArchiveTimer;
 
                                 archiveLogsTimer.Start();
                             }
 
-                            var newPrepareStringsThread = new Thread(PrepareThreadFunc)
+                            prepareStringsThread = new Thread(PrepareThreadFunc)
                             {
                                 Name = "Log::PrepareStringsThread"
                             };
-                            prepareStringsThread = newPrepareStringsThread;
                             prepareStringsThread.Start();
                         }
                         catch
