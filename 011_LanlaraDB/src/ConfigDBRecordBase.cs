@@ -88,18 +88,18 @@ namespace Lanlara.DB
         {
             using (MemoryStream stream = new MemoryStream())
             {
-                ConfigDBRecordBase c2 = new ConfigDBRecordBase(this);
+                ConfigDBRecordBase copy = new ConfigDBRecordBase(this);
                 // An empty map is written with a single "-1" entry so Deserialize can tell an
                 // empty linkedRecords apart from a null one.
                 if (linkedRecords != null && linkedRecords.Count == 0)
                 {
-                    // Written to c2, the copy, so this record's own map stays empty.
-                    c2.linkedRecords.Add("-1", null);
-                    Serializer.Serialize(stream, c2);
+                    // Written to the copy, so this record's own map stays empty.
+                    copy.linkedRecords.Add("-1", null);
+                    Serializer.Serialize(stream, copy);
                 }
                 else
                 {
-                    Serializer.Serialize(stream, c2);
+                    Serializer.Serialize(stream, copy);
                 }
                 info.AddValue("0", stream.ToArray());
             }
@@ -112,14 +112,14 @@ namespace Lanlara.DB
             {
                 // Always decodes as the base type, so only base fields are read from key "0".
                 // Derived fields come from their own key.
-                ConfigDBRecordBase c1 = (ConfigDBRecordBase)Serializer.Deserialize(typeof (ConfigDBRecordBase), stream);
+                ConfigDBRecordBase record = (ConfigDBRecordBase)Serializer.Deserialize(typeof (ConfigDBRecordBase), stream);
                 // A map holding only the "-1" marker written by Serialize is restored as an empty
                 // map.
-                if (c1.linkedRecords != null && c1.linkedRecords.Count == 1 && c1.linkedRecords.ContainsKey("-1"))
+                if (record.linkedRecords != null && record.linkedRecords.Count == 1 && record.linkedRecords.ContainsKey("-1"))
                 {
-                    c1.linkedRecords = new Dictionary<string, List<ConfigDBRecordBase>>();
+                    record.linkedRecords = new Dictionary<string, List<ConfigDBRecordBase>>();
                 }
-                Copy(c1);
+                Copy(record);
             }
         }
 

@@ -37,8 +37,8 @@ namespace Lanlara.DB
 
         public override bool Equals(object a1)
         {
-            var s = a1 as ConfigFileInfo;
-            return s != null && s == this;
+            var other = a1 as ConfigFileInfo;
+            return other != null && other == this;
         }
 
         /// <summary>

@@ -53,10 +53,10 @@ namespace Lanlara.DB
                         var columns = new StringBuilder();
                         var columnList = new List<string>(recs[0].additionalColumns.Count);
                         int i = 0;
-                        string colQuerepattern = IsPostGre(clientId) || IsOracle(clientId) ? "{0}" : "[{0}]";
+                        string columnPattern = IsPostGre(clientId) || IsOracle(clientId) ? "{0}" : "[{0}]";
                         foreach (var pair in recs[0].additionalColumns)
                         {
-                            columns.AppendFormat(colQuerepattern, DatabaseUtil.GetColumnName(pair.Key));
+                            columns.AppendFormat(columnPattern, DatabaseUtil.GetColumnName(pair.Key));
                             columnList.Add(pair.Key);
                             if (i < recs[0].additionalColumns.Count - 1)
                                 columns.Append(", ");
@@ -111,23 +111,23 @@ namespace Lanlara.DB
             {
                 lock (this.connectionsOdbc[clientId])
                 {
-                    StringBuilder b = new StringBuilder("SELECT ");
+                    StringBuilder query = new StringBuilder("SELECT ");
                     List<string> columnsList = new List<string>(rec.additionalColumns.Count);
                     try
                     {
                         int i = 0;
-                        string colQuerepattern = IsPostGre(clientId) || IsOracle(clientId) ? "{0}" : "[{0}]";
+                        string columnPattern = IsPostGre(clientId) || IsOracle(clientId) ? "{0}" : "[{0}]";
                         foreach (var pair in rec.additionalColumns)
                         {
-                            b.AppendFormat(colQuerepattern, DatabaseUtil.GetColumnName(pair.Key));
+                            query.AppendFormat(columnPattern, DatabaseUtil.GetColumnName(pair.Key));
                             columnsList.Add(pair.Key);
                             if (i < rec.additionalColumns.Count - 1)
-                                b.Append(", ");
+                                query.Append(", ");
                             i++;
                         }
-                        b.AppendFormat(" FROM {0} WHERE id = ?", rec.tableName);
+                        query.AppendFormat(" FROM {0} WHERE id = ?", rec.tableName);
 
-                        using (var r = GetData(b.ToString(), new List<CAnchor> { rec.Id }, Guid.Empty, clientId))
+                        using (var r = GetData(query.ToString(), new List<CAnchor> { rec.Id }, Guid.Empty, clientId))
                         {
                             try
                             {
@@ -156,7 +156,7 @@ namespace Lanlara.DB
                         //Выполним запрос еще раз.
                         try
                         {
-                            using (var r = GetData(b.ToString(), new List<CAnchor> { rec.Id }, Guid.Empty, clientId))
+                            using (var r = GetData(query.ToString(), new List<CAnchor> { rec.Id }, Guid.Empty, clientId))
                             {
                                 try
                                 {
@@ -472,21 +472,21 @@ namespace Lanlara.DB
                 if (!db.changeEventsQueue.IsEmpty)
                 {
                     int i = 0;
-                    List<RecordChangedHandlerArgs> rchargarg = new List<RecordChangedHandlerArgs>(100);
+                    List<RecordChangedHandlerArgs> eventsList = new List<RecordChangedHandlerArgs>(100);
                     for (; i < 100 && !db.changeEventsQueue.IsEmpty; i++)
                     {
                         RecordChangedHandlerArgs evArg;
 
                         if (db.changeEventsQueue.TryDequeue(out evArg))
                         {
-                            rchargarg.Add(evArg);
+                            eventsList.Add(evArg);
                         }
                     }
                     try
                     {
-                        if (rchargarg.Count > 0)
+                        if (eventsList.Count > 0)
                         {
-                            FireChangeEventHandlerInfo info = new FireChangeEventHandlerInfo { databaseConnectionObject = db, eventsInfo = rchargarg };
+                            FireChangeEventHandlerInfo info = new FireChangeEventHandlerInfo { databaseConnectionObject = db, eventsInfo = eventsList };
                             ThreadPool.QueueUserWorkItem(FireChangeEventHandler, info);
                         }
                     }

@@ -546,9 +546,9 @@ namespace Lanlara.DB
 
                 try
                 {
-                    string sql00 = string.Format("DELETE FROM {0} WHERE userName = ?",
+                    string sqlUnlock = string.Format("DELETE FROM {0} WHERE userName = ?",
                                                  "LocksTable");
-                    res = Execute(sql00, new List<string> {user}, clientId, transactionId, 30);
+                    res = Execute(sqlUnlock, new List<string> {user}, clientId, transactionId, 30);
                     CommitTransaction(transactionId, clientId);
                 }
                 catch (Exception ex)
@@ -570,10 +570,10 @@ namespace Lanlara.DB
 
                 try
                 {
-                    string sql0 = String.Format("DELETE FROM {0} WHERE id = ? AND tableName = ?",
+                    string sqlUnlock = String.Format("DELETE FROM {0} WHERE id = ? AND tableName = ?",
                                                            "LocksTable");
 
-                    res = Execute(sql0, new List<string>{id.ToString(), dictionaryName}, clientId, transactionId, 30);
+                    res = Execute(sqlUnlock, new List<string>{id.ToString(), dictionaryName}, clientId, transactionId, 30);
 
                     CommitTransaction(transactionId, clientId);
                 }

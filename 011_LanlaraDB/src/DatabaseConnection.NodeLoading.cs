@@ -833,7 +833,7 @@ namespace Lanlara.DB
             List<ConfigDBRecordBase> result = new List<ConfigDBRecordBase>();
             string tableName1 = DatabaseUtil.GetTableName(dictionary1);
             string tableName2 = DatabaseUtil.GetTableName(dictionary2);
-            string tableName3 = DatabaseUtil.GetTablesLinksTableName(tableName1, tableName2);            
+            string linksTableName = DatabaseUtil.GetTablesLinksTableName(tableName1, tableName2);            
 
             StringBuilder sbColumns = new StringBuilder();
             int i = 0;
@@ -851,7 +851,7 @@ namespace Lanlara.DB
             lock (connectionsOdbc[clientId])
             {
                 using (DbDataReader reader = GetData(String.Format("SELECT id, recordVersion, identityNode, favorite, creationDate, {0} FROM {1} INNER JOIN {2} ON {1}.id={2}.id2 WHERE {2}.id1=? ORDER BY sequenceNumber",
-                    sbColumns, tableName2, tableName3), new CAnchor[1] { anchor1 }, Guid.Empty, clientId))
+                    sbColumns, tableName2, linksTableName), new CAnchor[1] { anchor1 }, Guid.Empty, clientId))
                 {
                     try
                     {

@@ -37,14 +37,14 @@ namespace Lanlara.DB
             // PostgreSQL and Oracle get bare column names; every other engine gets square-bracket
             // quoting, so a reserved word used as a column name only stays safe outside those two
             // engines.
-            string dalimStr = IsPostGre(clientId) || IsOracle(clientId) ? "{0}" : "[{0}]";
+            string columnFormat = IsPostGre(clientId) || IsOracle(clientId) ? "{0}" : "[{0}]";
 
             // The list is built by counting rather than with a trailing separator. For columns
             // "a", "b", "c" the result is "[a], [b], [c]", with no comma after the last column. If
             // the list is empty, the SELECT ends with a dangling comma.
             foreach (string column in columns)
             {
-                columnsStr.AppendFormat(dalimStr, DatabaseUtil.GetColumnName(column));
+                columnsStr.AppendFormat(columnFormat, DatabaseUtil.GetColumnName(column));
                 if (i < columns.Count - 1)
                 {
                     columnsStr.Append(", ");

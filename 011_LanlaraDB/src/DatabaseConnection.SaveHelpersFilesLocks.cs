@@ -66,8 +66,8 @@ namespace Lanlara.DB
                 cmd.Parameters.Add("@CREATIONDATE", OdbcType.VarChar).Value = creationDate != DateTime.MinValue ? DatabaseUtil.DateTimeToStringForRecord(creationDate, useShortDateFormat) : DatabaseUtil.DateTimeToStringForRecord(DateTime.Now, useShortDateFormat);
                 if (rec.userName == null)
                 {
-                    string userName1 = GetUserName(id);
-                    cmd.Parameters.Add("@USERNAME", OdbcType.NVarChar, userName1 != null ? userName1.Length : 0).Value = userName1 ?? "";
+                    string userName = GetUserName(id);
+                    cmd.Parameters.Add("@USERNAME", OdbcType.NVarChar, userName != null ? userName.Length : 0).Value = userName ?? "";
                 }
                 else
                 {
@@ -159,21 +159,21 @@ namespace Lanlara.DB
                     //поле XML имеет тип image. В SQL72 поле такого типа
                     //может записываться только с указанием параметра WRITE
 
-                    var t = Encoding.Unicode.GetBytes(rec.xml ?? string.Empty);
+                    var xmlBytes = Encoding.Unicode.GetBytes(rec.xml ?? string.Empty);
                     if (IsZipXmlData)
                     {
                         byte[] xmlCompressed;
-                        DatabaseUtil.CompressBlob(t, out xmlCompressed, 9);
-                        cmd.Parameters.Add("@DATA", OdbcType.Image, t.Length).Value = xmlCompressed;
+                        DatabaseUtil.CompressBlob(xmlBytes, out xmlCompressed, 9);
+                        cmd.Parameters.Add("@DATA", OdbcType.Image, xmlBytes.Length).Value = xmlCompressed;
                     }
-                    else cmd.Parameters.Add("@DATA", OdbcType.Image, t.Length).Value = t;
+                    else cmd.Parameters.Add("@DATA", OdbcType.Image, xmlBytes.Length).Value = xmlBytes;
                 }
                 DateTime creationDate = rec.creationDate;
                 cmd.Parameters.Add("@CREATIONDATE", OdbcType.VarChar).Value = creationDate != DateTime.MinValue ? DatabaseUtil.DateTimeToStringForRecord(creationDate, useShortDateFormat) : DatabaseUtil.DateTimeToStringForRecord(DateTime.Now, useShortDateFormat);
                 if (rec.userName == null)
                 {
-                    string userName1 = GetUserName(id);
-                    cmd.Parameters.Add("@USERNAME", OdbcType.NVarChar, userName1 != null ? userName1.Length : 0).Value = userName1 ?? "";
+                    string userName = GetUserName(id);
+                    cmd.Parameters.Add("@USERNAME", OdbcType.NVarChar, userName != null ? userName.Length : 0).Value = userName ?? "";
                 }
                 else
                 {
@@ -280,9 +280,9 @@ namespace Lanlara.DB
                     else
                     {
                         //http://www.codeproject.com/Articles/15633/Manipulating-NText-or-Image-Columns-with-SqlClient
-                        var t = Encoding.Unicode.GetBytes(kvp.Value ?? "");
-                        cmd.Parameters.Add(string.Format("@{0}", DatabaseUtil.GetColumnName(kvp.Key)), OdbcType.Image, t.Length)
-                            .Value = t;
+                        var valueBytes = Encoding.Unicode.GetBytes(kvp.Value ?? "");
+                        cmd.Parameters.Add(string.Format("@{0}", DatabaseUtil.GetColumnName(kvp.Key)), OdbcType.Image, valueBytes.Length)
+                            .Value = valueBytes;
                     }
                 }
             }

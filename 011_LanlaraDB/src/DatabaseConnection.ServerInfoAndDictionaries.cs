@@ -30,11 +30,11 @@ public partial class DatabaseConnection : MarshalByRefObject, IDisposable {
     }
 
     public List<Pair<Guid, string>> GetUsers() {
-        List<Pair<Guid, string>> users1 = new List<Pair<Guid, string>>();
+        List<Pair<Guid, string>> result = new List<Pair<Guid, string>>();
         foreach (KeyValuePair<Guid, string> user in users) {
-            users1.Add(new Pair<Guid, string>(user.Key, user.Value));
+            result.Add(new Pair<Guid, string>(user.Key, user.Value));
         }
-        return users1;
+        return result;
     }
 
     public byte[] GetFile(string fileName) {
@@ -58,10 +58,10 @@ public partial class DatabaseConnection : MarshalByRefObject, IDisposable {
         try {
             string scriptsFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Scripts";
             Directory.CreateDirectory(scriptsFolder);
-            string dbcFileName = Path.Combine(scriptsFolder, Path.GetFileName(pluginFileName) + ".plugin");
+            string pluginPath = Path.Combine(scriptsFolder, Path.GetFileName(pluginFileName) + ".plugin");
             Log.Write(string.Format(Messages.Get("InstallingPlugin", Path.GetFileName(pluginFileName)), new object[0]), Log.LogLevel.Info);
-            File.Delete(dbcFileName);
-            using (BinaryWriter writer = new BinaryWriter(File.Open(dbcFileName, FileMode.Create, FileAccess.ReadWrite))) {
+            File.Delete(pluginPath);
+            using (BinaryWriter writer = new BinaryWriter(File.Open(pluginPath, FileMode.Create, FileAccess.ReadWrite))) {
                 writer.Write(fileData);
             }
         } catch (Exception ex) {

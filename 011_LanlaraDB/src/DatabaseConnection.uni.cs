@@ -609,30 +609,30 @@ namespace Lanlara.DB
                                          };
                     sqlParts.Add(bigSqlPart);
                 }
-                int part2 = 0;
+                int nextPart = 0;
                 bool isOracle = IsOracle(clientId);
 
-                int paramN = 0;
+                int sequenceNumber = 0;
                 // Each pass lets MergeConditionsForInsert take as many rows as fit in
-                // MaxSQLQueryLength and advance part2. Parameters are then bound for rows bas to
-                // part2-1 only.
-                while (part2 < sqlParts.Count)
+                // MaxSQLQueryLength and advance nextPart. Parameters are then bound for rows firstPart to
+                // nextPart-1 only.
+                while (nextPart < sqlParts.Count)
                 {
-                    int bas = part2;
-                    string sql = DatabaseUtil.MergeConditionsForInsert(sqlParts, ref part2, MaxSQLQueryLength, partsTable, isOracle, true);
+                    int firstPart = nextPart;
+                    string sql = DatabaseUtil.MergeConditionsForInsert(sqlParts, ref nextPart, MaxSQLQueryLength, partsTable, isOracle, true);
                     using (var command = new OdbcCommand(sql, connectionOdbc))
                     {
                         command.CommandType = CommandType.Text;
 
-                        for (int i = bas; i < part2; i++)
+                        for (int i = firstPart; i < nextPart; i++)
                         {
                             command.Parameters.Add("@IDENT" + i, OdbcType.VarChar).Value = id.ToString();
                             command.Parameters.Add("@DATA" + i, OdbcType.NText, parts[i].Length).Value = parts[i];
                             command.Parameters.Add("@TABLENAME" + i, OdbcType.NVarChar, tableName.Length).Value = tableName;
-                            // paramN carries on across batches, so sequence numbers stay
+                            // sequenceNumber carries on across batches, so sequence numbers stay
                             // continuous over several statements.
-                            command.Parameters.Add("@SEQUENCENUMBER" + i, OdbcType.Int).Value = paramN;
-                            paramN++;
+                            command.Parameters.Add("@SEQUENCENUMBER" + i, OdbcType.Int).Value = sequenceNumber;
+                            sequenceNumber++;
                         }
 
                         DbTransaction transaction = GetTransaction(parentTransactionId);

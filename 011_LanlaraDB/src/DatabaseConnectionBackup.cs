@@ -597,7 +597,7 @@ namespace Lanlara.DB
                 {
                     if (readerSrc.HasRows)
                     {
-                        bool mSAccess = IsMSAccess(clientId);
+                        bool isMSAccess = IsMSAccess(clientId);
 
                         while (readerSrc.Read())
                         {
@@ -609,7 +609,7 @@ namespace Lanlara.DB
                                 // т.к. доступ в MSAccess  появилась ошибка при доступе к данным по имени - [<ИСТОЧНИК ДАННЫХ>].['<НАЗВАНИЕ КОЛОНКИ,
                                 // Source data [Коэффициенты БС].['Идентификатор бонусной схемы' неверно указан, возможно, неверный синтаксис для имени ]
                                 //проблема в том, что в названии столбца используются знаки одинарной кавычки
-                                var dataFieldStr = !mSAccess
+                                var dataFieldStr = !isMSAccess
                                                 ? GetReaderString(counter++, clientId)
                                                 : GetBLOBAsString(counter++, clientId, null);
                                 dataGet.Add(key, dataFieldStr ?? "");
@@ -650,10 +650,10 @@ namespace Lanlara.DB
                     {
                         // First() throws when there is no script for the current storage type.
                         // That exception is caught below and logged, and no columns get created.
-                        XElement anlCreateColumnScript = scriptElement.Elements().First(e => e.Name == "CreateColumnScripts" && e.Attribute("storageType") != null && e.Attribute("storageType").Value == storageType);
-                        List<XElement> anlScriptElem;
-                        anlScriptElem = anlCreateColumnScript.Elements().Where(e => e.Attribute("tableType") != null && e.Attribute("tableType").Value == tableType.ToString()).ToList();
-                        if (anlScriptElem.Count != 0)
+                        XElement createColumnScripts = scriptElement.Elements().First(e => e.Name == "CreateColumnScripts" && e.Attribute("storageType") != null && e.Attribute("storageType").Value == storageType);
+                        List<XElement> scriptElements;
+                        scriptElements = createColumnScripts.Elements().Where(e => e.Attribute("tableType") != null && e.Attribute("tableType").Value == tableType.ToString()).ToList();
+                        if (scriptElements.Count != 0)
                         {
                             List<string> additionalColumn = new List<string>(additionalColumns.Count);
                             foreach (var col in additionalColumns)
@@ -665,7 +665,7 @@ namespace Lanlara.DB
                             {
                                 // The script template takes {0} as the table name and {1} as the
                                 // column name, and it is run once for each extra column.
-                                string textSql = String.Format(anlScriptElem[0].Value, tableName, str);
+                                string textSql = String.Format(scriptElements[0].Value, tableName, str);
                                 if (!string.IsNullOrEmpty(textSql))
                                 {
                                     try
@@ -844,10 +844,10 @@ namespace Lanlara.DB
                         if (reader.Read())
                         {
                             record = new ConfigDBRecord { Id = backupId, tableName = tableName };
-                            var test = GetReaderString(0, clientId);
-                            if (!string.IsNullOrEmpty(test))
+                            var creationDateText = GetReaderString(0, clientId);
+                            if (!string.IsNullOrEmpty(creationDateText))
                             {
-                                record.creationDate = DatabaseUtil.TryParseDateTimeForRecord(test);
+                                record.creationDate = DatabaseUtil.TryParseDateTimeForRecord(creationDateText);
                             }
                             record.userName = GetReaderString(1, clientId);
                             record.identity = GetReaderString(2, clientId);

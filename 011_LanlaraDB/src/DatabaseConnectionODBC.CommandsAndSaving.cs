@@ -727,18 +727,18 @@ namespace Lanlara.DB
                 int sequenceNumber = 0;
                 var hasAlias = IsOracle; //колонки с именем "value" существуют в оракле.
                 //бьется на пакеты с такой длиной, что не превышается максимальная длина sql - запроса
-                for (int ik = 0; ik < xmlParts.Count;)
+                for (int nextPart = 0; nextPart < xmlParts.Count;)
                 {
-                    int copyik = ik;
-                    string tmpStr = DatabaseUtil.MergeConditionsForInsert(xmlParts, ref ik, MaxSQLQueryLength,
+                    int firstPart = nextPart;
+                    string sql = DatabaseUtil.MergeConditionsForInsert(xmlParts, ref nextPart, MaxSQLQueryLength,
                         varcharPartsTable, hasAlias, true);
-                    using (var cmd = new OdbcCommand(tmpStr, connectionOdbc))
+                    using (var cmd = new OdbcCommand(sql, connectionOdbc))
                     {
                         //create parameters
                         cmd.CommandType = CommandType.Text;
                         // Parameters are added row by row in column order to match the markers in
                         // the merged statement.
-                        for (int i = copyik; i < ik; i++)
+                        for (int i = firstPart; i < nextPart; i++)
                         {
                             var identParameter = id;
                             cmd.Parameters.Add("@IDENT" + i, OdbcType.VarChar).Value = identParameter.ToString();

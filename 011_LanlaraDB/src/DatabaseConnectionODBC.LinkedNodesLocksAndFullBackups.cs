@@ -89,18 +89,18 @@ namespace Lanlara.DB
                         {
                             while (reader.Read())
                             {
-                                CAnchor n1 = CAnchor.CreateNew(GetReaderString(0));
-                                CAnchor n2 = CAnchor.CreateNew(GetReaderString(1));
+                                CAnchor linkedId = CAnchor.CreateNew(GetReaderString(0));
+                                CAnchor sourceId = CAnchor.CreateNew(GetReaderString(1));
 
                                 // Rows come sorted by id1, but an id1 can still turn up in more
                                 // than one block. Creating the list only when it is missing means
                                 // a second block adds to the existing list instead of throwing on
                                 // a duplicate key.
-                                if (!result.ContainsKey(n2))
+                                if (!result.ContainsKey(sourceId))
                                 {
-                                    result.Add(n2, new List<CAnchor>());
+                                    result.Add(sourceId, new List<CAnchor>());
                                 }
-                                result[n2].Add(n1);
+                                result[sourceId].Add(linkedId);
                             }
                         }
                         finally
@@ -405,30 +405,30 @@ namespace Lanlara.DB
                 //Для каждого иерархического справочника свой класс Документа
                 //Это нужно для того чтобы при обновлении справочника значения указывали на свой справочник
                 List<XmlSchemaElement> subDictionaries = XmlSchemaElementUtils.GetSubDictionaries(dictionarySchema);
-                Dictionary<XmlSchemaElement, List<ConfigDBRecordBase>> docss = new Dictionary<XmlSchemaElement, List<ConfigDBRecordBase>>();
+                Dictionary<XmlSchemaElement, List<ConfigDBRecordBase>> recordsBySchema = new Dictionary<XmlSchemaElement, List<ConfigDBRecordBase>>();
 
                 foreach (XmlSchemaElement dic in subDictionaries)
                 {
                     XmlSchemaElement recordSchema2 = XmlSchemaElementUtils.GetDictionaryRecordSchema(dic);
 
-                    docss.Add(recordSchema2, new List<ConfigDBRecordBase>());
+                    recordsBySchema.Add(recordSchema2, new List<ConfigDBRecordBase>());
 
                     // After RemoveAt the next item shifts down into index i, so i is stepped back
                     // to avoid skipping it.
                     for (int i = 0; i < records.Count; i++)
                     {
-                        ConfigDBRecordBase r = records[i];
+                        ConfigDBRecordBase record = records[i];
 
-                        if (r.dictionary == dic.Name)
+                        if (record.dictionary == dic.Name)
                         {
-                            docss[recordSchema2].Add(r);
+                            recordsBySchema[recordSchema2].Add(record);
                             records.RemoveAt(i);
                             i--;
                         }
                     }
                 }
 
-                foreach (KeyValuePair<XmlSchemaElement, List<ConfigDBRecordBase>> dic in docss)
+                foreach (KeyValuePair<XmlSchemaElement, List<ConfigDBRecordBase>> dic in recordsBySchema)
                 {
                     XmlDocumentCM document = new XmlDocumentCM();
                     // Each wrapper gets its own fresh document with caching off, so nodes from one
@@ -436,18 +436,18 @@ namespace Lanlara.DB
                     document.UseCaching = false;
                     document.Schema = schema;
 
-                    CreateXmlNodeCMWrapper h = new CreateXmlNodeCMWrapper(document, dic.Value, dic.Key, cache,
+                    CreateXmlNodeCMWrapper createHelper = new CreateXmlNodeCMWrapper(document, dic.Value, dic.Key, cache,
                         connectionStringHash, LoadNodesLinkedBy2, LoadNodesLinkedBy2);
 
                     // The two paths are exclusive. Either linked records are filled from the
                     // cache, or the XML is loaded directly.
                     if (IsUseCachingLinkedRecords)
                     {
-                        h.FillLinkedRecords(false);
+                        createHelper.FillLinkedRecords(false);
                     }
                     else
                     {
-                        h.LoadXml(true);
+                        createHelper.LoadXml(true);
                     }
 
                     records.AddRange(dic.Value);
@@ -459,15 +459,15 @@ namespace Lanlara.DB
                 document.UseCaching = false;
                 document.Schema = schema;
 
-                CreateXmlNodeCMWrapper h = new CreateXmlNodeCMWrapper(document, records, recordSchema, cache, connectionStringHash, LoadNodesLinkedBy2, LoadNodesLinkedBy2);
+                CreateXmlNodeCMWrapper createHelper = new CreateXmlNodeCMWrapper(document, records, recordSchema, cache, connectionStringHash, LoadNodesLinkedBy2, LoadNodesLinkedBy2);
 
                 if (IsUseCachingLinkedRecords)
                 {
-                    h.FillLinkedRecords(false);
+                    createHelper.FillLinkedRecords(false);
                 }
                 else
                 {
-                    h.LoadXml(true);
+                    createHelper.LoadXml(true);
                 }
             }
         }
@@ -520,9 +520,9 @@ namespace Lanlara.DB
                     // not stop later deliveries.
                     try
                     {
-                        if (eventsList.Count > 0 && au != null)
+                        if (eventsList.Count > 0 && RecordsChangedHandlers != null)
                         {
-                            au.Invoke(eventsList);
+                            RecordsChangedHandlers.Invoke(eventsList);
                         }
                     }
                     catch (Exception ex)

@@ -129,20 +129,20 @@ namespace Lanlara.DB
 					bool isMSAccess = IsMSAccess;
 					while (dataReader.Read())
 					{
-						int numPlusOne = 0;
+						int ordinal = 0;
 						foreach (string columnName in additionalColumns.Keys)
 						{
 							if (!isMSAccess)
 							{
 								// GetReaderString returns null for DB NULL, and null is stored as
 								// an empty string.
-								additionalValue = GetReaderString(numPlusOne++);
+								additionalValue = GetReaderString(ordinal++);
 							}
 							else
 							{
 								// On MS Access, column values are read as BLOBs rather than
 								// strings.
-								additionalValue = GetBLOBAsString(numPlusOne++, null);
+								additionalValue = GetBLOBAsString(ordinal++, null);
 							}
 							dictAddColValues.Add(columnName, additionalValue ?? "");    // xml can't contain null value
 						}
@@ -454,10 +454,10 @@ namespace Lanlara.DB
 							configDBRecord = new ConfigDBRecord();
 							configDBRecord.Id = backupId;
 							configDBRecord.tableName = tableName;
-							string cr_date = GetReaderString(0);
-							if (!string.IsNullOrEmpty(cr_date))
+							string creationDateText = GetReaderString(0);
+							if (!string.IsNullOrEmpty(creationDateText))
 							{
-								configDBRecord.creationDate = DatabaseUtil.TryParseDateTimeForRecord(cr_date);
+								configDBRecord.creationDate = DatabaseUtil.TryParseDateTimeForRecord(creationDateText);
 							}
 							configDBRecord.userName = GetReaderString(1);
 							configDBRecord.identity = GetReaderString(2);
@@ -519,10 +519,10 @@ namespace Lanlara.DB
 						record = new ConfigDBRecord();
 						record.Id = backupId;
 						record.tableName = tableName;
-						string cr_date = GetReaderString(0);
-						if (!string.IsNullOrEmpty(cr_date))
+						string text = GetReaderString(0);
+						if (!string.IsNullOrEmpty(text))
 						{
-							record.creationDate = DatabaseUtil.TryParseDateTimeForRecord(cr_date);
+							record.creationDate = DatabaseUtil.TryParseDateTimeForRecord(text);
 						}
 						record.userName = GetReaderString(1);
 						record.identity = GetReaderString(2);
@@ -531,8 +531,8 @@ namespace Lanlara.DB
                         int ind1 = 4;
                         foreach(string column in columns)
                         {
-							cr_date = GetReaderString(ind1);
-                            record.columns[column] = cr_date;
+							text = GetReaderString(ind1);
+                            record.columns[column] = text;
                             ind1++;
                         }
 					}
@@ -863,7 +863,7 @@ namespace Lanlara.DB
 				dataReader.Close();
 				dataReader = null;
 			}
-			DbDataReader dsTables = null;
+			DbDataReader result = null;
 			if (connectionOdbc != null)
 			{
 				// Commands on the shared ODBC connection are serialized through this lock. The
@@ -882,8 +882,8 @@ namespace Lanlara.DB
 							// SequentialAccess requires columns to be read in ascending ordinal
 							// order and each read only once. Callers here read ordinals 0, 1, 2
 							// and so on in that order.
-							dsTables = command.ExecuteReader(CommandBehavior.SequentialAccess);
-							dataReader = dsTables;
+							result = command.ExecuteReader(CommandBehavior.SequentialAccess);
+							dataReader = result;
 						}
 					}
 					catch (InvalidOperationException)
@@ -896,13 +896,13 @@ namespace Lanlara.DB
 							{
 								command.Transaction = transaction as OdbcTransaction;
 							}
-							dsTables = command.ExecuteReader(CommandBehavior.SequentialAccess);
-							dataReader = dsTables;
+							result = command.ExecuteReader(CommandBehavior.SequentialAccess);
+							dataReader = result;
 						}
 					}
 				}
 			}
-			return dsTables;
+			return result;
 		}
 	}
 

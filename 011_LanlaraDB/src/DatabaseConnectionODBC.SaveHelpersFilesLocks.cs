@@ -1046,8 +1046,8 @@ namespace Lanlara.DB
                                 cache.Remove(record.tableName, record.Id, connectionStringHash);
 
                                 // The removal event is raised only when a row was actually deleted
-                                // and au is set.
-                                if ((removedRecordsCount > 0) && (au != null))
+                                // and RecordsChangedHandlers is set.
+                                if ((removedRecordsCount > 0) && (RecordsChangedHandlers != null))
                                 {
                                         RecordChangedExHandlerArgs args = new RecordChangedExHandlerArgs(record.Id, record.tableName, record.dictionary, Guid.Empty, dsnName, Guid.Empty, null, null, null, Lanlara.DB.DatabaseConnection.DatabaseConnectionEvents.RecordRemovedEx);
                                         AddChangeEvent(args);

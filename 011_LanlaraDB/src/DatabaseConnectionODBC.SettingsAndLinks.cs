@@ -22,7 +22,7 @@ namespace Lanlara.DB
 		/// <summary>
 		/// The change-events thread delivers its batches to the handlers subscribed through SubscribeToChangeEvents.
 		/// </summary>
-		private DatabaseConnection.RecordsChangedExHandler au
+		private DatabaseConnection.RecordsChangedExHandler RecordsChangedHandlers
 		{
 			get { return RecordsChangedExByODBC; }
 		}

@@ -485,12 +485,12 @@ namespace Lanlara.DB
             {
               // Tails are gathered in a separate dictionary first because the columns collection
               // cannot be changed while it is being enumerated.
-              var tmp = new Dictionary<string, StringBuilder>();
+              var columnTails = new Dictionary<string, StringBuilder>();
               foreach (var column in record.columns)
                 if (column.Value != null && column.Value.Length == 2000) // varchar
-                  tmp.Add(column.Key, LoadNodeVarchar(DatabaseUtil.GetTableName(column.Key), record.Id));
+                  columnTails.Add(column.Key, LoadNodeVarchar(DatabaseUtil.GetTableName(column.Key), record.Id));
 
-              foreach (var kvp in tmp)
+              foreach (var kvp in columnTails)
                 record.columns[kvp.Key] += kvp.Value;
 
               // Non-XML entries are cached with a null xml slot; they are found through the

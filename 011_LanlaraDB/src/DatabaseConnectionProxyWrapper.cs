@@ -272,8 +272,8 @@ namespace Lanlara.DB
             if (connectionProxyChannel != null)
                 return;
 
-            BinaryServerFormatterSinkProvider srvp = new BinaryServerFormatterSinkProvider();
-            srvp.TypeFilterLevel = TypeFilterLevel.Full;
+            BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
+            serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
 
             IDictionary properties = new Hashtable();
             properties["name"] = channelName + sinkPortForConfigManagerServer;
@@ -292,15 +292,15 @@ namespace Lanlara.DB
                     ChannelServices.UnregisterChannel(connectionProxyChannel);
                         connectionProxyChannel = null;
                 }
-                connectionProxyChannel = new TcpChannel(properties, null, srvp);
+                connectionProxyChannel = new TcpChannel(properties, null, serverProvider);
             }
             catch
             {
-                var ch = ChannelServices.GetChannel(channelName + sinkPortForConfigManagerServer);
-                if (ch != null)
-                    ChannelServices.UnregisterChannel(ch);
+                var channel = ChannelServices.GetChannel(channelName + sinkPortForConfigManagerServer);
+                if (channel != null)
+                    ChannelServices.UnregisterChannel(channel);
 
-                connectionProxyChannel = new TcpChannel(properties, null, srvp);
+                connectionProxyChannel = new TcpChannel(properties, null, serverProvider);
             }
 
             try

@@ -138,9 +138,9 @@ namespace Lanlara.DB
                 }
                 byte[] res = stream.ToArray();
                 // The bytes are decoded as UTF-16 little-endian.
-                string s1 = Encoding.Unicode.GetString(res);
+                string text = Encoding.Unicode.GetString(res);
                 stream.Close();
-                return s1;
+                return text;
             }
         }
 

@@ -502,20 +502,20 @@ namespace Lanlara.DB
                     WinAPI.WinAPI.SQLFreeHandle(WinAPI.WinAPI.SQL_HANDLE_ENV, pHenv);
                     throw new Exception("SQL_HANDLE_DBC: " + code);
                 }
-                string out1 = new string('\0', 2048);
-                IntPtr pOut1 = Marshal.StringToCoTaskMemAnsi(out1);
-                IntPtr pIn1 = Marshal.StringToCoTaskMemAnsi("DSN=DEFAULT");
+                string outConnectionString = new string('\0', 2048);
+                IntPtr pOutConnectionString = Marshal.StringToCoTaskMemAnsi(outConnectionString);
+                IntPtr pInConnectionString = Marshal.StringToCoTaskMemAnsi("DSN=DEFAULT");
                 if (handle == IntPtr.Zero)
                     handle = WinAPI.WinAPI.GetDesktopWindow();
-                short pOut1real;
+                short outConnectionStringLength;
                 code = WinAPI.WinAPI.SQLDriverConnect(
                     pHdbc
                     , handle
-                    , pIn1
+                    , pInConnectionString
                     , 0
-                    , pOut1
-                    , (short)(out1.Length)
-                    , out pOut1real
+                    , pOutConnectionString
+                    , (short)(outConnectionString.Length)
+                    , out outConnectionStringLength
                     , WinAPI.WinAPI.SQL_DRIVER_COMPLETE | WinAPI.WinAPI.SQL_DRIVER_PROMPT
                     );
                 if (code == -1)
@@ -530,8 +530,8 @@ namespace Lanlara.DB
                 WinAPI.WinAPI.SQLFreeHandle(WinAPI.WinAPI.SQL_HANDLE_ENV, pHenv);
                 if (code == WinAPI.WinAPI.SQL_NO_DATA)
                     return "";
-                out1 = Marshal.PtrToStringAnsi(pOut1, pOut1real);
-                return out1;
+                outConnectionString = Marshal.PtrToStringAnsi(pOutConnectionString, outConnectionStringLength);
+                return outConnectionString;
             }
             catch (Exception e)
             {
@@ -545,9 +545,9 @@ namespace Lanlara.DB
             IntPtr pHenv = IntPtr.Zero;
             try
             {
-                short pOut1len = 0;
-                var out1 = new StringBuilder(0x20);
-                var out2 = new StringBuilder(0x80);
+                short serverNameLength = 0;
+                var serverName = new StringBuilder(0x20);
+                var description = new StringBuilder(0x80);
                 short pOut2len = 0;
                 short descriptionLen = 0;
                 var ret = new List<string>();
@@ -563,7 +563,7 @@ namespace Lanlara.DB
                     throw new Exception("Could not setup ODBC Environment handle");
                 }
 
-                result = WinAPI.WinAPI.SQLDataSources(pHenv, WinAPI.WinAPI.SQL_FETCH_FIRST_SYSTEM, out1, (short)out1.Capacity, ref pOut1len, out2, (short)out2.Capacity, ref descriptionLen);
+                result = WinAPI.WinAPI.SQLDataSources(pHenv, WinAPI.WinAPI.SQL_FETCH_FIRST_SYSTEM, serverName, (short)serverName.Capacity, ref serverNameLength, description, (short)description.Capacity, ref descriptionLen);
 
                 if ((result != WinAPI.WinAPI.SQL_SUCCESS) && (result != WinAPI.WinAPI.SQL_SUCCESS_WITH_INFO) && (result != WinAPI.WinAPI.SQL_NO_DATA))
                 {
@@ -571,9 +571,9 @@ namespace Lanlara.DB
                 }
                 while ((result == WinAPI.WinAPI.SQL_SUCCESS) || (result == WinAPI.WinAPI.SQL_SUCCESS_WITH_INFO))
                 {
-                    ret.Add(out1.ToString());
+                    ret.Add(serverName.ToString());
 
-                    result = WinAPI.WinAPI.SQLDataSources(pHenv, WinAPI.WinAPI.SQL_FETCH_NEXT, out1, (short)out1.Capacity, ref pOut1len, out2, (short)out2.Capacity, ref descriptionLen);
+                    result = WinAPI.WinAPI.SQLDataSources(pHenv, WinAPI.WinAPI.SQL_FETCH_NEXT, serverName, (short)serverName.Capacity, ref serverNameLength, description, (short)description.Capacity, ref descriptionLen);
 
                     if ((result != WinAPI.WinAPI.SQL_SUCCESS) && (result != WinAPI.WinAPI.SQL_SUCCESS_WITH_INFO) && (result != WinAPI.WinAPI.SQL_NO_DATA))
                     {

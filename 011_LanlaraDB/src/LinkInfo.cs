@@ -57,8 +57,8 @@ namespace Lanlara.DB
 
         public override bool Equals(object a1)
         {
-            var d1 = a1 as LinkInfo;
-            return (d1 != null) && (d1 == this);
+            var other = a1 as LinkInfo;
+            return (other != null) && (other == this);
         }
 
         public override int GetHashCode()

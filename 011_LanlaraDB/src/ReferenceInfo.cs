@@ -37,8 +37,8 @@ namespace Lanlara.DB
 
         public override bool Equals(object a1)
         {
-            var strL = a1 as ReferenceInfo;
-            return strL != null && strL == this;
+            var other = a1 as ReferenceInfo;
+            return other != null && other == this;
         }
 
         public override int GetHashCode()

@@ -134,16 +134,16 @@ namespace Lanlara.ConfigManagerServer.Automation
                                 }
 
                                 line = line.Trim();
-                                string refFlag;
+                                string references;
                                 // A line "//%ref a.dll, b.dll" (or "'%ref" in VB) adds "a.dll" and
                                 // "b.dll"; the prefix is cut by its exact length, 6 or 5.
                                 if (line.StartsWith("//%ref"))
                                 {
-                                    refFlag = line.Substring(6);
+                                    references = line.Substring(6);
                                 }
                                 else if (line.StartsWith("'%ref"))
                                 {
-                                    refFlag = line.Substring(5);
+                                    references = line.Substring(5);
                                 }
                                 else
                                 {
@@ -151,7 +151,7 @@ namespace Lanlara.ConfigManagerServer.Automation
                                     // anywhere in the file.
                                     continue;
                                 }
-                                foreach (string p in refFlag.Split(','))
+                                foreach (string p in references.Split(','))
                                 {
                                     paramsList.Add(p.Trim());
                                 }
