@@ -119,7 +119,7 @@ namespace Lanlara.DB
                 var columnStrBuilders = new Dictionary<string, StringBuilder>();
                 foreach (KeyValuePair<string, string> column in result.columns)
                 {
-                    // Если у нас в колонке длина строки 2000 символов, то это означает, что она была усечена (regr: RITM0353072).
+                    // Если у нас в колонке длина строки 2000 символов, то это означает, что она была усечена.
                     if (column.Value != null && column.Value.Length == 2000)
                     {
                         // The extra text is loaded by record id only, not per column. If more than
