@@ -237,8 +237,7 @@ namespace Lanlara.DB
             byte[] data = (byte[])info.GetValue("1", typeof (byte[]));
             using (MemoryStream stream = new MemoryStream(data))
             {
-                ConfigDBRecord c2 = (ConfigDBRecord) Serializer.Deserialize(typeof (ConfigDBRecord), stream);
-                Copy(c2);
+                Copy((ConfigDBRecord) Serializer.Deserialize(typeof (ConfigDBRecord), stream));
             }
         }
 

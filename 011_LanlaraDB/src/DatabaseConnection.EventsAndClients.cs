@@ -69,7 +69,7 @@ namespace Lanlara.DB
                         while (conditions.MoveNext())
                         {
                             var query = $"SELECT id, {columns} FROM {tableName} WHERE id IN ({conditions.CurrentParameters})";
-                            using (DbDataReader r = GetData(query, (IList)conditions.CurrentBlock, Guid.Empty, clientId))
+                            using (DbDataReader r = GetData(query, conditions.CurrentBlock, Guid.Empty, clientId))
                             {
                                 try
                                 {
@@ -217,8 +217,7 @@ namespace Lanlara.DB
                                     string s = value as string;
                                     if (s == null && value is int)
                                     {
-                                        int j = (int)value;
-                                        s = j.ToString();
+                                        s = ((int)value).ToString();
                                     }
                                     else if (s == null && value != null)
                                     {
@@ -254,8 +253,7 @@ namespace Lanlara.DB
                     if (!this.events.ContainsKey(ev))
                     {
                         Dictionary<Guid, UniqueList<Delegate>> setOfEvents = new Dictionary<Guid, UniqueList<Delegate>>();
-                        UniqueList<Delegate> e = new UniqueList<Delegate> { func };
-                        setOfEvents.Add(id, e);
+                        setOfEvents.Add(id, new UniqueList<Delegate> { func });
                         this.events.Add(ev, setOfEvents);
                     }
                     else

@@ -73,8 +73,7 @@ namespace Lanlara.DB
                                         int iCol = 6;
                                         foreach (string column2 in columns2)
                                         {
-                                            var str = GetReaderString(iCol, clientId);
-                                            record.columns[column2] = str;
+                                            record.columns[column2] = GetReaderString(iCol, clientId);
                                             iCol++;
                                         }
 
@@ -105,8 +104,7 @@ namespace Lanlara.DB
                                     int iCol = 6;
                                     foreach (string column2 in columns2)
                                     {
-                                        var str = GetReaderString(iCol, clientId);
-                                        record.columns[column2] = str;
+                                        record.columns[column2] = GetReaderString(iCol, clientId);
                                         iCol++;
                                     }
                                     cache.Add(

@@ -387,8 +387,7 @@ namespace Lanlara.DB
 
                                 foreach (string columnName in columns)
                                 {
-                                    string tmpValue = GetReaderString(pos, clientId);
-                                    record.columns[columnName] = tmpValue;
+                                    record.columns[columnName] = GetReaderString(pos, clientId);
 
                                     pos++;
                                 }
@@ -761,8 +760,7 @@ namespace Lanlara.DB
 
                                     foreach (string columnName in columns)
                                     {
-                                        string tmpResult = GetReaderString(pos, clientId);
-                                        configRecord.columns[columnName] = tmpResult;
+                                        configRecord.columns[columnName] = GetReaderString(pos, clientId);
                                         pos++;
                                     }
                                 }
@@ -782,8 +780,7 @@ namespace Lanlara.DB
 
                                 foreach (string columnName in columns)
                                 {
-                                    string tmpResult = GetReaderString(pos, clientId);
-                                    configRecord.columns[columnName] = tmpResult;
+                                    configRecord.columns[columnName] = GetReaderString(pos, clientId);
                                     pos++;
                                 }
                             }
@@ -883,8 +880,7 @@ namespace Lanlara.DB
 
                                     foreach (string columnName in columns2)
                                     {
-                                        string tmpResult = GetReaderString(pos, clientId);
-                                        configRecord.columns[columnName] = tmpResult;
+                                        configRecord.columns[columnName] = GetReaderString(pos, clientId);
                                         pos++;
                                     }
 
@@ -907,8 +903,7 @@ namespace Lanlara.DB
 
                                 foreach (string columnName in columns2)
                                 {
-                                    string tmpResult = GetReaderString(pos, clientId);
-                                    configRecord.columns[columnName] = tmpResult;
+                                    configRecord.columns[columnName] = GetReaderString(pos, clientId);
                                     pos++;
                                 }
 

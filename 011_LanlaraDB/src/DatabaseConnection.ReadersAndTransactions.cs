@@ -321,8 +321,7 @@ namespace Lanlara.DB
         public bool IsMSAccess(Guid id)
         {
             // NOTE: 64-bit OS/MS Access driver (aceodbc.dll)
-            bool result = DriverName(id).StartsWith("odbcjt", true, CultureInfo.InvariantCulture) || DriverName(id).StartsWith("aceodbc", true, CultureInfo.InvariantCulture);
-            return result;
+            return DriverName(id).StartsWith("odbcjt", true, CultureInfo.InvariantCulture) || DriverName(id).StartsWith("aceodbc", true, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -334,8 +333,7 @@ namespace Lanlara.DB
         {
             // The two prefixes cover two different Oracle ODBC drivers; both are compared
             // case-insensitively.
-            bool result = DriverName(id).StartsWith("msorcl32", true, CultureInfo.InvariantCulture) || DriverName(id).StartsWith("sqora32", true, CultureInfo.InvariantCulture);
-            return result;
+            return DriverName(id).StartsWith("msorcl32", true, CultureInfo.InvariantCulture) || DriverName(id).StartsWith("sqora32", true, CultureInfo.InvariantCulture);
         }
 
         /// <summary>

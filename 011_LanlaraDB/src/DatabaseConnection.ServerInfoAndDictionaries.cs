@@ -242,8 +242,7 @@ public partial class DatabaseConnection : MarshalByRefObject, IDisposable {
                             refRecordBase.creationDate = GetReaderStringAsDateTime(3, id);
                             int startIndex = 4;
                             foreach (string columnName in columns) {
-                                string value = GetReaderString(startIndex, id);
-                                refRecordBase.columns[columnName] = value;
+                                refRecordBase.columns[columnName] = GetReaderString(startIndex, id);
                                 startIndex++;
                             }
                         }

@@ -691,8 +691,7 @@ namespace Lanlara.DB
                                     varcharPartsTable), connectionOdbc))
                     {
                         cmd.CommandType = CommandType.Text;
-                        var identParameter = id;
-                        cmd.Parameters.Add("@IDENT", OdbcType.VarChar).Value = identParameter.ToString();
+                        cmd.Parameters.Add("@IDENT", OdbcType.VarChar).Value = id.ToString();
                         // The size is set to the chunk length, so NText is not truncated to a
                         // default length.
                         cmd.Parameters.Add("@DATA", OdbcType.NText, part.Length).Value = part;
@@ -740,8 +739,7 @@ namespace Lanlara.DB
                         // the merged statement.
                         for (int i = firstPart; i < nextPart; i++)
                         {
-                            var identParameter = id;
-                            cmd.Parameters.Add("@IDENT" + i, OdbcType.VarChar).Value = identParameter.ToString();
+                            cmd.Parameters.Add("@IDENT" + i, OdbcType.VarChar).Value = id.ToString();
                             cmd.Parameters.Add("@DATA" + i, OdbcType.NText, parts[i].Length).Value = parts[i];
                             cmd.Parameters.Add("@TABLENAME" + i, OdbcType.NVarChar, tableName.Length).Value = tableName;
                             // sequenceNumber runs on across batches, so the numbering stays

@@ -44,9 +44,7 @@ namespace Lanlara.DB
                     {
                         while (reader.Read())
                         {
-                            CAnchor n = CAnchor.CreateNew(GetReaderString(0));
-
-                            result.Add(n);
+                            result.Add(CAnchor.CreateNew(GetReaderString(0)));
                         }
                     }
                     finally
@@ -135,9 +133,7 @@ namespace Lanlara.DB
                     {
                         while (reader.Read())
                         {
-                            CAnchor n = CAnchor.CreateNew(GetReaderString(0));
-
-                            result.Add(n);
+                            result.Add(CAnchor.CreateNew(GetReaderString(0)));
                         }
                     }
                     finally

@@ -222,9 +222,7 @@ namespace Lanlara.DB
 
                 foreach(string column in columns)
                 {
-                  string val = GetReaderString(i);
-                      
-                  record.columns[column] = val;
+                  record.columns[column] = GetReaderString(i);
 
                   i++;
                 }
@@ -885,9 +883,7 @@ namespace Lanlara.DB
                   int index = 5;
                   foreach (string column in columns2)
                   {
-                    string val = GetReaderString(index);
-
-                    record.columns[column] = val;
+                    record.columns[column] = GetReaderString(index);
 
                     index++;
                   }
@@ -1020,9 +1016,7 @@ namespace Lanlara.DB
                   int index = 6;
                   foreach (string column in columns2)
                   {
-                    string val = GetReaderString(index);
-
-                    record.columns[column] = val;
+                    record.columns[column] = GetReaderString(index);
 
                     index++;
                   }

@@ -72,9 +72,8 @@ namespace Lanlara.DB
                         {
                                 cmd.CommandType = CommandType.Text;
 
-                                CAnchor ident = rec.Id;
                                 // First positional parameter, matching "id" in the column list.
-                                cmd.Parameters.Add("@IDENT", OdbcType.VarChar).Value = ident.ToString();
+                                cmd.Parameters.Add("@IDENT", OdbcType.VarChar).Value = rec.Id.ToString();
 
                                 // The condition must stay identical to the one that chose the
                                 // column list. If it does not, the xmlData parameter and its "?"
@@ -210,8 +209,7 @@ namespace Lanlara.DB
                         {
                                 cmd.CommandType = CommandType.Text;
 
-                                CAnchor ident = rec.Id;
-                                cmd.Parameters.Add("@IDENT", OdbcType.VarChar).Value = ident.ToString();
+                                cmd.Parameters.Add("@IDENT", OdbcType.VarChar).Value = rec.Id.ToString();
 
                                 // This condition must match the one that built the column list, so
                                 // the binary xmlData parameter is added exactly when its "?"

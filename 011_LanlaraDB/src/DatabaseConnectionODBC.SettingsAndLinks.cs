@@ -334,7 +334,7 @@ namespace Lanlara.DB
 				while (conditions.MoveNext())
 				{
 					var query = string.Format("SELECT id, {0} FROM {1} WHERE id IN ({2})", columns, tableName, conditions.CurrentParameters);
-					using (GetData(query, (IList)conditions.CurrentBlock, Guid.Empty))
+					using (GetData(query, conditions.CurrentBlock, Guid.Empty))
 					{
 						try
 						{

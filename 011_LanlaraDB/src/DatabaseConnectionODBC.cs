@@ -85,10 +85,9 @@ namespace Lanlara.DB
         #endregion
 
         // загружаем информацию об узлах и схему
-        var schemaTemp = LoadSchemaAsString(false);
         // The schema is loaded right after the connection opens; if this fails the method still
         // returns false, but the connection stays open.
-        schema = DatabaseUtil.LoadSchema(schemaTemp);
+        schema = DatabaseUtil.LoadSchema(LoadSchemaAsString(false));
 
         Log.Write(string.Format("ODBC connection open: {0} ('{1}'), hash: 0x{2:X8}", connectionId, DriverName, connectionStringHash), Log.LogLevel.High);
       }
@@ -470,8 +469,7 @@ namespace Lanlara.DB
               int k = 4;
               foreach (string column in columns)
               {
-                string columData = GetReaderString(k);
-                record.columns[column] = columData;
+                record.columns[column] = GetReaderString(k);
 
                 ++k;
               }
@@ -516,8 +514,7 @@ namespace Lanlara.DB
     {
       try
       {
-        var records = GetRecordsIdsHelper(columns, nodeDictionaryName, fromDate, toDate, user, pageNumber, numberOfRecordsForPage, loadIdentityOnly, dictionarySort);
-        return records;
+        return GetRecordsIdsHelper(columns, nodeDictionaryName, fromDate, toDate, user, pageNumber, numberOfRecordsForPage, loadIdentityOnly, dictionarySort);
       }
       catch (Exception ex)
       {

@@ -774,8 +774,7 @@ namespace Lanlara.DB
                         GetRecordIdentity(rec.tableName, CAnchor.Empty(), out creationDate, out recordVersion, Guid.Empty);
                         // A copy is loaded so that the caller's record keeps its own additional
                         // columns.
-                        var rec1 = new ConfigDBRecord(rec);
-                        LoadAdditionalColumns(rec1);
+                        LoadAdditionalColumns(new ConfigDBRecord(rec));
                         tables.Add(rec.tableName);
                     }
                     if (rec.modificationDate == DateTime.MinValue)

@@ -42,8 +42,7 @@ namespace Lanlara.DB
 		{
 			try
 			{
-				var x1 = XElement.Parse(Lanlara.DB.Properties.Resources.DBScripts);
-				scriptList = x1.Elements().ToList();
+				scriptList = XElement.Parse(Lanlara.DB.Properties.Resources.DBScripts).Elements().ToList();
 			}
 			catch (Exception ex)
 			{

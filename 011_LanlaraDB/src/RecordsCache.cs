@@ -371,8 +371,7 @@ namespace Lanlara.DB
             ConcurrentDictionary<string, RecordsCache> cacheList = caches.GetOrAdd(connectionStringHash, k => new ConcurrentDictionary<string, RecordsCache>());
             // The size and enabled flag are copied once at creation; later changes to
             // RecordsCacheSize do not reach existing caches.
-            RecordsCache cache = cacheList.GetOrAdd(dictionaryName, k => new RecordsCache(IsUseRecordsCache, RecordsCacheSize));
-            return cache;
+            return cacheList.GetOrAdd(dictionaryName, k => new RecordsCache(IsUseRecordsCache, RecordsCacheSize));
         }
 
         public bool IsUseRecordsCache { get; set; }

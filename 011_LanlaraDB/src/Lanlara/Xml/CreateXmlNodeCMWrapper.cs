@@ -340,9 +340,8 @@ namespace Lanlara.Xml
 			{
 				Log.Write(ex);
 				// Logs the record id and at most the first 100 characters of the XML.
-				var m = string.Format(Messages.Get("CreateNodeError"), !id.IsEmpty() ? id.ToString() : "",
-								xml.Substring(0, xml.Length < 100 ? xml.Length : 100));
-				Log.Write(m, Log.LogLevel.Warn);
+				Log.Write(string.Format(Messages.Get("CreateNodeError"), !id.IsEmpty() ? id.ToString() : "",
+								xml.Substring(0, xml.Length < 100 ? xml.Length : 100)), Log.LogLevel.Warn);
                 // First fallback: strip characters that XML does not allow and parse again. If
                 // nothing was stripped, the rethrow moves on to the next fallback.
                 try
@@ -369,8 +368,7 @@ namespace Lanlara.Xml
 						// Second fallback: wrap the text in a temporary root so several top-level
 						// elements can be parsed, then keep only the first child. Any siblings
 						// after it are dropped.
-						string f = string.Format("<tempNodeForWrap>{0}</tempNodeForWrap>", xml);
-						using (XmlTextReader reader = new XmlTextReader(new StringReader(f)))
+						using (XmlTextReader reader = new XmlTextReader(new StringReader(string.Format("<tempNodeForWrap>{0}</tempNodeForWrap>", xml))))
 						{
 							reader.WhitespaceHandling = WhitespaceHandling.Significant;
 							reader.XmlResolver = null;
@@ -429,8 +427,7 @@ namespace Lanlara.Xml
 							// A null column value falls back to the schema default.
 							// Anchor-reference columns get no value and are marked as a reference
 							// only when the column value is non-empty.
-							var ss = new XmlNodeCM((nodeSubSchema.Name ?? nodeSubSchema.RefName.Name), document) { Value = schSimpleType != null ? strVal ?? nodeSubSchema.DefaultValue : null };
-							subNode = ss;
+							subNode = new XmlNodeCM((nodeSubSchema.Name ?? nodeSubSchema.RefName.Name), document) { Value = schSimpleType != null ? strVal ?? nodeSubSchema.DefaultValue : null };
 							if (schSimpleType == null && !string.IsNullOrEmpty(strVal))
 							{
 								subNode.AnchorRef = CAnchor.CreateNew(strVal);

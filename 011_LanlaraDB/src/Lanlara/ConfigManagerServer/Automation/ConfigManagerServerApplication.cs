@@ -223,8 +223,7 @@ namespace Lanlara.ConfigManagerServer.Automation
                                 if (isPlugin)
                                 {
                                     //%got one! create and store it
-                                    object newObj = Activator.CreateInstance(type);
-                                    IConfigManagerServerPlugin plugin = (IConfigManagerServerPlugin)newObj;
+                                    IConfigManagerServerPlugin plugin = (IConfigManagerServerPlugin)Activator.CreateInstance(type);
                                     // The plugin is added before Application is set, so if the
                                     // setter throws it is still returned without a back-reference.
                                     result.Add(plugin);
