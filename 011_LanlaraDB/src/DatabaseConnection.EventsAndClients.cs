@@ -470,8 +470,8 @@ namespace Lanlara.DB
                 if (!db.changeEventsQueue.IsEmpty)
                 {
                     int i = 0;
-                    List<RecordChangedHandlerArgs> eventsList = new List<RecordChangedHandlerArgs>(100);
-                    for (; i < 100 && !db.changeEventsQueue.IsEmpty; i++)
+                    List<RecordChangedHandlerArgs> eventsList = new List<RecordChangedHandlerArgs>(DatabaseWrapper.maxChangeEvents);
+                    for (; i < DatabaseWrapper.maxChangeEvents && !db.changeEventsQueue.IsEmpty; i++)
                     {
                         RecordChangedHandlerArgs evArg;
 

@@ -227,7 +227,7 @@ namespace Lanlara.DB
 									// A value of exactly 2000 characters is taken as cut off at
 									// that length, so the rest is fetched by LoadNodeVarchar and
 									// appended before the record is cached.
-									if (record.xml != null && record.xml.Length == 2000)
+									if (record.xml != null && record.xml.Length == DatabaseUtil.MaxVarCharPart)
 									{
 										record.xml += LoadNodeVarchar(tableName, record.Id, clientId);
 									}
@@ -412,7 +412,7 @@ namespace Lanlara.DB
                                 // Same 2000-character rule per column: a value of exactly that
                                 // length gets its remainder from LoadNodeVarchar, keyed by the
                                 // column name rather than the table name.
-                                if (pair.Value != null && pair.Value.Length == 2000)
+                                if (pair.Value != null && pair.Value.Length == DatabaseUtil.MaxVarCharPart)
                                 {
                                     xmlColumns.Add(pair.Key, LoadNodeVarchar(DatabaseUtil.GetTableName(pair.Key), record.Id, clientId));
                                 }
@@ -803,7 +803,7 @@ namespace Lanlara.DB
                         // Any selected column value of exactly 2000 characters is treated as cut
                         // off and completed through LoadNodeVarchar; values read from the cache
                         // skip this because they were completed before being cached.
-                        if (pair.Value != null && pair.Value.Length == 2000)
+                        if (pair.Value != null && pair.Value.Length == DatabaseUtil.MaxVarCharPart)
                         {
                             xmlColumns.Add(pair.Key, LoadNodeVarchar(DatabaseUtil.GetTableName(pair.Key), configRecord.Id, clientId));
                         }

@@ -120,7 +120,7 @@ namespace Lanlara.DB
                 foreach (KeyValuePair<string, string> column in result.columns)
                 {
                     // Если у нас в колонке длина строки 2000 символов, то это означает, что она была усечена.
-                    if (column.Value != null && column.Value.Length == 2000)
+                    if (column.Value != null && column.Value.Length == DatabaseUtil.MaxVarCharPart)
                     {
                         // The extra text is loaded by record id only, not per column. If more than
                         // one column is exactly 2000 characters long, each of them receives the

@@ -55,7 +55,7 @@ namespace Lanlara.DB
                 {
                     if (rec.xml != null)
                     {
-                        cmd.Parameters.Add("@DATA", OdbcType.NText, Math.Min(rec.xml.Length, 2000)).Value = rec.xml.Substring(0, Math.Min(rec.xml.Length, 2000));
+                        cmd.Parameters.Add("@DATA", OdbcType.NText, Math.Min(rec.xml.Length, DatabaseUtil.MaxVarCharPart)).Value = rec.xml.Substring(0, Math.Min(rec.xml.Length, DatabaseUtil.MaxVarCharPart));
                     }
                     else
                     {
@@ -95,7 +95,7 @@ namespace Lanlara.DB
 
             if (storeAsXml || rec.columns == null || saveBothXmlNonXml)
             {
-                if (rec.xml != null && rec.xml.Length > 2000)
+                if (rec.xml != null && rec.xml.Length > DatabaseUtil.MaxVarCharPart)
                 {
                     retVal = SaveNodeVarcharParts(rec.Id, rec.tableName, rec.xml, parentTransactionId, connectionOdbc, id);
                 }
@@ -265,10 +265,10 @@ namespace Lanlara.DB
                 {
                     if (!requiresNonUnicodeLongPartChars)
                     {
-                        if (kvp.Value != null && kvp.Value.Length > 2000)
+                        if (kvp.Value != null && kvp.Value.Length > DatabaseUtil.MaxVarCharPart)
                         {
                             cmd.Parameters.Add(string.Format("@{0}", DatabaseUtil.GetColumnName(kvp.Key)), OdbcType.NVarChar)
-                                .Value = kvp.Value.Substring(0, 2000);
+                                .Value = kvp.Value.Substring(0, DatabaseUtil.MaxVarCharPart);
                             longVarcharColumns.Add(new Pair<string, string>(kvp.Key, kvp.Value));
                         }
                         else

@@ -172,7 +172,7 @@ public partial class DatabaseConnection : MarshalByRefObject, IDisposable {
                     if (!GetIsWorkWithBlobs(id) && !loadIdentityOnly)
                         foreach (ConfigDBRecordBase refRecordBase in recordsResult)
                             if (!recordsInCache.Contains(refRecordBase.Id)) {
-                                if (refRecordBase.xml != null && refRecordBase.xml.Length == 2000)
+                                if (refRecordBase.xml != null && refRecordBase.xml.Length == DatabaseUtil.MaxVarCharPart)
                                     refRecordBase.xml += LoadNodeVarchar(tableName, refRecordBase.Id, id);
                                 cache.Add(tableName, refRecordBase.Id, refRecordBase.identity, refRecordBase.xml, refRecordBase.favorite, refRecordBase.version, null, null, refRecordBase.creationDate, connectionsOdbc[id].connectionStringHash);
                             }
@@ -252,7 +252,7 @@ public partial class DatabaseConnection : MarshalByRefObject, IDisposable {
                         if (!recordsInCache.Contains(refRecordBase.Id)) {
                             Dictionary<string, StringBuilder> tempColumnsWithLongValues = new Dictionary<string, StringBuilder>();
                             foreach (KeyValuePair<string, string> columnWithValue in refRecordBase.columns)
-                                if (columnWithValue.Value != null && columnWithValue.Value.Length == 2000) {
+                                if (columnWithValue.Value != null && columnWithValue.Value.Length == DatabaseUtil.MaxVarCharPart) {
                                     tempColumnsWithLongValues.Add(columnWithValue.Key, LoadNodeVarchar(DatabaseUtil.GetTableName(columnWithValue.Key), refRecordBase.Id, id));
                                 }
                             foreach (KeyValuePair<string, StringBuilder> tempPair in tempColumnsWithLongValues)
@@ -528,7 +528,7 @@ public partial class DatabaseConnection : MarshalByRefObject, IDisposable {
             return GetBLOBAsString(ordinal, clientId, null);
         } else {
             StringBuilder builder = new StringBuilder(GetReaderString(ordinal, clientId));
-            if (builder.Length == 2000) {
+            if (builder.Length == DatabaseUtil.MaxVarCharPart) {
                 CloseReader(clientId);
                 builder.Append(LoadNodeVarchar(tableName, id, clientId));
             }

@@ -665,9 +665,9 @@ namespace Lanlara.DB
             // The first 2000 characters are kept in the column itself, so only the rest is split.
             // For example, 4500 characters give parts of 2000 and 500 characters, taken from
             // offsets 2000 and 4000. Text of 2000 characters or fewer gives no parts.
-            for (int i = 2000; i < data.Length; i += 2000)
+            for (int i = DatabaseUtil.MaxVarCharPart; i < data.Length; i += DatabaseUtil.MaxVarCharPart)
             {
-                parts.Add(data.Substring(i, Math.Min(data.Length - i, 2000)));
+                parts.Add(data.Substring(i, Math.Min(data.Length - i, DatabaseUtil.MaxVarCharPart)));
             }
 
             try
@@ -755,9 +755,9 @@ namespace Lanlara.DB
                             {
                                 // A value over 2000 characters is cut to 2000 for the column. The
                                 // full text is remembered so the rest can be stored as parts.
-                                if (customColumn.Value != null && customColumn.Value.Length > 2000)
+                                if (customColumn.Value != null && customColumn.Value.Length > DatabaseUtil.MaxVarCharPart)
                                 {
-                                    command.Parameters.Add(string.Format("PRM{0}", parameterIndex), OdbcType.NVarChar).Value = customColumn.Value.Substring(0, 2000);
+                                    command.Parameters.Add(string.Format("PRM{0}", parameterIndex), OdbcType.NVarChar).Value = customColumn.Value.Substring(0, DatabaseUtil.MaxVarCharPart);
                                     linksRecord.Add(new Pair<string, string>(customColumn.Key, customColumn.Value));
                                 }
                                 else

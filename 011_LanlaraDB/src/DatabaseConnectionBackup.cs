@@ -865,7 +865,7 @@ namespace Lanlara.DB
                 //
                 // кежающая обработка
                 // на случай, если в тестовой всегда для VARCHAR.MAX сохраняется по 2000 знаков - ответственное решение
-                if (!GetIsWorkWithBlobs(clientId) && xml.Length == 2000)
+                if (!GetIsWorkWithBlobs(clientId) && xml.Length == DatabaseUtil.MaxVarCharPart)
                 {
                     // проверить - если прочитано 2000 знаков числового типа - вероятно, вся строка записи была прочитана не полностью, и нужно прочитать еще
                     xml.Append(LoadBackupNodeVarchar(backupId, clientId));

@@ -766,9 +766,9 @@ namespace Lanlara.DB
             int result;
             var parts = new List<string>();
             // Chunks are 2000 characters long, the same limit applied to extra columns.
-            for (int pos = 2000; pos < data.Length; pos += 2000)
+            for (int pos = DatabaseUtil.MaxVarCharPart; pos < data.Length; pos += DatabaseUtil.MaxVarCharPart)
             {
-                parts.Add(data.Substring(pos, Math.Min(data.Length - pos, 2000)));
+                parts.Add(data.Substring(pos, Math.Min(data.Length - pos, DatabaseUtil.MaxVarCharPart)));
             }
             try
             {
@@ -828,10 +828,10 @@ namespace Lanlara.DB
                     foreach (var additionalColumn in additionalColumns)
                     {
                         // Null values are written as empty strings.
-                        if (additionalColumn.Value != null && additionalColumn.Value.Length > 2000)
+                        if (additionalColumn.Value != null && additionalColumn.Value.Length > DatabaseUtil.MaxVarCharPart)
                         {
                             cmd.Parameters.Add(string.Format("PRM{0}", i), OdbcType.NVarChar).Value =
-                                additionalColumn.Value.Substring(0, 2000);
+                                additionalColumn.Value.Substring(0, DatabaseUtil.MaxVarCharPart);
                             tooLongItems.Add(new Pair<string, string>(additionalColumn.Key, additionalColumn.Value));
                         }
                         else

@@ -493,9 +493,9 @@ namespace Lanlara.DB
                 {
                     int count = 0;
 
-                    List<RecordChangedExHandlerArgs> eventsList = new List<RecordChangedExHandlerArgs>(100);
+                    List<RecordChangedExHandlerArgs> eventsList = new List<RecordChangedExHandlerArgs>(DatabaseWrapper.maxChangeEvents);
 
-                    while (count < 100 && changeEventsQueue.IsEmpty == false)
+                    while (count < DatabaseWrapper.maxChangeEvents && changeEventsQueue.IsEmpty == false)
                     {
                         RecordChangedHandlerArgs args;
 

@@ -251,7 +251,7 @@ namespace Lanlara.DB
           // A value of exactly 2000 characters is treated as cut off at the varchar limit; the
           // rest is fetched from the overflow storage and appended, so a value that is naturally
           // 2000 long also triggers a lookup.
-          if (column.Value != null && column.Value.Length == 2000)
+          if (column.Value != null && column.Value.Length == DatabaseUtil.MaxVarCharPart)
           {
             if (varchars == null)
               varchars = new Dictionary<string, StringBuilder>();
@@ -466,7 +466,7 @@ namespace Lanlara.DB
                 // An XML column of exactly 2000 characters is taken as truncated, and the
                 // remainder is appended from overflow storage before caching, so the cache holds
                 // the full text.
-                if (record.xml != null && record.xml.Length == 2000)
+                if (record.xml != null && record.xml.Length == DatabaseUtil.MaxVarCharPart)
                 {
                   record.xml += LoadNodeVarchar(tableName, record.Id);
                 }
@@ -636,7 +636,7 @@ namespace Lanlara.DB
 
               foreach (var column in record.columns)
               {
-                if (column.Value != null && column.Value.Length == 2000)
+                if (column.Value != null && column.Value.Length == DatabaseUtil.MaxVarCharPart)
                 {
                   if (varchars == null)
                     varchars = new Dictionary<string, StringBuilder>();

@@ -473,7 +473,7 @@ namespace Lanlara.DB
 				// With VARCHAR storage, a value exactly 2000 characters long is taken as cut at
 				// the column limit, and the rest is read from the chunked backup data and
 				// appended.
-				if (!IsWorkWithBlobs && xmlStringBuilder.Length == 2000)
+				if (!IsWorkWithBlobs && xmlStringBuilder.Length == DatabaseUtil.MaxVarCharPart)
 				{
 					xmlStringBuilder.Append(LoadBackupNodeVarchar(backupId));
 				}
@@ -552,7 +552,7 @@ namespace Lanlara.DB
                     // limit, and the remainder is loaded from the backup's chunked data. The
                     // remainders are gathered first and appended afterwards, so the dictionary
                     // being enumerated is never modified during the loop.
-                    if((item.Value != null) && (item.Value.Length == 2000))
+                    if((item.Value != null) && (item.Value.Length == DatabaseUtil.MaxVarCharPart))
                     {
                         additionalData.Add(item.Key, LoadBackupNodeVarchar(backupId));
                     }

@@ -88,8 +88,8 @@ namespace Lanlara.DB
                                         // as parts after the INSERT.
                                         if (rec.xml != null)
                                         {
-                                                cmd.Parameters.Add("@DATA", OdbcType.NText , Math.Min(rec.xml.Length, 2000))
-                                                        .Value = rec.xml.Substring(0, Math.Min(rec.xml.Length, 2000));
+                                                cmd.Parameters.Add("@DATA", OdbcType.NText , Math.Min(rec.xml.Length, DatabaseUtil.MaxVarCharPart))
+                                                        .Value = rec.xml.Substring(0, Math.Min(rec.xml.Length, DatabaseUtil.MaxVarCharPart));
                                         }
                                         else
                                         {
@@ -142,7 +142,7 @@ namespace Lanlara.DB
                         // was part of the INSERT. The count returned then comes from the parts
                         // save, not from the INSERT.
                         if (IsStoreAsXml || rec.columns == null || IsSaveBothXmlNonXml)
-                                if (rec.xml != null && rec.xml.Length > 2000)
+                                if (rec.xml != null && rec.xml.Length > DatabaseUtil.MaxVarCharPart)
                                 {
                                         // сохранять длинный текст
                                         addedCount = SaveNodeVarcharParts(rec.Id, rec.tableName, rec.xml, parentTransactionId);
@@ -348,11 +348,11 @@ namespace Lanlara.DB
                                                 // A value over 2000 characters gets its first 2000
                                                 // characters in the row. The full value is queued so
                                                 // the caller can store it as parts.
-                                                if (pair.Value != null && pair.Value.Length > 2000)
+                                                if (pair.Value != null && pair.Value.Length > DatabaseUtil.MaxVarCharPart)
                                                 {
                                                         cmd.Parameters
                                                                 .Add(String.Format(CultureInfo.InvariantCulture, "@{0}", DatabaseUtil.GetColumnName(pair.Key)), OdbcType.NVarChar)
-                                                                .Value = pair.Value.Substring(0, 2000);
+                                                                .Value = pair.Value.Substring(0, DatabaseUtil.MaxVarCharPart);
 
                                                         longVarcharColumns.Add(new Pair<string, string>(pair.Key, pair.Value));
                                                 }

@@ -338,7 +338,7 @@ namespace Lanlara.DB
                 // A length of exactly 2000 is taken to mean the varchar column was filled to its
                 // cap, so the rest is fetched and appended; a value that is genuinely 2000
                 // characters long also triggers this extra query.
-                if (record.xml != null && record.xml.Length == 2000)
+                if (record.xml != null && record.xml.Length == DatabaseUtil.MaxVarCharPart)
                   record.xml += LoadNodeVarchar(tableName, record.Id);
                 cache.Add(tableName, record.Id, record.identity, record.xml, record.favorite, record.version, null, null, record.creationDate, connectionStringHash);
               }
@@ -485,7 +485,7 @@ namespace Lanlara.DB
               // cannot be changed while it is being enumerated.
               var columnTails = new Dictionary<string, StringBuilder>();
               foreach (var column in record.columns)
-                if (column.Value != null && column.Value.Length == 2000) // varchar
+                if (column.Value != null && column.Value.Length == DatabaseUtil.MaxVarCharPart) // varchar
                   columnTails.Add(column.Key, LoadNodeVarchar(DatabaseUtil.GetTableName(column.Key), record.Id));
 
               foreach (var kvp in columnTails)
@@ -983,7 +983,7 @@ namespace Lanlara.DB
       // LoadXmlDataHelper is for a caller whose reader is positioned on the row; the varchar
       // branch returns at most 2000 characters from this column.
       StringBuilder sb = new StringBuilder(GetReaderString(ordinal));
-      if (sb.Length == 2000)
+      if (sb.Length == DatabaseUtil.MaxVarCharPart)
       {
         // если поле Varchar имеет предельный размер 2000 символов его нужно дозагрузить в поток
         CloseReader();

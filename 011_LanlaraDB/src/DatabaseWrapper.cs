@@ -4265,7 +4265,7 @@ namespace Lanlara.DB
                                 // Oracle uses MODIFY and the others ALTER COLUMN. An unbounded
                                 // length is written as 2000 in the alter statement. Only a failed
                                 // alter marks the column as failed.
-                                string cmd = String.Format(dictionaryNodes[0].Value, tableName, IsOracle ? "MODIFY" : "ALTER COLUMN" , DatabaseUtil.GetColumnName(column.Item1), column.Item2 == Int32.MaxValue ? 2000 : column.Item2); //ALTER COLUMN для самой новой ораклы
+                                string cmd = String.Format(dictionaryNodes[0].Value, tableName, IsOracle ? "MODIFY" : "ALTER COLUMN" , DatabaseUtil.GetColumnName(column.Item1), column.Item2 == Int32.MaxValue ? DatabaseUtil.MaxVarCharPart : column.Item2); //ALTER COLUMN для самой новой ораклы
                                 if (!String.IsNullOrEmpty(cmd))
                                 {
                                     try
