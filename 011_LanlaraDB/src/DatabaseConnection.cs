@@ -77,7 +77,7 @@ namespace Lanlara.DB
             bool isRunningOnMono = true;
             try
             {
-                string pid = Console.Title; // exception in this place..
+                string title = Console.Title; // exception in this place..
                 isRunningOnMono = false;
             }
             catch
@@ -722,18 +722,18 @@ namespace Lanlara.DB
 
         private static XmlSchema LoadSchemaHelper(string schemaPath)
         {
-            string thepath = String.Empty;
+            string schemaText = String.Empty;
 
             try
             {
                 using (TextReader tr = new StreamReader(schemaPath))
                 {
-                    thepath = tr.ReadToEnd();
+                    schemaText = tr.ReadToEnd();
                 }
 
                 var myXmlSchemaSet = new XmlSchemaSet();
 
-                using (XmlReader xmlreader = XmlReader.Create(new StringReader(thepath)))
+                using (XmlReader xmlreader = XmlReader.Create(new StringReader(schemaText)))
                 {
                     myXmlSchemaSet.Add(null, xmlreader);
                     myXmlSchemaSet.Compile();
@@ -746,7 +746,7 @@ namespace Lanlara.DB
             }
             catch (XmlSchemaException exception)
             {
-                string[] lines = thepath.Split('\n');
+                string[] lines = schemaText.Split('\n');
                 string snippet = "";
                 if (exception.LineNumber > 0 && lines.Length >= exception.LineNumber)
                 {

@@ -310,9 +310,9 @@ namespace Lanlara.DB
             }
             catch
             {
-                var ch = ChannelServices.GetChannel(channelName + sinkPortForConfigManagerServer);
-                if (ch != null)
-                    ChannelServices.UnregisterChannel(ch);
+                var channel = ChannelServices.GetChannel(channelName + sinkPortForConfigManagerServer);
+                if (channel != null)
+                    ChannelServices.UnregisterChannel(channel);
 
                 ChannelServices.RegisterChannel(connectionProxyChannel, false);
             }
@@ -364,9 +364,9 @@ namespace Lanlara.DB
                 }
                 catch
                 {
-                    var ch = ChannelServices.GetChannel(natChannelName);
-                    if (ch != null)
-                        ChannelServices.UnregisterChannel(ch);
+                    var channel = ChannelServices.GetChannel(natChannelName);
+                    if (channel != null)
+                        ChannelServices.UnregisterChannel(channel);
 
                     ChannelServices.RegisterChannel(natChannel, false);
                 }
@@ -438,9 +438,9 @@ namespace Lanlara.DB
                 connectionProxyChannel = null;
             }
 
-            var ch = ChannelServices.GetChannel(channelName + sinkPortForConfigManagerServer);
-            if (ch != null)
-                ChannelServices.UnregisterChannel(ch);
+            var channel = ChannelServices.GetChannel(channelName + sinkPortForConfigManagerServer);
+            if (channel != null)
+                ChannelServices.UnregisterChannel(channel);
         }
 
         /// <summary>
