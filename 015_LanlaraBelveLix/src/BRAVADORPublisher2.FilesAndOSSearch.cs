@@ -655,7 +655,7 @@ namespace Lanlara.BelveLix
                                 {
                                     fileName = destFileName,
                                     path = Path.GetFileName(destFileName),
-                                    type = isSoft ? 128 : 132,
+                                    type = isSoft ? Manifest.INSTALLATION_FILE : (int)BlockManifest.BlockType.OSAutoFile,
                                     size = (int)new FileInfo(destFileName).Length,
                                     checksum = CalculateChecksumForFile(destFileName),
                                     configManagerVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString(),
@@ -699,7 +699,7 @@ namespace Lanlara.BelveLix
                                 {
                                     fileName = destFileName,
                                     path = Path.GetFileName(destFileName),
-                                    type = isSoft ? 128 : 132,
+                                    type = isSoft ? Manifest.INSTALLATION_FILE : (int)BlockManifest.BlockType.OSAutoFile,
                                     size = (int)new FileInfo(destFileName).Length,
                                     checksum = CalculateChecksumForFile(destFileName),
                                     configManagerVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString()

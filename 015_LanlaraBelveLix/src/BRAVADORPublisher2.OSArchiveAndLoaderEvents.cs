@@ -314,7 +314,7 @@ namespace Lanlara.BelveLix
             Lanlara.PublishLibrary.BlockManifest block = null;
             foreach (Lanlara.PublishLibrary.BlockManifest oldBlock in oldManifest.Blocks)
             {
-                if (oldBlock.type == 0x80 && !string.IsNullOrEmpty(oldBlock.path))
+                if (oldBlock.type == Lanlara.PublishLibrary.Manifest.INSTALLATION_FILE && !string.IsNullOrEmpty(oldBlock.path))
                 {
                     if (intoOSPreset == null)
                     {

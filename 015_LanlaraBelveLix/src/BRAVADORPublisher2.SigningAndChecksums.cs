@@ -296,7 +296,7 @@ namespace Lanlara.BelveLix
                             {
                                 checksum = GetMd5FileChecksum(fs),
                                 path = inputEntry.Name,
-                                type = 0x80,
+                                type = Manifest.INSTALLATION_FILE,
                                 size = (int)inputEntry.Size
                             };
                             if (originalBlock != null)

@@ -88,7 +88,7 @@ namespace Lanlara.BelveLix
 					{
 						// A block counts as OS when its type is 132 or its path ends with the
 						// configured OS file name, compared case-insensitively.
-						if (oldBlock.type == 132 || (osFileName != null && oldBlock.path.EndsWith(osFileName, StringComparison.OrdinalIgnoreCase)))
+						if (oldBlock.type == (int)BlockManifest.BlockType.OSAutoFile || (osFileName != null && oldBlock.path.EndsWith(osFileName, StringComparison.OrdinalIgnoreCase)))
 						{
 							OSInOldManifest.Add(oldBlock);
 						}
@@ -134,7 +134,7 @@ namespace Lanlara.BelveLix
 						string osFileName2 = GetOSFileName(Document, TerminalName);
 						foreach (BlockManifest newBlock in newManifest.Blocks)
 						{
-							if (newBlock.type == 132 || (osFileName2 != null && newBlock.path.EndsWith(osFileName2, StringComparison.OrdinalIgnoreCase)))
+							if (newBlock.type == (int)BlockManifest.BlockType.OSAutoFile || (osFileName2 != null && newBlock.path.EndsWith(osFileName2, StringComparison.OrdinalIgnoreCase)))
 							{
 								OSInNewManifest.Add(newBlock);
 							}
@@ -508,7 +508,7 @@ namespace Lanlara.BelveLix
 								{
 									fileName = destFileName,
 									path = Path.GetFileName(destFileName),
-									type = 128,
+									type = Manifest.INSTALLATION_FILE,
 									size = (int)new FileInfo(destFileName).Length,
 									checksum = CalculateChecksumForFile(destFileName),
 									configManagerVersion = Assembly.GetEntryAssembly().GetName().Version.ToString()

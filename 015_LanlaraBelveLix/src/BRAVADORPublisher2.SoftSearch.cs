@@ -154,7 +154,7 @@ namespace Lanlara.BelveLix {
                                         newInstallationBlock = new BlockManifest {
                                             fileName = destSoftFilename,
                                             path = Path.GetFileName(destSoftFilename),
-                                            type = 128 /* Software */,
+                                            type = Manifest.INSTALLATION_FILE,
                                             size = (int)new FileInfo(destSoftFilename).Length,
                                             checksum = CalculateChecksumForFile(destSoftFilename),
                                             configManagerVersion = Assembly.GetEntryAssembly().GetName().Version.ToString()

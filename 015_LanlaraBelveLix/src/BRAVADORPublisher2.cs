@@ -42,7 +42,7 @@ namespace Lanlara.BelveLix
 						blockManifest = new BlockManifest()
 							{
 								path = Path.GetFileName(newFileName),
-								type = 128,
+								type = Manifest.INSTALLATION_FILE,
 								size = (int) new FileInfo(newFileName).Length,
 								recordSize = infoNodeSchema != null
 									? XmlWithSchemaDocument.GetSchemaAttribute(infoNodeSchema, "Lanlara:RecordSize", 1)
@@ -80,7 +80,7 @@ namespace Lanlara.BelveLix
 						blockManifest = new BlockManifest()
 							{
 								path = Path.GetFileName(partFile),
-								type = 128,
+								type = Manifest.INSTALLATION_FILE,
 								size = (int) new FileInfo(partFile).Length,
 								recordSize = infoNodeSchema != null
 									? XmlWithSchemaDocument.GetSchemaAttribute(infoNodeSchema, "Lanlara:RecordSize", 1)
