@@ -638,9 +638,8 @@ namespace Lanlara.BelveLix
                             // this terminal; a null result means no block is made.
                             if (isSoft && IsSoftFileContainsMultipleParts(destFileName))
                             {
-                                string destFileNameFromFolder =
+                                destFileName =
                                     ExtractPartFromSoftArchive(destFileName, response, out reconnectAfterRestart, folderName);
-                                destFileName = destFileNameFromFolder;
                             }
                             if (destFileName != null)
                             {
@@ -683,9 +682,8 @@ namespace Lanlara.BelveLix
                             File.Copy(installationNode.InnerText, destFileName, true);
                             if (isSoft && IsSoftFileContainsMultipleParts(destFileName))
                             {
-                                string destFileNameFromFolder =
+                                destFileName =
                                     ExtractPartFromSoftArchive(destFileName, response, out reconnectAfterRestart, folderName);
-                                destFileName = destFileNameFromFolder;
                             }
                             if (destFileName != null)
                             {

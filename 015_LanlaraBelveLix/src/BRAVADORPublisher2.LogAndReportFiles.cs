@@ -354,8 +354,7 @@ namespace Lanlara.BelveLix
           {
             // записываем изменения флагов в БД, с пересчетом подписи
             doc.SaveNodeToDB(anchor, null, true, false);
-            string description1 = @"%NodeUpdated_BelveLix%";
-            Log.Write(description1, new[] { terminalId }, Log.LogLevel.Trace);
+            Log.Write(@"%NodeUpdated_BelveLix%", new[] { terminalId }, Log.LogLevel.Trace);
           }
 
           if (TerminalLoading.Plugin != null && TerminalLoading.Plugin.Tree != null)

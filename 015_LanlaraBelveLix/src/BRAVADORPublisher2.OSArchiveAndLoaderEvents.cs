@@ -280,7 +280,7 @@ namespace Lanlara.BelveLix
             {
                 //softwareKey example: "FileName";
                 //type:                string
-                Lanlara.Xml.XmlNodeCM elem = Lanlara.Xml.XmlWithSchemaDocument.GetChildByName(fileNamePresets, (string)"FileName");
+                Lanlara.Xml.XmlNodeCM elem = Lanlara.Xml.XmlWithSchemaDocument.GetChildByName(fileNamePresets, "FileName");
 
                 Lanlara.Xml.Pair<string, string>[] setAttributes = Lanlara.ConfigMaster.Attributes.SchemeAttributes.ExtractSetAttributes(Document.GetSchemaElement(elem));
                 if (setAttributes != null)
@@ -324,7 +324,7 @@ namespace Lanlara.BelveLix
                     }
                     foreach (Lanlara.Xml.XmlNodeCM fileNamePresets in intoOSPreset)
                     {
-                        Lanlara.Xml.XmlNodeCM fileNameNode = Lanlara.Xml.XmlWithSchemaDocument.GetChildByName(fileNamePresets, (string)"FileName");
+                        Lanlara.Xml.XmlNodeCM fileNameNode = Lanlara.Xml.XmlWithSchemaDocument.GetChildByName(fileNamePresets, "FileName");
                         if (fileNameNode != null)
                         {
                             string osFileName = Path.GetFileName(fileNameNode.InnerText);

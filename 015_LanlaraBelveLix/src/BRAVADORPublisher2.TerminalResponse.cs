@@ -590,27 +590,23 @@ namespace Lanlara.BelveLix
         // Only .rpt and .log uploads are handled; other extensions are ignored.
         if (ext!=null && ext.ToLower().Equals(".rpt"))
         {
-          Loader.FTPWatchHandler handlerReport;
           if (PublishPluginSettings.ConfigPublishFolderFTPFlag)
           {
             Lanlara.Xml.FTPWrapper ftpWrapper=new FTPWrapper(PublishPluginSettings.ConfigPublishFolderFTPAddressPort,PublishPluginSettings.ConfigPublishFolderFTPLogin,PublishPluginSettings.ConfigPublishFolderFTPPassword);
             ftpWrapper.OnFileDownloaded+=PrintFTPDownloadingMessage;
             ftpWrapper.OnFileUploaded+=PrintFTPUploadingMessage;
-            handlerReport=ProcessReportFileHandler;
-            Loader.FTPWatcherExtractFile(ftpWrapper,fileName,handlerReport,doc);
+            Loader.FTPWatcherExtractFile(ftpWrapper,fileName,ProcessReportFileHandler,doc);
           }else
             ProcessReportFile(doc,fileName);
         }else if (ext!=null && ext.ToLower().Equals(".log"))
         {
-          Loader.FTPWatchHandler handlerLog;
           if (PublishPluginSettings.ConfigPublishFolderFTPFlag)
           {
             Lanlara.Xml.FTPWrapper ftpWrapper=new FTPWrapper(PublishPluginSettings.ConfigPublishFolderFTPAddressPort,PublishPluginSettings.ConfigPublishFolderFTPLogin,PublishPluginSettings.ConfigPublishFolderFTPPassword);
             ftpWrapper.OnFileDownloaded+=PrintFTPDownloadingMessage;
             ftpWrapper.OnFileUploaded+=PrintFTPUploadingMessage;
-            handlerLog=ProcessLogFileHandler;
             // Log files pass an extra true flag to the extractor, while report files do not.
-            Loader.FTPWatcherExtractFile(ftpWrapper,fileName,handlerLog,doc,true);
+            Loader.FTPWatcherExtractFile(ftpWrapper,fileName,ProcessLogFileHandler,doc,true);
           }else
             ProcessLogFile(doc,fileName);
         }

@@ -881,8 +881,7 @@ namespace Lanlara.BelveLix
                     Worksheet workSheet = (Worksheet)workBook.ActiveSheet;
                     excelApp.Visible = false;
 
-                    string InputNonInputReport = GetReportHeader();
-                    TerminalsReportExcel.TextCell(workSheet, "A1", true).Value2 = InputNonInputReport;
+                    TerminalsReportExcel.TextCell(workSheet, "A1", true).Value2 = GetReportHeader();
                     TerminalsReportExcel.TextCell(workSheet, "A2", false).Value2 = "";
                     // Data starts at row 5, so together with the Newline that every GetText begins
                     // with, the first line lands below the header rows.
@@ -890,13 +889,13 @@ namespace Lanlara.BelveLix
                     // Widens columns A, B and E; a Tab fragment skips a column, so captions and
                     // values fall into these columns.
                     string cell_w = string.Format("{0}3", TerminalsReportExcel.GenerateExcelColumnName(0));
-                    Range range_w = (Range)workSheet.get_Range(cell_w, cell_w);
+                    Range range_w = workSheet.get_Range(cell_w, cell_w);
                     range_w.ColumnWidth = 30;
                     cell_w = string.Format("{0}3", TerminalsReportExcel.GenerateExcelColumnName(1));
-                    range_w = (Range)workSheet.get_Range(cell_w, cell_w);
+                    range_w = workSheet.get_Range(cell_w, cell_w);
                     range_w.ColumnWidth = 30;
                     cell_w = string.Format("{0}3", TerminalsReportExcel.GenerateExcelColumnName(4));
-                    range_w = (Range)workSheet.get_Range(cell_w, cell_w);
+                    range_w = workSheet.get_Range(cell_w, cell_w);
                     range_w.ColumnWidth = 30;
 
                     foreach (ParametersAutoReportInfo par in parametersList)
