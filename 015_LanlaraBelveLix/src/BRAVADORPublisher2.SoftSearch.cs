@@ -48,7 +48,7 @@ namespace Lanlara.BelveLix {
                 List<XmlNodeCM> installationNodes = XmlWithSchemaDocument.GetNodesBySchemaPath((XmlNodeCM)Document.Xml,
                     "UNIPOS.Common\\InstallationPreset\\Installation");
 
-                //JDIA-957: Обработка SoftForbidden
+                //Обработка SoftForbidden
                 string _forbiddenVersions = null,
                     _forbiddenVersions2 = null;
 
@@ -160,7 +160,6 @@ namespace Lanlara.BelveLix {
                                             configManagerVersion = Assembly.GetEntryAssembly().GetName().Version.ToString()
                                         };
 
-                                        //PSDBUG-1755
                                         if (!isFullSplits) {
                                             // Added only when the extracted splits are not the
                                             // full set.
