@@ -29,7 +29,7 @@ namespace Lanlara.BelveLix
             var result = new List<Pair<int, string>>();
             try
             {
-                // if the file has not been edited yet, then we take it from locastore
+                // if the file has not been edited yet, then we take it from the database
                 string fileName = node.InnerText;
                 string extension = Path.GetExtension(fileName);
                 if (extension != null && extension.ToLower() == ".zip")
@@ -167,7 +167,7 @@ namespace Lanlara.BelveLix
             // удаление флага установки
             if (SetInstallFlagHelper(doc, terminalNode, parameters.pathToInstalledFlag, null))
             {
-                doc.SaveNodeToDB(XmlWithSchemaDocument.GetRecordAnchor(terminalNode), null, true, false); // пишем новый файл в локастор
+                doc.SaveNodeToDB(XmlWithSchemaDocument.GetRecordAnchor(terminalNode), null, true, false); // пишем новый файл в БД
             }
             // 1) удаление файла с инсталляционным ПО из манифеста
             BlockManifest blockToRemove = oldManifest.FindBlockByPathFileNameOnly(installationFileName);
