@@ -614,11 +614,11 @@ namespace Lanlara.BelveLix
     private static bool SetInstallFlags(DocumentProxyApp doc, XmlNodeCM terminalNode, string terminalId, bool reconnectAfterRestart, UploadResults results, PluginParametersInfo pluginParameters, out bool isSoftwareFilesLoaded, out bool isOSFilesLoaded)
     {
       bool result = false;
-      bool osLasty;
-      isSoftwareFilesLoaded = IsSoftwareFilesLoaded(doc, terminalId, results, out osLasty);
-      // osLasty lets the load time be stamped even when no software was loaded, without setting
+      bool autoSoftwareFilesLoaded;
+      isSoftwareFilesLoaded = IsSoftwareFilesLoaded(doc, terminalId, results, out autoSoftwareFilesLoaded);
+      // autoSoftwareFilesLoaded lets the load time be stamped even when no software was loaded, without setting
       // the installed flag.
-      if (isSoftwareFilesLoaded || osLasty)
+      if (isSoftwareFilesLoaded || autoSoftwareFilesLoaded)
       {
         result |= SetInstallFlagHelper(doc, terminalNode, isSoftwareFilesLoaded ? pluginParameters.pathToInstalledFlag : null, pluginParameters.pathToLoadSoftDateTime);
       }

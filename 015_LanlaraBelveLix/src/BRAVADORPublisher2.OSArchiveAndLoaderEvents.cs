@@ -385,7 +385,7 @@ namespace Lanlara.BelveLix
         /// </summary>
         private static void Loader_OnTerminalLoaded(Lanlara.ConfigMaster.Automation.DocumentProxy doc, string terminalName, string serialNumber, string sam)
         {
-            bool noParamaterUpdate = false;
+            bool isPartial = false;
             Lanlara.Xml.XmlNodeCM terminalElement = null;
             try
             {
@@ -401,7 +401,7 @@ namespace Lanlara.BelveLix
                         {
                             doc.LoadNodeAndReferenced(terminalElement.ParentNode, ref terminalElement);
                         }
-                        noParamaterUpdate = true;
+                        isPartial = true;
                     }
                     bool wasChanged = false;
                     bool isLogChanged = false;
@@ -410,7 +410,7 @@ namespace Lanlara.BelveLix
                     Lanlara.Xml.XmlNodeCM snNode = Lanlara.Xml.XmlWithSchemaDocument.GetNode(terminalElement, "SerialNo");
                     if (snNode != null && !string.IsNullOrEmpty(serialNumber))
                     {
-                        MethodInvoker stopEditingHandler = null;
+                        MethodInvoker inventoryNoHandler = null;
                         MethodInvoker serialNoHandler = null;
                         Lanlara.Xml.XmlNodeCM invNode = Lanlara.Xml.XmlWithSchemaDocument.GetNode(terminalElement, "InventoryNo");
                         // This must run before the serial is updated below. Both checks compare
@@ -424,8 +424,8 @@ namespace Lanlara.BelveLix
                             // this event arrives on another thread. Otherwise they run directly.
                             if ((TerminalLoading.Plugin != null) && (TerminalLoading.Plugin.Tree.InvokeRequired))
                             {
-                                if (stopEditingHandler == null) stopEditingHandler = new MethodInvoker(() => { doc.SetInnerText(invNode, "", false, false); });
-                                TerminalLoading.Plugin.Tree.Invoke(stopEditingHandler);
+                                if (inventoryNoHandler == null) inventoryNoHandler = new MethodInvoker(() => { doc.SetInnerText(invNode, "", false, false); });
+                                TerminalLoading.Plugin.Tree.Invoke(inventoryNoHandler);
                             }
                             else doc.SetInnerText(invNode, "", false, false);
                             wasChanged = true;
@@ -495,7 +495,7 @@ namespace Lanlara.BelveLix
             {
                 // terminalElement may have been replaced by the ref load above. The node freed is
                 // the one that was actually loaded.
-                if (noParamaterUpdate)
+                if (isPartial)
                 {
                     lock (doc.Xml)
                     {

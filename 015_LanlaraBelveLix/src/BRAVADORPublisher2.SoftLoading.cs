@@ -36,8 +36,8 @@ namespace Lanlara.BelveLix
 			try
 			{
 				Log.Write((string.Format(Lanlara.Xml.Messages.Get("PreparingSoftForLoading_BelveLix"), TerminalName)), Log.LogLevel.Normal);
-				BlockManifest b;
-				bool osPereloadUse = XmlWithSchemaDocument.CheckSchemaFlagsAttribute(Document.Schema, "SmartOSLoading");
+				BlockManifest newSoftBlock;
+				bool smartOSLoading = XmlWithSchemaDocument.CheckSchemaFlagsAttribute(Document.Schema, "SmartOSLoading");
 				Dictionary<string, string> softVersionDictionary = new Dictionary<string, string>();
 				List<Pair<int, string>> partFiles = GetSoftwarePartsFileNames(Document, TerminalName);
 				string softPath = null;
@@ -78,8 +78,8 @@ namespace Lanlara.BelveLix
 					}
 				}
 			
-				string reconnectMessage;
-				SoftChecker.CheckSoftOSResult result = SearchSoftForTerminal(manifestResponse, terminalInfo, softPath, out b, softVersionDictionary, out reconnectMessage, terminalNode, doc, oldManifest);
+				string reasonFail;
+				SoftChecker.CheckSoftOSResult result = SearchSoftForTerminal(manifestResponse, terminalInfo, softPath, out newSoftBlock, softVersionDictionary, out reasonFail, terminalNode, doc, oldManifest);
 				if (result != SoftChecker.CheckSoftOSResult.Failed)
 				{
 					List<BlockManifest> OSInOldManifest = new List<BlockManifest>();
@@ -98,7 +98,7 @@ namespace Lanlara.BelveLix
 						// With smart OS loading on and no OS versions reported, the OS blocks
 						// already in the old manifest are listed again, but only when nothing has
 						// yet been written to vpManifest.
-						if (osPereloadUse && softVersionDictionary.Count == 0 && OSInOldManifest.Count > 0 && string.IsNullOrEmpty(vpManifest))
+						if (smartOSLoading && softVersionDictionary.Count == 0 && OSInOldManifest.Count > 0 && string.IsNullOrEmpty(vpManifest))
 						{
 							foreach (var oldBlock in OSInOldManifest)
 							{
@@ -109,26 +109,26 @@ namespace Lanlara.BelveLix
 					// The three branches cover new software, software already present with nothing
 					// newer, and an update; the update adds the new block before removing the old
 					// one from both manifests.
-					if (b != null && oldSoftBlock == null) // Добавляем ПО, если на терминале никогда не было этого ПО
+					if (newSoftBlock != null && oldSoftBlock == null) // Добавляем ПО, если на терминале никогда не было этого ПО
 					{
 						RemoveOldSoftBlockFromManifests(oldManifest, newManifest);
-						newManifest.Blocks.Add(b);
-						vpManifest += string.Format("F:1/{0}\r\n", b.path);
+						newManifest.Blocks.Add(newSoftBlock);
+						vpManifest += string.Format("F:1/{0}\r\n", newSoftBlock.path);
 					}
-					else if (b == null && oldSoftBlock != null) // Ничего не делаем: ПО на терминале уже есть
+					else if (newSoftBlock == null && oldSoftBlock != null) // Ничего не делаем: ПО на терминале уже есть
 					{
 						vpManifest += string.Format("F:1/{0}\r\n", oldSoftBlock.path);
 					}
-					else if (b != null) // Обновляем ПО
+					else if (newSoftBlock != null) // Обновляем ПО
 					{
-						newManifest.Blocks.Add(b);
+						newManifest.Blocks.Add(newSoftBlock);
 						RemoveBlockFromManifests(oldManifest, newManifest, oldSoftBlock);
-						vpManifest += string.Format("F:1/{0}\r\n", b.path);
+						vpManifest += string.Format("F:1/{0}\r\n", newSoftBlock.path);
 					}
 
 					// OS compatibility is checked only when the OS may be installed, versions were
 					// reported, and smart OS loading is enabled.
-					if (installOSFlag && softVersionDictionary.Count > 0 && osPereloadUse != false)
+					if (installOSFlag && softVersionDictionary.Count > 0 && smartOSLoading != false)
 					{
 						List<BlockManifest> OSInNewManifest = new List<BlockManifest>();
 						string osFileName2 = GetOSFileName(Document, TerminalName);
@@ -282,33 +282,33 @@ namespace Lanlara.BelveLix
 									{
 										foreach (string f in softUpdatePartFileNames)
 										{
-											BlockManifest b1 = newManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
-											if (b1 != null)
+											BlockManifest partBlock = newManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
+											if (partBlock != null)
 											{
-												RemoveBlockFromManifests(oldManifest, newManifest, b1);
+												RemoveBlockFromManifests(oldManifest, newManifest, partBlock);
 											}
-											b1 = oldManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
-											if (b1 != null)
+											partBlock = oldManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
+											if (partBlock != null)
 											{
-												RemoveBlockFromManifests(oldManifest, newManifest, b1);
+												RemoveBlockFromManifests(oldManifest, newManifest, partBlock);
 											}
 										}
 									}
-									if (string.IsNullOrEmpty(reconnectMessage))
+									if (string.IsNullOrEmpty(reasonFail))
 									{
-										reconnectMessage = string.Format(Lanlara.Xml.Messages.Get("UpgradeOSRequired_BRAVADOR"), "");
+										reasonFail = string.Format(Lanlara.Xml.Messages.Get("UpgradeOSRequired_BRAVADOR"), "");
 									}
-									string message = (string.Format(Lanlara.Xml.Messages.Get("WrongSoftModelForTerminal_BRAVADOR"), TerminalName, reconnectMessage));
+									string message = (string.Format(Lanlara.Xml.Messages.Get("WrongSoftModelForTerminal_BRAVADOR"), TerminalName, reasonFail));
 									Log.Write(message, Log.LogLevel.Normal);
 									FirePrintMessage(message);
 								}
 								// OS blocks are put back into the new manifest when the steps
 								// above removed them, without duplicating paths already there.
-								foreach (BlockManifest b2 in OSInNewManifest)
+								foreach (BlockManifest osBlock in OSInNewManifest)
 								{
-									if (newManifest.FindBlockByPath(b2.path) == null)
+									if (newManifest.FindBlockByPath(osBlock.path) == null)
 									{
-										newManifest.Blocks.Add(b2);
+										newManifest.Blocks.Add(osBlock);
 									}
 								}
 								if (needToReboot)
@@ -320,13 +320,13 @@ namespace Lanlara.BelveLix
 							}
 							else
 							{
-								if (b != null)
+								if (newSoftBlock != null)
 								{
 									string message = (string.Format(Lanlara.Xml.Messages.Get("WrongOSForTerminal_BRAVADOR"), TerminalName, Lanlara.Xml.Messages.Get("NeededOSNotFound_BRAVADOR")));
 									Log.Write(message, Log.LogLevel.Normal);
 									FirePrintMessage(message);
-									newManifest.Blocks.Remove(b);
-									b = null;
+									newManifest.Blocks.Remove(newSoftBlock);
+									newSoftBlock = null;
 								}
 								if (oldSoftBlock != null)
 								{
@@ -335,15 +335,15 @@ namespace Lanlara.BelveLix
 									{
 										foreach (string f in softUpdatePartFileNames)
 										{
-											BlockManifest b1 = newManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
-											if (b1 != null)
+											BlockManifest partBlock = newManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
+											if (partBlock != null)
 											{
-												RemoveBlockFromManifests(oldManifest, newManifest, b1);
+												RemoveBlockFromManifests(oldManifest, newManifest, partBlock);
 											}
-											b1 = oldManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
-											if (b1 != null)
+											partBlock = oldManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
+											if (partBlock != null)
 											{
-												RemoveBlockFromManifests(oldManifest, newManifest, b1);
+												RemoveBlockFromManifests(oldManifest, newManifest, partBlock);
 											}
 										}
 									}
@@ -355,13 +355,13 @@ namespace Lanlara.BelveLix
 						}
 						else
 						{
-							if (b != null)
+							if (newSoftBlock != null)
 							{
 								string message = (string.Format(Lanlara.Xml.Messages.Get("WrongOSForTerminal_BRAVADOR"), TerminalName, Lanlara.Xml.Messages.Get("NeededOSNotFound_BRAVADOR")));
 								Log.Write(message, Log.LogLevel.Normal);
 								FirePrintMessage(message);
-								newManifest.Blocks.Remove(b);
-								b = null;
+								newManifest.Blocks.Remove(newSoftBlock);
+								newSoftBlock = null;
 							}
 							if (oldSoftBlock != null)
 							{
@@ -370,15 +370,15 @@ namespace Lanlara.BelveLix
 								{
 									foreach (string f in softUpdatePartFileNames)
 									{
-										BlockManifest b1 = newManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
-										if (b1 != null)
+										BlockManifest partBlock = newManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
+										if (partBlock != null)
 										{
-											RemoveBlockFromManifests(oldManifest, newManifest, b1);
+											RemoveBlockFromManifests(oldManifest, newManifest, partBlock);
 										}
-										b1 = oldManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
-										if (b1 != null)
+										partBlock = oldManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
+										if (partBlock != null)
 										{
-											RemoveBlockFromManifests(oldManifest, newManifest, b1);
+											RemoveBlockFromManifests(oldManifest, newManifest, partBlock);
 										}
 									}
 								}
@@ -395,25 +395,25 @@ namespace Lanlara.BelveLix
 						{
 							foreach (string f in softUpdatePartFileNames)
 							{
-								BlockManifest b1 = newManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
-								if (b1 != null)
+								BlockManifest partBlock = newManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
+								if (partBlock != null)
 								{
-									RemoveBlockFromManifests(oldManifest, newManifest, b1);
+									RemoveBlockFromManifests(oldManifest, newManifest, partBlock);
 								}
-								b1 = oldManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
-								if (b1 != null)
+								partBlock = oldManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
+								if (partBlock != null)
 								{
-									RemoveBlockFromManifests(oldManifest, newManifest, b1);
+									RemoveBlockFromManifests(oldManifest, newManifest, partBlock);
 								}
 							}
 						}
 
-						if (string.IsNullOrEmpty(reconnectMessage))
+						if (string.IsNullOrEmpty(reasonFail))
 						{
-							reconnectMessage = string.Format(Lanlara.Xml.Messages.Get("UpgradeOSRequired_BRAVADOR"), "");
+							reasonFail = string.Format(Lanlara.Xml.Messages.Get("UpgradeOSRequired_BRAVADOR"), "");
 						}
 
-						string message = (string.Format(Lanlara.Xml.Messages.Get("WrongSoftModelForTerminal_BRAVADOR"), TerminalName, reconnectMessage));
+						string message = (string.Format(Lanlara.Xml.Messages.Get("WrongSoftModelForTerminal_BRAVADOR"), TerminalName, reasonFail));
 						Log.Write(message, Log.LogLevel.Normal);
 						FirePrintMessage(message);
 					}
@@ -425,31 +425,31 @@ namespace Lanlara.BelveLix
 					{
 						foreach (string f in softUpdatePartFileNames)
 						{
-							BlockManifest b1 = newManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
-							if (b1 != null)
+							BlockManifest partBlock = newManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
+							if (partBlock != null)
 							{
-								RemoveBlockFromManifests(oldManifest, newManifest, b1);
+								RemoveBlockFromManifests(oldManifest, newManifest, partBlock);
 							}
-							b1 = oldManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
-							if (b1 != null)
+							partBlock = oldManifest.FindBlockByPathFileNameOnly(Path.GetFileName(f));
+							if (partBlock != null)
 							{
-								RemoveBlockFromManifests(oldManifest, newManifest, b1);
+								RemoveBlockFromManifests(oldManifest, newManifest, partBlock);
 							}
 						}
 					}
 
-					string message = (string.Format(Lanlara.Xml.Messages.Get("WrongSoftModelForTerminal_BRAVADOR"), TerminalName, reconnectMessage));
+					string message = (string.Format(Lanlara.Xml.Messages.Get("WrongSoftModelForTerminal_BRAVADOR"), TerminalName, reasonFail));
 					Log.Write(message, Log.LogLevel.Normal);
 					FirePrintMessage(message);
 				}
 				else
 				{
-					string message = (string.Format(Lanlara.Xml.Messages.Get("SoftNotFound_BRAVADOR"), TerminalName, reconnectMessage));
+					string message = (string.Format(Lanlara.Xml.Messages.Get("SoftNotFound_BRAVADOR"), TerminalName, reasonFail));
 					Log.Write(message, Log.LogLevel.Normal);
 					FirePrintMessage(message);
 				}
 				// Null when no software block was chosen or it was dropped for OS mismatch.
-				return b;
+				return newSoftBlock;
 			}
 			catch (Exception ex)
 			{

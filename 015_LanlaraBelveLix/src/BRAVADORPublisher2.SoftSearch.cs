@@ -56,10 +56,10 @@ namespace Lanlara.BelveLix {
                 // Forbidden versions are read from the schema attributes of the first node's
                 // FileName only, so one list applies to every Installation node.
                 if (installationNodes.Count > 0) {
-                    XmlNodeCM termAddInfoNode =
+                    XmlNodeCM fileNameNode =
                         XmlWithSchemaDocument.GetChildByName(installationNodes[0], "FileName");
 
-                    var pairs = SchemeAttributes.ExtractSetAttributes(Document.GetSchemaElement(termAddInfoNode));
+                    var pairs = SchemeAttributes.ExtractSetAttributes(Document.GetSchemaElement(fileNameNode));
                     if (pairs != null) {
                         foreach (Pair<string, string> p in pairs) {
                             if (p.First.Equals("ForbiddenVersions", StringComparison.OrdinalIgnoreCase)) {
@@ -74,11 +74,11 @@ namespace Lanlara.BelveLix {
 
                     if (installationFileName != null) {
                         foreach (XmlNodeCM installationNode in installationNodes) {
-                            termAddInfoNode = XmlWithSchemaDocument.GetChildByName(installationNode,
+                            fileNameNode = XmlWithSchemaDocument.GetChildByName(installationNode,
                                 "FileName"
                             );
-                            if (termAddInfoNode != null) {
-                                string installationFileNameFromSchema = Path.GetFileName(termAddInfoNode.InnerText);
+                            if (fileNameNode != null) {
+                                string installationFileNameFromSchema = Path.GetFileName(fileNameNode.InnerText);
                                 // Matched by suffix, ignoring case, so a full path given by the
                                 // caller still matches the bare file name stored in the schema.
                                 if (installationFileName.EndsWith(installationFileNameFromSchema, StringComparison.OrdinalIgnoreCase)) {
@@ -110,9 +110,9 @@ namespace Lanlara.BelveLix {
                         // The ExcludingComponentFlag of the matched node is added before the
                         // short-installation test, so that test can take the flag into account.
                         if (foundInstNode != null) {
-                            XmlNodeCM nxmFlags = XmlWithSchemaDocument.GetChildByName(foundInstNode, "ExcludingComponentFlag");
-                            if (nxmFlags != null) {
-                                releaseTxtInfo.additionalParameters.Add("ExcludingComponentFlag", nxmFlags.InnerText);
+                            XmlNodeCM excludingComponentFlagNode = XmlWithSchemaDocument.GetChildByName(foundInstNode, "ExcludingComponentFlag");
+                            if (excludingComponentFlagNode != null) {
+                                releaseTxtInfo.additionalParameters.Add("ExcludingComponentFlag", excludingComponentFlagNode.InnerText);
                             }
                         }
 

@@ -176,14 +176,14 @@ namespace Lanlara.BelveLix
         }
         foreach (var publishedFileName in PublishedFiles.Keys)
         {
-          PublishInfo node2=PublishedFiles[publishedFileName];
+          PublishInfo publishInfo=PublishedFiles[publishedFileName];
           // Only files needing verification, or the parameters file itself, are compared against
           // the terminal response.
-          if (node2.VerifyChecksum || (publishedFileName==iniFileName))
+          if (publishInfo.VerifyChecksum || (publishedFileName==iniFileName))
           {
             bool copyUpdates=softLoading;
             string subFolderName=null;
-            if (node2.Node==null)
+            if (publishInfo.Node==null)
             {
               string folderName=Path.GetDirectoryName(publishedFileName)+"\\";
               // Files outside the publish root keep their relative subfolder so the older version
@@ -191,19 +191,19 @@ namespace Lanlara.BelveLix
               if (!folderName.Equals(FolderName,StringComparison.OrdinalIgnoreCase))
                 subFolderName=folderName.Substring(FolderName.Length);
             }else
-              subFolderName=OnNewSubFolderNameForFileDelegate(node2.Node,node2.NodeSchema);
+              subFolderName=OnNewSubFolderNameForFileDelegate(publishInfo.Node,publishInfo.NodeSchema);
             string oldFolderName=!String.IsNullOrEmpty(subFolderName) ? $"{FolderName}{subFolderName}" : FolderName;
-            string nfn=null;
-            if (node2.Node!=null)
-              nfn=newFolderName+"\\"+OnNewFileNameForBlock(publishedFileName,node2.Node,node2.NodeSchema,Document.Schema,NewFileNameForBlock);
+            string newFileName=null;
+            if (publishInfo.Node!=null)
+              newFileName=newFolderName+"\\"+OnNewFileNameForBlock(publishedFileName,publishInfo.Node,publishInfo.NodeSchema,Document.Schema,NewFileNameForBlock);
             else
-              nfn=newFolderName+"\\"+Path.GetFileName(publishedFileName);
-            string[] oldFileParts=GetPartFiles(oldFolderName,nfn);             //получаем части ZIP-архива
-            string[] newFileParts=GetPartFiles(newFolderName,nfn);
+              newFileName=newFolderName+"\\"+Path.GetFileName(publishedFileName);
+            string[] oldFileParts=GetPartFiles(oldFolderName,newFileName);             //получаем части ZIP-архива
+            string[] newFileParts=GetPartFiles(newFolderName,newFileName);
             // Without application loading, copyUpdates stays false, so no installation file is
             // trimmed or re-blocked.
             if (softLoading)
-              copyUpdates=CopyInstallationFileIntoNewFolder(publishedFileName,node2,nfn,ftpWrapper,oldFileParts,storeFilesOnDisk);
+              copyUpdates=CopyInstallationFileIntoNewFolder(publishedFileName,publishInfo,newFileName,ftpWrapper,oldFileParts,storeFilesOnDisk);
             bool isEmptyZip=false;
             Dictionary<string,bool> isEmptyZipParts=new Dictionary<string,bool>();
             foreach (var newFilePart in newFileParts) isEmptyZipParts.Add(newFilePart,false);
@@ -212,21 +212,21 @@ namespace Lanlara.BelveLix
             {
               listFileNamesForDelete.Clear();
               // The parameters file is skipped here because it was already trimmed above.
-              if (!nfn.EndsWith(simpleIniFileName))
+              if (!newFileName.EndsWith(simpleIniFileName))
                 if (copyUpdates)
-                  canChangeManifest=CalculateInstallationFilesChecksum(nfn,newFileParts,terminalResponse,listFileNamesForDelete,doNotUseFirmwareManifest,doNotUseIniFiles);
+                  canChangeManifest=CalculateInstallationFilesChecksum(newFileName,newFileParts,terminalResponse,listFileNamesForDelete,doNotUseFirmwareManifest,doNotUseIniFiles);
               if (canChangeManifest)
-                DeleteFilesFromZIP(nfn,listFileNamesForDelete,ref isEmptyZip,isEmptyZipParts,newFileParts);
+                DeleteFilesFromZIP(newFileName,listFileNamesForDelete,ref isEmptyZip,isEmptyZipParts,newFileParts);
             }catch (Exception ex)
             {
               Log.Write(ex);
             }
-            if (canChangeManifest && !string.IsNullOrEmpty(nfn))
+            if (canChangeManifest && !string.IsNullOrEmpty(newFileName))
             {
-              BlockManifest oldBlockManifest=currentManifest.FindBlockByPath(Path.GetFileName(nfn));
+              BlockManifest oldBlockManifest=currentManifest.FindBlockByPath(Path.GetFileName(newFileName));
               byte[] blockChecksum=(oldBlockManifest != null ? oldBlockManifest.checksum:null);   //контрольная сумма блока
               int blockSize=(oldBlockManifest != null ? oldBlockManifest.size:-1);                //размер блока
-              BlockManifest newBlockManifest=CreateNewBlockForInstallation(nfn,newFileParts,node2,isEmptyZip,isEmptyZipParts,newManifest,otherFiles,blockChecksum,blockSize);
+              BlockManifest newBlockManifest=CreateNewBlockForInstallation(newFileName,newFileParts,publishInfo,isEmptyZip,isEmptyZipParts,newManifest,otherFiles,blockChecksum,blockSize);
               // A rebuilt block keeps the type and flags of the block it replaces.
               if (newBlockManifest!=null && oldBlockManifest!=null)
               {
@@ -311,19 +311,19 @@ namespace Lanlara.BelveLix
                 if (blkNew!=null)
                 {
                   listFileNamesForDelete.Clear();
-                  bool cnl=CalculateInstallationFilesChecksum(blkNew.fileName,new string[0],terminalResponse,listFileNamesForDelete,doNotUseFirmwareManifest,doNotUseIniFiles);
-                  if (cnl)
+                  bool canChangeManifest=CalculateInstallationFilesChecksum(blkNew.fileName,new string[0],terminalResponse,listFileNamesForDelete,doNotUseFirmwareManifest,doNotUseIniFiles);
+                  if (canChangeManifest)
                   {
-                   bool ecl=false;
-                   DeleteFilesFromZIP(blkNew.fileName,listFileNamesForDelete,ref ecl); //удаляем ненужные файлы из нового манифеста
-                    if (ecl)
+                   bool isEmptyZip=false;
+                   DeleteFilesFromZIP(blkNew.fileName,listFileNamesForDelete,ref isEmptyZip); //удаляем ненужные файлы из нового манифеста
+                    if (isEmptyZip)
                       blkNew.version=(true.ToString()); //выставляем признак того, что манифест пустой и его не нужно добавлять в выходной ZIP
 
-                    int cs=(int)(new FileInfo(blkNew.fileName)).Length; //размер нового блока
+                    int newSize=(int)(new FileInfo(blkNew.fileName)).Length; //размер нового блока
                     // Size and checksum are recomputed only when trimming changed the size.
-                    if (blkNew.size!=cs)
+                    if (blkNew.size!=newSize)
                     { //блок изменился, размер тоже - изменяем значения контрольной суммы и размера
-                      blkNew.size=cs;
+                      blkNew.size=newSize;
                       blkNew.checksum=CalculateChecksumForFile(blkNew.fileName);
                     }
                   }

@@ -463,7 +463,7 @@ namespace Lanlara.BelveLix
 
 		private static bool SetSoftwareVersion(DocumentProxy doc, XmlNodeCM terminalNode, UploadResults results)
 		{
-			bool hasFile = false;
+			bool isChanged = false;
 			PluginParametersInfo pluginParameters = new PluginParametersInfo();
 			BRAVADORHelpers.ParsePluginParameters(doc.GetSchemaElement(terminalNode), pluginParameters);
 			XmlNodeCM swNode = XmlWithSchemaDocument.GetNode(terminalNode, pluginParameters.pathToSoftwareVersion);
@@ -501,15 +501,15 @@ namespace Lanlara.BelveLix
 				{
 					doc.SetInnerText(swNode, results.SoftwareVersion, false, false);
 				}
-				hasFile = true;
+				isChanged = true;
 			}
 			// True only when the stored software version was replaced.
-			return hasFile;
+			return isChanged;
 		}
 
 		private static bool SetSerialNumber(DocumentProxy doc, XmlNodeCM terminalNode, UploadResults results)
 		{
-			bool hasFile = false;
+			bool isChanged = false;
 			XmlNodeCM snNode = XmlWithSchemaDocument.GetNode(terminalNode, "SerialNo");
 			if ((snNode != null) && (results.SerialNumber != null))
 			{
@@ -528,7 +528,7 @@ namespace Lanlara.BelveLix
 					{
 						doc.SetInnerText(invNode, "", false, false);
 					}
-					hasFile = true;
+					isChanged = true;
 				}
 				if (snNode.InnerText != results.SerialNumber)
 				{
@@ -542,11 +542,11 @@ namespace Lanlara.BelveLix
 					{
 						doc.SetInnerText(snNode, results.SerialNumber, false, false);
 					}
-					hasFile = true;
+					isChanged = true;
 				}
 			}
 			// True when the inventory number or the serial number was changed.
-			return hasFile;
+			return isChanged;
 		}
 
 		#endregion
