@@ -632,11 +632,11 @@ namespace Lanlara.BelveLix
                         // Changing a terminal's serial number clears its InventoryNo.
                         if (fullNodePath.Equals(@"UNIPOS.Common\TerminalPreset\Terminal\SerialNo"))
                         {
-                            XmlNodeCM node1 = XmlWithSchemaDocument.GetNode(node, @"..\InventoryNo");
-                            if (node1 != null)
+                            XmlNodeCM inventoryNoNode = XmlWithSchemaDocument.GetNode(node, @"..\InventoryNo");
+                            if (inventoryNoNode != null)
                             {
                                 // не помечать документ модифицированным - не будет вставлять в XmlDataGrid
-                                appl.Document.SetInnerText(node1, "", true, true);
+                                appl.Document.SetInnerText(inventoryNoNode, "", true, true);
                             }
                         }
                     }
