@@ -82,8 +82,7 @@ namespace Lanlara.BelveLix
         /// </summary>
         internal static string GetProductName(string src)
         {
-            var result = GetAvailableProducts().FirstOrDefault(c => string.Equals(c, src, StringComparison.InvariantCultureIgnoreCase));
-            return result;
+            return GetAvailableProducts().FirstOrDefault(c => string.Equals(c, src, StringComparison.InvariantCultureIgnoreCase));
         }
 
         /// <summary>

@@ -728,8 +728,7 @@ namespace Lanlara.BelveLix
 
         public string GetReportHeader()
         {
-            string report = string.Format("{0}: {1}", Messages.Get("ParametersAutoReport_BRAVADOR"), DateTime.Now.ToString("g"));
-            return report;
+            return string.Format("{0}: {1}", Messages.Get("ParametersAutoReport_BRAVADOR"), DateTime.Now.ToString("g"));
         }
 
         /// <summary>

@@ -206,8 +206,7 @@ namespace Lanlara.BelveLix.Helpers
             {
                 return false;
             }
-            bool result = terminalControllerBT == installationControllerBT;
-            return result;
+            return terminalControllerBT == installationControllerBT;
         }
     }
 }

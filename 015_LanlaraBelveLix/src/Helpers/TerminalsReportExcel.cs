@@ -667,8 +667,7 @@ namespace Lanlara.BelveLix.Helpers
         /// </summary>
         static internal Excel.Range DateCell(Excel.Worksheet sheet, string cellName)
         {
-            Excel.Range res = sheet.get_Range(cellName, cellName);
-            return res;
+            return sheet.get_Range(cellName, cellName);
         }
     }
 }

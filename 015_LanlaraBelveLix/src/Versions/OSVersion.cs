@@ -47,8 +47,7 @@ namespace Lanlara.BelveLix.Versions
                 if (isNumber && isOtherNumber)
                     return number.CompareTo(otherNumber);
                 
-                var osCompareRes = CompareVerixOSVersion(_version, other._version);
-                return osCompareRes;
+                return CompareVerixOSVersion(_version, other._version);
             }
         }
 
