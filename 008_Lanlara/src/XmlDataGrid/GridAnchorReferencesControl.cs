@@ -40,10 +40,10 @@ namespace Lanlara.XmlDataGrid
 					string s = Text;
 					for(int i=0;i<dictRestriction.Entities().Length;i++)
 					{
-						XmlNodeCM pp = (XmlNodeCM)dictRestriction.Values()[i];
+						XmlNodeCM recordNode = (XmlNodeCM)dictRestriction.Values()[i];
 						if(s == dictRestriction.Entities()[i])
 						{
-							ri = new XmlDataGrid.RefNodeItem(s, pp);
+							ri = new XmlDataGrid.RefNodeItem(s, recordNode);
 							break;
 						}
 					}

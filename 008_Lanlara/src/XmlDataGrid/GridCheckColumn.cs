@@ -89,11 +89,11 @@ namespace Lanlara.XmlDataGrid {
         protected override bool Commit(CurrencyManager cm, int rowNum) {
             lockValue=true;
             beingEdited=false;
-            bool saveLockValue=base.Commit(cm, rowNum);
-            if(saveLockValue) {
+            bool committed=base.Commit(cm, rowNum);
+            if(committed) {
                 StopEdit();
             }
-            return saveLockValue;
+            return committed;
         }
 
         /// <summary>
@@ -129,10 +129,10 @@ namespace Lanlara.XmlDataGrid {
                     table.CurrentStyle=null;
                     if(dataGrid.SelectedRows.Count>1 && dataGrid.SelectedRows.Contains(RowNum)) {
                         foreach(int index in dataGrid.SelectedRows) {
-                            object newValTmp=GetColumnValueAtRow(currencyManager, index);
-                            bool newValBoolTmp=(newValTmp==null || newValTmp is System.DBNull)? false: (bool)newValTmp;
+                            object rowValue=GetColumnValueAtRow(currencyManager, index);
+                            bool rowBoolValue=(rowValue==null || rowValue is System.DBNull)? false: (bool)rowValue;
                             // Rows already holding newVal are skipped, and null counts as false.
-                            if(newValBoolTmp!=newVal) {
+                            if(rowBoolValue!=newVal) {
                                 // If the manager refuses to move, the loop stops and the remaining
                                 // rows keep their old value.
                                 currencyManager.Position=index;

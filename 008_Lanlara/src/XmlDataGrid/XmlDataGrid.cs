@@ -152,11 +152,11 @@ namespace Lanlara.XmlDataGrid
 
                 Init(title);
 
-                ICollection enums = XmlWithSchemaDocument.GetSchemaChildren(schema);
+                ICollection schemaChildren = XmlWithSchemaDocument.GetSchemaChildren(schema);
                 int currentIdx = 1;
 				XmlNodeCM tableNode = XmlWithSchemaDocument.GetImmediateChildByName(data, schema.Name);
 
-				foreach (XmlSchemaElement el in enums)
+				foreach (XmlSchemaElement el in schemaChildren)
 				{
 					if (XmlWithSchemaDocument.VisibleForUser(el, userName, userLevel, DataGridName) && 
 						document.CheckColumnVisibleIf(tableNode, el, "Lanlara:VisibleColumnIf"))
@@ -566,15 +566,15 @@ namespace Lanlara.XmlDataGrid
 
                             // True means the next direction is ascending: no previous sort, or a
                             // previous ascending or directionless one.
-                            bool oldSortStringEmpty = string.IsNullOrEmpty(newSort) || newSort.Contains(" ASC") || (!newSort.Contains(" ASC") && !newSort.Contains(" DESC"));
+                            bool sortAscending = string.IsNullOrEmpty(newSort) || newSort.Contains(" ASC") || (!newSort.Contains(" ASC") && !newSort.Contains(" DESC"));
                             // Sorting the same column again flips the direction, so repeated
                             // clicks toggle between ASC and DESC.
                             if (newSort != null && newSort.Contains(view.Sort))
                             {
-                                oldSortStringEmpty = !oldSortStringEmpty;
+                                sortAscending = !sortAscending;
                             }
 
-                            string ascDesc = oldSortStringEmpty ? "ASC" : "DESC";
+                            string ascDesc = sortAscending ? "ASC" : "DESC";
 
                             // The filter column is always the primary sort key, so the filter row
                             // stays at the top whatever column the user sorts.

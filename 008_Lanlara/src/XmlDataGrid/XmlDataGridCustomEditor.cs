@@ -76,10 +76,10 @@ namespace Lanlara.XmlDataGrid
                 editor.Visible = true;
                 editor.Tag = rowNum;
                 customEditor.Value = GetColumnValueAtRow(source, rowNum);
-                object op = customEditor.Value;
+                object editorValue = customEditor.Value;
                 // Null and DBNull are both stored as an empty string so StopEdit can compare text
                 // against text.
-                prevValue = (op == null || op == DBNull.Value) ? "" : op.ToString();
+                prevValue = (editorValue == null || editorValue == DBNull.Value) ? "" : editorValue.ToString();
                 editor.Focus();
                 // Editing the row just past the last one (the new-row slot) first appends an empty
                 // row, so the indexing below stays in range.
@@ -92,14 +92,14 @@ namespace Lanlara.XmlDataGrid
                     table.Rows[this.RowNum].BeginEdit();
                     table.CurrentEditor = customEditor;
                     table.CurrentStyle = this;
-                    XmlDataGrid g = (XmlDataGrid)this.DataGridTableStyle.DataGrid;
+                    XmlDataGrid grid = (XmlDataGrid)this.DataGridTableStyle.DataGrid;
                     // Re-selecting every selected row keeps a multi-row selection in place while
                     // the clicked row enters edit mode.
-                    if (g.SelectedRows.Count > 1 && g.SelectedRows.Contains(this.RowNum))
+                    if (grid.SelectedRows.Count > 1 && grid.SelectedRows.Contains(this.RowNum))
                     {
-                        foreach (int index in g.SelectedRows)
+                        foreach (int index in grid.SelectedRows)
                         {
-                            g.Select(index);
+                            grid.Select(index);
                         }
                     }
                 }
@@ -342,9 +342,9 @@ namespace Lanlara.XmlDataGrid
 
         protected override void Paint(Graphics g, Rectangle bounds, CurrencyManager source, int rowNum, Brush backBrush, Brush foreBrush, bool alignToRight)
         {
-            // done stays true unless a handler supplied replacement text; in that case the base
+            // paintBase stays true unless a handler supplied replacement text; in that case the base
             // paint is skipped.
-            bool done = true;
+            bool paintBase = true;
             try
             {
                 int gridColNum;
@@ -364,7 +364,7 @@ namespace Lanlara.XmlDataGrid
                     if (newCellText != null)
                     {
                         this.PaintText(g, bounds, newCellText, backBrush, foreBrush, alignToRight);
-                        done = false;
+                        paintBase = false;
                     }
                 }
             }
@@ -374,7 +374,7 @@ namespace Lanlara.XmlDataGrid
             }
             finally
             {
-                if (done)
+                if (paintBase)
                 {
                     try
                     {

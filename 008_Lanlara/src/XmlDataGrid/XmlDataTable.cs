@@ -280,22 +280,22 @@ namespace Lanlara.XmlDataGrid
                         || (string.Compare(element.SchemaTypeName.Name, "date", StringComparison.OrdinalIgnoreCase) == 0))
                     {
                         bool isTime = string.Compare(element.SchemaTypeName.Name, "datetime", StringComparison.OrdinalIgnoreCase) == 0;
-                        GridDateTimePicker column2 = new GridDateTimePicker(isTime);
-                        XmlDataGridCustomEditor columnEdit1 = new XmlDataGridCustomEditor(this, column2, document);
+                        GridDateTimePicker dateColumn = new GridDateTimePicker(isTime);
+                        XmlDataGridCustomEditor dateColumnEdit = new XmlDataGridCustomEditor(this, dateColumn, document);
 
-                        columnEdit1.CellPaint += column_CellPaint;
+                        dateColumnEdit.CellPaint += column_CellPaint;
 
-                        columnEdit1.MappingName = columnEdit1.HeaderText = caption;
+                        dateColumnEdit.MappingName = dateColumnEdit.HeaderText = caption;
                         // The display format follows the current thread culture. Date-time columns
                         // show the short date pattern followed by the long time pattern.
-                        DateTimeFormatInfo cultureDate1 = (DateTimeFormatInfo)System.Threading.Thread.CurrentThread.
+                        DateTimeFormatInfo cultureDate = (DateTimeFormatInfo)System.Threading.Thread.CurrentThread.
                             CurrentCulture.GetFormat(typeof(DateTimeFormatInfo));
-                        if (cultureDate1 != null)
-                            columnEdit1.Format = isTime ? (cultureDate1.ShortDatePattern + " " + 
-                                cultureDate1.LongTimePattern) : cultureDate1.ShortDatePattern;
-                        columnEdit1.NullText = "";
+                        if (cultureDate != null)
+                            dateColumnEdit.Format = isTime ? (cultureDate.ShortDatePattern + " " + 
+                                cultureDate.LongTimePattern) : cultureDate.ShortDatePattern;
+                        dateColumnEdit.NullText = "";
 
-                        this.Style.GridColumnStyles.Add(columnEdit1);
+                        this.Style.GridColumnStyles.Add(dateColumnEdit);
                         return;
                     }
 
@@ -315,15 +315,15 @@ namespace Lanlara.XmlDataGrid
                         return;
                     }
 
-                    GridTextBox column4 = new GridTextBox();
+                    GridTextBox textColumn = new GridTextBox();
                     if (document.GetSchemaAttributeInternal(element, "Lanlara:Password", false))
-                        column4.UseSystemPasswordChar = true;
-                    XmlDataGridCustomEditor columnEdit4 = new XmlDataGridCustomEditor(this, column4, document);
-                    columnEdit4.CellPaint += column_CellPaint;
-                    columnEdit4.MappingName = columnEdit4.HeaderText = caption;
-                    columnEdit4.NullText = "";
+                        textColumn.UseSystemPasswordChar = true;
+                    XmlDataGridCustomEditor textColumnEdit = new XmlDataGridCustomEditor(this, textColumn, document);
+                    textColumnEdit.CellPaint += column_CellPaint;
+                    textColumnEdit.MappingName = textColumnEdit.HeaderText = caption;
+                    textColumnEdit.NullText = "";
 
-                    this.Style.GridColumnStyles.Add(columnEdit4);
+                    this.Style.GridColumnStyles.Add(textColumnEdit);
                     return;
                 }
                 if (complexType != null)
@@ -494,19 +494,19 @@ namespace Lanlara.XmlDataGrid
                     return;
                 }
 
-                GridTextBox column2 = new GridTextBox();
+                GridTextBox textColumn = new GridTextBox();
                 if (document.GetSchemaAttributeInternal(element, "Lanlara:Password", false))
-                    column2.UseSystemPasswordChar = true;
+                    textColumn.UseSystemPasswordChar = true;
                 if (XmlWithSchemaDocument.GetSchemaAttribute(element, "Lanlara:ReadOnly", false))
-                    column2.ReadOnly = true;
-                XmlDataGridCustomEditor columnEdit2 = new XmlDataGridCustomEditor(this, column2, document);
+                    textColumn.ReadOnly = true;
+                XmlDataGridCustomEditor textColumnEdit = new XmlDataGridCustomEditor(this, textColumn, document);
 
-                columnEdit2.CellPaint += column_CellPaint;
+                textColumnEdit.CellPaint += column_CellPaint;
 
-                columnEdit2.MappingName = columnEdit2.HeaderText = caption;
-                columnEdit2.NullText = "";
+                textColumnEdit.MappingName = textColumnEdit.HeaderText = caption;
+                textColumnEdit.NullText = "";
 
-                this.Style.GridColumnStyles.Add(columnEdit2);
+                this.Style.GridColumnStyles.Add(textColumnEdit);
             }
         }
 
@@ -625,15 +625,15 @@ namespace Lanlara.XmlDataGrid
             {
                 var styleElement = Style.GridColumnStyles[0];;
                 Style.GridColumnStyles.Remove(styleElement);
-                var element1 = styleElement as XmlDataGridCustomEditor;
-                if (element1 != null)
+                var customEditor = styleElement as XmlDataGridCustomEditor;
+                if (customEditor != null)
                 {
-                    element1.CellPaint -= column_CellPaint;
+                    customEditor.CellPaint -= column_CellPaint;
                 }
-                var element2 = styleElement as GridCheckColumn;
-                if (element2 != null)
+                var checkColumn = styleElement as GridCheckColumn;
+                if (checkColumn != null)
                 {
-                    element2.CellPaint -= column_CellPaint;
+                    checkColumn.CellPaint -= column_CellPaint;
                 }
                 styleElement.Dispose();
             }
@@ -1083,32 +1083,32 @@ namespace Lanlara.XmlDataGrid
         {
             if (editing)
             {
-                var x = (XmlDataRow)e.Row;
+                var row = (XmlDataRow)e.Row;
                 // exclude first row in filter mode
-                if (x.RowState != DataRowState.Detached && x.RowState != DataRowState.Deleted && x != (XmlDataRow)e.Row.Table.Rows[0])
+                if (row.RowState != DataRowState.Detached && row.RowState != DataRowState.Deleted && row != (XmlDataRow)e.Row.Table.Rows[0])
                 {
                     // A row without a node was typed into the new-row line. A default node is
                     // created for it, with document events muted so that document_NodeInserted
                     // does not add a second row for the same node.
-                    if (x.XML == null)
+                    if (row.XML == null)
                     {
-                        x.TagNames = this.tagNames;
-                        x.TagNamesFullPaths = this.tagNamesFullPaths;
+                        row.TagNames = this.tagNames;
+                        row.TagNamesFullPaths = this.tagNamesFullPaths;
 
                         // Handle insertion here
-                        XmlNodeCM node2;
+                        XmlNodeCM newNode;
                         try
                         {
                             handleDocumentEvents = false;
-                            node2 = document.CreateSubNodeByDefault(topmostNode, SchemaElement);
+                            newNode = document.CreateSubNodeByDefault(topmostNode, SchemaElement);
                         }
                         finally
                         {
                             handleDocumentEvents = true;
                         }
-                        if (node2 != null)
+                        if (newNode != null)
                         {
-                            x.XML = node2;
+                            row.XML = newNode;
                         }
                     }
 
@@ -1118,15 +1118,15 @@ namespace Lanlara.XmlDataGrid
 						// re-enter this handler.
 						editing = false;
 
-                        if (XmlDataRow.HasColumnChanged(x, StringComparison.InvariantCultureIgnoreCase, false))
+                        if (XmlDataRow.HasColumnChanged(row, StringComparison.InvariantCultureIgnoreCase, false))
                         {
-                            if (x.VerifyItem())
+                            if (row.VerifyItem())
                             {
-                                x.SaveItemChangesToXml();
+                                row.SaveItemChangesToXml();
                             }
                             else
                             {
-                                x.RejectChanges();
+                                row.RejectChanges();
                             }
                         }
                     }
