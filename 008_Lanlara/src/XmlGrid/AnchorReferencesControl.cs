@@ -372,17 +372,17 @@ namespace Lanlara.XmlGrid {
                     LoadRecords();
                 }
                 this.referencesListBox.Nodes.Clear();
-                string removedFilter = null;
+                string selectedText = null;
                 foreach (var info in entities) {
                     var item = AddToListBoxHelper(info);
                     // The entry matching the current value is preselected, and its text goes into
                     // the filter box. When none matches, the box is cleared.
                     if (info.anchor == this.oldValueAnchor) {
-                        removedFilter = info.Text??"";
+                        selectedText = info.Text??"";
                         item.Selected = true;
                     }
                 }
-                this.filterTextBox.Text = removedFilter??"";
+                this.filterTextBox.Text = selectedText??"";
                 this.filterTextBox.Select();
             }
             finally {
@@ -439,8 +439,8 @@ namespace Lanlara.XmlGrid {
             tempNode = null;
             var xml = new XmlWithSchemaDocument(xmlDoc.Schema, true, false, 
                 xmlDoc.ConfigManagerSecurityInstance, xmlDoc.DBConnection);
-            var dits = XmlWithSchemaDocument.GetDictionary(xml.Xml, savingDictionarySchema.Name);
-            xml.LoadDictionary(dits);
+            var savingDictionary = XmlWithSchemaDocument.GetDictionary(xml.Xml, savingDictionarySchema.Name);
+            xml.LoadDictionary(savingDictionary);
             foreach (var anchor in xmlDoc.RemovedAnchors) {
                 var node = xml.GetDictionaryRecord(anchor);
                 if (node != null)
@@ -512,14 +512,14 @@ namespace Lanlara.XmlGrid {
                     // new records. The loop below also checks the dictionary name again.
                     xmlDoc.RemoveNonDictionaryAnchors(changedAnchors); //оставляем новые записи и только дял этого словаря
                     foreach (var changedAnchor in changedAnchors) {
-                        var xnd = xmlDoc.GetDictionaryRecord(changedAnchor);
-                        var xdnd = xmlDoc.GetDictionaryRecordForNode(xnd);
-                        var xnStyle = XmlWithSchemaDocument.GetDictionaryForNode(xdnd);
-                        if (xnStyle != null && xnStyle.Name == dictionaryName) {
+                        var changedNode = xmlDoc.GetDictionaryRecord(changedAnchor);
+                        var changedRecord = xmlDoc.GetDictionaryRecordForNode(changedNode);
+                        var changedDictionary = XmlWithSchemaDocument.GetDictionaryForNode(changedRecord);
+                        if (changedDictionary != null && changedDictionary.Name == dictionaryName) {
                             /// Должно быть только одно
-                            var idNode = xmlDoc.GetIdentityNode(xdnd, xmlDoc.GetSchemaElement(xdnd));
+                            var idNode = xmlDoc.GetIdentityNode(changedRecord, xmlDoc.GetSchemaElement(changedRecord));
                             if (idNode != null && !idListSet.Contains(idNode.InnerText) && !xmlDoc.DBConnection.CheckRecordId(dictionaryName, changedAnchor))
-                                idList.Insert(0, new ConfigDBRecordBase { identity = idNode.InnerText, Id = XmlWithSchemaDocument.GetRecordAnchor(xdnd), dictionary = dictionaryName });
+                                idList.Insert(0, new ConfigDBRecordBase { identity = idNode.InnerText, Id = XmlWithSchemaDocument.GetRecordAnchor(changedRecord), dictionary = dictionaryName });
                         }
                     }
                 }
@@ -564,11 +564,11 @@ namespace Lanlara.XmlGrid {
                 var s = anchorRef.Substring(iStart + dictionaryRecordPath.Length);
                 anchorPath = s.Trim('\\','/');
             }
-            var tmSchema = XmlWithSchemaDocument.GetSchemaChild(xmlDoc.SchemaRoot, anchorRef);
+            var anchorSchema = XmlWithSchemaDocument.GetSchemaChild(xmlDoc.SchemaRoot, anchorRef);
             var subdictionaryPath = xmlDoc.GetSchemaAttributeInternal(nodeSchema, "Lanlara:AnchorXPath");
             // An AnchorXPath switches subdictionary captions to include the parent, joined with "
             // :: ".
-            bool fastMode = !string.IsNullOrEmpty(subdictionaryPath);
+            bool captionWithParent = !string.IsNullOrEmpty(subdictionaryPath);
             foreach (ConfigDBRecord id in cachedRecords) {
                 if (isSubdictionary) {
                     // грузим подсловарь т.е. иногда идет кагдый раз
@@ -578,7 +578,7 @@ namespace Lanlara.XmlGrid {
                     if (isNormalDictionary) {
                         nodeIds = XmlWithSchemaDocument.GetNodes(node, anchorPath);
                     }
-                    else if (node.Name == tmSchema.Name) {
+                    else if (node.Name == anchorSchema.Name) {
                         nodeIds = new List<XmlNodeCM> { node };
                     }
                     foreach (XmlNodeCM nodeId in nodeIds) {
@@ -587,7 +587,7 @@ namespace Lanlara.XmlGrid {
                         // was removed.
                         if (removedAnchors.Contains(anchor) || removedAnchors.Contains(id.Id)) continue;
                         var r = new ReferenceInfo {
-                            Text = fastMode ? XmlWithSchemaDocument.GetNodeUINameWithParent(nodeId, tmSchema, " :: ") : XmlWithSchemaDocument.GetNodeUIName(nodeId, tmSchema, false), 
+                            Text = captionWithParent ? XmlWithSchemaDocument.GetNodeUINameWithParent(nodeId, anchorSchema, " :: ") : XmlWithSchemaDocument.GetNodeUIName(nodeId, anchorSchema, false), 
                             anchor = anchor,
                             anchorParent = id.Id, // добавляем его каждый раз, чтобы в Text получать тот пункт, который надо
                         };
@@ -724,7 +724,7 @@ namespace Lanlara.XmlGrid {
             get {
                 string text = "";
                 string textASAnchor = "";
-                string buffer = this.filterTextBox.Text.ToLower();
+                string filterText = this.filterTextBox.Text.ToLower();
                 List<ReferenceInfo> xmlElementsToAppend = new List<ReferenceInfo>();
                 if (!this.ShowCheckboxes || this.referencesListBox.Nodes.GetItemsByCheckState(ItemCheckState.Checked, true).Length == 0) {
                     if (this.referencesListBox.SelectedNodes.Length > 0) {
@@ -742,7 +742,7 @@ namespace Lanlara.XmlGrid {
                             var subitem = item.SubItems[0] as NTreeListNodeStringSubItem;
                             // With no selection, the typed text counts only if it equals an
                             // entry's text exactly, ignoring case.
-                            if (buffer == subitem.Text.ToLower()) {//если идет сравнение фильтра с элементами, то игнорируем регистр символов
+                            if (filterText == subitem.Text.ToLower()) {//если идет сравнение фильтра с элементами, то игнорируем регистр символов
                                 xmlElementsToAppend.Add(item.Tag as ReferenceInfo);
                                 textASAnchor = xmlElementsToAppend[0] != null && ReturnTextAsAnchor
                                                    ? xmlElementsToAppend[0].anchor.ToString()
