@@ -272,11 +272,11 @@ public class XmlSite : ISite, IServiceProvider
         {
             xmlnode = xmlgridNodePropertyDescriptor.XmlGridNodeSchemaBinded.XmlNode;
             var doc = xmlgridNodePropertyDescriptor.XmlGridNodeSchemaBinded.Document;
-            XmlNodeCM checkRequiredNodesFilled = doc.CheckRequiredNodesFilled(xmlnode);
-            valueisempty = (checkRequiredNodesFilled != null);
+            XmlNodeCM unfilledNode = doc.CheckRequiredNodesFilled(xmlnode);
+            valueisempty = (unfilledNode != null);
             // The path is only needed when a missing node is found. Otherwise the tooltip is built
             // from an empty path but never used, because no icon is added.
-            string path = checkRequiredNodesFilled != null ? doc.GetNodePath(checkRequiredNodesFilled, 2) : "";
+            string path = unfilledNode != null ? doc.GetNodePath(unfilledNode, 2) : "";
             // The path is shortened to at most 128 characters for the tooltip.
             tooltiptext = string.Format(Lanlara.Xml.Messages.Get("RequiredParamNotFilled"), Lanlara.Xml.Util.GetCompactFileName(path, 128));
         }

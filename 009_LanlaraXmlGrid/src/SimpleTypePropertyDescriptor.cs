@@ -374,13 +374,13 @@ namespace Lanlara.XmlGrid
                 return new SimpleTypeEditor(CustomDlg, xmlXsdGridNode.XmlNode, IsReadOnly);            
             }
 
-		    XmlSchemaSimpleType xType = XmlWithSchemaDocument.CheckSchemaSimpleType(xmlXsdGridNode.XmlSchemaElement);
-            if (xType != null)
+		    XmlSchemaSimpleType simpleType = XmlWithSchemaDocument.CheckSchemaSimpleType(xmlXsdGridNode.XmlSchemaElement);
+            if (simpleType != null)
             {
-                XmlSchemaSimpleTypeRestriction cType = xType.Content as XmlSchemaSimpleTypeRestriction;
-                XmlSchemaSimpleTypeList ccType = xType.Content as XmlSchemaSimpleTypeList;
+                XmlSchemaSimpleTypeRestriction restriction = simpleType.Content as XmlSchemaSimpleTypeRestriction;
+                XmlSchemaSimpleTypeList list = simpleType.Content as XmlSchemaSimpleTypeList;
                 //свойство - список
-                if (ccType != null || (XmlWithSchemaDocument.ContainsEnumFacets(cType) && xmlXsdGridNode.Document.GetSchemaAttributeInternal(xmlXsdGridNode.XmlSchemaElement, "Lanlara:ChoiceDropDown", false)))
+                if (list != null || (XmlWithSchemaDocument.ContainsEnumFacets(restriction) && xmlXsdGridNode.Document.GetSchemaAttributeInternal(xmlXsdGridNode.XmlSchemaElement, "Lanlara:ChoiceDropDown", false)))
                 {
                     return new ChoiceDropDownEditor(xmlXsdGridNode.XmlNode, xmlXsdGridNode.XmlSchemaElement);
                 }
