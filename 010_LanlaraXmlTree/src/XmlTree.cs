@@ -992,12 +992,12 @@ namespace Lanlara.XmlTree
 
             if (!CopyMode)
             {
-                string message1 = null;
+                string removeMessage = null;
                 // The removal check is repeated at paste time because the document may have
                 // changed since the cut.
-                if (!document.CanRemoveItem(nodeToCopy, ref message1, false))
+                if (!document.CanRemoveItem(nodeToCopy, ref removeMessage, false))
                 {
-                    MessagesGUI.DisplayImpossible(Xml.Messages.Get(message1));
+                    MessagesGUI.DisplayImpossible(Xml.Messages.Get(removeMessage));
                     return;
                 }
             }
@@ -1368,17 +1368,17 @@ namespace Lanlara.XmlTree
                 int index = 0;
                 while (child != null)
                 {
-                    XmlSchemaElement schName = document.GetSchemaElement(child);
+                    XmlSchemaElement childSchema = document.GetSchemaElement(child);
                     // Children are skipped when their type is not complex, they are hidden for the
                     // user or by VisibleIf, or the parent schema disables expansion; Expandable
                     // defaults to true.
-                    if (XmlWithSchemaDocument.CheckSchemaComplexType(schName) == null ||
-                        !XmlWithSchemaDocument.VisibleForUser(schName, treeInfoHelper.userName, UserLevel, TreeName) ||
+                    if (XmlWithSchemaDocument.CheckSchemaComplexType(childSchema) == null ||
+                        !XmlWithSchemaDocument.VisibleForUser(childSchema, treeInfoHelper.userName, UserLevel, TreeName) ||
                         !XmlWithSchemaDocument.VisibleForUser(child, treeInfoHelper.userName, UserLevel, TreeName) ||
                         !document.GetSchemaAttributeInternal(
                             document.GetSchemaElement(treenode.XML), "Lanlara:Expandable", true) ||
                         !document.CheckVisibleIf(child,
-                            document.GetSchemaAttributeInternal(schName, "Lanlara:VisibleIf")))
+                            document.GetSchemaAttributeInternal(childSchema, "Lanlara:VisibleIf")))
                     {
                         child = child.NextSibling;
                         continue;
@@ -1391,7 +1391,7 @@ namespace Lanlara.XmlTree
                         // contains their anchor.
                         if (filteredNodes == null || filteredNodes.Contains(anchor))
                         {
-                            XmlTreeNode node = new XmlTreeNode(document, child, schName, 1, null, treeInfoHelper);
+                            XmlTreeNode node = new XmlTreeNode(document, child, childSchema, 1, null, treeInfoHelper);
                             node.SetImage(ListOfImages, false);
                             node.Tag = new XmlTreeNode.XmlTreeNodeInfo
                             {
@@ -1407,7 +1407,7 @@ namespace Lanlara.XmlTree
                     }
                     else
                     {
-                        XmlTreeNode node = new XmlTreeNode(document, child, schName, 1, null, treeInfoHelper);
+                        XmlTreeNode node = new XmlTreeNode(document, child, childSchema, 1, null, treeInfoHelper);
                         node.SetImage(ListOfImages, false);
                         AddTreeNode(treenode, node);
                         root.OnItemAdded(child);

@@ -92,7 +92,7 @@ namespace Lanlara.XmlTree
                                     XmlNodeCM childNode = element.FirstChild;
                                     // Records marked to die are still shown when the parent holds
                                     // more than one child and the schema element has an AnchorRef.
-                                    bool makeSomethingWithAnchor = element.ChildNodes.Count > 1;
+                                    bool severalChildren = element.ChildNodes.Count > 1;
                                     string visibleIf = document.GetSchemaAttributeInternal(child, "Lanlara:VisibleIf", null);
                                     string anchorRef = document.GetSchemaAttributeInternal(child, "Lanlara:AnchorRef", null);
                                     int dictionaryIndex = 0;
@@ -102,7 +102,7 @@ namespace Lanlara.XmlTree
                                             XmlWithSchemaDocument.VisibleForUser(childNode, treeNodeHelperInfo.userName, treeNodeHelperInfo.userLevel, "tree") &&
                                             document.CheckVisibleIf(childNode, visibleIf))
                                         {
-                                            if (!XmlWithSchemaDocument.IsMustDieNode(childNode) || (makeSomethingWithAnchor && !string.IsNullOrEmpty(anchorRef)))
+                                            if (!XmlWithSchemaDocument.IsMustDieNode(childNode) || (severalChildren && !string.IsNullOrEmpty(anchorRef)))
                                             {
                                                 CAnchor record = XmlWithSchemaDocument.GetRecordAnchor(childNode, true);
                                                 // filteredNodes limits records to the listed
