@@ -58,14 +58,14 @@ namespace Lanlara.ConverterLibrary
             // This runs once per node in a depth-first walk from the root, so a rule fires for
             // every node at the mapped path.
             string xPath = XmlWithSchemaDocument.GetFullNodePath(node);
-            string strsXPath;
+            string targetPath;
             // Rules are keyed by the node's full path, so a node whose path is null or empty never
             // matches any rule.
-            if (!string.IsNullOrEmpty(xPath) && ((ConvertMoveNodesParameters)parameters).NamesForMove.TryGetValue(xPath, out strsXPath))
+            if (!string.IsNullOrEmpty(xPath) && ((ConvertMoveNodesParameters)parameters).NamesForMove.TryGetValue(xPath, out targetPath))
             {
                 // The target is looked up from the document root, so a moved node can land
                 // anywhere in the tree; when several nodes match, only the first receives it.
-                List<XmlNodeCM> nodes = XmlWithSchemaDocument.GetNodesBySchemaPath(document.Xml, strsXPath);
+                List<XmlNodeCM> nodes = XmlWithSchemaDocument.GetNodesBySchemaPath(document.Xml, targetPath);
                 if (nodes.Count > 0)
                 {
                     // The node is added under the target found by the path; if no target matches,
