@@ -79,7 +79,7 @@ namespace Lanlara.ConverterLibrary
                     }
 
                     // Ищем родительские ноды в новом документе согласно пути родительского узла
-                    String oldParentPath = XmlWithSchemaDocument.GetFullNodePath(((XmlElementCM)oldNode).ParentNode);
+                    String oldParentPath = XmlWithSchemaDocument.GetFullNodePath(oldNode.ParentNode);
                     XmlNodeCM newParentNode = XmlWithSchemaDocument.GetNode(document.Xml, oldParentPath);
                     // The record is copied into the target document, because a node can only be
                     // inserted into the document that owns it.

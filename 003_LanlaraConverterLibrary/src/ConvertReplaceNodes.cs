@@ -37,8 +37,8 @@ namespace Lanlara.ConverterLibrary
             {
                 // Element names cannot be changed in place, so a deep copy under the new name
                 // stands in for the old node.
-                XmlNodeCM newNode = (XmlNodeCM)((XmlElementCM)node).CloneNode(true, newNodeName);
-                XmlNodeCM parentNode = ((XmlElementCM)node).ParentNode;
+                XmlNodeCM newNode = (XmlNodeCM)node.CloneNode(true, newNodeName);
+                XmlNodeCM parentNode = node.ParentNode;
                 if (parentNode != null)
                 {
                     // Inserting before the old node keeps the renamed node at the same position

@@ -413,7 +413,7 @@ namespace Lanlara.XmlGrid
 
                 if (!document.CanInsertItem(nodeTo, nodeToCopy, ref impossibilityReason))
                 {                    
-                    nodeTo = ((XmlElementCM)nodeTo).ParentNode;
+                    nodeTo = nodeTo.ParentNode;
                     if (!document.CanInsertItem(nodeTo, nodeToCopy, ref impossibilityReason)) 
                     {
                         MessagesGUI.DisplayImpossible(Messages.Get(impossibilityReason));
@@ -715,7 +715,7 @@ namespace Lanlara.XmlGrid
                 int hasAnchorRef;
 
                 //получаем тип имеющейся ссылки
-                if (!document.GetSchemaAttributeInternal(nodeSchemaParent, "Lanlara:ReadOnly", false) && !XmlWithSchemaDocument.IsNodeReadOnly(((XmlElementCM)node).ParentNode))
+                if (!document.GetSchemaAttributeInternal(nodeSchemaParent, "Lanlara:ReadOnly", false) && !XmlWithSchemaDocument.IsNodeReadOnly(node.ParentNode))
                 {
                     hasAnchorRef = XmlWithSchemaDocument.IsChangeableReference(nodeSchema, ref anchorRef);
 
@@ -731,10 +731,10 @@ namespace Lanlara.XmlGrid
                 
                 if (document.GetSchemaAttributeInternal(nodeSchema, "Lanlara:Creatable", false))
                 {
-                    if (!document.GetSchemaAttributeInternal(nodeSchemaParent, "Lanlara:ReadOnly", false) && !XmlWithSchemaDocument.IsNodeReadOnly(((XmlElementCM)node).ParentNode))
+                    if (!document.GetSchemaAttributeInternal(nodeSchemaParent, "Lanlara:ReadOnly", false) && !XmlWithSchemaDocument.IsNodeReadOnly(node.ParentNode))
                         ContextMenuStrip.Items.Add(new ToolStripMenuItem(string.Format("{0} '{1}'", Messages.Get("CopyNode"), XmlWithSchemaDocument.GetNodeUIName(node, nodeSchema, false, true)), ResourceLibrary.ResourceLibrary.GetIconAsBitmap("Lanlara.ResourceLibrary.Icons.копировать.ico", sz), new EventHandler(this.OnDuplicateCurrentNode)));
 
-                    if (!XmlWithSchemaDocument.IsNodeReadOnly(node) && !document.GetSchemaAttributeInternal(nodeSchemaParent, "Lanlara:ReadOnly", false) && !XmlWithSchemaDocument.IsNodeReadOnly(((XmlElementCM)node).ParentNode))
+                    if (!XmlWithSchemaDocument.IsNodeReadOnly(node) && !document.GetSchemaAttributeInternal(nodeSchemaParent, "Lanlara:ReadOnly", false) && !XmlWithSchemaDocument.IsNodeReadOnly(node.ParentNode))
                         ContextMenuStrip.Items.Add(new ToolStripMenuItem(string.Format("{0} '{1}'", Messages.Get("RemoveNode"), XmlWithSchemaDocument.GetNodeUIName(node, nodeSchema, false, true)), ResourceLibrary.ResourceLibrary.GetIconAsBitmap("Lanlara.ResourceLibrary.Icons.удалить.ico", sz), new EventHandler(this.OnDeleteCurrentNode)));
                 }
                 

@@ -37,7 +37,7 @@ namespace Lanlara.XmlDataGrid
 			xmlDoc = doc;
             isRefsArray = Lanlara.Xml.XmlWithSchemaDocument.IsRefsArray(element);
             nodeSchema = element;
-            dataTable = (XmlDataTable)table;
+            dataTable = table;
             dlgClassRef = dialogClassRef;
             dlgParam = dialogParam;
             isMultiNodes = multiNodes;

@@ -673,7 +673,7 @@ namespace Lanlara.XmlDataGrid
 
                     // Strips the leading " AND " from the first clause; with no clauses the filter
                     // is cleared.
-                    view.RowFilter = filter.Length > 0 ? (string)filter.ToString().Substring(" AND ".Length) : "";
+                    view.RowFilter = filter.Length > 0 ? filter.ToString().Substring(" AND ".Length) : "";
 
                     RefreshIndex();
                 }

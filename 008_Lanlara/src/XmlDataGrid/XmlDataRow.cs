@@ -358,9 +358,8 @@ namespace Lanlara.XmlDataGrid
 			set
 			{
 				xmlNode = value;
-				// Remembers the parent so new rows can be added under it; the cast requires the
-				// node to be an element.
-				xmlParentNode = xmlNode==null?null:((XmlElementCM)xmlNode).ParentNode;
+				// Remembers the parent so new rows can be added under it.
+				xmlParentNode = xmlNode==null?null:xmlNode.ParentNode;
 			}
 			get
 			{

@@ -107,7 +107,7 @@ namespace Lanlara.XmlDataGrid
                         if (!this.items.Contains(anElement))
                         {
                             this.columnsCount++;
-                            XmlNodeCM parent = ((XmlElementCM)aChild).ParentNode;
+                            XmlNodeCM parent = aChild.ParentNode;
                             nodesAndSchemas[anElement] = parent;
                             this.items.Add(anElement);
                             this.itemsCanContainsMultipleNodes.Add(XmlWithSchemaDocument.IsCanContainMultipleNodes(anElement, schema));
@@ -565,7 +565,7 @@ namespace Lanlara.XmlDataGrid
                 XmlNodeCM node = topmostNode.FirstChild;
                 while (node != null)
                 {
-                    if (((XmlElementCM)node).Name == SchemaElement.Name && XmlWithSchemaDocument.VisibleForUser(node, userName, userLevel, "datagrid"))
+                    if (node.Name == SchemaElement.Name && XmlWithSchemaDocument.VisibleForUser(node, userName, userLevel, "datagrid"))
                     {
                         var anchor = XmlWithSchemaDocument.GetRecordAnchor(node, true);
                         if (filteredNodes == null || filteredNodes.Contains(anchor))
@@ -599,7 +599,7 @@ namespace Lanlara.XmlDataGrid
                 XmlNodeCM node = topmostNode.FirstChild;
                 while (node != null)
                 {
-                    if (((XmlElementCM)node).Name == SchemaElement.Name && XmlWithSchemaDocument.VisibleForUser(node, userName, userLevel, "datagrid"))
+                    if (node.Name == SchemaElement.Name && XmlWithSchemaDocument.VisibleForUser(node, userName, userLevel, "datagrid"))
                     {
                         var anchor = XmlWithSchemaDocument.GetRecordAnchor(node, true);
                         if (filteredNodes == null || filteredNodes.Contains(anchor))
@@ -1185,7 +1185,7 @@ namespace Lanlara.XmlDataGrid
         {
             // Only direct children of the shown node that have the row element name and are
             // visible to this user get a row.
-            if (handleDocumentEvents && parentNode == topmostNode && ((XmlElementCM)node).Name.Equals(SchemaElement.Name)
+            if (handleDocumentEvents && parentNode == topmostNode && node.Name.Equals(SchemaElement.Name)
                 && XmlWithSchemaDocument.VisibleForUser(SchemaElement, userName, userLevel, "datagrid") && 
                 XmlWithSchemaDocument.VisibleForUser(node, userName, userLevel, "datagrid"))
             {
