@@ -216,7 +216,7 @@ namespace Lanlara.XmlGrid
 						var converterParams = xmlXsdGridNode.Document.GetSchemaAttributeInternal(xmlXsdGridNode.XmlSchemaElement, "Lanlara:ValueViewConverterParams", (string)null);
 						// The factory gets no document; a null result falls through to the
 						// remaining converters.
-						var factory = new ValueViewConverterFactory(converterName, converterParams, (XmlWithSchemaDocument)null);
+						var factory = new ValueViewConverterFactory(converterName, converterParams, null);
 						var converter = factory.CreateConverter(xmlXsdGridNode.XmlNode, xmlXsdGridNode.XmlNode.InnerText);
 						if (converter != null)
 						{

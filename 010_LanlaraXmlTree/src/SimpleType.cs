@@ -398,11 +398,11 @@ namespace Lanlara.XmlTree
             localizationName = item.TagName;
             if (SchemaElement != null)
             {
-                while ( ((SchemaType)item).Parent != null)
+                while ( item.Parent != null)
                 {
-                    item = ((SchemaType)item).Parent;
-                    localizationName = ((SchemaType)item).TagName + localizationName;
-                    if (((SchemaType)item).SchemaElement != null && !((SchemaType)item).SchemaElement.RefName.IsEmpty)
+                    item = item.Parent;
+                    localizationName = item.TagName + localizationName;
+                    if (item.SchemaElement != null && !item.SchemaElement.RefName.IsEmpty)
                         break;  // достигли верха если встретился элемент ссылка
                 }
             }
