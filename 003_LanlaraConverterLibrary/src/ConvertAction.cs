@@ -446,8 +446,7 @@ namespace Lanlara.ConverterLibrary
                     // another node is written as it is.
                     if (document.IsEnumInternal(schemaEl) && !isPath)
                     {
-                        string enumValue = XmlWithSchemaDocument.GetEnumerationName(pair.Second, schemaEl);
-                        document.SetInnerText(node, enumValue, true, true);
+                        document.SetInnerText(node, XmlWithSchemaDocument.GetEnumerationName(pair.Second, schemaEl), true, true);
                     }
                     else
                     {
@@ -498,8 +497,7 @@ namespace Lanlara.ConverterLibrary
 
                     if (document.IsEnumInternal(schemaEl) && !isPath)
                     {
-                        string enumValue = XmlWithSchemaDocument.GetEnumerationName(pair.Second, schemaEl);
-                        document.SetInnerText(node, enumValue, true, true);
+                        document.SetInnerText(node, XmlWithSchemaDocument.GetEnumerationName(pair.Second, schemaEl), true, true);
                     }
                     else
                     {
@@ -533,7 +531,6 @@ namespace Lanlara.ConverterLibrary
                 string value;
                 bool hasPath;
                 XmlNodeCM foundNode;
-                string enumValue;
                 // Every pair whose condition holds is applied in order, so when several match, the
                 // last one's value is what remains.
                 foreach (Pair<string, string> pair in pairs)
@@ -559,8 +556,7 @@ namespace Lanlara.ConverterLibrary
 
                         if (document.IsEnumInternal(schemaEl) && !hasPath)
                         {
-                            enumValue = XmlWithSchemaDocument.GetEnumerationName(value, schemaEl);
-                            document.SetInnerText(node, enumValue, true, true);
+                            document.SetInnerText(node, XmlWithSchemaDocument.GetEnumerationName(value, schemaEl), true, true);
                         }
                         else
                         {
@@ -594,7 +590,6 @@ namespace Lanlara.ConverterLibrary
                 string value;
                 bool hasPath;
                 XmlNodeCM foundNode;
-                string enumValue;
                 foreach (Pair<string, string> pair in pairs)
                 {
                     // The same as ConvertConditionalSetValues, except that false is passed to the
@@ -616,8 +611,7 @@ namespace Lanlara.ConverterLibrary
 
                         if (document.IsEnumInternal(schemaEl) && !hasPath)
                         {
-                            enumValue = XmlWithSchemaDocument.GetEnumerationName(value, schemaEl);
-                            document.SetInnerText(node, enumValue, true, true);
+                            document.SetInnerText(node, XmlWithSchemaDocument.GetEnumerationName(value, schemaEl), true, true);
                         }
                         else
                         {

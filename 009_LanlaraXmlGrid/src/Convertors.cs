@@ -282,8 +282,7 @@ public class XmlSite : ISite, IServiceProvider
         }
         if(valueisempty)
         {
-            Bitmap bmp = XmlGrid.xmlattribute;
-            itemList.Add( new PropertyValueUIItem(bmp, marginInvoke, tooltiptext) );
+            itemList.Add( new PropertyValueUIItem(XmlGrid.xmlattribute, marginInvoke, tooltiptext) );
         }	
     }
     /// <summary>

@@ -39,24 +39,21 @@ namespace Lanlara.XmlGrid
             {
                 if (value == null)
                     return "";
-                DateTime result = (DateTime)value;
-                return result.ToString("g");
+                return ((DateTime)value).ToString("g");
             }
             else if (DateTimeType == XmlGridNodeSchemaBinded.DateTimeTypes.Date)
             {
                 if (value == null)
                     return "";
                 
-                DateTime result = (DateTime)value;
-                return result.ToString("d");
+                return ((DateTime)value).ToString("d");
             }
             else if (DateTimeType == XmlGridNodeSchemaBinded.DateTimeTypes.Time)
             {
                 if (value == null)
                     return "";
 
-            DateTime result = (DateTime)value;
-            return result.ToString("T");
+            return ((DateTime)value).ToString("T");
 
             }
             return base.ConvertTo(context, culture, value, destinationType);

@@ -1069,8 +1069,7 @@ namespace Lanlara.XmlGrid
             {
                 XmlGridNodePropertyDescriptor xmlNodePropDescr = SelectedGridItem.PropertyDescriptor as XmlGridNodePropertyDescriptor;
                 SimpleTypePropertyDescriptor SimpleTypePropDescr = SelectedGridItem.PropertyDescriptor as SimpleTypePropertyDescriptor;
-                XmlNodeCM xmlNode = SimpleTypePropDescr != null ? SimpleTypePropDescr.XmlGridNodeSchemaBinded.XmlNode : (xmlNodePropDescr != null ? xmlNodePropDescr.XmlGridNodeSchemaBinded.XmlNode : null);
-                return xmlNode;
+                return SimpleTypePropDescr != null ? SimpleTypePropDescr.XmlGridNodeSchemaBinded.XmlNode : (xmlNodePropDescr != null ? xmlNodePropDescr.XmlGridNodeSchemaBinded.XmlNode : null);
             }
         }
 
@@ -1088,12 +1087,11 @@ namespace Lanlara.XmlGrid
                 SimpleTypePropertyDescriptor SimpleTypePropDescr =
                     SelectedGridItem.PropertyDescriptor as SimpleTypePropertyDescriptor;
 
-                XmlSchemaElement xmlNodeSchema = SimpleTypePropDescr != null
+                return SimpleTypePropDescr != null
                                                      ? SimpleTypePropDescr.XmlGridNodeSchemaBinded.XmlSchemaElement
                                                      : (xmlNodePropDescr != null
                                                             ? xmlNodePropDescr.XmlGridNodeSchemaBinded.XmlSchemaElement
                                                             : null);
-                return xmlNodeSchema;
             }
         }
 

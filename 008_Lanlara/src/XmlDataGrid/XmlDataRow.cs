@@ -349,8 +349,7 @@ namespace Lanlara.XmlDataGrid
 			// Cuts the node's own path and its separator from the column's full path; this
 			// requires the column path to begin with the node path, otherwise Substring throws.
 			String sRelativePath = TagNamesFullPaths[column-1].Substring(sFilterPath.Length+1);
-			List<XmlNodeCM> nodes = XmlWithSchemaDocument.GetNodesBySchemaPath(node, sRelativePath);
-			return nodes;
+			return XmlWithSchemaDocument.GetNodesBySchemaPath(node, sRelativePath);
 		}
 
 		public XmlNodeCM XML

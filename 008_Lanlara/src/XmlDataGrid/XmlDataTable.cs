@@ -1002,8 +1002,7 @@ namespace Lanlara.XmlDataGrid
                     var innerText = innerTextBuilder.ToString();
                     // The trailing separator is trimmed. For example, nodes with "a" and "b"
                     // display as "a;b".
-                    var value = new XmlDataGrid.MultiNodesItem(innerText.TrimEnd(';'), nodes, itemsAnchorRefs);
-                    values[i] = value;
+                    values[i] = new XmlDataGrid.MultiNodesItem(innerText.TrimEnd(';'), nodes, itemsAnchorRefs);
                 }
             }
             // Data rows get Int32.MaxValue in the filter/sort column while the filter row gets
