@@ -832,7 +832,7 @@ namespace Lanlara.XmlGrid {
                                 xmlDoc.MoveChildBefore(toMove, next);
                             }
 
-                            if (node != null || isPartial) { // в режиме с Pull-ом при отсутствии ссылки - не делать заливку #PullMode #202009
+                            if (node != null || isPartial) { // в режиме с Pull-ом при отсутствии ссылки - не делать заливку
                                 int nearPos = 0;
                                 bool nearestFound = false;
                                 // The restriction is refilled so that its entity list includes the
