@@ -1144,10 +1144,10 @@ namespace Lanlara.XmlTree
                 string anchorRef = document.GetSchemaAttributeInternal(schemaOfCreatingChild, "Lanlara:AnchorRef");
                 if (!String.IsNullOrEmpty(anchorRef))
                 {
-                    DictionaryRefSingle ds = new DictionaryRefSingle(document, anchorRef, child);
+                    DictionaryRefSingle refDialog = new DictionaryRefSingle(document, anchorRef, child);
                     // Selection is restored to the former node in both cases, since creating the
                     // child may have selected it.
-                    if (ds.ShowDialog(Parent) != DialogResult.OK)
+                    if (refDialog.ShowDialog(Parent) != DialogResult.OK)
                     {
                         // If choosing the reference is cancelled, the node just created is removed
                         // again.
@@ -2170,8 +2170,8 @@ namespace Lanlara.XmlTree
                 if (isSingle)
                 {
                     // единственная ссылка
-                    DictionaryRefSingle ref1 = new DictionaryRefSingle(document, anchorref, node);
-                    if (ref1.ShowDialog(Parent) == DialogResult.OK)
+                    DictionaryRefSingle refDialog = new DictionaryRefSingle(document, anchorref, node);
+                    if (refDialog.ShowDialog(Parent) == DialogResult.OK)
                     {
                         if (OnNodeSelected != null)
                         {

@@ -650,7 +650,7 @@ namespace Lanlara.XmlDataGrid
             // A new row follows the same layout as CreateRowHelper. Only simple-typed and
             // named-type columns get a default value, taken from the schema DefaultValue and
             // converted to the column type.
-            object[] nArray = new object[this.columnsCount + 2];
+            object[] values = new object[this.columnsCount + 2];
             int index = 1;
             foreach (XmlSchemaElement child in items)
             {
@@ -658,14 +658,14 @@ namespace Lanlara.XmlDataGrid
                 if ((simpleType != null) || child.SchemaTypeName != XmlQualifiedName.Empty)
                 {
                     // A missing default leaves the slot null, so the column keeps its own default.
-                    nArray[index] = child.DefaultValue != null ? Convert.ChangeType(child.DefaultValue, this.Columns[index].DataType) : null;
+                    values[index] = child.DefaultValue != null ? Convert.ChangeType(child.DefaultValue, this.Columns[index].DataType) : null;
                 }
                 // index advances for every item, as item k maps to column k + 1.
                 ++index;
             }
 
             var dataRow = (XmlDataRow)this.NewRow();
-            dataRow.ItemArray = nArray;
+            dataRow.ItemArray = values;
             dataRow.XML = null;
             dataRow.TagNames = tagNames;
             dataRow.TagNamesFullPaths = tagNamesFullPaths;
