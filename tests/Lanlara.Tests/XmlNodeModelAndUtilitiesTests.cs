@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Lanlara.Tests
 {
-    public class Lanlara014Tests
+    public class XmlNodeModelAndUtilitiesTests
     {
         private const string ConfigXml =
             "<Config schemaLocation=\"rel:Config.xsd\"><Terminals>" +
@@ -104,7 +104,7 @@ namespace Lanlara.Tests
         [Fact]
         public void GetNodesOfAReferenceSearchesTheChildrenOfTheReferencedRecord()
         {
-            string folder = Path.Combine(Path.GetDirectoryName(typeof(Lanlara014Tests).Assembly.Location), "..", "..", "Data", "Sample");
+            string folder = Path.Combine(Path.GetDirectoryName(typeof(XmlNodeModelAndUtilitiesTests).Assembly.Location), "..", "..", "Data", "Sample");
             var xml = new XmlDocumentCM();
             xml.Load(Path.Combine(folder, "Sample.xml"));
             var doc = new XmlWithSchemaDocument(false, false, null, null);
