@@ -454,7 +454,7 @@ namespace Lanlara.PublishPlugIn
                                 if (OnRefreshNode != null)
                                 {
                                     //Update Modify Icon
-                                    OnRefreshNode.Invoke((XmlNodeCM)nodes[0]);
+                                    OnRefreshNode.Invoke(nodes[0]);
                                 }
                             }
                         }
@@ -488,7 +488,7 @@ namespace Lanlara.PublishPlugIn
                         {
                             //find node to insert into by path
                             String path = arg.FullPathToParent;
-                            String newValue = (String)arg.NewValueXml;
+                            String newValue = arg.NewValueXml;
                             List<XmlNodeCM> nodes = appl.Document.GetNodesByPath(appl.Document.Xml.DocumentElement, path);
                             if (nodes.Count == 1)
                             {
@@ -513,7 +513,7 @@ namespace Lanlara.PublishPlugIn
                                 if (OnRefreshNode != null)
                                 {
                                     //Update Modify Icon
-                                    OnRefreshNode.Invoke((XmlNodeCM)nodes[0]);
+                                    OnRefreshNode.Invoke(nodes[0]);
                                 }
                             }
                         }

@@ -1765,7 +1765,7 @@ namespace Lanlara.PublishPlugIn
             xmlRow = row as XmlDataGrid.XmlDataRow;
             if (xmlRow != null && xmlRow.XML != null)
             {
-                grid = ((XmlDataGrid.XmlDataTable)(System.Data.DataTable)xmlRow.Table).Grid;
+                grid = ((XmlDataGrid.XmlDataTable)xmlRow.Table).Grid;
                 window_TreeNodeSelected(treeNodeSelected, xmlRow.XML, appl.Document.GetSchemaElement(xmlRow.XML));
             }
         }

@@ -493,7 +493,7 @@ namespace Lanlara.Xml
 			XmlNodeCM cloned = OwnerDocument.CreateElement(newName);
 			cloned.NodeType = this.NodeType;
 			cloned.valueNode = valueNode;
-			cloned.attributes = (this.attributes != null) ? (XmlAttributeCollectionCM)this.attributes.Clone(cloned) : null;
+			cloned.attributes = (this.attributes != null) ? this.attributes.Clone(cloned) : null;
 			cloned.TempAnchor = TempAnchor;
 			cloned.SchemaNode = SchemaNode;
 			if (anchorsInfo != null)
