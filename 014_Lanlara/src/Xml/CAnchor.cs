@@ -59,8 +59,7 @@ namespace Lanlara.Xml
 
 		public static CAnchor CreateNew(string arg)
 		{
-			var anchor = new CAnchor { anchorAsTicks = (arg != null) ? Convert.ToInt64(arg) : 0 };
-			return anchor;
+			return new CAnchor { anchorAsTicks = (arg != null) ? Convert.ToInt64(arg) : 0 };
 		}
 
 		public static CAnchor Empty()

@@ -79,9 +79,7 @@ namespace Lanlara.Xml
             }
 
             // Duplicate names are dropped and the rest sorted.
-            string[] result = deviceNames.Distinct().OrderBy(s => s).ToArray();
-            
-            return result;
+            return deviceNames.Distinct().OrderBy(s => s).ToArray();
         }
 
       public string PortName;

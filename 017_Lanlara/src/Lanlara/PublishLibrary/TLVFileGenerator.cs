@@ -1339,9 +1339,7 @@ namespace Lanlara.PublishLibrary
 				CompressFile(info.Node, writeFileName, info.Compress);
 				PadFileToRecordSize(writeFileName, recordSz);
 
-				List<BlockManifest> blocks = new List<BlockManifest> { block };
-						
-				return blocks;
+				return new List<BlockManifest> { block };
 			}
 			catch (Exception)
 			{
@@ -1438,9 +1436,7 @@ namespace Lanlara.PublishLibrary
 				CompressFile(info.Node, writeFileName, info.Compress);
 				PadFileToRecordSize(writeFileName, recordSz);
 
-				List<BlockManifest> blocks = new List<BlockManifest> { block };
-
-				return blocks;
+				return new List<BlockManifest> { block };
 			}
 			catch (Exception)
 			{
@@ -1524,9 +1520,7 @@ namespace Lanlara.PublishLibrary
 				CompressFile(info.Node, writeFileName, info.Compress);
 				PadFileToRecordSize(writeFileName, recordSz);
 
-				List<BlockManifest> blocks = new List<BlockManifest> { block };
-
-				return blocks;
+				return new List<BlockManifest> { block };
 			}
 			catch (Exception)
 			{
@@ -1607,9 +1601,7 @@ namespace Lanlara.PublishLibrary
 				CompressFile(info.Node, writeFileName, info.Compress);
 				PadFileToRecordSize(writeFileName, recordSz);
 
-				List<BlockManifest> blocks = new List<BlockManifest> { block };
-
-				return blocks;
+				return new List<BlockManifest> { block };
 			}
 			catch (Exception)
 			{
@@ -1724,9 +1716,7 @@ namespace Lanlara.PublishLibrary
 			CompressFile(info.Node, writeFileName, info.Compress);
 			PadFileToRecordSize(writeFileName, recordSz);
 
-			List<BlockManifest> blocks = new List<BlockManifest> { block };
-
-			return blocks;
+			return new List<BlockManifest> { block };
 		}
 
 		private List<BlockManifest> MakeBinFromZIP(string fileName, PublishInfo info, int recordSz)
