@@ -961,7 +961,7 @@ namespace Lanlara.PublishLibrary
 				bool isCommand = (isCommandNode != null) && isCommandNode.Value.ToLower() == "true";
 				// 130 marks a command and 129 a normal config. PublishFileForceManifestType
 				// overrides both, as hex with "0x" or as decimal.
-				int manifestType = isCommand ? 130 : 129;
+				int manifestType = isCommand ? (int)BlockManifest.BlockType.Command : (int)BlockManifest.BlockType.Config;
 
                 // Check for whether to force manifest type
 			    string forceManifestType = XmlWithSchemaDocument.GetXmlAttribute(node, "Lanlara:PublishFileForceManifestType", null);
@@ -1145,7 +1145,7 @@ namespace Lanlara.PublishLibrary
             // group becomes one archive block appended at the end.
             Dictionary<string, UniqueList<string>> compressBlocks = new Dictionary<string, UniqueList<string>>();
             UniqueList<Pair<string, string>> additionalFlags = new UniqueList<Pair<string, string>>();
-            int tempType = 131;
+            int tempType = (int)BlockManifest.BlockType.CompressesConfigs;
             for (int i = 0; i < blocks.Count; i++)
             {
                 BlockManifest block = blocks[i];
@@ -1169,9 +1169,9 @@ namespace Lanlara.PublishLibrary
                     // The archive's manifest type is the type of the last compressed block that is
                     // not 128, 129 or 130. If there is no such block, it stays 131. One value is
                     // shared by every archive built here.
-                    if (block.type != 129 &&
-                        block.type != 130 &&
-                        block.type != 128)
+                    if (block.type != (int)BlockManifest.BlockType.Config &&
+                        block.type != (int)BlockManifest.BlockType.Command &&
+                        block.type != (int)BlockManifest.BlockType.AnyFile)
                     {
                         tempType = block.type;
                     }
@@ -1305,7 +1305,7 @@ namespace Lanlara.PublishLibrary
 						// the header.
 						block.time = File.GetCreationTime(fileName).ToString("HH") + "/" + File.GetCreationTime(fileName).ToString("mm");
 						block.owner = "SHARED";
-						block.type = 9;
+						block.type = (int)BlockManifest.BlockType.EDA;
 						block.isSecured = false;
 						block.path = path;
 
@@ -1411,7 +1411,7 @@ namespace Lanlara.PublishLibrary
 
 						block.time = File.GetCreationTime(fileName).ToString("HH") + "/" + File.GetCreationTime(fileName).ToString("mm");
 						block.owner = "SHARED";
-						block.type = 10;
+						block.type = (int)BlockManifest.BlockType.DLM;
 						block.isSecured = false;
 						block.path = path;
 
@@ -1495,7 +1495,7 @@ namespace Lanlara.PublishLibrary
 
 						block.time = File.GetCreationTime(fileName).ToString("HH") + "/" + File.GetCreationTime(fileName).ToString("mm");
 						block.owner = Encoding.ASCII.GetString(buffer, 24, 8).TrimEnd(new[] { '\x0' });
-						block.type = 16;
+						block.type = (int)BlockManifest.BlockType.LSB;
 						block.isSecured = false;
 						block.path = path;
 
@@ -1577,7 +1577,7 @@ namespace Lanlara.PublishLibrary
 
 						block.time = File.GetCreationTime(fileName).ToString("HH") + "/" + File.GetCreationTime(fileName).ToString("mm");
 						block.owner = "SHARED";
-						block.type = 70;
+						block.type = (int)BlockManifest.BlockType.LCA;
 						block.isSecured = false;
 						block.path = path;
 
@@ -1668,7 +1668,7 @@ namespace Lanlara.PublishLibrary
 
 		    // The default manifest type is 128. PublishFileForceManifestType overrides it, as hex
 		    // when it starts with "0x" (for example "0x85" gives 133), and as decimal otherwise.
-		    int type = 128;
+		    int type = (int)BlockManifest.BlockType.AnyFile;
             string forceManifestType = info.Node != null ? XmlWithSchemaDocument.GetXmlAttribute(info.Node, "Lanlara:PublishFileForceManifestType", null) : null;
             if (string.IsNullOrEmpty(forceManifestType) == false)
             {
@@ -1803,7 +1803,7 @@ namespace Lanlara.PublishLibrary
 		{
 			BlockManifest block = new BlockManifest()
 			{
-				type = 128,
+				type = (int)BlockManifest.BlockType.ZIP,
 				path = subFolder != null ? String.Format("{0}\\{1}", subFolder, fileName) : fileName,
 				fileName = filePath,
 			};
@@ -2165,7 +2165,7 @@ namespace Lanlara.PublishLibrary
 
 					BlockManifest block = new BlockManifest()
 					{
-						type			= 128,
+						type			= (int)BlockManifest.BlockType.ZIP,
 						path			= subFolder != null ? String.Format("{0}\\{1}", subFolder, Path.GetFileName(newPartPath)) : Path.GetFileName(newPartPath),
 						fileName		= newPartPath
 					};

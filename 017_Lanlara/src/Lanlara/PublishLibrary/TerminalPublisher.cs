@@ -370,7 +370,7 @@ namespace Lanlara.PublishLibrary {
                     for (int i = 0; i < blockManifests.Count; i++)
                     {
                         var rec = blockManifests[i];
-                        if (rec.type == 0x81 || rec.type == 0x83)
+                        if (rec.type == (int)BlockManifest.BlockType.Config || rec.type == (int)BlockManifest.BlockType.CompressesConfigs)
                         {
                             blockManifests.RemoveAt(i);
                             i--;
@@ -382,7 +382,7 @@ namespace Lanlara.PublishLibrary {
                             {
                                 var blankRecord = new BlockManifest
                                 {
-                                    type = 0
+                                    type = (int)BlockManifest.BlockType.Unknown
                                 };
                                 blankRecord.additionalFlags.AddRange(rec.additionalFlags);
                                 blockManifests.Add(blankRecord);
@@ -404,7 +404,7 @@ namespace Lanlara.PublishLibrary {
                 {
                     BlockManifest record = new BlockManifest
                     {
-                        type = 0
+                        type = (int)BlockManifest.BlockType.Unknown
                     };
                     manifest1.Blocks.Add(record);
                 }
