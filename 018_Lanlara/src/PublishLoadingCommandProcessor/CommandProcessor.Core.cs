@@ -464,8 +464,8 @@ namespace Lanlara.PublishLoadingCommandProcessor
                 if (!events.ContainsKey(ev))
                 {
                     var eventClients = new Dictionary<Guid, UniqueList<Delegate>>();
-                    var eventIDs = new UniqueList<Delegate> {func};
-                    eventClients.Add(id, eventIDs);
+                    var clientHandlers = new UniqueList<Delegate> {func};
+                    eventClients.Add(id, clientHandlers);
                     events.Add(ev, eventClients);
                 }
                 else
@@ -1376,13 +1376,13 @@ namespace Lanlara.PublishLoadingCommandProcessor
         {
             if (insertFirst)
             {
-                var b = new Pair<Guid, object>(id, evArg);
-                var a = new Pair<CommandProcessorEvents, Pair<Guid, object>>(ev, b);
+                var clientIdAndArgs = new Pair<Guid, object>(id, evArg);
+                var eventEntry = new Pair<CommandProcessorEvents, Pair<Guid, object>>(ev, clientIdAndArgs);
                 try
                 {
                     if (ev != CommandProcessorEvents.PrintMessage)
                     {
-                        var args = new FireEventHandlerInfo { commandProcessorObject = this, eventInfo = a };
+                        var args = new FireEventHandlerInfo { commandProcessorObject = this, eventInfo = eventEntry };
                         ThreadPool.QueueUserWorkItem(FireEventHandler, args);
                     }
                     else
@@ -1390,7 +1390,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                         var args = new FireEventsHandlerInfo
                         {
                             commandProcessorObject = this,
-                            eventsInfo = new List<Pair<CommandProcessorEvents, Pair<Guid, object>>> { a }
+                            eventsInfo = new List<Pair<CommandProcessorEvents, Pair<Guid, object>>> { eventEntry }
                         };
                         ThreadPool.QueueUserWorkItem(FireMessagesAndProgressEventHandler, args);
                     }
@@ -1402,20 +1402,20 @@ namespace Lanlara.PublishLoadingCommandProcessor
             }
             else
             {
-                var b = new Pair<Guid, object>(id, evArg);
-                var a = new Pair<CommandProcessorEvents, Pair<Guid, object>>(ev, b);
+                var clientIdAndArgs = new Pair<Guid, object>(id, evArg);
+                var eventEntry = new Pair<CommandProcessorEvents, Pair<Guid, object>>(ev, clientIdAndArgs);
                 switch (ev)
                 {
                     case CommandProcessorEvents.PrintMessage:
                     case CommandProcessorEvents.Progress:
-                        messagesAndProgressEventsQueue.Enqueue(a);
+                        messagesAndProgressEventsQueue.Enqueue(eventEntry);
                         break;
                     case CommandProcessorEvents.NodeChanged:
                     case CommandProcessorEvents.NodeInserted:
-                        changeNodesEventsQueue.Enqueue(a);
+                        changeNodesEventsQueue.Enqueue(eventEntry);
                         break;
                     default:
-                        eventsQueue.Enqueue(a);
+                        eventsQueue.Enqueue(eventEntry);
                         break;
                 }
             }
@@ -1446,10 +1446,10 @@ namespace Lanlara.PublishLoadingCommandProcessor
                             terminalsNode.AppendChild(terminalNode);
 
                             LoadLogNode(terminalNode, terminalId, document, dbInfo);
-                            var installFlag1 = XmlWithSchemaDocument.GetNode(terminalNode, dbInfo.pathToInstallSoftFlag);
-                            var installFlag2 = XmlWithSchemaDocument.GetNode(terminalNode, dbInfo.pathToInstallOSFlag);
-                            var isInstalledSoft = installFlag1 != null && installFlag1.InnerText == "1";
-                            var isInstalledOS = installFlag2 != null && installFlag2.InnerText == "1";
+                            var installSoftFlag = XmlWithSchemaDocument.GetNode(terminalNode, dbInfo.pathToInstallSoftFlag);
+                            var installOSFlag = XmlWithSchemaDocument.GetNode(terminalNode, dbInfo.pathToInstallOSFlag);
+                            var isInstalledSoft = installSoftFlag != null && installSoftFlag.InnerText == "1";
+                            var isInstalledOS = installOSFlag != null && installOSFlag.InnerText == "1";
                             if ((isInstalledSoft || isInstalledOS))
                             {
                                 LoadInstallationsDictionaries(terminalNode, document, dbInfo, true);
@@ -1680,12 +1680,12 @@ namespace Lanlara.PublishLoadingCommandProcessor
 
         private void VerifyNodes(object p)
         {
-            var res = Interlocked.Increment(ref currentVerifyingThreads);
+            var verifyingThreads = Interlocked.Increment(ref currentVerifyingThreads);
 
             var nodesToVerify = (Queue<Tuple<CAnchor, Guid, Guid, bool>>)p;
-            var test = Guid.NewGuid();
+            var blockId = Guid.NewGuid();
 
-            Log.Write(string.Format("start verify block: {0}, currentVerifyingThreads: {1}, in queue: {2}", test, res, nodesToVerify.Count), Log.LogLevel.Full);
+            Log.Write(string.Format("start verify block: {0}, currentVerifyingThreads: {1}, in queue: {2}", blockId, verifyingThreads, nodesToVerify.Count), Log.LogLevel.Full);
 
             // распределяем терминалы по базам данных, из которых они пришли
             var terminalsPerDatabase = new Dictionary<Guid, Dictionary<CAnchor, Pair<Guid, bool>>>();
@@ -1908,7 +1908,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                 }
             }
             Interlocked.Decrement(ref currentVerifyingThreads);
-            Log.Write(string.Format("end verify block: {0}", test), Log.LogLevel.Full);
+            Log.Write(string.Format("end verify block: {0}", blockId), Log.LogLevel.Full);
         }
 
         private void VerifyNodesHelper(Pair<CAnchor, Guid> terminalAnchorAndClient, string terminalId, Guid dbId, bool result, NodeVerifyPublishErrorCode errorCode, List<NodeVerifiedHandlerArgs.NodeVerifiedHandlerErrorInfo> errInfo, List<NodeVerifiedHandlerArgs.NodeVerifiedHandlerErrorInfo> warnInfo)
@@ -1927,10 +1927,10 @@ namespace Lanlara.PublishLoadingCommandProcessor
 
         private void PublishNodes(object p)
         {
-            var v = Interlocked.Increment(ref currentPublishingThreads);
+            var publishingThreads = Interlocked.Increment(ref currentPublishingThreads);
             var nodesToPublish = (Queue<Tuple<CAnchor, Guid, Guid>>)p;
-            var test = Guid.NewGuid();
-            Log.Write(string.Format("start publish block: {0}, currentPublishingThreads: {1}, in queue: {2}", test, v, nodesToPublish.Count), Log.LogLevel.Full);
+            var blockId = Guid.NewGuid();
+            Log.Write(string.Format("start publish block: {0}, currentPublishingThreads: {1}, in queue: {2}", blockId, publishingThreads, nodesToPublish.Count), Log.LogLevel.Full);
             // распределяем терминалы по базам данных, из которых они пришли
             var terminalsPerDatabase = new Dictionary<Guid, Dictionary<CAnchor, Guid>>();
             foreach (var nodeToPublish in nodesToPublish)
@@ -2063,7 +2063,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                 }
             }
             Interlocked.Decrement(ref currentPublishingThreads);
-            Log.Write(string.Format("end publish block: {0}", test), Log.LogLevel.Full);
+            Log.Write(string.Format("end publish block: {0}", blockId), Log.LogLevel.Full);
         }
 
         private void PublishNodesHelper(XmlWithSchemaDocument document, string terminalId, Pair<CAnchor, Guid> terminalAnchorAndClient, Guid dbId, List<string> publishedFiles, bool result, NodeVerifyPublishErrorCode errorCode, string report)
@@ -2208,16 +2208,16 @@ namespace Lanlara.PublishLoadingCommandProcessor
                             {
                                 var docProxy = new DocumentProxy(document);
 
-                                var node1 = databases[dbId].nodeNamesResolver.GetTerminalNodeFromDocument(docProxy, terminalId);
+                                var terminalNode = databases[dbId].nodeNamesResolver.GetTerminalNodeFromDocument(docProxy, terminalId);
 
-                                if (node1 != null)
+                                if (terminalNode != null)
                                 {
-                                    var verifyInfo = new NodeVerifier.VerifyTerminalErrorInfo(node1);
+                                    var verifyInfo = new NodeVerifier.VerifyTerminalErrorInfo(terminalNode);
                                     var verifier = new NodeVerifier(document);
                                     statistic.IncrementVerifying();
                                     try
                                     {
-                                        verifier.VerifyNode(node1, 0, verifyInfo);
+                                        verifier.VerifyNode(terminalNode, 0, verifyInfo);
                                         statistic.IncrementTotalVerified();
                                     }
                                     finally
@@ -2245,7 +2245,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                                         statistic.IncrementPublishing();
                                         try
                                         {
-                                            result = publisher.Publish(node1, terminalId);
+                                            result = publisher.Publish(terminalNode, terminalId);
                                             statistic.IncrementTotalPublished();
                                             if (result)
                                             {
@@ -2265,10 +2265,10 @@ namespace Lanlara.PublishLoadingCommandProcessor
                                         {
                                             statistic.DecrementPublishing();
                                         }
-                                        if (NodePublisher.ResetToDefaultAfterPublish(node1,
-                                            document.GetSchemaElement(node1), docProxy))
+                                        if (NodePublisher.ResetToDefaultAfterPublish(terminalNode,
+                                            document.GetSchemaElement(terminalNode), docProxy))
                                         {
-                                            document.SaveNodeToDB(XmlWithSchemaDocument.GetRecordAnchor(node1, false), null, true);
+                                            document.SaveNodeToDB(XmlWithSchemaDocument.GetRecordAnchor(terminalNode, false), null, true);
                                         }
                                     }
                                 }
