@@ -479,8 +479,8 @@ namespace Lanlara.PublishPlugIn
 			try
 			{
 				this.Cursor = Cursors.WaitCursor;
-				var tmpstr = this.connectionWithDS.Split(':');
-				var form = new Lanlara.ServiceControl.ServiceControlForm(tmpstr[0], Lanlara.ServiceControl.ServiceControlForm.UniposService.DownloadServer);
+				var hostPort = this.connectionWithDS.Split(':');
+				var form = new Lanlara.ServiceControl.ServiceControlForm(hostPort[0], Lanlara.ServiceControl.ServiceControlForm.UniposService.DownloadServer);
 				var ok = form.FillServices();
 				if (ok)
 				{

@@ -2944,12 +2944,12 @@ namespace Lanlara.PublishPlugIn
                     // 100 give 2 + 1 - 1 = 2, so the loop runs for pages 0, 1 and 2. With 0
                     // records the count is -1 and the loop does not run.
                     int nNumOfPages = numOfRecords / nPageSize + ((numOfRecords % nPageSize > 0) ? 1 : 0) - 1;
-                    int nPageSize1 = nPageSize;
+                    int nFetchPageSize = nPageSize;
                     if (rdb.IsMSAccess)
                     { // Jet provider does not support GetRecords by limited number.
                         // Page 0 with size 0 fetches every record in one call.
                         nNumOfPages = 0; // Get all of them.
-                        nPageSize1 = 0;
+                        nFetchPageSize = 0;
                     }
                     int recCount = 0;
                     try
@@ -2959,7 +2959,7 @@ namespace Lanlara.PublishPlugIn
                         {
                             progress.Progress_TaskStarted(string.Format(Messages.Get("LoadingDictionary"), nodeNamesResolver.terminalsNodeName) + string.Format(" {0}/{1}", recCount, numOfRecords), 0, false);
                             progress.Progress_Step();
-                            selected.AddRange(rdb.GetDictionaryRecords(nodeNamesResolver.terminalsNodeName, i, nPageSize1, DB.DictionarySortType.None));
+                            selected.AddRange(rdb.GetDictionaryRecords(nodeNamesResolver.terminalsNodeName, i, nFetchPageSize, DB.DictionarySortType.None));
                             recCount += nPageSize;
                         }
                     }
@@ -3507,20 +3507,20 @@ namespace Lanlara.PublishPlugIn
                                 if (ext != null && ext.Equals(@".zip", StringComparison.OrdinalIgnoreCase))
                                 {
                                     bool zipHasPkgInst = false;
-                                    string fn = null;
+                                    string zipSubFolder = null;
                                     // Finds the zip's subfolder under the temporary root. For
                                     // example, "<tmp>\T01\a.zip" gives "T01\".
                                     string[] filesFound = Directory.GetFiles(PublishPluginSettings.ConfigPublishFolder, fileName, SearchOption.AllDirectories);
                                     if (filesFound.Length > 0)
                                     {
                                         string tmp = Path.GetDirectoryName(filesFound[0]) + @"\";
-                                        fn = tmp.Substring(PublishPluginSettings.ConfigPublishFolder.Length);
+                                        zipSubFolder = tmp.Substring(PublishPluginSettings.ConfigPublishFolder.Length);
                                     }
-                                    string folder = !string.IsNullOrEmpty(fn) ? PublishPluginSettings.ConfigPublishFolder + fn : PublishPluginSettings.ConfigPublishFolder;
+                                    string folder = !string.IsNullOrEmpty(zipSubFolder) ? PublishPluginSettings.ConfigPublishFolder + zipSubFolder : PublishPluginSettings.ConfigPublishFolder;
                                     string fileToCopyPath = folder + fileName;
-                                    string filePath2 = dlg.GenerateFilesFolder + @"\" + fileName;
-                                    File.Copy(fileToCopyPath, filePath2, true);
-                                    using (ICSharpCode.SharpZipLib.Zip.ZipFile zipFile = new ICSharpCode.SharpZipLib.Zip.ZipFile(filePath2))
+                                    string generatedZipPath = dlg.GenerateFilesFolder + @"\" + fileName;
+                                    File.Copy(fileToCopyPath, generatedZipPath, true);
+                                    using (ICSharpCode.SharpZipLib.Zip.ZipFile zipFile = new ICSharpCode.SharpZipLib.Zip.ZipFile(generatedZipPath))
                                     {
                                         for (int i = 0; i < zipFile.Count; ++i)
                                         {

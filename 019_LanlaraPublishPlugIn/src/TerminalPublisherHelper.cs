@@ -273,9 +273,9 @@ namespace Lanlara.PublishPlugIn
                                 LogWrite(s);
                                 Log.Write(s, Log.LogLevel.Info);
 
-                                var nodes = new Logger.TerminalInfo() { TerminalID = terminalId, Time = DateTime.Now, Action = Logger.TerminalInfo.ActionType.NormalPublish, node = node, doc = _document };
+                                var termInfo = new Logger.TerminalInfo() { TerminalID = terminalId, Time = DateTime.Now, Action = Logger.TerminalInfo.ActionType.NormalPublish, node = node, doc = _document };
                                 // Only successful publishes are recorded in the terminal log.
-                                Logger.ModifyLogNode(nodes, true);
+                                Logger.ModifyLogNode(termInfo, true);
 
                                 var data = new PublishResultData(terminalId, true, Messages.Get("Successful"));
                                 _publishResults.Add(data);
@@ -284,12 +284,12 @@ namespace Lanlara.PublishPlugIn
                                 {
                                     // The entry for a terminal is created on first success. Files
                                     // from publishedFilesLocal are appended to it.
-                                    if (!publishedFiles.ContainsKey(nodes.TerminalID))
+                                    if (!publishedFiles.ContainsKey(termInfo.TerminalID))
                                     {
-                                        publishedFiles.Add(nodes.TerminalID, new List<string>());
+                                        publishedFiles.Add(termInfo.TerminalID, new List<string>());
                                     }
                                     foreach (var str in publishedFilesLocal)
-                                        publishedFiles[nodes.TerminalID].Add(str);
+                                        publishedFiles[termInfo.TerminalID].Add(str);
                                 }
                             }
                             else
@@ -496,8 +496,8 @@ namespace Lanlara.PublishPlugIn
                     XmlNodeCM root = _document.GetMainDictionary();
                     XmlNodeCM node = XmlWithSchemaDocument.FindAnchor(root, anchor);
 
-                    var nodes = new Logger.TerminalInfo() { TerminalID = terminalId, Time = DateTime.Now, Action = Logger.TerminalInfo.ActionType.NormalPublish, node = node, doc = _document };
-                    Logger.ModifyLogNode(nodes, true);
+                    var termInfo = new Logger.TerminalInfo() { TerminalID = terminalId, Time = DateTime.Now, Action = Logger.TerminalInfo.ActionType.NormalPublish, node = node, doc = _document };
+                    Logger.ModifyLogNode(termInfo, true);
                 }
 
                 lock (publishedFiles)

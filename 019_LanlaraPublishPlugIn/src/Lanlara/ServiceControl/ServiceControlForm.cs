@@ -710,7 +710,7 @@ namespace Lanlara.ServiceControl
 				{
 					this.waitingBar.BeginWait();
 
-					ThreadStart wwwork = () =>
+					ThreadStart waitForStatus = () =>
 					{
 						try
 						{
@@ -723,7 +723,7 @@ namespace Lanlara.ServiceControl
 						{ }
 					};
 
-					Thread workingThread = new Thread(wwwork); //create thread with function
+					Thread workingThread = new Thread(waitForStatus); //create thread with function
 					workingThread.Start();                              //start thread - for synchronization thread's action
 
 					// The wait runs on a worker thread while this loop keeps pumping messages, so
