@@ -352,12 +352,12 @@ namespace Lanlara.Xml
         internal string AddString(string s)
         {
             bool lockTaken = false;
-            string s1;
+            string interned;
             try
             {
                 // Монитор (как в Glock'е): блокирует объект (только для Thread'ов) и не дает другим потокам выполнить код (как определенный [lock], так и везде до Monitor.Exit() )
                 System.Threading.Monitor.Enter(nameTable, ref lockTaken);
-                s1 = nameTable.Add(s);
+                interned = nameTable.Add(s);
             }
             finally
             {
@@ -366,7 +366,7 @@ namespace Lanlara.Xml
                     System.Threading.Monitor.Exit(nameTable);
                 }
             }
-            return s1;
+            return interned;
         }
 
         /// <summary>
@@ -1121,14 +1121,14 @@ namespace Lanlara.Xml
                 }
                 if (!onlyInternal)
                 {
-                    var alter = XmlSchemaElementUtils.GetSchemaChildrenDictionary(element);
-                    return alter == null ? null : new ConcurrentDictionary<string, XmlSchemaElement>(alter);
+                    var schemaChildren = XmlSchemaElementUtils.GetSchemaChildrenDictionary(element);
+                    return schemaChildren == null ? null : new ConcurrentDictionary<string, XmlSchemaElement>(schemaChildren);
                 }
             }
             else
             {
-                var alter = XmlSchemaElementUtils.GetSchemaChildrenDictionary(element);
-                return alter == null ? null : new ConcurrentDictionary<string, XmlSchemaElement>(alter);
+                var schemaChildren = XmlSchemaElementUtils.GetSchemaChildrenDictionary(element);
+                return schemaChildren == null ? null : new ConcurrentDictionary<string, XmlSchemaElement>(schemaChildren);
             }
             return null;
         }

@@ -56,33 +56,33 @@ namespace xTag
                 get
                 {
                     // Keys are the decimal text of the code.
-                    string sii = index.ToString();
+                    string indexKey = index.ToString();
                     string[] aKeys = BaseGetAllKeys();
                     if (aKeys == null || aKeys.Length < 1) return "";
                     for (int i = 0; i < aKeys.Length; i++)
                     {
                         string key = aKeys[i];
-                        if (key != null && key == sii) return (string)BaseGet(sii);
+                        if (key != null && key == indexKey) return (string)BaseGet(indexKey);
                     }
                     return "";
                 }
                 set
                 {
-                    string sii = index.ToString();
+                    string indexKey = index.ToString();
                     string[] aKeys = BaseGetAllKeys();
                     if (aKeys != null && aKeys.Length > 0)
                     {
                         for (int i = 0; i < aKeys.Length; i++)
                         {
                             string key = aKeys[i];
-                            if (key != null && key == sii)
+                            if (key != null && key == indexKey)
                             {
-                                BaseSet(sii, value);
+                                BaseSet(indexKey, value);
                                 return;
                             }
                         }
                     }
-                    BaseSet(sii, value);
+                    BaseSet(indexKey, value);
                 }
             }
         }
