@@ -797,9 +797,9 @@ namespace Lanlara.XMl
 			// A dictionary is an element whose nearest element ancestor is a global element
 			// directly under the schema.
 			var parent = GetSchemaParent(nodeSchema);
-			var tmp = GetSchemaParent(parent);
+			var parentParent = GetSchemaParent(parent);
 			var anc = parent != null ? parent.Parent : null;
-			if (parent != null && tmp == null && anc is XmlSchema)
+			if (parent != null && parentParent == null && anc is XmlSchema)
 			{
 				return true;
 			}

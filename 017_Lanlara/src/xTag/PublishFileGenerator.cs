@@ -795,7 +795,7 @@ namespace xTag
 			if (node != null && node.NodeType == XmlNodeType.Element)
 			{
 				key = node.Name;
-				int s = 1;
+				int position = 1;
 				XmlNodeCM parent = node.ParentNode;
 				if (parent != null && parent.NodeType == XmlNodeType.Element)
 				{
@@ -808,7 +808,7 @@ namespace xTag
 								if (child == node)
 									break;
 								else if (key == child.Name)
-									s++;
+									position++;
 							}
 						}
 					}
@@ -818,7 +818,7 @@ namespace xTag
 				{
 					// The root and any node whose parent is not an element always get index [1]
 					// and end the path.
-					key += "[" + s + "]";
+					key += "[" + position + "]";
 					if (parent != null)
 						key = GetNodeKey(parent) + "/" + key;
 				}

@@ -31,8 +31,8 @@ namespace Lanlara.PublishLibrary
                     min.Add(files[0]);
                     // Rounds up to whole kilobytes, so 1025 bytes counts as 2 KB and the chosen
                     // set never exceeds the limit.
-                    long l = files[0].Second / 1024 + (files[0].Second % 1024 > 0 ? 1 : 0);
-                    kb.Add(new Pair<string, long>(files[0].First, l));
+                    long sizeKb = files[0].Second / 1024 + (files[0].Second % 1024 > 0 ? 1 : 0);
+                    kb.Add(new Pair<string, long>(files[0].First, sizeKb));
                 }
                 else if (files[0].Second >= 0)
                 {
