@@ -166,7 +166,7 @@ namespace Lanlara.Tests
             Assert.True(File.Exists(Path.Combine(publishFolder, "T1.mnf")));
             Assert.True(File.Exists(Path.Combine(publishFolder, "T1_Terminal.cfg")));
             Assert.Contains("T1_Terminal.cfg", result.PublishedFiles.Select(Path.GetFileName));
-            // the commands by the publisher that their schema names, beside the server (015's): one line each
+            // the commands by the publisher that their schema names, beside the server (Lanlara.BelveLix.dll's): one line each
             Assert.Contains("SET;Beep;1\n", Encoding.GetEncoding(1251).GetString(File.ReadAllBytes(Path.Combine(publishFolder, "T1_Commands.cfg"))));
             // T2, published after T1 in the same block, reports its own files only
             var t2 = Wait(published, p => p.Anchor == terminals["T2"], server);

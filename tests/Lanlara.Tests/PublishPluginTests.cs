@@ -147,7 +147,7 @@ namespace Lanlara.Tests
 
         /// <summary>
         /// The security with a logged-in administrator: its schema read past the signature check and handed to
-        /// the security where its Load puts it, as the 007 ConfigMaster tests do.
+        /// the security where its Load puts it, as ConfigManagerSecurityTests do.
         /// </summary>
         private static ConfigManagerSecurity Administrator()
         {
@@ -528,7 +528,7 @@ namespace Lanlara.Tests
                 ClickTerminalMenu("TerminalPublishItem");
                 Assert.True(Pump(() => File.Exists(Path.Combine(local, "T1.mnf"))), string.Join("\n", infoMessages));
                 Assert.True(File.Exists(Path.Combine(local, "T1_Terminal.cfg")));
-                // the commands by the publisher that their schema names (015's): one line each
+                // the commands by the publisher that their schema names (Lanlara.BelveLix.dll's): one line each
                 Assert.Contains("SET;Beep;1\n", Encoding.GetEncoding(1251).GetString(File.ReadAllBytes(Path.Combine(local, "T1_Commands.cfg"))));
 
                 VerifyTheBrokenTerminal();
