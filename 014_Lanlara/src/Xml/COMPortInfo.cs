@@ -46,10 +46,10 @@ namespace Lanlara.Xml
                             // "USB Serial Port (COM3)": p points at "C", r at ")", so the port is
                             // "COM3" and the friendly name is "USB Serial Port " with a trailing
                             // space.
-                            string devidePort = device.Substring(p, r - p);
+                            string devicePort = device.Substring(p, r - p);
 
                             for (int j = 0; j < list.Count; j++)
-                                if (list[j].PortName == devidePort)
+                                if (list[j].PortName == devicePort)
                                     list[j].FriendlyName = device.Substring(0, p - 1);
 
                         }

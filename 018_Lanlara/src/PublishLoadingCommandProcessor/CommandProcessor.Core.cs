@@ -1555,8 +1555,8 @@ namespace Lanlara.PublishLoadingCommandProcessor
         private static void LoadInstallationsDictionaries(XmlNodeCM terminalNode, XmlWithSchemaDocument document, DatabaseInfo dbInfo, bool needProcessEnums)
         {
             var hasInstallOSNode = XmlWithSchemaDocument.CheckSchemaFlagsAttribute(document.Schema, SmartOSLoadingFlag);
-            var hasIstallSoftNode = XmlWithSchemaDocument.CheckSchemaFlagsAttribute(document.Schema, SmartSoftLoadingFlag);
-            if (hasIstallSoftNode)
+            var hasInstallSoftNode = XmlWithSchemaDocument.CheckSchemaFlagsAttribute(document.Schema, SmartSoftLoadingFlag);
+            if (hasInstallSoftNode)
             {
                 var isLoadSoft = true;
                 if (terminalNode != null)
@@ -2820,7 +2820,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
 
         private List<string> CleanFolderHelper(string folder, List<string> manifestFiles, UniqueList<string> neededFiles)
         {
-            var filesToDelte = new UniqueList<string>();
+            var filesToDelete = new UniqueList<string>();
             var terminalsIdList = new List<string>(manifestFiles.Count);
             foreach (var manifestFile in manifestFiles)
             {
@@ -2856,7 +2856,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                         {
                             var filePath = Path.Combine(folder, block.path);
                             neededFiles.Add(filePath);
-                            filesToDelte.Remove(filePath);
+                            filesToDelete.Remove(filePath);
                         }
                     }
                 }
@@ -2864,7 +2864,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                 // здесь нюанс общих файлов - файл НЕ придется удалить, если его манифест не удалится, но он будет отмечен как удаляемый сразу
                 else
                 {
-                    filesToDelte.Add(manifestFile);
+                    filesToDelete.Add(manifestFile);
                     foreach (var block in manifest.Blocks)
                     {
                         if (!string.IsNullOrEmpty(block.path))
@@ -2872,13 +2872,13 @@ namespace Lanlara.PublishLoadingCommandProcessor
                             var filePath = Path.Combine(folder, block.path);
                             if (!neededFiles.Contains(filePath))
                             {
-                                filesToDelte.Add(filePath);
+                                filesToDelete.Add(filePath);
                             }
                         }
                     }
                 }
             }
-            return filesToDelte;
+            return filesToDelete;
         }
 
         #endregion

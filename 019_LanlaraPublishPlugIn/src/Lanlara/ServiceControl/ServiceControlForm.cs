@@ -788,11 +788,11 @@ namespace Lanlara.ServiceControl
 		{
 			try
 			{
-				IntPtr serviceHanlde = service.ServiceHandle.DangerousGetHandle();
+				IntPtr serviceHandle = service.ServiceHandle.DangerousGetHandle();
 				WinAPI.SERVICE_DESCRIPTION lpInfo = new WinAPI.SERVICE_DESCRIPTION();
 				IntPtr configBuffer = Marshal.AllocHGlobal(4096);
 				uint bytesNeeded;
-				if (WinAPI.QueryServiceConfig2(serviceHanlde, WinAPI.SERVICE_CONFIG_DESCRIPTION, configBuffer, 4096, out bytesNeeded))
+				if (WinAPI.QueryServiceConfig2(serviceHandle, WinAPI.SERVICE_CONFIG_DESCRIPTION, configBuffer, 4096, out bytesNeeded))
 				{
 					Marshal.PtrToStructure(configBuffer, lpInfo);
 				}
