@@ -302,14 +302,14 @@ namespace Lanlara.PublishPlugIn
                     msg = new InfoMessage(Messages.Get("DownloadServerDatabaseOpenError_PubPlugin"), "buttonTerminalParams", Color.Red, 60);
                 }
 
-                Boolean machingDatabaseID = false;
+                Boolean matchingDatabaseID = false;
                 // DatabaseID and SchemaVersions are parallel arrays; the same index i is used for
                 // both.
                 for (int i = 0; i < status.DatabaseID.Length; i++)
                 {
                     if (status.DatabaseID[i] == appl.Document.DBConnection.DatabaseID)
                     {
-                        machingDatabaseID = true;
+                        matchingDatabaseID = true;
                         if (status.SchemaVersions[i] != appl.Document.SchemaVersion)
                         {
                             msg = new InfoMessage(Messages.Get("SchemaVersionDifferentInDSAAndCMS_PubPlugin"), null, Color.Red, 60);
@@ -320,7 +320,7 @@ namespace Lanlara.PublishPlugIn
 
                 // Also hit when the server reports no database at all, because the loop then never
                 // runs.
-                if (!machingDatabaseID)
+                if (!matchingDatabaseID)
                 {
                     msg = new InfoMessage(Messages.Get("DatabaseIdDifferentInDSAAndCMS_PubPlugin"), "buttonTerminalParams", Color.Red, 60);
                 }

@@ -211,7 +211,7 @@ namespace Lanlara.PublishPlugIn
         /// cleared whenever the document is reopened, refreshed or closed, because the schema
         /// objects may change.
         /// </summary>
-        private readonly Dictionary<XmlSchemaElement, UniqueList<string>> treeNameElemens = new Dictionary<XmlSchemaElement, UniqueList<string>>();
+        private readonly Dictionary<XmlSchemaElement, UniqueList<string>> treeNameElements = new Dictionary<XmlSchemaElement, UniqueList<string>>();
 
         /// <summary>
         /// Entry point for the Verify command. It verifies the selected terminals in the
@@ -1175,7 +1175,7 @@ namespace Lanlara.PublishPlugIn
             terminalsNode = null;
             logDictionaryNode = null;
             multiTreeView = null;
-            treeNameElemens.Clear();
+            treeNameElements.Clear();
             if (PublishPluginSettings.IsUsePublishServer)
                 DisconnectFromServers(false);
         }
@@ -1214,7 +1214,7 @@ namespace Lanlara.PublishPlugIn
                 return false;
             }
             multiTreeView = appl.Window.GetControl(treeViewName) as XmlTree.XmlTree;
-            treeNameElemens.Clear();
+            treeNameElements.Clear();
             return true;
         }
 
@@ -1783,7 +1783,7 @@ namespace Lanlara.PublishPlugIn
         {
             stopProcessServerEvents.Reset();
             multiTreeView = appl.Window.GetControl(treeViewName) as XmlTree.XmlTree;
-            treeNameElemens.Clear();
+            treeNameElements.Clear();
         }
 
         private void window_DocumentRefreshing()
@@ -2450,9 +2450,9 @@ namespace Lanlara.PublishPlugIn
                 XmlSchemaElement se = appl.Document.GetSchemaElement(dictionaryRecord);
                 // Only changes to fields that make up the display name need the record's text
                 // refreshed.
-                if(!treeNameElemens.ContainsKey(se))
-                    treeNameElemens.Add(se, XmlWithSchemaDocument.GetElementsForUIName(se));
-                if(treeNameElemens[se].Contains(node.Name))
+                if(!treeNameElements.ContainsKey(se))
+                    treeNameElements.Add(se, XmlWithSchemaDocument.GetElementsForUIName(se));
+                if(treeNameElements[se].Contains(node.Name))
                     dictionaryRecordTreeNode.RefreshText();
             }
         }

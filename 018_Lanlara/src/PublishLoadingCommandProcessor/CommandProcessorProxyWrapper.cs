@@ -480,7 +480,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
             return result;
         }
 
-        public bool CreateCommandProxy(bool forceCreare)
+        public bool CreateCommandProxy(bool forceCreate)
         {
             bool result = false;
             lock (commandProxyLock)
@@ -488,7 +488,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                 try
                 {
                     blockTimersFlag = true;
-                    if (forceCreare || DateTime.Now >= heartBeat.nextRetryHeartBeatTime)
+                    if (forceCreate || DateTime.Now >= heartBeat.nextRetryHeartBeatTime)
                     {
                         CreateChannelForNAT();
                         CreateProxyChannel();

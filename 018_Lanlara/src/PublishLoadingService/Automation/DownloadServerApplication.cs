@@ -107,7 +107,7 @@ namespace Lanlara.PublishLoadingService.Automation
                         }
                     }
                     else { // script
-                        List<string> referencedAssemlies = new List<string>(5);
+                        List<string> referencedAssemblies = new List<string>(5);
 
                         // Scans the whole script for reference directives: "//%ref" in C# or
                         // JScript, "'%ref" in VB, each listing assemblies separated by commas.
@@ -129,7 +129,7 @@ namespace Lanlara.PublishLoadingService.Automation
 
                                 string[] referencedDlls = refLinnkPrefix.Split(',');
                                 foreach (string requiredAssembly in referencedDlls)
-                                    referencedAssemlies.Add(requiredAssembly.Trim());
+                                    referencedAssemblies.Add(requiredAssembly.Trim());
                             }
                         }
                         
@@ -151,16 +151,16 @@ namespace Lanlara.PublishLoadingService.Automation
                                 MessagesGUI.ThrowMessage("InvalidScriptFileExtension");
                                 break;
                         }
-                        referencedAssemlies.Add("System.dll");
-                        referencedAssemlies.Add("System.Xml.dll");
-                        referencedAssemlies.Add("System.Windows.Forms.dll");
+                        referencedAssemblies.Add("System.dll");
+                        referencedAssemblies.Add("System.Xml.dll");
+                        referencedAssemblies.Add("System.Windows.Forms.dll");
                         // Referencing the host assembly lets scripts see IDownloadServerPlugin and
                         // this class.
-                        referencedAssemlies.Add(Assembly.GetExecutingAssembly().Location);
+                        referencedAssemblies.Add(Assembly.GetExecutingAssembly().Location);
 
                         // GenerateInMemory keeps no output file on disk; the compiled assembly
                         // lives only in this process.
-                        CompilerParameters p = new CompilerParameters(referencedAssemlies.ToArray()) {
+                        CompilerParameters p = new CompilerParameters(referencedAssemblies.ToArray()) {
                             GenerateExecutable = false, GenerateInMemory = true
                         };
                         
