@@ -1099,8 +1099,7 @@ namespace Lanlara.PublishPlugIn
         /// </summary>
         private void appl_DocumentOpened(Document doc)
         {
-            DocumentProxy doct = new DocumentProxy(doc);
-            nodeNamesResolver = new NodeNamesResolver(doct);
+            nodeNamesResolver = new NodeNamesResolver(new DocumentProxy(doc));
             terminalsNode = XmlWithSchemaDocument.GetDictionary(appl.Document.Xml, nodeNamesResolver.terminalsNodeName);
             logDictionaryNode = XmlWithSchemaDocument.GetDictionary(appl.Document.Xml, nodeNamesResolver.logsNodeName);
             if (logDictionaryNode != null)
