@@ -32,7 +32,7 @@ namespace Lanlara.TemplateMidedex
             {
                 collform.HelpButton = false;
                 collform.Text = Lanlara.Xml.Messages.Get("DelimitersTemplatePlugin");
-                Label BlaBlaProperties = new Label();
+                Label propertiesLabel = new Label();
                 var addTemplateMidedex = new System.Collections.Generic.List<string>();
                 var propertiesTemplateMidedex = new System.Collections.Generic.List<string>();
                 var removeTemplateMidedex = new System.Collections.Generic.List<string>(); 
@@ -67,8 +67,8 @@ namespace Lanlara.TemplateMidedex
                                 {
                                     // This label is kept so the handlers below can reset it after
                                     // the editor rewrites its text.
-                                    BlaBlaProperties = (Label)c1;
-                                    BlaBlaProperties.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateMidedex");
+                                    propertiesLabel = (Label)c1;
+                                    propertiesLabel.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateMidedex");
                                     break;
                                 }
                             }
@@ -96,7 +96,7 @@ namespace Lanlara.TemplateMidedex
                             // so the localized text is set again.
                             listBox.SelectedIndexChanged += delegate(object sender1, EventArgs e1)
                             {
-                                BlaBlaProperties.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateMidedex");
+                                propertiesLabel.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateMidedex");
                             };
                         }
                         if (c1.GetType().ToString() == "System.Windows.Forms.Design.VsPropertyGrid")
@@ -105,7 +105,7 @@ namespace Lanlara.TemplateMidedex
                             propertyGrid.SelectedGridItemChanged += delegate(object sender1,
                                 SelectedGridItemChangedEventArgs e1)
                             {
-                                BlaBlaProperties.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateMidedex");
+                                propertiesLabel.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateMidedex");
                             };
                             // The help pane is switched on so the localized descriptions of
                             // delimiter properties are shown.

@@ -97,7 +97,7 @@ namespace Lanlara.TemplateUnipos
 			{
 				collform.HelpButton = false;
 				collform.Text = Lanlara.Xml.Messages.Get("ConditionsValueTemplatePlugin");
-				Label BlaBlaProperties = new Label();
+				Label propertiesLabel = new Label();
 				Control addButton = new Control();
 				Control removeButton = new Control();
 				Control upButton = new Control();
@@ -122,64 +122,64 @@ namespace Lanlara.TemplateUnipos
 				// Controls are found by exact runtime type name and by text or AccessibleName, so
 				// a different layout or type name in the base form leaves the matching control
 				// unset and the placeholder objects are changed instead.
-				foreach (Control State1 in collform.Controls)
+				foreach (Control formControl in collform.Controls)
 				{
-					foreach (Control State2 in State1.Controls)
+					foreach (Control control in formControl.Controls)
 					{
-						if (State2.GetType().ToString() == "System.Windows.Forms.Label" && membersLabelText.Contains(State2.Text))
+						if (control.GetType().ToString() == "System.Windows.Forms.Label" && membersLabelText.Contains(control.Text))
 						{
-							State2.Text = Lanlara.Xml.Messages.Get("MembersTemplateUnipos");
+							control.Text = Lanlara.Xml.Messages.Get("MembersTemplateUnipos");
 						}
-						if (State2.GetType().ToString() == "System.Windows.Forms.Label")
+						if (control.GetType().ToString() == "System.Windows.Forms.Label")
 						{
 							foreach (string plabel in propertiesLabelText)
 							{
 								// Contains rather than equality is used because the properties
 								// label text may carry extra text around the localized word.
-								if (State2.Text.Contains(plabel))
+								if (control.Text.Contains(plabel))
 								{
-									BlaBlaProperties = (Label)State2;
-									BlaBlaProperties.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateUnipos");
+									propertiesLabel = (Label)control;
+									propertiesLabel.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateUnipos");
 									break;
 								}
 							}
 						}
-						if (State2.GetType().ToString() == "System.Windows.Forms.Button" && upButtonText.Contains(State2.AccessibleName))
+						if (control.GetType().ToString() == "System.Windows.Forms.Button" && upButtonText.Contains(control.AccessibleName))
 						{
-							upButton = State2;
+							upButton = control;
 							// The add, remove, up and down buttons are kept disabled, and the list
 							// and grid handlers disable them again on every selection change, so
 							// the collection itself cannot be restructured here.
 							upButton.Enabled = false;
 						}
-						if (State2.GetType().ToString() == "System.Windows.Forms.Button" && downButtonText.Contains(State2.AccessibleName))
+						if (control.GetType().ToString() == "System.Windows.Forms.Button" && downButtonText.Contains(control.AccessibleName))
 						{
-							downButton = State2;
+							downButton = control;
 							downButton.Enabled = false;
 						}
-						if (State2.GetType().ToString() == "System.Windows.Forms.TableLayoutPanel")
+						if (control.GetType().ToString() == "System.Windows.Forms.TableLayoutPanel")
 						{
-							foreach (Control State3 in State2.Controls)
+							foreach (Control panelControl in control.Controls)
 							{
-								if (State3.GetType().ToString() == "System.ComponentModel.Design.CollectionEditor+SplitButton" && addButtonText.Contains(State3.Text))
+								if (panelControl.GetType().ToString() == "System.ComponentModel.Design.CollectionEditor+SplitButton" && addButtonText.Contains(panelControl.Text))
 								{
-									addButton = State3;
+									addButton = panelControl;
 									addButton.Enabled = false;
 									addButton.Text = Lanlara.Xml.Messages.Get("AddTemplateUnipos");
 								}
-								if (State3.GetType().ToString() == "System.Windows.Forms.Button" && removeButtonText.Contains(State3.Text))
+								if (panelControl.GetType().ToString() == "System.Windows.Forms.Button" && removeButtonText.Contains(panelControl.Text))
 								{
-									removeButton = State3;
+									removeButton = panelControl;
 									removeButton.Enabled = false;
 									removeButton.Text = Lanlara.Xml.Messages.Get("RemoveTemplateUnipos");
 								}
 							}
 						}
-						if (State2.GetType().ToString() == "System.ComponentModel.Design.CollectionEditor+FilterListBox")
+						if (control.GetType().ToString() == "System.ComponentModel.Design.CollectionEditor+FilterListBox")
 						{
-							listBox = (ListBox)State2;
+							listBox = (ListBox)control;
 							listBox.SelectedIndexChanged += delegate(object sender, EventArgs args) {
-							                          BlaBlaProperties.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateUnipos");
+							                          propertiesLabel.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateUnipos");
 							                          addButton.Enabled = false;
 							                          removeButton.Enabled = false;
 							                          upButton.Enabled = false;
@@ -187,21 +187,21 @@ namespace Lanlara.TemplateUnipos
 							                          listBox_SelectedIndexChanged();
 							                        };
 						}
-						if (State2.GetType().ToString() == "System.Windows.Forms.Design.VsPropertyGrid")
+						if (control.GetType().ToString() == "System.Windows.Forms.Design.VsPropertyGrid")
 						{
-							propertyGrid = (PropertyGrid)State2;
-							foreach (Control State4 in propertyGrid.Controls)
+							propertyGrid = (PropertyGrid)control;
+							foreach (Control gridControl in propertyGrid.Controls)
 							{
 								// DocComment is the grid's help panel; its SetComment method is
 								// reached by reflection further on.
-								if (State4.GetType().Name == "DocComment")
+								if (gridControl.GetType().Name == "DocComment")
 								{
-									docComment = State4;
+									docComment = gridControl;
 									break;
 								}
 							}
 							propertyGrid.SelectedGridItemChanged += delegate(object sender, SelectedGridItemChangedEventArgs args) {
-							                                 BlaBlaProperties.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateUnipos");
+							                                 propertiesLabel.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateUnipos");
 							                                 addButton.Enabled = false;
 							                                 removeButton.Enabled = false;
 							                                 upButton.Enabled = false;
