@@ -941,13 +941,13 @@ namespace Lanlara.TemplateUnipos
             }
             Bitmap printBitmap = GetTemplateAsImage(template.Lines);
 			{
-				Graphics e1 = e.Graphics;
+				Graphics graphics = e.Graphics;
 				if (printBitmap != null)
 				{
-					e1.DrawImage(printBitmap, 0, 0);
+					graphics.DrawImage(printBitmap, 0, 0);
 				}
 				// This disposes the page Graphics passed in by the print system.
-				e1.Dispose();
+				graphics.Dispose();
 				e.HasMorePages = false;
 			}
 		}

@@ -152,15 +152,15 @@ namespace Lanlara.TemplateUnipos
                                 currentText = "";
                             }
 
-                            string ccc = "";
+                            string rule = "";
                             // An unclosed '^' runs to the end of the line and the whole rest is
                             // taken as the rule.
                             for (i++; i < line.Length && line[i] != '^'; i++)
                             {
-                                ccc += line[i];
+                                rule += line[i];
                             }
 
-                            LineProperty.SetRule(ccc);
+                            LineProperty.SetRule(rule);
                             isConditionParsed = true;
                             break;
                         case '{':
@@ -390,24 +390,24 @@ namespace Lanlara.TemplateUnipos
                 }
 
                 //     Add \r\n to the last line
-                int isLastLine1 = 0;
+                int lastLineCount = 0;
                 // A last line holding only line breaks loses its final "\r\n", and one line is
                 // still counted for it when the box already has text.
                 if (string.IsNullOrEmpty(result.TrimStart(new char[] { '\r', '\n' })) && !string.IsNullOrEmpty(result) && isLastLine != false)
                 {
-                    isLastLine1 = (richText.TextLength > 0 ? 1 : 0);
+                    lastLineCount = (richText.TextLength > 0 ? 1 : 0);
                     result = result.Substring(0, result.Length - 2);
                 }
                 else if (!string.IsNullOrEmpty(result))
                 {
-                    if (isLastLine) { isLastLine1 = (richText.TextLength > 0 ? 1 : 0); }
+                    if (isLastLine) { lastLineCount = (richText.TextLength > 0 ? 1 : 0); }
                 }
 
                 if (LineProperty.LineFeed > 0)
                 {
                     // Line feeds already end the text with a break, so no extra line is counted
                     // for the last line.
-                    isLastLine1 = 0;
+                    lastLineCount = 0;
                     for (int i = 0; i < LineProperty.LineFeed; i++)
                     {
                         result += "\r\n";
@@ -485,7 +485,7 @@ namespace Lanlara.TemplateUnipos
 
                 //     Editng the number of the lines...
                 NumberOfUsedLines = result.Split(new string[] { "\r\n" }, StringSplitOptions.None).Length - 1;
-                NumberOfUsedLines += isLastLine1;
+                NumberOfUsedLines += lastLineCount;
 
                 //     Restoring to the saved cursor position
                 richText.SelectionStart = currLinePos;
