@@ -58,9 +58,9 @@ namespace Lanlara.Xml.UI {
       // among them. A list loaded from the database without items has no child list at all.
       if (currentRefs.HasChildNodes) {
         foreach (XmlNodeCM child in currentRefs.ChildNodes) {
-          CAnchor anchorRef2 = XmlWithSchemaDocument.GetRecordAnchorRef(child, true);
-          if (!anchorRef2.IsEmpty())
-            checkedAnchors.Add(anchorRef2);
+          CAnchor referencedAnchor = XmlWithSchemaDocument.GetRecordAnchorRef(child, true);
+          if (!referencedAnchor.IsEmpty())
+            checkedAnchors.Add(referencedAnchor);
         }
       }
       XmlNodeCM firstChild = null;
@@ -368,9 +368,9 @@ namespace Lanlara.Xml.UI {
         if (!string.IsNullOrEmpty(filterOverRecord)) {
           List<CAnchor> checkedAnchors = new List<CAnchor>();
           foreach (XmlNodeCM child in collection.ChildNodes) {
-            CAnchor anchorRef2 = XmlWithSchemaDocument.GetRecordAnchorRef(child, true);
-            if (!anchorRef2.IsEmpty())
-              checkedAnchors.Add(anchorRef2);
+            CAnchor referencedAnchor = XmlWithSchemaDocument.GetRecordAnchorRef(child, true);
+            if (!referencedAnchor.IsEmpty())
+              checkedAnchors.Add(referencedAnchor);
           }
           if (filterOverRecord.Contains("{") && filterOverRecord.Contains("}")) {
             // Trim removes braces only at the ends, so "{Name}" becomes "Name"; inner braces stay.
@@ -397,12 +397,12 @@ namespace Lanlara.Xml.UI {
               if (this.filterFieldNode != null) {
                 filterFieldNodeSchema = document.GetSchemaElement(filterFieldNode);
                 if (filterFieldNodeSchema != null) {
-                  string anchorRef2 = XmlWithSchemaDocument.GetSchemaAttribute(filterFieldNodeSchema, "Lanlara:AnchorRef",
+                  string fieldAnchorRef = XmlWithSchemaDocument.GetSchemaAttribute(filterFieldNodeSchema, "Lanlara:AnchorRef",
                                   null);
                   filterGroupBox.Visible = true;
                   // Enumerations and fields that reference another dictionary get a drop-down; any
                   // other field gets free text with an Apply button.
-                  filterComboBox.Visible = XmlWithSchemaDocument.IsEnum(filterFieldNodeSchema) || !String.IsNullOrEmpty(anchorRef2);
+                  filterComboBox.Visible = XmlWithSchemaDocument.IsEnum(filterFieldNodeSchema) || !String.IsNullOrEmpty(fieldAnchorRef);
                   filterTextBox.Visible = !filterComboBox.Visible;
                   filterGroupBox.Text = String.Format("{0} '{1}'", Messages.Get("FilterBy"),
                                   XmlWithSchemaDocument.GetNodeUIName(filterFieldNode, filterFieldNodeSchema, false, null));
@@ -422,8 +422,8 @@ namespace Lanlara.Xml.UI {
                       }
                     }
                     }
-                    else if (!string.IsNullOrEmpty(anchorRef2)) {
-                      XmlNodeCM refDict = document.GetNode(anchorRef2);
+                    else if (!string.IsNullOrEmpty(fieldAnchorRef)) {
+                      XmlNodeCM refDict = document.GetNode(fieldAnchorRef);
                       while ( refDict != null ) {
                         if (!XmlWithSchemaDocument.GetXmlAttribute(refDict, "Lanlara:Omit", false)) {
                           DictionaryItem item = new DictionaryItem { Node = refDict, AsString = XmlWithSchemaDocument.GetNodeUIName(refDict, document.GetSchemaElement(refDict), false, null) };
@@ -483,11 +483,11 @@ namespace Lanlara.Xml.UI {
           }
         }
         else if (!string.IsNullOrEmpty(filterOverChildOrSibling)) {
-          List<CAnchor> checkedAnchors2 = new List<CAnchor>();
+          List<CAnchor> checkedAnchors = new List<CAnchor>();
           foreach (XmlNodeCM child in collection.ChildNodes) {
-            CAnchor anchorRef2 = XmlWithSchemaDocument.GetRecordAnchorRef(child, true);
-            if (!anchorRef2.IsEmpty())
-              checkedAnchors2.Add(anchorRef2);
+            CAnchor referencedAnchor = XmlWithSchemaDocument.GetRecordAnchorRef(child, true);
+            if (!referencedAnchor.IsEmpty())
+              checkedAnchors.Add(referencedAnchor);
           }
           // Only the first "{...}" is substituted, with the InnerText of the node it names; if
           // that node is not found the braces stay in the expression.
@@ -522,7 +522,7 @@ namespace Lanlara.Xml.UI {
                 CAnchor recordAnchor = XmlWithSchemaDocument.GetRecordAnchor(refDict, true);
                   this.listView.Items.Add( document.GetNodeUINameWithParents( refDict, " :: " ) );
                   if ( !recordAnchor.IsEmpty() )
-                    this.listView.Items[i].Checked = checkedAnchors2.Contains( recordAnchor );
+                    this.listView.Items[i].Checked = checkedAnchors.Contains( recordAnchor );
                   ++i;
                   dictionaryNodes.Add( refDict );
                 }
@@ -545,9 +545,9 @@ namespace Lanlara.Xml.UI {
       listView.Items.Clear();
       List<CAnchor> checkedAnchors = new List<CAnchor>();
       foreach (XmlNodeCM child in collection.ChildNodes) {
-        CAnchor anchorRef2 = XmlWithSchemaDocument.GetRecordAnchorRef(child, true);
-        if (!anchorRef2.IsEmpty())
-          checkedAnchors.Add(anchorRef2);
+        CAnchor referencedAnchor = XmlWithSchemaDocument.GetRecordAnchorRef(child, true);
+        if (!referencedAnchor.IsEmpty())
+          checkedAnchors.Add(referencedAnchor);
       }
         string filterOverRecord = XmlWithSchemaDocument.GetSchemaAttribute(referenceSchema, "Lanlara:AnchorFilter", null).Trim(new char[]{'{', '}'});
         XmlNodeCM records = anchorRef.Contains("..") ? XmlWithSchemaDocument.GetNode(collection, anchorRef) : document.GetNode(anchorRef);
@@ -578,9 +578,9 @@ namespace Lanlara.Xml.UI {
       // подготовка о чекнутых
       List<CAnchor> checkedAnchors = new List<CAnchor>();
       foreach (XmlNodeCM child in collection.ChildNodes) {
-        CAnchor anchorRef2 = XmlWithSchemaDocument.GetRecordAnchorRef(child, true);
-        if (!anchorRef2.IsEmpty())
-          checkedAnchors.Add(anchorRef2);
+        CAnchor referencedAnchor = XmlWithSchemaDocument.GetRecordAnchorRef(child, true);
+        if (!referencedAnchor.IsEmpty())
+          checkedAnchors.Add(referencedAnchor);
       }
       string filterOverRecord = XmlWithSchemaDocument.GetSchemaAttribute(referenceSchema, "Lanlara:AnchorFilter", null).Trim(new char[]{'{', '}'});
       XmlNodeCM records = anchorRef.Contains("..") ? XmlWithSchemaDocument.GetNode(collection, anchorRef) : document.GetNode(anchorRef);

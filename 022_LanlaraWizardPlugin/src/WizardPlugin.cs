@@ -109,9 +109,9 @@ namespace Lanlara.WizardPlugin
             {
                 plugins = plugin.Split(new []{','}, StringSplitOptions.RemoveEmptyEntries);
 
-                foreach (var item1 in plugins)
+                foreach (var pluginName in plugins)
                 {
-                    if (item1.Equals(Assembly.GetExecutingAssembly().GetName().Name))
+                    if (pluginName.Equals(Assembly.GetExecutingAssembly().GetName().Name))
                     {
                         item = new ToolStripMenuItem(
                             Messages.Get("MenuWizardCallPlugin"),
