@@ -783,7 +783,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			string PacketAID;
 			byte LifeCycleState		=0;
 			byte AIDCount			=0;
-			byte LifeCycleState1	=0;
+			byte ModuleAidLength	=0;
 			string ModuleAID;
 			StringCollection ModulesAIDs;
 
@@ -836,15 +836,15 @@ namespace Lanlara.SmartCard.GlobalPlatform
 					{
 						if (i + 2 > byteTemp.Length)
 						throw new GlobalPlatformToolsException("Get Status(Packets And Modules): Incorrect Response Data");
-						// Life cycle state for An Aid
-						LifeCycleState1 = byteTemp[i++];
+						// Length of the module AID
+						ModuleAidLength = byteTemp[i++];
 
 						// Daughter's AID
-						if(i + LifeCycleState1 > byteTemp.Length)
+						if(i + ModuleAidLength > byteTemp.Length)
 						throw new GlobalPlatformToolsException("Get Status(Packets And Modules): Incorrect Response Data");
 
-						ModuleAID = StringConvert.ByteArrayToHexString(byteTemp, i, LifeCycleState1);
-						i += LifeCycleState1;
+						ModuleAID = StringConvert.ByteArrayToHexString(byteTemp, i, ModuleAidLength);
+						i += ModuleAidLength;
 						ModulesAIDs.Add(ModuleAID);
 					}
 					PacketData Packet = new PacketData(PacketAID, ModulesAIDs, LifeCycleState);
@@ -923,7 +923,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 					i += AidLength;
 					LifeCycleState = byteTemp[i];
 					i++;
-					byte LifeCycleState1 = byteTemp[i];
+					byte Privileges = byteTemp[i];
 					i++;
 					// Every PacketData shares this one collection. It is cleared and refilled for
 					// each record, so callers only ever see it empty.
@@ -1068,7 +1068,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			string strCodeSpace				="";
 			string strVolatileDataSpace		="";
 			string strNonVolatileDataSpace	="";
-			string SpaceDataLength			=""; 
+			string SpaceData				=""; 
 			string strSecurityDomainAidLength;
 			string strPacketAidLength;
 
@@ -1084,10 +1084,10 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			if(nonVolatileDataSpace.Length	!= 0)
 				strNonVolatileDataSpace =tagNonVolatileDataSpace	+ nonVolatileDataSpace;
 			
-			SpaceDataLength=strCodeSpace+strVolatileDataSpace+strNonVolatileDataSpace;
-			byteTemp[0]=(byte)(SpaceDataLength.Length/2);
+			SpaceData=strCodeSpace+strVolatileDataSpace+strNonVolatileDataSpace;
+			byteTemp[0]=(byte)(SpaceData.Length/2);
 			if(byteTemp[0]!=0)
-				cmdData= tag + StringConvert.ByteArrayToHexString(byteTemp) + SpaceDataLength ;
+				cmdData= tag + StringConvert.ByteArrayToHexString(byteTemp) + SpaceData ;
 			else
 				cmdData="";
 			byteTemp[0] = (byte)(cmdData.Length/2);
@@ -1097,7 +1097,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			byteTemp[0]=(byte)(loadToken.Length/2);
 			string strLoadToken=StringConvert.ByteArrayToHexString(byteTemp);
 
-			string cmdData2=strPacketAidLength+packetAid 
+			string installData=strPacketAidLength+packetAid 
 							+strSecurityDomainAidLength+securityDomainAid 
 							+strLoadFileHash+loadFileHash
 							+strSpaceLength+cmdData 
@@ -1105,10 +1105,10 @@ namespace Lanlara.SmartCard.GlobalPlatform
 
 			// Lc is a single byte. The total has to stay below 256 bytes, or the cast truncates
 			// it.
-			byteTemp[0] = (byte)(cmdData2.Length/2);
+			byteTemp[0] = (byte)(installData.Length/2);
 			strLength	= StringConvert.ByteArrayToHexString(byteTemp);
 
-			SendApdu(cmd + strLength + cmdData2, "Install For Load");
+			SendApdu(cmd + strLength + installData, "Install For Load");
 		}
 		#endregion
 		#region PerformPacketLoad
@@ -1708,7 +1708,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			string strVolatileDataSpace		="";
 			string strNonVolatileDataSpace	="";
 			string symbols					="00";
-			string SpaceDataLength			="";
+			string SpaceData				="";
 			string apptag;
 			string strPacketAidLength;
 			string strAppletAidLength;
@@ -1752,10 +1752,10 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			if(nonVolatileDataSpace.Length != 0)
 				strNonVolatileDataSpace = tagNonVolatileDataSpace + nonVolatileDataSpace;
 			
-			SpaceDataLength = strVolatileDataSpace + strNonVolatileDataSpace;
-			byteTemp[0] = (byte)(SpaceDataLength.Length/2);
+			SpaceData = strVolatileDataSpace + strNonVolatileDataSpace;
+			byteTemp[0] = (byte)(SpaceData.Length/2);
 			if(byteTemp[0]!=0)
-				cmdData = apptag + tag + StringConvert.ByteArrayToHexString(byteTemp) + SpaceDataLength ;
+				cmdData = apptag + tag + StringConvert.ByteArrayToHexString(byteTemp) + SpaceData ;
 			else
 				cmdData = apptag;
 			byteTemp[0] = (byte)(cmdData.Length/2);
@@ -1764,17 +1764,17 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			string strInstallToken=StringConvert.ByteArrayToHexString(byteTemp);
 
 			applicationPrivilegesLength = "01";
-			string cmdData2=strPacketAidLength+packetAid
+			string installData=strPacketAidLength+packetAid
 							+strAppletAidLength+appletAid
 							+strInstanceAidLength+instanceAid
 							+applicationPrivilegesLength+applicationPrivileges
 							+strSpaceLength+cmdData
 							+strInstallToken+installToken;
 
-			byteTemp[0]=(byte)(cmdData2.Length/2);
+			byteTemp[0]=(byte)(installData.Length/2);
 			strLength=StringConvert.ByteArrayToHexString(byteTemp);
 
-			SendApdu(cmd + strLength + cmdData2, "Install Applet");
+			SendApdu(cmd + strLength + installData, "Install Applet");
 		}
 		#endregion
 		#region GetCPLC
@@ -1838,32 +1838,32 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			strTemp = aidtag + counter + tileVolume + aidtag + counter + nameManager;
 			keyDerivationData = StringConvert.HexStringToByteArray(strTemp);
 			key = StringConvert.HexStringToByteArray(initKeyEnc);
-			byte[] byteTemp2 = SupportDllCrypto.Encrypt3DesEcb(keyDerivationData, key);
+			byte[] byteDerivedKeyEnc = SupportDllCrypto.Encrypt3DesEcb(keyDerivationData, key);
 			
-			if(byteTemp2 == null)
+			if(byteDerivedKeyEnc == null)
 				throw new GlobalPlatformToolsException("Key Derivation: Encryption Error");
 
-			derivedKeyEnc = StringConvert.ByteArrayToHexString(byteTemp2); 
+			derivedKeyEnc = StringConvert.ByteArrayToHexString(byteDerivedKeyEnc); 
 			
 			strTemp = aidtag + counter + tileContainer + aidtag + counter + nameCodeManager;
 			keyDerivationData = StringConvert.HexStringToByteArray(strTemp);
 			key = StringConvert.HexStringToByteArray(initKeyMac);
-			byte[] byteTemp3 = SupportDllCrypto.Encrypt3DesEcb(keyDerivationData, key);
+			byte[] byteDerivedKeyMac = SupportDllCrypto.Encrypt3DesEcb(keyDerivationData, key);
 		
-			if(byteTemp3 == null)
+			if(byteDerivedKeyMac == null)
 				throw new GlobalPlatformToolsException("Key Derivation: Encryption Error");
 
-			derivedKeyMac = StringConvert.ByteArrayToHexString(byteTemp3);
+			derivedKeyMac = StringConvert.ByteArrayToHexString(byteDerivedKeyMac);
 	
 			strTemp = aidtag + counter + tileCodeVerifaction + aidtag + counter + containerCcmManager;
 			keyDerivationData = StringConvert.HexStringToByteArray(strTemp);
 			key = StringConvert.HexStringToByteArray(initKeyKek);
-			byte []byteTemp4 = SupportDllCrypto.Encrypt3DesEcb(keyDerivationData, key);
+			byte []byteDerivedKeyKek = SupportDllCrypto.Encrypt3DesEcb(keyDerivationData, key);
 		
-			if(byteTemp4 == null)
+			if(byteDerivedKeyKek == null)
 				throw new GlobalPlatformToolsException("Key Derivation: Encryption Error");
 
-			derivedKeyKek = StringConvert.ByteArrayToHexString(byteTemp4);
+			derivedKeyKek = StringConvert.ByteArrayToHexString(byteDerivedKeyKek);
 		}
 		#endregion
 		#region Delete
