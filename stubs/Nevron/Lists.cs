@@ -150,7 +150,7 @@ namespace Nevron.UI.WinForm.Controls
     {
         private readonly ComboBox owner;
         internal NComboBoxItemCollection(ComboBox owner) { this.owner = owner; }
-        private ComboBox.ObjectCollection Inner { get { return ((ComboBox)owner).Items; } }
+        private ComboBox.ObjectCollection Inner { get { return owner.Items; } }
 
         /// <summary>An object of another type read as an NListBoxItem; selecting it selects the object.</summary>
         internal class Added : NListBoxItem

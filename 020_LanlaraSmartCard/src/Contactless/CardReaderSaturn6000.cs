@@ -894,7 +894,7 @@ namespace Lanlara.SmartCard.Contactless
 				crc ^= commandBuffer[i];
 			}
 
-			commandBuffer[commandBufferIndex++] = (byte) crc;
+			commandBuffer[commandBufferIndex++] = crc;
 			commandBuffer[commandBufferIndex++] = 0x03; // ETX
 
 			LogFileOut("Command: " + StringConvert.ByteArrayToHexString(commandBuffer));

@@ -492,7 +492,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
                                         {
                                             // let's load file into the right place of the buffer
                                             // and check if we have enough space
-                                            if ((uint)(*pCurrentFileInfo).uncompressed_size < (fileDataBuffer.Length - currentBufferOffset ))
+                                            if ((*pCurrentFileInfo).uncompressed_size < (fileDataBuffer.Length - currentBufferOffset ))
                                             {
 
                                                 // A short read is an error, since the buffer offset
