@@ -18,7 +18,6 @@ namespace COM_POS
         //
         private GiskeBlock GetKeyByName(string name)
         {
-            GiskeBlock result = null;
             string blockText = string.Empty;
             Log.Write(this, "SELECT KEY " + name);
             foreach (Parameters.SecKey secKey in Module.MainForm.Param.SecKeys)
@@ -35,9 +34,7 @@ namespace COM_POS
                 throw new Exception("Key " + name + " not found.");
             }
 
-            result = new GiskeBlock(blockText, string.Empty);
-
-            return result;
+            return new GiskeBlock(blockText, string.Empty);
         }
 
         //

@@ -119,10 +119,8 @@ namespace Lanlara.SmartCard
 			int first=0;
 			string s;
 			byte[] temp;
-			byte[] temp1;
 			char[] tempChar;
 
-			Encoding C1251=Encoding.GetEncoding(1251);
 			Encoding UTF8=Encoding.UTF8;
 
 			for (int i=0; i<arr.Length;i++)
@@ -137,9 +135,8 @@ namespace Lanlara.SmartCard
 				temp=new byte[i-first];
 				Util.memcpy(temp, 0, arr, first, i-first);
 				// Bytes are taken as UTF-8 and turned into text.
-				temp1 = temp;
-				tempChar = new char[UTF8.GetCharCount(temp1, 0, temp1.Length)];
-				UTF8.GetChars(temp1,0,temp1.Length,tempChar,0);
+				tempChar = new char[UTF8.GetCharCount(temp, 0, temp.Length)];
+				UTF8.GetChars(temp,0,temp.Length,tempChar,0);
 				s = new string(tempChar);
 				if (s=="")
 					break;

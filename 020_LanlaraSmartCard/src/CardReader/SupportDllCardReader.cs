@@ -404,11 +404,9 @@ namespace Lanlara.SmartCard.CardReader
         public bool ReaderOpen(string readerName)
         {
             byte[] _readerName;
-            bool b = false;
             
             _readerName = StringConvert.StringToByteArray(readerName);
-            b = this.ReaderOpen(_readerName);
-            return b;
+            return this.ReaderOpen(_readerName);
         }
 
         public void ReaderClose()

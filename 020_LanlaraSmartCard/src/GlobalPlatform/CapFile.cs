@@ -499,8 +499,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
                                                 // is advanced by the declared size.
                                                 if ((long)(*pCurrentFileInfo).uncompressed_size != unzReadCurrentFile(zipFileHandle, tempDataBuffer + currentBufferOffset, (*pCurrentFileInfo).uncompressed_size))
                                                 {
-                                                    CapfileException exception = new CapfileException((short)ErrorCodes.ReadUnpackedFileError);
-                                                    throw exception;
+                                                    throw new CapfileException((short)ErrorCodes.ReadUnpackedFileError);
                                                 }
 
                                                 // check if we are reading header or applet component
@@ -510,16 +509,14 @@ namespace Lanlara.SmartCard.GlobalPlatform
                                                     // place, before the offset moves past it.
                                                     if (ParseHeaderComponent(ref fileDataBuffer, currentBufferOffset, (int)(*pCurrentFileInfo).uncompressed_size) == false)
                                                     {
-                                                        CapfileException exception = new CapfileException((short)ErrorCodes.WrongHeaderComponent);
-                                                        throw exception;
+                                                        throw new CapfileException((short)ErrorCodes.WrongHeaderComponent);
                                                     }
                                                 }
                                                 else if (componentsList[counter] == (byte)ComponentNumbers.NumberComponentApplet)
                                                 {
                                                     if (ParseAppletComponent(ref fileDataBuffer, currentBufferOffset, (int)(*pCurrentFileInfo).uncompressed_size) == false)
                                                     {
-                                                        CapfileException exception = new CapfileException((short)ErrorCodes.WrongAppletComponent);
-                                                        throw exception;
+                                                        throw new CapfileException((short)ErrorCodes.WrongAppletComponent);
                                                     }
                                                 }
 
@@ -531,8 +528,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
                                             }
                                             else
                                             {
-                                                CapfileException exception = new CapfileException((short)ErrorCodes.BufferOverflow);
-                                                throw exception;
+                                                throw new CapfileException((short)ErrorCodes.BufferOverflow);
                                             }
 
                                             // close opened file
@@ -540,8 +536,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
                                         }
                                         else
                                         {
-                                            CapfileException exception = new CapfileException((short)ErrorCodes.OpenUnpackedFileError);
-                                            throw exception;
+                                            throw new CapfileException((short)ErrorCodes.OpenUnpackedFileError);
                                         }
                                     }
 								}

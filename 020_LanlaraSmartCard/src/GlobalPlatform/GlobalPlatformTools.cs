@@ -128,8 +128,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 
 			public PacketData Clone()
 			{
-				PacketData apd=new PacketData(this.PacketAid, this.ModuleAidList, this.State);
-				return apd; 
+				return new PacketData(this.PacketAid, this.ModuleAidList, this.State);
 			}
 			#endregion
 		}
@@ -151,8 +150,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 
 			public AppletData Clone()
 			{
-				AppletData apd=new AppletData(this.AppletAid, this.State, this.Privileges);
-				return apd; 
+				return new AppletData(this.AppletAid, this.State, this.Privileges);
 			}
 			#endregion
 		}
@@ -2270,9 +2268,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 				throw new GlobalPlatformToolsException("Encryption on Kkek: Wrong data for encryption");
 
 			byte []byteTemp2=SupportDllCrypto.Encrypt3DesEcb(StringConvert.HexStringToByteArray(data), StringConvert.HexStringToByteArray(kekSessionKey));
-            string ret=StringConvert.ByteArrayToHexString(byteTemp2); 
-
-			return ret;
+			return StringConvert.ByteArrayToHexString(byteTemp2);
         }
 		#endregion
 	}

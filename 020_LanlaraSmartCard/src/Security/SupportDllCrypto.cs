@@ -964,7 +964,6 @@ namespace Lanlara.SmartCard.Security
         /// <returns>SHA1 hash</returns>
         public static string CalculateHashSHA1(string data)
         {
-            string result = "";
             byte[] resultBytes = null;
             byte[] dataBytes = null;
             // Input must be a non-empty hex string with an even number of characters, two per
@@ -975,8 +974,7 @@ namespace Lanlara.SmartCard.Security
             }
             dataBytes = StringConvert.HexStringToByteArray(data);
             resultBytes = CalculateHashSHA1(dataBytes);
-            result = StringConvert.ByteArrayToHexString(resultBytes);
-            return result;
+            return StringConvert.ByteArrayToHexString(resultBytes);
         }
 
         /// <summary>
@@ -1047,11 +1045,9 @@ namespace Lanlara.SmartCard.Security
         /// <returns>SHA1 hash in string format</returns>
         public string CalculateSha1FinalToString()
         {
-            string result = "";
             byte[] resultBytes = null;
             resultBytes = CalculateSha1Final();
-            result = StringConvert.ByteArrayToHexString(resultBytes);
-            return result;
+            return StringConvert.ByteArrayToHexString(resultBytes);
         }
 
         /// <summary>
