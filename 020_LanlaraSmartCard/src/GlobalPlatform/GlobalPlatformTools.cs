@@ -2267,8 +2267,8 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			if(data == null || data.Length % 16 != 0)
 				throw new GlobalPlatformToolsException("Encryption on Kkek: Wrong data for encryption");
 
-			byte []byteTemp2=SupportDllCrypto.Encrypt3DesEcb(StringConvert.HexStringToByteArray(data), StringConvert.HexStringToByteArray(kekSessionKey));
-			return StringConvert.ByteArrayToHexString(byteTemp2);
+			byte []byteEncrypted=SupportDllCrypto.Encrypt3DesEcb(StringConvert.HexStringToByteArray(data), StringConvert.HexStringToByteArray(kekSessionKey));
+			return StringConvert.ByteArrayToHexString(byteEncrypted);
         }
 		#endregion
 	}
