@@ -291,14 +291,14 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			if(response.Length != 28)
 				throw new GlobalPlatformToolsException("Init Update Response Error");
 
-			if(response[11] != 0x01 && response[11] != 0x02)
+			if(response[11] != (byte)SecureChannelProtocolType.SCP01 && response[11] != (byte)SecureChannelProtocolType.SCP02)
 				throw new GlobalPlatformToolsException("Init Update: Wrong ALGSCP");
 
 			keySetVersion = response[10];
 			System.Array.Copy(response, 12, cardChallenge, 0, 8);
 			strCardCryptogram = StringConvert.ByteArrayToHexString(response, 20, 8);
 
-			if(response[11] == 0x01)
+			if(response[11] == (byte)SecureChannelProtocolType.SCP01)
 			{
 				// SCP01 session keys come from 16 bytes: card[4..7] host[0..3] card[0..3]
 				// host[4..7], encrypted with 3DES-ECB. In SCP01 the KEK is not turned into a
@@ -380,7 +380,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			System.Array.Copy(hostCryptogram, 0, macData, 5, 8);
 			System.Array.Copy(macPadding, 0, macData, 13, 3);
 
-			if(response[11] == 0x01)
+			if(response[11] == (byte)SecureChannelProtocolType.SCP01)
 			{
 				cipher = SupportDllCrypto.Encrypt3DesCbc(macData, byteSessionKeyMac);
 				if(cipher == null)
@@ -463,7 +463,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			// The first 10 reply bytes are kept as the derivation data for callers.
 			System.Array.Copy(response, keyDerivationData, 10);
 
-			if(response[11] != 0x01 && response[11] != 0x02)
+			if(response[11] != (byte)SecureChannelProtocolType.SCP01 && response[11] != (byte)SecureChannelProtocolType.SCP02)
 				throw new GlobalPlatformToolsException("Init Update: Wrong ALGSCP");
 
 			keySetVersion = response[10];
@@ -516,7 +516,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			System.Array.Copy(response, 12, cardChallenge, 0, 8);
 			strCardCryptogram = StringConvert.ByteArrayToHexString(response, 20, 8);
 
-			if(response[11] == 0x01)
+			if(response[11] == (byte)SecureChannelProtocolType.SCP01)
 			{
 				System.Array.Copy(cardChallenge, 4, derivationData, 0, 4);
 				System.Array.Copy(hostChallenge, 0, derivationData, 4, 4);
@@ -594,7 +594,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 
 			ScpType = (SecureChannelProtocolType)response[11];
 
-			if(response[11] == 0x01)
+			if(response[11] == (byte)SecureChannelProtocolType.SCP01)
 			{
 				cipher = SupportDllCrypto.Encrypt3DesCbc(macData, byteSessionKeyMac);
 				if(cipher == null)
@@ -644,7 +644,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 				if(response.Length != 28)
 					throw new GlobalPlatformToolsException("Init Update Response Error");
 
-				if(response[11] != 0x01 && response[11] != 0x02)
+				if(response[11] != (byte)SecureChannelProtocolType.SCP01 && response[11] != (byte)SecureChannelProtocolType.SCP02)
 					throw new GlobalPlatformToolsException("Init Update: Wrong ALGSCP");
 			}
 			catch(Exception ex)
@@ -721,7 +721,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
                 AppletData data1 = (AppletData)enumerator.Current;
                 // 0x80 as a state means any state. 0 as privileges means any privileges; otherwise
                 // every requested privilege bit must be set.
-                if (((state == data1.State) || (state == 0x80)) && (((privileges & data1.Privileges) == privileges) || (privileges == 0)))
+                if (((state == data1.State) || (state == (byte)LifeCycleStates.AnyState)) && (((privileges & data1.Privileges) == privileges) || (privileges == 0)))
                 {
                     FilteredApplets.Add(data1.AppletAid);
                 }
@@ -746,7 +746,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
             {
                 PacketData data1 = (PacketData)enumerator.Current;
                 // 0x80 as a state means any state.
-                if (((state == data1.State) || (state == 0x80)))
+                if (((state == data1.State) || (state == (byte)LifeCycleStates.AnyState)))
                 {
                     FilteredPacketsAids.Add(data1.PacketAid);
                 }
