@@ -1,26 +1,31 @@
 using System;
+using Lanlara.SmartCard;
 
 namespace Lanlara.SmartCard.GlobalPlatform
 {
+
 	/// <summary>
-	/// Ошибка при работе с CAP файлом.
+	/// Carries one of CapFile.ErrorCodes so ReadDataForLoading can return it as its result.
 	/// </summary>
-	public class CapfileException : ApplicationException
+	public class CapfileException: Exception
 	{
-		public short errorCode;							// error code of the CAP file operation
+		public short errorCode;
 
-		public CapfileException()
+		public CapfileException(short errorCode)
 		{
+			this.errorCode = errorCode;
 		}
 
-		public CapfileException(short error)
+        public CapfileException(short errorCode, string s)
+            : base(s)
 		{
-			errorCode = error;
+			this.errorCode = errorCode;
 		}
 
-		public CapfileException(short error, string message) : base(message)
+        public CapfileException(short errorCode, string s, Exception innerException)
+            : base(s, innerException)
 		{
-			errorCode = error;
+			this.errorCode = errorCode;
 		}
 	}
 }
