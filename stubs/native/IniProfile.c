@@ -1,4 +1,4 @@
-/* Stand-in for the Win32 private-profile (INI file) functions of kernel32 that IniFile (020)
+/* Stand-in for the Win32 private-profile (INI file) functions of kernel32 that IniFile (Lanlara.SmartCard)
  * calls: GetPrivateProfileString, WritePrivateProfileString and GetPrivateProfileSection, mapped
  * for Mono by dllmap. Sections and keys match without regard to case, as on Windows; backslashes
  * in the file name are read as '/'. */

@@ -1,8 +1,8 @@
 /* Stand-in for the vendor's SmartSupport.dll (PC/SC reader access), mapped for Mono by dllmap.
  * No reader is attached here: the reader list is empty, opening a reader gives no handle, no
  * card is inserted or powered and no APDU reaches a card; each call answers in the code its
- * callers (020 SupportDllCardReader) check for that. The log calls do nothing.
- * Of the crypto entry points, only those that 020 SupportDllCrypto's wrappers used by GlobalPlatformTools call
+ * callers (SupportDllCardReader) check for that. The log calls do nothing.
+ * Of the crypto entry points, only those that SupportDllCrypto's wrappers used by GlobalPlatformTools call
  * (3DES ECB/CBC with a 16-byte key, the ISO 9797-1 retail MAC, SHA-1, random bytes), computed by OpenSSL's
  * libcrypto. */
 

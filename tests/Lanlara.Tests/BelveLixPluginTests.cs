@@ -20,7 +20,7 @@ using Xunit;
 namespace Lanlara.Tests
 {
     /// <summary>
-    /// 015, the Unipos Customization plug-in (Lanlara.BelveLix.dll), reached as the program reaches it:
+    /// The Unipos Customization plug-in (Lanlara.BelveLix.dll), reached as the program reaches it:
     /// its converter and editors by the "dll#type" of the schema, its publishers by the schema's
     /// Lanlara:Publisher, the plug-in itself as the host loads it beside the exe.
     /// </summary>
@@ -205,7 +205,7 @@ namespace Lanlara.Tests
         /// <summary>
         /// The program's security with "tester" signed in as an administrator. Its schema is one
         /// the program loads through the signature check, which refuses it here; the security
-        /// begins behind it, as the 007 tests do: the schema read with
+        /// begins behind it, as the ConfigManager tests do: the schema read with
         /// LoadSchemaWithoutValidateCRC is given to it where its Load puts it.
         /// </summary>
         private static ConfigMaster.ConfigManagerSecurity SignedInAdministrator()

@@ -385,7 +385,7 @@ namespace Lanlara.Tests
         {
             CustomFont font = new CustomFont("en", Path.Combine(dir, "font/eng8x14.pft"), Color.White, Color.Black);
             Assert.Equal(0, PrnWrap.Open(""));
-            // 021's preview: markers in front of a line hold for that line only.
+            // The receipt template plug-in's preview: markers in front of a line hold for that line only.
             PrnWrap.Print("^DH^^DW^AB\r\nC\r\n");
             using (Bitmap paper = PrnWrap.Bitmap)
             {

@@ -14,7 +14,7 @@ using Xunit;
 namespace Lanlara.Tests
 {
     /// <summary>
-    /// 007 ConfigMaster: users, groups, rights, log-in and audit log through ConfigManagerSecurity, in file
+    /// ConfigMaster: users, groups, rights, log-in and audit log through ConfigManagerSecurity, in file
     /// mode (ConfigManagerSecurity.xml in the program folder) and in database mode (an empty database of
     /// its own on the server of the DSN "Lanlara", dropped afterwards).
     /// The security schema is one the program loads through the schema signature check, which refuses

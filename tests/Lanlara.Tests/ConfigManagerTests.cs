@@ -188,8 +188,8 @@ namespace Lanlara.Tests
         }
 
         /// <summary>
-        /// The DLLs of the plug-ins 021 and 022 beside ConfigManager.exe (copied from the tests' folder,
-        /// where the project references put them); the sample's terminals name 021 in Lanlara:Plugin.
+        /// The DLLs of the receipt template and wizard plug-ins beside ConfigManager.exe (copied from the tests' folder,
+        /// where the project references put them); the sample's terminals name the template plug-in in Lanlara:Plugin.
         /// </summary>
         [Fact]
         public void PluginBesideTheExeIsLoadedAddsItsMenuItemAndIsUnloadedOnExit()

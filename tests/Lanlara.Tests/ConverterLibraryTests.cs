@@ -11,7 +11,7 @@ using Xunit;
 namespace Lanlara.Tests
 {
     /// <summary>
-    /// 003: the convert actions on a small document (schema read past the signature check), and the transfer of a
+    /// The converter library: the convert actions on a small document (schema read past the signature check), and the transfer of a
     /// configuration between two PostgreSQL databases of the test's own on the server of the DSN "Lanlara".
     /// </summary>
     public class ConverterLibraryTests : IDisposable

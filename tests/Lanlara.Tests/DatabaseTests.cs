@@ -13,7 +13,7 @@ using Xunit;
 namespace Lanlara.Tests
 {
     /// <summary>
-    /// 011 against the PostgreSQL of test.sh (DSN "Lanlara"), through DatabaseWrapper as the program uses it.
+    /// The data layer against the PostgreSQL of test.sh (DSN "Lanlara"), through DatabaseWrapper as the program uses it.
     /// Each test gets an empty database of its own on that server (the DSN with another Database=), dropped
     /// afterwards, so the tables the program creates are its own.
     /// </summary>

@@ -18,8 +18,8 @@ using Xunit;
 namespace Lanlara.Tests
 {
     /// <summary>
-    /// The receipt template plug-in (021) as ConfigManager loads it, on the sample template record
-    /// read past the signature check, and the printer preview of 016 it draws with.
+    /// The receipt template plug-in as ConfigManager loads it, on the sample template record
+    /// read past the signature check, and the printer preview of PosVisualTools it draws with.
     /// </summary>
     public class TemplatePluginTests
     {

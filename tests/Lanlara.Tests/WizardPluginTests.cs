@@ -19,7 +19,7 @@ using Application = Lanlara.ConfigMaster.Automation.Application;
 namespace Lanlara.Tests
 {
     /// <summary>
-    /// The wizard plug-in (022) as ConfigManager loads it: Lanlara.WizardPlugin.dll beside ConfigManager.exe,
+    /// The wizard plug-in as ConfigManager loads it: Lanlara.WizardPlugin.dll beside ConfigManager.exe,
     /// loaded by the host's own loader into its main window, on the sample configuration kept in an empty
     /// database of its own (dropped afterwards). The schemas are read behind the signature check
     /// (XmlWithSchemaDocument.LoadSchemaWithoutValidateCRC); the sample's Terminals name the plug-in and its
