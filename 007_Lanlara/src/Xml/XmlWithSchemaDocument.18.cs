@@ -113,7 +113,7 @@ namespace Lanlara.Xml
 
 
                         // Old/new pairs are kept until the end. The old node must stay reachable
-                        // for the callback bo after tracking has been restored.
+                        // for the callback nodePartialLoaded after tracking has been restored.
                         listDOMreplaced.Add(new Pair<XmlNodeCM, XmlNodeCM>(oldNode, dictionaryNode));
 
                         Dictionary<String, Dictionary<CAnchor, XmlNodeCM>> otherNodes = LoadReferencedNodes(dictionaryNode, forceLoad, allLoadedNodes, partialNodes);
@@ -131,7 +131,7 @@ namespace Lanlara.Xml
                                 {
                                     // The existing record is fetched before the new one is added,
                                     // so that it can still be checked for partial status and
-                                    // passed to bo as the record being replaced.
+                                    // passed to nodePartialLoaded as the record being replaced.
                                     XmlNodeCM inserted = GetDictionaryRecord(anchoredRecord);
                                     toLoadFromAnotherDictionaries[dictName].Add(anchoredRecord, otherNodes[dictName][anchoredRecord]);
                                     AddDictionaryChildNode(dictName, otherNodes[dictName][anchoredRecord]);
@@ -139,8 +139,8 @@ namespace Lanlara.Xml
                                     if (IsPartialNode(inserted))
                                     {
                                         partialNodes.Add(otherNodes[dictName][anchoredRecord]);
-                                        if (bo != null)
-                                            bo(otherNodes[dictName][anchoredRecord], inserted);
+                                        if (nodePartialLoaded != null)
+                                            nodePartialLoaded(otherNodes[dictName][anchoredRecord], inserted);
                                     }
                                 }
                             }
@@ -217,12 +217,12 @@ namespace Lanlara.Xml
                 Modified = modifiedOld;
 
                 // New records are marked partial and reported only after tracking is restored, so
-                // that whatever bo does is not undone by the restore.
+                // that whatever nodePartialLoaded does is not undone by the restore.
                 foreach (Pair<XmlNodeCM, XmlNodeCM> pr in listDOMreplaced)
                 {
                     partialNodes.Add(pr.Second);
-                    if (bo != null)
-                        bo(pr.Second, pr.First);
+                    if (nodePartialLoaded != null)
+                        nodePartialLoaded(pr.Second, pr.First);
                 }
             }
             finally

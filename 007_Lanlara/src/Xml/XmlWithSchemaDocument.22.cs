@@ -318,28 +318,28 @@ namespace Lanlara.Xml
         }
         #region Events
 
-        private NodeAddingRemovingHandler bi;
-        private NodeAddRemoveHandler bj;
-        private NodeAddingRemovingHandler bk;
-        private NodeAddRemoveHandler bl;
-        private NodeChangingHandler bm;
-        private NodeChangedHandler bn;
-        private NodePartialLoadedHandler bo;
-        private NodeFreePartialLoadedHandler bp;
-        private ReferenceChangingHandler bq;
-        private ReferenceChangedHandler br;
-        private ReferenceAddingRemovingHandler bs;
-        private ReferenceAddingRemovingHandler bt;
-        private ReferenceAddRemoveHandler bu;
-        private ReferenceAddRemoveHandler bv;
-        private DocumentSavingHandler bw;
-        private DocumentSavedHandler bx;
-        private DocumentClosingHandler bz;
-        private NodeUndoingHandler ca;
-        private NodeUndoHandler cb;
-        private NodeLockedHandler cc;
-        private NodeUnlockedHandler cd;
-        private ModifiedChangedHandler ce;
+        private NodeAddingRemovingHandler nodeInserting;
+        private NodeAddRemoveHandler nodeInserted;
+        private NodeAddingRemovingHandler nodeRemoving;
+        private NodeAddRemoveHandler nodeRemoved;
+        private NodeChangingHandler nodeChanging;
+        private NodeChangedHandler nodeChanged;
+        private NodePartialLoadedHandler nodePartialLoaded;
+        private NodeFreePartialLoadedHandler nodeFreePartialLoaded;
+        private ReferenceChangingHandler referenceChanging;
+        private ReferenceChangedHandler referenceChanged;
+        private ReferenceAddingRemovingHandler referenceInserting;
+        private ReferenceAddingRemovingHandler referenceRemoving;
+        private ReferenceAddRemoveHandler referenceInserted;
+        private ReferenceAddRemoveHandler referenceRemoved;
+        private DocumentSavingHandler saving;
+        private DocumentSavedHandler saved;
+        private DocumentClosingHandler closing;
+        private NodeUndoingHandler nodeUndoing;
+        private NodeUndoHandler nodeUndo;
+        private NodeLockedHandler nodeLocked;
+        private NodeUnlockedHandler nodeUnlocked;
+        private ModifiedChangedHandler modifiedChanged;
 
         /// <summary>Перед вставкой нового узла</summary>
         public event NodeAddingRemovingHandler NodeInserting
@@ -353,10 +353,10 @@ namespace Lanlara.Xml
                 NodeAddingRemovingHandler original;
                 do
                 {
-                    original = bi;
+                    original = nodeInserting;
                     toAdd = (NodeAddingRemovingHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bi, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeInserting, toAdd, original) != original);
             }
             // Unsubscribing uses the same retry loop; removing a handler that was never added
             // leaves the list unchanged.
@@ -366,10 +366,10 @@ namespace Lanlara.Xml
                 NodeAddingRemovingHandler original;
                 do
                 {
-                    original = bi;
+                    original = nodeInserting;
                     toRemove = (NodeAddingRemovingHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bi, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeInserting, toRemove, original) != original);
             }
         }
 
@@ -382,10 +382,10 @@ namespace Lanlara.Xml
                 NodeAddRemoveHandler original;
                 do
                 {
-                    original = bj;
+                    original = nodeInserted;
                     toAdd = (NodeAddRemoveHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bj, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeInserted, toAdd, original) != original);
             }
             remove
             {
@@ -393,10 +393,10 @@ namespace Lanlara.Xml
                 NodeAddRemoveHandler original;
                 do
                 {
-                    original = bj;
+                    original = nodeInserted;
                     toRemove = (NodeAddRemoveHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bj, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeInserted, toRemove, original) != original);
             }
         }
 
@@ -409,10 +409,10 @@ namespace Lanlara.Xml
                 NodeAddingRemovingHandler original;
                 do
                 {
-                    original = bk;
+                    original = nodeRemoving;
                     toAdd = (NodeAddingRemovingHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bk, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeRemoving, toAdd, original) != original);
             }
             remove
             {
@@ -420,10 +420,10 @@ namespace Lanlara.Xml
                 NodeAddingRemovingHandler original;
                 do
                 {
-                    original = bk;
+                    original = nodeRemoving;
                     toRemove = (NodeAddingRemovingHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bk, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeRemoving, toRemove, original) != original);
             }
         }
 
@@ -436,10 +436,10 @@ namespace Lanlara.Xml
                 NodeAddRemoveHandler original;
                 do
                 {
-                    original = bl;
+                    original = nodeRemoved;
                     toAdd = (NodeAddRemoveHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bl, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeRemoved, toAdd, original) != original);
             }
             remove
             {
@@ -447,10 +447,10 @@ namespace Lanlara.Xml
                 NodeAddRemoveHandler original;
                 do
                 {
-                    original = bl;
+                    original = nodeRemoved;
                     toRemove = (NodeAddRemoveHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bl, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeRemoved, toRemove, original) != original);
             }
         }
 
@@ -463,10 +463,10 @@ namespace Lanlara.Xml
                 NodeChangingHandler original;
                 do
                 {
-                    original = bm;
+                    original = nodeChanging;
                     toAdd = (NodeChangingHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bm, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeChanging, toAdd, original) != original);
             }
             remove
             {
@@ -474,10 +474,10 @@ namespace Lanlara.Xml
                 NodeChangingHandler original;
                 do
                 {
-                    original = bm;
+                    original = nodeChanging;
                     toRemove = (NodeChangingHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bm, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeChanging, toRemove, original) != original);
             }
         }
 
@@ -490,10 +490,10 @@ namespace Lanlara.Xml
                 NodeChangedHandler original;
                 do
                 {
-                    original = bn;
+                    original = nodeChanged;
                     toAdd = (NodeChangedHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bn, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeChanged, toAdd, original) != original);
             }
             remove
             {
@@ -501,10 +501,10 @@ namespace Lanlara.Xml
                 NodeChangedHandler original;
                 do
                 {
-                    original = bn;
+                    original = nodeChanged;
                     toRemove = (NodeChangedHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bn, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeChanged, toRemove, original) != original);
             }
         }
 
@@ -516,10 +516,10 @@ namespace Lanlara.Xml
                 NodePartialLoadedHandler original;
                 do
                 {
-                    original = bo;
+                    original = nodePartialLoaded;
                     toAdd = (NodePartialLoadedHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bo, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodePartialLoaded, toAdd, original) != original);
             }
             remove
             {
@@ -527,10 +527,10 @@ namespace Lanlara.Xml
                 NodePartialLoadedHandler original;
                 do
                 {
-                    original = bo;
+                    original = nodePartialLoaded;
                     toRemove = (NodePartialLoadedHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bo, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodePartialLoaded, toRemove, original) != original);
             }
         }
 
@@ -542,10 +542,10 @@ namespace Lanlara.Xml
                 NodeFreePartialLoadedHandler original;
                 do
                 {
-                    original = bp;
+                    original = nodeFreePartialLoaded;
                     toAdd = (NodeFreePartialLoadedHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bp, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeFreePartialLoaded, toAdd, original) != original);
             }
             remove
             {
@@ -553,10 +553,10 @@ namespace Lanlara.Xml
                 NodeFreePartialLoadedHandler original;
                 do
                 {
-                    original = bp;
+                    original = nodeFreePartialLoaded;
                     toRemove = (NodeFreePartialLoadedHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bp, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeFreePartialLoaded, toRemove, original) != original);
             }
         }
 
@@ -569,10 +569,10 @@ namespace Lanlara.Xml
                 ReferenceChangingHandler original;
                 do
                 {
-                    original = bq;
+                    original = referenceChanging;
                     toAdd = (ReferenceChangingHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bq, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref referenceChanging, toAdd, original) != original);
             }
             remove
             {
@@ -580,10 +580,10 @@ namespace Lanlara.Xml
                 ReferenceChangingHandler original;
                 do
                 {
-                    original = bq;
+                    original = referenceChanging;
                     toRemove = (ReferenceChangingHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bq, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref referenceChanging, toRemove, original) != original);
             }
         }
 
@@ -596,10 +596,10 @@ namespace Lanlara.Xml
                 ReferenceChangedHandler original;
                 do
                 {
-                    original = br;
+                    original = referenceChanged;
                     toAdd = (ReferenceChangedHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref br, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref referenceChanged, toAdd, original) != original);
             }
             remove
             {
@@ -607,10 +607,10 @@ namespace Lanlara.Xml
                 ReferenceChangedHandler original;
                 do
                 {
-                    original = br;
+                    original = referenceChanged;
                     toRemove = (ReferenceChangedHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref br, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref referenceChanged, toRemove, original) != original);
             }
         }
 
@@ -623,10 +623,10 @@ namespace Lanlara.Xml
                 ReferenceAddingRemovingHandler original;
                 do
                 {
-                    original = bs;
+                    original = referenceInserting;
                     toAdd = (ReferenceAddingRemovingHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bs, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref referenceInserting, toAdd, original) != original);
             }
             remove
             {
@@ -634,10 +634,10 @@ namespace Lanlara.Xml
                 ReferenceAddingRemovingHandler original;
                 do
                 {
-                    original = bs;
+                    original = referenceInserting;
                     toRemove = (ReferenceAddingRemovingHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bs, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref referenceInserting, toRemove, original) != original);
             }
         }
 
@@ -650,10 +650,10 @@ namespace Lanlara.Xml
                 ReferenceAddingRemovingHandler original;
                 do
                 {
-                    original = bt;
+                    original = referenceRemoving;
                     toAdd = (ReferenceAddingRemovingHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bt, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref referenceRemoving, toAdd, original) != original);
             }
             remove
             {
@@ -661,10 +661,10 @@ namespace Lanlara.Xml
                 ReferenceAddingRemovingHandler original;
                 do
                 {
-                    original = bt;
+                    original = referenceRemoving;
                     toRemove = (ReferenceAddingRemovingHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bt, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref referenceRemoving, toRemove, original) != original);
             }
         }
 
@@ -677,10 +677,10 @@ namespace Lanlara.Xml
                 ReferenceAddRemoveHandler original;
                 do
                 {
-                    original = bu;
+                    original = referenceInserted;
                     toAdd = (ReferenceAddRemoveHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bu, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref referenceInserted, toAdd, original) != original);
             }
             remove
             {
@@ -688,10 +688,10 @@ namespace Lanlara.Xml
                 ReferenceAddRemoveHandler original;
                 do
                 {
-                    original = bu;
+                    original = referenceInserted;
                     toRemove = (ReferenceAddRemoveHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bu, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref referenceInserted, toRemove, original) != original);
             }
         }
 
@@ -704,10 +704,10 @@ namespace Lanlara.Xml
                 ReferenceAddRemoveHandler original;
                 do
                 {
-                    original = bv;
+                    original = referenceRemoved;
                     toAdd = (ReferenceAddRemoveHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bv, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref referenceRemoved, toAdd, original) != original);
             }
             remove
             {
@@ -715,10 +715,10 @@ namespace Lanlara.Xml
                 ReferenceAddRemoveHandler original;
                 do
                 {
-                    original = bv;
+                    original = referenceRemoved;
                     toRemove = (ReferenceAddRemoveHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bv, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref referenceRemoved, toRemove, original) != original);
             }
         }
 
@@ -730,10 +730,10 @@ namespace Lanlara.Xml
                 DocumentSavingHandler original;
                 do
                 {
-                    original = bw;
+                    original = saving;
                     toAdd = (DocumentSavingHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bw, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref saving, toAdd, original) != original);
             }
             remove
             {
@@ -741,10 +741,10 @@ namespace Lanlara.Xml
                 DocumentSavingHandler original;
                 do
                 {
-                    original = bw;
+                    original = saving;
                     toRemove = (DocumentSavingHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bw, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref saving, toRemove, original) != original);
             }
         }
 
@@ -756,10 +756,10 @@ namespace Lanlara.Xml
                 DocumentSavedHandler original;
                 do
                 {
-                    original = bx;
+                    original = saved;
                     toAdd = (DocumentSavedHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bx, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref saved, toAdd, original) != original);
             }
             remove
             {
@@ -767,10 +767,10 @@ namespace Lanlara.Xml
                 DocumentSavedHandler original;
                 do
                 {
-                    original = bx;
+                    original = saved;
                     toRemove = (DocumentSavedHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bx, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref saved, toRemove, original) != original);
             }
         }
 
@@ -782,10 +782,10 @@ namespace Lanlara.Xml
                 DocumentClosingHandler original;
                 do
                 {
-                    original = bz;
+                    original = closing;
                     toAdd = (DocumentClosingHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bz, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref closing, toAdd, original) != original);
             }
             remove
             {
@@ -793,10 +793,10 @@ namespace Lanlara.Xml
                 DocumentClosingHandler original;
                 do
                 {
-                    original = bz;
+                    original = closing;
                     toRemove = (DocumentClosingHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref bz, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref closing, toRemove, original) != original);
             }
         }
 
@@ -808,10 +808,10 @@ namespace Lanlara.Xml
                 NodeUndoingHandler original;
                 do
                 {
-                    original = ca;
+                    original = nodeUndoing;
                     toAdd = (NodeUndoingHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref ca, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeUndoing, toAdd, original) != original);
             }
             remove
             {
@@ -819,10 +819,10 @@ namespace Lanlara.Xml
                 NodeUndoingHandler original;
                 do
                 {
-                    original = ca;
+                    original = nodeUndoing;
                     toRemove = (NodeUndoingHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref ca, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeUndoing, toRemove, original) != original);
             }
         }
 
@@ -834,10 +834,10 @@ namespace Lanlara.Xml
                 NodeUndoHandler original;
                 do
                 {
-                    original = cb;
+                    original = nodeUndo;
                     toAdd = (NodeUndoHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref cb, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeUndo, toAdd, original) != original);
             }
             remove
             {
@@ -845,10 +845,10 @@ namespace Lanlara.Xml
                 NodeUndoHandler original;
                 do
                 {
-                    original = cb;
+                    original = nodeUndo;
                     toRemove = (NodeUndoHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref cb, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeUndo, toRemove, original) != original);
             }
         }
 
@@ -860,10 +860,10 @@ namespace Lanlara.Xml
                 NodeLockedHandler original;
                 do
                 {
-                    original = cc;
+                    original = nodeLocked;
                     toAdd = (NodeLockedHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref cc, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeLocked, toAdd, original) != original);
             }
             remove
             {
@@ -871,10 +871,10 @@ namespace Lanlara.Xml
                 NodeLockedHandler original;
                 do
                 {
-                    original = cc;
+                    original = nodeLocked;
                     toRemove = (NodeLockedHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref cc, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeLocked, toRemove, original) != original);
             }
         }
 
@@ -886,10 +886,10 @@ namespace Lanlara.Xml
                 NodeUnlockedHandler original;
                 do
                 {
-                    original = cd;
+                    original = nodeUnlocked;
                     toAdd = (NodeUnlockedHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref cd, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeUnlocked, toAdd, original) != original);
             }
             remove
             {
@@ -897,10 +897,10 @@ namespace Lanlara.Xml
                 NodeUnlockedHandler original;
                 do
                 {
-                    original = cd;
+                    original = nodeUnlocked;
                     toRemove = (NodeUnlockedHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref cd, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref nodeUnlocked, toRemove, original) != original);
             }
         }
 
@@ -912,10 +912,10 @@ namespace Lanlara.Xml
                 ModifiedChangedHandler original;
                 do
                 {
-                    original = ce;
+                    original = modifiedChanged;
                     toAdd = (ModifiedChangedHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref ce, toAdd, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref modifiedChanged, toAdd, original) != original);
             }
             remove
             {
@@ -923,10 +923,10 @@ namespace Lanlara.Xml
                 ModifiedChangedHandler original;
                 do
                 {
-                    original = ce;
+                    original = modifiedChanged;
                     toRemove = (ModifiedChangedHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref ce, toRemove, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref modifiedChanged, toRemove, original) != original);
             }
         }
 
@@ -940,10 +940,10 @@ namespace Lanlara.Xml
             {
                 // Handlers run only while events are enabled and someone is subscribed; otherwise
                 // closing is allowed.
-                if (enableEvents && bz != null)
+                if (enableEvents && closing != null)
                 {
                     DocumentClosingHandlerArgs args = new DocumentClosingHandlerArgs();
-                    bz(args);
+                    closing(args);
                     // Any handler setting Cancel stops the close; all handlers in the list still
                     // run first, and the last value of Cancel decides.
                     if (args.Cancel) return false; // Event was cancelled
@@ -968,12 +968,12 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (enableEvents && bi != null)
+                if (enableEvents && nodeInserting != null)
                 {
                     // Handlers get the node and its intended parent and can veto the insert
                     // through Cancel.
                     NodeAddingRemovingHandlerArgs args = new NodeAddingRemovingHandlerArgs { Node = node, ParentNode = parentNode };
-                    bi(args);
+                    nodeInserting(args);
                     if (args.Cancel) return false; // Event was cancelled
                 }
             }
@@ -997,12 +997,12 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (enableEvents && bs != null)
+                if (enableEvents && referenceInserting != null)
                 {
                     // Handlers get the references collection, the reference node and the anchor it
                     // points to.
                     ReferenceAddingRemovingHandlerArgs args = new ReferenceAddingRemovingHandlerArgs(referencesCollection, reference, anchor);
-                    bs(args);
+                    referenceInserting(args);
                     if (args.Cancel) return false; // Event was cancelled
                 }
             }
@@ -1023,12 +1023,12 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (enableEvents && bk != null)
+                if (enableEvents && nodeRemoving != null)
                 {
                     // Same arguments as for inserting, but the node named is the one to be
                     // removed.
                     NodeAddingRemovingHandlerArgs args = new NodeAddingRemovingHandlerArgs { Node = node, ParentNode = parentNode };
-                    bk(args);
+                    nodeRemoving(args);
                     if (args.Cancel) return false; // Event was cancelled
                 }
             }
@@ -1050,10 +1050,10 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (enableEvents && bt != null)
+                if (enableEvents && referenceRemoving != null)
                 {
                     ReferenceAddingRemovingHandlerArgs args = new ReferenceAddingRemovingHandlerArgs(referencesCollection, reference, anchor);
-                    bt(args);
+                    referenceRemoving(args);
                     if (args.Cancel) return false; // Event was cancelled
                 }
             }
@@ -1076,12 +1076,12 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (enableEvents && bq != null)
+                if (enableEvents && referenceChanging != null)
                 {
                     // Handlers see the current and new anchors and the new record before the
                     // reference changes.
                     ReferenceChangingHandlerArgs args = new ReferenceChangingHandlerArgs(reference, newRecord, currentAnchorRef, newAnchorRef);
-                    bq(args);
+                    referenceChanging(args);
                     if (args.Cancel) return false; // Event was cancelled
                 }
             }
@@ -1103,8 +1103,8 @@ namespace Lanlara.Xml
             {
                 // After-change handlers cannot cancel; an exception in one is logged and the later
                 // handlers in the list are not called.
-                if (enableEvents && br != null)
-                    br(reference, newAnchorRef);
+                if (enableEvents && referenceChanged != null)
+                    referenceChanged(reference, newAnchorRef);
             }
             catch (System.Exception ex)
             {
@@ -1121,8 +1121,8 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (enableEvents && bj != null)
-                    bj(parentNode, node);
+                if (enableEvents && nodeInserted != null)
+                    nodeInserted(parentNode, node);
             }
             catch (System.Exception ex)
             {
@@ -1138,8 +1138,8 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (enableEvents && bu != null)
-                    bu(reference, anchor);
+                if (enableEvents && referenceInserted != null)
+                    referenceInserted(reference, anchor);
             }
             catch (System.Exception ex)
             {
@@ -1156,8 +1156,8 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (enableEvents && bl != null)
-                    bl(parentNode, node);
+                if (enableEvents && nodeRemoved != null)
+                    nodeRemoved(parentNode, node);
             }
             catch (System.Exception ex)
             {
@@ -1173,8 +1173,8 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (enableEvents && bv != null)
-                    bv(reference, anchor);
+                if (enableEvents && referenceRemoved != null)
+                    referenceRemoved(reference, anchor);
             }
             catch (System.Exception ex)
             {
@@ -1192,12 +1192,12 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (enableEvents && bm != null)
+                if (enableEvents && nodeChanging != null)
                 {
                     // LockNode is passed through so handlers know whether the change also locks
                     // the node.
                     NodeChangingHandlerArgs args = new NodeChangingHandlerArgs { NewValue = newValue, Node = node, LockNode = lockNode };
-                    bm(args);
+                    nodeChanging(args);
                     // A handler may rewrite the value; it is copied back before the cancel check,
                     // so the caller gets it even when the change is cancelled.
                     newValue = args.NewValue;
@@ -1221,8 +1221,8 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (enableEvents && bn != null)
-                    bn(node);
+                if (enableEvents && nodeChanged != null)
+                    nodeChanged(node);
             }
             catch (System.Exception ex)
             {
@@ -1240,8 +1240,8 @@ namespace Lanlara.Xml
             try
             {
                 // Handlers get both the newly loaded node and the old partial node it replaces.
-                if (enableEvents && bo != null)
-                    bo(node, oldNode);
+                if (enableEvents && nodePartialLoaded != null)
+                    nodePartialLoaded(node, oldNode);
             }
             catch (System.Exception ex)
             {

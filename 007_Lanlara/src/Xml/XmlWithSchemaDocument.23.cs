@@ -26,9 +26,9 @@ namespace Lanlara.Xml
             // partial loading goes on even if a subscriber fails.
             try
             {
-                if (this.enableEvents && (bp != null))
+                if (this.enableEvents && (nodeFreePartialLoaded != null))
                 {
-                    bp(node);
+                    nodeFreePartialLoaded(node);
                 }
             }
             catch (Exception exc)
@@ -49,12 +49,12 @@ namespace Lanlara.Xml
             // ahead: only an explicit Cancel from a handler returns false.
             try
             {
-                if (this.enableEvents && (ca != null))
+                if (this.enableEvents && (nodeUndoing != null))
                 {
                     NodeUndoingHandlerArgs args = new NodeUndoingHandlerArgs();
                     args.Info = undoInfo;
                     args.Node = node;
-                    ca(args);
+                    nodeUndoing(args);
                     // A handler may set Cancel; the node and info are assigned before the call so
                     // a handler can inspect both when deciding.
                     if (args.Cancel)
@@ -75,9 +75,9 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (this.enableEvents && (cb != null))
+                if (this.enableEvents && (nodeUndo != null))
                 {
-                    cb(node);
+                    nodeUndo(node);
                 }
             }
             catch (Exception exc)
@@ -95,9 +95,9 @@ namespace Lanlara.Xml
             {
                 // Lock notifications are skipped entirely while enableEvents is off, so
                 // subscribers may miss locks made during that time.
-                if (this.enableEvents && (cc != null))
+                if (this.enableEvents && (nodeLocked != null))
                 {
-                    cc(node);
+                    nodeLocked(node);
                 }
             }
             catch (Exception exc)
@@ -114,12 +114,12 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (this.enableEvents && (cd != null))
+                if (this.enableEvents && (nodeUnlocked != null))
                 {
                     // UnlockAll tells subscribers the node's lock counter has gone to zero, not
                     // just that it has dropped by one.
                     NodeUnlockedHandlerArgs args = new NodeUnlockedHandlerArgs { Node = node, UnlockAll = unlockAll };
-                    cd(args);
+                    nodeUnlocked(args);
                 }
             }
             catch (Exception exc)
@@ -139,10 +139,10 @@ namespace Lanlara.Xml
             try
             {
                 // This event ignores enableEvents and fires whenever a handler is attached.
-                if (this.bw != null)
+                if (this.saving != null)
                 {
                     DocumentSavingHandlerArgs args = new DocumentSavingHandlerArgs { FileName = fileName };
-                    bw(args);
+                    saving(args);
                     if (args.Cancel)
                         return false;
                     // A handler may change the target file name; the change is only taken when the
@@ -165,11 +165,11 @@ namespace Lanlara.Xml
         {
             try
             {
-                if (this.bx != null)
+                if (this.saved != null)
                 {
                     // The handler gets the same list object the caller passed in, not a copy.
                     DocumentSavedHandlerArgs args = new DocumentSavedHandlerArgs { FileName = fileName, records = savedRecords };
-                    bx(args);
+                    saved(args);
                 }
 
             }
@@ -188,9 +188,9 @@ namespace Lanlara.Xml
             try
             {
                 // Like the save events, this one fires regardless of enableEvents.
-                if (this.ce != null)
+                if (this.modifiedChanged != null)
                 {
-                    ce(oldValue, newValue);
+                    modifiedChanged(oldValue, newValue);
                 }
             }
             catch (Exception exc)
