@@ -126,7 +126,7 @@ namespace Lanlara.Xml
                                     int nodeIndex = node.Name[3] - '0';
                                     bits[nodeIndex] = XmlWithSchemaDocument.GetNodeUINameWithReplacedResource(node.InnerText);
                                     readOnly[nodeIndex] = XmlWithSchemaDocument.GetXmlAttribute(node, "readonly", false);
-                                    def2[nodeIndex] = XmlWithSchemaDocument.GetXmlAttribute(node, "default", (String)null);
+                                    def2[nodeIndex] = XmlWithSchemaDocument.GetXmlAttribute(node, "default", null);
                                 }
                             }
 

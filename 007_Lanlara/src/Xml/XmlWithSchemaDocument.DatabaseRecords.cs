@@ -32,10 +32,10 @@ namespace Lanlara.Xml
 				{
 					XmlSchemaElement childSchema = GetImmediateSchemaChildByName(nodeSchema, child.Name);
 				 
-					if (CheckSchemaSimpleType(childSchema) != null || GetSchemaAttribute(childSchema, "Lanlara:AnchorRef", (string)null) != null)
+					if (CheckSchemaSimpleType(childSchema) != null || GetSchemaAttribute(childSchema, "Lanlara:AnchorRef", null) != null)
 					{
 						string value = child.InnerText;
-						if (GetSchemaAttribute(childSchema, "Lanlara:AnchorRef", (string)null) != null)
+						if (GetSchemaAttribute(childSchema, "Lanlara:AnchorRef", null) != null)
 						{
 							CAnchor anchor = child.AnchorRef;
 							value = anchor.ToString();
@@ -227,7 +227,7 @@ namespace Lanlara.Xml
 
 						// Nodes that are anchor references are not descended into, so referenced
 						// content is never collected as part of this tree.
-						if (GetSchemaAttribute(childSchema, "Lanlara:AnchorRef", (string)null) == null)
+						if (GetSchemaAttribute(childSchema, "Lanlara:AnchorRef", null) == null)
 						{
 							GetTablesNodesInDictionaryNode(child, childSchema, child, childSchema, list);
 						}
@@ -259,7 +259,7 @@ namespace Lanlara.Xml
 							}
 						} 
 					}
-					else if (GetSchemaAttribute(childSchema, "Lanlara:AnchorRef", (string)null) == null)
+					else if (GetSchemaAttribute(childSchema, "Lanlara:AnchorRef", null) == null)
 					{
 						GetTablesNodesInDictionaryNode(child, childSchema, node, nodeSchema, list);
 					}
@@ -334,7 +334,7 @@ namespace Lanlara.Xml
 
 							// Recursion happens only when the first child is an element, which
 							// keeps leaf values and anchor references out of the search.
-							if (String.IsNullOrEmpty(GetSchemaAttribute(childSchema, "Lanlara:AnchorRef", (string)null)) && child.HasChildNodes && child.FirstChild.NodeType == XmlNodeType.Element)
+							if (String.IsNullOrEmpty(GetSchemaAttribute(childSchema, "Lanlara:AnchorRef", null)) && child.HasChildNodes && child.FirstChild.NodeType == XmlNodeType.Element)
 							{
 								Util.AddRange(list, GetAllTables(child, childSchema));
 							}
@@ -406,7 +406,7 @@ namespace Lanlara.Xml
 					xmlDocumentCM.CopySchemaCaches(doc);
 				}
 				List<XmlNodeCM> results = new List<XmlNodeCM>();
-				CreateXmlNodeCMWrapper xmlNodeCMWrapper = new CreateXmlNodeCMWrapper(xmlDocumentCM, new List<ConfigDBRecordBase> { record }, nodeSchema, (RecordsCacheEx)null, 0, LoadNodesAnchorsLinkedBy2, LoadNodesLinkedBy2);
+				CreateXmlNodeCMWrapper xmlNodeCMWrapper = new CreateXmlNodeCMWrapper(xmlDocumentCM, new List<ConfigDBRecordBase> { record }, nodeSchema, null, 0, LoadNodesAnchorsLinkedBy2, LoadNodesLinkedBy2);
 				List<XmlNodeCM> loadedNodes = xmlNodeCMWrapper.LoadNodes(true);
 				if (loadedNodes.Count > 0)
 				{
@@ -438,7 +438,7 @@ namespace Lanlara.Xml
 				{
 					xdoc.CopySchemaCaches(doc);
 				}
-				CreateXmlNodeCMWrapper xmlNodeCMWrapper = new CreateXmlNodeCMWrapper(xdoc, records, nodeSchema, (RecordsCacheEx)null, 0, LoadNodesAnchorsLinkedBy2, LoadNodesLinkedBy2);
+				CreateXmlNodeCMWrapper xmlNodeCMWrapper = new CreateXmlNodeCMWrapper(xdoc, records, nodeSchema, null, 0, LoadNodesAnchorsLinkedBy2, LoadNodesLinkedBy2);
 				list.AddRange(xmlNodeCMWrapper.LoadNodes(true));
 			}
 			catch (Exception ex)
@@ -546,7 +546,7 @@ namespace Lanlara.Xml
 				string parameterName = null;
 
 				XmlSchemaElement nodeSchema = GetSchemaElement(xmlNode);
-				string privateParamName = GetSchemaAttribute(nodeSchema, "Lanlara:PublisherParams", (string)null);
+				string privateParamName = GetSchemaAttribute(nodeSchema, "Lanlara:PublisherParams", null);
 				
 				if (privateParamName != null)
 				{
@@ -626,7 +626,7 @@ namespace Lanlara.Xml
 			try
 			{
 				XmlSchemaElement nodeSchema = GetSchemaElement(xmlNode);
-				string privateParamName = GetSchemaAttribute(nodeSchema, "Lanlara:PublisherParams", (string)null);
+				string privateParamName = GetSchemaAttribute(nodeSchema, "Lanlara:PublisherParams", null);
 
 				if (privateParamName != null)
 				{
@@ -674,7 +674,7 @@ namespace Lanlara.Xml
 				string customSchemeFileName = null;
 				string parameterName = null;
 
-				string privateParamName = GetSchemaAttribute(xmlNodeSchema, "Lanlara:PublisherParams", (string)null);
+				string privateParamName = GetSchemaAttribute(xmlNodeSchema, "Lanlara:PublisherParams", null);
 				if (privateParamName != null)
 				{
 					string[] publisherInfo = privateParamName.Split(new Char[] { '|' });

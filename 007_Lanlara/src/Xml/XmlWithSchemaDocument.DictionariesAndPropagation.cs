@@ -52,7 +52,7 @@ namespace Lanlara.Xml
                     if (child.NodeType != XmlNodeType.Element)
                         continue;
                     XmlSchemaElement childSchema = XmlWithSchemaDocument.GetImmediateSchemaChildByName(nodeSchema,
-                        ((XmlElementCM)child).Name);
+                        child.Name);
                     retList.AddRange(XmlWithSchemaDocument.CheckNodeMinMaxValues(child, childSchema));
                 }
             }
@@ -502,7 +502,7 @@ namespace Lanlara.Xml
                     {
                         for (XmlNodeCM current = references[i];
                             current != null;
-                            current = (XmlNodeCM)current.ParentNode)
+                            current = current.ParentNode)
                         {
                             CAnchor anchorRef = XmlWithSchemaDocument.GetRecordAnchor(current);
 
@@ -567,7 +567,7 @@ namespace Lanlara.Xml
                 // RemoveChild the node is detached and NextSibling and ParentNode no longer reach
                 // the remaining records.
                 XmlNodeCM nextSibling = currentNode.NextSibling;
-                XmlNodeCM parent = (XmlNodeCM)currentNode.ParentNode;
+                XmlNodeCM parent = currentNode.ParentNode;
                 if (parent != null)
                     parent.RemoveChild(currentNode);
                 else
@@ -890,7 +890,7 @@ namespace Lanlara.Xml
             // calls always pass true.
             if (!checkTempAnchor || (!temp.IsEmpty() && temp == tempAnchor))
             {
-                CAnchor parRef = XmlWithSchemaDocument.GetRecordAnchor((XmlNodeCM)currentNode.ParentNode, true);
+                CAnchor parRef = XmlWithSchemaDocument.GetRecordAnchor(currentNode.ParentNode, true);
 
                 // An empty parentAnchor matches any parent. A non-empty one limits the change to
                 // nodes whose parent record has that anchor.
@@ -912,7 +912,7 @@ namespace Lanlara.Xml
                     }
 
                     if (GetSchemaAttributeInternal(
-                            GetSchemaElement((XmlNodeCM)currentNode.ParentNode), "Lanlara:ReadOnly",
+                            GetSchemaElement(currentNode.ParentNode), "Lanlara:ReadOnly",
                             false))
                         XmlWithSchemaDocument.SetNodeChildrenReadOnly(currentNode, true, false);
 

@@ -559,7 +559,7 @@ namespace Lanlara.Xml
                                     // Recursion happens when the node already holds element
                                     // children, or when the parent schema element is not a
                                     // database table; this avoids filling empty table records.
-                                    if((subNode.HasChildNodes && ((XmlElementCM)subNode.FirstChild).NodeType == XmlNodeType.Element)
+                                    if((subNode.HasChildNodes && subNode.FirstChild.NodeType == XmlNodeType.Element)
                                         || (!GetSchemaAttributeInternal(parentOfsubSchemaElement, "Lanlara:DatabaseTable", false)))
                                     {
                                         NormalizeNodeHelper(subNode,
@@ -571,7 +571,7 @@ namespace Lanlara.Xml
                             // Обработка ноды, которая указывает свое расположение в дереве
                             else
                             {
-                                string linkValue = GetSchemaAttributeInternal(subSchemaElement, "Lanlara:Link", (string)null);
+                                string linkValue = GetSchemaAttributeInternal(subSchemaElement, "Lanlara:Link", null);
                                 XmlSchemaElement linkedSchemaElement = null;
                                 if(!String.IsNullOrEmpty(linkValue))
                                 {
@@ -602,7 +602,7 @@ namespace Lanlara.Xml
                             {
                                 subNode.MustDie = false;
                                 subNode.NoItemNode = false;
-                                ((XmlElementCM)subNode).Value = null;
+                                subNode.Value = null;
                                 NormalizeNodeHelper(subNode, GetSchemaChildrenDictionaryInternal(subSchemaElement),
                                                   nodesWithFilesForCheck);
                             }
@@ -642,11 +642,11 @@ namespace Lanlara.Xml
                         // The scan runs only when the first child is an element; a node whose
                         // first child is text counts nothing here and will get default children
                         // added.
-                        if(subNode != null && ((XmlElementCM)subNode).NodeType == XmlNodeType.Element)
+                        if(subNode != null && subNode.NodeType == XmlNodeType.Element)
                         {
                             for(; subNode != null; subNode = subNode.NextSibling)
                             {
-                                if(((XmlElementCM)subNode).Name.Equals(e.Name))
+                                if(subNode.Name.Equals(e.Name))
                                 {
                                     lastFoundNode = subNode;
                                     // Counting stops once minOccurs is reached, so foundOccurs

@@ -43,7 +43,7 @@ namespace Lanlara.Xml
             foreach (XmlNodeCM childNode in lanlaraAllowSpaceElementsList)
             {
                 // An element with no owner document gets no attribute.
-                if (((XmlElementCM)childNode).OwnerDocument != null)
+                if (childNode.OwnerDocument != null)
                 {
                     AddXmlAttribute(childNode, "xml:space", "preserve");
                 }
@@ -240,7 +240,7 @@ namespace Lanlara.Xml
                                         // name equals its parent element's name, so each lands in
                                         // its own section such as Devices or Plans.
                                         if (node != null && node.ParentNode != null &&
-                                            ((XmlElementCM)node.ParentNode).Name == rootChild.LocalName)
+                                            node.ParentNode.Name == rootChild.LocalName)
                                         {
                                             XPathNavigator enumerator = node.CreateNavigator();
                                             xmlWriter.WriteNode(enumerator, false);

@@ -43,7 +43,7 @@ namespace Lanlara.Xml
                         foreach (XmlSchemaObject obj in schemaChildren)
                         {
                             XmlSchemaElement elSchema = (XmlSchemaElement)obj;
-                            if (elSchema.Name.Equals(((XmlElementCM)node).Name))
+                            if (elSchema.Name.Equals(node.Name))
                             {
                                 elementSchemaRoot = elSchema;
                                 break;
@@ -61,14 +61,14 @@ namespace Lanlara.Xml
                         // Paths start at the document element, so the XPath expressions built
                         // below are absolute.
                         if (doc.DocumentElement != null)
-                            elementChildPath.Add(((XmlElementCM)doc.DocumentElement).Name);
+                            elementChildPath.Add(doc.DocumentElement.Name);
 
                         Import_GetValidatingParamsPaths(elementSchemaRoot, elementChildPath, uniqueParamsPaths, simpleTypesPaths);
 
                         // АНКЕРЫ
                         XmlSchemaElement anchorTableSchema = (XmlSchemaElement)GetSchemaChildren(elementSchemaRoot)[0];	// Нас не интересует id anchors сам по себе как параметр, из анкоров нас интересуют только ссылающиеся на запись и это значение извлекаемое при этом
 
-                        string key = GetSchemaAttributeInternal(anchorTableSchema, "Lanlara:Identity", (string)null);
+                        string key = GetSchemaAttributeInternal(anchorTableSchema, "Lanlara:Identity", null);
                         if (key != null)
                         {
                             // Выбираем значения key (уникальность всех ссылок будет проверяться)
@@ -106,7 +106,7 @@ namespace Lanlara.Xml
 
                         foreach (XmlSchemaElement simpleElSchema in simpleTypesPaths.Keys)
                         {
-                            string sCheckValidity = GetSchemaAttributeInternal(simpleElSchema, "Lanlara:CheckValidity", (string)null);
+                            string sCheckValidity = GetSchemaAttributeInternal(simpleElSchema, "Lanlara:CheckValidity", null);
                             bool checkValidity = true;
 
                             // Lanlara:CheckValidity holds "|"-separated parts, and only the first
@@ -223,7 +223,7 @@ namespace Lanlara.Xml
                 XmlSchemaComplexType complexTypeSchema = CheckSchemaComplexType(currentSchema);
                 // Anchor references are not descended into. Elements that CheckRecurseElementType
                 // flags are skipped to avoid endless recursion.
-                if (complexTypeSchema != null && GetSchemaAttribute(currentSchema, "Lanlara:AnchorRef", (string)null) == null /*не анкер*/)
+                if (complexTypeSchema != null && GetSchemaAttribute(currentSchema, "Lanlara:AnchorRef", null) == null /*не анкер*/)
                 {
                     XmlSchemaObjectCollection seqItems = GetSchemaChildren(currentSchema);
                     if (seqItems != null)
@@ -718,11 +718,11 @@ namespace Lanlara.Xml
             {
                 // Anchor targets are looked up from the document element of the node's own
                 // document.
-                XmlNodeCM rightDoc = ((XmlElementCM)node).OwnerDocument.DocumentElement;
+                XmlNodeCM rightDoc = node.OwnerDocument.DocumentElement;
 
                 foreach (XmlNodeCM childNode in node.ChildNodes)
                 {
-                    XmlSchemaElement childNodeSchema = GetImmediateSchemaChildByNameInternal(nodeSchema, ((XmlElementCM)childNode).Name);
+                    XmlSchemaElement childNodeSchema = GetImmediateSchemaChildByNameInternal(nodeSchema, childNode.Name);
 
                     CAnchor anchor = GetRecordAnchorRef(childNode, true);
                     XmlSchemaSimpleType simpleTypeSchema = CheckSchemaSimpleType(childNodeSchema);
@@ -732,8 +732,8 @@ namespace Lanlara.Xml
                     // AnchorRef path. Only the first match is used.
                     if (!anchor.IsEmpty())
                     {
-                        XmlNodeCM anchorConnector = GetNodeByPath(rightDoc, GetSchemaAttribute(childNodeSchema, "Lanlara:AnchorRef", (string)null));
-                        XmlSchemaElement anchorHolder = GetSchemaChild(SchemaRoot, GetSchemaAttribute(childNodeSchema, "Lanlara:AnchorRef", (string)null));
+                        XmlNodeCM anchorConnector = GetNodeByPath(rightDoc, GetSchemaAttribute(childNodeSchema, "Lanlara:AnchorRef", null));
+                        XmlSchemaElement anchorHolder = GetSchemaChild(SchemaRoot, GetSchemaAttribute(childNodeSchema, "Lanlara:AnchorRef", null));
                         for (; anchorConnector != null; anchorConnector = anchorConnector.NextSibling)
                         {
                             CAnchor connectedAnchor = GetRecordAnchor(anchorConnector, true);
@@ -754,10 +754,10 @@ namespace Lanlara.Xml
                                 str.Append(GetNewValueForEnum(childNode.InnerText, childNodeSchema));
                             else
                             {
-                                string withConverter = GetSchemaAttribute(childNodeSchema, "Lanlara:Converter", (string)null);
+                                string withConverter = GetSchemaAttribute(childNodeSchema, "Lanlara:Converter", null);
                                 if (withConverter != null)
                                 {
-                                    string converterParamString = GetSchemaAttribute(childNodeSchema, "Lanlara:ConverterParams", (string)null);
+                                    string converterParamString = GetSchemaAttribute(childNodeSchema, "Lanlara:ConverterParams", null);
 
                                     UI.CustomValueConverterFactory factory = new UI.CustomValueConverterFactory(withConverter, converterParamString, null, database);
 
@@ -848,7 +848,7 @@ namespace Lanlara.Xml
 
             if (complexTypeSchema != null)
             {
-                string anchorRef = GetSchemaAttribute(schemaElement, "Lanlara:AnchorRef", (string)null);
+                string anchorRef = GetSchemaAttribute(schemaElement, "Lanlara:AnchorRef", null);
 
                 if (anchorRef != null)
                 {
@@ -876,7 +876,7 @@ namespace Lanlara.Xml
             {
                 if (links != null)
                 {
-                    string link = GetSchemaAttribute(schemaElement, "Lanlara:Link", (string)null);
+                    string link = GetSchemaAttribute(schemaElement, "Lanlara:Link", null);
                     if (!string.IsNullOrEmpty(link))
                     {
                         XmlSchemaElement elTo = GetSchemaChild(schemaElement, link);
@@ -901,7 +901,7 @@ namespace Lanlara.Xml
 
             if (complexTypeSchema != null)
             {
-                string anchorRef = GetSchemaAttributeInternal(schemaElement, "Lanlara:AnchorRef", (string)null);
+                string anchorRef = GetSchemaAttributeInternal(schemaElement, "Lanlara:AnchorRef", null);
 
                 if (anchorRef != null)
                 {
@@ -929,7 +929,7 @@ namespace Lanlara.Xml
             {
                 if (links != null)
                 {
-                    string link = GetSchemaAttributeInternal(schemaElement, "Lanlara:Link", (string)null);
+                    string link = GetSchemaAttributeInternal(schemaElement, "Lanlara:Link", null);
                     if (!string.IsNullOrEmpty(link))
                     {
                         XmlSchemaElement elTo = GetSchemaChild(schemaElement, link);

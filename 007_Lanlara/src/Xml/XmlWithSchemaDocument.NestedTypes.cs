@@ -282,7 +282,7 @@ namespace Lanlara.Xml
 			}
 			private void CalculateNodesCount(XmlNodeCM node)
 			{
-				if (((XmlElementCM)node).NodeType == XmlNodeType.Element)
+				if (node.NodeType == XmlNodeType.Element)
 				{
 					this.elementNodesCount++;
 				}
@@ -301,7 +301,7 @@ namespace Lanlara.Xml
 					}
 					else
 					{
-						if (((XmlElementCM)firstChild).NodeType == XmlNodeType.Element)
+						if (firstChild.NodeType == XmlNodeType.Element)
 						{
 							this.elementNodesCount++;
 						}
@@ -352,14 +352,14 @@ namespace Lanlara.Xml
 					{
 						// The sequential path passes the same zero-based positions that
 						// Parallel.ForEach supplies, so both paths fill the same keys.
-						this.LoadXmlInternal(current, null, (long)(num++));
+						this.LoadXmlInternal(current, null, num++);
 					}
 				}
 				// Keys run 0..n-1 with one entry per record, null included, so reading by index
 				// rebuilds the input order: 3 records give keys 0, 1 and 2.
 				for (int i = 0; i < this.parallelLoadXml.Count; i++)
 				{
-					XmlNodeCM item = this.parallelLoadXml[(long)i];
+					XmlNodeCM item = this.parallelLoadXml[i];
 					list.Add(item);
 				}
 				return list;
@@ -419,7 +419,7 @@ namespace Lanlara.Xml
 				XmlNodeCM xmlNodeCM = node.NextSibling;
 				while (xmlNodeCM == null)
 				{
-					node = ((XmlElementCM)node).ParentNode;
+					node = node.ParentNode;
 					if (node == null)
 					{
 						break;

@@ -650,7 +650,7 @@ namespace Lanlara.Xml
                     XmlSchemaElement childElement = (XmlSchemaElement)childitem;
                     XmlSchemaComplexType childComplexType = CheckSchemaComplexType(childElement);
                     if (childComplexType != null && recursively) {
-                        string anchorRef = GetSchemaAttribute(childElement, "Lanlara:AnchorRef", (string)null);
+                        string anchorRef = GetSchemaAttribute(childElement, "Lanlara:AnchorRef", null);
                         if (!string.IsNullOrEmpty(anchorRef)) {
                             retVal.Add(childElement);
                         }
@@ -881,7 +881,7 @@ namespace Lanlara.Xml
                     useType = ConvertAttrValueToBool(parentSchema, "Lanlara:SetTypeAttribute", attr, false);
                     break;
                 }
-                tmpNode = tmpNode.ParentNode as XmlNodeCM;
+                tmpNode = tmpNode.ParentNode;
             } while (tmpNode != null && tmpNode.NodeType != XmlNodeType.Document);
             return useType;
         }
@@ -983,19 +983,19 @@ namespace Lanlara.Xml
         /// </summary>
         public static XmlNodeCM GetDictionaryForNode(XmlNodeCM node, XmlSchemaElement nodeSchema, bool stopAtSubdictionary = false)
         {
-            XmlNodeCM curNode = (node != null)? (XmlNodeCM) node.ParentNode : null;
+            XmlNodeCM curNode = (node != null)? node.ParentNode : null;
             if (nodeSchema == null) {
                 stopAtSubdictionary = false;
             }
             if (stopAtSubdictionary) {
                 XmlSchemaElement tmpSchema = GetSchemaParent(nodeSchema);
                 while (curNode != null && !IsSubDictionaryNode(curNode, tmpSchema) && !IsDictionary(curNode)) {
-                    curNode = (XmlNodeCM) curNode.ParentNode;
+                    curNode = curNode.ParentNode;
                     tmpSchema = GetSchemaParent(tmpSchema);
                 }
             } else {
                 while (curNode != null && !IsDictionary(curNode)) {
-                    curNode = (XmlNodeCM) curNode.ParentNode;
+                    curNode = curNode.ParentNode;
                 }
             }
             return curNode;
@@ -1028,7 +1028,7 @@ namespace Lanlara.Xml
             XmlNodeCM curNode = node;
             XmlSchemaElement tmpSchema = nodeSchema;
             while (curNode != null && !IsDictionary(curNode) && !GetSchemaAttribute(tmpSchema, "Lanlara:DatabaseTable", false)) {
-                curNode = (XmlNodeCM) curNode.ParentNode;
+                curNode = curNode.ParentNode;
                 tmpSchema = GetSchemaParent(tmpSchema);
             }
             return curNode;

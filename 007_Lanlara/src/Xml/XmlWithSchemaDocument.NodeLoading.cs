@@ -59,7 +59,7 @@ namespace Lanlara.Xml
                 // The record does not belong to this sub-list directly; if the sub-list schema
                 // declares a child with the record's name, the record is placed under that
                 // sub-list, which is created at its schema path when it is absent.
-                var sdf = GetSchemaChildByNameInternal(elem, ((XmlElementCM)node).Name);
+                var sdf = GetSchemaChildByNameInternal(elem, node.Name);
                 if (sdf != null)
                 {
                     string p = GetSchemaElementPath(elem);
@@ -216,7 +216,7 @@ namespace Lanlara.Xml
                         // The record belongs to a nested sub-list: a default node is built, given
                         // the record's anchor and filled by name from the loaded fields, then
                         // marked partial so a later full load replaces it.
-                        if (nodeDictionary.Name != subDictionarySchema.Name && GetSchemaChildByNameInternal(subDictionarySchema, ((XmlElementCM)node).Name) != null)
+                        if (nodeDictionary.Name != subDictionarySchema.Name && GetSchemaChildByNameInternal(subDictionarySchema, node.Name) != null)
                         {
                             var schemaChildren = GetSchemaChildren(subDictionarySchema);
                             if (schemaChildren == null || schemaChildren.Count == 0)
@@ -236,7 +236,7 @@ namespace Lanlara.Xml
                             SetRecordAnchor(recordRefNode, record.Id);
                             foreach (XmlNodeCM nd in node.ChildNodes)
                             {
-                                var tmpNodeRef = GetImmediateChildByName(recordRefNode, ((XmlElementCM)nd).Name);
+                                var tmpNodeRef = GetImmediateChildByName(recordRefNode, nd.Name);
                                 if (tmpNodeRef != null)
                                     tmpNodeRef.InnerText = nd.InnerText;
                             }
@@ -250,7 +250,7 @@ namespace Lanlara.Xml
                             if (schemaChildren == null || schemaChildren.Count == 0)
                                 break;
                             XmlSchemaElement dictionaryRecordSchema = (XmlSchemaElement)schemaChildren[0];
-                            if (dictionaryRecordSchema.Name != ((XmlElementCM)node).Name)
+                            if (dictionaryRecordSchema.Name != node.Name)
                                 break;
 
                             XmlNodeCM partialDictionaryRecordNode = CreateDefaultXmlNode(dictionaryRecordSchema, false, 0);
@@ -263,9 +263,9 @@ namespace Lanlara.Xml
                                 foreach (XmlNodeCM oldRecordNode in node.ChildNodes)
                                 {
                                     XmlSchemaElement subDictionaryRecordSchema;
-                                    if (subRecordSchemaElementsDict.TryGetValue(((XmlElementCM)oldRecordNode).Name, out subDictionaryRecordSchema))
+                                    if (subRecordSchemaElementsDict.TryGetValue(oldRecordNode.Name, out subDictionaryRecordSchema))
                                     {
-                                        XmlNodeCM newRecordNode = GetImmediateChildByName(partialDictionaryRecordNode, ((XmlElementCM)oldRecordNode).Name);
+                                        XmlNodeCM newRecordNode = GetImmediateChildByName(partialDictionaryRecordNode, oldRecordNode.Name);
                                         XmlSchemaSimpleType schemaSimpleType = CheckSchemaSimpleType(subDictionaryRecordSchema);
                                         // Simple-typed fields get their text copied; complex
                                         // fields get the loaded subtree imported under the default
@@ -302,7 +302,7 @@ namespace Lanlara.Xml
                         foreach (XmlNodeCM oldRecordNode in node.ChildNodes)
                         {
                             XmlSchemaElement subDictionaryRecordSchema;
-                            if (subRecordSchemaElementsDict.TryGetValue(((XmlElementCM)oldRecordNode).Name, out subDictionaryRecordSchema))
+                            if (subRecordSchemaElementsDict.TryGetValue(oldRecordNode.Name, out subDictionaryRecordSchema))
                             {
                                 XmlNodeCM newRecordNode = Xml.ImportNode(oldRecordNode, true);
                                 nodeDictionary.AppendChild(newRecordNode);
@@ -327,13 +327,13 @@ namespace Lanlara.Xml
 
             for (var child = node.FirstChild; child != null; child = child.NextSibling)
             {
-                if (((XmlElementCM)child).NodeType == XmlNodeType.Element)
+                if (child.NodeType == XmlNodeType.Element)
                 {
                     CAnchor recordRef = GetRecordAnchorRef(child);
                     if (!recordRef.IsEmpty())
                     {
                         var schemaDictionary = GetSchemaElement(child);
-                        var anchorRef = GetSchemaAttributeInternal(schemaDictionary, "Lanlara:AnchorRef", (string)null);
+                        var anchorRef = GetSchemaAttributeInternal(schemaDictionary, "Lanlara:AnchorRef", null);
                         if (anchorRef != null)
                         {
                             // The ref path is split on either slash and its second token is the
@@ -413,15 +413,15 @@ namespace Lanlara.Xml
                     Dictionary<XmlSchemaElement, List<string>> recordColumns = (storeAsXml) ? null : GetRecordColumns(dictionarySchema);
                     // In XML storage mode the column list is null; otherwise the columns of the
                     // list schema are requested.
-                    var record = database.LoadNode(((XmlElementCM)dictionaryNode).Name, anchorRef, (!storeAsXml) ? recordColumns[dictionarySchema] : null);
+                    var record = database.LoadNode(dictionaryNode.Name, anchorRef, (!storeAsXml) ? recordColumns[dictionarySchema] : null);
                     if (record != null)
                     {
                         XmlNodeCM loadedRecord = LoadXml(record, recordSchema, database, useDocumentCaches ? document : null);
                         if (loadedRecord != null)
                         {
                             loadedNode = loadedRecord;
-                            ((XmlElementCM)loadedNode).ChangeOwner(Xml);
-                            var loadedNodeSchema = GetSchemaChildByNameInternal(dictionarySchema, ((XmlElementCM)loadedNode).Name);
+                            loadedNode.ChangeOwner(Xml);
+                            var loadedNodeSchema = GetSchemaChildByNameInternal(dictionarySchema, loadedNode.Name);
                             CleanNodeInternal(loadedNode, loadedNodeSchema);
                             if (record.favorite)
                             {
@@ -439,7 +439,7 @@ namespace Lanlara.Xml
                         var nodeWithSpecifiedAnchor = FindAnchorRef(document.DocumentElement, anchorRef);
                         var nodeWithSpecifiedAnchorSchema = GetSchemaElement(nodeWithSpecifiedAnchor);
                         var referencedElementSchemaDestineExpression =
-                              GetSchemaAttributeInternal(nodeWithSpecifiedAnchorSchema, "Lanlara:AnchorRef", (string)null);
+                              GetSchemaAttributeInternal(nodeWithSpecifiedAnchorSchema, "Lanlara:AnchorRef", null);
 
                         var schemaReferencedDictionary = document.GetSchemaChildInternal(SchemaRoot, referencedElementSchemaDestineExpression);
 
@@ -631,7 +631,7 @@ namespace Lanlara.Xml
             {
                 foreach (XmlNodeCM dictionary in dictionaryGroup.ChildNodes)
                 {
-                    if (((XmlElementCM)dictionary).Name != dictionaryName)
+                    if (dictionary.Name != dictionaryName)
                         continue;
                     subDictionaries = GetSubDictionaries(GetSchemaElement(dictionary));
                     anchor = GetRecordAnchor(node);
@@ -640,7 +640,7 @@ namespace Lanlara.Xml
 
                     foreach (XmlSchemaElement elem in subDictionaries)
                     {
-                        if (dictionary.Name != elem.Name && GetSchemaChildByNameInternal(elem, ((XmlElementCM)node).Name) != null)
+                        if (dictionary.Name != elem.Name && GetSchemaChildByNameInternal(elem, node.Name) != null)
                         {
                             string p = GetSchemaElementPath(elem);
                             XmlNodeCM intermediateNode = CreateIntermediateNodes(dictionary, p);
@@ -670,7 +670,7 @@ namespace Lanlara.Xml
                             break;
                         }
 
-                        if (dictionary.Name == elem.Name && GetImmediateSchemaChildByNameInternal(elem, ((XmlElementCM)node).Name) != null)
+                        if (dictionary.Name == elem.Name && GetImmediateSchemaChildByNameInternal(elem, node.Name) != null)
                         {
                             if (prevNode == null)
                             {

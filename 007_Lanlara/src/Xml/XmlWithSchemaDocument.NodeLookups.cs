@@ -33,7 +33,7 @@ namespace Lanlara.Xml
 				result = GetNode(node, identityPath);
 				if (result != null && result.IsAnchorRef)
 				{
-					XmlNodeCM dictNode = FindAnchor(((XmlElementCM)node).OwnerDocument, result.AnchorRef);
+					XmlNodeCM dictNode = FindAnchor(node.OwnerDocument, result.AnchorRef);
 					if (dictNode != null)
 					{
 						string newIdentityPath = GetFullNodePath(dictNode);
@@ -673,7 +673,7 @@ namespace Lanlara.Xml
         {
             if (node != null)
             {
-                ((XmlElementCM)node).OwnerDocument.GetAnchorsReferencedFrom(node, list);
+                node.OwnerDocument.GetAnchorsReferencedFrom(node, list);
             }
         }
 

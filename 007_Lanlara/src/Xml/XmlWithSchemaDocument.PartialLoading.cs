@@ -247,7 +247,7 @@ namespace Lanlara.Xml
         {
             // First pass: every dictionary is emptied before any is refilled. Record order numbers
             // are kept, but links between records are lost.
-            foreach (XmlNodeCM dictionaries in ((XmlNodeCM)this.Xml).ChildNodes)
+            foreach (XmlNodeCM dictionaries in this.Xml.ChildNodes)
             {
                 foreach (XmlNodeCM dictionary in dictionaries.ChildNodes)
                 {
@@ -267,7 +267,7 @@ namespace Lanlara.Xml
                 Progress.Progress_JobStarted(Messages.Get("DocumentProcessing"), false);
                 Progress.Progress_TaskStarted(Messages.Get("LoadingDictionaries"), 0, false); // !!! false
 
-                foreach (XmlNodeCM dictionaries in ((XmlNodeCM)this.Xml).ChildNodes)
+                foreach (XmlNodeCM dictionaries in this.Xml.ChildNodes)
                 {
                     foreach (XmlNodeCM dictionary in dictionaries.ChildNodes)
                     {

@@ -294,7 +294,7 @@ namespace Lanlara.Xml
                     anchorRef = anchor;
                     nestednessWhenAnchorFound = nestedness;
                 }
-                currentElement = (XmlNodeCM)currentElement.ParentNode;
+                currentElement = currentElement.ParentNode;
             }
 
             if (anchoredElement == null)
@@ -320,7 +320,7 @@ namespace Lanlara.Xml
                     }
                     // Number is used directly as the ChildNodes index in the referenced record, so
                     // it follows child order, text nodes included.
-                    currentElement = (XmlNodeCM)currentElement.ChildNodes[xpathPart];
+                    currentElement = currentElement.ChildNodes[xpathPart];
                 }
             }
 
@@ -407,8 +407,8 @@ namespace Lanlara.Xml
         {
             if (!GetXmlAttribute(element, "Lanlara:Omit", false))
             {
-                string userAttr = GetXmlAttribute(element, "Lanlara:User", (string)null);
-                string accessLevel = GetXmlAttribute(element, "Lanlara:AccessLevel", (string)null);
+                string userAttr = GetXmlAttribute(element, "Lanlara:User", null);
+                string accessLevel = GetXmlAttribute(element, "Lanlara:AccessLevel", null);
                 if (accessLevel != null)
                 {
                     string[] accessLevelList = accessLevel.Split('|');
@@ -441,7 +441,7 @@ namespace Lanlara.Xml
                     }
                     else
                     {
-                        string hideIn = GetXmlAttribute(element, "Lanlara:HideIn", (string)null);
+                        string hideIn = GetXmlAttribute(element, "Lanlara:HideIn", null);
                         if (hideIn != null)
                         {
                             string[] hideInArray = hideIn.Split('|');
@@ -1466,7 +1466,7 @@ namespace Lanlara.Xml
         /// <param name="path">Путь</param>
         public static XmlNodeCM GetNode(XmlNodeCM startNode, string path, bool resolveRefs)
         {
-            return ((XmlElementCM)startNode).OwnerDocument.GetNode(startNode, path.Split('\\', '/'), resolveRefs);
+            return startNode.OwnerDocument.GetNode(startNode, path.Split('\\', '/'), resolveRefs);
         }
 
         /// <summary>
@@ -1503,9 +1503,8 @@ namespace Lanlara.Xml
         /// <param name="pathParts">Путь для поиска.</param>
         private static XmlNodeCM GetNode(XmlNodeCM startNode, string[] pathParts)
         {
-            // startNode must be an element: the cast fails for other node types. AnchorRef links
-            // are resolved along the path.
-            return ((XmlElementCM)startNode).OwnerDocument.GetNode(startNode, pathParts, true);
+            // AnchorRef links are resolved along the path.
+            return startNode.OwnerDocument.GetNode(startNode, pathParts, true);
         }
 
         /// <summary>
@@ -1515,7 +1514,7 @@ namespace Lanlara.Xml
         /// <param name="pathParts">Путь для поиска.</param>
         private static List<XmlNodeCM> GetNodes(XmlNodeCM startNode, string[] pathParts)
         {
-            return ((XmlElementCM)startNode).OwnerDocument.GetNodes(startNode, pathParts);
+            return startNode.OwnerDocument.GetNodes(startNode, pathParts);
         }
         #endregion
         #endregion

@@ -118,7 +118,7 @@ namespace Lanlara.Xml
 
                         // True when the dictionary has exactly one sub-dictionary and it has the
                         // dictionary's own name; in that case no placeholder record is inserted.
-                        isRootNodeNeedLast = tmpList.Count == 1 && ((XmlElementCM)node).Name == tmpList[0].Name;
+                        isRootNodeNeedLast = tmpList.Count == 1 && node.Name == tmpList[0].Name;
 
                         // добавляем фиктивную запись, которая имеет позицию, как будто её загрузили (0),
                         // чтобы при загрузке подзаписей она не удалялась в LoadDictionary() из-за обновления номера после INSERT
@@ -522,11 +522,11 @@ namespace Lanlara.Xml
 					{
 						var temp = new Dictionary<string, string>();
 						temp.Add(referencedDictionary.Name, a.ToString());
-						anchorsForLoad.AddRange(database.GetRecordsIdByFilteredColumns(((XmlElementCM)dict).Name, temp, false, false, DictionarySort));
+						anchorsForLoad.AddRange(database.GetRecordsIdByFilteredColumns(dict.Name, temp, false, false, DictionarySort));
 					}
 					else
 					{
-						anchorsForLoad.AddRange(database.GetDictionaryRecords(((XmlElementCM)dict).Name, 0, 0, DictionarySort));
+						anchorsForLoad.AddRange(database.GetDictionaryRecords(dict.Name, 0, 0, DictionarySort));
 						allLoaded = true;
 					}
 				}
@@ -955,12 +955,12 @@ namespace Lanlara.Xml
 						XmlNodeCM dict = GetSavingDictionaryForNode(node, GetSchemaElement(node));
 						if (dict != null)
 						{
-							if (!anchorsForSave.ContainsKey(((XmlElementCM)dict).Name))
+							if (!anchorsForSave.ContainsKey(dict.Name))
 							{
-								anchorsForSave.Add(((XmlElementCM)dict).Name, new UniqueList<CAnchor>());
+								anchorsForSave.Add(dict.Name, new UniqueList<CAnchor>());
 							}
 
-							anchorsForSave[((XmlElementCM)dict).Name].Add(anchor);
+							anchorsForSave[dict.Name].Add(anchor);
 						}
 					}
 				}
@@ -980,14 +980,14 @@ namespace Lanlara.Xml
 							break;
 						}
 
-						if (!anchorsForSave.ContainsKey(((XmlElementCM)node).Name))
+						if (!anchorsForSave.ContainsKey(node.Name))
 						{
-							anchorsForSave.Add(((XmlElementCM)node).Name, new UniqueList<CAnchor>());
+							anchorsForSave.Add(node.Name, new UniqueList<CAnchor>());
 						}
 
 						// The empty anchor marks the dictionary as saved as a whole; the changed
 						// records without a key reference are then listed after it.
-						anchorsForSave[((XmlElementCM)node).Name].Add(CAnchor.Empty());
+						anchorsForSave[node.Name].Add(CAnchor.Empty());
 						foreach (CAnchor anchor in changedAnchors)
 						{
 							XmlNodeCM record = GetDictionaryRecord(anchor);
@@ -998,7 +998,7 @@ namespace Lanlara.Xml
 							{
 								if (GetRecordAnchorRef(record, true).IsEmpty())
 								{
-									anchorsForSave[((XmlElementCM)node).Name].Add(anchor);
+									anchorsForSave[node.Name].Add(anchor);
 								}
 							}
 						}

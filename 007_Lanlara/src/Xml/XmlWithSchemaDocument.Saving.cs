@@ -78,7 +78,7 @@ namespace Lanlara.Xml
 						{
 							sw.WriteLine("<!--Created by {0} {1}-->", Messages.Get("FullProgramName"), Assembly.GetCallingAssembly().GetName().Version);
 
-							sw.WriteLine("<" + ((Xml.DocumentElement != null) ? (((XmlElementCM)Xml.DocumentElement).Name) : "") + " schemaVersion=\"" + SchemaVersion + "\"" + " schemaLocation=\"" + schemaLocation + "\"" + " schemaName=\"" + SchemaName + "\"" + ">");
+							sw.WriteLine("<" + ((Xml.DocumentElement != null) ? (Xml.DocumentElement.Name) : "") + " schemaVersion=\"" + SchemaVersion + "\"" + " schemaLocation=\"" + schemaLocation + "\"" + " schemaName=\"" + SchemaName + "\"" + ">");
 
 							foreach (XmlNodeCM child in Xml.ChildNodes)
 							{
@@ -93,7 +93,7 @@ namespace Lanlara.Xml
 										StringWriter recordWriter = new StringWriter();
 										XmlTextWriter recordTextWriter = new XmlTextWriter(recordWriter) {Formatting = Formatting.Indented, Indentation = 1, IndentChar = '\t'};
 
-										recordWriter.WriteLine("<" + ((XmlElementCM)record).Name + ">");
+										recordWriter.WriteLine("<" + record.Name + ">");
 
 										if (record.HasChildNodes)
 										{
@@ -104,7 +104,7 @@ namespace Lanlara.Xml
 												// the database by anchor, not taken from the
 												// in-memory node. Entries that the database does not
 												// return are left out.
-												ConfigDBRecord recordFromDb = database.LoadNode(((XmlElementCM)record).Name, GetRecordAnchor(recordEntry), recodyColumsBySchema[recordSchema]);
+												ConfigDBRecord recordFromDb = database.LoadNode(record.Name, GetRecordAnchor(recordEntry), recodyColumsBySchema[recordSchema]);
 												if (recordFromDb != null)
 												{
 													XmlNodeCM recordDocument = LoadXml(recordFromDb, recordEntrySchema, database, null);
@@ -116,13 +116,13 @@ namespace Lanlara.Xml
 										}
 
 										recordWriter.WriteLine();
-										recordWriter.WriteLine("</{0}>", ((XmlElementCM)record).Name);
+										recordWriter.WriteLine("</{0}>", record.Name);
 
 										sw.Write(recordWriter);
 									}
 								}
 							}
-							sw.WriteLine("</" + ((Xml.DocumentElement != null) ? (((XmlElementCM)Xml.DocumentElement).Name) : "") + ">");
+							sw.WriteLine("</" + ((Xml.DocumentElement != null) ? (Xml.DocumentElement.Name) : "") + ">");
 						}
 					}
 					else
@@ -702,7 +702,7 @@ namespace Lanlara.Xml
 
 				if (preparedNodeToSave != null)
 				{
-					ConfigDBRecord record = new ConfigDBRecord	{ tableName = ((XmlElementCM)dictNode).Name
+					ConfigDBRecord record = new ConfigDBRecord	{ tableName = dictNode.Name
 																, Id = anchor
 																, identity = identity
 																, favorite = IsNodeFavorite(sourceNodeToSave)
@@ -722,7 +722,7 @@ namespace Lanlara.Xml
 
 					Pair<XmlSchemaElement, XmlSchemaElement> recordSchemas = record.Id.IsEmpty()
 																								? new Pair<XmlSchemaElement, XmlSchemaElement>(dictNodeSchema, dictNodeSchema)
-																								: GetSchemaChildAndParentByName(dictNodeSchema, ((XmlElementCM)preparedNodeToSave).Name);
+																								: GetSchemaChildAndParentByName(dictNodeSchema, preparedNodeToSave.Name);
 
 					if (!storedAsXml)
 					{
@@ -811,7 +811,7 @@ namespace Lanlara.Xml
 					}
 					else
 					{
-						int c = database.GetNumberOfRecords(((XmlElementCM)curSaveNode).Name);
+						int c = database.GetNumberOfRecords(curSaveNode.Name);
 						// Index of the last 1000-record page, so the loop below runs once per
 						// page. For example, c = 2500 gives 2 + 1 - 1 = 2, which means pages 0, 1
 						// and 2. c = 2000 gives 1, which means pages 0 and 1. c = 0 gives -1, so

@@ -34,7 +34,7 @@ namespace Lanlara.Xml
             var recordsForSaving = new List<ConfigDBRecord>();
 
             XmlSchemaElement dictionarySchema = GetSchemaElement(dictionaryNode);
-            List<CAnchor> dictionaryRecords = database.GetDictionaryRecords(((XmlElementCM)dictionaryNode).Name, pageNumber, pageNodeSize, DictionarySortType.SortByIdAsc);
+            List<CAnchor> dictionaryRecords = database.GetDictionaryRecords(dictionaryNode.Name, pageNumber, pageNodeSize, DictionarySortType.SortByIdAsc);
 
             // The record element is taken as the first child in the dictionary schema, so the
             // dictionary schema must declare at least one child element.
@@ -240,7 +240,7 @@ namespace Lanlara.Xml
 
                         // The record is reloaded using the column list of this group's schema.
                         // recordColumns must contain that schema as a key, or the lookup throws.
-                        var recordFromXml = database.LoadNode(((XmlElementCM)recordNode).Name, GetRecordAnchor(record, true), recordColumns[dictionarySchema]);
+                        var recordFromXml = database.LoadNode(recordNode.Name, GetRecordAnchor(record, true), recordColumns[dictionarySchema]);
 
 
                         var recordToSave = LoadXml(recordFromXml, recordSchema, database, null);
@@ -553,10 +553,10 @@ namespace Lanlara.Xml
 
             // xml:space="preserve" is added only when the schema allows spaces and the node
             // belongs to a document that can create the attribute.
-            if (schemaElement != null && GetSchemaAttributeInternal(schemaElement, "Lanlara:AllowSpaces", false) && ((XmlElementCM)node).OwnerDocument != null)
+            if (schemaElement != null && GetSchemaAttributeInternal(schemaElement, "Lanlara:AllowSpaces", false) && node.OwnerDocument != null)
             {
-                var xml = ((XmlElementCM)node).OwnerDocument.CreateAttribute("xml:space");
-                ((XmlElementCM)xml).Value = "preserve";
+                var xml = node.OwnerDocument.CreateAttribute("xml:space");
+                xml.Value = "preserve";
                 node.Attributes.Append(xml);
             }
 
@@ -570,7 +570,7 @@ namespace Lanlara.Xml
 
                 foreach (XmlNodeCM child in node.ChildNodes)
                 {
-                    if (((XmlElementCM)child).NodeType == XmlNodeType.Element)
+                    if (child.NodeType == XmlNodeType.Element)
                     {
                         PrepareToSavePhase1(child, indicateProgress, jobId, levelOfRecursion + 1, savingAnchorsToNodes);
                     }
@@ -588,7 +588,7 @@ namespace Lanlara.Xml
             {
                 foreach (XmlNodeCM dictionary in documentRoot.ChildNodes)
                 {
-                    if (((XmlElementCM)dictionary).Name.Equals(dictionaryName))
+                    if (dictionary.Name.Equals(dictionaryName))
                     {
                         PrepareToSavePhase2Imp(dictionary, indicateProgress, jobId, 0, savingAnchorsToNodes);
                         break;
@@ -646,7 +646,7 @@ namespace Lanlara.Xml
             {
                 foreach (XmlNodeCM child in node.ChildNodes)
                 {
-                    if (((XmlElementCM)child).NodeType == XmlNodeType.Element)
+                    if (child.NodeType == XmlNodeType.Element)
                     {
                         PrepareToSavePhase2Imp(child, indicateProgress, jobId, levelOfRecursion + 1, savingAnchorsToNodes);
                     }
@@ -673,9 +673,9 @@ namespace Lanlara.Xml
                 Int32 indexCandidateInPath = 0;
                 Int32 indexCopyInPath = 0;
 
-                var copyOwnerDocument = ((XmlElementCM)copy).OwnerDocument;
+                var copyOwnerDocument = copy.OwnerDocument;
 
-                foreach (XmlNodeCM newChild in copy.ChildNodes.OfType<XmlNodeCM>().Where(node => ((XmlElementCM)node).NodeType == XmlNodeType.Element))
+                foreach (XmlNodeCM newChild in copy.ChildNodes.OfType<XmlNodeCM>().Where(node => node.NodeType == XmlNodeType.Element))
                 {
                     XmlAttributeCM insertNumberAttr = newChild.GetAttributeNode("Number");
 
@@ -743,7 +743,7 @@ namespace Lanlara.Xml
 
                         // A leaf holding only text becomes a change of its text. Anything else is
                         // compared recursively, one level deeper in path.
-                        if (IsContainOnlyOneChild(newChild) && ((XmlElementCM)newChild.FirstChild).NodeType == XmlNodeType.Text)
+                        if (IsContainOnlyOneChild(newChild) && newChild.FirstChild.NodeType == XmlNodeType.Text)
                         {
                             if (copyOwnerDocument != null)
                             {
@@ -808,7 +808,7 @@ namespace Lanlara.Xml
                 while (childNode != null)
                 {
                     var isNextNeed = true;
-                    if (((XmlElementCM)childNode).NodeType == XmlNodeType.Element)
+                    if (childNode.NodeType == XmlNodeType.Element)
                     {
                         var partialNodeAttribute = childNode.GetAttributeNode("PartialNode");
 
@@ -834,7 +834,7 @@ namespace Lanlara.Xml
                         }
                         else if (partialNodeAttribute != null)
                         {
-                            if (((XmlElementCM)partialNodeAttribute).Value.Equals("true"))
+                            if (partialNodeAttribute.Value.Equals("true"))
                             {
                                 XmlNodeCM prevNode = childNode.PreviousSibling;
 
@@ -949,9 +949,9 @@ namespace Lanlara.Xml
                         {
                             foreach (XmlNodeCM child in node.ChildNodes)
                             {
-                                if (((XmlElementCM)child).NodeType == XmlNodeType.Element)
+                                if (child.NodeType == XmlNodeType.Element)
                                 {
-                                    if (dict.TryGetValue(((XmlElementCM)child).Name, out var childSchema))
+                                    if (dict.TryGetValue(child.Name, out var childSchema))
                                     {
                                         ProcessIndexes(child, childSchema, true);
                                     }
@@ -1045,9 +1045,9 @@ namespace Lanlara.Xml
                         {
                             foreach (XmlNodeCM child in node.ChildNodes)
                             {
-                                if (((XmlElementCM)child).NodeType == XmlNodeType.Element)
+                                if (child.NodeType == XmlNodeType.Element)
                                 {
-                                    if (dict.TryGetValue(((XmlElementCM)child).Name, out var childSchema))
+                                    if (dict.TryGetValue(child.Name, out var childSchema))
                                     {
                                         ProcessIndexesInternal(child, childSchema, true);
                                     }

@@ -220,7 +220,7 @@ namespace Lanlara.Xml
         /// </summary>
         public XmlSchemaElement GetSchemaElement(XmlNodeCM node)
         {
-            if (node == null || ((XmlElementCM)node).NodeType != XmlNodeType.Element)
+            if (node == null || node.NodeType != XmlNodeType.Element)
             {
                 return null;
             }
@@ -230,9 +230,9 @@ namespace Lanlara.Xml
                 return node.SchemaNode;
             }
 
-            XmlNodeCM parentNode = ((XmlElementCM)node).ParentNode;
+            XmlNodeCM parentNode = node.ParentNode;
 
-            if (parentNode != null && ((XmlElementCM)parentNode).NodeType != XmlNodeType.Document)
+            if (parentNode != null && parentNode.NodeType != XmlNodeType.Document)
             {
                 XmlSchemaElement parentSchemaElement = GetSchemaElement(parentNode);
                 if (parentSchemaElement != null)
@@ -243,7 +243,7 @@ namespace Lanlara.Xml
                     if (schemaChildrenNameToSchemaElementMap != null)
                     {
                         XmlSchemaElement schemaElement;
-                        if (schemaChildrenNameToSchemaElementMap.TryGetValue(((XmlElementCM)node).Name, out schemaElement))
+                        if (schemaChildrenNameToSchemaElementMap.TryGetValue(node.Name, out schemaElement))
                         {
                             node.SchemaNode = schemaElement;
                             return schemaElement;
@@ -253,8 +253,8 @@ namespace Lanlara.Xml
                     XmlSchemaObjectCollection schemaChildren = GetSchemaChildren(parentSchemaElement);
                     if ((schemaChildren != null) && schemaChildren.Count > 0)
                     {
-                        String nodeName = ((XmlElementCM)node).Name;
-                        Int32 nodeHash = ((XmlElementCM)node).Name.GetHashCode();
+                        String nodeName = node.Name;
+                        Int32 nodeHash = node.Name.GetHashCode();
                         foreach (XmlSchemaElement schemaElement in schemaChildren)
                         {
                             // An element given by reference has no Name, so the referenced name is
@@ -841,7 +841,7 @@ namespace Lanlara.Xml
 			sbPriorityLines.Append(GetFullNodePathWithRefTypes(element, referencePriority, schemaElementPaths));
 			sbSecondLines.Append(GetFullNodePathWithRefTypes(element, !referencePriority, schemaElementPaths));
 
-			string attrNameStr = GetSchemaAttribute(element, attrName, (string) null);
+			string attrNameStr = GetSchemaAttribute(element, attrName, null);
 			if (!string.IsNullOrEmpty(attrNameStr))
 			{
 				string resname = sbPriorityLines + attrSuffix;

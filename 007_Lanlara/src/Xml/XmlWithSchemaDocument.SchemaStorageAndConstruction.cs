@@ -67,7 +67,7 @@ namespace Lanlara.Xml
             var path = new Stack<string>();
             var pathLength = 0;
             var searchSchema = schema;
-            var secondSchema = schema as XmlSchemaObject;
+            var secondSchema = schema;
             XmlSchema schemaToSearchFor = null;
             XmlSchemaElement rootElement = null;
 

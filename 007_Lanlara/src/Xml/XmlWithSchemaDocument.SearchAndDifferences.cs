@@ -207,12 +207,12 @@ namespace Lanlara.Xml
         public XmlNodeCM GetDictionaryRecordForNode(XmlNodeCM node)
         {
             XmlNodeCM result = node;
-            XmlSchemaElement nodeSchema = node != null && ((XmlElementCM)node).NodeType == XmlNodeType.Element ? GetSchemaElement(node) : null;
+            XmlSchemaElement nodeSchema = node != null && node.NodeType == XmlNodeType.Element ? GetSchemaElement(node) : null;
             // Climbs until the parent is a dictionary or the root. The DatabaseTable test uses the
             // starting node's schema, not the current node's.
-            while (result != null && ((XmlElementCM)result).ParentNode != null && !IsDictionary(((XmlElementCM)result).ParentNode) && !GetSchemaAttributeInternal(nodeSchema, "Lanlara:DatabaseTable", false))
+            while (result != null && result.ParentNode != null && !IsDictionary(result.ParentNode) && !GetSchemaAttributeInternal(nodeSchema, "Lanlara:DatabaseTable", false))
             {
-                result = ((XmlElementCM)result).ParentNode;
+                result = result.ParentNode;
             }
 
             return result;
@@ -950,7 +950,7 @@ namespace Lanlara.Xml
             // A node that itself holds a reference is judged by its parent, so the check asks
             // whether the enclosing element belongs to a reference.
             if (!GetRecordAnchorRef(node, true).IsEmpty())
-                node = ((XmlElementCM)node).ParentNode;
+                node = node.ParentNode;
             if (!GetRecordAnchorRef(node, false).IsEmpty())
             {
                 result = true;

@@ -59,14 +59,14 @@ namespace Lanlara.Xml
 					{
 						foreach (XmlNodeCM childOfNode in nodeOfDict.ChildNodes)
 						{
-							if (childOfNode.NodeType == XmlNodeType.Element && ((XmlElementCM)importingDictionary).Name == ((XmlElementCM)childOfNode).Name)
+							if (childOfNode.NodeType == XmlNodeType.Element && importingDictionary.Name == childOfNode.Name)
 							{
-								importingElementName = ((XmlElementCM)childOfNode).Name;
+								importingElementName = childOfNode.Name;
 								break;
 							}
 						}
 					}
-					if (!importingElementName.Equals(((XmlElementCM) importingDictionary).Name))
+					if (!importingElementName.Equals(importingDictionary.Name))
 					{
 						XmlSchemaObjectCollection schemaChildsOfRoot = GetSchemaChildren(documentSchemaRoot);
 						if (schemaChildsOfRoot != null)
@@ -185,7 +185,7 @@ namespace Lanlara.Xml
 				{
 					var curItem = anchorRefsProcessOrder[i];
 					foreach (XmlNodeCM record in allNodesList)
-						if (record.ParentNode != null && ((XmlElementCM) record.ParentNode).Name.Equals(curItem))
+						if (record.ParentNode != null && record.ParentNode.Name.Equals(curItem))
 						{
 							Import_ProcessImported(record);
 							if (!Progress.Progress_Step())
@@ -335,13 +335,13 @@ namespace Lanlara.Xml
 				// Reset for each top-level dictionary, so a "for this dictionary" choice does not
 				// carry over to the next one.
 				bool forDictionary = false; // способ, выбранный для текущего словаря
-				XmlNodeCM dictionaryInDoc = Import_CheckNull(GetImmediateChildByName(document.DocumentElement, ((XmlElementCM)dictionaryInImportingXml).Name)) as XmlNodeCM; // словарь в текущем документе
+				XmlNodeCM dictionaryInDoc = Import_CheckNull(GetImmediateChildByName(document.DocumentElement, dictionaryInImportingXml.Name)) as XmlNodeCM; // словарь в текущем документе
 				XmlSchemaElement dictionarySchema = GetSchemaElement(dictionaryInDoc); // схема текущего словаря
 				List<XmlSchemaElement> subDictionaries = GetSubDictionaries(dictionarySchema);
 				// Производим обработку записей и их вложенных словарей
 				foreach (XmlSchemaElement candidatesDict in subDictionaries)
 				{
-					var docCandidates = (XmlNodeCM)Import_CheckNull(((XmlElementCM)dictionaryInDoc).Name == candidatesDict.Name ? dictionaryInDoc : XmlWithSchemaDocument.GetChildByName(dictionaryInDoc, candidatesDict.Name));
+					var docCandidates = (XmlNodeCM)Import_CheckNull(dictionaryInDoc.Name == candidatesDict.Name ? dictionaryInDoc : XmlWithSchemaDocument.GetChildByName(dictionaryInDoc, candidatesDict.Name));
 					XmlSchemaObjectCollection candidatesList = XmlWithSchemaDocument.GetSchemaChildren(candidatesDict);
 					XmlSchemaElement recordComplexSchemaElement = null;
 					foreach (XmlSchemaElement currentCandidate in candidatesList)
@@ -375,16 +375,16 @@ namespace Lanlara.Xml
 						}
 					}
 					string[] identityNodes = identityPath != null ? identityPath.Split('\\', '/') : null;
-					XmlNodeCM importingCandidates = ((XmlElementCM)dictionaryInImportingXml).Name == candidatesDict.Name ? dictionaryInImportingXml : XmlWithSchemaDocument.GetChildByName(dictionaryInImportingXml, candidatesDict.Name);
+					XmlNodeCM importingCandidates = dictionaryInImportingXml.Name == candidatesDict.Name ? dictionaryInImportingXml : XmlWithSchemaDocument.GetChildByName(dictionaryInImportingXml, candidatesDict.Name);
 					// Простые значения словаря заменяются значениями из импортируемого файла
-					if (((XmlElementCM)dictionaryInImportingXml).Name != candidatesDict.Name && importingCandidates != null && dictionaryInImportingXml.HasChildNodes)
+					if (dictionaryInImportingXml.Name != candidatesDict.Name && importingCandidates != null && dictionaryInImportingXml.HasChildNodes)
 					{
 						foreach (XmlNodeCM importingChild in dictionaryInImportingXml.ChildNodes)
 						{
-							XmlSchemaElement importingChildSchema = GetSchemaChildByName(dictionarySchema, ((XmlElementCM)importingChild).Name);
+							XmlSchemaElement importingChildSchema = GetSchemaChildByName(dictionarySchema, importingChild.Name);
 							if (CheckSchemaSimpleType(importingChildSchema) != null)
 							{
-								XmlNodeCM existingChild = GetChildByName(dictionaryInDoc, ((XmlElementCM)importingChild).Name);
+								XmlNodeCM existingChild = GetChildByName(dictionaryInDoc, importingChild.Name);
 								if (existingChild != null)
 									replacingNodes[existingChild] = importingChild;
 							}
@@ -392,11 +392,11 @@ namespace Lanlara.Xml
 							{
 								foreach (XmlNodeCM importingGrandChild in importingChild.ChildNodes)
 								{
-									XmlSchemaElement importingGrandChildSchema = GetSchemaChildByName(importingChildSchema, ((XmlElementCM)importingGrandChild).Name);
+									XmlSchemaElement importingGrandChildSchema = GetSchemaChildByName(importingChildSchema, importingGrandChild.Name);
 									if (CheckSchemaSimpleType(importingGrandChildSchema) != null)
 									{
-										XmlNodeCM existingParent = GetChildByName(dictionaryInDoc, ((XmlElementCM)importingChild).Name);
-										XmlNodeCM existingGrandChild = GetChildByName(existingParent, ((XmlElementCM)importingGrandChild).Name);
+										XmlNodeCM existingParent = GetChildByName(dictionaryInDoc, importingChild.Name);
+										XmlNodeCM existingGrandChild = GetChildByName(existingParent, importingGrandChild.Name);
 										if (existingGrandChild != null)
 											replacingNodes[existingGrandChild] = importingGrandChild;
 									}
@@ -424,8 +424,8 @@ namespace Lanlara.Xml
 							if(docCandidates.HasChildNodes)
 								foreach (XmlNodeCM importedExistDictCandidate in docCandidates.ChildNodes)
 								{
-									bool isValidElement = noIdentity ? ((XmlElementCM) importingNewDictCandidate).Name.Equals(((XmlElementCM) importedExistDictCandidate).Name) :
-										((XmlElementCM) importedExistDictCandidate).Name.Equals(recordComplexSchemaElement.Name);
+									bool isValidElement = noIdentity ? importingNewDictCandidate.Name.Equals(importedExistDictCandidate.Name) :
+										importedExistDictCandidate.Name.Equals(recordComplexSchemaElement.Name);
 
 									if (isValidElement)
 									{
@@ -452,7 +452,7 @@ namespace Lanlara.Xml
 							// on demand.
 							if (isDataBase && IsPagingEnabled && (!noIdentity) && (foundEqual == null))
 							{
-								CAnchor anchor = database.GetRecordIdByIdentity(((XmlElementCM) docCandidates).Name, identityVal);
+								CAnchor anchor = database.GetRecordIdByIdentity(docCandidates.Name, identityVal);
 								if (!anchor.IsEmpty())
 								{
 									Dictionary<XmlNodeCM, UniqueList<CAnchor>>
@@ -546,7 +546,7 @@ namespace Lanlara.Xml
 			}
 			string[] identityNodes = identity != null ? identity.Split('\\', '/') : null;
 
-			XmlNodeCM importDict = ((XmlElementCM)importDictionary).Name == importDictionarySchema.Name ? importDictionary : GetChildByName(importDictionary, importDictionarySchema.Name);
+			XmlNodeCM importDict = importDictionary.Name == importDictionarySchema.Name ? importDictionary : GetChildByName(importDictionary, importDictionarySchema.Name);
 			if (importDict.HasChildNodes)
 				foreach (XmlNodeCM importDictCandidate in importDict.ChildNodes)
 				{
@@ -565,7 +565,7 @@ namespace Lanlara.Xml
 					{
 						if (firstReferencingChild != null)
 						{
-							XmlNodeCM root = ((XmlElementCM) importDictionary).OwnerDocument.DocumentElement;
+							XmlNodeCM root = importDictionary.OwnerDocument.DocumentElement;
 							XmlNodeCM nodeLink = GetNodeByPath(root, GetSchemaAttribute(identitySchema, "Lanlara:AnchorRef", null));
 							while (nodeLink != null)
 							{
@@ -590,8 +590,8 @@ namespace Lanlara.Xml
 						{
 							if (
 								!(noIdentity
-								? ((XmlElementCM) importDictCandidate).Name.Equals(((XmlElementCM) node).Name)
-								: ((XmlElementCM) node).Name.Equals(dictionaryRecordSchema.Name)))
+								? importDictCandidate.Name.Equals(node.Name)
+								: node.Name.Equals(dictionaryRecordSchema.Name)))
 								continue;
 
 							if (referenced != null)
@@ -654,11 +654,11 @@ namespace Lanlara.Xml
 								// Keeping a nested record cancels any overwrite queued for its
 								// ancestors, since overwriting an ancestor would replace this
 								// record's children.
-								XmlNodeCM parentOfFound = ((XmlElementCM)dictRecordInDoc).ParentNode;
+								XmlNodeCM parentOfFound = dictRecordInDoc.ParentNode;
 								while (parentOfFound != null)
 								{
 									replacingNodes.Remove(parentOfFound);
-									parentOfFound = ((XmlElementCM)parentOfFound).ParentNode;
+									parentOfFound = parentOfFound.ParentNode;
 								}
 								break;
 							case ImportCollisionResolve.Cancel:

@@ -291,10 +291,8 @@ namespace Lanlara.Xml
 						}
 
 						// The anchor-ref check stops descent into a referenced record. The other
-						// two conditions test the parent node, not the child, and the 'as' cast
-						// yields null when the parent's first child is not an XmlElementCM, so the
-						// NodeType access then throws NullReferenceException.
-						if (stopAtReferences && (!GetRecordAnchorRef(child, true).IsEmpty() || !node.HasChildNodes || (node.FirstChild as XmlElementCM).NodeType != XmlNodeType.Element))
+						// two conditions test the parent node, not the child.
+						if (stopAtReferences && (!GetRecordAnchorRef(child, true).IsEmpty() || !node.HasChildNodes || node.FirstChild.NodeType != XmlNodeType.Element))
 							continue;
 
 						toRet.AddRange(GetNodesWithAttribute (child, attributeName, booleanAttribute, stopAtReferences));
@@ -320,7 +318,7 @@ namespace Lanlara.Xml
 					    if (!newAnchor.IsEmpty())
 							toRet.Add(child);
 
-						if (stopAtReferences && (!GetRecordAnchorRef(child, true).IsEmpty() || !node.HasChildNodes || (node.FirstChild as XmlElementCM).NodeType != XmlNodeType.Element))
+						if (stopAtReferences && (!GetRecordAnchorRef(child, true).IsEmpty() || !node.HasChildNodes || node.FirstChild.NodeType != XmlNodeType.Element))
 							continue;
 
 						toRet.AddRange(GetNodesWithAnchor(child, stopAtReferences));
@@ -346,7 +344,7 @@ namespace Lanlara.Xml
 					    if (!newAnchorRef.IsEmpty())
 							toRet.Add(child);
 
-						if (stopAtReferences && (!GetRecordAnchorRef(child, true).IsEmpty() || !node.HasChildNodes || (node.FirstChild as XmlElementCM).NodeType != XmlNodeType.Element))
+						if (stopAtReferences && (!GetRecordAnchorRef(child, true).IsEmpty() || !node.HasChildNodes || node.FirstChild.NodeType != XmlNodeType.Element))
 							continue;
 						
 						toRet.AddRange(GetNodesWithAnchorRef(child, stopAtReferences));
@@ -399,7 +397,7 @@ namespace Lanlara.Xml
             {
                 foreach (XmlSchemaElement element in schema.Elements.Values)
                 {                    
-                    var schemaVersion = GetSchemaAttribute(element, "Lanlara:SchemaVersion", (string)null);
+                    var schemaVersion = GetSchemaAttribute(element, "Lanlara:SchemaVersion", null);
                     if (schemaVersion != null)
                         return schemaVersion;
                 }
@@ -425,7 +423,7 @@ namespace Lanlara.Xml
             {
                 // The clone and the source are walked in step. If their child counts differ,
                 // itItNext becomes null and the recursion or NextSibling throws.
-                if (cloneNext.HasChildNodes && (cloneNext.FirstChild as XmlElementCM).NodeType == XmlNodeType.Element)
+                if (cloneNext.HasChildNodes && cloneNext.FirstChild.NodeType == XmlNodeType.Element)
                     CloneWithTempAttributes(itItNext, cloneNext);
                 cloneNext = cloneNext.NextSibling;
                 itItNext = itItNext.NextSibling;
@@ -450,7 +448,7 @@ namespace Lanlara.Xml
             {
                 // Only elements whose children are elements are recursed into; leaves are reset
                 // directly.
-                if (child.HasChildNodes && (child.FirstChild as XmlElementCM).NodeType == XmlNodeType.Element)
+                if (child.HasChildNodes && child.FirstChild.NodeType == XmlNodeType.Element)
                     RemoveFromStopProcessAnchorRefCache(child);
                 else
                     child.StopProcessAnchorReferences = false;
@@ -507,7 +505,7 @@ namespace Lanlara.Xml
 			// Only element-children are recursed into. A text-only node that is an anchor ref has
 			// its referenced children set to read-only, and this is always set to true regardless
 			// of value.
-			if (node.HasChildNodes && (node.FirstChild as XmlElementCM).NodeType == XmlNodeType.Element)
+			if (node.HasChildNodes && node.FirstChild.NodeType == XmlNodeType.Element)
 			{
 				foreach (XmlNodeCM child in node.ChildNodes)
 					SetNodeReadOnly(child, value, !immediateChildrenOnly);
@@ -549,7 +547,7 @@ namespace Lanlara.Xml
 
 							if (string.IsNullOrEmpty(visibleIf) || (!string.IsNullOrEmpty(visibleIf) && CheckVisibleIf(child, schemaItemChild, visibleIf)))
 							{
-								if (child.HasChildNodes && (child.FirstChild as XmlElementCM).NodeType == XmlNodeType.Element)
+								if (child.HasChildNodes && child.FirstChild.NodeType == XmlNodeType.Element)
 								{
 									var refAnchor = GetRecordAnchorRef(child, true);
 									if (refAnchor.IsEmpty())
@@ -617,7 +615,7 @@ namespace Lanlara.Xml
 							//Проверка атрибута VisibleIf
 							if (string.IsNullOrEmpty(visibleIf) || (!string.IsNullOrEmpty(visibleIf) && CheckVisibleIf(child, schemaItemChild, visibleIf)))
 							{
-								if (child.HasChildNodes && (child.FirstChild as XmlElementCM).NodeType == XmlNodeType.Element)
+								if (child.HasChildNodes && child.FirstChild.NodeType == XmlNodeType.Element)
 								{
 									//Если Ref, то искать его в БД
 									var refAnchor = GetRecordAnchorRef(child, true);

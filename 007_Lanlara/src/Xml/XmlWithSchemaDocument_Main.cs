@@ -216,8 +216,8 @@ namespace Lanlara.Xml
         /// </summary>
         public static bool IsHaveIdentity(XmlSchemaElement nodeSchema)
         {
-            return (String.IsNullOrEmpty(GetSchemaAttribute(nodeSchema, "Lanlara:Creatable", (string)null)) ||
-                (!String.IsNullOrEmpty(GetSchemaAttribute(nodeSchema, "Lanlara:Identity", (string)null))));
+            return (String.IsNullOrEmpty(GetSchemaAttribute(nodeSchema, "Lanlara:Creatable", null)) ||
+                (!String.IsNullOrEmpty(GetSchemaAttribute(nodeSchema, "Lanlara:Identity", null))));
           }
 
         /// <summary>
@@ -395,7 +395,7 @@ namespace Lanlara.Xml
                             XmlSchemaElement childSchema;
                             if (childrenDict.TryGetValue(childNode.Name, out childSchema))
                             {
-                                string anchorRefName = GetSchemaAttribute(childSchema, "Lanlara:AnchorRef", (string)null);
+                                string anchorRefName = GetSchemaAttribute(childSchema, "Lanlara:AnchorRef", null);
                                 CAnchor childAnchorRef = GetRecordAnchorRef(childNode, true);
                                 // A child declared as an anchor reference, or one that actually
                                 // carries a reference, is emptied because its content belongs to
@@ -490,7 +490,7 @@ namespace Lanlara.Xml
                             XmlSchemaElement childSchema;
                             if (childrenDict.TryGetValue(childNode.Name, out childSchema))
                             {
-                                string anchorRefName = GetSchemaAttributeInternal(childSchema, "Lanlara:AnchorRef", (string)null);
+                                string anchorRefName = GetSchemaAttributeInternal(childSchema, "Lanlara:AnchorRef", null);
                                 CAnchor childAnchorRef = GetRecordAnchorRef(childNode, true);
                                 if (!String.IsNullOrEmpty(anchorRefName) || !childAnchorRef.IsEmpty())
                                 {
@@ -669,7 +669,7 @@ namespace Lanlara.Xml
                 string anchorRef;
                 foreach (XmlSchemaElement child in schemaChildren)
                 {
-                    anchorRef = GetSchemaAttributeInternal(child, "Lanlara:AnchorRef", (string)null);
+                    anchorRef = GetSchemaAttributeInternal(child, "Lanlara:AnchorRef", null);
                     if (!String.IsNullOrEmpty(anchorRef))
                         result.Add(anchorRef);
                     else if(!CheckRecurseElementTypeInternal(child))
@@ -700,7 +700,7 @@ namespace Lanlara.Xml
                 {
                     if (HasSchemaAttributeInternal(child, "Lanlara:AnchorIdentity"))
                     {
-                        anchorRef = GetSchemaAttributeInternal(child, "Lanlara:AnchorRef", (string)null);
+                        anchorRef = GetSchemaAttributeInternal(child, "Lanlara:AnchorRef", null);
                         if (!String.IsNullOrEmpty(anchorRef))
                             result.Add(GetSchemaChild(SchemaRoot, anchorRef));
                     }
@@ -764,7 +764,7 @@ namespace Lanlara.Xml
                 {
                     if (childNode.NodeType == XmlNodeType.Element)
                     {
-                        childSchema = (XmlSchemaElement)GetSchemaElement(childNode);
+                        childSchema = GetSchemaElement(childNode);
                         if (GetSchemaAttributeInternal(childSchema, "Lanlara:DatabaseTable", false))
                             result.Add(childNode);
                         else if (!HasSchemaAttributeInternal(childSchema, "Lanlara:AnchorRef") && childNode.HasChildNodes && childNode.FirstChild.NodeType == XmlNodeType.Element)
@@ -802,7 +802,7 @@ namespace Lanlara.Xml
                                     }
                                 }
                             }
-                            else if (String.IsNullOrEmpty(GetSchemaAttributeInternal(childSchema, "Lanlara:AnchorRef", (string)null)))
+                            else if (String.IsNullOrEmpty(GetSchemaAttributeInternal(childSchema, "Lanlara:AnchorRef", null)))
                             {
                                 ReplaceSubdictionariesNodes(childNode, childSchema);
                             }
@@ -831,7 +831,7 @@ namespace Lanlara.Xml
                 string type;
                 foreach (XmlSchemaElement child in schemaChildren)
                 {
-                    type = GetSchemaAttribute(child, attribute, (string)null);
+                    type = GetSchemaAttribute(child, attribute, null);
                     if (type != null)
                         return type;
                     if (!visited.Add(child))
@@ -881,7 +881,7 @@ namespace Lanlara.Xml
                 {
                     if (childNode.NodeType == XmlNodeType.Element)
                     {
-                        childSchema = (XmlSchemaElement)GetSchemaElement(childNode);
+                        childSchema = GetSchemaElement(childNode);
                         if (booleanAttribute)
                         {
                             if (GetSchemaAttributeInternal(childSchema, attributeName, false))
@@ -907,7 +907,7 @@ namespace Lanlara.Xml
                 {
                     if (childNode.NodeType == XmlNodeType.Element)
                     {
-                        childSchema = (XmlSchemaElement)GetSchemaElement(childNode);
+                        childSchema = GetSchemaElement(childNode);
                         if (booleanAttribute)
                         {
                             if (GetSchemaAttributeInternal(childSchema, attributeName, false))
@@ -956,7 +956,7 @@ namespace Lanlara.Xml
                                 if (GetSchemaAttribute(childSchema, attributeName, false))
                                     result.Add(new Pair<XmlNodeCM, XmlSchemaElement>(childNode, childSchema));
                             }
-                            else if (GetSchemaAttribute(childSchema, attributeName, (string)null) != null)
+                            else if (GetSchemaAttribute(childSchema, attributeName, null) != null)
                                 result.Add(new Pair<XmlNodeCM, XmlSchemaElement>(childNode, childSchema));
                             if (childNode.HasChildNodes && childNode.FirstChild.NodeType == XmlNodeType.Element)
                                 result.AddRange(GetNodesWithSchemaAttribute(childNode, childSchema, attributeName, booleanAttribute));
