@@ -230,8 +230,7 @@ namespace Lanlara.Xml
 			if(LicenseManager.UsageMode != LicenseUsageMode.Designtime)
 			{
 				label1.Text = Messages.Get("NodePage");
-				string temp = String.Format("{0} '{1}'", Messages.Get("FilterBy"), filterBy[filterByIndex]);
-				filterTextBox.Prompt = temp;
+				filterTextBox.Prompt = String.Format("{0} '{1}'", Messages.Get("FilterBy"), filterBy[filterByIndex]);
 			}
 		}
 
@@ -340,8 +339,7 @@ namespace Lanlara.Xml
 
 		private void filterTextBox_MouseEnter(object sender, EventArgs e)
 		{
-			string temp = String.Format(Messages.Get("FilterNodePageTooltip"), filterBy[filterByIndex]);
-			tooltip.Content.Text = temp;
+			tooltip.Content.Text = String.Format(Messages.Get("FilterNodePageTooltip"), filterBy[filterByIndex]);
 			tooltip.SetTooltip(filterTextBox);
 		}
 
@@ -683,8 +681,7 @@ namespace Lanlara.Xml
 					filterByIndex = value;
 					if (LicenseManager.UsageMode != LicenseUsageMode.Designtime)
 					{
-						string temp = String.Format("{0} '{1}'", Messages.Get("FilterBy"), filterBy[filterByIndex]);
-						filterTextBox.Prompt = temp;
+						filterTextBox.Prompt = String.Format("{0} '{1}'", Messages.Get("FilterBy"), filterBy[filterByIndex]);
 					}
 				}
 			}

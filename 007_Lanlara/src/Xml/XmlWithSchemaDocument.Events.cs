@@ -242,8 +242,7 @@ namespace Lanlara.Xml
                                         if (node != null && node.ParentNode != null &&
                                             node.ParentNode.Name == rootChild.LocalName)
                                         {
-                                            XPathNavigator enumerator = node.CreateNavigator();
-                                            xmlWriter.WriteNode(enumerator, false);
+                                            xmlWriter.WriteNode(node.CreateNavigator(), false);
                                             // After Remove the next item shifts into index i, so i
                                             // is stepped back to avoid skipping it.
                                             changedAnchors.Remove(changedAnchors[i]);

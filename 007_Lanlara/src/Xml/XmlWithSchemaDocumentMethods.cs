@@ -432,9 +432,7 @@ namespace Lanlara.Xml
 
         public XmlNodeCM CloneNodeWithTempAttributes(XmlNodeCM nodeToClone)
         {
-            var clone = nodeToClone.Clone();
-
-            return clone;
+            return nodeToClone.Clone();
         }
 
         private void RemoveFromTempAttributesCache(XmlNodeCM node, bool applyToChildren)
