@@ -350,10 +350,10 @@ namespace Lanlara.Xml
 			{
 				Log.Write(ex);
 
-				// A ConfigManagerException with Id 20000 is reported as a duplicate record and
+				// A ConfigManagerException with Id DatabaseDuplicateError is reported as a duplicate record and
 				// carries the original message to the caller. All other failures become a generic
 				// Error.
-				if (ex.Id == 20000)
+				if (ex.Id == (int)ConfigManagerExceptionIDs.DatabaseDuplicateError)
 				{
 					res.Error = SaveErrorEnum.ErrorDuplicateRecord;
 					res.Message = ex.OriginalMessage;
@@ -609,7 +609,7 @@ namespace Lanlara.Xml
 			{
 				Log.Write(ex);
 
-				if (ex.Id == 20000)
+				if (ex.Id == (int)ConfigManagerExceptionIDs.DatabaseDuplicateError)
 				{
 					res.Error = SaveErrorEnum.ErrorDuplicateRecord;
 					res.Message = ex.OriginalMessage;
