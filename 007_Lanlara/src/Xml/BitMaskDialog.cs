@@ -109,7 +109,7 @@ namespace Lanlara.Xml
                         {
                             String[] bits = new String[8];
                             bool[] readOnly = new bool[8];
-                            String[] def2 = new String[8];
+                            String[] defaultValues = new String[8];
                             // имя байта
                             String byteName = null;
                             foreach (XmlNode node in def.ChildNodes)
@@ -126,7 +126,7 @@ namespace Lanlara.Xml
                                     int nodeIndex = node.Name[3] - '0';
                                     bits[nodeIndex] = XmlWithSchemaDocument.GetNodeUINameWithReplacedResource(node.InnerText);
                                     readOnly[nodeIndex] = XmlWithSchemaDocument.GetXmlAttribute(node, "readonly", false);
-                                    def2[nodeIndex] = XmlWithSchemaDocument.GetXmlAttribute(node, "default", null);
+                                    defaultValues[nodeIndex] = XmlWithSchemaDocument.GetXmlAttribute(node, "default", null);
                                 }
                             }
 
@@ -156,7 +156,7 @@ namespace Lanlara.Xml
                                 checkBox.CheckedChanged += new EventHandler(box_CheckedChanged);
                                 // The "default" attribute of the bit, applied when the value is
                                 // parsed from the text box.
-                                checkBox.Tag = def2[i];
+                                checkBox.Tag = defaultValues[i];
                                 if (bits[i] == null)
                                 {
                                     checkBox.Enabled = false;

@@ -260,9 +260,9 @@ namespace Lanlara.Xml
 					// dictionary node and taken out of the list, so only real records go on below.
 					if (currentConfigDBRecord != null && currentConfigDBRecord.Id.IsEmpty())
 					{
-						XmlNodeCM thischild2 = CreateNodeFromXml(currentConfigDBRecord, loadIdentityOnly, ((!storeAsXml) ? node : newNodeSchema));
-						if (thischild2 != null 
-							&& !LoadDictionaryConstructNode(thischild2, nodeDictionary, children, storeAsXml))
+						XmlNodeCM headerNode = CreateNodeFromXml(currentConfigDBRecord, loadIdentityOnly, ((!storeAsXml) ? node : newNodeSchema));
+						if (headerNode != null 
+							&& !LoadDictionaryConstructNode(headerNode, nodeDictionary, children, storeAsXml))
 							break;
 						// The index is stepped back after RemoveAt so the next record is not
 						// skipped.

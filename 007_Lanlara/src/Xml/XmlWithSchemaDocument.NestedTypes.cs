@@ -262,14 +262,14 @@ namespace Lanlara.Xml
 					this.refsToAnchorCount += current.Value.Count;
 				}
 				this.linksToNodeCount = 0;
-				foreach (KeyValuePair<XmlSchemaElement, HashSet<XmlNodeCM>> current2 in this.document.linksToNode)
+				foreach (KeyValuePair<XmlSchemaElement, HashSet<XmlNodeCM>> schemaLinks in this.document.linksToNode)
 				{
-					this.linksToNodeCount += current2.Value.Count;
+					this.linksToNodeCount += schemaLinks.Value.Count;
 				}
 				this.createdByAnchorIdentityCount = 0;
-				foreach (KeyValuePair<CAnchor, UniqueList<CAnchor>> current3 in this.document.createdByAnchorIdentityAnchor)
+				foreach (KeyValuePair<CAnchor, UniqueList<CAnchor>> createdAnchors in this.document.createdByAnchorIdentityAnchor)
 				{
-					this.createdByAnchorIdentityCount += current3.Value.Count;
+					this.createdByAnchorIdentityCount += createdAnchors.Value.Count;
 				}
 				this.schemaToAttributesTotal = this.document.document.GetSchemaToAttributesCount().Second;
 				this.schemaToChildrenTotal = this.document.document.GetSchemaToChildrenCount().Second;
@@ -347,12 +347,12 @@ namespace Lanlara.Xml
 				}
 				else
 				{
-					int num = 0;
+					int index = 0;
 					foreach (ConfigDBRecord current in this.records)
 					{
 						// The sequential path passes the same zero-based positions that
 						// Parallel.ForEach supplies, so both paths fill the same keys.
-						this.LoadXmlInternal(current, null, num++);
+						this.LoadXmlInternal(current, null, index++);
 					}
 				}
 				// Keys run 0..n-1 with one entry per record, null included, so reading by index
