@@ -796,7 +796,6 @@ namespace Lanlara.Xml
                         SetNodeChildrenReadOnly(reference, true, false);
                     }
 
-                    // FIXED CONTROLS DISAPEARING
                     if(schemaElement!=null)
                     {
                         // A placeholder that gets a real target stops being a placeholder.
