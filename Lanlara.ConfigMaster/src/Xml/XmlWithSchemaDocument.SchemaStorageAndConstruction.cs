@@ -29,21 +29,21 @@ namespace Lanlara.Xml
             hashInsert = strInsert.GetHashCode();
             hashChange = strChange.GetHashCode();
             hashRemove = strRemove.GetHashCode();
-            cleanAttrs1 = new HashSet<string>();
-            cleanAttrs1.Add("FavoriteNode");
-            cleanAttrs1.Add("PartialNode");
+            nodeOnlyCleanAttrs = new HashSet<string>();
+            nodeOnlyCleanAttrs.Add("FavoriteNode");
+            nodeOnlyCleanAttrs.Add("PartialNode");
 
-            cleanAttrs2 = new HashSet<string>();
-            cleanAttrs2.Add("StopProcessAnchorReferences");
-            cleanAttrs2.Add("TempAnchor");
-            cleanAttrs2.Add("EnumAsIndex");
-            cleanAttrs2.Add("EnumAsName");
-            cleanAttrs2.Add("RemoveAfterProcessing");
-            cleanAttrs2.Add("NoItemNode");
-            cleanAttrs2.Add(SchemeAttributes.GetShortName("Lanlara:ReadOnly"));
-            cleanAttrs2.Add("Number");
+            subtreeCleanAttrs = new HashSet<string>();
+            subtreeCleanAttrs.Add("StopProcessAnchorReferences");
+            subtreeCleanAttrs.Add("TempAnchor");
+            subtreeCleanAttrs.Add("EnumAsIndex");
+            subtreeCleanAttrs.Add("EnumAsName");
+            subtreeCleanAttrs.Add("RemoveAfterProcessing");
+            subtreeCleanAttrs.Add("NoItemNode");
+            subtreeCleanAttrs.Add(SchemeAttributes.GetShortName("Lanlara:ReadOnly"));
+            subtreeCleanAttrs.Add("Number");
 
-            cleanAttrs2.Add("Lanlara:Omit");
+            subtreeCleanAttrs.Add("Lanlara:Omit");
             isDataBase = false;
 
         }
@@ -673,8 +673,8 @@ namespace Lanlara.Xml
         private static int hashInsert;
         private static int hashChange;
         private static int hashRemove;
-        private static HashSet<string> cleanAttrs1;
-        private static HashSet<string> cleanAttrs2;
+        private static HashSet<string> nodeOnlyCleanAttrs;
+        private static HashSet<string> subtreeCleanAttrs;
 
         public const string StoreFilesOnDiskFlag = "StoreFilesOnDisk";
         public const string DoNotCheckFilesInDatabase = "DoNotCheckFilesInDatabase";

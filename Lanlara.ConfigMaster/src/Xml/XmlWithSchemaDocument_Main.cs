@@ -347,13 +347,13 @@ namespace Lanlara.Xml
 
         /// <summary>
         /// Prepares a node for saving. Both attribute sets are removed from the node itself, but
-        /// only cleanAttrs2 is removed from its descendants.
+        /// only subtreeCleanAttrs is removed from its descendants.
         /// </summary>
         public static void CleanNode(XmlNodeCM node, XmlSchemaElement nodeSchema)
         {
-            RemoveAttributes(node, false, cleanAttrs1);
-            RemoveAttributes(node, false, cleanAttrs2);
-            CleanNodeHelper(node, nodeSchema, cleanAttrs2);
+            RemoveAttributes(node, false, nodeOnlyCleanAttrs);
+            RemoveAttributes(node, false, subtreeCleanAttrs);
+            CleanNodeHelper(node, nodeSchema, subtreeCleanAttrs);
         }
 
         /// <summary>
@@ -361,9 +361,9 @@ namespace Lanlara.Xml
         /// </summary>
         public void CleanNodeInternal(XmlNodeCM node, XmlSchemaElement nodeSchema)
         {
-            RemoveAttributes(node, false, cleanAttrs1);
-            RemoveAttributes(node, false, cleanAttrs2);
-            CleanNodeInternalHelper(node, nodeSchema, cleanAttrs2);
+            RemoveAttributes(node, false, nodeOnlyCleanAttrs);
+            RemoveAttributes(node, false, subtreeCleanAttrs);
+            CleanNodeInternalHelper(node, nodeSchema, subtreeCleanAttrs);
         }
 
         /// <summary>

@@ -63,11 +63,11 @@ namespace Lanlara.Xml
             }
         }
         /// <summary>
-        /// cleanAttrs1 is removed only from the node passed to CleanNode. Descendants are cleaned
-        /// with cleanAttrs2 alone.
+        /// nodeOnlyCleanAttrs is removed only from the node passed to CleanNode. Descendants are cleaned
+        /// with subtreeCleanAttrs alone.
         /// </summary>
-        private static readonly HashSet<string> cleanAttrs1 = new HashSet<string> { "FavoriteNode", "PartialNode" };
-        private static readonly HashSet<string> cleanAttrs2 = new HashSet<string> { "StopProcessAnchorReferences", "TempAnchor", "EnumAsIndex", "EnumAsName", "RemoveAfterProcessing", "NoItemNode", SchemeAttributes.GetShortName("Lanlara:ReadOnly"), "Number", "Lanlara:Omit" }; 
+        private static readonly HashSet<string> nodeOnlyCleanAttrs = new HashSet<string> { "FavoriteNode", "PartialNode" };
+        private static readonly HashSet<string> subtreeCleanAttrs = new HashSet<string> { "StopProcessAnchorReferences", "TempAnchor", "EnumAsIndex", "EnumAsName", "RemoveAfterProcessing", "NoItemNode", SchemeAttributes.GetShortName("Lanlara:ReadOnly"), "Number", "Lanlara:Omit" }; 
 
 
         /// <summary>
@@ -77,12 +77,12 @@ namespace Lanlara.Xml
         /// </summary>
         public static void CleanNode(this XmlNodeCM node, XmlSchemaElement nodeSchema, XmlDocumentCM doc = null)
         {
-            node.RemoveAttributes(false, cleanAttrs1);
-            node.RemoveAttributes(false, cleanAttrs2);
+            node.RemoveAttributes(false, nodeOnlyCleanAttrs);
+            node.RemoveAttributes(false, subtreeCleanAttrs);
 
             if (node.HasChildNodes && node.FirstChild.NodeType == XmlNodeType.Element)
             {
-                CleanNodeHelper(node, nodeSchema, cleanAttrs2, doc);
+                CleanNodeHelper(node, nodeSchema, subtreeCleanAttrs, doc);
             }
         }
         /// <summary>
