@@ -23,33 +23,33 @@ namespace Lanlara.TemplateUnipos
 		/// Backing delegate for the static event; handlers stay attached across every editor
 		/// instance until removed.
 		/// </summary>
-		private static PropertyValueChangedEventHandlerInCollection pvceh;
+		private static PropertyValueChangedEventHandlerInCollection propertyValueChangedInCollection;
 		public static event PropertyValueChangedEventHandlerInCollection PropertyValueChangedInCollection
 		{
 			// Lock-free add: retries Combine and CompareExchange until no other thread has swapped
 			// the delegate between the read and the write.
 			add
 			{
-				PropertyValueChangedEventHandlerInCollection pvceh_current = pvceh;
-				PropertyValueChangedEventHandlerInCollection pvceh_local;
+				PropertyValueChangedEventHandlerInCollection currentHandlers = propertyValueChangedInCollection;
+				PropertyValueChangedEventHandlerInCollection expectedHandlers;
 				do
 				{
-					pvceh_local = pvceh_current;
-					PropertyValueChangedEventHandlerInCollection pvceh_new = (PropertyValueChangedEventHandlerInCollection)Delegate.Combine(pvceh_local, value);
-					pvceh_current = System.Threading.Interlocked.CompareExchange<PropertyValueChangedEventHandlerInCollection>(ref pvceh, pvceh_new, pvceh_local);
-				} while (pvceh_local != pvceh_current);
+					expectedHandlers = currentHandlers;
+					PropertyValueChangedEventHandlerInCollection newHandlers = (PropertyValueChangedEventHandlerInCollection)Delegate.Combine(expectedHandlers, value);
+					currentHandlers = System.Threading.Interlocked.CompareExchange<PropertyValueChangedEventHandlerInCollection>(ref propertyValueChangedInCollection, newHandlers, expectedHandlers);
+				} while (expectedHandlers != currentHandlers);
 			}
 			// Same compare-and-swap loop as add, using Delegate.Remove.
 			remove
 			{
-				PropertyValueChangedEventHandlerInCollection pvceh_current = pvceh;
-				PropertyValueChangedEventHandlerInCollection pvceh_local;
+				PropertyValueChangedEventHandlerInCollection currentHandlers = propertyValueChangedInCollection;
+				PropertyValueChangedEventHandlerInCollection expectedHandlers;
 				do
 				{
-					pvceh_local = pvceh_current;
-					PropertyValueChangedEventHandlerInCollection pvceh_new = (PropertyValueChangedEventHandlerInCollection)Delegate.Remove(pvceh_local, value);
-					pvceh_current = System.Threading.Interlocked.CompareExchange<PropertyValueChangedEventHandlerInCollection>(ref pvceh, pvceh_new, pvceh_local);
-				} while (pvceh_local != pvceh_current);
+					expectedHandlers = currentHandlers;
+					PropertyValueChangedEventHandlerInCollection newHandlers = (PropertyValueChangedEventHandlerInCollection)Delegate.Remove(expectedHandlers, value);
+					currentHandlers = System.Threading.Interlocked.CompareExchange<PropertyValueChangedEventHandlerInCollection>(ref propertyValueChangedInCollection, newHandlers, expectedHandlers);
+				} while (expectedHandlers != currentHandlers);
 			}
 		}
 		#endregion Events define
@@ -288,7 +288,7 @@ namespace Lanlara.TemplateUnipos
 		void propertyGrid_PropertyValueChanged(object sender, PropertyValueChangedEventArgs e)
 		{
 			// Forwards grid edits to the static event, with this editor as sender.
-			if(pvceh != null) { pvceh(this, e); }
+			if(propertyValueChangedInCollection != null) { propertyValueChangedInCollection(this, e); }
 		}
 		
 		void listBox_SelectedIndexChanged()
