@@ -302,7 +302,7 @@ namespace Lanlara.TemplateUnipos
                 if (LineProperty.MaxLineWidth > 0)
                 {
                     //     Spliting the string into new strings aligned by the MaxLineWidth...
-                    string dopResult = "";
+                    string wrappedResult = "";
                     string[] strs = result.Split(new string[] { "\r\n" }, StringSplitOptions.None);
                     foreach (string str in strs)
                     {
@@ -380,12 +380,12 @@ namespace Lanlara.TemplateUnipos
                                 toPrintA += temp;
                             }
                         }
-                        dopResult = dopResult + toPrintA + "\r\n";
+                        wrappedResult = wrappedResult + toPrintA + "\r\n";
                     }
 
                     // Removes the "\r\n" added after the last segment, so splitting and joining
                     // add no extra break.
-                    result = dopResult.Substring(0, dopResult.Length - 2);
+                    result = wrappedResult.Substring(0, wrappedResult.Length - 2);
                     
                 }
 
@@ -538,7 +538,7 @@ namespace Lanlara.TemplateUnipos
                 if (LineProperty.MaxLineWidth > 0)
                 {
                     //     Spliting the source string into new strings aligned by the MaxLineWidth...
-                    string dopResult = "";
+                    string wrappedResult = "";
                     string[] strs = result.Split(new string[] { "\r\n" }, StringSplitOptions.None);
                     foreach (string str in strs)
                     {
@@ -604,10 +604,10 @@ namespace Lanlara.TemplateUnipos
                                 toPrintA += temp;
                             }
                         }
-                        dopResult = dopResult + toPrintA + "\r\n";
+                        wrappedResult = wrappedResult + toPrintA + "\r\n";
                     }
 
-                    result = dopResult.Substring(0, dopResult.Length - 2);
+                    result = wrappedResult.Substring(0, wrappedResult.Length - 2);
 
                 }
 
@@ -780,15 +780,15 @@ namespace Lanlara.TemplateUnipos
 
             if (Block != null && Block.BlockStart == null)
             {
-                PropertyDescriptorCollection pdc1 = new PropertyDescriptorCollection(null);
+                PropertyDescriptorCollection withoutBlock = new PropertyDescriptorCollection(null);
                 foreach(PropertyDescriptor pd in pdc)
                 {
                     if (pd.Name != "Block")
                     {
-                        pdc1.Add(pd);
+                        withoutBlock.Add(pd);
                     }
                 }
-                pdc = pdc1;
+                pdc = withoutBlock;
             }
 
             return pdc;
@@ -800,15 +800,15 @@ namespace Lanlara.TemplateUnipos
 
             if (Block != null && Block.BlockStart == null)
             {
-                PropertyDescriptorCollection pdc1 = new PropertyDescriptorCollection(null);
+                PropertyDescriptorCollection withoutBlock = new PropertyDescriptorCollection(null);
                 foreach (PropertyDescriptor pd in pdc)
                 {
                     if (pd.Name != "Block")
                     {
-                        pdc1.Add(pd);
+                        withoutBlock.Add(pd);
                     }
                 }
-                pdc = pdc1;
+                pdc = withoutBlock;
             }
 
             return pdc;
