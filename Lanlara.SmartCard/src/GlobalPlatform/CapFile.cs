@@ -280,15 +280,15 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			}
             
             // open zip file
-            byte[] tempByteArray = new byte[2500];
-            byte[] tempByteArray2 = new byte[2500];
+            byte[] fileNameBytes = new byte[2500];
+            byte[] zeroEndedFileName = new byte[2500];
             // Each char is cut to one byte, so characters above 0xFF in the path are changed.
-            tempByteArray = StringConvert.StringToByteArray(FileName);
+            fileNameBytes = StringConvert.StringToByteArray(FileName);
             // Copies one byte per char and adds a zero byte so unzOpen gets a C string; a path of
-            // 2500 chars or more overflows tempByteArray2.
-            Util.memcpy(tempByteArray2, 0, tempByteArray, 0, FileName.Length);
-            tempByteArray2[FileName.Length] = 0;
-            fixed (byte* fileNamePtr = tempByteArray2)
+            // 2500 chars or more overflows zeroEndedFileName.
+            Util.memcpy(zeroEndedFileName, 0, fileNameBytes, 0, FileName.Length);
+            zeroEndedFileName[FileName.Length] = 0;
+            fixed (byte* fileNamePtr = zeroEndedFileName)
             {
                 zipFileHandle = unzOpen(fileNamePtr);
             }
