@@ -89,26 +89,26 @@ namespace COM_POS
                     }
                     else if (keyForEncryption.Length == 120)
                     {
-                        GiskeBlock W = new GiskeBlock(keyForEncryption, "");
-                        if (W.Mode != ModeOfUse.DecryptOnly) { throw new Exception("Mode of use for key for encryption is not DecryptOnly."); }
-                        if (W.Usage != KeyUsage.Key_Encryption) { throw new Exception("Key Usage for key for encryption is not Key_Encryption."); }
-                        KEY = W.Key;
+                        GiskeBlock encryptionKeyBlock = new GiskeBlock(keyForEncryption, "");
+                        if (encryptionKeyBlock.Mode != ModeOfUse.DecryptOnly) { throw new Exception("Mode of use for key for encryption is not DecryptOnly."); }
+                        if (encryptionKeyBlock.Usage != KeyUsage.Key_Encryption) { throw new Exception("Key Usage for key for encryption is not Key_Encryption."); }
+                        KEY = encryptionKeyBlock.Key;
                     }
                     else { throw new Exception("Invalid key for decryption."); }
                     
-                    byte[] KEYb = new byte[KEY.Length];
-                    Array.Copy(KEY, KEYb, KEY.Length);
+                    byte[] macKey = new byte[KEY.Length];
+                    Array.Copy(KEY, macKey, KEY.Length);
                     int i = 0;
                     for (; i < KEY.Length; i++)
                     {
                         KEY[i] ^= 0x45;
-                        KEYb[i] ^= 0x4d;
+                        macKey[i] ^= 0x4d;
                     }
 
-                    byte[] TMP = new byte[bdata.Length - 8];
-                    Array.Copy(bdata, 0, TMP, 0, bdata.Length - 8);
+                    byte[] signedData = new byte[bdata.Length - 8];
+                    Array.Copy(bdata, 0, signedData, 0, bdata.Length - 8);
 
-                    string checkSign = ToHex(DesCalc.Calc(CipherMode.CBC, bhead, KEYb, TMP, true));
+                    string checkSign = ToHex(DesCalc.Calc(CipherMode.CBC, bhead, macKey, signedData, true));
 
                     if (checkSign.Substring(checkSign.Length - 16) != ToHex(bdata, bdata.Length - 8, 8))
                     {
@@ -205,18 +205,18 @@ namespace COM_POS
                 byte[] kn = Encoding.ASCII.GetBytes(head);
 
                 byte[] key = new byte[keyForEncryption.Length / 2];
-                byte[] key2 = new byte[keyForEncryption.Length / 2];
+                byte[] macKey = new byte[keyForEncryption.Length / 2];
 
                 for (int i = 0; i < key.Length; i++)
                 {
                     key[i] = (byte)(Convert.ToByte(keyForEncryption.Substring(i * 2, 2), 16) ^ 0x45);
-                    key2[i] = (byte)(Convert.ToByte(keyForEncryption.Substring(i * 2, 2), 16) ^ 0x4d);
+                    macKey[i] = (byte)(Convert.ToByte(keyForEncryption.Substring(i * 2, 2), 16) ^ 0x4d);
                 }
 
                 byte[] dat = ToBytes(data);
 
                 byte[] e0 = DesCalc.Calc(CipherMode.CBC, kn, key, dat, true);
-                byte[] e1 = DesCalc.Calc(CipherMode.CBC, kn, key2, e0, true);
+                byte[] e1 = DesCalc.Calc(CipherMode.CBC, kn, macKey, e0, true);
 
                 Result = head + ToHex(e0);
 
