@@ -79,13 +79,13 @@ namespace Lanlara.TemplateMidedex
                             {
                                 if (c2.GetType().ToString() == "System.ComponentModel.Design.CollectionEditor+SplitButton" && addTemplateMidedex.Contains(c2.Text))
                                 {
-                                    Control addRemove = c2;
-                                    addRemove.Text = Lanlara.Xml.Messages.Get("AddTemplateMidedex");
+                                    Control addButton = c2;
+                                    addButton.Text = Lanlara.Xml.Messages.Get("AddTemplateMidedex");
                                 }
                                 if (c2.GetType().ToString() == "System.Windows.Forms.Button" && removeTemplateMidedex.Contains(c2.Text))
                                 {
-                                    Control removeAll = c2;
-                                    removeAll.Text = Lanlara.Xml.Messages.Get("RemoveTemplateMidedex");
+                                    Control removeButton = c2;
+                                    removeButton.Text = Lanlara.Xml.Messages.Get("RemoveTemplateMidedex");
                                 }
                             }                            
                         }
