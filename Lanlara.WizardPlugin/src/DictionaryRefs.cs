@@ -413,8 +413,8 @@ namespace Lanlara.Xml.UI {
                     XmlSchemaSimpleTypeRestriction restriction = simpleType.Content as XmlSchemaSimpleTypeRestriction;
                     if (restriction != null) {
                       foreach (XmlSchemaObject facet in restriction.Facets) {
-                        XmlSchemaFacet facet2 = (XmlSchemaFacet)facet;
-                        XmlSchemaEnumerationFacet enumFacet = facet2 as XmlSchemaEnumerationFacet;
+                        XmlSchemaFacet schemaFacet = (XmlSchemaFacet)facet;
+                        XmlSchemaEnumerationFacet enumFacet = schemaFacet as XmlSchemaEnumerationFacet;
                         if (enumFacet != null) {
                           DictionaryItem item = new DictionaryItem { AsString = XmlWithSchemaDocument.GetEnumerationValue(enumFacet) };
                           filterComboBox.Items.Add( item );
