@@ -66,16 +66,16 @@ namespace Lanlara.SmartCard
 			int len = Array.IndexOf(data, (byte)0);
 			// Array.IndexOf returns -1 if no zero byte is present, and the allocation would then
 			// throw; the API always terminates within the buffer size it is given.
-			byte[] data1 = new byte[len];
-			Util.memcpy(data1, 0, data, 0, len);
+			byte[] valueBytes = new byte[len];
+			Util.memcpy(valueBytes, 0, data, 0, len);
 			Encoding cp1251 = Encoding.GetEncoding(1251);
 			Encoding unicode = Encoding.UTF8;
 
 			// Bytes are read as code page 1251 and re-encoded to UTF-8 only to be decoded again,
 			// so the result equals decoding the raw bytes as 1251.
-			byte[] data2 = Encoding.Convert(cp1251, unicode, data1);
-			char[] chars = new char[unicode.GetCharCount(data2, 0, data2.Length)];
-			unicode.GetChars(data2, 0, data2.Length, chars, 0);
+			byte[] utf8Bytes = Encoding.Convert(cp1251, unicode, valueBytes);
+			char[] chars = new char[unicode.GetCharCount(utf8Bytes, 0, utf8Bytes.Length)];
+			unicode.GetChars(utf8Bytes, 0, utf8Bytes.Length, chars, 0);
 			return new string(chars);
 		}
 
