@@ -98,7 +98,6 @@ namespace Lanlara.SmartCard
         /// </summary>
         unsafe public static System.Collections.Specialized.StringCollection GetSection(string Group, string IniFileName)
 		{
-			System.Collections.Specialized.StringCollection res;
 			byte[] data = new byte[16000];
 			Encoding unicode = Encoding.UTF8;
 
@@ -110,8 +109,7 @@ namespace Lanlara.SmartCard
             }
 			// The section comes back as zero-separated strings ending in a double zero, and the
 			// bytes are read as code page 1251, as in GetStringFullPath.
-			res = StringConvert.ParseCMultStringUtf8(Encoding.Convert(Encoding.GetEncoding(1251), unicode, data));
-			return res;
+			return StringConvert.ParseCMultStringUtf8(Encoding.Convert(Encoding.GetEncoding(1251), unicode, data));
 		}
 	}
 }

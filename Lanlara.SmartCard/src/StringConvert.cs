@@ -76,10 +76,8 @@ namespace Lanlara.SmartCard
 		///<summary>Converts a byte array consisting of ASCII characters in CP 1251 encoding into a .NET String (UTF16) </summary>
 		public static string StringC1251ToString(byte[] data)
 		{
-			string Str="";
 			Encoding e = Encoding.GetEncoding(1251);
-			Str=e.GetString(data);
-			return Str;
+			return e.GetString(data);
 		}
 
 		/// <summary>
