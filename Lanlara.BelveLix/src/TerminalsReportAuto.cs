@@ -89,20 +89,20 @@ namespace Lanlara.BelveLix
                         break;
                     case ParameterAutoReportType.GetMaxCount:
                         if (Count == null) Count = 0;
-                        string[] par;
-                        if(ParameterPath==null) par=new string[0];
-                        else par=ParameterPath.Split('/');
+                        string[] pathSegments;
+                        if(ParameterPath==null) pathSegments=new string[0];
+                        else pathSegments=ParameterPath.Split('/');
 
                         // A two-segment path such as "CurrencyPreset/Currency" has no intermediate
                         // level to group by, so the whole match count is compared with the running
                         // maximum.
-                        if (par.Length==2)
+                        if (pathSegments.Length==2)
                         {
                             if (res.Count > Count) Count = res.Count;
                         }
                         else
                         {
-                            Dictionary<XmlNodeCM, int> dic_res = new Dictionary<XmlNodeCM, int>();
+                            Dictionary<XmlNodeCM, int> countsPerRecord = new Dictionary<XmlNodeCM, int>();
                             foreach(XmlNodeCM node in res)
                             {
                                 // Climbs from each node's parent toward the ancestor named like
@@ -114,7 +114,7 @@ namespace Lanlara.BelveLix
                                 // If no ancestor carries the first segment's name, the loop runs
                                 // to the root and prev_node is the topmost ancestor reached, so
                                 // every such node is counted under that one key.
-                                while (par_node!=null && par_node.Name!=par[0])
+                                while (par_node!=null && par_node.Name!=pathSegments[0])
                                 {
                                     prev_node = par_node;
                                     par_node = par_node.ParentNode;
@@ -124,11 +124,11 @@ namespace Lanlara.BelveLix
                                 // counted.
                                 if (prev_node != null)
                                 {
-                                    if(!dic_res.ContainsKey(prev_node)) dic_res.Add(prev_node, 1);
-                                    else dic_res[prev_node]++;
+                                    if(!countsPerRecord.ContainsKey(prev_node)) countsPerRecord.Add(prev_node, 1);
+                                    else countsPerRecord[prev_node]++;
                                 }
                             }
-                            foreach (KeyValuePair<XmlNodeCM, int> item in dic_res)
+                            foreach (KeyValuePair<XmlNodeCM, int> item in countsPerRecord)
                             {
                                 if (item.Value > Count) Count = item.Value;
                             }
@@ -136,18 +136,18 @@ namespace Lanlara.BelveLix
 
                         break;
                     case ParameterAutoReportType.GetValue:
-                        XmlSchemaElement xse;
-                        xse = XmlWithSchemaDocument.GetSchemaChild(document.SchemaRoot, ParameterPath);
-                        XmlSchemaSimpleType sst = XmlWithSchemaDocument.CheckSchemaSimpleType(xse);
-                        XmlSchemaSimpleTypeList sstl = null;
-                        if (sst != null) sstl = sst.Content as XmlSchemaSimpleTypeList;
+                        XmlSchemaElement valueSchema;
+                        valueSchema = XmlWithSchemaDocument.GetSchemaChild(document.SchemaRoot, ParameterPath);
+                        XmlSchemaSimpleType simpleType = XmlWithSchemaDocument.CheckSchemaSimpleType(valueSchema);
+                        XmlSchemaSimpleTypeList simpleTypeList = null;
+                        if (simpleType != null) simpleTypeList = simpleType.Content as XmlSchemaSimpleTypeList;
                         StringBuilder sb = new StringBuilder();
 
                         // Free-form values are merged with the earlier result through a
                         // UniqueList, so each distinct ';'-separated token appears once, e.g.
                         // "A;B;" then "B;C" gives "A;B;C;". Drop-down and list-typed values skip
                         // de-duplication and append this document's matches to Value.
-                        if (!XmlWithSchemaDocument.GetSchemaAttribute(xse, "Lanlara:ChoiceDropDown", false) && sstl == null)
+                        if (!XmlWithSchemaDocument.GetSchemaAttribute(valueSchema, "Lanlara:ChoiceDropDown", false) && simpleTypeList == null)
                         {
                             UniqueList<string> list=new UniqueList<string>();
                             // Value is re-split first so tokens gathered from earlier documents
@@ -222,26 +222,26 @@ namespace Lanlara.BelveLix
                         }
                         break;
                     case ParameterAutoReportType.CheckSchemeAttribute:
-                        List<XmlSchemaElement> xsel = new List<XmlSchemaElement>();
+                        List<XmlSchemaElement> attributeSchemas = new List<XmlSchemaElement>();
                         // ParameterPath is used here as a schema attribute name, not a node path;
                         // the root element comes first when it carries the attribute, followed by
                         // every descendant element that has it.
-                        string xx = XmlWithSchemaDocument.GetSchemaAttribute(document.SchemaRoot, ParameterPath, null);
-                        if (!string.IsNullOrEmpty(xx))
+                        string rootAttributeValue = XmlWithSchemaDocument.GetSchemaAttribute(document.SchemaRoot, ParameterPath, null);
+                        if (!string.IsNullOrEmpty(rootAttributeValue))
                         {
-                            xsel.Add(document.SchemaRoot);
+                            attributeSchemas.Add(document.SchemaRoot);
                         }
-                        xsel.AddRange(XmlWithSchemaDocument.GetSchemaWithSchemaAttribute(document.SchemaRoot, ParameterPath, true));
-                        StringBuilder sbx = new StringBuilder();
-                        foreach (XmlSchemaElement xs in xsel)
+                        attributeSchemas.AddRange(XmlWithSchemaDocument.GetSchemaWithSchemaAttribute(document.SchemaRoot, ParameterPath, true));
+                        StringBuilder attributeValues = new StringBuilder();
+                        foreach (XmlSchemaElement schemaElement in attributeSchemas)
                         {
                             // Elements whose attribute value is empty still add a bare ";", which
                             // the later split with RemoveEmptyEntries drops.
-                            sbx.Append(XmlWithSchemaDocument.GetSchemaAttribute(xs, ParameterPath, "") + ";");
+                            attributeValues.Append(XmlWithSchemaDocument.GetSchemaAttribute(schemaElement, ParameterPath, "") + ";");
                         }
                         // Value is overwritten, not merged, so only the last processed document's
                         // schema shows in the report.
-                        Value = sbx.ToString();
+                        Value = attributeValues.ToString();
                         break;
                     case ParameterAutoReportType.DatabaseType:
                         // Checked in this order; any connection that is not Access, Oracle or
@@ -271,102 +271,102 @@ namespace Lanlara.BelveLix
                             // Every extracted schema file and the temporary CustomScheme.xml go
                             // into this folder, and the folder is deleted with its contents once
                             // all nodes are handled.
-                            string xcs = Util.GetTempFolder("CustomScheme", false);
+                            string customSchemeFolder = Util.GetTempFolder("CustomScheme", false);
                             foreach (XmlNodeCM node in res)
                             {
-                                XmlSchema xs = null;
+                                XmlSchema customSchema = null;
 
                                 string xmlScheme = null;
                                 string schemeName = null;
-                                XmlSchemaElement xe = document.GetSchemaElement(node);
-                                string publishParams = XmlWithSchemaDocument.GetSchemaAttribute(xe, "Lanlara:PublisherParams", null);
+                                XmlSchemaElement nodeSchema = document.GetSchemaElement(node);
+                                string publishParams = XmlWithSchemaDocument.GetSchemaAttribute(nodeSchema, "Lanlara:PublisherParams", null);
                                 if (publishParams != null)
                                 {
                                     // Each node's schema archive is unpacked and loaded from its
                                     // own publisher parameters.
-                                    if (xs == null)
+                                    if (customSchema == null)
                                     {
                                         // Publisher parameters hold "archive name|schema file
                                         // name"; without a '|' both names stay null.
-                                        string[] sr = publishParams.Split('|');
-                                        if (sr.Length > 1)
+                                        string[] paramParts = publishParams.Split('|');
+                                        if (paramParts.Length > 1)
                                         {
-                                            xmlScheme = sr[1];
-                                            schemeName = sr[0];
+                                            xmlScheme = paramParts[1];
+                                            schemeName = paramParts[0];
                                         }
                                         byte[] schemeArhive = document.DBConnection.LoadFile(schemeName);
-                                        using (ZipFile zf = new ZipFile(new MemoryStream(schemeArhive)))
+                                        using (ZipFile zipFile = new ZipFile(new MemoryStream(schemeArhive)))
                                         {
-                                            for (int i = 0; i < zf.Count; i++)
+                                            for (int i = 0; i < zipFile.Count; i++)
                                             {
-                                                ZipEntry ze = zf[i];
+                                                ZipEntry zipEntry = zipFile[i];
 
-                                                if (ze.IsFile && ze.CanDecompress)
+                                                if (zipEntry.IsFile && zipEntry.CanDecompress)
                                                 {
-                                                    using (BinaryReader sourceFile = new BinaryReader(zf.GetInputStream(ze)))
+                                                    using (BinaryReader sourceFile = new BinaryReader(zipFile.GetInputStream(zipEntry)))
                                                     {
                                                         // Only the file name of each entry is kept, so
                                                         // archive subfolders are flattened and entries with
                                                         // the same name overwrite one another.
-                                                        string xcssf = xcs + Path.GetFileName(ze.Name);
-                                                        using (BinaryWriter destinationFile = new BinaryWriter(File.Open(xcssf, FileMode.Create, FileAccess.Write)))
+                                                        string entryFileName = customSchemeFolder + Path.GetFileName(zipEntry.Name);
+                                                        using (BinaryWriter destinationFile = new BinaryWriter(File.Open(entryFileName, FileMode.Create, FileAccess.Write)))
                                                         {
                                                             // Reads exactly the declared entry size; the int
                                                             // cast limits an entry to int.MaxValue bytes.
-                                                            destinationFile.Write(sourceFile.ReadBytes((int)ze.Size));
+                                                            destinationFile.Write(sourceFile.ReadBytes((int)zipEntry.Size));
                                                         }
                                                     }
                                                 }
                                             }
                                         }
 
-                                        xs = XmlWithSchemaDocument.LoadSchema(xcs + xmlScheme);
+                                        customSchema = XmlWithSchemaDocument.LoadSchema(customSchemeFolder + xmlScheme);
                                     }
                                     // An empty node gets a default document built from the custom
                                     // schema; otherwise the text is hex-decoded into the file.
                                     // Either way the next step loads the same file path.
                                     if(string.IsNullOrEmpty(node.InnerText))
                                     {
-                                        XmlWithSchemaDocument xd = new XmlWithSchemaDocument(xs, false, false, null, document.DBConnection);
-                                        xd.Save(xcs + "CustomScheme.xml", true);
+                                        XmlWithSchemaDocument defaultDocument = new XmlWithSchemaDocument(customSchema, false, false, null, document.DBConnection);
+                                        defaultDocument.Save(customSchemeFolder + "CustomScheme.xml", true);
                                     }
                                     else
                                     {
-                                        byte[] xbx = HexCoder.FromHexToByte(node.InnerText);
-                                        string fileName = string.Format("{0}{1}", xcs, "CustomScheme.xml");
-                                        using (BinaryWriter xw = new BinaryWriter(File.Open(fileName, FileMode.Create, FileAccess.Write)))
+                                        byte[] documentBytes = HexCoder.FromHexToByte(node.InnerText);
+                                        string fileName = string.Format("{0}{1}", customSchemeFolder, "CustomScheme.xml");
+                                        using (BinaryWriter writer = new BinaryWriter(File.Open(fileName, FileMode.Create, FileAccess.Write)))
                                         {
-                                            xw.Write(xbx);
+                                            writer.Write(documentBytes);
                                         }
                                     }
                                     
-                                    XmlDocumentCM xm = new XmlDocumentCM();
-                                    xm.Load(xcs + "CustomScheme.xml");
-                                    XmlWithSchemaDocument xscs = new XmlWithSchemaDocument(xs, false, false, null, document.DBConnection);
+                                    XmlDocumentCM customXml = new XmlDocumentCM();
+                                    customXml.Load(customSchemeFolder + "CustomScheme.xml");
+                                    XmlWithSchemaDocument customDocument = new XmlWithSchemaDocument(customSchema, false, false, null, document.DBConnection);
                                     // The loaded XML is combined with the custom schema so the
                                     // linked parameter can resolve its schema path against it.
-                                    xscs.Create(xm, xs);
+                                    customDocument.Create(customXml, customSchema);
 
                                     // The linked parameter builds up results across every custom
                                     // document here. The shared call after the switch then runs it
                                     // once more against the outer document.
-                                    LinkedParameter.Process(xscs);
+                                    LinkedParameter.Process(customDocument);
                                 }
                             }
-                            Directory.Delete(xcs, true);
+                            Directory.Delete(customSchemeFolder, true);
                         }
                         break;
                     case ParameterAutoReportType.Group:
                         break;
                     case ParameterAutoReportType.GetSchemeName:
-                        XmlSchemaElement xsename;
-                        xsename = XmlWithSchemaDocument.GetSchemaChild(document.SchemaRoot, ParameterPath);
+                        XmlSchemaElement schemeElement;
+                        schemeElement = XmlWithSchemaDocument.GetSchemaChild(document.SchemaRoot, ParameterPath);
                         // The path may name the schema root itself, which GetSchemaChild does not
                         // return, so the root is checked by name.
-                        if (xsename == null && document.SchemaRoot.Name == ParameterPath) xsename = document.SchemaRoot;
-                        if (xsename != null)
+                        if (schemeElement == null && document.SchemaRoot.Name == ParameterPath) schemeElement = document.SchemaRoot;
+                        if (schemeElement != null)
                         {
-                            Value = XmlWithSchemaDocument.GetSchemaAttribute(xsename, "Lanlara:Name", "");
+                            Value = XmlWithSchemaDocument.GetSchemaAttribute(schemeElement, "Lanlara:Name", "");
                         }
                         break;
                     default:
@@ -434,7 +434,7 @@ namespace Lanlara.BelveLix
                 }
                 if (Value != null)
                 {
-                    string[] tmp=Value.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries);
+                    string[] values=Value.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries);
                     res.Add(new ParameterPrintInfo(ParameterName, ParameterPrintInfo.ParameterPrintInfoType.Caption));
                     res.Add(new ParameterPrintInfo(":", ParameterPrintInfo.ParameterPrintInfoType.Delimiter));
                     res.Add(new ParameterPrintInfo("\n", ParameterPrintInfo.ParameterPrintInfoType.Newline));
@@ -446,14 +446,14 @@ namespace Lanlara.BelveLix
                         if (LinkedParameter.ParameterType == ParameterAutoReportType.GetValue)
                         {
                             string[] listVal = LinkedParameter.Value != null ? LinkedParameter.Value.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
-                            for (int i = 0; i < tmp.Length; i++)
+                            for (int i = 0; i < values.Length; i++)
                             {
                                 res.Add(new ParameterPrintInfo("\t", ParameterPrintInfo.ParameterPrintInfoType.Tab));
                                 if (IsInGroup)
                                 {
                                     res.Add(new ParameterPrintInfo("\t", ParameterPrintInfo.ParameterPrintInfoType.Tab));
                                 }
-                                res.Add(new ParameterPrintInfo(tmp[i], ParameterPrintInfo.ParameterPrintInfoType.Text));
+                                res.Add(new ParameterPrintInfo(values[i], ParameterPrintInfo.ParameterPrintInfoType.Text));
                                 res.Add(new ParameterPrintInfo("\t", ParameterPrintInfo.ParameterPrintInfoType.Tab));
                                 res.Add(new ParameterPrintInfo(LinkedParameter.ParameterName, ParameterPrintInfo.ParameterPrintInfoType.Caption));
                                 res.Add(new ParameterPrintInfo(" : ", ParameterPrintInfo.ParameterPrintInfoType.Delimiter));
@@ -462,11 +462,11 @@ namespace Lanlara.BelveLix
                             }
                             // Drops the trailing newline after the last pair so the caller's line
                             // break does not leave an empty row.
-                            if (tmp.Length > 0) res.RemoveAt(res.Count - 1);
+                            if (values.Length > 0) res.RemoveAt(res.Count - 1);
                         }
                         else
                         {
-                            foreach (string s in tmp)
+                            foreach (string s in values)
                             {
                                 res.Add(new ParameterPrintInfo("\t", ParameterPrintInfo.ParameterPrintInfoType.Tab));
                                 if (IsInGroup)
@@ -476,7 +476,7 @@ namespace Lanlara.BelveLix
                                 res.Add(new ParameterPrintInfo(s, ParameterPrintInfo.ParameterPrintInfoType.Text));
                                 res.Add(new ParameterPrintInfo("\n", ParameterPrintInfo.ParameterPrintInfoType.Newline));
                             }
-                            if (tmp.Length > 0) res.RemoveAt(res.Count - 1);
+                            if (values.Length > 0) res.RemoveAt(res.Count - 1);
                             res.Add(new ParameterPrintInfo("\t", ParameterPrintInfo.ParameterPrintInfoType.Tab));
                             // Any other kind of linked parameter prints its own full text after
                             // this one's values instead of being paired per value.
@@ -486,9 +486,9 @@ namespace Lanlara.BelveLix
                     }
                     else
                     {
-                        if (tmp.Length > 0)
+                        if (values.Length > 0)
                         {
-                            foreach (string s in tmp)
+                            foreach (string s in values)
                             {
                                 res.Add(new ParameterPrintInfo("\t", ParameterPrintInfo.ParameterPrintInfoType.Tab));
                                 if (IsInGroup)
@@ -551,17 +551,17 @@ namespace Lanlara.BelveLix
                 }
                 if (Value != null)
                 {
-                    string[] tmp = Value.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] values = Value.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                     sb.AppendFormat("<param name=\"{0}\">\n", System.Security.SecurityElement.Escape(ParameterName));
                     if (LinkedParameter != null)
                     {
                         if (LinkedParameter.ParameterType == ParameterAutoReportType.GetValue)
                         {
                             string[] listVal = LinkedParameter.Value != null ? LinkedParameter.Value.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
-                            for (int i = 0; i < tmp.Length; i++)
+                            for (int i = 0; i < values.Length; i++)
                             {
                                 sb.Append("\t");
-                                sb.AppendFormat("<value>{0}</value>\n", System.Security.SecurityElement.Escape(tmp[i]));
+                                sb.AppendFormat("<value>{0}</value>\n", System.Security.SecurityElement.Escape(values[i]));
                                 sb.Append("\t");
                                 sb.AppendFormat("<linked name=\"{0}\">\n", System.Security.SecurityElement.Escape(LinkedParameter.ParameterName));
                                 sb.Append("\t");
@@ -572,7 +572,7 @@ namespace Lanlara.BelveLix
                         }
                         else
                         {
-                            foreach (string s in tmp)
+                            foreach (string s in values)
                             {
                                 sb.AppendFormat("\t<value>{0}</value>\n", System.Security.SecurityElement.Escape(s));
                             }
@@ -583,9 +583,9 @@ namespace Lanlara.BelveLix
                     }
                     else
                     {
-                        if (tmp.Length > 0)
+                        if (values.Length > 0)
                         {
-                            foreach (string s in tmp)
+                            foreach (string s in values)
                             {
                                 sb.AppendFormat("\t<value>{0}</value>\n", System.Security.SecurityElement.Escape(s));
                             }
