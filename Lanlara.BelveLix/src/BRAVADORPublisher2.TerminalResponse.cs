@@ -58,8 +58,8 @@ namespace Lanlara.BelveLix
         // is marshalled through Invoke, and the node is copied into a local for the lambda.
         if (TerminalLoading.Plugin!=null && TerminalLoading.Plugin.Tree.InvokeRequired)
         {
-          var node1=wKey;
-          TerminalLoading.Plugin.Tree.Invoke(new MethodInvoker(() => { doc.SetInnerText(node1,Messages.Get("No"),false); }));
+          var enabledNode=wKey;
+          TerminalLoading.Plugin.Tree.Invoke(new MethodInvoker(() => { doc.SetInnerText(enabledNode,Messages.Get("No"),false); }));
         }else
           doc.SetInnerText(wKey,Messages.Get("No"),false);
       }
