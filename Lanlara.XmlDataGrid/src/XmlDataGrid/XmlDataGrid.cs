@@ -320,8 +320,8 @@ namespace Lanlara.XmlDataGrid
             {
                 selectedRows.Clear();
 
-                CurrencyManager cURow = (CurrencyManager)BindingContext[DataSource, DataMember];
-                DataView dv = (DataView)cURow.List;
+                CurrencyManager currencyManager = (CurrencyManager)BindingContext[DataSource, DataMember];
+                DataView dv = (DataView)currencyManager.List;
                 for (int i = 0; i < dv.Count; i++)
                 {
                     {

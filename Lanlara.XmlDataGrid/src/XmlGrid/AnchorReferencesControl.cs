@@ -331,9 +331,9 @@ namespace Lanlara.XmlGrid {
                             ReferenceInfo ref_info = new ReferenceInfo() { Text = this.dictRestriction.Entities()[i],
                                                                            anchor = this.dictRestriction.Values()[i] != null ? XmlWithSchemaDocument.GetRecordAnchor((XmlNodeCM)this.dictRestriction.Values()[i], true) : CAnchor.Empty() };
                             foreach (var column in additionalColumns) {
-                                var xn = this.dictRestriction.Values()[i] != null ? (XmlNodeCM)this.dictRestriction.Values()[i] : null;
-                                var xnAdd = xn != null ? XmlWithSchemaDocument.GetChildByName(xn, column.Name) : null;
-                                ref_info.additionalValues.Add(xnAdd != null ? xnAdd.InnerText : "");
+                                var recordNode = this.dictRestriction.Values()[i] != null ? (XmlNodeCM)this.dictRestriction.Values()[i] : null;
+                                var columnNode = recordNode != null ? XmlWithSchemaDocument.GetChildByName(recordNode, column.Name) : null;
+                                ref_info.additionalValues.Add(columnNode != null ? columnNode.InnerText : "");
                             }
                             entities.Add(ref_info);
                             added.Add(ref_info.anchor);
@@ -359,9 +359,9 @@ namespace Lanlara.XmlGrid {
                                     // in-document version wins over the database copy.
                                     if (added.Contains(ref_info.anchor)) continue;
                                     foreach (var column in additionalColumns) {
-                                        var xn = loadedReferences.Values()[i] != null ? (XmlNodeCM)loadedReferences.Values()[i] : null;
-                                        var xnAdd = xn != null ? XmlWithSchemaDocument.GetChildByName(xn, column.Name) : null;
-                                        ref_info.additionalValues.Add(xnAdd != null ? xnAdd.InnerText : "");
+                                        var recordNode = loadedReferences.Values()[i] != null ? (XmlNodeCM)loadedReferences.Values()[i] : null;
+                                        var columnNode = recordNode != null ? XmlWithSchemaDocument.GetChildByName(recordNode, column.Name) : null;
+                                        ref_info.additionalValues.Add(columnNode != null ? columnNode.InnerText : "");
                                     }
                                     entities.Add(ref_info);
                                 }
