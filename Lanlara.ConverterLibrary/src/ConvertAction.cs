@@ -104,12 +104,12 @@ namespace Lanlara.ConverterLibrary
         protected override void ActionFunction(XmlNodeCM node, XmlWithSchemaDocument document)
         {
             string xPath = XmlWithSchemaDocument.GetFullNodePath(node);
-            string newPath;
-            if (!string.IsNullOrEmpty(xPath) && ((ConvertMoveNodesLocalParameters)parameters).NamesForMove.TryGetValue(xPath, out newPath))
+            string targetPath;
+            if (!string.IsNullOrEmpty(xPath) && ((ConvertMoveNodesLocalParameters)parameters).NamesForMove.TryGetValue(xPath, out targetPath))
             {
                 // Unlike ConvertMoveNodes, the target path is resolved from the current node, so
                 // the move stays local to that subtree.
-                XmlNodeCM foundNode = XmlWithSchemaDocument.GetNode(node, newPath);
+                XmlNodeCM foundNode = XmlWithSchemaDocument.GetNode(node, targetPath);
                 if (foundNode != null)
                 {
                     document.AddChildNode(foundNode, node);
@@ -353,10 +353,10 @@ namespace Lanlara.ConverterLibrary
         protected override void ActionFunction(XmlNodeCM node, XmlWithSchemaDocument document)
         {
             string xPath = XmlWithSchemaDocument.GetFullNodePath(node);
-            string xpathnew;
-            if (!string.IsNullOrEmpty(xPath) && ((ConvertCopyNodesParameters)parameters).NamesForCopy.TryGetValue(xPath, out xpathnew))
+            string targetPath;
+            if (!string.IsNullOrEmpty(xPath) && ((ConvertCopyNodesParameters)parameters).NamesForCopy.TryGetValue(xPath, out targetPath))
             {
-                List<XmlNodeCM> nodes = XmlWithSchemaDocument.GetNodesBySchemaPath(document.Xml, xpathnew);
+                List<XmlNodeCM> nodes = XmlWithSchemaDocument.GetNodesBySchemaPath(document.Xml, targetPath);
                 if (nodes.Count > 0)
                 {
                     // A clone is added and the source stays in place; when the target path matches
