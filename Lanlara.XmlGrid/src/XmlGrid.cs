@@ -285,8 +285,8 @@ namespace Lanlara.XmlGrid
                 //вызываем диалог со справочником
                 if (isSingle)
                 {
-                    DictionaryRefSingle dr = new DictionaryRefSingle(document, anchorref, node);
-                    if (dr.ShowDialog(Parent) == DialogResult.OK)
+                    DictionaryRefSingle refDialog = new DictionaryRefSingle(document, anchorref, node);
+                    if (refDialog.ShowDialog(Parent) == DialogResult.OK)
                     {
                         RefreshCurrentNode();
                     }
@@ -373,8 +373,8 @@ namespace Lanlara.XmlGrid
                 string anchorRef = document.GetSchemaAttributeInternal(schemaOfCreatingChild, "Lanlara:AnchorRef", (string)null);
                 if (!string.IsNullOrEmpty(anchorRef))
                 {
-                    DictionaryRefSingle dr = new DictionaryRefSingle(document, anchorRef, node);
-                    if (dr.ShowDialog(Parent) != DialogResult.OK)
+                    DictionaryRefSingle refDialog = new DictionaryRefSingle(document, anchorRef, node);
+                    if (refDialog.ShowDialog(Parent) != DialogResult.OK)
                         document.RemoveNode(node);
                 }
             }
