@@ -798,8 +798,8 @@ namespace Lanlara.XMl
 			// directly under the schema.
 			var parent = GetSchemaParent(nodeSchema);
 			var parentParent = GetSchemaParent(parent);
-			var anc = parent != null ? parent.Parent : null;
-			if (parent != null && parentParent == null && anc is XmlSchema)
+			var ancestor = parent != null ? parent.Parent : null;
+			if (parent != null && parentParent == null && ancestor is XmlSchema)
 			{
 				return true;
 			}
