@@ -64,17 +64,17 @@ namespace Lanlara.XMl
 		/// <returns></returns>
 		public static XmlSchemaComplexType CheckSchemaComplexType(this XmlSchemaElement schemaElement)
 		{
-			XmlSchemaComplexType xssElement = null;
+			XmlSchemaComplexType xscElement = null;
 			if (schemaElement != null)
 			{
 				// Mirrors CheckSchemaSimpleType but without the base-type fallback.
 				// ElementSchemaType is filled only after schema set compilation, so an uncompiled
 				// element with a named type yields null.
-				xssElement = schemaElement.SchemaType == null
+				xscElement = schemaElement.SchemaType == null
 					? schemaElement.ElementSchemaType as XmlSchemaComplexType
 					: schemaElement.SchemaType as XmlSchemaComplexType;
 			}
-			return xssElement;
+			return xscElement;
 		}
 		
 		/// <summary>
