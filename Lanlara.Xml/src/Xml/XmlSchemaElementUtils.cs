@@ -1038,8 +1038,8 @@ namespace Lanlara.XMl
 					}
 					else if (IsRefsArray(nodeSchema))
 					{
-						XmlSchemaElement xssChild = GetReferencedDictionary((XmlSchemaElement)children[0]);
-						outList.Add(new Pair<XmlSchemaElement, XmlSchemaElement>(nodeSchema, xssChild));
+						XmlSchemaElement referencedDictionary = GetReferencedDictionary((XmlSchemaElement)children[0]);
+						outList.Add(new Pair<XmlSchemaElement, XmlSchemaElement>(nodeSchema, referencedDictionary));
 					}
 				}
 			}
@@ -1076,8 +1076,8 @@ namespace Lanlara.XMl
 									}
 									else if (IsRefsArray(child))
 									{
-										XmlSchemaElement xssChild = GetReferencedDictionary((XmlSchemaElement)children[0]);
-										outList.Add(new Pair<XmlSchemaElement, XmlSchemaElement>(child, xssChild));
+										XmlSchemaElement referencedDictionary = GetReferencedDictionary((XmlSchemaElement)children[0]);
+										outList.Add(new Pair<XmlSchemaElement, XmlSchemaElement>(child, referencedDictionary));
 									}
 								}
 							}
