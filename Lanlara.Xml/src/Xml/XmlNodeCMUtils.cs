@@ -183,39 +183,39 @@ namespace Lanlara.Xml
                 return;
             }
 
-            XmlNodeCM child1 = node.FirstChild;
+            XmlNodeCM childNode = node.FirstChild;
 
-            while (child1 != null)
+            while (childNode != null)
             {
                 // In this branch, attributes are stripped before the MustDie check, the reverse of
                 // the schema branch.
-                child1.RemoveAttributes(false, attrForClean);
+                childNode.RemoveAttributes(false, attrForClean);
     
-                if (child1.MustDie)
+                if (childNode.MustDie)
                 {
-                    XmlNodeCM tempNode = child1.NextSibling;
-                    node.RemoveChild(child1);
+                    XmlNodeCM tempNode = childNode.NextSibling;
+                    node.RemoveChild(childNode);
 
-                    child1 = tempNode;
+                    childNode = tempNode;
 
                     continue;
                 }
                 else
                 {
-                    if (!child1.AnchorRef.IsEmpty())
+                    if (!childNode.AnchorRef.IsEmpty())
                     {
-                        while (child1.HasChildNodes)
+                        while (childNode.HasChildNodes)
                         {
-                            child1.RemoveChild(child1.FirstChild);
+                            childNode.RemoveChild(childNode.FirstChild);
                         }
                     }
 
-                    if (child1.HasChildNodes && child1.FirstChild.NodeType == XmlNodeType.Element)
+                    if (childNode.HasChildNodes && childNode.FirstChild.NodeType == XmlNodeType.Element)
                     {
-                        CleanNodeHelper(child1, null, attrForClean, doc);
+                        CleanNodeHelper(childNode, null, attrForClean, doc);
                     }
 
-                    child1 = child1.NextSibling;
+                    childNode = childNode.NextSibling;
                 }
             }
         }
