@@ -524,8 +524,8 @@ namespace Lanlara.ConfigMaster
             foreach (string rightPath in rightsForDelete)
             {
                 Dictionary<string, string> loadConditions = new Dictionary<string, string> { { "Path", rightPath } };
-                Dictionary<string, string> loadConditions2 = new Dictionary<string, string> { { "GroupName", currentUserGroup.Name } };
-                DBConnection.DeleteNodes(rightsNode.Name, loadConditions, loadConditions2);
+                Dictionary<string, string> excludedConditions = new Dictionary<string, string> { { "GroupName", currentUserGroup.Name } };
+                DBConnection.DeleteNodes(rightsNode.Name, loadConditions, excludedConditions);
             }
             rightsForDelete.Clear();
         }
