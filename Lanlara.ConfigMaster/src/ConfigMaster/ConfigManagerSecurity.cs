@@ -1521,9 +1521,9 @@ namespace Lanlara.ConfigMaster
         {
             get
             {
-                ConfigManagerUserGroup[] grs = new ConfigManagerUserGroup[groups.Values.Count];
-                groups.Values.CopyTo(grs, 0);
-                return grs;
+                ConfigManagerUserGroup[] groupsCopy = new ConfigManagerUserGroup[groups.Values.Count];
+                groups.Values.CopyTo(groupsCopy, 0);
+                return groupsCopy;
             }
         }
 
@@ -1531,9 +1531,9 @@ namespace Lanlara.ConfigMaster
         {
             get
             {
-                ConfigManagerUser[] usrs = new ConfigManagerUser[users.Values.Count];
-                users.Values.CopyTo(usrs, 0);
-                return usrs;
+                ConfigManagerUser[] usersCopy = new ConfigManagerUser[users.Values.Count];
+                users.Values.CopyTo(usersCopy, 0);
+                return usersCopy;
             }
         }
 
@@ -1541,9 +1541,9 @@ namespace Lanlara.ConfigMaster
         {
             get
             {
-                ConfigManagerUserLog[] lgs = new ConfigManagerUserLog[logs.Count];
-                logs.CopyTo(lgs, 0);
-                return lgs;
+                ConfigManagerUserLog[] logsCopy = new ConfigManagerUserLog[logs.Count];
+                logs.CopyTo(logsCopy, 0);
+                return logsCopy;
             }
         }
 

@@ -135,9 +135,9 @@ namespace Lanlara.ConfigMaster
         {
             get
             {
-                ConfigManagerSchemeRights[] rs = new ConfigManagerSchemeRights[rights.Values.Count];
-                rights.Values.CopyTo(rs, 0);
-                return rs;
+                ConfigManagerSchemeRights[] rightsCopy = new ConfigManagerSchemeRights[rights.Values.Count];
+                rights.Values.CopyTo(rightsCopy, 0);
+                return rightsCopy;
             }
         }
 
