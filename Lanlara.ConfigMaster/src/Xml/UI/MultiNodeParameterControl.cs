@@ -465,12 +465,12 @@ namespace Lanlara.Xml.UI
 
 		private static void SetMaxLengthForInputBox(NTextBox parameterTextBox, XmlSchemaElement parameterSchemaElement)
 		{
-			long xFld_min, xFld_max, xGlb_min, xGlb_max;
+			long minLengthValue, maxLengthValue, minInclusiveValue, maxInclusiveValue;
 			XmlWithSchemaDocument.GetMinMaxLengthValues
-				(parameterSchemaElement, out xFld_min, out xFld_max, out xGlb_min, out xGlb_max);
-			// Only the field-level maximum is used. The cast to int assumes the value fits into an
+				(parameterSchemaElement, out minLengthValue, out maxLengthValue, out minInclusiveValue, out maxInclusiveValue);
+			// Only the maximum length is used. The cast to int assumes the value fits into an
 			// int.
-			parameterTextBox.MaxLength = (int)xFld_max;
+			parameterTextBox.MaxLength = (int)maxLengthValue;
 		}
 
 		/// <summary>
