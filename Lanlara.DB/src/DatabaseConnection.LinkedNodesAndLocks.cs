@@ -188,11 +188,11 @@ namespace Lanlara.DB
                         {
                             while (r.Read())
                             {
-                                CAnchor anchor = CAnchor.CreateNew(GetReaderString(0, clientId));
-                                CAnchor anchor2 = CAnchor.CreateNew(GetReaderString(1, clientId));
-                                if (!result.ContainsKey(anchor2))
-                                    result.Add(anchor2, new List<CAnchor>());
-                                result[anchor2].Add(anchor);
+                                CAnchor linkedId = CAnchor.CreateNew(GetReaderString(0, clientId));
+                                CAnchor sourceId = CAnchor.CreateNew(GetReaderString(1, clientId));
+                                if (!result.ContainsKey(sourceId))
+                                    result.Add(sourceId, new List<CAnchor>());
+                                result[sourceId].Add(linkedId);
                             }
                         }
                         finally

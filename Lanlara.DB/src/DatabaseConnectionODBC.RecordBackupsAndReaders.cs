@@ -177,10 +177,10 @@ namespace Lanlara.DB
 					{
 						// First() throws when no script exists for the storage type. That
 						// exception is caught below and logged, and then no columns are created.
-						var columnScriptNode = scriptNode.Elements().First(e => e.Name == "CreateColumnScripts" && e.Attribute("storageType") != null && e.Attribute("storageType").Value == storageType);
-						var tableTypeScipt = columnScriptNode.Elements().Where(e => e.Attribute("tableType") != null && e.Attribute("tableType").Value == tableType.ToString()).ToList();
+						var createColumnScripts = scriptNode.Elements().First(e => e.Name == "CreateColumnScripts" && e.Attribute("storageType") != null && e.Attribute("storageType").Value == storageType);
+						var scriptElements = createColumnScripts.Elements().Where(e => e.Attribute("tableType") != null && e.Attribute("tableType").Value == tableType.ToString()).ToList();
 
-						if (tableTypeScipt.Count != 0)
+						if (scriptElements.Count != 0)
 						{
 							//создаем столбцы 
 							var colNames = new List<string>(additionalColumns.Count);
@@ -193,7 +193,7 @@ namespace Lanlara.DB
 							{
 								// The script template takes the table name as {0} and the column
 								// name as {1}.
-								string sqlCreateNewColumnScript = string.Format(tableTypeScipt[0].Value, tableName, columnName);
+								string sqlCreateNewColumnScript = string.Format(scriptElements[0].Value, tableName, columnName);
 								if (!string.IsNullOrEmpty(sqlCreateNewColumnScript))
 								{
 									try
@@ -500,10 +500,10 @@ namespace Lanlara.DB
 			int ind = 0;
 			// PostgreSQL and Oracle use bare column names. Other providers get the names wrapped
 			// in square brackets.
-			string provider = IsPostGre || IsOracle ? "{0}" : "[{0}]";
+			string columnPattern = IsPostGre || IsOracle ? "{0}" : "[{0}]";
 			foreach(string column in columns)
 			{
-				xmlStringBuilder.AppendFormat(provider, DatabaseUtil.GetColumnName(column));
+				xmlStringBuilder.AppendFormat(columnPattern, DatabaseUtil.GetColumnName(column));
 				if(ind < columns.Count - 1)
 					xmlStringBuilder.Append(", ");
 				ind++;
