@@ -280,27 +280,27 @@ namespace Lanlara.PublishLoadingCommandProcessor
                 var schemaElements = XmlWithSchemaDocument.GetElementsWithAttribute(schemaDoc.SchemaRoot, "Lanlara:Plugin");
                 foreach (var item in schemaElements)
                 {
-                    var images = ConfigMaster.Automation.Application.GetPluginParameters(item, "BelveLix");
-                    foreach (var image in images)
-                        switch (image.First)
+                    var pluginParameters = ConfigMaster.Automation.Application.GetPluginParameters(item, "BelveLix");
+                    foreach (var parameter in pluginParameters)
+                        switch (parameter.First)
                         {
                             case "InstallationsNode":
-                                database.installationPreset = image.Second;
+                                database.installationPreset = parameter.Second;
                                 break;
                             case "InstallationsOSNode":
-                                database.installationOSPreset = image.Second;
+                                database.installationOSPreset = parameter.Second;
                                 break;
                             case "Soft":
-                                database.pathToInstalledSoft = image.Second;
+                                database.pathToInstalledSoft = parameter.Second;
                                 break;
                             case "OS":
-                                database.pathToInstalledOS = image.Second;
+                                database.pathToInstalledOS = parameter.Second;
                                 break;
                             case "SoftInstallFlag":
-                                database.pathToInstallSoftFlag = image.Second;
+                                database.pathToInstallSoftFlag = parameter.Second;
                                 break;
                             case "OSInstallFlag":
-                                database.pathToInstallOSFlag = image.Second;
+                                database.pathToInstallOSFlag = parameter.Second;
                                 break;
                         }
                     var forcedSettings = XmlWithSchemaDocument.GetForcedSettings(schemaDoc.Schema);
@@ -1199,12 +1199,12 @@ namespace Lanlara.PublishLoadingCommandProcessor
                     {
                         if (fireDelegates.ContainsKey((id)))
                         {
-                            foreach (var tmp in fireDelegates[id])
+                            foreach (var function in fireDelegates[id])
                             {
                                 var args = new FireEventDelegateHandlerInfo
                                 {
                                     commandProcessorObject = this,
-                                    function = tmp,
+                                    function = function,
                                     arguments = evArg,
                                     cmEvent = ev,
                                     clientId = id,
@@ -1236,12 +1236,12 @@ namespace Lanlara.PublishLoadingCommandProcessor
             {
                 foreach (var target in delegates.Keys)
                 {
-                    foreach (var tmp in delegates[target])
+                    foreach (var function in delegates[target])
                     {
                         var toInvoke = new FireEventDelegateHandlerInfo
                         {
                             commandProcessorObject = this,
-                            function = tmp,
+                            function = function,
                             arguments = args,
                             cmEvent = evType,
                             clientId = Guid.Empty,
@@ -1801,9 +1801,9 @@ namespace Lanlara.PublishLoadingCommandProcessor
                                         if (terminalNode != null)
                                         {
                                             tid = databases[terminalDBId].nodeNamesResolver.GetTerminalID(terminalNode);
-                                            var vtei = new NodeVerifier.VerifyTerminalErrorInfo(terminalNode);
-                                            nodeVerifier.VerifyNode(terminalNode, 1, vtei);
-                                            result = vtei.errors.Count == 0;
+                                            var verifyInfo = new NodeVerifier.VerifyTerminalErrorInfo(terminalNode);
+                                            nodeVerifier.VerifyNode(terminalNode, 1, verifyInfo);
+                                            result = verifyInfo.errors.Count == 0;
                                             needPublish = result && terminalsPerDatabase[terminalDBId][terminal.Key].Second;
                                             if (needPublish)
                                             {
@@ -1818,7 +1818,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                                             else
                                             {
                                                 errorCode = result ? NodeVerifyPublishErrorCode.Verified : NodeVerifyPublishErrorCode.Unknown;
-                                                foreach (var error in vtei.errors)
+                                                foreach (var error in verifyInfo.errors)
                                                 {
                                                     var fullPath = document.GetFullNodePath(error.node,
                                                         document.GetSchemaElement(error.node), true);
@@ -1826,7 +1826,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                                                         XmlWithSchemaDocument.GetRecordAnchor(error.node)));
                                                 }
 
-                                                foreach (var error in vtei.warnings)
+                                                foreach (var error in verifyInfo.warnings)
                                                 {
                                                     var fullPath = document.GetFullNodePath(error.node,
                                                         document.GetSchemaElement(error.node), true);
@@ -1834,7 +1834,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                                                         XmlWithSchemaDocument.GetRecordAnchor(error.node)));
                                                 }
 
-                                                if (vtei.errors.Count == 0)
+                                                if (verifyInfo.errors.Count == 0)
                                                 {
                                                     var info = new Logger.TerminalInfo
                                                     {

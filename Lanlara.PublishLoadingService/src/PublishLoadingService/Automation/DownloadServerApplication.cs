@@ -115,19 +115,19 @@ namespace Lanlara.PublishLoadingService.Automation
                             string fileLine;
                             while ((fileLine = tr.ReadLine()) != null) {
                                 fileLine = fileLine.Trim();
-                                string refLinnkPrefix;
+                                string references;
                                 if (fileLine.StartsWith("//%ref")) {
                                     // The prefix length is skipped, so "//%ref a.dll, b.dll"
                                     // yields " a.dll, b.dll", which the split and trim below turn
                                     // into two names.
-                                    refLinnkPrefix = fileLine.Substring(6);
+                                    references = fileLine.Substring(6);
                                 }
                                 else if (fileLine.StartsWith("'%ref")) {
-                                    refLinnkPrefix = fileLine.Substring(5);
+                                    references = fileLine.Substring(5);
                                 }
                                 else continue;
 
-                                string[] referencedDlls = refLinnkPrefix.Split(',');
+                                string[] referencedDlls = references.Split(',');
                                 foreach (string requiredAssembly in referencedDlls)
                                     referencedAssemblies.Add(requiredAssembly.Trim());
                             }
