@@ -533,13 +533,13 @@ namespace Lanlara.PublishLibrary {
           if (!logRef.IsEmpty()) {
             XmlNodeCM logNode = doc.GetDictionaryRecord(logRef);
             if (logNode != null && logNode.ParentNode != null) {
-              XmlNodeCM userN = XmlWithSchemaDocument.GetChildByName(logNode, userNodeName);
+              XmlNodeCM userNode = XmlWithSchemaDocument.GetChildByName(logNode, userNodeName);
               string user = ((doc.ConfigManagerSecurityInstance != null) &&
                 doc.ConfigManagerSecurityInstance.IsLogged) ?
                 doc.ConfigManagerSecurityInstance.CurrentUser.Login : null;
               // A user already stored in the record takes precedence over the logged-in user.
-              if ((userN != null) && !String.IsNullOrEmpty(userN.InnerText))
-                user = userN.InnerText;
+              if ((userNode != null) && !String.IsNullOrEmpty(userNode.InnerText))
+                user = userNode.InnerText;
               XmlNodeCM identityNode = doc.GetIdentityNode(logNode, doc.GetSchemaElement(logNode), false);
               string identity = null;
               if (identityNode != null) {
@@ -925,9 +925,9 @@ namespace Lanlara.PublishLibrary {
       /// Matches flag names case-insensitively. Returns null when no flag matches.
       /// </summary>
       public string FindAdditionalFlag(string flagName) {
-        string flagNameL = flagName.ToLower();
+        string flagNameLower = flagName.ToLower();
         foreach (Pair<string, string> flag in AdditionalFlags) {
-          if (flag.First.ToLower() == flagNameL)
+          if (flag.First.ToLower() == flagNameLower)
             return flag.Second;
         }
         return null;

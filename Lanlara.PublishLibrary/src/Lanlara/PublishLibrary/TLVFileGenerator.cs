@@ -1145,7 +1145,7 @@ namespace Lanlara.PublishLibrary
             // group becomes one archive block appended at the end.
             Dictionary<string, UniqueList<string>> compressBlocks = new Dictionary<string, UniqueList<string>>();
             UniqueList<Pair<string, string>> additionalFlags = new UniqueList<Pair<string, string>>();
-            int tempType = (int)BlockManifest.BlockType.CompressesConfigs;
+            int archiveType = (int)BlockManifest.BlockType.CompressesConfigs;
             for (int i = 0; i < blocks.Count; i++)
             {
                 BlockManifest block = blocks[i];
@@ -1173,7 +1173,7 @@ namespace Lanlara.PublishLibrary
                         block.type != (int)BlockManifest.BlockType.Command &&
                         block.type != (int)BlockManifest.BlockType.AnyFile)
                     {
-                        tempType = block.type;
+                        archiveType = block.type;
                     }
                 }
             }
@@ -1194,7 +1194,7 @@ namespace Lanlara.PublishLibrary
                         fileName = outputFile,
                         recordSize = RecordSize,
                         path = Path.GetFileName(outputFile),
-                        type = tempType,
+                        type = archiveType,
 						configManagerVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString(),
                         checksum = CalculateChecksumForFile(outputFile)
                     };
