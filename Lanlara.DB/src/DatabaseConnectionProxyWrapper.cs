@@ -272,8 +272,8 @@ namespace Lanlara.DB
             if (connectionProxyChannel != null)
                 return;
 
-            BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
-            serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
+            BinaryServerFormatterSinkProvider formatterSinkProvider = new BinaryServerFormatterSinkProvider();
+            formatterSinkProvider.TypeFilterLevel = TypeFilterLevel.Full;
 
             IDictionary properties = new Hashtable();
             properties["name"] = channelName + sinkPortForConfigManagerServer;
@@ -292,15 +292,15 @@ namespace Lanlara.DB
                     ChannelServices.UnregisterChannel(connectionProxyChannel);
                         connectionProxyChannel = null;
                 }
-                connectionProxyChannel = new TcpChannel(properties, null, serverProvider);
+                connectionProxyChannel = new TcpChannel(properties, null, formatterSinkProvider);
             }
             catch
             {
-                var channel = ChannelServices.GetChannel(channelName + sinkPortForConfigManagerServer);
-                if (channel != null)
-                    ChannelServices.UnregisterChannel(channel);
+                var currentChannel = ChannelServices.GetChannel(channelName + sinkPortForConfigManagerServer);
+                if (currentChannel != null)
+                    ChannelServices.UnregisterChannel(currentChannel);
 
-                connectionProxyChannel = new TcpChannel(properties, null, serverProvider);
+                connectionProxyChannel = new TcpChannel(properties, null, formatterSinkProvider);
             }
 
             try
@@ -310,9 +310,9 @@ namespace Lanlara.DB
             }
             catch
             {
-                var channel = ChannelServices.GetChannel(channelName + sinkPortForConfigManagerServer);
-                if (channel != null)
-                    ChannelServices.UnregisterChannel(channel);
+                var currentChannel = ChannelServices.GetChannel(channelName + sinkPortForConfigManagerServer);
+                if (currentChannel != null)
+                    ChannelServices.UnregisterChannel(currentChannel);
 
                 ChannelServices.RegisterChannel(connectionProxyChannel, false);
             }
@@ -364,9 +364,9 @@ namespace Lanlara.DB
                 }
                 catch
                 {
-                    var channel = ChannelServices.GetChannel(natChannelName);
-                    if (channel != null)
-                        ChannelServices.UnregisterChannel(channel);
+                    var currentChannel = ChannelServices.GetChannel(natChannelName);
+                    if (currentChannel != null)
+                        ChannelServices.UnregisterChannel(currentChannel);
 
                     ChannelServices.RegisterChannel(natChannel, false);
                 }
@@ -438,9 +438,9 @@ namespace Lanlara.DB
                 connectionProxyChannel = null;
             }
 
-            var channel = ChannelServices.GetChannel(channelName + sinkPortForConfigManagerServer);
-            if (channel != null)
-                ChannelServices.UnregisterChannel(channel);
+            var currentChannel = ChannelServices.GetChannel(channelName + sinkPortForConfigManagerServer);
+            if (currentChannel != null)
+                ChannelServices.UnregisterChannel(currentChannel);
         }
 
         /// <summary>
