@@ -257,9 +257,9 @@ namespace Lanlara.Xml
 				this.refsToAnchorCount = 0;
 				// This counts every node set member, not the number of keys: two anchors with 3
 				// and 4 referring nodes give 7.
-				foreach (KeyValuePair<CAnchor, HashSet<XmlNodeCM>> current in this.document.refsToAnchor)
+				foreach (KeyValuePair<CAnchor, HashSet<XmlNodeCM>> anchorRefs in this.document.refsToAnchor)
 				{
-					this.refsToAnchorCount += current.Value.Count;
+					this.refsToAnchorCount += anchorRefs.Value.Count;
 				}
 				this.linksToNodeCount = 0;
 				foreach (KeyValuePair<XmlSchemaElement, HashSet<XmlNodeCM>> schemaLinks in this.document.linksToNode)
