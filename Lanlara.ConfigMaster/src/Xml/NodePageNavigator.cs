@@ -706,8 +706,7 @@ namespace Lanlara.Xml
 					filterByIndex = temp;
 					if (LicenseManager.UsageMode != LicenseUsageMode.Designtime)
 					{
-						string prompt = String.Format("{0} '{1}'", Messages.Get("FilterBy"), filterBy[filterByIndex]);
-						filterTextBox.Prompt = prompt;
+						filterTextBox.Prompt = String.Format("{0} '{1}'", Messages.Get("FilterBy"), filterBy[filterByIndex]);
 					}
 				}
 			}
