@@ -167,8 +167,8 @@ namespace Lanlara.Xml
 			// division minus one. For example, 25 records at 10 per page gives 2 + 1 - 1 = 2, so
 			// pages 0..2. With 0 records the result is -1, which is clamped to 0. A pageSize of 0
 			// throws DivideByZeroException.
-			int temp = (countOf / pageSize) + ((countOf % pageSize) > 0 ? 1 : 0) - 1;
-			MaxPage = (temp >= 0) ? temp : 0;
+			int lastPage = (countOf / pageSize) + ((countOf % pageSize) > 0 ? 1 : 0) - 1;
+			MaxPage = (lastPage >= 0) ? lastPage : 0;
 		}
 
 		/// <summary>
@@ -178,9 +178,9 @@ namespace Lanlara.Xml
 		{
 			historyButton.Commands.Clear();
 			if (history != null)
-				foreach (string temp in history)
+				foreach (string entry in history)
 				{
-					var cmd = new NCommand { Properties = { Text = temp } };
+					var cmd = new NCommand { Properties = { Text = entry } };
 					historyButton.Commands.Add(cmd);
 				}
 		}
@@ -395,9 +395,9 @@ namespace Lanlara.Xml
 		{
 			if (e.KeyCode == Keys.Return)
 			{
-				int temp;
-				if (Int32.TryParse(textBox.Text, out temp) &&
-					temp >= currentPageNumericUpDown.Minimum && temp <= currentPageNumericUpDown.Maximum)
+				int pageNumber;
+				if (Int32.TryParse(textBox.Text, out pageNumber) &&
+					pageNumber >= currentPageNumericUpDown.Minimum && pageNumber <= currentPageNumericUpDown.Maximum)
 					textValue = textBox.Text;
 			}
 		}
@@ -408,10 +408,10 @@ namespace Lanlara.Xml
 		/// </summary>
 		private void currentPageNumericUpDown_UpButtonPressed(object sender, EventArgs e)
 		{
-			int temp;
-			Int32.TryParse(textBox.Text, out temp);
-			if (temp + 1 <= currentPageNumericUpDown.Maximum)
-				textValue = (temp + 1).ToString();
+			int pageNumber;
+			Int32.TryParse(textBox.Text, out pageNumber);
+			if (pageNumber + 1 <= currentPageNumericUpDown.Maximum)
+				textValue = (pageNumber + 1).ToString();
 		}
 
 		/// <summary>
@@ -419,10 +419,10 @@ namespace Lanlara.Xml
 		/// </summary>
 		private void currentPageNumericUpDown_DownButtonPressed(object sender, EventArgs e)
 		{
-			int temp;
-			Int32.TryParse(textBox.Text, out temp);
-			if (temp - 1 >= currentPageNumericUpDown.Minimum)
-				textValue = (temp - 1).ToString();
+			int pageNumber;
+			Int32.TryParse(textBox.Text, out pageNumber);
+			if (pageNumber - 1 >= currentPageNumericUpDown.Minimum)
+				textValue = (pageNumber - 1).ToString();
 		}
 
 		/// <summary>
@@ -606,16 +606,16 @@ namespace Lanlara.Xml
 				filterBy[0] = value ?? "";
 				if (LicenseManager.UsageMode != LicenseUsageMode.Designtime)
 				{
-					string temp = String.Format("{0} '{1}'", Messages.Get("FilterBy"), filterBy[0]);
+					string prompt = String.Format("{0} '{1}'", Messages.Get("FilterBy"), filterBy[0]);
 					if (filterByOptionButton.Commands.Count > 0)
-						filterByOptionButton.Commands[0].Properties.Text = temp;
+						filterByOptionButton.Commands[0].Properties.Text = prompt;
 					else
 					{
-						var nCommand = new NCommand { Properties = { Text = temp } };
+						var nCommand = new NCommand { Properties = { Text = prompt } };
 						filterByOptionButton.Commands.Add(nCommand);
 					}
 					filterByIndex = 0;
-					filterTextBox.Prompt = temp;
+					filterTextBox.Prompt = prompt;
 				}
 			}
 		}
@@ -645,21 +645,21 @@ namespace Lanlara.Xml
 					FillHistory();
 				}
 				historyButton.Visible = history != null && history.Count != 0;
-				Point temp = applyFilterButton.Location;
+				Point buttonLocation = applyFilterButton.Location;
 				// With no history the apply button moves left into the history button's slot.
 				// Otherwise it sits after both controls with a 5-pixel gap. If history is null,
 				// the else branch runs.
 				if (history != null && history.Count == 0)
 				{
-					var tempPoint = filterTextBox.Location;
-					temp.X = tempPoint.X + filterTextBox.Width + 5;
-					applyFilterButton.Location = temp;
+					var textBoxLocation = filterTextBox.Location;
+					buttonLocation.X = textBoxLocation.X + filterTextBox.Width + 5;
+					applyFilterButton.Location = buttonLocation;
 				}
 				else
 				{
-					temp.X = filterTextBox.Location.X + filterTextBox.Width +
+					buttonLocation.X = filterTextBox.Location.X + filterTextBox.Width +
 							 historyButton.Width + 5;
-					applyFilterButton.Location = temp;
+					applyFilterButton.Location = buttonLocation;
 				}
 			}
 		}
@@ -700,10 +700,10 @@ namespace Lanlara.Xml
 			{
 				// Selects by field text. The first match wins if the text appears more than once,
 				// and unknown values are ignored.
-				int temp = filterBy.IndexOf(value);
-				if (temp != -1)
+				int index = filterBy.IndexOf(value);
+				if (index != -1)
 				{
-					filterByIndex = temp;
+					filterByIndex = index;
 					if (LicenseManager.UsageMode != LicenseUsageMode.Designtime)
 					{
 						filterTextBox.Prompt = String.Format("{0} '{1}'", Messages.Get("FilterBy"), filterBy[filterByIndex]);
