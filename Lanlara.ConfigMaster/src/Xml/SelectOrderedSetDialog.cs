@@ -434,11 +434,11 @@ namespace Lanlara.Xml
                                     // The part of anchorRef after the saving dictionary path is
                                     // the path of the referenced nodes inside each loaded record.
                                     // If the dictionary path is not found, path stays empty.
-                                    int index2 = anchorRef.IndexOf(partPath, StringComparison.InvariantCultureIgnoreCase);
+                                    int partPathIndex = anchorRef.IndexOf(partPath, StringComparison.InvariantCultureIgnoreCase);
                                     string path = "";
-                                    if (index2 != -1)
+                                    if (partPathIndex != -1)
                                     {
-                                        path = anchorRef.Substring(index2 + partPath.Length).Trim('\\', '/');
+                                        path = anchorRef.Substring(partPathIndex + partPath.Length).Trim('\\', '/');
                                     }
                                     List<XmlNodeCM> nodes = XmlWithSchemaDocument.GetNodes(dataNode, path);
                                     int index = 0;
@@ -816,18 +816,18 @@ namespace Lanlara.Xml
                     XmlNodeCM schemaNode = XmlWithSchemaDocument.GetDictionaryForNode(nodeInDict);
                     if (schemaNode != null)
                     {
-                        XmlNodeCM schemaNode2 = XmlWithSchemaDocument.GetDictionary(doc.Xml, schemaNode.Name);
+                        XmlNodeCM docDictionary = XmlWithSchemaDocument.GetDictionary(doc.Xml, schemaNode.Name);
                         XmlNodeCM copyNode = XmlWithSchemaDocument.InterdocCopy(doc.Xml, nodeInDict);
                         // For non-normal dictionaries the existing child with the same name is
                         // removed first, so the copied record replaces it rather than duplicating
                         // it.
                         if (!XmlWithSchemaDocument.IsNormalDictionary(dictSchema))
                         {
-                            XmlNodeCM oldNode = XmlWithSchemaDocument.GetChildByName(schemaNode2, copyNode.Name);
+                            XmlNodeCM oldNode = XmlWithSchemaDocument.GetChildByName(docDictionary, copyNode.Name);
                             doc.RemoveNode(oldNode);
                         }
 
-                        doc.AddChildNode(schemaNode2, copyNode);
+                        doc.AddChildNode(docDictionary, copyNode);
                     }
                     string pathCurrentNodeInDictionary = document.GetFullNodePath(node, document.GetSchemaElement(node), true);
 
