@@ -359,21 +359,21 @@ namespace Lanlara.Xml
 			foreach (KeyValuePair<XmlNodeCM, Pair<XmlSchemaElement, Dictionary<XmlSchemaElement, List<CAnchor>>>> pair in tableslist) 
 			{
 				CAnchor rec = GetRecordAnchor(pair.Key);
-				string tableName1 = pair.Value.First.Name;
+				string ownerTableName = pair.Value.First.Name;
 				// For an entry owned by a table, the link table is named after the schema parent
 				// of the node instead of the table itself.
 				if (IsTable(pair.Value.First))
 				{
-					tableName1 = nodeSchemaParent.Name;
+					ownerTableName = nodeSchemaParent.Name;
 				}
-				if (tableName1 != null)
+				if (ownerTableName != null)
 				{
-					foreach (KeyValuePair<XmlSchemaElement, List<CAnchor>> pair1 in pair.Value.Second)
+					foreach (KeyValuePair<XmlSchemaElement, List<CAnchor>> linkedTable in pair.Value.Second)
 					{
-						String tableName = pair1.Key.Name;
+						String tableName = linkedTable.Key.Name;
 						if (tableName != null)
 						{
-							list.Add(new LinkInfo(DatabaseUtil.GetTablesLinksTableName(tableName1, tableName), rec, pair1.Value));
+							list.Add(new LinkInfo(DatabaseUtil.GetTablesLinksTableName(ownerTableName, tableName), rec, linkedTable.Value));
 						}
 					}
 				}

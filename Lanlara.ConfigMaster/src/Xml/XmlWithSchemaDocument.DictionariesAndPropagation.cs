@@ -289,13 +289,13 @@ namespace Lanlara.Xml
             // map nodes to its anchor
             foreach (XmlNodeCM nodeCm in nodes)
             {
-                CAnchor z = XmlWithSchemaDocument.GetRecordAnchor(nodeCm);
+                CAnchor nodeAnchor = XmlWithSchemaDocument.GetRecordAnchor(nodeCm);
                 // A node whose anchor was not among the loaded records is left out of the result
                 // and only logged, so the result may have fewer entries than nodes.
-                if (id2rec.TryGetValue(z, out ConfigDBRecord record))
+                if (id2rec.TryGetValue(nodeAnchor, out ConfigDBRecord record))
                     retDict.Add(nodeCm, record);
                 else
-                    Log.Write(string.Format("WARNING: anchor inside node: '{0}' not found in records list", z),
+                    Log.Write(string.Format("WARNING: anchor inside node: '{0}' not found in records list", nodeAnchor),
                         Log.LogLevel.Important);
             }
 

@@ -59,25 +59,25 @@ namespace Lanlara.Xml
                 // The record does not belong to this sub-list directly; if the sub-list schema
                 // declares a child with the record's name, the record is placed under that
                 // sub-list, which is created at its schema path when it is absent.
-                var sdf = GetSchemaChildByNameInternal(elem, node.Name);
-                if (sdf != null)
+                var recordSchema = GetSchemaChildByNameInternal(elem, node.Name);
+                if (recordSchema != null)
                 {
                     string p = GetSchemaElementPath(elem);
                     XmlNodeCM intermediateNode = CreateIntermediateNodes(nodeDictionary, p);
-                    XmlNodeCM imm = GetImmediateChildByName(intermediateNode, elem.Name);
+                    XmlNodeCM subDictionaryNode = GetImmediateChildByName(intermediateNode, elem.Name);
 
                     // A sub-list is emptied at most once per load: the first record routed to it
                     // clears children left from an earlier load, and the flag then keeps later
                     // records of the same load from wiping earlier ones. A sub-list that does not
                     // exist yet needs no clearing but is still marked.
                     if ((subDictionariesClearedFlag.ContainsKey(elem) &&
-                        !subDictionariesClearedFlag[elem]) || imm == null)
+                        !subDictionariesClearedFlag[elem]) || subDictionaryNode == null)
                     {
-                        if (imm != null)
+                        if (subDictionaryNode != null)
                         {
-                            while (imm.HasChildNodes)
+                            while (subDictionaryNode.HasChildNodes)
                             {
-                                RemoveChildNodeRecursively(imm, imm.FirstChild);
+                                RemoveChildNodeRecursively(subDictionaryNode, subDictionaryNode.FirstChild);
                             }
                         }
                         subDictionariesClearedFlag[elem] = true;
@@ -85,7 +85,7 @@ namespace Lanlara.Xml
 
                     // If neither an existing sub-list node nor a schema name is available, the
                     // record is dropped from placement and the loop stops.
-                    intermediateNode = imm ?? (elem.Name != null ? intermediateNode.AppendChild(Xml.CreateElement(elem.Name)) : null);
+                    intermediateNode = subDictionaryNode ?? (elem.Name != null ? intermediateNode.AppendChild(Xml.CreateElement(elem.Name)) : null);
                     if (intermediateNode == null) 
                         break;
                     intermediateNode.AppendChild(node);
@@ -644,9 +644,9 @@ namespace Lanlara.Xml
                         {
                             string p = GetSchemaElementPath(elem);
                             XmlNodeCM intermediateNode = CreateIntermediateNodes(dictionary, p);
-                            XmlNodeCM imm = GetImmediateChildByName(intermediateNode, elem.Name);
+                            XmlNodeCM subDictionaryNode = GetImmediateChildByName(intermediateNode, elem.Name);
 
-                            intermediateNode = imm ?? intermediateNode.AppendChild(Xml.CreateElement(elem.Name));
+                            intermediateNode = subDictionaryNode ?? intermediateNode.AppendChild(Xml.CreateElement(elem.Name));
 
                             if (prevNode == null)
                             {

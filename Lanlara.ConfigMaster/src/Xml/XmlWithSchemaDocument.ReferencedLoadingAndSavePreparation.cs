@@ -215,20 +215,20 @@ namespace Lanlara.Xml
                         // anchors are moved over to the new key.
                         foreach (string path in mapDescendantsNodeToPath.Keys)
                         {
-                            XmlNodeCM n2 = GetNodeByPath(document.DocumentElement, path);
-                            if (n2 != null)
+                            XmlNodeCM rebuiltNode = GetNodeByPath(document.DocumentElement, path);
+                            if (rebuiltNode != null)
                             {
-                                foreach (var temp in listRoots)
+                                foreach (var root in listRoots)
                                 {
-                                    if (temp == mapDescendantsNodeToPath[path])
+                                    if (root == mapDescendantsNodeToPath[path])
                                     {
-                                        var ind = listRoots.IndexOf(temp);
-                                        listRoots[ind] = n2;
-                                        // Add throws if n2 is already a key; the old key is
+                                        var ind = listRoots.IndexOf(root);
+                                        listRoots[ind] = rebuiltNode;
+                                        // Add throws if rebuiltNode is already a key; the old key is
                                         // removed only after its anchor list has been copied to
                                         // the new one.
-                                        listDictionaries.Add(n2, listDictionaries[temp]);
-                                        listDictionaries.Remove(temp);
+                                        listDictionaries.Add(rebuiltNode, listDictionaries[root]);
+                                        listDictionaries.Remove(root);
                                         break;
                                     }
                                 }

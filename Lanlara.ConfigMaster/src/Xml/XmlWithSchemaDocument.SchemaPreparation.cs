@@ -533,12 +533,12 @@ namespace Lanlara.Xml
 			}
 			else if (nameAttr != null && procAttr == null)
 			{
-                var  node1 = GetSchemaTypeDef(root, nameAttr.Value);
-				if (node1 != null)
+                var  typeDefinition = GetSchemaTypeDef(root, nameAttr.Value);
+				if (typeDefinition != null)
 				{
 					AddXmlAttribute(node, "StopProcessAnchorReferences", "");
 
-                    foreach (XmlNode n in node1.ChildNodes)
+                    foreach (XmlNode n in typeDefinition.ChildNodes)
                     {
                         if (n.Name != "xs:annotation")
                         {

@@ -744,8 +744,8 @@ namespace Lanlara.Xml
 				}
 			}
 			if (node.HasChildNodes)
-				foreach(XmlNodeCM node2 in node.ChildNodes)
-					if (node2.NodeType == XmlNodeType.Element) Import_ChangeAnchors(anchorsMap, node2);
+				foreach(XmlNodeCM child in node.ChildNodes)
+					if (child.NodeType == XmlNodeType.Element) Import_ChangeAnchors(anchorsMap, child);
 		}
 #endregion //Import
 	}
