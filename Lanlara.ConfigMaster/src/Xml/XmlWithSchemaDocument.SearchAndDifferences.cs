@@ -398,8 +398,7 @@ namespace Lanlara.Xml
                                     // an element cannot be read as one node. Wrapping it in a
                                     // temporary root makes it well-formed, and only the first
                                     // child of that root is kept.
-                                    string s1 = String.Format("<tempNodeForWrap>{0}</tempNodeForWrap>", s);
-                                    using (XmlTextReader reader = new XmlTextReader(new StringReader(s1), nameTable) { WhitespaceHandling = WhitespaceHandling.Significant })
+                                    using (XmlTextReader reader = new XmlTextReader(new StringReader(String.Format("<tempNodeForWrap>{0}</tempNodeForWrap>", s)), nameTable) { WhitespaceHandling = WhitespaceHandling.Significant })
                                     {
                                         xcm = document.ReadNode(reader);
                                         // ReadNode returns the wrapper element, so the record's
