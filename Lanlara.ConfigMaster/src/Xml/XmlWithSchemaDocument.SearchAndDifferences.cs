@@ -354,13 +354,13 @@ namespace Lanlara.Xml
                     if (!String.IsNullOrEmpty(c.xml))
                     {
                         XmlNodeCM xcm = null;
-                        string s = c.xml;
+                        string xml = c.xml;
                         try
                         {
                             // All readers in the first and last attempts share one name table, so
                             // repeated element names across records are stored as one string
                             // object.
-                            using (XmlTextReader reader = new XmlTextReader(new StringReader(s), nameTable) { WhitespaceHandling = WhitespaceHandling.Significant })
+                            using (XmlTextReader reader = new XmlTextReader(new StringReader(xml), nameTable) { WhitespaceHandling = WhitespaceHandling.Significant })
                             {
                                 xcm = document.ReadNode(reader);
                             }
@@ -373,11 +373,11 @@ namespace Lanlara.Xml
                                 // Second attempt: strip characters XML does not allow and parse
                                 // again, but only if stripping changed the text. Otherwise parsing
                                 // again would fail the same way.
-                                string si = CreateXmlNodeCMWrapper.RemoveInvalidXmlChars(s);
-                                if (si != s)
+                                string newXml = CreateXmlNodeCMWrapper.RemoveInvalidXmlChars(xml);
+                                if (newXml != xml)
                                 {
-                                    s = si;
-                                    using (XmlTextReader reader = new XmlTextReader(new StringReader(s)) { WhitespaceHandling = WhitespaceHandling.Significant })
+                                    xml = newXml;
+                                    using (XmlTextReader reader = new XmlTextReader(new StringReader(xml)) { WhitespaceHandling = WhitespaceHandling.Significant })
                                     {
                                         xcm = document.ReadNode(reader);
                                     }
@@ -398,7 +398,7 @@ namespace Lanlara.Xml
                                     // an element cannot be read as one node. Wrapping it in a
                                     // temporary root makes it well-formed, and only the first
                                     // child of that root is kept.
-                                    using (XmlTextReader reader = new XmlTextReader(new StringReader(String.Format("<tempNodeForWrap>{0}</tempNodeForWrap>", s)), nameTable) { WhitespaceHandling = WhitespaceHandling.Significant })
+                                    using (XmlTextReader reader = new XmlTextReader(new StringReader(String.Format("<tempNodeForWrap>{0}</tempNodeForWrap>", xml)), nameTable) { WhitespaceHandling = WhitespaceHandling.Significant })
                                     {
                                         xcm = document.ReadNode(reader);
                                         // ReadNode returns the wrapper element, so the record's
