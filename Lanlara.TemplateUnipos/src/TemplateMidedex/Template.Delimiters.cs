@@ -47,51 +47,51 @@ namespace Lanlara.TemplateMidedex
                     propertiesTemplateMidedex.Add(Lanlara.Xml.Messages.Get2("PropertiesTemplateMidedex", lang));
                 }
 
-                foreach (Control c in collform.Controls)
+                foreach (Control formControl in collform.Controls)
                 {
-                    foreach (Control c1 in c.Controls)
+                    foreach (Control control in formControl.Controls)
                     {
                         // Matching is by type name and current caption, so a label is renamed only
                         // when it still shows a known default.
-                        if (c1.GetType().ToString() == "System.Windows.Forms.Label" && membersTemplateMidedex.Contains(c1.Text))
+                        if (control.GetType().ToString() == "System.Windows.Forms.Label" && membersTemplateMidedex.Contains(control.Text))
                         {
-                            c1.Text = Lanlara.Xml.Messages.Get("MembersTemplateMidedex");
+                            control.Text = Lanlara.Xml.Messages.Get("MembersTemplateMidedex");
                         }
-                        if (c1.GetType().ToString() == "System.Windows.Forms.Label")
+                        if (control.GetType().ToString() == "System.Windows.Forms.Label")
                         {
                             foreach (string propertyMidedex in propertiesTemplateMidedex)
                             {
                                 // Contains is used because the properties label holds the selected
                                 // item's name besides the caption word.
-                                if (c1.Text.Contains(propertyMidedex))
+                                if (control.Text.Contains(propertyMidedex))
                                 {
                                     // This label is kept so the handlers below can reset it after
                                     // the editor rewrites its text.
-                                    propertiesLabel = (Label)c1;
+                                    propertiesLabel = (Label)control;
                                     propertiesLabel.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateMidedex");
                                     break;
                                 }
                             }
                         }
-                        if (c1.GetType().ToString() == "System.Windows.Forms.TableLayoutPanel")
+                        if (control.GetType().ToString() == "System.Windows.Forms.TableLayoutPanel")
                         {
-                            foreach (Control c2 in c1.Controls)
+                            foreach (Control panelControl in control.Controls)
                             {
-                                if (c2.GetType().ToString() == "System.ComponentModel.Design.CollectionEditor+SplitButton" && addTemplateMidedex.Contains(c2.Text))
+                                if (panelControl.GetType().ToString() == "System.ComponentModel.Design.CollectionEditor+SplitButton" && addTemplateMidedex.Contains(panelControl.Text))
                                 {
-                                    Control addButton = c2;
+                                    Control addButton = panelControl;
                                     addButton.Text = Lanlara.Xml.Messages.Get("AddTemplateMidedex");
                                 }
-                                if (c2.GetType().ToString() == "System.Windows.Forms.Button" && removeTemplateMidedex.Contains(c2.Text))
+                                if (panelControl.GetType().ToString() == "System.Windows.Forms.Button" && removeTemplateMidedex.Contains(panelControl.Text))
                                 {
-                                    Control removeButton = c2;
+                                    Control removeButton = panelControl;
                                     removeButton.Text = Lanlara.Xml.Messages.Get("RemoveTemplateMidedex");
                                 }
                             }                            
                         }
-                        if (c1.GetType().ToString() == "System.ComponentModel.Design.CollectionEditor+FilterListBox")
+                        if (control.GetType().ToString() == "System.ComponentModel.Design.CollectionEditor+FilterListBox")
                         {
-                            listBox = (ListBox)c1;
+                            listBox = (ListBox)control;
                             // The editor rewrites the properties label on each selection change,
                             // so the localized text is set again.
                             listBox.SelectedIndexChanged += delegate(object sender1, EventArgs e1)
@@ -99,9 +99,9 @@ namespace Lanlara.TemplateMidedex
                                 propertiesLabel.Text = Lanlara.Xml.Messages.Get("PropertiesTemplateMidedex");
                             };
                         }
-                        if (c1.GetType().ToString() == "System.Windows.Forms.Design.VsPropertyGrid")
+                        if (control.GetType().ToString() == "System.Windows.Forms.Design.VsPropertyGrid")
                         {
-                            propertyGrid = (PropertyGrid)c1;
+                            propertyGrid = (PropertyGrid)control;
                             propertyGrid.SelectedGridItemChanged += delegate(object sender1,
                                 SelectedGridItemChangedEventArgs e1)
                             {
