@@ -88,11 +88,11 @@ namespace Lanlara.XmlDataGrid
 
                 // Both schema attributes may be absent; a missing reference path passes null
                 // instead of a node.
-                string refs = xmlDoc.GetSchemaAttributeInternal(nodeSchema, "Lanlara:AnchorRef", null);
-                string nodeForDictionary = xmlDoc.GetSchemaAttributeInternal(nodeSchema, "Lanlara:ComboBoxSelection", null);
+                string refPath = xmlDoc.GetSchemaAttributeInternal(nodeSchema, "Lanlara:AnchorRef", null);
+                string selectionPath = xmlDoc.GetSchemaAttributeInternal(nodeSchema, "Lanlara:ComboBoxSelection", null);
 
                 XmlNodeSchemaBinded.DictionaryReferences references = new XmlNodeSchemaBinded.DictionaryReferences(
-                    xmlDoc, dataTable.CurrentXmlNode, (refs != null) ? xmlDoc.GetNode(refs) : null, nodeForDictionary,
+                    xmlDoc, dataTable.CurrentXmlNode, (refPath != null) ? xmlDoc.GetNode(refPath) : null, selectionPath,
                     (nodeSchema.MinOccurs == 0));
 
                 // The empty choice carries a reference item with no node, so choosing it yields an
