@@ -34,7 +34,7 @@ namespace Lanlara.XmlDataGrid
 			{
 				// Returns null when no dictionary is loaded or the text matches no entry exactly,
 				// so free text never becomes a reference.
-				XmlDataGrid.RefNodeItem ri = null;
+				XmlDataGrid.RefNodeItem refNodeItem = null;
 				if(dictRestriction != null)
 				{
 					string s = Text;
@@ -43,12 +43,12 @@ namespace Lanlara.XmlDataGrid
 						XmlNodeCM recordNode = (XmlNodeCM)dictRestriction.Values()[i];
 						if(s == dictRestriction.Entities()[i])
 						{
-							ri = new XmlDataGrid.RefNodeItem(s, recordNode);
+							refNodeItem = new XmlDataGrid.RefNodeItem(s, recordNode);
 							break;
 						}
 					}
 				}
-				return ri;
+				return refNodeItem;
 			}
 			set
 			{

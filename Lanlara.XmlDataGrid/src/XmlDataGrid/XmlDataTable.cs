@@ -825,8 +825,8 @@ namespace Lanlara.XmlDataGrid
                     {
                         childNode = XmlWithSchemaDocument.GetNode(rowNode, path.First);
                     }
-                    XmlDataGrid.RefNodeItem rni = null;
-                    XmlDataGrid.RefsNodeItem rnsi = null;
+                    XmlDataGrid.RefNodeItem refNodeItem = null;
+                    XmlDataGrid.RefsNodeItem refsNodeItem = null;
                     string result = null;
                     if (childNode != null)
                     {
@@ -852,7 +852,7 @@ namespace Lanlara.XmlDataGrid
                                 {
                                     nodeText = Messages.Get("EmptyNode");
                                 }
-                                rni = new XmlDataGrid.RefNodeItem(nodeText, childNode);
+                                refNodeItem = new XmlDataGrid.RefNodeItem(nodeText, childNode);
                             }
                             else
                                 if (XmlWithSchemaDocument.IsRefsArray(child))
@@ -873,7 +873,7 @@ namespace Lanlara.XmlDataGrid
                                             }
                                         }
                                     }
-                                    rnsi = new XmlDataGrid.RefsNodeItem(nodeText, childNode);
+                                    refsNodeItem = new XmlDataGrid.RefsNodeItem(nodeText, childNode);
                                 }
                                 else
                                 {
@@ -908,18 +908,18 @@ namespace Lanlara.XmlDataGrid
                     // visible node, which becomes DBNull.
                     if (result == null)
                     {
-                        if (rnsi != null)
+                        if (refsNodeItem != null)
                         {
-                            values[i] = rnsi;
+                            values[i] = refsNodeItem;
                         }
                         else
-                            if (rni == null)
+                            if (refNodeItem == null)
                             {
                                 values[i] = DBNull.Value;
                             }
                             else
                             {
-                                values[i] = rni;
+                                values[i] = refNodeItem;
                             }
                     }
                     else
@@ -949,11 +949,11 @@ namespace Lanlara.XmlDataGrid
                                     needTime = schemaSimpleType.BaseXmlSchemaType.TypeCode == XmlTypeCode.DateTime ||
                                         schemaSimpleType.TypeCode == XmlTypeCode.DateTime;
                                 }
-                                DateTime x;
+                                DateTime parsed;
                                 // Dates are shown with the current culture: "G" gives short date
                                 // and long time, "d" gives short date only. Text that cannot be
                                 // parsed is kept as it is.
-                                values[i] = Util.TryParseDateTime(result, out x) ? (needTime ? x.ToString("G"): x.ToString("d")) : result;
+                                values[i] = Util.TryParseDateTime(result, out parsed) ? (needTime ? parsed.ToString("G"): parsed.ToString("d")) : result;
                             }
                             else
                                 values[i] = (Columns[i].DataType == typeof(bool) && (result == "1" || result == "0"))
