@@ -113,20 +113,20 @@ namespace Lanlara.XmlDataGrid
 		/// </summary>
 		public static void SaveItemChangesToXml(XmlDataRow row,List<XmlNodeCM> itemNodes,object value,int colNumber,bool changeRefs, bool acceptChanges)
 		{
-            XmlDataGrid.MultiNodesItem mni = value as XmlDataGrid.MultiNodesItem;
+            XmlDataGrid.MultiNodesItem multiNodesItem = value as XmlDataGrid.MultiNodesItem;
 			// Check references for the multi nodes item
-			if(mni!=null)
+			if(multiNodesItem!=null)
 			{
 				// Walks nodes and values from the end so the last value pairs with the last node;
 				// with 3 nodes and 2 values, the first node gets a null value and is skipped
 				// unless it is a reference.
-				int iNode = mni.nodes.Count - 1;
-                int iValue = mni.values.Count - 1;
+				int iNode = multiNodesItem.nodes.Count - 1;
+                int iValue = multiNodesItem.values.Count - 1;
                 // iNode and iValue can has different sizes (if the node contain both Lanlara:AnchorRef and in SimpleValue)
                 while (iNode >= 0)
                 {
-                    XmlNodeCM itemNode = mni.nodes[iNode];
-                    string itemValue = iValue >= 0 ? mni.values[iValue] : null;
+                    XmlNodeCM itemNode = multiNodesItem.nodes[iNode];
+                    string itemValue = iValue >= 0 ? multiNodesItem.values[iValue] : null;
 
                     try
                     {
