@@ -285,11 +285,11 @@ namespace Lanlara.XmlDataGrid
 					valCounter++;
 				else if(values!=null && valCounter < values.Length)
 				{
-					string TextUncoded = null;
-					if(row.document.IsBadValueOfSimpleType(itemNode, values[valCounter], ref TextUncoded))
+					string errorMessage = null;
+					if(row.document.IsBadValueOfSimpleType(itemNode, values[valCounter], ref errorMessage))
 					{
 						string caption = row.document.GetSchemaAttributeInternal(row.document.GetSchemaElement(itemNode),"Lanlara:Caption", row.TagNames[colNumber - 1]);
-						string message = string.Format(Lanlara.Xml.Messages.Get("InvalidValue"), caption, TextUncoded);
+						string message = string.Format(Lanlara.Xml.Messages.Get("InvalidValue"), caption, errorMessage);
 						MessagesGUI.DisplayError(message);
 						return false;
 					}
