@@ -345,11 +345,11 @@ namespace Lanlara.XmlDataGrid
 
 		private List<XmlNodeCM> GetNodesByTagNamesFullPath(XmlNodeCM node,int column)
 		{
-			string sFilterPath = XmlWithSchemaDocument.GetFullNodePath(node);
+			string nodePath = XmlWithSchemaDocument.GetFullNodePath(node);
 			// Cuts the node's own path and its separator from the column's full path; this
 			// requires the column path to begin with the node path, otherwise Substring throws.
-			String sRelativePath = TagNamesFullPaths[column-1].Substring(sFilterPath.Length+1);
-			return XmlWithSchemaDocument.GetNodesBySchemaPath(node, sRelativePath);
+			String childNodePath = TagNamesFullPaths[column-1].Substring(nodePath.Length+1);
+			return XmlWithSchemaDocument.GetNodesBySchemaPath(node, childNodePath);
 		}
 
 		public XmlNodeCM XML
