@@ -159,11 +159,11 @@ namespace Lanlara.XmlDataGrid
                     oldRefAnchor = null;
                 }
 
-                XmlDataView viewCM = currencyManager.List as XmlDataView;
+                XmlDataView dataView = currencyManager.List as XmlDataView;
                 // Nodes are captured before the edit is written, because writing it can rebuild
                 // rows and clear the selection.
                 List<Pair<XmlNodeCM, XmlDataRow>> rowNodes = new List<Pair<XmlNodeCM, XmlDataRow>>(grid.SelectedRows.Count);
-                if (viewCM != null)
+                if (dataView != null)
                 {
                     XmlDataRow row;
                     foreach (int i in grid.SelectedRows)
@@ -171,7 +171,7 @@ namespace Lanlara.XmlDataGrid
                         // Selection indexes past the end of the table are ignored.
                         if (i >= 0 && i < table.Rows.Count)
                         {
-                            row = viewCM[i].Row as XmlDataRow;
+                            row = dataView[i].Row as XmlDataRow;
                             if (row != null)
                             {
                                 rowNodes.Add(new Pair<XmlNodeCM, XmlDataRow>(row.XML, row));
@@ -228,11 +228,11 @@ namespace Lanlara.XmlDataGrid
                         }
                     }
                 }
-                if (viewCM != null)
+                if (dataView != null)
                 {
                     if (this.RowNum >= 0 && this.RowNum < table.Rows.Count)
                     {
-                        viewCM[this.RowNum].EndEdit();
+                        dataView[this.RowNum].EndEdit();
                     }
                 }
 
@@ -242,7 +242,7 @@ namespace Lanlara.XmlDataGrid
                 {
                     List<XmlNodeCM> select = new List<XmlNodeCM>();
                     foreach (Pair<XmlNodeCM, XmlDataRow> pair in rowNodes) { select.Add(pair.First); }
-                    if (viewCM != null) { viewCM.SelectRowsByNodes(select, grid); }
+                    if (dataView != null) { dataView.SelectRowsByNodes(select, grid); }
                 }
                 this.EndEdit();
                 editor.Visible = false;
