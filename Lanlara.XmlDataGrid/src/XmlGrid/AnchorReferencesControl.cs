@@ -412,8 +412,8 @@ namespace Lanlara.XmlGrid {
             //задаем одну колонку для identity
             this.identityColumn = new NTreeListColumn { Name = "identityColumn" };
             this.identityColumn.Header.Name = null;
-            var idenitySchema = XmlWithSchemaDocument.GetIdentitySchema(dictionaryRecordSchema);
-            this.identityColumn.Header.Text = XmlWithSchemaDocument.GetCaption(idenitySchema, false);
+            var identitySchema = XmlWithSchemaDocument.GetIdentitySchema(dictionaryRecordSchema);
+            this.identityColumn.Header.Text = XmlWithSchemaDocument.GetCaption(identitySchema, false);
             this.referencesListBox.Columns.Add(this.identityColumn);
             foreach (var column in additionalColumns) {
                 var realColumn = XmlWithSchemaDocument.GetSchemaChildByName(dictionaryRecordSchema, column.Name);
