@@ -690,17 +690,17 @@ namespace Lanlara.XmlGrid {
                     this.referencesListBox.Nodes.Clear();
                     var newFilterValue = filterValue.ToLower();
                     foreach (var info in entities) {
-                        string test;
+                        string entryText;
                         // Entities without extra values, such as the empty entries, match as "".
                         if (this.Controls.Contains(nodePageNavigator) && nodePageNavigator.FilterBy > 0) {
-                            test = nodePageNavigator.FilterBy <= info.additionalValues.Count ? info.additionalValues[nodePageNavigator.FilterBy - 1].ToLower() : "";
+                            entryText = nodePageNavigator.FilterBy <= info.additionalValues.Count ? info.additionalValues[nodePageNavigator.FilterBy - 1].ToLower() : "";
                         }
                         else {
-                            test = info.Text != null ? info.Text.ToLower() : "";
+                            entryText = info.Text != null ? info.Text.ToLower() : "";
                         }
-                        if (filterValue == "" || test.Contains(newFilterValue)) {
+                        if (filterValue == "" || entryText.Contains(newFilterValue)) {
                             var item = AddToListBoxHelper(info);
-                            if (newFilterValue == test) {
+                            if (newFilterValue == entryText) {
                                 item.Selected = true;
                             }
                         }
