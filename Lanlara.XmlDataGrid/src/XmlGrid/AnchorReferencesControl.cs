@@ -561,8 +561,7 @@ namespace Lanlara.XmlGrid {
             var anchorPath = "";
             if (iStart != -1) {
                 // если запись в подсловарь - ссылку !!! сокращаем
-                var s = anchorRef.Substring(iStart + dictionaryRecordPath.Length);
-                anchorPath = s.Trim('\\','/');
+                anchorPath = anchorRef.Substring(iStart + dictionaryRecordPath.Length).Trim('\\','/');
             }
             var anchorSchema = XmlWithSchemaDocument.GetSchemaChild(xmlDoc.SchemaRoot, anchorRef);
             var subdictionaryPath = xmlDoc.GetSchemaAttributeInternal(nodeSchema, "Lanlara:AnchorXPath");
