@@ -42,25 +42,25 @@ namespace Lanlara.XmlGrid
    : base("Collection", null)
   {
    PropertyDescriptorCollection PropCol = new PropertyDescriptorCollection(null); //отображаемые в гриде ноды
-   PropertyDescriptorCollection PropCol1 = new PropertyDescriptorCollection(null); //Скрытые для вида. Для передачи в таблицу, для просмотра его свойств
+   PropertyDescriptorCollection HiddenPropCol = new PropertyDescriptorCollection(null); //Скрытые для вида. Для передачи в таблицу, для просмотра его свойств
 
    foreach (XmlGridNodeSchemaBinded gridNodeSchBind in XmlGridNodesSchemaBinded)
    {
        // ExternCreate nodes are kept out of the visible collection and only reach the editor.
        if (gridNodeSchBind.ExternCreate)
-           PropCol1.Add(XmlGridNode.GetPropertyDescriptor(gridNodeSchBind));
+           HiddenPropCol.Add(XmlGridNode.GetPropertyDescriptor(gridNodeSchBind));
        else
         PropCol.Add(XmlGridNode.GetPropertyDescriptor(gridNodeSchBind));    
    }
 
 
    xmlGridNodesCollection = new XmlGridNodesCollection(PropCol); 
-   if (PropCol1.Count > 0)
+   if (HiddenPropCol.Count > 0)
    {
-       xmlGridNodesUnViewCollection = new XmlGridNodesCollection(PropCol1);
+       xmlGridNodesUnViewCollection = new XmlGridNodesCollection(HiddenPropCol);
        // When hidden nodes exist, the editor lists them read-only and takes the schema binding of
        // the first visible node, or of the first hidden node when none is visible.
-       collectionEditor = new CollectionEditor(PropCol1, ((IPropertyDescriptorCommon)(PropCol.Count > 0 ? PropCol[0] : PropCol1[0])).XmlGridNodeSchemaBinded); 
+       collectionEditor = new CollectionEditor(HiddenPropCol, ((IPropertyDescriptorCommon)(PropCol.Count > 0 ? PropCol[0] : HiddenPropCol[0])).XmlGridNodeSchemaBinded); 
        collectionEditor.IsReadOnly = true;
        
    }
