@@ -232,35 +232,35 @@ namespace Lanlara.XmlTree
             {
                 List<ToolStripMenuItem> sortItems = new List<ToolStripMenuItem>();
 
-                ToolStripMenuItem item1 = new ToolStripMenuItem(Xml.Messages.Get("TreeSortAscending"), null, OnTreeSort);
-                item1.CheckOnClick = true;
-                item1.Checked = (SortType == TreeSortType.Ascending);
-                sortItems.Add(item1);
+                ToolStripMenuItem sortItem = new ToolStripMenuItem(Xml.Messages.Get("TreeSortAscending"), null, OnTreeSort);
+                sortItem.CheckOnClick = true;
+                sortItem.Checked = (SortType == TreeSortType.Ascending);
+                sortItems.Add(sortItem);
 
-                item1 = new ToolStripMenuItem(Xml.Messages.Get("TreeSortDescending"), null, OnTreeSort);
-                item1.CheckOnClick = true;
-                item1.Checked = (SortType == TreeSortType.Descending);
-                sortItems.Add(item1);
+                sortItem = new ToolStripMenuItem(Xml.Messages.Get("TreeSortDescending"), null, OnTreeSort);
+                sortItem.CheckOnClick = true;
+                sortItem.Checked = (SortType == TreeSortType.Descending);
+                sortItems.Add(sortItem);
 
-                item1 = new ToolStripMenuItem(Xml.Messages.Get("TreeSortNewFirst"), null, OnTreeSort);
-                item1.CheckOnClick = true;
-                item1.Checked = (SortType == TreeSortType.NewFirst);
-                sortItems.Add(item1);
+                sortItem = new ToolStripMenuItem(Xml.Messages.Get("TreeSortNewFirst"), null, OnTreeSort);
+                sortItem.CheckOnClick = true;
+                sortItem.Checked = (SortType == TreeSortType.NewFirst);
+                sortItems.Add(sortItem);
 
-                item1 = new ToolStripMenuItem(Xml.Messages.Get("TreeSortOldFirst"), null, OnTreeSort);
-                item1.CheckOnClick = true;
-                item1.Checked = (SortType == TreeSortType.OldFirst);
-                sortItems.Add(item1);
+                sortItem = new ToolStripMenuItem(Xml.Messages.Get("TreeSortOldFirst"), null, OnTreeSort);
+                sortItem.CheckOnClick = true;
+                sortItem.Checked = (SortType == TreeSortType.OldFirst);
+                sortItems.Add(sortItem);
 
-                item1 = new ToolStripMenuItem(Xml.Messages.Get("TreeSortModifiedNewFirst"), null, OnTreeSort);
-                item1.CheckOnClick = true;
-                item1.Checked = (SortType == TreeSortType.ModifiedNewFirst);
-                sortItems.Add(item1);
+                sortItem = new ToolStripMenuItem(Xml.Messages.Get("TreeSortModifiedNewFirst"), null, OnTreeSort);
+                sortItem.CheckOnClick = true;
+                sortItem.Checked = (SortType == TreeSortType.ModifiedNewFirst);
+                sortItems.Add(sortItem);
 
-                item1 = new ToolStripMenuItem(Xml.Messages.Get("TreeSortModifiedOldFirst"), null, OnTreeSort);
-                item1.CheckOnClick = true;
-                item1.Checked = (SortType == TreeSortType.ModifiedOldFirst);
-                sortItems.Add(item1);
+                sortItem = new ToolStripMenuItem(Xml.Messages.Get("TreeSortModifiedOldFirst"), null, OnTreeSort);
+                sortItem.CheckOnClick = true;
+                sortItem.Checked = (SortType == TreeSortType.ModifiedOldFirst);
+                sortItems.Add(sortItem);
 
                 popupMenu.Items.Add(new ToolStripMenuItem(Xml.Messages.Get("TreeSort"),
                     ResourceLibrary.ResourceLibrary.GetIconAsBitmap("Lanlara.ResourceLibrary.Icons.сортировка.ico", sz),
