@@ -730,7 +730,7 @@ namespace Lanlara.XmlTree
         /// </summary>
         private void LoadImages()
         {
-            AssemblyResourceLoader local = new AssemblyResourceLoader(false);
+            AssemblyResourceLoader resourceLoader = new AssemblyResourceLoader(false);
             try
             {
                 ImgList.Images.Clear();
@@ -769,12 +769,12 @@ namespace Lanlara.XmlTree
                             Stream iconStream;
                             // An assembly already loaded by this loader is reused; otherwise the
                             // document loads it with the schema path and DB connection.
-                            if (local.IsAssemblyLoaded(splitted[1]))
+                            if (resourceLoader.IsAssemblyLoaded(splitted[1]))
                             {
-                                iconStream = local.LoadAssemblyResource(splitted[1], null, splitted[2]);
+                                iconStream = resourceLoader.LoadAssemblyResource(splitted[1], null, splitted[2]);
                                 Log.Write(String.Format(Xml.Messages.Get("LoadedFromCachedAssembly"), imageSrc, splitted[1]), Log.LogLevel.Debug);
                             } else
-                                iconStream = XmlWithSchemaDocument.LoadAssemblyResource(splitted[1], splitted[2],document.SchemaPath, document.DBConnection, local);
+                                iconStream = XmlWithSchemaDocument.LoadAssemblyResource(splitted[1], splitted[2],document.SchemaPath, document.DBConnection, resourceLoader);
 
                             if (iconStream != null)
                             {
@@ -912,7 +912,7 @@ namespace Lanlara.XmlTree
             {
                 // Resource streams are read in full above, so unloading the loaded assemblies
                 // afterwards leaves the images valid.
-                local.Unload();
+                resourceLoader.Unload();
             }
         }
        
