@@ -1629,10 +1629,10 @@ namespace Lanlara.XmlTree
                 // All nodes are assumed to share the parent of the first node; only that parent's
                 // tree node receives them.
                 XmlNodeCM parent = nodes[0].ParentNode;
-                XmlTreeNode filterNode = FindTreeNode(parent);
+                XmlTreeNode parentTreeNode = FindTreeNode(parent);
                 // If the parent is not shown, for example because it is collapsed or filtered, the
                 // nodes are left to appear when the parent is expanded.
-                if (filterNode == null)
+                if (parentTreeNode == null)
                 {
                     return;
                 }
@@ -1662,24 +1662,24 @@ namespace Lanlara.XmlTree
                         node.Tag = new XmlTreeNode.XmlTreeNodeInfo
                         {
                             anchor = XmlWithSchemaDocument.GetRecordAnchor(xmlNode, true),
-                            index = filterNode.Nodes.Count,
+                            index = parentTreeNode.Nodes.Count,
                             isFavorite = XmlWithSchemaDocument.IsNodeFavorite(xmlNode)
                         };
-                        AddTreeNode(filterNode, node);
+                        AddTreeNode(parentTreeNode, node);
                     }
                     // OnItemAdded is called even for children that get no tree node of their own,
                     // so the parent still counts them.
-                    filterNode.OnItemAdded(xmlNode);
+                    parentTreeNode.OnItemAdded(xmlNode);
                 }
 
-                filterNode.SetTooltip(true);
+                parentTreeNode.SetTooltip(true);
 
                 // node holds the last tree node actually created; if none was created, nothing is
                 // selected.
                 if (SelectNewNodes && node != null)
                 {
                     node.EnsureVisible();
-                    filterNode.Expand();
+                    parentTreeNode.Expand();
                     XmlTreeNode treeNode = FindTreeNode(node.XML);
                     if (treeNode != null)
                         SelectedNode = node;
