@@ -2080,7 +2080,7 @@ namespace Lanlara.XmlTree
 
             // Selection notifications are paused during the batch and restored in finally even if
             // a removal throws.
-            bool processEvents = ProcessSelectNode;
+            bool processSelectNode = ProcessSelectNode;
             try
             {
                 ProcessSelectNode = false;
@@ -2130,7 +2130,7 @@ namespace Lanlara.XmlTree
             }
             finally
             {
-                ProcessSelectNode = processEvents;
+                ProcessSelectNode = processSelectNode;
                 document.Progress.Progress_JobStopped();
                 EndUpdate();
             }
