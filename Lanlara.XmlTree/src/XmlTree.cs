@@ -2188,7 +2188,7 @@ namespace Lanlara.XmlTree
                     int minOccurs = (int)childType.MinOccurs;
                     // An unbounded MaxOccurs (Decimal.MaxValue) is passed on as -1.
                     int maxOccurs = (childType.MaxOccurs == Decimal.MaxValue ? -1 : (int)childType.MaxOccurs);
-                    Form refs;
+                    Form editForm;
                     string editor = document.GetSchemaAttributeInternal(selectedNode.Schema, "Lanlara:Editor", null); ;
                     // A schema editor replaces the built-in reference dialogs. Its result is
                     // applied only when a node-selected listener exists.
@@ -2217,13 +2217,13 @@ namespace Lanlara.XmlTree
                         if (minOccurs == 1 && maxOccurs == 1 && parent.HasChildNodes
                         ) // 1 образец - единственная ссылка
                         {
-                            refs = new DictionaryRefSingle(document, anchorref, parent.FirstChild);
+                            editForm = new DictionaryRefSingle(document, anchorref, parent.FirstChild);
                         }
                         else
                         {
-                            refs = new DictionaryRefs(document, anchorref, parent, document.GetSchemaElement(parent));
+                            editForm = new DictionaryRefs(document, anchorref, parent, document.GetSchemaElement(parent));
                         }
-                        if (refs.ShowDialog(Parent) == DialogResult.OK)
+                        if (editForm.ShowDialog(Parent) == DialogResult.OK)
                         {
                             if (OnNodeSelected != null)
                             {
