@@ -2235,9 +2235,9 @@ namespace Lanlara.XmlTree
                     }
                 }
             }
-            catch (System.Exception e1)
+            catch (System.Exception ex)
             {
-                MessagesGUI.DisplayError(e1);
+                MessagesGUI.DisplayError(ex);
             }
         }
 
