@@ -302,10 +302,10 @@ namespace Lanlara.XmlTree
                 // Children that are not XmlTreeNode are skipped, not searched.
                 for (TreeNode node = FirstNode; node != null; node = node.NextNode)
                 {
-                    XmlTreeNode nodeNode = node as XmlTreeNode;
-                    if (nodeNode != null)
+                    XmlTreeNode childTreeNode = node as XmlTreeNode;
+                    if (childTreeNode != null)
                     {
-                        XmlTreeNode returnedTreeNode = nodeNode.FindTreeNode(xmlnode);
+                        XmlTreeNode returnedTreeNode = childTreeNode.FindTreeNode(xmlnode);
                         if (returnedTreeNode != null)
                         {
                             return (returnedTreeNode);
