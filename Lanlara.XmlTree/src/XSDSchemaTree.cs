@@ -111,10 +111,10 @@ namespace Lanlara.XmlTree
                 // selection below goes to the first of them.
                 TreeNode[] children = new TreeNode[root.Nodes.Count];
                 root.Nodes.CopyTo(children, 0);
-                foreach (TreeNode a in children)
+                foreach (TreeNode child in children)
                 {
-                    a.Remove();
-                    Nodes.Add(a);
+                    child.Remove();
+                    Nodes.Add(child);
                 }
             }
             root.Expand();
