@@ -180,30 +180,30 @@ namespace Lanlara.XmlTree
                 ICollection elements = XmlWithSchemaDocument.GetSchemaChildren(element);
                 if (elements != null)
                 {
-                    foreach (XmlSchemaElement a in elements)
+                    foreach (XmlSchemaElement childElement in elements)
                     {
                         // Recursive element types are skipped, otherwise loading would never end.
-                        if (XmlWithSchemaDocument.CheckRecurseElementType(a))
+                        if (XmlWithSchemaDocument.CheckRecurseElementType(childElement))
                             continue;
 
-                        SchemaType obj;
+                        SchemaType child;
                         // An element with an AnchorRef is treated as complex even if it has no
                         // complex type.
-                        if ((XmlWithSchemaDocument.CheckSchemaComplexType(a) != null) || (GetUserAttributeValueAsString(a, "Lanlara:AnchorRef", null) != null))
-                            obj = new ComplexType(a);
+                        if ((XmlWithSchemaDocument.CheckSchemaComplexType(childElement) != null) || (GetUserAttributeValueAsString(childElement, "Lanlara:AnchorRef", null) != null))
+                            child = new ComplexType(childElement);
                         else
-                            obj = new SimpleType(a);
-                        obj.Parent = this;
-                        Children.Add(obj);
+                            child = new SimpleType(childElement);
+                        child.Parent = this;
+                        Children.Add(child);
                     }
                 }
 
                 // Only attributes with a fixed value are kept, as "name=value" pairs.
                 foreach (XmlSchemaObject attr in complexType.Attributes)
                 {
-                    XmlSchemaAttribute attrt = attr as XmlSchemaAttribute;
-                    if (attrt != null && attrt.FixedValue != null)
-                        Attributes.Add(attrt.Name + '=' + attrt.FixedValue);
+                    XmlSchemaAttribute schemaAttribute = attr as XmlSchemaAttribute;
+                    if (schemaAttribute != null && schemaAttribute.FixedValue != null)
+                        Attributes.Add(schemaAttribute.Name + '=' + schemaAttribute.FixedValue);
                 }
             }
 
