@@ -157,10 +157,10 @@ namespace Lanlara.XmlTree
                 // A value split by '|' is applied in order, so the last known token wins, e.g.
                 // "user|all" leaves both flags true. "nobody" clears both flags; unknown tokens
                 // change nothing and keep the field defaults.
-                string[] vfus = GetUserAttributeValueAsString(element, "Lanlara:User", "all").ToLower().Split('|');
-                foreach (string v in vfus)
+                string[] userTokens = GetUserAttributeValueAsString(element, "Lanlara:User", "all").ToLower().Split('|');
+                foreach (string token in userTokens)
                 {
-                    switch (v)
+                    switch (token)
                     {
                         case "all":
                             visibleForUser = visibleForAdmin = true;
