@@ -312,13 +312,13 @@ namespace Lanlara.XmlTree
         /// <returns>Opened schema</returns>
         public static Schema OpenAsString(string schemaAsString)
         {
-            Schema ccSchema;
+            Schema schema;
             // Encoded as UTF-8 to match the MemoryStream the StreamReader will read.
             byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(schemaAsString);
             using (MemoryStream stream = new MemoryStream(byteArray)) {
-                ccSchema = new Schema(stream);
+                schema = new Schema(stream);
             }
-            return ccSchema;
+            return schema;
         }
     }
 }
