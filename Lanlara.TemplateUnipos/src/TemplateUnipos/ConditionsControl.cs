@@ -33,7 +33,7 @@ namespace Lanlara.TemplateUnipos
 		#region Methods
 		private void CheckCondition(Lanlara.Xml.Pair<Condition, bool?> cond)
 		{
-			int p = 0;
+			int index = 0;
 			// The handler is detached so that restoring a saved state does not run the three-state
 			// cycle and shift the box to another state.
 			checkedListBox1.ItemCheck -= checkedListBox1_ItemCheck;
@@ -43,11 +43,11 @@ namespace Lanlara.TemplateUnipos
 				{
 					// A null flag and true both show as Checked; only false shows as Indeterminate,
 					// which the getter reads back as false.
-					checkedListBox1.SetItemCheckState(p, (cond.Second == null || (bool)cond.Second)? CheckState.Checked: CheckState.Indeterminate);
+					checkedListBox1.SetItemCheckState(index, (cond.Second == null || (bool)cond.Second)? CheckState.Checked: CheckState.Indeterminate);
 					checkedListBox1.ItemCheck += checkedListBox1_ItemCheck;
 					return;
 				}
-				p++;
+				index++;
 			}
 			checkedListBox1.ItemCheck += checkedListBox1_ItemCheck;
 		}
@@ -87,11 +87,11 @@ namespace Lanlara.TemplateUnipos
 				// CheckedIndices holds both Checked and Indeterminate items, so unchecked items
 				// are dropped and Indeterminate ones are stored with false.
 				conditions.Conditions.Clear();
-				foreach (int c in checkedListBox1.CheckedIndices)
+				foreach (int index in checkedListBox1.CheckedIndices)
 				{
-					Condition cond = (Condition)checkedListBox1.Items[c];
-					bool b = checkedListBox1.GetItemCheckState(c) == CheckState.Checked;
-					conditions.Conditions.Add(new Lanlara.Xml.Pair<Condition, bool?>(new Condition(cond.ID, cond.Description, ""), b));
+					Condition cond = (Condition)checkedListBox1.Items[index];
+					bool isChecked = checkedListBox1.GetItemCheckState(index) == CheckState.Checked;
+					conditions.Conditions.Add(new Lanlara.Xml.Pair<Condition, bool?>(new Condition(cond.ID, cond.Description, ""), isChecked));
 				}
 				return conditions;
 			}
