@@ -57,10 +57,10 @@ namespace Lanlara.TemplateUnipos
 			ConfigMaster.Automation.Settings.PlugInSetting Settings = ConfigMaster.Automation.Settings.GetPlugInSettings(Assembly.GetExecutingAssembly().GetName().Name);
 			if (Settings != null)
 			{
-				XmlNode doc = Settings.Node;
-				if (doc != null)
+				XmlNode moduleNode = Settings.Node;
+				if (moduleNode != null)
 				{
-					foreach(XmlNode parameters in doc.ChildNodes)
+					foreach(XmlNode parameters in moduleNode.ChildNodes)
 					{
 						switch (parameters.Name) {
 							case ELEMENT_PARAMETERS:
