@@ -1014,10 +1014,10 @@ namespace Lanlara.TemplateUnipos
 			LoadMessages();
 
 			TemplatePluginSettings.Load(Util.GetFolder(document.SchemaPath), document.DBConnection);
-			XmlNodeCM d = XmlWithSchemaDocument.GetDictionary(document.Xml, TemplatePluginSettings.TerminalPresetNodePath);
-			if ((d != null) && d.HasChildNodes)
+			XmlNodeCM presetDictionary = XmlWithSchemaDocument.GetDictionary(document.Xml, TemplatePluginSettings.TerminalPresetNodePath);
+			if ((presetDictionary != null) && presetDictionary.HasChildNodes)
 			{
-				FillConditionsValueFromDocument(d.FirstChild);
+				FillConditionsValueFromDocument(presetDictionary.FirstChild);
 			}
 
             string textBeforeOpening = templateString;
