@@ -164,11 +164,11 @@ namespace Lanlara.WizardPlugin
 			if (configDoc.DocumentElement != null)
 			{
 				// читаем все свойства диалога и добавляем их в представление
-				List<XmlNodeCM> n = XmlWithSchemaDocument.GetNodes(configDoc.DocumentElement, DIALOG_ELEMENT);
-				if (n.Count > 0)
+				List<XmlNodeCM> nodes = XmlWithSchemaDocument.GetNodes(configDoc.DocumentElement, DIALOG_ELEMENT);
+				if (nodes.Count > 0)
 				{
 					// читаем все свойства диалога и добавляем их в представление
-					XmlNodeCM node = n[0];
+					XmlNodeCM node = nodes[0];
 					XmlAttributeCM at = node != null && node.Attributes != null ? node.Attributes[WIDTH_ATTRIBUTE] : null;
 					if (at != null)
 					{
@@ -182,10 +182,10 @@ namespace Lanlara.WizardPlugin
 						Height = Convert.ToInt32(at.Value);
 					}
 
-					n = XmlWithSchemaDocument.GetNodes(node, TITLE_ELEMENT);
-					if (n.Count > 0)
+					nodes = XmlWithSchemaDocument.GetNodes(node, TITLE_ELEMENT);
+					if (nodes.Count > 0)
 					{
-						node = n[0];
+						node = nodes[0];
 						if (node != null)
 						{
 							Text = XmlWithSchemaDocument.GetNodeUINameWithReplacedResource(node.InnerText);
