@@ -125,11 +125,9 @@ namespace Lanlara.WizardPlugin
 					appl.Document.DBConnection.IsOpened)
 			{
 				byte[] val = appl.Document.DBConnection.LoadFile(configFile);
-				MemoryStream mem;
 				if (val != null)
 				{
-					mem = new MemoryStream(val);
-					configDoc.Load(mem);
+					configDoc.Load(new MemoryStream(val));
 				}
 				// The localization file is found by the config file's base name. For example,
 				// "steps.xml" gives "steps.localization".
