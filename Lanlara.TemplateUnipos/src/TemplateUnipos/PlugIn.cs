@@ -185,9 +185,9 @@ namespace Lanlara.TemplateUnipos
                         // The attribute is a comma list of assembly names; empty entries such as
                         // in "A,,B" are dropped.
                         string[] pluginNames = attr.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                        foreach (string s in pluginNames)
+                        foreach (string pluginName in pluginNames)
                         {
-                            if (s.Equals(Assembly.GetExecutingAssembly().GetName().Name))
+                            if (pluginName.Equals(Assembly.GetExecutingAssembly().GetName().Name))
                             {
                                 #region Load Template settings
                                 // Inserted before the last main-menu item; this assumes the menu
@@ -278,9 +278,9 @@ namespace Lanlara.TemplateUnipos
             if (attr != null)
             {
                 string[] pluginNames = attr.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (string s in pluginNames)
+                foreach (string pluginName in pluginNames)
                 {
-                    if (s.Equals(Assembly.GetExecutingAssembly().GetName().Name))
+                    if (pluginName.Equals(Assembly.GetExecutingAssembly().GetName().Name))
                     {
                         ToolStripMenuItem item = new ToolStripMenuItem(Messages.Get("MenuEditTemplatePlugin"), null, OnEdit);
                         // The tree view that raised the popup is stored in Tag so OnEdit can tell
