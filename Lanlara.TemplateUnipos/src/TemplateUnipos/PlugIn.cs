@@ -362,21 +362,22 @@ namespace Lanlara.TemplateUnipos
 
 
             //ищем последний сепаратор
-            int n = window.ToolBar.Items.Count - 1;
-            // Finds the last separator in the host toolbar; n ends at -1 when there is none.
-            for (; n >= 0; n--)
+            int separatorIndex = window.ToolBar.Items.Count - 1;
+            // Finds the last separator in the host toolbar; separatorIndex ends at -1 when there
+            // is none.
+            for (; separatorIndex >= 0; separatorIndex--)
             {
-                if (window.ToolBar.Items[n] is ToolStripSeparator)
+                if (window.ToolBar.Items[separatorIndex] is ToolStripSeparator)
                     break;
             }
 
             // Items go in at the separator position, pushing it right; when the separator is at
             // index 0 or missing, they are appended at the end.
-            if (n > 0)
+            if (separatorIndex > 0)
             {
                 foreach (ToolStripItem item in toolBarsElements)
                 {
-                    window.ToolBar.Items.Insert(n++, item);
+                    window.ToolBar.Items.Insert(separatorIndex++, item);
                 }
             }
             else
