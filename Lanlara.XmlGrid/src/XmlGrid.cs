@@ -795,9 +795,9 @@ namespace Lanlara.XmlGrid
                     document.RemoveNode(node);
                     RefreshCurrentNode();
                     /* вернем фокус на элемент выше */
-                    GridItem itemP = SelectedGridItem.Parent;
-                    if (itemP != null)
-                        itemP.Select();
+                    GridItem parentItem = SelectedGridItem.Parent;
+                    if (parentItem != null)
+                        parentItem.Select();
                 }
                 else
                     MessagesGUI.DisplayImpossible(Messages.Get(impossibilityReason));
