@@ -221,14 +221,14 @@ public class ArabicEncoder: Encoding {
 				ch += arr[pos+1];
 				for (byte j=0; j<arabicLigatures.Count; j++) {
 					if (arabicLigatures[j].Ligature==ch) {
-						ligature = (ArabicChar)arabicLigatures[j];
+						ligature = arabicLigatures[j];
 						pos += 2;
 						break;
 					}
 				}
 			}
 			if (ligature == null) {
-				ligature = (ArabicChar)arabicChars[arr[pos]];
+				ligature = arabicChars[arr[pos]];
 				pos++;
 			}
 			
@@ -236,7 +236,7 @@ public class ArabicEncoder: Encoding {
 			// forward.
 			ArabicChar nextLigature = new ArabicChar(0);
 			if (pos < arr.Length) {
-				nextLigature = (ArabicChar)arabicChars[arr[pos]];
+				nextLigature = arabicChars[arr[pos]];
 			}
 			
 			// The bytes are now in visual order, with the logically last letter first. That is why
