@@ -138,7 +138,7 @@ public class ArabicEncoder: Encoding {
 		byte[] arr = encoding.GetBytes(s);
 		
 		bool changed = false;
-		bool numeric = false;
+		bool reversed = false;
 		int val_pos = 0;
 		ArrayList list = new ArrayList();
 		byte prevChar = 0;
@@ -149,7 +149,7 @@ public class ArabicEncoder: Encoding {
 			if (val<=32) {
 				list.Add(val);
 			}
-			else if (!numeric) {
+			else if (!reversed) {
 				if (val<128) {
 					list.Add(val);
 				}
@@ -159,7 +159,7 @@ public class ArabicEncoder: Encoding {
 					changed = true;
 					val_pos = list.Count;
 					list.Add(val);
-					numeric = true;
+					reversed = true;
 				}
 			}
 			else {
@@ -190,7 +190,7 @@ public class ArabicEncoder: Encoding {
 						// Any other ASCII byte above 32 is appended and ends the reversed mode.
 						// Following bytes are then appended in order until the next high byte.
 						list.Add(val);
-						numeric = false;
+						reversed = false;
 					}
 				}
 			}
