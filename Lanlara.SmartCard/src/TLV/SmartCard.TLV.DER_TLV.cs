@@ -222,7 +222,7 @@ namespace Lanlara.SmartCard.TLV
 			// Value bytes are printed only for primitive tags. Constructed tags print their
 			// children, each indented with "- ".
 			text.AppendFormat("{0}{1}[{2}]: {3}{4}", prefix, Tag, Length,
-				Type == 0x00 ? Value != null ? ByteArrayToString(Value) : "<null>" : string.Empty,
+				Type == TLVTagType.Primitive ? Value != null ? ByteArrayToString(Value) : "<null>" : string.Empty,
 				Environment.NewLine);
 			if (_seq != null)
 			{
