@@ -146,7 +146,7 @@ namespace Lanlara.SmartCard.TLV
 			// Lengths below 128 take a single byte. Longer ones use a 0x8n prefix followed by n
 			// bytes, so a length of 300 becomes 82 01 2C, assuming UintToByteArray trims leading
 			// zeros.
-			if (Length >= 0x80) result.Add((byte)(0x80 | length_b.Length));
+			if (Length >= RangeNumberOfLength) result.Add((byte)(RangeNumberOfLength | length_b.Length));
 			result.AddRange(length_b);
 			// Вернуть заголовок TLV
 			return result.ToArray();
