@@ -69,13 +69,13 @@ namespace Lanlara.SmartCard
 			byte[] valueBytes = new byte[len];
 			Util.memcpy(valueBytes, 0, data, 0, len);
 			Encoding cp1251 = Encoding.GetEncoding(1251);
-			Encoding unicode = Encoding.UTF8;
+			Encoding utf8 = Encoding.UTF8;
 
 			// Bytes are read as code page 1251 and re-encoded to UTF-8 only to be decoded again,
 			// so the result equals decoding the raw bytes as 1251.
-			byte[] utf8Bytes = Encoding.Convert(cp1251, unicode, valueBytes);
-			char[] chars = new char[unicode.GetCharCount(utf8Bytes, 0, utf8Bytes.Length)];
-			unicode.GetChars(utf8Bytes, 0, utf8Bytes.Length, chars, 0);
+			byte[] utf8Bytes = Encoding.Convert(cp1251, utf8, valueBytes);
+			char[] chars = new char[utf8.GetCharCount(utf8Bytes, 0, utf8Bytes.Length)];
+			utf8.GetChars(utf8Bytes, 0, utf8Bytes.Length, chars, 0);
 			return new string(chars);
 		}
 
@@ -99,7 +99,7 @@ namespace Lanlara.SmartCard
         unsafe public static System.Collections.Specialized.StringCollection GetSection(string Group, string IniFileName)
 		{
 			byte[] data = new byte[16000];
-			Encoding unicode = Encoding.UTF8;
+			Encoding utf8 = Encoding.UTF8;
 
 			string strFullPath = AppDomain.CurrentDomain.BaseDirectory + @"\" + IniFileName;
 
@@ -109,7 +109,7 @@ namespace Lanlara.SmartCard
             }
 			// The section comes back as zero-separated strings ending in a double zero, and the
 			// bytes are read as code page 1251, as in GetStringFullPath.
-			return StringConvert.ParseCMultStringUtf8(Encoding.Convert(Encoding.GetEncoding(1251), unicode, data));
+			return StringConvert.ParseCMultStringUtf8(Encoding.Convert(Encoding.GetEncoding(1251), utf8, data));
 		}
 	}
 }
