@@ -614,7 +614,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 		private bool ParseHeaderComponent(ref byte[] inputData, int startOffset, int dataLength)
 		{
 			int			declaredLength = 0;
-			byte[]		tempAidBuffer = new byte[] {0xDE, 0xCA, 0xFF, 0xED}; // let's check if "magic" number is coorect         
+			byte[]		magicHeader = new byte[] {0xDE, 0xCA, 0xFF, 0xED}; // let's check if "magic" number is coorect         
 
 			// set firt byte to 0				
             packageAid[0] = 0;
@@ -630,7 +630,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			// The AID must end the component exactly, so its length is the total minus 13.
 			if((inputData[startOffset + 12] != (dataLength - 13)) ||						// AID Length should be correct
 				(declaredLength != (dataLength - 3)) ||										// declared length is correct
-				(Util.memcmp(inputData, startOffset+3, tempAidBuffer, 0, tempAidBuffer.Length) != 0) ||  // magic number is correct
+				(Util.memcmp(inputData, startOffset+3, magicHeader, 0, magicHeader.Length) != 0) ||  // magic number is correct
 				(inputData[startOffset] != 1))												// tag = 1
 			{
 				return false;
