@@ -161,7 +161,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			{
                 for (int i = 0; i < componentsList.Length; i++)
 				{
-					string drvFileName = stringFileNamesList[componentsList[i]];
+					string componentFileName = stringFileNamesList[componentsList[i]];
 
 					byte[] buffer = null;
 
@@ -170,7 +170,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 
                     foreach (ZipEntry entry in _capFile)
                     {
-                        if (entry.IsFile && Path.GetFileName(entry.Name).ToLower() == drvFileName)
+                        if (entry.IsFile && Path.GetFileName(entry.Name).ToLower() == componentFileName)
                         {
                             // file was opened - reading file data
                             try
@@ -180,7 +180,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
                             catch
                             {
                                 throw new CapfileException((short)ErrorCodes.ReadUnpackedFileError,
-                                    string.Format("Cannot read entry '{0}'", drvFileName));
+                                    string.Format("Cannot read entry '{0}'", componentFileName));
                             }
 
                             // write data to MemoryStream
@@ -200,7 +200,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 						if (!ParseHeaderComponent(ref buffer, 0, buffer.Length))
 						{
 							throw new CapfileException((short)ErrorCodes.WrongHeaderComponent,
-								string.Format("Cannot parse entry '{0}'", drvFileName));
+								string.Format("Cannot parse entry '{0}'", componentFileName));
 						}
 					}
 					else // Check applet component for loading components
@@ -209,7 +209,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 						if (!ParseAppletComponent(ref buffer, 0, buffer.Length))
 						{
 							throw new CapfileException((short)ErrorCodes.WrongAppletComponent,
-								string.Format("Cannot parse entry '{0}'", drvFileName));
+								string.Format("Cannot parse entry '{0}'", componentFileName));
 						}
 					}
 				}
