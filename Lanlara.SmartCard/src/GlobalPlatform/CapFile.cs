@@ -637,7 +637,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			}
 
 			// check if AID length is correct
-            if (inputData[startOffset + 12] < 5 || inputData[startOffset + 12] > 16)
+            if (inputData[startOffset + 12] < APDU.MinLengthAID || inputData[startOffset + 12] > APDU.MaxLengthAID)
 			{
 				return false;
 			}
@@ -713,7 +713,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 				}
 
 				// check if applet AID length is correct
-				if((inputData[startOffset + offset] < 5) || (inputData[startOffset + offset] > 16))
+				if((inputData[startOffset + offset] < APDU.MinLengthAID) || (inputData[startOffset + offset] > APDU.MaxLengthAID))
 				{
 					errorDetected = true;
 					break;

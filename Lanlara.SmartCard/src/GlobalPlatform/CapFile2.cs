@@ -362,7 +362,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			}
 
             //validate length of package AID
-            if (inputData[startOffset + 12] < 5 || inputData[startOffset + 12] > 16)
+            if (inputData[startOffset + 12] < APDU.MinLengthAID || inputData[startOffset + 12] > APDU.MaxLengthAID)
             {
                 return false;
             }
@@ -434,7 +434,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 				}
 
 				// invalid AID length
-				if (inputData[startOffset + offset] < 5 || inputData[startOffset + offset] > 16)
+				if (inputData[startOffset + offset] < APDU.MinLengthAID || inputData[startOffset + offset] > APDU.MaxLengthAID)
 				{
 					err = true;
 					break;
