@@ -424,12 +424,12 @@ namespace Lanlara.SmartCard.GlobalPlatform
 
 			string cmdInitUpdate				= "8050000008";	// Initialize Update
 			string cmdExtAuth;
-			string tileVolume					= "F001";
-			string nameManager					= "0F01";
-			string tileContainer				= "F002";
-			string nameCodeManager				= "0F02";
-			string tileCodeVerifaction			= "F003";
-			string containerCcmManager			= "0F03";
+			string encPostfixLeft				= "F001";
+			string encPostfixRight				= "0F01";
+			string macPostfixLeft				= "F002";
+			string macPostfixRight				= "0F02";
+			string kekPostfixLeft				= "F003";
+			string kekPostfixRight				= "0F03";
 			byte[] hostChallenge				= new byte[8];
 			byte[] cardChallenge				= new byte[8];
 			byte[] cardCryptogram				= new byte[8];
@@ -480,15 +480,15 @@ namespace Lanlara.SmartCard.GlobalPlatform
 				string prefix = StringConvert.ByteArrayToHexString(response, 0, 2);
 				string serial = StringConvert.ByteArrayToHexString(response, 4, 4);
 
-				strTemp = prefix + serial + tileVolume + prefix + serial + nameManager;
+				strTemp = prefix + serial + encPostfixLeft + prefix + serial + encPostfixRight;
 				encMasterKey = StringConvert.ByteArrayToHexString(SupportDllCrypto.Encrypt3DesEcb(
 					StringConvert.HexStringToByteArray(strTemp), StringConvert.HexStringToByteArray(initKeyEnc)));
 
-				strTemp = prefix + serial + tileContainer + prefix + serial + nameCodeManager;
+				strTemp = prefix + serial + macPostfixLeft + prefix + serial + macPostfixRight;
 				macMasterKey = StringConvert.ByteArrayToHexString(SupportDllCrypto.Encrypt3DesEcb(
 					StringConvert.HexStringToByteArray(strTemp), StringConvert.HexStringToByteArray(initKeyMac)));
 
-				strTemp = prefix + serial + tileCodeVerifaction + prefix + serial + containerCcmManager;
+				strTemp = prefix + serial + kekPostfixLeft + prefix + serial + kekPostfixRight;
 				kekMasterKey = StringConvert.ByteArrayToHexString(SupportDllCrypto.Encrypt3DesEcb(
 					StringConvert.HexStringToByteArray(strTemp), StringConvert.HexStringToByteArray(initKeyKek)));
 			}
@@ -496,15 +496,15 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			{
 				string cardId = StringConvert.ByteArrayToHexString(response, 4, 6);
 
-				strTemp = cardId + tileVolume + cardId + nameManager;
+				strTemp = cardId + encPostfixLeft + cardId + encPostfixRight;
 				encMasterKey = StringConvert.ByteArrayToHexString(SupportDllCrypto.Encrypt3DesEcb(
 					StringConvert.HexStringToByteArray(strTemp), StringConvert.HexStringToByteArray(initKeyEnc)));
 
-				strTemp = cardId + tileContainer + cardId + nameCodeManager;
+				strTemp = cardId + macPostfixLeft + cardId + macPostfixRight;
 				macMasterKey = StringConvert.ByteArrayToHexString(SupportDllCrypto.Encrypt3DesEcb(
 					StringConvert.HexStringToByteArray(strTemp), StringConvert.HexStringToByteArray(initKeyMac)));
 
-				strTemp = cardId + tileCodeVerifaction + cardId + containerCcmManager;
+				strTemp = cardId + kekPostfixLeft + cardId + kekPostfixRight;
 				kekMasterKey = StringConvert.ByteArrayToHexString(SupportDllCrypto.Encrypt3DesEcb(
 					StringConvert.HexStringToByteArray(strTemp), StringConvert.HexStringToByteArray(initKeyKek)));
 			}
@@ -1802,12 +1802,12 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			string initKeyKek, out string derivedKeyEnc, out string derivedKeyMac, out string derivedKeyKek)
 		{
 			string cplc;
-			string tileVolume					= "F001";
-			string nameManager					= "0F01";
-			string tileContainer				= "F002";
-			string nameCodeManager				= "0F02";
-			string tileCodeVerifaction			= "F003";
-			string containerCcmManager			= "0F03";
+			string encPostfixLeft				= "F001";
+			string encPostfixRight				= "0F01";
+			string macPostfixLeft				= "F002";
+			string macPostfixRight				= "0F02";
+			string kekPostfixLeft				= "F003";
+			string kekPostfixRight				= "0F03";
 			byte[] key;
 			string strTemp;
 			byte[] byteTemp;
@@ -1833,7 +1833,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 			byteTemp = StringConvert.HexStringToByteArray(cplc);
 			string counter						= StringConvert.ByteArrayToHexString(byteTemp, diversData + serialNum, 4);
 			
-			strTemp = aidtag + counter + tileVolume + aidtag + counter + nameManager;
+			strTemp = aidtag + counter + encPostfixLeft + aidtag + counter + encPostfixRight;
 			keyDerivationData = StringConvert.HexStringToByteArray(strTemp);
 			key = StringConvert.HexStringToByteArray(initKeyEnc);
 			byte[] byteDerivedKeyEnc = SupportDllCrypto.Encrypt3DesEcb(keyDerivationData, key);
@@ -1843,7 +1843,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 
 			derivedKeyEnc = StringConvert.ByteArrayToHexString(byteDerivedKeyEnc); 
 			
-			strTemp = aidtag + counter + tileContainer + aidtag + counter + nameCodeManager;
+			strTemp = aidtag + counter + macPostfixLeft + aidtag + counter + macPostfixRight;
 			keyDerivationData = StringConvert.HexStringToByteArray(strTemp);
 			key = StringConvert.HexStringToByteArray(initKeyMac);
 			byte[] byteDerivedKeyMac = SupportDllCrypto.Encrypt3DesEcb(keyDerivationData, key);
@@ -1853,7 +1853,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 
 			derivedKeyMac = StringConvert.ByteArrayToHexString(byteDerivedKeyMac);
 	
-			strTemp = aidtag + counter + tileCodeVerifaction + aidtag + counter + containerCcmManager;
+			strTemp = aidtag + counter + kekPostfixLeft + aidtag + counter + kekPostfixRight;
 			keyDerivationData = StringConvert.HexStringToByteArray(strTemp);
 			key = StringConvert.HexStringToByteArray(initKeyKek);
 			byte []byteDerivedKeyKek = SupportDllCrypto.Encrypt3DesEcb(keyDerivationData, key);
