@@ -1358,9 +1358,8 @@ namespace Lanlara.SmartCard.GlobalPlatform
 		public string TranslatePacketAID(string packetAid)
 		{
 			string s="";
-			string PacketAid=packetAid;
 			// ---------------- Treat statically known packets content know pak AIDs treatment ------------------
-			switch(PacketAid)
+			switch(packetAid)
 			{
 				case "A0000004329000":    
 					s="UEC ID Application";
