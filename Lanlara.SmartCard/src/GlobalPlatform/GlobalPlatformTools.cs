@@ -1976,8 +1976,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 				possibleSWsize=possibleSWs.Length/4;
 				for(j=0;j<possibleSWsize;j++)
 				{
-					string tmpString=possibleSWs.Substring(j*4, 4);
-					if (tmpString==SW)
+					if (possibleSWs.Substring(j*4, 4)==SW)
 						return response;
 				}
 			}
@@ -2000,8 +1999,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
                 possibleSWsize = possibleSWs.Length / 4;
                 for (j = 0; j < possibleSWsize; j++)
                 {
-                    string tmpString = possibleSWs.Substring(j * 4, 4);
-                    if (tmpString == SW)
+                    if (possibleSWs.Substring(j * 4, 4) == SW)
                         return response;
                 }
             }
@@ -2095,8 +2093,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
                         byte[] btUnciphered;
                         if ((cmdData.Length % 8) != 0)
                         {
-                            string temp = this.DesPadding(StringConvert.ByteArrayToHexString(cmdData));
-                            btUnciphered = StringConvert.HexStringToByteArray(temp);
+                            btUnciphered = StringConvert.HexStringToByteArray(this.DesPadding(StringConvert.ByteArrayToHexString(cmdData)));
                         }
                         else
                         {
