@@ -121,8 +121,7 @@ namespace Lanlara.SmartCard.Security
             {
                 fixed (byte* p = random)
                 {
-                    uint len = (uint)random.Length;
-                    SS_GetRandom(p, len);
+                    SS_GetRandom(p, (uint)random.Length);
                 }
             }
             return random;
@@ -964,17 +963,13 @@ namespace Lanlara.SmartCard.Security
         /// <returns>SHA1 hash</returns>
         public static string CalculateHashSHA1(string data)
         {
-            byte[] resultBytes = null;
-            byte[] dataBytes = null;
             // Input must be a non-empty hex string with an even number of characters, two per
             // byte; otherwise the result is null.
             if (data == null || data == "" || (data.Length % 2) != 0)
             {
                 return null;
             }
-            dataBytes = StringConvert.HexStringToByteArray(data);
-            resultBytes = CalculateHashSHA1(dataBytes);
-            return StringConvert.ByteArrayToHexString(resultBytes);
+            return StringConvert.ByteArrayToHexString(CalculateHashSHA1(StringConvert.HexStringToByteArray(data)));
         }
 
         /// <summary>
@@ -1012,15 +1007,13 @@ namespace Lanlara.SmartCard.Security
         /// <param name="data">Data to update SHA1</param>
         public void CalculateSha1Update(string data)
         {
-            byte[] dataBytes = null;
             // Empty, null or odd-length hex is ignored without error and leaves the context
             // unchanged.
             if (data == null || data == "" || (data.Length % 2) != 0)
             {
                 return;
             }
-            dataBytes = StringConvert.HexStringToByteArray(data);
-            CalculateSha1Update(dataBytes);
+            CalculateSha1Update(StringConvert.HexStringToByteArray(data));
         }
         /// <summary>
         /// Final SHA1 calculation
@@ -1045,9 +1038,7 @@ namespace Lanlara.SmartCard.Security
         /// <returns>SHA1 hash in string format</returns>
         public string CalculateSha1FinalToString()
         {
-            byte[] resultBytes = null;
-            resultBytes = CalculateSha1Final();
-            return StringConvert.ByteArrayToHexString(resultBytes);
+            return StringConvert.ByteArrayToHexString(CalculateSha1Final());
         }
 
         /// <summary>
