@@ -403,10 +403,7 @@ namespace Lanlara.SmartCard.CardReader
 
         public bool ReaderOpen(string readerName)
         {
-            byte[] _readerName;
-            
-            _readerName = StringConvert.StringToByteArray(readerName);
-            return this.ReaderOpen(_readerName);
+            return this.ReaderOpen(StringConvert.StringToByteArray(readerName));
         }
 
         public void ReaderClose()
