@@ -202,7 +202,7 @@ namespace COM_POS
 
             if (keyForEncryption.Length > 0)
             {
-                byte[] kn = Encoding.ASCII.GetBytes(head);
+                byte[] bhead = Encoding.ASCII.GetBytes(head);
 
                 byte[] key = new byte[keyForEncryption.Length / 2];
                 byte[] macKey = new byte[keyForEncryption.Length / 2];
@@ -215,8 +215,8 @@ namespace COM_POS
 
                 byte[] dat = ToBytes(data);
 
-                byte[] e0 = DesCalc.Calc(CipherMode.CBC, kn, key, dat, true);
-                byte[] e1 = DesCalc.Calc(CipherMode.CBC, kn, macKey, e0, true);
+                byte[] e0 = DesCalc.Calc(CipherMode.CBC, bhead, key, dat, true);
+                byte[] e1 = DesCalc.Calc(CipherMode.CBC, bhead, macKey, e0, true);
 
                 Result = head + ToHex(e0);
 
