@@ -144,7 +144,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 		public static void VerifyStatusWord(byte[] sw)
 		{
 			if (sw == null || sw.Length == 0) throw new ArgumentNullException("sw");
-			if (sw.Length != 2) throw new ArgumentOutOfRangeException("sw.Length");
+			if (sw.Length != StatusWordInfo.LengthOfStatusWord) throw new ArgumentOutOfRangeException("sw.Length");
 			if (sw[0] != (byte)144 || sw[1] != (byte)0)
 				throw new APDUStatusWordException(sw);
 		}
@@ -170,7 +170,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 		public static void VerifyStatusWord(byte[] sw, string commandName)
 		{
 			if (sw == null || sw.Length == 0) throw new ArgumentNullException("sw");
-			if (sw.Length != 2) throw new ArgumentOutOfRangeException("sw.Length");
+			if (sw.Length != StatusWordInfo.LengthOfStatusWord) throw new ArgumentOutOfRangeException("sw.Length");
 			if (sw[0] != (byte)144 || sw[1] != (byte)0)
 				throw new APDUStatusWordException(commandName, sw);
 		}
@@ -182,7 +182,7 @@ namespace Lanlara.SmartCard.GlobalPlatform
 		{
 			if (sw == null || sw.Length == 0) throw new ArgumentNullException("sw");
 			// 90 00 is always accepted before the list is examined.
-			if (sw.Length != 2) throw new ArgumentOutOfRangeException("sw.Length");
+			if (sw.Length != StatusWordInfo.LengthOfStatusWord) throw new ArgumentOutOfRangeException("sw.Length");
 			// SW = 9000
 			if (sw[0] == (byte)144 && sw[1] == (byte)0) return;
 			// Перевод SW в hex-строку
