@@ -75,7 +75,7 @@ namespace Lanlara.BelveLix
           {
             lock (doc.Xml)
             {
-              doc.LoadNodeAndReferenced(((XmlElementCM)terminalNode).ParentNode, ref terminalNode);
+              doc.LoadNodeAndReferenced(terminalNode.ParentNode, ref terminalNode);
             }
             isPartial = true;
           }
@@ -84,7 +84,7 @@ namespace Lanlara.BelveLix
           if (flagNode != null)
           {
             string description = string.Format(Messages.Get("ReportFileSetNewValue_BRAVADOR"),
-                ((XmlElementCM)flagNode).Name, flagNode.InnerText,
+                flagNode.Name, flagNode.InnerText,
                 XmlWithSchemaDocument.GetEnumerationName("0", doc.GetSchemaElement(flagNode)));
             Log.Write(description, Log.LogLevel.Trace);
             // Writes go through the tree control's thread when called off the UI thread, because
@@ -167,7 +167,7 @@ namespace Lanlara.BelveLix
           //Помещаем документ в обычную форму.
           lock(doc.Xml)
           {
-            doc.LoadNodeAndReferenced(((XmlElementCM)terminalNode).ParentNode, ref terminalNode);
+            doc.LoadNodeAndReferenced(terminalNode.ParentNode, ref terminalNode);
           }
           isPartial = true;
         }
@@ -347,7 +347,7 @@ namespace Lanlara.BelveLix
 
         // Saving needs a parent node, because the record anchor is taken from the node's place in
         // the document.
-        if (generatePKCS7Flag && terminalNode != null && ((XmlElementCM)terminalNode).ParentNode != null)
+        if (generatePKCS7Flag && terminalNode != null && terminalNode.ParentNode != null)
         {
           CAnchor anchor = XmlWithSchemaDocument.GetRecordAnchor(terminalNode, true);
           if (!anchor.IsEmpty())
@@ -431,7 +431,7 @@ namespace Lanlara.BelveLix
             if (flagNode.InnerText != newInnerTextValue)
             {
               string description = String.Format(Messages.Get("ReportFileSetNewValue_BRAVADOR"),
-                                                 ((XmlElementCM)flagNode).Name, flagNode.InnerText, newInnerTextValue);
+                                                 flagNode.Name, flagNode.InnerText, newInnerTextValue);
               Log.Write(description, Log.LogLevel.Trace);
               if (TerminalLoading.Plugin != null && TerminalLoading.Plugin.Tree.InvokeRequired)
                 TerminalLoading.Plugin.Tree.Invoke((MethodInvoker)(() => doc.SetInnerText(flagNode, newInnerTextValue, false, false)));
@@ -465,7 +465,7 @@ namespace Lanlara.BelveLix
             // counts as a change.
             string newInnerTextValue = DateTime.Now.ToString("g");
             string description = String.Format(Messages.Get("ReportFileSetNewValue_BRAVADOR"),
-                                               ((XmlElementCM)loadedDateTimeNode).Name, loadedDateTimeNode.InnerText,
+                                               loadedDateTimeNode.Name, loadedDateTimeNode.InnerText,
                                                newInnerTextValue);
             Log.Write(description, Log.LogLevel.Trace);
             if (TerminalLoading.Plugin != null && TerminalLoading.Plugin.Tree.InvokeRequired)
@@ -509,7 +509,7 @@ namespace Lanlara.BelveLix
                                                                        "Lanlara:ReturnValueAfterLoading", true);
               foreach (var processedTerminal in processedTerminals)
               {
-                if (flagData[0] == ((XmlElementCM)processedTerminal.First).Name)
+                if (flagData[0] == processedTerminal.First.Name)
                 {
                   var processedTerminalSchemaNode = doc.GetSchemaElement(processedTerminal.First);
                   // проверяем id
@@ -593,7 +593,7 @@ namespace Lanlara.BelveLix
             if (node.InnerText != newInnerTextValue)
             {
               string description = String.Format(Messages.Get("ReportFileSetNewValue_BRAVADOR"),
-                                                 ((XmlElementCM)node).Name, node.InnerText, newInnerTextValue);
+                                                 node.Name, node.InnerText, newInnerTextValue);
               Log.Write(description, Log.LogLevel.Trace);
               if (TerminalLoading.Plugin != null && TerminalLoading.Plugin.Tree.InvokeRequired)
                 TerminalLoading.Plugin.Tree.Invoke((MethodInvoker)(() => doc.SetInnerText(node, newInnerTextValue, false, false)));

@@ -30,8 +30,7 @@ namespace Lanlara.BelveLix
 
 			byte[] bytes = (byte[])valueObject;
 
-			// The cast throws if a node with children is not an XmlElementCM.
-			if (node.HasChildNodes && ((XmlElementCM)node).Name == rootName)
+			if (node.HasChildNodes && node.Name == rootName)
 			{
 				XmlNodeCM variablesNode = Lanlara.Xml.XmlWithSchemaDocument.GetChildByName(node, nodeName);
 				if (variablesNode != null)

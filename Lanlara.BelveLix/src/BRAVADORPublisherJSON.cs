@@ -45,12 +45,12 @@ namespace Lanlara.BelveLix
             // Without a main node name, the terminal node triggers publishing. With one, only the
             // element of that name does.
             if ((mainNodeName == null && NodeNamesResolverStatic.IsTerminalNode(Document, node, false) ||
-                 (mainNodeName != null && ((XmlElementCM)node).Name == mainNodeName)))
+                 (mainNodeName != null && node.Name == mainNodeName)))
             {
                 var configNode = NodeNamesResolverStatic.GetTerminalNodeFromDocument(Document, TerminalName);
                 if (mainNodeName != null)
                 {
-                    configNode = XmlWithSchemaDocument.GetChildByName(configNode, ((XmlElementCM)node).Name);
+                    configNode = XmlWithSchemaDocument.GetChildByName(configNode, node.Name);
                 }
                 var configNodeSchema = Document.GetSchemaElement(configNode);
                 // Nothing is written unless the publishIf condition holds on the config node.
@@ -60,7 +60,7 @@ namespace Lanlara.BelveLix
                     List<string> items = new List<string>();
                     while (currentNode != null)
                     {
-                        var nodeSchema = XmlWithSchemaDocument.GetImmediateSchemaChildByName(configNodeSchema, ((XmlElementCM)currentNode).Name);
+                        var nodeSchema = XmlWithSchemaDocument.GetImmediateSchemaChildByName(configNodeSchema, currentNode.Name);
                         string str = GenerateJSONParam(currentNode, nodeSchema, 1);
                         if (!string.IsNullOrEmpty(str))
                         {
@@ -176,7 +176,7 @@ namespace Lanlara.BelveLix
                     var currentNode = node.FirstChild;
                     while (currentNode != null)
                     {
-                        var scheme = XmlWithSchemaDocument.GetImmediateSchemaChildByName(nodeSchema, ((XmlElementCM)currentNode).Name);
+                        var scheme = XmlWithSchemaDocument.GetImmediateSchemaChildByName(nodeSchema, currentNode.Name);
                         // An empty name flattens the children into the parent object at the same
                         // indent level.
                         var str = GenerateJSONParam(currentNode, scheme, (att != String.Empty) ? level + 1 : level);

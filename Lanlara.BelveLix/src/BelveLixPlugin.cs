@@ -189,7 +189,7 @@ namespace Lanlara.BelveLix
         {
             // The root node (no parent) and a cleared selection are ignored. The menu and toolbar
             // from the previous selection then stay as they are.
-            if (xmlNode != null && ((XmlElementCM)xmlNode).ParentNode != null)
+            if (xmlNode != null && xmlNode.ParentNode != null)
             {
                 multiTreeView = treeNode.TreeView as MultiSelectTreeview;
 
@@ -619,7 +619,7 @@ namespace Lanlara.BelveLix
                     // сделать попытку получить данные из release.txt и выставить все нужные значения в ноде на установке
                     if (fullNodePath.Equals(@"UNIPOS.Common\InstallationPreset\Installation\FileName"))
                     {
-                        XmlNodeCM installationNode = ((XmlElementCM)node).ParentNode;
+                        XmlNodeCM installationNode = node.ParentNode;
 
                         ReleaseTxtInfo releaseTxtInfo = new ReleaseTxtInfo();
 
@@ -739,8 +739,8 @@ namespace Lanlara.BelveLix
                                                     // A parent and a grandparent are required because
                                                     // new Installation entries are added to the
                                                     // grandparent, the InstallationOSPreset.
-                                                    if (((XmlElementCM) args.Node).ParentNode != null &&
-                                                        ((XmlElementCM) ((XmlElementCM) args.Node).ParentNode).ParentNode != null)
+                                                    if (args.Node.ParentNode != null &&
+                                                        args.Node.ParentNode.ParentNode != null)
                                                     {
                                                         ReleaseTxtInfo releaseTxtInfo = new ReleaseTxtInfo();
 
@@ -753,9 +753,9 @@ namespace Lanlara.BelveLix
                                                         {
                                                             string osFileName = GetOsFileName(releaseTxtInfo);
 
-                                                            XmlNodeCM owner = ((XmlElementCM) args.Node).ParentNode;
+                                                            XmlNodeCM owner = args.Node.ParentNode;
                                                             XmlNodeCM installationPreset =
-                                                                ((XmlElementCM) owner).ParentNode;
+                                                                owner.ParentNode;
 
                                                             // проверим наличие by name и добавим по типу данных
                                                             List<XmlNodeCM> installations = XmlWithSchemaDocument.GetNodes(
@@ -778,7 +778,7 @@ namespace Lanlara.BelveLix
                                                                     appl.Document.CreateDefaultXmlNode(
                                                                         appl.Document.GetSchemaElement(owner));
                                                                 appl.Document.AddChildNode(
-                                                                    ((XmlElementCM) ((XmlElementCM) args.Node).ParentNode)
+                                                                    args.Node.ParentNode
                                                                         .ParentNode, installation);
 
                                                                 bool setOsFileName = true;
@@ -877,7 +877,7 @@ namespace Lanlara.BelveLix
                                 else
                                 {
                                     // remove grand parent node - OSPreset с его содержимым
-                                    appl.Document.RemoveNode(((XmlElementCM)args.Node).ParentNode);
+                                    appl.Document.RemoveNode(args.Node.ParentNode);
                                 }
                             }
                             else
@@ -893,7 +893,7 @@ namespace Lanlara.BelveLix
                                 // Clearing the file name (an empty NewValue) is never refused,
                                 // even though the helper returns false for it.
                                 if (!SetOSNodeValuesHelper(releaseTxtInfo, args.NewValue, 
-                                    ((XmlElementCM)args.Node).ParentNode, false) && !string.IsNullOrEmpty(args.NewValue))
+                                    args.Node.ParentNode, false) && !string.IsNullOrEmpty(args.NewValue))
                                 {
                                     // release.txt format error
                                     MessagesGUI.DisplayError(
@@ -953,10 +953,10 @@ namespace Lanlara.BelveLix
                                         zipFile.CommitUpdate();
                                     }
 
-                                    if (((XmlElementCM)args.Node).ParentNode != null &&
-                                    ((XmlElementCM)((XmlElementCM)args.Node).ParentNode).ParentNode != null)
+                                    if (args.Node.ParentNode != null &&
+                                    args.Node.ParentNode.ParentNode != null)
                                     {
-                                        XmlNodeCM owner = ((XmlElementCM)args.Node).ParentNode;
+                                        XmlNodeCM owner = args.Node.ParentNode;
                                         XmlNodeCM installation = null;
 
                                         // installation child node
@@ -967,7 +967,7 @@ namespace Lanlara.BelveLix
                                         bool addNewInstallationItem = true;
 
                                         // поищем нужную в таблице - родные и соплеменники
-                                        for (XmlNodeCM tInstallation = ((XmlElementCM)args.Node).ParentNode; tInstallation != null; tInstallation = tInstallation.NextSibling)
+                                        for (XmlNodeCM tInstallation = args.Node.ParentNode; tInstallation != null; tInstallation = tInstallation.NextSibling)
                                         {
                                             XmlNodeCM tInstallName = XmlWithSchemaDocument.GetChildByName(tInstallation, "InstallName");
                                             if (tInstallName != null && tInstallName.InnerText == newInstallName)
@@ -985,7 +985,7 @@ namespace Lanlara.BelveLix
                                             installation =
                                                 appl.Document.CreateDefaultXmlNode(appl.Document.GetSchemaElement(owner));
                                             appl.Document.AddChildNode(
-                                                ((XmlElementCM)((XmlElementCM)args.Node).ParentNode)
+                                                args.Node.ParentNode
                                                     .ParentNode, installation);
 
                                             XmlNodeCM newInstallation = XmlWithSchemaDocument.GetChildByName(installation, "InstallName");

@@ -82,7 +82,7 @@ namespace Lanlara.BelveLix {
 
 			// The collection is the selected node's parent. It is the scope of the identity check
 			// among siblings.
-			collection = ((XmlElementCM)selectedNode).ParentNode;			
+			collection = selectedNode.ParentNode;			
 			templateNode = selectedNode;
 			templateNodeSchema = document.GetSchemaElement(templateNode);			
 
@@ -251,8 +251,8 @@ namespace Lanlara.BelveLix {
 
 			// The second identity check asks the database by identity, so records that are not
 			// loaded into the document are caught as well.
-			if (((XmlElementCM)templateNode).ParentNode != null) {
-				if (document.DBConnection.GetRecordIdByIdentity(((XmlElementCM)((XmlElementCM)templateNode).ParentNode).Name, textboxTerminalId.Text) != CAnchor.Empty()) {
+			if (templateNode.ParentNode != null) {
+				if (document.DBConnection.GetRecordIdByIdentity(templateNode.ParentNode.Name, textboxTerminalId.Text) != CAnchor.Empty()) {
 					MessagesGUI.DisplayError(string.Format(Messages.Get("IdentityViolationError"), document.GetNodeUIName(node)));
 					return false;
 				}
@@ -295,7 +295,7 @@ namespace Lanlara.BelveLix {
 
 			// The clone receives the new terminal id at the schema's identity path. Every edit
 			// below goes to the clone, so the template record keeps its own values.
-			XmlNodeCM newNode = document.AddNodeClone(((XmlElementCM)templateNode).ParentNode, templateNode, templateNodeIdentityPath, terminalId);			
+			XmlNodeCM newNode = document.AddNodeClone(templateNode.ParentNode, templateNode, templateNodeIdentityPath, terminalId);			
 
 			var posXml = XmlWithSchemaDocument.GetNode(newNode, pathToPOSId);
 			if (posXml != null)
