@@ -116,7 +116,7 @@ namespace Lanlara.BelveLix
                 {
                     // Votes from every installation are summed per position before the order is
                     // chosen.
-                    isLoadOrderFound |= FillOrder(currentOrder, ((ReleaseTxtInfo)releaseTxtInfoInstallation.Value).loadOrder);
+                    isLoadOrderFound |= FillOrder(currentOrder, releaseTxtInfoInstallation.Value.loadOrder);
                 }
             }
 

@@ -361,7 +361,7 @@ namespace Lanlara.BelveLix
           {
             TreeNode refreshTreeNode = TerminalLoading.Plugin.Tree.FindTreeNode(clientNode);
             //Сравнение по ссылкам.
-            if (refreshTreeNode != null && ((MultiSelectTreeview)TerminalLoading.Plugin.Tree).SelectedNode == refreshTreeNode)
+            if (refreshTreeNode != null && TerminalLoading.Plugin.Tree.SelectedNode == refreshTreeNode)
             {
               if (TerminalLoading.Plugin.Tree.InvokeRequired)
                 TerminalLoading.Plugin.Tree.Invoke((MethodInvoker) (() => TerminalLoading.Application.Window.RefreshCurrentNode()));

@@ -612,7 +612,7 @@ namespace Lanlara.BelveLix
                             File.Delete(fileName);
 
                             //update in db info about the parameters file in the manifest
-                            Lanlara.PublishLibrary.Manifest manifest = new Lanlara.PublishLibrary.Manifest(terminalPublishFolder + mnfFileName, (Encoding)null); //we want to open it
+                            Lanlara.PublishLibrary.Manifest manifest = new Lanlara.PublishLibrary.Manifest(terminalPublishFolder + mnfFileName, null); //we want to open it
                             Lanlara.PublishLibrary.BlockManifest parBlock = manifest.FindBlockByPath(Path.GetFileName(parametersFileName));
                             if (parBlock != null)
                             {

@@ -269,7 +269,7 @@ namespace Lanlara.BelveLix
                     {
                         // The common install nodes are looked up lazily, only once the manifest
                         // turns out to contain an installation block.
-                        commonNodes = XmlWithSchemaDocument.GetNodesBySchemaPath((XmlNodeCM)Document.Xml, "UNIPOS.Common\\InstallationPreset\\Installation");
+                        commonNodes = XmlWithSchemaDocument.GetNodesBySchemaPath(Document.Xml, "UNIPOS.Common\\InstallationPreset\\Installation");
                     }
                     foreach (XmlNodeCM node in commonNodes)
                     {

@@ -45,7 +45,7 @@ namespace Lanlara.BelveLix {
             string destFolderBase = FolderName + Util.EscapeFileName(TerminalName) + @"\";
 
             try {
-                List<XmlNodeCM> installationNodes = XmlWithSchemaDocument.GetNodesBySchemaPath((XmlNodeCM)Document.Xml,
+                List<XmlNodeCM> installationNodes = XmlWithSchemaDocument.GetNodesBySchemaPath(Document.Xml,
                     "UNIPOS.Common\\InstallationPreset\\Installation");
 
                 //Обработка SoftForbidden

@@ -54,7 +54,7 @@ namespace Lanlara.BelveLix
                 }
                 var configNodeSchema = Document.GetSchemaElement(configNode);
                 // Nothing is written unless the publishIf condition holds on the config node.
-                if (configNode != null && publishIf != null && XmlWithSchemaDocument.CheckVisibleIf((XmlWithSchemaDocument)null, Document.SchemaRoot, configNode, configNodeSchema, publishIf))
+                if (configNode != null && publishIf != null && XmlWithSchemaDocument.CheckVisibleIf(null, Document.SchemaRoot, configNode, configNodeSchema, publishIf))
                 {
                     var currentNode = node.FirstChild;
                     List<string> items = new List<string>();
@@ -141,7 +141,7 @@ namespace Lanlara.BelveLix
                     {
                         string ifName = ifs[i];
                         string ifValue = ifs[i + 1];
-                        if (XmlWithSchemaDocument.CheckVisibleIf((XmlWithSchemaDocument)null, (XmlSchemaElement)null, node, nodeSchema, true, ifName))
+                        if (XmlWithSchemaDocument.CheckVisibleIf(null, null, node, nodeSchema, true, ifName))
                         {
                             att = ifValue;
                             break;

@@ -177,7 +177,7 @@ namespace Lanlara.BelveLix {
 					// database only when the identity is empty, and the loaded XML is kept on the
 					// record too.
 					if (string.IsNullOrEmpty(rec.identity)) {
-						var record = document.DBConnection.LoadNode(possessorPreset, rec.Id, possessorsColumns[possessorsSchema]) as ConfigDBRecord;
+						var record = document.DBConnection.LoadNode(possessorPreset, rec.Id, possessorsColumns[possessorsSchema]);
 						var node = XmlWithSchemaDocument.LoadXml(record, possessorsRecordSchema, document.DBConnection, document.Xml);
 						rec.xml = node != null ? node.OuterXml : null;
 						XmlNodeCM child = XmlWithSchemaDocument.GetChildByName(node, name);
@@ -189,7 +189,7 @@ namespace Lanlara.BelveLix {
 				progress.Progress_Step(Messages.Get("ProgressLoadTerminalProfile_BRAVADOR"), 0);
 				foreach (ConfigDBRecordBase rec in terminalProfiles) {
 					if (string.IsNullOrEmpty(rec.identity)) {
-						var record = document.DBConnection.LoadNode(terminalProfilePreset, rec.Id, profilesColumns[profilesSchema]) as ConfigDBRecord;
+						var record = document.DBConnection.LoadNode(terminalProfilePreset, rec.Id, profilesColumns[profilesSchema]);
 						var node = XmlWithSchemaDocument.LoadXml(record, profilesRecordSchema, document.DBConnection, document.Xml);
 						rec.xml = node != null ? node.OuterXml : null;
 						XmlNodeCM child = XmlWithSchemaDocument.GetChildByName(node, name);
@@ -202,7 +202,7 @@ namespace Lanlara.BelveLix {
 				progress.Progress_Step(Messages.Get("ProgressLoadAcquiringNet_BRAVADOR"), 0);
 				foreach (ConfigDBRecordBase rec in acquiringNets) {
 					if (string.IsNullOrEmpty(rec.identity)) {
-						var record = document.DBConnection.LoadNode(acquiringPreset, rec.Id, netsColumns[netsSchema]) as ConfigDBRecord;
+						var record = document.DBConnection.LoadNode(acquiringPreset, rec.Id, netsColumns[netsSchema]);
 						var node = XmlWithSchemaDocument.LoadXml(record, netsRecordSchema, document.DBConnection, document.Xml);
 						rec.xml = node != null ? node.OuterXml : null;
 						// Acquiring networks are identified by AcquiringName rather than Name, the
