@@ -135,8 +135,7 @@ namespace Lanlara.BelveLix.Helpers
             string[] installPNParts2 = terminalPN.Split('-');
             for (int i = 0; i < installPNources.Length; i++)
             {
-                string temp = installPNources[i];
-                string[] installPNParts1 = temp.Split('-');
+                string[] installPNParts1 = installPNources[i].Split('-');
                 bool ok = true;
                 if (installPNParts1.Length == installPNParts2.Length)
                 {
