@@ -130,22 +130,22 @@ namespace Lanlara.BelveLix.Helpers
                 return false;
             }
             bool result = false;
-            string[] installPNources = installPN.ToLower().Split('_');
+            string[] installPNPatterns = installPN.ToLower().Split('_');
             terminalPN = terminalPN.ToLower();
-            string[] installPNParts2 = terminalPN.Split('-');
-            for (int i = 0; i < installPNources.Length; i++)
+            string[] terminalPNParts = terminalPN.Split('-');
+            for (int i = 0; i < installPNPatterns.Length; i++)
             {
-                string[] installPNParts1 = installPNources[i].Split('-');
+                string[] installPNParts = installPNPatterns[i].Split('-');
                 bool ok = true;
-                if (installPNParts1.Length == installPNParts2.Length)
+                if (installPNParts.Length == terminalPNParts.Length)
                 {
-                    for (int j = 0; j < installPNParts1.Length; j++)
+                    for (int j = 0; j < installPNParts.Length; j++)
                     {
-                        for (int k = 0; k < installPNParts1[j].Length; k++)
+                        for (int k = 0; k < installPNParts[j].Length; k++)
                         {
-                            if (!installPNParts1[j][k].Equals('x'))
+                            if (!installPNParts[j][k].Equals('x'))
                             {
-                                if (k >= installPNParts2[j].Length || installPNParts2[j][k] != installPNParts1[j][k])
+                                if (k >= terminalPNParts[j].Length || terminalPNParts[j][k] != installPNParts[j][k])
                                 {
                                     ok = false;
                                     break;
