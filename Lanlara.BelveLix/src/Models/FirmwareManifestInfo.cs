@@ -106,10 +106,10 @@ namespace Lanlara.BelveLix.Models
 
 			foreach (var line in firmwareManifestLines)
 			{
-				var z = line.Trim(' ');
+				var trimmedLine = line.Trim(' ');
 				// A line like "[ model_a ]" opens a block named "model_a"; lines before the first
 				// header are dropped.
-				if (z.StartsWith("[") & z.EndsWith("]"))
+				if (trimmedLine.StartsWith("[") & trimmedLine.EndsWith("]"))
 				{
 					if (firmareManifestBlockInfo != null)
 					{
@@ -118,12 +118,12 @@ namespace Lanlara.BelveLix.Models
 
 					firmareManifestBlockInfo = new FirmareManifestBlockInfo()
 					{
-						BlockName = z.Substring(1, z.Length - 2).Trim(' ')
+						BlockName = trimmedLine.Substring(1, trimmedLine.Length - 2).Trim(' ')
 					};
 				}
 				else if (firmareManifestBlockInfo != null)
 				{
-					firmareManifestBlockInfo.BlockLines.Add(z);
+					firmareManifestBlockInfo.BlockLines.Add(trimmedLine);
 				}
 			}
 
@@ -165,8 +165,8 @@ namespace Lanlara.BelveLix.Models
 				foreach (var blockLine in BlockLines)
 				{
 					// Leading dots and slashes are stripped, so "./fw.bin" matches "fw.bin".
-					var z = blockLine.TrimStart('.', '/');
-					if (z.Equals(lineString, StringComparison.OrdinalIgnoreCase))
+					var trimmedBlockLine = blockLine.TrimStart('.', '/');
+					if (trimmedBlockLine.Equals(lineString, StringComparison.OrdinalIgnoreCase))
 					{
 						return true;
 					}
