@@ -659,9 +659,9 @@ namespace Lanlara.BelveLix
                 int pathToInstalledSoftNameLastSlashIndex = pluginInfo.pathToInstalledSoftName.LastIndexOf('/');
                 string InstalledSoftNamePathWithoutFilename = pathToInstalledSoftNameLastSlashIndex != -1 ? pluginInfo.pathToInstalledSoftName.Substring(0, pathToInstalledSoftNameLastSlashIndex) : pluginInfo.pathToInstalledSoftName;
                 List<CAnchor> installSoftware = new List<CAnchor>();
-                for (XmlNodeCM CLNode = terminalPresetNode.FirstChild; CLNode != null; CLNode = CLNode.NextSibling)
+                for (XmlNodeCM terminalNode = terminalPresetNode.FirstChild; terminalNode != null; terminalNode = terminalNode.NextSibling)
                 {
-                    XmlNodeCM pathToInstalledSoftNameNode = XmlWithSchemaDocument.GetNode(CLNode, InstalledSoftNamePathWithoutFilename);
+                    XmlNodeCM pathToInstalledSoftNameNode = XmlWithSchemaDocument.GetNode(terminalNode, InstalledSoftNamePathWithoutFilename);
                     if (pathToInstalledSoftNameNode != null)
                     {
                         CAnchor anchor = XmlWithSchemaDocument.GetRecordAnchorRef(pathToInstalledSoftNameNode, true);
