@@ -10,8 +10,7 @@ namespace Lanlara.BelveLix
 		/// </summary>
 		public override byte[] GenerateString(XmlNodeCM node, object valueObject)
 		{
-			string str = (string)valueObject;
-			return System.Text.Encoding.GetEncoding(866).GetBytes(str);
+			return System.Text.Encoding.GetEncoding(866).GetBytes((string)valueObject);
 		}
 
 		public override byte[] GenerateComplexTag(XmlNodeCM node, object valueObject)

@@ -230,8 +230,7 @@ namespace Lanlara.BelveLix
                                         const int LeaveOneId = (int) LoadTerminalsFromTemplateType.LeaveExistsOne;
                                         const int Cancel = (int) LoadTerminalsFromTemplateType.CancelProcessing;
 
-                                        TaskDialogButtons predefinedButtons = TaskDialogButtons.Cancel;
-                                        taskDlg.PredefinedButtons = predefinedButtons;
+                                        taskDlg.PredefinedButtons = TaskDialogButtons.Cancel;
                                         taskDlg.Verification.Text = Messages.Get("ApplyToAllTerminalsFromTemplate_BRAVADOR");
 
                                         NPushButtonElement pb1 = new NPushButtonElement();

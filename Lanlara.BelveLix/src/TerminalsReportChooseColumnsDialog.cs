@@ -53,10 +53,9 @@ namespace Lanlara.BelveLix
         {
             get
             {
-                var str = columnsChoice.Text;
                 // The control's text is a ';'-separated list and empty entries are dropped, so
                 // "A;;B;" gives ["A", "B"].
-                return new List<string>(str.Split(new []
+                return new List<string>(columnsChoice.Text.Split(new []
                 {
                     ';'
                 }, StringSplitOptions.RemoveEmptyEntries));
