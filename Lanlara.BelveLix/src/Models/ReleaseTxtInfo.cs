@@ -171,8 +171,8 @@ namespace Lanlara.BelveLix.Models
         {
             // Only '\n' splits lines, so with CRLF endings the '\r' stays at the end of each line
             // and is removed later by Trim in ParseReleaseTxtHelper.
-            string[] _parameters = releaseTxtString.Split(_releaseTxtSplitter, StringSplitOptions.RemoveEmptyEntries);
-            foreach (var property in _parameters)
+            string[] properties = releaseTxtString.Split(_releaseTxtSplitter, StringSplitOptions.RemoveEmptyEntries);
+            foreach (var property in properties)
             {
                 var parametr = ParseReleaseTxtHelper(property);
                 if (!string.IsNullOrEmpty(parametr.First))
