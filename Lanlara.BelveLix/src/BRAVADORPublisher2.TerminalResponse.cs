@@ -483,7 +483,7 @@ namespace Lanlara.BelveLix
               else
               {
                 //вдруг в манифесте не осталось блоков
-                BlockManifest add=new BlockManifest {type=0};
+                BlockManifest add=new BlockManifest {type=(int)BlockManifest.BlockType.Unknown};
                 add.additionalFlags.AddRange(blk.additionalFlags);
                 newManifest.Blocks.Add(add);
               }
@@ -497,7 +497,7 @@ namespace Lanlara.BelveLix
       // Generate is always given at least one block, even when nothing was carried over.
       if (newManifest.Blocks.Count==0)
       {
-        BlockManifest add=new BlockManifest {type=0};
+        BlockManifest add=new BlockManifest {type=(int)BlockManifest.BlockType.Unknown};
         newManifest.Blocks.Add(add);
       }
       newManifest.Generate(newFolderName,terminalName);
