@@ -114,10 +114,10 @@ namespace Lanlara.BelveLix
         /// </summary>
         private void generateButton_Click(object sender, EventArgs e)
         {
-            var path1 = BelveLixPluginSettings.SignKeysFolder + "\\" + "CMSignPrivateKey";
-            var path2 = BelveLixPluginSettings.SignKeysFolder + "\\" + "CMSignPublicKey";
+            var privateKeyPath = BelveLixPluginSettings.SignKeysFolder + "\\" + "CMSignPrivateKey";
+            var publicKeyPath = BelveLixPluginSettings.SignKeysFolder + "\\" + "CMSignPublicKey";
             if (!storeOnDisk && document.DBConnection.CheckFileExists("CMSignPublicKey") && document.DBConnection.CheckFileExists("CMSignPrivateKey") ||
-                storeOnDisk && File.Exists(path2) && File.Exists(path1))
+                storeOnDisk && File.Exists(publicKeyPath) && File.Exists(privateKeyPath))
             {
                 MessagesGUI.MessageBox(Messages.Get("GenerateSignKeyPairError_BRAVADOR"), Messages.Get("Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -157,13 +157,13 @@ namespace Lanlara.BelveLix
         /// </summary>
         private void exportKeysButton_Click(object sender, EventArgs e)
         {
-            var keysPath1 = BelveLixPluginSettings.SignKeysFolder + "\\" + "CMSignPrivateKey";
-            var keysPath2 = BelveLixPluginSettings.SignKeysFolder + "\\" + "CMSignPublicKey";
-            var keysPath3 = BelveLixPluginSettings.SignKeysFolder + "\\" + "CMSignPublicKey" + ".sig";
+            var privateKeyPath = BelveLixPluginSettings.SignKeysFolder + "\\" + "CMSignPrivateKey";
+            var publicKeyPath = BelveLixPluginSettings.SignKeysFolder + "\\" + "CMSignPublicKey";
+            var signaturePath = BelveLixPluginSettings.SignKeysFolder + "\\" + "CMSignPublicKey" + ".sig";
             try
             {
                 if (!storeOnDisk && document.DBConnection.CheckFileExists("CMSignPublicKey") && document.DBConnection.CheckFileExists("CMSignPrivateKey") ||
-                    storeOnDisk && File.Exists(keysPath2) && File.Exists(keysPath1))
+                    storeOnDisk && File.Exists(publicKeyPath) && File.Exists(privateKeyPath))
                 {
                     using (var fd = new FolderBrowserDialog())
                     {
@@ -174,33 +174,33 @@ namespace Lanlara.BelveLix
                         }
                         if (fd.ShowDialog() == DialogResult.OK)
                         {
-                            var path1 = fd.SelectedPath + "\\" + "CMSignPrivateKey";
-                            var path2 = fd.SelectedPath + "\\" + "CMSignPublicKey";
-                            var path3 = path2 + ".sig";
+                            var exportedPrivateKeyPath = fd.SelectedPath + "\\" + "CMSignPrivateKey";
+                            var exportedPublicKeyPath = fd.SelectedPath + "\\" + "CMSignPublicKey";
+                            var exportedSignaturePath = exportedPublicKeyPath + ".sig";
                             // In disk mode the files are copied. In database mode the stored bytes
                             // are written out as they are.
                             if (storeOnDisk)
                             {
-                                File.Copy(keysPath1, path1, true);
-                                File.Copy(keysPath2, path2, true);
+                                File.Copy(privateKeyPath, exportedPrivateKeyPath, true);
+                                File.Copy(publicKeyPath, exportedPublicKeyPath, true);
                                 // The signature file is optional, so its absence is not an error.
-                                if (File.Exists(keysPath3))
+                                if (File.Exists(signaturePath))
                                 {
-                                    File.Copy(keysPath3, path3, true);
+                                    File.Copy(signaturePath, exportedSignaturePath, true);
                                 }
                             }
                             else
                             {
                                 var keys = document.DBConnection.LoadFile("CMSignPrivateKey");
-                                if (File.Exists(path1)) File.Delete(path1);
-                                using (var writer = new BinaryWriter(File.Open(path1, FileMode.Create, FileAccess.ReadWrite)))
+                                if (File.Exists(exportedPrivateKeyPath)) File.Delete(exportedPrivateKeyPath);
+                                using (var writer = new BinaryWriter(File.Open(exportedPrivateKeyPath, FileMode.Create, FileAccess.ReadWrite)))
                                 {
                                     writer.Write(keys);
                                 }
 
                                 keys = document.DBConnection.LoadFile("CMSignPublicKey");
-                                if (File.Exists(path2)) File.Delete(path2);
-                                using (var writer = new BinaryWriter(File.Open(path2, FileMode.Create, FileAccess.ReadWrite)))
+                                if (File.Exists(exportedPublicKeyPath)) File.Delete(exportedPublicKeyPath);
+                                using (var writer = new BinaryWriter(File.Open(exportedPublicKeyPath, FileMode.Create, FileAccess.ReadWrite)))
                                 {
                                     writer.Write(keys);
                                 }
@@ -210,8 +210,8 @@ namespace Lanlara.BelveLix
                                 if (document.DBConnection.CheckFileExists("CMSignPublicKey.sig"))
                                 {
                                     keys = document.DBConnection.LoadFile("CMSignPublicKey.sig");
-                                    if (File.Exists(path3)) File.Delete(path3);
-                                    using (var writer = new BinaryWriter(File.Open(path3, FileMode.Create, FileAccess.ReadWrite)))
+                                    if (File.Exists(exportedSignaturePath)) File.Delete(exportedSignaturePath);
+                                    using (var writer = new BinaryWriter(File.Open(exportedSignaturePath, FileMode.Create, FileAccess.ReadWrite)))
                                     {
                                         writer.Write(keys);
                                     }
