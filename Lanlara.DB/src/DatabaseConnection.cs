@@ -624,8 +624,8 @@ namespace Lanlara.DB
                 var document = new XmlDocument();
                 document.Load(schemaPath);
 
-                var typeNodeSettigns = Lanlara.Xml.Util.GetSchemaTypeDef(document.DocumentElement, settingsPluginNode);
-                var nodeWhereAdd = Lanlara.Xml.Util.GetNode(typeNodeSettigns, settingsPluginNodeAdditional);
+                var typeNodeSettings = Lanlara.Xml.Util.GetSchemaTypeDef(document.DocumentElement, settingsPluginNode);
+                var nodeWhereAdd = Lanlara.Xml.Util.GetNode(typeNodeSettings, settingsPluginNodeAdditional);
 
                 foreach (var pair in pluginsConfigSchemas)
                 {
@@ -633,10 +633,10 @@ namespace Lanlara.DB
                     {
                         var additionalDocument = new XmlDocument();
                         additionalDocument.LoadXml(pair.First);
-                        var additionalTypeNodeSettigns = Lanlara.Xml.Util.GetSchemaTypeDef(additionalDocument.DocumentElement, settingsPluginNode);
-                        if (additionalTypeNodeSettigns != null)
+                        var additionalTypeNodeSettings = Lanlara.Xml.Util.GetSchemaTypeDef(additionalDocument.DocumentElement, settingsPluginNode);
+                        if (additionalTypeNodeSettings != null)
                         {
-                            var nodeWhatAdd = Lanlara.Xml.Util.GetNode(additionalTypeNodeSettigns, settingsPluginNodeAdditional);
+                            var nodeWhatAdd = Lanlara.Xml.Util.GetNode(additionalTypeNodeSettings, settingsPluginNodeAdditional);
                             if (nodeWhatAdd != null)
                             {
                                 var importNode = document.ImportNode(nodeWhatAdd, true);
