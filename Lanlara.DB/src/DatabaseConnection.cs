@@ -793,9 +793,7 @@ namespace Lanlara.DB
             {
                 flags |= ConfigManagerServerStatusInfo.StatusFlagsInfo.DatabaseOpened;
             }
-            var result = new ConfigManagerServerStatusInfo(flags);
-
-            return result;
+            return new ConfigManagerServerStatusInfo(flags);
         }
 
         public byte[] GetBugReport()
