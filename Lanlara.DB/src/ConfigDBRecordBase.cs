@@ -225,8 +225,7 @@ namespace Lanlara.DB
             base.Serialize(info);
             using (MemoryStream stream = new MemoryStream())
             {
-                ConfigDBRecord c2 = new ConfigDBRecord(this);
-                Serializer.Serialize(stream, c2);
+                Serializer.Serialize(stream, new ConfigDBRecord(this));
                 info.AddValue("1", stream.ToArray());
             }
         }
