@@ -141,9 +141,9 @@ namespace Lanlara.DB
                                                              new List<ConfigDBRecordBase>(pair.Value));
                             }
                         }
-                        var node2 = new LinkedListNode<CAnchor>(anc);
-                        entireRecordsCache.Add(anc, new Pair<CachedRecordInfo, LinkedListNode<CAnchor>>(recordData, node2));
-                        entireRecordsCacheQueue.AddLast(node2);
+                        var newNode = new LinkedListNode<CAnchor>(anc);
+                        entireRecordsCache.Add(anc, new Pair<CachedRecordInfo, LinkedListNode<CAnchor>>(recordData, newNode));
+                        entireRecordsCacheQueue.AddLast(newNode);
                     }
                     else
                     {
