@@ -339,9 +339,9 @@ namespace Lanlara.DB
         {
             foreach (var pair in caches)
             {
-                foreach (var pair2 in pair.Value)
+                foreach (var dictionaryCache in pair.Value)
                 {
-                    pair2.Value.Clear();
+                    dictionaryCache.Value.Clear();
                 }
                 pair.Value.Clear();
             }
@@ -356,9 +356,9 @@ namespace Lanlara.DB
             foreach (var pair in caches)
             {
                 used = 0;
-                foreach (var pair2 in pair.Value)
+                foreach (var dictionaryCache in pair.Value)
                 {
-                    used += pair2.Value.UsedCache;
+                    used += dictionaryCache.Value.UsedCache;
                 }
                 // Hash printed as 8 hex digits, e.g. 255 gives 0x000000FF.
                 buffer.AppendFormat("used by db 0x{0:X8}: {1}, ", pair.Key, used);
