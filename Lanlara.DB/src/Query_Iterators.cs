@@ -91,7 +91,7 @@ namespace Lanlara.DB
             try
             {
                 var result = new StringBuilder();
-                bool flag = false;
+                bool needsSeparator = false;
                 // Each item adds "?" or ",?", so a batch has at most 999 placeholders and a length
                 // of 2n-1.
                 for (int i = 0; indx < conditions.Count && i < maxItemsIn; i++)
@@ -103,13 +103,13 @@ namespace Lanlara.DB
                         // A maxLength of 2 or less yields an empty string, which ends the walk.
                         break;
                     }
-                    if (flag)
+                    if (needsSeparator)
                     {
                         result.Append(',');
                     }
                     else
                     {
-                        flag = true;
+                        needsSeparator = true;
                     }
                     result.Append('?');
                     indx++;
