@@ -113,20 +113,20 @@ namespace Lanlara.DB
             // The default buffer is 65536 bytes. A caller can pass its own buffer to reuse it
             // across calls.
             if (bts == null) bts = new byte[16384 * 4];
-            int offset = bts.Length;
+            int bufferSize = bts.Length;
 
-            long len = offset;
-            using (MemoryStream stream = new MemoryStream(offset))
+            long len = bufferSize;
+            using (MemoryStream stream = new MemoryStream(bufferSize))
             {
                 long pos = 0;
                 // Reads until a chunk comes back shorter than the buffer. For example, 150000
                 // bytes are read as 65536, 65536 and 18928. A length that is an exact multiple of
                 // the buffer needs one extra read that returns 0.
-                while (len == offset)
+                while (len == bufferSize)
                 {
                     try
                     {
-                        len = dataReader.GetBytes(ordinal, pos, bts, 0, offset);
+                        len = dataReader.GetBytes(ordinal, pos, bts, 0, bufferSize);
                         stream.Write(bts, 0, (int)len);
                     }
                     catch
@@ -154,19 +154,19 @@ namespace Lanlara.DB
             if (connectionOdbc != null) return connectionOdbc.GetBLOBAsBytes(ordinal);
 
             byte[] bts = new byte[16384 * 4];
-            const int offset = 16384 * 4;
+            const int bufferSize = 16384 * 4;
 
-            long len = offset;
-            using (MemoryStream stream = new MemoryStream(offset))
+            long len = bufferSize;
+            using (MemoryStream stream = new MemoryStream(bufferSize))
             {
                 long pos = 0;
                 // Same chunked loop as GetBLOBAsString, but with a fixed 65536-byte buffer and raw
                 // bytes returned.
-                while (len == offset)
+                while (len == bufferSize)
                 {
                     try
                     {
-                        len = dataReader.GetBytes(ordinal, pos, bts, 0, offset);
+                        len = dataReader.GetBytes(ordinal, pos, bts, 0, bufferSize);
                         stream.Write(bts, 0, (int)len);
                     }
                     catch
