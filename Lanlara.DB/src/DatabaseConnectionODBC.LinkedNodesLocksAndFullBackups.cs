@@ -783,13 +783,13 @@ namespace Lanlara.DB
 
                     Execute(cmdString, transactionId != Guid.Empty ? transactionId : parentTransaction, 3600);
 
-                    string cmdString2 =
+                    string backupConfigSql =
                         string.Format("INSERT INTO {0} ( creationDate, srcTableName, destTableName, commentary ) VALUES ( ?, ?, ?, ?) ",
                         "ConfigManagerBackupTable");
 
                     // The register stores the same date string that is embedded in the table name.
                     // RestoreFullBackup and ClearBackups match on that string.
-                    Execute(cmdString2,
+                    Execute(backupConfigSql,
                         new List<string>() { backupDateString, tableName, destinationTable, comment },
                         transactionId != Guid.Empty ? transactionId : parentTransaction, 30);
 
