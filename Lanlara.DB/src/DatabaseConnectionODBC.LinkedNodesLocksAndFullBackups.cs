@@ -405,9 +405,9 @@ namespace Lanlara.DB
 
                 foreach (XmlSchemaElement dic in subDictionaries)
                 {
-                    XmlSchemaElement recordSchema2 = XmlSchemaElementUtils.GetDictionaryRecordSchema(dic);
+                    XmlSchemaElement schemaElemForSubDic = XmlSchemaElementUtils.GetDictionaryRecordSchema(dic);
 
-                    recordsBySchema.Add(recordSchema2, new List<ConfigDBRecordBase>());
+                    recordsBySchema.Add(schemaElemForSubDic, new List<ConfigDBRecordBase>());
 
                     // After RemoveAt the next item shifts down into index i, so i is stepped back
                     // to avoid skipping it.
@@ -417,7 +417,7 @@ namespace Lanlara.DB
 
                         if (record.dictionary == dic.Name)
                         {
-                            recordsBySchema[recordSchema2].Add(record);
+                            recordsBySchema[schemaElemForSubDic].Add(record);
                             records.RemoveAt(i);
                             i--;
                         }
