@@ -528,12 +528,12 @@ namespace Lanlara.DB
 						record.identity = GetReaderString(2);
 						record.favorite = GetReaderInt32WithCheckDBNull(3) == 1;
 
-                        int ind1 = 4;
+                        int ord = 4;
                         foreach(string column in columns)
                         {
-							text = GetReaderString(ind1);
+							text = GetReaderString(ord);
                             record.columns[column] = text;
-                            ind1++;
+                            ord++;
                         }
 					}
 				}
