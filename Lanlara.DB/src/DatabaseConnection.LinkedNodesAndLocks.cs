@@ -58,7 +58,7 @@ namespace Lanlara.DB
 
                                 var cachedRecord = cache.Get(table2, anchor, recordVersion, connectionsOdbc[clientId].connectionStringHash);
 
-                                CAnchor idLinkedBy2;
+                                CAnchor parentId;
                                 if (cachedRecord != null)
                                 {
                                     record.identity = cachedRecord.identity ?? GetReaderString(2, clientId);
@@ -66,7 +66,7 @@ namespace Lanlara.DB
                                     record.creationDate = cachedRecord.creationDate != DateTime.MinValue
                                                             ? cachedRecord.creationDate
                                                             : GetReaderStringAsDateTime(4, clientId);
-                                    idLinkedBy2 = CAnchor.CreateNew(GetReaderString(5, clientId));
+                                    parentId = CAnchor.CreateNew(GetReaderString(5, clientId));
 
                                     if (cachedRecord.columns == null)
                                     {
@@ -99,7 +99,7 @@ namespace Lanlara.DB
                                     record.identity = GetReaderString(2, clientId);
                                     record.favorite = GetReaderInt32WithCheckDBNull(3, clientId) == 1;
                                     record.creationDate = GetReaderStringAsDateTime(4, clientId);
-                                    idLinkedBy2 = CAnchor.CreateNew(GetReaderString(5, clientId));
+                                    parentId = CAnchor.CreateNew(GetReaderString(5, clientId));
 
                                     int iCol = 6;
                                     foreach (string column2 in columns2)
@@ -120,9 +120,9 @@ namespace Lanlara.DB
                                         connectionsOdbc[clientId].connectionStringHash);
                                 }
 
-                                if (!result.ContainsKey(idLinkedBy2))
-                                    result.Add(idLinkedBy2, new List<ConfigDBRecordBase>());
-                                result[idLinkedBy2].Add(record);
+                                if (!result.ContainsKey(parentId))
+                                    result.Add(parentId, new List<ConfigDBRecordBase>());
+                                result[parentId].Add(record);
                             }
                         }
                         finally
