@@ -487,8 +487,7 @@ namespace Lanlara.DB
                 {
                     throw new Exception("SQL_HANDLE_ENV: " + code);
                 }
-                IntPtr param3 = new IntPtr(WinAPI.WinAPI.SQL_OV_ODBC3);
-                code = WinAPI.WinAPI.SQLSetEnvAttr(pHenv, WinAPI.WinAPI.SQL_ATTR_ODBC_VERSION, param3, 0);
+                code = WinAPI.WinAPI.SQLSetEnvAttr(pHenv, WinAPI.WinAPI.SQL_ATTR_ODBC_VERSION, new IntPtr(WinAPI.WinAPI.SQL_OV_ODBC3), 0);
                 if (code == -1)
                 {
                     WinAPI.WinAPI.SQLFreeHandle(WinAPI.WinAPI.SQL_HANDLE_ENV, pHenv);
