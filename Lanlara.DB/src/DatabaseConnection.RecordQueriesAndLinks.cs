@@ -914,13 +914,12 @@ namespace Lanlara.DB
                     int j = 0;
                     foreach (var id2 in links.Id2)
                     {
-                        var parameters1 = new List<string>
+                        parameters.AddRange(new List<string>
                                               {
                                                   links.Id1.ToString(),
                                                   id2.ToString(),
                                                   j.ToString()
-                                              };
-                        parameters.AddRange(parameters1);
+                                              });
                         j++;
                     }
                     bool isOracle = IsOracle(clientId);
