@@ -405,17 +405,17 @@ namespace Lanlara.DB
                             {
                                 ThreadPool.QueueUserWorkItem(FireEventDelegateHelper, info);
                             }
-                            catch (Exception e2)
+                            catch (Exception e)
                             {
-                                LogRoute.Log.Write(e2);
+                                LogRoute.Log.Write(e);
                             }
                         }
                     }
                 }
             }
-            catch (Exception e3)
+            catch (Exception e)
             {
-                LogRoute.Log.Write(e3);
+                LogRoute.Log.Write(e);
             }
         }
 
@@ -440,20 +440,20 @@ namespace Lanlara.DB
                     info.databaseConnectionObject.RemoveClientInternal(info.realClientId);
                 }
             }
-            catch (TargetInvocationException e2)
+            catch (TargetInvocationException e)
             {
                 LogRoute.Log.Write(string.Format(Lanlara.Xml.Messages.Get("ErrorOnClientSide"), info.clientId, info.dbEvent, info.realClientId));
-                LogRoute.Log.Write(e2);
+                LogRoute.Log.Write(e);
                 info.databaseConnectionObject.UnsubscribeEvent(info.dbEvent, info.function, info.realClientId);
                 if (info.dbEvent == DatabaseConnectionEvents.HeartBeat)
                 {
                     info.databaseConnectionObject.RemoveClientInternal(info.realClientId);
                 }
             }
-            catch (Exception e3)
+            catch (Exception e)
             {
                 LogRoute.Log.Write(string.Format(Lanlara.Xml.Messages.Get("ErrorOnClientSide"), info.clientId, info.dbEvent, info.realClientId));
-                LogRoute.Log.Write(e3);
+                LogRoute.Log.Write(e);
                 info.databaseConnectionObject.UnsubscribeEvent(info.dbEvent, info.function, info.realClientId);
                 if (info.dbEvent == DatabaseConnectionEvents.HeartBeat)
                 {
@@ -488,9 +488,9 @@ namespace Lanlara.DB
                             ThreadPool.QueueUserWorkItem(FireChangeEventHandler, info);
                         }
                     }
-                    catch (Exception e2)
+                    catch (Exception e)
                     {
-                        LogRoute.Log.Write(e2);
+                        LogRoute.Log.Write(e);
                     }
                 }
             }
@@ -550,9 +550,9 @@ namespace Lanlara.DB
                     }
                 }
             }
-            catch (Exception e2)
+            catch (Exception e)
             {
-                LogRoute.Log.Write(e2);
+                LogRoute.Log.Write(e);
             }
         }
 
