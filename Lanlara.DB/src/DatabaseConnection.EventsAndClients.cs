@@ -280,11 +280,11 @@ namespace Lanlara.DB
                     Dictionary<Guid, UniqueList<Delegate>> set = this.events[ev];
                     if (set.ContainsKey(id))
                     {
-                        foreach (Delegate e2 in set[id])
+                        foreach (Delegate function in set[id])
                         {
-                            if (e2 == func)
+                            if (function == func)
                             {
-                                set[id].Remove(e2);
+                                set[id].Remove(function);
                                 LogRoute.Log.Write(string.Format(Lanlara.Xml.Messages.Get("RemovedEvent_CMServer"), ev, id), Log.LogLevel.INFO);
                                 break;
                             }
