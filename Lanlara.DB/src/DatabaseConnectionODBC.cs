@@ -295,7 +295,7 @@ namespace Lanlara.DB
 
           using (var reader = GetData(query, conditionsForLoading.CurrentBlock, transaction))
           {
-            var array = new byte[0xFFFF];
+            var buffer = new byte[0xFFFF];
             while (reader.Read())
             {
               // читаем идентификатор записи
@@ -316,7 +316,7 @@ namespace Lanlara.DB
                 record.identity = GetReaderString(1);
                 // With BLOBs off the xml comes from a varchar column capped at 2000 characters, so
                 // a full-length value may be truncated here and is completed further down.
-                record.xml = (IsWorkWithBlobs ? GetBLOBAsString(2, array) : GetReaderString(2));
+                record.xml = (IsWorkWithBlobs ? GetBLOBAsString(2, buffer) : GetReaderString(2));
                 record.favorite = (GetReaderInt32WithCheckDBNull(3) == 1);
                 record.creationDate = GetReaderStringAsDateTime(4);
 
