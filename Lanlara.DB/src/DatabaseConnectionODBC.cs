@@ -206,13 +206,13 @@ namespace Lanlara.DB
             ConfigDBRecordBase record;
             // The cache key includes connectionStringHash, so records cached from one database are
             // not returned for a connection to another.
-            RecordsCache.CachedRecordInfo record_info = cache.Get(tableName, id, version, connectionStringHash);
+            RecordsCache.CachedRecordInfo cachedRecord = cache.Get(tableName, id, version, connectionStringHash);
 
             if (loadIdentityOnly)
             {
               // A cache entry counts as a hit only if it holds the part this mode needs: identity
               // for identity-only loads, xmlData for full loads.
-              if (record_info == null || record_info.identity == null)
+              if (cachedRecord == null || cachedRecord.identity == null)
               {
                 // запись не в кеше или версия не совпадает с текущей
                 record = new ConfigDBRecordBase
@@ -231,18 +231,18 @@ namespace Lanlara.DB
                 record = new ConfigDBRecordBase
                              {
                                Id = id,
-                               favorite = record_info.isFavorite,
+                               favorite = cachedRecord.isFavorite,
                                version = version,
                                dictionary = dictionaryName,
-                               xml = record_info.identity,
-                               identity = record_info.identity
+                               xml = cachedRecord.identity,
+                               identity = cachedRecord.identity
                              };
                 notLoadedIds.Add(id);
               }
             }
             else
             {
-              if (record_info == null || record_info.xmlData == null)
+              if (cachedRecord == null || cachedRecord.xmlData == null)
               {
                 // запись не в кеше или версия не совпадает с текущей
                 record = new ConfigDBRecordBase
@@ -261,12 +261,12 @@ namespace Lanlara.DB
                 record = new ConfigDBRecordBase
                   {
                     Id = id,
-                    favorite = record_info.isFavorite,
+                    favorite = cachedRecord.isFavorite,
                     version = version,
-                    xml = record_info.xmlData,
+                    xml = cachedRecord.xmlData,
                     dictionary = dictionaryName,
-                    identity = record_info.identity,
-                    creationDate = record_info.creationDate
+                    identity = cachedRecord.identity,
+                    creationDate = cachedRecord.creationDate
                   };
                 notLoadedIds.Add(id);
               }
@@ -390,10 +390,10 @@ namespace Lanlara.DB
             int version = GetReaderInt32WithCheckDBNull(1);
 
             // пытаемся прочитать из кэша, если версии в кэше и в БД разнятся, то грузим заново
-            RecordsCache.CachedRecordInfo record_info = cache.Get(tableName, id, version, connectionStringHash);
+            RecordsCache.CachedRecordInfo cachedRecord = cache.Get(tableName, id, version, connectionStringHash);
             ConfigDBRecordBase record;
 
-            if (record_info == null || record_info.columns == null)
+            if (cachedRecord == null || cachedRecord.columns == null)
             {
               // запись не в кеше или в кеше нет колонок
               record = new ConfigDBRecordBase {Id = id, version = version, dictionary = dictionaryName};
@@ -410,21 +410,21 @@ namespace Lanlara.DB
               record = new ConfigDBRecordBase
                          {
                            Id = id,
-                           favorite = record_info.isFavorite,
+                           favorite = cachedRecord.isFavorite,
                            version = version,
                            dictionary = dictionaryName,
-                           identity = record_info.identity,
-                           creationDate = record_info.creationDate,
-                           linkedRecords = record_info.linkedRecords != null ? new Dictionary<string, List<ConfigDBRecordBase>>(record_info.linkedRecords.Count) : null
+                           identity = cachedRecord.identity,
+                           creationDate = cachedRecord.creationDate,
+                           linkedRecords = cachedRecord.linkedRecords != null ? new Dictionary<string, List<ConfigDBRecordBase>>(cachedRecord.linkedRecords.Count) : null
                          };
 
-              if (record_info.linkedRecords != null)
-                foreach (var kvp in record_info.linkedRecords)
+              if (cachedRecord.linkedRecords != null)
+                foreach (var kvp in cachedRecord.linkedRecords)
                   record.linkedRecords.Add(kvp.Key, new List<ConfigDBRecordBase>(kvp.Value));
 
               // Cached column values are copied into the record's own collection, so changes to
               // the returned record do not reach the cache entry.
-              Util.AddRange(record.columns, record_info.columns);
+              Util.AddRange(record.columns, cachedRecord.columns);
               notLoadedIds.Add(id);
             }
 
