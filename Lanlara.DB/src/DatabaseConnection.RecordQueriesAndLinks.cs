@@ -629,7 +629,7 @@ namespace Lanlara.DB
 
 			// Stays empty when no row matches or the query fails; only the first matching row is
 			// used.
-			CAnchor r_id = CAnchor.Empty();
+			CAnchor result = CAnchor.Empty();
 
 			lock (connectionsOdbc[clientId])
 			{
@@ -652,7 +652,7 @@ namespace Lanlara.DB
 								while (reader.Read())
 								{
 									str = reader.GetString(0);
-									r_id = CAnchor.CreateNew(str ?? "");
+									result = CAnchor.CreateNew(str ?? "");
 									break;
 								}
 							}
@@ -668,7 +668,7 @@ namespace Lanlara.DB
 					Lanlara.LogRoute.Log.Write(e);
 				}
 			}
-			return r_id;
+			return result;
 		}
 
 		/// <summary>
