@@ -776,9 +776,9 @@ namespace Lanlara.DB
             DateTime maxTime = DateTime.Now.Subtract(span);
 
             string tableName;
-            foreach (var dictionarieName in dictionariesNames)
+            foreach (var dictionaryName in dictionariesNames)
             {
-                tableName = DatabaseUtil.GetTableName(dictionarieName);
+                tableName = DatabaseUtil.GetTableName(dictionaryName);
 
                 // The subquery reads the backup ids from the B_ table; rows in the dependent tables
                 // carry those ids.
