@@ -3973,13 +3973,13 @@ namespace Lanlara.DB
                     Log.Write(String.Format(Messages.Get("ErrorNoDBProviderFound"), driver));
 
                     // 2. попробовать обновить на другом бекенде
-                    var otherDbScritps = DatabaseUtil.dbScriptsContainer.GetScriptsExceptProviderName(driver);
-                    if (otherDbScritps != null)
+                    var otherDbScripts = DatabaseUtil.dbScriptsContainer.GetScriptsExceptProviderName(driver);
+                    if (otherDbScripts != null)
                     {
                         try
                         {
                             bool updated = false;
-                            foreach (var otherDbScript in otherDbScritps)
+                            foreach (var otherDbScript in otherDbScripts)
                             {
                                 if (updated)
                                     break;
