@@ -445,14 +445,14 @@ namespace Lanlara.DB
 
                         // The event is Created when no identity was found before the save, and
                         // Modified otherwise.
-                        var dbNameArgs = new RecordChangedExHandlerArgs(rec.Id, rec.tableName, rec.dictionary, id,
-                                                                        connectionsOdbc[id].dsnName, connectionsOdbc[id].selfGuid, rec.xml, rec.identity,
-                                                                        rec.columns,
-                                                                        curIdentity == null ? DatabaseConnectionEvents.RecordAddedEx : DatabaseConnectionEvents.RecordChangedEx);
+                        var args = new RecordChangedExHandlerArgs(rec.Id, rec.tableName, rec.dictionary, id,
+                                                                  connectionsOdbc[id].dsnName, connectionsOdbc[id].selfGuid, rec.xml, rec.identity,
+                                                                  rec.columns,
+                                                                  curIdentity == null ? DatabaseConnectionEvents.RecordAddedEx : DatabaseConnectionEvents.RecordChangedEx);
 
                         // The change event is queued against the parent transaction, so listeners
                         // hear of it only when that transaction commits.
-                        AddEventForCommit(parentTransaction, dbNameArgs);
+                        AddEventForCommit(parentTransaction, args);
                     }
                 }
                 catch

@@ -586,8 +586,8 @@ namespace Lanlara.DB
                             this.CommitTransaction(tmpTransactionGuid);
                         }
                         // The change event is queued after the commit, outside the lock.
-                        var hArgs = new RecordChangedExHandlerArgs(rec.Id, rec.tableName, rec.dictionary, Guid.Empty, dsnName, Guid.Empty, rec.xml, rec.identity, rec.columns, identity == null ? DatabaseConnection.DatabaseConnectionEvents.RecordAddedEx : DatabaseConnection.DatabaseConnectionEvents.RecordChangedEx);
-                        AddChangeEvent(hArgs);
+                        var args = new RecordChangedExHandlerArgs(rec.Id, rec.tableName, rec.dictionary, Guid.Empty, dsnName, Guid.Empty, rec.xml, rec.identity, rec.columns, identity == null ? DatabaseConnection.DatabaseConnectionEvents.RecordAddedEx : DatabaseConnection.DatabaseConnectionEvents.RecordChangedEx);
+                        AddChangeEvent(args);
                     }
                 }
                 catch
