@@ -794,10 +794,10 @@ namespace Lanlara.DB
                 int i = 0;
                 // PostgreSQL and Oracle take bare column names; other engines get the name in
                 // square brackets.
-                string builder = (IsPostGre || IsOracle) ? "{0} = ?" : "[{0}] = ?";
+                string columnTemplate = (IsPostGre || IsOracle) ? "{0} = ?" : "[{0}] = ?";
                 foreach (var additionalColumn in additionalColumns)
                 {
-                    stringBuild.AppendFormat(builder, DatabaseUtil.GetColumnName(additionalColumn.Key));
+                    stringBuild.AppendFormat(columnTemplate, DatabaseUtil.GetColumnName(additionalColumn.Key));
                     if (i < additionalColumns.Count - 1)
                     {
                         stringBuild.Append(", ");
@@ -809,12 +809,12 @@ namespace Lanlara.DB
                 if (modificationDate != DateTime.MinValue)
                 {
                     stringBuild.Append(", ");
-                    stringBuild.AppendFormat(builder, "modificationDate");
+                    stringBuild.AppendFormat(columnTemplate, "modificationDate");
                 }
                 if (recordVersion >= 0)
                 {
                     stringBuild.Append(", ");
-                    stringBuild.AppendFormat(builder, "recordVersion");
+                    stringBuild.AppendFormat(columnTemplate, "recordVersion");
                 }
                 stringBuild.Append(" WHERE id = ?");
                 // Values longer than 2000 characters are stored cut to 2000 in the column, and the
