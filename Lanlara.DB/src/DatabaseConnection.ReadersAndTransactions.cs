@@ -1064,14 +1064,14 @@ namespace Lanlara.DB
                                 command.Transaction = transaction as OdbcTransaction;
                             }
 
-                            int num = 0;
+                            int paramNum = 0;
                             foreach (object parameter in parameters)
                             {
                                 // ODBC binds parameters by position to the "?" markers, so the
                                 // "@prm" names are only labels. Every value is sent as VarChar via
                                 // ToString, which means a null element throws
                                 // NullReferenceException here.
-                                command.Parameters.Add(string.Format("@prm{0}", num++), OdbcType.VarChar).Value = parameter.ToString();
+                                command.Parameters.Add(string.Format("@prm{0}", paramNum++), OdbcType.VarChar).Value = parameter.ToString();
                             }
 
                             result = command.ExecuteReader(CommandBehavior.SequentialAccess);
@@ -1100,10 +1100,10 @@ namespace Lanlara.DB
                                 command.Transaction = transaction as OdbcTransaction;
                             }
 
-                            int num = 0;
+                            int paramNum = 0;
                             foreach (object parameter in parameters)
                             {
-                                command.Parameters.Add(string.Format("@prm{0}", num++), OdbcType.VarChar).Value = parameter.ToString();
+                                command.Parameters.Add(string.Format("@prm{0}", paramNum++), OdbcType.VarChar).Value = parameter.ToString();
                             }
 
                             result = command.ExecuteReader(CommandBehavior.SequentialAccess);
@@ -1174,12 +1174,12 @@ namespace Lanlara.DB
                                 command.Transaction = transaction as OdbcTransaction;
                             }
 
-                            int num = 0;
+                            int paramNum = 0;
                             foreach (Pair<string, OdbcType> param in parameters)
                             {
                                 // Each pair supplies the value (First) and its ODBC type (Second).
                                 // Binding is still by position.
-                                command.Parameters.Add(string.Format("@prm{0}", num++), param.Second).Value = param.First;
+                                command.Parameters.Add(string.Format("@prm{0}", paramNum++), param.Second).Value = param.First;
                             }
 
                             result = command.ExecuteReader(CommandBehavior.SequentialAccess);
@@ -1208,10 +1208,10 @@ namespace Lanlara.DB
                                 command.Transaction = transaction as OdbcTransaction;
                             }
 
-                            int num = 0;
+                            int paramNum = 0;
                             foreach (Pair<string, OdbcType> param in parameters)
                             {
-                                command.Parameters.Add(string.Format("@prm{0}", num++), param.Second).Value = param.First;
+                                command.Parameters.Add(string.Format("@prm{0}", paramNum++), param.Second).Value = param.First;
                             }
 
                             result = command.ExecuteReader(CommandBehavior.SequentialAccess);
