@@ -515,17 +515,17 @@ namespace Lanlara.DB
 			}
 			else
 			{
-				var vals = new List<string>();
+				var values = new List<string>();
 				foreach (ReferenceInfo reference in referencesInfo.References)
 				{
-					var val = new List<string> { referencesInfo.Record.Id.ToString(), srcTableName, reference.Id.ToString(), DatabaseUtil.GetTableName(reference.Dictionary) };
-					vals.AddRange(val);
+					var row = new List<string> { referencesInfo.Record.Id.ToString(), srcTableName, reference.Id.ToString(), DatabaseUtil.GetTableName(reference.Dictionary) };
+					values.AddRange(row);
 				}
-				var cols = new List<string>() { "idSrc", "srcTableName", "idDest", "destTableName" };
-				var insvp = new InsertValuesAndParameters(cols, vals, MaxSQLQueryLength, "ReferencesTable", IsOracle);
-				while (insvp.MoveNext())
+				var columns = new List<string>() { "idSrc", "srcTableName", "idDest", "destTableName" };
+				var inserts = new InsertValuesAndParameters(columns, values, MaxSQLQueryLength, "ReferencesTable", IsOracle);
+				while (inserts.MoveNext())
 				{
-					Execute(insvp.CurrentQuery, insvp.CurrentBlock, transaction);
+					Execute(inserts.CurrentQuery, inserts.CurrentBlock, transaction);
 				}
 			}
 
