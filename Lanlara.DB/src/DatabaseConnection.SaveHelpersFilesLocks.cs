@@ -598,10 +598,10 @@ namespace Lanlara.DB
             {
                 try
                 {
-                    string scheme = DatabaseUtil.GetTableName(dictionaryName);
+                    string tableName = DatabaseUtil.GetTableName(dictionaryName);
                     using (
                         DbDataReader reader =
-                            GetData(string.Format("SELECT recordVersion, identityNode, creationDate FROM {0} WHERE id=?", scheme),
+                            GetData(string.Format("SELECT recordVersion, identityNode, creationDate FROM {0} WHERE id=?", tableName),
                                     new List<CAnchor>() { id },
                                     parentTransaction, clientId))
                     {
@@ -613,7 +613,7 @@ namespace Lanlara.DB
                                 while (reader.Read())
                                 {
                                     recordVersion = GetReaderInt32WithCheckDBNull(0, clientId);
-                                    RecordsCache.CachedRecordInfo cachedRec = cache.Get(scheme, id, recordVersion, connectionsOdbc[clientId].connectionStringHash);
+                                    RecordsCache.CachedRecordInfo cachedRec = cache.Get(tableName, id, recordVersion, connectionsOdbc[clientId].connectionStringHash);
                                     if (cachedRec != null)
                                     {
                                         retVal = cachedRec.identity ?? (GetReaderString(1, clientId) ?? "");
