@@ -300,11 +300,11 @@ namespace Lanlara.DB
         WhereConditionsAndParameters conditions = new WhereConditionsAndParameters(filteredNodes, MaxSQLQueryLength);
         while (conditions.MoveNext())
         {
-          List<ConfigDBRecord> records2;
+          List<ConfigDBRecord> blockRecords;
           // Stored-as-XML mode or a null column list always loads whole XML records, ignoring
           // columns.
           if (IsStoreAsXml || columns == null)
-            records2 = LoadNodesXml(conditions, null, nodeDictionaryName, Guid.Empty);
+            blockRecords = LoadNodesXml(conditions, null, nodeDictionaryName, Guid.Empty);
           else
           {
             StringBuilder columnString = new StringBuilder();
@@ -318,12 +318,12 @@ namespace Lanlara.DB
               i++;
             }
 
-            records2 = LoadNodesNonXml(conditions, columnString.ToString(), null, columns, nodeDictionaryName, Guid.Empty);
+            blockRecords = LoadNodesNonXml(conditions, columnString.ToString(), null, columns, nodeDictionaryName, Guid.Empty);
           }
           // The helper returns null after logging its own failure, so a failed block is skipped
           // and the other blocks still contribute.
-          if (records2 != null)
-            records.AddRange(records2);
+          if (blockRecords != null)
+            records.AddRange(blockRecords);
         }
 
 
