@@ -297,8 +297,8 @@ namespace Lanlara.PublishLoadingService.Automation
         public object SendMessage(string pluginName, string messageName, object parameter)
         {
             if (applicationPlugins != null) {
-                foreach (IDownloadServerPlugin n in applicationPlugins) {
-                    if (string.IsNullOrEmpty(pluginName) || n.Name == pluginName) {
+                foreach (IDownloadServerPlugin plugin in applicationPlugins) {
+                    if (string.IsNullOrEmpty(pluginName) || plugin.Name == pluginName) {
                         try {
                             if (PublishPluginSettings.IsCreateDebugParametersXml) {
                                 string message = string.Format(Lanlara.Xml.Messages.Get("SendMessage_DS"), messageName, pluginName);
@@ -306,7 +306,7 @@ namespace Lanlara.PublishLoadingService.Automation
                                 Log.Write("Plugin", message, Log.LogLevel.Both);
                             }
 
-                            return n.SendMessage(messageName, parameter);
+                            return plugin.SendMessage(messageName, parameter);
                         }
                         catch (Exception ex) {
                             Log.Write(ex);
@@ -326,9 +326,9 @@ namespace Lanlara.PublishLoadingService.Automation
             List<Pair<string, string>> result = new List<Pair<string, string>>();
             if (applicationPlugins != null)
             {
-                foreach (IDownloadServerPlugin n in applicationPlugins) {
-                    string configXmlSchema = n.GetConfigSchema();
-                    string configXmlLocSchema = n.GetConfigSchemaLocalization();
+                foreach (IDownloadServerPlugin plugin in applicationPlugins) {
+                    string configXmlSchema = plugin.GetConfigSchema();
+                    string configXmlLocSchema = plugin.GetConfigSchemaLocalization();
                     if (!string.IsNullOrEmpty(configXmlSchema) || !string.IsNullOrEmpty(configXmlLocSchema)) {
                         result.Add(new Pair<string, string>(configXmlSchema, configXmlLocSchema));
                     }
