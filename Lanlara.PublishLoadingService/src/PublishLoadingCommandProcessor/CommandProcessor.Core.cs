@@ -333,7 +333,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                 {
                     var terminalSchemaElement = schemaDoc.GetSchemaElement(terminalsNode);
                     var secondSequenceNode = (XmlSchemaElement)XmlWithSchemaDocument.GetSchemaChildren(terminalSchemaElement)[0];
-                    publisher.PublisherName = schemaDoc.GetSchemaAttributeInternal(secondSequenceNode, "Lanlara:Publisher", (string)null);
+                    publisher.PublisherName = schemaDoc.GetSchemaAttributeInternal(secondSequenceNode, "Lanlara:Publisher", null);
                 }
                     
                 schemaDoc.Create(schemaDoc.Xml, database.schema, database.elementsWithAnchorIdentityAndLink);
@@ -1739,7 +1739,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                                             document.GetFullNodePath(n, document.GetSchemaElement(n), true), n.InnerText, dbId,
                                             XmlWithSchemaDocument.GetRecordAnchor(n));
                                         AddEvent(CommandProcessorEvents.NodeChanged, Guid.Empty, args);
-                                        if (((XmlElementCM)n).ParentNode == terminals)
+                                        if (n.ParentNode == terminals)
                                         {
                                             terminalNodeChanged = true;
                                         }
@@ -1983,7 +1983,7 @@ namespace Lanlara.PublishLoadingCommandProcessor
                                             document.GetFullNodePath(n, document.GetSchemaElement(n), true), n.InnerText, dbId,
                                             XmlWithSchemaDocument.GetRecordAnchor(n));
                                         AddEvent(CommandProcessorEvents.NodeChanged, Guid.Empty, args);
-                                        if (((XmlElementCM)n).ParentNode == terminals)
+                                        if (n.ParentNode == terminals)
                                         {
                                             terminalNodeChanged = true;
                                         }
