@@ -2596,10 +2596,10 @@ namespace Lanlara.PublishLoadingCommandProcessor
                         document.NodeChanged += doc_NodeChanged;
 
                         var isFull = false;
-                        var tempFolder = PublishPluginSettings.ConfigPublishFolder + "\\" + (databases[dbId].separatePublishFolderForTerminal ? info.TerminalId + '\\' : "");
-                        var tempFile = tempFolder + info.TerminalId + ".mnf";
+                        var publishFolder = PublishPluginSettings.ConfigPublishFolder + "\\" + (databases[dbId].separatePublishFolderForTerminal ? info.TerminalId + '\\' : "");
+                        var manifestPath = publishFolder + info.TerminalId + ".mnf";
                         // если манифест еще не сформирован для нужного терминала, загружаем терминал и параметры которые от и на него зависят
-                        if ((!File.Exists(tempFile)) && (PublishPluginSettings.PublishMode == PublishPluginSettings.PublishModes.ParamAndLoad) || (PublishPluginSettings.PublishMode == PublishPluginSettings.PublishModes.ParamOnly))
+                        if ((!File.Exists(manifestPath)) && (PublishPluginSettings.PublishMode == PublishPluginSettings.PublishModes.ParamAndLoad) || (PublishPluginSettings.PublishMode == PublishPluginSettings.PublishModes.ParamOnly))
                         {
                             isFull = true;
                         }
