@@ -2533,12 +2533,12 @@ namespace Lanlara.PublishPlugIn
             {
                 // A leading '/' from FTP-style names is dropped. For example, "/T01.rpt" gives the
                 // terminal name "T01".
-                string sFileName = fileName.Length > 0 && fileName[0]=='/'? fileName.Substring(1) : fileName;
-                string terminalName = Path.GetFileNameWithoutExtension(sFileName);
+                string trimmedFileName = fileName.Length > 0 && fileName[0]=='/'? fileName.Substring(1) : fileName;
+                string terminalName = Path.GetFileNameWithoutExtension(trimmedFileName);
                 string publishFilesFolderName = PublishPluginSettings.ConfigPublishFolder + '\\' + (separatePublishFolderForTerminal ? terminalName + '\\' : "");
                 // A name with its own folder is logged as given. A bare name is placed under the
                 // publish folder, and under the terminal's subfolder when separate folders are on.
-                Logger.TerminalInfo termInfo = new Logger.TerminalInfo { TerminalID = !string.IsNullOrEmpty(Path.GetDirectoryName(sFileName)) ? sFileName : (publishFilesFolderName + '\\'+ sFileName), Action = Logger.TerminalInfo.ActionType.Uploaded, node = FindTerminalNode(terminalName), doc = new DocumentProxy(appl.Document) };
+                Logger.TerminalInfo termInfo = new Logger.TerminalInfo { TerminalID = !string.IsNullOrEmpty(Path.GetDirectoryName(trimmedFileName)) ? trimmedFileName : (publishFilesFolderName + '\\'+ trimmedFileName), Action = Logger.TerminalInfo.ActionType.Uploaded, node = FindTerminalNode(terminalName), doc = new DocumentProxy(appl.Document) };
                 ModifyLogNode(termInfo, false, false, true, true);
             }
         }

@@ -2446,15 +2446,15 @@ namespace Lanlara.PublishLoadingCommandProcessor
         private void AddToUploadedFiles(DocumentProxy document, string fileName)
         {
             var node = NodeNamesResolverStatic.FindTerminalsNode(document);
-            var tempFolderCut = fileName.Length > 0 && fileName[0] == '/' ? fileName.TrimStart('/') : fileName;
+            var trimmedFileName = fileName.Length > 0 && fileName[0] == '/' ? fileName.TrimStart('/') : fileName;
             var dbId = document.DBConnection.DatabaseID;
             var info = new Logger.TerminalInfo
             {
                 Action = Logger.TerminalInfo.ActionType.FileUploaded,
-                node = NodeNamesResolverStatic.FindTerminalNode(Path.GetFileNameWithoutExtension(tempFolderCut), node, document),
-                TerminalID = !string.IsNullOrEmpty(Path.GetDirectoryName(tempFolderCut)) && Path.IsPathRooted(tempFolderCut) ? tempFolderCut :
+                node = NodeNamesResolverStatic.FindTerminalNode(Path.GetFileNameWithoutExtension(trimmedFileName), node, document),
+                TerminalID = !string.IsNullOrEmpty(Path.GetDirectoryName(trimmedFileName)) && Path.IsPathRooted(trimmedFileName) ? trimmedFileName :
                 string.Format("{0}\\{1}\\{2}", PublishPluginSettings.ConfigPublishFolder, 
-                (databases.ContainsKey(dbId) && databases[dbId].separatePublishFolderForTerminal) ? Path.GetFileNameWithoutExtension(tempFolderCut) + '\\' : "", tempFolderCut).Replace('/', '\\'),
+                (databases.ContainsKey(dbId) && databases[dbId].separatePublishFolderForTerminal) ? Path.GetFileNameWithoutExtension(trimmedFileName) + '\\' : "", trimmedFileName).Replace('/', '\\'),
                 doc = document
             };
             var log = Logger.ModifyLogNode(info, true);
