@@ -2772,12 +2772,12 @@ namespace Lanlara.PublishLoadingCommandProcessor
                 {
                     if (stopEvent.WaitOne(0, false))
                         return new UniqueList<String>();
-                    var getTerminalIDs = new List<string>(max);
+                    var manifestFilesBatch = new List<string>(max);
                     for(var i=0; (i<max) && (j < manifestFiles.Length); ++i, ++j)
                     {
-                        getTerminalIDs.Add(manifestFiles[j]);
+                        manifestFilesBatch.Add(manifestFiles[j]);
                     }
-                    neededFiles.AddRange(CleanFolderHelper(folder, getTerminalIDs, addedFiles));
+                    neededFiles.AddRange(CleanFolderHelper(folder, manifestFilesBatch, addedFiles));
                 }
                 neededFiles.RemoveAll(addedFiles.Contains);
 
