@@ -18,7 +18,7 @@ namespace Lanlara.PublishLibrary
             long pieceSize = maxPartSize * 1024;
             SortBitMask bitmask = new SortBitMask(pieceSize / 1024);
             
-            List<Pair<string, long>> min = new List<Pair<string, long>>();
+            List<Pair<string, long>> largeFiles = new List<Pair<string, long>>();
             List<Pair<string, long>> kb = new List<Pair<string, long>>();
             List<Pair<string, long>> other = new List<Pair<string, long>>();
             
@@ -28,7 +28,7 @@ namespace Lanlara.PublishLibrary
                 // included, later fill leftover room.
                 if (files[0].Second > 1024)
                 {
-                    min.Add(files[0]);
+                    largeFiles.Add(files[0]);
                     // Rounds up to whole kilobytes, so 1025 bytes counts as 2 KB and the chosen
                     // set never exceeds the limit.
                     long sizeKb = files[0].Second / 1024 + (files[0].Second % 1024 > 0 ? 1 : 0);
@@ -52,11 +52,11 @@ namespace Lanlara.PublishLibrary
             long currentSize = 0;
             for (int i = 0; i < listResult.Count; i++)
             {
-                currentSize += min[listResult[i]].Second;
-                res.Add(min[listResult[i]]);
+                currentSize += largeFiles[listResult[i]].Second;
+                res.Add(largeFiles[listResult[i]]);
                 // Marks a chosen entry with size -1 so that the remainder pass skips it. Indices
-                // into min must stay stable, which is why entries are marked instead of removed.
-                min[listResult[i]] = new Pair<string, long>(null, -1);
+                // into largeFiles must stay stable, which is why entries are marked instead of removed.
+                largeFiles[listResult[i]] = new Pair<string, long>(null, -1);
             }
             
             for (int i = 0; i < other.Count; i++)
@@ -73,9 +73,9 @@ namespace Lanlara.PublishLibrary
 
             List<Pair<string, long>> otherPart = new List<Pair<string, long>>();
 
-            for (int i = 0; i < min.Count; i++)
-                if (min[i].Second >= 0)
-                    otherPart.Add(min[i]);
+            for (int i = 0; i < largeFiles.Count; i++)
+                if (largeFiles[i].Second >= 0)
+                    otherPart.Add(largeFiles[i]);
 
             for (int i = 0; i < other.Count; i++)
                 if (other[i].Second >= 0)
