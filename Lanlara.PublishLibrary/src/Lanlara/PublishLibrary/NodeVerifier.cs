@@ -144,8 +144,8 @@ namespace Lanlara.PublishLibrary
 								// CheckValidity is read as "something|flag"; only a second part
 								// equal to "false" (any case) turns the enum check off, e.g.
 								// "x|FALSE" disables it and "x" keeps it on.
-								string[] armed = checkValidity.Split('|');
-								if (armed.Length > 1 && armed[1].Equals("false", StringComparison.OrdinalIgnoreCase))
+								string[] checkValidityParts = checkValidity.Split('|');
+								if (checkValidityParts.Length > 1 && checkValidityParts[1].Equals("false", StringComparison.OrdinalIgnoreCase))
 									checkValidityBool = false;
 							}
 							if (checkValidityBool)
