@@ -18,7 +18,7 @@ namespace Lanlara.PublishLibrary
         /// schemas get separate entries. Entries live until RemoveFromCache is called for that
         /// schema.
         /// </summary>
-        static private readonly ConcurrentDictionary<XmlSchema, NodeNamesInfo> terminalIdNameAndTerminalsName = new ConcurrentDictionary<XmlSchema, NodeNamesInfo>();
+        static private readonly ConcurrentDictionary<XmlSchema, NodeNamesInfo> nodeNamesBySchema = new ConcurrentDictionary<XmlSchema, NodeNamesInfo>();
         /// <summary>
         /// Serializes FillCache so the plug-in parameters of one schema are parsed by one thread at
         /// a time.
@@ -87,17 +87,17 @@ namespace Lanlara.PublishLibrary
             // the dictionary, which throws on a null key.
             if (doc.Schema != null)
             {
-                NodeNamesInfo pairResult;
-                if (terminalIdNameAndTerminalsName.TryGetValue(doc.Schema, out pairResult))
-                    return pairResult.terminalIdNodeName;
+                NodeNamesInfo nodeNames;
+                if (nodeNamesBySchema.TryGetValue(doc.Schema, out nodeNames))
+                    return nodeNames.terminalIdNodeName;
                 else
                 {
                     // The second lookup reads what FillCache stored. FillCache returns early if
                     // another thread filled the entry first, and the lookup finds that entry as
                     // well.
                     FillCache(doc.Schema);
-                    if (terminalIdNameAndTerminalsName.TryGetValue(doc.Schema, out pairResult))
-                        return pairResult.terminalIdNodeName;
+                    if (nodeNamesBySchema.TryGetValue(doc.Schema, out nodeNames))
+                        return nodeNames.terminalIdNodeName;
                 }
             }
 
@@ -112,14 +112,14 @@ namespace Lanlara.PublishLibrary
         /// <returns>Имя тэга терминала</returns>
         static public string GetTerminalNodeName(DocumentProxy doc)
         {
-            NodeNamesInfo pairResult;
-            if (terminalIdNameAndTerminalsName.TryGetValue(doc.Schema, out pairResult))
-                return pairResult.terminalNodeName;
+            NodeNamesInfo nodeNames;
+            if (nodeNamesBySchema.TryGetValue(doc.Schema, out nodeNames))
+                return nodeNames.terminalNodeName;
             else
             {
                 FillCache(doc.Schema);
-                if (terminalIdNameAndTerminalsName.TryGetValue(doc.Schema, out pairResult))
-                    return pairResult.terminalNodeName;
+                if (nodeNamesBySchema.TryGetValue(doc.Schema, out nodeNames))
+                    return nodeNames.terminalNodeName;
             }
 
             return string.Empty;
@@ -280,12 +280,12 @@ namespace Lanlara.PublishLibrary
 
         static public XmlNodeCM GetLoadParametersFlagNode(XmlNodeCM terminalNode, DocumentProxy doc)
         {
-            NodeNamesInfo pairResult;
+            NodeNamesInfo nodeNames;
             // No FillCache here, so this returns null until another getter has filled the cache
             // for this schema.
-            if (terminalIdNameAndTerminalsName.TryGetValue(doc.Schema, out pairResult))
+            if (nodeNamesBySchema.TryGetValue(doc.Schema, out nodeNames))
             {
-                return XmlWithSchemaDocument.GetChildByName(terminalNode, pairResult.loadParametersFlagNodeName);
+                return XmlWithSchemaDocument.GetChildByName(terminalNode, nodeNames.loadParametersFlagNodeName);
             }
             return null;
         }
@@ -343,15 +343,15 @@ namespace Lanlara.PublishLibrary
             // Per the summary, the name differs between document ("dictionary") and schema
             // ("terminalpreset"). The cached value comes from the TerminalsNode plug-in parameter,
             // or "terminalpreset" by default.
-            NodeNamesInfo pairResult;
+            NodeNamesInfo nodeNames;
 
-            if (terminalIdNameAndTerminalsName.TryGetValue(doc.Schema, out pairResult))
-                return pairResult.terminalsNodeName;
+            if (nodeNamesBySchema.TryGetValue(doc.Schema, out nodeNames))
+                return nodeNames.terminalsNodeName;
             else
             {
                 FillCache(doc.Schema);
-                if (terminalIdNameAndTerminalsName.TryGetValue(doc.Schema, out pairResult))
-                    return pairResult.terminalsNodeName;
+                if (nodeNamesBySchema.TryGetValue(doc.Schema, out nodeNames))
+                    return nodeNames.terminalsNodeName;
             }
             return string.Empty;
         }
@@ -410,14 +410,14 @@ namespace Lanlara.PublishLibrary
         /// <returns>Имя тэга log </returns>
         static public string GetLogNodeName(DocumentProxy doc)
         {
-            NodeNamesInfo pairResult;
-            if (terminalIdNameAndTerminalsName.TryGetValue(doc.Schema, out pairResult))
-                return pairResult.logNodeName;
+            NodeNamesInfo nodeNames;
+            if (nodeNamesBySchema.TryGetValue(doc.Schema, out nodeNames))
+                return nodeNames.logNodeName;
             else
             {
                 FillCache(doc.Schema);
-                if (terminalIdNameAndTerminalsName.TryGetValue(doc.Schema, out pairResult))
-                    return pairResult.logNodeName;
+                if (nodeNamesBySchema.TryGetValue(doc.Schema, out nodeNames))
+                    return nodeNames.logNodeName;
             }
 
             return string.Empty;
@@ -430,14 +430,14 @@ namespace Lanlara.PublishLibrary
         /// <returns>Имя тэга logs</returns>
         static public string GetLogsNodeName(DocumentProxy doc)
         {
-            NodeNamesInfo pairResult;
-            if (terminalIdNameAndTerminalsName.TryGetValue(doc.Schema, out pairResult))
-                return pairResult.logsNodeName;
+            NodeNamesInfo nodeNames;
+            if (nodeNamesBySchema.TryGetValue(doc.Schema, out nodeNames))
+                return nodeNames.logsNodeName;
             else
             {
                 FillCache(doc.Schema);
-                if (terminalIdNameAndTerminalsName.TryGetValue(doc.Schema, out pairResult))
-                    return pairResult.logsNodeName;
+                if (nodeNamesBySchema.TryGetValue(doc.Schema, out nodeNames))
+                    return nodeNames.logsNodeName;
             }
 
             return string.Empty;
@@ -627,10 +627,10 @@ namespace Lanlara.PublishLibrary
 
             lock (lockObject)
             {
-                if (terminalIdNameAndTerminalsName.ContainsKey(schema))
+                if (nodeNamesBySchema.ContainsKey(schema))
                     return;
                 // update cache - write data about
-                NodeNamesInfo pair = new NodeNamesInfo();
+                NodeNamesInfo nodeNames = new NodeNamesInfo();
                 // Only the first top-level schema item is scanned. If it is not an
                 // XmlSchemaElement, the as-cast yields null.
                 UniqueList<XmlSchemaElement> entryForGetTerminalId = XmlWithSchemaDocument.GetElementsWithAttribute(schema.Items[0] as XmlSchemaElement, "Lanlara:Plugin");
@@ -644,28 +644,28 @@ namespace Lanlara.PublishLibrary
                         switch (par.First)
                         {
                             case "TerminalNode":
-                                pair.terminalNodeName = par.Second;
+                                nodeNames.terminalNodeName = par.Second;
                                 break;
                             case "TerminalsNode":
-                                pair.terminalsNodeName = par.Second;
+                                nodeNames.terminalsNodeName = par.Second;
                                 break;
                             case "id":
-                                pair.terminalIdNodeName = par.Second;
+                                nodeNames.terminalIdNodeName = par.Second;
                                 break;
                             case "LogsNode":
-                                pair.logsNodeName = par.Second;
+                                nodeNames.logsNodeName = par.Second;
                                 break;
                             case "LogNode":
-                                pair.logNodeName = par.Second;
+                                nodeNames.logNodeName = par.Second;
                                 break;
                             case "LoadParametersFlag":
-                                pair.loadParametersFlagNodeName = par.Second;
+                                nodeNames.loadParametersFlagNodeName = par.Second;
                                 break;
                         }
                     }
                 }
                 // TryAdd cannot lose a race here because all writers hold lockObject.
-                terminalIdNameAndTerminalsName.TryAdd(schema, pair);
+                nodeNamesBySchema.TryAdd(schema, nodeNames);
             }
         }
 
@@ -674,8 +674,8 @@ namespace Lanlara.PublishLibrary
         /// </summary>
         static public void RemoveFromCache(XmlSchema schema)
         {
-            NodeNamesInfo pair;
-            terminalIdNameAndTerminalsName.TryRemove(schema, out pair);
+            NodeNamesInfo nodeNames;
+            nodeNamesBySchema.TryRemove(schema, out nodeNames);
         }
     }
 }
