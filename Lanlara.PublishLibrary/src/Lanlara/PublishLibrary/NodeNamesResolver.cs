@@ -105,11 +105,11 @@ namespace Lanlara.PublishLibrary
         public XmlNodeCM GetTerminalNodeFromDocument(DocumentProxy doc, string terminalNumber)
         {
             XmlNodeCM terminalNode = null;
-            XmlNodeCM termNode = FindTerminalsNode(doc);
+            XmlNodeCM terminalsNode = FindTerminalsNode(doc);
 
-            if (termNode != null && termNode.HasChildNodes)
+            if (terminalsNode != null && terminalsNode.HasChildNodes)
             {
-                foreach (XmlNodeCM node in termNode.ChildNodes)
+                foreach (XmlNodeCM node in terminalsNode.ChildNodes)
                 {
                     XmlNodeCM xmlTerminalId = XmlWithSchemaDocument.GetChildByName(node, terminalIdNodeName);
                     if (xmlTerminalId != null && xmlTerminalId.InnerText.Trim() == terminalNumber)

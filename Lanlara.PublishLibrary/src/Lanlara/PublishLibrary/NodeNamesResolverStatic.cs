@@ -133,7 +133,7 @@ namespace Lanlara.PublishLibrary
         /// <returns>Тэг терминала или null, в случае неудачи</returns>
         static public XmlNodeCM GetTerminalNodeFromDocument(DocumentProxy doc, string terminalNumber)
         {
-            XmlNodeCM termNode = null;
+            XmlNodeCM terminalsNode = null;
             XmlNodeCM terminalNode = null;
             // The terminal id is compared after Trim here, so surrounding whitespace in the
             // document does not block a match.
@@ -148,15 +148,15 @@ namespace Lanlara.PublishLibrary
                     // requires the grandparent to be the document node.
                     if (IsTerminalsNode(xmlTerminalsNodeName,node))
                     {
-                        termNode = node;
+                        terminalsNode = node;
                         break;
                     }
                 }
             }
 
-            if (termNode != null && termNode.HasChildNodes)
+            if (terminalsNode != null && terminalsNode.HasChildNodes)
             {
-                foreach (XmlNodeCM node in termNode.ChildNodes)
+                foreach (XmlNodeCM node in terminalsNode.ChildNodes)
                 {
                     // GetChildByName uses the id tag name from the schema. Terminals without that
                     // child are skipped.
