@@ -388,7 +388,7 @@ namespace Lanlara.PublishLibrary
             XmlNodeCM dictionaryNode = XmlWithSchemaDocument.GetDictionary(document.Xml, logsNodeName);
             if (dictionaryNode != null && dictionaryNode.HasChildNodes)
             {
-                XmlNodeCM tempNode = null;
+                XmlNodeCM logNode = null;
 
                 foreach (XmlNodeCM node in dictionaryNode.ChildNodes)
                 {
@@ -396,14 +396,14 @@ namespace Lanlara.PublishLibrary
                     // Compared without trimming the id text.
                     if (nodeid != null && nodeid.InnerText == terminalId)
                     {
-                        tempNode = node;
+                        logNode = node;
                         break;
                     }
                 }
 
-                if (tempNode != null)
+                if (logNode != null)
                 {
-                    XmlNodeCM status = XmlWithSchemaDocument.GetChildByName(tempNode, "status");
+                    XmlNodeCM status = XmlWithSchemaDocument.GetChildByName(logNode, "status");
                     if (status != null)
                     {
                         ret = status.InnerText;

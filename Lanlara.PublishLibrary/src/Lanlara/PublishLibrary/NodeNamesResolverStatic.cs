@@ -591,7 +591,7 @@ namespace Lanlara.PublishLibrary
             XmlNodeCM dictionaryNode = XmlWithSchemaDocument.GetDictionary(document.Xml, logsNodeName);
             if (dictionaryNode != null)
             {
-                XmlNodeCM tempNode = null;
+                XmlNodeCM logNode = null;
 
                 foreach (XmlNodeCM node in dictionaryNode.ChildNodes)
                 {
@@ -600,14 +600,14 @@ namespace Lanlara.PublishLibrary
                     // around the id prevents a match.
                     if (nodeid != null && nodeid.InnerText == terminalId)
                     {
-                        tempNode = node;
+                        logNode = node;
                         break;
                     }
                 }
 
-                if (tempNode != null)
+                if (logNode != null)
                 {
-                    XmlNodeCM status = XmlWithSchemaDocument.GetChildByName(tempNode, "status");
+                    XmlNodeCM status = XmlWithSchemaDocument.GetChildByName(logNode, "status");
                     if (status != null)
                     {
                         // Raw status text, returned untrimmed. Null means no logs dictionary, no
