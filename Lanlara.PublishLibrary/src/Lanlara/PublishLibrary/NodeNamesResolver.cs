@@ -35,8 +35,8 @@ namespace Lanlara.PublishLibrary
         {
             // Scans from doc.SchemaRoot, whereas the static cache starts at the first item of the
             // schema.
-            UniqueList<XmlSchemaElement> entryForGetTerminalId = XmlWithSchemaDocument.GetElementsWithAttribute(doc.SchemaRoot, "Lanlara:Plugin");
-            foreach (XmlSchemaElement element in entryForGetTerminalId)
+            UniqueList<XmlSchemaElement> schemaElements = XmlWithSchemaDocument.GetElementsWithAttribute(doc.SchemaRoot, "Lanlara:Plugin");
+            foreach (XmlSchemaElement element in schemaElements)
             {
                 List<Pair<string, string>> parameters = Application.GetPluginParameters(element, "PublishPlugIn");
                 foreach (var par in parameters)

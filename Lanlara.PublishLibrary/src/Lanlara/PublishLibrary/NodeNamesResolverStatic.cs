@@ -633,8 +633,8 @@ namespace Lanlara.PublishLibrary
                 NodeNamesInfo nodeNames = new NodeNamesInfo();
                 // Only the first top-level schema item is scanned. If it is not an
                 // XmlSchemaElement, the as-cast yields null.
-                UniqueList<XmlSchemaElement> entryForGetTerminalId = XmlWithSchemaDocument.GetElementsWithAttribute(schema.Items[0] as XmlSchemaElement, "Lanlara:Plugin");
-                foreach (XmlSchemaElement element in entryForGetTerminalId)
+                UniqueList<XmlSchemaElement> schemaElements = XmlWithSchemaDocument.GetElementsWithAttribute(schema.Items[0] as XmlSchemaElement, "Lanlara:Plugin");
+                foreach (XmlSchemaElement element in schemaElements)
                 {
                     List<Pair<string, string>> parameters = Application.GetPluginParameters(element, "PublishPlugIn");
                     foreach (var par in parameters)
