@@ -396,22 +396,22 @@ namespace Lanlara.PublishLibrary {
                     // Records without their own node are reported against the terminal node.
                     FireFilePublished(record.fileName, record.path, record.node ?? terminalNode);
                 }
-                Manifest manifest1 = new Manifest();
-                manifest1.Blocks.AddRange(blockManifests);
+                Manifest terminalManifest = new Manifest();
+                terminalManifest.Blocks.AddRange(blockManifests);
                 // The manifest always has at least one block, a blank type 0 record if nothing was
                 // published.
-                if (manifest1.Blocks.Count == 0)
+                if (terminalManifest.Blocks.Count == 0)
                 {
                     BlockManifest record = new BlockManifest
                     {
                         type = (int)BlockManifest.BlockType.Unknown
                     };
-                    manifest1.Blocks.Add(record);
+                    terminalManifest.Blocks.Add(record);
                 }
-                manifest1.Generate(generator.FolderName, generator.TerminalName, generator.RecordSize);
+                terminalManifest.Generate(generator.FolderName, generator.TerminalName, generator.RecordSize);
                 if (!ConfigPublishFolderFTPFlag)
                 {
-                    foreach (BlockManifest record in manifest1.Blocks)
+                    foreach (BlockManifest record in terminalManifest.Blocks)
                     {
                         if (!string.IsNullOrEmpty(record.fileName))
                         {
@@ -467,7 +467,7 @@ namespace Lanlara.PublishLibrary {
                         {
                             try
                             {
-                                PutOnFTP(manifest1);
+                                PutOnFTP(terminalManifest);
                             }
                             catch (Exception ex)
                             {
