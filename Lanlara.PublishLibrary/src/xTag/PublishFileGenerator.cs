@@ -460,8 +460,7 @@ namespace xTag
 				return data;
 			// Any text other than "true" in any letter case, including "1" or "yes", is encoded as
 			// false.
-			bool b = value.ToLower() == "true" ? true : false;
-			object oValue = b;
+			object oValue = value.ToLower() == "true" ? true : false;
 
 			if (FireBerTlvTagPublishing(nodeData, id, ref oValue) == true)
 			{
