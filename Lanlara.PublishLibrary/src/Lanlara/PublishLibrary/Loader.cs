@@ -550,7 +550,7 @@ namespace Lanlara.PublishLibrary
             }
             while (previousSize < currentSize || DateTime.Now < stableUntil);
 
-            string tempFolder = Util.GetTempFolder((string)null, false);
+            string tempFolder = Util.GetTempFolder(null, false);
             string localPath = tempFolder + fileName;
             Log.Write("%FTPDownloadFile_PubPlugin%", new string[] { fileName }, Log.LogLevel.Info);
             FtpStatusCode status;
@@ -909,7 +909,7 @@ namespace Lanlara.PublishLibrary
                             }
                         }
 
-                        Manifest manifest = new Manifest(manifestPath, (Encoding)null);
+                        Manifest manifest = new Manifest(manifestPath, null);
                         string variables = "";
                         List<string> zipFiles = new List<string>();
                         bool containsPackageInstaller = false;
