@@ -756,10 +756,10 @@ namespace Lanlara.PublishLibrary
 		    // name.
 		    if (Settings.Storage == StorageType.Database && XmlWithSchemaDocument.CheckSchemaFlagsAttribute(Document.Schema, "StoreFilesOnDisk") == false)
 		    {
-		        string name;
-		        string basedir;
-                DatabaseUtil.SplitFileName(fileName, out basedir, out name);
-		        newName = basedir;
+		        string groupNameOnly;
+		        string fileNameOnly;
+                DatabaseUtil.SplitFileName(fileName, out fileNameOnly, out groupNameOnly);
+		        newName = fileNameOnly;
 		    }
 
 		    for (int i = 0; i < appExt.Length; i++)
@@ -1982,12 +1982,12 @@ namespace Lanlara.PublishLibrary
 				string tempFileName;
 				bool storeFilesOnDisk = XmlWithSchemaDocument.CheckSchemaFlagsAttribute(schema, "StoreFilesOnDisk");
 
-				// In database storage the stored name carries a base-directory part; only the name
+				// In database storage the stored name carries a group part; only the name
 				// part is kept.
 				if (Settings.Storage == StorageType.Database && storeFilesOnDisk == false)
 				{
-					string baseDir;
-					DatabaseUtil.SplitFileName(fileName, out tempFileName, out baseDir);
+					string groupNameOnly;
+					DatabaseUtil.SplitFileName(fileName, out tempFileName, out groupNameOnly);
 					fileName = tempFileName;
 				}
 
