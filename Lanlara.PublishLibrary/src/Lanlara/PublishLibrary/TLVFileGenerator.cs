@@ -748,7 +748,7 @@ namespace Lanlara.PublishLibrary
 		/// </summary>
 		public virtual List<BlockManifest> GenerateBlock(string fileName, PublishInfo info, int recordSz, bool isNeedAnyFile)
 		{
-			int normType = -1;
+			int extensionIndex = -1;
 
 		    string newName = fileName;
 		    // In database storage without files on disk, the extension is taken from the name that
@@ -764,19 +764,19 @@ namespace Lanlara.PublishLibrary
 
 		    for (int i = 0; i < appExt.Length; i++)
 			{
-				string folderExt = Path.GetExtension(newName);
+				string fileExt = Path.GetExtension(newName);
 				string tabExt = Path.GetExtension(appExt[i].extension);
 
-				if (folderExt != null && (tabExt != null && folderExt.ToLower() == tabExt.ToLower()))
+				if (fileExt != null && (tabExt != null && fileExt.ToLower() == tabExt.ToLower()))
 				{
-					normType = i;
+					extensionIndex = i;
 					break;
 				}
 			}
 
 			List<BlockManifest> blocks = null;
-			if (normType != -1)
-				blocks = appExt[normType].blockTransform(fileName, info, recordSz);
+			if (extensionIndex != -1)
+				blocks = appExt[extensionIndex].blockTransform(fileName, info, recordSz);
 			else if (isNeedAnyFile)
             {
                 blocks = anyFileExt.blockTransform(fileName, info, recordSz);
