@@ -815,16 +815,16 @@ namespace Lanlara.PublishPlugIn
                     AddToUploadedFiles(fileName);
                     return;
                 }
-                string sTmpTempFolder = Util.GetTempFolder(null, false);
+                string tempFolder = Util.GetTempFolder(null, false);
                 if (PublishPluginSettings.ConfigPublishFolderFTPFlag)
                 {
                     //отчет терминала выложен на FTP, копируем его на локальный диск
                     FTPWrapper ftp = new FTPWrapper(PublishPluginSettings.ConfigPublishFolderFTPAddressPort, PublishPluginSettings.ConfigPublishFolderFTPLogin, PublishPluginSettings.ConfigPublishFolderFTPPassword);
                     FtpStatusCode code;
-                    if (!ftp.DownloadFile(fileName, sTmpTempFolder + fileName, out code))
+                    if (!ftp.DownloadFile(fileName, tempFolder + fileName, out code))
                         MessagesGUI.ThrowMessage("FTPDownloadFileError_PubPlugin", fileName, code);
                 }
-                AddToUploadedFiles(sTmpTempFolder + fileName);
+                AddToUploadedFiles(tempFolder + fileName);
             }
         }
 

@@ -2165,16 +2165,16 @@ namespace Lanlara.PublishLoadingCommandProcessor
                     AddToUploadedFiles(docProxy, fileName);
                     return;
                 }
-                var filePath = Util.GetTempFolder(null, false);
+                var tempFolder = Util.GetTempFolder(null, false);
                 if (PublishPluginSettings.ConfigPublishFolderFTPFlag)
                 {
                     var ftpWrapper = new FTPWrapper(PublishPluginSettings.ConfigPublishFolderFTPAddressPort, PublishPluginSettings.ConfigPublishFolderFTPLogin, PublishPluginSettings.ConfigPublishFolderFTPPassword);
                     Log.Write("%FTPDownloadFile_PubPlugin%", new string[] { fileName }, Log.LogLevel.Short );
                     var err = FtpStatusCode.Undefined;
-                    if (!ftpWrapper.DownloadFile(fileName, filePath + fileName, out err))
+                    if (!ftpWrapper.DownloadFile(fileName, tempFolder + fileName, out err))
                         MessagesGUI.ThrowMessage("FTPDownloadFileError_PubPlugin", new object[] { fileName, err });
                 }
-                AddToUploadedFiles(docProxy, filePath + fileName);
+                AddToUploadedFiles(docProxy, tempFolder + fileName);
             }
         }
 
