@@ -2133,9 +2133,9 @@ namespace Lanlara.PublishPlugIn
                 menus.Add(new ToolStripSeparator());
             menus.Add(PlugInMenuItemTerminalParamsMenu);
 
-            ToolStripItem[] tmp = menus.ToArray();
+            ToolStripItem[] menuItems = menus.ToArray();
 
-            foreach (ToolStripItem item in tmp)
+            foreach (ToolStripItem item in menuItems)
             {
                 if (item is ToolStripMenuItem)
                 {
@@ -2146,7 +2146,7 @@ namespace Lanlara.PublishPlugIn
 
             if (PlugInMenuItemTerminal != null)
             {
-                PlugInMenuItemTerminal.DropDownItems.AddRange(tmp);
+                PlugInMenuItemTerminal.DropDownItems.AddRange(menuItems);
             }
         }
 
@@ -3496,7 +3496,7 @@ namespace Lanlara.PublishPlugIn
                             // One is added to the port value, so 0 becomes -p1.
                             sbPathBat.AppendFormat(@"ddl.exe -p{0} -b{1} ", dlg.ComPort + 1, dlg.ComSpeed);
                             StringBuilder sbUnZipFiles = new StringBuilder("*UNZIP2=");
-                            StringBuilder sbIncludeSteam = new StringBuilder();
+                            StringBuilder sbIncludeFiles = new StringBuilder();
 
                             bool pkgInstFileExists = false;
                             foreach (string filePath in publishedFiles[terminalId])
@@ -3512,8 +3512,8 @@ namespace Lanlara.PublishPlugIn
                                     string[] filesFound = Directory.GetFiles(PublishPluginSettings.ConfigPublishFolder, fileName, SearchOption.AllDirectories);
                                     if (filesFound.Length > 0)
                                     {
-                                        string tmp = Path.GetDirectoryName(filesFound[0]) + @"\";
-                                        zipSubFolder = tmp.Substring(PublishPluginSettings.ConfigPublishFolder.Length);
+                                        string zipFolder = Path.GetDirectoryName(filesFound[0]) + @"\";
+                                        zipSubFolder = zipFolder.Substring(PublishPluginSettings.ConfigPublishFolder.Length);
                                     }
                                     string folder = !string.IsNullOrEmpty(zipSubFolder) ? PublishPluginSettings.ConfigPublishFolder + zipSubFolder : PublishPluginSettings.ConfigPublishFolder;
                                     string fileToCopyPath = folder + fileName;
@@ -3531,12 +3531,12 @@ namespace Lanlara.PublishPlugIn
                                             }
                                         }
                                     }
-                                    sbIncludeSteam.AppendFormat(@"-i{0} ", fileName);
+                                    sbIncludeFiles.AppendFormat(@"-i{0} ", fileName);
                                     // Only a zip that itself holds PkgInst.out gets the "F:" prefix.
                                     sbUnZipFiles.AppendFormat("{0}{1},", zipHasPkgInst ? @"F:" : "", fileName);
                                 }
                             }
-                            if (sbIncludeSteam.Length > 0)
+                            if (sbIncludeFiles.Length > 0)
                             {
                                 // Drops the trailing comma. A typical line is "ddl.exe -p1
                                 // -b<speed> *UNZIP2=a.zip,b.zip -ia.zip -ib.zip".
@@ -3548,7 +3548,7 @@ namespace Lanlara.PublishPlugIn
                                 }
                                 sbPathBat.Append(sbUnZipFiles);
                                 sbPathBat.Append(@" ");
-                                sbPathBat.Append(sbIncludeSteam);
+                                sbPathBat.Append(sbIncludeFiles);
                             }
                             string pathBat = dlg.GenerateFilesFolder + @"\" + terminalId + @".bat";
                             using (StreamWriter sw = File.CreateText(pathBat))
