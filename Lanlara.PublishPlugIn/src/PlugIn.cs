@@ -3615,7 +3615,7 @@ namespace Lanlara.PublishPlugIn
         {
             for (XmlNodeCM child = node.FirstChild; child != null; child = child.NextSibling)
             {
-                if (((XmlElementCM)child).NodeType == XmlNodeType.Element)
+                if (child.NodeType == XmlNodeType.Element)
                 {
                     XmlSchemaElement schemaNode = appl.Document.GetSchemaElement(child);
                     string anchorRef = appl.Document.GetSchemaAttributeInternal(schemaNode, "Lanlara:AnchorRef", null);
