@@ -577,7 +577,7 @@ namespace Lanlara.PublishPlugIn
 					
 					if (!cancel && !string.IsNullOrEmpty(fileloc))
 					{
-						string filter = null;
+						string emailAddresses = null;
 						if (MessagesGUI.MessageBox(
 							this,
 							Lanlara.Xml.Messages.Get("SendBugReportViaEmail"),
@@ -585,7 +585,7 @@ namespace Lanlara.PublishPlugIn
 							MessageBoxButtons.YesNo) == DialogResult.Yes)
 						{
 							// Asks repeatedly until a non-empty, parsable list of addresses is
-							// entered. Cancelling the input box leaves filter null, so no e-mail
+							// entered. Cancelling the input box leaves emailAddresses null, so no e-mail
 							// is sent but the file is still written.
 							do
 							{
@@ -605,15 +605,15 @@ namespace Lanlara.PublishPlugIn
 									{
 										var addr = new MailAddress(email).Address;
 									}
-									filter = dlg.textString;
+									emailAddresses = dlg.textString;
 								}
 								catch (FormatException)
 								{
 									MessagesGUI.DisplayError(
 										Lanlara.Xml.Messages.Get("InvalidEmail"));
-									filter = null;
+									emailAddresses = null;
 								}
-							} while (string.IsNullOrEmpty(filter));
+							} while (string.IsNullOrEmpty(emailAddresses));
 						}
 						
 						if (File.Exists(fileloc))
@@ -627,9 +627,9 @@ namespace Lanlara.PublishPlugIn
 							writer.Write(reportBytes);
 						}
 						
-						if (!string.IsNullOrEmpty(filter))
+						if (!string.IsNullOrEmpty(emailAddresses))
 						{
-							var tos = filter.Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+							var tos = emailAddresses.Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 							var toList = tos.Select(s => new System.Net.Mail.MailAddress(s)).ToList();
 							
 							var message = new Lanlara.Utils.EMailSender
