@@ -451,8 +451,8 @@ namespace Lanlara.PublishPlugIn
                                                       && events.SelectionLength == 0;
 
                                     // save selection
-                                    var sl = events.SelectionLength;
-                                    var ss = events.SelectionStart;
+                                    var selectionLength = events.SelectionLength;
+                                    var selectionStart = events.SelectionStart;
 
                                     // Keeps the log within the text box limit by dropping the
                                     // oldest text from the front, so the newest lines are always
@@ -471,7 +471,7 @@ namespace Lanlara.PublishPlugIn
                                     else
                                     {
                                         // restore selection
-                                        events.Select(ss, sl);
+                                        events.Select(selectionStart, selectionLength);
                                     }
 
                                     events.ScrollToCaret();
