@@ -564,14 +564,14 @@ namespace Lanlara.ServiceControl
 					 * 2. Какое имя учетной записи используется.
 					 * 3. Тип запуска сервиса.
 					 */
-					IntPtr intPtr = Marshal.AllocHGlobal(4096);
-					uint lpBytesNeeded_Serv_Cfg;
+					IntPtr configBuffer = Marshal.AllocHGlobal(4096);
+					uint bytesNeeded;
 					// The config is read into a fixed 4096-byte buffer. The result is kept so that
 					// a failed query is handled below.
-					bool queryServiceConfigResult = WinAPI.QueryServiceConfig(info.Controller.ServiceHandle.DangerousGetHandle(), intPtr, 4096, out lpBytesNeeded_Serv_Cfg);
+					bool queryServiceConfigResult = WinAPI.QueryServiceConfig(info.Controller.ServiceHandle.DangerousGetHandle(), configBuffer, 4096, out bytesNeeded);
 					WinAPI.QUERY_SERVICE_CONFIG qsc = new WinAPI.QUERY_SERVICE_CONFIG();
-					Marshal.PtrToStructure(intPtr, qsc);
-					Marshal.FreeHGlobal(intPtr);
+					Marshal.PtrToStructure(configBuffer, qsc);
+					Marshal.FreeHGlobal(configBuffer);
 
 					// Обновляем состояние чекбокса 'LocalSystem'.
 					if (!queryServiceConfigResult || qsc.lpServiceStartName == LocalSystemAccount)
