@@ -66,7 +66,7 @@ namespace Lanlara.ConfigMaster
                 foreach (XmlNodeCM item in xml.ChildNodes)
                 {
                     childNode = item;
-                    switch (((XmlElementCM)childNode).Name)
+                    switch (childNode.Name)
                     {
                         case NODE_PATH_NODE:
                             path = childNode.InnerText;

@@ -85,7 +85,7 @@ namespace Lanlara.ConfigMaster
                     childNode = item;
                     if (!string.IsNullOrEmpty(childNode.InnerText))
                     {
-                        switch (((XmlElementCM) childNode).Name)
+                        switch (childNode.Name)
                         {
                             case LOGIN_NODE:
                                 login = childNode.InnerText;

@@ -311,7 +311,7 @@ namespace Lanlara.ConfigMaster
                 ConfigManagerUser user;
 				
 				foreach (XmlNodeCM node in xml.ChildNodes)
-					switch (((XmlElementCM)node).Name)
+					switch (node.Name)
 					{
 						case NAME_NODE:
 							name = node.InnerText;
@@ -330,7 +330,7 @@ namespace Lanlara.ConfigMaster
 							{
                                 foreach (XmlNodeCM user_node in node.ChildNodes)
 								{
-                                    if (((XmlElementCM)user_node).Name == USER_NODE)
+                                    if (user_node.Name == USER_NODE)
                                     {
                                         // The element is only parsed to read the login. The stored
                                         // object is the shared instance from the security object,
@@ -353,7 +353,7 @@ namespace Lanlara.ConfigMaster
 						case RIGHTS_NODE:
 							while (node.HasChildNodes)
 							{
-								if (((XmlElementCM)node.FirstChild).Name == RIGHT_NODE)
+								if (node.FirstChild.Name == RIGHT_NODE)
 								{
 									XmlNodeCM rightNode = node.FirstChild;
 
@@ -754,7 +754,7 @@ namespace Lanlara.ConfigMaster
 			// Выбираем записи
             Dictionary<string, string> filter = new Dictionary<string, string> {{"GroupName", name}};
 
-            List<CAnchor> anchors = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name,
+            List<CAnchor> anchors = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(configManagerSecurityInstance.rightsNode.Name,
     			                                                           filter, true, true, DictionarySortType.Tree);
 
 			bool storeAsXml = configManagerSecurityInstance.DBConnection.IsStoreAsXml;
@@ -764,7 +764,7 @@ namespace Lanlara.ConfigMaster
 			XmlNodeCM recordNode;
 			foreach (CAnchor anchor in anchors)
 			{
-                record = configManagerSecurityInstance.DBConnection.LoadNode(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name, anchor, storeAsXml ? null : columns[configManagerSecurityInstance.rightsNodeSchema]);
+                record = configManagerSecurityInstance.DBConnection.LoadNode(configManagerSecurityInstance.rightsNode.Name, anchor, storeAsXml ? null : columns[configManagerSecurityInstance.rightsNodeSchema]);
 
 				// Тут происходит в случае вызова метода из совсем другой формы
 				if (record != null)
@@ -794,7 +794,7 @@ namespace Lanlara.ConfigMaster
             filter.Add("GroupName", name);
 			filter.Add("Path", rightPath);
 
-            List<CAnchor> anchors = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name,
+            List<CAnchor> anchors = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(configManagerSecurityInstance.rightsNode.Name,
     			                                                           filter, true, true, DictionarySortType.Tree);
 
 			if (anchors.Count > 0)
@@ -802,7 +802,7 @@ namespace Lanlara.ConfigMaster
 				bool storeAsXml = configManagerSecurityInstance.DBConnection.IsStoreAsXml;
 
                 var columns = XmlWithSchemaDocument.GetRecordColumns(configManagerSecurityInstance.rightsNodeSchema);
-				ConfigDBRecord record = configManagerSecurityInstance.DBConnection.LoadNode(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name, anchors[0], storeAsXml ? null : columns[configManagerSecurityInstance.rightsNodeSchema]);
+				ConfigDBRecord record = configManagerSecurityInstance.DBConnection.LoadNode(configManagerSecurityInstance.rightsNode.Name, anchors[0], storeAsXml ? null : columns[configManagerSecurityInstance.rightsNodeSchema]);
 				// Тут происходит в случае вызова метода из совсем другой формы
 				if (record != null)
 				{
@@ -827,7 +827,7 @@ namespace Lanlara.ConfigMaster
             filter.Add("GroupName", name);
 			filter.Add("Path", rightPath);
 
-            List<CAnchor> anchors = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name,
+            List<CAnchor> anchors = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(configManagerSecurityInstance.rightsNode.Name,
 				                                                            filter, true, true, DictionarySortType.Tree);
 			if (anchors.Count > 0)
 			{
@@ -837,7 +837,7 @@ namespace Lanlara.ConfigMaster
                 // them.
                 XmlWithSchemaDocument.FillAdditionalColumns(doc.GetSchemaElement(configManagerSecurityInstance.rightsNode), rightRecord);
 
-                configManagerSecurityInstance.DBConnection.DeleteNodes(anchors, ((XmlElementCM)configManagerSecurityInstance.rightsNode).Name, rightRecord.additionalColumns, true);
+                configManagerSecurityInstance.DBConnection.DeleteNodes(anchors, configManagerSecurityInstance.rightsNode.Name, rightRecord.additionalColumns, true);
 			}
 		}
 
@@ -850,7 +850,7 @@ namespace Lanlara.ConfigMaster
 			Dictionary<string, string> filter = new Dictionary<string, string>();
             filter.Add("GroupName", name);
 
-            List<CAnchor> anchors = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(((XmlElementCM)configManagerSecurityInstance.rightsNode).Name,
+            List<CAnchor> anchors = configManagerSecurityInstance.DBConnection.GetRecordsIdByFilteredColumns(configManagerSecurityInstance.rightsNode.Name,
 	                                                            filter, true, true, DictionarySortType.Tree);
 			if (anchors.Count > 0)
 			{
@@ -858,7 +858,7 @@ namespace Lanlara.ConfigMaster
 
                 XmlWithSchemaDocument.FillAdditionalColumns(doc.GetSchemaElement(configManagerSecurityInstance.rightsNode), rightRecord);
 
-                configManagerSecurityInstance.DBConnection.DeleteNodes(anchors, ((XmlElementCM)configManagerSecurityInstance.rightsNode).Name, rightRecord.additionalColumns, true);
+                configManagerSecurityInstance.DBConnection.DeleteNodes(anchors, configManagerSecurityInstance.rightsNode.Name, rightRecord.additionalColumns, true);
 			}
 		}
 

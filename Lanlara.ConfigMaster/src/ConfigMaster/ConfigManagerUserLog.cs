@@ -33,7 +33,7 @@ namespace Lanlara.ConfigMaster
                 foreach (XmlNodeCM item in xml.ChildNodes)
                 {
                     childNode = item;
-                    switch (((XmlElementCM) childNode).Name)
+                    switch (childNode.Name)
                     {
                         case DATE_TIME_NODE:
                             if (string.IsNullOrEmpty(childNode.InnerText))
