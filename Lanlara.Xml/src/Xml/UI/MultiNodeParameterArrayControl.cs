@@ -250,7 +250,7 @@ namespace Lanlara.Xml.UI
                     childrenWithSchema.Add(
                         new Pair<XmlNodeCM, XmlSchemaElement>(
                             childNode,
-                            XmlWithSchemaDocument.GetImmediateSchemaChildByName(creatableChildSchema, ((XmlElementCM)childNode).Name)));
+                            XmlWithSchemaDocument.GetImmediateSchemaChildByName(creatableChildSchema, childNode.Name)));
                 }
                 MultiNodesDialog dlg = new MultiNodesDialog()
                 {
@@ -286,7 +286,7 @@ namespace Lanlara.Xml.UI
                                         if (XmlWithSchemaDocument.IsNoItemNode(childWithSchema.First))
                                         {
                                             childWithSchema.First.NoItemNode = false;
-                                            ((XmlElementCM)childWithSchema.First).Value = null;
+                                            childWithSchema.First.Value = null;
                                             childWithSchema.First.MustDie = false;
                                         }
                                     }

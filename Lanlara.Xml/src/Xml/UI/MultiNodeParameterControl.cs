@@ -527,8 +527,7 @@ namespace Lanlara.Xml.UI
 					enabled = false;
 					break;
 				}
-				// This cast assumes every node in the parent chain is an XmlElementCM.
-				node = ((XmlElementCM)node).ParentNode;
+				node = node.ParentNode;
 				schema = XmlWithSchemaDocument.GetSchemaParent(schema);
 			}
 			this.Enabled = enabled;
