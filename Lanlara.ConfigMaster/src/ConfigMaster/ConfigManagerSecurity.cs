@@ -221,8 +221,7 @@ namespace Lanlara.ConfigMaster
                             }
                         }
 
-                        XmlDocumentCM tmp = doc.Xml;
-                        doc.Create(tmp, schema);
+                        doc.Create(doc.Xml, schema);
 
                         LoadHelper();
                         res = true;
