@@ -379,9 +379,8 @@ namespace Lanlara.Xml.UI {
             filterFieldNode = null;
             XmlNodeCM searchRoot = anchorRef.Contains("..") ? XmlWithSchemaDocument.GetNode(collection, anchorRef) : document.GetNode(anchorRef);
             XPathNavigator xpathNavigator =  searchRoot.CreateNavigator();
-            string expression = filterOverRecord;
             if (xpathNavigator != null) {
-              XPathExpression xpathExpression = xpathNavigator.Compile( expression );
+              XPathExpression xpathExpression = xpathNavigator.Compile( filterOverRecord );
               XPathNodeIterator xpathNodeIterator = (XPathNodeIterator)xpathNavigator.Evaluate( xpathExpression );
 
               // Only the first matching node is used as the sample field; its schema decides

@@ -422,8 +422,7 @@ namespace Lanlara.Xml.UI
                 // draw delimiter line with NRS limit
                 pen.Dispose();
                 pen = new Pen(Color.Pink, 1);
-                string s = "0";
-                var size = g.MeasureString(s, parentTextBox.Font);
+                var size = g.MeasureString("0", parentTextBox.Font);
                 // The second guide sits at twice center plus half a character, just past the limit
                 // column.
                 g.DrawLine(pen, center * 2 + (size.Width / 2), 0, center * 2 + (size.Width / 2), parentTextBox.Height);
