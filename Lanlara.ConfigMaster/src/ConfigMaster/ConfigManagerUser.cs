@@ -434,7 +434,7 @@ namespace Lanlara.ConfigMaster
             {
                 if (value == false || PasswordNeverExpired == false)
                 {
-                    PasswordExpires = value ? DateTime.MaxValue : DateTime.Now.AddDays(30);
+                    PasswordExpires = value ? DateTime.MaxValue : DateTime.Now.AddDays(ConfigManagerSecurity.DefaultMaxDays);
                 }
             }
         }

@@ -115,7 +115,7 @@ namespace Lanlara.ConfigMaster
                 if (user.PasswordExpires > DateTime.Now)
                     period = (user.PasswordExpires - DateTime.Now).Days + 1;
                 else
-                    period = 30;
+                    period = ConfigManagerSecurity.DefaultMaxDays;
 
                 ChangePassword changePasswordForm = new ChangePassword(user, true, period, false);
                 if (changePasswordForm.ShowDialog() == DialogResult.OK)
