@@ -57,11 +57,11 @@ namespace Lanlara.Xml.UI
                 // disk.
                 if (editorParams!=null && !storeFilesOnDisk)
                 {
+                    string editorFileName=null;
                     string group=null;
-                    string fileNameOnly=null;
-                    DatabaseUtil.SplitFileName(editorParams, out group, out fileNameOnly);
+                    DatabaseUtil.SplitFileName(editorParams, out editorFileName, out group);
                     // The group comes from EditorParams, combined with the node's file name.
-                    fileName = DatabaseUtil.MakeFileNameWithGroup(fileName, fileNameOnly);
+                    fileName = DatabaseUtil.MakeFileNameWithGroup(fileName, group);
                     fileBin = document.DBConnection.LoadFile(fileName);
                 }
                 else
