@@ -306,10 +306,10 @@ namespace Lanlara.Xml.UI
             {
                 set
                 {
-                    String fname;
-                    // Only the filter part of the parameter is kept; the file-name part is
+                    String group;
+                    // Only the filter part of the parameter is kept; the group part is
                     // discarded.
-                    Lanlara.DB.DatabaseUtil.SplitFileName(value, out filter, out fname);
+                    Lanlara.DB.DatabaseUtil.SplitFileName(value, out filter, out group);
                 }
             }
             String CustomDialog.Value

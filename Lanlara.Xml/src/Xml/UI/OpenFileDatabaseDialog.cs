@@ -32,8 +32,8 @@ namespace Lanlara.Xml.UI
         {
             set
             {
-                string fname;
-                Lanlara.DB.DatabaseUtil.SplitFileName(value, out filter, out fname);
+                string group;
+                Lanlara.DB.DatabaseUtil.SplitFileName(value, out filter, out group);
             }
         }
 
