@@ -85,16 +85,16 @@ namespace Lanlara.Xml.UI {
       // the filter panel visible, so only in that case the dialog keeps its full height.
       if (String.IsNullOrEmpty(filterOverRecord) || !filterOverRecord.Contains("{") || !filterOverRecord.Contains("}")) {
         if (String.IsNullOrEmpty(filterOverRecord) && String.IsNullOrEmpty(filterOverChildOrSibling)) {
-          int a = 0;
+          int i = 0;
           while (records != null) {
             CAnchor recordAnchor = XmlWithSchemaDocument.GetRecordAnchor(records, true);
             if (!recordAnchor.IsEmpty() && !XmlWithSchemaDocument.GetXmlAttribute(records, "Lanlara:Omit", false)) {
               dictionaryNodes.Add(records);
               this.listView.Items.Add(XmlWithSchemaDocument.GetNodeUIName(records, recordsSchema, false, null));
-              // The counter a only advances for rows actually added, so it is the index of the row
+              // The counter i only advances for rows actually added, so it is the index of the row
               // just added even when records are skipped.
-              this.listView.Items[a].Checked = checkedAnchors.Contains(recordAnchor);
-              ++a;
+              this.listView.Items[i].Checked = checkedAnchors.Contains(recordAnchor);
+              ++i;
             }
             records = records.NextSibling;
           }
