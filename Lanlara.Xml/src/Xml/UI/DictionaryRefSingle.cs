@@ -154,13 +154,13 @@ namespace Lanlara.Xml.UI
                 // Если надо выбрать элемент из списка, запомним его здесь
                 int selectedIndex = this.listBox.Items.Count;
 
-                foreach (var i in entities)
+                foreach (var entity in entities)
                 {
-                    var listBoxItem = new NListBoxItem(i.AsString) { Tag = i };
+                    var listBoxItem = new NListBoxItem(entity.AsString) { Tag = entity };
                     this.listBox.Items.Add(listBoxItem);
                     // Anchors are compared with ==, which is resolved by CAnchor's own operator.
                     // selectedIndex starts after the empty entry, so it matches the listbox index.
-                    if (i.Anchor == currentAnchorRef)
+                    if (entity.Anchor == currentAnchorRef)
                     {
                         listBox.SelectedIndex = selectedIndex;
                     }
