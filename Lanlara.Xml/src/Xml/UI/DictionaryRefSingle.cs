@@ -471,14 +471,14 @@ namespace Lanlara.Xml.UI
                 if (dictElement != null)
                 {
                     var dict = XmlWithSchemaDocument.GetDictionary(selectDoc.Xml, dictElement.Name);
-                    var channel = XmlWithSchemaDocument.InterdocCopy(selectDoc.Xml, root);
+                    var rootCopy = XmlWithSchemaDocument.InterdocCopy(selectDoc.Xml, root);
                     if (!XmlWithSchemaDocument.IsNormalDictionary(selectedDict))
                     {
                         // Для ненормальных словарей необходимо проверить, содержится ли уже такой элемент в каталоге, иначе при добавлении словаря у него будет два чилдрена
-                        var node = XmlWithSchemaDocument.GetChildByName(dict, channel.Name);
+                        var node = XmlWithSchemaDocument.GetChildByName(dict, rootCopy.Name);
                         selectDoc.RemoveNode(node);
                     }
-                    selectDoc.AddChildNode(dict, channel);
+                    selectDoc.AddChildNode(dict, rootCopy);
                 }
                 // Обрезаем путь ссылки после последнего вхождения имени узла
                 string refPath = document.GetFullNodePath(this.reference, this.referenceSchema, true);
