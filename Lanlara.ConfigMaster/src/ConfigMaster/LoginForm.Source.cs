@@ -41,7 +41,7 @@ namespace Lanlara.ConfigMaster
             passwordTextBox.Prompt = Xml.Messages.Get("Password").Replace("&", "");
             passwordTextBox.Text = "";
 
-            int increment = 0;
+            int tileIndex = 0;
             ConfigManagerUser[] users = configManagerSecurityInstance.Users;
             List<Control> accountButtons = new List<Control>(users.Length);
             for (int cnt = 0; cnt < users.Length; cnt++)
@@ -57,7 +57,7 @@ namespace Lanlara.ConfigMaster
                         Account = users[cnt].Login,
                         Group = group.Name,
                         Tag = users[cnt],
-                        TabIndex = increment
+                        TabIndex = tileIndex
                     };
 
                     accountButton.ButtonControl.Tag = users[cnt].Login;
@@ -69,10 +69,10 @@ namespace Lanlara.ConfigMaster
 
                     // Tiles sit in one row, 7 pixels apart after the 3-pixel start offset; with
                     // 80-pixel tiles the third lands at 3 + 160 + 14 = 177.
-                    accountButton.Location = new Point(startPositionButtonOffset + accountButton.Width * increment + 7 * increment, 5);
+                    accountButton.Location = new Point(startPositionButtonOffset + accountButton.Width * tileIndex + 7 * tileIndex, 5);
 
                     accountButtons.Add(accountButton);
-                    increment++;
+                    tileIndex++;
                 }
             }
 
