@@ -695,10 +695,10 @@ namespace Lanlara.Xml
 
 				long minLengthValue, maxLengthValue, minInclusiveValue, maxInclusiveValue;
 				GetMinMaxLengthValues(schemaElement, out minLengthValue, out maxLengthValue, out minInclusiveValue, out maxInclusiveValue);
-				// 2147483647 is int.MaxValue, taken here to mean no maxLength facet. An explicit
+				// int.MaxValue is taken here to mean no maxLength facet. An explicit
 				// maxLength overrides the ArraySize result computed above, and the fixed widths in
 				// the switch below override both.
-				if (maxLengthValue != 2147483647L)
+				if (maxLengthValue != int.MaxValue)
 					toRet = (int)maxLengthValue;
 				
 				var toConvertType = schemaElementSimpleType.Datatype.ValueType.ToString().ToLower();
