@@ -278,8 +278,7 @@ namespace Lanlara.Xml
                                             if (newRecordNode != null)
                                             {
                                                 // добавляем узел без загрузки документов 
-                                                var sdfgsdfg = document.ImportNode(oldRecordNode, true);
-                                                newRecordNode.AppendChild(sdfgsdfg);
+                                                newRecordNode.AppendChild(document.ImportNode(oldRecordNode, true));
                                             }
                                     }
                                 }
