@@ -142,12 +142,12 @@ namespace Lanlara.Xml
                     List<XmlNodeCM> dictionarys = GetNodes(this.Xml.DocumentElement, anchorRef);
                     XmlSchemaElement identityNodeSchemaUI = this.document.GetSchemaChildInternal(this.SchemaRoot, anchorRef);
 
-                    foreach (var rucom in dictionarys)
+                    foreach (var dictionaryRecord in dictionarys)
                     {
-                        string UIName = this.GetNodeUINameInternal(rucom, identityNodeSchemaUI, false);
+                        string UIName = this.GetNodeUINameInternal(dictionaryRecord, identityNodeSchemaUI, false);
                         if (UIName == identityValue)
                         {
-                            this.ChangeReference(node, rucom);
+                            this.ChangeReference(node, dictionaryRecord);
                             break;
                         }
                     }
