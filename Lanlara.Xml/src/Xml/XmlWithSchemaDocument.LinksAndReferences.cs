@@ -424,12 +424,12 @@ namespace Lanlara.Xml
                     /// записей может вообще не быть в childNode, но содрежатся в его атрибутах как y="RecordRef:{00000000-0000-0000-0000-000000000001}"
                     /// это не читается не в схеме asStoredInDB
 
-                    string areferens = adress.Length > 2 ? adress[adress.Length - 2] : null;
+                    string dictionaryName = adress.Length > 2 ? adress[adress.Length - 2] : null;
                     // The dictionary name is the next-to-last segment of the AnchorRef path; for
                     // "a/b/c" it is "b". Paths with fewer than three segments skip the database.
-                    if (!string.IsNullOrEmpty(areferens) && !recordAnchor.IsEmpty() && this.database.CheckRecordId(areferens, recordAnchor))
+                    if (!string.IsNullOrEmpty(dictionaryName) && !recordAnchor.IsEmpty() && this.database.CheckRecordId(dictionaryName, recordAnchor))
                     {
-                        XmlNodeCM dictionary_i = GetDictionary(this.Xml, areferens);
+                        XmlNodeCM dictionary_i = GetDictionary(this.Xml, dictionaryName);
                         this.CreateAndLoadNode(dictionary_i, recordAnchor, true);
                     }
                 }
