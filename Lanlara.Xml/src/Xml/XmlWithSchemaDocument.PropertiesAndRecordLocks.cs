@@ -544,17 +544,17 @@ namespace Lanlara.Xml
 
                     while (!tReader.EOF && tReader.NodeType != XmlNodeType.EndElement)
                     {
-                        using (XmlReader subReadern = tReader.ReadSubtree())
+                        using (XmlReader dictionaryReader = tReader.ReadSubtree())
                         {
-                            subReadern.Read();
-                            if (!subReadern.EOF)
+                            dictionaryReader.Read();
+                            if (!dictionaryReader.EOF)
                             {
-                                subReadern.ReadStartElement();
-                                if (!subReadern.EOF && subReadern.NodeType != XmlNodeType.EndElement)
+                                dictionaryReader.ReadStartElement();
+                                if (!dictionaryReader.EOF && dictionaryReader.NodeType != XmlNodeType.EndElement)
                                 {
                                     do
                                     {
-                                        using (XmlReader subReader = subReadern.ReadSubtree())
+                                        using (XmlReader subReader = dictionaryReader.ReadSubtree())
                                         {
                                             while (subReader.Read())
                                             {
@@ -573,13 +573,13 @@ namespace Lanlara.Xml
 
                                         // Moves past each record's end tag so that the do-while
                                         // stops at the dictionary's end tag.
-                                        subReadern.ReadEndElement();
-                                    } while (!subReadern.EOF && subReadern.NodeType != XmlNodeType.EndElement);
+                                        dictionaryReader.ReadEndElement();
+                                    } while (!dictionaryReader.EOF && dictionaryReader.NodeType != XmlNodeType.EndElement);
                                 }
                             }
-                            if (!subReadern.EOF)
+                            if (!dictionaryReader.EOF)
                             {
-                                subReadern.ReadEndElement();
+                                dictionaryReader.ReadEndElement();
                             }
                         }
                         tReader.Read();
