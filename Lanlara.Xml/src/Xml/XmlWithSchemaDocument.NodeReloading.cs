@@ -67,20 +67,20 @@ namespace Lanlara.Xml
 					// branch refreshes just its identity text.
 					if (!IsPartialMode || !IsPartialNode(oldNode))
 					{
-						XmlSchemaElement node = GetSchemaElement(dictionary);
+						XmlSchemaElement dictionarySchema = GetSchemaElement(dictionary);
 						// Only the first schema child is used as the record schema; a dictionary
 						// schema with no children throws here.
-						XmlSchemaElement nsc = GetSchemaChildren(node)[0] as XmlSchemaElement;
-						var rc = GetRecordColumns(node);
-						var rec = database.LoadNode(dictionary.Name, anc, rc[node]);
-						if (rec != null)
+						XmlSchemaElement recordSchema = GetSchemaChildren(dictionarySchema)[0] as XmlSchemaElement;
+						var recordColumns = GetRecordColumns(dictionarySchema);
+						var record = database.LoadNode(dictionary.Name, anc, recordColumns[dictionarySchema]);
+						if (record != null)
 						{
-							XmlNodeCM child = LoadXml(rec, nsc, database);
+							XmlNodeCM child = LoadXml(record, recordSchema, database);
 							if (child != null)
 							{
 								newNode = child;
 
-								CleanNodeInternal(newNode, nsc);
+								CleanNodeInternal(newNode, recordSchema);
 								// The nodes that refer to any anchor inside the old record are
 								// saved before the old subtree is removed, so they can be pointed
 								// at the new nodes afterwards.
@@ -105,21 +105,21 @@ namespace Lanlara.Xml
 									foreach (var subDictionary in subDictionariesWithTables)
 									{
 										var currentDict = GetNode(newNode, subDictionary.Name);
-										foreach (XmlNodeCM child1 in currentDict.ChildNodes)
+										foreach (XmlNodeCM subRecordNode in currentDict.ChildNodes)
 										{
-											CAnchor currentId = GetRecordAnchor(child1, true);
+											CAnchor currentId = GetRecordAnchor(subRecordNode, true);
 											if (!currentId.IsEmpty())
 											{
-												var NCsc = GetSchemaElement(subDictionary);
-												var NCnsc = GetSchemaChildren(NCsc)[0] as XmlSchemaElement;
-												var rcNC = GetRecordColumns(NCsc);
+												var subDictionarySchema = GetSchemaElement(subDictionary);
+												var subRecordSchema = GetSchemaChildren(subDictionarySchema)[0] as XmlSchemaElement;
+												var subRecordColumns = GetRecordColumns(subDictionarySchema);
 												// Each sub-record is fetched by its own anchor and
 												// its content is copied over the placeholder that
 												// came back in the parent record.
-												var recNC = database.LoadNode(subDictionary.Name, currentId, rcNC[NCsc]);
-												if (recNC != null)
+												var subRecord = database.LoadNode(subDictionary.Name, currentId, subRecordColumns[subDictionarySchema]);
+												if (subRecord != null)
 												{
-													XmlNodeCM childNode = LoadXml(recNC, NCnsc, database);
+													XmlNodeCM childNode = LoadXml(subRecord, subRecordSchema, database);
 													if (childNode != null)
 													{
 														XmlNodeCM newChildNode = childNode;
@@ -128,7 +128,7 @@ namespace Lanlara.Xml
 														// has to be moved to this document before its
 														// content is copied.
 														newChildNode.ChangeOwner(this.Xml);
-														CopyContent(child1, newChildNode);
+														CopyContent(subRecordNode, newChildNode);
 													}
 												}
 											}
