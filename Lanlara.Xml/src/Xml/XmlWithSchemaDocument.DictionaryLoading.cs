@@ -44,10 +44,10 @@ namespace Lanlara.Xml
 				                                 bool loadSubdictionariesFromTables, bool clearRecords, bool loadIdentityOnly,
                                                  Dictionary<XmlSchemaElement, bool> subDictionariesClearedFlag)
    {
-			XmlSchemaElement node = GetSchemaElement(nodeDictionary);
+			XmlSchemaElement nodeDictionarySchema = GetSchemaElement(nodeDictionary);
 
 			// в заголовке указан список тех нод, которые будут подгружены из БД
-      List<XmlSchemaElement> subDictionaries = GetSubDictionaries(node);
+      List<XmlSchemaElement> subDictionaries = GetSubDictionaries(nodeDictionarySchema);
 			// A dictionary is stored alone when its only sub-dictionary has its own name.
 			bool standaloneDictionary = subDictionaries.Count == 1 && nodeDictionary.Name == subDictionaries[0].Name;
 			if (clearRecords || !standaloneDictionary)
@@ -68,7 +68,7 @@ namespace Lanlara.Xml
 					using (ListMarshalAsRef<ConfigDBRecordBase> records = new ListMarshalAsRef<ConfigDBRecordBase>())
 					{
 						h.Reset();
-						string fullName = GetFullNodePath(node);
+						string fullName = GetFullNodePath(nodeDictionarySchema);
 						// A false result means the call was refused and the per-column fallback
 						// below is used; in identity-only mode this fallback is always taken.
 						if (database.LoadDictionaryByFilterAsync(fullName, filteredNodes, records, h))
@@ -91,7 +91,7 @@ namespace Lanlara.Xml
            {
             columns = new Dictionary<XmlSchemaElement, List<string>>
             {
-             {node, null}
+             {nodeDictionarySchema, null}
             };
            }
            foreach (KeyValuePair<XmlSchemaElement, List<string>> n in columns)
@@ -103,7 +103,7 @@ namespace Lanlara.Xml
              // When there are several tables, the dictionary's own table is asked for the header
              // record only, and the other tables for the filtered anchors.
              database.LoadDictionaryByFilterAsync(n.Key.Name,
-                     (!database.IsStoreAsXml && columns.Count > 1 && n.Key.Name == node.Name) ? (new List<CAnchor>() { CAnchor.Empty() }) : filteredNodes,
+                     (!database.IsStoreAsXml && columns.Count > 1 && n.Key.Name == nodeDictionarySchema.Name) ? (new List<CAnchor>() { CAnchor.Empty() }) : filteredNodes,
                 loadIdentityOnly,
                 n.Value, nrecords, h);
              h.WaitOne();
@@ -125,15 +125,15 @@ namespace Lanlara.Xml
 			{
 				// Sub-dictionaries with their own tables are loaded recursively by the anchors of
 				// the records now present; a failure is logged and the rest of the load is kept.
-				if (loadSubdictionariesFromTables && GetSchemaWithSchemaAttributeInternal(node, "Lanlara:DatabaseTable", false).Count > 0)
+				if (loadSubdictionariesFromTables && GetSchemaWithSchemaAttributeInternal(nodeDictionarySchema, "Lanlara:DatabaseTable", false).Count > 0)
 				{
 					var subDictionariesWithTables = GetSubDictionariesWithDatabaseTables(nodeDictionary);
 					foreach (var subDictionary in subDictionariesWithTables)
 					{
 						List<CAnchor> currentList = new List<CAnchor>();
-						foreach (XmlNodeCM child1 in subDictionary.ChildNodes)
+						foreach (XmlNodeCM subRecordNode in subDictionary.ChildNodes)
 						{
-							CAnchor currentId = GetRecordAnchor(child1, true);
+							CAnchor currentId = GetRecordAnchor(subRecordNode, true);
 							if (!currentId.IsEmpty())
 							{
 								currentList.Add(currentId);
@@ -165,14 +165,14 @@ namespace Lanlara.Xml
 			// The dictionary is cleared first, so each call replaces its contents, for example a
 			// single page, and never adds to them.
 			RemoveAllChildrenRecursivelyFromRootDictionary(nodeDictionary);
-			XmlSchemaElement node = GetSchemaElement(nodeDictionary);
+			XmlSchemaElement nodeDictionarySchema = GetSchemaElement(nodeDictionary);
 			using (EventWaitHandle h = new EventWaitHandle(false, EventResetMode.ManualReset))
 			{
 				List<ConfigDBRecordBase> allrecords = new List<ConfigDBRecordBase>();
 				bool connectIsSevere = true;
 				if (!loadIdentityOnly)
 				{
-					string fullName = GetFullNodePath(node);
+					string fullName = GetFullNodePath(nodeDictionarySchema);
 					using (ListMarshalAsRef<ConfigDBRecordBase> records = new ListMarshalAsRef<ConfigDBRecordBase>())
 					{
 						h.Reset();
@@ -190,12 +190,12 @@ namespace Lanlara.Xml
 					Dictionary<XmlSchemaElement, List<string>> columns;
 
 					if (!database.IsStoreAsXml)
-						columns = GetRecordColumns(node);
+						columns = GetRecordColumns(nodeDictionarySchema);
 					else
 					{
 						columns = new Dictionary<XmlSchemaElement, List<string>>
                                     {
-                                        {node, null}
+                                        {nodeDictionarySchema, null}
                                     };
 					}
 					foreach (var cols in columns)
@@ -205,7 +205,7 @@ namespace Lanlara.Xml
 							h.Reset();
 							// With separate tables, the dictionary's own table holds the header,
 							// so it is fetched by an empty anchor rather than by date and page.
-							if ((!database.IsStoreAsXml) && (columns.Count > 1) && (cols.Key.Name == node.Name))
+							if ((!database.IsStoreAsXml) && (columns.Count > 1) && (cols.Key.Name == nodeDictionarySchema.Name))
 							{
 								database.LoadDictionaryByFilterAsync(cols.Key.Name, new List<CAnchor> { CAnchor.Empty() }, loadIdentityOnly, cols.Value, records, h);
 							}
@@ -226,18 +226,18 @@ namespace Lanlara.Xml
 		private void LoadDictionaryLoadConstructHelper(List<ConfigDBRecordBase> records, XmlNodeCM nodeDictionary, bool deleteDuplicates,
 				bool loadSubdictionariesFromTables, bool loadIdentityOnly, Dictionary<XmlSchemaElement, bool> subDictionariesClearedFlag)
 		{
-			XmlSchemaElement node = GetSchemaElement(nodeDictionary);
+			XmlSchemaElement nodeDictionarySchema = GetSchemaElement(nodeDictionary);
 			List<XmlSchemaElement> subDictionaries = new List<XmlSchemaElement>();
    if(subDictionariesClearedFlag == null)
     subDictionariesClearedFlag = new Dictionary<XmlSchemaElement, bool>();
    
    //есть ли атрибут Lanlara:Standalone. Если да, то считаем данный словарь независимым
-			bool standaloneDictionary = GetSchemaAttributeInternal(node, "Lanlara:Standalone", false);
+			bool standaloneDictionary = GetSchemaAttributeInternal(nodeDictionarySchema, "Lanlara:Standalone", false);
 			Dictionary<string, CAnchor> identityToAnchor = new Dictionary<string, CAnchor>();
 			List<CAnchor> listDuplicateAnchors = new List<CAnchor>();
 			if (!standaloneDictionary)
 			{
-				subDictionaries = GetSubDictionaries(node);
+				subDictionaries = GetSubDictionaries(nodeDictionarySchema);
     foreach (var subDict in subDictionaries)
     {
      // A sub-dictionary already present is not reset, so recursive calls keep the flag marking it
@@ -248,7 +248,7 @@ namespace Lanlara.Xml
 			}
 			try
 			{
-				var children = GetSchemaChildren(node);
+				var children = GetSchemaChildren(nodeDictionarySchema);
 				XmlSchemaElement newNodeSchema = ((children != null) ? children[0] : null) as XmlSchemaElement;
 
 				bool storeAsXml = database.IsStoreAsXml;
@@ -260,7 +260,7 @@ namespace Lanlara.Xml
 					// dictionary node and taken out of the list, so only real records go on below.
 					if (currentConfigDBRecord != null && currentConfigDBRecord.Id.IsEmpty())
 					{
-						XmlNodeCM headerNode = CreateNodeFromXml(currentConfigDBRecord, loadIdentityOnly, ((!storeAsXml) ? node : newNodeSchema));
+						XmlNodeCM headerNode = CreateNodeFromXml(currentConfigDBRecord, loadIdentityOnly, ((!storeAsXml) ? nodeDictionarySchema : newNodeSchema));
 						if (headerNode != null 
 							&& !LoadDictionaryConstructNode(headerNode, nodeDictionary, children, storeAsXml))
 							break;
@@ -275,7 +275,7 @@ namespace Lanlara.Xml
 				// For a dictionary stored in tables, records are grouped by their sub-dictionary
 				// name, so each group is parsed with its own record schema. A record whose
 				// sub-dictionary is not listed is not parsed.
-				if (!IsNormalDictionary(node) && !database.IsStoreAsXml)
+				if (!IsNormalDictionary(nodeDictionarySchema) && !database.IsStoreAsXml)
 				{
 					Dictionary<XmlSchemaElement, List<ConfigDBRecordBase>> cols = new Dictionary<XmlSchemaElement, List<ConfigDBRecordBase>>();
 
@@ -329,18 +329,18 @@ namespace Lanlara.Xml
 					foreach (CAnchor anc in listDuplicateAnchors)
 						Log.Write(string.Format(Messages.Get("RemoveDuplicateNode"), anc), Log.LogLevel.Error);
 					var record = new Lanlara.DB.ConfigDBRecord();
-					FillAdditionalColumns(node, record);
-					database.DeleteNodes(listDuplicateAnchors, nodeDictionary.Name, record.additionalColumns, GetSchemaAttributeInternal(node, "Lanlara:ExcludeFromBackup", false));
+					FillAdditionalColumns(nodeDictionarySchema, record);
+					database.DeleteNodes(listDuplicateAnchors, nodeDictionary.Name, record.additionalColumns, GetSchemaAttributeInternal(nodeDictionarySchema, "Lanlara:ExcludeFromBackup", false));
 				}
-				if (loadSubdictionariesFromTables && GetSchemaWithSchemaAttributeInternal(node, "Lanlara:DatabaseTable", false).Count > 0)
+				if (loadSubdictionariesFromTables && GetSchemaWithSchemaAttributeInternal(nodeDictionarySchema, "Lanlara:DatabaseTable", false).Count > 0)
 				{
 					var subDictionariesWithTables = GetSubDictionariesWithDatabaseTables(nodeDictionary);
 					foreach (var subDictionary in subDictionariesWithTables)
 					{
 						List<CAnchor> currentList = new List<CAnchor>();
-						foreach (XmlNodeCM child1 in subDictionary.ChildNodes)
+						foreach (XmlNodeCM subRecordNode in subDictionary.ChildNodes)
 						{
-							CAnchor currentId = GetRecordAnchor(child1, true);
+							CAnchor currentId = GetRecordAnchor(subRecordNode, true);
 							if (!currentId.IsEmpty())
 							{
 								currentList.Add(currentId);
