@@ -365,13 +365,13 @@ namespace Lanlara.Xml
 				{
 					if (newNodeSchema != null)
 					{
-						var tn = CreateDefaultXmlNode(newNodeSchema, true);
-						var idn = GetIdentityNode(tn, newNodeSchema, false);
-						if (idn != null)
-							idn.InnerText = record.xml;
+						var partialNode = CreateDefaultXmlNode(newNodeSchema, true);
+						var identityNode = GetIdentityNode(partialNode, newNodeSchema, false);
+						if (identityNode != null)
+							identityNode.InnerText = record.xml;
 						if (!record.Id.IsEmpty())
-							SetRecordAnchor(tn, record.Id);
-						thischild = tn;
+							SetRecordAnchor(partialNode, record.Id);
+						thischild = partialNode;
 					}
 				}
 				else
@@ -420,17 +420,17 @@ namespace Lanlara.Xml
 					{
 						if (newNodeSchema != null)
 						{
-							var tn = CreateDefaultXmlNode(newNodeSchema, true);
-							var idn = GetIdentityNode(tn, newNodeSchema, false);
-							if (idn != null)
-								idn.InnerText = rec.xml;
+							var partialNode = CreateDefaultXmlNode(newNodeSchema, true);
+							var identityNode = GetIdentityNode(partialNode, newNodeSchema, false);
+							if (identityNode != null)
+								identityNode.InnerText = rec.xml;
 							if (!rec.Id.IsEmpty())
-								SetRecordAnchor(tn, rec.Id);
-							CleanNodeInternal(tn, newNodeSchema);
+								SetRecordAnchor(partialNode, rec.Id);
+							CleanNodeInternal(partialNode, newNodeSchema);
 							if (rec.favorite)
-								AddXmlAttribute(tn, "FavoriteNode", "true");
-							AddXmlAttribute(tn, "PartialNode", "true");
-							result.Add(new Pair<ConfigDBRecord, XmlNodeCM>(rec, tn));
+								AddXmlAttribute(partialNode, "FavoriteNode", "true");
+							AddXmlAttribute(partialNode, "PartialNode", "true");
+							result.Add(new Pair<ConfigDBRecord, XmlNodeCM>(rec, partialNode));
 						}
 					}
 				}
