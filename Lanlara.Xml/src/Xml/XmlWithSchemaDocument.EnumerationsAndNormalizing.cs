@@ -784,7 +784,7 @@ namespace Lanlara.Xml
                 // returns early or throws.
                 bool processNodeRemovedEventsOrig = ProcessNodeRemovedEvents;
                 bool processNodeInsertedEventsOrig = ProcessNodeInsertedEvents;
-                bool firefOrig = Xml.FireEvents;
+                bool fireEventsOrig = Xml.FireEvents;
                 try
                 {
                     ProcessNodeRemovedEvents = false;
@@ -847,7 +847,7 @@ namespace Lanlara.Xml
                 {
                     ProcessNodeRemovedEvents = processNodeRemovedEventsOrig;
                     ProcessNodeInsertedEvents = processNodeInsertedEventsOrig;
-                    Xml.FireEvents = firefOrig;
+                    Xml.FireEvents = fireEventsOrig;
                 }
             }
         }
