@@ -443,8 +443,8 @@ namespace Lanlara.Xml
                     CAnchor anchor = GetRecordAnchorRef(child, false);
                     if (!anchor.IsEmpty())
                     {
-                        XmlNodeCM dictRep = document.GetDictionaryRecord(anchor);
-                        if (dictRep == null)
+                        XmlNodeCM dictionaryRecord = document.GetDictionaryRecord(anchor);
+                        if (dictionaryRecord == null)
                         {
                             XmlNodeCM dictionary = document.GetNodeByPath(document.Xml.DocumentElement, refPath);
                             if (dictionary == null)
