@@ -798,11 +798,11 @@ namespace Lanlara.Xml
                                                 // are shown.
                                                 if (database != null && refDictionarySchema != null)
                                                 {
-                                                    DateTime date1;
-                                                    int ver1;
+                                                    DateTime creationDate;
+                                                    int recordVersion;
                                                     oldIdentity =
                                                         !oldNodeRef.IsEmpty()
-                                                            ? database.GetRecordIdentity(refDictionarySchema.Name, oldNodeRef, out date1, out ver1)
+                                                            ? database.GetRecordIdentity(refDictionarySchema.Name, oldNodeRef, out creationDate, out recordVersion)
                                                             : "";
                                                     // The record identity shown to the user is put in
                                                     // parentheses in front of the anchor in angle
@@ -814,7 +814,7 @@ namespace Lanlara.Xml
 
                                                     newIdentity =
                                                         !newNodeRef.IsEmpty()
-                                                            ? database.GetRecordIdentity(refDictionarySchema.Name, newNodeRef, out date1, out ver1)
+                                                            ? database.GetRecordIdentity(refDictionarySchema.Name, newNodeRef, out creationDate, out recordVersion)
                                                             : "";
                                                     if (!string.IsNullOrEmpty(newIdentity))
                                                         newIdentity = $"({newIdentity})";
@@ -844,18 +844,18 @@ namespace Lanlara.Xml
                                             string newIdentity = "";
                                             if (database != null && refDictionarySchema != null)
                                             {
-                                                DateTime date1;
-                                                int ver1;
+                                                DateTime creationDate;
+                                                int recordVersion;
                                                 oldIdentity =
                                                     !oldRef.IsEmpty()
-                                                        ? database.GetRecordIdentity(refDictionarySchema.Name, oldRef, out date1, out ver1)
+                                                        ? database.GetRecordIdentity(refDictionarySchema.Name, oldRef, out creationDate, out recordVersion)
                                                         : "";
                                                 if (!string.IsNullOrEmpty(oldIdentity))
                                                     oldIdentity = $"({oldIdentity})";
 
                                                 newIdentity =
                                                     !newRef.IsEmpty()
-                                                        ? database.GetRecordIdentity(refDictionarySchema.Name, newRef, out date1, out ver1)
+                                                        ? database.GetRecordIdentity(refDictionarySchema.Name, newRef, out creationDate, out recordVersion)
                                                         : "";
                                                 if (!string.IsNullOrEmpty(newIdentity))
                                                     newIdentity = $"({newIdentity})";
@@ -877,18 +877,18 @@ namespace Lanlara.Xml
                                             string newIdentity = "";
                                             if (database != null && refDictionarySchema != null)
                                             {
-                                                DateTime date1;
-                                                int ver1;
+                                                DateTime creationDate;
+                                                int recordVersion;
                                                 oldIdentity =
                                                     !oldRef.IsEmpty()
-                                                        ? database.GetRecordIdentity(refDictionarySchema.Name, oldRef, out date1, out ver1)
+                                                        ? database.GetRecordIdentity(refDictionarySchema.Name, oldRef, out creationDate, out recordVersion)
                                                         : "";
                                                 if (!string.IsNullOrEmpty(oldIdentity))
                                                     oldIdentity = $"({oldIdentity})";
 
                                                 newIdentity =
                                                     !newRef.IsEmpty()
-                                                        ? database.GetRecordIdentity(refDictionarySchema.Name, newRef, out date1, out ver1)
+                                                        ? database.GetRecordIdentity(refDictionarySchema.Name, newRef, out creationDate, out recordVersion)
                                                         : "";
                                                 if (!string.IsNullOrEmpty(newIdentity))
                                                     newIdentity = $"({newIdentity})";
@@ -908,9 +908,9 @@ namespace Lanlara.Xml
                                     string identityString = "";
                                     if (database != null && refDictionarySchema != null && !oldRef.IsEmpty())
                                     {
-                                        DateTime date1;
-                                        int ver1;
-                                        identityString = database.GetRecordIdentity(refDictionarySchema.Name, oldRef, out date1, out ver1);
+                                        DateTime creationDate;
+                                        int recordVersion;
+                                        identityString = database.GetRecordIdentity(refDictionarySchema.Name, oldRef, out creationDate, out recordVersion);
                                         if (!String.IsNullOrEmpty(identityString))
                                             identityString = $"({identityString})";
                                     }
