@@ -266,17 +266,17 @@ namespace Lanlara.Xml
 					else
 					{
                         //Update the identity node as it may be different
-                        var tmpId = database.GetRecordIdentity(dictionary.Name, anc, out var updateTime, out var creatorId);
+                        var identity = database.GetRecordIdentity(dictionary.Name, anc, out var creationDate, out var recordVersion);
 
                         // A null identity means the record was not found; the partial node is then
                         // left as it is.
-                        if(tmpId != null)
+                        if(identity != null)
                         { 
 						    var identityNode = GetIdentityNode(oldNode, GetSchemaElement(oldNode), false);
 
                             if (identityNode != null)
                             {
-                                this.SetInnerText(identityNode, tmpId, true, true);
+                                this.SetInnerText(identityNode, identity, true, true);
                             }    
                         }
 					}
