@@ -937,7 +937,7 @@ namespace Lanlara.Xml
                 {
                     var selectedValues = new List<string>(value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
                     var attributeRestrictionValues = new List<string>();
-                    var attributeRestrictionValues2 = new List<string>();
+                    var attributeRestrictionFacetValues = new List<string>();
                     bool isChoiceDropDown = GetSchemaAttributeInternal(schemaElement, "Lanlara:ChoiceDropDown", false);
                     bool valueFound = false;
                     if (restriction != null)
@@ -951,7 +951,7 @@ namespace Lanlara.Xml
                                 if (isChoiceDropDown)
                                 {
                                     attributeRestrictionValues.Add(GetEnumerationValueInternal(enumFacet));
-                                    attributeRestrictionValues2.Add(enumFacet.Value);
+                                    attributeRestrictionFacetValues.Add(enumFacet.Value);
                                 }
                                 else if (GetEnumerationValueInternal(enumFacet) == value)
                                 {
@@ -976,25 +976,25 @@ namespace Lanlara.Xml
                             if (selectedValues.Count != 0)
                             {
                                 selectedValues = new List<string>(value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
-                                var selectedValues1 = new List<string>();
+                                var selectedStoredValues = new List<string>();
                                 foreach (string val in selectedValues)
                                 {
-                                    if (attributeRestrictionValues2.Contains(val))
+                                    if (attributeRestrictionFacetValues.Contains(val))
                                     {
-                                        selectedValues1.Add(attributeRestrictionValues[attributeRestrictionValues2.IndexOf(val)]);
+                                        selectedStoredValues.Add(attributeRestrictionValues[attributeRestrictionFacetValues.IndexOf(val)]);
                                     }
                                 }
-                                if (selectedValues1.Count != selectedValues.Count)
+                                if (selectedStoredValues.Count != selectedValues.Count)
                                 {
                                     MessagesGUI.ThrowMessage("Import_InvalidData", 
                                         string.Format(Messages.Get("Import_InvalidValue"), 
                                         GetFullNodePath(node), value, reasonMessage));
                                 }
                                 value = "";
-                                foreach (var vl in selectedValues1)
+                                foreach (var storedValue in selectedStoredValues)
                                 {
                                     // The rebuilt list always ends with ';', for example "x;y;".
-                                    value = value + vl + ";";
+                                    value = value + storedValue + ";";
                                 }
                                 valueFound = true;
                             }
