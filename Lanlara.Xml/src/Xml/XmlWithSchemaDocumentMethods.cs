@@ -417,16 +417,16 @@ namespace Lanlara.Xml
 
         private void CloneWithTempAttributes(XmlNodeCM clone, XmlNodeCM nodeToClone)
         {
-            XmlNodeCM cloneNext = nodeToClone.FirstChild;
-            XmlNodeCM itItNext = clone.FirstChild;
-            while (cloneNext != null)
+            XmlNodeCM sourceChild = nodeToClone.FirstChild;
+            XmlNodeCM cloneChild = clone.FirstChild;
+            while (sourceChild != null)
             {
                 // The clone and the source are walked in step. If their child counts differ,
-                // itItNext becomes null and the recursion or NextSibling throws.
-                if (cloneNext.HasChildNodes && cloneNext.FirstChild.NodeType == XmlNodeType.Element)
-                    CloneWithTempAttributes(itItNext, cloneNext);
-                cloneNext = cloneNext.NextSibling;
-                itItNext = itItNext.NextSibling;
+                // cloneChild becomes null and the recursion or NextSibling throws.
+                if (sourceChild.HasChildNodes && sourceChild.FirstChild.NodeType == XmlNodeType.Element)
+                    CloneWithTempAttributes(cloneChild, sourceChild);
+                sourceChild = sourceChild.NextSibling;
+                cloneChild = cloneChild.NextSibling;
             }
         }
 
