@@ -113,8 +113,8 @@ namespace Lanlara.Xml
 					{
 						string path = GetFullNodePath(addingNode.ParentNode);
 						XmlSchemaElement schemaOfParentNode = GetSchemaChild(SchemaRoot, path);
-						string path2 = GetFullNodePath(addingNode.ParentNode, schemaOfParentNode, true);
-						XmlNodeCM nearestNode = GetNearestNode(path2.Split('\\'));
+						string pathWithIdentity = GetFullNodePath(addingNode.ParentNode, schemaOfParentNode, true);
+						XmlNodeCM nearestNode = GetNearestNode(pathWithIdentity.Split('\\'));
 						if (nearestNode != null)
 						{
 							XmlSchemaElement schemaOfNearestNode = GetSchemaElement(nearestNode);
