@@ -75,7 +75,7 @@ namespace Lanlara.Xml
                 }
             }
 
-            var newListDictionaries2 = new Dictionary<XmlNodeCM, UniqueList<CAnchor>>();
+            var nextListDictionaries = new Dictionary<XmlNodeCM, UniqueList<CAnchor>>();
 
             for (int i = 0; i < listRoots.Count; i++)
             {
@@ -99,14 +99,14 @@ namespace Lanlara.Xml
                     if (needRemoveOld && !needRemoveOldSet.Contains(node))
                     {
                         // если надо, очищаем словарь от записей
-                        foreach (XmlNodeCM node2 in listDictionaries.Keys)
+                        foreach (XmlNodeCM descendant in listDictionaries.Keys)
                         {
-                            if (node2 != node && IsParentOf(node2, node))
+                            if (descendant != node && IsParentOf(descendant, node))
                             {
                                 // Descendant paths are saved before clearing because the clear
                                 // replaces the descendant nodes, and the old node objects no
                                 // longer sit in the document afterwards.
-                                mapDescendantsNodeToPath.Add(GetFullNodePath(node2, GetSchemaElement(node2), true), node2);
+                                mapDescendantsNodeToPath.Add(GetFullNodePath(descendant, GetSchemaElement(descendant), true), descendant);
                             }
                         }
 
@@ -244,10 +244,10 @@ namespace Lanlara.Xml
 
                         // Collects, per referenced dictionary, the anchors that the loaded record
                         // points to; they become the load list for the next recursion level.
-                        GetAnchorsReferencedFrom(dictionaryRecord, newListDictionaries2);
+                        GetAnchorsReferencedFrom(dictionaryRecord, nextListDictionaries);
 
 
-                        foreach (XmlNodeCM referencedDictionary in newListDictionaries2.Keys)
+                        foreach (XmlNodeCM referencedDictionary in nextListDictionaries.Keys)
                         {
                             // The loaded record's own anchor is removed from the next load list if
                             // it is already loaded in the referenced dictionary, which stops the
@@ -259,7 +259,7 @@ namespace Lanlara.Xml
                                 if (newAnchorWasLoaded)
                                 {
                                     // удаляем из списка на загрузку если уже загружено
-                                    newListDictionaries2[referencedDictionary].Remove(anchor);
+                                    nextListDictionaries[referencedDictionary].Remove(anchor);
                                 }
                             }
                         }
@@ -270,7 +270,7 @@ namespace Lanlara.Xml
             // цикл, нужный, чтобы удалить те анкоры, которые относятся к нормальным словарям (т.е. САМИ не ссылаются)
             foreach (XmlNodeCM keyNode in alreadyLoadedDictionaries.Keys)
             {
-                if (newListDictionaries2.ContainsKey(keyNode))
+                if (nextListDictionaries.ContainsKey(keyNode))
                 {
                     // In a normal dictionary every anchor that is already loaded is removed from
                     // the next round. In other dictionaries the next round is either cleared or
@@ -279,13 +279,13 @@ namespace Lanlara.Xml
                     {
                         foreach (CAnchor anchor in alreadyLoadedDictionaries[keyNode])
                         {
-                            newListDictionaries2[keyNode].Remove(anchor);
+                            nextListDictionaries[keyNode].Remove(anchor);
                         }
                     }
                     else // если не нормальный - сделать проверку, что подгружаемый или новый загруженный набора анкоров идентичны существующему в загруженных (и в списке на загрузку)
                     {
                         var needAppend = false;
-                        foreach (CAnchor anchorForLoad in newListDictionaries2[keyNode])
+                        foreach (CAnchor anchorForLoad in nextListDictionaries[keyNode])
                         {
                             // Compared with everything already loaded for keyNode, which also
                             // covers a dictionary loaded in an earlier call.
@@ -301,11 +301,11 @@ namespace Lanlara.Xml
                             // If even one anchor is new, the whole known set is appended, so the
                             // next load of this dictionary covers both the old records and the new
                             // ones.
-                            newListDictionaries2[keyNode].AddRange(alreadyLoadedDictionaries[keyNode]);
+                            nextListDictionaries[keyNode].AddRange(alreadyLoadedDictionaries[keyNode]);
                         }
                         else
                         {
-                            newListDictionaries2[keyNode].Clear();
+                            nextListDictionaries[keyNode].Clear();
                         }
                     }
                 }
@@ -313,11 +313,11 @@ namespace Lanlara.Xml
 
             // Recursion ends when no dictionary is referenced; an entry whose list was emptied
             // above still causes one more pass, but that pass loads nothing for it.
-            if (newListDictionaries2.Count > 0)
+            if (nextListDictionaries.Count > 0)
             {
                 // The recursive call passes progress rather than progressI and omits
                 // subDictionariesClearedFlag.
-                LoadOnlyReferencedNodes(newListDictionaries2, alreadyLoadedDictionaries, needRemoveOld, needRemoveOldSet, excludeFromLoading, keepExisting, progress);
+                LoadOnlyReferencedNodes(nextListDictionaries, alreadyLoadedDictionaries, needRemoveOld, needRemoveOldSet, excludeFromLoading, keepExisting, progress);
             }
         }
 
