@@ -155,7 +155,7 @@ namespace Lanlara.Xml
 			// Text before '#' is read as the location of another XML document and the rest as the
 			// expression evaluated there; '#' at position zero counts as the same document.
 			int index = VisibleIf.IndexOf('#');
-			string VisibleIf1;
+			string expression;
 			bool anotherDocument = (index > 0);
 			if (anotherDocument)
 			{
@@ -163,15 +163,15 @@ namespace Lanlara.Xml
 				using (var reader = XmlReader.Create(VisibleIf.Substring(0, index), new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore }))
 					doc = new XPathDocument(reader);
 				navigator = doc.CreateNavigator();
-				VisibleIf1 = VisibleIf.Substring(index + 1);
+				expression = VisibleIf.Substring(index + 1);
 			}
 			else
 			{
 				navigator = node.CreateNavigator();
-				VisibleIf1 = VisibleIf;
+				expression = VisibleIf;
 			}
 
-			XPathExpression compiled = navigator.Compile(VisibleIf1);
+			XPathExpression compiled = navigator.Compile(expression);
 			// Only boolean expressions are allowed, so the cast of the result below holds.
 			if (compiled.ReturnType != XPathResultType.Boolean)
 				MessagesGUI.ThrowMessage("InvalidValueOfVisibleIf");
@@ -224,7 +224,7 @@ namespace Lanlara.Xml
 			// Same '#' rule as the instance overload: a prefix before '#' switches evaluation to
 			// another document.
 			int index = VisibleIf.IndexOf('#');
-			string VisibleIf1;
+			string expression;
 			bool anotherDocument = (index > 0);
 			if (anotherDocument)
 			{
@@ -232,15 +232,15 @@ namespace Lanlara.Xml
 				using (var reader = XmlReader.Create(VisibleIf.Substring(0, index), new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore }))
 					doc1 = new XPathDocument(reader);
 				navigator = doc1.CreateNavigator();
-				VisibleIf1 = VisibleIf.Substring(index + 1);
+				expression = VisibleIf.Substring(index + 1);
 			}
 			else
 			{
 				navigator = node.CreateNavigator();
-				VisibleIf1 = VisibleIf;
+				expression = VisibleIf;
 			}
 
-			XPathExpression compiled = navigator.Compile(VisibleIf1);
+			XPathExpression compiled = navigator.Compile(expression);
 			if (compiled.ReturnType != XPathResultType.Boolean)
 				MessagesGUI.ThrowMessage("InvalidValueOfVisibleIf");
 
