@@ -583,24 +583,24 @@ namespace Lanlara.Xml
 					{
 
 
-						foreach (XmlNodeCM nod in refsToThis)
+						foreach (XmlNodeCM referringNode in refsToThis)
 						{
-							CAnchor refAnchor = GetRecordAnchor(nod);
+							CAnchor refAnchor = GetRecordAnchor(referringNode);
 							if (!refAnchor.IsEmpty())
 							{
 								list.Add(refAnchor);
 								if (allowIndirect)
 								{
-									for (XmlNodeCM aNode = nod.ParentNode; aNode != null; aNode = aNode.ParentNode)
+									for (XmlNodeCM ancestor = referringNode.ParentNode; ancestor != null; ancestor = ancestor.ParentNode)
 									{
-										refAnchor = GetRecordAnchor(aNode);
+										refAnchor = GetRecordAnchor(ancestor);
 										if (!refAnchor.IsEmpty())
 										{
 											list.Add(refAnchor);
 										}
 									}
 								}
-								GetAnchorsReferencedToInDocument(nod, list, true, visited);
+								GetAnchorsReferencedToInDocument(referringNode, list, true, visited);
 							}
 						}
 					}
@@ -629,17 +629,17 @@ namespace Lanlara.Xml
                     {
 
 
-                        foreach (XmlNodeCM nod in refsToThis)
+                        foreach (XmlNodeCM referringNode in refsToThis)
                         {
-                            list.Add(nod);
+                            list.Add(referringNode);
                             if (allowIndirect)
                             {
-                                for (XmlNodeCM aNode = nod.ParentNode; aNode != null; aNode = aNode.ParentNode)
+                                for (XmlNodeCM ancestor = referringNode.ParentNode; ancestor != null; ancestor = ancestor.ParentNode)
                                 {
-                                    list.Add(aNode);
+                                    list.Add(ancestor);
                                 }
                             }
-                            GetAnchorsReferencedTo(nod, list, true, visited);
+                            GetAnchorsReferencedTo(referringNode, list, true, visited);
                         }
                     }
                 }
