@@ -494,15 +494,15 @@ namespace Lanlara.Xml
 							{
 								// Производится обработка всех вложенных словарей в порядке их задания в схеме
 								List<XmlSchemaElement> schemaSubSubDicts = GetSubDictionaries(recordComplexSchemaElement);
-								foreach (XmlSchemaElement ssd in schemaSubSubDicts)
+								foreach (XmlSchemaElement subSubDictSchema in schemaSubSubDicts)
 								{
-									XmlNodeCM subSubDictDataFileRecord = XmlWithSchemaDocument.GetChildByName(foundEqual, ssd.Name);
-									XmlSchemaElement subSubDictSchemaComplexRecord = (XmlSchemaElement) XmlWithSchemaDocument.GetSchemaChildren(ssd)[0];
-									XmlNodeCM importingDictCandidateSubSubDict = XmlWithSchemaDocument.GetChildByName(importingNewDictCandidate, ssd.Name);
+									XmlNodeCM subSubDictDataFileRecord = XmlWithSchemaDocument.GetChildByName(foundEqual, subSubDictSchema.Name);
+									XmlSchemaElement subSubDictSchemaComplexRecord = (XmlSchemaElement) XmlWithSchemaDocument.GetSchemaChildren(subSubDictSchema)[0];
+									XmlNodeCM importingDictCandidateSubSubDict = XmlWithSchemaDocument.GetChildByName(importingNewDictCandidate, subSubDictSchema.Name);
 									// Запись vs. вложенный словарь - делаем так же, как и для случая Dictionary vs. Record 
 									if (importingDictCandidateSubSubDict != null)
 									{
-										ImportExportResult ier = Import_ProcessExistingRecordsHelper(importingDictCandidateSubSubDict, ssd,
+										ImportExportResult ier = Import_ProcessExistingRecordsHelper(importingDictCandidateSubSubDict, subSubDictSchema,
 											subSubDictDataFileRecord, subSubDictSchemaComplexRecord, ref noIdentityForAll, ref forAll,
 											ref forDictionary, anchorsMap, addingNodes, replacingNodes, ref res);
 										if (ier != ImportExportResult.OK)
