@@ -193,12 +193,12 @@ namespace Lanlara.Xml
                         // SaveAsHex on the rows type selects base 16 for parsing row codes; a
                         // missing or unparsable value means base 10. It is re-read on every row.
                         XmlAttribute saveAsHex = simpleRows.UnhandledAttributes == null ? null : Array.Find(simpleRows.UnhandledAttributes, attr => attr.Name.ToLower() == "Lanlara:SaveAsHex".ToLower());
-                        bool booleanorAsHex = false;
+                        bool isHex = false;
                         if (saveAsHex != null)
                         {
-                            if (!bool.TryParse(saveAsHex.Value, out booleanorAsHex))
+                            if (!bool.TryParse(saveAsHex.Value, out isHex))
                             {
-                                booleanorAsHex = false;
+                                isHex = false;
                             }
                         }
 
@@ -211,7 +211,7 @@ namespace Lanlara.Xml
                         // PublishEnumValue, when present, overrides the facet value as the code. A
                         // code that is non-numeric or larger than 65535 throws from
                         // Convert.ToUInt16.
-                        publishText += publishEnumValue == null ? Convert.ToUInt16(facetRows.Value, booleanorAsHex ? 16 : 10).ToString("X4") : Convert.ToUInt16(publishEnumValue.Value, booleanorAsHex ? 16 : 10).ToString("X4");
+                        publishText += publishEnumValue == null ? Convert.ToUInt16(facetRows.Value, isHex ? 16 : 10).ToString("X4") : Convert.ToUInt16(publishEnumValue.Value, isHex ? 16 : 10).ToString("X4");
 
                         //Ищем строку со значениями в строке
                         string row = TableRadioSelectDialog.FindRowName(useEnumValue ? facetRows.Value : XmlWithSchemaDocument.GetEnumerationValue(facetRows), valueRows);
@@ -219,12 +219,12 @@ namespace Lanlara.Xml
                         // Column codes use the SaveAsHex flag of the columns type, which is
                         // independent of the rows flag.
                         saveAsHex = simpleColumns.UnhandledAttributes == null ? null : Array.Find(simpleColumns.UnhandledAttributes, attr => attr.Name.ToLower() == "Lanlara:SaveAsHex".ToLower());
-                        booleanorAsHex = false;
+                        isHex = false;
                         if (saveAsHex != null)
                         {
-                            if (!bool.TryParse(saveAsHex.Value, out booleanorAsHex))
+                            if (!bool.TryParse(saveAsHex.Value, out isHex))
                             {
-                                booleanorAsHex = false;
+                                isHex = false;
                             }
                         }
                         foreach (XmlSchemaObject objectColumns in restrictionsColumns.Facets)
@@ -239,7 +239,7 @@ namespace Lanlara.Xml
                                     publishEnumValue = Array.Find(valueFacetColumns.UnhandledAttributes, attr => attr.Name.ToLower() == "Lanlara:PublishEnumValue".ToLower());
                                 }
 
-                                ushort code = Convert.ToUInt16(publishEnumValue == null ? valueFacetColumns.Value : publishEnumValue.Value, booleanorAsHex ? 16 : 10);
+                                ushort code = Convert.ToUInt16(publishEnumValue == null ? valueFacetColumns.Value : publishEnumValue.Value, isHex ? 16 : 10);
                                 bool columnResult = TableRadioSelectDialog.FindColumnValue(
                                       useEnumValue ? valueFacetColumns.Value : XmlWithSchemaDocument.GetEnumerationValue(valueFacetColumns),
                                       valueColumns);
