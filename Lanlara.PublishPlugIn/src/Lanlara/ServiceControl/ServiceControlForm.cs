@@ -869,8 +869,8 @@ namespace Lanlara.ServiceControl
                         startStopHelper(info);
                     }
                 }
-                // The status is refreshed once after the batch, because each startStopHelper call
-                // updates the controls for its own service only.
+                // The status is refreshed once after the batch, because startStopHelper updates
+                // the controls only for the service the form shows.
                 serviceComboBox_SelectedIndexChanged(null, null);
             }
 		}
@@ -898,9 +898,10 @@ namespace Lanlara.ServiceControl
 			else
 			{
 				PrintInfoMessage(Messages.Get("StartingService_ServiceControl"), Color.LightGray);
-				// Before each start, the account and start type from the form are written to the
-				// service. A failure is reported, but the start is still attempted.
-				if (!ChangeServiceAccout(info, loginTextBox.Text, passwordTextBox.Text, autoStartCheckBox.Checked, localSystemCheckBox.Checked))
+				// Before the start of the service the form shows, the account and start type from
+				// the form are written to it; other checked services keep their own. A failure is
+				// reported, but the start is still attempted.
+				if (info == serviceComboBox.SelectedItem && !ChangeServiceAccout(info, loginTextBox.Text, passwordTextBox.Text, autoStartCheckBox.Checked, localSystemCheckBox.Checked))
 				{
 					PrintInfoMessage(Messages.Get("ErrorChangeServiceAccount_ServiceControl"), Color.IndianRed);
 				}
@@ -919,10 +920,14 @@ namespace Lanlara.ServiceControl
 					PrintInfoMessage(Messages.Get("StartedService_ServiceControl"), Color.LightGreen);
 				}
 			}
-			UpdateServiceStatus(info);
-			// The password box was cleared by UpdateServiceStatus, so the flag is reset here for
-			// the same reason.
-			isPasswordChanged = false;
+			// Only the service the form shows is read back into the controls, so a later start in
+			// the batch writes no other service's account to it. The password box was cleared by
+			// UpdateServiceStatus, so the flag is reset here for the same reason.
+			if (info == serviceComboBox.SelectedItem)
+			{
+				UpdateServiceStatus(info);
+				isPasswordChanged = false;
+			}
 		}
 		/// <summary>
 		///  Обработка события нажатия кнопки 'Restart'.
