@@ -947,10 +947,9 @@ namespace Lanlara.ServiceControl
                     ServiceInfo info = (ServiceInfo)serviceComboBox.SelectedItem;
                     // The two separate ifs make a restart: the first click stops a running
                     // service, and the second sees it stopped and starts it. If the stop fails,
-                    // the second check is false and nothing more is done. The selected service (or
-                    // every checked item, in the loop below) goes through startStopButton_Click,
-                    // so with checked items the batch rule in that handler decides which services
-                    // are toggled, once per checked item.
+                    // the second check is false and nothing more is done. The selected service goes
+                    // through startStopButton_Click; each checked item, in the loop below, is
+                    // stopped and started on its own, whatever the state of the selected service.
                     if (IsServiceStarted(info))
                     {
                         startStopButton_Click(null, null);
@@ -968,13 +967,14 @@ namespace Lanlara.ServiceControl
                     ServiceInfo info = (ServiceInfo)nlb.Tag;
                     if (IsServiceStarted(info))
                     {
-                        startStopButton_Click(null, null);
+                        startStopHelper(info);
                     }
                     if (!IsServiceStarted(info))
                     {
-                        startStopButton_Click(null, null);
+                        startStopHelper(info);
                     }
                 }
+                serviceComboBox_SelectedIndexChanged(null, null);
             }
 		}
 		/// <summary>
