@@ -340,6 +340,24 @@ namespace Lanlara.Tests
             }
         }
 
+        /// <summary>
+        /// A bcrypt password field whose parameters name no salt node: the password typed twice comes back as its hash.
+        /// </summary>
+        [Fact]
+        public void PasswordDialogHashesABcryptPasswordWithoutASaltNode()
+        {
+            using (PasswordDialog dialog = new PasswordDialog())
+            {
+                ((Lanlara.Xml.UI.CustomDialog)dialog).Params = "BCRYPT|4|16";
+                dialog.Show();
+                foreach (string box in new[] { "passwordTextBox", "passwordRepeatTextBox" })
+                    ((TextBoxWithPrompt)dialog.Controls.Find(box, true)[0]).SetText("Secret12");
+                ((Button)dialog.Controls.Find("okButton", true)[0]).PerformClick();
+                Assert.NotEmpty(dialog.Value);
+                Assert.True(BCrypt.Net.BCrypt.Verify("Secret12", System.Text.Encoding.ASCII.GetString(HexCoder.FromHexToByte(dialog.Value))));
+            }
+        }
+
         [Fact]
         public void FileModeAuditLogKeepsEveryRow()
         {

@@ -99,7 +99,7 @@ namespace Lanlara.Xml
 
 
 					case PasswordHashType.BCRYPT:
-						retValue = HexCoder.FromByteToHex(System.Text.Encoding.ASCII.GetBytes(BCrypt.Net.BCrypt.HashPassword(passwordString, salt)));
+						retValue = HexCoder.FromByteToHex(System.Text.Encoding.ASCII.GetBytes(BCrypt.Net.BCrypt.HashPassword(passwordString, !String.IsNullOrEmpty(salt) ? salt : BCrypt.Net.BCrypt.GenerateSalt())));
 						break;
 				}
 			}
