@@ -104,10 +104,12 @@ namespace Lanlara.WizardPlugin
 			}
 			backButton.Enabled = tabControl.SelectedIndex > 0;
 			// Forward starts disabled when the first step has unfilled required parameters or when
-			// there are no steps.
+			// there are no steps. Parameters show as visible only once the form is, so the check is
+			// made again then, skipping those that VisibleIf hides.
 			forwardButton.Enabled = tabControl.TabPages.Count > 0 &&
 															tabControl.SelectedTab != null &&
 															CheckFillForAllRequired(tabControl.SelectedTab.Controls);
+			Shown += delegate { forwardButton.Enabled = forwardButton.Enabled && CheckFillForAllRequired(tabControl.SelectedTab.Controls); };
 			//если последняя страница - показываем кнопку "Ок"
 			if (tabControl.SelectedIndex == tabControl.TabPages.Count - 1)
 			{
@@ -465,7 +467,8 @@ namespace Lanlara.WizardPlugin
 		private static bool CheckFillForAllRequired(Control.ControlCollection controls)
 		{
 			// It uses &= rather than returning early, so every control is visited. Parameters
-			// without Lanlara:Required count as not required.
+			// without Lanlara:Required count as not required, and hidden ones, as in ValidateStep,
+			// are skipped.
 			bool result = true;
 
 			foreach (Control c in controls)
@@ -474,7 +477,7 @@ namespace Lanlara.WizardPlugin
 				var gp = c as NGroupBox;
 				if (wc != null)
 				{
-					if (XmlWithSchemaDocument.GetSchemaAttribute(wc.ParameterSchema, "Lanlara:Required", false))
+					if (wc.Visible && XmlWithSchemaDocument.GetSchemaAttribute(wc.ParameterSchema, "Lanlara:Required", false))
 					{
 						result &= wc.IsParameterFilled;
 					}
@@ -498,7 +501,7 @@ namespace Lanlara.WizardPlugin
 				var gp = c as NGroupBox;
 				if (wc != null)
 				{
-					if (XmlWithSchemaDocument.GetSchemaAttribute(wc.ParameterSchema, "Lanlara:Required", false) &&
+					if (wc.Visible && XmlWithSchemaDocument.GetSchemaAttribute(wc.ParameterSchema, "Lanlara:Required", false) &&
 							!wc.IsParameterFilled)
 					{
 						// Names are joined with "<br/>" because the result is shown as tooltip
@@ -752,15 +755,15 @@ namespace Lanlara.WizardPlugin
 
 		void control_ValueChanged(object sender)
 		{
-			// The required-field check covers only the current step. Visibility is recomputed on
-			// every step, because a VisibleIf condition may depend on a value entered on another
-			// step.
-			forwardButton.Enabled = CheckFillForAllRequired(tabControl.SelectedTab.Controls);
+			// The required-field check covers only the current step, and comes after the
+			// visibility, which it reads. Visibility is recomputed on every step, because a VisibleIf
+			// condition may depend on a value entered on another step.
 			// видимость элементов, контролирующихся VisibleIf
 			foreach (NTabPage step in tabControl.TabPages)
 			{
 				CheckAndSetVisibleIfs(step.Controls);
 			}
+			forwardButton.Enabled = CheckFillForAllRequired(tabControl.SelectedTab.Controls);
 		}
 
 		// отмена

@@ -427,6 +427,40 @@ namespace Lanlara.Tests
             Assert.Equal(new[] { "Shops", "Shops" }, shown);
         }
 
+        /// <summary>
+        /// The port, required, is shown only for the name Shop: Forward waits for it only while it is shown.
+        /// </summary>
+        [Fact]
+        public void WizardForwardWaitsOnlyForTheRequiredParametersShown()
+        {
+            changeSchema = text => text.Replace("name=\"Port\" type=\"PortType\"", "name=\"Port\" type=\"PortType\" Lanlara:Required=\"true\" Lanlara:VisibleIf=\"../Name = 'Shop'\"");
+            SaveSampleToDatabase();
+            StartConfigManager(LoggedInUser(false));
+            tree.SelectedNode = NodeOf("Terminals");
+
+            List<bool> enabled = new List<bool>();
+            using (new Answering(form =>
+            {
+                if (form.GetType().Name != "WizardForm")
+                    return false;
+                NButton forward = Controls<NButton>(form).First(b => b.Name == "forwardButton");
+                NTextBox name = Controls<NTextBox>(Controls<UserControl>(form).First(c => c.GetType().Name == "WizardParameterControl")).First();
+                enabled.Add(forward.Enabled);
+                foreach (string text in new[] { "Shop", "Kiosk" })
+                {
+                    name.Text = text;
+                    enabled.Add(forward.Enabled);
+                }
+                Click(form, "cancelButton");
+                return true;
+            }))
+            {
+                ((ToolStripMenuItem)application.Window.MainMenu.Items["WizardItem"]).PerformClick();
+            }
+
+            Assert.Equal(new[] { true, false, true }, enabled);
+        }
+
         [Fact]
         public void WizardDoesNotOpenAtTheLicenceLimit()
         {
