@@ -284,6 +284,31 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void CurrencyFieldPrintsTheFractionAfterItsOwnDelimiter()
+        {
+            using (Host host = new Host())
+            {
+                XmlWithSchemaDocument.GetNode(host.App.Document.GetNode("TerminalPreset").FirstChild, "Address").InnerText = "12345";
+                host.Body = "{[25]P,}";
+                host.LoadPlugIn();
+                string shown = null;
+                host.EditReceipt(form =>
+                {
+                    SetRawMode(form, false);
+                    // The field's exponent is set to 2 in the property grid.
+                    GridItem exponent = LineItem(form, "CurrencyExponent");
+                    exponent.PropertyDescriptor.SetValue(((TemplateLine)Field<PropertyGrid>(form, "propertyGrid").SelectedObject).CurrentItemProperty, 2);
+                    typeof(PropertyGrid).GetMethod("OnPropertyValueChanged", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(Field<PropertyGrid>(form, "propertyGrid"), new object[] { new PropertyValueChangedEventArgs(exponent, 0) });
+                    shown = Field<RichTextBox>(form, "templateRichTextBox").Text;
+                    Click(form, "cancelButton");
+                });
+                host.App.UnloadPlugins();
+                Assert.Equal("123,45", shown);
+            }
+        }
+
+        [Fact]
         public void RemovingABlockRemovesTheLinesOfItsInnerBlocks()
         {
             // With the caret on the first line, its block is removed, and then the line now first.

@@ -249,13 +249,13 @@ namespace Lanlara.TemplateMidedex
                 string conditionValue = (condition != null) ? condition.Value : null;
                 string str = null;
                 // The value is split into an integer part, which goes through the mask, and a
-                // fraction part of CurrencyExponent digits after a '.'. For example, with exponent
-                // 2 the value "12345" prints as "123" formatted plus ".45". Values no longer than
-                // the exponent skip the split.
+                // fraction part of CurrencyExponent digits after the CurrencyDelimiter. For example,
+                // with exponent 2 and delimiter ',' the value "12345" prints as "123" formatted plus
+                // ",45". Values no longer than the exponent skip the split.
                 if ((this.CurrencyDelimiter != '\0') && !string.IsNullOrEmpty(conditionValue) && (conditionValue.Length > this.CurrencyExponent))
                 {
                     str = this.MakeFormattedValue(conditionValue.Substring(0, conditionValue.Length - this.CurrencyExponent));
-                    str = str + string.Format(".{0}", conditionValue.Substring(conditionValue.Length - this.CurrencyExponent));
+                    str = str + string.Format("{0}{1}", this.CurrencyDelimiter, conditionValue.Substring(conditionValue.Length - this.CurrencyExponent));
                 }
                 else
                 {
