@@ -82,8 +82,8 @@ namespace Lanlara.BelveLix
 
             keyTextBox.Select();
 
-            // OK is only reachable when the check value matches or checking is switched off, so
-            // the stored check value is recomputed from the key.
+            // OK is only reachable for a key that hashes, when the check value matches or checking
+            // is switched off, so the stored check value is recomputed from the key.
             if (ShowDialog() == DialogResult.OK)
             {
                 XmlNodeCM checksumNode = XmlWithSchemaDocument.GetNode(node, checksumPath);
@@ -234,9 +234,10 @@ namespace Lanlara.BelveLix
 
                     string checksum = CalculateChecksum(keyTextBox.Text);
                     string currentChecksum = RemoveSpaces(checksumTextBox.Text);
-                    // OK stays enabled without a match only while checking is switched off; a null
-                    // hash never equals the entered text.
-                    okButton.Enabled = !checksumCheckBox.Checked || checksum == currentChecksum;
+                    // OK stays enabled without a match only while checking is switched off, and
+                    // never for a key that gives no hash (odd-length or non-hex), whose check value
+                    // could not be stored.
+                    okButton.Enabled = checksum != null && (!checksumCheckBox.Checked || checksum == currentChecksum);
                 }
                 finally
                 {
@@ -272,7 +273,7 @@ namespace Lanlara.BelveLix
                     // value alone can enable OK.
                     string checksum = CalculateChecksum(keyTextBox.Text);
                     string currentChecksum = RemoveSpaces(checksumTextBox.Text);
-                    okButton.Enabled = !checksumCheckBox.Checked || checksum == currentChecksum;
+                    okButton.Enabled = checksum != null && (!checksumCheckBox.Checked || checksum == currentChecksum);
                 }
                 finally
                 {
@@ -287,7 +288,7 @@ namespace Lanlara.BelveLix
 
             string checksum = CalculateChecksum(keyTextBox.Text);
             string currentChecksum = RemoveSpaces(checksumTextBox.Text);
-            okButton.Enabled = !checksumCheckBox.Checked || checksum == currentChecksum;
+            okButton.Enabled = checksum != null && (!checksumCheckBox.Checked || checksum == currentChecksum);
         }
 
         protected override void Dispose(bool disposing)

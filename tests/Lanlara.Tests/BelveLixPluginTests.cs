@@ -658,6 +658,39 @@ namespace Lanlara.Tests
             }
         }
 
+        [Fact]
+        public void EMVKeyThatIsNoHexBytesCannotBeStoredWithTheCheckSwitchedOff()
+        {
+            using (var host = new Host(sample: text => text
+                .Replace("<xs:element name=\"MKeys\">", "<xs:element name=\"RID\" /><xs:element name=\"MKeys\">")
+                .Replace("<xs:element name=\"SlotNo\" type=\"xs:int\" />", "<xs:element name=\"SlotNo\" type=\"xs:int\" /><xs:element name=\"Index\" /><xs:element name=\"Exponent\" /><xs:element name=\"CheckValue\" /><xs:element name=\"Modulus\" />")
+                .Replace("<MKeys><MKey><KeyProfile>TMK</KeyProfile><SlotNo>3</SlotNo>", "<RID>A000000003</RID><MKeys><MKey><KeyProfile>TMK</KeyProfile><SlotNo>3</SlotNo><Index>01</Index><Exponent>3</Exponent><CheckValue>00</CheckValue><Modulus />")))
+            {
+                XmlNodeCM key = XmlWithSchemaDocument.GetNode(host.Record("KeyTemplatePreset", "Keys"), "MKeys/MKey");
+                var editor = new CustomDialogFactory(PluginDll + "#Lanlara.BelveLix.EMVKeyEditDialog", null, host.App.Document);
+                var okEnabled = new List<bool>();
+                string stored = null;
+                // the check switched off, an odd-length key and then a whole one typed in
+                Drive(() => stored = editor.Edit(XmlWithSchemaDocument.GetNode(key, "Modulus"), "AB"), dialog =>
+                {
+                    if (!Is(dialog, "EMVKeyEditDialog"))
+                        return false;
+                    Find<CheckBox>(dialog, "checksumCheckBox").Checked = false;
+                    foreach (string text in new[] { "ABC", "ABCD" })
+                    {
+                        Find<TextBox>(dialog, "keyTextBox").Text = text;
+                        okEnabled.Add(Find<Button>(dialog, "okButton").Enabled);
+                    }
+                    Click(dialog, "okButton");
+                    return true;
+                });
+                Assert.Equal(new[] { false, true }, okEnabled);
+                Assert.Equal("ABCD", stored);
+                using (var sha1 = System.Security.Cryptography.SHA1.Create())
+                    Assert.Equal(HexCoder.FromByteToHex(sha1.ComputeHash(HexCoder.FromHexToByte("A00000000301ABCD03"))), Child(key, "CheckValue"));
+            }
+        }
+
         /// <summary>
         /// Template copy of the selected terminal for the terminals of the file (in a folder chosen
         /// in the dialog, or the file itself chosen in its open dialog); a terminal that is there
