@@ -555,6 +555,22 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void OrderedSetGivesTheChosenEntriesInTheOrderTheyWereMovedTo()
+        {
+            SelectOrderedSetControl control = new SelectOrderedSetControl();
+            using (Form form = Host(control))
+            {
+                control.SelectedItems = new[] { "A", "B", "C" }.Select(t => new SelectOrderedSetControl.SelectableItem { Text = t }).ToList();
+                // C alone is picked in the chosen list and moved up once.
+                ListBox chosen = Controls<ListBox>(control).Single(b => b.Name == "selectedItemsListBox");
+                chosen.ClearSelected();
+                chosen.SelectedIndex = 2;
+                Controls<Button>(control).Single(b => b.Name == "moveUpButton").PerformClick();
+                Assert.Equal(new[] { "A", "C", "B" }, control.SelectedItems.Select(i => i.Text));
+            }
+        }
+
+        [Fact]
         public void TreeFormGivesThePathOfTheNodePicked()
         {
             XmlWithSchemaDocument doc = Open();

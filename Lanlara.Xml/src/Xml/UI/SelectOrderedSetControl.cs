@@ -101,9 +101,15 @@ namespace Lanlara.Xml.UI
         {
             get
             {
-                // The chosen order is taken from the map, not from the list box, so reordering
-                // with the move buttons is not reflected in this result.
-                return new List<SelectableItem>(selectedItems.Values);
+                // The chosen order is taken from the list box, so reordering with the move buttons
+                // is kept; entries the quick find hides from the box follow in map order.
+                List<SelectableItem> items = new List<SelectableItem>(selectedItems.Count);
+                foreach (Nevron.UI.WinForm.Controls.NListBoxItem item in selectedItemsListBox.Items)
+                    items.Add((SelectableItem)item.Tag);
+                foreach (SelectableItem item in selectedItems.Values)
+                    if (!items.Contains(item))
+                        items.Add(item);
+                return items;
             }
 
             set
