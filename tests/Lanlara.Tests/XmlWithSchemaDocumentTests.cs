@@ -685,6 +685,22 @@ namespace Lanlara.Tests
             Assert.Equal("b", copy.InnerText);
         }
 
+        [Fact]
+        public void RecordWhoseColumnsCannotBeFilledIsNotReportedSaved()
+        {
+            // A group may have aliases: the XML storage keeps both, the columns storage has one column for them.
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>(Changed("Sample.xml", "<Name>Shops</Name>", "<Name>Shops</Name><Alias>a</Alias><Alias>b</Alias>"),
+                Changed("Sample.xsd", GroupNameElement, GroupNameElement + "<xs:element name=\"Alias\" type=\"xs:string\" minOccurs=\"0\" maxOccurs=\"unbounded\" />"));
+            InNewDatabase(db =>
+            {
+                SaveWhole(doc, db);
+                db.UpdateDictionary("Groups", null, new UniqueList<Tuple<string, int, string>> { Tuple.Create("Name", 100, ""), Tuple.Create("Alias", 100, "") }, null);
+                db.IsStoreAsXml = false;
+                doc.AddToChangedNodes(XmlWithSchemaDocument.GetRecordAnchor(Record(doc, "Groups", "Shops")));
+                Assert.Equal(XmlWithSchemaDocument.SaveErrorEnum.Error, doc.SaveToDB(false, true).Error);
+            });
+        }
+
         private static System.Collections.Generic.IEnumerable<T> Controls<T>(Control parent) where T : Control
         {
             foreach (Control c in parent.Controls)

@@ -90,8 +90,8 @@ namespace Lanlara.Xml
 		#endregion
 
 		/// <summary>
-		/// Fills the columns of an existing record. Any failure is logged and swallowed, leaving
-		/// the record partly filled.
+		/// Fills the columns of an existing record. Any failure is logged and thrown on, so that a
+		/// partly filled record is not saved.
 		/// </summary>
 		public static void FillRecordColumns(XmlNodeCM node, XmlSchemaElement nodeSchema, ConfigDBRecord dbRecord, bool checkEnumValues = false)
 		{
@@ -134,14 +134,15 @@ namespace Lanlara.Xml
 
 				foreach (Pair<string, string> pair in list)
 				{
-					// A duplicate column name makes Add throw, and the catch below logs it, so the
-					// pairs before it stay added and the rest are lost.
+					// A duplicate column name makes Add throw, and the catch below logs it and
+					// throws it on to the caller.
 					dbRecord.columns.Add(pair.First, pair.Second);
 				}
 			}
 			catch (Exception ex)
 			{
 				Log.Write(ex);
+				throw;
 			}
 		}
 
