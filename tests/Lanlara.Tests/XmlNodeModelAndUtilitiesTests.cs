@@ -339,8 +339,10 @@ namespace Lanlara.Tests
             }
         }
 
-        [Fact]
-        public void WebDataLoaderReportsAnErrorStatusToTheCaller()
+        [Theory]
+        [InlineData("")]
+        [InlineData("http://")]
+        public void WebDataLoaderReportsAnErrorStatusToTheCaller(string scheme)
         {
             int port = FreePort();
             var server = new HttpServerCM { HostForListening = "127.0.0.1", Port = port, ListenMaxConnections = 2 };
@@ -351,7 +353,7 @@ namespace Lanlara.Tests
                 var answered = new ManualResetEvent(false);
                 HttpStatusCode code = 0;
                 string error = null;
-                var loader = new WebDataLoader("127.0.0.1:" + port);
+                var loader = new WebDataLoader(scheme + "127.0.0.1:" + port);
                 loader.OnResponse += (config, responseCode, responseBody, errorMessage) =>
                 {
                     code = responseCode;

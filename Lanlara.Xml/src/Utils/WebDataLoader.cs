@@ -115,7 +115,7 @@ namespace Lanlara.Utils
 		{
 			try
 			{
-				string urlStr = string.Format(requestFormat, ServerAddress, requestInfo.Url);
+				string urlStr = string.Format(ServerAddress.Contains("://") ? "{0}/{1}" : requestFormat, ServerAddress, requestInfo.Url);
 				WebRequest webRequest = WebRequest.Create(urlStr);
 				webRequest.Method = "GET";
 				webRequest.Timeout = Timeout;
@@ -197,7 +197,7 @@ namespace Lanlara.Utils
 		{
 			try
 			{
-				string urlStr = string.Format(requestFormat, ServerAddress, requestInfo.Url);
+				string urlStr = string.Format(ServerAddress.Contains("://") ? "{0}/{1}" : requestFormat, ServerAddress, requestInfo.Url);
 				WebRequest webRequest = WebRequest.Create(urlStr);
 				webRequest.Method = "POST";
 				webRequest.Timeout = Timeout;
@@ -472,7 +472,7 @@ namespace Lanlara.Utils
 		/// </summary>
 		public bool IsAsync { get; set; }
 		/// <summary>
-		/// Адрес сервера
+		/// Адрес сервера; со схемой (например, https://host:port) запросы идут по ней, без схемы - по HTTP
 		/// </summary>
 		public string ServerAddress { get; set; }
 		/// <summary>
