@@ -234,6 +234,8 @@ namespace Lanlara.Tests
                     Assert.Equal("log line", reader.ReadToEnd());
                 Assert.Contains("Version 1.2.3", zipFile.ZipFileComment);
             }
+            // the log's folder is gone, so no report can be put there
+            Assert.Null(BugReport.MakeSilentBugReport("report.zip", settings, Path.Combine(folder, "gone", "ConfigManager.log"), "Version 1.2.3", null));
         }
 
         [Fact]

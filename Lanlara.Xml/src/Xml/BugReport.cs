@@ -280,6 +280,7 @@ namespace Lanlara.Xml
 			}
 			catch
 			{
+				returnValue = null;
 			}
 			finally
 			{
