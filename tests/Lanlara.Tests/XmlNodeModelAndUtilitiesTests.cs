@@ -296,6 +296,19 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void EMailSenderStartsAnAsyncSendWhileTheFirstIsUnderWay()
+        {
+            // the server takes no one in, so the first send stays under way
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var sender = new EMailSender(new MailAddress("server@example.com"), "secret",
+                new List<MailAddress> { new MailAddress("admin@example.com") }, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, false, true, null);
+            Assert.True(sender.Send("First", new List<string> { "one" }));
+            Assert.True(sender.Send("Second", new List<string> { "two" }), sender.Error);
+            listener.Stop();
+        }
+
+        [Fact]
         public void WebDataLoaderPostsToHttpServerAndGetsItsAnswer()
         {
             // The log texts come from the localization, loaded before the work as the programs do.

@@ -40,7 +40,7 @@ namespace Lanlara.Utils
     /// <summary>
     /// SMTP-клиент для отправки писем.
     /// </summary>
-    private readonly SmtpClient client = new SmtpClient();
+    private SmtpClient client = new SmtpClient();
 
     /// <summary>
     /// Механизм для записи событий в журнал.
@@ -52,8 +52,8 @@ namespace Lanlara.Utils
     /// </summary>
     public EMailSender()
     {
-      // The handler is attached once, here, because the same SmtpClient is reused for every send;
-      // it only runs for SendAsync.
+      // The handler is attached here, and to each client that takes over after an asynchronous
+      // send; it only runs for SendAsync.
       client.SendCompleted += client_SendCompleted;
     }
 
@@ -199,7 +199,12 @@ namespace Lanlara.Utils
         // through client_SendCompleted, and the message is passed as the user state so the handler
         // can log it.
         if (AsyncSend)
+        {
           client.SendAsync(message, message);
+          // A client takes one send at a time, so the next send goes through a new one.
+          client = new SmtpClient();
+          client.SendCompleted += client_SendCompleted;
+        }
         else
         {
           client.Send(message);
