@@ -32,12 +32,11 @@ namespace Lanlara.DB
         }
 
         /// <summary>
-        /// Only a direct DbDataReader is closed here. For ODBC and proxy readers, Close must be
-        /// called explicitly.
+        /// Closes the reader, whichever its source, as Close does.
         /// </summary>
         public void Dispose()
         {
-            if (dataReader != null) { dataReader.Close(); }
+            Close();
         }
 
         public bool Read()

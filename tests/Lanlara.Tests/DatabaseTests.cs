@@ -511,5 +511,19 @@ namespace Lanlara.Tests
 
             Assert.Equal("2", db.GetCustomSelect(new List<string> { "COUNT(*)" }, "Terminals", null).Single().Single());
         }
+
+        [Fact]
+        public void DisposedReaderOfTheConnectionIsClosed()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            db.SaveNode(Record("Terminals", "T1"));
+            db.SaveNode(Record("Terminals", "T2"));
+
+            DatabaseReader reader;
+            using (reader = db.GetData("SELECT identityNode FROM Terminals"))
+                Assert.True(reader.Read());
+            Assert.False(reader.Read());
+        }
     }
 }
