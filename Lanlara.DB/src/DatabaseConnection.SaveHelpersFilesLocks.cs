@@ -265,7 +265,9 @@ namespace Lanlara.DB
                 {
                     if (!requiresNonUnicodeLongPartChars)
                     {
-                        if (kvp.Value != null && kvp.Value.Length > DatabaseUtil.MaxVarCharPart)
+                        // from 2000 characters on, so that a value of exactly 2000 also replaces
+                        // the parts of an older, longer value, which a load would append
+                        if (kvp.Value != null && kvp.Value.Length >= DatabaseUtil.MaxVarCharPart)
                         {
                             cmd.Parameters.Add(string.Format("@{0}", DatabaseUtil.GetColumnName(kvp.Key)), OdbcType.NVarChar)
                                 .Value = kvp.Value.Substring(0, DatabaseUtil.MaxVarCharPart);

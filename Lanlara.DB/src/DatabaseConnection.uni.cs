@@ -753,9 +753,10 @@ namespace Lanlara.DB
                             parameterIndex = 0;
                             foreach (var customColumn in additionalColumns)
                             {
-                                // A value over 2000 characters is cut to 2000 for the column. The
-                                // full text is remembered so the rest can be stored as parts.
-                                if (customColumn.Value != null && customColumn.Value.Length > DatabaseUtil.MaxVarCharPart)
+                                // A value of 2000 characters or more is cut to 2000 for the column. The
+                                // full text is remembered so the rest can be stored as parts (none at
+                                // exactly 2000, replacing the parts of an older, longer value).
+                                if (customColumn.Value != null && customColumn.Value.Length >= DatabaseUtil.MaxVarCharPart)
                                 {
                                     command.Parameters.Add(string.Format("PRM{0}", parameterIndex), OdbcType.NVarChar).Value = customColumn.Value.Substring(0, DatabaseUtil.MaxVarCharPart);
                                     linksRecord.Add(new Pair<string, string>(customColumn.Key, customColumn.Value));

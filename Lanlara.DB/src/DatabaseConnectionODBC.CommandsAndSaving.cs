@@ -817,8 +817,8 @@ namespace Lanlara.DB
                     stringBuild.AppendFormat(columnTemplate, "recordVersion");
                 }
                 stringBuild.Append(" WHERE id = ?");
-                // Values longer than 2000 characters are stored cut to 2000 in the column, and the
-                // full text goes to the chunk table.
+                // Values of 2000 characters or more are stored cut to 2000 in the column, and the
+                // full text goes to the chunk table (replacing the parts of an older, longer value).
                 var tooLongItems = new List<Pair<string, string>>(); //поля для которых значение слишком длинное
                 DbTransaction tmpTransaction = GetTransaction(parentTransactionId);
                 using (var cmd = new OdbcCommand(stringBuild.ToString(), connectionOdbc))
@@ -828,7 +828,7 @@ namespace Lanlara.DB
                     foreach (var additionalColumn in additionalColumns)
                     {
                         // Null values are written as empty strings.
-                        if (additionalColumn.Value != null && additionalColumn.Value.Length > DatabaseUtil.MaxVarCharPart)
+                        if (additionalColumn.Value != null && additionalColumn.Value.Length >= DatabaseUtil.MaxVarCharPart)
                         {
                             cmd.Parameters.Add(string.Format("PRM{0}", i), OdbcType.NVarChar).Value =
                                 additionalColumn.Value.Substring(0, DatabaseUtil.MaxVarCharPart);

@@ -28,7 +28,7 @@ namespace Lanlara.DB
                         // result of SaveNodeVarcharParts when the XML text is longer than 2000
                         // characters.
                         int addedCount;
-                        // Collects the additional columns whose values exceed 2000 characters.
+                        // Collects the additional columns whose values reach 2000 characters.
                         // Each one gets only its first 2000 characters in the main INSERT, and its
                         // full text is written afterwards as parts in XmlDataTable.
                         List<Pair<string, string>> longVarcharColumns = new List<Pair<string, string>>();
@@ -345,10 +345,12 @@ namespace Lanlara.DB
                                         // parts.
                                         if (!IsMSAccess)
                                         {
-                                                // A value over 2000 characters gets its first 2000
+                                                // A value of 2000 characters or more gets its first 2000
                                                 // characters in the row. The full value is queued so
-                                                // the caller can store it as parts.
-                                                if (pair.Value != null && pair.Value.Length > DatabaseUtil.MaxVarCharPart)
+                                                // the caller can store it as parts (none at exactly
+                                                // 2000, but the parts of an older, longer value, which
+                                                // a load would append, are removed).
+                                                if (pair.Value != null && pair.Value.Length >= DatabaseUtil.MaxVarCharPart)
                                                 {
                                                         cmd.Parameters
                                                                 .Add(String.Format(CultureInfo.InvariantCulture, "@{0}", DatabaseUtil.GetColumnName(pair.Key)), OdbcType.NVarChar)

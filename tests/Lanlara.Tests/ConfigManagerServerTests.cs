@@ -416,5 +416,26 @@ namespace Lanlara.Tests
             rec.tableName = dictionary;
             Assert.Equal(dictionary, ChangeSeenByASecondConnection(first, rec).dictionaryName);
         }
+
+        [Fact]
+        public void ColumnValueOf2000CharactersSavedOverALongerOneIsReadAsSavedAfterARestart()
+        {
+            const string column = "Description";
+            var db = Connect("alice");
+            db.UpdateDictionary("Terminals", null, new UniqueList<Tuple<string, int, string>> { Tuple.Create(column, int.MaxValue, "") }, null);
+            db.IsStoreAsXml = false;
+            var rec = Record("T1");
+            rec.columns = new Dictionary<string, string> { { column, new string('d', 3000) } };
+            db.SaveNode(rec);
+            rec.columns[column] = new string('e', 2000);
+            db.SaveNode(rec);
+            db.Close();
+            clients.Remove(db);
+
+            Restart("");
+            db = Connect("alice");
+            db.IsStoreAsXml = false;
+            Assert.Equal(rec.columns[column], db.LoadNode("Terminals", rec.Id, new List<string> { column }).columns[column]);
+        }
     }
 }

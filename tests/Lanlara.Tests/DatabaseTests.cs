@@ -402,7 +402,7 @@ namespace Lanlara.Tests
         }
 
         [Fact]
-        public void LongValueOfAColumnWithALongNameIsReadWhole()
+        public void LongValueOfAColumnWithALongNameIsReadWholeAndLeavesNoTailToA2000CharacterOneSavedOverIt()
         {
             const string column = "SettingsParametersDescriptionText";
             var db = Open("tester");
@@ -416,6 +416,11 @@ namespace Lanlara.Tests
             var reader = Open("tester");
             reader.IsStoreAsXml = false;
             Assert.Equal(rec.columns[column], reader.LoadNode("Terminals", rec.Id, new List<string> { column }).columns[column]);
+
+            rec.columns[column] = new string('e', 2000);
+            db.SaveNode(rec);
+            var records = reader.LoadDictionary("Terminals", null, null, null, 0, 0, DictionarySortType.SortByIdentityAsc, false, new List<string> { column });
+            Assert.Equal(rec.columns[column], records.Single().columns[column]);
         }
 
         [Fact]
