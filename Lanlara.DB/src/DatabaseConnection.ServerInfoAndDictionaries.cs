@@ -37,9 +37,16 @@ public partial class DatabaseConnection : MarshalByRefObject, IDisposable {
         return result;
     }
 
+    /// <summary>
+    /// A file of the application folder (a relative name is taken from there); a path outside it is refused.
+    /// </summary>
     public byte[] GetFile(string fileName) {
+        string folder = Path.GetFullPath(Lanlara.Xml.Util.GetProgramFolder());
+        string filePath = Path.GetFullPath(Path.Combine(folder, fileName));
+        if (!filePath.StartsWith(folder, StringComparison.Ordinal))
+            throw new UnauthorizedAccessException(fileName);
         byte[] fileData;
-        using (BinaryReader br = new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))) {
+        using (BinaryReader br = new BinaryReader(File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))) {
             fileData = br.ReadBytes((int)br.BaseStream.Length);
         }
         return fileData;

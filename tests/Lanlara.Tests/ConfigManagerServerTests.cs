@@ -437,5 +437,25 @@ namespace Lanlara.Tests
             db.IsStoreAsXml = false;
             Assert.Equal(rec.columns[column], db.LoadNode("Terminals", rec.Id, new List<string> { column }).columns[column]);
         }
+
+        /// <summary>
+        /// The service gives out files of its own folder only: its bug report and settings, but no file outside.
+        /// </summary>
+        [Fact]
+        public void FileGetterServesFilesOfTheServiceFolderOnly()
+        {
+            var proxy = (DatabaseConnectionProxy)Activator.GetObject(typeof(DatabaseConnectionProxy), "tcp://127.0.0.1:" + port + "/DatabaseConnectionProxy");
+            string outside = Path.GetTempFileName();
+            try
+            {
+                Assert.NotEmpty(proxy.Instance.GetBugReport());
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(server.Exe), "Settings.xml")), proxy.Instance.GetFile("Settings.xml"));
+                Assert.ThrowsAny<UnauthorizedAccessException>(() => proxy.Instance.GetFile(outside));
+            }
+            finally
+            {
+                File.Delete(outside);
+            }
+        }
     }
 }
