@@ -73,9 +73,9 @@ namespace Lanlara.DB
                 // query matching strongCompare is run.
                 if (!strongCompare)
                 {
-                    // "a*, b?" becomes the patterns "a%" and "b_" joined by OR. With a null or
-                    // all-separator identity no LIKE is appended and the SQL holds an empty "( )"
-                    // after WHERE, so the query still fails.
+                    // "a*, b?" becomes the patterns "a%" and "b_" joined by OR. A null or
+                    // all-separator identity gives no pattern and matches the records without
+                    // identity (empty or NULL).
                     var identitysArray = identity != null ? identity.Split(new[] { ',', ';' },
                             StringSplitOptions.RemoveEmptyEntries) : new string[0];
                     strQueryNonStrongCompare.Append(" (");
@@ -91,6 +91,10 @@ namespace Lanlara.DB
                         {
                             strQueryNonStrongCompare.Append(" OR");
                         }
+                    }
+                    if (identitysArray.Length == 0)
+                    {
+                        strQueryNonStrongCompare.Append(" identityNode = '' OR identityNode IS NULL");
                     }
                     strQueryNonStrongCompare.Append(")");
 

@@ -700,6 +700,8 @@ namespace Lanlara.DB
                         if (i < idElems.Length - 1)
                             sb.Append(" OR");
                     }
+                    if (idElems.Length == 0)
+                        sb.Append(" identityNode = '' OR identityNode IS NULL");
                     sb.Append(")");
                     if (fromDate != null)
                     {

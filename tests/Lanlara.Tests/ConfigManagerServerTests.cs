@@ -407,6 +407,17 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void LooseIdentitySearchWithoutAPatternFindsTheRecordsWithoutIdentityThroughTheServer()
+        {
+            var db = Connect("alice");
+            var unnamed = Record(null);
+            db.SaveNode(unnamed);
+            db.SaveNode(Record("T1"));
+
+            Assert.Equal(new[] { unnamed.Id }, db.GetRecordsIdByIdentity("Terminals", ";", false));
+        }
+
+        [Fact]
         public void ChangeEventOfADictionaryWithALongNameCarriesTheWholeName()
         {
             const string dictionary = "TerminalsOfTheNorthernRegionalShops";

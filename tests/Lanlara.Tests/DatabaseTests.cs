@@ -304,6 +304,18 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void LooseIdentitySearchWithoutAPatternFindsTheRecordsWithoutIdentity()
+        {
+            var db = Open("tester");
+            db.CreateDictionary("Terminals");
+            var unnamed = Record("Terminals", null);
+            db.SaveNode(unnamed);
+            db.SaveNode(Record("Terminals", "T1"));
+
+            Assert.Equal(new[] { unnamed.Id }, db.GetRecordsIdByIdentity("Terminals", ";", false));
+        }
+
+        [Fact]
         public void EmptyValueFilterIsOneConditionInSearchAndDelete()
         {
             var db = Open("");
