@@ -5,11 +5,16 @@ namespace Lanlara.SmartCard.GlobalPlatform
 {
 
 	/// <summary>
+	/// Ошибка при работе с CAP файлом.
 	/// Carries one of CapFile.ErrorCodes so ReadDataForLoading can return it as its result.
 	/// </summary>
-	public class CapfileException: Exception
+	public class CapfileException: ApplicationException
 	{
-		public short errorCode;
+		public short errorCode;							// error code of the CAP file operation
+
+		public CapfileException()
+		{
+		}
 
 		public CapfileException(short errorCode)
 		{
