@@ -470,6 +470,19 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void DataGridSaveForSelectedRowsReportsANameThatAnotherRecordHas()
+        {
+            XmlWithSchemaDocument doc = Open();
+            using (Form form = HostTerminals(doc, out XmlDataGrid.XmlDataGrid grid))
+            {
+                // T2 given T1's name, as a value typed for several selected rows is saved.
+                XmlDataRow t2 = (XmlDataRow)grid.View[2].Row;
+                Assert.Throws<Exception>(() => XmlDataRow.SaveItemChangesToXml(t2, t2.XML, "T1", grid.Table.Columns.IndexOf("Name"), true, false));
+                Assert.Equal("T2", XmlWithSchemaDocument.GetNode(t2.XML, "Name").InnerText);
+            }
+        }
+
+        [Fact]
         public void AnchorReferencesControlSetsReferenceToRecordPicked()
         {
             XmlWithSchemaDocument file = Open();

@@ -312,11 +312,12 @@ namespace Lanlara.XmlDataGrid
                     {
                         this.document.Progress.Progress_Step();
                         Pair<Pair<XmlNodeCM, XmlDataRow>, object[]> pair = rawValues[i];
-                        // The first row that fails verification stops the loop, and rows before it
-                        // stay saved. tableColNum indexes the copied array, which follows table
-                        // column order.
+                        // The first row that fails verification or saving stops the loop, and rows
+                        // before it stay saved. tableColNum indexes the copied array, which follows
+                        // table column order.
                         if (!XmlDataRow.VerifyItem(pair.First.Second, pair.First.First, pair.Second[tableColNum], gridColNum)) { break; }
-                        XmlDataRow.SaveItemChangesToXml(pair.First.Second, pair.First.First, pair.Second[tableColNum], gridColNum, true, false);
+                        try { XmlDataRow.SaveItemChangesToXml(pair.First.Second, pair.First.First, pair.Second[tableColNum], gridColNum, true, false); }
+                        catch (Exception ex) { MessagesGUI.DisplayError(ex); break; }
                         // check whether we are able to handle Windows events in the meantime
                         if (i % 10 == 0) { System.Windows.Forms.Application.DoEvents(); }
                     }

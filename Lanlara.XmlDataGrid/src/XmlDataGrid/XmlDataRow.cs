@@ -149,7 +149,7 @@ namespace Lanlara.XmlDataGrid
                                 row.document.SetInnerText(itemNode, itemValue, true, true);
                         }
                     }
-                    catch (Exception ex) { Log.Write(ex); }
+                    catch (Exception ex) { Log.Write(ex); if (!acceptChanges) throw; }
                     iNode--;
                     iValue--;
                 }
@@ -229,6 +229,7 @@ namespace Lanlara.XmlDataGrid
 						}
 						// Undo
 						else if(acceptChanges) row[colNumber] = itemNode.InnerText;
+						else throw;
 						if(acceptChanges) row.AcceptChanges();
 					}
 				}
