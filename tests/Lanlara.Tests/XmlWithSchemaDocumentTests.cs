@@ -521,6 +521,17 @@ namespace Lanlara.Tests
         }
 
         [Fact]
+        public void PathToARecordThatIsNotThereFindsNothing()
+        {
+            XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>();
+
+            Assert.Same(Record(doc, "Terminals", "T2"), doc.GetNodeByPath(doc.Xml.DocumentElement, "Terminals\\Terminal\\|T2"));
+            Assert.Null(doc.GetNodeByPath(doc.Xml.DocumentElement, "Terminals\\Terminal\\|T9"));
+            Assert.Null(doc.Xml.GetNodeByPath(doc.Xml.DocumentElement, new[] { "Terminals", "Terminal", "|T9" }));
+            Assert.Same(doc.GetNode("Terminals"), doc.GetNearestNode(new[] { "Configuration", "Terminals", "Terminal", "|T9", "Port" }));
+        }
+
+        [Fact]
         public void DocumentPreparedForSavingGetsASchemaLocation()
         {
             XmlWithSchemaDocument doc = Open<XmlWithSchemaDocument>();

@@ -815,7 +815,7 @@ namespace Lanlara.Xml
                         }
                         if (identityNode == null)
                         {
-                            break;
+                            return null;
                         }
                         resNode = identityNode;
                     }

@@ -146,10 +146,10 @@ namespace Lanlara.Xml
 								}
 							}
 						}
-						// When no child matches the filter, the walk stops and returns the
-						// container node reached so far instead of null.
+						// When no child matches the filter, the record is not there and the
+						// walk gives null.
 						if (parentNode == null)
-							break;
+							return null;
 
 						result = parentNode;
 					}

@@ -205,6 +205,10 @@ namespace Lanlara.Xml
             XmlNodeCM result = GetNodeByPath(document.DocumentElement, path);
             while (result == null && blPath.Count > 0)
             {
+                // A missing record's identity filter goes with the record's name, so the walk gives
+                // the node that would hold the record, not the first record of that name.
+                if (blPath.Count > 1 && blPath[blPath.Count - 1].StartsWith("|"))
+                    blPath.RemoveAt(blPath.Count - 1);
                 blPath.RemoveAt(blPath.Count - 1);
                 result = GetNodeByPath(document.DocumentElement, blPath.ToArray());
             }
