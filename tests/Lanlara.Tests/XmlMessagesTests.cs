@@ -45,6 +45,28 @@ namespace Lanlara.Tests
             Assert.Equal("AnyKey", Messages.Get("AnyKey"));
         }
 
+        [Fact]
+        public void FileSavedUnderANewNameHoldsTheMessagesOfTheOriginal()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "messages_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string original = Path.Combine(folder, "MessagesOriginal.xml");
+            string copy = Path.Combine(folder, "MessagesCopy.xml");
+            File.WriteAllText(original, "<Messages><English language=\"en\"><TestSavedCopy>Copied</TestSavedCopy></English></Messages>");
+            try
+            {
+                Messages.Get("TXTFilter");
+                Messages.LoadFromFile(original, false);
+                Messages.SaveToFile(copy, original);
+                Assert.Contains("<TestSavedCopy>Copied</TestSavedCopy>", File.ReadAllText(copy));
+            }
+            finally
+            {
+                Messages.Clear("TestSavedCopy");
+                Directory.Delete(folder, true);
+            }
+        }
+
         /// <summary>
         /// The security in file mode, as ConfigManagerSecurityTests loads it behind the signature check, and the
         /// language Program.Start selects; the row AddUser writes is read back from the users' file.

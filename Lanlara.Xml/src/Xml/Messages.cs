@@ -25,7 +25,7 @@ namespace Lanlara.Xml
         static Dictionary<string, string> currentMessagesPool = new Dictionary<string, string>();
         /// <summary>
         /// For each source file or assembly path, the message names it supplied;
-        /// SaveToFile(fileName, ...) and ReloadMessages rely on it.
+        /// SaveToFile(fileName, originalFileName) and ReloadMessages rely on it.
         /// </summary>
         static readonly Dictionary<string, List<string>> messagesInFiles = new Dictionary<string, List<string>>();
         static string currentLanguage;
@@ -391,9 +391,9 @@ namespace Lanlara.Xml
 
         public static void SaveToFile(string fileName, string originalFileName)
         {
-            // Only files recorded in messagesInFiles are written; an unknown file name writes
-            // nothing.
-            if (messagesInFiles.ContainsKey(fileName))
+            // The messages recorded for originalFileName are written to fileName; an unknown
+            // original name writes nothing.
+            if (messagesInFiles.ContainsKey(originalFileName))
             {
                 if (File.Exists(fileName))
                 {
@@ -406,7 +406,7 @@ namespace Lanlara.Xml
                     foreach (string name in langNamesToCodes.Keys)
                     {
                         sw.WriteLine(String.Format("\t\t<{0} language=\"{1}\">", langNamesToCodes[name], name));
-                        foreach (string message in messagesInFiles[fileName])
+                        foreach (string message in messagesInFiles[originalFileName])
                         {
                             // A language without a text for a recorded name simply leaves that
                             // element out.
